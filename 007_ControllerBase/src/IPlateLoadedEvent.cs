@@ -1,0 +1,4 @@
+public interface IPlateLoadedEvent
+{
+    string PlateType { get; }
+}

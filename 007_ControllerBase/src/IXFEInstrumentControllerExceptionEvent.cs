@@ -1,0 +1,7 @@
+using Xfe.Instrument.Controller.Enums;
+
+public interface IXFEInstrumentControllerExceptionEvent
+{
+    string Message { get; }
+    XFEInstrumentControllerExceptionType XFEInstrumentControlerExceptionType { get; }
+}

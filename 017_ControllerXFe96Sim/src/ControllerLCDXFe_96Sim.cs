@@ -1,0 +1,13 @@
+using MIRONO.Infrastructure.Common;
+using ControllerBase;
+namespace Controller.XFe_96Sim
+{
+    public class ControllerLCDXFe_96Sim:ControllerLCDSimulationBase
+    {
+        public ControllerLCDXFe_96Sim():base()
+        {
+
+        }
+       
+    }
+}

@@ -1,0 +1,32 @@
+using System.ComponentModel.Composition;
+using System.Linq;
+using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
+
+namespace Cyclone.Database.Db
+{
+	/// <summary>
+	/// Deletes plates older than a timestamp
+	/// </summary>
+	[Export(typeof(IDeletePlatesDB))]
+	[PartCreationPolicy(CreationPolicy.NonShared)]
+	public class DeletePlatesDB : CycloneDBQueryObject, IDeletePlatesDB
+	{
+		/// <summary>
+		/// Deletes plates older than a timestamp
+		/// </summary>
+		/// <param name="latestScanCutoff">exclusive timestamp for deletion</param>
+		public void DeletePlates(System.DateTime latestScanCutoff)
+        {
+            // A plate qualifies when any one of its scans is strictly earlier than the cutoff.
+            // Plates with no scans, or only null Scanned values, are never selected.
+            var oldplates = from p in Context.PlateDBs
+                        join w in Context.PlateScanDBs
+                            on p.Barcode equals w.PlateID
+                        where
+                            latestScanCutoff > w.Scanned
+                        select p;
+
+            Context.PlateDBs.RemoveRange(oldplates);   
+		}
+	}
+}

@@ -1,0 +1,19 @@
+namespace MIRONO.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// Action that can be applied to a well during data QC.
+    /// </summary>
+    public enum DataQCWellAction
+    {
+        /// <summary>
+        /// Unflag, Reassign and Use reverse Flag, Unassign and Ignore.
+        /// </summary>
+        None = 0,
+        Flag = 1,
+        Unassign = 2,
+        Ignore = 3,
+        Unflag = 4,
+        Reassign = 5,
+        Use = 6,
+    }
+}

@@ -1,0 +1,16 @@
+namespace MIRONO.Infrastructure.Interfaces
+{
+    using System;
+    using MIRONO.Infrastructure.Diagnostics;
+    using MIRONO.Infrastructure.Models;
+
+    /// <summary>
+    /// Detail text for one sub-test error.
+    /// </summary>
+    public interface IDataQCSubErrorInfoViewModel : IDisposable
+    {
+        string SubTestErrorInfo { get; set; }
+
+        bool Ignored { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MIRONO.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// Unknown is for plates whose orientation could not be read.
+    /// </summary>
+    public enum PlateOrientation
+    {
+        V = 0,
+        K = 1,
+        Unknown = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace MIRONO.Infrastructure.Interfaces.Views
+{
+	public interface IAssayBaseViewModel
+	{
+		void SelectionChanged();
+	}
+}

@@ -1,0 +1,11 @@
+namespace MIRONO.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// Chooses whether a well shows one value or two.
+    /// </summary>
+    public enum WellDisplayMode
+    {
+        Single = 0,
+        Dual = 1
+    }
+}

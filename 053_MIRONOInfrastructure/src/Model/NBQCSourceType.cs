@@ -1,0 +1,13 @@
+namespace MIRONO.Infrastructure.Model
+{
+    /// <summary>
+    /// Explicit numbering starts at 0, so the default is AverageRate.
+    /// </summary>
+    public enum NBQCSourceType
+    {
+        AverageRate = 0,
+        CV = 1,
+        pHGain = 2,
+        pHGainCV = 3
+    }
+}

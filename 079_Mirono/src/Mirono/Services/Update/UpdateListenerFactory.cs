@@ -1,0 +1,21 @@
+using MIRONO.Infrastructure.Interfaces.Services;
+using Mirono.Infrastructure.Update;
+
+namespace Mirono.Services.Update
+{
+    public class UpdateListenerFactory
+    {
+        public static UpdateListener GetUpdateListener(UpdateListenerType _type, IMironoUpdateService service)
+        {
+            if (_type == UpdateListenerType.Web)
+            {
+                return new WebUpdateListener(service);
+            }
+            if (_type == UpdateListenerType.Usb)
+            {
+                return new UsbUpdateListener(service);
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using Infragistics.Collections;
+using Infragistics.Common;
+
+namespace Xfe.View.Base.Controls.Notification
+{
+	/// <summary>
+	/// Interaction logic for ReportGeneratorUpdateDialog.xaml
+	/// </summary>
+	public partial class ReportGeneratorUpdateDialog : Window
+	{
+		public ReportGeneratorUpdateDialog()
+		{
+			InitializeComponent();
+			// Everything starts selected once the window has loaded; selecting earlier would act
+			// on items not yet shown.
+			this.Loaded += (x, y) => { ReportSelectionsListView.SelectAll(); };
+		}
+
+		private void UpdateSelectionsListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+		}
+	}
+}

@@ -1,0 +1,158 @@
+using System;
+using System.ComponentModel;
+using System.ComponentModel.Composition;
+using System.Windows;
+using System.Windows.Controls;
+using Telerik.Windows.Controls;
+using Telerik.Windows.Controls.TabControl;
+using MIRONO.Infrastructure.Diagnostics;
+using MIRONO.Infrastructure.Interfaces.Assay;
+using MIRONO.Infrastructure.Interfaces.Views;
+using MIRONO.Presentation.Controls;
+
+namespace Mirono.View.Design.View
+{
+    [Export(typeof(QCAssayDesignFrameView))]
+    [Export(typeof(IQCAssayDesignFrameView))]
+    [Region(Regions.DesignContent)]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public partial class QCAssayDesignFrameView : UserControl, IQCAssayDesignFrameView
+    {
+        #region Constructors
+        public QCAssayDesignFrameView()
+        {
+            InitializeComponent();
+            // Subscription to the view model's PropertyChanged happens only when the DataContext
+            // is set, which the imported ViewModel setter does.
+            DataContextChanged += OnDataContextChanged;
+            // Unloaded triggers Dispose, so a view that is unloaded and loaded again no longer
+            // follows its view model.
+            Unloaded += QCAssayDesignFrameView_Unloaded;
+        }
+        #endregion
+        #region Public members
+        /// <summary>
+        /// Dispose unhooks from the current DataContext only; a previous DataContext replaced
+        /// earlier keeps its handler, because OnDataContextChanged never removes it.
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                // Unbind master events
+                DataContextChanged -= OnDataContextChanged;
+                Unloaded -= QCAssayDesignFrameView_Unloaded;
+                if (DataContext != null)
+                {
+                    INotifyPropertyChanged notifyPropertyChanged = DataContext as INotifyPropertyChanged;
+                    if (notifyPropertyChanged != null)
+                    {
+                        notifyPropertyChanged.PropertyChanged -= OnPropertyChanged;
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
+        #endregion
+
+        #region QCAssayDesignFrameView Unloaded 
+
+        private void QCAssayDesignFrameView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Dispose();
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
+
+        #endregion
+
+        #region Private members
+        // DataContext changed handler for master
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            try
+            {
+                INotifyPropertyChanged notifyPropertyChanged = DataContext as INotifyPropertyChanged;
+                if (notifyPropertyChanged != null)
+                {
+                    notifyPropertyChanged.PropertyChanged += OnPropertyChanged;
+                }
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
+        /// <summary>
+        /// Views the view model property changed handler.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The e.</param>
+        private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            try
+            {
+                // Only the "IsActive" name is checked, not its new value, so any notification for
+                // it selects this tab.
+                if (e.PropertyName == "IsActive")
+                {
+                    // Selection works only when this view is a direct child of a RadTabControl;
+                    // otherwise nothing happens.
+                    RadTabControl parentControl = Parent as RadTabControl;
+                    if (parentControl != null)
+                        parentControl.SelectedItem = this;
+                }
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
+
+        /// <summary>
+        /// MEF sets this private property on composition; assigning it makes the view model the
+        /// DataContext.
+        /// </summary>
+        [Import]
+        private IQCAssayDesignFrameViewModel ViewModel
+        {
+            set { DataContext = value; }
+            get { return DataContext as IQCAssayDesignFrameViewModel; }
+        }
+        #endregion
+
+        #region View Events  
+
+        private void DesignNavigation_OnSelectionChanged(object sender, RadSelectionChangedEventArgs e)
+        {
+            try
+            {
+                // Only the first newly selected item is notified; deselections and an empty
+                // AddedItems are ignored.
+                if (e.AddedItems.Count > 0)
+                {
+                    // Items that do not implement IAssayBaseViewModel are skipped without notice.
+                    var viewModel=e.AddedItems[0] as IAssayBaseViewModel;
+                    if (viewModel != null)
+                    {
+                        viewModel.SelectionChanged();
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,42 @@
+using System.ComponentModel.Composition;
+using Microsoft.Practices.Prism.Interactivity.InteractionRequest;
+using System.Windows.Markup;
+using System.Windows;
+using System.Windows.Controls;
+using MIRONO.Presentation.Controls;
+using Telerik.Windows.Controls.DragDrop;
+using Telerik.Windows.DragDrop;
+using Telerik.Windows.Controls;
+using MIRONO.Infrastructure;
+using MIRONO.Widgets.StatusWidget.ViewModel;
+using Microsoft.Practices.ServiceLocation;
+using Microsoft.Practices.Prism;
+using MIRONO.Infrastructure.Interfaces;
+
+namespace MIRONO.Widgets.StatusWidget.View
+{
+    [Export(typeof(IPlateOrientationErrorStatusWindow))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public partial class PlateOrientationErrorActionWindow : Window,IPlateOrientationErrorStatusWindow
+    {
+       
+
+        /// <summary>
+        /// NonShared creation gives each export request its own window instance, so repeated
+        /// orientation errors never reuse a closed window.
+        /// </summary>
+        public PlateOrientationErrorActionWindow()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// Always true, so this window stays open until the operator closes it.
+        /// </summary>
+        public bool DoNotCloseWindowAutomatically
+        {
+            get { return true; }
+        }
+
+
+    }
+}

@@ -1,0 +1,9 @@
+using MIRONO.Infrastructure.Events.AutomationService;
+
+namespace XFeAutomationService
+{
+    public interface IXFeStateBase
+    {
+        void ChangeState(AutomationTransition transition);
+    }
+}
