@@ -1,4 +1,5 @@
 using MIRONO.Client.Domain;
+using MIRONO.Infrastructure;
 
 
 public class XFELoadCartridgeResult

@@ -19,7 +19,7 @@ using XFECore;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using ControllerBase;
 

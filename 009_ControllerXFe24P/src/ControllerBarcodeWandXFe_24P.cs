@@ -4,7 +4,7 @@ using Microsoft.Practices.Prism.Regions;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.WorkArea.AnalysisData;
 using MIRONO.Infrastructure.WorkArea.InstrumentData;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Common.PluginManagement;
 using System.ComponentModel.Composition;

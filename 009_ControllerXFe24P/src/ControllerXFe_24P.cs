@@ -1,7 +1,7 @@
 using Controller.XFe_24;
 using ControllerBase;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xfe.Instrument.Controller.Enums;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;

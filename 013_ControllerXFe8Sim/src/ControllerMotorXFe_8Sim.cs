@@ -32,7 +32,7 @@ using Xfe.Instrument.Controller.SyringeSystem;
 
 using System.ComponentModel.Composition;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 
 namespace Controller.XFe_8Sim {

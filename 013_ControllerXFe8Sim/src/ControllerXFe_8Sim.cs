@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ControllerBase;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 using XFECore;

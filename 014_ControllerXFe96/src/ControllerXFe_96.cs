@@ -1,6 +1,6 @@
 namespace Controller.XFe_96 {
   using Microsoft.Practices.Prism.Events;
-  using Microsoft.Practices.ServiceLocation;
+  using CommonServiceLocator;
   using System;
   using System.Collections;
   using System.Collections.Generic;

@@ -8,7 +8,7 @@ using Cyclone.Services.Persistence.Runners;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Cyclone.Services.Persistence
 {

@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Cyclone.Database
 {

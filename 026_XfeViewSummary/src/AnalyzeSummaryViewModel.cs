@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Diagnostics.Contracts;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain.Assay.Protocol;
 using Xfe.View.AnalyzeBase;
 using Xfe.View.Base.ViewModel.Summary;

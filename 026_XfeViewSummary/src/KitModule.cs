@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel.Composition;
 using System.Windows;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Telerik.Windows.Controls;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure.Interfaces;
 using Xfe.View.AnalyzeBase.Data;

@@ -9,7 +9,7 @@ using System.Windows;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Diagnostics;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Presentation.Controls.TestResult;
 using System.Windows.Threading;
 using ElvaVio.Util;

@@ -23,7 +23,7 @@ using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.ViewModel;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Presentation.Controls
 {

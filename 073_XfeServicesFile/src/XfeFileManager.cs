@@ -37,7 +37,7 @@ using RegexHelper = MIRONO.Infrastructure.Helpers.RegexHelper;
 
 namespace Xfe.Services.File
 {
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using RegexHelper = MIRONO.Infrastructure.Helpers.RegexHelper;
 
     /// <summary>

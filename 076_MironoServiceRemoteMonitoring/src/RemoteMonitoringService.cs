@@ -222,16 +222,16 @@ namespace Mirono.Service.RemoteMonitoring
             int i;
             for (i = 0; hwnd == IntPtr.Zero && i < 100; i++)
             {
-                hwnd = MironoHelper.FindWindow("#32770", "Agilent Support");
+                hwnd = XfeHelper.FindWindow("#32770", "Agilent Support");
                 if (hwnd != IntPtr.Zero)
                 {
                     _progressCallback(ProgressStep.RmTvConnected, 0, hwnd.ToString());
-                    MironoHelper.HideCloseButton(hwnd);
-                    MironoHelper.SetWindowOnTop(hwnd);
-                    MironoHelper.HideDlgItem(hwnd, 40001);
-                    MironoHelper.HideDlgItem(hwnd, 40018);
+                    XfeHelper.HideCloseButton(hwnd);
+                    XfeHelper.SetWindowOnTop(hwnd);
+                    XfeHelper.HideDlgItem(hwnd, 40001);
+                    XfeHelper.HideDlgItem(hwnd, 40018);
 
-                    MironoHelper.ShowWindow(hwnd, 1);
+                    XfeHelper.ShowWindow(hwnd, 1);
                     break;
                 }
 

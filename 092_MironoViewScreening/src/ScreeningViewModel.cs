@@ -2943,16 +2943,16 @@ namespace Mirono.View.Screening
                     // The property names are passed as strings and must match the properties of
                     // this class. The kinetic image draws the display series, meaning only the
                     // selected wells.
-                    data = MironoHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimaryDisplaySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", string.Empty, string.Empty));
+                    data = XfeHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimaryDisplaySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", string.Empty, string.Empty));
                     break;
                 case "bar":
-                    data = MironoHelper.GetJpgFromImage(MironoBarChart.Export(this, width, height));
+                    data = XfeHelper.GetJpgFromImage(MironoBarChart.Export(this, width, height));
                     break;
                 case "group":
-                    data = MironoHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, false, false));
+                    data = XfeHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, false, false));
                     break;
                 case "HeatPlate":
-                    data = MironoHelper.GetJpgFromImage(MironoHeatMapGrid.Export(this, "Wells", BarChartAxisTitle, width, height));
+                    data = XfeHelper.GetJpgFromImage(MironoHeatMapGrid.Export(this, "Wells", BarChartAxisTitle, width, height));
                     break;
             }
 

@@ -6,7 +6,6 @@ using System.Threading;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Logging;
 using ElvaVio.Util;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;

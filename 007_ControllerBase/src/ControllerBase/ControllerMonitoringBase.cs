@@ -5,7 +5,7 @@ using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
-using GarsanoSpace.Util;
+using ElvaVio.Util;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 namespace ControllerBase

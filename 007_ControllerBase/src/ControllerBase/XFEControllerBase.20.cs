@@ -1,19 +1,11 @@
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
-using Xfe.Instrument.Controller.Configuration;
-using Xfe.Instrument.Controller.Actions;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Client.Domain.Bead.BeadLot;
-using MIRONO.Client.Domain.Helpers;
 using MIRONO.Client.Domain.Instrument;
-using MIRONO.Client.Domain.Standard.Standard;
-using MIRONO.Client.Domain.Teleoperation;
-using MIRONO.Client.Domain.Measurement.Measurement;
-using MIRONO.Client.Domain.Validation;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
@@ -21,12 +13,8 @@ using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Instrument;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.CItems;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Model;
-using XFE.Utility.Instrument;
-using XFE.Utility.Modularity.Instrument;
-using XFE.Utility.Services;
 using XFECore;
 using System;
 using System.Collections;
@@ -509,7 +497,6 @@ namespace ControllerBase
         public delegate void XFEApplicationExceptionEventHandler(object sender, XFEApplicationExceptionEventArgs args);
         public delegate void XFEInstrumentControllerExceptionEventHandler(object sender, XFEInstrumentControllerExceptionEventArgs args);
 
-        public delegate void PlateLoadedEventHandler(object sender, XFEPlateLoadedEventArgs args);
 
         #endregion
     }

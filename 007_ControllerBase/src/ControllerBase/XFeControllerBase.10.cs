@@ -8,6 +8,7 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Xfe.Instrument.Controller.Enums;
 using Xfe.Instrument.Controller.Exceptions;
+using MIRONO.Infrastructure;
 
 namespace ControllerBase
 {

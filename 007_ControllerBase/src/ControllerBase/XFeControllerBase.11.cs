@@ -5,7 +5,8 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
+using MIRONO.Infrastructure;
 
 namespace ControllerBase
 {

@@ -6,33 +6,19 @@ using System.IO.Ports;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Infrastructure.Instrumentation.Interfaces;
-using MIRONO.Infrastructure.Common;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Instrumentation.Services.TemperatureService;
-using MIRONO.Client.Services.Diagnostics;
 using MIRONO.Client.Domain;
-using MIRONO.Client.DataAccess;
-using MIRONO.Client.Startup;
-using Xfe.Instrument.Controller.Services.SystemService;
-using Xfe.Instrument.Controller.Utilities;
-using Simulator.Controller.Interfaces;
 using Xfe.Instrument.Controller.Enums;
 
 using System.Drawing;
 using System.Windows.Forms;
-using TestResult = MIRONO.Infrastructure.Events.ClientTestResult;
 
 using System.Runtime.InteropServices;
 
 using Microsoft.Practices.Prism.Logging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 
-using NetworkEvent = MIRONO.Infrastructure.Events.ApplicationEvents.NetworkEvents;
-using CommunicationEvents = MIRONO.Infrastructure.Events.ApplicationEvents.CommunicationEvents;
-using SystemEvents = MIRONO.Infrastructure.Events.ApplicationEvents.SystemEvents;
 using System.Management;
 
 namespace ControllerBase

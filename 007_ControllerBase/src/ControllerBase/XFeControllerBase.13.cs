@@ -4,9 +4,7 @@ using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Controller.Plate;
 using MIRONO.Infrastructure.Diagnostics;
-using Xfe.Instrument.Controller.Events;
 
 namespace ControllerBase
 {

@@ -10,7 +10,7 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Events;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 
 using Xfe.Instrument.Controller;
@@ -18,7 +18,6 @@ using Xfe.Instrument.Controller.Enums;
 using Xfe.Instrument.Controller.Exceptions;
 
 using MIRONO.Infrastructure;
-using static Xfe.Instrument.Controller.CControllerInternals;
 
 namespace ControllerBase
 {

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Windows.Forms;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Instrument;

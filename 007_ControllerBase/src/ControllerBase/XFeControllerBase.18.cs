@@ -8,34 +8,23 @@ using System.Threading;
 using System.Windows;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Assay.Configuration;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
-using MIRONO.Client.InfrastructureServices;
 using MIRONO.Infrastructure.Commands;
-using MIRONO.Infrastructure.Decryption;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Modularity;
-using MIRONO.Infrastructure.Resources;
-using MIRONO.Infrastructure.EventAggregator;
 using Microsoft.Practices.Prism.Events;
-using ControllerBase.Events;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 using System.ComponentModel.Composition;
 using System.Reflection.Emit;
 using System.Xml.Linq;
-using MIRONO.Client.Services;
-using MIRONO.Client.Services.Client.Assay.Configuration;
-using XFE.Instrument.Services;
 using System.Security.Policy;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Client.Domain.Assay.Protocol.Configuration;
-using MIRONO.Client.Domain.Assay.Hardware.Connectors;
+using MIRONO.Infrastructure;
 
 namespace ControllerBase
 {

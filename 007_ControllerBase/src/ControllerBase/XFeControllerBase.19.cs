@@ -4,11 +4,7 @@ using System.Linq;
 
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Interfaces;
-using MIRONO.Client.Domain.Assay.Ports;
-using MIRONO.Client.Domain.Assay.Fluids;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Client.Domain.Assay.Analytical;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 
 using MIRONO.Infrastructure;

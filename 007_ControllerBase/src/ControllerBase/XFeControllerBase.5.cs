@@ -7,29 +7,12 @@ using System.Threading;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.Cartridge;
-using MIRONO.Client.Domain.Errors;
-using MIRONO.Client.Domain.FMEA;
-using MIRONO.Client.Environments;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Client.Domain.Credentials;
-using MIRONO.Infrastructure.Configuration;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Device;
-using MIRONO.Infrastructure.Enums;
-using MIRONO.Infrastructure.EO;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.FMEA.CloseFileMonitor;
-using MIRONO.Infrastructure.FMEA.InstrumentInternal;
-using MIRONO.Infrastructure.FMEA.TemperatureMonitor;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Plate;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Modules.Base;
 using XFECore;
-using XFECore.Abstract;
 using Xfe.Instrument.Controller.Exceptions;
-using XFeControllerInterface;
 
 namespace ControllerBase
 {

@@ -1,5 +1,5 @@
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 #region Directives
 
 using System;
@@ -14,7 +14,6 @@ using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Dialogs;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument;
 using MIRONO.Infrastructure.Instrument.Controller;
@@ -25,6 +24,7 @@ using Xfe.Instrument.Controller;
 using Xfe.Instrument.Controller.Enums;
 using Xfe.Instrument.Controller.Exceptions;
 using Point = System.Drawing.Point;
+using MIRONO.Infrastructure;
 #endregion
 
 namespace ControllerBase

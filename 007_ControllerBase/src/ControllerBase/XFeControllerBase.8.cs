@@ -11,22 +11,16 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Client.Domain.Instrument;
-using CommandBase;
-using InstrumentControllerBase;
 
 using System.Windows.Forms;
 using System.Globalization;
 using Xfe.Instrument.Controller.Exceptions;
 
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Inventory;
 using Xfe.Instrument.Controller.Enums;
-using MIRONO.Infrastructure.Fragments;
-using MIRONO.Client.Domain.Team;
-using MIRONO.Infrastructure.RawData;
 using System.ComponentModel;
 using System.Collections;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Diagnostics;
 
 namespace ControllerBase

@@ -10,25 +10,7 @@ using MIRONO.Infrastructure.Events;
 using XFECore;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Infrastructure.Settings;
-using MIRONO.Infrastructure.Services.Configuration;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Infrastructure.Services.Users;
-using MIRONO.Infrastructure.Activity.Audit;
-using MIRONO.Client.Domain.Users;
-using MIRONO.Infrastructure.Services.Logging;
-using XFE.Instrument.QualityChecks;
-using XFE.Instrument.QualityChecks.LogAnalysis;
-using MIRONO.Client.Domain.LogAnalysis.Reporting;
-using MIRONO.Infrastructure.Services.Instrument;
-using MIRONO.Infrastructure.Services.Quality;
-using QualityStatistic;
-using XFE.Controller.Properties;
-using MIRONO.Client.Domain.QC;
-using MIRONO.Infrastructure.FileIO.XFeDataFiles;
-using MIRONO.Infrastructure.Instrument.QualityChecks;
-using MIRONO.Infrastructure.Settings.SplitSettings;
 
 namespace ControllerBase
 {

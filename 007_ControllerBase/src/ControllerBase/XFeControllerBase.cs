@@ -6,27 +6,17 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Client.Domain;
 using XFECore;
-using MIRONO.Infrastructure.Interfaces.Communication;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Assay.Calibration;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Instrument;
-using MIRONO.Client.Domain.Instrument.Syringe;
-using MIRONO.Infrastructure.Diagnostics.ComplianceLogging.Models;
 using System.Reflection;
-using MIRONO.Infrastructure.Interfaces.Communication.Commands.X;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Client.Domain.Assay.IVD;
 using Microsoft.Practices.Prism.Events;
-using MIRONO.Infrastructure.Instrument.Controller.Monitoring;
-using MIRONO.Infrastructure.AssayResultConstants;
 using System.Linq;
-using MIRONO.Infrastructure.Interfaces.Communication.Parameters;
 using static MIRONO.Client.Domain.Assay.Protocol.InstructionBase;
 using MIRONO.Infrastructure.Instrument;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Infrastructure.Interfaces.Services.Domain;
+using MIRONO.Infrastructure;
 
 namespace ControllerBase
 {

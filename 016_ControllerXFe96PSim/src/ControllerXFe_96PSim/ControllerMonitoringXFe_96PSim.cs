@@ -6,7 +6,7 @@ using Xfe.Hardware.Command;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Services;
 using MIRONO.Client.Domain.Enums;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Unity;
 using MIRONO.Infrastructure.Interfaces.Log;
 using MIRONO.Infrastructure;

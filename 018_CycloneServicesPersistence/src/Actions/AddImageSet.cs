@@ -1,6 +1,6 @@
 using System.Linq;
 using Cyclone.Services.Persistence.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 

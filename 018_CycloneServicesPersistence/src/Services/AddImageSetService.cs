@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using Cyclone.Database.Db;
 using Cyclone.Services.Persistence.Actions;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;

@@ -16,7 +16,7 @@ using MIRONO.Infrastructure.Helpers;
 using Ionic.Zip;
 using System.Linq;
 using System.IO;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Presentation.Shell.ViewModel
 {

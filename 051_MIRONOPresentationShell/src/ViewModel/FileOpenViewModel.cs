@@ -10,7 +10,7 @@ using System.Reflection;
 using System.Windows;
 using Agilent.MassSpectrometry.Compliance;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.FileCache;

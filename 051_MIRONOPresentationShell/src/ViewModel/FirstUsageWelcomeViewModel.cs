@@ -14,7 +14,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
     using Presentation.Controls;
     using Presentation.Shell.ViewModel.FirstUse;
     using Microsoft.Practices.Prism.Events;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     /// <summary>
     /// Shared part, so every import gets the same wizard; FillTab adds to the collection each time

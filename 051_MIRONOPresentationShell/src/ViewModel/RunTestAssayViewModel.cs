@@ -7,7 +7,7 @@ using System.Linq;
 using System.Timers;
 using System.Windows;
 using System.Windows.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Ionic.Zip;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain;

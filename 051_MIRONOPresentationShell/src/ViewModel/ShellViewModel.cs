@@ -185,7 +185,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			{
 				// The service locator is a fallback for when MEF has not set the property. The
 				// result is cached in the field.
-				return _serviceProxy ?? (_serviceProxy = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXFEServiceProxy>());
+				return _serviceProxy ?? (_serviceProxy = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXFEServiceProxy>());
 			}
 			set
 			{
@@ -590,7 +590,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 if(isFirstUse)
                 {
                     // After the first time we finish the run we dont need to look at this for any other runs;
-                    Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<MIRONO.Infrastructure.Interfaces.Services.IXFEServiceProxy>().SetFirstUseFlag(false);
+                    CommonServiceLocator.ServiceLocator.Current.GetInstance<MIRONO.Infrastructure.Interfaces.Services.IXFEServiceProxy>().SetFirstUseFlag(false);
 				
                     // This gets displayed after conf finishes the first time using the instrument
                     DisplayFirstUsageView();
@@ -763,7 +763,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			}
 			catch (ComplianceConfigurationException ex)
 			{
-				Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IDialogService>().ShowError(
+				CommonServiceLocator.ServiceLocator.Current.GetInstance<IDialogService>().ShowError(
 						"Compliance Configuration", ex.Message);
 				System.Environment.Exit(21);
 			}

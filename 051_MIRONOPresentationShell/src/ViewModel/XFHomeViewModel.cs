@@ -8,7 +8,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using Microsoft.Practices.Prism.Regions;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace MIRONO.Presentation.Shell.ViewModel

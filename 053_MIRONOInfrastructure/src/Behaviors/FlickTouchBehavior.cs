@@ -82,7 +82,7 @@ namespace MIRONO.Infrastructure.Behaviors
                 return;
             }
 
-            var scrollViewer = MironoHelper.FindVisualChild<ScrollViewer>(fe);
+            var scrollViewer = XfeHelper.FindVisualChild<ScrollViewer>(fe);
             if (scrollViewer == null)
             {
                 TraceHelper.WriteDebug("OnGesture; no scrollviewer");
@@ -293,7 +293,7 @@ namespace MIRONO.Infrastructure.Behaviors
                     return;
                 }
 
-                var scrollViewer = MironoHelper.FindVisualChild<ScrollViewer>(fe);
+                var scrollViewer = XfeHelper.FindVisualChild<ScrollViewer>(fe);
                 if (scrollViewer == null)
                 {
                     TraceHelper.WriteDebug("OnTouchUp; no scrollviewer");

@@ -90,7 +90,7 @@ namespace MIRONO.Infrastructure.Behaviors
                     _endX = p.X;
                     _endY = p.Y;
 
-                    var scrollViewer = sender as ScrollViewer ?? MironoHelper.FindVisualChild<ScrollViewer>(sender as FrameworkElement);
+                    var scrollViewer = sender as ScrollViewer ?? XfeHelper.FindVisualChild<ScrollViewer>(sender as FrameworkElement);
                     if (scrollViewer == null)
                     {
                         TraceHelper.WriteDebug("OnMouseMove; Something went terribly wrong");
@@ -152,7 +152,7 @@ namespace MIRONO.Infrastructure.Behaviors
                     return;
                 }
 
-                var scrollViewer = sender as ScrollViewer ?? MironoHelper.FindVisualChild<ScrollViewer>(fe);
+                var scrollViewer = sender as ScrollViewer ?? XfeHelper.FindVisualChild<ScrollViewer>(fe);
                 if (scrollViewer == null)
                 {
                     TraceHelper.WriteDebug("OnMouseDown; no scrollviewer");

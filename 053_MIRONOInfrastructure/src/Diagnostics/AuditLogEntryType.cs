@@ -17,5 +17,16 @@ namespace MIRONO.Infrastructure.Diagnostics
         Warning,
         Export,
         KitValidation,
+        // Names the controller base (007) uses.
+        Abort = 11,
+        AssayStatus = 12,
+        ErrorJustInfo = 13,
+        Masterlab_Debug = 14,
+        MinorError = 15,
+        UserMessageDisplayed = 16,
+        EndAssay = AssayEnd,
+        StartAssay = AssayStart,
+        // Names the controller base (007) uses.
+        AssayInformation = 17,
     }
 }

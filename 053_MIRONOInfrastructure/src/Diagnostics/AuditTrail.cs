@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Client.Domain;

@@ -1,7 +1,6 @@
 using MIRONO.Client.Domain;
 
 using Microsoft.Practices.Prism.Events;
-using MIRONO.Infrastructure.GlobalResources;
 
 namespace MIRONO.Infrastructure.Events
 {

@@ -37,6 +37,25 @@ namespace MIRONO.Infrastructure.Events
         /// <summary>
         /// Added last with its own number, so existing values stay unchanged.
         /// </summary>
-        KitBarcodeDecoded = 28
+        KitBarcodeDecoded = 28,
+        // Names the controller base (007) uses.
+        AssayActionEnded = 29,
+        AssayActionStarted = 30,
+        AssayBeingStarted = 31,
+        CALIBRATION_ERROR = 32,
+        CancelAssayPushed = 33,
+        DeviceConfigurationChanged = 34,
+        ServicesBeingStarted = 35,
+        ServicesFailedToStart = 36,
+        ServicesStarted = 37,
+        StatusErrorMessage = 38,
+        StopAssayPushed = 39,
+        SystemError = 40,
+        SystemNotBusy = 41,
+        SystemOnline = 42,
+        BarcodeScannerConnected = BarcodeConnected,
+        BarcodeScannerNotConnected = BarcodeOffline,
+        InstrumentNotConnected = NotConnected,
+        SystemOffline = Offline,
     }
 }

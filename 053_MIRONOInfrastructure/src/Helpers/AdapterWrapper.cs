@@ -382,7 +382,7 @@ namespace MIRONO.Infrastructure.Helpers
                 try
                 {
                     // Any exception from the check is reported as offline rather than thrown.
-                    return MironoHelper.IsOnline();
+                    return XfeHelper.IsOnline();
                 }
                 catch (System.Exception)
                 {

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Licensing;
-using MIRONO.Infrastructure.Security;
 
 namespace MIRONO.Infrastructure.Helpers
 {

@@ -17,5 +17,27 @@ namespace MIRONO.Infrastructure.Interfaces
         LastTimeItCanBeUsed = 5,
         LastTimeCanBeUsedAndWrongOrientation = 6,
         UnknownError = 7,
+        // Names the controller base (007) uses.
+        CartridgePlateIssue = 8,
+        CartridgePlateMismatch = 9,
+        CartridgeWrongProduct = 10,
+        IsAllowed = 11,
+        IsReuse = 12,
+        IsReuseForever = 13,
+        PlateNotInCache = 14,
+        ReadyForOrientation = 15,
+        ReadyForOrientationOnReuseCount = 16,
+        Wash = 17,
+        WashAndPlateOrientationFail = 18,
+        Ok = Success,
+        PlateOrientationFail = WrongPlateOrientation,
+        PlateUsageCountReached = ExccedsUsageLimit,
+        // Names the controller base (007) uses.
+        Error = 19,
+        FailureLastTime = 20,
+        FailureManualBypass = 21,
+        NotSupported = 22,
+        SuccessLastTime = 23,
+        Warning = 24,
     }
 }

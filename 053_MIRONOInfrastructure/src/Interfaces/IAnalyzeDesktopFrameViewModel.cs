@@ -1,15 +1,12 @@
 using Microsoft.Practices.Prism.Commands;
 using System.ComponentModel;
 using System.Windows;
-using MIRONO.Infrastructure.Ctrl;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Helpers;
 using System.Xml.Serialization;
 using System.Windows.Controls;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Models;
-using MIRONO.Client.Domain.XFeLocation;
 
 namespace MIRONO.Infrastructure.Interfaces
 {

@@ -1,4 +1,3 @@
-using NetXpert.CsvFile;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
 

@@ -1,4 +1,3 @@
-using NetXpert.CsvFile;
 using MIRONO.Client.Domain;
 using System.Windows;
 using MIRONO.Infrastructure.Diagnostics;

@@ -2,7 +2,6 @@ namespace MIRONO.Infrastructure.Interfaces
 {
     using System;
     using MIRONO.Infrastructure.Diagnostics;
-    using MIRONO.Infrastructure.Models;
 
     /// <summary>
     /// Detail text for one sub-test error.

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using X1Analyzer.WaveFiles;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Client.Domain;
 namespace MIRONO.Infrastructure.Interfaces

@@ -1,5 +1,4 @@
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Assay;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using System;
 using System.Collections.ObjectModel;

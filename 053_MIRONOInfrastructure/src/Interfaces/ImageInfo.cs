@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Enums;
 using MIRONO.Infrastructure.Interfaces;
 
 namespace MIRONO.Infrastructure.Interfaces

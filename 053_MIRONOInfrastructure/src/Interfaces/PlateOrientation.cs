@@ -7,6 +7,9 @@ namespace MIRONO.Infrastructure.Interfaces
     {
         V = 0,
         K = 1,
-        Unknown = 2
+        Unknown = 2,
+        // Names the controller base (007) uses.
+        KINETIC = K,
+        VERTICAL = V,
     }
 }

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MIRONO.Modules.Preferences.ViewModel;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Modules.Preferences.View
 {

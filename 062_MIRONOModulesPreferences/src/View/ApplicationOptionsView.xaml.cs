@@ -1,5 +1,5 @@
 using System.Windows;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Modules.Preferences.ViewModel;
 

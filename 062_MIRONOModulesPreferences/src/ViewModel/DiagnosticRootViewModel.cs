@@ -13,7 +13,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Helpers;
 using System.Windows.Threading;
 using MIRONO.Presentation.Controls;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Modules.Preferences.ViewModel
 {

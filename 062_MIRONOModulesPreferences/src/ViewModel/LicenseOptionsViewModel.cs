@@ -3,7 +3,7 @@ using System.ComponentModel.Composition;
 using System.Globalization;
 using System.IO;
 using System.Windows;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.DependencyInject;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Helpers;

@@ -35,7 +35,7 @@ namespace MIRONO.Presentation.Controls.GroupList
         /// </summary>
         public BitmapSource Export()
         {
-            return MironoHelper.GetBitmapImageOfUserControl(this, 96, 96);
+            return XfeHelper.GetBitmapImageOfUserControl(this, 96, 96);
         }
     }
 }

@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Controls;
 using MIRONO.Infrastructure.Diagnostics;
@@ -342,7 +342,7 @@ namespace MIRONO.Presentation.Controls.GroupList
             listTodExport.UpdateLayout();
             // Only the inner ItemsControl is rendered, so the outer grid and its context menu are
             // not in the image. At 96 DPI one device-independent unit is one pixel.
-            return MironoHelper.GetBitmapImageOfUserControl(listTodExport.mironoGroupList, 96d, 96d);
+            return XfeHelper.GetBitmapImageOfUserControl(listTodExport.mironoGroupList, 96d, 96d);
         }
 
         #endregion Methods

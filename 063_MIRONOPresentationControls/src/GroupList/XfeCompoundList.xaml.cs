@@ -39,7 +39,7 @@ namespace MIRONO.Presentation.Controls.GroupList
         /// <summary>
         /// Gets the event aggregator.
         /// </summary>
-        protected IEventAggregator EventAggregator => this._eventAggregator ?? (this._eventAggregator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IEventAggregator>());
+        protected IEventAggregator EventAggregator => this._eventAggregator ?? (this._eventAggregator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IEventAggregator>());
 
         /// <summary>
         /// The items source property.

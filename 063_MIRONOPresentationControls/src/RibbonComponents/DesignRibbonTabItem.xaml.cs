@@ -8,7 +8,7 @@ using Infragistics.Windows.Helpers;
 using Infragistics.Windows.Ribbon;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Regions;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;

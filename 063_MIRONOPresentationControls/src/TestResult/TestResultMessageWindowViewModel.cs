@@ -184,7 +184,7 @@ namespace MIRONO.Presentation.Controls.TestResult
         {
             // The lazy fallback goes to the Prism ServiceLocator, so the getter still works when
             // MEF composition has not set the property.
-            get { return _instrLocator ?? (_instrLocator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>()); }
+            get { return _instrLocator ?? (_instrLocator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>()); }
             set { _instrLocator = value; }
         }
 
@@ -195,7 +195,7 @@ namespace MIRONO.Presentation.Controls.TestResult
         {
             // This uses the same lazy fallback. SaveDiagnosticFiles depends on it to pause and
             // resume monitoring.
-            get { return _serviceProxy ?? (_serviceProxy = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXFEServiceProxy>()); }
+            get { return _serviceProxy ?? (_serviceProxy = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXFEServiceProxy>()); }
             set { _serviceProxy = value; }
         }
 

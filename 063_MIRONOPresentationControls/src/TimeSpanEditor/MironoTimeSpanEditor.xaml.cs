@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Diagnostics;
 
 namespace MIRONO.Presentation.Controls.TimeSpanEditor

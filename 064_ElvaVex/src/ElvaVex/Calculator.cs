@@ -159,7 +159,7 @@ namespace ElvaVex
         /// <param name="rateIndex">The rate index.</param>
         /// <param name="offset">Gets this many ticks from the start tick of the rate.</param>
         /// <returns>The rate start.</returns>
-        protected static int GetRateFirstTick(XfeAssay assay, int rateIndex, int offset, bool isRuntime)
+        protected static int GetRateFirstTick(XfeAssay assay, int rateIndex, int offset, bool isRuntime = false)
         {
             var rateCount = GetRateCount(assay, isRuntime);
             if (rateIndex < 0 || rateIndex >= rateCount)
@@ -192,7 +192,7 @@ namespace ElvaVex
         /// <param name="assay">The assay object.</param>
         /// <param name="rateIndex">The index of the rate.</param>
         /// <returns>The index of the last tick.</returns>
-        protected static int GetRateLastTick(XfeAssay assay, int rateIndex, bool isRuntime)
+        protected static int GetRateLastTick(XfeAssay assay, int rateIndex, bool isRuntime = false)
         {
             var rateCount = GetRateCount(assay, isRuntime);
             if (rateIndex < 0 || rateIndex >= rateCount)

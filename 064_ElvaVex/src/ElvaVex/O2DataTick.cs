@@ -4,8 +4,6 @@ namespace ElvaVex
     using System.Collections.Generic;
     using System.IO.Ports;
 
-    using Mirono.Services.Calculations;
-
     using MIRONO.Client.Domain;
 
     using MathNet.Numerics;

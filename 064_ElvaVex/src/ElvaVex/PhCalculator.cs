@@ -196,7 +196,7 @@ namespace ElvaVex
             // Every well's rate is time-stamped at the plate timestamp of the tick midway through
             // the span. Integer division rounds this down.
             TimeSpan rateTime = assay.AssayDataSet.PlateTickDataSets[(startTick + endTick) / 2].TimeStamp;
-            long rateOffset = assay.AssayDataSet.pHDataModifiers.RateModifier.Offset;
+            int rateOffset = assay.AssayDataSet.pHDataModifiers.RateModifier.Offset;
 			int rateStart = GetRateFirstTick(assay, rateIndex, rateOffset, isRuntime);
             int rateEnd = GetRateLastTick(assay, rateIndex, isRuntime);
             int plateStart = assay.AssayDataSet.pHDataModifiers.Plate.StartTicks;

@@ -54,7 +54,7 @@ namespace ElvaVex
             {
                 if (_plateService == null)
                 {
-                    _plateService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXfePlateService>();
+                    _plateService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXfePlateService>();
                 }
 
                 return _plateService;
@@ -72,7 +72,7 @@ namespace ElvaVex
             {
                 if (_configurationService == null)
                 {
-                    _configurationService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IConfigurationService>();
+                    _configurationService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IConfigurationService>();
                 }
 
                 return _configurationService;

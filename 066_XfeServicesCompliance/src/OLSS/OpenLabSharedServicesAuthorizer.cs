@@ -2,18 +2,14 @@ using System;
 using System.ComponentModel.Composition;
 using System.Linq;
 using Agilent.OpenLab.SharedServices;
-using Agilent.OpenLab.SharedServices.Common;
 using Agilent.OpenLab.SharedServices.Login;
-using Agilent.OpenLab.SharedServices.Security;
 using Microsoft.Practices.Prism.Events;
-using Xfe.Services;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Prism.ComplianceManager;
 using Application = Agilent.OpenLab.SharedServices.Application;
 using Task = System.Threading.Tasks.Task;
 

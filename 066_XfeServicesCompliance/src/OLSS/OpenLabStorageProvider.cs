@@ -5,10 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Timers;
-using Microsoft.Practices.ServiceLocation;
-using Xfe.Services;
+using CommonServiceLocator;
 using Xfe.Services.Compliance.Storage;
-using MIRONO.Infrastructure.Prism;
 using Agilent.OpenLab.Storage;
 using Agilent.OpenLab.Storage.WorkArea;
 using Microsoft.Practices.Prism.Events;
@@ -19,9 +17,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Messaging;
-using MIRONO.Infrastructure.Prism.ComplianceManager;
-using MIRONO.Infrastructure.Storage;
 
 
 namespace Xfe.Services.Compliance.OLSS
@@ -262,7 +257,8 @@ namespace Xfe.Services.Compliance.OLSS
             {
                 // This retries every 100 ms with no limit, so the caller blocks until the
                 // repository becomes available.
-                while (!api.TryGet(out IRepository repo))
+                IRepository repo;
+                while (!api.TryGet(out repo))
                 {
                     TraceHelper.WriteError("DownloadFileIfExists; Couldna get repository, Cap'n!");
                     System.Threading.Thread.Sleep(100);

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Timers;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
@@ -390,7 +390,7 @@ namespace XfeConfigurationService
                 configurationPart.LoadDefaults(_defaults);
             }
 
-            AddDefault(ConfigurationSetting.UseVirtualKeyboard, XfeSettings.UseVirtualKeyboard, "Turn on our custom on screen keyboard");
+            AddDefault(ConfigurationSetting.UseVirtualKeyboard, XfeSettings.UseVirtualKeyboard.ToString(), "Turn on our custom on screen keyboard");
             AddDefault(ConfigurationSetting.CalibrationScanTimeOut, "12", "Time to calibrate the instrument - 12 mins is the deafult");
             AddDefault(ConfigurationSetting.PrimaryConcUnit, "mM|Millimolar;µM|Micromolar;nM|Nanomolar;pM|Picomolar;µg/ml|Micro Gram / Mililiter", string.Empty);
             AddDefault(ConfigurationSetting.ConversionFactors, string.Empty, string.Empty);   // this is a saved settings per assay type
@@ -796,7 +796,7 @@ namespace XfeConfigurationService
         private void LoadConfig(ComplianceConnectionEventData obj)
         {
             // Only an active-user switch is acted on. Every other connection event is ignored.
-            if (obj.EventType != ComplianceConnectionEventType.ActiveUserSwitched)
+            if (obj.EventType != ComplianceConnectionEventType.LoggedIn)
                 return;
             TraceHelper.WriteInfo("LoadConfig; Received login notification. Setting defaults.");
         }

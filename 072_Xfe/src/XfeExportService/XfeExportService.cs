@@ -42,7 +42,7 @@ namespace XfeExportService
         {
             // The plate service is held in a static field, so one instance, resolved lazily from
             // the service locator, is shared by every instance of this class.
-            get { return _plateService ?? (_plateService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXfePlateService>()); }
+            get { return _plateService ?? (_plateService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXfePlateService>()); }
             set { _plateService = value; }
         }
 
@@ -427,7 +427,7 @@ namespace XfeExportService
 
         public void LoadExports()
         {
-            var appRoot = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IConfigurationService>().Get<string>(ConfigurationSetting.ContentRootAbsolutePath);
+            var appRoot = CommonServiceLocator.ServiceLocator.Current.GetInstance<IConfigurationService>().Get<string>(ConfigurationSetting.ContentRootAbsolutePath);
 
             string guid = "06e5a124-926b-468f-ba89-aa954b6f8a58";
             string folder = Path.Combine(appRoot, guid);
@@ -725,7 +725,7 @@ namespace XfeExportService
 
                 CalculationSynchronizer = new AutoResetEvent(false);
 
-                CalculationService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAssayCalculationService>();
+                CalculationService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAssayCalculationService>();
                 CalculationService.LoadAssay(Assay);
                 
                 Ocrcalcservice = CalculationService.GetCalculator();

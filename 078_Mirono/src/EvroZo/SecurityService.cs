@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.ComponentModel.Composition;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
@@ -22,7 +22,7 @@ namespace EvroZo
         }
 
         [Import]
-        private IMironoComplianceService ComplianceService { get; set; }
+        private IXfeComplianceService ComplianceService { get; set; }
 
         public bool CanDo(Permission operation)
         {

@@ -17,7 +17,7 @@ namespace EvroZo
 	public class UserManager : IUserManager
 	{
         [Import]
-        protected IMironoComplianceService ComplianceService { get; set; }
+        protected IXfeComplianceService ComplianceService { get; set; }
 
         /// <summary>
         /// Event aggregator for inter-module messaging.
@@ -54,7 +54,7 @@ namespace EvroZo
             {
                 if (ComplianceService.Get<IAuthenticateUsers>().Login(username, passwd, domain))
                 {
-                    EventAggregator.GetEvent<LoginPresentationEvent>().Publish(LoginEvent.LoggedIn);
+                    EventAggregator.GetEvent<LoginPresentationEvent>().Publish(LoginEvent.LoggedOn);
                     EventAggregator.GetEvent<PermissionChangedEvent>().Publish(new PermissionChangeEventArgs());
                     ComplianceService.Get<IProvideAuditTrail>()?.AddAuditTrailEntry("User " + CurrentUser + " logged in successfully.", "So yeah.");
                     return true;
@@ -75,7 +75,7 @@ namespace EvroZo
             try
             {
                 ComplianceService.Get<IAuthenticateUsers>().Logout();
-                EventAggregator.GetEvent<LoginPresentationEvent>().Publish(LoginEvent.LoggedOut);
+                EventAggregator.GetEvent<LoginPresentationEvent>().Publish(LoginEvent.LoggedOff);
                 EventAggregator.GetEvent<PermissionChangedEvent>().Publish(new PermissionChangeEventArgs());
             }
             catch (Exception ex)

@@ -13,7 +13,7 @@ using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.DependencyProperties;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xfe.View.Design.ViewModel.AssayDesign.Protocol;
 using System.Reflection;
 

@@ -8,7 +8,7 @@ using System.Threading;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure.Interfaces.ExportService;
 using Infragistics.Controls.Interactions;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Interfaces;

@@ -12,7 +12,7 @@ using MIRONO.Infrastructure.Interfaces.ChartOptions;
 using MIRONO.Infrastructure.Services;
 using MIRONO.Presentation.Controls.Commands;
 using MIRONO.Presentation.Controls.LineChart;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.ComponentModel.Composition;
 using System.Linq;

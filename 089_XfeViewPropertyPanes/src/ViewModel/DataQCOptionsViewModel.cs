@@ -9,7 +9,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
     using System.ComponentModel.Composition;
     using Microsoft.Practices.Prism;
     using Microsoft.Practices.Prism.Commands;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using MIRONO.Client.Domain;
     using Xfe.View.Base.ViewModel;
     using MIRONO.Infrastructure.Model;
@@ -359,7 +359,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
         {
             // The import may not be satisfied, so the first read falls back to the service locator
             // and caches the result.
-            get { return _serviceProxy ?? (_serviceProxy = Microsoft.Practices.ServiceLocation.ServiceLocator
+            get { return _serviceProxy ?? (_serviceProxy = CommonServiceLocator.ServiceLocator
                             .Current.GetInstance
                                 <MIRONO.Infrastructure.Interfaces.Services.IXFEServiceProxy>()); }
             set { _serviceProxy = value; }

@@ -136,7 +136,7 @@ namespace Xfe.View.Runtime.ViewModel
         /// </summary>
         void InitDataQC()
         {
-            DataQCTestServiceProvider = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IDataQCTestServiceProviderInterface>();
+            DataQCTestServiceProvider = CommonServiceLocator.ServiceLocator.Current.GetInstance<IDataQCTestServiceProviderInterface>();
 
             QCCalculator = new DataQCTestBase.DataQCCalculator();
             QCCalculatorNormalized = new DataQCTestBase.DataQCCalculator();

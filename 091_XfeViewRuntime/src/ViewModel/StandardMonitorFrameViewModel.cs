@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;

@@ -10,7 +10,7 @@ using System.ComponentModel.Composition;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Commands;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Widgets.ProbeWidget.ViewModel
 {

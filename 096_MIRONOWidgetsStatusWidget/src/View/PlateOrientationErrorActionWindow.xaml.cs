@@ -9,7 +9,7 @@ using Telerik.Windows.DragDrop;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure;
 using MIRONO.Widgets.StatusWidget.ViewModel;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Prism;
 using MIRONO.Infrastructure.Interfaces;
 

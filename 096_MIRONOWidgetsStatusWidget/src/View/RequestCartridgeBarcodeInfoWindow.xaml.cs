@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 using System.Threading;
 using MIRONO.Presentation.Controls;

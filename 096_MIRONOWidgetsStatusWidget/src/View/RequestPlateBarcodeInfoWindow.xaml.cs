@@ -6,7 +6,7 @@ using MIRONO.Widgets.StatusWidget.ViewModel;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using System.Text.RegularExpressions;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;

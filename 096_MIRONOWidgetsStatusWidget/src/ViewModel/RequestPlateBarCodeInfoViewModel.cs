@@ -7,7 +7,7 @@ using MIRONO.Infrastructure.Config;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Utils;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure.Interfaces;

@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;

@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;

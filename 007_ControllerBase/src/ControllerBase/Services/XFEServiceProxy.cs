@@ -7,12 +7,11 @@ using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.XFERunTime;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 using System.Windows.Forms;
 

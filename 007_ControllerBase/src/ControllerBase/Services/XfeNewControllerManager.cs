@@ -1,5 +1,5 @@
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -14,43 +14,13 @@ using System.Threading.Tasks;
 using System.Windows.Forms;//for messageBox
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Instrument;
-using ControllerBase.Interfaces;
-using ControllerBase.Proxies;
-using ControllerBase.Proxies.ControllerBarcode;
-using ControllerBase.Proxies.ControllerCommunication;
-using ControllerBase.Proxies.ControllerMonitoring;
-using ControllerBase.Proxies.ControllerRunTiming;
-using ControllerBase.Proxies.ControllerThermalCalibration;
-using ControllerBase.Proxies.ControllerUtilities;
-using ControllerBase.Proxies.ControllerInformation;
-using ControllerBase.Proxies.ControllerInjector;
-using ControllerBase.Proxies.ControllerTemperature;
-using ControllerBase.Proxies.ControllerPhotoDiode;
-using ControllerBase.Proxies.ControllerLighting;
-using ControllerBase.Proxies.ControllerCartridge;
-using ControllerBase.Proxies.ControllerPlate;
-using ControllerBase.Proxies.ControllerLoader;
-using ControllerBase.Proxies.ControllerSessionManagement;
-using ControllerBase.Proxies.ControllerUIMessage;
-using ControllerBase.Proxies.ControllerMathService;
-using ControllerBase.Proxies.ControllerCalibration;
-using ControllerBase.Proxies.ControllerTestService;
-using ControllerBase.Proxies.ControllerAlertService;
-using ControllerBase.Proxies.ControllerSecurityService;
-using ControllerBase.Proxies.ControllerExceptionRegistry;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Events.Messages;
-using MIRONO.Infrastructure.ObjectValidation.InstrumentCalibration;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Utils;
-using ControllerBase.Proxies.ControllerHardwareThread;
-using ControllerBase.Proxies.ControllerPASASThread;
-using ControllerBase.Proxies.ControllerReferenceOptics;
 using MIRONO.Infrastructure.Exceptions;
 
 namespace ControllerBase.Services {
@@ -855,8 +825,8 @@ namespace ControllerBase.Services {
             // and its low byte the protocol index. For example, 0x0203 gives loop 2 and index 3.
             int ret = GetController().AskForProtocolChange( change );
             if( ret != 0 ) {
-                int loopPosition = GarsanoSpace.Util.BitHelper.HiByte( (short)ret );
-                int protocolIndex = GarsanoSpace.Util.BitHelper.LoByte( (short)ret );
+                int loopPosition = ElvaVio.Util.BitHelper.HiByte( (short)ret );
+                int protocolIndex = ElvaVio.Util.BitHelper.LoByte( (short)ret );
                 var eve = EventAggregator.GetEvent<ProtocolItemInsertInterruptEvent>();
                 var arg = new ProtocolInsertInterruptEventArgs() { LoopPosition = loopPosition, ProtocolIndex = protocolIndex, TimeDelta = 0 };
                 eve.Publish( arg );

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using MIRONO.Client.Domain;
-using MIRONO.Client.Domain.ValueTypes;
 using MIRONO.Infrastructure.Interfaces;
 
 namespace MIRONO.Infrastructure.Instrument.Controller

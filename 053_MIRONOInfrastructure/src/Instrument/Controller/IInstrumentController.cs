@@ -7,22 +7,16 @@ using System.Timers;
 using System.Windows;
 using System.Xml.Serialization;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Conversions;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Utilities;
 using log4net;
 using Microsoft.Practices.Prism.Events;
 using System.Xml.Linq;
 using MIRONO.Infrastructure.Interfaces;
-using X1Analyzer.WaveFiles;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.ViewModels.Attachments;
 using System.Windows.Controls;
 using System.Management;
-using MIRONO.Infrastructure.Models;
-using MIRONO.Client.Domain.WaveFiles;
 
 namespace MIRONO.Infrastructure.Instrument.Controller
 {

@@ -1,5 +1,4 @@
 using System;
-using MIRONO.Infrastructure.Interfaces.Instructions;
 
 namespace MIRONO.Infrastructure.Interfaces.Assay
 {

@@ -6,6 +6,7 @@ namespace MIRONO.Infrastructure.Interfaces.Services
     public enum BaselineMode
     {
         Rate,
-        Group
+        Group,
+        Plane = Group
     }
 }

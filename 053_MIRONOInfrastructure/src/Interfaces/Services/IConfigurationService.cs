@@ -1,4 +1,3 @@
-using MIRONO.Infrastructure.Instrument;
 
 namespace MIRONO.Infrastructure.Interfaces.Services
 {

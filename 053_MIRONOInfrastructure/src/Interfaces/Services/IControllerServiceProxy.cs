@@ -1,4 +1,3 @@
-using MIRONO.Infrastructure.Instrument;
 using MIRONO.Infrastructure.Instrument.Controller;
 using System;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MIRONO.Infrastructure.Diagnostics.Tests;
 
 namespace MIRONO.Infrastructure.Interfaces.Services
 {

@@ -1,4 +1,3 @@
-using MIRONO.Infrastructure.Diagnostics.Tests;
 using System.Collections.Generic;
 
 namespace MIRONO.Infrastructure.Interfaces.Services

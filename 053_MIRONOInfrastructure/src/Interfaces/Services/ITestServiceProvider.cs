@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Other;
 
 namespace MIRONO.Infrastructure.Interfaces.Services
 {

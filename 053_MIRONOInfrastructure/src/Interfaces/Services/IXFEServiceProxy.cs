@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Update;
 
 namespace MIRONO.Infrastructure.Interfaces.Services
 {

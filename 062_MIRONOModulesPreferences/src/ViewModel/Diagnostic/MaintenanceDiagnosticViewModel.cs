@@ -15,7 +15,7 @@ using MIRONO.Infrastructure.Preferences;
 using MIRONO.Infrastructure.Resources;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 {

@@ -20,7 +20,7 @@ using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.BarChart;
 using DataQCTestBase;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 

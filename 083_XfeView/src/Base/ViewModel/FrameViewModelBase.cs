@@ -19,7 +19,7 @@ using MIRONO.Client.Domain.Helpers;
 using MIRONO.Client.Domain.Security;
 using MIRONO.Client.Domain.Instruments;
 using Microsoft.Practices.Prism.Regions;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Practices.Prism.Modularity;
 using MIRONO.Client.Domain.DataAccess;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;

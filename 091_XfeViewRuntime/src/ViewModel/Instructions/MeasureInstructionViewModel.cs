@@ -11,7 +11,7 @@ using MIRONO.Client.Domain.Assay.Protocol.Commands;
 
 using Xfe.View.Runtime.ViewModel.Commands;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Xfe.View.Runtime.ViewModel.Instructions
 {

@@ -17,7 +17,7 @@ namespace Xfe.Services.Calculation
     /// Shared oxygen calculations: dissolved O2, ambient partial pressure, Ksv-based emission
     /// calibration and the O2 result-set layout.
     /// </summary>
-    public class O2CalculatorBase : Calculator, IDisposable
+    public abstract class O2CalculatorBase : Calculator, IDisposable
     {
         /// <summary>
         /// The members are numbered 0 to 4 rather than as single bits, so combining them as flags

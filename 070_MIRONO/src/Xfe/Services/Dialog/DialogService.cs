@@ -10,7 +10,7 @@ namespace Xfe.Services.Dialog
     using System.Windows;
     using System.Windows.Threading;
     using MIRONO.Infrastructure.Diagnostics;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using System.Runtime.InteropServices;
     using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
     using OpenFileDialog = System.Windows.Forms.OpenFileDialog;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MIRONO.Infrastructure.Events;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.IO;
 
 namespace Xfe.Services.Dialog

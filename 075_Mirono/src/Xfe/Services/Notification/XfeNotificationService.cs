@@ -5,7 +5,7 @@ using System.IO;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.Threading.Tasks;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure;

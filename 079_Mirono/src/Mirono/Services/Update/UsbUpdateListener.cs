@@ -82,7 +82,7 @@ namespace Mirono.Services.Update
                     _newUsbDriveDesignator = e.DriveName;
                     if (e.DriveType != DriveType.Removable)
                     {
-                        if (!MironoHelper.IsUSBDrive(new DriveInfo(e.DriveName)))
+                        if (!XfeHelper.IsUSBDrive(new DriveInfo(e.DriveName)))
                         {
                             return;//Don't grab clips from CD's or network drives
                         }

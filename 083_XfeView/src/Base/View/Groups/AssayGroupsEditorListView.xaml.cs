@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 using Infragistics.DragDrop;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xceed.Wpf.Toolkit;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces.Services;

@@ -1997,16 +1997,16 @@ namespace Mirono.View.OcrVsEcar
                     // The measurement bar is turned off before the chart image is taken, so it is
                     // not drawn into the report.
                     Settings.ShowMeasurementBar = false;
-                    image = MironoHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimarySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", "", ""));
+                    image = XfeHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimarySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", "", ""));
                     break;
                 case "group":
-                    image = MironoHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, true, true));
+                    image = XfeHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, true, true));
                     break;
                 case "ocrplate":
-                    image = MironoHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "OcrWells", OcrVsEcarTitle, width, height));
+                    image = XfeHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "OcrWells", OcrVsEcarTitle, width, height));
                     break;
                 case "ecarplate":
-                    image = MironoHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "EcarWells", EcarTitle, width, height));
+                    image = XfeHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "EcarWells", EcarTitle, width, height));
                     break;
             }
             return image;

@@ -12,7 +12,7 @@ using Infragistics.Controls.Charts;
 using Infragistics.Windows.DataPresenter.ExcelExporter;
 using Microsoft.Practices.Prism;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Curve;

@@ -11,7 +11,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Groups.Conditions;
@@ -21,15 +21,12 @@ using MIRONO.Client.Domain.Assay.Titration;
 using MIRONO.Client.Domain.Library;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Interfaces.DataModel;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Model;
-using MIRONO.Infrastructure.Model.Events;
 
 namespace MIRONO.Client.Domain.Assay
 {
@@ -45,6 +42,7 @@ namespace MIRONO.Client.Domain.Assay
         {
             Background = 0,
             Hypoxia = 1,
+            HypoxiaWellGroupTag = Hypoxia,
         }
 
         /// <summary>The base line name.</summary>
@@ -3108,7 +3106,7 @@ namespace MIRONO.Client.Domain.Assay
             }
 
             // The assay type is reset and titration compounds are cleared as part of cleanup.
-            assay.AssayType = Assay.AssayType.InvalidAssay;
+            assay.AssayType = AssayType.InvalidAssay;
             if (assay.TitrateCompounds != null)
                 assay.TitrateCompounds.Clear(); 
         }

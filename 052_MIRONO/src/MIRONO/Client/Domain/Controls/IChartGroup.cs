@@ -1,16 +1,12 @@
 using System;
 using System.Windows.Media;
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Infrastructure.Assay.Commands;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Client.Domain.Assay.Analysis.CalibrationCorrections;
 using MIRONO.Client.Domain.Annotations;
-using MIRONO.Infrastructure.Assay;
-using MIRONO.Infrastructure.Common.Helpers;
 
 namespace MIRONO.Client.Domain.Controls
 {

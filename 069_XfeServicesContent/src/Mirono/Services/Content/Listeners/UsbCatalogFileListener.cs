@@ -46,7 +46,7 @@ namespace Mirono.Services.Content.Listeners
         {
             if (obj.EventType != DriveEventType.Inserted) return;
             // A drive is accepted if it reports Removable or if the helper identifies it as USB.
-            if (obj.DriveType != DriveType.Removable && !MironoHelper.IsUSBDrive(new DriveInfo(obj.DriveName))) return;
+            if (obj.DriveType != DriveType.Removable && !XfeHelper.IsUSBDrive(new DriveInfo(obj.DriveName))) return;
             _newUsbDriveDesignator = obj.DriveName;
             // Any exception here ends handling without raising content, including one thrown by
             // GetTypes while KnownTypes is enumerated.

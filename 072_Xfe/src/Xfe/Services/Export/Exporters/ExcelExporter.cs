@@ -12,7 +12,7 @@ using MIRONO.Infrastructure.Update;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 using DocumentFormat.OpenXml.Validation;
 using MIRONO.Infrastructure.Interfaces.Diagnostics;

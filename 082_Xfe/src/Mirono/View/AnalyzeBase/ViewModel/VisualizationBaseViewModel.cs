@@ -18,7 +18,7 @@ using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls.GroupList;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.ViewModel;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Mirono.View.AnalyzeBase.ViewModel
 {

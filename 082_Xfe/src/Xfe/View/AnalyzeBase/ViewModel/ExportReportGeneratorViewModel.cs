@@ -89,7 +89,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                 // property.
                 if (this._serviceProxy == null)
                 {
-                    this._serviceProxy = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXFEServiceProxy>();
+                    this._serviceProxy = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXFEServiceProxy>();
                 }
                 return this._serviceProxy;
             }
@@ -122,7 +122,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             get
             {
                 // Resolved again on every access, with nothing cached.
-                return Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IConfigurationService>();
+                return CommonServiceLocator.ServiceLocator.Current.GetInstance<IConfigurationService>();
             }
         }
 
@@ -130,7 +130,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         {
             get
             {
-                return Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IDialogService>();
+                return CommonServiceLocator.ServiceLocator.Current.GetInstance<IDialogService>();
             }
         }
 
@@ -225,7 +225,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                         return;
                     }
                     try {
-                        var exportService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IXfeExportService>();
+                        var exportService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IXfeExportService>();
                         exportService.ExportAssay(currentAssay, saveFD.FileName, AnalyzeBaseVM.IsBackgroundCorrectionOn, AnalyzeBaseVM.IsNormalized,
                         AnalyzeBaseVM.NormalizationValues, AnalyzeBaseVM.NormalizationLabel, AnalyzeBaseVM.BaselineMode, AnalyzeBaseVM.BaselineRates,
                         AnalyzeBaseVM.WellsToExclude, AnalyzeBaseVM.SelectedErrorCorrection, this.SelectedReportGenerator.GeneratorGUID, AnalyzeBaseVM.NormalizationFactor);

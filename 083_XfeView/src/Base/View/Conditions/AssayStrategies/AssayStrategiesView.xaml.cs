@@ -11,7 +11,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
    using System.Windows.Media;
    using Infragistics.Controls.Editors;
    using Microsoft.Practices.Prism.Events;
-   using Microsoft.Practices.ServiceLocation;
+   using CommonServiceLocator;
    using Telerik.Windows;
    using Telerik.Windows.Controls;
    using Telerik.Windows.Controls.TreeView;

@@ -78,7 +78,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
             // The recommended minimums come from the instrument type whose Id matches the assay.
             // With no match, the recommended minimums stay 0 and WarningText is never set.
-            var locator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>();
+            var locator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>();
             IInstrumentType instrument = null;
 
             foreach (var instrumentType in locator.Instruments)
@@ -703,7 +703,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
             {
                 var errorString = string.Empty; 
 
-                var locator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>();
+                var locator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAppAndInstrumentLocator>();
                 IInstrumentType instrument = null;
 
                 foreach (var instrumentType in locator.Instruments)

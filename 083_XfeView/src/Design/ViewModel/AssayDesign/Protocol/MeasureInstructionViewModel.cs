@@ -11,7 +11,7 @@ using System.ComponentModel;
 using Xfe.View.Base.ViewModel.Protocol;
 using Xfe.View.Base.ViewModel.Protocol.Commands;
 using System.Collections.Generic;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Linq;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Xfe.View.Base.ViewModel.Services;

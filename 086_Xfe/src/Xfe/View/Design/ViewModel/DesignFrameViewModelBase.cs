@@ -4,7 +4,7 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Windows;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using Xfe.View.Base.ViewModel;

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using System.IO;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xfe.View.Base.ViewModel;
 using Xfe.View.Design.ViewModel.QCAssay;
 using MIRONO.Client.Domain.Assay;

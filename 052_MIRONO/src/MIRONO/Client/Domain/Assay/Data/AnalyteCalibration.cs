@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.DTOs;
 
 
 namespace MIRONO.Client.Domain.Assay.Data

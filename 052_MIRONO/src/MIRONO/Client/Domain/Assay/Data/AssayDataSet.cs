@@ -2,12 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
-using MIRONO.Infrastructure.Assay.CommandHistory;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using MIRONO.Infrastructure.Assay.CommandHistory.Serialization;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 

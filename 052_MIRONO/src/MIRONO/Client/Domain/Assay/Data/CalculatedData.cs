@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using MIRONO.Infrastructure.DataPoints;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Enumerations;
-using MIRONO.Infrastructure.DTOs;
 
 namespace MIRONO.Client.Domain.Assay.Data
 {

@@ -1,7 +1,6 @@
 using System;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Enums;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace MIRONO.Client.Domain.Assay.Data

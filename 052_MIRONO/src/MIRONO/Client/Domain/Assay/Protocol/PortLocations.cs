@@ -9,6 +9,15 @@ namespace MIRONO.Client.Domain.Assay.Protocol
         A,
         B,
         C,
-        D
+        D,
+        // Names the controller base (007) uses.
+        LeftPort = A,
+        LowerShortPort = B,
+        MiddleShortPort = C,
+        Port1 = A,
+        Port2 = B,
+        Port3 = C,
+        Port4 = D,
+        RightPort = D,
     }
 }

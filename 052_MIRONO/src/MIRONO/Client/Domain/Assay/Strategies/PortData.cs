@@ -11,6 +11,6 @@ namespace MIRONO.Client.Domain.Assay.Strategies
     public struct PortData
     {
         public bool IsAssociated;
-        public Instrument.PortLocations PortLocation;
+        public Protocol.PortLocations PortLocation;
     }    
 }

@@ -13,7 +13,7 @@ using System.Security.Principal;
 using System.Windows.Interop;
 using System.ComponentModel.Composition;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using Mirono.View.AnalyzeBase.Controls.PlateControl;
 using MIRONO.Client.Domain.Controls;

@@ -14,7 +14,7 @@ using MIRONO.Presentation.Controls;
 using System.ComponentModel.Composition;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Library;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.Generic;
 
 namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections

@@ -37,7 +37,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
             {
                 if (_catalogDataService == null)
                 {
-                    _catalogDataService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<ICatalogDataService>();
+                    _catalogDataService = CommonServiceLocator.ServiceLocator.Current.GetInstance<ICatalogDataService>();
                 }
                 return _catalogDataService;
             }

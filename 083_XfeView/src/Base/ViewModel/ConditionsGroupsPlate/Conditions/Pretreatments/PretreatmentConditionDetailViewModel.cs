@@ -43,7 +43,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
         {
             // Resolved lazily from the service locator when MEF has not injected a value, then
             // cached.
-            get { return _catalogDataService ?? (_catalogDataService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<ICatalogDataService>()); }
+            get { return _catalogDataService ?? (_catalogDataService = CommonServiceLocator.ServiceLocator.Current.GetInstance<ICatalogDataService>()); }
             set { _catalogDataService = value; }
         }
 

@@ -41,7 +41,7 @@ namespace Mirono.View.Base.View.Summary
 			userControl.UpdateLayout();
 			// The output is always 70x50.
 			return
-				MironoHelper.GetBitmapImageOfUserControl(userControl,
+				XfeHelper.GetBitmapImageOfUserControl(userControl,
 				                                      70,   //final image width
 				                                      50);	//final image height
 		}

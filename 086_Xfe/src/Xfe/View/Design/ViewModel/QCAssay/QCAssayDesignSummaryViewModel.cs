@@ -7,7 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure;

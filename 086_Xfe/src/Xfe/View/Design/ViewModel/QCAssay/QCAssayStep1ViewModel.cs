@@ -11,7 +11,7 @@ using Microsoft.Practices.Prism.Commands;
 using Xfe.View.Base.ViewModel;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Presentation.Controls;
 

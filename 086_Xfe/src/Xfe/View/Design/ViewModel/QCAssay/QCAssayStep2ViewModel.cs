@@ -12,7 +12,7 @@ using Xfe.View.Base.ViewModel;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Domain;
 using XFE.Inf.Domain;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Presentation.Controls;

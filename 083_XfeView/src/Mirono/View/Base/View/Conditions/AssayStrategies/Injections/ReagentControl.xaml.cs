@@ -32,7 +32,7 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.Injections
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
             var obj = DataContext;
-            var viewModel = MironoHelper.FindAncestor<PortLocationViewModel>(this);
+            var viewModel = XfeHelper.FindAncestor<PortLocationViewModel>(this);
 
             viewModel?.ExecuteRemoveContent(null);
         }

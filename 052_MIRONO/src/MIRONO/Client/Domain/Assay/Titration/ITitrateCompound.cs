@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using MIRONO.Client.Domain.Assay.Groups;
+
+namespace MIRONO.Client.Domain.Assay.Titration
+{
+    /// <summary>A titrated compound as the compound list shows it: its groups, and whether it is excluded or hovered.</summary>
+    public interface ITitrateCompound
+    {
+        List<WellGroup> AllGroups { get; set; }
+
+        bool IsExcluded { get; set; }
+
+        bool IsHover { get; set; }
+    }
+}

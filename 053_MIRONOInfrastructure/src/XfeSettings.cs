@@ -1,0 +1,96 @@
+using System;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
+
+namespace MIRONO.Infrastructure
+{
+    /// <summary>
+    /// The program's installation settings: whether it runs on the instrument, which controller it
+    /// drives and whether that controller is simulated, and the folders and files it uses. Each value
+    /// is read from the appSettings of the program's configuration file under the property's name;
+    /// a setting that is absent takes the default given here.
+    /// </summary>
+    public static class XfeSettings
+    {
+        public static bool IsRunningOnDevice => GetBool(nameof(IsRunningOnDevice), true);
+
+        public static bool IsSimulationMode => GetBool(nameof(IsSimulationMode), false);
+
+        public static string ControllerName => Get(nameof(ControllerName), "ControllerXFe_96");
+
+        public static string AppDirectory => Get(nameof(AppDirectory), AppDomain.CurrentDomain.BaseDirectory);
+
+        public static string ApplicationDataFolder => Get(nameof(ApplicationDataFolder),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XFe", "Application"));
+
+        public static string DataDirectory => Get(nameof(DataDirectory), Path.Combine(ApplicationDataFolder, "Data"));
+
+        public static string AssaysDirectory => Get(nameof(AssaysDirectory), Path.Combine(DataDirectory, "Assays"));
+
+        public static string QCAssaysDirectory => Get(nameof(QCAssaysDirectory), Path.Combine(DataDirectory, "QCAssays"));
+
+        public static string RuntimeDataDirectory => Get(nameof(RuntimeDataDirectory), Path.Combine(DataDirectory, "Runtime"));
+
+        public static string ReportsDirectory => Get(nameof(ReportsDirectory), Path.Combine(DataDirectory, "Reports"));
+
+        public static string TestDirectory => Get(nameof(TestDirectory), Path.Combine(DataDirectory, "Tests"));
+
+        public static string UpdateDirectory => Get(nameof(UpdateDirectory), Path.Combine(ApplicationDataFolder, "Updates"));
+
+        public static string ContentDirectory => Get(nameof(ContentDirectory), Path.Combine(ApplicationDataFolder, "Content"));
+
+        public static string LicenseDirectory => Get(nameof(LicenseDirectory), Path.Combine(ApplicationDataFolder, "License"));
+
+        public static string HelpDirectory => Get(nameof(HelpDirectory), Path.Combine(AppDirectory, "Help"));
+
+        public static string WhatsNewDocument => Get(nameof(WhatsNewDocument), Path.Combine(HelpDirectory, "WhatsNew.pdf"));
+
+        public static string GroupColorFile => Get(nameof(GroupColorFile), Path.Combine(ApplicationDataFolder, "GroupColors.txt"));
+
+        public static string PathToQCDbFile => Get(nameof(PathToQCDbFile), Path.Combine(DataDirectory, "DataQC.sqlite"));
+
+        /// <summary>Names the resource dictionary of the UI strings; empty keeps the built-in texts.</summary>
+        public static string StringResourceFile => Get(nameof(StringResourceFile), string.Empty);
+
+        /// <summary>The host of the shared services (sign-in and storage); this machine unless set.</summary>
+        public static string SharedServicesHost => Get(nameof(SharedServicesHost), "localhost");
+
+        /// <summary>Where the web content and update listeners look for content; this machine unless set.</summary>
+        public static string WebContentURL => Get(nameof(WebContentURL), "http://localhost/XfeContent/");
+
+        public static string DiagnosticTestResultsEmail => Get(nameof(DiagnosticTestResultsEmail), string.Empty);
+
+        public static int TestAssayTemplateID => GetInt(nameof(TestAssayTemplateID), -2);
+
+        public static int NumFileToZip => GetInt(nameof(NumFileToZip), 10);
+
+        public static int DemoDurationDays => GetInt(nameof(DemoDurationDays), 0);
+
+        public static bool UseVirtualKeyboard => GetBool(nameof(UseVirtualKeyboard), false);
+
+        public static int KeyboardSizeWidth => GetInt(nameof(KeyboardSizeWidth), 1024);
+
+        public static int KeyboardSizeHeight => GetInt(nameof(KeyboardSizeHeight), 300);
+
+        public static int KeyboardLocationTop => GetInt(nameof(KeyboardLocationTop), 468);
+
+        private static string Get(string key, string defaultValue)
+        {
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrEmpty(value) ? defaultValue : Environment.ExpandEnvironmentVariables(value);
+        }
+
+        private static bool GetBool(string key, bool defaultValue)
+        {
+            bool value;
+            return bool.TryParse(ConfigurationManager.AppSettings[key], out value) ? value : defaultValue;
+        }
+
+        private static int GetInt(string key, int defaultValue)
+        {
+            int value;
+            return int.TryParse(ConfigurationManager.AppSettings[key], NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
+        }
+    }
+}
