@@ -116,6 +116,11 @@ public class CControllerProtocolItemStatus : IControllerProtocolItemStatus
         _Duration = Duration;
         _Ports= Ports;
     }
+
+    public CControllerProtocolItemStatus(ProtocolSubInstruction Instruction, TimeSpan TimeSinceStart, DateTime Occurred, int CommandCount, string InstructionName, int Duration = 0, string Ports = "")
+        : this((int)Instruction, TimeSinceStart, Occurred, CommandCount, InstructionName, Duration, Ports)
+    {
+    }
     #endregion
 
     #region IControllerProtocolItemStatus Members

@@ -49,7 +49,7 @@ namespace DataQCTestBase
 
         private static Object DataLock = new Object();
 
-        public MironoAssay Assay
+        public XfeAssay Assay
         {
             get { return _assay; }
             set { _assay = value; }
@@ -57,7 +57,7 @@ namespace DataQCTestBase
 
         public IAssayCalculationService CalculationService { get; set; }
 
-        private MironoAssay _assay;
+        private XfeAssay _assay;
 
         private ICalculationParameter _ocrcalcservice;
 
@@ -404,9 +404,9 @@ namespace DataQCTestBase
 
         #endregion
 
-        public void ConfigureService(IMironoAssay assay, bool BackgroundCorrection)
+        public void ConfigureService(IXfeAssay assay, bool BackgroundCorrection)
         {
-            Assay = assay as MironoAssay;
+            Assay = assay as XfeAssay;
 
             LoadCalibrationData();
 

@@ -14,9 +14,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Assay.Measurement;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Client.Domain.Assay.Serialization;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Instruments;
 using MIRONO.Infrastructure;
@@ -191,7 +189,7 @@ namespace DataQCTestBase
             get { return _quickMode; }
             set { _quickMode = value; }
         }
-        public Dictionary<string, MIRONO.Infrastructure.Interfaces.Services.ReportSheet> reportSheets
+        public Dictionary<string, ReportSheet> reportSheets
         {
             get { return _reportSheets; }
         }

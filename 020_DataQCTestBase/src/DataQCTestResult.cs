@@ -17,10 +17,6 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups;
 
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Export;
-using MIRONO.Infrastructure.Interfaces.Plate;
-using MIRONO.Infrastructure.Instrument.Events;
-using MIRONO.Client.Domain.Instrument.Settings;
 
 namespace DataQCTestBase
 {

@@ -79,5 +79,12 @@ namespace MIRONO.Infrastructure
         XFE_MOVE_SUCCESS = MoveOK,
         xe_NoCartridgeNoPlate = MoveOK,
         xe_UserAbort = MoveWasAborted,
+        Complete = 2041,
+        Successful = 2042,
+        TrayObstructed = 2043,
+        XFEMoveResultTypeSuccess = 2044,
+        XMotorError = 2045,
+        ZMotorError = 2046,
+        ZRequiredForXHoming = 2047
     }
 }

@@ -59,6 +59,16 @@ namespace MIRONO.Infrastructure
         /// <summary>Where the web content and update listeners look for content; this machine unless set.</summary>
         public static string WebContentURL => Get(nameof(WebContentURL), "http://localhost/XfeContent/");
 
+        /// <summary>Where the web update listener looks for updates; this machine unless set.</summary>
+        public static string WebUpdateURL => Get(nameof(WebUpdateURL), "http://localhost/XfeUpdate");
+
+        /// <summary>The remote monitoring application's folder name and the address it is fetched from; this machine unless set.</summary>
+        public static string RemoteMonitoringAppName => Get(nameof(RemoteMonitoringAppName), "RemoteMonitoring");
+
+        public static string RemoteMonitoringUrl => Get(nameof(RemoteMonitoringUrl), "http://localhost/XfeRemoteMonitoring");
+
+        public static string WirelessInterfaceName => Get(nameof(WirelessInterfaceName), "Wi-Fi");
+
         public static string DiagnosticTestResultsEmail => Get(nameof(DiagnosticTestResultsEmail), string.Empty);
 
         public static int TestAssayTemplateID => GetInt(nameof(TestAssayTemplateID), -2);

@@ -3742,7 +3742,7 @@ namespace Xfe.Services.File
         /// Removes the specified file name.
         /// </summary>
         /// <param name="fileName">Name of the file.</param>
-        private void Remove(string fileName)
+        public void Delete(string fileName)
         {
             System.IO.File.Delete(fileName);
             RemoveFromCache(fileName);
@@ -4066,6 +4066,24 @@ namespace Xfe.Services.File
             {
                 ExceptionHelper.HandleException(ex);
             }
+        }
+
+        /// <summary>
+        /// Converts an older data file into an assay through the import services.
+        /// </summary>
+        public IXfeAssay Import(string xfdFileName)
+        {
+            return CheckForImport(xfdFileName);
+        }
+
+        /// <summary>
+        /// The file info of the run files being written, as found by CheckForAbandonedRunFiles.
+        /// </summary>
+        public List<IXfeAssayFileInfo> GetCurrentlyExecuting()
+        {
+            List<string> files;
+            CheckForAbandonedRunFiles(out files);
+            return files.Select(GetAssayInfo).ToList();
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace Mirono.Service.RemoteMonitoring
             {
                 //The local target folder for TeamViewer
                 var tvFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                tvFolder = tvFolder + "\\" + MironoSettings.RemoteMonitoringAppName;
+                tvFolder = tvFolder + "\\" + XfeSettings.RemoteMonitoringAppName;
 
                 //Get a temp file for TV installer download
                 var tempFile = Path.GetTempFileName();
@@ -70,7 +70,7 @@ namespace Mirono.Service.RemoteMonitoring
                 _web.DownloadProgressChanged += OnDownloadProgressChange;
                 _web.DownloadFileCompleted += OnDownloadFileCompleted;
 
-                var url = MironoSettings.RemoteMonitoringUrl;
+                var url = XfeSettings.RemoteMonitoringUrl;
                 TraceHelper.WriteInfo("StartSession; RemoteMonitoringUrl: {0}", url);
                 _web.DownloadFileTaskAsync(new Uri(url), tvFolder);
 
@@ -251,7 +251,7 @@ namespace Mirono.Service.RemoteMonitoring
         {
             //The downloaded TeamViewer client is expected in the local application data folder
             var tvFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            tvFolder = tvFolder + "\\" + MironoSettings.RemoteMonitoringAppName;
+            tvFolder = tvFolder + "\\" + XfeSettings.RemoteMonitoringAppName;
 
             //Starting Team viewer client
             _progressCallback(ProgressStep.RmTvStarting, 100, string.Empty);

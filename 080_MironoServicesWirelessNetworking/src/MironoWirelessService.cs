@@ -24,8 +24,8 @@ namespace Mirono.Services.WirelessNetworking
     /// flags below are common to all callers.
     /// </summary>
     [PartCreationPolicy(CreationPolicy.Shared)]
-    [Export(typeof(IMironoWirelessService))]
-    public class MironoWirelessService : IMironoWirelessService, IPartImportsSatisfiedNotification
+    [Export(typeof(IXfeWirelessService))]
+    public class MironoWirelessService : IXfeWirelessService, IPartImportsSatisfiedNotification
     {
         private bool _errorSent = false;
         private bool _errorSent2 = false;
@@ -43,7 +43,7 @@ namespace Mirono.Services.WirelessNetworking
 
         public bool SetInterface(string ifacename)
         {
-            _currentInterface = _whelper.GetInterface("Wi-Fi");
+            _currentInterface = _whelper.GetInterface(ifacename);
             if (_currentInterface != null)
             {
                 _currentInterface.WlanConnectionNotification += new WlanInterface.WlanConnectionNotificationEventHandler(OnWlanConnectionNotification);
@@ -228,7 +228,7 @@ namespace Mirono.Services.WirelessNetworking
             {
                 // The configured interface is tried first. If it is selected and up, the scan of
                 // other adapters is skipped.
-                if (SetInterface(MironoSettings.WirelessInterfaceName) && NetworkInterface.OperationalStatus == OperationalStatus.Up)
+                if (SetInterface(XfeSettings.WirelessInterfaceName) && NetworkInterface.OperationalStatus == OperationalStatus.Up)
                 {
                     _ready = true;
                     return;
@@ -254,7 +254,7 @@ namespace Mirono.Services.WirelessNetworking
             }
             catch (Exception e)
             {
-                TraceHelper.WriteWarning(string.Format("Initialize; Exception While attempting to select Wireless Interface {0}: {1}", MironoSettings.WirelessInterfaceName, e));
+                TraceHelper.WriteWarning(string.Format("Initialize; Exception While attempting to select Wireless Interface {0}: {1}", XfeSettings.WirelessInterfaceName, e));
                 // Any exception while choosing an adapter leaves the service not ready.
                 _ready = false;
             }
@@ -357,7 +357,7 @@ namespace Mirono.Services.WirelessNetworking
         {
             if (connectionName == null)
             {
-                connectionName = MironoSettings.WirelessInterfaceName;
+                connectionName = XfeSettings.WirelessInterfaceName;
             }
             WirelessHelper helper = new WirelessHelper();
             try

@@ -426,7 +426,7 @@ namespace ControllerBase
                 // is loaded.
                 RunUnloadCartridge(!CellPlateLoaded && !CalibrantPlateLoaded, true, true);
                 RunningProtocol = false;
-                this.EndAction(false, MIRONO.Infrastructure.Events.ProtocolSubInstruction.StartProtocol_Index);
+                this.EndAction(false, (int)MIRONO.Infrastructure.Events.ProtocolSubInstruction.StartProtocol_Index);
 
                 TraceHelper.WriteInfo("RunProtocolWorker; Assay end BAD");
                 doWaitForUserAction("", false, (ClientAttentionRequest.End_Assay_After_Error), null);

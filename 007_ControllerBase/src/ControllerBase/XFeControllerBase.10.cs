@@ -887,7 +887,7 @@ namespace ControllerBase
                 else
                 {
                     FirmwareLoadEvent Event = EventAggregator.GetEvent<FirmwareLoadEvent>();
-                    LoadFirmwareChange change = new LoadFirmwareChange(LoadFirmwareChangeType.CONFIG_NOT_PRESENT, BoardAddress.GENE_TIP_BOARD);
+                    LoadFirmwareChange change = new LoadFirmwareChange(LoadFirmwareChangeType.CONFIG_NOT_PRESENT, BoardAddress.GENE_TIP_BOARD, 0);
                     Event.Publish(change);
                 }
             }
@@ -905,7 +905,7 @@ namespace ControllerBase
         /// cancels, or EndCurrentAction is set. If the move is cancelled from inside the loop, the
         /// result is USER_CANCELLED.
         /// </summary>
-        public XFEMoveResultType PerformeMove(MoveInfo mInfo, bool showAction)
+        public XFEMoveResultType PerformeMove(MoveInfo mInfo, bool showAction = true)
         {
             bool alreadyDisplayed = false;
             do

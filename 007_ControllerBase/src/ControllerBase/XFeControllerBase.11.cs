@@ -1,6 +1,8 @@
 using System;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay.Protocol;
+using MIRONO.Client.Domain.Assay.Protocol.Commands;
+using System.Collections.Generic;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Events;
@@ -160,6 +162,38 @@ namespace ControllerBase
         {
             get { return _ChangingProtocol; }
             set { _ChangingProtocol = value; }
+        }
+
+        /// <summary>
+        /// Runs the commands of a custom cycle in their order: mix, wait and measure use the
+        /// helpers below, temperature, interrupt and calculation use their protocol runners. It
+        /// stops between commands once the current action is ended.
+        /// </summary>
+        public virtual void RunCustom(int CommandIndex, CustomCycleInstruction Instruction, ref bool IncreaseUsage, ref bool FirstMeasure, IList<string> AnalytesSet = null)
+        {
+            TraceHelper.WriteInfo("RunCustom; RunCustom was called");
+            if (IncreaseUsage)
+            {
+                IncreaseBarcodeUsage();
+                IncreaseUsage = false;
+            }
+            foreach (InstrumentCommandBase command in Instruction.InstrumentCommands)
+            {
+                if (EndCurrentAction)
+                    break;
+                if (command is MixCommand)
+                    Mix((long)command.Duration.TotalSeconds);
+                else if (command is WaitCommand)
+                    Wait((long)command.Duration.TotalSeconds);
+                else if (command is MeasureCommand)
+                    RunMeasure((long)command.Duration.TotalSeconds);
+                else if (command is TemperatureCommand)
+                    RunTemperature(CommandIndex, (command as TemperatureCommand).HeaterStatus, (command as TemperatureCommand).Target);
+                else if (command is InterruptCommand)
+                    RunInterrupt(CommandIndex, (command as InterruptCommand).DisableAutomaticDoorClosing);
+                else if (command is CalculationCommand)
+                    RunDeviceCommand(command as CalculationCommand);
+            }
         }
 
         public virtual void RunMeasure(long measTime)

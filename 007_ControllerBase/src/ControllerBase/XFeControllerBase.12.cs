@@ -44,7 +44,7 @@ namespace ControllerBase
                 ActionEngine myEngine = new ActionEngine(actionName, ControllerMonitoring, ControllerLCD);
                 
                 // The progress display is put in "Pause" mode for the length of this action.
-                myEngine.StartActionProgressMode("Pause");
+                myEngine.StartActionProgressMode("Pause", -1);
 
                 // Start the new routine
                 // Move Up
@@ -159,7 +159,7 @@ namespace ControllerBase
                                 string oldPlateLot = ControllerBarcode.GetPlateLot(oldPlateBarcode);
                                 string oldPlateSerial = ControllerBarcode.GetPlateSerial(oldPlateBarcode);
                                 string oldPlateOrientation = ControllerBarcode.GetPlateOrientation(oldPlateBarcode);
-                                PlateType currentPlateType = ControllerBarcode.GetPlateType(null);
+                                string currentPlateType = ControllerBarcode.GetPlateType(null);
 
                                 // Lot and serial are checked before orientation, so an orientation
                                 // mismatch is reported only when lot and serial agree.
@@ -698,7 +698,7 @@ namespace ControllerBase
                         string oldPlateLot = ControllerBarcode.GetPlateLot(oldPlateBarcodeAfterPause);
                         string oldPlateSerial = ControllerBarcode.GetPlateSerial(oldPlateBarcodeAfterPause);
                         string oldPlateOrientation = ControllerBarcode.GetPlateOrientation(oldPlateBarcodeAfterPause);
-                        PlateType currentPlateType = ControllerBarcode.GetPlateType(null);
+                        string currentPlateType = ControllerBarcode.GetPlateType(null);
 
                         if (!string.Equals(currentPlateLot, oldPlateLot) || !string.Equals(currentPlateSerial, oldPlateSerial))
                         {

@@ -326,7 +326,7 @@ namespace ControllerBase
             this.StartAction(ActionName);
 
             ActionEngine engine = new ActionEngine(ActionName, this.ControllerMonitoring, this.ControllerLCD);
-            engine.StartActionProgressMode(ActionName);
+            engine.StartActionProgressMode(ActionName, -1);
 
             //1.9.2
             string plateTypeBarcode = _controllerBarcode.GetPlateType();

@@ -272,14 +272,14 @@ namespace ControllerBase
                         doControllerNextProtocolItem(tStatus, true);
                         // The descriptor-based MeasureInfo made here is always replaced in the
                         // branch below.
-                        MeasureInfo mInfo = new MeasureInfo(CalibrationConfig.Descriptors, (ulong)measTime);
+                        MeasureInfo mInfo = new MeasureInfo(CalibrationConfig.Descriptors, (long)measTime);
                         if(AnalytesSet == null)
                         {
-                            mInfo = new MeasureInfo(CalibrationConfig.Descriptors, (ulong)measTime);
+                            mInfo = new MeasureInfo(CalibrationConfig.Descriptors, (long)measTime);
                         }
                         else
                         {
-                            mInfo = new MeasureInfo(AnalytesSet, (ulong)measTime);
+                            mInfo = new MeasureInfo(AnalytesSet, (long)measTime);
                         }
 
                         // Basic calibration and barcode info is sent before the first measurement
@@ -307,7 +307,7 @@ namespace ControllerBase
                             // list the index is -1 and this throws.
                             _currentAssay.AssayDataSet.RateSpans[_currentAssay.AssayDataSet.RateSpans.Count - 1].ValideRate = true;
                         }
-                        doSaveAssay();
+                        doSaveAssay(false);
 
                         if (EndCurrentAction)
                         {

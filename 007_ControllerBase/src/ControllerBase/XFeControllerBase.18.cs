@@ -166,7 +166,7 @@ namespace ControllerBase
             // the run clock. For example, with a start at 10:00:00 and a load at 10:02:30, it
             // gives 00:02:30.
             TimeSpan elapsed = time1 - _protocolStartTime;
-            CControllerProtocolItemStatus status = new CControllerProtocolItemStatus((int)ControllerProtocolItemType.Load_Plate,
+            CControllerProtocolItemStatus status = new CControllerProtocolItemStatus((int)ProtocolSubInstruction.LoadPlate,
                                                                                      elapsed,
                                                                                      time1,
                                                                                      1,
@@ -190,7 +190,7 @@ namespace ControllerBase
             if (EndCurrentAction)
             {
                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
             }
 
@@ -209,7 +209,7 @@ namespace ControllerBase
                 if (EndCurrentAction || result != XFEMoveResultType.OK)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                 }
 
@@ -224,7 +224,7 @@ namespace ControllerBase
                 if (EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                 }
                 //Check if Plate is on tray and reask for plate if not
@@ -348,7 +348,7 @@ namespace ControllerBase
                             if (EndCurrentAction)
                             {
                                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                             }
                         }
@@ -369,7 +369,7 @@ namespace ControllerBase
                                     if (EndCurrentAction)
                                     {
                                         ControllerCommunication.PublishError("ControllerBase.RunLoadCartridge; End operation was asked");
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -379,7 +379,7 @@ namespace ControllerBase
                                     if (EndCurrentAction || result != XFEMoveResultType.OK)
                                     {
                                         ControllerCommunication.PublishError("ControllerBase.RunLoadCartridge; End operation was asked");
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -390,7 +390,7 @@ namespace ControllerBase
                                 if (EndCurrentAction)
                                 {
                                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                 }
 
@@ -429,7 +429,7 @@ namespace ControllerBase
                             if (EndCurrentAction)
                             {
                                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                             }
                         }
@@ -446,7 +446,7 @@ namespace ControllerBase
                                     XFEMoveResultType result = PerformeMove(move);
                                     if (EndCurrentAction || result != XFEMoveResultType.OK)
                                     {
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -474,7 +474,7 @@ namespace ControllerBase
                                 if (EndCurrentAction)
                                 {
                                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                 }
                                 //Check if Plate is on tray and reask for plate if not
@@ -488,7 +488,7 @@ namespace ControllerBase
 
                         string textToLookUp = "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(LoadPlateResult); ;
 
-                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, textToLookUp, -1);
+                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                     }
                 }
@@ -561,7 +561,7 @@ namespace ControllerBase
                         // A wrong-product cartridge cannot be fixed by reseating the plate, so the
                         // user is only told about it and the run is aborted.
                         WaitForUserAction("Load Plate Failure", false, Request, XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult));
-                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult), -1);
+                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult), -1);
                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
 
                     }
@@ -579,7 +579,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -595,7 +595,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -609,7 +609,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
                     }
@@ -628,7 +628,7 @@ namespace ControllerBase
                         if (EndCurrentAction || result != XFEMoveResultType.OK)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -644,7 +644,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -665,7 +665,7 @@ namespace ControllerBase
                 if (EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Was aborted", -1);
+                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadCartridgeFailure);
                 }
                 else
@@ -681,7 +681,7 @@ namespace ControllerBase
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
 
             //Publish completion to history
-            doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "", -1);
+            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "", -1);
 
             //Now let the implementer of the Plate Loaded item do something
             string plateType = _controllerBarcode.GetPlateType();
@@ -693,7 +693,7 @@ namespace ControllerBase
             {
 
                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                doControllerProtocolItemCompleted((ProtocolSubInstruction)ControllerProtocolItemType.Load_Plate, "Command Was aborted", -1);
+                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadCartridgeFailure);
             }
 

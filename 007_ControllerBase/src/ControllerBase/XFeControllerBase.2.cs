@@ -117,7 +117,7 @@ namespace ControllerBase
                 // With no plate loaded the motor is still sent to the agitate position, but no
                 // settings are changed and no agitation thread starts.
                 var iRes = CheckTrayContent(true);
-                if (iRes != XFELoadStripCartridgeResultType.PlateLoaded)
+                if (iRes != XFEMoveResultType.OK)
                 {
                     ControllerMotor.XMotorPosition = MotorPosition.POS_AGITATE;
                     return true;

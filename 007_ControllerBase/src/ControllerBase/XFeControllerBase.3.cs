@@ -482,7 +482,7 @@ namespace ControllerBase
         public bool IsTrayOpen()
         {
             // Only the Open status counts as open; every other tray status returns false.
-            if (_TrayMonitor.Status == XfeTrayStatus.Open)
+            if (_TrayMonitor.Status == DeviceStatusChangeEventType.TrayPosLoad)
                 return true;
 
             return false;

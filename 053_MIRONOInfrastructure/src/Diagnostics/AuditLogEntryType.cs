@@ -28,5 +28,18 @@ namespace MIRONO.Infrastructure.Diagnostics
         StartAssay = AssayStart,
         // Names the controller base (007) uses.
         AssayInformation = 17,
+        // Named by the audit log file manager (067).
+        Critical = 18,
+        // The test base (048) logs test start and end as Operational.
+        Operational = Test,
+        Alert = 19,
+        ApplicationStartup = 20,
+        ConnectDisconnect = 21,
+        ERROR = 22,
+        InstrumentError = 23,
+        InstrumentLog = 24,
+        System = 25,
+        SystemError = 26,
+        TemperatureError = 27
     }
 }

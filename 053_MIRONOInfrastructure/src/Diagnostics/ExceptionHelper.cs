@@ -19,7 +19,7 @@ namespace MIRONO.Infrastructure.Diagnostics
         /// <summary>Whether ShowException and CriticalException open the exception window.</summary>
         public static bool ShowDialogs { get; set; }
 
-        public static void HandleException(Exception exception)
+        public static void HandleException(this Exception exception)
         {
             HandleException(exception, null);
         }

@@ -8,5 +8,7 @@ namespace MIRONO.Infrastructure.Diagnostics
         Ready = 0,
         Running = 1,
         Error = 2,
+        // The test base (048) sets Busy; the tests read Running.
+        Busy = Running,
     }
 }

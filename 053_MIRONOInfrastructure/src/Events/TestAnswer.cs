@@ -8,7 +8,17 @@ namespace MIRONO.Infrastructure.Events
         PortsConfirmation,
         YesNoCancel,
         OKCancel,
-        OK
+        OK,
+        InfoQuestion = 4,
+        Message = 5,
+        Ok = 6,
+        OkCancelQuestion = 7,
+        OkOnly = 8,
+        Special = 9,
+        Warning = 10,
+        YESNO = 11,
+        YesNo = 12,
+        YesNoQuestion = 13
     }
 
     /// <summary>
@@ -19,7 +29,13 @@ namespace MIRONO.Infrastructure.Events
         Yes,
         No,
         ok,
-        Cancel
+        Cancel,
+        ABORTED = 4,
+        CANCEL = 5,
+        NONE = 6,
+        OK = 7,
+        Ok = 8,
+        YES = 9
     }
 
 }

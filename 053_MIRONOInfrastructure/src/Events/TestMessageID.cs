@@ -49,6 +49,29 @@ namespace MIRONO.Infrastructure.Events
         /// <summary>
         /// Kept last so earlier identifiers keep their values.
         /// </summary>
-        General_Abortmessage
+        General_Abortmessage,
+        AbortMessage = 41,
+        CartridgeAlreadyLoaded = 42,
+        CartridgeLeftInInstrument = 43,
+        CartridgeYNRequav = 44,
+        ConsumableError = 45,
+        DoSubstitute = 46,
+        DoUnload = 47,
+        GeneralMessageWarningOK = 48,
+        GeneralQuestion = 49,
+        LedAndFiber_21 = 50,
+        LoadCartridge = 51,
+        NONE = 52,
+        TEST31 = 53,
+        TEST32 = 54,
+        TEST33 = 55,
+        TEST34 = 56,
+        TestUserInput_1 = 57,
+        TestUserInput_16 = 58,
+        TestUserInput_3 = 59,
+        TestUserInput_4 = 60,
+        TestUserInput_5 = 61,
+        UnloadCartridge = 62,
+        User = 63
     }
 }

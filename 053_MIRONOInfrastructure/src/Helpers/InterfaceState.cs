@@ -51,7 +51,8 @@ namespace MIRONO.Infrastructure.Helpers
         /// <summary>
         /// The device failed to associate with the desired wireless network
         /// </summary>
-        FailedConnect
+        FailedConnect,
+        Failed = 9
     }
 
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -112,6 +113,74 @@ namespace MIRONO.Infrastructure.Helpers
             {
                 encoder.Save(stream);
                 return stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The Windows time service, which the controller pauses while a protocol runs on the instrument.
+        /// </summary>
+        private const string TimeServiceName = "W32Time";
+
+        public static bool IsTimeServiceRunning()
+        {
+            using (ServiceController service = new ServiceController(TimeServiceName))
+            {
+                return service.Status == ServiceControllerStatus.Running;
+            }
+        }
+
+        public static void StopTimeService()
+        {
+            using (ServiceController service = new ServiceController(TimeServiceName))
+            {
+                service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+            }
+        }
+
+        public static void StartTimeService()
+        {
+            using (ServiceController service = new ServiceController(TimeServiceName))
+            {
+                service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
+            }
+        }
+
+        /// <summary>
+        /// Makes the current user the owner of a file; false when that is refused.
+        /// </summary>
+        public static bool TakeFileOwnership(string path)
+        {
+            try
+            {
+                var security = File.GetAccessControl(path);
+                security.SetOwner(System.Security.Principal.WindowsIdentity.GetCurrent().User);
+                File.SetAccessControl(path, security);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Gives the current user full control of a file; false when that is refused.
+        /// </summary>
+        public static bool SetFullControl(string path)
+        {
+            try
+            {
+                var security = File.GetAccessControl(path);
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,
+                    System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                File.SetAccessControl(path, security);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
     }

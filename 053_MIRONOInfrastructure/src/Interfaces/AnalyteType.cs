@@ -21,5 +21,9 @@ namespace MIRONO.Infrastructure.Interfaces
         X = 3,
         [Description("PER")]
         F = 4,
+        BufferFactor = 5,
+        CO2 = 6,
+        O2 = 7,
+        pH = 8
     }
 }

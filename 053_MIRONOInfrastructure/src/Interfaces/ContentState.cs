@@ -15,5 +15,8 @@ namespace MIRONO.Infrastructure.Interfaces
         UpdateCriticallyNeeded = 4,
         Obsolete = 5,
         ReadyToUpdate = 6,
+        Available = 7,
+        CanUpdate = 8,
+        New = 9
     }
 }

@@ -18,5 +18,19 @@ namespace MIRONO.Infrastructure.Interfaces
         ErrorIgnored = 6,
         WarningIgnored = 7,
         CalibrationErrorIgnored = 8,
+        ErrorAndCalParmsIgnored = 9,
+        ErrorAndWarningCalParmsIgnored = 10,
+        Info = 11,
+        Mixed = 12,
+        None = 13,
+        OutsideExclusion = 14,
+        TempTest = 15,
+        TemperatureFailure = 16,
+        WarningAndCalParmsIgnored = 17,
+        WarningAndError = 18,
+        WellUndesirableHigh = 19,
+        WellUndesirableHighExclusion = 20,
+        WellUndesirableLow = 21,
+        WellUndesirableLowExclusion = 22
     }
 }

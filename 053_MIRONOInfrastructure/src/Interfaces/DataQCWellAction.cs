@@ -15,5 +15,11 @@ namespace MIRONO.Infrastructure.Interfaces
         Unflag = 4,
         Reassign = 5,
         Use = 6,
+        FlagWell = 7,
+        IgnoreWell = 8,
+        ReassignWell = 9,
+        ReenableWell = 10,
+        UnFlagWell = 11,
+        UnassignWell = 12
     }
 }

@@ -49,6 +49,7 @@ namespace MIRONO.Infrastructure.Interfaces
         ExccedsUsageLimit,
         UnknownKit,
         InvalidSWID,
-        UnknownError
+        UnknownError,
+        UsageLimitExceeded = 5
     }
 }

@@ -7,6 +7,7 @@ namespace MIRONO.Infrastructure.Interfaces
     {
         TwentyFour = 0,
         TwentyFourPlus = 1,
-        NinetySix = 2
+        NinetySix = 2,
+        XFe96 = 3
     }
 }

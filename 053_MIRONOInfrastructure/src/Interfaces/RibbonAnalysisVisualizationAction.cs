@@ -8,6 +8,10 @@ namespace MIRONO.Infrastructure.Interfaces
         Add = 0,
         Duplicate = 1,
         Remove = 2,
-        Rename = 3
+        Rename = 3,
+        Added = 4,
+        CLOSE_VIEW = 5,
+        DUPLICATE = 6,
+        Removed = 7
     }
 }

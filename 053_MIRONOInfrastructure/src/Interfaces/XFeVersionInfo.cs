@@ -8,7 +8,7 @@ namespace MIRONO.Infrastructure.Interfaces
     /// their boot blocks, the PIC24, each EO board, and the instrument's serial number.
     /// </summary>
     [Serializable]
-    public class XFeVersionInfo
+    public class XFeVersionInfo : IXFeVersionInfo
     {
         public XFeVersionInfo()
         {

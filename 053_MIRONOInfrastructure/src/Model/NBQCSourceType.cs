@@ -8,6 +8,10 @@ namespace MIRONO.Infrastructure.Model
         AverageRate = 0,
         CV = 1,
         pHGain = 2,
-        pHGainCV = 3
+        pHGainCV = 3,
+        OCRAverage = 4,
+        OCRCV = 5,
+        PHGainCalculatedAverage = 6,
+        PHGainCalculatedCV = 7
     }
 }

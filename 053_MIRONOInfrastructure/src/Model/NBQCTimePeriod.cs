@@ -9,6 +9,10 @@ namespace MIRONO.Infrastructure.Model
         TwentyTests = 1,
         LastNinetyDays = 2,
         LastYear = 3,
-        All = 4
+        All = 4,
+        Current = 5,
+        Last10 = 6,
+        Last1Year = 7,
+        Last90Days = 8
     }
 }

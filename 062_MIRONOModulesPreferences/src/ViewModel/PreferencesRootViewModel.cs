@@ -77,7 +77,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
             // Off the device there is no status event to wait for, so the screen starts connected
             // and ready.
-            if(!MironoSettings.IsRunningOnDevice)
+            if(!XfeSettings.IsRunningOnDevice)
             {
                 IsConnected = true;
                 _readyToBeUsed = true;

@@ -1,5 +1,4 @@
 using System;
-using MIRONO.Presentation.Common.Views;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Events;

@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Extensions;
 
 namespace MIRONO.Presentation.Controls.GroupList
 {

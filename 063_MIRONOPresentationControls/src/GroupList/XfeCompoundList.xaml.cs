@@ -16,7 +16,6 @@ namespace MIRONO.Presentation.Controls.GroupList
     using MIRONO.Client.Domain.Assay.Groups;
     using MIRONO.Client.Domain.Assay.Titration;
     using MIRONO.Client.Domain.Controls;
-    using MIRONO.Client.Domain.TreeView;
     using MIRONO.Infrastructure.Diagnostics;
     using MIRONO.Infrastructure.Events;
     using MIRONO.Infrastructure.Helpers;
@@ -24,7 +23,6 @@ namespace MIRONO.Presentation.Controls.GroupList
 
     using Microsoft.Practices.Prism.Events;
 
-    using Telerik.Windows.Data;
 
     /// <summary>
     /// Interaction logic for XfeCompoundList.xaml

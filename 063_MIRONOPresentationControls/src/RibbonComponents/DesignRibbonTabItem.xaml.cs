@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
-using Infragistics.Windows.Helpers;
 using Infragistics.Windows.Ribbon;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Regions;

@@ -14,14 +14,11 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Maintenance;
 using MIRONO.Infrastructure.Instrument.Controller;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Timers;
-using MIRONO.Infrastructure.Messaging;
 using Ionic.Zlib;
-using MIRONO.Infrastructure.Tests;
 
 
 

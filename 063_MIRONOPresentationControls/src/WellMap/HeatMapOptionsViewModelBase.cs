@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Media;
 using MIRONO.Infrastructure.Commands;
-using MIRONO.Infrastructure.ViewModels;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;

@@ -3,21 +3,14 @@ using System.Collections.Generic;
 using System.Windows.Data;
 using System.Windows;
 using MIRONO.Infrastructure.Helpers;
-using MIRONO.Infrastructure.Sources;
 using System.Windows.Threading;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Report;
-using MIRONO.Infrastructure.Resources.Helpers;
-using MIRONO.Infrastructure.ViewModels;
 using Infragistics.Documents.Excel;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Sdc;
 using System.Globalization;
-using MIRONO.Presentation.Controls.Output;
-using MIRONO.Presentation.Helpers;
 
 namespace MIRONO.Presentation.Controls.WellMap
 {

@@ -16,9 +16,7 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Views;
-using MIRONO.Presentation.Controls.DataView;
 using MIRONO.Presentation.Controls.GroupList;
-using MIRONO.Presentation.Controls.Output;
 
 namespace MIRONO.Presentation.Controls.WellMap
 {

@@ -13,7 +13,6 @@ namespace MIRONO.Presentation.Controls.WellMap
     using MIRONO.Infrastructure.Behaviors;
     using MIRONO.Infrastructure.Commands;
     using MIRONO.Infrastructure.Interfaces.Views;
-    using MIRONO.Presentation.Controls.Dialog;
 
     /// <summary>
     /// Interaction logic for XfeHeatMapOptions.xaml

@@ -15,15 +15,11 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Views;
-using MIRONO.Infrastructure.Sources;
 using Infragistics.Documents.Excel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using System.Collections.Generic;
 using MIRONO.Presentation.Controls.GroupList;
-using MIRONO.Presentation.Controls.Output;
-using MIRONO.Presentation.Helpers;
-using ViewModelBase = MIRONO.Infrastructure.ViewModels.ViewModelBase;
 
 namespace MIRONO.Presentation.Controls.WellMap
 {

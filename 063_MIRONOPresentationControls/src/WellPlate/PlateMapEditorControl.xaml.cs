@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Extensions;
 
 namespace MIRONO.Presentation.Controls.WellPlate
 {

@@ -1,10 +1,6 @@
 using System;
 
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.Models.Sensor;
-using MIRONO.Client.Domain.Models.Instrument;
-using MIRONO.Infrastructure.Interfaces.Models;
-using MIRONO.Client.Domain.Models.Files;
 
 namespace XfeExportService {
     /// <summary>

@@ -436,7 +436,7 @@ namespace XfeExportService
                 Id = guid,
                 Name = "Microsoft Excel",
                 ContentVersion = new SerializableVersion(2, 0, 0, 0),
-                Type = ExportType.MicrosoftExcel,
+                Type = ExportType.Excel,
                 Icon = Path.Combine(folder, "Excel_icon.png"),
                 FileFilter = "Excel|*.xlsx"
             };
@@ -491,7 +491,7 @@ namespace XfeExportService
                             ContentVersion = new SerializableVersion(version.Major, version.Minor, version.Build, version.Revision),
                             Filename = exportFile,
                             FileFilter = "Excel | *.xlsm",
-                            Type = ExportType.Custom,
+                            Type = ExportType.ExcelReportGenerator,
                             Icon = iconPath
                         };
 
@@ -556,7 +556,7 @@ namespace XfeExportService
             bool DoNormalization,
             List<double> NormalizationValues = null,
             string NormalizationUnit = "",
-            BaselineMode BaselineMode = BaselineMode.Auto,
+            BaselineMode BaselineMode = BaselineMode.Rate,
             List<int> BaselineRates = null,
             List<int> WellsToExclude = null,
             ErrorType ErrorType = ErrorType.MinMax,
@@ -609,7 +609,7 @@ namespace XfeExportService
             bool DoNormalization,
             List<double> NormalizationValues = null,
             string NormalizationUnit = "",
-            BaselineMode BaselineMode = BaselineMode.Auto,
+            BaselineMode BaselineMode = BaselineMode.Rate,
             List<int> BaselineRates = null,
             List<int> WellsToExclude = null,
             ErrorType ErrorType = ErrorType.MinMax,

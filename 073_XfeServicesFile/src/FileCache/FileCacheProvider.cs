@@ -7,6 +7,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.FileCache;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
@@ -26,10 +27,10 @@ namespace Xfe.Services.File.FileCache
         /// Shared by every cache; guards the cached lists and their files.
         /// </summary>
         public static object SettingsLock = new object();
-        private static readonly XmlSerializer FileCacheSerializerObj = new XmlSerializer(typeof(XfeFileManager.FileCache.FileCache));
+        private static readonly XmlSerializer FileCacheSerializerObj = new XmlSerializer(typeof(global::XfeFileManager.FileCache.FileCache));
 
-        private XfeFileManager.FileCache.FileCache _cache;
-        private XfeFileManager.FileCache.FileCache _desktopCache;
+        private global::XfeFileManager.FileCache.FileCache _cache;
+        private global::XfeFileManager.FileCache.FileCache _desktopCache;
 
         protected IEventAggregator EventAggregator { get; set; }
 
@@ -242,7 +243,7 @@ namespace Xfe.Services.File.FileCache
         /// <summary>
         /// The cache, loaded on first use; the desktop cache is null when its path is DataFile.
         /// </summary>
-        private XfeFileManager.FileCache.FileCache GetCache(bool desktop)
+        private global::XfeFileManager.FileCache.FileCache GetCache(bool desktop)
         {
             if (!desktop)
             {
@@ -257,7 +258,7 @@ namespace Xfe.Services.File.FileCache
             return _desktopCache ?? (_desktopCache = Load(DesktopDataFile));
         }
 
-        private static XfeFileManager.FileCache.FileCache Load(string file)
+        private static global::XfeFileManager.FileCache.FileCache Load(string file)
         {
             TraceHelper.WriteInfo("Load; Data File: {0}", file);
             if (System.IO.File.Exists(file))
@@ -266,7 +267,7 @@ namespace Xfe.Services.File.FileCache
                 {
                     using (var reader = new XmlTextReader(new StringReader(System.IO.File.ReadAllText(file))) { DtdProcessing = DtdProcessing.Prohibit })
                     {
-                        return (XfeFileManager.FileCache.FileCache)FileCacheSerializerObj.Deserialize(reader);
+                        return (global::XfeFileManager.FileCache.FileCache)FileCacheSerializerObj.Deserialize(reader);
                     }
                 }
                 catch (Exception err)
@@ -275,10 +276,10 @@ namespace Xfe.Services.File.FileCache
                 }
             }
 
-            return new XfeFileManager.FileCache.FileCache();
+            return new global::XfeFileManager.FileCache.FileCache();
         }
 
-        private static void Save(XfeFileManager.FileCache.FileCache cache, string file)
+        private static void Save(global::XfeFileManager.FileCache.FileCache cache, string file)
         {
             using (var sw = new StringWriter())
             {

@@ -14,6 +14,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using CommonServiceLocator;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using InstrumentTypes = MIRONO.Infrastructure.Interfaces.InstrumentTypes;
 
 namespace ControllerBase.Services
 {

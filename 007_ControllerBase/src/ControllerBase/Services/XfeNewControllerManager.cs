@@ -740,11 +740,10 @@ namespace ControllerBase.Services {
 
         public bool StripCartridge() {
             TraceHelper.WriteInfo( "StripCartridge;" );
-            // Low air pressure is used when no plate is on the tray, high pressure otherwise.
             return GetController().DoStripCartridge( true, true, true,
                                                     "Please remove the plate and cartridge from the thermal tray. Press OK when it is done.",  //Message 
                                                     ClientAttentionRequest.UnloadPlateFromTray, //Reason
-                                                    doCloseDoor: false, laserCartridge: true, lowPressure: !GetController().PlateOnTray  // low or high air pressure
+                                                    CloseDoorIfAbort: false
                                                 ); // only close the thermal tray
         }
 

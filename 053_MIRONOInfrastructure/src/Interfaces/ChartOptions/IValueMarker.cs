@@ -17,7 +17,9 @@ namespace MIRONO.Infrastructure.Interfaces.ChartOptions
     public enum RangeType
     {
         Positive,
-        Negative
+        Negative,
+        Defective = 2,
+        Normal = 3
     }
 
     public interface IValueMarker

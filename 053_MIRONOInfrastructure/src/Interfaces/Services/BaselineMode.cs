@@ -7,6 +7,12 @@ namespace MIRONO.Infrastructure.Interfaces.Services
     {
         Rate,
         Group,
-        Plane = Group
+        Plane = Group,
+        Off,
+        Auto = 3,
+        BeginPeriod = 4,
+        GroupSubtract = 5,
+        Period = 6,
+        Zero = 7
     }
 }

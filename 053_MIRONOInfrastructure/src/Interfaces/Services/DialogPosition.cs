@@ -15,6 +15,14 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         MiddleRight,
         BottomLeft,
         BottomCenter,
-        BottomRight
+        BottomRight,
+        AboveTarget = 8,
+        BelowTarget = 9,
+        CenterMonitor = 10,
+        LeftOfTarget = 11,
+        Middle = 12,
+        MidleTop = 13,
+        NextToTarget = 14,
+        None = 15
     }
 }

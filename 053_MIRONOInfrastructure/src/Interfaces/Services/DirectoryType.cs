@@ -11,6 +11,12 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         System,
         Recent,
         Favorite,
-        Other
+        Other,
+        // The directory cache (073) keeps recent folders as File and favourites as Favorite; the
+        // file views (051) read them as RecentFile and FavoriteFile.
+        FavoriteFile = Favorite,
+        File = Recent,
+        RecentAssaysFile = 6,
+        RecentFile = Recent
     }
 }

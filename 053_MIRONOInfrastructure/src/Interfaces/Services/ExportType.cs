@@ -8,6 +8,10 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         None,
         Excel,
         GraphPad,
-        ExcelReportGenerator
+        ExcelReportGenerator,
+        Custom = 4,
+        MicrosoftExcel = 5,
+        Prism = 6,
+        ReportGenerator = 7
     }
 }

@@ -7,6 +7,10 @@ namespace MIRONO.Infrastructure.Interfaces.Services
     {
         True = 0,
         False = 1,
-        Cancel = 2
+        Cancel = 2,
+        Affirmative = 3,
+        Negative = 4,
+        No = 5,
+        Ok = 6
     }
 }

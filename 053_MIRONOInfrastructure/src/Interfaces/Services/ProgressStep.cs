@@ -16,6 +16,11 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         /// Download covers the span from 1 up to 80. StartProcess begins at 80.
         /// </summary>
         StartProcess = 80,
-        Complete = 100
+        Complete = 100,
+        RmNegotiatingSession = 101,
+        RmTvConnected = 102,
+        RmTvDownload = 103,
+        RmTvError = 104,
+        RmTvStarting = 105
     }
 }

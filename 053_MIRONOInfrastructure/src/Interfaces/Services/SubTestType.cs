@@ -9,6 +9,13 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         Level = 1,
         Rate = 2,
         CellCount = 3,
-        LED = 4
+        LED = 4,
+        Both = 5,
+        Calibration = 6,
+        Measure = 7,
+        Measurement = 8,
+        ParameterTest = 9,
+        Well = 10,
+        WellsAndMeasures = 11
     }
 }

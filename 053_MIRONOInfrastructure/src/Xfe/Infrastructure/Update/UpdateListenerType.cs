@@ -6,6 +6,8 @@ namespace Xfe.Infrastructure.Update
     public enum UpdateListenerType
     {
         Web,
-        Usb
+        Usb,
+        LocalStaged = 2,
+        WebAPI = 3
     }
 }

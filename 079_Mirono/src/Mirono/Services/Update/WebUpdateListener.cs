@@ -21,8 +21,8 @@ namespace Mirono.Services.Update
     {
         private const int PollingInterval = 3600000; // 1 hour in milliseconds
 
-        private static readonly string UpdateScriptURL = string.Format("{0}/{1}", MironoSettings.WebUpdateURL, "waveupdate.php");
-        private static readonly string UpdateManifestURL = string.Format("{0}/{1}", MironoSettings.WebUpdateURL, "waveupdates.xml");
+        private static readonly string UpdateScriptURL = string.Format("{0}/{1}", XfeSettings.WebUpdateURL, "waveupdate.php");
+        private static readonly string UpdateManifestURL = string.Format("{0}/{1}", XfeSettings.WebUpdateURL, "waveupdates.xml");
 
         private readonly System.Timers.Timer _updateCheckTimer;
         private Version _updateCandidateVersion;
@@ -39,7 +39,7 @@ namespace Mirono.Services.Update
 
         public override void StartListening()
         {
-            if (string.IsNullOrEmpty(MironoSettings.WebUpdateURL))
+            if (string.IsNullOrEmpty(XfeSettings.WebUpdateURL))
             {
                 return; // No Web update URL specified so don't initiate polling
             }

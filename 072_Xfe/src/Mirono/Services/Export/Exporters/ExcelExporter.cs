@@ -18,7 +18,7 @@ using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Helpers;
 using Path = System.IO.Path;
 
-namespace Mirono.Services.Export.Exporters
+namespace Xfe.Services.Export.Exporters
 {
 	public partial class ExcelExporter : BaseExporter
 	{

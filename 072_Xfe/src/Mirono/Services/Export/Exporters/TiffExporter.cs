@@ -7,7 +7,7 @@ using System.IO;
 using System.Drawing.Imaging;
 using System.Drawing;
 
-namespace Mirono.Services.Export.Exporters
+namespace Xfe.Services.Export.Exporters
 {
     public class TiffExporter
     {

@@ -6,10 +6,8 @@ using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Client.Domain.Assay.Groups.Constants;
 using MIRONO.Client.Domain.Assay.Groups.Conditions;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Client.Domain.Assay.Results;
 using MIRONO.Client.Domain.Library;
 using MIRONO.Infrastructure.Interfaces.Services;
 

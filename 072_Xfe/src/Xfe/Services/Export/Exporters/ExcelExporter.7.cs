@@ -17,15 +17,10 @@ using Fonts = DocumentFormat.OpenXml.Spreadsheet.Fonts;
 
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Assay.Data.Series;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Client.Domain.Kit;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Xfe.Services.Meta.Calibration;
-using Xfe.Services.Meta.Conditions;
-using Xfe.Services.Assay.Calculations;
 
 #endregion
 
@@ -521,13 +516,13 @@ namespace Xfe.Services.Export.Exporters
         {
             switch (Service.Wellconfig)
             {
-                case WellConfiguration.Format_24_Well:
+                case WellConfiguration.XFe24:
                         DrawWellplateHeadersAt(sheetname, columnName, rowIndex, 4, 6);
                     break;
-                case WellConfiguration.Format_96_Well:
+                case WellConfiguration.XFe96:
                         DrawWellplateHeadersAt(sheetname, columnName, rowIndex, 8, 12);
                     break;
-                case WellConfiguration.Format_8_Well:
+                case WellConfiguration.XFe8:
                  DrawWellplateHeadersAt(sheetname, columnName, rowIndex, 8, 1);
                  break;
             }
@@ -573,7 +568,7 @@ namespace Xfe.Services.Export.Exporters
             string mode = Service.BaselineMode.ToString();
             st = "Mode = " + mode;
 
-            if (Service.BaselineMode == BaselineMode.Zero)
+            if (Service.BaselineMode == BaselineMode.Rate)
             {
                 st = st + " (";
                 bool first = true;

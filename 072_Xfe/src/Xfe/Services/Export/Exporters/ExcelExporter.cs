@@ -15,7 +15,6 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using CommonServiceLocator;
 using System.Collections.Generic;
 using DocumentFormat.OpenXml.Validation;
-using MIRONO.Infrastructure.Interfaces.Diagnostics;
 using System.Diagnostics;
 using System.Drawing;
 using MIRONO.Client.Domain.Assay.Data;
@@ -89,18 +88,18 @@ namespace Xfe.Services.Export.Exporters
                     // The plate layout is derived from the well count: 24, 96 and 8 wells map to
                     // their configurations. Any other count aborts the export before anything is
                     // written.
-                    Service.Wellconfig = WellConfiguration.Unknown;
+                    Service.Wellconfig = WellConfiguration.None;
                     if (wellcount == 24)
                     {
-                        Service.Wellconfig = WellConfiguration.Coculture24;
+                        Service.Wellconfig = WellConfiguration.XFe24;
                     }
                     else if (wellcount == 96)
                     {
-                        Service.Wellconfig = WellConfiguration.Plate96;
+                        Service.Wellconfig = WellConfiguration.XFe96;
                     }
                     else if (wellcount == 8)
                     {
-                        Service.Wellconfig = WellConfiguration.MicroCoCulture8;
+                        Service.Wellconfig = WellConfiguration.XFe8;
                     }
                     else
                     {
@@ -520,11 +519,11 @@ namespace Xfe.Services.Export.Exporters
                 // The O2 and pH calibration entries are indexed by name without a check, so both
                 // keys must exist for every export that reaches this loop. The LED status grid is
                 // addressed by row, then column, of the well.
-                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, well.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, well.WellIndex)] == MIRONO.Client.Domain.CalibrationQuality.CalibrationFailed)
+                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, well.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, well.WellIndex)] == MIRONO.Client.Domain.CalibrationQuality.Failed)
                 {
                     ThisO2WellNoCal = true;
                 }
-                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, well.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, well.WellIndex)] == MIRONO.Client.Domain.CalibrationQuality.CalibrationFailed)
+                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, well.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, well.WellIndex)] == MIRONO.Client.Domain.CalibrationQuality.Failed)
                 {
                     ThisPH2WellNoCal = true;
                 }

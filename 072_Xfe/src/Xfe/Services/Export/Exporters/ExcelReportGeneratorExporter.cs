@@ -6,7 +6,6 @@ using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Interfaces.Services.DataTypes;
 using MIRONO.Infrastructure.Update;
 using XfeExportService;
 
@@ -69,11 +68,11 @@ namespace Xfe.Services.Export.Exporters
                 // SparseFrame, 96 is Standard and 8 is Strip. Any other count stops the export
                 // before anything is written.
                 var plateSize = Service.Assay.Plate.ColumnCount * Service.Assay.Plate.RowCount;
-                Service.Wellconfig = WellConfiguration.Unknown;
+                Service.Wellconfig = WellConfiguration.None;
 
-                if (plateSize == 24) Service.Wellconfig = WellConfiguration.SparseFrame;
-                else if (plateSize == 96) Service.Wellconfig = WellConfiguration.Standard;
-                else if (plateSize == 8) Service.Wellconfig = WellConfiguration.Strip;
+                if (plateSize == 24) Service.Wellconfig = WellConfiguration.XFe24;
+                else if (plateSize == 96) Service.Wellconfig = WellConfiguration.XFe96;
+                else if (plateSize == 8) Service.Wellconfig = WellConfiguration.XFe8;
                 else throw new ApplicationException(string.Format(
                     "Unknown Plate configuration having {0} wells",
                     Service.Assay.Plate.Wells.Count));

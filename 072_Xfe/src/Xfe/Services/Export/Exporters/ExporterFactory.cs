@@ -1,6 +1,4 @@
 using MIRONO.Client.Domain;
-using MIRONO.Client.Plugins;
-using MIRONO.Client.Plugins.Report;
 using XfeExportService;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -26,7 +24,7 @@ namespace Xfe.Services.Export.Exporters
                     return new ExcelExporter(service);
                 case ExportType.GraphPad:
                     return new GraphPadExporter(service);
-                case ExportType.Custom:
+                case ExportType.ExcelReportGenerator:
                     return new ExcelReportGeneratorExporter(service);
                 default:
                     // An ExportType value without a case here is rejected rather than given a

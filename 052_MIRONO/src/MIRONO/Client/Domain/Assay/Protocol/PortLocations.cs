@@ -19,5 +19,10 @@ namespace MIRONO.Client.Domain.Assay.Protocol
         Port3 = C,
         Port4 = D,
         RightPort = D,
+        PORT_A = 5,
+        PORT_B = 6,
+        PORT_C = 7,
+        PORT_D = 8,
+        PortA = 9
     }
 }
