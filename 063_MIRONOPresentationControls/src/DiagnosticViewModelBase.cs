@@ -18,7 +18,7 @@ namespace MIRONO.Presentation.Controls
 {
     /// <summary>
     /// Base view model for diagnostic test pages. It starts and aborts test batches through the
-    /// test service, mirrors status and progress events onto XfeTest rows, and answers test prompts
+    /// test service, mirrors status and progress events onto MironoTest rows, and answers test prompts
     /// from the operator.
     /// </summary>
     public class DiagnosticViewModelBase : ViewModelBase, IPartImportsSatisfiedNotification
@@ -167,8 +167,8 @@ namespace MIRONO.Presentation.Controls
             this.DefaultCommand = new RelayCommand(this.ExecuteDefault, this.CanDefault);
 
             //initialize the Tests Lists here as the OnPropertyChangeEvents come in from the concrete objects before Initialize
-            TestsToBeRun = new List<XfeTest>();
-            TestsOnThisView = new List<XfeTest>();
+            TestsToBeRun = new List<MironoTest>();
+            TestsOnThisView = new List<MironoTest>();
             this.SelectAllCommand = new RelayCommand(this.ExecuteSelectAll, this.CanSelectAll);
             this.StartTestCommand = new RelayCommand(this.ExecuteStartTest, this.CanStartTest);
             this.AbortTestCommand = new RelayCommand(this.ExecuteAbortTest, this.CanAbortTest);
@@ -386,8 +386,8 @@ namespace MIRONO.Presentation.Controls
         /// </summary>
         [Import] private IAppAndInstrumentLocator AppAndInstrumentLocator { get; set; }
 
-        protected List<XfeTest> TestsToBeRun;
-        protected List<XfeTest> TestsOnThisView;
+        protected List<MironoTest> TestsToBeRun;
+        protected List<MironoTest> TestsOnThisView;
 
         #region Test Logic
         public RelayCommand StartTestCommand { get; private set; }
@@ -432,7 +432,7 @@ namespace MIRONO.Presentation.Controls
                     ControllerName += "Sim";
             }
             // If user wants to cancel only one --> arg = current XFETest
-            if (arg is XfeTest)
+            if (arg is MironoTest)
             {
                 _testToAbort = _currentTest;
                 ClientAttentionRequestedEventArgs eventArgs  = null;
@@ -487,8 +487,8 @@ namespace MIRONO.Presentation.Controls
             _testServiceProvider.AbortMultipleTest(false);
         }
 
-        XfeTest _currentTest;
-        XfeTest _testToAbort;
+        MironoTest _currentTest;
+        MironoTest _testToAbort;
         #endregion Test Logic
 
         public RelayCommand SelectAllCommand { get; private set; }
@@ -515,7 +515,7 @@ namespace MIRONO.Presentation.Controls
             }
         }
 
-        private XfeTest GetUITestFromGuid(Guid testId)
+        private MironoTest GetUITestFromGuid(Guid testId)
         {
             // Events for tests not shown on this page give null, and the handlers below ignore
             // null.
@@ -539,7 +539,7 @@ namespace MIRONO.Presentation.Controls
             {
                 if (testStatusChange.Status == TestStatusChangeEventType.TestStartedRunning)
                 {
-                    XfeTest uiTest = GetUITestFromGuid(testStatusChange.Id);
+                    MironoTest uiTest = GetUITestFromGuid(testStatusChange.Id);
 
                     if (uiTest != null && uiTest.IsChecked)
                         uiTest.IsCurrent = true;
@@ -700,7 +700,7 @@ namespace MIRONO.Presentation.Controls
         /// For a wait, progress is seconds done out of total seconds. A maximum of 0 is stored as
         /// given when the caller leaves it out.
         /// </summary>
-        protected virtual void SetTestValues(XfeTest xmt, int progressBarValue, int progressBarMaxValue = 0, bool isWait = false)
+        protected virtual void SetTestValues(MironoTest xmt, int progressBarValue, int progressBarMaxValue = 0, bool isWait = false)
         {
             if (xmt != null)
             {
@@ -710,7 +710,7 @@ namespace MIRONO.Presentation.Controls
             }
         }
 
-        protected virtual void SetTestStatus(XfeTest xmt)
+        protected virtual void SetTestStatus(MironoTest xmt)
         {
             if (xmt != null)
             {

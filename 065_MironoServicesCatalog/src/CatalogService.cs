@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security;
 using System.Security.AccessControl;
@@ -197,6 +198,31 @@ namespace Mirono.Services.Catalog
         /// The configured catalog path is joined without a separator, so it must end with a
         /// backslash. The type folder is created on demand.
         /// </summary>
+        /// <summary>Writes the whole local catalog (every library element kind) to one zip file.</summary>
+        public void ExportContentCatalog(string fullOutputPath)
+        {
+            if (File.Exists(fullOutputPath))
+            {
+                File.Delete(fullOutputPath);
+            }
+            ZipFile.CreateFromDirectory(ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog), fullOutputPath);
+        }
+
+        /// <summary>Adds the elements of a catalog zip file to the local catalog, replacing elements of the same name.</summary>
+        public void ImportContentCatalog(string fullContentPath)
+        {
+            string catalog = ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog);
+            using (ZipArchive archive = ZipFile.OpenRead(fullContentPath))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
+                {
+                    string target = Path.Combine(catalog, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    entry.ExtractToFile(target, true);
+                }
+            }
+        }
+
         private string GetDirectory<T>()
         {
             string path = ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog) + typeof (T).Name +

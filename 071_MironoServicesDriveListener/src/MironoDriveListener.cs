@@ -15,9 +15,9 @@ namespace Mirono.Services.DriveListener
     /// Exported as a single shared MEF part, so one container holds one pair of WMI watchers. Every
     /// attach or detach goes out as a DriveEvent on the Prism event aggregator.
     /// </summary>
-    [Export(typeof(IMironoDriveListener))]
+    [Export(typeof(IXfeDriveListener))]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public class MironoDriveListener : IMironoDriveListener, IDisposable, IPartImportsSatisfiedNotification
+    public class MironoDriveListener : IXfeDriveListener, IDisposable, IPartImportsSatisfiedNotification
     {
         ManagementEventWatcher _addedDriveWatcher;
         ManagementEventWatcher _removedDriveWatcher;
@@ -29,13 +29,13 @@ namespace Mirono.Services.DriveListener
 
         private void OnDriveAdded(string drivename, DriveType t)
         {
-            var args = new MironoDriveEventArgs() { DriveName = drivename, EventType = DriveEventType.Added, DriveType = t };
+            var args = new XfeDriveEventArgs() { DriveName = drivename, EventType = DriveEventType.Added, DriveType = t };
             eventAggregator.GetEvent<DriveEvent>().Publish(args);
         }
 
         private void OnDriveRemoved(string drivename, DriveType t)
         {
-            var args = new MironoDriveEventArgs() { DriveName = drivename, DriveType = t, EventType = DriveEventType.Removed };
+            var args = new XfeDriveEventArgs() { DriveName = drivename, DriveType = t, EventType = DriveEventType.Removed };
             eventAggregator.GetEvent<DriveEvent>().Publish(args);
         }
 

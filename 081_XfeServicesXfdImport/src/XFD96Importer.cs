@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MIRONO.Client.Domain;
-using MIRONO.Client.Domain.Assay.Commands;
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.Commands;
 using MIRONO.Infrastructure.Helpers;
 
 namespace Xfe.Services.XfdImport

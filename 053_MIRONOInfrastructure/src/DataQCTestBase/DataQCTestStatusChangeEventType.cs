@@ -14,19 +14,20 @@ namespace DataQCTestBase
         SaveSession,
         CancelSession,
         NeedRerun,
-        ABORTED = 9,
-        ALL_TESTS_COMPLETED = 10,
+        // The names the provider, the tests and the screens use for the same events.
+        ABORTED = Aborted,
+        ALL_TESTS_COMPLETED = MultiEnd,
         AllTestsAborted = 11,
-        AllTestsComplete = 12,
+        AllTestsComplete = MultiEnd,
         ApplySelections = 13,
-        COMPLETED = 14,
+        COMPLETED = Completed,
         CancelSelections = 15,
         Error = 16,
-        Failed = 17,
-        Finish = 18,
-        Finished = 19,
-        Passed = 20,
-        RUNNING = 21,
-        Running = 22
+        Failed = Error,
+        Finish = Completed,
+        Finished = Completed,
+        Passed = Completed,
+        RUNNING = MultiStarted,
+        Running = Started
     }
 }

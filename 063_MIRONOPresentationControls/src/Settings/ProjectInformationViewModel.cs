@@ -11,7 +11,7 @@ namespace MIRONO.Presentation.Controls.Settings
         /// <summary>
         /// Set only by Initialize, which must run before any property is read or written.
         /// </summary>
-        private IMironoAssay _assay;
+        private IXfeAssay _assay;
         #region Implementation of IAssaySettingPart
 
         public string Header
@@ -76,7 +76,7 @@ namespace MIRONO.Presentation.Controls.Settings
         /// Replacing the assay raises no change notifications, so existing bindings keep showing
         /// the previous values.
         /// </summary>
-        public void Initialize(IMironoAssay assay)
+        public void Initialize(IXfeAssay assay)
         {
             _assay = assay;
         }

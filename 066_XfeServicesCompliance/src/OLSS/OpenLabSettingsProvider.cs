@@ -7,7 +7,7 @@ namespace Xfe.Services.Compliance.OLSS
     public partial class OpenLabSettingsProvider
     {
         /// <summary>
-        ///     Reads the instrument configuration stored in OpenLAB into Data, the first time only.
+        ///     Reads the instrument configuration kept on the shared services into Data, the first time only.
         /// </summary>
         public void Load()
         {

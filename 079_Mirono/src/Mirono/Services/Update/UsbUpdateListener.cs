@@ -72,7 +72,7 @@ namespace Mirono.Services.Update
 
         public override bool Busy { get { return _busy; } }
 
-        private void USBAdded(MironoDriveEventArgs e)
+        private void USBAdded(XfeDriveEventArgs e)
         {
             if (e.EventType == DriveEventType.DriveAdded)
             {

@@ -42,7 +42,7 @@ namespace Mirono.Services.Content.Listeners
                                                      where type.IsSubclassOf(typeof(BaseDataModel))
                                                      select type;
         private string _newUsbDriveDesignator;
-        private void UsbAdded(MironoDriveEventArgs obj)
+        private void UsbAdded(XfeDriveEventArgs obj)
         {
             if (obj.EventType != DriveEventType.Inserted) return;
             // A drive is accepted if it reports Removable or if the helper identifies it as USB.

@@ -81,11 +81,17 @@ namespace MIRONO.Client.Domain.Assay.Data
         public List<double> CorrectedEmissionValues { get; set; }
 
         /// <summary>A hash over the raw readings, so that a changed reading can be told from the stored one.</summary>
-        public string Hash { get; set; }
+        public string HashCode { get; set; }
 
         public void SetHash()
         {
-            Hash = ComputeHash();
+            HashCode = ComputeHash();
+        }
+
+        /// <summary>True when the stored hash matches the readings.</summary>
+        public bool IsHashValid()
+        {
+            return HashCode == ComputeHash();
         }
 
         public string ComputeHash()

@@ -1,0 +1,55 @@
+using System;
+
+namespace MIRONO.Infrastructure.Exceptions
+{
+    /// <summary>An assay file cannot be read, written or found open as the file service needs.</summary>
+    [Serializable]
+    public class XfeFileException : XfeExceptionBase
+    {
+        public XfeFileException(string message) : base(message) { }
+    }
+
+    /// <summary>A file is not of the kind the operation needs.</summary>
+    [Serializable]
+    public class XfeFileWrongTypeException : XfeFileException
+    {
+        public XfeFileWrongTypeException(string fileName, string expectedType)
+            : base(fileName + " is not an " + expectedType + " file.")
+        {
+        }
+    }
+
+    /// <summary>An assay has no file name to save it under.</summary>
+    [Serializable]
+    public class XfeFileNotSpecifiedException : XfeFileException
+    {
+        public XfeFileNotSpecifiedException(string assayName)
+            : base("No file name is given for assay " + assayName + ".")
+        {
+        }
+    }
+
+    /// <summary>A template of that name already exists and is not overwritten.</summary>
+    [Serializable]
+    public class XfeTemplateFileExistsException : XfeFileException
+    {
+        public XfeTemplateFileExistsException(string templateFileName)
+            : base("The template " + templateFileName + " already exists.")
+        {
+        }
+    }
+
+    /// <summary>An older data file holds a CO2 assay, which is not imported.</summary>
+    [Serializable]
+    public class XfdImportCo2Data : XfeExceptionBase
+    {
+        public XfdImportCo2Data() : base("The data file holds a CO2 assay.") { }
+    }
+
+    /// <summary>The image database has not been configured.</summary>
+    [Serializable]
+    public class CycloneMissingDBException : XfeExceptionBase
+    {
+        public CycloneMissingDBException() : base("The image database is not configured.") { }
+    }
+}
