@@ -19,30 +19,30 @@ namespace MIRONO.Infrastructure
 
         public static string ControllerName => Get(nameof(ControllerName), "ControllerXFe_96");
 
-        public static string AppDirectory => Get(nameof(AppDirectory), AppDomain.CurrentDomain.BaseDirectory);
+        public static string AppDirectory => GetFolder(nameof(AppDirectory), AppDomain.CurrentDomain.BaseDirectory);
 
-        public static string ApplicationDataFolder => Get(nameof(ApplicationDataFolder),
+        public static string ApplicationDataFolder => GetFolder(nameof(ApplicationDataFolder),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XFe", "Application"));
 
-        public static string DataDirectory => Get(nameof(DataDirectory), Path.Combine(ApplicationDataFolder, "Data"));
+        public static string DataDirectory => GetFolder(nameof(DataDirectory), Path.Combine(ApplicationDataFolder, "Data"));
 
-        public static string AssaysDirectory => Get(nameof(AssaysDirectory), Path.Combine(DataDirectory, "Assays"));
+        public static string AssaysDirectory => GetFolder(nameof(AssaysDirectory), Path.Combine(DataDirectory, "Assays"));
 
-        public static string QCAssaysDirectory => Get(nameof(QCAssaysDirectory), Path.Combine(DataDirectory, "QCAssays"));
+        public static string QCAssaysDirectory => GetFolder(nameof(QCAssaysDirectory), Path.Combine(DataDirectory, "QCAssays"));
 
-        public static string RuntimeDataDirectory => Get(nameof(RuntimeDataDirectory), Path.Combine(DataDirectory, "Runtime"));
+        public static string RuntimeDataDirectory => GetFolder(nameof(RuntimeDataDirectory), Path.Combine(DataDirectory, "Runtime"));
 
-        public static string ReportsDirectory => Get(nameof(ReportsDirectory), Path.Combine(DataDirectory, "Reports"));
+        public static string ReportsDirectory => GetFolder(nameof(ReportsDirectory), Path.Combine(DataDirectory, "Reports"));
 
-        public static string TestDirectory => Get(nameof(TestDirectory), Path.Combine(DataDirectory, "Tests"));
+        public static string TestDirectory => GetFolder(nameof(TestDirectory), Path.Combine(DataDirectory, "Tests"));
 
-        public static string UpdateDirectory => Get(nameof(UpdateDirectory), Path.Combine(ApplicationDataFolder, "Updates"));
+        public static string UpdateDirectory => GetFolder(nameof(UpdateDirectory), Path.Combine(ApplicationDataFolder, "Updates"));
 
-        public static string ContentDirectory => Get(nameof(ContentDirectory), Path.Combine(ApplicationDataFolder, "Content"));
+        public static string ContentDirectory => GetFolder(nameof(ContentDirectory), Path.Combine(ApplicationDataFolder, "Content"));
 
-        public static string LicenseDirectory => Get(nameof(LicenseDirectory), Path.Combine(ApplicationDataFolder, "License"));
+        public static string LicenseDirectory => GetFolder(nameof(LicenseDirectory), Path.Combine(ApplicationDataFolder, "License"));
 
-        public static string HelpDirectory => Get(nameof(HelpDirectory), Path.Combine(AppDirectory, "Help"));
+        public static string HelpDirectory => GetFolder(nameof(HelpDirectory), Path.Combine(AppDirectory, "Help"));
 
         public static string WhatsNewDocument => Get(nameof(WhatsNewDocument), Path.Combine(HelpDirectory, "WhatsNew.pdf"));
 
@@ -84,6 +84,13 @@ namespace MIRONO.Infrastructure
         public static int KeyboardSizeHeight => GetInt(nameof(KeyboardSizeHeight), 300);
 
         public static int KeyboardLocationTop => GetInt(nameof(KeyboardLocationTop), 468);
+
+        /// <summary>A folder setting; it always ends with a separator, because callers append file names to it.</summary>
+        private static string GetFolder(string key, string defaultValue)
+        {
+            string folder = Get(key, defaultValue);
+            return folder.EndsWith(Path.DirectorySeparatorChar.ToString()) || folder.EndsWith("\\") ? folder : folder + Path.DirectorySeparatorChar;
+        }
 
         private static string Get(string key, string defaultValue)
         {

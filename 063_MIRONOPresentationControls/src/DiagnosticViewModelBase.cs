@@ -13,6 +13,7 @@ using CommonServiceLocator;
 using MIRONO.Presentation.Controls.TestResult;
 using System.Windows.Threading;
 using ElvaVio.Util;
+using TestStatus = MIRONO.Presentation.Controls.TestResult.TestStatus;
 
 namespace MIRONO.Presentation.Controls
 {

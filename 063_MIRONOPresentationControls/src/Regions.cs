@@ -13,6 +13,26 @@ namespace MIRONO.Presentation.Controls
         HomeRegion,
         LibraryRegion,
         MainRegion,
-        RibbonTabRegion
+        RibbonTabRegion,
+        // Regions the shell, design, analysis and runtime views are placed into.
+        AssayDetailsView,
+        AssayWorkspaceRegion,
+        CONTENT,
+        CommandRegion,
+        Content,
+        Dashboard,
+        DesignContent,
+        Document,
+        DocumentRegion,
+        EditBay,
+        GroupWellMonitorFrame,
+        HOME,
+        Library,
+        MainScreen,
+        NavigationRegion,
+        Ribbon,
+        STARTUP,
+        SlideInContainerRegion,
+        Title
     }
 }

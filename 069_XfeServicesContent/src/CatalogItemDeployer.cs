@@ -9,6 +9,7 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Update;
+using Mirono.Services.Content.Listeners;
 
 namespace Xfe.Services.Content
 {

@@ -10,8 +10,8 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Interfaces.Update;
 using MIRONO.Infrastructure.Update;
+using Xfe.Services.Content.Listeners;
 
 namespace Xfe.Services.Content
 {

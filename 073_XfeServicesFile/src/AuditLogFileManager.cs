@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using System.ComponentModel.Composition;
 
 using MIRONO.Infrastructure;
+using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Diagnostics;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Interfaces;

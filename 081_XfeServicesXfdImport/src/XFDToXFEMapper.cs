@@ -139,7 +139,7 @@ namespace Xfe.Services.XfdImport
             {
                 // Null, standalone Equilibrate, LoadProbes, LoadPlate and unknown commands produce
                 // no instruction. They are only stepped over.
-                if (myXFDProtocol[idxXFD].pcID == ProtocolCommandID.PC_Null)
+                if (myXFDProtocol[idxXFD].pcID == ProtocolCommandID.PC_None)
                 {
                     idxXFD++;
                 }

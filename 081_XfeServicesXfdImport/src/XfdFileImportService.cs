@@ -163,7 +163,7 @@ namespace Xfe.Services.XfdImport
                 tempAssay.InstrumentSerialNumber = importer.instrumentSerialNumber;
 
                 tempAssay.AtmosphericPressure = importer.atmosphericPressure;
-                tempAssay.AssayDataSet.EnvironmentDataModifiers.AtmosphericPressure = importer.atmosphericPressure;
+                assayDataSet.EnvironmentDataModifiers.AtmosphericPressure = importer.atmosphericPressure;
 
                 tempAssay.Plate.Barcode = importer.plateBarcode;
                 tempAssay.Plate.Lot = importer._ExperimentConfig.m_ConsumableInfo.m_ciPlateLot;
@@ -181,8 +181,7 @@ namespace Xfe.Services.XfdImport
                 tempAssay.LastRunOn = importer.whenInitiated;
 
                 // This assignment replaces the data set whose CommandHistory was filled and
-                // renumbered above. The pressure modifier set earlier also belonged to the
-                // replaced object.
+                // renumbered above.
                 tempAssay.AssayDataSet = assayDataSet;
 
 

@@ -4,6 +4,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using CommonServiceLocator;
@@ -18,23 +19,29 @@ namespace Xfe.Services.Configuration.Tests
     /// <summary>
     /// The parts as the program joins them: a MEF container over the configuration and compliance
     /// assemblies and the file-system storage provider, with the event aggregator, and the service
-    /// locator over that container. The instrument's service proxy is absent (no instrument here).
+    /// locator over that container, and any further assemblies of parts given. The instrument's
+    /// service proxy is absent (no instrument here).
     /// </summary>
     internal sealed class ComposedProgram : IDisposable
     {
         private readonly CompositionContainer _container;
 
-        public ComposedProgram()
+        public ComposedProgram(params Assembly[] parts)
         {
-            _container = new CompositionContainer(new AggregateCatalog(
+            var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(ConfigurationService).Assembly),
                 new AssemblyCatalog(typeof(XfeComplianceService).Assembly),
-                new TypeCatalog(typeof(FileSystemStorageProvider))));
+                new TypeCatalog(typeof(FileSystemStorageProvider)));
+            foreach (var assembly in parts) catalog.Catalogs.Add(new AssemblyCatalog(assembly));
+            _container = new CompositionContainer(catalog);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(new EventAggregator());
             batch.AddExportedValue((IXFEServiceProxy)new NoInstrument().GetTransparentProxy());
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
+            // The configuration comes first: its start hands the instrument configuration to the
+            // compliance service, which must by then hold the configuration it imports.
+            Get<IConfigurationService>();
         }
 
         public T Get<T>() => _container.GetExportedValue<T>();

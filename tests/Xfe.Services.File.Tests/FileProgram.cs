@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
@@ -116,6 +117,7 @@ namespace Xfe.Services.File.Tests
             Directory.CreateDirectory(Path.Combine(root, "Runtime"));
             Directory.CreateDirectory(Path.Combine(root, "Assays"));
             Environment.SetEnvironmentVariable("XFE_FILE_TESTS", root);
+            AppDomain.CurrentDomain.DomainUnload += (sender, args) => Directory.Delete(root, true);
             return root;
         }
 

@@ -13,6 +13,16 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class AddCountDB : CycloneDBQueryObject, IAddCountDB
 	{
+		public AddCountDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public AddCountDB(CycloneContext context) : base(context)
+		{
+		}
 
 		public void AddCount(string barcode,string label,long count)
 		{

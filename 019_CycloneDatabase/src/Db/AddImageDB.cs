@@ -14,6 +14,17 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class AddImageDB : CycloneDBQueryObject, IAddImageDB
 	{
+		public AddImageDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public AddImageDB(CycloneContext context) : base(context)
+		{
+		}
+
 		/// <summary>
 		/// AddImage
 		/// </summary>

@@ -17,10 +17,14 @@ namespace Cyclone.Database.Db
             // Yields null when DataContext holds anything other than a CycloneContext, so Commit
             // and Dispose then throw.
             get { return DataContext as CycloneContext; }
+            set { DataContext = value; }
         }
         public object DataContext { get; set; }
         protected CycloneDBQueryObject() {
             DataContext = CycloneContext.GetContext();
+        }
+        protected CycloneDBQueryObject(CycloneContext context) {
+            DataContext = context;
         }
         /// <summary>
         /// Saves the pending changes of the context.

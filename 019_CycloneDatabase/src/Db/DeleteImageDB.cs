@@ -12,6 +12,17 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class DeleteImageDB : CycloneDBQueryObject, IDeleteImageDB
 	{
+		public DeleteImageDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public DeleteImageDB(CycloneContext context) : base(context)
+		{
+		}
+
 		/// <summary>
 		/// Deletes an Image from an ImageSet
 		/// </summary>

@@ -12,6 +12,16 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class DeleteImageSetDB : CycloneDBQueryObject, IDeleteImageSetDB
 	{
+		public DeleteImageSetDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public DeleteImageSetDB(CycloneContext context) : base(context)
+		{
+		}
 
 		public void DeleteImageSet(string barcode, string name)
         {

@@ -12,6 +12,17 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class DeletePlateDB : CycloneDBQueryObject, IDeletePlateDB
 	{
+		public DeletePlateDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public DeletePlateDB(CycloneContext context) : base(context)
+		{
+		}
+
 		/// <summary>
 		/// Deletes a plate, including all associated data.
 		/// </summary>

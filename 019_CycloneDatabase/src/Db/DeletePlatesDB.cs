@@ -11,6 +11,17 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class DeletePlatesDB : CycloneDBQueryObject, IDeletePlatesDB
 	{
+		public DeletePlatesDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public DeletePlatesDB(CycloneContext context) : base(context)
+		{
+		}
+
 		/// <summary>
 		/// Deletes plates older than a timestamp
 		/// </summary>

@@ -15,6 +15,17 @@ namespace Cyclone.Database.Db
 	[PartCreationPolicy(CreationPolicy.NonShared)]
 	public class FlagWellDB : CycloneDBQueryObject, IFlagWellDB
 	{
+		public FlagWellDB()
+		{
+		}
+
+		/// <summary>
+		/// Works on the given context instead of making its own, so several objects can share one.
+		/// </summary>
+		public FlagWellDB(CycloneContext context) : base(context)
+		{
+		}
+
 		/// <summary>
 		/// Sets a flag for the given well in Count Table, adding a count entry if it does not exist.
 		/// </summary>

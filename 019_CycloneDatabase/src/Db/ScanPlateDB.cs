@@ -9,6 +9,17 @@ namespace Cyclone.Database.Db
     [Export(typeof(IScanPlateDB)), PartCreationPolicy(CreationPolicy.NonShared)]
     public class ScanPlateDB : CycloneDBQueryObject, IScanPlateDB
     {
+        public ScanPlateDB()
+        {
+        }
+
+        /// <summary>
+        /// Works on the given context instead of making its own, so several objects can share one.
+        /// </summary>
+        public ScanPlateDB(CycloneContext context) : base(context)
+        {
+        }
+
         public void Scan(ICyclonePlate obj)
         {
             // Barcode is the lookup key; a null obj.Barcode throws here.

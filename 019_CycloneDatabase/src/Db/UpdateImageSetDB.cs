@@ -14,6 +14,17 @@ namespace Cyclone.Database.Db
     [System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
     public class UpdateImageSetDB : CycloneDBQueryObject, IUpdateImageSetDB, IQueryContexts
     {
+        public UpdateImageSetDB()
+        {
+        }
+
+        /// <summary>
+        /// Works on the given context instead of making its own, so several objects can share one.
+        /// </summary>
+        public UpdateImageSetDB(CycloneContext context) : base(context)
+        {
+        }
+
         public void UpdateImageSet(ICycloneImageSet imset)
         {
             ImageSetDB toUpdate = Context.ImageSetDBs.FirstOrDefault((s => s.ID == imset.ID));

@@ -10,6 +10,17 @@ namespace Cyclone.Database.Db
     [System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
     public class UpdatePlateDB : CycloneDBQueryObject, IUpdatePlateDB, IQueryContexts
     {
+        public UpdatePlateDB()
+        {
+        }
+
+        /// <summary>
+        /// Works on the given context instead of making its own, so several objects can share one.
+        /// </summary>
+        public UpdatePlateDB(CycloneContext context) : base(context)
+        {
+        }
+
         public void UpdatePlate(ICyclonePlate plate)
         {
             // Plates are located by Barcode, so Barcode itself can never be changed through this

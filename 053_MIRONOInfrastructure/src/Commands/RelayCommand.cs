@@ -10,14 +10,14 @@ namespace MIRONO.Infrastructure.Commands
     public class RelayCommand : ICommand
     {
         private readonly Action<object> _execute;
-        private readonly Predicate<object> _canExecute;
+        private readonly Func<object, bool> _canExecute;
 
         public RelayCommand(Action<object> execute)
             : this(execute, null)
         {
         }
 
-        public RelayCommand(Action<object> execute, Predicate<object> canExecute)
+        public RelayCommand(Action<object> execute, Func<object, bool> canExecute)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
             _canExecute = canExecute;
@@ -38,6 +38,14 @@ namespace MIRONO.Infrastructure.Commands
         public void RaiseCanExecuteChanged()
         {
             CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The name most callers use for RaiseCanExecuteChanged.
+        /// </summary>
+        public void OnCanExecuteChanged()
+        {
+            RaiseCanExecuteChanged();
         }
     }
 }

@@ -43,7 +43,13 @@ namespace MIRONO.Infrastructure.Diagnostics
         UNKNOWN = 30,
         UNKNOWN_RESULT = 31,
         Undefined = 32,
-        Waiting = 33
+        Waiting = 33,
+        // Names the diagnostic pages (063) read: an aborted test is a user cancel; an abort that
+        // came after the test had ended (Ready) is a trace cancel.
+        SSTSuccess = Passed,
+        SSTFailed = Failed,
+        SSTCanceledUser = Aborted,
+        SSTCanceledTrace = Ready
     }
 
 }

@@ -39,7 +39,7 @@ namespace MIRONO.Infrastructure.Events
     };
     public enum NBQCChartChangeType { PanMode, ZoomMode, ResetZoom, ChangeRect, Zoom, Drag = 5 }
 
-    public enum LoginEvent { LoggedOn, TimedOut, LoggedOff, Logon = 3, UserLogOn = 4 };
+    public enum LoginEvent { LoggedOn, TimedOut, LoggedOff, Logon = LoggedOn, UserLogOn = LoggedOn };
 
     /// <summary>
     /// None is 0, so an unset instruction reads as None. Members are numbered by position, and the
@@ -605,10 +605,12 @@ namespace MIRONO.Infrastructure.Events
         EjectPlate = 344,
         LoadCartridge = 345,
         Abort = 346,
-        AbortAllTest = 347,
-        AbortCurrentTest = 348,
+        // The diagnostic pages ask to abort all tests or the current one; the screens read the
+        // same two requests under these names.
+        AbortAllTest = ConfirmAllTestsAbort,
+        AbortCurrentTest = ConfirmCurrentTestAbort,
         AbortRetryFail = 349,
-        AbortTests = 350,
+        AbortTests = ConfirmAllTestsAbort,
         ActionAbortMessage = 351,
         AssayAborted = 352,
         AssayAborted_Timeout = 353,
@@ -941,8 +943,8 @@ namespace MIRONO.Infrastructure.Events
         ProcessitReadable = 680,
         ProcessitReagentMissing = 681,
         ProcessitSampleMissing = 682,
-        PromptUserForPermissionToAbortAllTests = 683,
-        PromptUserForPermissionToCompleteAbortCurrentTest = 684,
+        PromptUserForPermissionToAbortAllTests = ConfirmAllTestsAbort,
+        PromptUserForPermissionToCompleteAbortCurrentTest = ConfirmCurrentTestAbort,
         ProtocolFailure = 685,
         ProtocolOperationFailed = 686,
         QualityThresholdChanged = 687,

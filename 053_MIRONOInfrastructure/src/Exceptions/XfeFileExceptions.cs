@@ -19,6 +19,26 @@ namespace MIRONO.Infrastructure.Exceptions
         }
     }
 
+    /// <summary>A file (of the kind named) does not carry the extension of that kind.</summary>
+    [Serializable]
+    public class XfeInvalidFileException : XfeFileException
+    {
+        public XfeInvalidFileException(string fileKind, string path)
+            : base(fileKind + " file expected: " + path)
+        {
+        }
+    }
+
+    /// <summary>A file's content is of no kind the program knows (the unknown mark is named).</summary>
+    [Serializable]
+    public class XfeUnknownFileException : XfeFileException
+    {
+        public XfeUnknownFileException(string what, string path)
+            : base("Unknown " + what + " in " + path)
+        {
+        }
+    }
+
     /// <summary>An assay has no file name to save it under.</summary>
     [Serializable]
     public class XfeFileNotSpecifiedException : XfeFileException
@@ -51,5 +71,14 @@ namespace MIRONO.Infrastructure.Exceptions
     public class CycloneMissingDBException : XfeExceptionBase
     {
         public CycloneMissingDBException() : base("The image database is not configured.") { }
+    }
+
+    /// <summary>The image database refused a change or a query; field names the value at fault, where one is.</summary>
+    [Serializable]
+    public class CycloneDBException : XfeExceptionBase
+    {
+        public CycloneDBException(string message) : base(message) { }
+
+        public CycloneDBException(string message, string field) : base(message + ": " + field) { }
     }
 }

@@ -50,6 +50,14 @@ namespace ElvaVio.Util
         }
 
         /// <summary>
+        /// Unsigned 24-bit value of the three bytes.
+        /// </summary>
+        public static long MakeLong(byte lo, byte mid, byte hi)
+        {
+            return (long)((hi << 16) | (mid << 8) | lo);
+        }
+
+        /// <summary>
         /// Signed 24-bit value of the three bytes.
         /// </summary>
         public static long MakeSignedLong(byte lo, byte mid, byte hi)

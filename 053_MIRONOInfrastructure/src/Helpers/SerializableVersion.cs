@@ -30,6 +30,12 @@ namespace MIRONO.Infrastructure.Helpers
 
         public int CompareTo(SerializableVersion other) => other == null ? 1 : ToVersion().CompareTo(other.ToVersion());
 
+        public static bool operator <(SerializableVersion left, SerializableVersion right) => Compare(left, right) < 0;
+
+        public static bool operator >(SerializableVersion left, SerializableVersion right) => Compare(left, right) > 0;
+
+        private static int Compare(SerializableVersion left, SerializableVersion right) => left == null ? (right == null ? 0 : -1) : left.CompareTo(right);
+
         public override string ToString() => string.Format("{0}.{1}.{2}.{3}", Major, Minor, Build, Revision);
     }
 }

@@ -15,7 +15,7 @@ namespace MIRONO.Infrastructure.Helpers
     /// Helpers shared by the program's parts: the visual tree, images of controls, drives, the network
     /// and the installation.
     /// </summary>
-    public static class XfeHelper
+    public static partial class XfeHelper
     {
         public static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
         {
@@ -29,7 +29,7 @@ namespace MIRONO.Infrastructure.Helpers
             return null;
         }
 
-        public static T FindAncestor<T>(DependencyObject child) where T : class
+        public static T FindAncestor<T>(this DependencyObject child) where T : class
         {
             for (DependencyObject current = child; current != null; current = VisualTreeHelper.GetParent(current))
             {

@@ -34,5 +34,8 @@ namespace MIRONO.Infrastructure.Update
         public string FileFilter { get; set; }
 
         public string Filename { get; set; }
+
+        /// <summary>Whether the user left this package selected for installing or updating.</summary>
+        public bool Updating { get; set; }
     }
 }

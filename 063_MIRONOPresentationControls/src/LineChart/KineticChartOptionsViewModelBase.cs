@@ -1942,7 +1942,7 @@ namespace MIRONO.Presentation.Controls.LineChart
                 }
 
                 this.RaisePropertyChanged(() => this.XAxisType);
-                this.AxisType.ScaleMode = value;
+                AxisType.ScaleMode = value;
             }
         }
 

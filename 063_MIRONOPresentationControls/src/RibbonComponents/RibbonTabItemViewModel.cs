@@ -448,7 +448,7 @@ namespace MIRONO.Presentation.Controls.RibbonComponents
                     return;
                 }
                 _securityService = value;
-                Infrastructure.Diagnostics.TraceHelper.WriteDebug("SecurityService; {0}", value != null);
+                TraceHelper.WriteDebug("SecurityService; {0}", value != null);
             }
         }
 

@@ -10,6 +10,13 @@ namespace MIRONO.Presentation.Controls.TestResult
         Pending,
         Running,
         Canceled,
-        Idle
+        Idle,
+        // Names the diagnostic pages use for the same states: a queued test waits, a stopped one
+        // counts as canceled.
+        InProgress = Pending,
+        Started = Pending,
+        WAITING = Pending,
+        Aborted = Canceled,
+        Cancelled = Canceled
     }
 }

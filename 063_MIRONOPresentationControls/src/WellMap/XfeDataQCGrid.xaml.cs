@@ -17,6 +17,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Views;
 using MIRONO.Presentation.Controls.GroupList;
+using MIRONO.Presentation.Controls.Output;
 
 namespace MIRONO.Presentation.Controls.WellMap
 {

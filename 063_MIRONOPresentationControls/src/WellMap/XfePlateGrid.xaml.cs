@@ -20,6 +20,7 @@ using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using System.Collections.Generic;
 using MIRONO.Presentation.Controls.GroupList;
+using MIRONO.Presentation.Controls.Output;
 
 namespace MIRONO.Presentation.Controls.WellMap
 {

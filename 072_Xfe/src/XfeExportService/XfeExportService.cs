@@ -813,10 +813,10 @@ namespace XfeExportService
                 }
 
                 Phcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Phcalcservice, CalculationType.PH, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(Phcalcservice, CalculationType.pH, SourceType.Well, BackgroundCorrection);
 
                 O2calcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(O2calcservice, CalculationType.OxygenLevel, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(O2calcservice, CalculationType.O2, SourceType.Well, BackgroundCorrection);
 
                 Ocrgroupcalcservice = CalculationService.GetCalculator();
                 ConfigureCalculator(Ocrgroupcalcservice, CalculationType.OCR, SourceType.Group, BackgroundCorrection);
@@ -1293,9 +1293,9 @@ namespace XfeExportService
             {
                 Calibrationdata = new List<CalibrationData>();
                 int index = 0;
-                if (Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName.ContainsKey(CalculationType.OxygenLevel.ToString()))
+                if (Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName.ContainsKey("O2"))
                 {
-                    AnalyteCalibration o2Calibration = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()];
+                    AnalyteCalibration o2Calibration = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
 
                     for (int i = 0; i < o2Calibration.LedValues.Count; ++i)
                     {
@@ -1304,17 +1304,17 @@ namespace XfeExportService
                             CalibrationData data = new CalibrationData
                             {
                                 Well = GetWellText(index++),
-                                O2Status = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()].LedStatusValues[i][j].ToString(),
-                                O2LedValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()].LedValues[i][j],
-                                O2CalibrationEmissionValue = (int)Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()].CalibrationEmissionValues[i][j],
-                                O2InitialReferenceDeltaValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()].IntialReferenceDeltaValues[i][j],
-                                O2Gain = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.OxygenLevel.ToString()].GainValues[i][j],
+                                O2Status = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[i][j].ToString(),
+                                O2LedValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedValues[i][j],
+                                O2CalibrationEmissionValue = (int)Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].CalibrationEmissionValues[i][j],
+                                O2InitialReferenceDeltaValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].IntialReferenceDeltaValues[i][j],
+                                O2Gain = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].GainValues[i][j],
 
-                                PhStatus = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PH.ToString()].LedStatusValues[i][j].ToString(),
-                                PhLedValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PH.ToString()].LedValues[i][j],
-                                PhCalibrationEmissionValue = (int)Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PH.ToString()].CalibrationEmissionValues[i][j],
-                                PhInitialReferenceDeltaValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PH.ToString()].IntialReferenceDeltaValues[i][j],
-                                pHGain = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PH.ToString()].GainValues[i][j],
+                                PhStatus = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[i][j].ToString(),
+                                PhLedValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedValues[i][j],
+                                PhCalibrationEmissionValue = (int)Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].CalibrationEmissionValues[i][j],
+                                PhInitialReferenceDeltaValue = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].IntialReferenceDeltaValues[i][j],
+                                pHGain = Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].GainValues[i][j],
                             };
 
                             Calibrationdata.Add(data);
@@ -1356,15 +1356,15 @@ namespace XfeExportService
                 bool has1 = false;
                 bool has2 = false;
 
-                if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey(CalculationType.OxygenLevel.ToString()))
+                if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey("O2"))
                 {
-                    ds1 = plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.OxygenLevel.ToString()];
+                    ds1 = plateTickDataSet.AnalyteDataSetsByAnalyteName["O2"];
                     has1 = true;
                 }
 
-                if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey(CalculationType.PH.ToString()))
+                if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey("pH"))
                 {
-                    ds2 = plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.PH.ToString()];
+                    ds2 = plateTickDataSet.AnalyteDataSetsByAnalyteName["pH"];
                     has2 = true;
                 }
 
@@ -1602,10 +1602,10 @@ namespace XfeExportService
                         {
                             case CalculationType.NA:
                                 break;
-                            case CalculationType.OxygenLevel:
+                            case CalculationType.O2:
                                 ld.O2 = p.Data2;
                                 break;
-                            case CalculationType.PH:
+                            case CalculationType.pH:
                                 ld.Ph = p.Data2;
                                 break;
                             default:

@@ -72,6 +72,7 @@ namespace Infragistics.Documents.Excel
             Columns = new WorksheetColumnCollection();
             MergedCellsRegions = new WorksheetMergedCellsRegionCollection();
             DefaultColumnWidth = 2048;
+            DefaultRowHeight = 300;
         }
 
         public string Name { get; }
@@ -84,6 +85,9 @@ namespace Infragistics.Documents.Excel
 
         /// <summary>Default column width, in 256ths of the width of the '0' character.</summary>
         public int DefaultColumnWidth { get; set; }
+
+        /// <summary>Default row height, in twips (1/20 of a point).</summary>
+        public int DefaultRowHeight { get; set; }
 
         /// <summary>The cell at an A1-style address such as "C12"; it is created when first asked for.</summary>
         public WorksheetCell GetCell(string address)

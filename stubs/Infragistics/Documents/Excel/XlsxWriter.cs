@@ -132,7 +132,7 @@ namespace Infragistics.Documents.Excel
 
             w.WriteStartElement("sheetFormatPr", MainNs);
             w.WriteAttributeString("defaultColWidth", (sheet.DefaultColumnWidth / 256.0).ToString("0.##", inv));
-            w.WriteAttributeString("defaultRowHeight", "15");
+            w.WriteAttributeString("defaultRowHeight", (sheet.DefaultRowHeight / 20.0).ToString("0.##", inv));
             w.WriteEndElement();
 
             var widths = sheet.Columns.Items.Where(c => c.Value.Width256.HasValue).ToList();

@@ -1023,7 +1023,10 @@ namespace MIRONO.Client.Domain
 
     public enum RoleType { Undefined, None, Admin, Operator, Applications }
 
-    public enum SourceType { Unknown, Well, Group, Measured, Raw, Processed, Normalized, GroupCalculation, Calced, Undefined = Unknown, WellGroup = Group }
+    public enum SourceType { Unknown, Well, Group, Measured, Raw, Processed, Normalized, GroupCalculation, Calced, Undefined = Unknown, WellGroup = Group,
+        // Where a selection came from. The group and compound lists pass group ordinals as keys,
+        // so they are groups to the views; the well map, plate position and control pass wells.
+        GroupList = Group, Compound = Group, XampView = 9, PlatePosition = 10, Control = 11 }
 
     public enum TemplateSortMode { Name, Date }
 

@@ -6,6 +6,7 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Services;
 using WPFLocalizeExtension.Extensions;
+using Xfe.Services.Notification;
 
 namespace Mirono.Services.Notification
 {
@@ -14,14 +15,14 @@ namespace Mirono.Services.Notification
     /// and the notification service belong to that one instance.
     /// </summary>
     [PartCreationPolicy(CreationPolicy.Shared)]
-    [Export(typeof(IMironoService))]
-    public class ServiceModule : IMironoService, IDisposable, IPartImportsSatisfiedNotification
+    [Export(typeof(IXfeService))]
+    public class ServiceModule : IXfeService, IDisposable, IPartImportsSatisfiedNotification
     {
         /// <summary>
         /// This field is created once in Initialize and used by OnAssayStateChangeEvent. If an
         /// event arrived before Initialize, the field would still be null.
         /// </summary>
-        private MironoNotificationService _notificationService;
+        private XfeNotificationService _notificationService;
         private bool _initialized = false;
         private IEventAggregator _eventAggregator;
 
@@ -39,7 +40,7 @@ namespace Mirono.Services.Notification
                     return;
                 _initialized = true;
 
-                _notificationService = new MironoNotificationService();
+                _notificationService = new XfeNotificationService();
 
                 // When the property getter yields null, the service is still marked initialized
                 // but stays unsubscribed, and no notification is ever sent.

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;

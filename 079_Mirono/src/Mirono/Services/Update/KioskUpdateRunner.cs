@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Components;
-using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;

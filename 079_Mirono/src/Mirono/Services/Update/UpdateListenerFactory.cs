@@ -1,11 +1,11 @@
 using MIRONO.Infrastructure.Interfaces.Services;
-using Mirono.Infrastructure.Update;
+using Xfe.Infrastructure.Update;
 
 namespace Mirono.Services.Update
 {
     public class UpdateListenerFactory
     {
-        public static UpdateListener GetUpdateListener(UpdateListenerType _type, IMironoUpdateService service)
+        public static UpdateListener GetUpdateListener(UpdateListenerType _type, IXfeUpdateService service)
         {
             if (_type == UpdateListenerType.Web)
             {

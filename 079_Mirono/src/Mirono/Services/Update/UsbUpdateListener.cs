@@ -8,8 +8,9 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Mirono.Infrastructure.Update;
+using Xfe.Infrastructure.Update;
 using System.ComponentModel.Composition;
+using Xfe.Services.Update;
 
 namespace Mirono.Services.Update
 {
@@ -22,9 +23,9 @@ namespace Mirono.Services.Update
         private readonly IUpdateProduct _mainapp;
 
         [ImportingConstructor,]
-        public UsbUpdateListener(IMironoUpdateService service) : base(service)
+        public UsbUpdateListener(IXfeUpdateService service) : base(service)
         {
-            this._mainapp = ((MironoUpdateService)service).MainApplication;
+            this._mainapp = ((XfeUpdateService)service).MainApplication;
         }
         public override void SaveUpdate(string targetfile)
         {

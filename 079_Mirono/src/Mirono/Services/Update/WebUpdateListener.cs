@@ -5,9 +5,8 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using System.Xml.Linq;
-using Mirono.Infrastructure.Update;
+using Xfe.Infrastructure.Update;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Interfaces;
 using System.IO;
 using System.Web;
@@ -32,7 +31,7 @@ namespace Mirono.Services.Update
         private IUpdateProduct _mainapp;
 
         [ImportingConstructor,]
-        public WebUpdateListener(IMironoUpdateService service) : base(service)
+        public WebUpdateListener(IXfeUpdateService service) : base(service)
         {
             _updateCheckTimer = new System.Timers.Timer(PollingInterval);
         }

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Practices.Prism.Events;
 using Xfe.Infrastructure.Update;
+using Mirono.Services.Update;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;

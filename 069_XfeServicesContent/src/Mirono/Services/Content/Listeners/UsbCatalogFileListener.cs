@@ -12,25 +12,26 @@ using System.IO;
 using System.Linq;
 
 using System.Reflection;
+using Xfe.Services.Content;
 
 namespace Mirono.Services.Content.Listeners
 {
     public class UsbCatalogFileListener : ContentListener
     {
-        public UsbCatalogFileListener(IMironoContentService parentService) : base(parentService)
+        public UsbCatalogFileListener(IXfeContentService parentService) : base(parentService)
         {
 
         }
 
         public override void StartListening()
         {
-            ((MironoContentService)ContentService).EventAggregator.GetEvent<DriveEvent>()
+            ((XfeContentService)ContentService).EventAggregator.GetEvent<DriveEvent>()
                     .Subscribe(UsbAdded, true);
         }
 
         public override void StopListening()
         {
-            ((MironoContentService)ContentService).EventAggregator.GetEvent<DriveEvent>()
+            ((XfeContentService)ContentService).EventAggregator.GetEvent<DriveEvent>()
                     .Unsubscribe(UsbAdded);
         }
         /// <summary>

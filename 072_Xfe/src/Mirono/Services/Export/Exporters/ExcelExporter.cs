@@ -433,13 +433,14 @@ namespace Xfe.Services.Export.Exporters
 		}
 
 		/// <summary>
-		/// Writes calibration results for one analyte. The enum name is the dictionary key as-is,
-		/// and its upper-case form prefixes the template's named ranges. For example, o2 gives
-		/// O2_LED_VALUE_LZ. If the analyte has no calibration entry, nothing is written.
+		/// Writes calibration results for one analyte. The analyte's name ("O2" or "pH", not the
+		/// enum's ToString, which may give an alias) is the dictionary key as-is, and its upper-case
+		/// form prefixes the template's named ranges. For example, O2 gives O2_LED_VALUE_LZ. If the
+		/// analyte has no calibration entry, nothing is written.
 		/// </summary>
 		protected void WriteCalibrationData(CalculationType analyte)
 		{
-			var analytename = analyte.ToString();
+			var analytename = analyte == CalculationType.O2 ? "O2" : analyte == CalculationType.pH ? "pH" : analyte.ToString();
 			var analytenameUpper = analytename.ToUpper();
 
 			if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName != null
@@ -508,7 +509,7 @@ namespace Xfe.Services.Export.Exporters
 					var ledCoefVar = 0.0;
 
 					List<double> allLeds = null;
-					if (analyte == CalculationType.o2)
+					if (analyte == CalculationType.O2)
 					{
 						allLeds = Service.Calibrationdata.Select(o => (double)o.O2LedValue).ToList();
 					}
@@ -549,7 +550,7 @@ namespace Xfe.Services.Export.Exporters
 							string status;
 							int gain;
 
-							if (analyte == CalculationType.o2)
+							if (analyte == CalculationType.O2)
 							{
 								led = Service.Calibrationdata[i].O2LedValue;
 								emi = Service.Calibrationdata[i].O2CalibrationEmissionValue;
@@ -567,7 +568,7 @@ namespace Xfe.Services.Export.Exporters
 							}
 							else
 							{
-								// Any analyte other than o2 or pH ends the whole method at the
+								// Any analyte other than O2 or pH ends the whole method at the
 								// first well.
 								return;
 							}

@@ -165,7 +165,7 @@ namespace Xfe.Services.Export.Exporters
                     {
                         WriteCalibrationTemperature();
                         WriteCalibrationData(CalculationType.O2);
-                        WriteCalibrationData(CalculationType.PH);
+                        WriteCalibrationData(CalculationType.pH);
                     }
                     
                     WriteLevelData();

@@ -26,23 +26,23 @@ namespace MIRONO.Client.Domain.Assay.Data
             CorrectedEmissionValues = new List<double>();
         }
 
-        public AnalyteDataSet(string analyteName, TimeSpan timeStamp, List<TimeSpan> timeStamps, int calibratedWellCount, double wellTemperature, bool isValid,
-            List<int> ledOnEmissionValues, List<int> ledOffEmissionValues, List<int> ledOnReferenceValues, List<int> ledOffReferenceValues,
-            List<double> ledUseValues, List<double> correctedEmissionValues)
+        public AnalyteDataSet(string analyteName, TimeSpan timeStamp, List<TimeSpan> wellIntervals, int numWells, double temperature, bool isValid,
+            List<int> signal_LightWell, List<int> signal_DarkWell, List<int> signal_LightRef, List<int> signal_DarkRef,
+            List<double> signal_Internal, List<double> signal_External)
         {
             AnalyteName = analyteName;
             TimeStamp = timeStamp;
-            TimeStamps = timeStamps;
-            TimeStampsMs = timeStamps.Select(t => t.TotalMilliseconds).ToList();
-            CalibratedWellCount = calibratedWellCount;
-            WellTemperature = wellTemperature;
+            TimeStamps = wellIntervals;
+            TimeStampsMs = wellIntervals.Select(t => t.TotalMilliseconds).ToList();
+            CalibratedWellCount = numWells;
+            WellTemperature = temperature;
             IsValid = isValid;
-            LedOnEmissionValues = ledOnEmissionValues;
-            LedOffEmissionValues = ledOffEmissionValues;
-            LedOnReferenceValues = ledOnReferenceValues;
-            LedOffReferenceValues = ledOffReferenceValues;
-            LedUseValues = ledUseValues;
-            CorrectedEmissionValues = correctedEmissionValues;
+            LedOnEmissionValues = signal_LightWell;
+            LedOffEmissionValues = signal_DarkWell;
+            LedOnReferenceValues = signal_LightRef;
+            LedOffReferenceValues = signal_DarkRef;
+            LedUseValues = signal_Internal;
+            CorrectedEmissionValues = signal_External;
         }
 
         public string AnalyteName { get; set; }

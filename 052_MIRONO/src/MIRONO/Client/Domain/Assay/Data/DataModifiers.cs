@@ -39,6 +39,8 @@ namespace MIRONO.Client.Domain.Assay.Data
 
         public double CO { get; set; }
 
+        public double COb { get; set; }
+
         public double ChamberVolume { get; set; }
 
         public double CalFactor { get; set; }
@@ -69,6 +71,30 @@ namespace MIRONO.Client.Domain.Assay.Data
             Plate = new O2PlateDataModifiers();
             RateModifier = new RateDataModifier();
             WellFO = new List<double>();
+        }
+
+        /// <summary>A copy of the given modifiers: its lists are copied; the plate and rate modifiers are shared.</summary>
+        public O2DataModifiers(O2DataModifiers source)
+        {
+            O2CalculationMethod = source.O2CalculationMethod;
+            Ksv = source.Ksv;
+            CorrectedKsv = source.CorrectedKsv;
+            OrginalKsv = source.OrginalKsv;
+            KsvLeakParameter = source.KsvLeakParameter;
+            DoKsvTempCorrection = source.DoKsvTempCorrection;
+            DoKsvLeakCorrection = source.DoKsvLeakCorrection;
+            TargetO2 = source.TargetO2;
+            FO = source.FO;
+            WellFO = new List<double>(source.WellFO ?? new List<double>());
+            PlateVolume = source.PlateVolume;
+            KVolume = source.KVolume;
+            Plate = source.Plate;
+            RateModifier = source.RateModifier;
+            SGA1 = source.SGA1 == null ? null : new List<double>(source.SGA1);
+            SGA2 = source.SGA2 == null ? null : new List<double>(source.SGA2);
+            SGB1 = source.SGB1 == null ? null : new List<double>(source.SGB1);
+            SGB2 = source.SGB2 == null ? null : new List<double>(source.SGB2);
+            Smoothing = source.Smoothing == null ? null : new List<double>(source.Smoothing);
         }
 
         public O2CalculationMethod O2CalculationMethod { get; set; }
