@@ -205,13 +205,13 @@ namespace Mirono.Services.Catalog
             {
                 File.Delete(fullOutputPath);
             }
-            ZipFile.CreateFromDirectory(ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog), fullOutputPath);
+            ZipFile.CreateFromDirectory(ConfigurationService.Get<string>(ConfigurationSetting.PathToCatalog), fullOutputPath);
         }
 
         /// <summary>Adds the elements of a catalog zip file to the local catalog, replacing elements of the same name.</summary>
         public void ImportContentCatalog(string fullContentPath)
         {
-            string catalog = ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog);
+            string catalog = ConfigurationService.Get<string>(ConfigurationSetting.PathToCatalog);
             using (ZipArchive archive = ZipFile.OpenRead(fullContentPath))
             {
                 foreach (ZipArchiveEntry entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
@@ -225,7 +225,7 @@ namespace Mirono.Services.Catalog
 
         private string GetDirectory<T>()
         {
-            string path = ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog) + typeof (T).Name +
+            string path = ConfigurationService.Get<string>(ConfigurationSetting.PathToCatalog) + typeof (T).Name +
                           @"\";
             // Make sure the directory is available
             if (!Directory.Exists(path))
@@ -262,7 +262,7 @@ namespace Mirono.Services.Catalog
         public void OnImportsSatisfied()
         {
             // We need to watch the catalog folder for any changes
-            _fsw = new FileSystemWatcher(ConfigurationService.Get<string>(ConfigurationSetting.LocalStorageCatalog))
+            _fsw = new FileSystemWatcher(ConfigurationService.Get<string>(ConfigurationSetting.PathToCatalog))
                        {
                            IncludeSubdirectories = true
                        };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CommonServiceLocator;
 using ControllerBase;
+using ControllerBase.Services;
 using ElvaVio.Util;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Instrument;

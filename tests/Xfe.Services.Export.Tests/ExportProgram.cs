@@ -42,6 +42,7 @@ namespace Xfe.Services.Export.Tests
                 { ConfigurationSetting.ContentRootAbsolutePath, Root },
                 { ConfigurationSetting.CustomerCDROutputPathRoot, Root },
                 { ConfigurationSetting.ContentPackageStorageLocation, Root },
+                { ConfigurationSetting.ATMOSPHERIC_PRESSURE_DEFAULT, "760" },
             });
             _container = new CompositionContainer(new AggregateCatalog(
                 new AssemblyCatalog(typeof(global::XfeExportService.XfeExportService).Assembly),
@@ -114,6 +115,10 @@ namespace Xfe.Services.Export.Tests
         public static readonly double[] MilliPhSlope = { 2, 10, 20, 30, 5, 15, 25, 35 };
         public static readonly double[] O2Slope = { 1, 3, 4, 5, 6, 7, 8, 9 };
 
+        // OCR in pmol/min for a fall of 1 mmHg a minute in 2.0 of plate volume at 37 degrees and 760 mmHg:
+        // 2.0 * 1e6 * 55.5556 / (51771.057551 * 760), the O2 calculator's FinalO2RateCalculation.
+        public const double OcrPerMmHgPerMinute = 2.8239490813;
+
         public static double MilliPhDrop(int well, int tick) => MilliPhSlope[well] * (tick / 5 + 1) * (tick % 5);
 
         public static XfeAssay Make(int rows = Wells)
@@ -143,8 +148,9 @@ namespace Xfe.Services.Export.Tests
             data.RateSpans.Add(new RateSpan(0, 4, false));
             data.RateSpans.Add(new RateSpan(5, 9, false));
 
-            // pH = 7.4 - (calibration emission - F) / gain / 1000; O2 by Stern-Volmer from an emission at 150 mmHg less the drop.
-            double f0 = 10000 * (1 + 0.02 * 151.69);
+            // pH = 7.4 - (calibration emission - F) / gain / 1000; O2 by Stern-Volmer from an emission at 150 mmHg less the
+            // drop, with the ambient pO2 of 151.69002413 mmHg at 37 degrees and 760 mmHg.
+            double f0 = 10000 * (1 + 0.02 * 151.69002413);
             for (int tick = 0; tick < 10; tick++)
             {
                 int t = tick;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -19,14 +18,25 @@ namespace Xfe.Services.Export.Tests
         public ExportServiceTests()
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
-            log4net.Config.BasicConfigurator.Configure(); // TEMP
         }
 
         private static void ExcelTemplate(string root) =>
             Templates.Workbook(Path.Combine(root, ExportProgram.ExcelId, "AssayExportTemplateRedux.xlsx"));
 
-        private static void GraphPadTemplate(string root) =>
+        private static void GraphPadTemplates(string root)
+        {
             Templates.GraphPad(Path.Combine(root, ExportProgram.GraphPadId, "AssayExportNoPerTemplateRedux.pzfx"));
+            Templates.GraphPad(Path.Combine(root, ExportProgram.GraphPadId, "Norm AssayExportNoPerTemplateRedux.pzfx"));
+        }
+
+        private static List<double[]> Subcolumns(XDocument project, string table, string group) =>
+            project.Descendants("Table").Single(t => t.Element("Title").Value == table)
+                .Elements("YColumn").Single(c => c.Element("Title").Value == group)
+                .Elements("Subcolumn").Select(s => s.Elements("d").Select(d => double.Parse(d.Value)).ToArray()).ToList();
+
+        private static IEnumerable<string> Manifest(ExportProgram program) =>
+            XDocument.Load(Path.Combine(program.Root, "ReportGeneratorManifest.xml")).Descendants("ReportGenerator")
+                .Select(g => g.Attribute("guid").Value + " " + g.Attribute("name").Value);
 
         [Fact]
         public void ExcelExportWritesTheAssayAndItsRatesAndLevelsIntoTheTemplate()
@@ -36,13 +46,12 @@ namespace Xfe.Services.Export.Tests
                 string file = program.Output("assay.xlsx");
                 program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.ExcelId);
 
-                File.Copy(file, "/tmp/072out.xlsx", true); // TEMP
                 using (var book = new Workbook(file))
                 {
                     Assert.Equal("Export <test>", book["Assay Configuration", "B4"]);
                     Assert.Equal("Flux", book["Assay Configuration", "B5"]);
 
-                    // One row per well and rate; ECAR is the hand-worked slope times the rate number.
+                    // One row per well and rate; OCR and ECAR are the hand-worked slopes times the rate number.
                     List<Dictionary<string, string>> rates = book.Rows("Rate", 5);
                     Assert.Equal(2 * Wells, rates.Count);
                     foreach (var row in rates)
@@ -50,6 +59,7 @@ namespace Xfe.Services.Export.Tests
                         int well = row["C"][0] - 'A';
                         int rate = int.Parse(row["A"]);
                         Assert.Equal(well == 0 ? "Background" : well < 4 ? "Control" : "Treated", row["D"]);
+                        Assert.Equal(O2Slope[well] * rate * OcrPerMmHgPerMinute, double.Parse(row["E"]), 4);
                         Assert.Equal(MilliPhSlope[well] * rate, double.Parse(row["F"]), 6);
                     }
 
@@ -59,6 +69,10 @@ namespace Xfe.Services.Export.Tests
                     Dictionary<string, string> tick7WellC = levels.Single(r => r["B"] == "7" && r["C"] == "C01");
                     Assert.Equal("2", tick7WellC["A"]);
                     Assert.Equal(7.4 - MilliPhDrop(2, 7) / 1000, double.Parse(tick7WellC["P"]), 6);
+
+                    // The calibration sheet holds each well's LED value under the plate's row letters.
+                    Assert.Equal("H", book["O2 Calibration", "A11"]);
+                    Assert.Equal("107", book["O2 Calibration", "B11"]);
 
                     // Without normalization values or baseline rates the normalized and baselined sheets are hidden.
                     Assert.False(book.IsHidden("Rate"));
@@ -72,7 +86,7 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void GraphPadExportWritesOneReplicateColumnPerWellOfEachGroup()
         {
-            using (var program = new ExportProgram(GraphPadTemplate))
+            using (var program = new ExportProgram(GraphPadTemplates))
             {
                 string file = program.Output("assay.pzfx");
                 program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.GraphPadId);
@@ -83,16 +97,179 @@ namespace Xfe.Services.Export.Tests
                 Assert.Equal("2021-3-5", Constant("Experiment Date"));
                 Assert.Contains("Group Name: Treated<BR/>Group Wells: E1, F1, G1, H1<BR/>", File.ReadAllText(file));
 
-                XElement ecar = project.Descendants("Table").Single(t => t.Element("Title").Value == "ECAR Data");
                 Assert.Equal(new[] { "OCR Data", "ECAR Data" }, project.Descendants("Table").Select(t => t.Element("Title").Value));
-                XElement control = ecar.Elements("YColumn").Single(c => c.Element("Title").Value == "Control");
-                List<double[]> columns = control.Elements("Subcolumn").Select(s => s.Elements("d").Select(d => double.Parse(d.Value)).ToArray()).ToList();
-                Assert.Equal(3, columns.Count);
+                List<double[]> control = Subcolumns(project, "ECAR Data", "Control");
+                Assert.Equal(3, control.Count);
                 for (int i = 0; i < 3; i++)
                 {
-                    Assert.Equal(new[] { MilliPhSlope[i + 1], MilliPhSlope[i + 1] * 2 }, columns[i]);
+                    Assert.Equal(new[] { MilliPhSlope[i + 1], MilliPhSlope[i + 1] * 2 }, control[i]);
                 }
-                Assert.DoesNotContain(ecar.Elements("YColumn"), c => c.Element("Title").Value == "Background");
+                Assert.DoesNotContain(project.Descendants("YColumn"), c => c.Element("Title").Value == "Background");
+            }
+        }
+
+        [Fact]
+        public void ReportGeneratorWorkbooksInTheContentRootAreListedAndExportedThrough()
+        {
+            const string id = "0b7d1c2e-1111-4a4a-9b9b-123456789abc";
+            using (var program = new ExportProgram(root =>
+            {
+                Templates.Workbook(Path.Combine(root, "reports", "Lab.xlsm"), reportGeneratorId: id);
+                File.WriteAllText(Path.Combine(root, "reports", "lab.png"), "");
+                using (var other = new ClosedXML.Excel.XLWorkbook())
+                {
+                    other.AddWorksheet("Sheet1");
+                    other.SaveAs(Path.Combine(root, "NoVersion.xlsm"));
+                }
+            }))
+            {
+                IXfeExportService export = program.Export;     // loads the exports when it is composed
+                Assert.Equal(new[] { ExportProgram.ExcelId + " Microsoft Excel", ExportProgram.GraphPadId + " GraphPad Prism", id + " Lab report" }, Manifest(program));
+
+                string file = program.Output("report.xlsm");
+                export.ExportAssay(Make(), file, false, false, ExportId: id.ToUpperInvariant());
+
+                using (var book = new Workbook(file))
+                {
+                    Assert.Equal(2 * Wells, book.Rows("Rate", 5).Count);
+                    Assert.True(book.IsHidden("Normalize"));
+                }
+            }
+        }
+
+        [Fact]
+        public void NormalizedGraphPadExportDividesTheRatesByEachWellsValueAndListsTheValues()
+        {
+            using (var program = new ExportProgram(GraphPadTemplates))
+            {
+                string file = program.Output("normalized.pzfx");
+                var values = Enumerable.Repeat(2.0, Wells).ToList();
+                program.Export.ExportAssay(Make(), file, false, true, values, "ug", ExportId: ExportProgram.GraphPadId);
+
+                XDocument project = XDocument.Load(file);
+                Assert.Equal(new[] { MilliPhSlope[1] / 2, MilliPhSlope[1] }, Subcolumns(project, "Normalized ECAR Data", "Control")[0]);
+                // The calculator sets the background well's value to 0: it is never normalized.
+                Assert.Equal(new[] { 0.0, 2, 2, 2, 2, 2, 2, 2 }, Subcolumns(project, "Normalization Values Data", "Norm. Values Unit: ug").Single());
+            }
+        }
+
+        [Fact]
+        public void ExcludedWellsAreBracketedInTheLayoutAndLeftOutOfTheTables()
+        {
+            using (var program = new ExportProgram(GraphPadTemplates))
+            {
+                string file = program.Output("excluded.pzfx");
+                program.Export.ExportAssay(Make(), file, false, false, WellsToExclude: new List<int> { 1 }, ExportId: ExportProgram.GraphPadId);
+
+                Assert.Contains("Group Wells: [B1], C1, D1<BR/>", File.ReadAllText(file));
+                List<double[]> control = Subcolumns(XDocument.Load(file), "ECAR Data", "Control");
+                Assert.Equal(new[] { MilliPhSlope[2], MilliPhSlope[3] }, control.Select(c => c[0]));
+            }
+        }
+
+        [Fact]
+        public void AnUnknownExportIdIsRefusedAndWritesNoFile()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("none.xlsx");
+                Assert.Throws<ArgumentException>(() => program.Export.ExportAssay(Make(), file, false, false, ExportId: "no-such-export"));
+                Assert.False(File.Exists(file));
+            }
+        }
+
+        [Fact]
+        public void AnExportWhoseTemplateIsNotDeployedFailsAndWritesNoFile()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("none.pzfx");
+                Assert.Throws<FileNotFoundException>(() => program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.GraphPadId));
+                Assert.False(File.Exists(file));
+            }
+        }
+
+        [Fact]
+        public void AnExcelTemplateWithoutAVersionIsRefused()
+        {
+            using (var program = new ExportProgram(root => Templates.Workbook(Path.Combine(root, ExportProgram.ExcelId, "AssayExportTemplateRedux.xlsx"), version: 0)))
+            {
+                Assert.Throws<System.IO.FileFormatException>(() => program.Export.ExportAssay(Make(), program.Output("a.xlsx"), false, false, ExportId: ExportProgram.ExcelId));
+            }
+        }
+
+        [Fact]
+        public void OnlyPlatesOf8_24Or96WellsGoToExcel()
+        {
+            using (var program = new ExportProgram(ExcelTemplate))
+            {
+                var error = Assert.Throws<ApplicationException>(() => program.Export.ExportAssay(Make(rows: 3), program.Output("a.xlsx"), false, false, ExportId: ExportProgram.ExcelId));
+                Assert.Equal("Unknown Plate configuration having 3 wells", error.Message);
+            }
+        }
+
+        [Fact]
+        public void AnExportTypeWithoutAnExporterIsRefused()
+        {
+            using (var program = new ExportProgram())
+            {
+                program.Export.AddExport(new ReportGeneratorContentPackage { Id = "plain", Name = "Plain", Type = ExportType.None, ContentVersion = new SerializableVersion(1, 0, 0, 0) });
+                var error = Assert.Throws<ArgumentException>(() => program.Export.ExportAssay(Make(), program.Output("a"), false, false, ExportId: "plain"));
+                Assert.Equal("Unknown Export type None", error.Message);
+            }
+        }
+
+        [Fact]
+        public void AnExportAddedUnderAKnownIdInAnyCaseReplacesItAndDeletingRemovesIt()
+        {
+            using (var program = new ExportProgram())
+            {
+                IXfeExportService export = program.Export;
+                export.AddExport(new ReportGeneratorContentPackage { Id = ExportProgram.GraphPadId.ToUpperInvariant(), Name = "Prism 10", Type = ExportType.GraphPad });
+                export.DeleteExport(ExportProgram.ExcelId);
+
+                Assert.Equal(new[] { ExportProgram.GraphPadId.ToUpperInvariant() + " Prism 10" }, Manifest(program));
+            }
+        }
+
+        [Fact]
+        public void ALotIsValidForAYearFromTheDayOfTheYearItCarries()
+        {
+            using (var program = new ExportProgram())
+            {
+                var service = (global::XfeExportService.XfeExportService)program.Export;
+                service.Assay = Make();
+                // Lot 04521: day 45 of 2021, 14 February 2021, so valid until 14 February 2022.
+                service.Assay.Cartridge.Lot = "04521";
+                service.Assay.Plate.Lot = "04521";
+                service.Assay.LastRunOn = new DateTime(2022, 2, 14);
+                Assert.Equal("Valid", service.GetCartridgeValidity());
+                service.Assay.LastRunOn = new DateTime(2022, 2, 15);
+                Assert.Equal("Expired", service.GetPlateValidity());
+                // An engineering lot ("E") is always valid, and a missing lot is unknown.
+                service.Assay.Cartridge.Lot = "E0001";
+                service.Assay.Plate.Lot = "";
+                Assert.Equal("Valid", service.GetCartridgeValidity());
+                Assert.Equal("???", service.GetPlateValidity());
+            }
+        }
+
+        [Fact]
+        public void TiffImagesAreCopiedAsTheyAreAndOtherTargetsAreIgnored()
+        {
+            using (var program = new ExportProgram())
+            {
+                string source = program.Output("well.tif");
+                File.WriteAllBytes(source, new byte[] { 0x49, 0x49, 0x2A, 0x00, 1, 2, 3 });
+                File.SetAttributes(source, FileAttributes.ReadOnly);
+
+                program.Export.ExportTiffImage(source, program.Output("copy.tif"), 0, true);
+                program.Export.ExportTiffImage(source, program.Output("copy.gif"), 0, true);
+
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(program.Output("copy.tif")));
+                Assert.False(new FileInfo(program.Output("copy.tif")).IsReadOnly);
+                Assert.False(File.Exists(program.Output("copy.gif")));
+                File.SetAttributes(source, FileAttributes.Normal);
             }
         }
     }

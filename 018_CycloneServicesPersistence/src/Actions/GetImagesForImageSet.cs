@@ -18,7 +18,7 @@ namespace Cyclone.Services.Persistence.Actions
             if (arg==null) return null;
             var ids = DBObj as IGetImagesForImageSetDB;
             if (ids == null) return null;
-            var images = ids.GetImages(arg.PlateID, arg.Name);
+            var images = ids.GetImagesForImageSet(arg);
             // Images already held by the set come first, then those from the database, with no
             // de-duplication: 2 held plus 3 stored yields 5. Concat is deferred, so arg.Images is
             // read only when the result is enumerated.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Immutable;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
+using Cyclone.Database;
 using Cyclone.Services.Persistence.Interfaces;
 using MIRONO.Infrastructure.Exceptions;
 
@@ -18,6 +19,13 @@ namespace Cyclone.Services.Persistence.Runners
         public DBWriter(IVortexDBAction<TIn, TOut> action)
         {
             _action = action;
+        }
+
+        /// <summary>
+        /// For an action whose query object works on context: committing the action saves it.
+        /// </summary>
+        public DBWriter(IVortexDBAction<TIn, TOut> action, CycloneContext context) : this(action)
+        {
         }
 
         /// <summary>
@@ -72,6 +80,13 @@ namespace Cyclone.Services.Persistence.Runners
         public DBWriter(IVortexDBAction<TIn> action)
         {
             _action = action;
+        }
+
+        /// <summary>
+        /// For an action whose query object works on context: committing the action saves it.
+        /// </summary>
+        public DBWriter(IVortexDBAction<TIn> action, CycloneContext context) : this(action)
+        {
         }
 
         /// <summary>

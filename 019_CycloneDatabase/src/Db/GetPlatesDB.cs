@@ -3,6 +3,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using Vortex.Client.Domain;
 using MIRONO.Infrastructure;
+using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 
 namespace Cyclone.Database.Db

@@ -367,7 +367,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), caption, message, "Ok", "Statement");
+            MironoMessageBox.Statement(GetATopWindow(), caption, message, "Ok", "Statement");
             RestoresInstrumentStatusLED();
 
             // Yes is always returned, whatever the arguments or the button pressed.
@@ -403,7 +403,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), caption, message, "Ok", "Statement");
+            MironoMessageBox.Statement(GetATopWindow(), caption, message, "Ok", "Statement");
             RestoresInstrumentStatusLED();
 
             return MessageBoxResult.Yes;
@@ -433,7 +433,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), "", message, positiveButtonLabel, "Statement");
+            MironoMessageBox.Statement(GetATopWindow(), "", message, positiveButtonLabel, "Statement");
             RestoresInstrumentStatusLED();
 
         }
@@ -462,7 +462,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), caption, message, positiveButtonLabel,"Success");
+            MironoMessageBox.Statement(GetATopWindow(), caption, message, positiveButtonLabel,"Success");
             RestoresInstrumentStatusLED();
         }
 
@@ -490,7 +490,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), title, message, positiveButtonLabel, "Warning");
+            MironoMessageBox.Statement(GetATopWindow(), title, message, positiveButtonLabel, "Warning");
             // The audit entry is written only after the user closes the box, so it records the
             // acknowledgement, not the display.
             ComplianceService.Get<IProvideAuditTrail>()
@@ -523,7 +523,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.Statement(GetATopWindow(), title, message, positiveButtonLabel, "Info");
+            MironoMessageBox.Statement(GetATopWindow(), title, message, positiveButtonLabel, "Info");
             // This records the information box under the same "warning dialog" wording as
             // ShowWarning.
             ComplianceService.Get<IProvideAuditTrail>()
@@ -555,7 +555,7 @@ namespace XfeDialogService
             }
             //amber LED
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.ShowError(GetATopWindow(), title, error);
+            MironoMessageBox.ShowError(GetATopWindow(), title, error);
             ComplianceService.Get<IProvideAuditTrail>()
                 ?.AddAuditTrailEntry("User acknowledged error dialog " + title, error);
             RestoresInstrumentStatusLED();
@@ -583,7 +583,7 @@ namespace XfeDialogService
             }
 
             InstrumentStatusAmberLED_ON();
-            XfeMessageBox.ShowErrors(GetATopWindow(), title, errors);
+            MironoMessageBox.ShowErrors(GetATopWindow(), title, errors);
             ComplianceService.Get<IProvideAuditTrail>()
                 ?.AddAuditTrailEntry("User acknowledged error dialog " + title, string.Join(",", errors));
             RestoresInstrumentStatusLED();
@@ -614,7 +614,7 @@ namespace XfeDialogService
                 return result;
             }
             InstrumentStatusAmberLED_ON();
-            var retLogged = XfeMessageBox.OkCancel(GetATopWindow(), caption, message, "OK", "Cancel");
+            var retLogged = MironoMessageBox.OkCancel(GetATopWindow(), caption, message, "OK", "Cancel");
             RestoresInstrumentStatusLED();
             // A null result, such as the box being closed without choosing a button, counts as
             // Cancel.
@@ -653,7 +653,7 @@ namespace XfeDialogService
             //amber LED
             InstrumentStatusAmberLED_ON();
             bool? cancelPressed = null;
-            var retLogged = XfeMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "",
+            var retLogged = MironoMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "",
                 ref cancelPressed);
             RestoresInstrumentStatusLED();
             // Cancel takes priority over the returned value, and it maps to false, the same as No.
@@ -694,7 +694,7 @@ namespace XfeDialogService
             //amber LED
             InstrumentStatusAmberLED_ON();
             bool? cancelPressed = null;
-            var retLogged = XfeMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "",
+            var retLogged = MironoMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "",
                 ref cancelPressed);
             RestoresInstrumentStatusLED();
             if (cancelPressed != null && (bool)cancelPressed)
@@ -740,7 +740,7 @@ namespace XfeDialogService
                 InstrumentStatusAmberLED_ON();
             // With SetLed false the LED is left untouched, so callers that already hold it amber
             // can nest this box.
-            var retLogged = XfeMessageBox.WarningQuestion(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "");
+            var retLogged = MironoMessageBox.WarningQuestion(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "");
             if(SetLed) RestoresInstrumentStatusLED();
             return retLogged ?? false;
 
@@ -780,7 +780,7 @@ namespace XfeDialogService
             //amber LED
             if (SetLed)
                 InstrumentStatusAmberLED_ON();
-            var retLogged = XfeMessageBox.InfoQuestion(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "");
+            var retLogged = MironoMessageBox.InfoQuestion(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, "");
             if (SetLed) 
                 RestoresInstrumentStatusLED();
             return retLogged ?? false;
@@ -820,7 +820,7 @@ namespace XfeDialogService
             }
             InstrumentStatusAmberLED_ON();
             bool? cancelPressed = null;
-            var ret = XfeMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, cancelButtonLabel, ref cancelPressed);
+            var ret = MironoMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, cancelButtonLabel, ref cancelPressed);
             RestoresInstrumentStatusLED();
             // Even on the UI thread, ret ?? false turns null into false, so callers never receive
             // null and cancel cannot be told apart from No.
@@ -1258,14 +1258,21 @@ namespace XfeDialogService
         public bool[] GetFileFormat(string caption, string message,
         string yesLabel, string noLAbel, bool ASYREnabled = false, bool showUSB = false, bool showNetwrok = false)
         {
-            // The result is never filled in, so all three flags stay false whatever is picked in
-            // the selection dialog.
-            bool[] ret = new bool[3];
+            // The flags are ASYR, XLSX, PZFX, USB and Network; all stay false unless OK is pressed.
+            bool[] ret = new bool[5];
 
-            FormatSelection selection = new FormatSelection();
+            FormatSelection selection = new FormatSelection(caption, message, "question", true, yesLabel,
+                !string.IsNullOrEmpty(noLAbel), noLAbel, ASYREnabled, showUSB, showNetwrok);
             //Set status LED to Amber while the message is shown
             InstrumentStatusAmberLED_ON();
-            selection.ShowDialog();
+            if (selection.ShowDialog() == true)
+            {
+                ret[0] = selection.ASYRSelected;
+                ret[1] = selection.XLSXSelected;
+                ret[2] = selection.PZFXSelected;
+                ret[3] = selection.USBSelected;
+                ret[4] = selection.NetwrokSelected;
+            }
             //restore status LED mode  
             RestoresInstrumentStatusLED();
             return ret;
