@@ -98,22 +98,22 @@ namespace BarcodeTest
                 bool DisplayLoadMessage2DefaultVal = false;
                 int LoadMessageOptionDefaultVal = 0;
 
-                TestParameter parameter1 = new TestParameter(Name: "DoCartridge", Value: DoCartridgeDefaultVal, defValue: true, definedValues: TriList);
-                TestParameter parameter2 = new TestParameter(Name: "DoPlate", Value: DoPlateDefaultVal, defValue: true, definedValues: TriList);
-                TestParameter parameter3 = new TestParameter(Name: "NeedUser", Value: NeedUserDefaultVal, defValue: true, definedValues: TriList);
+                TestParameter parameter1 = new TestParameter("DoCartridge", DoCartridgeDefaultVal, true, TriList);
+                TestParameter parameter2 = new TestParameter("DoPlate", DoPlateDefaultVal, true, TriList);
+                TestParameter parameter3 = new TestParameter("NeedUser", NeedUserDefaultVal, true, TriList);
                 // One cycle per run by default, with 1 to 1500 allowed; the cycle count also sets
                 // _range and Duration in ResetTest.
-                TestParameter parameter4 = new TestParameter(Name: "NumberOfCycles", Value: (int)NumberOfCyclesDefaultVal, defValue: 1, minValue: 1, maxValue: 1500);
+                TestParameter parameter4 = new TestParameter("NumberOfCycles", (int)NumberOfCyclesDefaultVal, 1, 1, 1500);
                 // The read position may range from zero up to the X "One" position, and defaults
                 // to the instrument's own "Three" position.
-                TestParameter parameter5 = new TestParameter(Name: "BarcodePosition", Value: CenterPositionDefaultVal, defValue: CenterPositionDefaultVal, minValue: (long)0, maxValue: EndPositionDefaultVal);
+                TestParameter parameter5 = new TestParameter("BarcodePosition", CenterPositionDefaultVal, CenterPositionDefaultVal, (long)0, EndPositionDefaultVal);
 
-                TestParameter parameter6 = new TestParameter(Name: "MoveBetweenRead", Value: MoveBetweenReadDefaultVal, defValue: true, definedValues: TriList);
-                TestParameter parameter7 = new TestParameter(Name: "UnloadCartridge", Value: UnloadCartridgeDefaultVal, defValue: true, definedValues: TriList);
-                TestParameter parameter8 = new TestParameter(Name: "DisplayLoadMessage2", Value: DisplayLoadMessage2DefaultVal, defValue: false, definedValues: TriList);
+                TestParameter parameter6 = new TestParameter("MoveBetweenRead", MoveBetweenReadDefaultVal, true, TriList);
+                TestParameter parameter7 = new TestParameter("UnloadCartridge", UnloadCartridgeDefaultVal, true, TriList);
+                TestParameter parameter8 = new TestParameter("DisplayLoadMessage2", DisplayLoadMessage2DefaultVal, false, TriList);
                 // 0 picks the standard cartridge load prompt; 1 to 3 pick the alternative prompts
                 // in DoTest.
-                TestParameter parameter9 = new TestParameter(Name: "LoadMessageOption", Value: (int)LoadMessageOptionDefaultVal, defValue: 0, minValue: 0, maxValue: 3);
+                TestParameter parameter9 = new TestParameter("LoadMessageOption", (int)LoadMessageOptionDefaultVal, 0, 0, 3);
                 // Later code reads these by index (0 DoCartridge, 1 DoPlate, 2 NeedUser, 3
                 // NumberOfCycles, 4 BarcodePosition, 5 MoveBetweenRead, 6 UnloadCartridge, 8
                 // LoadMessageOption), so the add order must not change.
@@ -472,8 +472,8 @@ namespace BarcodeTest
 
                     // Loads the cartridge into the instrument after its barcode was read on the
                     // tray, leaving the plate on the tray for the next read.
-                    if (LoadCartridge(CheckForValidBarcode: false, DoTray: true, _position, _range, DisplayPopup: false, MessageText: "", LoadChangeMessageOption: ClientAttentionRequest.CartridgeLoadMessage,
-                                     ShowCurTray: false, Latch2: true, DontHome: true, LabelText: "", CheckThreeBarcode: true) == true)
+                    if (LoadCartridge(false, true, _position, _range, false, "", ClientAttentionRequest.CartridgeLoadMessage,
+                                     false, true, true, "", true) == true)
                     {
                         _cartridgeOnTray = false;
                         _plateOnTray = false;
@@ -512,7 +512,7 @@ namespace BarcodeTest
                     if ((bool)TestParameters[2].Value == true && (bool)TestParameters[6].Value == true)
                     {
                         SetTestProgress("Unloading plate", _position, _range);
-                        if (UnloadCartridge(_position, _range, "Please remove what is on the tray.", showCurTray: true, Latch2: true, LoadChangeMessageOption: ClientAttentionRequest.CartridgeUnloadRunningChangeMessage, homeWhenFinished: false, NoLatchOn: true) == true)
+                        if (UnloadCartridge(_position, _range, "Please remove what is on the tray.", true, true, ClientAttentionRequest.CartridgeUnloadRunningChangeMessage, false, true) == true)
                         {
                             Controller.ControllerMotor.SetMotorPositionValue(MotorAxis.X, MotorPosition.Three,
                     savedMotorPos, true);

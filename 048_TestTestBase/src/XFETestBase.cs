@@ -1147,7 +1147,7 @@ namespace Test.TestBase
             CompleteTest(Result, GetResultDescription());
             
         }
-        public void SetTestProgress(string ActionName, int Position, int Range, bool Status)
+        public void SetTestProgress(string ActionName, int Position, int Range, bool Status = true)
         {
             var MyEvent = new TestProgressChange(Id, ActionName, Position, Range, Status);
             TestProgressEventBackground StatusEvent = EventAggregator.GetEvent<TestProgressEventBackground>();

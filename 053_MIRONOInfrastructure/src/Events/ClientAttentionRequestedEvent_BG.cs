@@ -19,6 +19,11 @@ namespace MIRONO.Infrastructure.Events
 		/// <summary>
 		/// A null messageText becomes string.Empty.
 		/// </summary>
+		public ClientAttentionRequestedEventArgs(ClientAttentionRequest clientAttentionRequest)
+			: this(clientAttentionRequest, string.Empty, false)
+		{
+		}
+
 		public ClientAttentionRequestedEventArgs(ClientAttentionRequest clientAttentionRequest, string messageText, bool showCancel, bool isTestMessage = false, string extraMessage = null)
 		{
 			MessageText = string.Empty;

@@ -10,12 +10,10 @@ using Telerik.Windows.Documents.FormatProviders.Pdf;
 using Microsoft.Win32;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Client.Domain.Services;
 using MIRONO.Client.Domain.Instruments;
 using System.IO;
 using System.Reflection;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Enums;
 
 
 

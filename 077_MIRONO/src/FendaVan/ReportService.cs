@@ -287,7 +287,7 @@ namespace FendaVan
         {
             try
             {
-                Mirono.Services.Report.PrintPreview.LoadDocument(doc);
+                Xfe.Services.Report.PrintPreview.LoadDocument(doc);
             }
             catch (Exception ex)
             {

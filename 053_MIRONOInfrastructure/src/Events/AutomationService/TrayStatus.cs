@@ -6,6 +6,8 @@ namespace MIRONO.Infrastructure.Events.AutomationService
     public enum TrayStatus
     {
         In, //IsLoaded
-        Out //IsUnloaded
+        Out, //IsUnloaded
+        Closed = In,
+        Opened = Out
     }
 }
