@@ -1,9 +1,7 @@
 using ControllerBase;
 using System.ComponentModel.Composition;
-using Xfe.Instrument.Controller.Driver;
 using Xfe.Instrument.Controller.Exceptions;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Barcodes;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;

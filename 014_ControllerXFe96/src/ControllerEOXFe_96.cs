@@ -129,7 +129,7 @@ namespace Controller.XFe_96
                 {
                     // Each channel is stored low byte first, so channel n uses bytes 2n (low) and
                     // 2n+1 (high); e.g. channel 3 uses bytes 6 and 7.
-                    Data[Channel] = GarsanoSpace.Util.BitHelper.MakeLong(reply_AD_Cnts[Channel * 2 + 1], reply_AD_Cnts[Channel * 2]);
+                    Data[Channel] = ElvaVio.Util.BitHelper.MakeLong(reply_AD_Cnts[Channel * 2 + 1], reply_AD_Cnts[Channel * 2]);
                 }
             }
             catch

@@ -1,4 +1,3 @@
-using Xfe.Instrument.Controller.Driver;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;

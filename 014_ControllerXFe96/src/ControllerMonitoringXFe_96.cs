@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Xfe.Instrument.Controller.Driver;
 using Xfe.Instrument.Controller.Exceptions;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces;

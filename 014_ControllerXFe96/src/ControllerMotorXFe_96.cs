@@ -5,6 +5,8 @@ using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
+using Xfe.Instrument.Controller.Enums;
+using Xfe.Instrument.Controller.Exceptions;
 
 namespace Controller.XFe_96
 {

@@ -133,7 +133,7 @@ namespace Controller.XFe_96 {
             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Home Failure", Xfe.Instrument.Controller.Enums.XFEApplicationExceptionType.CouldNotHomeTray);
 
           this.ControllerMonitoring.Busy = false;
-          this.EndAction();
+          this.EndAction(true);
 
         }
         else
@@ -979,7 +979,7 @@ namespace Controller.XFe_96 {
         return;
       }
 
-      this.EndAction();
+      this.EndAction(true);
       this.LastLoadCartridgeResult = XFELoadCartridgeResultType.Success;
     }
 
@@ -1144,7 +1144,7 @@ namespace Controller.XFe_96 {
         return result;
       }
       if(CallEndAction)
-        this.EndAction();
+        this.EndAction(true);
       this.LastStripCartridgeResult = XFEStripCartridgeResultType.Success;
       return XFEStripCartridgeResultType.Success;
     }
@@ -1179,7 +1179,7 @@ namespace Controller.XFe_96 {
         return;
 
       // See if current temperature is out of range
-      if (this._TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.TemperatureMiliestoneHit && FireAlararm == true)
+      if (this._TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.OutOfRange && FireAlararm == true)
       {
         ClientAttentionRequestedEventArgs e = null;
         e = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.TemperatureOutOfRange, "Temperature is out of acceptable range.", false, false);
@@ -1394,7 +1394,7 @@ namespace Controller.XFe_96 {
         List<string> InstrumentAnalyteList = new List<string>();
         foreach (string AnalyteName in MeasureData.AnalytesToMeasure)
         {
-          if (this.ControllerEO.MapBoard(AnalyteName) != BoardAddress.None)
+          if (this.ControllerEO.MapBoard(AnalyteName) != MIRONO.Client.Domain.BoardAddress.None)
           {
             InstrumentAnalyteList.Add(AnalyteName);
           }
@@ -1981,7 +1981,7 @@ namespace Controller.XFe_96 {
 
         TraceHelper.WriteInfo("Measure; Completed");
 
-        this.EndAction();
+        this.EndAction(true);
       }
       catch (Exception Ex)
       {
@@ -2058,7 +2058,7 @@ namespace Controller.XFe_96 {
         List<string> InstrumentAnalyteList = new List<string>();
         foreach (string AnalyteName in MeasureData.AnalytesToMeasure)
         {
-          if (this.ControllerEO.MapBoard(AnalyteName) != BoardAddress.None)
+          if (this.ControllerEO.MapBoard(AnalyteName) != MIRONO.Client.Domain.BoardAddress.None)
           {
             InstrumentAnalyteList.Add(AnalyteName);
           }
@@ -2693,7 +2693,7 @@ namespace Controller.XFe_96 {
 
         TraceHelper.WriteInfo("Measure2; Measure Completed");
 
-        this.EndAction();
+        this.EndAction(true);
       }
       catch (Exception Ex)
       {
@@ -2903,7 +2903,7 @@ namespace Controller.XFe_96 {
       DateTime CurrentTime = DateTime.Now;
       TimeSpan ElapsedTime;
       ElapsedTime = CurrentTime - this.ProtocolStartTime;
-      CControllerProtocolItemStatus ProtocolItemStatus = new CControllerProtocolItemStatus((int)RunInstruction.TEMPERATURE, ElapsedTime, CurrentTime, CommandIndex, "Temperature", 0, "");
+      CControllerProtocolItemStatus ProtocolItemStatus = new CControllerProtocolItemStatus((int)ProtocolSubInstruction.Temperature, ElapsedTime, CurrentTime, CommandIndex, "Temperature", 0, "");
       this.doControllerNextProtocolItem(ProtocolItemStatus);
 
       if (this.ControllerTemperature.CurrentTrayTargetTemperature != Target) {
@@ -2918,7 +2918,7 @@ namespace Controller.XFe_96 {
         (this.ControllerTemperature as ControllerTemperatureXFe_96).EnvHeaterStatus = HeaterStatus;
       }
 
-      this.doControllerProtocolItemCompleted(RunInstruction.TEMPERATURE, "");
+      this.doControllerProtocolItemCompleted(ProtocolSubInstruction.Temperature, "");
     }
     #endregion
 

@@ -425,9 +425,9 @@ namespace EODriftTest
             {
                 // Only autozero is requested. DoCalibration returning true is treated as failure,
                 // and the test aborts before any data is captured.
-                if (Controller.DoCalibration(Controller.ControllerEO.GetAvailableAnalytes(), autoZero: true, autoFocus: false,
-                    gain: false, targetSignal: false, correctZ: false, correctTrans: false, mixDetectRetry: false, inputLiquid: false,
-                    focusSelect: false, permissiveCalibration: false))
+                if (Controller.DoCalibration(Controller.ControllerEO.GetAvailableAnalytes(), true, false,
+                    false, false, false, false, false, false,
+                    false, false))
                 {
                     CompleteTest(TestResult.Aborted, "The calibration was not successful.");
                     return;

@@ -9,16 +9,12 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Client.Exceptions;
 
-using MIRONO.Infrastructure.Instrument.Controller.Notifications;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Client.Controller.Notifications;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using MIRONO.Client.Domain.PortableCommands;
 
 using TestBase = Test.TestBase;
 

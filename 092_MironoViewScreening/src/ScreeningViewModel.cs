@@ -1244,7 +1244,7 @@ namespace Mirono.View.Screening
         /// Sets the assay.
         /// </summary>
         /// <param name="assay">The assay.</param>
-        public override void SetAssay(IMironoAssay assay)
+        public override void SetAssay(IXfeAssay assay)
         {
             // All series are cleared before the base class loads the new assay, so nothing from
             // the previous assay stays shown.

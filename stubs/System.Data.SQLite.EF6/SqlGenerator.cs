@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -292,24 +291,12 @@ namespace System.Data.SQLite.EF6
             }
         }
 
-        /// <summary>Whole numbers and truth values are written out; every other value is a parameter.</summary>
+        /// <summary>Every value goes in as a parameter.</summary>
         private string Constant(DbConstantExpression constant)
         {
-            switch (constant.Value)
-            {
-                case bool b:
-                    return b ? "1" : "0";
-                case byte _:
-                case sbyte _:
-                case short _:
-                case int _:
-                case long _:
-                    return Convert.ToString(constant.Value, CultureInfo.InvariantCulture);
-                default:
-                    var name = "cp" + _next++;
-                    _parameters.Add(Parameter(name, constant.ResultType, constant.Value));
-                    return "@" + name;
-            }
+            var name = "cp" + _next++;
+            _parameters.Add(Parameter(name, constant.ResultType, constant.Value));
+            return "@" + name;
         }
 
         private string Function(DbFunctionExpression function)

@@ -15,7 +15,14 @@ namespace Cyclone.Services.Persistence.Tests
     /// </summary>
     public class CycloneDataServiceTests : IDisposable
     {
-        private readonly CycloneProgram _program = new CycloneProgram();
+        private readonly CycloneProgram _program;
+
+        public CycloneDataServiceTests()
+        {
+            // Entity Framework reads every type of the foundation when it meets ImageSetType.
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            _program = new CycloneProgram();
+        }
 
         private ICycloneDataService Data => _program.Data;
 

@@ -3,7 +3,6 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using DataQCTest.Database;
-using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services.QC;
 using QC.Services.Persistence;
 using Xunit;

@@ -32,10 +32,10 @@ namespace XFE.Presentation.Controls.Tests
 
             Publish(BarcodeEventType.BarcodeRead, "103015-100 16885650B");
 
-            Assert.True(SpinWait.SpinUntil(() => test.Decoded, 5000));
+            Assert.True(SpinWait.SpinUntil(() => test.MessageTitle == "Barcode Decoded and Matched", 5000));
+            Assert.True(test.Decoded);
             Assert.True(test.OKIcon);
             Assert.False(test.ErrorIcon);
-            Assert.Equal("Barcode Decoded and Matched", test.MessageTitle);
         }
 
         [Fact]
@@ -60,9 +60,10 @@ namespace XFE.Presentation.Controls.Tests
 
             Publish(BarcodeEventType.BarcodeWandDisconnected);
 
-            Assert.True(SpinWait.SpinUntil(() => !test.Connected, 5000));
+            // The handler runs on a background thread and sets the title after the connection flag.
+            Assert.True(SpinWait.SpinUntil(() => test.MessageTitle == "Barcode Wand Not Connected", 5000));
+            Assert.False(test.Connected);
             Assert.True(test.ErrorIcon);
-            Assert.Equal("Barcode Wand Not Connected", test.MessageTitle);
             Assert.False(test.ResetCommand.CanExecute(null));
         }
 

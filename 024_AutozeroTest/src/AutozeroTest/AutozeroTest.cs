@@ -549,7 +549,7 @@ namespace AutozeroTest
             int defaultTarget = (int)Controller.CalibrationConfig.DarkTarget;
             try
             {
-                Controller.ControllerEO.AllLEDOff(logMessage: false);
+                Controller.ControllerEO.AllLEDOff();
                 //move to calibration stack . 
                 if (GoTo(MotorAxis.Stack, MotorPosition.CalibrationStack, _position, _range))
                     return;
@@ -573,15 +573,15 @@ namespace AutozeroTest
                 // A true result from DoCalibration is treated as an unsuccessful calibration, and
                 // the test stops as Aborted.
                 if (Controller.DoCalibration(Controller.ControllerEO.GetAvailableAnalytes(),
-                    auto: true,
-                    send: false,
-                    FullCalibration: false,
-                    originalBoard: false,
+                    true,
                     false,
                     false,
                     false,
-                    preMinMax: true,
-                    useBackoff: (bool)TestParameters[4].Value))
+                    false,
+                    false,
+                    false,
+                    true,
+                    (bool)TestParameters[4].Value))
                 {
                     Controller.SetAutozeroParameters(defaultAutozero, defaultTarget);
                     CompleteTest(TestResult.Aborted, "The calibration was not successful.");
@@ -626,15 +626,15 @@ namespace AutozeroTest
             {
                 DateTime dt1 = DateTime.Now;
                 if (Controller.DoCalibration(Controller.ControllerEO.GetAvailableAnalytes(),
-                    auto: true,
-                    send: false,
-                    FullCalibration: false,
-                    originalBoard: false,
+                    true,
                     false,
                     false,
                     false,
-                    preMinMax: true,
-                    useBackoff: (bool)TestParameters[4].Value))
+                    false,
+                    false,
+                    false,
+                    true,
+                    (bool)TestParameters[4].Value))
                 {
                     Controller.SetAutozeroParameters(defaultAutozero, defaultTarget);
                     CompleteTest(TestResult.Aborted, "The calibration was not successful.");

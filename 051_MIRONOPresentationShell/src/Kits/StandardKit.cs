@@ -9,7 +9,6 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Presentation.Controls.Shell;
 
 namespace MIRONO.Presentation.Shell.Kits
 {
@@ -95,13 +94,13 @@ namespace MIRONO.Presentation.Shell.Kits
             }
         }
 
-        public IMironoAssay CreateAssay(IInstrumentType instrument, int templateId /* Ignored */)
+        public IXfeAssay CreateAssay(IInstrumentType instrument, int templateId /* Ignored */)
         {
             // The assay comes from the instrument type itself.
             return instrument.CreateAssay();
         }
 
-        public void GetTemplates(IInstrumentType instrument, Action<List<IMironoAssayFileInfo>, Exception> callback)
+        public void GetTemplates(IInstrumentType instrument, Action<List<IXfeAssayFileInfo>, Exception> callback)
         {
             // If a security service exists and RunTests is not permitted, this returns without
             // calling the callback, so the caller gets no reply at all. With no security service,
@@ -111,7 +110,7 @@ namespace MIRONO.Presentation.Shell.Kits
                 return;
             }
 
-            IMironoAssayFileInfo template;
+            IXfeAssayFileInfo template;
             // Every device type listed here is handled the same way. A device type not listed
             // throws ArgumentOutOfRangeException before any callback runs.
             switch (instrument.Device)
@@ -156,10 +155,10 @@ namespace MIRONO.Presentation.Shell.Kits
 
             template.Icon = KitIcon;
             // On success the callback gets a one-item list and a null exception.
-            callback(new List<IMironoAssayFileInfo>() { template }, null);
+            callback(new List<IXfeAssayFileInfo>() { template }, null);
         }
     
-        public bool ValidateAssay(IMironoAssay assay, out List<string> errors, out List<string> warnings)
+        public bool ValidateAssay(IXfeAssay assay, out List<string> errors, out List<string> warnings)
         {
             // Every assay is accepted; both lists come back null rather than empty.
             errors = null;

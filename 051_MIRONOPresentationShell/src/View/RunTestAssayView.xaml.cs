@@ -7,6 +7,7 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Shell.ViewModel;
+using MIRONO.Infrastructure.Interfaces;
 
 
 namespace MIRONO.Presentation.Shell.View

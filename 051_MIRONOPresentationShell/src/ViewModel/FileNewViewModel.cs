@@ -21,10 +21,8 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Events.AutomationService;
 using MIRONO.Infrastructure.Exceptions;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.Securities;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
@@ -1298,7 +1296,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
                         entriesFound = true;
 
-                        Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry
+                        MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry
                         {
                             EntryType = atEntry.AuditTrailType.ToString(),
                             EntityVersion = string.Format("{0:F1}", atEntry.EntityVersion),
@@ -1347,9 +1345,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
         /// Generates a default audit trail entry to use when creating a new entry
         /// </summary>
         /// <returns></returns>
-        public Agilent.MassSpectrometry.Compliance.AuditTrailEntry GenerateDefaultAuditTrailEntry()
+        public MIRONO.Infrastructure.Diagnostics.AuditTrailEntry GenerateDefaultAuditTrailEntry()
         {
-            Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry
+            MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry
             {
                 EntityName = VersionInfo.FileName, // The exe name
                 UserName = _userManager.CurrentUser,
@@ -1542,7 +1540,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
         /// <value>
         /// The file audit trail entries.
         /// </value>
-        public List<Agilent.MassSpectrometry.Compliance.AuditTrailEntry> FileAuditTrailEntries { get; set; }
+        public List<MIRONO.Infrastructure.Diagnostics.AuditTrailEntry> FileAuditTrailEntries { get; set; }
 
         private string _searchText;
         /// <summary>

@@ -406,7 +406,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 		public AuditTrail AuditTrail { get; private set; }
 
-		public List<Agilent.MassSpectrometry.Compliance.AuditTrailEntry> FileAuditTrailEntries { get; set; }
+		public List<MIRONO.Infrastructure.Diagnostics.AuditTrailEntry> FileAuditTrailEntries { get; set; }
 
 		private  FileVersionInfo VersionInfo
 		{
@@ -1532,7 +1532,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 						}
 
 						foundEntries = true;
-						var a1Entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
+						var a1Entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
 
 						a1Entry.EntryType = entry.AuditTrailType.ToString();
 						double version = entry.EntityVersion;
@@ -1577,9 +1577,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		}
 
 
-		public Agilent.MassSpectrometry.Compliance.AuditTrailEntry GenerateDefaultAuditTrailEntry()
+		public MIRONO.Infrastructure.Diagnostics.AuditTrailEntry GenerateDefaultAuditTrailEntry()
 		{
-			Agilent.MassSpectrometry.Compliance.AuditTrailEntry ate = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry {
+			MIRONO.Infrastructure.Diagnostics.AuditTrailEntry ate = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry {
 				EntityName = VersionInfo.FileName,
 				UserName = _userManager.CurrentUser
 			};

@@ -4,12 +4,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
     using System.Collections.ObjectModel;
     using System.ComponentModel.Composition;
     using System.Windows;
-    using Infrastructure.Interfaces;
+    using MIRONO.Infrastructure.Interfaces;
     using MIRONO.Infrastructure.Commands;
     using MIRONO.Infrastructure.Diagnostics;
     using MIRONO.Infrastructure.Events;
     using MIRONO.Infrastructure.Helpers;
-    using MIRONO.Infrastructure.Interfaces.Model;
     using MIRONO.Infrastructure.Interfaces.Services;
     using Presentation.Controls;
     using Presentation.Shell.ViewModel.FirstUse;

@@ -13,16 +13,12 @@ using Ionic.Zip;
 
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Audit;
-using MIRONO.Infrastructure.Managers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Regions;
-using MIRONO.Infrastructure.ErrorManagement;
 
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;

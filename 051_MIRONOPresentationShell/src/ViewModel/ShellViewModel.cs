@@ -17,7 +17,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.Commands;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;

@@ -142,7 +142,7 @@ namespace MIRONO.Infrastructure.Helpers
             }
         }
 
-        internal static AggregateCatalog GetCatalog()
+        public static AggregateCatalog GetCatalog()
         {
             AggregateCatalog catalog = new AggregateCatalog();
             string mydirectory = System.AppDomain.CurrentDomain.BaseDirectory;

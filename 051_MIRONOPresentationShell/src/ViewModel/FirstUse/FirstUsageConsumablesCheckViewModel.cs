@@ -6,13 +6,10 @@ using System.Linq;
 using Microsoft.Practices.Prism.Regions;
 using CommonServiceLocator;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.CommandWrapper;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.TestTypeInterface;
-using MIRONO.Infrastructure.XFeProcedures;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.TestResult;
@@ -37,7 +34,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             // Holds off CheckSelectAll while the initial state is being set, and is turned back on
             // once the constructor's defaults are in place.
             _allowSelectAllCheck = false;
-            _consumableTest = new XFeTestHeader { TestName = "Consumables", IsExpanded = true };
+            _consumableTest = new MiroNoTestHeader { TestName = "Consumables", IsExpanded = true };
             _consumableTest.Tests = new ObservableCollection<XfeTest>();
             _consumableTest._parent = this;
 
@@ -76,8 +73,8 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
         }
         
 
-        private XFeTestHeader _consumableTest;
-        public XFeTestHeader ConsumableTest { 
+        private MiroNoTestHeader _consumableTest;
+        public MiroNoTestHeader ConsumableTest { 
             get { return _consumableTest; }
             set { _consumableTest = value; RaisePropertyChanged(() => ConsumableTest); }
         }
@@ -374,12 +371,12 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
                 foreach (var test in _consumableTest.Tests) test.IsChecked = _selectAll;
                 _consumableTest.InternalCheck = false;
             }
-            else if (arg is XFeTestHeader)//this should be only from the header.
+            else if (arg is MiroNoTestHeader)//this should be only from the header.
             {
                 // The header's new state is read once, before the children change, and that value
                 // is pushed to every child.
-                var theBool = ((XFeTestHeader) arg).IsChecked; //this way we could check everything before pushing updates or animating
-                foreach (var t in ((XFeTestHeader) arg).Tests)
+                var theBool = ((MiroNoTestHeader) arg).IsChecked; //this way we could check everything before pushing updates or animating
+                foreach (var t in ((MiroNoTestHeader) arg).Tests)
                 {
                     t.IsChecked = theBool;
                 }

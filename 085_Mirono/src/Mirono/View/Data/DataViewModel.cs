@@ -67,7 +67,7 @@ namespace Mirono.View.Data
             base.InitializeView(values, label, factor);
         }
 
-        public override void SetAssay(IMironoAssay assay)
+        public override void SetAssay(IXfeAssay assay)
         {
             // A failure in any child is handled here, so children after it in Views do not get the
             // assay.

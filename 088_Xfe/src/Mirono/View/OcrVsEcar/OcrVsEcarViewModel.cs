@@ -191,7 +191,7 @@ namespace Mirono.View.OcrVsEcar
             CalculateCvMeanValues();
         }
 
-        public override void SetAssay(IMironoAssay assay)
+        public override void SetAssay(IXfeAssay assay)
         {
             try
             {

@@ -301,7 +301,7 @@ namespace Mirono.View.AnalyzeBase.ViewModel
         /// <returns>
         /// <c>true</c> if the visualization supports the specified assay; otherwise, <c>false</c>.
         /// </returns>
-        public virtual bool IsSupported(IMironoAssay assay)
+        public virtual bool IsSupported(IXfeAssay assay)
         {
             return true;
         }
@@ -358,7 +358,7 @@ namespace Mirono.View.AnalyzeBase.ViewModel
         protected IVisualizationBase SessionData { get; set; }
 
         // Let's set the view to display
-        public void SetAssay(IMironoAssay assay)
+        public void SetAssay(IXfeAssay assay)
         {
             if (ViewModel != null)
             {
@@ -399,7 +399,7 @@ namespace Mirono.View.AnalyzeBase.ViewModel
         /// Sets the assay and refreshes.
         /// </summary>
         /// <param name="assay"></param>
-        public void SetAssayAndRefresh(IMironoAssay assay)
+        public void SetAssayAndRefresh(IXfeAssay assay)
         {
             // Called from background threads; the call is re-posted to the UI dispatcher and this
             // invocation returns at once, so the refresh happens later, not before the method

@@ -203,7 +203,7 @@ namespace Mirono.View.AnalyzeBase.ViewModel
         /// <summary>
         /// Groups start visible, enabled, not rate and not part of any DataQC chart.
         /// </summary>
-        public WellGroupViewModel(IMironoAssay mironoAssay, IWellGroup wellGroup, bool DefaultCollapsedState = false) : base(mironoAssay, wellGroup,DefaultCollapsedState)
+        public WellGroupViewModel(IXfeAssay mironoAssay, IWellGroup wellGroup, bool DefaultCollapsedState = false) : base(mironoAssay, wellGroup,DefaultCollapsedState)
         {
             Data = new ObservableCollection<DataPoint>();
             _isVisible = true;

@@ -18,8 +18,8 @@ namespace Mirono.View.Design.ViewModel.AssayDesign.Protocol
     {
         private readonly CalibrationInstruction _calibrationModel;
 
-        public CalibrationInstructionViewModel(IMironoAssay IMironoAssay, CalibrationInstruction instruction)
-            : base(IMironoAssay, instruction)
+        public CalibrationInstructionViewModel(IXfeAssay IXfeAssay, CalibrationInstruction instruction)
+            : base(IXfeAssay, instruction)
         {
             _calibrationModel = instruction;
 
