@@ -1,12 +1,9 @@
 using Microsoft.Practices.Prism.Events;
-using MIRONO.Client.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
 using ControllerBase;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Details;
 using System.IO.Ports;
-using ControllerBase.TraceAndDiagnostics;
 using MIRONO.Infrastructure.Interfaces;
 
 namespace Controller.XFe_96Sim

@@ -3,12 +3,8 @@ using Microsoft.Practices.Prism.Events;
 namespace Controller.XFe_96Sim
 {
     using System.IO.Ports;
-    using MIRONO.Infrastructure.Instrument.Controller.Enums;
-    using MIRONO.Infrastructure.Common;
     using MIRONO.Infrastructure.Instrument.Controller;
     using MIRONO.Client.Domain;
-    using XFE.Anglus.Barcocity.Services;
-    using XFE.Common.Domain;
     using ControllerBase;
     using MIRONO.Infrastructure.Interfaces.Services;
 

@@ -1,4 +1,3 @@
-using MIRONO.Infrastructure.Common;
 using ControllerBase;
 namespace Controller.XFe_96Sim
 {

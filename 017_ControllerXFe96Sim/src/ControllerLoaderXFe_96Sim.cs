@@ -1,14 +1,8 @@
-using LIS.Anglus.Instruments.Models;
-using LIS.Infrastructure.Constants;
 using Microsoft.Practices.Prism.Events;
 using System.IO.Ports;
 
-using XFE.Anglus.Infrastructure.Services.ControllerService;
-using MIRONO.Infrastructure.Common;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Xfe.Client.Interface;
-using Xfe.Infrastructure.Interfaces.Services;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces;
 

@@ -2,9 +2,6 @@ using System;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Events;
 using System.Threading;
-using MIRONO.Infrastructure.Instrument.Controller.Exceptions;
-using MIRONO.Infrastructure.Instrument.Controller.Enums;
-using XFE.Anglus.Models;
 namespace Controller.XFe_96Sim
 {
     /// <summary>

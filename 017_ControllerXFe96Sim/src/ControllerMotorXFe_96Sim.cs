@@ -1,10 +1,7 @@
 using System;
-using MIRONO.Infrastructure.Common;
 using MIRONO.Infrastructure.Instrument.Controller;
-using Xfe.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Client.Domain;
-using XFE.Anglus.Models;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 namespace Controller.XFe_96Sim

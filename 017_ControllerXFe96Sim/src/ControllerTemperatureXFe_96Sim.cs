@@ -5,16 +5,10 @@ namespace Controller.XFe_96Sim
 {
     using System;
     using System.IO.Ports;
-    using MIRONO.Infrastructure.Instrument.Controller.Enums;
-    using MIRONO.Infrastructure.Common;
     using MIRONO.Infrastructure.Instrument.Controller;
     using MIRONO.Client.Domain;
     using MIRONO.Client.Domain.Instrument;
-    using XFE.Anglus.Barcocity.Services;
-    using Xfe.Infrastructure.Interfaces.Services;
     using Microsoft.Practices.Prism.Events;
-    using Xfe.Client.ViewModel;
-    using MIRONO.Client.Events;
     using MIRONO.Infrastructure.Diagnostics;
     using ControllerBase;
     using MIRONO.Infrastructure.Interfaces.Services;

@@ -91,6 +91,10 @@ namespace MIRONO.Client.Domain
         _EOHC12_ = 72,
         // Names the controller base (007) uses.
         Controller = 73,
+        // Names the XFe96 simulator (017) maps its two EO boards to; they index its board arrays from 1.
+        BoardAddress1 = BA_1,
+        BoardAddress2 = BA_2,
+        BoardAddressUnknown = Invalid,
     }
 
     public enum CalculatedResultType { Unknown, Private, Level, Rate, PpRate, Measurement, DifferenceMeasurement, DifferenceRate, O2BackgroundNormalized, O2Rate, O2Base, PPO2Rate, PH, ECAR, PPECAR, Original, DataFromLists, AbsoluteData = 17, AdvNorm = 18, Concentration = 19, DataPoint = 20, DataValue = 21, LevelData = 22, Normalized = 23, PercentDelta = 24, RateData = 25, Statistic = 26 }
