@@ -3,6 +3,7 @@ using Microsoft.Practices.Prism.Events;
 using System;
 using System.Collections.Generic;
 using MIRONO.Client.Domain;
+using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace Controller.XFe_24

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ElvaVio.Util;
-using XFE.Instrument.Controller;
 using MIRONO.Infrastructure.Diagnostics;
 using Xfe.Instrument.Controller;
 using ControllerBase;
@@ -10,7 +9,6 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Core;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace Controller.XFe_8

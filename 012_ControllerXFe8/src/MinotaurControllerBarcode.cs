@@ -1,7 +1,6 @@
 using ControllerBase;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain;
-using MIRONO.Infrastructure.Core;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces.Services;
