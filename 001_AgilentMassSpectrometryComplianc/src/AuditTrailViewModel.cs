@@ -1,7 +1,7 @@
 using Infragistics.Windows.Controls;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Reporting;
-using Infragistics.Windows.Selection;
+using MIRONO.Presentation.Controls;
 using PdfSharp.Xps;
 using PdfSharp.Xps.XpsModel;
 using System;
@@ -1384,7 +1384,7 @@ namespace Agilent.MassSpectrometry.Compliance
 
             // Only the time and description differ from the cloned entry.
             entry.LocalTime = DateTimeOffset.Now;
-            entry.Description = string.Format(ATVResource.Str_Audit_Trail_Saved);
+            entry.Description = string.Format(ATVResource.Str_Audit_Trail_Saved, this.AuditTrail.FileName);
 
             return entry;
         }

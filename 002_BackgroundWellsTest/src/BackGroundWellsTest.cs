@@ -168,7 +168,7 @@ namespace BackgroundWellsTest
                 // at 37.2 is rejected. Earlier versions skip this check.
                 if (assayVersion >= 5.0 && Math.Abs(xfeAssay.AssayDataSet.EnvironmentDataModifiers.Temperature - 37.0) > 0.1)
                 {
-                    InitError = INVALID_PRESSURE;
+                    InitError = INVALID_TEMPERATURE;
                     return false;
                 }
                 else if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "B")

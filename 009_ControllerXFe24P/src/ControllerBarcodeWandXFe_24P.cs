@@ -2,13 +2,9 @@ using ControllerBase;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Regions;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.WorkArea.AnalysisData;
-using MIRONO.Infrastructure.WorkArea.InstrumentData;
 using CommonServiceLocator;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Common.PluginManagement;
 using System.ComponentModel.Composition;
-using ControllerXFe_24;
 
 namespace ControllerXFe_24P {
     public class ControllerBarcodeWandXFe_24P : ControllerBase.ControllerBarcodeBaseWin10 {

@@ -7,7 +7,6 @@ using Xfe.Instrument.Controller.Exceptions;
 using Controller.XFe_24;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.DataLink;
 using ElvaVio.Util;
 
 namespace ControllerXFe_24P

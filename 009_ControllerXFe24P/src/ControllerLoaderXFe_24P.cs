@@ -7,7 +7,6 @@ using Xfe.Instrument.Controller.Exceptions;
 
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.ControllerEvent;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using Microsoft.Practices.Prism.Events;

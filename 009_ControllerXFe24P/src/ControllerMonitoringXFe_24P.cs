@@ -2,10 +2,7 @@ using System;
 using Controller.XFe_24;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Controller.Configuration;
 using MIRONO.Client.Domain.Instrument;
-using Controller.XFe_24.CommandSet;
-using MIRONO.Infrastructure.Instrument.Controller.Events;
 using ElvaVio.Util;
 
 namespace ControllerXFe_24P

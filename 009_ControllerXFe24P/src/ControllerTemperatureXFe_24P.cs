@@ -200,18 +200,18 @@ namespace ControllerXFe_24P
 
             // The tray target is taken from the configuration after the sync, so it reflects
             // whichever side won the sync. Setting it also recomputes the manifold target.
-            trayset = this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TrayTargetTemperature);
+            trayset = this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature);
             this.TrayHeaterSetTemperature = trayset;
 
             // If heater was on set it on after Initializing heater.
             MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}",
-                this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_OnOff).ToString(),
+                this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn).ToString(),
                     this.EnvHeaterSetTemperature.ToString(), this.TrayHeaterSetTemperature.ToString());
 
             // Both heaters follow the single heater on/off setting. This call to
             // ManifoldHeaterStatus also rewrites the manifold flag in the EEPROM and in the
             // configuration.
-            if (this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_OnOff) == true)
+            if (this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn) == true)
             {
                 this.TrayHeaterStatus = true;
                 this.ManifoldHeaterStatus = true;
@@ -243,7 +243,7 @@ namespace ControllerXFe_24P
                     this.StripHeaterStatus = value;
                     this.SaveSettingToEEPROM("ManifoldHeaterON", value);
 
-                    this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_DisableManifoldOnOff, value.ToString(CultureInfo.InvariantCulture));
+                    this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn, value.ToString(CultureInfo.InvariantCulture));
 
                     this._configurationService.SaveInstrumentConfigurationData();
                 }
@@ -300,7 +300,7 @@ namespace ControllerXFe_24P
 
                 //Temperature Controller
                 double traytargettemp = (double)ReadSettingFromEEPROM("TrayTargetTemperature");
-                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TrayTargetTemperature, traytargettemp.ToString(CultureInfo.InvariantCulture));
+                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature, traytargettemp.ToString(CultureInfo.InvariantCulture));
 
                 double manifoldtargetoffset = (double)ReadSettingFromEEPROM("ManifoldTargetOffset");
                 // The offset goes straight into the configuration object rather than through
@@ -309,19 +309,19 @@ namespace ControllerXFe_24P
                 this.InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = manifoldtargetoffset;
 
                 bool heatersON = (bool)ReadSettingFromEEPROM("HeaterON");
-                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_OnOff, heatersON.ToString(CultureInfo.InvariantCulture));
+                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn, heatersON.ToString(CultureInfo.InvariantCulture));
 
                 heatersON = (bool)ReadSettingFromEEPROM("ManifoldHeaterON");
-                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_DisableManifoldOnOff, heatersON.ToString(CultureInfo.InvariantCulture));
+                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn, heatersON.ToString(CultureInfo.InvariantCulture));
 
                 double td = (double)ReadSettingFromEEPROM("TrayTargetTemperatureDrift");
                 // Drift is saved with one decimal place, so 0.25 becomes "0.3" in the
                 // configuration.
                 String temperaturedrihtnow = td.ToString("F1", CultureInfo.InvariantCulture);
-                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TemperatureDrift, temperaturedrihtnow);
+                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift, temperaturedrihtnow);
 
                 heatersON = (bool)ReadSettingFromEEPROM("TrayTargetTemperatureDriftON");
-                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_TemperatureDriftOnOff, heatersON.ToString(CultureInfo.InvariantCulture));
+                this._configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn, heatersON.ToString(CultureInfo.InvariantCulture));
 
                 // A single save follows all the reads. Because of the catch below, an exception
                 // part-way leaves earlier values set but not saved.
@@ -343,12 +343,12 @@ namespace ControllerXFe_24P
 
                 // Values are written one by one without rollback. A failure stops the remaining
                 // writes and is only published.
-                this.SaveSettingToEEPROM("TrayTargetTemperature", this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TrayTargetTemperature));
+                this.SaveSettingToEEPROM("TrayTargetTemperature", this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature));
                 this.SaveSettingToEEPROM("ManifoldTargetOffset", this.InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset);
-                this.SaveSettingToEEPROM("HeaterON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_OnOff));
-                this.SaveSettingToEEPROM("ManifoldHeaterON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_DisableManifoldOnOff));
-                this.SaveSettingToEEPROM("TrayTargetTemperatureDrift", this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TemperatureDrift));
-                this.SaveSettingToEEPROM("TrayTargetTemperatureDriftON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_TemperatureDriftOnOff));
+                this.SaveSettingToEEPROM("HeaterON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn));
+                this.SaveSettingToEEPROM("ManifoldHeaterON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn));
+                this.SaveSettingToEEPROM("TrayTargetTemperatureDrift", this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift));
+                this.SaveSettingToEEPROM("TrayTargetTemperatureDriftON", this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn));
 
             }
 
@@ -436,7 +436,7 @@ namespace ControllerXFe_24P
                 // becomes a no-op.
                 if (this.ControllerMonitoring.XFECommunication.FirmwareRevision < 0.34)
                 {                
-                    return this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TrayTargetTemperature);
+                    return this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature);
                 }
 
                 if (!this.ControllerMonitoring.XFECommunication.Connected)
@@ -515,7 +515,7 @@ namespace ControllerXFe_24P
             {
                 if (this.ControllerMonitoring.XFECommunication.FirmwareRevision < 0.34)
                 {
-                    return this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureSettings_TemperatureDrift);
+                    return this._configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift);
                 }
 
                 double value = this.ControllerMonitoring.XFECommunication.FetchOutboundIEEE754Float(51);
@@ -541,7 +541,7 @@ namespace ControllerXFe_24P
             {
                 if (this.ControllerMonitoring.XFECommunication.FirmwareRevision < 0.34)
                 {
-                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_OnOff);
+                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn);
                 }
 
                 if (!this.ControllerMonitoring.XFECommunication.Connected)
@@ -612,7 +612,7 @@ namespace ControllerXFe_24P
             {
                 if (this.ControllerMonitoring.XFECommunication.FirmwareRevision < 0.34)
                 {
-                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_DisableManifoldOnOff);
+                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn);
                 }
 
                 if (!this.ControllerMonitoring.XFECommunication.Connected)
@@ -682,7 +682,7 @@ namespace ControllerXFe_24P
             {
                 if (this.ControllerMonitoring.XFECommunication.FirmwareRevision < 0.34)
                 {
-                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TempHeaterControlConfigurationData_TemperatureDriftOnOff);
+                    return this._configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn);
                 }
 
                 if (!this.ControllerMonitoring.XFECommunication.Connected)

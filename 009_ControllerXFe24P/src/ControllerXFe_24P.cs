@@ -21,7 +21,7 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using XFECore;
-using GarsanoSpace.Util;
+using ElvaVio.Util;
 using BoardAddress = MIRONO.Client.Domain.BoardAddress;
 
 namespace ControllerXFe_24P
@@ -3553,7 +3553,7 @@ namespace ControllerXFe_24P
 
                 base.ControllerCommunication.PublishError("ControllerXFe_24P.FineAutoLED; Exception Caught. Ending Assay  {0} {1}", new object[] { e.Message, e.InnerException });
                 ExceptionHelper.HandleException(e);
-                base.EndAction(success: false, 41);
+                base.EndAction(false, 41);
                 return CalibrationCompletionCode.DoMeasureGenericError;
             }
 
@@ -3711,7 +3711,7 @@ namespace ControllerXFe_24P
                         long adc = ((ControllerEOXFe_24P)ControllerEO).GetLowGain_ADC(TheBoard, Map.Row, Map.Column);
                         long rawDelta = ((ControllerEOXFe_24P)ControllerEO).GetReferenceGain(TheBoard, Map.Row, Map.Column);
                         
-                        doCalibrationReferenceGainSearch(boardName, flatIndex, (int)rawDelta, (int)adc, setNewIfBetter: true);
+                        doCalibrationReferenceGainSearch(boardName, flatIndex, (int)rawDelta, (int)adc, true);
                         Calibration.GetCalibrationData(boardName).GainValues[flatIndex] = ((int)rawDelta);
 
                         if (CreateCalibrationDebugFile)
@@ -4122,7 +4122,7 @@ namespace ControllerXFe_24P
                 if ((this._TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.OutOfRange) && (FireAlararm == true))
                 {
                     ClientAttentionRequestedEventArgs args = null;
-                    args = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.SetOverlayInfo, "Temperature is out of acceptable range.");
+                    args = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.SetOverlayInfo, "Temperature is out of acceptable range.", false);
                     this.EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(args);
                     base.ControllerMonitoring.XFECommunication.AddEntryToAuditLog(AuditLogEntryType.InstrumentLog, "Temperature: " + currentTemperature.ToString() + " is out of range.");
                 }

@@ -22,6 +22,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using XFECore;
 using Xfe.Instrument.Controller.Exceptions;
 using Controller.XFe_24Sim;
+using ControllerXFe_24P;
 using System.Globalization;
 
 

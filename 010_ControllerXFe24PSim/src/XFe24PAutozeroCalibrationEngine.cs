@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MIRONO.Infrastructure.Instrument.Controller;
 using ControllerBase;
 using XFECore;
-using ControllerXFe_24Sim;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Client.Domain;
 

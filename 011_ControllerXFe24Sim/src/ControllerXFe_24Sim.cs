@@ -9,6 +9,7 @@ using System.Threading;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
@@ -123,7 +124,7 @@ namespace Controller.XFe_24Sim
                         break;
                     theMotorStatus = ControllerMotor.GetMotorStatus(MIRONO.Client.Domain.MotorAxis.MAXIS_X);
                 } while (theMotorStatus == MIRONO.Client.Domain.MotorStatus.MSTATUS_NOT_INITIALIZED ||
-                    theMotorStatus == MIRONO.Client.Domain.MotorStatus.MSTATUS_HOME);
+                    theMotorStatus == MIRONO.Client.Domain.MotorStatus.Idle);
 
                 // The strip runs with both eject and EndAction enabled. Any result other than
                 // success disconnects and reports the primary connection as down.
@@ -162,7 +163,7 @@ namespace Controller.XFe_24Sim
             // A moving motor takes priority over the motor status. Any state not matched below
             // stays Tray_Unknown_Position.
             bool moving = ControllerMotor.IsMotorMoving(MotorAxis.MAXIS_X);
-            MotorPosition position = MotorPosition.MPOSITION_UNKNOWN;
+            MotorPosition position = MotorPosition.POS_Unknown;
             MotorStatus state = MotorStatus.MSTATUS_ERROR_INVALID_POSITION;
             DeviceStatusChangeEventType theType = DeviceStatusChangeEventType.Event_Instrument_Tray_Unknown_Position;
             bool showMotorState = false;
@@ -185,7 +186,7 @@ namespace Controller.XFe_24Sim
                 // A position is read only when the motor reports HOME, meaning it is idle and
                 // referenced. Positions other than measure, load and barcode leave the
                 // unknown-position event in place.
-                if (state == MotorStatus.MSTATUS_HOME)
+                if (state == MotorStatus.Idle)
                 {
                     position = ControllerMotor.XMotorPosition;
                     switch (position)
@@ -244,14 +245,14 @@ namespace Controller.XFe_24Sim
 
             // The same classification is repeated for the Y (carousel) axis. The working variables
             // are reset first, so nothing from the tray result carries over.
-            moving = ControllerMotor.IsMotorMoving(MotorAxis.MAXIS_Y);
-            position = MotorPosition.MPOSITION_UNKNOWN;
+            moving = ControllerMotor.IsMotorMoving(MotorAxis.ZAxis);
+            position = MotorPosition.POS_Unknown;
             state = MotorStatus.MSTATUS_ERROR_INVALID_POSITION;
             showMotorState = false;
 
             theType = DeviceStatusChangeEventType.Event_Instrument_Carousel_Unknown_Position;
 
-            state = ControllerMotor.GetMotorStatus(MotorAxis.MAXIS_Y);
+            state = ControllerMotor.GetMotorStatus(MotorAxis.ZAxis);
             if (moving)
             {
                 if (RunningProtocol)
@@ -267,7 +268,7 @@ namespace Controller.XFe_24Sim
             {
                 // The carousel position is taken from ControllerMotor.XMotorPosition, so only
                 // positions that property reports can match the Y cases below.
-                if (state == MotorStatus.MSTATUS_HOME)
+                if (state == MotorStatus.Idle)
                 {
                     position = ControllerMotor.XMotorPosition;
                     switch (position)
@@ -524,7 +525,7 @@ namespace Controller.XFe_24Sim
                 }
                 // Y is homed before X. The X homing that follows then runs with Z homing before X
                 // re-enabled.
-                ControllerMotor.HomeAxis(MotorAxis.MAXIS_Y);
+                ControllerMotor.HomeAxis(MotorAxis.ZAxis);
                 ControllerMotor.HomeAxis(MotorAxis.MAXIS_X);
                 
                 #endregion
@@ -696,7 +697,7 @@ namespace Controller.XFe_24Sim
                 }
 
                 //Move Tray to home position
-                ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_X_HOME;
+                ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.XHomePosition;
                 // MonitorInstrument returns true on a fault. It is checked after every motor step,
                 // so a fault is reported against the step that caused it.
                 if (MonitorInstrument(false))
@@ -720,7 +721,7 @@ namespace Controller.XFe_24Sim
                 ((ControllerMonitoringXFe_24Sim)ControllerMonitoring).GripperStatus = false;
 
                 //Load Cartridge
-                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_Z_LOAD;
+                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.POS_Load;
                 // The flag is set before the load check, because the simulated DetectCartridge
                 // only mirrors it.
                 CartridgeWasLoaded = true;
@@ -734,7 +735,7 @@ namespace Controller.XFe_24Sim
                 //Close Grippers
                 ((ControllerMonitoringXFe_24Sim)ControllerMonitoring).GripperStatus = true;
                 //Home Z
-                if (ControllerMotor.HomeAxis(MotorAxis.MAXIS_Y))
+                if (ControllerMotor.HomeAxis(MotorAxis.ZAxis))
                 {
                     ControllerCommunication.PublishError("ControllerXFe_24Sim.LoadCartridge; Home Z Error.");
                     EndAction(false, 49);
@@ -751,7 +752,7 @@ namespace Controller.XFe_24Sim
                 //Verify cartridge loaded
                 CartridgeWasLoaded = true;
                 CartridgeDetected = DetectCartridge("O2", 0, 0, false, 5000, 120);
-                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_Z_MEASURE;
+                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.POS_Measure;
 
                 // When cartridge detection is disabled, a missing cartridge does not stop the
                 // load.
@@ -858,14 +859,14 @@ namespace Controller.XFe_24Sim
                     EndAction(false, 60);
                     return XFEStripCartridgeResultType.XFE_STRIP_CARTRIDGE_RESULT_PROBE_INSTRUMENT_MOTOR_ERROR;
                 }
-                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_Z_HOME;
+                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.POS_Home;
                 if (MonitorInstrument(false))
                 {
                     ControllerCommunication.PublishError("ControllerXFe_24Sim.StripCartridge; MonitorInstrument returned true.");
                     EndAction(false, 61);
                     return XFEStripCartridgeResultType.XFE_STRIP_CARTRIDGE_RESULT_PROBE_INSTRUMENT_MOTOR_ERROR;
                 }
-                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_Z_LOAD;
+                ControllerMotor.ZMotorPosition = MIRONO.Client.Domain.MotorPosition.POS_Load;
                 if (MonitorInstrument(false))
                 {
                     ControllerCommunication.PublishError("ControllerXFe_24Sim.StripCartridge; MonitorInstrument returned true.");
@@ -897,7 +898,7 @@ namespace Controller.XFe_24Sim
                 CartridgeWasLoaded = false;
                 CartridgeDetected = DetectCartridge("O2", 0, 0, false, 5000, 120);
                 //Home z
-                if (ControllerMotor.HomeAxis(MotorAxis.MAXIS_Y))
+                if (ControllerMotor.HomeAxis(MotorAxis.ZAxis))
                 {
                     ControllerCommunication.PublishError("ControllerXFe_24Sim.StripCartridge; Home error.");
                     EndAction(false, 3);
@@ -935,7 +936,7 @@ namespace Controller.XFe_24Sim
                 EndAction(false, 4);
                 // After an exception, a busy Y motor is reported as the Z-busy result, and any
                 // other state as a generic exception.
-                MotorStatus apiResult = ControllerMotor.GetMotorStatus(MotorAxis.MAXIS_Y);
+                MotorStatus apiResult = ControllerMotor.GetMotorStatus(MotorAxis.ZAxis);
                 XFEStripCartridgeResultType ret = XFEStripCartridgeResultType.XFE_STRIP_CARTRIDGE_RESULT_EXCEPTION;
                 if (apiResult == MotorStatus.MSTATUS_BUSY)
                 {
@@ -984,7 +985,7 @@ namespace Controller.XFe_24Sim
                 return;
             }
             //Check the current temperature to see if it's in range
-            if ((_TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.TEMPSTATUS_OFFRANGE) && FireAlararm)
+            if ((_TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.OutOfRange) && FireAlararm)
             {
                 ClientAttentionRequestedEventArgs eventArgs = null;
                 eventArgs = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.Request_Temperature_Out_Of_Range, "Temperature is out of acceptable range.", false, false, null);
@@ -1017,7 +1018,7 @@ namespace Controller.XFe_24Sim
             bool cover = false;
             if (!ControllerMonitoring.Busy && !ControllerMotor.AutomaticClosing && !RunningProtocol &&
                 ControllerMotor.GetMotorStatus(MotorAxis.MAXIS_X) != MotorStatus.MSTATUS_UNKNOWN &&
-                ControllerMotor.GetMotorStatus(MotorAxis.MAXIS_Y) != MotorStatus.MSTATUS_UNKNOWN)
+                ControllerMotor.GetMotorStatus(MotorAxis.ZAxis) != MotorStatus.MSTATUS_UNKNOWN)
             {
                 cover = ((ControllerMonitoringXFe_24Sim)ControllerMonitoring).CoverStatus;
                 if (_lastCoverStatus != cover)
@@ -1038,7 +1039,7 @@ namespace Controller.XFe_24Sim
                             // A known tray position means the tray side is affected, so
                             // tray-specific messages are shown. An unknown position uses the
                             // carousel messages.
-                            if (theCurrentPosition != MotorPosition.MPOSITION_UNKNOWN)
+                            if (theCurrentPosition != MotorPosition.POS_Unknown)
                             {
                                 doWaitForUserAction("", false, ClientAttentionRequest.Bad_Cover_With_Tray, null);
                                 doWaitForUserAction("Please Close the cover and door to prevent temperature loss.", false, ClientAttentionRequest.Request_Close_Cover_And_Door, null);
@@ -1059,7 +1060,7 @@ namespace Controller.XFe_24Sim
                     {
                         if (_lastDoorStatus)
                         {
-                            if (theCurrentPosition != MotorPosition.MPOSITION_UNKNOWN)
+                            if (theCurrentPosition != MotorPosition.POS_Unknown)
                             {
                                 doWaitForUserAction("", false, ClientAttentionRequest.Bad_Door_With_Tray, null);
                                 doWaitForUserAction("Please Close the door to prevent temperature loss.", false, ClientAttentionRequest.Request_Close_Door, null);
@@ -2395,7 +2396,7 @@ namespace Controller.XFe_24Sim
         {
             // The pause event is reset before the request is sent, so a signal left over from an
             // earlier request cannot end this wait at once.
-            XFEControllerBase.requestPauseCompletedManualResetEvent.Reset();
+            XFeControllerBase.requestPauseCompletedManualResetEvent.Reset();
 
             if (EndCurrentAction)
             {
@@ -2434,7 +2435,7 @@ namespace Controller.XFe_24Sim
                 while (!theResult)
                 {
 
-                    theResult = XFEControllerBase.requestPauseCompletedManualResetEvent.WaitOne(100);
+                    theResult = XFeControllerBase.requestPauseCompletedManualResetEvent.WaitOne(100);
                     if (!ControllerLoader.LoadingFirmware)
                     {
                         MonitorInstrument(false);
@@ -2443,9 +2444,9 @@ namespace Controller.XFe_24Sim
                 }
                 // If the tray position became unknown while waiting, it is set to home before
                 // returning.
-                if (!ControllerLoader.LoadingFirmware && ControllerMotor.XMotorPosition == MotorPosition.MPOSITION_UNKNOWN)
+                if (!ControllerLoader.LoadingFirmware && ControllerMotor.XMotorPosition == MotorPosition.POS_Unknown)
                 {
-                    ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_X_HOME;
+                    ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.XHomePosition;
                 }
 
                 //If firmware is loaded do not modify status light as this causes an RS232 interrupt
@@ -2468,7 +2469,7 @@ namespace Controller.XFe_24Sim
         public override void WaitForUserAction(string Message, bool Cancel, ClientAttentionRequest Type, string Qualifier = "", bool Wait = true)
         {
             IgnoreError = false;
-            XFEControllerBase.requestPauseCompletedManualResetEvent.Reset();
+            XFeControllerBase.requestPauseCompletedManualResetEvent.Reset();
             doWaitForUserAction(Message, Cancel, Type, Qualifier);
             bool theResult = false;
             LEDColor prevLocalLEDColor = LEDColor.IDLE;
@@ -2492,16 +2493,16 @@ namespace Controller.XFe_24Sim
                 {
                     while (!theResult && !EndCurrentAction)
                     {
-                        theResult = XFEControllerBase.requestPauseCompletedManualResetEvent.WaitOne(100);
+                        theResult = XFeControllerBase.requestPauseCompletedManualResetEvent.WaitOne(100);
                         if (!ControllerLoader.LoadingFirmware)
                         {
                             MonitorInstrument(false);
                         }
                     }
                 }
-                if (!ControllerLoader.LoadingFirmware && ControllerMotor.XMotorPosition == MotorPosition.MPOSITION_UNKNOWN)
+                if (!ControllerLoader.LoadingFirmware && ControllerMotor.XMotorPosition == MotorPosition.POS_Unknown)
                 {
-                    ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.MPOSITION_X_HOME;
+                    ControllerMotor.XMotorPosition = MIRONO.Client.Domain.MotorPosition.XHomePosition;
                 }
                 if (!ControllerLoader.LoadingFirmware)
                 {

@@ -83,7 +83,7 @@ namespace Controller.XFe_8
             {
                 C = 1;
             }
-            return new ControllerBase.XfePoint2D(R, C);
+            return new XfePoint2D(R, C);
         }
 
         public override BoardAddress MapBoard(string AnalyteName)

@@ -78,18 +78,18 @@ namespace Controller.XFe_8
             this.TrayHeaterSetTemperature = tempSetting;
 
             //No firmware xfe8, o manifold sempre deve estar ligado ou sempre desligado
-            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterON) == false)
+            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON) == false)
             {
                 // Only the off case is applied here; turning the manifold on is left to the tray
                 // heater setter below, which switches both together.
                 ManifoldHeaterStatus = false;
             }
 
-            MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterON).ToString(), this.ManifoldHeaterSetTemperature.ToString(), this.TrayHeaterSetTemperature.ToString());
+            MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON).ToString(), this.ManifoldHeaterSetTemperature.ToString(), this.TrayHeaterSetTemperature.ToString());
 
             // Setting the tray status last also drives the manifold to the same state when
             // ManifoldHeaterON is enabled.
-            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterON))
+            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON))
                 TrayHeaterStatus = true;
             else
                 TrayHeaterStatus = false;
@@ -112,7 +112,7 @@ namespace Controller.XFe_8
                 {
                     byte[] data = new byte[3];
                     data = this.ControllerMonitoring.GetBoardStatus();
-                    return this.ControllerMonitoring.BitStatus(2, (int)data[1]);
+                    return this.ControllerMonitoring.BitStatus(2, data[1]);
                 }
                 return false;
             }
@@ -181,7 +181,7 @@ namespace Controller.XFe_8
 
                     try
                     {
-                        this.ControllerMonitoring.XFECommunication.Send(MIRONO.Client.Domain.BoardAddress.Temperature, data);
+                        this.ControllerMonitoring.XFECommunication.Send(MIRONO.Client.Domain.BoardAddress.TemperatureKeypadBoard, data);
                     }
                     catch
                     {
@@ -226,7 +226,7 @@ namespace Controller.XFe_8
                     throw new Xfe.Instrument.Controller.Exceptions.XFEInstrumentControllerException("Lost communication (Set TrayHeaterSetTemperature)", Xfe.Instrument.Controller.Enums.XFEInstrumentControllerExceptionType.ErrorUnexpectedly);
 
                 //Seta ou reseta manifold seguindo o mesmo status do tray, somente no xfe8, e somente se o controle de manifold ON está ON
-                if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterON) == true)
+                if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON) == true)
                 {
                     // Skipped when the manifold is disabled in configuration; also, switching on
                     // is ignored by the manifold setter unless the tray status is already on.
@@ -352,17 +352,17 @@ namespace Controller.XFe_8
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = ManifoldTargetOffset;
 
                 bool HeaterON = (bool)this.ReadSettingFromEEPROM("HeaterON");
-                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterON, HeaterON.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON, HeaterON.ToString(CultureInfo.InvariantCulture), "");
 
                 bool ManifoldHeaterON = (bool)this.ReadSettingFromEEPROM("ManifoldHeaterON");
-                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterON, ManifoldHeaterON.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON, ManifoldHeaterON.ToString(CultureInfo.InvariantCulture), "");
 
                 double TrayTargetTemperatureDrift = (double)this.ReadSettingFromEEPROM("TrayTargetTemperatureDrift");
                 var strTrayTargetTemperatureDrift = TrayTargetTemperatureDrift.ToString("F1", CultureInfo.InvariantCulture);
                 _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift, strTrayTargetTemperatureDrift, "");
 
                 bool TrayTargetTemperatureDriftON = (bool)this.ReadSettingFromEEPROM("TrayTargetTemperatureDriftON");
-                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftEnabled, TrayTargetTemperatureDriftON.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn, TrayTargetTemperatureDriftON.ToString(CultureInfo.InvariantCulture), "");
 
                 _configurationService.SaveInstrumentConfigurationData();
             }
@@ -382,10 +382,10 @@ namespace Controller.XFe_8
             {
                 this.SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature));
                 this.SaveSettingToEEPROM("ManifoldTargetOffset", InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset);
-                this.SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterON));
-                this.SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterON));
+                this.SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON));
+                this.SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON));
                 this.SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift));
-                this.SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftEnabled));
+                this.SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn));
                 _autosave = true;
 
                 (this.ControllerMonitoring as ControllerMonitoringXFe_8).SaveVirtualEEPROMToXDrive();

@@ -1904,7 +1904,7 @@ namespace Controller.XFe_8
                 return;
             }
 
-            if (_TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.SampleOutOfRange && FireAlararm)
+            if (_TemperatureMonitoringInfo.CheckTemperature(currentTemperature) == TemperatureStatus.OutOfRange && FireAlararm)
             {
                 ClientAttentionRequestedEventArgs request = null;
                 request = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.TemperatureOutofRange, "Temperature is out of acceptable range.", false, false, null);

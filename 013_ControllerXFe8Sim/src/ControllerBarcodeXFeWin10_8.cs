@@ -3,7 +3,6 @@ using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Instrument.Communication;
 using System.IO.Ports;
 using MIRONO.Infrastructure.Instrument.Controller;
 using ControllerBase;

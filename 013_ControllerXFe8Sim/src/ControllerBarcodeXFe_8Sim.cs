@@ -3,9 +3,7 @@ using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.StateMachine;
 using ControllerBase;
 
 namespace Controller.XFe_8Sim

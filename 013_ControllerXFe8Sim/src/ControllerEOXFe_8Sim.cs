@@ -7,9 +7,7 @@ using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.StateMachine;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces;
 
@@ -22,6 +20,8 @@ namespace Controller.XFe_8Sim
     public class ControllerEOXFe_8Sim : ControllerEOSimulationBase
     {
         #region Member Variables
+        // The single EO board; the simulation base indexes its board arrays from 1.
+        private const BoardAddress EO_BOARD = BoardAddress.BA_1;
         private bool _heartbeat = true;
         private int _O2ReferenceGain = 1;
         private int _pHReferenceGain = 1;

@@ -3,20 +3,13 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using MIRONO.Client.Domain;
-using MIRONO.Client.ClientCommon.Utilities;
 using ControllerBase;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
-using XFE.Instrument.Control.Controller.Diagnostics;
-using XFE.Instrument.Control;
-using MIRONO.Infrastructure.Instrument.StateMachine;
-using XFE.Instrument.BCL.Segments;
-using XFE.BreakPoints.Settings;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace Controller.XFe_8Sim

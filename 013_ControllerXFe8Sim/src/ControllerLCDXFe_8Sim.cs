@@ -2,10 +2,7 @@ using System;
 using System.IO.Ports;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.StateMachine;
-using XFE.BreakPoints.Settings;
 using ControllerBase;
 
 namespace Controller.XFe_8Sim

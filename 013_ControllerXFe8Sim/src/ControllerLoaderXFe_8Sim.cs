@@ -7,7 +7,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
 using ControllerBase;
 

@@ -10,10 +10,7 @@ using MIRONO.Client.Domain.VirtualEEPROM;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Instrument.Communication;
 using MIRONO.Infrastructure.Instrument.Controller;
-using XFE.Instrument.Control.Drivers.Motors;
-using XFE.BreakPoints.Settings;
 using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace Controller.XFe_8Sim

@@ -12,23 +12,15 @@ using ControllerBase;
 using MIRONO.Client.Domain;
 
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Auxiliary;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Exceptions;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Instrument;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.FileHandler;
-using MIRONO.Infrastructure.Instrument.Motor;
 using MIRONO.Infrastructure.Interfaces.Services;
 
-using Xfe.Common.InternalPersistence;
 using Xfe.Instrument.Controller;
 using Xfe.Instrument.Controller.Enums;
 using Xfe.Instrument.Controller.Exceptions;
-using Xfe.Instrument.Controller.MotorSystem;
-using Xfe.Instrument.Controller.PressureSystem;
-using Xfe.Instrument.Controller.SyringeSystem;
 
 using System.ComponentModel.Composition;
 

@@ -9,7 +9,6 @@ using XfeInstrumentBase;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.FileCache;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Assay;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;

@@ -106,5 +106,17 @@ namespace MIRONO.Infrastructure
         xePlate_InvalidBarcode = InvalidBarcode,
         xePlate_NoBarcodeReader = NoBarcodeReaderError,
         xePlate_NotCompatible = PlateCompatibilityError,
+        // Names the XFe8 controller (012) and its simulator (013) use.
+        CANCEL = LoadAborted,
+        CARTRIDGE_ALREADY_LOADED = CartridgeAlreadyLoaded,
+        COMMUNICATION_ERROR = NoCommunicationError,
+        ERROR_LOADING_PLATE = MovementError,
+        MONITORING_ERROR = MonitoringError,
+        Cartridge_Already_Loaded = CartridgeAlreadyLoaded,
+        Complete = LoadOK,
+        Controller_Error = NoCommunicationError,
+        Door_Error = ERR_DOOR_OPEN,
+        Move_Failure = MovementError,
+        User_Aborted = LoadAborted,
     }
 }

@@ -16,7 +16,7 @@ namespace Xfe.Instruments.Xfe24Ph
 	using MIRONO.Client.Domain.Assay.Strategies;
 	using MIRONO.Client.Domain.FileCache;
 	using MIRONO.Client.Domain.Instruments;
-	using MIRONO.Client.Domain.Instruments.Commands;
+	using XfeInstrumentBase.Model;
 	using MIRONO.Infrastructure;
 	using MIRONO.Infrastructure.Diagnostics;
 	using MIRONO.Infrastructure.Instrument;
@@ -265,7 +265,7 @@ namespace Xfe.Instruments.Xfe24Ph
 			recalculate = false;
 			try
 			{
-				if (cmd.CommandId == (int)InstrumentCommands.Hypoxia)
+				if (cmd.CommandId == (int)CalculateCommand.RecalculateHypoxia)
 				{
 					// The recalculate flag comes from DoHypoxiaCommand, which currently always
 					// returns false. Other command ids are accepted with no action.
@@ -304,10 +304,10 @@ namespace Xfe.Instruments.Xfe24Ph
 				if (ret)
 				{
 					var assayInternal = assay as XfeAssay;
-					// Only a group whose Tag is non-null and equals InstaniatedGroupTypes.Hypoxia
+					// Only a group whose Tag is non-null and equals AssayHelper.GroupId.Hypoxia
 					// counts here. If no group matches, an empty well map is still passed on below
 					// instead of skipping the check.
-					var hypoxiaGroup = assayInternal.Groups.FirstOrDefault(g => g.Tag != null && (InstaniatedGroupTypes)g.Tag == InstaniatedGroupTypes.Hypoxia);
+					var hypoxiaGroup = assayInternal.Groups.FirstOrDefault(g => g.Tag != null && (AssayHelper.GroupId)g.Tag == AssayHelper.GroupId.Hypoxia);
 					var hypoxiaWells = new Dictionary<int, bool>();
 					if (hypoxiaGroup != null)
 					{
@@ -443,7 +443,7 @@ namespace Xfe.Instruments.Xfe24Ph
 			};
 
 			// Fill all ports
-			foreach (var port in (PortLocations[])Enum.GetValues(typeof(PortLocations)))
+			foreach (var port in ((PortLocations[])Enum.GetValues(typeof(PortLocations))).Distinct())
 			{
 				var portInjection = new PortInjection(port);
 				var pc = new PortContent
@@ -526,7 +526,7 @@ namespace Xfe.Instruments.Xfe24Ph
 				{
 					new CalculationCommand
 					{
-						CommandId = (int)InstrumentCommands.Hypoxia
+						CommandId = (int)CalculateCommand.RecalculateHypoxia
 					}
 				}
 			};

@@ -104,7 +104,7 @@ namespace Xfe.Instruments.Xfe24Ph
             AddDefault(Xfe24PhSettings.HypoxiaMeasureTime24Ph, "2", string.Empty);
             // This generic O2 default is separate from DefaultO2Percent24Ph; the options page and
             // the assay setting read only the 24Ph key.
-            AddDefault(ConfigurationSetting.DefaultO2Percent, "24");
+            AddDefault(ConfigurationSetting.DefaultO2Percent.ToString(), "24");
             AddDefault(ConfigurationSetting.MixingPos_1, "75");
             AddDefault(ConfigurationSetting.MixingPos_2, "250");
             AddDefault(ConfigurationSetting.ZMaximumDefaultEnableCheckBox, "true");

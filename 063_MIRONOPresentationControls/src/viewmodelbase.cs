@@ -1350,7 +1350,15 @@ namespace MIRONO.Presentation.Controls
             create,
             open,
             run,
-            template
+            template,
+            Create,
+            Open,
+            Copy,
+            Template,
+            Run,
+            Edit,
+            NewAssay,
+            LoadAssay
         }
         /// <summary>
         /// An empty string means the column has no error.

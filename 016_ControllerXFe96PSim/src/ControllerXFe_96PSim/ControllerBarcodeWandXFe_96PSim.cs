@@ -1,9 +1,6 @@
-using XFE.Globalization;
 
-using MIRONO.Infrastructure.AnalysisMethod;
 using MIRONO.Infrastructure.Interfaces.Services;
 using ControllerBase;
-using MIRONO.Infrastructure.Instrument.Controller.Utilities;
 
 namespace ControllerXFe_96PSim
 {

@@ -1,28 +1,14 @@
 using System;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
-using Xfe.Hardware.Command;
 
 using MIRONO.Client.Domain;
-using MIRONO.Client.Domain.Services;
-using MIRONO.Client.Domain.Enums;
 using CommonServiceLocator;
-using Microsoft.Practices.Unity;
-using MIRONO.Infrastructure.Interfaces.Log;
 using MIRONO.Infrastructure;
-using Xfe.Instrument.Controller.Event_Args;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Interfaces.Hardware.Command;
-using MIRONO.Infrastructure.Interfaces.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Service_Class;
-using XFE.Wpf.Events.Diagnostic.viewModel;
-using XFE.Wpf.Events.Diagnostic.Model.Services;
-using XFE.Wpf.Events.Diagnostic.Model;
-using XFE.Hardware.Command.FirmwareBase;
-using MIRONO.Infrastructure.Interfaces.Hardware.Information;
 
 namespace ControllerXFe_96PSim
 {

@@ -2,28 +2,15 @@ using System;
 using System.Linq;
 using Xfe.Instrument.Controller.Exceptions;
 using Xfe.Instrument.Controller.Enums;
-using Xfe.Hardware.Command;
 
 using MIRONO.Client.Domain;
-using MIRONO.Client.Domain.Services;
-using MIRONO.Client.Domain.Enums;
 using CommonServiceLocator;
-using Microsoft.Practices.Unity;
-using MIRONO.Infrastructure.Interfaces.Log;
 using MIRONO.Infrastructure;
-using Xfe.Instrument.Controller.Event_Args;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Diagnostics.Tests.BarCode;
 using System.Timers;
-using MIRONO.Infrastructure.Interfaces.Hardware.Command;
-using XFE.Hardware.Command.FirmwareBase;
 using MIRONO.Infrastructure.Instrument.Controller;
-using ControllerXFauto01;
-using XFE.Wpf.Events.Diagnostic.viewModel;
-using MIRONO.Infrastructure.Interfaces.Diagnostics;
-using MIRONO.Infrastructure.Instrument.Service_Class;
 
 namespace ControllerXFe_96PSim
 {

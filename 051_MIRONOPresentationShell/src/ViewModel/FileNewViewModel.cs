@@ -1279,7 +1279,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     // write anything back.
                     AuditTrailReviewed = false; //Reset reviewed flag
 
-                    foreach (MIRONO.Infrastructure.Diagnostics.AuditTrailEntry atEntry in thisAssay.AuditTrail)
+                    foreach (Agilent.MassSpectrometry.Compliance.AuditTrailEntry atEntry in thisAssay.AuditTrail)
                     {
                         //Templates show template entries, other files show file entries
                         if (thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate)
@@ -1296,7 +1296,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
                         entriesFound = true;
 
-                        MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry
+                        Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry
                         {
                             EntryType = atEntry.AuditTrailType.ToString(),
                             EntityVersion = string.Format("{0:F1}", atEntry.EntityVersion),
@@ -1345,9 +1345,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
         /// Generates a default audit trail entry to use when creating a new entry
         /// </summary>
         /// <returns></returns>
-        public MIRONO.Infrastructure.Diagnostics.AuditTrailEntry GenerateDefaultAuditTrailEntry()
+        public Agilent.MassSpectrometry.Compliance.AuditTrailEntry GenerateDefaultAuditTrailEntry()
         {
-            MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry
+            Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry
             {
                 EntityName = VersionInfo.FileName, // The exe name
                 UserName = _userManager.CurrentUser,
@@ -1436,7 +1436,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     //Skip Review Entries, as their comments will not be added otherwise
                     if (!item.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
                     {
-                        MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
+                        Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
 
                         // The entry type is set from the file kind, not from the original entry
                         // type.
@@ -1540,7 +1540,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
         /// <value>
         /// The file audit trail entries.
         /// </value>
-        public List<MIRONO.Infrastructure.Diagnostics.AuditTrailEntry> FileAuditTrailEntries { get; set; }
+        public List<Agilent.MassSpectrometry.Compliance.AuditTrailEntry> FileAuditTrailEntries { get; set; }
 
         private string _searchText;
         /// <summary>

@@ -406,7 +406,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 		public AuditTrail AuditTrail { get; private set; }
 
-		public List<MIRONO.Infrastructure.Diagnostics.AuditTrailEntry> FileAuditTrailEntries { get; set; }
+		public List<Agilent.MassSpectrometry.Compliance.AuditTrailEntry> FileAuditTrailEntries { get; set; }
 
 		private  FileVersionInfo VersionInfo
 		{
@@ -1532,7 +1532,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 						}
 
 						foundEntries = true;
-						var a1Entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
+						var a1Entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
 
 						a1Entry.EntryType = entry.AuditTrailType.ToString();
 						double version = entry.EntityVersion;
@@ -1577,9 +1577,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		}
 
 
-		public MIRONO.Infrastructure.Diagnostics.AuditTrailEntry GenerateDefaultAuditTrailEntry()
+		public Agilent.MassSpectrometry.Compliance.AuditTrailEntry GenerateDefaultAuditTrailEntry()
 		{
-			MIRONO.Infrastructure.Diagnostics.AuditTrailEntry ate = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry {
+			Agilent.MassSpectrometry.Compliance.AuditTrailEntry ate = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry {
 				EntityName = VersionInfo.FileName,
 				UserName = _userManager.CurrentUser
 			};
@@ -1628,7 +1628,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					// we can skip all of the features audit trail entries
 					if (!entry.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
 					{
-						MIRONO.Infrastructure.Diagnostics.AuditTrailEntry aEntry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
+						Agilent.MassSpectrometry.Compliance.AuditTrailEntry aEntry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
 						// The type written back is the one the viewer skips for this kind of file.
 						// Templates get Create and other files get Settings.
 						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSyvarenTemplate))

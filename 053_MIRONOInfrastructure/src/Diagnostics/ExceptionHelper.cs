@@ -30,7 +30,7 @@ namespace MIRONO.Infrastructure.Diagnostics
             TraceHelper.WriteError("{0}{1}", string.IsNullOrEmpty(context) ? string.Empty : context + ": ", GetMessageText(exception));
         }
 
-        public static void ShowException(Exception exception)
+        public static void ShowException(this Exception exception)
         {
             HandleException(exception);
             if (ShowDialogs && exception != null) ExceptionWindow.ShowMessage(exception);

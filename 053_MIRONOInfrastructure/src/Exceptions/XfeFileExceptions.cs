@@ -39,6 +39,25 @@ namespace MIRONO.Infrastructure.Exceptions
         }
     }
 
+    /// <summary>An assay file that is already open in the session (FileName names it).</summary>
+    [Serializable]
+    public class XfeFileOpenException : XfeFileException
+    {
+        public XfeFileOpenException(string fileName) : base("File already open: " + fileName)
+        {
+            FileName = fileName;
+        }
+
+        public string FileName { get; }
+    }
+
+    /// <summary>A CSV file that the plate import cannot read as an assay layout.</summary>
+    [Serializable]
+    public class XfeInvalidCSVFile : XfeFileException
+    {
+        public XfeInvalidCSVFile(string path) : base("Invalid CSV file: " + path) { }
+    }
+
     /// <summary>An assay has no file name to save it under.</summary>
     [Serializable]
     public class XfeFileNotSpecifiedException : XfeFileException

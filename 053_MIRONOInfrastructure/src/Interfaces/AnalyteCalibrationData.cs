@@ -1,16 +1,31 @@
 using System;
+using System.ComponentModel;
 
 namespace MIRONO.Infrastructure.Interfaces
 {
     /// <summary>
     /// The calibration outcome of one analyte (O2 or pH) in one well: the analyte's name and the
-    /// calibration quality.
+    /// calibration quality. A well's view watches it to refresh the quality it shows.
     /// </summary>
     [Serializable]
-    public class AnalyteCalibrationData
+    public class AnalyteCalibrationData : INotifyPropertyChanged
     {
-        public string Analyte { get; set; }
+        private string _analyte;
+        private int _quality;
 
-        public int Quality { get; set; }
+        [field: NonSerialized]
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Analyte
+        {
+            get { return _analyte; }
+            set { _analyte = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Analyte))); }
+        }
+
+        public int Quality
+        {
+            get { return _quality; }
+            set { _quality = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Quality))); }
+        }
     }
 }

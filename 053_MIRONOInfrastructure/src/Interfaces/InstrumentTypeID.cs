@@ -22,7 +22,8 @@ namespace MIRONO.Infrastructure.Interfaces
         X24e = 12,
         X24flex = 13,
         X8 = 14,
-        X96 = 15,
+        // The controller manager's name for the XFe96 instrument type (Xfe96).
+        X96 = Xfe96,
         X96p = 16,
         XF24P = 17,
         XFE_24 = 18,

@@ -4,7 +4,6 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.ViewModels;
 using XfeInstrumentBase.ViewModels;
 
 namespace Xfe.Instruments.Xfe96.ViewModels

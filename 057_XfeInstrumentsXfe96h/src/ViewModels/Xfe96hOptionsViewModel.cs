@@ -6,7 +6,6 @@ using System.Windows;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Options;
-using MIRONO.Infrastructure.Interfaces.ViewModel;
 using MIRONO.Infrastructure.Helpers;
 
 using XfeInstrumentBase.ViewModels;

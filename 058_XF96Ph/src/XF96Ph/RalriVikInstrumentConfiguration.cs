@@ -6,7 +6,7 @@ using System.ComponentModel.Composition;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 
-using MironoInstrumentBase;
+using XfeInstrumentBase;
 
 #endregion Using Directives
 
@@ -35,7 +35,7 @@ namespace XF96Ph
 
 			// Every value is stored as a string. Boolean flags appear both as
 			// ConfigurationSetting.True and as the literal "true".
-			AddDefault(ConfigurationSetting.SendMDCRecipeOnLoad, ConfigurationSetting.True, string.Empty);
+			AddDefault(ConfigurationSetting.SendMDCRecipeOnLoad, ConfigurationSetting.True.ToString(), string.Empty);
 			AddDefault(ConfigurationSetting.RetrieveCombinedPhCalibrationThreshold, "3", string.Empty);
 			AddDefault(ConfigurationSetting.SetO2PercentAfterScan, "1", string.Empty);
 			AddDefault(ConfigurationSetting.InstrumentResetTimeout, "99", string.Empty);
@@ -62,7 +62,7 @@ namespace XF96Ph
 			AddDefault(ConfigurationSetting.CalibratePhMeasurementReadinessTimeoutSeconds, "1200", string.Empty);
 			AddDefault(ConfigurationSetting.CalibratePhScanTimeoutSeconds, "43200", string.Empty);
 			AddDefault(ConfigurationSetting.CalibratePhScanPlateReadessLimit, "120", string.Empty);
-			AddDefault(ConfigurationSetting.CreateO2ProfilePlateFlag, ConfigurationSetting.True, string.Empty);
+			AddDefault(ConfigurationSetting.CreateO2ProfilePlateFlag, ConfigurationSetting.True.ToString(), string.Empty);
 			AddDefault(ConfigurationSetting.O2PlateReadinessLimit, "120", string.Empty);
 			AddDefault(ConfigurationSetting.TotalPhMeasTimeStd, "200", string.Empty);
 			AddDefault(ConfigurationSetting.TotalPhMeasTimeCombo, "150", string.Empty);

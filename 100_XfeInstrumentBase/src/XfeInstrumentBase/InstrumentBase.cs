@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Globalization;
+using System.Linq;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Instrument.Controller;
+using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using XFECore;
 
@@ -367,6 +371,54 @@ namespace XfeInstrumentBase
         #endregion
         
         #region Utility functions
+
+        /// <summary>
+        /// Checks the enabled measurement and injection steps of the assay's protocol against the
+        /// instrument's limits: a mix or measure time below the minimum, or a measure time above the
+        /// maximum, is an error; one below the recommended minimum is a warning. An injection that
+        /// does not measure after the injection is not checked.
+        /// </summary>
+        protected static void VerifyProtocol(IXfeAssay assay, TimeSpan minMeasureTime, TimeSpan minMixTime, TimeSpan recommendedMinMeasureTime,
+            TimeSpan recommendedMinMixTime, TimeSpan maxMeasureTime, List<string> errors, List<string> warnings)
+        {
+            var xfeAssay = assay as XfeAssay;
+            if (xfeAssay == null)
+            {
+                return;
+            }
+
+            foreach (var period in xfeAssay.Protocol.Instructions.Where(i => i.IsEnabled && (i is MeasurementInstruction || i is InjectionInstruction)).Cast<MeasurementPeriod>())
+            {
+                var injection = period as InjectionInstruction;
+                if (injection != null && !injection.MeasureAfterInjection)
+                {
+                    continue;
+                }
+
+                if (period.MeasureTime < minMeasureTime)
+                {
+                    errors.Add(string.Format("{0}: the measure time is below the minimum of {1:F2} minutes.", period.InstructionName, minMeasureTime.TotalMinutes));
+                }
+                else if (period.MeasureTime < recommendedMinMeasureTime)
+                {
+                    warnings.Add(string.Format("{0}: the measure time is below the recommended minimum of {1:F2} minutes.", period.InstructionName, recommendedMinMeasureTime.TotalMinutes));
+                }
+
+                if (period.MeasureTime > maxMeasureTime)
+                {
+                    errors.Add(string.Format("{0}: the measure time is above the maximum of {1:F2} minutes.", period.InstructionName, maxMeasureTime.TotalMinutes));
+                }
+
+                if (period.MixTime < minMixTime)
+                {
+                    errors.Add(string.Format("{0}: the mix time is below the minimum of {1:F2} minutes.", period.InstructionName, minMixTime.TotalMinutes));
+                }
+                else if (period.MixTime < recommendedMinMixTime)
+                {
+                    warnings.Add(string.Format("{0}: the mix time is below the recommended minimum of {1:F2} minutes.", period.InstructionName, recommendedMinMixTime.TotalMinutes));
+                }
+            }
+        }
 
         /// <summary>
         /// Appends DeviceSuffix to the setting name before the lookup, so a subclass that returns a

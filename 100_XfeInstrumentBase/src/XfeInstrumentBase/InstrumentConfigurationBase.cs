@@ -43,7 +43,7 @@ namespace XfeInstrumentBase
         /// Adds the key exactly as given, with no DeviceSuffix. Dictionary.Add throws if the key
         /// already exists, so each setting can be added only once.
         /// </summary>
-        protected void AddDefault(string setting, string defaultValue, string description)
+        protected void AddDefault(string setting, string defaultValue, string description = "")
         {
             _defaults.Add(setting, new ConfigDefault
             {
@@ -55,7 +55,7 @@ namespace XfeInstrumentBase
         /// <summary>
         /// Add new setting for differing devices
         /// </summary> 
-        protected void AddDefault(ConfigurationSetting setting, string defaultValue, string description)
+        protected void AddDefault(ConfigurationSetting setting, string defaultValue, string description = "")
         {
             // Adds the key with DeviceSuffix appended, matching the keys InstrumentBase.Get reads
             // for the same device.

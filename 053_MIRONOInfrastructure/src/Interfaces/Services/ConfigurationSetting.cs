@@ -1229,6 +1229,12 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         ZWait24P = 1186,
         ZWaitOffset24P = 1187,
         ZcAxisReferencingLimitSteps = 1188,
-        ZcAxisReferencingOffsetSteps = 1189
+        ZcAxisReferencingOffsetSteps = 1189,
+        BufferFactorWetDry = 1190,
+        LiquidInjectionUnits = 1191,
+        UnitOfMeasures = 1192,
+        UsePPRinReports = 1193,
+        // Named by the XFe8 controller (012).
+        TrayTargetTemperatureTolerance = 1194
     }
 }

@@ -1,12 +1,8 @@
 using System.ComponentModel.Composition;
 using System.Windows;
-using MIRONO.Infrastructure.Html;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Interfaces.Logging;
-using MIRONO.Infrastructure.Logging;
 using MIRONO.Presentation.Abstraction;
-using MIRONO.Presentation.Controls.DependencyProperties;
 using System.Windows.Input;
 using Xfe.View.Base;
 

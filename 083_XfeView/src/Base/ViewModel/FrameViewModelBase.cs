@@ -15,13 +15,10 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Helpers;
-using MIRONO.Client.Domain.Security;
 using MIRONO.Client.Domain.Instruments;
 using Microsoft.Practices.Prism.Regions;
 using CommonServiceLocator;
 using Microsoft.Practices.Prism.Modularity;
-using MIRONO.Client.Domain.DataAccess;
 
 namespace Xfe.View.Base.ViewModel
 {
@@ -189,7 +186,7 @@ namespace Xfe.View.Base.ViewModel
                                             // The QC path breaks out before "templateId" is read,
                                             // so a Create request for this kit needs no template
                                             // id.
-                                            assay = ServiceLocator.Current.GetInstance<IXFEServiceProxy>().CurrentInstrument.GetQCAssay(); //new id for named qc assay is empty on purpose, as the id will be used as a filename key and named qc file is handled like a regular file - by its filename, not guid.
+                                            assay = ServiceLocator.Current.GetInstance<IXFEServiceProxy>().CurrentInstrument.GetQCAssay(string.Empty, string.Empty); //new id for named qc assay is empty on purpose, as the id will be used as a filename key and named qc file is handled like a regular file - by its filename, not guid.
                                             isQcAssay = true;
 
                                             var parameter = new ExtraParameterInfo
@@ -348,7 +345,7 @@ namespace Xfe.View.Base.ViewModel
                                     if (isLocked && string.IsNullOrWhiteSpace(template))
                                     {
                                         // open the locked built-in template
-                                        var instrumentId = Guid.Parse(DecodeString(navigationContext, "device"));
+                                        instrumentId = Guid.Parse(DecodeString(navigationContext, "device"));
                                         assay = AppAndInstrumentLocator.GetInstrument(instrumentId).CreateAssay();
                                         assay.IsLocked = true;
                                         assay.IsSeahorseTemplate = true;
@@ -854,7 +851,7 @@ namespace Xfe.View.Base.ViewModel
                 {
                     DialogService.ShowMessage("This will create an assay, but leave the template designer open", "OK");
                 }
-                FileManager.SaveAssayAsCopy(Assay);
+                FileManager.SaveAssayAsCopy(Assay, null, string.Empty, null, null);
             }
             catch (Exception ex)
             {
@@ -935,11 +932,11 @@ namespace Xfe.View.Base.ViewModel
         {
             var instrument = Instruments.FirstOrDefault(i => i.Id == instrumentId);
 
-            if (instrument == null) throw new InstrumentNotFoundException(instrumentId);
+            if (instrument == null) throw new XfeMissingInstrumentException(instrumentId.ToString());
 
             var kit = Kits.FirstOrDefault(k => k.Id == kitId);
 
-            if (kit == null) throw new KitNotFoundException(kitId);
+            if (kit == null) throw new XfeKitNotFoundException(kitId);
 
             TraceHelper.WriteInfo("CreateNewAssay; Adjusting assay for app - {0}:{1}", kit.Name, kit.Id);
 

@@ -95,6 +95,9 @@ namespace MIRONO.Client.Domain
         BoardAddress1 = BA_1,
         BoardAddress2 = BA_2,
         BoardAddressUnknown = Invalid,
+        // Names the XFe24P controller (009) uses: its interface board, and no board for an analyte.
+        Interface = 74,
+        Nobd = NoBoard,
     }
 
     public enum CalculatedResultType { Unknown, Private, Level, Rate, PpRate, Measurement, DifferenceMeasurement, DifferenceRate, O2BackgroundNormalized, O2Rate, O2Base, PPO2Rate, PH, ECAR, PPECAR, Original, DataFromLists, AbsoluteData = 17, AdvNorm = 18, Concentration = 19, DataPoint = 20, DataValue = 21, LevelData = 22, Normalized = 23, PercentDelta = 24, RateData = 25, Statistic = 26 }
@@ -170,7 +173,12 @@ namespace MIRONO.Client.Domain
         Successful = 2061,
         USER_ABORT = 2062,
         UnknownError = 2063,
-        XFe_Controller_Error = 2064
+        XFe_Controller_Error = 2064,
+        // Names the XFe24P calibration engines (009) return; its controller reads CalSuccess.
+        CalibrationSuccessful = CalSuccess,
+        CalibrationFailed = 2065,
+        CalibrationError = 2066,
+        CommunicationFailure = 2067
     }
 
     /// <summary>
@@ -187,13 +195,16 @@ namespace MIRONO.Client.Domain
         Excellent = Good,
         Failed = Bad,
         Faulty = Bad,
-        BAD = 5,
+        // The controller writes GOOD and BAD where the domain reads Good and Bad: the same qualities.
+        BAD = Bad,
         CAL_VALID = 6,
         CQUALITY_INVALID_CHANNEL = 7,
         Error = 8,
         Fail = 9,
         FailIgnore = 10,
-        GOOD = 11,
+        GOOD = Good,
+        // A well that the XFe24P LED calibration (009) passed.
+        Verified = Good,
         Invalid = 12,
         Invalid_LEDLimitNOK = 13,
         LED_BLEACH_OR_DARK = 14,
@@ -408,7 +419,9 @@ namespace MIRONO.Client.Domain
         Z_UP = 141,
         Zero = 142,
         ZeroMain = 143,
-        _0on0on0 = 144
+        _0on0on0 = 144,
+        // The XFe96P simulator's name for the Z position it stores in the ZMain slot.
+        DropBarcode = POS_Main
     }
 
     /// <summary>
@@ -438,7 +451,8 @@ namespace MIRONO.Client.Domain
         Falure = 19,
         Home = 20,
         Homing = 21,
-        Idle = 22,
+        // A motor at rest after a move: the controllers report Idle, the tests (048) read Home.
+        Idle = Home,
         InPosition = 23,
         InUse = 24,
         InterlockError = 25,
@@ -980,7 +994,15 @@ namespace MIRONO.Client.Domain
         WFTimingForm = 412,
         WaveWeb = 413,
         WriteCostSheet = 414,
-        XFE_QC_SELECTWELL = 415
+        XFE_QC_SELECTWELL = 415,
+        Assay_Design_Protocol_Cycle_Edit_Duplicate_Command = 416,
+        Assay_Design_Protocol_Cycle_Remove_Instruction = 417,
+        Protocol_Add_Cycle_Fluidics = 418,
+        Protocol_Add_Cycle_Interrupt = 419,
+        Protocol_Add_Cycle_Measure = 420,
+        Protocol_Add_Cycle_Wait = 421,
+        Protocol_Edit_Cycle_Move_Down = 422,
+        Protocol_Edit_Cycle_Move_Up = 423
     }
 
     /// <summary>

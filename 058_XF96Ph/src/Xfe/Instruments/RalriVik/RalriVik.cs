@@ -17,7 +17,6 @@ using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Logging;
 
 using XF96Ph;
 
@@ -443,7 +442,7 @@ namespace Xfe.Instruments.RalriVik
 			hIn.IsLocked = true;
 			// Every port location gets an identical locked 100 mM Na2SO3 content, so whichever
 			// port an injection uses holds the scavenger.
-			foreach (PortLocations loc in Enum.GetValues(typeof(PortLocations)))
+			foreach (PortLocations loc in Enum.GetValues(typeof(PortLocations)).Cast<PortLocations>().Distinct())
 			{
 				var port = new PortInjection(loc);
 				var content = new PortContent

@@ -2,7 +2,8 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MironoInstrumentBase;
+using XfeInstrumentBase;
+using Xfe.Instruments.XFph;
 
 namespace Mirono.Instruments.XFph
 {

@@ -393,9 +393,9 @@ namespace Xfe.Instruments.XFph
 
             // Create the InjectionCondition and Set the ParentStrategy
             var injectionCondition = new InjectionCondition { ConditionName = "Sodium Sulfite", IsLocked = true };
-            // The loop covers every enum member, so a new PortLocations value also gets a sulfite
-            // port.
-            foreach (var portName in Enum.GetValues(typeof(PortLocations)))
+            // The loop covers every PortLocations value once (alias names add none), so a new
+            // value also gets a sulfite port.
+            foreach (var portName in Enum.GetValues(typeof(PortLocations)).Cast<PortLocations>().Distinct())
             {
                 var port = new PortInjection((PortLocations)portName);
                 var pc = new PortContent

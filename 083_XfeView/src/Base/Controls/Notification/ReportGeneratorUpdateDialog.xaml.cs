@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Infragistics.Collections;
-using Infragistics.Common;
 
 namespace Xfe.View.Base.Controls.Notification
 {

@@ -11,6 +11,7 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Xfe.View.Base.ViewModel.Protocol;
 using Xfe.View.Design.ViewModel.AssayDesign.Protocol;
+using Mirono.View.Design.ViewModel.AssayDesign.Protocol;
 
 namespace Xfe.View.Base.View.Protocol
 {
@@ -55,7 +56,7 @@ namespace Xfe.View.Base.View.Protocol
                     _protcolDesignItemsView.LiveFilteringProperties.Add("Position");
                     _protcolDesignItemsView.IsLiveFiltering = true;
 
-                    ProtocolItems.ItemsSource = _protcolDesignItemsView;
+                    ProtocolItems.ItemsSource = (System.Collections.IEnumerable)_protcolDesignItemsView;
 
                     // Each time a matching view model is assigned, a handler is attached and none
                     // is detached, so a view model set again receives the handler a second time.

@@ -11,7 +11,6 @@ using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.EventArguments;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;

@@ -1,5 +1,4 @@
 using System.ComponentModel.Composition;
-using Xfe.View.Base.Controls.WaferNote;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 

@@ -10,11 +10,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Client.Domain.Admin;
-using MIRONO.Infrastructure.Core;
-using MIRONO.Infrastructure.Core.Commanding;
-using MIRONO.Presentation.Controls.NotesControl;
-using MIRONO.Infrastructure.Resources;
 using Microsoft.Practices.Prism.Commands;
 
 namespace Xfe.View.Base.ViewModel.Summary

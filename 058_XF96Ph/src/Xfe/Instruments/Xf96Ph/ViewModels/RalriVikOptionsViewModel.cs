@@ -3,12 +3,10 @@ namespace Xfe.Instruments.Xf96Ph.ViewModels
     using System.ComponentModel.Composition;
     using System.Windows;
     using XF96Ph;
-    using XFE.Domain;
     using MIRONO.Infrastructure;
     using MIRONO.Infrastructure.Helpers;
     using MIRONO.Infrastructure.Interfaces;
     using MIRONO.Infrastructure.Interfaces.Options;
-    using MIRONO.Infrastructure.Interfaces.Reset;
     using XfeInstrumentBase.ViewModels;
 
     /// <summary>

@@ -171,7 +171,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
             }
          }
 
-         vm.ExecuteRemoveCondition();
+         vm.ExecuteRemoveCondition(null);
       }
 
       /// <summary>
@@ -193,7 +193,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
             }
          }
 
-         vm.ExecuteDuplicationCondition();
+         vm.ExecuteDuplicationCondition(null);
       }
 
       private void AssayTypeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)

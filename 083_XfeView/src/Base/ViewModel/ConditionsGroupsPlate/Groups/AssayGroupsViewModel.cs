@@ -17,7 +17,6 @@ using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Titration;
 using MIRONO.Client.Domain.Assay.Groups.Conditions;
 using MIRONO.Infrastructure;
-using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Compounds;
 
 namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
 {

@@ -7,7 +7,6 @@ using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.ExtensionMethods;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using Xfe.View.Base.ViewModel.Protocol;

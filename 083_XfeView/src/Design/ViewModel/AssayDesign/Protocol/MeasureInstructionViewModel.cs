@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using CommonServiceLocator;
 using System.Linq;
 using MIRONO.Infrastructure.Interfaces.Services;
-using Xfe.View.Base.ViewModel.Services;
 
 namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 {

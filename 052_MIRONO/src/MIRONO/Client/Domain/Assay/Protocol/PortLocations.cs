@@ -19,10 +19,11 @@ namespace MIRONO.Client.Domain.Assay.Protocol
         Port3 = C,
         Port4 = D,
         RightPort = D,
-        PORT_A = 5,
-        PORT_B = 6,
-        PORT_C = 7,
-        PORT_D = 8,
-        PortA = 9
+        // Names the instrument types (055, 060) use.
+        PORT_A = A,
+        PORT_B = B,
+        PORT_C = C,
+        PORT_D = D,
+        PortA = A
     }
 }

@@ -8,6 +8,8 @@ namespace MIRONO.Client.Domain.Assay.Titration
     {
         List<WellGroup> AllGroups { get; set; }
 
+        List<double?> AllConcentrations { get; set; }
+
         bool IsExcluded { get; set; }
 
         bool IsHover { get; set; }

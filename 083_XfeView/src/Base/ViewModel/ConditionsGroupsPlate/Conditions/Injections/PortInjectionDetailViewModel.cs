@@ -1,6 +1,5 @@
 using System;
 using System.Linq.Expressions;
-using Xfe.View.Base.Extensions;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;

@@ -10,8 +10,6 @@ using MIRONO.Client.Domain.Library;
 using System.Linq.Expressions;
 using MIRONO.Presentation.Controls;
 using Microsoft.Practices.Prism.Logging;
-using Microsoft.Practices.Prism.PubSubEvents;
-using MIRONO.Presentation.EventData;
 using System.Collections.Generic;
 
 namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media

@@ -6,6 +6,7 @@ using CommonServiceLocator;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using Mirono.View.Base.ViewModel.ConditionsGroupsPlate.Plate;
+using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Plate;
 
 namespace Mirono.View.Base.View.PlateMap
 {

@@ -7,8 +7,8 @@ using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using Mirono.View.Base.ViewModel.Protocol;
-using Mirono.View.Base.ViewModel.Protocol.Commands;
+using Xfe.View.Base.ViewModel.Protocol;
+using Xfe.View.Base.ViewModel.Protocol.Commands;
 
 #endregion
 
@@ -114,8 +114,8 @@ namespace Mirono.View.Design.ViewModel.AssayDesign.Protocol
                 Duration = TimeSpan.FromSeconds(_calibrationModel.PrecalibrationDuration)
             };
 
-            Commands.Add(new PreCalibrationCommandViewModel(precalibrateCommand));
-            Commands.Add(new CalibrationCommandViewModel());
+            Commands.Add(new PreCalibrationCommandViewModel(precalibrateCommand, assayInstrument));
+            Commands.Add(new CalibrationCommandViewModel(new CalibrationCommand(), assayInstrument, Assay));
 
             if (_calibrationModel.EqualibrateAfterCalibrate)
             {
@@ -124,7 +124,7 @@ namespace Mirono.View.Design.ViewModel.AssayDesign.Protocol
                     Duration = TimeSpan.FromMinutes(_calibrationModel.LoopCount * (_calibrationModel.MixTime + _calibrationModel.WaitTime + _calibrationModel.MeasureTime).TotalMinutes)
                 };
 
-                Commands.Add(new EquilibrateCommandViewModel(equilibrateCommand));
+                Commands.Add(new EquilibrateCommandViewModel(equilibrateCommand, assayInstrument));
             }
         }
     }

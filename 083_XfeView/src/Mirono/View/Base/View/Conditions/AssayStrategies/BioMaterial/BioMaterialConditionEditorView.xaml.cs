@@ -3,7 +3,7 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.BioMaterial
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Mirono.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.BioMaterial;
+    using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.BioMaterial;
 
     /// <summary>
     /// Interaction logic for BioMaterialConditionEditorView.xaml

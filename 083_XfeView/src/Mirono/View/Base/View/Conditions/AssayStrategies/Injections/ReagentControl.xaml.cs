@@ -4,7 +4,7 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.Injections
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Mirono.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections;
+    using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections;
     using MIRONO.Infrastructure.Helpers;
     using System.Threading;
 

@@ -1,0 +1,29 @@
+using System;
+using System.Threading;
+using System.Windows.Input;
+using System.Windows.Threading;
+
+namespace MIRONO.Infrastructure.Helpers
+{
+    /// <summary>
+    /// Shows the wait cursor on the calling UI thread until that thread is idle again. A thread
+    /// without a dispatcher has no cursor to show.
+    /// </summary>
+    public static class WaitCursor
+    {
+        public static void Show()
+        {
+            var dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
+            if (dispatcher != null)
+            {
+                Show(dispatcher);
+            }
+        }
+
+        private static void Show(Dispatcher dispatcher)
+        {
+            Mouse.OverrideCursor = Cursors.Wait;
+            dispatcher.BeginInvoke(new Action(() => Mouse.OverrideCursor = null), DispatcherPriority.ApplicationIdle);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System; using System.Diagnostics; using MIRONO.Infrastructure.Interfaces.Services; using Xunit; using Xunit.Abstractions;
+namespace Diagnostics.Tests {
+public class SimScratch {
+  readonly ITestOutputHelper o; public SimScratch(ITestOutputHelper o){this.o=o;}
+  void Go<T>(Action<T> setup = null) where T: class, ITestInterface {
+    var sw = Stopwatch.StartNew();
+    var h = DiagnosticHarness.OnSimulator(); var t = h.Compose<T>();
+    t.InitializeTest(h.Instrument, false); setup?.Invoke(t);
+    t.StartTest(false); bool ended = h.Ended.Wait(TimeSpan.FromSeconds(90));
+    o.WriteLine(typeof(T).Name + " ended=" + ended + " " + t.CurrentTestResult + " '" + t.TestResultDescription + "' " + sw.Elapsed + " progress=" + string.Join("|", h.Progress));
+    if (!ended) t.AbortTest();
+  }
+  [Fact] public void EO() => Go<EODriftTest.EODriftTest>(t => { DiagnosticHarness.SetParameter(t, "NumberOfSamples", 3, 1); DiagnosticHarness.SetParameter(t, "SampleSpacing", 0, 0); DiagnosticHarness.SetParameter(t, "NumSamplesPerBurst", 2, 1); });
+  [Fact] public void Barcode() => Go<BarcodeTest.BarcodeTest>();
+  [Fact] public void Calib() => Go<CalibrationTest.CalibrationTest>();
+  [Fact] public void AZ() => Go<AutozeroTest.AutozeroTest>();
+  [Fact] public void LED() => Go<LEDDriftTest.LEDDriftTest>(t => { DiagnosticHarness.SetParameter(t, "NumberOfSamples", 2, 1); DiagnosticHarness.SetParameter(t, "SampleSpacing", 0, 0); DiagnosticHarness.SetParameter(t, "NumSamplesPerBurst", 2, 1); DiagnosticHarness.SetParameter(t, "WaitTime", 0, 0); });
+}}
