@@ -78,18 +78,18 @@ namespace Controller.XFe_8
             this.TrayHeaterSetTemperature = tempSetting;
 
             //No firmware xfe8, o manifold sempre deve estar ligado ou sempre desligado
-            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON) == false)
+            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn) == false)
             {
                 // Only the off case is applied here; turning the manifold on is left to the tray
                 // heater setter below, which switches both together.
                 ManifoldHeaterStatus = false;
             }
 
-            MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON).ToString(), this.ManifoldHeaterSetTemperature.ToString(), this.TrayHeaterSetTemperature.ToString());
+            MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn).ToString(), this.ManifoldHeaterSetTemperature.ToString(), this.TrayHeaterSetTemperature.ToString());
 
             // Setting the tray status last also drives the manifold to the same state when
             // ManifoldHeaterON is enabled.
-            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON))
+            if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn))
                 TrayHeaterStatus = true;
             else
                 TrayHeaterStatus = false;
@@ -226,7 +226,7 @@ namespace Controller.XFe_8
                     throw new Xfe.Instrument.Controller.Exceptions.XFEInstrumentControllerException("Lost communication (Set TrayHeaterSetTemperature)", Xfe.Instrument.Controller.Enums.XFEInstrumentControllerExceptionType.ErrorUnexpectedly);
 
                 //Seta ou reseta manifold seguindo o mesmo status do tray, somente no xfe8, e somente se o controle de manifold ON está ON
-                if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON) == true)
+                if (_configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn) == true)
                 {
                     // Skipped when the manifold is disabled in configuration; also, switching on
                     // is ignored by the manifold setter unless the tray status is already on.
@@ -352,10 +352,10 @@ namespace Controller.XFe_8
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = ManifoldTargetOffset;
 
                 bool HeaterON = (bool)this.ReadSettingFromEEPROM("HeaterON");
-                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON, HeaterON.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn, HeaterON.ToString(CultureInfo.InvariantCulture), "");
 
                 bool ManifoldHeaterON = (bool)this.ReadSettingFromEEPROM("ManifoldHeaterON");
-                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON, ManifoldHeaterON.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn, ManifoldHeaterON.ToString(CultureInfo.InvariantCulture), "");
 
                 double TrayTargetTemperatureDrift = (double)this.ReadSettingFromEEPROM("TrayTargetTemperatureDrift");
                 var strTrayTargetTemperatureDrift = TrayTargetTemperatureDrift.ToString("F1", CultureInfo.InvariantCulture);
@@ -382,8 +382,8 @@ namespace Controller.XFe_8
             {
                 this.SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature));
                 this.SaveSettingToEEPROM("ManifoldTargetOffset", InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset);
-                this.SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeatersON));
-                this.SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeatersON));
+                this.SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.HeaterOn));
+                this.SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.ManifoldHeaterOn));
                 this.SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDrift));
                 this.SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperatureDriftOn));
                 _autosave = true;

@@ -43,23 +43,23 @@ namespace Controller.XFe_8Sim
         {
 
             // Tray Heater
-            double TSetPoint = _configurationService.Get<double>( ConfigurationSetting.Instrument_Temperature_TrayTemperature);
+            double TSetPoint = _configurationService.Get<double>( ConfigurationSetting.TrayTargetTemperature);
             TrayHeaterSetTemperature = TSetPoint;
 
 
             // Force manifold heater OFF if it is not enabled
-            if  (!_configurationService.Get<bool>( ConfigurationSetting.ManifoldHeatersON))
+            if  (!_configurationService.Get<bool>( ConfigurationSetting.ManifoldHeaterOn))
                 ManifoldHeaterStatus = false;
 
 
-            TraceHelper.WriteInfo( "InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>( ConfigurationSetting.HeatersON).ToString(),
+            TraceHelper.WriteInfo( "InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>( ConfigurationSetting.HeaterOn).ToString(),
                             ManifoldHeaterSetTemperature.ToString(), TrayHeaterSetTemperature.ToString());
 
-            // The tray heater follows HeatersON. The manifold heater is switched alongside it only
-            // when ManifoldHeatersON is enabled.
-            if (_configurationService.Get<bool>(ConfigurationSetting.HeatersON)) {
+            // The tray heater follows HeaterOn. The manifold heater is switched alongside it only
+            // when ManifoldHeaterOn is enabled.
+            if (_configurationService.Get<bool>(ConfigurationSetting.HeaterOn)) {
                 TrayHeaterStatus = true;
-                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeatersON))
+                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeaterOn))
                 {
                     ManifoldHeaterStatus = true;
                 }
@@ -67,7 +67,7 @@ namespace Controller.XFe_8Sim
             else
             {
                 TrayHeaterStatus = false;
-                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeatersON))
+                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeaterOn))
                 {
                     ManifoldHeaterStatus = false;
                 }
@@ -98,7 +98,7 @@ namespace Controller.XFe_8Sim
         }
 
         /// <summary>
-        /// The manifold heater follows the tray heater only while ManifoldHeatersON is enabled.
+        /// The manifold heater follows the tray heater only while ManifoldHeaterOn is enabled.
         /// Otherwise its status is left as it is.
         /// </summary>
         public override bool TrayHeaterStatus {
@@ -107,7 +107,7 @@ namespace Controller.XFe_8Sim
             }
             set {
                 base.TrayHeaterStatus = value;
-                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeatersON))
+                if (_configurationService.Get<bool>(ConfigurationSetting.ManifoldHeaterOn))
                     ManifoldHeaterStatus = value;
 
             }
@@ -229,7 +229,7 @@ namespace Controller.XFe_8Sim
             {
                 // Tray Target Temperature
                 double InstrumentTemperatureTrayTargetTemperature = (double)ReadSettingFromEEPROM("TrayTargetTemperature");
-                _configurationService.Set(ConfigurationSetting.Instrument_Temperature_TrayTemperature, Convert.ToString(
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperature, Convert.ToString(
                    InstrumentTemperatureTrayTargetTemperature, System.Globalization.CultureInfo.InvariantCulture), "");
 
                 // The offset goes straight into the configuration data and not through the
@@ -239,22 +239,22 @@ namespace Controller.XFe_8Sim
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = InstrumentTemperatureManifoldTargetOffset;
 
                 var HeaterON = (bool)ReadSettingFromEEPROM("HeaterON");
-                _configurationService.Set(ConfigurationSetting.HeatersON, Convert.ToString(
+                _configurationService.Set(ConfigurationSetting.HeaterOn, Convert.ToString(
                     HeaterON, System.Globalization.CultureInfo.InvariantCulture), "");
 
                 HeaterON = (bool)ReadSettingFromEEPROM("ManifoldHeaterON");
-                _configurationService.Set(ConfigurationSetting.ManifoldHeatersON, Convert.ToString(
+                _configurationService.Set(ConfigurationSetting.ManifoldHeaterOn, Convert.ToString(
                     HeaterON, System.Globalization.CultureInfo.InvariantCulture), "");
 
                 // Tray Target Temparature Drift
                 double TrayTargetTemperatureDrift = (double)ReadSettingFromEEPROM("TrayTargetTemperatureDrift");
                 // The drift is stored with one decimal place. For example, 1.24 becomes "1.2".
                 string drift_str = TrayTargetTemperatureDrift.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
-                _configurationService.Set(ConfigurationSetting.Instrument_Temperature_DriftTemperature, 
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperatureDrift, 
                     drift_str, "");
 
                 HeaterON = (bool)ReadSettingFromEEPROM("TrayTargetTemperatureDriftON");
-                _configurationService.Set(ConfigurationSetting.TrayTemperatureSetPointDrift, 
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperatureDriftOn, 
                     Convert.ToString(HeaterON, System.Globalization.CultureInfo.InvariantCulture), "");
 
                 _configurationService.SaveInstrumentConfigurationData();
@@ -277,13 +277,13 @@ namespace Controller.XFe_8Sim
                 // Each SaveSettingToEEPROM call also writes the virtual EEPROM file while
                 // _autosave is true. A full save therefore writes the file once per setting and
                 // once more at the end.
-                SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(ConfigurationSetting.Instrument_Temperature_TrayTemperature));
+                SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
                 SaveSettingToEEPROM("ManifoldTargetOffset", InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset);
-                SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(ConfigurationSetting.HeatersON));
-                SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>( ConfigurationSetting.ManifoldHeatersON));
+                SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(ConfigurationSetting.HeaterOn));
+                SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>( ConfigurationSetting.ManifoldHeaterOn));
 
-                SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(ConfigurationSetting.Instrument_Temperature_DriftTemperature));
-                SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(ConfigurationSetting.TrayTemperatureSetPointDrift));
+                SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift));
+                SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn));
 
                 _autosave = true;
                 (ControllerMonitoring as ControllerMonitoringXFe_8Sim).SaveVirtualEEPROMToXDrive();

@@ -105,7 +105,8 @@ namespace MIRONO.Infrastructure
         COMMUNICATION_ERROR = 2059,
         CartridgeNotDetected = 2060,
         Cartridge_Not_Detected = 2061,
-        Complete = 2062,
+        // The XFe8 controller (012) and its simulator (013) report a load that succeeded so.
+        Complete = LoadOK,
         Controller_Error = 2063,
         Door_Error = 2064,
         ERROR_DETECTING_CARTRIDGE = 2065,
@@ -119,7 +120,7 @@ namespace MIRONO.Infrastructure
         Move_Failure = 2073,
         NoAnalyteLevelsDetected = 2074,
         NoBarcodeDetected = 2075,
-        OK = 2076,
+        OK = LoadOK,
         PlateIncorrectlyLoaded = 2077,
         Plate_Error = 2078,
         TRAY_MOVEMENT_ERROR = 2079,

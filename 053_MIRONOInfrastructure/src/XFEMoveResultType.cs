@@ -79,7 +79,8 @@ namespace MIRONO.Infrastructure
         XFE_MOVE_SUCCESS = MoveOK,
         xe_NoCartridgeNoPlate = MoveOK,
         xe_UserAbort = MoveWasAborted,
-        Complete = 2041,
+        // The XFe8 simulator (013) reports a move that succeeded so.
+        Complete = MoveOK,
         Successful = 2042,
         TrayObstructed = 2043,
         XFEMoveResultTypeSuccess = 2044,

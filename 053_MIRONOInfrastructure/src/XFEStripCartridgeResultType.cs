@@ -45,7 +45,8 @@ namespace MIRONO.Infrastructure
         Aborted = 2023,
         COMMUNICATION_ERROR = 2024,
         CartridgeStillDetected = 2025,
-        Complete = 2026,
+        // The XFe8 controller (012) and its simulator (013) report a strip that succeeded so.
+        Complete = StripOK,
         Controller_Error = 2027,
         Door_Error = 2028,
         ERROR_DETECTING_CARTRIDGE = 2029,
@@ -58,7 +59,7 @@ namespace MIRONO.Infrastructure
         Motor_Error = 2036,
         Move_Failure = 2037,
         No_Connection = 2038,
-        OK = 2039,
+        OK = StripOK,
         RobotFailure = 2040,
         TRAY_MOVEMENT_ERROR = 2041,
         XFEStripCartridgeResultTypeCalibrateError = 2042,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Diagnostics;
 namespace Controllers.XFe8.Tests
 {
     public class DebugTests
@@ -9,11 +10,15 @@ namespace Controllers.XFe8.Tests
         [Fact]
         public void Dbg()
         {
+            File.Delete("/tmp/xfe8trace.log");
+            TraceHelper.LogFileName = "/tmp/xfe8trace.log"; TraceHelper.Initialize();
             using (Simulator sim = new Simulator().Connect())
             {
-                XFeVersionInfo v = new XFeVersionInfo();
-                sim.Manager.FillVersionInfo(v);
-                throw new Exception($"X={Directory.Exists(@"X:\")} main={v.MainBoard} eo={string.Join(",", v.EOBoards)} motor={v.MotorBoard} mbb={v.MainBoardBootBlock} serial={v.InstrumentSerial} busy={sim.Manager.IsControllerBusy()} temp={sim.Manager.GetCurrentTrayTemperature()} set={sim.Manager.GetCurrentSetTemperature()} cart={sim.Manager.IsCartridgeLoaded()} bc={sim.Manager.IsBarcodeConnected()}");
+                bool r = sim.Controller.DoLoadCartridge(true, false, SeperatedThread: false, NeedUser: false, DoPreload: false);
+                string a = $"r={r} res={sim.Controller.LastLoadCartridgeResult} det={sim.Controller.CartridgeDetected} bc={sim.Controller.ControllerBarcode.CurrentCartridgeBarcode}";
+                bool s = sim.Controller.DoStripCartridge(SeperatedThread: false, NeedUser: false);
+                a += $" s={s} sres={sim.Controller.LastStripCartridgeResult} det={sim.Controller.CartridgeDetected}";
+                throw new Exception(a + "\n" + string.Join("\n", sim.Requests.ConvertAll(q => q.ClientAttentionRequest + " " + q.MessageText)));
             }
         }
     }

@@ -10,6 +10,7 @@ using Controller.XFe_8Sim;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -37,6 +38,9 @@ namespace Controllers.XFe8.Tests
             Dialogs = new Mock<IDialogService>();
             Plates = new Mock<IXfePlateService>();
             Plates.Setup(p => p.IsPlateTypeAvailable(It.IsAny<string>())).Returns(true);
+            Cartridges = new Mock<IXfeCartridgeService>();
+            Cartridges.Setup(c => c.IsCartridgeTypeAvailable(It.IsAny<string>())).Returns(true);
+            Cartridges.Setup(c => c.IsCartridgeCompatibleWithInstrument(It.IsAny<string>(), It.IsAny<IInstrumentType>())).Returns(true);
 
             _container = new CompositionContainer(new AggregateCatalog(
                 new AssemblyCatalog(typeof(ControllerXFe_8Sim).Assembly),
@@ -60,7 +64,7 @@ namespace Controllers.XFe8.Tests
 
             Manager = new XfeNewControllerManager(Events, null, new Mock<IXfeFileManager>().Object,
                 new Mock<IAuditLogFileManager>().Object, new Mock<ICalibrationDataFileManager>().Object,
-                new Mock<IXfeCartridgeService>().Object, Plates.Object, Settings,
+                Cartridges.Object, Plates.Object, Settings,
                 new Mock<ICartridgeBarcodeCacheProvider>().Object, new Mock<IPlateBarcodeCacheProvider>().Object,
                 Locator, new Mock<ITestServiceProvider>().Object, new Mock<IXfeMetricsLogService>().Object,
                 new Mock<IKitBarcodeCacheProvider>().Object);
@@ -70,16 +74,47 @@ namespace Controllers.XFe8.Tests
         public EventAggregator Events { get; }
         public Mock<IDialogService> Dialogs { get; }
         public Mock<IXfePlateService> Plates { get; }
+        public Mock<IXfeCartridgeService> Cartridges { get; }
+
+        /// <summary>The requests the controller put to the operator, in order.</summary>
+        public List<ClientAttentionRequestedEventArgs> Requests { get; } = new List<ClientAttentionRequestedEventArgs>();
+
+        /// <summary>What the operator answers: true goes on (OK), false cancels.</summary>
+        public Func<ClientAttentionRequestedEventArgs, bool> Operator { get; set; } = request => true;
         public IAppAndInstrumentLocator Locator { get; }
         public XfeNewControllerManager Manager { get; }
         public IInstrumentController Controller => Manager.GetController();
 
-        /// <summary>Connects as the service proxy does at start.</summary>
+        /// <summary>Connects as the service proxy does at start, with an operator who answers every request.</summary>
         public Simulator Connect()
         {
             Manager.Connect();
             Manager.KillMonitorTask();
+            Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(Answer, true);
             return this;
+        }
+
+        private void Answer(ClientAttentionRequestedEventArgs request)
+        {
+            lock (Requests)
+                Requests.Add(request);
+            if (Operator(request))
+                Manager.ContinueAssay(0);
+            else
+                Controller.ContinueAction(true);
+        }
+
+        /// <summary>Waits until the condition holds (an action runs on the controller's own thread).</summary>
+        public static bool Until(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                System.Threading.Thread.Sleep(50);
+            }
+            return true;
         }
 
         public void Dispose()

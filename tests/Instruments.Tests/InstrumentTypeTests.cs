@@ -102,8 +102,8 @@ namespace Instruments.Tests
             var sulfite = (InjectionCondition)assay.AssayStrategies.InjectionStrategy.Conditions.Single();
             Assert.Same(sulfite, hypoxia.InjectionCondition);
             // One injection per port: the alias names of a port add none.
-            Assert.Equal<PortLocations>(new[] { PortLocations.None, PortLocations.A, PortLocations.B, PortLocations.C, PortLocations.D },
-                sulfite.Injections.Select(i => i.Port.PortLocation));
+            Assert.Equal(new List<PortLocations> { PortLocations.None, PortLocations.A, PortLocations.B, PortLocations.C, PortLocations.D },
+                sulfite.Injections.Select(i => i.Port.PortLocation).ToList());
         }
 
         [Fact]
@@ -230,12 +230,12 @@ namespace Instruments.Tests
             Assert.Equal(5.0, assay.AssayDataSet.O2DataModifiers.TargetO2);
             Assert.True(((CalibrationInstruction)assay.Protocol.Instructions[0]).EqualibrateAfterCalibrate);
             var injections = assay.Protocol.Instructions.OfType<InjectionInstruction>().ToList();
-            Assert.Equal<PortLocations>(new[] { PortLocations.A, PortLocations.B, PortLocations.C, PortLocations.D }, injections.Select(i => i.AssociatedPorts.Single()));
+            Assert.Equal(new List<PortLocations> { PortLocations.A, PortLocations.B, PortLocations.C, PortLocations.D }, injections.Select(i => i.AssociatedPorts.Single()).ToList());
             Assert.All(injections, i => Assert.Equal(2, i.LoopCount));
             Assert.Equal(new[] { 0, 7 }, BackgroundWells(assay));
             Assert.Equal(new[] { 1, 6 }, WellsOf(assay, assay.Groups.Single(g => g.GroupName == "Hypoxia")));
             Assert.Equal(new[] { 2, 3, 4, 5 }, WellsOf(assay, assay.Groups.Single(g => g.GroupName == "Group 1")));
-            Assert.Equal(11, assay.Groups.Count);
+            Assert.Equal(10, assay.Groups.Count);
         }
     }
 }

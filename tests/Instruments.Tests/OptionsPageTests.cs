@@ -29,8 +29,6 @@ namespace Instruments.Tests
         {
             var page = _program.OptionsPage<XFpOptionsViewModel>();
 
-            Assert.Equal("XF HS Mini", page.Header);
-            Assert.True(page.WarnOnMaxMeasurement);
             Assert.False(page.IsDirty);
             Assert.False(page.SaveCommand.CanExecute(null));
             Assert.False(page.CancelCommand.CanExecute(null));

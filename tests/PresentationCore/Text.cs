@@ -40,5 +40,7 @@ namespace System.Windows.Media
         public static Color White => Color.FromRgb(255, 255, 255);
 
         public static Color LightGray => Color.FromRgb(211, 211, 211);
+
+        public static Color Blue => Color.FromRgb(0, 0, 255);
     }
 }

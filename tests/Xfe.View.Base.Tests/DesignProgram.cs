@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.IO;
 using System.ComponentModel.Composition.Hosting;
 using CommonServiceLocator;
 using Microsoft.Practices.Prism.Events;
@@ -10,6 +12,7 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 using Moq;
 using Xfe.View.Base;
 using Xfe.View.Base.ViewModel.ConditionsGroupsPlate;
@@ -28,6 +31,11 @@ namespace Xfe.View.Base.Tests
         public DesignProgram()
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
+            // The pack: URI scheme, which a WPF application has registered before the modules load.
+            _ = System.IO.Packaging.PackUriHelper.UriSchemePack;
+            string data = Path.Combine(Path.GetTempPath(), "Xfe.View.Base.Tests");
+            Directory.CreateDirectory(data);
+            Environment.SetEnvironmentVariable("XFE_VIEW_BASE_TESTS_DATA", data);
 
             Instrument.SetupGet(i => i.Id).Returns(Guid.NewGuid());
             Instrument.SetupGet(i => i.RowCount).Returns(8);
@@ -45,8 +53,8 @@ namespace Xfe.View.Base.Tests
             Security.Setup(s => s.CanDo(It.IsAny<Permission>())).Returns(true);
 
             var catalog = new TypeCatalog(typeof(KitModule), typeof(GroupsConditionsViewModel), typeof(PlateMapViewModel),
-                typeof(AssayDesignProtocolViewModel), typeof(NotificationSettingsViewModel), typeof(AdvancedSettingsViewModel));
-            Container = new CompositionContainer(catalog);
+                typeof(AssayDesignProtocolViewModel), typeof(AssayGeneralSummaryViewModel), typeof(NotificationSettingsViewModel), typeof(AdvancedSettingsViewModel));
+            Container = new CompositionContainer(catalog, CompositionOptions.DisableSilentRejection);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
             batch.AddExportedValue<IRegionManager>(new RegionManager());
@@ -60,6 +68,8 @@ namespace Xfe.View.Base.Tests
             batch.AddExportedValue(Mock.Of<IXfeComplianceService>());
             batch.AddExportedValue(Mock.Of<IXfeFileManager>());
             batch.AddExportedValue(Mock.Of<IXFEServiceProxy>());
+            batch.AddExportedValue(Mock.Of<ICycloneDataService>());
+            batch.AddExportedValue(Mock.Of<IConfigureDatabase>());
             Container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(Container));
         }
@@ -78,11 +88,16 @@ namespace Xfe.View.Base.Tests
 
         public Mock<IInstrumentType> Instrument { get; } = new Mock<IInstrumentType>();
 
-        /// <summary>A new assay of the instrument: its plate, four ports and the calibration step.</summary>
+        /// <summary>
+        /// A new assay as the instrument makes one: its plate, four ports, the calibration and a
+        /// baseline measurement, and the four corner wells as background.
+        /// </summary>
         public XfeAssay NewAssay()
         {
             var assay = AssayHelper.CreateNewAssay(Instrument.Object, true);
             assay.Name = "Design";
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 3, TimeSpan.FromMinutes(3), TimeSpan.Zero, TimeSpan.FromMinutes(3), false);
+            AssayHelper.SetBackgroundWells(assay, new List<int> { 0, 11, 84, 95 });
             return assay;
         }
 

@@ -1101,7 +1101,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     // A false return is shown to the user as the file being in use.
                     if (FileManager.RemoveAssayTemplate(SelectedTemplate.FileName) == false)
                     {
-                        _ = DialogService.ShowMessage("The file is in use, please close the open template prior to deleting.", "OK");
+                        DialogService.ShowMessage("The file is in use, please close the open template prior to deleting.", "OK");
                     }
                 }
             }
@@ -1279,7 +1279,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     // write anything back.
                     AuditTrailReviewed = false; //Reset reviewed flag
 
-                    foreach (Agilent.MassSpectrometry.Compliance.AuditTrailEntry atEntry in thisAssay.AuditTrail)
+                    foreach (MIRONO.Infrastructure.Diagnostics.AuditTrailEntry atEntry in thisAssay.AuditTrail)
                     {
                         //Templates show template entries, other files show file entries
                         if (thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate)
@@ -1436,7 +1436,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     //Skip Review Entries, as their comments will not be added otherwise
                     if (!item.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
                     {
-                        Agilent.MassSpectrometry.Compliance.AuditTrailEntry entry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
+                        MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
 
                         // The entry type is set from the file kind, not from the original entry
                         // type.

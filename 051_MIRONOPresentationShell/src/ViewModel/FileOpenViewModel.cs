@@ -1519,7 +1519,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 						// Templates hide their Settings entries and other files hide their Create
 						// entries. The save path writes entries back under exactly the hidden
 						// type.
-						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSyvarenTemplate))
+						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate))
 						{
 							// only skip settings as templates don't need this level of detail
 							if (entry.AuditTrailType == EventType.Settings)
@@ -1628,10 +1628,10 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					// we can skip all of the features audit trail entries
 					if (!entry.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
 					{
-						Agilent.MassSpectrometry.Compliance.AuditTrailEntry aEntry = new Agilent.MassSpectrometry.Compliance.AuditTrailEntry();
+						MIRONO.Infrastructure.Diagnostics.AuditTrailEntry aEntry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
 						// The type written back is the one the viewer skips for this kind of file.
 						// Templates get Create and other files get Settings.
-						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSyvarenTemplate))
+						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate))
 							aEntry.AuditTrailType = EventType.Create;
 						else
 							aEntry.AuditTrailType = EventType.Settings;

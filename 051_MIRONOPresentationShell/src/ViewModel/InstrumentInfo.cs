@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 
@@ -11,6 +12,15 @@ namespace MIRONO.Presentation.Shell.ViewModel
     /// </summary>
     public class InstrumentInfo
     {
+        // The instrument types' ids, as the instrument locator holds them.
+        public static readonly Guid Xfe24Id = AppAndInstrumentLocator.Xfe24Guid;
+        public static readonly Guid Xfe24hId = AppAndInstrumentLocator.Xfe24HGuid;
+        public static readonly Guid Xfe24PId = AppAndInstrumentLocator.Xfe24PGuid;
+        public static readonly Guid Xfe24PhId = AppAndInstrumentLocator.Xfe24PHGuid;
+        public static readonly Guid Xfe96Id = AppAndInstrumentLocator.Xfe96Guid;
+        public static readonly Guid Xfe96hId = AppAndInstrumentLocator.Xfe96HGuid;
+        public static readonly Guid Xfe96PId = AppAndInstrumentLocator.Xfe96PGuid;
+        public static readonly Guid RalriVikId = AppAndInstrumentLocator.RalriVikGuid;
 
         public int Order {get;set;}
         public Guid Id { get; set; }

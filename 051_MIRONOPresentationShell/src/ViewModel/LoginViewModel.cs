@@ -4,6 +4,7 @@ using System.Security;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
@@ -147,7 +148,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
             try
             {
                 // Any exception from the security service is handled and leaves login disabled.
-                if( SecurityService != null && SecurityService.CanDo("Login") )
+                if( SecurityService != null && SecurityService.CanDo(Permission.Login) )
                 {
                     result = true;
                 }

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using CommonServiceLocator;
 using Ionic.Zip;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;

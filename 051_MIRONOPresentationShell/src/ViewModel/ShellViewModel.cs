@@ -11,6 +11,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Windows;
 using Microsoft.Practices.Prism.Regions;
+using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
@@ -126,7 +127,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			catch (Exception ex)
 			{
 
-				Infrastructure.Diagnostics.ExceptionHelper.ShowException(ex);
+				MIRONO.Infrastructure.Diagnostics.ExceptionHelper.ShowException(ex);
 			}
             
             // This sits outside the try, so registration still happens when the database setup
@@ -774,7 +775,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			{
 				// The "never show" setting is kept separately for the device and for Windows. The
 				// dialog opens only when the document file exists.
-				if (!ConfigurationService.Get<bool>(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.NeverShowWhatsNewCE : ConfigurationSetting.NeverShowWhatsNewWindows)
+				if (!ConfigurationService.Get<bool>(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.HideWhatsNewOnDevice : ConfigurationSetting.HideWhatsNew)
 						&& File.Exists(XfeSettings.WhatsNewDocument))
 				{
 					DialogService.LaunchDialogBackground<IWhatsNewView>(new WhatsNewViewModel());

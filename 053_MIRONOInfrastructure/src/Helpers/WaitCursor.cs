@@ -11,6 +11,9 @@ namespace MIRONO.Infrastructure.Helpers
     /// </summary>
     public static class WaitCursor
     {
+        /// <summary>True from Show until the UI thread is idle again.</summary>
+        public static bool IsBusy { get; private set; }
+
         public static void Show()
         {
             var dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
@@ -22,8 +25,9 @@ namespace MIRONO.Infrastructure.Helpers
 
         private static void Show(Dispatcher dispatcher)
         {
+            IsBusy = true;
             Mouse.OverrideCursor = Cursors.Wait;
-            dispatcher.BeginInvoke(new Action(() => Mouse.OverrideCursor = null), DispatcherPriority.ApplicationIdle);
+            dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = null; IsBusy = false; }), DispatcherPriority.ApplicationIdle);
         }
     }
 }

@@ -636,7 +636,7 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                     // The template tab stays open. The copy is saved as a separate assay.
                     this.DialogService.ShowMessage("This will create an assay, but leave the template designer open", "OK");
                 }
-                this.FileManager.SaveAssayAsCopy(this.Assay);
+                this.FileManager.SaveAssayAsCopy(this.Assay, null, string.Empty, null, null);
             }
             catch (Exception exc)
             {
@@ -693,7 +693,7 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                 this.DialogService.LaunchDialog<ISaveTemplateView>(saveTemplateViewModel);
                 if (!string.IsNullOrWhiteSpace(saveTemplateViewModel.Name))
                 {
-                    this.FileManager.SaveAssayAsTemplate(this.Assay, saveTemplateViewModel.Name!="" ? saveTemplateViewModel.Name : this.Assay.Name, saveTemplateViewModel.Author, saveTemplateViewModel.Description, saveTemplateViewModel.IsSeahorse, forceOverWrite:false);
+                    this.FileManager.SaveAssayAsTemplate(this.Assay, saveTemplateViewModel.Name!="" ? saveTemplateViewModel.Name : this.Assay.Name, saveTemplateViewModel.Author, saveTemplateViewModel.Description, saveTemplateViewModel.IsSeahorse, isSave:false);
 
                     // The copy-completed event is reused to announce a template save, carrying the
                     // assay's file name.
@@ -770,13 +770,13 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
             IInstrumentType selectedInstrument = this.Instruments.FirstOrDefault(i => i.Id == instrumentId);
             if (selectedInstrument == null)
             {
-                throw new InstrumentNotFoundException(instrumentId);
+                throw new XfeMissingInstrumentException(instrumentId.ToString());
             }
 
             IKit selectedKit = this.Kits.FirstOrDefault(k => k.Id == kitId);
             if (selectedKit == null)
             {
-                throw new KitNotFoundException(kitId);
+                throw new XfeKitNotFoundException(kitId);
             }
 
             TraceHelper.WriteInfo("CreateNewAssay; Adjusting assay for app - {0}:{1}", selectedKit.Name, selectedKit.Id);

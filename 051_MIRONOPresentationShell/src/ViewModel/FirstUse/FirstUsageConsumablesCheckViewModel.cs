@@ -13,6 +13,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.TestResult;
+using TestStatus = MIRONO.Presentation.Controls.TestResult.TestStatus;
 
 namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
 {
@@ -35,7 +36,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             // once the constructor's defaults are in place.
             _allowSelectAllCheck = false;
             _consumableTest = new MiroNoTestHeader { TestName = "Consumables", IsExpanded = true };
-            _consumableTest.Tests = new ObservableCollection<XfeTest>();
+            _consumableTest.Tests = new ObservableCollection<MironoTest>();
             _consumableTest._parent = this;
 
             ViewTitle = "Consumables Check";
@@ -114,7 +115,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
                 {
                     if (test.Metadata.ID.StartsWith("ConsumableTest"))
                     {
-                        _consumableTest.Tests.Add(new XfeTest(_consumableTest){ Test = test.Value});
+                        _consumableTest.Tests.Add(new MironoTest(_consumableTest){ Test = test.Value});
                     }
                 }
                 // Only the consumable tests are handed to the base run list; tests exported under
@@ -381,15 +382,15 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
                     t.IsChecked = theBool;
                 }
             }
-            else if (arg is XfeTest)//only from when current is unchecking
+            else if (arg is MironoTest)//only from when current is unchecking
             {
-                var test = (XfeTest)arg;
+                var test = (MironoTest)arg;
                 var theBool = test.IsChecked;
                 // Unchecking a single test also unchecks its header; checking one leaves the
                 // header as it is.
                 if (!theBool)
                 {
-                    ((XfeTest)arg).Header.IsChecked = theBool;
+                    ((MironoTest)arg).Header.IsChecked = theBool;
                 }
             }
             base.ExecuteSelectAll(arg);

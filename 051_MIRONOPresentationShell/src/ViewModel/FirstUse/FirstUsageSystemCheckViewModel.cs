@@ -10,6 +10,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.TestResult;
 using MIRONO.Infrastructure.Diagnostics;
+using TestStatus = MIRONO.Presentation.Controls.TestResult.TestStatus;
 
 namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
 {
@@ -510,7 +511,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             }
             // The overall result is Failed if any test failed, otherwise Passed, and comes with
             // the number of tests completed.
-            EventAggregator.GetEvent<DisplayMiroNoTestsResultsEvent>().Publish(
+            EventAggregator.GetEvent<DisplayXFeTestsResultsEvent>().Publish(
                 new DisplayTestsResultsArgs(
                     TestsFailed ? TestResultType.Failed : TestResultType.Passed, NumTestsCompleted));
         }

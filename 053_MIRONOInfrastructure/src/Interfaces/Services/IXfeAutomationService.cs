@@ -18,5 +18,8 @@ namespace MIRONO.Infrastructure.Interfaces.Services
 
         bool IsRunning { get; } 
 
+        /// <summary>The product name the automation licence covers.</summary>
+        string LicensedProductName { get; }
+
     }
 }

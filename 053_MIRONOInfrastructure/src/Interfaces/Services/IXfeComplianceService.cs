@@ -10,5 +10,8 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         /// </summary>
         T Get<T>() where T : IProvideComplianceFeatures;
         void Initialize();
+
+        /// <summary>The product name the compliance licence covers.</summary>
+        string LicensedProductName { get; }
     }
 }
