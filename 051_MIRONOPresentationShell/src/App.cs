@@ -21,11 +21,14 @@ namespace MIRONO.Presentation.Shell
     /// <summary>
     /// The program's start: composes the parts in the program's folder into the one container the
     /// code uses (CompositionHost), hands out the event aggregator and the service locator over it,
-    /// opens the regions the views go into, loads the parts' resources, starts the modules and shows
-    /// the shell.
+    /// opens the regions the views go into, starts the modules and shows the shell (whose view model
+    /// logs the user in and loads the parts' resources).
     /// </summary>
     public class App : Application
     {
+        /// <summary>The catalog the program was composed from (the diagnostics files list it).</summary>
+        public Bootstrapper Booty { get; private set; }
+
         [STAThread]
         public static void Main()
         {
@@ -41,8 +44,10 @@ namespace MIRONO.Presentation.Shell
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/MIRONO.Presentation.Styles;component/Themes/Generic.xaml") });
 
+            AggregateCatalog catalog = CompositionInitializer.GetCatalog();
+            Booty = new Bootstrapper(catalog);
             CompositionContainer container;
-            CompositionHost.TryGetOrCreateContainer(() => new CompositionContainer(CompositionInitializer.GetCatalog()), out container);
+            CompositionHost.TryGetOrCreateContainer(() => new CompositionContainer(catalog), out container);
             CompositionBatch batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(new EventAggregator());
             container.Compose(batch);
@@ -52,13 +57,10 @@ namespace MIRONO.Presentation.Shell
             // compliance service that the other services then ask.
             container.GetExportedValue<IConfigurationService>();
 
+            // The shell's view model logs the user in and loads the parts' resources and services.
             ApplicationShell shell = container.GetExportedValue<ApplicationShell>();
             OpenRegions(container, shell);
 
-            foreach (IXfeResource resource in container.GetExportedValues<IXfeResource>())
-            {
-                resource.LoadResources();
-            }
             foreach (IModule module in container.GetExportedValues<IModule>())
             {
                 module.Initialize();

@@ -14,6 +14,7 @@ namespace Controllers.XFe8.Tests
             TraceHelper.LogFileName = "/tmp/xfe8trace.log"; TraceHelper.Initialize();
             using (Simulator sim = new Simulator().Connect())
             {
+                sim.Controller.CurrentAssay = new MIRONO.Client.Domain.Assay.XfeAssay { Plate = new MIRONO.Client.Domain.Assay.Plate("XFp", 8, 1) };
                 bool r = sim.Controller.DoLoadCartridge(true, false, SeperatedThread: false, NeedUser: false, DoPreload: false);
                 string a = $"r={r} res={sim.Controller.LastLoadCartridgeResult} det={sim.Controller.CartridgeDetected} bc={sim.Controller.ControllerBarcode.CurrentCartridgeBarcode}";
                 bool s = sim.Controller.DoStripCartridge(SeperatedThread: false, NeedUser: false);

@@ -41,6 +41,7 @@ namespace Controllers.XFe8.Tests
             Cartridges = new Mock<IXfeCartridgeService>();
             Cartridges.Setup(c => c.IsCartridgeTypeAvailable(It.IsAny<string>())).Returns(true);
             Cartridges.Setup(c => c.IsCartridgeCompatibleWithInstrument(It.IsAny<string>(), It.IsAny<IInstrumentType>())).Returns(true);
+            Cartridges.Setup(c => c.NumProbesFromCartridgeType("F")).Returns(8);
 
             _container = new CompositionContainer(new AggregateCatalog(
                 new AssemblyCatalog(typeof(ControllerXFe_8Sim).Assembly),

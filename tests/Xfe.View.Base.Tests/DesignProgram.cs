@@ -53,7 +53,7 @@ namespace Xfe.View.Base.Tests
             Security.Setup(s => s.CanDo(It.IsAny<Permission>())).Returns(true);
 
             var catalog = new TypeCatalog(typeof(KitModule), typeof(GroupsConditionsViewModel), typeof(PlateMapViewModel),
-                typeof(AssayDesignProtocolViewModel), typeof(AssayGeneralSummaryViewModel), typeof(NotificationSettingsViewModel), typeof(AdvancedSettingsViewModel));
+                typeof(AssayDesignProtocolViewModel), typeof(NotificationSettingsViewModel), typeof(AdvancedSettingsViewModel));
             Container = new CompositionContainer(catalog, CompositionOptions.DisableSilentRejection);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
