@@ -58,7 +58,7 @@ namespace Xfe.Instruments.Xfe24
          new List<int> { 1, 3 });
       
       /// <summary>
-      /// Suffix for parameter keys and settings (DefaultWaitTime24, MinWaitTime24, CalibrationCapacity24, etc.)
+      /// Suffix for parameter keys and settings (WaitTime24, MinWaitTime24, CalibrationCapacity24, etc.)
       /// </summary>
       public override string DeviceSuffix => Suffix;
 

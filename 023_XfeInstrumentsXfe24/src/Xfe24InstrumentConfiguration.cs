@@ -43,6 +43,12 @@ namespace Xfe.Instruments.Xfe24
 
          AddDefault(ConfigurationSetting.MixTimeBottomStroke24, "120", String.Empty);         // Mix time set at 2 minutes, after consultation with Biologists.
          AddDefault(ConfigurationSetting.MixTimeDefault24, "120", String.Empty);          // 2-min default mix time, used to be 30 seconds
+         // The new assay's protocol defaults, read by InstrumentBase and FixDefaults: mix and measure as
+         // MixTimeDefault24 and MeasureTimeDefault24, cycles and wait as the QC assay's standard protocol.
+         AddDefault(ConfigurationSetting.CycleCount, "3", String.Empty);
+         AddDefault(ConfigurationSetting.MixTime, "120", String.Empty);
+         AddDefault(ConfigurationSetting.WaitTime, "0", String.Empty);
+         AddDefault(ConfigurationSetting.MeasureTime, "180", String.Empty);
          AddDefault(ConfigurationSetting.PortFillTimeMin24, "0", String.Empty);               // Port fill time
          AddDefault(ConfigurationSetting.PortFillTimeMax24, "43200", String.Empty);           // Filltime maximum at 12 hours
          AddDefault(ConfigurationSetting.PortFillTime24, "180", String.Empty);                // Filltime defaults at 3 minutes

@@ -81,7 +81,8 @@ namespace MIRONO.Infrastructure
         xe_UserAbort = MoveWasAborted,
         // The XFe8 simulator (013) reports a move that succeeded so.
         Complete = MoveOK,
-        Successful = 2042,
+        // The XFe24 simulator (011) reports a move that succeeded so.
+        Successful = MoveOK,
         TrayObstructed = 2043,
         XFEMoveResultTypeSuccess = 2044,
         XMotorError = 2045,

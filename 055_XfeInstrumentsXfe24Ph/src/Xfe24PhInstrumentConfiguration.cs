@@ -114,6 +114,12 @@ namespace Xfe.Instruments.Xfe24Ph
             AddDefault(ConfigurationSetting.MinMeasTime, "2");
             AddDefault(ConfigurationSetting.MinMixTime, "10");
             AddDefault(ConfigurationSetting.MinWaitTime, "10");
+            // The new assay's protocol defaults, read by InstrumentBase and FixDefaults (seconds): the
+            // QC assay's standard protocol of 3 cycles of 3 min mix, no wait and 3 min measure.
+            AddDefault(ConfigurationSetting.CycleCount, "3");
+            AddDefault(ConfigurationSetting.MixTime, "180");
+            AddDefault(ConfigurationSetting.WaitTime, "0");
+            AddDefault(ConfigurationSetting.MeasureTime, "180");
             AddDefault(ConfigurationSetting.ZFeedingPitch, "50000");
 
             AddDefault(ConfigurationSetting.ZFeedingVelocity, "1000");

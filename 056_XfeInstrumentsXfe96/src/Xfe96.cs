@@ -281,6 +281,12 @@ namespace Xfe.Instruments.Xfe96
             AddDefault(ConfigurationSetting.StartAgitatorAfterInjections, "10000");
             AddDefault(ConfigurationSetting.RefreshMotorCurrents, "true");
             AddDefault(ConfigurationSetting.HideTaberCalc, "false");
+            // The new assay's protocol defaults, read by InstrumentBase and FixDefaults (seconds): the
+            // QC assay's standard protocol of 3 cycles of 3 min mix, no wait and 3 min measure.
+            AddDefault(ConfigurationSetting.CycleCount, "3");
+            AddDefault(ConfigurationSetting.MixTime, "180");
+            AddDefault(ConfigurationSetting.WaitTime, "0");
+            AddDefault(ConfigurationSetting.MeasureTime, "180");
         }
         /// <summary>
         /// Fixes incorrect or obselete defaults

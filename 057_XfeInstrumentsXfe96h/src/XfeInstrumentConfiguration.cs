@@ -153,6 +153,10 @@ namespace Xfe.Instruments.Xfe96h
 
             AddDefault(ConfigurationSetting.Use96HeaterCorrection, "true", string.Empty);
             AddDefault(ConfigurationSetting.FormatReport, "false", string.Empty);
+            // The mix and measure defaults FixDefaults reads (seconds), as the QC assay's standard
+            // protocol: 3 min mix, 3 min measure.
+            AddDefault(ConfigurationSetting.MixTime, "180", string.Empty);
+            AddDefault(ConfigurationSetting.MeasureTime, "180", string.Empty);
         }
 
         /// <summary>

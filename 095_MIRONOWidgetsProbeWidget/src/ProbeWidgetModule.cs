@@ -8,11 +8,11 @@ using MIRONO.Presentation.Controls;
 namespace MIRONO.Widgets.ProbeWidget
 {
     /// <summary>
-    /// Exported both as a Prism module and as an IMironoResource so the host can find it for
+    /// Exported both as a Prism module and as an IXfeResource so the host can find it for
     /// module loading and for resource registration.
     /// </summary>
     [ModuleExport(typeof(ProbeWidgetModule))]
-    [Export(typeof(IMironoResource))]
+    [Export(typeof(IXfeResource))]
     public class ProbeWidgetModule : ModuleBase
     {
         public override void LoadResources()

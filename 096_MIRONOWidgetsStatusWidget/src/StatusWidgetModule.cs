@@ -12,12 +12,12 @@ using Mirono.View.Base;
 namespace MIRONO.Widgets.StatusWidget
 {
     /// <summary>
-    /// Exported both as a Prism module and as IMironoResource, so the same class serves as module
+    /// Exported both as a Prism module and as IXfeResource, so the same class serves as module
     /// and resource provider.
     /// </summary>
     [ModuleExport(typeof(StatusWidgetModule))]
-    [Export(typeof(IMironoResource))]
-    public class StatusWidgetModule : ModuleBase, IMironoResource
+    [Export(typeof(IXfeResource))]
+    public class StatusWidgetModule : ModuleBase, IXfeResource
     {
         public override void LoadResources()
         {

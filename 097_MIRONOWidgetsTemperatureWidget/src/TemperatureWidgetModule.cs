@@ -12,10 +12,10 @@ using MIRONO.Presentation.Controls;
 namespace MIRONO.Widgets.TemperatureWidget
 {
     [ModuleExport(typeof (TemperatureWidgetModule))]
-    [Export(typeof(IMironoResource))]
-    public class TemperatureWidgetModule : ModuleBase, IMironoResource
+    [Export(typeof(IXfeResource))]
+    public class TemperatureWidgetModule : ModuleBase, IXfeResource
     {
-        #region IMironoResource Implementations
+        #region IXfeResource Implementations
 
         public override void LoadResources()
         {

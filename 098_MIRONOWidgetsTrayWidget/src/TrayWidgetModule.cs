@@ -11,8 +11,8 @@ namespace MIRONO.Widgets.TrayWidget
     /// alongside other widgets.
     /// </summary>
     [ModuleExport(typeof (TrayWidgetModule))]
-    [Export(typeof (IMironoResource))]
-    public class TrayWidgetModule:ModuleBase, IMironoResource
+    [Export(typeof (IXfeResource))]
+    public class TrayWidgetModule:ModuleBase, IXfeResource
     {
         public override void LoadResources()
         {

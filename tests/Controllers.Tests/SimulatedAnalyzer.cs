@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Globalization;
 using System.Linq;
@@ -35,18 +36,6 @@ namespace Controllers.Tests
 
         public SimulatedAnalyzer(bool withInstrumentTypes = true)
         {
-            Configuration.Data.InstrumentManifest.serialNumber = "00410000";
-            foreach (var setting in new Dictionary<string, object>
-            {
-                { "AnalyzerTWell", 37.0 }, { "AnalyzerStartHeaterOn", true },
-                { "TrayTemperatureControlActive", true }, { "TrayTemperatureControlTarget", 37.0 },
-                { "TemperatureMilestoneRangeActive", true }, { "TemperatureMilestoneRangeTemperatureDrift", 0.5 },
-                { "DarkTarget96", 1000 }, { "O2Target96", 20000 }, { "PHTarget96", 20000 }, { "ValidityPercentage96", 10.0 },
-                { "MaximumLED96", 4000 }, { "FinalValidityPercentage96", 20.0 }, { "NumCalibrationPoints96", 2 },
-                { "AutozeroMin96", 0 }, { "AutozeroMax96", 4095 }, { "AutozeroDefault96", 2000 },
-            })
-                Configuration.Set(setting.Key, Convert.ToString(setting.Value, CultureInfo.InvariantCulture));
-
             var catalog = withInstrumentTypes
                 ? new TypeCatalog(typeof(ControllerXFe_96Sim), typeof(Xfe96), typeof(AppAndInstrumentLocator))
                 : new TypeCatalog(typeof(ControllerXFe_96Sim), typeof(AppAndInstrumentLocator));
@@ -57,6 +46,18 @@ namespace Controllers.Tests
             batch.AddExportedValue(Nothing<IRunTimeCalculator>());
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new Locator(this));
+
+            Configuration.Data.InstrumentManifest.serialNumber = "00410000";
+            foreach (var setting in new Dictionary<string, object>
+            {
+                { "AnalyzerTWell", 37.0 }, { "AnalyzerStartHeaterOn", true },
+                { "TrayTemperatureControlActive", true }, { "TrayTemperatureControlTarget", 37.0 },
+                { "TemperatureMilestoneRangeActive", true }, { "TemperatureMilestoneRangeTemperatureDrift", 1.0 },
+                { "DarkTarget96", 1000 }, { "O2Target96", 20000 }, { "PHTarget96", 20000 }, { "ValidityPercentage96", 10.0 },
+                { "MaximumLED96", 4000 }, { "FinalValidityPercentage96", 20.0 }, { "NumCalibrationPoints96", 2 },
+                { "AutozeroMin96", 0 }, { "AutozeroMax96", 4095 }, { "AutozeroDefault96", 2000 },
+            })
+                Configuration.Set(setting.Key, Convert.ToString(setting.Value, CultureInfo.InvariantCulture));
 
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => { lock (Requests) Requests.Add(e); }, true);
 

@@ -41,16 +41,26 @@ namespace Controllers.XFe24.Tests
         public Recorded<IDialogService> Dialogs { get; } = new Recorded<IDialogService>();
         public Recorded<ITestServiceProvider> Tests { get; } = new Recorded<ITestServiceProvider>();
 
+        /// <summary>The consumables catalog: it knows the cartridge type B that the simulator's cartridge barcode names.</summary>
+        public Recorded<IXfeCartridgeService> Cartridges { get; } =
+            new Recorded<IXfeCartridgeService>()
+                .On(nameof(IXfeCartridgeService.IsCartridgeTypeAvailable), args => (string)args[0] == "B")
+                .On(nameof(IXfeCartridgeService.IsCartridgeCompatibleWithInstrument), args => (string)args[0] == "B");
+        public Recorded<IXfePlateService> Plates { get; } = new Recorded<IXfePlateService>();
+
         /// <summary>The requests for action the controller made, in order.</summary>
         public BlockingCollection<ClientAttentionRequest> Requests { get; } = new BlockingCollection<ClientAttentionRequest>();
 
         /// <summary>When true (the default) the user answers each request that waits with Continue.</summary>
         public bool UserContinues { get; set; } = true;
 
-        public Program24(Action<Settings> configure = null)
+        static Program24()
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
-            configure?.Invoke(Configuration);
+        }
+
+        public Program24(Action<Settings> configure = null)
+        {
             Instrument = new Instrument24(Configuration);
 
             var catalog = new AggregateCatalog(
@@ -66,11 +76,15 @@ namespace Controllers.XFe24.Tests
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
 
+            // The analyzer's stored serial number: an XFe24's (prefix 42).
+            Configuration.Data.InstrumentManifest.serialNumber = "00420000";
+            configure?.Invoke(Configuration);
+
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(OnRequest, true);
 
             Manager = new XfeNewControllerManager(Events, null, new Recorded<IXfeFileManager>().Service, AuditLog.Service,
-                new Recorded<ICalibrationDataFileManager>().Service, new Recorded<IXfeCartridgeService>().Service,
-                new Recorded<IXfePlateService>().Service, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
+                new Recorded<ICalibrationDataFileManager>().Service, Cartridges.Service,
+                Plates.Service, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
                 new Recorded<IPlateBarcodeCacheProvider>().Service, _container.GetExportedValue<IAppAndInstrumentLocator>(),
                 Tests.Service, null, new Recorded<IKitBarcodeCacheProvider>().Service);
         }
@@ -198,22 +212,31 @@ namespace Controllers.XFe24.Tests
     }
 
     /// <summary>
-    /// A service the program hands on that the tests only watch: every call is recorded by member
-    /// name and answers its return type's default.
+    /// A service the program hands on that the tests watch: every call is recorded by member name
+    /// and answers as the test said (On), else with its return type's default.
     /// </summary>
     internal sealed class Recorded<T> : RealProxy where T : class
     {
+        private readonly ConcurrentDictionary<string, Func<object[], object>> _answers = new ConcurrentDictionary<string, Func<object[], object>>();
+
         public Recorded() : base(typeof(T)) { Service = (T)GetTransparentProxy(); }
 
         public T Service { get; }
         public ConcurrentQueue<string> Calls { get; } = new ConcurrentQueue<string>();
+
+        public Recorded<T> On(string member, Func<object[], object> answer)
+        {
+            _answers[member] = answer;
+            return this;
+        }
 
         public override IMessage Invoke(IMessage msg)
         {
             var call = (IMethodCallMessage)msg;
             Calls.Enqueue(call.MethodName);
             Type returns = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType;
-            object value = returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
+            object value = _answers.TryGetValue(call.MethodName, out var answer) ? answer(call.Args)
+                : returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
             return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
         }
     }

@@ -105,6 +105,13 @@ namespace Controllers.XFe8.Tests
                 Controller.ContinueAction(true);
         }
 
+        /// <summary>Whether the controller has put one of these requests to the operator.</summary>
+        public bool Asked(params ClientAttentionRequest[] kinds)
+        {
+            lock (Requests)
+                return Requests.Any(r => kinds.Contains(r.ClientAttentionRequest));
+        }
+
         /// <summary>Waits until the condition holds (an action runs on the controller's own thread).</summary>
         public static bool Until(Func<bool> condition, int seconds = 20)
         {

@@ -91,10 +91,10 @@ namespace Instruments.Tests
         /// </summary>
         public void StoreProtocolDefaults(string suffix, int cycles, int mixSeconds, int waitSeconds, int measureSeconds)
         {
-            Settings.Values[ConfigurationSetting.DefaultCycleCount + suffix] = cycles.ToString(CultureInfo.InvariantCulture);
-            Settings.Values[ConfigurationSetting.DefaultMixTime + suffix] = mixSeconds.ToString(CultureInfo.InvariantCulture);
-            Settings.Values[ConfigurationSetting.DefaultWaitTime + suffix] = waitSeconds.ToString(CultureInfo.InvariantCulture);
-            Settings.Values[ConfigurationSetting.DefaultMeasureTime + suffix] = measureSeconds.ToString(CultureInfo.InvariantCulture);
+            Settings.Values[ConfigurationSetting.CycleCount + suffix] = cycles.ToString(CultureInfo.InvariantCulture);
+            Settings.Values[ConfigurationSetting.MixTime + suffix] = mixSeconds.ToString(CultureInfo.InvariantCulture);
+            Settings.Values[ConfigurationSetting.WaitTime + suffix] = waitSeconds.ToString(CultureInfo.InvariantCulture);
+            Settings.Values[ConfigurationSetting.MeasureTime + suffix] = measureSeconds.ToString(CultureInfo.InvariantCulture);
         }
 
         public void Dispose() => _container.Dispose();

@@ -74,14 +74,18 @@ namespace Instruments.Tests
         [Fact]
         public void Xfe24PFixDefaultsForcesTheLimitsAndRaisesAShortMeasureTime()
         {
-            _program.Settings.Defaults["MeasureTime24P"] = new ConfigDefault { DefaultValue = "90" };
-            _program.Settings.Defaults["MixTime24P"] = new ConfigDefault { DefaultValue = "150" };
+            // Defaults (and so stored values) of a short measure time and a long enough mix time.
+            foreach (var setting in new Dictionary<string, string> { { "MeasureTime24P", "90" }, { "MixTime24P", "150" } })
+            {
+                _program.Settings.Defaults[setting.Key] = new ConfigDefault { DefaultValue = setting.Value };
+                _program.Settings.Values[setting.Key] = setting.Value;
+            }
             var part = _program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe24P.Xfe24PInstrumentConfiguration>().Single();
 
             Assert.True(part.FixDefaults(_program.Settings));
 
             Assert.Equal("120", _program.Settings.Values["MeasureTime24P"]);
-            Assert.False(_program.Settings.Values.ContainsKey("MixTime24P"));
+            Assert.Equal("150", _program.Settings.Values["MixTime24P"]);
             Assert.Equal("60", _program.Settings.Values["MinMeasureTime24P"]);
             Assert.Equal("1200", _program.Settings.Values["MaxMeasureTime24P"]);
             Assert.Equal("100301", _program.Settings.Values["ZMaximum24P"]);

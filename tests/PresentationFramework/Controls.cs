@@ -1,4 +1,4 @@
-// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
+// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, and the text box the log-in view model reads, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
 namespace System.Windows
 {
     public class ResourceDictionary
@@ -21,5 +21,13 @@ namespace System.Windows.Controls
 {
     public class TabControl : FrameworkElement
     {
+    }
+
+    /// <summary>The text box the log-in view hands its view model: the text typed, cleared after a log in.</summary>
+    public class TextBox : FrameworkElement
+    {
+        public string Text { get; set; } = string.Empty;
+
+        public void Clear() => Text = string.Empty;
     }
 }

@@ -13,5 +13,8 @@ namespace System.Windows
 
     public class Window : FrameworkElement
     {
+        public void Close()
+        {
+        }
     }
 }

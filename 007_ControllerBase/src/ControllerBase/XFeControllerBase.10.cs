@@ -239,7 +239,7 @@ namespace ControllerBase
         /// </summary>
         public virtual XFEMoveResultType MoveTray(MoveInfo Info, bool ShowAction = true)
         {
-            if (Info.Axis != MotorAxis.Y_MOTOR_AXIS)
+            if (!MotorPositionMap.IsX(Info.Axis))
             {
                 return XFEMoveResultType.OK;
             }
@@ -911,7 +911,7 @@ namespace ControllerBase
             do
             {
                 XFEMoveResultType rs;
-                if (mInfo.Axis == MotorAxis.Z_MOTOR_AXIS)
+                if (MotorPositionMap.IsZ(mInfo.Axis))
                 {
                     rs = MoveProbes(mInfo, showAction);
                 }

@@ -244,9 +244,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				// unsaved edits.
 				if (!initialized)
 				{
-					NumberOfDesignFiles = ConfigurationService.Get<int>(ConfigurationSetting.NumberOfDesignSavesInFileOpenMenu);
-					NumberOfResultFiles = ConfigurationService.Get<int>(ConfigurationSetting.NumberOfResultSavesInFileOpenMenu);
-					NumberOfRecentPlaces = ConfigurationService.Get<int>(ConfigurationSetting.NumberOfRecentPlacesInFileOpenMenu);
+					NumberOfDesignFiles = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentAssayDesigns);
+					NumberOfResultFiles = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
+					NumberOfRecentPlaces = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
 					// Cleared before refilling so that a reload after Cancel does not keep folders
 					// that were added but not saved.
 					FavoritePlaces.Clear();
@@ -305,11 +305,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			{
 				// Values are written with the invariant culture so the stored text is read the
 				// same way under any regional setting.
-				ConfigurationService.Set(ConfigurationSetting.NumberOfDesignSavesInFileOpenMenu, 
+				ConfigurationService.Set(ConfigurationSetting.MaxRecentAssayDesigns, 
 					                     NumberOfDesignFiles.ToString(CultureInfo.InvariantCulture), "");
-				ConfigurationService.Set(ConfigurationSetting.NumberOfResultSavesInFileOpenMenu,
+				ConfigurationService.Set(ConfigurationSetting.MaxRecentResults,
 										 NumberOfResultFiles.ToString(CultureInfo.InvariantCulture), "");
-				ConfigurationService.Set(ConfigurationSetting.NumberOfRecentPlacesInFileOpenMenu,
+				ConfigurationService.Set(ConfigurationSetting.MaxRecentMicroplates,
 										 NumberOfRecentPlaces.ToString(CultureInfo.InvariantCulture), "");
 				// The whole favourites list is handed over, so folders removed in the dialog are
 				// also removed from the cache.

@@ -216,7 +216,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		{
 			get
 			{
-				var appCount = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentDirs);
+				var appCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
 
 				// The collection is rebuilt from _allDirectories on every read, so a
 				// property-change notification is enough to refresh the bound list.
@@ -228,7 +228,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 				var timeSortedCollection = new ObservableCollection<IXfeDirectoryInfo>();
 				// OrderBy followed by Reverse gives newest first, and trimming from the end then
-				// drops the oldest. For example, with AppCountRecentDirs = 5 and 8 recent
+				// drops the oldest. For example, with MaxRecentMicroplates = 5 and 8 recent
 				// directories, the 3 oldest are dropped.
 				_recentDirectories.OrderBy(dir => dir.DateAdded).Reverse().ToList().ForEach(dir => timeSortedCollection.Add(dir));
 				while (timeSortedCollection.Count > appCount)
@@ -579,11 +579,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				}
 
 				// A specific directory shows every file in it. Only the "Recent Assays" entry,
-				// whose Directory is empty, is capped at AppCountRecentFiles.
+				// whose Directory is empty, is capped at MaxRecentResults.
 				var appCount = Int32.MaxValue;
 				if (String.IsNullOrWhiteSpace(SelectedRecentPlaceItem.Directory))
 				{
-					appCount = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentFiles);
+					appCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
 				}
 
 				// Files arrive through the AddAnalyzeFile callback. When the call returns true,
@@ -1299,13 +1299,13 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				{
 					// The counts are read before and after the modal dialog. Each list is notified
 					// only if its count changed.
-					var originalRecentDirs = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentFiles);
-					var originalFavoriteDirs = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentDirs);
+					var originalRecentDirs = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
+					var originalFavoriteDirs = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
 
 					DialogService.LaunchDialog<FileOpenOptions>(vm);
 
-					var newRecentDirs = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentFiles);
-					var newFavoriteDirs = ConfigurationService.Get<int>(ConfigurationSetting.AppCountRecentDirs);
+					var newRecentDirs = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
+					var newFavoriteDirs = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
 
 					if (originalRecentDirs != newRecentDirs) 
 						RaisePropertyChanged(() => RecentDirectories);

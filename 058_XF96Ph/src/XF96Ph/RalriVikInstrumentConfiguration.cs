@@ -159,6 +159,13 @@ namespace XF96Ph
 
 			AddDefault(ConfigurationSetting.PhAcqDark, "true", string.Empty);
 
+			// The new assay's protocol defaults, read by InstrumentBase and FixDefaults (seconds): the
+			// QC assay's standard protocol of 3 cycles of 3 min mix, no wait and 3 min measure.
+			AddDefault(ConfigurationSetting.CycleCount, "3", string.Empty);
+			AddDefault(ConfigurationSetting.MixTime, "180", string.Empty);
+			AddDefault(ConfigurationSetting.WaitTime, "0", string.Empty);
+			AddDefault(ConfigurationSetting.MeasureTime, "180", string.Empty);
+
 			
 
 		}

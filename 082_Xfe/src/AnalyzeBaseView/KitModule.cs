@@ -6,7 +6,7 @@ using MIRONO.Presentation.Controls;
 
 namespace AnalyzeBaseView
 {
-    [Export(typeof(IMironoResource))]
+    [Export(typeof(IXfeResource))]
     public class KitModule : ModuleBase
     {
         public override void LoadResources()

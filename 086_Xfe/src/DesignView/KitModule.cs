@@ -10,7 +10,7 @@ namespace DesignView
     /// Exported as a resource provider so the host can discover it and call LoadResources;
     /// templates are added only when a dictionary manager is present.
     /// </summary>
-    [Export(typeof(IMironoResource))]
+    [Export(typeof(IXfeResource))]
     public class KitModule : ModuleBase
     {
         public override void LoadResources()

@@ -95,9 +95,9 @@ namespace MIRONO.Widgets.ProbeWidget.ViewModel
             {
                 // The handler can arrive off the UI thread; it re-posts itself there before
                 // refreshing commands.
-                if (NeedInvoke)
+                if (ViewModelBase.NeedInvoke)
                 {
-                    BeginInvoke(new Action(() => OnClientAttentionRequestedEvent(obj)));
+                    ViewModelBase.BeginInvoke(new Action(() => OnClientAttentionRequestedEvent(obj)));
                     return;
                 }
                 UpdateCommands();
@@ -109,16 +109,16 @@ namespace MIRONO.Widgets.ProbeWidget.ViewModel
         }
 
         [Import]
-        protected IMironoAutomationService AutomationService
+        protected IXfeAutomationService AutomationService
         {
             // Falls back to the service locator when MEF has not injected the service, caching the
             // first result.
-            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IMironoAutomationService>()); }
+            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IXfeAutomationService>()); }
             set { _automationService = value; }
         }
         #region Command - StopAction
         private bool _stopActionVisible;
-        private IMironoAutomationService _automationService;
+        private IXfeAutomationService _automationService;
 
         public bool StopActionVisible
         {

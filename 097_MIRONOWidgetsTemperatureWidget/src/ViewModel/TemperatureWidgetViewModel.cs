@@ -46,7 +46,7 @@ namespace MIRONO.Widgets.TemperatureWidget.ViewModel
         [Import]
         private ITestServiceProvider _testServiceProvider;
 
-        private IMironoAutomationService _automationService;
+        private IXfeAutomationService _automationService;
 
         #endregion //Private Fields
 
@@ -520,10 +520,10 @@ namespace MIRONO.Widgets.TemperatureWidget.ViewModel
         #region Automation Implementation
 
         [Import]
-        protected IMironoAutomationService AutomationService
+        protected IXfeAutomationService AutomationService
         {
             // Falls back to the service locator when the import has not been set yet.
-            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IMironoAutomationService>()); }
+            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IXfeAutomationService>()); }
             set { _automationService = value; }
         }
 

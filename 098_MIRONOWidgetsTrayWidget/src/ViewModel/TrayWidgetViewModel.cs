@@ -16,14 +16,14 @@ namespace MIRONO.Widgets.TrayWidget.ViewModel
 
         #region Composition
 
-        private IMironoAutomationService _automationService = null;
+        private IXfeAutomationService _automationService = null;
 
         [Import]
-        protected IMironoAutomationService AutomationService
+        protected IXfeAutomationService AutomationService
         {
             // Falls back to the service locator when MEF has not satisfied the import, caching the
             // result for later reads.
-            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IMironoAutomationService>()); }
+            get { return _automationService ?? (_automationService = ServiceLocator.Current.GetInstance<IXfeAutomationService>()); }
             set { _automationService = value; }
         }
 

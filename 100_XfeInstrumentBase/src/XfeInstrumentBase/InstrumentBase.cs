@@ -44,10 +44,10 @@ namespace XfeInstrumentBase
 
         public TimeSpan DefaultWaitTime
         {
-            get => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.DefaultWaitTime));
+            get => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.WaitTime));
             // TotalSeconds is a double, so a fractional value such as 1.5 seconds is saved as
             // "1.5", while the getter reads the setting back as an int.
-            private set => Set(ConfigurationSetting.DefaultWaitTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
+            private set => Set(ConfigurationSetting.WaitTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
         }
 
         public TimeSpan MinWaitTime => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.MinWaitTime));
@@ -61,13 +61,13 @@ namespace XfeInstrumentBase
                 // A stored mix time of exactly 100 seconds is rewritten to 120 and persisted
                 // before it is returned, so a read of this property can change the stored
                 // configuration.
-                if (Get<int>(ConfigurationSetting.DefaultMixTime) == 100)
+                if (Get<int>(ConfigurationSetting.MixTime) == 100)
                 {
-                    Set(ConfigurationSetting.DefaultMixTime, 120.ToString(CultureInfo.InvariantCulture));
+                    Set(ConfigurationSetting.MixTime, 120.ToString(CultureInfo.InvariantCulture));
                 }
-                return TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.DefaultMixTime));
+                return TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.MixTime));
             }
-            private set => Set(ConfigurationSetting.DefaultMixTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
+            private set => Set(ConfigurationSetting.MixTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
         }
 
         public TimeSpan MinMixTime => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.MinMixTime));
@@ -76,8 +76,8 @@ namespace XfeInstrumentBase
 
         public TimeSpan DefaultMeasureTime
         {
-            get => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.DefaultMeasureTime));
-            private set => Set(ConfigurationSetting.DefaultMeasureTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
+            get => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.MeasureTime));
+            private set => Set(ConfigurationSetting.MeasureTime, value.TotalSeconds.ToString(CultureInfo.InvariantCulture));
         }
 
         public TimeSpan MinMeasureTime => TimeSpan.FromSeconds(Get<int>(ConfigurationSetting.MinMeasureTime));
@@ -98,8 +98,8 @@ namespace XfeInstrumentBase
 
         public int DefaultCycleCount
         {
-            get => Get<int>(ConfigurationSetting.DefaultCycleCount);
-            private set => Set(ConfigurationSetting.DefaultCycleCount, value.ToString(CultureInfo.InvariantCulture));
+            get => Get<int>(ConfigurationSetting.CycleCount);
+            private set => Set(ConfigurationSetting.CycleCount, value.ToString(CultureInfo.InvariantCulture));
         }
 
         public int MinCycleCount => Get<int>(ConfigurationSetting.MinCycleCount);

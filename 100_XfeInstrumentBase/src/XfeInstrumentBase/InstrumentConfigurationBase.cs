@@ -58,8 +58,9 @@ namespace XfeInstrumentBase
         protected void AddDefault(ConfigurationSetting setting, string defaultValue, string description = "")
         {
             // Adds the key with DeviceSuffix appended, matching the keys InstrumentBase.Get reads
-            // for the same device.
-            _defaults.Add(setting + DeviceSuffix, new ConfigDefault
+            // for the same device; a setting already named for the device (MixTime24P) keeps its name.
+            var name = setting.ToString();
+            _defaults.Add(name.EndsWith(DeviceSuffix, System.StringComparison.Ordinal) ? name : name + DeviceSuffix, new ConfigDefault
             {
                 DefaultValue = defaultValue,
                 Decription = description

@@ -10,9 +10,9 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         Plane = Group,
         Off,
         Auto = 3,
-        BeginPeriod = 4,
+        BeginPeriod = Rate,
         GroupSubtract = 5,
-        Period = 6,
+        Period = Rate,
         Zero = 7
     }
 }

@@ -36,7 +36,9 @@ namespace MIRONO.Client.Domain
         Bad = 17,
         Board1 = 18,
         Board2 = 19,
-        Board3 = 20,
+        // The XFe24 simulator (011) addresses its one EO board, which carries pH and O2, as Board3;
+        // the simulated EO board arrays are indexed from 1.
+        Board3 = BA_1,
         BoardA = 21,
         BoardB = 22,
         BoardIMon = 23,
@@ -439,9 +441,11 @@ namespace MIRONO.Client.Domain
         MOTOR_Unknown,
         MOTOR_Stopped,
         Aborted = 9,
-        Arrived = 10,
+        // A motor at rest after its move, as the controller base (007) and the XFe8 simulator (013)
+        // read it: Arrived, Done, Normal and OK are Idle.
+        Arrived = Idle,
         ClosedLoopError = 11,
-        Done = 12,
+        Done = Idle,
         ERROR = 13,
         ErrorSignalWhileMoving = 14,
         FAILED = 15,
@@ -482,10 +486,10 @@ namespace MIRONO.Client.Domain
         MovingTrue = 49,
         NOINIT = 50,
         None = 51,
-        Normal = 52,
+        Normal = Idle,
         NotConnected = 53,
         NotHomed = 54,
-        OK = 55,
+        OK = Idle,
         Off = 56,
         Other_Error = 57,
         OverCurrent = 58,
@@ -1052,7 +1056,7 @@ namespace MIRONO.Client.Domain
     public enum SourceType { Unknown, Well, Group, Measured, Raw, Processed, Normalized, GroupCalculation, Calced, Undefined = Unknown, WellGroup = Group,
         // Where a selection came from. The group and compound lists pass group ordinals as keys,
         // so they are groups to the views; the well map, plate position and control pass wells.
-        GroupList = Group, Compound = Group, XampView = 9, PlatePosition = 10, Control = 11 }
+        GroupList = Group, Compound = Group, XampView = 9, PlatePosition = 10, Control = 11, Fi = 12, RatesSecondary = Group }
 
     public enum TemplateSortMode { Name, Date }
 

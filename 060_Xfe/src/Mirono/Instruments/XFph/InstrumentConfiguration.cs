@@ -117,6 +117,12 @@ namespace Mirono.Instruments.XFph
             AddDefault(ConfigurationSetting.UshortSmithbaseCO2Y, "10000");
             AddDefault(ConfigurationSetting.BoolXPH42i54, "true");
             AddDefault(ConfigurationSetting.BoolXPH42i18, "false");
+            // The new assay's protocol defaults, read by InstrumentBase and FixDefaults (seconds): the
+            // QC assay's standard protocol of 3 cycles of 3 min mix, no wait and 3 min measure.
+            AddDefault(ConfigurationSetting.CycleCount, "3");
+            AddDefault(ConfigurationSetting.MixTime, "180");
+            AddDefault(ConfigurationSetting.WaitTime, "0");
+            AddDefault(ConfigurationSetting.MeasureTime, "180");
         }
 
         /// <summary>

@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.TableData;
 using MIRONO.Client.Domain;
-using MIRONO.Client.Domain.Interfaces;
 using MIRONO.Client.Domain.Controls;
-using MIRONO.Client.Domain.Interfaces.CalculationData;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Exceptions;
 using System.Windows.Input;
@@ -19,9 +16,7 @@ using MIRONO.Infrastructure.Interfaces.Views;
 using Xfe.View.Base;
 using MIRONO.Presentation.Controls;
 using Xfe.View.AnalyzeBase.ViewModel;
-using MIRONO.Infrastructure.Interfaces.Events;
 using MIRONO.Presentation.Controls.GroupList;
-using ChartGroup = Xfe.View.AnalyzeBase.ViewModel.ChartGroup;
 using WellGroupViewModel = Xfe.View.AnalyzeBase.ViewModel.WellGroupViewModel;
 
 namespace Xfe.View.AnalyzeBase

@@ -20,7 +20,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Views;
-using MIRONO.Infrastructure.Services;
 using MIRONO.Presentation.Infrastructure.Model;
 using DataPoint = MIRONO.Client.Domain.Assay.Data.DataPoint;
 using MessageBox = System.Windows.MessageBox;

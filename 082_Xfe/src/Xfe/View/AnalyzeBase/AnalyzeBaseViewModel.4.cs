@@ -6,20 +6,13 @@ using System.Linq;
 using System.Windows.Controls;
 
 
-using Xfe.View.Base.Themes;
 using Xfe.View.Base.ViewModel;
 
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.DataObjects;
-using MIRONO.Client.Domain.Overlays;
-using MIRONO.Client.Domain.Services;
 using MIRONO.Client.Domain.Controls;
-using MIRONO.Client.Domain.DataObjects.Plate;
-using MIRONO.Client.Domain.DataObjects.Plate.Collection;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.CommandWrapper;
 
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Views;
@@ -36,7 +29,6 @@ using MIRONO.Presentation.Infrastructure.Model;
 
 using System.Xml.Serialization;
 using System.Windows;
-using MIRONO.Presentation.Controls.TypicalControl.PlateView;
 
 namespace Xfe.View.AnalyzeBase
 {

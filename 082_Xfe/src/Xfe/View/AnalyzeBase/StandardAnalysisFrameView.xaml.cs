@@ -8,7 +8,6 @@ using System.ComponentModel.Composition;
 using System.Windows;
 using Xfe.View.AnalyzeBase.ViewModel;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.TabControl;
 using MIRONO.Infrastructure.Diagnostics;
 
 namespace Xfe.View.AnalyzeBase

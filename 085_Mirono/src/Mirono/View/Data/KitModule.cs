@@ -6,7 +6,7 @@ using MIRONO.Presentation.Controls;
 
 namespace Mirono.View.Data
 {
-    [Export(typeof(IMironoResource))]
+    [Export(typeof(IXfeResource))]
     public class KitModule : ModuleBase
     {
         /// <summary>

@@ -254,4 +254,15 @@ namespace MIRONO.Presentation.Infrastructure.Model
         public int Port { get; set; }
 
     }
+
+    /// <summary>
+    /// Measurement period; its Description is its display name.
+    /// </summary>
+    public class MeasurementDisplayPeriod : DisplayPeriod
+    {
+        public override string Description
+        {
+            get { return DisplayName; }
+        }
+    }
 }

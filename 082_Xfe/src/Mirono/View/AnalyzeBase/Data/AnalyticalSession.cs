@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using MIRONO.Infrastructure.Helpers;
-using Mirono.View.AnalyzeBase.Data.PreV2Data;
+using Xfe.View.AnalyzeBase.Data.PreV2Data;
 
-namespace Mirono.View.AnalyzeBase.Data
+namespace Xfe.View.AnalyzeBase.Data
 {
     /// <summary>
     /// Data for visualizations
@@ -23,7 +23,7 @@ namespace Mirono.View.AnalyzeBase.Data
             NormaliztionValues = new List<double>();
             CellCounts = new List<double>();
 
-            Visualizations = new List<MironoKeyValuePair<Guid, string>>();
+            Visualizations = new List<XfeKeyValuePair<Guid, string>>();
         }
 
         public string Name { get; set; }
@@ -39,7 +39,7 @@ namespace Mirono.View.AnalyzeBase.Data
         public List<double> RawCellCounts { get; set; }
         public List<double> CellCounts { get; set; }
 
-        public List<MironoKeyValuePair<Guid, string>> Visualizations { get; set; }
+        public List<XfeKeyValuePair<Guid, string>> Visualizations { get; set; }
 
         /// <summary>
         /// Gets or sets the summary view.

@@ -1,7 +1,7 @@
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces.Assay;
 
-namespace Mirono.View.AnalyzeBase.Data
+namespace Xfe.View.AnalyzeBase.Data
 {
     /// <summary>
     /// Saved bar chart settings, read back by LoadBarChart.

@@ -1,6 +1,6 @@
-using Mirono.View.AnalyzeBase.ViewModel;
+using Xfe.View.AnalyzeBase.ViewModel;
 
-namespace Mirono.View.AnalyzeBase.Data
+namespace Xfe.View.AnalyzeBase.Data
 {
     /// <summary>
     /// Saved group list settings, read back by LoadGroupBox.

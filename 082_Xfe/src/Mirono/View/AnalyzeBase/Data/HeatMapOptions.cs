@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using MIRONO.Infrastructure.Interfaces.Assay;
 
-namespace Mirono.View.AnalyzeBase.Data
+namespace Xfe.View.AnalyzeBase.Data
 {
     /// <summary>
     /// Saved heat map settings copied from the view's heat map settings.

@@ -4,7 +4,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
-using Mirono.View.AnalyzeBase.Data;
+using Xfe.View.AnalyzeBase.Data;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure;
@@ -20,7 +20,7 @@ using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.ViewModel;
 using CommonServiceLocator;
 
-namespace Mirono.View.AnalyzeBase.ViewModel
+namespace Xfe.View.AnalyzeBase.ViewModel
 {
     /// <summary>
     /// Base class for ViewModel for Visualizations.

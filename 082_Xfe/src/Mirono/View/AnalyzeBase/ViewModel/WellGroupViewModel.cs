@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;
 using System.Windows.Media;
-using Mirono.View.Base.ViewModel;
+using Xfe.View.Base.ViewModel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Controls;
@@ -11,13 +11,13 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation.Controls.LineChart;
 
-namespace Mirono.View.AnalyzeBase.ViewModel
+namespace Xfe.View.AnalyzeBase.ViewModel
 {
     /// <summary>
     /// A well group as shown both in the group list and as a line-chart series, with the per-group
     /// DataQC statistics.
     /// </summary>
-    public class WellGroupViewModel : WellGroupBaseViewModel, IChartGroup, IMironoLineChartSeries
+    public class WellGroupViewModel : WellGroupBaseViewModel, IChartGroup, IXfeLineChartSeries
     {
         public ObservableCollection<DataPoint> Data { get; set; }
 
@@ -318,20 +318,20 @@ namespace Mirono.View.AnalyzeBase.ViewModel
 
         #endregion
 
-        #region IMironoLineChartSeries Members
+        #region IXfeLineChartSeries Members
 
-        string IMironoLineChartSeries.GroupName
+        string IXfeLineChartSeries.GroupName
         {
             get { return GroupName; }
             set { GroupName = value; }
         }
 
-        byte[] IMironoLineChartSeries.GroupColor
+        byte[] IXfeLineChartSeries.GroupColor
         {
             get { return GroupColor; }
         }
 
-        int IMironoLineChartSeries.Key
+        int IXfeLineChartSeries.Key
         {
             get { return Key; }
         }

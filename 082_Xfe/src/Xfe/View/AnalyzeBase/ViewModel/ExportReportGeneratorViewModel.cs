@@ -4,7 +4,6 @@ using System.Linq;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
-using MIRONO.Infrastructure.Command;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;

@@ -20,7 +20,6 @@ using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 using Xfe.View.Base.ViewModel.ConditionsGroupsPlate;
 using Xfe.View.Design.ViewModel.AssayDesign.Summary;
-using DateTime = MIRONO.Infrastructure.DateTime;
 namespace Xfe.View.Design.ViewModel
 {
     /// <summary>
@@ -29,7 +28,7 @@ namespace Xfe.View.Design.ViewModel
     [Export(typeof(IDesignFrameViewModel))]
     [Export(typeof(IFrameViewModel))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    public class DesignFrameViewModelBase : FrameViewModelBase, IDesignFrameViewModel
+    public class DesignFrameViewModelBase : FrameViewModelBase, IDesignFrameViewModel, IPartImportsSatisfiedNotification
     {
         /// <summary>
         /// These use Prism's default weak references, and Dispose does not unsubscribe them.
@@ -327,7 +326,7 @@ namespace Xfe.View.Design.ViewModel
 
         protected override FrameViewType TypeOfFrame
         {
-            get { return FrameViewType.AssayDesignView; }
+            get { return FrameViewType.design; }
         }
 
         /// <summary>
@@ -350,7 +349,7 @@ namespace Xfe.View.Design.ViewModel
         }
         protected override void Close(bool blind)
         {
-            CloseView(FrameViewType.AssayDesignView, blind, false);
+            CloseView(FrameViewType.design, blind, false);
         }
 
         public override void Dispose()
@@ -378,7 +377,7 @@ namespace Xfe.View.Design.ViewModel
                 {
                     ExecuteSaveAssay(null);
                 }
-                CloseView(FrameViewType.AssayDesignView, true, false); // close
+                CloseView(FrameViewType.design, true, false); // close
            
                 return;
             }

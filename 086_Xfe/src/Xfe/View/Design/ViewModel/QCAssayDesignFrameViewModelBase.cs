@@ -14,7 +14,6 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
-using DateTime = MIRONO.Infrastructure.DateTime;
 
 namespace Xfe.View.Design.ViewModel
 {
@@ -25,7 +24,7 @@ namespace Xfe.View.Design.ViewModel
     [Export(typeof(IQCAssayDesignFrameViewModel))]
     [Export(typeof(IFrameViewModel))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    public class QCAssayDesignFrameViewModelBase : FrameViewModelBase, IQCAssayDesignFrameViewModel
+    public class QCAssayDesignFrameViewModelBase : FrameViewModelBase, IQCAssayDesignFrameViewModel, IPartImportsSatisfiedNotification
     {
         public QCAssayDesignFrameViewModelBase()
         {
@@ -59,18 +58,26 @@ namespace Xfe.View.Design.ViewModel
             if (Assay == null) return;
 
             // Tab indices follow the order in which SetAssay adds the parts: step 1, step 2, then
-            // summary. Other click types leave the selection unchanged.
+            // summary. The ribbon's step buttons and the steps' Next and Back land on the same
+            // tabs. Other click types leave the selection unchanged.
             switch (click)
             {
                 case DesignTabButtonEventType.Step1Tab:
+                case DesignTabButtonEventType.Step1Nav:
+                case DesignTabButtonEventType.QCAssayStep2PreviousCommand:
                     SelectedTab = 0;
                     break;
 
                 case DesignTabButtonEventType.Step2Tab:
+                case DesignTabButtonEventType.Step2Nav:
+                case DesignTabButtonEventType.QCAssayStep1NextCommand:
+                case DesignTabButtonEventType.Back:
                     SelectedTab = 1;
                     break;
 
                 case DesignTabButtonEventType.Step3Tab:
+                case DesignTabButtonEventType.Step3Nav:
+                case DesignTabButtonEventType.QCAssayStep2NextCommand:
                     SelectedTab = 2;
                     break;
             }
@@ -246,7 +253,7 @@ namespace Xfe.View.Design.ViewModel
 
         protected override FrameViewType TypeOfFrame
         {
-            get { return FrameViewType.AssayDesignView; }
+            get { return FrameViewType.design; }
         }
 
         /// <summary>
@@ -269,7 +276,7 @@ namespace Xfe.View.Design.ViewModel
         }
         protected override void Close(bool blind)
         {
-            CloseView(FrameViewType.AssayDesignView, blind, false);
+            CloseView(FrameViewType.design, blind, false);
         }
 
         /// <summary>
@@ -298,7 +305,7 @@ namespace Xfe.View.Design.ViewModel
         {
             try
             {
-                CloseView(FrameViewType.AssayDesignView, true, false);
+                CloseView(FrameViewType.design, true, false);
             }
             catch (Exception ex)
             {

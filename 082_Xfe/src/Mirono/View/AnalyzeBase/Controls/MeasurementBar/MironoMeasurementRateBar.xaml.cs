@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using Infragistics.Controls.Editors;
 using MIRONO.Infrastructure.Diagnostics;
 
-namespace Mirono.View.AnalyzeBase.Controls.MeasurementBar
+namespace Xfe.View.AnalyzeBase.Controls.MeasurementBar
 {
     public partial class MironoMeasurementRateBar : UserControl
     {

@@ -15,24 +15,20 @@ using System.ComponentModel.Composition;
 using Microsoft.Practices.Prism.Events;
 using CommonServiceLocator;
 using Microsoft.Win32;
-using Mirono.View.AnalyzeBase.Controls.PlateControl;
+using Xfe.View.AnalyzeBase.Controls.PlateControl;
 using MIRONO.Client.Domain.Controls;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.Controls;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Presentation.Controls.Ribbon;
 using MIRONO.Presentation.Infrastructure;
-using MIRONO.Presentation.Infrastructure.Commands;
 using MIRONO.Presentation.Infrastructure.Model;
-using MIRONO.Presentation.Infrastructure.ViewUtilities;
 using MIRONO.Client.Domain;
 #endregion
 
-namespace Mirono.View.AnalyzeBase.Controls.ViewToolbar
+namespace Xfe.View.AnalyzeBase.Controls.ViewToolbar
 {
     /// <summary>
     /// Interaction logic for ViewToolbar.xaml

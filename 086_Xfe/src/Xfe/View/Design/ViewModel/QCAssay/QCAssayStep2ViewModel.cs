@@ -10,8 +10,6 @@ using MIRONO.Infrastructure.Interfaces.Assay;
 using Microsoft.Practices.Prism.Commands;
 using Xfe.View.Base.ViewModel;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Domain;
-using XFE.Inf.Domain;
 using CommonServiceLocator;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Events;

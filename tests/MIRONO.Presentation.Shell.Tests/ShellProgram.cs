@@ -1,0 +1,69 @@
+using System;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using CommonServiceLocator;
+using ElvaVex;
+using EvroZo;
+using Microsoft.Practices.Prism.Events;
+using Microsoft.Practices.Prism.MefExtensions;
+using Microsoft.Practices.Prism.Regions;
+using MIRONO.Infrastructure;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
+using Moq;
+using Xfe.Services.Compliance;
+using Xfe.Services.File;
+using XfeConfigurationService;
+
+namespace MIRONO.Presentation.Shell.Tests
+{
+    /// <summary>
+    /// The shell's view models as the program composes them: one MEF container over the real
+    /// configuration, compliance, security and file services, the instrument locator with the XFe96
+    /// instrument type, the region manager and the given shell parts, the event aggregator, and the
+    /// program's service locator over it. The instrument and the services these jobs do not reach
+    /// are mocks. Made inside ComposedProgram.RunInstalled, whose appSettings place the folders.
+    /// </summary>
+    internal sealed class ShellProgram : IDisposable
+    {
+        private readonly CompositionContainer _container;
+
+        public ShellProgram(params Type[] shellParts)
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            var catalog = new AggregateCatalog(
+                new AssemblyCatalog(typeof(ConfigurationService).Assembly),
+                new AssemblyCatalog(typeof(XfeComplianceService).Assembly),
+                new AssemblyCatalog(typeof(UserManager).Assembly),
+                new AssemblyCatalog(typeof(Xfe.Services.File.XfeFileManager).Assembly),
+                new TypeCatalog(typeof(Xfe.Instruments.Xfe96.Xfe96), typeof(AppAndInstrumentLocator), typeof(RuntimeCalculator), typeof(RegionManager)),
+                new TypeCatalog(shellParts));
+            _container = new CompositionContainer(catalog, CompositionOptions.DisableSilentRejection);
+            var batch = new CompositionBatch();
+            batch.AddExportedValue<IEventAggregator>(Events);
+            batch.AddExportedValue(Dialogs.Object);
+            batch.AddExportedValue(Mock.Of<IXFEServiceProxy>());
+            batch.AddExportedValue(Mock.Of<IXfeAutomationService>());
+            batch.AddExportedValue(Mock.Of<ICatalogDataService>());
+            batch.AddExportedValue(Mock.Of<ICycloneDataService>());
+            batch.AddExportedValue(Mock.Of<IConfigureDatabase>());
+            batch.AddExportedValue(Mock.Of<IXfePlateService>());
+            batch.AddExportedValue(Mock.Of<IXfeCartridgeService>());
+            batch.AddExportedValue(Mock.Of<ITestServiceProvider>());
+            batch.AddExportedValue(Mock.Of<IXfeMetricsLogService>());
+            batch.AddExportedValue(Mock.Of<IXfeUpdateService>());
+            _container.Compose(batch);
+            ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
+            // As at the program's start, the configuration comes first.
+            try { Get<IConfigurationService>(); } catch (CompositionException e) { System.Exception x = e; while (x is CompositionException c && c.Errors.Count > 0 && c.Errors[0].Exception != null) x = c.Errors[0].Exception; while (x.InnerException != null && !(x is System.FormatException)) x = x.InnerException; System.Console.WriteLine("DEBUG " + x); throw; }
+        }
+
+        public EventAggregator Events { get; } = new EventAggregator();
+
+        public Mock<IDialogService> Dialogs { get; } = new Mock<IDialogService>();
+
+        public T Get<T>() => _container.GetExportedValue<T>();
+
+        public void Dispose() => _container.Dispose();
+    }
+}
