@@ -13,7 +13,6 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.PrismAdapters;
-using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 
 namespace MIRONO.Presentation.Shell

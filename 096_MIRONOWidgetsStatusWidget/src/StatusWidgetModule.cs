@@ -5,8 +5,6 @@ using System;
 using System.ComponentModel.Composition;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
-using MIRONO.Widgets.StatusWidget.Views;
-using MIRONO.Infrastructure.UI.Services;
 using Mirono.View.Base;
 
 namespace MIRONO.Widgets.StatusWidget

@@ -12,6 +12,7 @@ using CommonServiceLocator;
 using Controller.XFe_24Sim;
 using ControllerBase.Services;
 using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
@@ -45,7 +46,8 @@ namespace Controllers.XFe24.Tests
         public Recorded<IXfeCartridgeService> Cartridges { get; } =
             new Recorded<IXfeCartridgeService>()
                 .On(nameof(IXfeCartridgeService.IsCartridgeTypeAvailable), args => (string)args[0] == "B")
-                .On(nameof(IXfeCartridgeService.IsCartridgeCompatibleWithInstrument), args => (string)args[0] == "B");
+                .On(nameof(IXfeCartridgeService.IsCartridgeCompatibleWithInstrument), args => (string)args[0] == "B")
+                .On(nameof(IXfeCartridgeService.NumProbesFromCartridgeType), args => (string)args[0] == "B" ? 24 : 0);
         public Recorded<IXfePlateService> Plates { get; } = new Recorded<IXfePlateService>();
 
         /// <summary>The requests for action the controller made, in order.</summary>
@@ -76,8 +78,12 @@ namespace Controllers.XFe24.Tests
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
 
-            // The analyzer's stored serial number: an XFe24's (prefix 42).
+            // The analyzer's stored serial number, an XFe24's (prefix 42), and its calibration
+            // settings: the dark (offset) target, the LED targets of O2 and pH and their limits.
             Configuration.Data.InstrumentManifest.serialNumber = "00420000";
+            Configuration.With("DarkTarget24", 1000).With("AutozeroDefault24", 45000).With("O2Target24", 12000)
+                .With("PHTarget24", 20000).With("MaximumLED24", 50000).With("ValidityPercentage24", 10)
+                .With("FinalValidityPercentage24", 15);
             configure?.Invoke(Configuration);
 
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(OnRequest, true);
@@ -87,6 +93,17 @@ namespace Controllers.XFe24.Tests
                 Plates.Service, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
                 new Recorded<IPlateBarcodeCacheProvider>().Service, _container.GetExportedValue<IAppAndInstrumentLocator>(),
                 Tests.Service, null, new Recorded<IKitBarcodeCacheProvider>().Service);
+        }
+
+        /// <summary>
+        /// Connects as the service proxy does at start, and hands the controller a new assay of the
+        /// instrument's type as the program does before it works the instrument.
+        /// </summary>
+        public Program24 Connected()
+        {
+            Manager.Connect();
+            Controller.CurrentAssay = Instrument.CreateAssay();
+            return this;
         }
 
         private void OnRequest(ClientAttentionRequestedEventArgs args)
@@ -145,7 +162,15 @@ namespace Controllers.XFe24.Tests
         public string DeviceIcon => string.Empty;
         public Guid Id => AppAndInstrumentLocator.Xfe24Guid;
 
-        public IXfeAssay CreateAssay() => throw new NotSupportedException();
+        /// <summary>A new assay of this type: the calibration, then one baseline measurement.</summary>
+        public IXfeAssay CreateAssay()
+        {
+            XfeAssay assay = AssayHelper.CreateNewAssay(this, true);
+            assay.Name = "XFe24 assay of the tests";
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(3), false, true);
+            return assay;
+        }
+
         public IXfeAssay GetTestAssay(string operatorName, string notes) => throw new NotSupportedException();
         public IXfeAssay GetQCAssay(string operatorName, string notes) => throw new NotSupportedException();
         public IXfeAssayFileInfo GetTemplate() => throw new NotSupportedException();

@@ -32,7 +32,12 @@ namespace Controllers.XFe8.Tests
         public Simulator(Action<Settings> configure = null)
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
-            Settings = new Settings();
+            // The XFp's calibration settings (suffix PE), with the dark target at the simulated
+            // board's dark reading.
+            Settings = new Settings()
+                .With("DarkTargetPE", 1000).With("AutozeroMinPE", 0).With("AutozeroMaxPE", 65535).With("AutozeroDefaultPE", 22700)
+                .With("O2TargetPE", 12000).With("PHTargetPE", 18000).With("MaximumLEDPE", 4000).With("NumCalibrationPointsPE", 3)
+                .With("ValidityPercentagePE", 10).With("FinalValidityPercentagePE", 10);
             configure?.Invoke(Settings);
             Events = new EventAggregator();
             Dialogs = new Mock<IDialogService>();

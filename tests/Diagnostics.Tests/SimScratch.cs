@@ -6,9 +6,10 @@ public class SimScratch {
     var sw = Stopwatch.StartNew();
     var h = DiagnosticHarness.OnSimulator(); var t = h.Compose<T>();
     t.InitializeTest(h.Instrument, false); setup?.Invoke(t);
-    t.StartTest(false); bool ended = h.Ended.Wait(TimeSpan.FromSeconds(90));
+    t.StartTest(false); bool ended = h.Ended.Wait(TimeSpan.FromSeconds(45));
     o.WriteLine(typeof(T).Name + " ended=" + ended + " " + t.CurrentTestResult + " '" + t.TestResultDescription + "' " + sw.Elapsed + " progress=" + string.Join("|", h.Progress));
     if (!ended) t.AbortTest();
+    Assert.True(false, typeof(T).Name + " ended=" + ended + " " + t.CurrentTestResult + " '" + t.TestResultDescription + "' " + sw.Elapsed + " progress=" + string.Join("|", h.Progress));
   }
   [Fact] public void EO() => Go<EODriftTest.EODriftTest>(t => { DiagnosticHarness.SetParameter(t, "NumberOfSamples", 3, 1); DiagnosticHarness.SetParameter(t, "SampleSpacing", 0, 0); DiagnosticHarness.SetParameter(t, "NumSamplesPerBurst", 2, 1); });
   [Fact] public void Barcode() => Go<BarcodeTest.BarcodeTest>();

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using CommonServiceLocator;
@@ -19,7 +20,7 @@ namespace MIRONO.Presentation.Shell.Tests
 {
     /// <summary>
     /// The shell's view models as the program composes them: one MEF container over the real
-    /// configuration, compliance, security and file services, the instrument locator with the XFe96
+    /// configuration, compliance, security and file services, the instrument locator with the given
     /// instrument type, the region manager and the given shell parts, the event aggregator, and the
     /// program's service locator over it. The instrument and the services these jobs do not reach
     /// are mocks. Made inside ComposedProgram.RunInstalled, whose appSettings place the folders.
@@ -29,6 +30,12 @@ namespace MIRONO.Presentation.Shell.Tests
         private readonly CompositionContainer _container;
 
         public ShellProgram(params Type[] shellParts)
+            : this(null, shellParts)
+        {
+        }
+
+        /// <summary>With the parts of an instrument type's assembly (its type and configuration part).</summary>
+        public ShellProgram(Assembly instrument, params Type[] shellParts)
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
             var catalog = new AggregateCatalog(
@@ -36,12 +43,13 @@ namespace MIRONO.Presentation.Shell.Tests
                 new AssemblyCatalog(typeof(XfeComplianceService).Assembly),
                 new AssemblyCatalog(typeof(UserManager).Assembly),
                 new AssemblyCatalog(typeof(Xfe.Services.File.XfeFileManager).Assembly),
-                new TypeCatalog(typeof(Xfe.Instruments.Xfe96.Xfe96), typeof(AppAndInstrumentLocator), typeof(RuntimeCalculator), typeof(RegionManager)),
+                new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(RuntimeCalculator), typeof(RegionManager)),
                 new TypeCatalog(shellParts));
-            _container = new CompositionContainer(catalog, CompositionOptions.DisableSilentRejection);
+            if (instrument != null) catalog.Catalogs.Add(new AssemblyCatalog(instrument));
+            _container = new CompositionContainer(catalog);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
-            batch.AddExportedValue(Dialogs.Object);
+            batch.AddExportedValue(Mock.Of<IDialogService>());
             batch.AddExportedValue(Mock.Of<IXFEServiceProxy>());
             batch.AddExportedValue(Mock.Of<IXfeAutomationService>());
             batch.AddExportedValue(Mock.Of<ICatalogDataService>());
@@ -55,12 +63,10 @@ namespace MIRONO.Presentation.Shell.Tests
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
             // As at the program's start, the configuration comes first.
-            try { Get<IConfigurationService>(); } catch (CompositionException e) { System.Exception x = e; while (x is CompositionException c && c.Errors.Count > 0 && c.Errors[0].Exception != null) x = c.Errors[0].Exception; while (x.InnerException != null && !(x is System.FormatException)) x = x.InnerException; System.Console.WriteLine("DEBUG " + x); throw; }
+            Get<IConfigurationService>();
         }
 
         public EventAggregator Events { get; } = new EventAggregator();
-
-        public Mock<IDialogService> Dialogs { get; } = new Mock<IDialogService>();
 
         public T Get<T>() => _container.GetExportedValue<T>();
 

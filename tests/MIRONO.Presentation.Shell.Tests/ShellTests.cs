@@ -89,7 +89,7 @@ namespace MIRONO.Presentation.Shell.Tests
 
         private static void ListsAFolder()
         {
-            using (var program = new ShellProgram(typeof(FileOpenViewModel), typeof(StandardKit)))
+            using (var program = new ShellProgram(typeof(Xfe.Instruments.Xfe96.Xfe96).Assembly, typeof(FileOpenViewModel), typeof(StandardKit)))
             {
                 var folder = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "My Assays")).FullName;
                 var files = program.Get<IXfeFileManager>();
@@ -120,7 +120,7 @@ namespace MIRONO.Presentation.Shell.Tests
 
         private static void CreatesAnAssay()
         {
-            using (var program = new ShellProgram(typeof(FileNewViewModel), typeof(StandardKit)))
+            using (var program = new ShellProgram(typeof(Xfe.Instruments.Xfe96.Xfe96).Assembly, typeof(FileNewViewModel), typeof(StandardKit)))
             {
                 var fileNew = program.Get<FileNewViewModel>();
                 var offered = fileNew.AvailableInstruments.Single(i => i.Id == InstrumentInfo.Xfe96Id);

@@ -1,8 +1,15 @@
-// Test helper: the WPF base types that the foundation's controls and animations derive from, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
+// Test helper: the WPF base types that the foundation's controls and animations derive from, and the visibility the analysis view model holds, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
 namespace System.Windows
 {
     public class UIElement
     {
+    }
+
+    public enum Visibility
+    {
+        Visible,
+        Hidden,
+        Collapsed
     }
 }
 

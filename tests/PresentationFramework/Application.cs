@@ -1,4 +1,4 @@
-// Test helper: the WPF application whose dispatcher the view models post their screen work to (ViewModelBase.BeginInvoke), for Mono runs only.
+// Test helper: System.Windows.Application, whose dispatcher the view models hand their UI work to, for Mono runs only.
 using System.Windows.Threading;
 
 namespace System.Windows

@@ -239,7 +239,7 @@ namespace ControllerBase
         /// </summary>
         public virtual XFEMoveResultType MoveTray(MoveInfo Info, bool ShowAction = true)
         {
-            if (!MotorPositionMap.IsX(Info.Axis))
+            if (MotorPositionMap.IsZ(Info.Axis))
             {
                 return XFEMoveResultType.OK;
             }

@@ -564,7 +564,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     //Launch Designer
                     var properties = new Dictionary<string, string>
                     {
-                        {"operation", ViewOperation.Edit.ToString()},
+                        {"operation", ViewOperation.Template.ToString()},
                         {"device", SelectedTemplate.Instrument.ToString()},
                         {"kit", SelectedTemplate.Kit.ToString()},
                         {"assayTemplate", assayPath}
@@ -627,7 +627,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
                 var properties = new Dictionary<string, string>
                 {
-                    { "operation", ViewOperation.NewAssay.ToString() },
+                    { "operation", ViewOperation.Create.ToString() },
                     { "kit", SelectedTemplate.Kit.ToString() },
                     { "device", SelectedTemplate.Instrument.ToString() },
                     { "assayTemplate", SelectedTemplate.FileName },
@@ -674,7 +674,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
             var properties = new Dictionary<string, string>
             {
-                { "operation", ViewOperation.NewAssay.ToString() },
+                { "operation", ViewOperation.Create.ToString() },
                 { "kit", template.Kit.ToString() },
                 { "device", template.Instrument.ToString() },
                 { "assayTemplate", template.FileName },

@@ -1142,7 +1142,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 			var args = new Dictionary<string, string>
 						   {
-							   { "operation", ViewModelBase.ViewOperation.Edit.ToString() },
+							   { "operation", ViewModelBase.ViewOperation.Open.ToString() },
 							   { "kit", kitId.ToString() },
 							   { "assayFileName", fileName },
 						   };

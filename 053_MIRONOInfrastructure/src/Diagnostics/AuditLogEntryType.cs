@@ -40,6 +40,8 @@ namespace MIRONO.Infrastructure.Diagnostics
         InstrumentLog = 24,
         System = 25,
         SystemError = 26,
-        TemperatureError = 27
+        TemperatureError = 27,
+        // The status widget (096) logs a validated kit barcode under this name.
+        KitBarcode = KitValidation
     }
 }

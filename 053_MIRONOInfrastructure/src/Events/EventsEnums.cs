@@ -683,7 +683,8 @@ namespace MIRONO.Infrastructure.Events
         ConUnloadTray2 = 420,
         ConfigurationForLidError = 421,
         ConfirmCalibrationMethodChange = 422,
-        ControllerMustbeRebooted = 423,
+        // The controller manager (007) publishes the reboot warning as ControllerReboot; the status widget (096) reads it under this name.
+        ControllerMustbeRebooted = ControllerReboot,
         CouldNotEmergenceClose = 424,
         CoverIsNotClosed = 425,
         DataTransferInitiated = 426,

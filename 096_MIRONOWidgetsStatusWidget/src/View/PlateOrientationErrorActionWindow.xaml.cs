@@ -1,11 +1,8 @@
 using System.ComponentModel.Composition;
-using Microsoft.Practices.Prism.Interactivity.InteractionRequest;
 using System.Windows.Markup;
 using System.Windows;
 using System.Windows.Controls;
 using MIRONO.Presentation.Controls;
-using Telerik.Windows.Controls.DragDrop;
-using Telerik.Windows.DragDrop;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure;
 using MIRONO.Widgets.StatusWidget.ViewModel;

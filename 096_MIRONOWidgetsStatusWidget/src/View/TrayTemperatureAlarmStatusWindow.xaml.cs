@@ -5,7 +5,6 @@ using Microsoft.Practices.Prism.MefExtensions.Modularity;
 using MIRONO.Infrastructure.Interfaces;
 using System.Windows.Controls;
 using MIRONO.Widgets.StatusWidget.ViewModel;
-using MIRONO.Widgets.StatusWidget.Model;
 
 namespace MIRONO.Widgets.StatusWidget.View
 {

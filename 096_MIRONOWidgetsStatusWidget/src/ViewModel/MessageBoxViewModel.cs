@@ -506,7 +506,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     IsAssayDialog = true;
                 }
 
-                ExecuteCloseWidgetDialog();
+                ExecuteCloseWidgetDialog(null);
             }
             catch (Exception exception)
             {
@@ -578,7 +578,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     IsAssayDialog = true;
                 }
 
-                ExecuteCloseWidgetDialog();
+                ExecuteCloseWidgetDialog(null);
             }
             catch (Exception exception)
             {
@@ -675,7 +675,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         this.EventAggregator.GetEvent<DisplayHelpEvent>().Publish(0);
                     }
 
-                    ExecuteCloseWidgetDialog();
+                    ExecuteCloseWidgetDialog(null);
                 }
             }
             catch (Exception exception)

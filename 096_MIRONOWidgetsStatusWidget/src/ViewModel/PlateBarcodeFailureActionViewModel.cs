@@ -100,7 +100,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // Rescan and manual entry both resume with ContinueAssay(0). Manual entry first
                 // enables barcode input so that the resumed step accepts the typed code.
                 this.ServiceProxy.ContinueAssay(0);
-                this.ExecuteCloseWidgetDialog();
+                this.ExecuteCloseWidgetDialog(null);
             }
             catch (Exception exception)
             {
@@ -137,7 +137,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // resumes.
                 this.ServiceProxy.EnableManualBarcodeInput();
                 this.ServiceProxy.ContinueAssay(0);
-                this.ExecuteCloseWidgetDialog();
+                this.ExecuteCloseWidgetDialog(null);
             }
             catch (Exception exception)
             {
@@ -179,7 +179,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // The assay is cancelled only after confirmation; answering "No" leaves the dialog
                 // open.
                 this.ServiceProxy.CancelAssay();
-                this.ExecuteCloseWidgetDialog();
+                this.ExecuteCloseWidgetDialog(null);
             }
         }
 

@@ -73,7 +73,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // Resume the assay with the standard positive choice (0), the same one the other
             // dialogs use.
             this.ServiceProxy.ContinueAssay(0);
-            this.ExecuteCloseWidgetDialog();
+            this.ExecuteCloseWidgetDialog(null);
         }
         #endregion
 
@@ -100,7 +100,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // Continues with the orientation error accepted, unlike ContinueAssay, which resumes
             // normally.
             this.ServiceProxy.IgnoreErrorInAssay();
-            this.ExecuteCloseWidgetDialog();
+            this.ExecuteCloseWidgetDialog(null);
         }
         #endregion
 
@@ -127,7 +127,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // Unlike the barcode dialog, this cancels immediately with no confirmation and no
             // audit entry.
             this.ServiceProxy.CancelAssay();
-            this.ExecuteCloseWidgetDialog();
+            this.ExecuteCloseWidgetDialog(null);
         }
         #endregion
         

@@ -3,12 +3,10 @@ using System.ComponentModel.Composition;
 using System.Text.RegularExpressions;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
-using MIRONO.Infrastructure.Config;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using CommonServiceLocator;
-using MIRONO.Infrastructure.Utils;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -264,7 +262,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         private void OnDeviceStatusChangeEvent(DeviceStatusChange obj)
         {
             // Only the Tray Open(1005) status means the tray is open
-            IsTrayOpen = (obj.Status == DeviceStatusType.ACTIVE_TRAY_OPEN);
+            IsTrayOpen = (obj.Status == DeviceStatusChangeEventType.TrayPosLoad);
         }
 
         public override void Dispose()

@@ -44,7 +44,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         }
 
         [Import]
-        public IMironoMetricsLogService MetricsLogService { get; set; }
+        public IXfeMetricsLogService MetricsLogService { get; set; }
 
         public ObservableCollection<IServiceEntryViewModel> ServiceLogEntries
         {

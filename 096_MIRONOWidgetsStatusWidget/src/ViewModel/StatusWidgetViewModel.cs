@@ -16,9 +16,7 @@ using MIRONO.Infrastructure.Events.AutomationService;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Services;
 using MIRONO.Infrastructure.Update;
-using MIRONO.Infrastructure.Utilities;
 using MIRONO.Presentation.Controls;
 using Xfe.View.Base.Controls.Notification;
 using Xfe.View.Base.ViewModel;
@@ -441,13 +439,13 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             try
             {
                 // no automation present, proceed with normal function calls
-                if (NeedInvoke)
+                if (ViewModelBase.NeedInvoke)
                 {
                     // When NeedInvoke is set, the whole handler is repeated through BeginInvoke,
                     // automation gate included, and this call returns at once. The publisher does
                     // not wait for any dialog. The trace, the switch and the show step below run
                     // only in a call where NeedInvoke is false.
-                    BeginInvoke(new Action(() => OnClientAttentionRequestedEvent(e)));
+                    ViewModelBase.BeginInvoke(new Action(() => OnClientAttentionRequestedEvent(e)));
                     return;
                 }
 

@@ -1,6 +1,7 @@
 namespace MIRONO.Client.Domain
 {
-    public enum ADCType { ADC_LowGain, ADC_HighGain, ADCAmbient = 2, ADCAnalyte = 3, ADCTYPE_EMISSION = 4, ADCTYPE_REFERENCE = 5, ADCTypeExtOff = 6, ADCTypeExtOn = 7, High = 8, HighGain = 9, Low = 10, LowGain = 11, Reference = 12 }
+    // The XFe24 simulator (011) asks for the emission (high gain) and reference (low gain) ADC so.
+    public enum ADCType { ADC_LowGain, ADC_HighGain, ADCAmbient = 2, ADCAnalyte = 3, ADCTYPE_EMISSION = HighGain, ADCTYPE_REFERENCE = LowGain, ADCTypeExtOff = 6, ADCTypeExtOn = 7, High = 8, HighGain = 9, Low = 10, LowGain = 11, Reference = 12 }
 
     /// <summary>
     /// Values start at 1, so 0 or default(Analytes) is not a named member.
@@ -31,7 +32,8 @@ namespace MIRONO.Client.Domain
         Analyzer = 12,
         ArgusBoard1 = 13,
         ArgusBoard2 = 14,
-        BOARD_FIRST = 15,
+        // The first EO board, as the XFe24 simulator (011) names it.
+        BOARD_FIRST = BA_1,
         BOARD_NONE = 16,
         Bad = 17,
         Board1 = 18,
@@ -43,7 +45,9 @@ namespace MIRONO.Client.Domain
         BoardB = 22,
         BoardIMon = 23,
         BoardNotFound = 24,
-        Board_1 = 25,
+        // The XFe8 simulator (013) addresses its one EO board as Board_1; the simulated EO board
+        // arrays are indexed from 1.
+        Board_1 = BA_1,
         Board_AC1 = 26,
         Board_AC2 = 27,
         Board_ACM = 28,
@@ -153,7 +157,9 @@ namespace MIRONO.Client.Domain
         DARKCALIBRATION_Aborted = 2039,
         DARKCALIBRATION_FAILED = 2040,
         DARKCALIBRATION_SETOFFSET_FAILED = 2041,
-        DARKCALIBRATION_SUCCESS = 2042,
+        // The dark offset and LED engines (007) return these; the controller base reads AutoZeroSuccess
+        // and AutoLEDSuccess.
+        DARKCALIBRATION_SUCCESS = AutoZeroSuccess,
         DARKCALIBRATION_UNSATISFACTORY = 2043,
         DoMeasureGenericError = 2044,
         DoMeasure_ThrowError = 2045,
@@ -170,7 +176,7 @@ namespace MIRONO.Client.Domain
         PART_COMPLETE_CALIBRATION_PARTIALY_SUCCEEDED_ABORTED = 2056,
         Passed = 2057,
         Right = 2058,
-        SUCCESS = 2059,
+        SUCCESS = AutoLEDSuccess,
         SeverityErrors = 2060,
         Successful = 2061,
         USER_ABORT = 2062,

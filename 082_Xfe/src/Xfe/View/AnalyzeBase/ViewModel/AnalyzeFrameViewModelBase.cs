@@ -144,7 +144,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         {
             get
             {
-                return FrameViewModelBase.FrameViewType.AnalysisView;
+                return FrameViewModelBase.FrameViewType.analzye;
             }
         }
 
@@ -1331,7 +1331,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         {
             try
             {
-                this.CloseView(FrameViewType.AnalysisView, false);
+                this.CloseView(FrameViewType.analzye, false);
             }
             catch (Exception ee)
             {

@@ -1,0 +1,123 @@
+using System.IO;
+using System.Linq;
+using System.Windows;
+using MIRONO.Infrastructure.Interfaces.Assay;
+using MIRONO.Presentation.Abstraction;
+using MIRONO.Presentation.Controls;
+using Moq;
+using Xfe.View.Base.ViewModel.ConditionsGroupsPlate;
+using Xfe.View.Base.ViewModel.Protocol;
+using Xfe.View.Design.ViewModel;
+using Xfe.View.Design.ViewModel.AssayDesign.Summary;
+using Xunit;
+
+namespace Xfe.View.Design.Tests
+{
+    /// <summary>The jobs of the standard design frame, opened as the shell opens it for a new assay of a kit.</summary>
+    public class DesignFrameTests : System.IDisposable
+    {
+        private readonly DesignFrameProgram _program = new DesignFrameProgram();
+
+        public void Dispose() => _program.Dispose();
+
+        [Fact]
+        public void AnAssayDesignedInTheFrameIsSavedAsATemplate()
+        {
+            var frame = OpenNewAssay();
+            Assert.Equal(new[] { typeof(GroupsConditionsViewModel), typeof(PlateMapViewModel), typeof(AssayDesignProtocolViewModel), typeof(AssayDesignSummaryViewModel) },
+                frame.DesignParts.Select(p => p.GetType()));
+            _program.OnUi(() => DesignGroupAndProtocol(frame));
+            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((model, owner) =>
+                {
+                    var dialog = (SaveTemplateViewModel)model;
+                    dialog.Name = "Glycolysis";
+                    dialog.SaveCommand.Execute(null);
+                })
+                .Returns(true);
+
+            _program.OnUi(() => frame.SaveAssayAsTemplateCommand.Execute(null));
+
+            var file = _program.Folder + "Templates/Glycolysis.asyt";
+            Assert.True(File.Exists(file));
+            Assert.Equal("Glycolysis", frame.ViewHeader);
+            _program.Files.Close(file);
+            var saved = (MIRONO.Client.Domain.Assay.XfeAssay)_program.Files.Open(file, FileAccess.Read);
+            Assert.True(saved.IsUserTemplate);
+            Assert.Equal(new[] { "Background", "Group 1" }, saved.Groups.Select(g => g.GroupName));
+            Assert.Equal(8, saved.Plate.Wells.Count(w => w.ParentGroup != null && w.ParentGroup.GroupName == "Group 1"));
+            Assert.Equal(new[] { "Initialization", "Baseline", "Injection", "Measurement" }, saved.Protocol.Instructions.Select(i => i.InstructionName));
+        }
+
+        [Fact]
+        public void SavingANewAssayAsksForATemplateNameAndATakenNameIsRefusedAndAskedAgain()
+        {
+            var templates = _program.Folder + "Templates/";
+            File.WriteAllText(templates + "Existing.asyt", string.Empty);
+            var frame = OpenNewAssay();
+            var offered = new System.Collections.Generic.List<string>();
+            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((model, owner) =>
+                {
+                    var dialog = (SaveTemplateViewModel)model;
+                    offered.Add(dialog.Name);
+                    if (offered.Count > 1)
+                    {
+                        dialog.CancelCommand.Execute(null);
+                        return;
+                    }
+
+                    dialog.Name = "Existing";
+                    dialog.SaveCommand.Execute(null);
+                })
+                .Returns(true);
+
+            _program.OnUi(() => frame.SaveAssayCommand.Execute(null));
+
+            _program.Dialogs.Verify(d => d.ShowWarning("Save Assay Template", It.Is<string>(m => m.StartsWith("A template already exists")), "Ok"), Times.Once);
+            Assert.Equal(new[] { "Design", "Design" }, offered);
+            Assert.Equal(new[] { "Existing.asyt" }, Directory.GetFiles(templates).Select(Path.GetFileName));
+            Assert.Equal("New Assay", frame.ViewHeader);
+        }
+
+        [Fact]
+        public void TheReviewRefusesToRunAProtocolThatFailsValidation()
+        {
+            _program.Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(true);
+            var frame = OpenNewAssay();
+            var summary = frame.DesignParts.OfType<AssayDesignSummaryViewModel>().Single();
+            var protocol = frame.DesignParts.OfType<AssayDesignProtocolViewModel>().Single();
+            _program.OnUi(() => DesignGroupAndProtocol(frame));
+            Assert.True(_program.OnUi(() => summary.RunAssayCommand.CanExecute(null)));
+
+            // Without its measurements the protocol measures nothing.
+            _program.OnUi(() =>
+            {
+                foreach (var step in protocol.ProtocolDesignItems.Where(i => i.Position > 1).ToList())
+                {
+                    protocol.ExecuteRemoveProtocolItem(step);
+                }
+            });
+
+            Assert.False(_program.OnUi(() => summary.RunAssayCommand.CanExecute(null)));
+            Assert.Contains("No measurements in protocol instructions", summary.ErrorMessages);
+            Assert.False(summary.IsAllSet);
+        }
+
+        private DesignFrameViewModelBase OpenNewAssay() =>
+            _program.Open<IDesignFrameViewModel, DesignFrameViewModelBase>(typeof(IStandardDesignFrameView), Regions.WorkspaceRegion,
+                _program.CreateRequest(_program.Kit.Object.Id), f => f.DesignParts.Count, 4);
+
+        /// <summary>A group on the plate's second column, and an injection followed by a measurement.</summary>
+        private static void DesignGroupAndProtocol(DesignFrameViewModelBase frame)
+        {
+            var plate = frame.DesignParts.OfType<PlateMapViewModel>().Single();
+            var protocol = frame.DesignParts.OfType<AssayDesignProtocolViewModel>().Single();
+            plate.GroupEditor.AddGroupCommand.Execute(null);
+            plate.GroupEditor.SelectedGroup = plate.GroupEditor.Groups.Single(g => g.GroupName == "Group 1");
+            plate.GroupEditor.PlateMap.SelectColumnCommand.Execute(2);
+            protocol.AddInjectionCommand.Execute(null);
+            protocol.AddMeasurementCommand.Execute(null);
+        }
+    }
+}
