@@ -5,14 +5,15 @@ using MIRONO.Presentation.Abstraction.Controller;
 namespace MIRONO.Presentation.Controls
 {
     /// <summary>
-    /// Export metadata naming the shell region a view belongs to; AutoPopulateExportedViewsBehavior
-    /// adds each exported view to the region whose name matches RegionName.
+    /// Exports a view for a shell region, with metadata naming the region; AutoPopulateExportedViewsBehavior
+    /// imports these exports and adds each view to the region whose name matches RegionName.
     /// </summary>
     [MetadataAttribute]
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
-    public sealed class RegionAttribute : Attribute, IViewRegionRegistration
+    public sealed class RegionAttribute : ExportAttribute, IViewRegionRegistration
     {
         public RegionAttribute(Regions region)
+            : base(typeof(object))
         {
             RegionName = region.ToString();
         }

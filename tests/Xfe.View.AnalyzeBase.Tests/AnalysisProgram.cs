@@ -103,13 +103,19 @@ namespace Xfe.View.AnalyzeBase.Tests
         /// <summary>Runs on the application's UI thread, where the view models hand their work.</summary>
         public static void OnUi(Action action)
         {
-            ui.Invoke(action);
+            Exception error = null;
+            ui.Invoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                try { action(); }
+                catch (Exception e) { error = e; }
+            }));
+            if (error != null) throw new InvalidOperationException("On the UI thread: " + error.Message, error);
         }
 
         public static T OnUi<T>(Func<T> read)
         {
             T value = default(T);
-            ui.Invoke(new Action(() => value = read()));
+            OnUi(() => { value = read(); });
             return value;
         }
 

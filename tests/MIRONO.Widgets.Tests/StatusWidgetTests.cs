@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using MIRONO.Infrastructure.Events;
+using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Widgets.StatusWidget.ViewModel;
+using Moq;
+using Xunit;
+
+namespace MIRONO.Widgets.Tests
+{
+    /// <summary>
+    /// The status widget (096): the status bar entry that shows what the analyzer reports, and the
+    /// windows it opens when the analyzer asks for the user's attention.
+    /// </summary>
+    public class StatusWidgetTests : IDisposable
+    {
+        private readonly WidgetProgram _program = new WidgetProgram();
+        private readonly StatusWidgetViewModel _widget;
+
+        public StatusWidgetTests()
+        {
+            _widget = _program.Widget<StatusWidgetViewModel>();
+        }
+
+        public void Dispose() => _program.Dispose();
+
+        private void Request(ClientAttentionRequest request, string message = "")
+        {
+            _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(new ClientAttentionRequestedEventArgs(request, message, false, false, null));
+            _program.Settle();
+        }
+
+        /// <summary>Opens the window of type T as the dialog service would, the user answering with the given action.</summary>
+        private void WhenShown<TWindow, TViewModel>(Action<TViewModel> user)
+        {
+            _program.Dialogs.Setup(d => d.LaunchDialog<TWindow>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((viewModel, owner) => user((TViewModel)viewModel))
+                .Returns(true);
+        }
+
+        [Fact]
+        public void ShowsTheStatusTheAnalyzerPublishesWhenItConnects()
+        {
+            Assert.Equal("Connecting", _widget.Name);
+
+            _program.Analyzer.Connected();
+            _program.Settle();
+
+            Assert.Equal(SystemStatusChangeEventType.SystemNotBusy, _widget.Status);
+            Assert.Equal(new[] { "System started", "SystemNotBusy " }, _widget.StatusMessages.Select(m => m.Message));
+        }
+
+        [Fact]
+        public void NamesTheStepOfEachStatusAndKeepsItForCalibrationErrors()
+        {
+            var status = _program.Events.GetEvent<SystemStatusChangeEvent>();
+
+            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.DeviceDisconnected));
+            Assert.Equal("Offline", _widget.Name);
+
+            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "141", ""));
+            Assert.Equal(SystemStatusChangeEventType.Error, _widget.Status);
+            Assert.Equal("Offline", _widget.Name);
+
+            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "7", ""));
+            Assert.Equal("Error", _widget.Name);
+        }
+
+        [Fact]
+        public void WarnsWhenTheAnalyzersTrayTemperatureLeavesItsRange()
+        {
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "37.5");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
+            _program.Analyzer.Connected();
+            _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ConnectSucceed));
+
+            _program.Analyzer.Controller.MonitorTemperature();
+            Assert.InRange(_widget.CurrentTemp, 37.0, 38.0);
+            Assert.Equal("Ready", _widget.StatusIcon);
+
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
+            _program.Analyzer.Controller.MonitorTemperature();
+            Assert.True(_widget.IsTemperatureNotInRange);
+            Assert.Equal("Temp Warning", _widget.StatusIcon);
+        }
+
+        [Fact]
+        public void AttentionRequestShowsAMessageBoxWhoseAnswerResumesTheAssay()
+        {
+            MessageBoxViewModel shown = null;
+            WhenShown<IMessageBoxWindow, MessageBoxViewModel>(box =>
+            {
+                shown = box;
+                box.PositiveResponseCommand.Execute(null);
+            });
+
+            Request(ClientAttentionRequest.OpenTrayLid);
+
+            Assert.Equal("Open Tray", shown.PositiveButtonLabel);
+            Assert.True(shown.IsConfirmed == true);
+            _program.Proxy.Verify(p => p.ContinueAssay(0));
+            _program.Dialogs.Verify(d => d.CloseDialog<IMessageBoxWindow>(null));
+        }
+
+        [Fact]
+        public void AssayCompleteAsksWhetherToOpenTheTray()
+        {
+            var followUps = new List<ClientAttentionRequest>();
+            _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => followUps.Add(e.ClientAttentionRequest), true);
+            WhenShown<IAssayCompleteActionWindow, AssayCompleteActionViewModel>(choice => choice.OpenTrayCommand.Execute(null));
+
+            Request(ClientAttentionRequest.AssayComplete2);
+
+            Assert.Contains(ClientAttentionRequest.OpenTrayLidFromComplete, followUps);
+            Assert.Equal(SystemStatusChangeEventType.ProtocolFinished, _widget.Status);
+            Assert.Equal("Ready", _widget.Name);
+        }
+
+        [Fact]
+        public void RebootWarningOfTheControllerSendsTheChosenReminder()
+        {
+            var requests = new List<RebootRequestEventArgs>();
+            _program.Events.GetEvent<RebootRequestEvent>().Subscribe(r => requests.Add(r), true);
+            WhenShown<IControllerMustBeRebootedView, ControllerMustBeRebootedViewModel>(choice =>
+            {
+                choice.SelectectedRebootOption = choice.AvailableRebootOptions.Single(o => o.Contains("24 hours"));
+                choice.ExecuteApplyCommand(null);
+            });
+
+            // Published as the controller manager publishes it when the controller has run too long.
+            Request(ClientAttentionRequest.ControllerReboot, "Controller Must Be rebooted.");
+
+            Assert.Equal(RebootRequestType.Snooze24Hours, requests.Single().Type);
+            Assert.Equal(SystemStatusChangeEventType.Pause, _widget.Status);
+        }
+
+        [Fact]
+        public void CartridgeBarcodeFailureLetsTheUserTypeTheBarcode()
+        {
+            WhenShown<ICartridgeBarcodeFailureActionWindow, CartridgeBarcodeFailureActionViewModel>(failure => failure.EnterManuallyCommand.Execute(null));
+
+            Request(ClientAttentionRequest.BarCodeOpenClosedError);
+
+            _program.Proxy.Verify(p => p.EnableManualBarcodeInput());
+            _program.Proxy.Verify(p => p.ContinueAssay(0));
+        }
+
+        [Fact]
+        public void CancellingAfterABarcodeFailureNeedsTheUsersYes()
+        {
+            WhenShown<ICartridgeBarcodeFailureActionWindow, CartridgeBarcodeFailureActionViewModel>(failure => failure.CancelCommand.Execute(null));
+            Request(ClientAttentionRequest.BarCodeOpenClosedError);
+            _program.Proxy.Verify(p => p.CancelAssay(), Times.Never());
+
+            _program.Dialogs.Setup(d => d.Question("Cancel Assay", It.IsAny<string>(), "Cancel Assay", "No")).Returns(true);
+            Request(ClientAttentionRequest.BarCodeOpenClosedError);
+            _program.Proxy.Verify(p => p.CancelAssay(), Times.Once());
+        }
+
+        [Fact]
+        public void DoorClosingClosesTheMessageBoxesAndCountsDown()
+        {
+            DoorClosingTimerViewModel timer = null;
+            WhenShown<IDoorClosingTimerWindow, DoorClosingTimerViewModel>(shown => timer = shown);
+
+            Request(ClientAttentionRequest.ExitDialog);
+
+            _program.Dialogs.Verify(d => d.CloseMessageBoxWindows());
+            Assert.Equal("Door Closing!", timer.Title);
+            Assert.Equal(15, timer.SecondsLeft);
+        }
+
+        [Fact]
+        public void WhileAutomationRunsOnlyBlockingErrorsReachTheUserAndStopIt()
+        {
+            _program.Automation.SetupGet(a => a.IsRunning).Returns(true);
+
+            Request(ClientAttentionRequest.OpenTrayLid);
+            _program.Dialogs.Verify(d => d.LaunchDialog<IMessageBoxWindow>(It.IsAny<object>(), It.IsAny<Window>()), Times.Never());
+            _program.Automation.Verify(a => a.Stop(), Times.Never());
+
+            Request(ClientAttentionRequest.BarCodeReadError);
+            _program.Automation.Verify(a => a.Stop());
+            Assert.False(_program.Settings.Get<bool>(ConfigurationSetting.EnableAutomationMode));
+            Assert.Equal(SystemStatusChangeEventType.Error, _widget.Status);
+            _program.Dialogs.Verify(d => d.LaunchDialog<IMessageBoxWindow>(It.IsAny<object>(), It.IsAny<Window>()));
+        }
+
+        [Fact]
+        public void ServiceLogRecordsAServiceEntry()
+        {
+            var requests = new List<ClientAttentionRequest>();
+            _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => requests.Add(e.ClientAttentionRequest), true);
+            _program.MetricsLog.Setup(m => m.ReadAllServiceEntries()).Returns(new List<ServiceLogEntry>());
+            WhenShown<IServiceLogWindow, ServiceLogWindowViewModel>(log =>
+            {
+                log.RefreshServiceDescription("FirstName", "Ada");
+                log.RefreshServiceDescription("LastName", "Byron");
+                log.RefreshServiceDescription("Description", "Replaced the tray motor");
+                log.ExecuteAddServiceEntry(null);
+            });
+
+            Request(ClientAttentionRequest.ViewServiceLog2);
+
+            _program.MetricsLog.Verify(m => m.WriteFSEEntry(It.Is<ServiceLogEntry>(e => e.FSE == "Ada, Byron" && e.Service == "Replaced the tray motor")));
+            Assert.Contains(ClientAttentionRequest.ServiceEventCompleted, requests);
+        }
+    }
+}
