@@ -63,6 +63,16 @@ namespace Controller.XFe_96Sim
         }
 
         /// <summary>
+        /// The strip leaves the cartridge on the utility plate, so the simulated probes no longer
+        /// hold it when the strip looks for it.
+        /// </summary>
+        public override XFEStripCartridgeResultType StripCartridge(bool EjectCartridge = true, bool CallEndAction = true)
+        {
+            CartridgeWasLoaded = false;
+            return base.StripCartridge(EjectCartridge, CallEndAction);
+        }
+
+        /// <summary>
         /// Connects the simulated boards, loads the calibration and power settings, builds the
         /// calibration engines, reads the offsets, applies the motor and injection defaults of the
         /// instrument type, homes Z and X and starts the temperature control. Setting changes are
@@ -115,6 +125,9 @@ namespace Controller.XFe_96Sim
                         Calibration.GetCalibrationData(AnalyteName).Offsets[i] = (int)ControllerEO.GetHighGainOffset(current, channel);
                     }
                 }
+
+                // The dark background of the first O2 channel is checked at every start.
+                CheckCurrentAutozero(false, new List<string>() { "O2" }, new List<int>() { 0 });
 
                 if (ControllerMotor.MotorType == MotorType.StallNew)
                 {
@@ -376,8 +389,8 @@ namespace Controller.XFe_96Sim
         }
 
         /// <summary>
-        /// Tick-based measurement: a dark read with every LED off, then one tick per second of the
-        /// duration (one per point when calibrating), each lighting the 8 acquisition rows in turn.
+        /// Tick-based measurement: a dark read with every LED off, then the ticks of the duration,
+        /// each lighting the 8 acquisition rows in turn.
         /// A calibration keeps, per sensor, the emission and reference of the last tick. Throws when
         /// the door is open or monitoring stops the action.
         /// </summary>
@@ -386,7 +399,6 @@ namespace Controller.XFe_96Sim
             try
             {
                 ActionEngine actionEngine = new ActionEngine("Measure", ControllerMonitoring, ControllerLCD);
-                DateTime measureStartTime = DateTime.Now;
                 bool visibleMeasure = MeasureData.VisibleMeasure;
 
                 List<string> InstrumentAnalyteList = new List<string>();
@@ -477,10 +489,12 @@ namespace Controller.XFe_96Sim
                     MoreData = false;
                     ticks++;
 
-                    if (MeasureData.Calibration)
+                    // A calibration takes one tick per point and a measurement under 30 s one per
+                    // second; a longer one takes as many as the 8 rows at 0.8 s each fit in it.
+                    if (MeasureData.Calibration || MeasureData.Duration < 30)
                         repeat = ticks < MeasureData.Duration;
                     else
-                        repeat = (DateTime.Now - measureStartTime).TotalSeconds < MeasureData.Duration;
+                        repeat = ticks < (long)(MeasureData.Duration / 6.4) + 1;
                 } while (repeat);
 
                 if (MeasureData.Calibration)

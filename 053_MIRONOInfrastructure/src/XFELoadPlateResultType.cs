@@ -41,7 +41,8 @@ namespace MIRONO.Infrastructure
         PaceLoadPlateTypeInvalid = 2029,
         PaceLoadPlateTypeNotPaired = 2030,
         PaceLoadPlateUsageCountExceeded = 2031,
-        PlateLoaded = 2032,
+        // What DoLoadPlate reads for the success ExecuteLoadPlate records (XFELoadPlateResultSuccess).
+        PlateLoaded = LoadOK,
         XFELoadPlateResultCartridgePlateMismatch = 2033,
         XFELoadPlateResultErrorClampArm1TimeOut = 2034,
         XFELoadPlateResultErrorClampArm2TimeOut = 2035,

@@ -11,6 +11,7 @@ using CommonServiceLocator;
 using Controller.XFe_96Sim;
 using ControllerBase.Services;
 using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain.Consumables;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
@@ -62,8 +63,13 @@ namespace Controllers.Tests
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => { lock (Requests) Requests.Add(e); }, true);
 
             Manager = new XfeNewControllerManager(Events, Nothing<IRunTimeCalculator>(), Nothing<IXfeFileManager>(),
-                Nothing<IAuditLogFileManager>(), Nothing<ICalibrationDataFileManager>(), Nothing<IXfeCartridgeService>(),
-                Nothing<IXfePlateService>(), Configuration, Nothing<ICartridgeBarcodeCacheProvider>(),
+                Nothing<IAuditLogFileManager>(), Nothing<ICalibrationDataFileManager>(),
+                // The sensor cartridge of the simulator's barcode is known, fits the XFe96 and has 96 probes.
+                Answering<IXfeCartridgeService>(("IsCartridgeTypeAvailable", true), ("IsCartridgeCompatibleWithInstrument", true), ("NumProbesFromCartridgeType", 96)),
+                // The simulator's plate (type V) is known, holds 200 µl per well and has its O2 and pH correction data.
+                Answering<IXfePlateService>(("IsPlateTypeAvailable", true), ("HasLeapParameters", true), ("VolumeFromPlateType", 200.0),
+                    ("AKOSPlateInfoFromPlateType", new O2PlateCorrectionData(0, 0, 0, 0, 0, 0, 0, 7.5)), ("LEAPPlateInfoFromPlateType", new O2LEAPPlateCorrectionData()),
+                    ("pHPlateInfoFromPlateType", new pHPlateCorrectionData(1.0, 0, 0))), Configuration, Nothing<ICartridgeBarcodeCacheProvider>(),
                 Nothing<IPlateBarcodeCacheProvider>(), _container.GetExportedValue<IAppAndInstrumentLocator>(),
                 Nothing<ITestServiceProvider>(), Nothing<IXfeMetricsLogService>(), Nothing<IKitBarcodeCacheProvider>());
         }
@@ -89,6 +95,18 @@ namespace Controllers.Tests
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => Controller.ContinueAction(false), ThreadOption.BackgroundThread, true);
         }
 
+        /// <summary>
+        /// Waits, at most a minute, until the protocol that was started has run.
+        /// </summary>
+        public void WaitForTheProtocol()
+        {
+            DateTime start = DateTime.Now;
+            while (!Controller.RunningProtocol && DateTime.Now - start < TimeSpan.FromSeconds(10))
+                Thread.Sleep(50);
+            while (Controller.RunningProtocol && DateTime.Now - start < TimeSpan.FromMinutes(1))
+                Thread.Sleep(50);
+        }
+
         public bool WasRequested(ClientAttentionRequest request)
         {
             lock (Requests) return Requests.Any(r => r.ClientAttentionRequest == request);
@@ -103,17 +121,31 @@ namespace Controllers.Tests
         /// <summary>
         /// A service the jobs under test do not use: every call returns the default of its type.
         /// </summary>
-        public static T Nothing<T>() => (T)new NothingProxy(typeof(T)).GetTransparentProxy();
+        public static T Nothing<T>() => Answering<T>();
+
+        /// <summary>
+        /// A service that gives the answers named here (by member) and the default of its type to
+        /// any other call.
+        /// </summary>
+        public static T Answering<T>(params (string Member, object Value)[] answers) =>
+            (T)new NothingProxy(typeof(T), answers.ToDictionary(a => a.Member, a => a.Value)).GetTransparentProxy();
 
         private sealed class NothingProxy : RealProxy
         {
-            public NothingProxy(Type type) : base(type) { }
+            private readonly Dictionary<string, object> _answers;
+
+            public NothingProxy(Type type, Dictionary<string, object> answers = null) : base(type)
+            {
+                _answers = answers ?? new Dictionary<string, object>();
+            }
 
             public override IMessage Invoke(IMessage msg)
             {
                 var call = (IMethodCallMessage)msg;
                 Type returnType = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType;
-                object value = returnType.IsValueType && returnType != typeof(void) ? Activator.CreateInstance(returnType) : null;
+                object value;
+                if (!_answers.TryGetValue(call.MethodName, out value))
+                    value = returnType.IsValueType && returnType != typeof(void) ? Activator.CreateInstance(returnType) : null;
                 return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
             }
         }

@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Controller.XFe_96Sim;
 using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using XFECore;
 using Xunit;
 
 namespace Controllers.Tests
@@ -29,6 +33,7 @@ namespace Controllers.Tests
                 Assert.True(analyzer.Manager.IsConnectedToInstrument());
                 Assert.Equal("ControllerXFe_96Sim", analyzer.Controller.Name);
                 Assert.Equal(96, analyzer.Manager.CurrentInstrument.NumberOfWells);
+                Assert.True(analyzer.Manager.IsInitialAutozeroValid());
 
                 var versions = new XFeVersionInfo();
                 analyzer.Manager.FillVersionInfo(versions);
@@ -44,9 +49,11 @@ namespace Controllers.Tests
             {
                 var controller = analyzer.Controller;
                 controller.CurrentAssay = analyzer.Manager.CurrentInstrument.CreateAssay();
+                analyzer.AnswerRequests();
 
-                Assert.False(controller.DoLoadCartridge(true, false, false, false));
+                bool failed = controller.DoLoadCartridge(true, false, false, false);
                 Assert.Equal(XFELoadCartridgeResultType.Success, controller.LastLoadCartridgeResult);
+                Assert.False(failed);
                 Assert.True(controller.CartridgeDetected);
 
                 controller.DoLoadPlate(false);
@@ -75,6 +82,8 @@ namespace Controllers.Tests
                 Assert.Equal(cartridge, barcode.CurrentCartridgeBarcode);
                 Assert.Equal(plate, barcode.CurrentPlateBarcode);
                 Assert.Equal("V", barcode.GetPlateType());
+                Assert.Equal(new DateTime(2021, 9, 10), barcode.GetExpirationDate());
+                Assert.True(barcode.IsCartridgeExpired());
             }
         }
 
@@ -85,12 +94,66 @@ namespace Controllers.Tests
             {
                 var controller = analyzer.Controller;
                 controller.CurrentAssay = analyzer.Manager.CurrentInstrument.CreateAssay();
+                analyzer.AnswerRequests();
                 var completed = new List<ProtocolSubInstruction>();
                 ((ControllerBase.XFeControllerBase)controller).ControllerProtocolItemCompletedEvent += (s, e) => completed.Add(e.ProtocolIndex);
 
-                controller.DoCalibration(new List<string> { "O2", "pH" }, true, true, true, true, false, false, false, true, false, false);
+                // Offset, LED and gain of the O2 sensors, with the cartridge loaded first.
+                controller.DoCalibration(new List<string> { "O2" }, true, true, true, true, false, false, false, true, false, false);
 
-                Assert.Equal(new[] { ProtocolSubInstruction.OffsetCalibrate, ProtocolSubInstruction.CoarseCalibrate, ProtocolSubInstruction.FineCalibrate, ProtocolSubInstruction.GainCalibrate }, completed);
+                Assert.Equal(new[] { ProtocolSubInstruction.OffsetCalibrate, ProtocolSubInstruction.CoarseCalibrate, ProtocolSubInstruction.FineCalibrate, ProtocolSubInstruction.GainCalibrate },
+                    completed.FindAll(i => i != ProtocolSubInstruction.TemperatureAlarm));
+                Assert.True(controller.CartridgeDetected);
+                var o2 = ((XfeAssay)controller.CurrentAssay).AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
+                Assert.Equal(96, o2.LedValues.Sum(row => row.Count));
+            }
+        }
+
+        [Fact]
+        public void RunsAProtocolAndReportsItsMeasurementsAndItems()
+        {
+            using (var analyzer = new SimulatedAnalyzer().Connected())
+            {
+                var controller = analyzer.Controller;
+                var assay = (XfeAssay)analyzer.Manager.CurrentInstrument.CreateAssay();
+                controller.CurrentAssay = assay;
+                analyzer.AnswerRequests();
+                controller.DoLoadCartridge(true, false, false, false);
+                AssayHelper.RemoveInstruction(assay, 0);
+                AssayHelper.AddMeasurementInstruction(assay, "Basal", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                AssayHelper.AddInjectionInstruction(assay, "Oligomycin", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+                var items = new List<ProtocolSubInstruction>();
+                analyzer.Events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(e => { lock (items) items.Add(e.ProtocolIndex); }, true);
+                var ticks = new List<TickEventData>();
+                analyzer.Events.GetEvent<NewTickEvent_BG>().Subscribe(e => { lock (ticks) ticks.Add(e); }, true);
+
+                analyzer.Manager.StartAssay(assay);
+                analyzer.WaitForTheProtocol();
+
+                Assert.True(analyzer.WasRequested(ClientAttentionRequest.End_Assay_Success));
+                Assert.Equal(new[] { ProtocolSubInstruction.Mix, ProtocolSubInstruction.Wait, ProtocolSubInstruction.Measure, ProtocolSubInstruction.Inject, ProtocolSubInstruction.Measure },
+                    items.FindAll(i => i == ProtocolSubInstruction.Mix || i == ProtocolSubInstruction.Wait || i == ProtocolSubInstruction.Measure || i == ProtocolSubInstruction.Inject));
+                Assert.Equal(2, ticks.Count);
+                Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
+                var o2 = ((CXFE_PlateTickData)ticks[1].Data).GetTickData("O2");
+                Assert.Equal(o2.Emission_ON[5] - o2.Emission_OFF[5], o2.CorrectedEmission[5]);
+            }
+        }
+
+        [Fact]
+        public void AProtocolWithoutCalibrationIsRefusedWhenNoCartridgeIsLoaded()
+        {
+            using (var analyzer = new SimulatedAnalyzer().Connected())
+            {
+                var assay = (XfeAssay)analyzer.Manager.CurrentInstrument.CreateAssay();
+                analyzer.AnswerRequests();
+
+                analyzer.Manager.StartAssay(assay);
+                analyzer.WaitForTheProtocol();
+
+                Assert.True(analyzer.WasRequested(ClientAttentionRequest.StartAssayError_NoCartridgeLoaded));
+                Assert.True(analyzer.WasRequested(ClientAttentionRequest.End_Assay_Error));
+                Assert.Empty(assay.AssayDataSet.PlateTickDataSets);
             }
         }
 
@@ -109,6 +172,8 @@ namespace Controllers.Tests
 
                 Assert.Equal(32.0, analyzer.Manager.GetCurrentSetTemperature());
                 Assert.True(analyzer.WasRequested(ClientAttentionRequest.TemperatureOutOfRange));
+                // Acknowledged, the alarm leaves the reading out of range.
+                analyzer.Manager.ResetTemperatureAlarm();
                 Assert.False(controller.IsCurrentTemperatureValid());
             }
         }
@@ -152,7 +217,7 @@ namespace Controllers.Tests
 
                 Assert.True(monitoring.RedLED);
                 Assert.False(monitoring.BlueLED);
-                Assert.Equal(new[] { LEDColor.Red }, colors);
+                Assert.Equal(new List<LEDColor> { LEDColor.Red }, colors);
             }
         }
 

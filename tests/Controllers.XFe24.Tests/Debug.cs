@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using MIRONO.Infrastructure.Events;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
 namespace Controllers.XFe24.Tests
@@ -17,20 +19,17 @@ namespace Controllers.XFe24.Tests
             {
                 program.Connected();
                 var c = program.Controller;
-                var cal = new List<bool>();
-                program.Events.GetEvent<ControllerCalibrationCompletedEvent_BG>().Subscribe(d => cal.Add(d.Success), true);
                 var items = new List<string>();
                 program.Events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(d => items.Add(d.ProtocolIndex + "/" + d.Instruction + "/" + d.LoopStatus), true);
                 int ticks = 0;
                 program.Events.GetEvent<NewTickEvent_BG>().Subscribe(d => ticks++, true);
-                var t0 = DateTime.Now;
-                bool failed = c.DoCalibration(new List<string> { "O2", "pH" }, true, true, true, true, false, false, SeperatedThread: false);
-                string s = "cal failed=" + failed + " events=" + string.Join(",", cal) + " " + (DateTime.Now - t0).TotalSeconds + "s req=" + string.Join(",", program.Requests);
                 var assay = (XfeAssay)program.Instrument.CreateAssay();
-                t0 = DateTime.Now;
+                AssayHelper.AddInjectionInstruction(assay, "Port A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(3));
+                ((CalibrationInstruction)assay.Protocol.Instructions[0]).LoadPlateAfterCalibration = false;
+                var t0 = DateTime.Now;
                 c.CurrentAssay = assay;
-                c.DoProtocol(assay.Protocol.Instructions.Cast<object>().ToList(), true, null, false);
-                s += " | proto " + (DateTime.Now - t0).TotalSeconds + "s items=" + string.Join(",", items) + " ticks=" + ticks + " req=" + string.Join(",", program.Requests);
+                c.DoProtocol(assay.Protocol.Instructions.Cast<object>().ToList(), true, new List<string> { "O2" }, false);
+                string s = " | proto " + (DateTime.Now - t0).TotalSeconds + "s items=" + string.Join(",", items) + " ticks=" + ticks + " req=" + string.Join(",", program.Requests);
                 Assert.True(false, s);
             }
         }

@@ -4,51 +4,48 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
+using System.Xml.Serialization;
 using CommonServiceLocator;
 using Controller.XFe_24Sim;
 using ControllerBase.Services;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Consumables;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using XfeInstrumentBase;
+using Xfe.Instruments.Xfe24;
+using Xfe.Services.Consumables;
 
 namespace Controllers.XFe24.Tests
 {
     /// <summary>
     /// The controller side of the program as it is joined: a MEF container over the XFe24 simulator's
-    /// assembly and the instrument locator, with the instrument type of the tests, and the controller
+    /// assembly, the instrument locator and the XFe24 instrument type, and the controller
     /// manager that the service proxy builds over the locator (App.config: simulation, XFe24). The
     /// services the manager hands on are held in memory; a user answers each request for action.
     /// </summary>
     internal sealed class Program24 : IDisposable
     {
         private readonly CompositionContainer _container;
+        private readonly string _consumables = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         public EventAggregator Events { get; } = new EventAggregator();
         public Settings Configuration { get; } = new Settings();
-        public Instrument24 Instrument { get; }
+        public IInstrumentType Instrument { get; }
         public XfeNewControllerManager Manager { get; }
         public IInstrumentController Controller => Manager.GetController();
         public Recorded<IAuditLogFileManager> AuditLog { get; } = new Recorded<IAuditLogFileManager>();
         public Recorded<IDialogService> Dialogs { get; } = new Recorded<IDialogService>();
         public Recorded<ITestServiceProvider> Tests { get; } = new Recorded<ITestServiceProvider>();
-
-        /// <summary>The consumables catalog: it knows the cartridge type B that the simulator's cartridge barcode names.</summary>
-        public Recorded<IXfeCartridgeService> Cartridges { get; } =
-            new Recorded<IXfeCartridgeService>()
-                .On(nameof(IXfeCartridgeService.IsCartridgeTypeAvailable), args => (string)args[0] == "B")
-                .On(nameof(IXfeCartridgeService.IsCartridgeCompatibleWithInstrument), args => (string)args[0] == "B")
-                .On(nameof(IXfeCartridgeService.NumProbesFromCartridgeType), args => (string)args[0] == "B" ? 24 : 0);
-        public Recorded<IXfePlateService> Plates { get; } = new Recorded<IXfePlateService>();
 
         /// <summary>The requests for action the controller made, in order.</summary>
         public BlockingCollection<ClientAttentionRequest> Requests { get; } = new BlockingCollection<ClientAttentionRequest>();
@@ -63,34 +60,38 @@ namespace Controllers.XFe24.Tests
 
         public Program24(Action<Settings> configure = null)
         {
-            Instrument = new Instrument24(Configuration);
-
             var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(ControllerXFe_24Sim).Assembly),
-                new TypeCatalog(typeof(AppAndInstrumentLocator)));
+                new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(Xfe24), typeof(XfeCartridgeService), typeof(XfePlateService)));
             _container = new CompositionContainer(catalog);
+            WriteConsumables();
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
             batch.AddExportedValue<IConfigurationService>(Configuration);
-            batch.AddExportedValue<IInstrumentType>(Instrument);
+            batch.AddExportedValue(new Recorded<IRunTimeCalculator>().Service);
             batch.AddExportedValue(Dialogs.Service);
             batch.AddExportedValue(Tests.Service);
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
+            Instrument = _container.GetExportedValue<IInstrumentType>();
+            var cartridges = _container.GetExportedValue<IXfeCartridgeService>();
+            var plates = _container.GetExportedValue<IXfePlateService>();
+            // The catalogs read their folders in the background at start, as in the program.
+            SpinWait.SpinUntil(() => cartridges.IsCartridgeTypeAvailable("B") && plates.IsPlateTypeAvailable("J"), 5000);
 
             // The analyzer's stored serial number, an XFe24's (prefix 42), and its calibration
             // settings: the dark (offset) target, the LED targets of O2 and pH and their limits.
             Configuration.Data.InstrumentManifest.serialNumber = "00420000";
             Configuration.With("DarkTarget24", 1000).With("AutozeroDefault24", 45000).With("O2Target24", 12000)
                 .With("PHTarget24", 20000).With("MaximumLED24", 50000).With("ValidityPercentage24", 10)
-                .With("FinalValidityPercentage24", 15);
+                .With("FinalValidityPercentage24", 15).With("NumCalibrationPoints24", 1);
             configure?.Invoke(Configuration);
 
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(OnRequest, true);
 
             Manager = new XfeNewControllerManager(Events, null, new Recorded<IXfeFileManager>().Service, AuditLog.Service,
-                new Recorded<ICalibrationDataFileManager>().Service, Cartridges.Service,
-                Plates.Service, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
+                new Recorded<ICalibrationDataFileManager>().Service, cartridges,
+                plates, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
                 new Recorded<IPlateBarcodeCacheProvider>().Service, _container.GetExportedValue<IAppAndInstrumentLocator>(),
                 Tests.Service, null, new Recorded<IKitBarcodeCacheProvider>().Service);
         }
@@ -116,15 +117,39 @@ namespace Controllers.XFe24.Tests
             }
         }
 
+        /// <summary>
+        /// The consumables the simulator's barcodes name: the XFe24 cartridge of type B and the XFe24
+        /// cell plate of type J, as definition files in the folders the configuration names.
+        /// </summary>
+        private void WriteConsumables()
+        {
+            Configuration.With(ConfigurationSetting.PathCartridge, _consumables).With(ConfigurationSetting.PlateDefinitionsFolder, _consumables);
+            var cartridge = new XfeCartridge
+            {
+                Version = 1, Name = "B", Rows = 4, Columns = 6, NumAnalytes = 2, NumPorts = 4, DefaultKsv = 0.0217, InstrumentsCompatibility = "XFe24"
+            };
+            using (var file = File.Create(Path.Combine(_consumables, "XFe24CarB.cartridge")))
+                new XmlSerializer(typeof(XfeCartridge)).Serialize(file, cartridge);
+            var plate = new XfePlate
+            {
+                Version = 1, Type = "J", Name = "XFe24 Cell Culture Plate", Rows = 4, Columns = 6, Volume = 100, KVolume = 100,
+                ChamberVolume = 7, TauAC = 746, TauAW = 296, TauC = 246, TauP = 60, TauW = 296, InstrumentsCompatibility = "XFe24"
+            };
+            using (var file = File.Create(Path.Combine(_consumables, "XFe24PlaJ.plate")))
+                new XmlSerializer(typeof(XfePlate)).Serialize(file, plate);
+        }
+
         public void Dispose()
         {
             Manager.KillMonitorTask();
             _container.Dispose();
+            try { Directory.Delete(_consumables, true); } catch (IOException) { }
         }
 
         private sealed class ContainerLocator : ServiceLocatorImplBase
         {
             private readonly CompositionContainer _container;
+        private readonly string _consumables = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
             public ContainerLocator(CompositionContainer container) => _container = container;
 
@@ -133,69 +158,6 @@ namespace Controllers.XFe24.Tests
 
             protected override IEnumerable<object> DoGetAllInstances(Type serviceType) =>
                 _container.GetExports(serviceType, null, null).Select(e => e.Value);
-        }
-    }
-
-    /// <summary>
-    /// The XFe24 instrument type as the tests make it: the XFe24 layout (one EO board, 4 by 6 wells,
-    /// pH and O2) under the device name the controller manager looks for, its settings read from the
-    /// tests' configuration under the suffix "24".
-    /// </summary>
-    internal sealed class Instrument24 : InstrumentBase, IInstrumentType
-    {
-        public Instrument24(IConfigurationService configuration)
-        {
-            ConfigurationService = configuration;
-        }
-
-        public override string DeviceSuffix => "24";
-        public InstrumentTypeID Device => InstrumentTypeID.X24;
-        public string Name => "XFe24";
-        public IXfeAnalyteConfiguration Analytes { get; } =
-            new XfeAnalyteConfiguration("24-2", 2, 4, new List<string> { "pH", "O2" }, new List<int> { 1, 3 });
-        public string Description => "XFe24 of the tests";
-        public string Tooltip => string.Empty;
-        public int NumEOBoards => 1;
-        public int RowCount => 4;
-        public int ColumnCount => 6;
-        public int NumberOfWells => 24;
-        public string DeviceIcon => string.Empty;
-        public Guid Id => AppAndInstrumentLocator.Xfe24Guid;
-
-        /// <summary>A new assay of this type: the calibration, then one baseline measurement.</summary>
-        public IXfeAssay CreateAssay()
-        {
-            XfeAssay assay = AssayHelper.CreateNewAssay(this, true);
-            assay.Name = "XFe24 assay of the tests";
-            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(3), false, true);
-            return assay;
-        }
-
-        public IXfeAssay GetTestAssay(string operatorName, string notes) => throw new NotSupportedException();
-        public IXfeAssay GetQCAssay(string operatorName, string notes) => throw new NotSupportedException();
-        public IXfeAssayFileInfo GetTemplate() => throw new NotSupportedException();
-
-        public bool CompleteAssayRun(IXfeAssay assay, out string message)
-        {
-            message = string.Empty;
-            return true;
-        }
-
-        public bool RunProtocolCommand(IXfeAssay assay, IInstrumentCommandBase cmd, out bool recalculate)
-        {
-            recalculate = false;
-            return true;
-        }
-
-        public bool ValidateData(IXfeAssay assay, out string errorMessage)
-        {
-            errorMessage = string.Empty;
-            return true;
-        }
-
-        public void VerifyAssay(IXfeAssay assay, List<string> errors, List<string> warnings)
-        {
-            VerifyProtocol(assay, MinMeasureTime, MinMixTime, RecommendedMinMeasureTime, RecommendedMinMixTime, MaxMeasureTime, errors, warnings);
         }
     }
 

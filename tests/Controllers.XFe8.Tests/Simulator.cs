@@ -8,6 +8,7 @@ using CommonServiceLocator;
 using ControllerBase.Services;
 using Controller.XFe_8Sim;
 using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
@@ -20,8 +21,8 @@ using XfeInstrumentBase;
 namespace Controllers.XFe8.Tests
 {
     /// <summary>
-    /// The XFe8 simulator as the program joins it: the controllers exported by its assembly and the
-    /// instrument are composed by MEF into the AppAndInstrumentLocator, and the controller manager
+    /// The XFe8 simulator as the program joins it: the controllers exported by the XFe8 and simulator
+    /// assemblies and the instrument are composed by MEF into the AppAndInstrumentLocator, and the controller manager
     /// picks the simulator of the configured controller (App.config) and connects it. The services
     /// around the instrument are in memory.
     /// </summary>
@@ -29,28 +30,32 @@ namespace Controllers.XFe8.Tests
     {
         private readonly CompositionContainer _container;
 
-        public Simulator(Action<Settings> configure = null)
+        public Simulator(Action<Settings> configure = null, string serial = "00440001", bool withInstrument = true)
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
             // The XFp's calibration settings (suffix PE), with the dark target at the simulated
             // board's dark reading.
             Settings = new Settings()
                 .With("DarkTargetPE", 1000).With("AutozeroMinPE", 0).With("AutozeroMaxPE", 65535).With("AutozeroDefaultPE", 22700)
-                .With("O2TargetPE", 12000).With("PHTargetPE", 18000).With("MaximumLEDPE", 4000).With("NumCalibrationPointsPE", 3)
+                .With("O2TargetPE", 12000).With("PHTargetPE", 18000).With("MaximumLEDPE", 4000).With("NumCalibrationPointsPE", 1)
                 .With("ValidityPercentagePE", 10).With("FinalValidityPercentagePE", 10);
             configure?.Invoke(Settings);
             Events = new EventAggregator();
             Dialogs = new Mock<IDialogService>();
-            Plates = new Mock<IXfePlateService>();
+            // The consumables: the simulated barcodes are of type F, plates and cartridges of eight wells.
+            Plates = new Mock<IXfePlateService> { DefaultValue = DefaultValue.Mock };
             Plates.Setup(p => p.IsPlateTypeAvailable(It.IsAny<string>())).Returns(true);
+            Plates.Setup(p => p.NumberOfWellFromPlateType("F")).Returns(8);
+            Plates.Setup(p => p.IsPlateCompatibleWithInstrument("F", It.IsAny<IInstrumentType>())).Returns(true);
             Cartridges = new Mock<IXfeCartridgeService>();
             Cartridges.Setup(c => c.IsCartridgeTypeAvailable(It.IsAny<string>())).Returns(true);
             Cartridges.Setup(c => c.IsCartridgeCompatibleWithInstrument(It.IsAny<string>(), It.IsAny<IInstrumentType>())).Returns(true);
             Cartridges.Setup(c => c.NumProbesFromCartridgeType("F")).Returns(8);
 
             _container = new CompositionContainer(new AggregateCatalog(
+                new AssemblyCatalog(typeof(Controller.XFe_8.ControllerXFe_8).Assembly),
                 new AssemblyCatalog(typeof(ControllerXFe_8Sim).Assembly),
-                new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(TestXFp))));
+                withInstrument ? new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(TestXFp)) : new TypeCatalog(typeof(AppAndInstrumentLocator))));
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
             batch.AddExportedValue<IConfigurationService>(Settings);
@@ -66,7 +71,7 @@ namespace Controllers.XFe8.Tests
                 { typeof(ITestServiceProvider), new Mock<ITestServiceProvider>().Object },
             };
             ServiceLocator.SetLocatorProvider(() => new Services(services));
-            Settings.Instrument.InstrumentManifest.serialNumber = "00440001";
+            Settings.Instrument.InstrumentManifest.serialNumber = serial;
 
             Manager = new XfeNewControllerManager(Events, null, new Mock<IXfeFileManager>().Object,
                 new Mock<IAuditLogFileManager>().Object, new Mock<ICalibrationDataFileManager>().Object,
@@ -85,18 +90,31 @@ namespace Controllers.XFe8.Tests
         /// <summary>The requests the controller put to the operator, in order.</summary>
         public List<ClientAttentionRequestedEventArgs> Requests { get; } = new List<ClientAttentionRequestedEventArgs>();
 
+        /// <summary>The error numbers of the actions that ended with an error, in order.</summary>
+        public List<string> ActionErrors { get; } = new List<string>();
+
         /// <summary>What the operator answers: true goes on (OK), false cancels.</summary>
         public Func<ClientAttentionRequestedEventArgs, bool> Operator { get; set; } = request => true;
         public IAppAndInstrumentLocator Locator { get; }
         public XfeNewControllerManager Manager { get; }
         public IInstrumentController Controller => Manager.GetController();
 
-        /// <summary>Connects as the service proxy does at start, with an operator who answers every request.</summary>
+        /// <summary>
+        /// Connects as the service proxy does at start, with a new XFp assay open and an operator who
+        /// answers every request.
+        /// </summary>
         public Simulator Connect()
         {
             Manager.Connect();
             Manager.KillMonitorTask();
+            Controller.CurrentAssay = AssayHelper.CreateNewAssay(Manager.CurrentInstrument, true);
             Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(Answer, true);
+            Events.GetEvent<SystemStatusChangeEvent>().Subscribe(change =>
+            {
+                if (change.Status == SystemStatusChangeEventType.StatusErrorMessage)
+                    lock (Requests)
+                        ActionErrors.Add(change.Message);
+            }, true);
             return this;
         }
 
@@ -107,7 +125,12 @@ namespace Controllers.XFe8.Tests
             if (Operator(request))
                 Manager.ContinueAssay(0);
             else
-                Controller.ContinueAction(true);
+                // A cancel comes later, from the operator's screen, while the controller waits.
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    System.Threading.Thread.Sleep(300);
+                    Manager.StopAssay();
+                });
         }
 
         /// <summary>Whether the controller has put one of these requests to the operator.</summary>

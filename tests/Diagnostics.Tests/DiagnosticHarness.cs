@@ -16,8 +16,10 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using CommonServiceLocator;
 using Controller.XFe_96Sim;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Instrument;
 using Moq;
+using XFECore;
 using Xunit;
 
 namespace Diagnostics.Tests
@@ -97,17 +99,20 @@ namespace Diagnostics.Tests
             var locator = new Mock<IServiceLocator>();
             locator.Setup(l => l.GetInstance(typeof(IConfigurationService))).Returns(configuration.Object);
             ServiceLocator.SetLocatorProvider(() => locator.Object);
-            var calibration = new Mock<IXFECalibrationConfiguration>();
-            calibration.SetupAllProperties();
+            // The XFe96 calibration settings with the configuration's defaults.
+            var calibration = new CXFECalibrationConfiguration("Std Calib 96_2", 2, new List<string> { "O2", "pH" }, new List<long> { 15000, 15000 });
             var instrument = new Mock<IInstrumentType>();
             instrument.SetupGet(i => i.NumberOfWells).Returns(96);
+            instrument.Setup(i => i.CreateAssay()).Returns(() => new XfeAssay());
 
             var simulator = new ControllerXFe_96Sim();
-            simulator.InitController(calibration.Object, configuration.Object, new Mock<IXfeCartridgeService>().Object,
+            simulator.InitController(calibration, configuration.Object, new Mock<IXfeCartridgeService>().Object,
                 new Mock<IXfePlateService>().Object, new Mock<ICartridgeBarcodeCacheProvider>().Object, new Mock<IPlateBarcodeCacheProvider>().Object,
                 new Mock<IAppAndInstrumentLocator>().Object, new Mock<ICalibrationDataFileManager>().Object, harness.Events, null,
                 new Mock<IAuditLogFileManager>().Object, new Mock<ITestServiceProvider>().Object);
             Assert.True(simulator.Connect(instrument.Object));
+            // The assay the program has open.
+            simulator.CurrentAssay = new XfeAssay();
             harness.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(request => simulator.ContinueAction(), ThreadOption.BackgroundThread, true);
             harness.Instrument = simulator;
             return harness;

@@ -7,7 +7,8 @@ using System.Windows.Threading;
 using CommonServiceLocator;
 using Controllers.Tests;
 using Microsoft.Practices.Prism.Events;
-using MIRONO.Infrastructure.Instrument.Controller;
+using System.ComponentModel.Composition;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Widgets.StatusWidget.ViewModel;
@@ -26,12 +27,17 @@ namespace MIRONO.Widgets.Tests
     /// </summary>
     internal sealed class WidgetProgram : IDisposable
     {
-        private static readonly Dispatcher Ui = StartApplication();
+        private static readonly Dispatcher Ui;
         private readonly CompositionContainer _container;
+
+        static WidgetProgram()
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            Ui = StartApplication();
+        }
 
         public WidgetProgram()
         {
-            Xfe.Tests.Shared.MonoWpfTypes.Register();
             Analyzer = new SimulatedAnalyzer();
             var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(StatusWidgetViewModel).Assembly),
@@ -70,7 +76,7 @@ namespace MIRONO.Widgets.Tests
         public Mock<IXfeMetricsLogService> MetricsLog { get; } = new Mock<IXfeMetricsLogService>();
 
         /// <summary>The exported widget of the given type, made on the UI thread.</summary>
-        public T Widget<T>() where T : IWidget => OnUi(() => _container.GetExportedValues<IWidget>().OfType<T>().Single());
+        public T Widget<T>() where T : IWidget => OnUi(() => _container.GetExportedValues<IWidget>().OfType<T>().Single(w => w.GetType() == typeof(T)));
 
         /// <summary>A view model the program makes with <c>new</c>, its imports satisfied by the container.</summary>
         public T Composed<T>(Func<T> create) => OnUi(() =>

@@ -1,4 +1,6 @@
 // Test helper: System.Windows.Application, whose dispatcher the view models hand their UI work to, for Mono runs only.
+using System.Reflection;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace System.Windows
@@ -7,6 +9,9 @@ namespace System.Windows
     {
         public Application()
         {
+            // Mono's DispatcherObject does not take the dispatcher of the thread that makes it.
+            typeof(DispatcherObject).GetField("base_thread", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(this, Thread.CurrentThread);
+            _ = Dispatcher.CurrentDispatcher;
             Current = this;
         }
 

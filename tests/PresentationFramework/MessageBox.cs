@@ -9,6 +9,8 @@ namespace System.Windows
 
     public class FrameworkElement
     {
+        /// <summary>The view model a view shows, which the regions and frames look a view's model up by.</summary>
+        public object DataContext { get; set; }
     }
 
     public class Window : FrameworkElement

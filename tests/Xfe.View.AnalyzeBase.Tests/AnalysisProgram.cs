@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
@@ -6,7 +8,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
-using System.Windows.Threading;
+using System.Threading.Tasks;
 using CommonServiceLocator;
 using ElvaVex;
 using Microsoft.Practices.Prism.Events;
@@ -32,7 +34,7 @@ namespace Xfe.View.AnalyzeBase.Tests
     /// </summary>
     internal sealed class AnalysisProgram
     {
-        private static readonly Dispatcher ui = StartUiThread();
+        private static readonly UiThread ui = new UiThread();
 
         /// <summary>Made apart from the caller, so that the WPF types load after MonoWpfTypes.Register.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -88,7 +90,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         /// assay, then initialized with the normalization (none when values is null); the rate is
         /// chosen first, as the toolbar does.
         /// </summary>
-        public RatesVisualization Open(XfeAssay assay, CalculationType rate, System.Collections.Generic.List<double> values = null, double factor = 1)
+        public RatesVisualization Open(XfeAssay assay, CalculationType rate, List<double> values = null, double factor = 1)
         {
             var view = (RatesVisualization)ServiceLocator.Current.GetInstance(typeof(RatesVisualization));
             OnUi(() =>
@@ -100,16 +102,20 @@ namespace Xfe.View.AnalyzeBase.Tests
             return view;
         }
 
-        /// <summary>Runs on the application's UI thread, where the view models hand their work.</summary>
+        /// <summary>
+        /// Runs on the application's UI thread, where the view models do their work; the
+        /// calculation service's tasks started from there run there too, after it.
+        /// </summary>
         public static void OnUi(Action action)
         {
-            Exception error = null;
-            ui.Invoke(DispatcherPriority.Normal, new Action(() =>
+            try
             {
-                try { action(); }
-                catch (Exception e) { error = e; }
-            }));
-            if (error != null) throw new InvalidOperationException("On the UI thread: " + error.Message, error);
+                Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, ui).Wait();
+            }
+            catch (AggregateException e)
+            {
+                throw new InvalidOperationException("On the UI thread: " + e.InnerException.Message, e.InnerException);
+            }
         }
 
         public static T OnUi<T>(Func<T> read)
@@ -130,24 +136,35 @@ namespace Xfe.View.AnalyzeBase.Tests
             }
         }
 
-        private static Dispatcher StartUiThread()
+        /// <summary>
+        /// The application's UI thread: the application is made on it, and it runs the tasks given
+        /// to it one after another. (Mono's dispatcher cannot take work from other threads.)
+        /// </summary>
+        private sealed class UiThread : TaskScheduler
         {
-            Xfe.Tests.Shared.MonoWpfTypes.Register();
-            Dispatcher dispatcher = null;
-            using (var ready = new ManualResetEventSlim())
+            private readonly BlockingCollection<Task> queue = new BlockingCollection<Task>();
+            private readonly Thread thread;
+
+            public UiThread()
             {
-                var thread = new Thread(() =>
+                Xfe.Tests.Shared.MonoWpfTypes.Register();
+                thread = new Thread(() =>
                 {
                     new Application();
-                    dispatcher = Dispatcher.CurrentDispatcher;
-                    ready.Set();
-                    Dispatcher.Run();
+                    foreach (Task task in queue.GetConsumingEnumerable())
+                    {
+                        TryExecuteTask(task);
+                    }
                 }) { IsBackground = true };
-                thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                ready.Wait();
             }
-            return dispatcher;
+
+            protected override void QueueTask(Task task) => queue.Add(task);
+
+            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) =>
+                Thread.CurrentThread == thread && TryExecuteTask(task);
+
+            protected override IEnumerable<Task> GetScheduledTasks() => queue.ToArray();
         }
     }
 

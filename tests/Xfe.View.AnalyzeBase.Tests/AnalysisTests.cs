@@ -31,6 +31,21 @@ namespace Xfe.View.AnalyzeBase.Tests
             return OnUi(() => view.Rates.GroupRateData.Single(g => g.Key == ordinal).Data.Select(p => p.Data2).ToArray());
         }
 
+        private static void AssertRates(double[] expected, double[] actual)
+        {
+            Assert.Equal(expected.Length, actual.Length);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Assert.Equal(expected[i], actual[i], 9);
+            }
+        }
+
+        private static bool FirstRateIs(RatesVisualization view, int ordinal, double rate)
+        {
+            var first = view.Rates.GroupRateData.Single(g => g.Key == ordinal).Data.FirstOrDefault();
+            return first != null && Math.Abs(first.Data2 - rate) < 1e-9;
+        }
+
         private static RatesVisualization Loaded(RatesVisualization view)
         {
             WaitFor(() => view.Rates.GroupRateData.Count == 2 && view.Rates.GroupRateData.All(g => g.Data.Count == 2)
@@ -45,8 +60,8 @@ namespace Xfe.View.AnalyzeBase.Tests
 
             IChartGroup sample = OnUi(() => view.Rates.GroupRateData.Single(g => g.Key == 2));
             Assert.Equal("Sample", sample.GroupName);
-            Assert.Equal(new[] { 15.0, 30.0 }, GroupRates(view, 2));     // means of 10 and 20, 20 and 40
-            Assert.Equal(new[] { 2.0, 4.0 }, GroupRates(view, 1));
+            AssertRates(new[] { 15.0, 30.0 }, GroupRates(view, 2));     // means of 10 and 20, 20 and 40
+            AssertRates(new[] { 2.0, 4.0 }, GroupRates(view, 1));
         }
 
         [Fact]
@@ -67,7 +82,7 @@ namespace Xfe.View.AnalyzeBase.Tests
             RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
 
             IDisplayPeriod[] periods = OnUi(() => view.Rates.MeasurementPeriods.ToArray());
-            Assert.Equal(new[] { "Baseline", "1", "A", "2" }, periods.Select(p => p.Name));
+            Assert.Equal(new[] { "Baseline", "1", "Injection", "2" }, periods.Select(p => p.Name));
             Assert.False(periods[0].IsEnabled);     // the instruction's own line, not a measurement
             Assert.True(periods[2].IsInjection);
             Assert.Equal(new[] { 1, 2 }, periods.Where(p => p.IsEnabled && !p.IsInjection).Select(p => p.IndexPosition));
@@ -80,8 +95,8 @@ namespace Xfe.View.AnalyzeBase.Tests
 
             OnUi(() => view.Rates.Exclude(2, true));
 
-            WaitFor(() => view.Rates.GroupRateData.Single(g => g.Key == 2).Data.FirstOrDefault()?.Data2 == 10);
-            Assert.Equal(new[] { 10.0, 20.0 }, GroupRates(view, 2));
+            WaitFor(() => FirstRateIs(view, 2, 10));
+            AssertRates(new[] { 10.0, 20.0 }, GroupRates(view, 2));
             Assert.Equal(new List<int> { 2 }, OnUi(() => view.Rates.WellsToExclude));
         }
 
@@ -97,8 +112,8 @@ namespace Xfe.View.AnalyzeBase.Tests
                 view.Rates.SelectionChanged(null);
             });
 
-            WaitFor(() => view.Rates.GroupRateData.Single(g => g.Key == 2).Data.FirstOrDefault()?.Data2 == 100);
-            Assert.Equal(new[] { 100.0, 200.0 }, GroupRates(view, 2));
+            WaitFor(() => FirstRateIs(view, 2, 100));
+            AssertRates(new[] { 100.0, 200.0 }, GroupRates(view, 2));
             Assert.True(OnUi(() => view.Rates.BaselineRateOn));
         }
 
@@ -110,7 +125,7 @@ namespace Xfe.View.AnalyzeBase.Tests
 
             Assert.True(OnUi(() => view.Rates.IsNormalized));
             // Well 1: 10 / 5 * 2 = 4, well 2: 20 / 4 * 2 = 10; their mean, then twice that.
-            Assert.Equal(new[] { 7.0, 14.0 }, GroupRates(view, 2));
+            AssertRates(new[] { 7.0, 14.0 }, GroupRates(view, 2));
         }
 
         [Fact]

@@ -53,7 +53,9 @@ namespace Xfe.View.Design.Tests
 
             Environment.SetEnvironmentVariable("XFE_VIEW_DESIGN_TESTS", Root);
             AppDomain.CurrentDomain.DomainUnload += (sender, args) => Directory.Delete(Root, true);
-            Ui = StartApplication();
+            Ui = TestApplication.Start();
+            System.Reflection.Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(new Uri(typeof(DesignFrameProgram).Assembly.CodeBase).LocalPath), "log4net.dll")).GetType("log4net.Config.BasicConfigurator").GetMethod("Configure", Type.EmptyTypes).Invoke(null, null); // DEBUG
+            AppDomain.CurrentDomain.FirstChanceException += (o, e) => System.IO.File.AppendAllText("/tmp/086first.log", "FIRST CHANCE on " + Thread.CurrentThread.Name + ": " + e.Exception + "\n"); // DEBUG
         }
 
         public DesignFrameProgram()
@@ -157,7 +159,8 @@ namespace Xfe.View.Design.Tests
             var frame = OnUi(() =>
             {
                 var viewModel = (T)(object)ServiceLocator.Current.GetInstance<TContract>();
-                RegionManager.Regions[region.ToString()].Add(viewModel, frameView.FullName);
+                // The frame's view, which shows the view model the view imports.
+                RegionManager.Regions[region.ToString()].Add(new System.Windows.FrameworkElement { DataContext = viewModel }, frameView.FullName);
                 viewModel.AddView(region, frameView, request);
                 return viewModel;
             });
@@ -188,17 +191,24 @@ namespace Xfe.View.Design.Tests
         {
             TResult result = default(TResult);
             Exception error = null;
-            Ui.Invoke(DispatcherPriority.Background, new Action(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                try
+                Ui.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
-                    result = function();
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-            }));
+                    try
+                    {
+                        result = function();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+
+                    done.Set();
+                }));
+                if (!done.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("The UI thread did not run the action.");
+            }
+
             if (error != null) throw new InvalidOperationException("The action failed on the UI thread.", error);
             return result;
         }
@@ -234,8 +244,12 @@ namespace Xfe.View.Design.Tests
             AssayHelper.AddGroup(assay, "Activity Plate", wells: Enumerable.Range(1, 10).ToList());
             return assay;
         }
+    }
 
-        private static Dispatcher StartApplication()
+    /// <summary>The application and its UI thread, which pumps what the view models post to it.</summary>
+    internal static class TestApplication
+    {
+        public static Dispatcher Start()
         {
             Dispatcher dispatcher = null;
             using (var ready = new ManualResetEventSlim())

@@ -235,7 +235,8 @@ namespace ControllerBase
         }
 
         /// <summary>
-        /// Only Y-axis requests are handled. Any other axis returns OK with nothing moved.
+        /// Moves the tray, whichever of its names the caller gives the axis; a probe (Z) axis
+        /// request returns OK with nothing moved.
         /// </summary>
         public virtual XFEMoveResultType MoveTray(MoveInfo Info, bool ShowAction = true)
         {

@@ -30,6 +30,13 @@ namespace MIRONO.Infrastructure.Exceptions
         public XfeMissingTestException(string name) : base(name) { }
     }
 
+    /// <summary>No catalog (library list) of the given name is known to the program.</summary>
+    [Serializable]
+    public class XfeCatalogNotFound : XfeExceptionBase
+    {
+        public XfeCatalogNotFound(string name) : base(name) { }
+    }
+
     /// <summary>A file that should hold an assay holds no readable assay.</summary>
     [Serializable]
     public class XfeFileCorruptException : XfeExceptionBase

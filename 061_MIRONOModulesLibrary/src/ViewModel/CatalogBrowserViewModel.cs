@@ -120,7 +120,7 @@ namespace MIRONO.Modules.Library.ViewModel
 
         public void CheckCatalogAccess()
         {
-            DirectoryInfo di = new DirectoryInfo(ConfigurationService.Get<String>(ConfigurationSetting.CatalogFilePath));
+            DirectoryInfo di = new DirectoryInfo(ConfigurationService.Get<String>(ConfigurationSetting.PathToCatalog));
             // Editing is allowed only while the configured catalog folder exists.
             CanModify = di.Exists;
         }

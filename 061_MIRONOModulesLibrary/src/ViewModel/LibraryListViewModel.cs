@@ -99,7 +99,7 @@ namespace MIRONO.Modules.Library.ViewModel
                 PortConcentrationUnits = new List<string>();
                 // The setting is split on ';' into entries, and only the text before the first '|'
                 // is kept. For example "mM|x;uM|y" gives mM and uM.
-                string[] units = ConfigurationService.Get<string>(ConfigurationSetting.PortConcentrationUnits).Split(';');
+                string[] units = ConfigurationService.Get<string>(ConfigurationSetting.PrimaryConcUnit).Split(';');
                 foreach (var unit in units)
                 {
                     PortConcentrationUnits.Add(unit.Split('|')[0]);

@@ -85,7 +85,7 @@ namespace Xfe.View.AnalyzeBase.Data
 
         private static AnalyticalSession Build(string name, INormalizationOptionsViewModel normalizationData, List<IVisualization> visualizations)
         {
-            var session = new AnalyticalSession { Name = name, Version = CurrentVersion, NormalizationFactor = 1.0 };
+            var session = new AnalyticalSession { Name = name, Version = CurrentVersion, NormalizationFactor = 1.0, RawCellCounts = new List<double>() };
             if (normalizationData != null)
             {
                 session.NormalizationLabel = normalizationData.NormalizationUnits;
@@ -98,7 +98,10 @@ namespace Xfe.View.AnalyzeBase.Data
                 {
                     session.CellCounts.AddRange(normalizationData.CellCounts);
                 }
-                session.RawCellCounts = normalizationData.RawCellCounts;
+                if (normalizationData.RawCellCounts != null)
+                {
+                    session.RawCellCounts.AddRange(normalizationData.RawCellCounts);
+                }
             }
 
             foreach (var visualization in visualizations)

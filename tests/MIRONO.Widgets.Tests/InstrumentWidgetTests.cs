@@ -1,0 +1,112 @@
+using System;
+using MIRONO.Client.Domain;
+using MIRONO.Infrastructure.Events;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Widgets.ProbeWidget.ViewModel;
+using MIRONO.Widgets.TemperatureWidget.ViewModel;
+using MIRONO.Widgets.TrayWidget.ViewModel;
+using Moq;
+using Xunit;
+
+namespace MIRONO.Widgets.Tests
+{
+    /// <summary>
+    /// The temperature (097), tray (098) and probe (095) widgets: the tray temperature and its
+    /// alarm, and the commands that move the tray, the probes and the cartridge.
+    /// </summary>
+    public class InstrumentWidgetTests : IDisposable
+    {
+        private readonly WidgetProgram _program = new WidgetProgram();
+
+        public void Dispose() => _program.Dispose();
+
+        [Fact]
+        public void TemperatureWidgetRaisesItsAlarmFromTheAnalyzersReading()
+        {
+            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "37.5");
+            _program.Settings.Set(ConfigurationSetting.TrayTemperatureDrift, "1");
+            var widget = _program.Widget<TemperatureWidgetViewModel>();
+            _program.Analyzer.Connected();
+
+            _program.Analyzer.Controller.MonitorTemperature();
+            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
+            Assert.False(widget.IsTempOutOfRange);
+
+            widget.TrayTargetTemperature = 32;
+            _program.Analyzer.Controller.MonitorTemperature();
+            Assert.True(widget.IsTempOutOfRange);
+        }
+
+        [Fact]
+        public void TemperatureSettingsAreSavedOnlyOnceEditedAndTheAnalyzerHasReported()
+        {
+            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "37");
+            _program.Settings.Set(ConfigurationSetting.HeaterOn, "True");
+            var widget = _program.Widget<TemperatureWidgetViewModel>();
+            Assert.Equal("Heater On", widget.Name);
+            Assert.False(widget.SaveCommand.CanExecute(null));
+
+            widget.TrayTargetTemperature = 36;
+            Assert.True(widget.SaveCommand.CanExecute(null));
+            widget.SaveCommand.Execute(null);
+            Assert.Equal(37.0, _program.Settings.Get<double>(ConfigurationSetting.TargetTrayTemperature));
+            Assert.Equal(37.0, widget.TrayTargetTemperature);
+
+            var saved = false;
+            _program.Events.GetEvent<TrayTemperatureSettingsChangeEvent>().Subscribe(t => saved = true, true);
+            _program.Analyzer.Connected();
+            widget.TrayTargetTemperature = 36;
+            widget.SaveCommand.Execute(null);
+            Assert.Equal(36.0, _program.Settings.Get<double>(ConfigurationSetting.TargetTrayTemperature));
+            Assert.True(saved);
+        }
+
+        [Fact]
+        public void TrayCommandsFollowTheInstrument()
+        {
+            var widget = _program.Composed(() => new TrayWidgetViewModel());
+            Assert.False(widget.TrayInCommand.CanExecute(null));
+
+            _program.Proxy.SetupGet(p => p.CanTrayGoIn).Returns(true);
+            Assert.True(widget.TrayInCommand.CanExecute(null));
+            Assert.False(widget.TrayOutCommand.CanExecute(null));
+            widget.TrayInCommand.Execute(null);
+            _program.Proxy.Verify(p => p.TrayIn());
+        }
+
+        [Fact]
+        public void TrayAndProbeWidgetsAreDisabledWhileTestsOrAutomationRun()
+        {
+            var tray = _program.Composed(() => new TrayWidgetViewModel());
+            var probes = _program.Composed(() => new ProbeWidgetViewModel());
+            Assert.True(tray.Enabled);
+            Assert.True(probes.Enabled);
+
+            _program.Automation.SetupGet(a => a.IsRunning).Returns(true);
+            Assert.False(tray.Enabled);
+            _program.Automation.SetupGet(a => a.IsRunning).Returns(false);
+            _program.Tests.SetupGet(t => t.RunningTests).Returns(true);
+            Assert.False(tray.Enabled);
+            Assert.False(probes.Enabled);
+        }
+
+        [Fact]
+        public void ProbeCommandsFollowTheInstrumentAndStopShowsDuringEngineeringTests()
+        {
+            var widget = _program.Composed(() => new ProbeWidgetViewModel());
+            _program.Proxy.SetupGet(p => p.CanRaiseProbes).Returns(true);
+            Assert.True(widget.RaiseProbesCommand.CanExecute(null));
+            Assert.False(widget.LoadCartridgeCommand.CanExecute(null));
+            widget.RaiseProbesCommand.Execute(null);
+            _program.Proxy.Verify(p => p.RaiseProbes());
+
+            var device = _program.Events.GetEvent<DeviceStatusChangeEvent_BG>();
+            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.BeginMultipleEngineeringTests));
+            Assert.True(widget.StopActionVisible);
+            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.XfeMotorEvent_MotorAtPosition));
+            Assert.True(widget.StopActionVisible);
+            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.ProbesPosHome));
+            Assert.False(widget.StopActionVisible);
+        }
+    }
+}
