@@ -40,13 +40,13 @@ namespace Controller.XFe_24
         /// </summary>
         public override bool InitTemperatures()
         {
-            double trayheater = _configurationService.Get<double>(ConfigurationSetting.Temperature_TrayHeaterTargetTemperature);
+            double trayheater = _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature);
 
             TrayHeaterSetTemperature = trayheater;
             // The environmental target is read here, after the tray assignment, so the log line
             // shows the board value that was just derived.
-            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(ConfigurationSetting.Temperature_ManualMode).ToString(), EnvHeaterSetTemperature.ToString(), TrayHeaterSetTemperature.ToString());
-            if ( _configurationService.Get<bool>(ConfigurationSetting.Temperature_ManualMode))
+            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(ConfigurationSetting.HeaterOn).ToString(), EnvHeaterSetTemperature.ToString(), TrayHeaterSetTemperature.ToString());
+            if ( _configurationService.Get<bool>(ConfigurationSetting.HeaterOn))
             {
                 TrayHeaterStatus = true;
                 EnvHeaterStatus = true;

@@ -43,10 +43,10 @@ namespace Controller.XFe_24Sim
         /// </summary>
         public override bool InitTemperatures()
         {
-            double trayTemp = _configurationService.Get<double>(ConfigurationSetting.TemperatureTrayTemperature);
+            double trayTemp = _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature);
             TrayHeaterSetTemperature = trayTemp;
-            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(ConfigurationSetting.EnableTemperatureControl).ToString(), EnvHeaterSetTemperature.ToString(),  TrayHeaterSetTemperature.ToString());
-            if (_configurationService.Get<bool>(ConfigurationSetting.EnableTemperatureControl))
+            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}", _configurationService.Get<bool>(ConfigurationSetting.HeaterOn).ToString(), EnvHeaterSetTemperature.ToString(),  TrayHeaterSetTemperature.ToString());
+            if (_configurationService.Get<bool>(ConfigurationSetting.HeaterOn))
             {
                 TrayHeaterStatus = true;
                 EnvHeaterStatus = true;

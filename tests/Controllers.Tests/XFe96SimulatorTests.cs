@@ -101,7 +101,7 @@ namespace Controllers.Tests
                 // Offset, LED and gain of the O2 sensors, with the cartridge loaded first.
                 controller.DoCalibration(new List<string> { "O2" }, true, true, true, true, false, false, false, true, false, false);
 
-                Assert.Equal(new[] { ProtocolSubInstruction.OffsetCalibrate, ProtocolSubInstruction.CoarseCalibrate, ProtocolSubInstruction.FineCalibrate, ProtocolSubInstruction.GainCalibrate },
+                Assert.Equal(new List<ProtocolSubInstruction> { ProtocolSubInstruction.OffsetCalibrate, ProtocolSubInstruction.CoarseCalibrate, ProtocolSubInstruction.FineCalibrate, ProtocolSubInstruction.GainCalibrate },
                     completed.FindAll(i => i != ProtocolSubInstruction.TemperatureAlarm));
                 Assert.True(controller.CartridgeDetected);
                 var o2 = ((XfeAssay)controller.CurrentAssay).AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
@@ -131,7 +131,7 @@ namespace Controllers.Tests
                 analyzer.WaitForTheProtocol();
 
                 Assert.True(analyzer.WasRequested(ClientAttentionRequest.End_Assay_Success));
-                Assert.Equal(new[] { ProtocolSubInstruction.Mix, ProtocolSubInstruction.Wait, ProtocolSubInstruction.Measure, ProtocolSubInstruction.Inject, ProtocolSubInstruction.Measure },
+                Assert.Equal(new List<ProtocolSubInstruction> { ProtocolSubInstruction.Mix, ProtocolSubInstruction.Wait, ProtocolSubInstruction.Measure, ProtocolSubInstruction.Inject, ProtocolSubInstruction.Measure },
                     items.FindAll(i => i == ProtocolSubInstruction.Mix || i == ProtocolSubInstruction.Wait || i == ProtocolSubInstruction.Measure || i == ProtocolSubInstruction.Inject));
                 Assert.Equal(2, ticks.Count);
                 Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
@@ -146,6 +146,8 @@ namespace Controllers.Tests
             using (var analyzer = new SimulatedAnalyzer().Connected())
             {
                 var assay = (XfeAssay)analyzer.Manager.CurrentInstrument.CreateAssay();
+                // The protocol measures without calibrating first.
+                AssayHelper.RemoveInstruction(assay, 0);
                 analyzer.AnswerRequests();
 
                 analyzer.Manager.StartAssay(assay);

@@ -21,15 +21,17 @@ namespace Controllers.XFe24.Tests
                 var c = program.Controller;
                 var items = new List<string>();
                 program.Events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(d => items.Add(d.ProtocolIndex + "/" + d.Instruction + "/" + d.LoopStatus), true);
-                int ticks = 0;
-                program.Events.GetEvent<NewTickEvent_BG>().Subscribe(d => ticks++, true);
+                var ticks = new List<TickEventData>();
+                program.Events.GetEvent<NewTickEvent_BG>().Subscribe(d => ticks.Add(d), true);
                 var assay = (XfeAssay)program.Instrument.CreateAssay();
-                AssayHelper.AddInjectionInstruction(assay, "Port A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(3));
-                ((CalibrationInstruction)assay.Protocol.Instructions[0]).LoadPlateAfterCalibration = false;
+                assay.Protocol.Instructions.Clear();
+                assay.Protocol.Instructions.Add(new CalibrationInstruction { Position = 1, InstructionName = "Calibrate", IsEnabled = true, LoopCount = 0 });
+                AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), false, true);
+                AssayHelper.AddInjectionInstruction(assay, "Port A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(2));
                 var t0 = DateTime.Now;
                 c.CurrentAssay = assay;
                 c.DoProtocol(assay.Protocol.Instructions.Cast<object>().ToList(), true, new List<string> { "O2" }, false);
-                string s = " | proto " + (DateTime.Now - t0).TotalSeconds + "s items=" + string.Join(",", items) + " ticks=" + ticks + " req=" + string.Join(",", program.Requests);
+                string s = " | proto " + (DateTime.Now - t0).TotalSeconds + "s items=" + string.Join(",", items) + " ticks=" + string.Join(",", ticks.Select(t => t.CalibrationTick + ":" + t.Data?.GetType().Name)) + " req=" + string.Join(",", program.Requests) + " raw=" + assay.AssayDataSet;
                 Assert.True(false, s);
             }
         }

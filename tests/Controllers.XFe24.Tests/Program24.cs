@@ -22,6 +22,7 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Infrastructure.Model;
 using Xfe.Instruments.Xfe24;
 using Xfe.Services.Consumables;
 
@@ -79,9 +80,11 @@ namespace Controllers.XFe24.Tests
             // The catalogs read their folders in the background at start, as in the program.
             SpinWait.SpinUntil(() => cartridges.IsCartridgeTypeAvailable("B") && plates.IsPlateTypeAvailable("J"), 5000);
 
-            // The analyzer's stored serial number, an XFe24's (prefix 42), and its calibration
-            // settings: the dark (offset) target, the LED targets of O2 and pH and their limits.
+            // The analyzer's stored serial number, an XFe24's (prefix 42), its tray at 37 C with the
+            // heater on, and its calibration settings: the dark (offset) target, the LED targets of
+            // O2 and pH and their limits.
             Configuration.Data.InstrumentManifest.serialNumber = "00420000";
+            Configuration.With(ConfigurationSetting.TrayTargetTemperature, 37).With(ConfigurationSetting.HeaterOn, true);
             Configuration.With("DarkTarget24", 1000).With("AutozeroDefault24", 45000).With("O2Target24", 12000)
                 .With("PHTarget24", 20000).With("MaximumLED24", 50000).With("ValidityPercentage24", 10)
                 .With("FinalValidityPercentage24", 15).With("NumCalibrationPoints24", 1);
@@ -133,7 +136,9 @@ namespace Controllers.XFe24.Tests
             var plate = new XfePlate
             {
                 Version = 1, Type = "J", Name = "XFe24 Cell Culture Plate", Rows = 4, Columns = 6, Volume = 100, KVolume = 100,
-                ChamberVolume = 7, TauAC = 746, TauAW = 296, TauC = 246, TauP = 60, TauW = 296, InstrumentsCompatibility = "XFe24"
+                ChamberVolume = 7, TauAC = 746, TauAW = 296, TauC = 246, TauP = 60, TauW = 296, InstrumentsCompatibility = "XFe24",
+                ALams = "0.8 0.2", CalFactor = 1, DeltaT = 1, StartTicks = 0, StopTicks = 2,
+                Residues = Enumerable.Range(0, 4).Select(i => new Residue { arrIstr = "1 2", peeIstr = "1 2", rPwrIstr = "1 2" }).ToList()
             };
             using (var file = File.Create(Path.Combine(_consumables, "XFe24PlaJ.plate")))
                 new XmlSerializer(typeof(XfePlate)).Serialize(file, plate);

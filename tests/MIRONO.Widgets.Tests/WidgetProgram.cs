@@ -27,17 +27,20 @@ namespace MIRONO.Widgets.Tests
     /// </summary>
     internal sealed class WidgetProgram : IDisposable
     {
-        private static readonly Dispatcher Ui;
+        private static readonly object Gate = new object();
+        private static Dispatcher Ui;
         private readonly CompositionContainer _container;
-
-        static WidgetProgram()
-        {
-            Xfe.Tests.Shared.MonoWpfTypes.Register();
-            Ui = StartApplication();
-        }
 
         public WidgetProgram()
         {
+            lock (Gate)
+            {
+                if (Ui == null)
+                {
+                    Xfe.Tests.Shared.MonoWpfTypes.Register();
+                    Ui = StartApplication();
+                }
+            }
             Analyzer = new SimulatedAnalyzer();
             var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(StatusWidgetViewModel).Assembly),

@@ -54,8 +54,6 @@ namespace Xfe.View.Design.Tests
             Environment.SetEnvironmentVariable("XFE_VIEW_DESIGN_TESTS", Root);
             AppDomain.CurrentDomain.DomainUnload += (sender, args) => Directory.Delete(Root, true);
             Ui = TestApplication.Start();
-            System.Reflection.Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(new Uri(typeof(DesignFrameProgram).Assembly.CodeBase).LocalPath), "log4net.dll")).GetType("log4net.Config.BasicConfigurator").GetMethod("Configure", Type.EmptyTypes).Invoke(null, null); // DEBUG
-            AppDomain.CurrentDomain.FirstChanceException += (o, e) => System.IO.File.AppendAllText("/tmp/086first.log", "FIRST CHANCE on " + Thread.CurrentThread.Name + ": " + e.Exception + "\n"); // DEBUG
         }
 
         public DesignFrameProgram()
@@ -78,8 +76,8 @@ namespace Xfe.View.Design.Tests
             Instrument.SetupGet(i => i.DefaultMeasureTime).Returns(TimeSpan.FromMinutes(3));
             Instrument.SetupGet(i => i.DefaultEquilibrateCycleCount).Returns(3);
             Instrument.SetupGet(i => i.DefaultEquilibrateMixTime).Returns(TimeSpan.FromMinutes(3));
-            Instrument.Setup(i => i.CreateAssay()).Returns(() => NewAssay());
-            Instrument.Setup(i => i.GetQCAssay(It.IsAny<string>(), It.IsAny<string>())).Returns(() => NewQCAssay());
+            Instrument.Setup(i => i.CreateAssay()).Returns(() => Assay = NewAssay());
+            Instrument.Setup(i => i.GetQCAssay(It.IsAny<string>(), It.IsAny<string>())).Returns(() => Assay = NewQCAssay());
             Locator.Setup(l => l.GetInstrument(It.IsAny<Guid>())).Returns(Instrument.Object);
             Locator.SetupGet(l => l.Instruments).Returns(new[] { Instrument.Object });
             Kit.SetupGet(k => k.Id).Returns(Guid.NewGuid());
@@ -149,13 +147,19 @@ namespace Xfe.View.Design.Tests
 
         public IXfeFileManager Files => Container.GetExportedValue<IXfeFileManager>();
 
+        /// <summary>The assay the last frame opened was given (by the kit, or the instrument for a QC assay).</summary>
+        public XfeAssay Assay { get; private set; }
+
         /// <summary>
         /// Opens a frame as the shell does: the frame the kit names is taken from the program and shown in a
-        /// region, which navigates it with the request's parameters; then waits until the frame has its parts.
+        /// region, which navigates it with the request's parameters; then waits until the frame holds its assay.
+        /// (The frame then hands its design parts to the view through the WPF dispatcher, whose
+        /// BeginInvoke(Delegate, object[]) Mono does not implement: under Mono the parts stop there.)
         /// </summary>
-        public T Open<TContract, T>(Type frameView, Regions region, Dictionary<string, string> request, Func<T, int> partCount, int parts)
+        public T Open<TContract, T>(Type frameView, Regions region, Dictionary<string, string> request)
             where T : Xfe.View.Base.ViewModel.FrameViewModelBase
         {
+            Assay = null;
             var frame = OnUi(() =>
             {
                 var viewModel = (T)(object)ServiceLocator.Current.GetInstance<TContract>();
@@ -165,14 +169,22 @@ namespace Xfe.View.Design.Tests
                 return viewModel;
             });
             var waited = System.Diagnostics.Stopwatch.StartNew();
-            while (OnUi(() => partCount(frame)) < parts)
+            while (OnUi(() => frame.Icon) != "User_Template")
             {
-                if (waited.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("The frame did not get its design parts.");
+                if (waited.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("The frame did not get its assay.");
                 Thread.Sleep(10);
             }
 
             return frame;
         }
+
+        /// <summary>A design part as the frame adds it: taken from the program, then given the frame's assay.</summary>
+        public TPart DesignPart<TPart>() where TPart : IAssayDesignPart => OnUi(() =>
+        {
+            var part = ServiceLocator.Current.GetInstance<TPart>();
+            part.Initialize(Assay);
+            return part;
+        });
 
         /// <summary>A request to design a new assay of the kit on the instrument.</summary>
         public Dictionary<string, string> CreateRequest(Guid kit) => new Dictionary<string, string>

@@ -24,9 +24,7 @@ namespace Xfe.View.Design.Tests
         public void AnAssayDesignedInTheFrameIsSavedAsATemplate()
         {
             var frame = OpenNewAssay();
-            Assert.Equal(new[] { typeof(GroupsConditionsViewModel), typeof(PlateMapViewModel), typeof(AssayDesignProtocolViewModel), typeof(AssayDesignSummaryViewModel) },
-                frame.DesignParts.Select(p => p.GetType()));
-            _program.OnUi(() => DesignGroupAndProtocol(frame));
+            DesignGroupAndProtocol();
             _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
                 .Callback<object, Window>((model, owner) =>
                 {
@@ -84,10 +82,9 @@ namespace Xfe.View.Design.Tests
         public void TheReviewRefusesToRunAProtocolThatFailsValidation()
         {
             _program.Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(true);
-            var frame = OpenNewAssay();
-            var summary = frame.DesignParts.OfType<AssayDesignSummaryViewModel>().Single();
-            var protocol = frame.DesignParts.OfType<AssayDesignProtocolViewModel>().Single();
-            _program.OnUi(() => DesignGroupAndProtocol(frame));
+            OpenNewAssay();
+            var protocol = DesignGroupAndProtocol();
+            var summary = _program.DesignPart<AssayDesignSummaryViewModel>();
             Assert.True(_program.OnUi(() => summary.RunAssayCommand.CanExecute(null)));
 
             // Without its measurements the protocol measures nothing.
@@ -106,18 +103,22 @@ namespace Xfe.View.Design.Tests
 
         private DesignFrameViewModelBase OpenNewAssay() =>
             _program.Open<IDesignFrameViewModel, DesignFrameViewModelBase>(typeof(IStandardDesignFrameView), Regions.WorkspaceRegion,
-                _program.CreateRequest(_program.Kit.Object.Id), f => f.DesignParts.Count, 4);
+                _program.CreateRequest(_program.Kit.Object.Id));
 
-        /// <summary>A group on the plate's second column, and an injection followed by a measurement.</summary>
-        private static void DesignGroupAndProtocol(DesignFrameViewModelBase frame)
+        /// <summary>Through the frame's design parts: a group on the plate's second column, and an injection followed by a measurement.</summary>
+        private AssayDesignProtocolViewModel DesignGroupAndProtocol()
         {
-            var plate = frame.DesignParts.OfType<PlateMapViewModel>().Single();
-            var protocol = frame.DesignParts.OfType<AssayDesignProtocolViewModel>().Single();
-            plate.GroupEditor.AddGroupCommand.Execute(null);
-            plate.GroupEditor.SelectedGroup = plate.GroupEditor.Groups.Single(g => g.GroupName == "Group 1");
-            plate.GroupEditor.PlateMap.SelectColumnCommand.Execute(2);
-            protocol.AddInjectionCommand.Execute(null);
-            protocol.AddMeasurementCommand.Execute(null);
+            var plate = _program.DesignPart<PlateMapViewModel>();
+            var protocol = _program.DesignPart<AssayDesignProtocolViewModel>();
+            _program.OnUi(() =>
+            {
+                plate.GroupEditor.AddGroupCommand.Execute(null);
+                plate.GroupEditor.SelectedGroup = plate.GroupEditor.Groups.Single(g => g.GroupName == "Group 1");
+                plate.GroupEditor.PlateMap.SelectColumnCommand.Execute(2);
+                protocol.AddInjectionCommand.Execute(null);
+                protocol.AddMeasurementCommand.Execute(null);
+            });
+            return protocol;
         }
     }
 }

@@ -21,10 +21,9 @@ namespace Xfe.View.Design.Tests
         public void TheWizardGoesForwardAndBackThroughItsStepsAndCannotBeSavedAsATemplate()
         {
             var frame = OpenQCAssay();
-            var step1 = frame.DesignParts.OfType<QCAssayStep1ViewModel>().Single();
-            var step2 = frame.DesignParts.OfType<QCAssayStep2ViewModel>().Single();
-            var review = frame.DesignParts.OfType<QCAssayDesignSummaryViewModel>().Single();
-            Assert.Equal(new[] { "Step 1", "Step 2", "Review and Run" }, frame.DesignParts.Select(p => p.Name));
+            var step1 = _program.DesignPart<QCAssayStep1ViewModel>();
+            var step2 = _program.DesignPart<QCAssayStep2ViewModel>();
+            var review = _program.DesignPart<QCAssayDesignSummaryViewModel>();
 
             Assert.Equal(1, _program.OnUi(() => { step1.NextCommand.Execute(null); return frame.SelectedTab; }));
             Assert.Equal(2, _program.OnUi(() => { step2.NextCommand.Execute(null); return frame.SelectedTab; }));
@@ -39,8 +38,8 @@ namespace Xfe.View.Design.Tests
         public void TheReviewRunsOnlyOnceTheOperatorTheKitAndTheInstrumentSettingsAreGiven()
         {
             _program.Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(true);
-            var frame = OpenQCAssay();
-            var review = frame.DesignParts.OfType<QCAssayDesignSummaryViewModel>().Single();
+            OpenQCAssay();
+            var review = _program.DesignPart<QCAssayDesignSummaryViewModel>();
 
             Assert.False(_program.OnUi(() => review.RunAssayCommand.CanExecute(null)));
             Assert.Equal(new[]
@@ -73,7 +72,8 @@ namespace Xfe.View.Design.Tests
         {
             _program.Proxy.SetupGet(p => p.CurrentInstrumentType).Returns(InstrumentTypeID.XF);
             _program.Instrument.SetupGet(i => i.NumberOfWells).Returns(24);
-            var step1 = OpenQCAssay().DesignParts.OfType<QCAssayStep1ViewModel>().Single();
+            OpenQCAssay();
+            var step1 = _program.DesignPart<QCAssayStep1ViewModel>();
 
             Assert.True(step1.IsFlex);
             Assert.Equal("Wave Controller-Illustration-remove from mylar pouch flex.png", step1.ImageName2);
@@ -82,6 +82,6 @@ namespace Xfe.View.Design.Tests
 
         private QCAssayDesignFrameViewModelBase OpenQCAssay() =>
             _program.Open<IQCAssayDesignFrameViewModel, QCAssayDesignFrameViewModelBase>(typeof(IQCAssayDesignFrameView), Regions.Content,
-                _program.CreateRequest(DesignFrameProgram.QCKit), f => f.DesignParts.Count, 3);
+                _program.CreateRequest(DesignFrameProgram.QCKit));
     }
 }

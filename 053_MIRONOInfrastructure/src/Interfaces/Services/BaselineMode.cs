@@ -10,9 +10,9 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         Plane = Group,
         Off,
         Auto = 3,
-        BeginPeriod = Rate,
+        BeginPeriod = 4,
         GroupSubtract = 5,
-        Period = Rate,
+        Period = 6,
         Zero = 7
     }
 }
