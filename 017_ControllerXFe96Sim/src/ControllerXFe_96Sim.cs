@@ -1,3 +1,4 @@
+// The XFe96 simulator: the XFe96 controller over the simulated boards that stand in for the instrument.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -31,7 +32,6 @@ namespace Controller.XFe_96Sim
         public bool _LastMeasureIsValid;
         private LEDColor _previousStatusLED;
         private LEDColor _currentLED;
-        private EventWaitHandle _waitHandle;
         #endregion
 
         #region Construction and connection
@@ -45,7 +45,6 @@ namespace Controller.XFe_96Sim
             // The calibration engines need the boards; Connect builds them.
             AutoZeroCalibrationEngine = null;
             AutoLEDCalibrationEngine = null;
-            _waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
         }
 
         /// <summary>

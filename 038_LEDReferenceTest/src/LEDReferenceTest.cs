@@ -6,8 +6,6 @@ using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Data;
-using MIRONO.Infrastructure.Instrument.Serial;
 using MIRONO.Infrastructure.Interfaces;
 using System.Threading;
 using MIRONO.Infrastructure.Interfaces.Services;

@@ -48,24 +48,30 @@ namespace Controllers.XFe24.Tests
         public Recorded<IDialogService> Dialogs { get; } = new Recorded<IDialogService>();
         public Recorded<ITestServiceProvider> Tests { get; } = new Recorded<ITestServiceProvider>();
 
-        /// <summary>The requests for action the controller made, in order.</summary>
-        public BlockingCollection<ClientAttentionRequest> Requests { get; } = new BlockingCollection<ClientAttentionRequest>();
+        public Recorded<ICartridgeBarcodeCacheProvider> CartridgeBarcodes { get; } = new Recorded<ICartridgeBarcodeCacheProvider>();
 
-        /// <summary>When true (the default) the user answers each request that waits with Continue.</summary>
-        public bool UserContinues { get; set; } = true;
+        /// <summary>The requests for action the controller made, in order.</summary>
+        public ConcurrentQueue<ClientAttentionRequest> Requests { get; } = new ConcurrentQueue<ClientAttentionRequest>();
+
+        /// <summary>
+        /// How the user answers a request, as the program's dialogs do through the service proxy:
+        /// by default with Continue.
+        /// </summary>
+        public Action<ClientAttentionRequest> User { get; set; }
 
         static Program24()
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
         }
 
-        public Program24(Action<Settings> configure = null)
+        public Program24(Action<Settings> configure = null, bool cartridgeInCatalog = true)
         {
+            User = request => Manager.ContinueAssay(0);
             var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(ControllerXFe_24Sim).Assembly),
                 new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(Xfe24), typeof(XfeCartridgeService), typeof(XfePlateService)));
             _container = new CompositionContainer(catalog);
-            WriteConsumables();
+            WriteConsumables(cartridgeInCatalog);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Events);
             batch.AddExportedValue<IConfigurationService>(Configuration);
@@ -78,7 +84,7 @@ namespace Controllers.XFe24.Tests
             var cartridges = _container.GetExportedValue<IXfeCartridgeService>();
             var plates = _container.GetExportedValue<IXfePlateService>();
             // The catalogs read their folders in the background at start, as in the program.
-            SpinWait.SpinUntil(() => cartridges.IsCartridgeTypeAvailable("B") && plates.IsPlateTypeAvailable("J"), 5000);
+            SpinWait.SpinUntil(() => plates.IsPlateTypeAvailable("J") && cartridges.IsCartridgeTypeAvailable("B") == cartridgeInCatalog, 5000);
 
             // The analyzer's stored serial number, an XFe24's (prefix 42), its tray at 37 C with the
             // heater on, and its calibration settings: the dark (offset) target, the LED targets of
@@ -94,7 +100,7 @@ namespace Controllers.XFe24.Tests
 
             Manager = new XfeNewControllerManager(Events, null, new Recorded<IXfeFileManager>().Service, AuditLog.Service,
                 new Recorded<ICalibrationDataFileManager>().Service, cartridges,
-                plates, Configuration, new Recorded<ICartridgeBarcodeCacheProvider>().Service,
+                plates, Configuration, CartridgeBarcodes.Service,
                 new Recorded<IPlateBarcodeCacheProvider>().Service, _container.GetExportedValue<IAppAndInstrumentLocator>(),
                 Tests.Service, null, new Recorded<IKitBarcodeCacheProvider>().Service);
         }
@@ -110,29 +116,29 @@ namespace Controllers.XFe24.Tests
             return this;
         }
 
+        public bool Requested(ClientAttentionRequest request) => Requests.Contains(request);
+
         private void OnRequest(ClientAttentionRequestedEventArgs args)
         {
-            Requests.Add(args.ClientAttentionRequest);
-            if (UserContinues)
-            {
-                // The user answers as the program's dialogs do, through the proxy's Continue.
-                ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(150); Manager.ContinueAssay(0); });
-            }
+            Requests.Enqueue(args.ClientAttentionRequest);
+            // The user reads the request and answers a moment later.
+            ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(150); User(args.ClientAttentionRequest); });
         }
 
         /// <summary>
         /// The consumables the simulator's barcodes name: the XFe24 cartridge of type B and the XFe24
         /// cell plate of type J, as definition files in the folders the configuration names.
         /// </summary>
-        private void WriteConsumables()
+        private void WriteConsumables(bool cartridgeInCatalog)
         {
             Configuration.With(ConfigurationSetting.PathCartridge, _consumables).With(ConfigurationSetting.PlateDefinitionsFolder, _consumables);
             var cartridge = new XfeCartridge
             {
                 Version = 1, Name = "B", Rows = 4, Columns = 6, NumAnalytes = 2, NumPorts = 4, DefaultKsv = 0.0217, InstrumentsCompatibility = "XFe24"
             };
-            using (var file = File.Create(Path.Combine(_consumables, "XFe24CarB.cartridge")))
-                new XmlSerializer(typeof(XfeCartridge)).Serialize(file, cartridge);
+            if (cartridgeInCatalog)
+                using (var file = File.Create(Path.Combine(_consumables, "XFe24CarB.cartridge")))
+                    new XmlSerializer(typeof(XfeCartridge)).Serialize(file, cartridge);
             var plate = new XfePlate
             {
                 Version = 1, Type = "J", Name = "XFe24 Cell Culture Plate", Rows = 4, Columns = 6, Volume = 100, KVolume = 100,

@@ -24,6 +24,27 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
+        public void Run_OnTheSimulatorDecodesTheCartridgeAndThePlate()
+        {
+            var harness = DiagnosticHarness.OnSimulator();
+            var test = harness.Compose<BarcodeTest.BarcodeTest>();
+            var motor = harness.Instrument.ControllerMotor;
+            long readPosition = motor.GetMotorPositionValue(MotorAxis.X, MotorPosition.Three);
+
+            Assert.Equal(TestResult.Passed, harness.Run(test));
+
+            Assert.Equal("ConsumableTest0", harness.OrderId);
+            Assert.Equal("No failure detected.", test.ResultDescription);
+            Assert.Equal(new List<string> { harness.Instrument.ControllerBarcode.CurrentCartridgeBarcode },
+                DiagnosticHarness.Field<List<string>>(test, "_cartridgeBarcode"));
+            Assert.Equal(new List<string> { harness.Instrument.ControllerBarcode.CurrentPlateBarcode },
+                DiagnosticHarness.Field<List<string>>(test, "_plateBarcode"));
+            Assert.NotEqual("", harness.Instrument.ControllerBarcode.CurrentPlateBarcode);
+            Assert.Equal(readPosition, motor.GetMotorPositionValue(MotorAxis.X, MotorPosition.Three));
+            Assert.Equal(MotorPosition.Zero, motor.XMotorPosition);
+        }
+
+        [Fact]
         public void Run_ReadsBothBarcodesAtTheChosenPositionAndFailsOnThePlateThatDoesNotDecode()
         {
             var positions = new List<long>();
@@ -34,7 +55,6 @@ namespace Diagnostics.Tests
 
             Assert.Equal(TestResult.Failed, harness.Run(test));
 
-            Assert.Equal("ConsumableTest0", harness.OrderId);
             Assert.Equal("Some plate barcodes were not decoded.", test.ResultDescription);
             harness.Barcode.Verify(b => b.ReadCartridgeBarcode(false, false));
             harness.Barcode.Verify(b => b.SnapBarcodeImage(It.Is<string>(f => f.Contains("SN1_PlateBarcodeImage_"))), Times.Once());

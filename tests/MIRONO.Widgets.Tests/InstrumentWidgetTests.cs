@@ -16,7 +16,13 @@ namespace MIRONO.Widgets.Tests
     /// </summary>
     public class InstrumentWidgetTests : IDisposable
     {
-        private readonly WidgetProgram _program = new WidgetProgram();
+        private readonly WidgetProgram _program;
+
+        public InstrumentWidgetTests()
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            _program = new WidgetProgram();
+        }
 
         public void Dispose() => _program.Dispose();
 

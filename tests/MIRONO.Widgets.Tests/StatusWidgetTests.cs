@@ -17,13 +17,19 @@ namespace MIRONO.Widgets.Tests
     /// </summary>
     public class StatusWidgetTests : IDisposable
     {
-        private readonly WidgetProgram _program = new WidgetProgram();
-        private readonly StatusWidgetViewModel _widget;
+        private readonly WidgetProgram _program;
+
+        /// <summary>The status widget, as the shell holds it while the program runs.</summary>
+        private readonly IWidget _statusWidget;
 
         public StatusWidgetTests()
         {
-            _widget = _program.Widget<StatusWidgetViewModel>();
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            _program = new WidgetProgram();
+            _statusWidget = ComposeStatusWidget();
         }
+
+        private IWidget ComposeStatusWidget() => _program.Widget<StatusWidgetViewModel>();
 
         public void Dispose() => _program.Dispose();
 
@@ -44,47 +50,50 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void ShowsTheStatusTheAnalyzerPublishesWhenItConnects()
         {
-            Assert.Equal("Connecting", _widget.Name);
+            var widget = (StatusWidgetViewModel)_statusWidget;
+            Assert.Equal("Connecting", widget.Name);
 
             _program.Analyzer.Connected();
             _program.Settle();
 
-            Assert.Equal(SystemStatusChangeEventType.SystemNotBusy, _widget.Status);
-            Assert.Equal(new[] { "System started", "SystemNotBusy " }, _widget.StatusMessages.Select(m => m.Message));
+            Assert.Equal(SystemStatusChangeEventType.SystemNotBusy, widget.Status);
+            Assert.Equal(new[] { "System started", "SystemNotBusy " }, widget.StatusMessages.Select(m => m.Message));
         }
 
         [Fact]
         public void NamesTheStepOfEachStatusAndKeepsItForCalibrationErrors()
         {
+            var widget = (StatusWidgetViewModel)_statusWidget;
             var status = _program.Events.GetEvent<SystemStatusChangeEvent>();
 
             status.Publish(new SystemStatusChange(SystemStatusChangeEventType.DeviceDisconnected));
-            Assert.Equal("Offline", _widget.Name);
+            Assert.Equal("Offline", widget.Name);
 
             status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "141", ""));
-            Assert.Equal(SystemStatusChangeEventType.Error, _widget.Status);
-            Assert.Equal("Offline", _widget.Name);
+            Assert.Equal(SystemStatusChangeEventType.Error, widget.Status);
+            Assert.Equal("Offline", widget.Name);
 
             status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "7", ""));
-            Assert.Equal("Error", _widget.Name);
+            Assert.Equal("Error", widget.Name);
         }
 
         [Fact]
         public void WarnsWhenTheAnalyzersTrayTemperatureLeavesItsRange()
         {
+            var widget = (StatusWidgetViewModel)_statusWidget;
             _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "37.5");
             _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
             _program.Analyzer.Connected();
             _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ConnectSucceed));
 
             _program.Analyzer.Controller.MonitorTemperature();
-            Assert.InRange(_widget.CurrentTemp, 37.0, 38.0);
-            Assert.Equal("Ready", _widget.StatusIcon);
+            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
+            Assert.Equal("Ready", widget.StatusIcon);
 
             _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
             _program.Analyzer.Controller.MonitorTemperature();
-            Assert.True(_widget.IsTemperatureNotInRange);
-            Assert.Equal("Temp Warning", _widget.StatusIcon);
+            Assert.True(widget.IsTemperatureNotInRange);
+            Assert.Equal("Temp Warning", widget.StatusIcon);
         }
 
         [Fact]
@@ -108,6 +117,7 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void AssayCompleteAsksWhetherToOpenTheTray()
         {
+            var widget = (StatusWidgetViewModel)_statusWidget;
             var followUps = new List<ClientAttentionRequest>();
             _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => followUps.Add(e.ClientAttentionRequest), true);
             WhenShown<IAssayCompleteActionWindow, AssayCompleteActionViewModel>(choice => choice.OpenTrayCommand.Execute(null));
@@ -115,13 +125,14 @@ namespace MIRONO.Widgets.Tests
             Request(ClientAttentionRequest.AssayComplete2);
 
             Assert.Contains(ClientAttentionRequest.OpenTrayLidFromComplete, followUps);
-            Assert.Equal(SystemStatusChangeEventType.ProtocolFinished, _widget.Status);
-            Assert.Equal("Ready", _widget.Name);
+            Assert.Equal(SystemStatusChangeEventType.ProtocolFinished, widget.Status);
+            Assert.Equal("Ready", widget.Name);
         }
 
         [Fact]
         public void RebootWarningOfTheControllerSendsTheChosenReminder()
         {
+            var widget = (StatusWidgetViewModel)_statusWidget;
             var requests = new List<RebootRequestEventArgs>();
             _program.Events.GetEvent<RebootRequestEvent>().Subscribe(r => requests.Add(r), true);
             WhenShown<IControllerMustBeRebootedView, ControllerMustBeRebootedViewModel>(choice =>
@@ -134,7 +145,7 @@ namespace MIRONO.Widgets.Tests
             Request(ClientAttentionRequest.ControllerReboot, "Controller Must Be rebooted.");
 
             Assert.Equal(RebootRequestType.Snooze24Hours, requests.Single().Type);
-            Assert.Equal(SystemStatusChangeEventType.Pause, _widget.Status);
+            Assert.Equal(SystemStatusChangeEventType.Pause, widget.Status);
         }
 
         [Fact]
@@ -176,6 +187,7 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void WhileAutomationRunsOnlyBlockingErrorsReachTheUserAndStopIt()
         {
+            var widget = (StatusWidgetViewModel)_statusWidget;
             _program.Automation.SetupGet(a => a.IsRunning).Returns(true);
 
             Request(ClientAttentionRequest.OpenTrayLid);
@@ -185,7 +197,7 @@ namespace MIRONO.Widgets.Tests
             Request(ClientAttentionRequest.BarCodeReadError);
             _program.Automation.Verify(a => a.Stop());
             Assert.False(_program.Settings.Get<bool>(ConfigurationSetting.EnableAutomationMode));
-            Assert.Equal(SystemStatusChangeEventType.Error, _widget.Status);
+            Assert.Equal(SystemStatusChangeEventType.Error, widget.Status);
             _program.Dialogs.Verify(d => d.LaunchDialog<IMessageBoxWindow>(It.IsAny<object>(), It.IsAny<Window>()));
         }
 

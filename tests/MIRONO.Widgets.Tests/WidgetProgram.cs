@@ -94,17 +94,25 @@ namespace MIRONO.Widgets.Tests
         {
             T result = default(T);
             Exception error = null;
-            Ui.Invoke(DispatcherPriority.Background, new Action(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                try
+                // BeginInvoke and a wait: Mono's Dispatcher.Invoke from another thread never returns.
+                Ui.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
-                    result = function();
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-            }));
+                    try
+                    {
+                        result = function();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+
+                    done.Set();
+                }));
+                if (!done.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("The UI thread did not run the action.");
+            }
+
             if (error != null) throw new InvalidOperationException("On the UI thread: " + error.Message, error);
             return result;
         }

@@ -66,6 +66,32 @@ namespace Test.TestBase.Tests
 
         public TestHarness(XFETestBase test, int numberOfWells = 96)
         {
+            var batch = Services(numberOfWells);
+            batch.AddExportedValue(new Mock<IAppAndInstrumentLocator>().Object);
+            var container = new CompositionContainer();
+            container.Compose(batch);
+            container.SatisfyImportsOnce(test);
+            test.InstrumentList.Add(InstrumentDescriptor.INST_96_2_4);
+        }
+
+        /// <summary>
+        /// Joins the tests, each exported as ITestInterface, to the program's test service (048)
+        /// and test locator (053) through MEF, as the program does.
+        /// </summary>
+        public TestHarness(int numberOfWells, params XFETestBase[] tests)
+        {
+            var batch = Services(numberOfWells);
+            foreach (var test in tests)
+                batch.AddPart(test);
+            var container = new CompositionContainer(new TypeCatalog(typeof(TestServiceProvider), typeof(AppAndInstrumentLocator)));
+            container.Compose(batch);
+            Provider = container.GetExportedValue<ITestServiceProvider>();
+        }
+
+        public ITestServiceProvider Provider { get; private set; }
+
+        CompositionBatch Services(int numberOfWells)
+        {
             Controller.SetupGet(c => c.ControllerMotor).Returns(Motor.Object);
             Controller.SetupGet(c => c.ControllerCommunication).Returns(Communication.Object);
             Controller.SetupGet(c => c.ControllerMonitoring).Returns(Monitoring.Object);
@@ -97,13 +123,8 @@ namespace Test.TestBase.Tests
             batch.AddExportedValue(new Mock<ICalibrationDataFileManager>().Object);
             batch.AddExportedValue(new Mock<ICartridgeBarcodeCacheProvider>().Object);
             batch.AddExportedValue(new Mock<IPlateBarcodeCacheProvider>().Object);
-            batch.AddExportedValue(new Mock<IAppAndInstrumentLocator>().Object);
             batch.AddExportedValue<IDialogService>(null);
             batch.AddExportedValue(new Mock<IXfeMetricsLogService>().Object);
-            var container = new CompositionContainer();
-            container.Compose(batch);
-            container.SatisfyImportsOnce(test);
-
             Events.GetEvent<TestStatusChangedEventBackground>().Subscribe(change =>
             {
                 lock (Statuses)
@@ -116,7 +137,7 @@ namespace Test.TestBase.Tests
                     Ended.Set();
             }, ThreadOption.PublisherThread, true);
 
-            test.InstrumentList.Add(InstrumentDescriptor.INST_96_2_4);
+            return batch;
         }
     }
 }

@@ -30,10 +30,10 @@ using Xfe.View.Design.ViewModel.QCAssay;
 namespace Xfe.View.Design.Tests
 {
     /// <summary>
-    /// The program as the design frames meet it: the application's UI thread (whose dispatcher the frames post
-    /// their design parts to), a MEF container holding the design parts, the file and compliance services for
-    /// real and the other services as mocks, the shell's regions, and a 96-well instrument with a kit. The
-    /// file service's folders are under a temporary folder made for the test run.
+    /// The program as the design frames meet it: the application's UI thread, a MEF container holding the frames
+    /// and their design parts, the file and compliance services for real and the other services as mocks, the
+    /// shell's regions, and a 96-well instrument with a kit. The file service's folders are under a temporary
+    /// folder made for the test run.
     /// </summary>
     internal sealed class DesignFrameProgram : IDisposable
     {

@@ -34,11 +34,14 @@ namespace Xfe.View.Design.Tests
                 })
                 .Returns(true);
 
-            _program.OnUi(() => frame.SaveAssayAsTemplateCommand.Execute(null));
+            // Off the UI thread: the file service's wait cursor needs WPF's dispatcher, which Mono does not have.
+            frame.SaveAssayAsTemplateCommand.Execute(null);
 
             var file = _program.Folder + "Templates/Glycolysis.asyt";
             Assert.True(File.Exists(file));
-            Assert.Equal("Glycolysis", frame.ViewHeader);
+            // The assay is now the template's: saving it again writes that file.
+            Assert.Equal("Glycolysis", _program.Assay.Name);
+            Assert.Equal(file, _program.Assay.AssayTemplate);
             _program.Files.Close(file);
             var saved = (MIRONO.Client.Domain.Assay.XfeAssay)_program.Files.Open(file, FileAccess.Read);
             Assert.True(saved.IsUserTemplate);
@@ -70,12 +73,12 @@ namespace Xfe.View.Design.Tests
                 })
                 .Returns(true);
 
-            _program.OnUi(() => frame.SaveAssayCommand.Execute(null));
+            frame.SaveAssayCommand.Execute(null);
 
             _program.Dialogs.Verify(d => d.ShowWarning("Save Assay Template", It.Is<string>(m => m.StartsWith("A template already exists")), "Ok"), Times.Once);
             Assert.Equal(new[] { "Design", "Design" }, offered);
             Assert.Equal(new[] { "Existing.asyt" }, Directory.GetFiles(templates).Select(Path.GetFileName));
-            Assert.Equal("New Assay", frame.ViewHeader);
+            Assert.Equal("New", _program.Assay.AssayTemplate);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace Xfe.View.Design.Tests
         public void Dispose() => _program.Dispose();
 
         [Fact]
-        public void TheWizardGoesForwardAndBackThroughItsStepsAndCannotBeSavedAsATemplate()
+        public void TheWizardGoesForwardAndBackThroughItsStepsAndIsNotSavedAsATemplate()
         {
             var frame = OpenQCAssay();
             var step1 = _program.DesignPart<QCAssayStep1ViewModel>();
@@ -31,7 +31,6 @@ namespace Xfe.View.Design.Tests
             Assert.Equal(0, _program.OnUi(() => { step2.BackCommand.Execute(null); return frame.SelectedTab; }));
 
             Assert.False(frame.SaveAssayAsTemplateCommand.CanExecute(null));
-            Assert.False(frame.SaveAssayCommand.CanExecute(null));
         }
 
         [Fact]
@@ -68,7 +67,7 @@ namespace Xfe.View.Design.Tests
         }
 
         [Fact]
-        public void TheFirstStepShowsTheFlexPicturesAndInstructionsForAn24WellXFInstrument()
+        public void TheFirstStepShowsTheFlexPicturesAndInstructionsForA24WellXFInstrument()
         {
             _program.Proxy.SetupGet(p => p.CurrentInstrumentType).Returns(InstrumentTypeID.XF);
             _program.Instrument.SetupGet(i => i.NumberOfWells).Returns(24);

@@ -1,3 +1,4 @@
+// The simulated EO boards of the XFe96P, standing in for the boards' own calibration and acquisition procedures.
 using System;
 using System.Collections.Generic;
 using Controller.XFe_96Sim;

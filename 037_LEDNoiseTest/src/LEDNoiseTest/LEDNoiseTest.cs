@@ -15,7 +15,7 @@ namespace LEDNoiseTest
 {
     [Export(typeof(ITestInterface))]
     [ExportOrderMap("AdvancedMeasurementTestU")]
-    public class LEDNoiseTest : MIRONOTestBase, ITestInterface, IPartImportsSatisfiedNotification
+    public class LEDNoiseTest : XFETestBase, ITestInterface, IPartImportsSatisfiedNotification
     {
         private int _position, _range;
         private int _O2LEDPower, _pHLEDPower, _dwellTime;
@@ -494,7 +494,7 @@ namespace LEDNoiseTest
                 {
                     for (int ColumnNum = 0; ColumnNum < Controller.ControllerEO.NumColumnsPerAnalyte; ColumnNum++)
                     {
-                        IMironoPoint2D Position = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
+                        IXfePoint2D Position = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
                         LEDs.Add((int)Controller.ControllerEO.GetLEDValue(Controller.ControllerEO.MapBoard(Analyte), Position.Row, Position.Column));
                     }
                 }
@@ -519,7 +519,7 @@ namespace LEDNoiseTest
                 {
                     for (int ColumnNum = 0; ColumnNum < Controller.ControllerEO.NumColumnsPerAnalyte; ColumnNum++)
                     {
-                        IMironoPoint2D Position = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
+                        IXfePoint2D Position = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
                         Controller.ControllerEO.SetLEDValue(Controller.ControllerEO.MapBoard(Analyte), Position.Row, Position.Column, _OriginalLED[Analyte][LEDIndex]);
                         LEDIndex += 1;
                     }
@@ -538,7 +538,7 @@ namespace LEDNoiseTest
                     LEDNoiseData RowData = new LEDNoiseData(RowNum);
                     for (int ColumnNum = 0; ColumnNum < Controller.ControllerEO.NumColumnsPerAnalyte; ColumnNum++)
                     {
-                        IMironoPoint2D Pos = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
+                        IXfePoint2D Pos = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
                         // Only the O2 and pH analytes get a new LED power. Other analytes keep
                         // their current LED value while they are measured.
                         if (String.Equals(Analyte, "O2"))
@@ -602,7 +602,7 @@ namespace LEDNoiseTest
                     LEDNoiseData ColumnData = new LEDNoiseData(ColumnNum);
                     for (int RowNum = 0; RowNum < Controller.ControllerEO.NumRowsPerAnalyte; RowNum++)
                     {
-                        IMironoPoint2D Pos = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
+                        IXfePoint2D Pos = Controller.ControllerEO.MapAnalyteOnBoard(Analyte, RowNum, ColumnNum);
                         if (String.Equals(Analyte, "O2"))
                         {
                             int NewValue = (int)TestParameters[3].Value;

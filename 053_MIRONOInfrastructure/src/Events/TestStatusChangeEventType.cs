@@ -27,15 +27,15 @@ namespace MIRONO.Infrastructure.Events
         ConsumableNotAdded = 12,
         // Names the screens read for the events the test base (048) publishes.
         Done = Ended,
-        EndAllTests = 14,
-        EndTests = 15,
+        EndAllTests = MultiEnd,
+        EndTests = MultiEnd,
         ProbeStop = 16,
         ProbeStopComplete = 17,
-        StartTests = 18,
+        StartTests = MultiStarted,
         Stopped = 19,
-        TerminateAllTest = 20,
+        TerminateAllTest = MultiStarted,
         TestAborted = Aborted,
-        TestAllDone = 22,
+        TestAllDone = MultiEnd,
         TestCanceled = Aborted,
         TestComplete = Ended,
         TestCompleted = Ended,
@@ -47,7 +47,7 @@ namespace MIRONO.Infrastructure.Events
         TestStopped = Ended,
         TestStoppedWithoutAction = Chilled,
         TestWaitTime = Waiting,
-        TestsComplete = 34,
-        TestsStopping = 35
+        TestsComplete = MultiEnd,
+        TestsStopping = MultiStarted
     }
 }

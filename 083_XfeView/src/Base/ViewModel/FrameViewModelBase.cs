@@ -89,8 +89,8 @@ namespace Xfe.View.Base.ViewModel
 		{
             #region Command Building
             CancelAssayCommand = new RelayCommand(ExecuteCancelAssay, CanCancelAssay);
-            SaveAssayAsCommand = new RelayCommand(ExecuteSaveAssayAs, CanSaveAssay);
-            SaveAssayCommand = new RelayCommand(ExecuteSaveAssay, CanSaveAssayAs);
+            SaveAssayAsCommand = new RelayCommand(ExecuteSaveAssayAs, CanSaveAssayAs);
+            SaveAssayCommand = new RelayCommand(ExecuteSaveAssay, CanSaveAssay);
             SaveAssayAsTemplateCommand = new RelayCommand(ExecuteSaveAssayAsTemplate, CanSaveAssayAsTemplate);
             CloseTabViewCommand = new RelayCommand(ExecuteCloseTabView, CanCloseTabView);
             #endregion
