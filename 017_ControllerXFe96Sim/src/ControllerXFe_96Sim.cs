@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Threading;
 using CommonServiceLocator;
 using ControllerBase;
 using MIRONO.Client.Domain;

@@ -8,11 +8,7 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Microcontroller;
-using MIRONO.Infrastructure.Scheduler;
 using Test.TestBase;
-using MIRONO.Infrastructure.TestTools;
-using MIRONO.Infrastructure.Util;
 using MIRONO.Infrastructure.Exceptions;
 using ElvaVio.Util;
 

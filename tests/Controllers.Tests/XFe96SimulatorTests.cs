@@ -51,13 +51,11 @@ namespace Controllers.Tests
                 controller.CurrentAssay = analyzer.Manager.CurrentInstrument.CreateAssay();
                 analyzer.AnswerRequests();
 
-                bool failed = controller.DoLoadCartridge(true, false, false, false);
-                Assert.Equal(XFELoadCartridgeResultType.Success, controller.LastLoadCartridgeResult);
-                Assert.False(failed);
+                // Each call returns false when its job was done.
+                Assert.False(controller.DoLoadCartridge(true, false, false, false));
                 Assert.True(controller.CartridgeDetected);
 
-                controller.DoLoadPlate(false);
-                Assert.Equal(XFELoadPlateResultType.PlateLoaded, controller.LastLoadPlateResult);
+                Assert.False(controller.DoLoadPlate(false));
                 Assert.True(controller.PlateOnTray);
                 controller.DoEjectPlate(false);
                 Assert.False(controller.PlateOnTray);

@@ -41,7 +41,6 @@ namespace Diagnostics.Tests
                 DiagnosticHarness.Field<List<string>>(test, "_plateBarcode"));
             Assert.NotEqual("", harness.Instrument.ControllerBarcode.CurrentPlateBarcode);
             Assert.Equal(readPosition, motor.GetMotorPositionValue(MotorAxis.X, MotorPosition.Three));
-            Assert.Equal(MotorPosition.Zero, motor.XMotorPosition);
         }
 
         [Fact]

@@ -6,18 +6,18 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using CommonServiceLocator;
+using Controller.XFe_96Sim;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using CommonServiceLocator;
-using Controller.XFe_96Sim;
-using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Instrument;
 using Moq;
 using XFECore;
 using Xunit;
@@ -26,8 +26,8 @@ namespace Diagnostics.Tests
 {
     /// <summary>
     /// Finds a diagnostic test the way the program does, as an ITestInterface export of its part
-    /// with its order metadata, composed through MEF over mocked services, and stands in for the
-    /// instrument with a mocked controller.
+    /// with its order metadata, composed through MEF over mocked services, and runs it against the
+    /// instrument simulator or, for the conditions the simulator does not make, a mocked controller.
     /// </summary>
     public class DiagnosticHarness
     {

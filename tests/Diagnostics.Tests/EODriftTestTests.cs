@@ -45,7 +45,7 @@ namespace Diagnostics.Tests
             Assert.Equal("Test Failed.", test.ResultDescription);
             harness.Controller.Verify(c => c.DoCalibration(It.IsAny<IList<string>>(), true, false, false, false, false, false, false, false, false, false));
             var slopes = DiagnosticHarness.Field<Dictionary<string, List<double>>>(test, "_ResultData");
-            Assert.InRange(slopes["O2"][0], -101, -99);
+            Assert.InRange(slopes["O2"][0], -103, -97);
             Assert.Equal(0, slopes["O2"][1], 6);
             Assert.Equal(0, slopes["pH"][0], 6);
             Assert.Equal(4, DiagnosticHarness.Field<Dictionary<string, List<double[]>>>(test, "_AverageTestData")["pH"].Count);

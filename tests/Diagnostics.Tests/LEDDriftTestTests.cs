@@ -55,7 +55,7 @@ namespace Diagnostics.Tests
             List<double> slopes = DiagnosticHarness.Field<Dictionary<string, List<LEDDriftTest.RowData>>>(test, "_RowDatas")["O2"][0].Slope;
             Assert.InRange(slopes[2], 97, 103);
             Assert.InRange(slopes[5], -103, -97);
-            Assert.Equal(0, slopes[0]);
+            Assert.Equal(0, slopes[0], 6);
             harness.EO.Verify(e => e.SetLEDValue(BoardAddress.BA_1, 0, 3, 2000));
             harness.Controller.Verify(c => c.SetAcqLEDStatus("O2", 0, false));
             // The LED powers and gains found before the test are put back.

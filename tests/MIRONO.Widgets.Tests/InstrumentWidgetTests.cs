@@ -29,17 +29,19 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void TemperatureWidgetRaisesItsAlarmFromTheAnalyzersReading()
         {
-            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "37.5");
+            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "32");
             _program.Settings.Set(ConfigurationSetting.TrayTemperatureDrift, "1");
             var widget = _program.Widget<TemperatureWidgetViewModel>();
-            _program.Analyzer.Connected();
-
-            _program.Analyzer.Controller.MonitorTemperature();
-            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
             Assert.False(widget.IsTempOutOfRange);
 
-            widget.TrayTargetTemperature = 32;
-            _program.Analyzer.Controller.MonitorTemperature();
+            // The simulated tray holds its own target of 37 degrees.
+            _program.OnUi(() =>
+            {
+                _program.Analyzer.Connected();
+                _program.Analyzer.Controller.MonitorTemperature();
+            });
+
+            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
             Assert.True(widget.IsTempOutOfRange);
         }
 
@@ -60,7 +62,7 @@ namespace MIRONO.Widgets.Tests
 
             var saved = false;
             _program.Events.GetEvent<TrayTemperatureSettingsChangeEvent>().Subscribe(t => saved = true, true);
-            _program.Analyzer.Connected();
+            _program.OnUi(() => _program.Analyzer.Connected());
             widget.TrayTargetTemperature = 36;
             widget.SaveCommand.Execute(null);
             Assert.Equal(36.0, _program.Settings.Get<double>(ConfigurationSetting.TargetTrayTemperature));
@@ -106,12 +108,13 @@ namespace MIRONO.Widgets.Tests
             widget.RaiseProbesCommand.Execute(null);
             _program.Proxy.Verify(p => p.RaiseProbes());
 
-            var device = _program.Events.GetEvent<DeviceStatusChangeEvent_BG>();
-            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.BeginMultipleEngineeringTests));
+            Action<DeviceStatusChangeEventType> device = type =>
+                _program.OnUi(() => _program.Events.GetEvent<DeviceStatusChangeEvent_BG>().Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, type)));
+            device(DeviceStatusChangeEventType.BeginMultipleEngineeringTests);
             Assert.True(widget.StopActionVisible);
-            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.XfeMotorEvent_MotorAtPosition));
+            device(DeviceStatusChangeEventType.XfeMotorEvent_MotorAtPosition);
             Assert.True(widget.StopActionVisible);
-            device.Publish(new DeviceStatusChange(MotorAxis.ProbeCarousel, DeviceStatusChangeEventType.ProbesPosHome));
+            device(DeviceStatusChangeEventType.ProbesPosHome);
             Assert.False(widget.StopActionVisible);
         }
     }

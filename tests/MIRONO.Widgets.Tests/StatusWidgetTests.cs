@@ -35,8 +35,7 @@ namespace MIRONO.Widgets.Tests
 
         private void Request(ClientAttentionRequest request, string message = "")
         {
-            _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(new ClientAttentionRequestedEventArgs(request, message, false, false, null));
-            _program.Settle();
+            _program.OnUi(() => _program.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(new ClientAttentionRequestedEventArgs(request, message, false, false, null)));
         }
 
         /// <summary>Opens the window of type T as the dialog service would, the user answering with the given action.</summary>
@@ -53,8 +52,7 @@ namespace MIRONO.Widgets.Tests
             var widget = (StatusWidgetViewModel)_statusWidget;
             Assert.Equal("Connecting", widget.Name);
 
-            _program.Analyzer.Connected();
-            _program.Settle();
+            _program.OnUi(() => _program.Analyzer.Connected());
 
             Assert.Equal(SystemStatusChangeEventType.SystemNotBusy, widget.Status);
             Assert.Equal(new[] { "System started", "SystemNotBusy " }, widget.StatusMessages.Select(m => m.Message));
@@ -64,16 +62,17 @@ namespace MIRONO.Widgets.Tests
         public void NamesTheStepOfEachStatusAndKeepsItForCalibrationErrors()
         {
             var widget = (StatusWidgetViewModel)_statusWidget;
-            var status = _program.Events.GetEvent<SystemStatusChangeEvent>();
+            Action<SystemStatusChangeEventType, string> status = (type, message) =>
+                _program.OnUi(() => _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(type, message, "")));
 
-            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.DeviceDisconnected));
+            status(SystemStatusChangeEventType.DeviceDisconnected, "");
             Assert.Equal("Offline", widget.Name);
 
-            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "141", ""));
+            status(SystemStatusChangeEventType.Error, "141");
             Assert.Equal(SystemStatusChangeEventType.Error, widget.Status);
             Assert.Equal("Offline", widget.Name);
 
-            status.Publish(new SystemStatusChange(SystemStatusChangeEventType.Error, "7", ""));
+            status(SystemStatusChangeEventType.Error, "7");
             Assert.Equal("Error", widget.Name);
         }
 
@@ -81,17 +80,21 @@ namespace MIRONO.Widgets.Tests
         public void WarnsWhenTheAnalyzersTrayTemperatureLeavesItsRange()
         {
             var widget = (StatusWidgetViewModel)_statusWidget;
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "37.5");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
             _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
-            _program.Analyzer.Connected();
-            _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ConnectSucceed));
-
-            _program.Analyzer.Controller.MonitorTemperature();
-            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
+            _program.OnUi(() =>
+            {
+                _program.Analyzer.Connected();
+                // The connection's success, which the widgets' base waits for before it reads Ready;
+                // no part of the program publishes it yet.
+                _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ConnectSucceed));
+            });
             Assert.Equal("Ready", widget.StatusIcon);
 
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
-            _program.Analyzer.Controller.MonitorTemperature();
+            // The simulated tray holds its own target of 37 degrees.
+            _program.OnUi(() => _program.Analyzer.Controller.MonitorTemperature());
+
+            Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
             Assert.True(widget.IsTemperatureNotInRange);
             Assert.Equal("Temp Warning", widget.StatusIcon);
         }

@@ -20,10 +20,11 @@ namespace MIRONO.Widgets.Tests
 {
     /// <summary>
     /// The widgets as the program composes them: one MEF container over the status and temperature
-    /// widgets' assemblies and the instrument locator, with the XFe96 simulator's event aggregator
+    /// widgets' view models and the instrument locator, with the XFe96 simulator's event aggregator
     /// and settings, and the program's service locator over it. The service proxy, the automation,
     /// dialog, compliance, security, test and metrics log services are mocks. The view models run on
-    /// a UI thread of their own, as the screens do.
+    /// a UI thread of their own, as the screens do, and the tests publish the analyzer's events there:
+    /// Mono's dispatcher lacks the BeginInvoke the view models re-post other threads' events with.
     /// </summary>
     internal sealed class WidgetProgram : IDisposable
     {
@@ -42,10 +43,12 @@ namespace MIRONO.Widgets.Tests
                 }
             }
             Analyzer = new SimulatedAnalyzer();
-            var catalog = new AggregateCatalog(
-                new AssemblyCatalog(typeof(StatusWidgetViewModel).Assembly),
-                new AssemblyCatalog(typeof(TemperatureWidgetViewModel).Assembly),
-                new TypeCatalog(typeof(Xfe96), typeof(AppAndInstrumentLocator)));
+            // The widgets' view models; their windows are WPF and are not made here.
+            var catalog = new TypeCatalog(
+                typeof(StatusWidgetViewModel), typeof(AssayCompleteActionViewModel), typeof(ControllerMustBeRebootedViewModel),
+                typeof(CartridgeBarcodeFailureActionViewModel), typeof(ServiceLogWindowViewModel),
+                typeof(TemperatureWidgetViewModel), typeof(HeaterWidgetViewModel),
+                typeof(Xfe96), typeof(AppAndInstrumentLocator));
             _container = new CompositionContainer(catalog);
             var batch = new CompositionBatch();
             batch.AddExportedValue<IEventAggregator>(Analyzer.Events);
@@ -118,9 +121,6 @@ namespace MIRONO.Widgets.Tests
         }
 
         public void OnUi(Action action) => OnUi(() => { action(); return 0; });
-
-        /// <summary>Lets the UI thread run what the view models posted to it.</summary>
-        public void Settle() => OnUi(() => { });
 
         public void Dispose()
         {

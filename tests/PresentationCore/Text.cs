@@ -1,4 +1,4 @@
-// Test helper: the System.Windows text and colour values the report's document model holds (font family, weight, named colours), for Mono runs only.
+// Test helper: the System.Windows text and colour values the report's document model holds (font family, weight, named colours) and the text wrapping of the service log's entries, for Mono runs only.
 namespace System.Windows
 {
     public struct FontWeight
@@ -18,6 +18,13 @@ namespace System.Windows
         public static FontWeight Normal => new FontWeight(400);
 
         public static FontWeight Bold => new FontWeight(700);
+    }
+
+    public enum TextWrapping
+    {
+        WrapWithOverflow,
+        NoWrap,
+        Wrap
     }
 }
 

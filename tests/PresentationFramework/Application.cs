@@ -1,4 +1,4 @@
-// Test helper: System.Windows.Application, whose dispatcher the view models hand their UI work to, for Mono runs only.
+// Test helper: System.Windows.Application, whose dispatcher the view models hand their UI work to and whose main window owns the dialogs, for Mono runs only.
 using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
@@ -16,5 +16,7 @@ namespace System.Windows
         }
 
         public static Application Current { get; private set; }
+
+        public Window MainWindow { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, and the text box the log-in view model reads, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
+// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, the text box the log-in view model reads, and the content and list controls of a status widget dialog, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
 namespace System.Windows
 {
     public class ResourceDictionary
@@ -20,6 +20,15 @@ namespace System.Windows.Data
 namespace System.Windows.Controls
 {
     public class TabControl : FrameworkElement
+    {
+    }
+
+    /// <summary>The content and list controls a dialog of the status widget holds (the report generator update dialog).</summary>
+    public class ContentControl : FrameworkElement
+    {
+    }
+
+    public class ListView : FrameworkElement
     {
     }
 

@@ -1,4 +1,4 @@
-// Test helper: the System.Windows types of the message box and window signatures, for Mono runs only.
+// Test helper: the System.Windows types of the message box and window signatures, and the window members the status widget's dialogs use (owner, start location, shown as a dialog), for Mono runs only.
 namespace System.Windows
 {
     public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
@@ -13,8 +13,17 @@ namespace System.Windows
         public object DataContext { get; set; }
     }
 
+    public enum WindowStartupLocation { Manual = 0, CenterScreen = 1, CenterOwner = 2 }
+
     public class Window : FrameworkElement
     {
+        public Window Owner { get; set; }
+
+        public WindowStartupLocation WindowStartupLocation { get; set; }
+
+        /// <summary>No screen under Mono: the window closes at once, with no answer.</summary>
+        public bool? ShowDialog() => null;
+
         public void Close()
         {
         }

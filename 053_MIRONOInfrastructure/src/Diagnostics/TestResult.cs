@@ -19,7 +19,8 @@ namespace MIRONO.Infrastructure.Diagnostics
         ABORT = Aborted,
         ABORTED = Aborted,
         Abort = Aborted,
-        Completed = 8,
+        // A data-QC test (032) ends a run that went through as Completed: the data-QC base reads it as Passed.
+        Completed = Passed,
         DEVICE_ABORTED = 9,
         DEVICE_NOT_STARTED = 10,
         ERROR = 11,

@@ -1021,7 +1021,8 @@ namespace MIRONO.Infrastructure.Events
         SystemError_42_1 = 757,
         SystemError_42_2 = 758,
         SystemStatusMessage = 759,
-        TemperatureAlarm = 760,
+        // The controllers publish the tray temperature alarm as TemperatureOutOfRange; the status widget (096) reads it under this name.
+        TemperatureAlarm = TemperatureOutOfRange,
         TemperatureError = 761,
         TemperatureOutOfRange = 762,
         TemperatureOutOfRangeWarning = 763,

@@ -18,7 +18,6 @@ using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure.Security;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
-using MIRONO.Infrastructure.Enums;
 
 namespace MIRONO.Modules.Preferences.ViewModel
 {

@@ -9,7 +9,6 @@ using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Entities;
 using MIRONO.Presentation.Controls;
 
 

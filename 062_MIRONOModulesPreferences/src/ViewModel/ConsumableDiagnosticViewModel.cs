@@ -209,7 +209,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     // other exported tests are skipped.
                     if (test.Metadata.ID.StartsWith("ConsumableTest"))
                     {
-                        _consumableTest.Tests.Add(new XfeTest(_consumableTest) { Test = test.Value });
+                        _consumableTest.Tests.Add(new MironoTest(_consumableTest) { Test = test.Value });
                     }
                 }
 
@@ -238,8 +238,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
             }
         }
 
-        private XFeTestHeader _consumableTest;
-        public XFeTestHeader ConsumableTest
+        private MiroNoTestHeader _consumableTest;
+        public MiroNoTestHeader ConsumableTest
         {
             get
             {
@@ -258,8 +258,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
         {
             // The header is built before any imports arrive, because the LazyTests setter adds
             // into its Tests collection.
-            this._consumableTest = new XFeTestHeader() { TestName = "Consumables", IsExpanded = true };
-            this._consumableTest.Tests = new ObservableCollection<XfeTest>();
+            this._consumableTest = new MiroNoTestHeader() { TestName = "Consumables", IsExpanded = true };
+            this._consumableTest.Tests = new ObservableCollection<MironoTest>();
             this._consumableTest._parent = this;
 
             ViewTitle = "Consumables Check";
@@ -317,23 +317,23 @@ namespace MIRONO.Modules.Preferences.ViewModel
             {
                 bool check = _selectAll;
                 _consumableTest.IsChecked = _selectAll;
-                foreach (XfeTest test in _consumableTest.Tests)
+                foreach (MironoTest test in _consumableTest.Tests)
                     test.IsChecked = check;
             }
-            else if (arg is XFeTestHeader)
+            else if (arg is MiroNoTestHeader)
             {
                 // A header click copies the header's checked state onto all its tests.
-                bool check = ((XFeTestHeader)arg).IsChecked;
-                foreach (XfeTest test in ((XFeTestHeader)arg).Tests)
+                bool check = ((MiroNoTestHeader)arg).IsChecked;
+                foreach (MironoTest test in ((MiroNoTestHeader)arg).Tests)
                     test.IsChecked = check;
             }
-            else if (arg is XfeTest)
+            else if (arg is MironoTest)
             {
                 // Unchecking a single test clears its header, because the header stands for all
                 // tests being checked; checking one never sets the header.
-                bool check = ((XfeTest)arg).IsChecked;
+                bool check = ((MironoTest)arg).IsChecked;
                 if (!check)
-                    ((XfeTest)arg).Header.IsChecked = check;
+                    ((MironoTest)arg).Header.IsChecked = check;
             }
             base.ExecuteSelectAll(arg);
             CheckSelectAll();
@@ -351,7 +351,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 enabled = true;
             else
             {
-                foreach (XfeTest test in _consumableTest.Tests)
+                foreach (MironoTest test in _consumableTest.Tests)
                 {
                     if (test.IsChecked)
                     {
@@ -369,7 +369,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             _consumableTest.Reset();
             _consumableTest.HasRun = true;
 
-            foreach (XfeTest test in _consumableTest.Tests)
+            foreach (MironoTest test in _consumableTest.Tests)
             {
                 if (test.IsChecked)
                 {
@@ -516,7 +516,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 selectAll = false;
             else
             {
-                foreach (XfeTest test in _consumableTest.Tests)
+                foreach (MironoTest test in _consumableTest.Tests)
                 {
                     if (!test.IsChecked)
                     {

@@ -8,7 +8,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Options;
-using MIRONO.Modules.Preferences.Options;
 using System.Windows;
 using MIRONO.Presentation.Controls;
 
@@ -18,10 +17,10 @@ namespace MIRONO.Modules.Preferences.ViewModel
     /// NonShared creation gives each import its own instance, and each one subscribes to status
     /// changes in its constructor.
     /// </summary>
-    [Export(typeof(IMironoOptionsPart))]
+    [Export(typeof(IXfeOptionsPart))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     [ExportOrderMap("2")]
-    public class InstrumentOptionsViewModel : MironoOptionsViewModelBase, IMironoOptionsPart
+    public class InstrumentOptionsViewModel : XfeOptionsViewModelBase, IXfeOptionsPart
     {
         public static readonly DependencyProperty selectedIndexProperty = DependencyProperty.Register("SelectedIndex", typeof(int), typeof(InstrumentOptionsViewModel), new PropertyMetadata(0));
 
@@ -191,9 +190,9 @@ namespace MIRONO.Modules.Preferences.ViewModel
             this.Initialize();
         }
 
-        public override void OnMironoOptionsViewModelBasePropertyChanged(DependencyPropertyChangedEventArgs e)
+        public override void OnXfeOptionsViewModelBasePropertyChanged(DependencyPropertyChangedEventArgs e)
         {
-            base.OnMironoOptionsViewModelBasePropertyChanged(e);
+            base.OnXfeOptionsViewModelBasePropertyChanged(e);
         }
 
         private static void OnPropertyValueChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)

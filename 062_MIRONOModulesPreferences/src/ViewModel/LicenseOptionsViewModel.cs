@@ -6,15 +6,12 @@ using System.Windows;
 using CommonServiceLocator;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
-using MIRONO.Infrastructure.DependencyInject;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.XFEControls;
-using MIRONO.Modules.Preferences.Views;
 
 namespace MIRONO.Modules.Preferences.ViewModel
 {

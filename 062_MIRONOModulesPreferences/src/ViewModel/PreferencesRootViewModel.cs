@@ -28,10 +28,10 @@ namespace MIRONO.Modules.Preferences.ViewModel
         [Import] private ITestServiceProvider _testServiceProvider = null;
         private bool _readyToBeUsed = false;
 
-        IEnumerable<Lazy<IMironoOptionsPart, IExportOrderMap>> optionsParts = null;
+        IEnumerable<Lazy<IXfeOptionsPart, IExportOrderMap>> optionsParts = null;
 
         [ImportMany]
-        public IEnumerable<Lazy<IMironoOptionsPart, IExportOrderMap>> LazyOptionsParts
+        public IEnumerable<Lazy<IXfeOptionsPart, IExportOrderMap>> LazyOptionsParts
         {
             // Each recomposition replaces the whole list; hidden parts are dropped after sorting,
             // so display order follows ID among visible pages only.
@@ -55,8 +55,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
             }
         }
 
-        ObservableCollection<IMironoOptionsPart> options = new ObservableCollection<IMironoOptionsPart>();
-        public ObservableCollection<IMironoOptionsPart> Options
+        ObservableCollection<IXfeOptionsPart> options = new ObservableCollection<IXfeOptionsPart>();
+        public ObservableCollection<IXfeOptionsPart> Options
         {
             get { return options; }
             set { options = value; }

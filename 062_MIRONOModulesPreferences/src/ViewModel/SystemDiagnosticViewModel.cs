@@ -39,19 +39,19 @@ namespace MIRONO.Modules.Preferences.ViewModel
             // end.
             _allowSelectAllCheck = false;
 
-            _overallSystemTests = new XFeTestHeader()
+            _overallSystemTests = new MiroNoTestHeader()
                                       {
                                           TestName = "Overall System"
                                       };
             _overallSystemTests._parent = this;
 
-            _measurementSystemTests = new XFeTestHeader()
+            _measurementSystemTests = new MiroNoTestHeader()
                                           {
                                               TestName = "Measurement System"                                             
                                           };
             _measurementSystemTests._parent = this;
 
-            _thermalTests = new XFeTestHeader()
+            _thermalTests = new MiroNoTestHeader()
                                 {
                                     TestName = "Thermal Performance"                                     
                                 };
@@ -153,11 +153,11 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 // The group lists are rebuilt from the imported tests, keeping only those whose
                 // IsTestCompatible returns true. Order follows the metadata ID sort done in
                 // LazyTests.
-                _overallSystemTests.Tests = new ObservableCollection<XfeTest>();
-                _measurementSystemTests.Tests = new ObservableCollection<XfeTest>();
-                _thermalTests.Tests = new ObservableCollection<XfeTest>();
+                _overallSystemTests.Tests = new ObservableCollection<MironoTest>();
+                _measurementSystemTests.Tests = new ObservableCollection<MironoTest>();
+                _thermalTests.Tests = new ObservableCollection<MironoTest>();
 
-                foreach (XfeTest test in _availableOverallTests)
+                foreach (MironoTest test in _availableOverallTests)
                 {
                     if (test.Test.IsTestCompatible())
                     {
@@ -165,7 +165,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     }
                 }
 
-                foreach (XfeTest test in _availableMeasurementTests)
+                foreach (MironoTest test in _availableMeasurementTests)
                 {
                     if (test.Test.IsTestCompatible())
                     {
@@ -174,7 +174,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 }
 
 
-                foreach (XfeTest test in _availableThermalTests)
+                foreach (MironoTest test in _availableThermalTests)
                 {
                     if (test.Test.IsTestCompatible())
                     {
@@ -258,7 +258,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
         }
 
 
-        public XFeTestHeader OverallSystemTests
+        public MiroNoTestHeader OverallSystemTests
         {
             get { return _overallSystemTests; }
             set
@@ -268,7 +268,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             }
         }
 
-        public XFeTestHeader MeasurementSystemTests
+        public MiroNoTestHeader MeasurementSystemTests
         {
             get { return _measurementSystemTests; }
             set
@@ -278,7 +278,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             }
         }
 
-        public XFeTestHeader ThermalTests
+        public MiroNoTestHeader ThermalTests
         {
             get { return _thermalTests; }
             set
@@ -304,19 +304,19 @@ namespace MIRONO.Modules.Preferences.ViewModel
             {
                 int testCount = 0;
 
-                foreach (XfeTest test in _overallSystemTests.Tests)
+                foreach (MironoTest test in _overallSystemTests.Tests)
             {
                     if (test.IsChecked)
                         testCount++;
                 }
                 
-                foreach (XfeTest test in _measurementSystemTests.Tests)
+                foreach (MironoTest test in _measurementSystemTests.Tests)
                 {
                     if (test.IsChecked)
                         testCount++;
                 }
 
-                foreach (XfeTest test in _thermalTests.Tests)
+                foreach (MironoTest test in _thermalTests.Tests)
                 {
                     if (test.IsChecked)
                         testCount++;
@@ -368,7 +368,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 // if the top-most node is checked then check it children
             else
             {
-                foreach (XfeTest test in _overallSystemTests.Tests)
+                foreach (MironoTest test in _overallSystemTests.Tests)
                 {
                     if (!test.IsChecked)
                     {
@@ -379,7 +379,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
                 if (setAll)
                 {
-                    foreach (XfeTest test in _measurementSystemTests.Tests)
+                    foreach (MironoTest test in _measurementSystemTests.Tests)
                     {
                         if (!test.IsChecked)
                         {
@@ -391,7 +391,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
                 if (setAll)
                 {
-                    foreach (XfeTest test in _thermalTests.Tests)
+                    foreach (MironoTest test in _thermalTests.Tests)
                     {
                         if (!test.IsChecked)
                         {
@@ -437,27 +437,27 @@ namespace MIRONO.Modules.Preferences.ViewModel
         {
             set
             {
-                _availableOverallTests = new ObservableCollection<XfeTest>();
-                _availableMeasurementTests = new ObservableCollection<XfeTest>();
-                _availableThermalTests = new ObservableCollection<XfeTest>();
+                _availableOverallTests = new ObservableCollection<MironoTest>();
+                _availableMeasurementTests = new ObservableCollection<MironoTest>();
+                _availableThermalTests = new ObservableCollection<MironoTest>();
 
                 foreach (var test in value.OrderBy(s => s.Metadata.ID))
                 {
                     if (test.Metadata.ID.StartsWith("OverallSystemTest"))
                     {
-                        // Each XfeTest is created with its group header, so these wrappers depend
+                        // Each MironoTest is created with its group header, so these wrappers depend
                         // on the headers the constructor built earlier.
-                        _availableOverallTests.Add(new XfeTest(_overallSystemTests) {Test = test.Value});
+                        _availableOverallTests.Add(new MironoTest(_overallSystemTests) {Test = test.Value});
                     }
 
                     if (test.Metadata.ID.StartsWith("MeasurementSystemTest"))
                     {
-                        _availableMeasurementTests.Add(new XfeTest(_measurementSystemTests) {Test = test.Value});
+                        _availableMeasurementTests.Add(new MironoTest(_measurementSystemTests) {Test = test.Value});
                     }
 
                     if (test.Metadata.ID.StartsWith("ThermalPerformanceTest"))
                     {
-                        _availableThermalTests.Add(new XfeTest(_thermalTests) {Test = test.Value});
+                        _availableThermalTests.Add(new MironoTest(_thermalTests) {Test = test.Value});
                     }
 
                 }
@@ -487,17 +487,17 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 _thermalTests.InternalCheck = true;
                 _thermalTests.IsChecked = _selectAll;
 
-                foreach (XfeTest test in _overallSystemTests.Tests)
+                foreach (MironoTest test in _overallSystemTests.Tests)
                 {
                     test.IsChecked = _selectAll;
                 }
 
-                foreach (XfeTest test in _measurementSystemTests.Tests)
+                foreach (MironoTest test in _measurementSystemTests.Tests)
                 {
                     test.IsChecked = _selectAll;
                 }
 
-                foreach (XfeTest test in _thermalTests.Tests)
+                foreach (MironoTest test in _thermalTests.Tests)
                 {
                     test.IsChecked = _selectAll;
                 }
@@ -508,15 +508,15 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 _measurementSystemTests.InternalCheck = false;
                 _thermalTests.InternalCheck = false;
             }
-            else if (arg is XFeTestHeader)
+            else if (arg is MiroNoTestHeader)
             {
             // the user has expanded/contracted the tree using the check boxes.
-                XFeTestHeader currentTest = (XFeTestHeader)arg;
+                MiroNoTestHeader currentTest = (MiroNoTestHeader)arg;
                 bool isChecked = currentTest.IsChecked;
 
                 // Checking or unchecking a header applies the same state to all of its tests.
                 // Unchecking a header also clears SelectAll.
-                foreach (XfeTest test in currentTest.Tests)
+                foreach (MironoTest test in currentTest.Tests)
                 {
                     test.IsChecked = isChecked;
                 }
@@ -529,10 +529,10 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 }
 
             }
-            else if (arg is XfeTest)
+            else if (arg is MironoTest)
             {
                 // the user has check or unchecked one of the tests
-                XfeTest currentTest = (XfeTest)arg;
+                MironoTest currentTest = (MironoTest)arg;
                 bool isChecked = currentTest.IsChecked;
             }
                     
@@ -565,7 +565,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             _measurementSystemTests.Reset();
             _thermalTests.Reset();
 
-            foreach (XfeTest test in _overallSystemTests.Tests)
+            foreach (MironoTest test in _overallSystemTests.Tests)
             {
                 if (test.IsChecked)
                 {
@@ -575,7 +575,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 }
             }
 
-            foreach (XfeTest test in _measurementSystemTests.Tests)
+            foreach (MironoTest test in _measurementSystemTests.Tests)
             {
                 if (test.IsChecked)
                 {
@@ -584,7 +584,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     test.Status = TestStatus.Running;
                 }
             }
-            foreach (XfeTest test in _thermalTests.Tests)
+            foreach (MironoTest test in _thermalTests.Tests)
             {
                 if (test.IsChecked)
                 {
@@ -683,7 +683,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             IsAborting = false;
 
             // mark any incomplete tests as cancelled
-            foreach (XfeTest test in _overallSystemTests.Tests)
+            foreach (MironoTest test in _overallSystemTests.Tests)
             {
                 if (!test.IsComplete && test.IsChecked)
                 {
@@ -693,7 +693,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     test.IsCurrent = false;
                 }
             }
-            foreach (XfeTest test in _measurementSystemTests.Tests)
+            foreach (MironoTest test in _measurementSystemTests.Tests)
             {
                 if (!test.IsComplete && test.IsChecked)
                 {
@@ -703,7 +703,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     test.IsCurrent = false;
                 }
             }
-            foreach (XfeTest test in _thermalTests.Tests)
+            foreach (MironoTest test in _thermalTests.Tests)
             {
                 if (!test.IsComplete && test.IsChecked)
                 {
@@ -791,7 +791,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             else
             {
                 // need to check all the tests
-                foreach (XfeTest test in _overallSystemTests.Tests)
+                foreach (MironoTest test in _overallSystemTests.Tests)
                 {
                     if (test.IsChecked)
                     {
@@ -799,7 +799,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     }
                 }
 
-                foreach (XfeTest test in _measurementSystemTests.Tests)
+                foreach (MironoTest test in _measurementSystemTests.Tests)
                 {
                     if (test.IsChecked)
                     {
@@ -807,7 +807,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     }
                 }
 
-                foreach (XfeTest test in _thermalTests.Tests)
+                foreach (MironoTest test in _thermalTests.Tests)
                 {
                     if (test.IsChecked)
                     {
@@ -836,10 +836,10 @@ namespace MIRONO.Modules.Preferences.ViewModel
             _thermalTests.EstimatedTime = TimeSpan.Zero;
             // Loops over a copy because tests are removed from the live collection inside the
             // loop.
-            List<XfeTest> tempList = new List<XfeTest>();
+            List<MironoTest> tempList = new List<MironoTest>();
             tempList.AddRange(_overallSystemTests.Tests);
 
-            foreach (XfeTest xfeTest in tempList)
+            foreach (MironoTest xfeTest in tempList)
             {
                 if (!xfeTest.Test.IsTestCompatible())
                 {
@@ -856,7 +856,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             tempList.Clear();
             tempList.AddRange(_measurementSystemTests.Tests);
 
-            foreach (XfeTest test in tempList)
+            foreach (MironoTest test in tempList)
             {
                 if (!test.Test.IsTestCompatible())
                 {
@@ -872,7 +872,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             tempList.Clear();
             tempList.AddRange(_thermalTests.Tests);
 
-            foreach (XfeTest test in tempList)
+            foreach (MironoTest test in tempList)
             {
                 if (!test.Test.IsTestCompatible())
                 {
@@ -971,13 +971,13 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
         private bool _allowSelectAllCheck;
 
-        private ObservableCollection<XfeTest> _availableOverallTests;
-        private ObservableCollection<XfeTest> _availableMeasurementTests;
-        private ObservableCollection<XfeTest> _availableThermalTests;
+        private ObservableCollection<MironoTest> _availableOverallTests;
+        private ObservableCollection<MironoTest> _availableMeasurementTests;
+        private ObservableCollection<MironoTest> _availableThermalTests;
 
-        private XFeTestHeader _overallSystemTests;
-        private XFeTestHeader _measurementSystemTests;
-        private XFeTestHeader _thermalTests;
+        private MiroNoTestHeader _overallSystemTests;
+        private MiroNoTestHeader _measurementSystemTests;
+        private MiroNoTestHeader _thermalTests;
 
         private bool _isSelectable;
     }

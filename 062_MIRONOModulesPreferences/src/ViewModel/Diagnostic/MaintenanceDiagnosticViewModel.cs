@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.Composition;
-using MIRONO.Infrastructure.Domain;
 using MIRONO.Infrastructure.Interfaces;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,9 +9,6 @@ using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.Enumerations;
-using MIRONO.Infrastructure.Preferences;
-using MIRONO.Infrastructure.Resources;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using CommonServiceLocator;

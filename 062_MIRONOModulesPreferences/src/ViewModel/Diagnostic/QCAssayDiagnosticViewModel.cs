@@ -10,6 +10,7 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Client.Domain;
 using MIRONO.Presentation.Controls;
 
 namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic

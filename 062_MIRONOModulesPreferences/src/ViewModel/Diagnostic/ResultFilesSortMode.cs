@@ -11,6 +11,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         DateDescending,
         DateAscending,
         AuthorDescending,
-        AuthorAscending
+        AuthorAscending,
+        None
     }
 }

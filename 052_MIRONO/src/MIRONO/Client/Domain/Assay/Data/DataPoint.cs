@@ -54,6 +54,13 @@ namespace MIRONO.Client.Domain.Assay.Data
 
         public bool Excluded { get; set; }
 
+        /// <summary>The file the point was read from, and two pass flags, as a QC history bar shows them.</summary>
+        public string SourceFile { get; set; }
+
+        public bool Flag { get; set; }
+
+        public bool Flag2 { get; set; }
+
         public override string ToString() => string.Format("Well {0}, measurement {1}: ({2}, {3})", SeriesID, MeasurementPeriod, Data1, Data2);
     }
 }
