@@ -489,7 +489,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             // Configuration is read here, at construction, so the database path is filled in
             // before Initialize runs.
             var tempDbPath = this.ConfigurationService.Get<string>(
-                ConfigurationSetting.CycloneDatabaseSetting);
+                ConfigurationSetting.LastCloneDatabasePath);
             this.DatabaseFile = tempDbPath;
 
             // Subscribe to ConfigurationChangedEvent
@@ -695,7 +695,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 this.ConfigurationService.Set(ConfigurationSetting.AtmPressureMin, this.ConfigurationService.GetDefault(ConfigurationSetting.AtmPressureMin), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.AtmPressureMax, this.ConfigurationService.GetDefault(ConfigurationSetting.AtmPressureMax), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.TemplateDirectory, this.ConfigurationService.GetDefault(ConfigurationSetting.TemplateDirectory), string.Empty);
-                this.ConfigurationService.Set(ConfigurationSetting.AssayCatalogDirectory, this.ConfigurationService.GetDefault(ConfigurationSetting.AssayCatalogDirectory), string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.PathToCatalog, this.ConfigurationService.GetDefault(ConfigurationSetting.PathToCatalog), string.Empty);
 
                 if (XfeSettings.IsRunningOnDevice)
                 {
@@ -706,18 +706,18 @@ namespace MIRONO.Modules.Preferences.ViewModel
                         Double.Parse(this.ConfigurationService.GetDefault(ConfigurationSetting.AtmPressure));
                     // The device and standalone builds keep separate What's New keys. DoInitialize
                     // and SaveChanges pick the same key by the same test.
-                    this.ConfigurationService.Set(ConfigurationSetting.ShowWhatsNew, this.ConfigurationService.GetDefault(ConfigurationSetting.ShowWhatsNew), string.Empty);
+                    this.ConfigurationService.Set(ConfigurationSetting.HideWhatsNewOnDevice, this.ConfigurationService.GetDefault(ConfigurationSetting.HideWhatsNewOnDevice), string.Empty);
                 }
                 else
                 {
-                    this.ConfigurationService.Set(ConfigurationSetting.ShowWhatsNewStandAlone, this.ConfigurationService.GetDefault(ConfigurationSetting.ShowWhatsNewStandAlone), string.Empty);
+                    this.ConfigurationService.Set(ConfigurationSetting.HideWhatsNew, this.ConfigurationService.GetDefault(ConfigurationSetting.HideWhatsNew), string.Empty);
                 }
 
                 this.ConfigurationService.Set(ConfigurationSetting.PERReportStyle, this.ConfigurationService.GetDefault(ConfigurationSetting.PERReportStyle), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.LEAPReportStyle, this.ConfigurationService.GetDefault(ConfigurationSetting.LEAPReportStyle), string.Empty);
 
                 this.ConfigurationService.Set(ConfigurationSetting.DownLoadSoftWareUpdates, this.ConfigurationService.GetDefault(ConfigurationSetting.DownLoadSoftWareUpdates), string.Empty);
-                this.ConfigurationService.Set(ConfigurationSetting.CycloneDatabaseSetting, this.ConfigurationService.GetDefault(ConfigurationSetting.CycloneDatabaseSetting), string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.LastCloneDatabasePath, this.ConfigurationService.GetDefault(ConfigurationSetting.LastCloneDatabasePath), string.Empty);
                 // Clearing initialized forces Initialize to reload every field from the defaults
                 // just written. Without it, Initialize would skip the reload.
                 this.initialized = false;
@@ -815,7 +815,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     // are kept mutually exclusive here, with AKOS as the negation of LEAP. Only
                     // after that is initialized set, so none of these assignments marks the page
                     // dirty on the first load.
-                    this.DatabaseFile = this.ConfigurationService.Get<string>(ConfigurationSetting.CycloneDatabaseSetting);
+                    this.DatabaseFile = this.ConfigurationService.Get<string>(ConfigurationSetting.LastCloneDatabasePath);
                     this.IsPerSelected = true;
                     // An absent or false LEAPReportStyle setting selects LEAP.
                     this.IsLEAPSelected = !this.ConfigurationService.Get<bool>(ConfigurationSetting.LEAPReportStyle);
@@ -863,14 +863,14 @@ namespace MIRONO.Modules.Preferences.ViewModel
             this.TemplateDirectory = this.ConfigurationService.Get<string>(
                 ConfigurationSetting.TemplateDirectory);
             this.CatalogDirectory = this.ConfigurationService.Get<string>(
-                ConfigurationSetting.AssayCatalogDirectory);
+                ConfigurationSetting.PathToCatalog);
 
             // What's New is stored inverted: a stored true means the information is not shown.
             // SaveChanges writes the negation back.
-            this.ShowWhatsNew = !this.ConfigurationService.Get<bool>(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.ShowWhatsNew : ConfigurationSetting.ShowWhatsNewStandAlone);
+            this.ShowWhatsNew = !this.ConfigurationService.Get<bool>(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.HideWhatsNewOnDevice : ConfigurationSetting.HideWhatsNew);
             this.DownloadSoftwareUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownLoadSoftWareUpdates);
             this.DownloadContentUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownLoadContentUpdates);            
-            this.DatabaseFile = this.ConfigurationService.Get<string>(ConfigurationSetting.CycloneDatabaseSetting);
+            this.DatabaseFile = this.ConfigurationService.Get<string>(ConfigurationSetting.LastCloneDatabasePath);
             // HideLEAP is never read from configuration, so every reload resets it to false.
             this.HideLEAP = false;
             // PER is always selected after a reload. SaveChanges therefore normally writes "False"
@@ -917,9 +917,9 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 }
 
                 this.ConfigurationService.Set(ConfigurationSetting.TemplateDirectory, this.TemplateDirectory, string.Empty);
-                this.ConfigurationService.Set(ConfigurationSetting.AssayCatalogDirectory, this.CatalogDirectory, string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.PathToCatalog, this.CatalogDirectory, string.Empty);
 
-			    this.ConfigurationService.Set(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.ShowWhatsNew : ConfigurationSetting.ShowWhatsNewStandAlone, (!this.ShowWhatsNew).ToString(), string.Empty);
+			    this.ConfigurationService.Set(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.HideWhatsNewOnDevice : ConfigurationSetting.HideWhatsNew, (!this.ShowWhatsNew).ToString(), string.Empty);
                 // The report style flags are persisted as the negation of their selections, which
                 // mirrors how Initialize reads them.
                 this.ConfigurationService.Set(ConfigurationSetting.PERReportStyle, (!this.IsPerSelected).ToString(), string.Empty);
@@ -934,7 +934,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
                 }
 
-                this.ConfigurationService.Set(ConfigurationSetting.CycloneDatabaseSetting,
+                this.ConfigurationService.Set(ConfigurationSetting.LastCloneDatabasePath,
                     this.DatabaseFile.ToString(CultureInfo.InvariantCulture), string.Empty);
                 // The dirty flag is cleared only after every write has been issued.
                 this.IsDirty = false;
