@@ -340,35 +340,35 @@ namespace ControllerXFe_24PSim
 			{
 				int tmpValue;
 				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Cycle, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateCount24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateMixTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Mix, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateMixTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateWaitTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Wait, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateWaitTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateCycleCount");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Cycle, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateCount24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateMixTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Mix, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateMixTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateWaitTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Wait, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateWaitTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
 
 				bool tmpValueBool;
 				tmpValueBool = (bool)ReadSettingFromEEPROM("EquilibrateON");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Equil_On, tmpValueBool.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateON24P, tmpValueBool.ToString(CultureInfo.InvariantCulture), "");
 			}
 
 			return false;
 		}
 		public void SaveEquilibrationSettingsToEEPROM()
 		{
-			SaveSettingToEEPROM("InitialEquilibrateCycleCount", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Cycle));
-			SaveSettingToEEPROM("InitialEquilibrateMixTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Mix));
-			SaveSettingToEEPROM("InitialEquilibrateWaitTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Initial_Wait));
+			SaveSettingToEEPROM("InitialEquilibrateCycleCount", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateCount24P));
+			SaveSettingToEEPROM("InitialEquilibrateMixTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateMixTime24P));
+			SaveSettingToEEPROM("InitialEquilibrateWaitTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateWaitTime24P));
 
-			SaveSettingToEEPROM("EquilibrateCycleCount", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Cycle));
-			SaveSettingToEEPROM("EquilibrateMixTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Mix));
-			SaveSettingToEEPROM("EquilibrateWaitTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Cycle_Wait));
-			SaveSettingToEEPROM("EquilibrateON", ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Equil_On));
+			SaveSettingToEEPROM("EquilibrateCycleCount", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateCount24P));
+			SaveSettingToEEPROM("EquilibrateMixTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateMixTime24P));
+			SaveSettingToEEPROM("EquilibrateWaitTime", ConfigurationService.Get<int>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateWaitTime24P));
+			SaveSettingToEEPROM("EquilibrateON", ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateON24P));
 		}
 
 		public int EquilibrateMixTime_EEPROM
@@ -430,7 +430,7 @@ namespace ControllerXFe_24PSim
 			{
 				DefaultAtmPressure = (double)ReadSettingFromEEPROM("AtmosphericPressure");
 				bool FirstUse=(bool)ReadSettingFromEEPROM("FirstUse");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.First_Instrument_Use, FirstUse.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.FirstUse, FirstUse.ToString(CultureInfo.InvariantCulture), "");
 
 			}
 			return false;
@@ -438,7 +438,7 @@ namespace ControllerXFe_24PSim
 		public void SaveMeasurementSettingsToEEPROM()
 		{
 			SaveSettingToEEPROM("AtmosphericPressure", DefaultAtmPressure);
-			SaveSettingToEEPROM("FirstUse", ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.First_Instrument_Use));
+			SaveSettingToEEPROM("FirstUse", ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.FirstUse));
 			
 		}
 		
@@ -462,13 +462,13 @@ namespace ControllerXFe_24PSim
 		{
 			// A bad LED-power flag resets all three powers to 90 and saves them before the EEPROM
 			// check below, then clears the flag.
-			if (ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.BadConfigServoLEDPower))
+			if (ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Factory_255_YellowLED24P))
 			{
 				InstrumentConfigurationData.PowerSettings.amberLEDPower = 90;
 				InstrumentConfigurationData.PowerSettings.blueLEDPower = 90;
 				InstrumentConfigurationData.PowerSettings.redLEDPower = 90;
 				SavePowerSettings();
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.BadConfigServoLEDPower, false.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.Factory_255_YellowLED24P, false.ToString(CultureInfo.InvariantCulture), "");
 				ConfigurationService.SaveInstrumentConfigurationData();
 			}
 
@@ -747,10 +747,10 @@ namespace ControllerXFe_24PSim
 				// A bad-config flag is cleared at once, but it still forces each subsystem to
 				// overwrite its EEPROM from the configuration. At the end it exits the process so
 				// the instrument can be power-cycled.
-				bool badConfig = ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.BadConfig);
+				bool badConfig = ConfigurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EEPromUpdateMode);
 				if (badConfig)
 				{
-					ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.BadConfig, "False", "");
+					ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EEPromUpdateMode, "False", "");
 					ConfigurationService.SaveInstrumentConfigurationData();
 				}
 
@@ -805,7 +805,7 @@ namespace ControllerXFe_24PSim
 					ControllerInjection.SaveAllSettingsToEEPROM();
 				}
 
-				string serialNumberOriginal = ConfigurationService.Get<string>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.OriginalInstrumentSerialNumber);
+				string serialNumberOriginal = ConfigurationService.Get<string>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InstrumentNewSerialNumber);
 				// A non-empty stored original serial (saved before a firmware load) is written
 				// back to the EEPROM and then cleared, so it is restored only once.
 				if (serialNumberOriginal != "")
@@ -819,7 +819,7 @@ namespace ControllerXFe_24PSim
 					});
 					InstrumentSerialNumberEEPROM = serialNumberOriginal;
 					serialNumberOriginal = "";
-					ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.OriginalInstrumentSerialNumber, serialNumberOriginal.ToString(CultureInfo.InvariantCulture), "");
+					ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InstrumentNewSerialNumber, serialNumberOriginal.ToString(CultureInfo.InvariantCulture), "");
 					ConfigurationService.SaveInstrumentConfigurationData();
 				}
 
@@ -929,7 +929,7 @@ namespace ControllerXFe_24PSim
 			try
 			{
 				string serialNumber = InstrumentSerialNumber;
-				_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.OriginalInstrumentSerialNumber, serialNumber.ToString(CultureInfo.InvariantCulture), "");
+				_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InstrumentNewSerialNumber, serialNumber.ToString(CultureInfo.InvariantCulture), "");
 				_configurationService.SaveInstrumentConfigurationData();
 				base.ExecuteLoadFirmwareOnBoard(Info);
 			}
@@ -1005,7 +1005,7 @@ namespace ControllerXFe_24PSim
 			ControllerEO = new ControllerEOXFe_24PSim(ControllerMonitoring, ConfigurationService);
 
 
-			ControllerCommunication.RecordToFile = _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.RecordCommsActionsToFile);
+			ControllerCommunication.RecordToFile = _configurationService.Get<bool>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.RecordController);
 
 			ControllerWandBarcode = new ControllerBarcodeWandXFe_24PSim(EventAggregator, PlateService);
 			ControllerWandBarcode.Init();
@@ -1501,7 +1501,7 @@ namespace ControllerXFe_24PSim
 					TimeSpan inst_Cal_Dur = DateTime.Now - Calibration.CalibrationDate + this.PreCalibrationDuration;
 					if (x.AddToCurrentAssay)
 					{
-						_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.LastCalDurationWithPrecal, inst_Cal_Dur.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
+						_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.DurationOfLastCalibrationUsed24P, inst_Cal_Dur.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
 						_configurationService.SaveInstrumentConfigurationData();
 						SendCalibrationToCurrentAssay(true);
 						try
@@ -2591,7 +2591,7 @@ namespace ControllerXFe_24PSim
 			if (!ControllerCommunication.Connected)
 			{
 				MIRONO.Infrastructure.Events.LoadFirmwareChange Change1 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(
-					MIRONO.Infrastructure.Events.LoadFirmwareChangeType.At, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
+					MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
 				firwmareEvent.Publish(Change1);
 				throw new Xfe.Instrument.Controller.Exceptions.XFEInstrumentControllerException("Lost communication", Xfe.Instrument.Controller.Enums.XFEInstrumentControllerExceptionType.LostCommunications);
 			}
@@ -2600,9 +2600,9 @@ namespace ControllerXFe_24PSim
 			{
 				if (askForUserInput)
 				{
-					this.RequestDisplayError("Load Firmware Failure", "Revision is not compatible.", MIRONO.Infrastructure.Events.ClientAttentionRequest.ErrorDialog, LEDColor.Red);
+					this.RequestDisplayError("Load Firmware Failure", "Revision is not compatible.", MIRONO.Infrastructure.Events.ClientAttentionRequest.GenericError, LEDColor.Red);
 				}
-				MIRONO.Infrastructure.Events.LoadFirmwareChange Change2 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.At,
+				MIRONO.Infrastructure.Events.LoadFirmwareChange Change2 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled,
 					Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isIncompatibleFirmware);
 				firwmareEvent.Publish(Change2);
 				// Returning true here means the load was not done: incompatible, declined, aborted
@@ -2634,16 +2634,16 @@ namespace ControllerXFe_24PSim
 			{
 				if (newRevision <= boardRevision)
 				{
-					MIRONO.Infrastructure.Events.LoadFirmwareChange Change3 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.AskingIdentical,
+					MIRONO.Infrastructure.Events.LoadFirmwareChange Change3 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder,
 						Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
 
 					firwmareEvent.Publish(Change3);
 					if (askForUserInput)
 					{
-						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.NoBlocking, "", true);
+						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.FirmwareUpdateDone, "", true);
 						if (EndCurrentAction == true)
 						{
-							Change3.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.UserDecide;
+							Change3.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
 							Change3.Info = 1;
 							firwmareEvent.Publish(Change3);
 							return true;
@@ -2664,15 +2664,15 @@ namespace ControllerXFe_24PSim
 			{
 				if (newRevision <= ControllerCommunication.GetEOFirmwareRevision(Board))
 				{
-					MIRONO.Infrastructure.Events.LoadFirmwareChange Change4 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.AskingIdentical, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
+					MIRONO.Infrastructure.Events.LoadFirmwareChange Change4 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
 
 					firwmareEvent.Publish(Change4);
 					if (askForUserInput)
 					{
-						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.NoBlocking, "", true);
+						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.FirmwareUpdateDone, "", true);
 						if (EndCurrentAction == true)
 						{
-							Change4.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.UserDecide;
+							Change4.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
 							Change4.Info = 1;
 							firwmareEvent.Publish(Change4);
 							return true;
@@ -2690,7 +2690,7 @@ namespace ControllerXFe_24PSim
 
 			if (ControllerLoader.PrepareLoadFirmwareOnBoard(Board, FileName))
 			{
-				MIRONO.Infrastructure.Events.LoadFirmwareChange Change5 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.At, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
+				MIRONO.Infrastructure.Events.LoadFirmwareChange Change5 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
 				firwmareEvent.Publish(Change5);
 				return true;
 			}

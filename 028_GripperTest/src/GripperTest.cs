@@ -172,7 +172,7 @@ namespace GripperTest
                    if (ans == TestAnswer.No)
                    {
                        AbortTest();
-                       CompleteTest();
+                       CheckAbort();
                        Controller.UseCartridgeDetection = useCartridgeDetection;
                        return;
                    }

@@ -258,7 +258,7 @@ namespace LEDReferenceTest
         {
             ResetTest();
             // A true result from BeginTest ends the run before any hardware is touched.
-            if (BeginTest(FromUtility: true)) return;
+            if (BeginTest(true)) return;
 
             // Vermillion and Vermillion Lite
             if (Controller.Descriptor == InstrumentDescriptor.SpecialPurpose2 || 
@@ -775,7 +775,7 @@ namespace LEDReferenceTest
                      Controller.Descriptor == InstrumentDescriptor.SpecialPurpose3 ||     // Vermillion
                      Controller.Descriptor == InstrumentDescriptor.Vermillion))  // Vermillion Lite
                 {
-                    Controller.ControllerEO.SetReferenceGain(Board, column, gains[column], OneLock: false);
+                    Controller.ControllerEO.SetReferenceGain(Board, column, gains[column], false);
                 }
             }
 

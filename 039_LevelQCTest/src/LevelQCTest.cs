@@ -397,10 +397,10 @@ namespace LevelQCTest
                         double value = 0;
                         switch (dataType)
                         {
-                            case O2Key:
+                            case "O2":
                                 value = data.O2;
                                 break;
-                            case pHKey:
+                            case "pH":
                                 value = data.Ph;
                                 break;
                         }                        
@@ -460,15 +460,15 @@ namespace LevelQCTest
                         string testName = "";
                         switch (dataType)
                         {
-                            case OCRKey:
+                            case "OCR":
                                 value = rateBucket[wellNum].OCR;
                                 testName = O2Key + ":" + subTestName;
                                 break;
-                            case ECARKey:
+                            case "ECAR":
                                 value = rateBucket[wellNum].ECAR;
                                 testName = pHKey + ":" + subTestName;
                                 break;
-                            case PERKey:
+                            case "PER":
                                 value = rateBucket[wellNum].Per;
                                 break;
                         }

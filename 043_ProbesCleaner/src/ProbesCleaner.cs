@@ -3,13 +3,10 @@ using System.ComponentModel.Composition;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Helpers;
-using MIRONO.Infrastructure.Domain;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Interfaces.Repositories;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Instrument.Controller;
-using MIRONO.Infrastructure.Instrument.Data;
 using Test.TestBase;
 
 namespace ProbesCleaner
@@ -151,7 +148,7 @@ namespace ProbesCleaner
 
 
                 //X-Axis on pos 1
-                if (GoTo<MotorAxis>(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
+                if (GoTo(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
                     return;
 
                 while (true)
@@ -163,7 +160,7 @@ namespace ProbesCleaner
                         return;
                     _position = _position + 1;
 
-                    if (GoTo<MotorAxis>(MotorAxis.XAxis, MotorPosition.Probing, _position, _range, true)) // index 3-testing
+                    if (GoTo(MotorAxis.XAxis, MotorPosition.Probing, _position, _range, true)) // index 3-testing
                         return;
 
                     //get plate type, check that its a clenaing plate, instruct user to change if its not
@@ -176,7 +173,7 @@ namespace ProbesCleaner
                     if (plateType.Length == 0)
                     {
                         Controller.WaitForUserAction("No plate barcode decoded.", false, ClientAttentionRequest.ConCleanProbeInstruction, "", true);
-                        if (GoTo<MotorAxis>(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
+                        if (GoTo(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
                             return;
                         continue;
                     }
@@ -206,7 +203,7 @@ namespace ProbesCleaner
                     if (startOver)
                     {
                         Controller.WaitForUserAction("This is not a cleaning plate.", false, ClientAttentionRequest.ConCleanProbeInstruction2, "", true);
-                        if (GoTo<MotorAxis>(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
+                        if (GoTo(MotorAxis.XAxis, MotorPosition.Unload, _position, _range, true))
                             return;
                     }
                     else
@@ -216,14 +213,14 @@ namespace ProbesCleaner
 
 
                 //X-Axis on pos 2 (mix protocol 1)
-                if (GoTo<MotorAxis>(MotorAxis.XAxis, MotorPosition.P2, _position, _range, true))
+                if (GoTo(MotorAxis.XAxis, MotorPosition.P2, _position, _range, true))
                     return;
 
 
                 //Y-Axist 2 (Mix1)
                 _position = _position + 1;
                 // The tray sits at Mix1 for the initial wait, which uses parameter 0.
-                if (GoTo<MotorAxis>(MotorAxis.YAxis, MotorPosition.Mix1, _position, _range, true))
+                if (GoTo(MotorAxis.YAxis, MotorPosition.Mix1, _position, _range, true))
                     return;
 
 
@@ -235,7 +232,7 @@ namespace ProbesCleaner
                 //Y-Axist 3 (Mix2)
                 _position = _position + 1;
                 // Mix2 is the position where mixing runs for the time in parameter 1.
-                if (GoTo<MotorAxis>(MotorAxis.YAxis, MotorPosition.Mix2, _position, _range, true))
+                if (GoTo(MotorAxis.YAxis, MotorPosition.Mix2, _position, _range, true))
                     return;
 
 
@@ -248,7 +245,7 @@ namespace ProbesCleaner
                 //Y-Axis back to Mix1 for the final wait
                 _position = _position + 1;
                 // The tray returns to Mix1 for the final wait, which uses parameter 2.
-                if (GoTo<MotorAxis>(MotorAxis.YAxis, MotorPosition.Mix1, _position, _range, true))
+                if (GoTo(MotorAxis.YAxis, MotorPosition.Mix1, _position, _range, true))
                     return;
 
 
@@ -258,7 +255,7 @@ namespace ProbesCleaner
 
                 //Y-Axis to eject position
                 _position = _position + 1;
-                if (GoTo<MotorAxis>(MotorAxis.YAxis, MotorPosition.Eject, _position, _range, true))
+                if (GoTo(MotorAxis.YAxis, MotorPosition.Eject, _position, _range, true))
                     return;
 
 

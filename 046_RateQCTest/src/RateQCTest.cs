@@ -8,12 +8,10 @@ using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.DataClasses;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Models;
 
 namespace RateQCTest
 {

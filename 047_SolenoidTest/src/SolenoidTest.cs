@@ -15,6 +15,7 @@ namespace SolenoidTest
     /// <summary>
     /// Check if the valves are working properly
     /// </summary>
+    [Export(typeof(ITestInterface))]
     [ExportOrderMap("OverallSystemTest5")]
     public class SolenoidTest : XFETestBase, ITestInterface, IPartImportsSatisfiedNotification
     {

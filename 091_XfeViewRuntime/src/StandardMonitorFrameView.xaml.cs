@@ -10,9 +10,10 @@ using MIRONO.Presentation.Controls;
 namespace Xfe.View.Runtime
 {
     [Export(typeof(StandardMonitorFrameView))]
+    [Export(typeof(IRuntimeFrameView))]
     [Region(Regions.GroupWellMonitorFrame)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    public partial class StandardMonitorFrameView
+    public partial class StandardMonitorFrameView : UserControl, IRuntimeFrameView
     {
         public StandardMonitorFrameView()
         {

@@ -18,7 +18,7 @@ namespace Controllers.XFe24.Tests
         {
             using (var program = new Program24().Connected())
             {
-                var steps = new ConcurrentQueue<MIRONO.Infrastructure.Events.ProtocolSubInstruction>();
+                var steps = new ConcurrentQueue<ProtocolSubInstruction>();
                 program.Events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(change => steps.Enqueue(change.ProtocolIndex), true);
                 var ticks = new ConcurrentQueue<TickEventData>();
                 program.Events.GetEvent<NewTickEvent_BG>().Subscribe(ticks.Enqueue, true);
@@ -35,14 +35,12 @@ namespace Controllers.XFe24.Tests
                 program.Controller.DoProtocol(assay.Protocol.Instructions.Cast<object>().ToList(), true, new List<string> { "O2" }, false);
 
                 Assert.True(program.Requested(ClientAttentionRequest.End_Assay_Success));
-                var run = steps.SkipWhile(step => step != MIRONO.Infrastructure.Events.ProtocolSubInstruction.LoopStart).ToList();
-                Assert.Equal(new List<MIRONO.Infrastructure.Events.ProtocolSubInstruction>
+                var run = steps.SkipWhile(step => step != ProtocolSubInstruction.LoopStart).ToList();
+                Assert.Equal(new List<ProtocolSubInstruction>
                 {
-                    MIRONO.Infrastructure.Events.ProtocolSubInstruction.LoopStart, MIRONO.Infrastructure.Events.ProtocolSubInstruction.Mix,
-                    MIRONO.Infrastructure.Events.ProtocolSubInstruction.Wait, MIRONO.Infrastructure.Events.ProtocolSubInstruction.Measure,
-                    MIRONO.Infrastructure.Events.ProtocolSubInstruction.LoopEnd, MIRONO.Infrastructure.Events.ProtocolSubInstruction.Inject,
-                    MIRONO.Infrastructure.Events.ProtocolSubInstruction.LoopStart, MIRONO.Infrastructure.Events.ProtocolSubInstruction.Measure,
-                    MIRONO.Infrastructure.Events.ProtocolSubInstruction.LoopEnd, MIRONO.Infrastructure.Events.ProtocolSubInstruction.UnloadCartridge
+                    ProtocolSubInstruction.LoopStart, ProtocolSubInstruction.Mix, ProtocolSubInstruction.Wait, ProtocolSubInstruction.Measure,
+                    ProtocolSubInstruction.LoopEnd, ProtocolSubInstruction.Inject, ProtocolSubInstruction.LoopStart, ProtocolSubInstruction.Measure,
+                    ProtocolSubInstruction.LoopEnd, ProtocolSubInstruction.UnloadCartridge
                 }, run);
                 // Each measurement brings O2 readings of all 24 wells.
                 var measured = ticks.Where(tick => !tick.CalibrationTick).Select(tick => ((CXFE_PlateTickData)tick.Data).GetTickData("O2")).ToList();

@@ -29,8 +29,8 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void TemperatureWidgetRaisesItsAlarmFromTheAnalyzersReading()
         {
-            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "32");
-            _program.Settings.Set(ConfigurationSetting.TrayTemperatureDrift, "1");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
             var widget = _program.Widget<TemperatureWidgetViewModel>();
             Assert.False(widget.IsTempOutOfRange);
 
@@ -48,7 +48,7 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void TemperatureSettingsAreSavedOnlyOnceEditedAndTheAnalyzerHasReported()
         {
-            _program.Settings.Set(ConfigurationSetting.TargetTrayTemperature, "37");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "37");
             _program.Settings.Set(ConfigurationSetting.HeaterOn, "True");
             var widget = _program.Widget<TemperatureWidgetViewModel>();
             Assert.Equal("Heater On", widget.Name);
@@ -57,7 +57,7 @@ namespace MIRONO.Widgets.Tests
             widget.TrayTargetTemperature = 36;
             Assert.True(widget.SaveCommand.CanExecute(null));
             widget.SaveCommand.Execute(null);
-            Assert.Equal(37.0, _program.Settings.Get<double>(ConfigurationSetting.TargetTrayTemperature));
+            Assert.Equal(37.0, _program.Settings.Get<double>(ConfigurationSetting.TrayTargetTemperature));
             Assert.Equal(37.0, widget.TrayTargetTemperature);
 
             var saved = false;
@@ -65,7 +65,7 @@ namespace MIRONO.Widgets.Tests
             _program.OnUi(() => _program.Analyzer.Connected());
             widget.TrayTargetTemperature = 36;
             widget.SaveCommand.Execute(null);
-            Assert.Equal(36.0, _program.Settings.Get<double>(ConfigurationSetting.TargetTrayTemperature));
+            Assert.Equal(36.0, _program.Settings.Get<double>(ConfigurationSetting.TrayTargetTemperature));
             Assert.True(saved);
         }
 

@@ -100,6 +100,33 @@ namespace MIRONO.Widgets.Tests
         }
 
         [Fact]
+        public void AnalyzersTemperatureAlarmOpensTheAlarmWindowWhereTheToleranceIsWidened()
+        {
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDriftMax, "5");
+            _program.Proxy.SetupGet(p => p.TempOORAlarmStatus).Returns(true);
+            var settingsChanged = false;
+            _program.Events.GetEvent<TrayTemperatureSettingsChangeEvent>().Subscribe(t => settingsChanged = true, true);
+            WhenShown<ITrayTemperatureAlarmStatusWindow, TrayTemperatureAlarmStatusViewModel>(alarm =>
+            {
+                alarm.TolerancePlus.Execute(null);
+                alarm.SaveCommand.Execute(null);
+            });
+
+            // The tray reads about 37 degrees while the analyzer is told to hold 32.
+            _program.OnUi(() =>
+            {
+                _program.Analyzer.Connected();
+                _program.Analyzer.Manager.SetTemperatureMonitoringInfo(true, true, 1.0, 32.0);
+                _program.Analyzer.Controller.MonitorInstrument(true);
+            });
+
+            Assert.Equal(1.1, _program.Settings.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift));
+            Assert.True(settingsChanged);
+            _program.Proxy.Verify(p => p.ResetTempOORAlarm());
+        }
+
+        [Fact]
         public void AttentionRequestShowsAMessageBoxWhoseAnswerResumesTheAssay()
         {
             MessageBoxViewModel shown = null;

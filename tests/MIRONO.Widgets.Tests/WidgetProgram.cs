@@ -46,7 +46,7 @@ namespace MIRONO.Widgets.Tests
             // The widgets' view models; their windows are WPF and are not made here.
             var catalog = new TypeCatalog(
                 typeof(StatusWidgetViewModel), typeof(AssayCompleteActionViewModel), typeof(ControllerMustBeRebootedViewModel),
-                typeof(CartridgeBarcodeFailureActionViewModel), typeof(ServiceLogWindowViewModel),
+                typeof(CartridgeBarcodeFailureActionViewModel), typeof(ServiceLogWindowViewModel), typeof(TrayTemperatureAlarmStatusViewModel),
                 typeof(TemperatureWidgetViewModel), typeof(HeaterWidgetViewModel),
                 typeof(Xfe96), typeof(AppAndInstrumentLocator));
             _container = new CompositionContainer(catalog);

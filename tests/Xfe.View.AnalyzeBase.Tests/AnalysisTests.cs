@@ -108,7 +108,7 @@ namespace Xfe.View.AnalyzeBase.Tests
             OnUi(() =>
             {
                 view.Rates.AvailableBaseLinePoints.Single(p => p.IndexPosition == 1 && p.IsEnabled).IsBaseline = true;
-                view.Rates.BaselineMode = BaselineMode.Period;     // as the toolbar's baseline box sets it
+                view.Rates.BaselineMode = BaselineMode.Rate;     // as the toolbar's baseline box sets it
                 view.Rates.SelectionChanged(null);
             });
 

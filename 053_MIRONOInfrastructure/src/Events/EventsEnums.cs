@@ -188,6 +188,12 @@ namespace MIRONO.Infrastructure.Events
     /// </summary>
     public enum LoadFirmwareErrorType { Success, Communication, Compatibility, Transmission, SameOrOlderRevision };
 
+    /// <summary>
+    /// Why a firmware load did not go ahead, as the Info of its LoadFirmwareChange: the controller
+    /// base (007) reports the same reasons with the same numbers.
+    /// </summary>
+    public enum LoadFirmwareInfo { isComunicationLost = 1, isIncompatibleFirmware = 2, askingForLoadingTheSame = 4 }
+
     public enum ControllerActionStatusType { ActionStart, ActionEnd, ActionProgress, Finished = ActionEnd, Progress = ActionProgress, Started = ActionStart }
 
     /// <summary>

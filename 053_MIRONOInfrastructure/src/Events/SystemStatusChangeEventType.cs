@@ -76,7 +76,7 @@ namespace MIRONO.Infrastructure.Events
         Completed = 59,
         ConfigurationReload = 60,
         ConnectFail = 61,
-        ConnectSucceed = 62,
+        ConnectSucceed = ServicesStarted,
         ControlComplete = 63,
         DeviceConnected = 64,
         DeviceConnecting = 65,

@@ -9,16 +9,17 @@ namespace MIRONO.Infrastructure.Events
         YesNoCancel,
         OKCancel,
         OK,
-        InfoQuestion = 4,
-        Message = 5,
-        Ok = 6,
-        OkCancelQuestion = 7,
-        OkOnly = 8,
-        Special = 9,
-        Warning = 10,
-        YESNO = 11,
-        YesNo = 12,
-        YesNoQuestion = 13
+        // The names the tests ask with and the diagnostic pages (063) answer for the same prompts.
+        InfoQuestion = OK,
+        Message = OK,
+        Ok = OK,
+        OkCancelQuestion = OKCancel,
+        OkOnly = OK,
+        Special = PortsConfirmation,
+        Warning = OK,
+        YESNO = YesNoCancel,
+        YesNo = YesNoCancel,
+        YesNoQuestion = YesNoCancel
     }
 
     /// <summary>
@@ -30,12 +31,13 @@ namespace MIRONO.Infrastructure.Events
         No,
         ok,
         Cancel,
-        ABORTED = 4,
-        CANCEL = 5,
+        // The names the tests read for the answers the diagnostic pages give (Cancel also when aborted).
+        ABORTED = Cancel,
+        CANCEL = Cancel,
         NONE = 6,
-        OK = 7,
-        Ok = 8,
-        YES = 9
+        OK = ok,
+        Ok = ok,
+        YES = Yes
     }
 
 }

@@ -22,23 +22,14 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
-using MIRONO.Infrastructure.Interfaces.Communication;
-using MIRONO.Infrastructure.Interfaces.Repositories;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Views;
-using MIRONO.Infrastructure.Regions;
-using MIRONO.Infrastructure.Services;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.LineChart;
-using MIRONO.Presentation.Infrastructure;
 using MIRONO.Presentation.Infrastructure.Model;
-using MIRONO.Presentation.Infrastructure.RatePlot;
-using XFE.Process.Controller.Controller;
 using MIRONO.Widgets.StatusWidget;
-using XFE.View.Base.ViewHelper;
 using Xfe.View.Base.ViewModel;
 using Xfe.View.Runtime.ViewModel.Instructions;
-using RuntimeView = Xfe.View.Runtime;
 
 namespace Xfe.View.Runtime.ViewModel
 {

@@ -26,9 +26,7 @@ using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls.GroupList;
 using MIRONO.Presentation.Controls.LineChart;
 using Xfe.View.Base.ViewModel;
-using XFE.View.Runtime.View;
 using DataQCTestBase;
-using RuntimeView = XFE.View.Runtime.View;
 
 namespace Xfe.View.Runtime.ViewModel
 {

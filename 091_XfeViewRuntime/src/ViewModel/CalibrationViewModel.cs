@@ -311,6 +311,19 @@ namespace Xfe.View.Runtime.ViewModel
             }
         }
 
+        /// <summary>The page that prints or copies the given element; null when the argument is no element.</summary>
+        private Visual GetOutput(object arg)
+        {
+            var target = arg as FrameworkElement;
+
+            if (target == null)
+            {
+                return null;
+            }
+
+            return ReportService.GetSinglePageReportVisual(target, null, null);
+        }
+
         public override bool CanExport(object arg)
         {
             // Export is allowed only when every well that has a calibration list holds at least

@@ -60,7 +60,7 @@ namespace Xfe.View.Runtime.ViewModel
 
         protected override FrameViewType TypeOfFrame
         {
-            get { return FrameViewType.Assay; }
+            get { return FrameViewType.monitor; }
         }
 
         public IAssayMonitorViewModel AssayMonitorView
@@ -203,6 +203,12 @@ namespace Xfe.View.Runtime.ViewModel
 
         #endregion
 
+        /// <summary>The monitor of the running assay; a frame without one returns null.</summary>
+        public virtual IAssayMonitorViewModel GetMonitorViewModel()
+        {
+            return null;
+        }
+
         #region Commands
 
         public RelayCommand CloseViewCommand { get; private set; }
@@ -275,7 +281,7 @@ namespace Xfe.View.Runtime.ViewModel
             try
             {
                 // All view types (assay, calibration, reports) may be closed thru the close tab icon on the active assay view.
-                base.CloseView(FrameViewType.Assay, false, false);
+                base.CloseView(FrameViewType.monitor, false, false);
             }
 
             catch (Exception ex)

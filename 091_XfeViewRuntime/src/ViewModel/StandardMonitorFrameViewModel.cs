@@ -16,7 +16,7 @@ namespace Xfe.View.Runtime.ViewModel
     /// <summary>
     ///     Represents a XAML view model for the experimentation into run service phase.
     /// </summary>
-    [Export(typeof(IRuntimeFrameView))]
+    [Export(typeof(IRuntimeFrameViewModel))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
 
     public partial class StandardMonitorFrameViewModel : MonitorFrameViewModelBase, IRuntimeFrameViewModel
@@ -47,7 +47,7 @@ namespace Xfe.View.Runtime.ViewModel
             try
             {
                 // All view types (assay, calibration, reports) may be closed thru the close tab icon on the active assay view.
-                base.CloseView(FrameViewType.Assay, false, false);
+                base.CloseView(FrameViewType.monitor, false, false);
             }
 
             catch (Exception ex)

@@ -11,6 +11,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Commands;
 using CommonServiceLocator;
+using MIRONO.Infrastructure.Helpers;
 
 namespace MIRONO.Widgets.ProbeWidget.ViewModel
 {
@@ -18,6 +19,8 @@ namespace MIRONO.Widgets.ProbeWidget.ViewModel
     /// Probe and cartridge commands for the widget; availability comes from ServiceProxy flags,
     /// while Enabled blocks the whole panel during tests or automation.
     /// </summary>
+    [Export(typeof(IWidget))]
+    [ExportOrderMap("4")]
     public class ProbeWidgetViewModel : WidgetViewModelBase<IProbesPopupWindow>
     {
         [Import]

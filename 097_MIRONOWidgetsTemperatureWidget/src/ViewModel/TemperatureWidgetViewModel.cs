@@ -213,7 +213,7 @@ namespace MIRONO.Widgets.TemperatureWidget.ViewModel
         {
             // Reads the saved setting, not the edited TrayTargetTemperature, so it changes only
             // after a save; any nonzero difference from 37 counts.
-            get { return Math.Abs((ServiceLocator.Current.GetInstance<IConfigurationService>().Get<double>(ConfigurationSetting.TargetTrayTemperature) - 37)) > 0; }
+            get { return Math.Abs((ServiceLocator.Current.GetInstance<IConfigurationService>().Get<double>(ConfigurationSetting.TrayTargetTemperature) - 37)) > 0; }
         }
 
         public bool IsProtocolRunning
@@ -418,13 +418,13 @@ namespace MIRONO.Widgets.TemperatureWidget.ViewModel
             // Runs once until _initialized is cleared by ReloadProperties or CancelChanges.
             if (ConfigurationService != null && !_initialized)
             {
-                TrayTargetTemperature = ConfigurationService.Get<double>(ConfigurationSetting.TargetTrayTemperature);
-                TrayTargetTemperatureMin = ConfigurationService.Get<double>(ConfigurationSetting.MinTrayTemperature);
-                TrayTargetTemperatureMax = ConfigurationService.Get<double>(ConfigurationSetting.MaxTrayTemperature);
-                TrayTargetTemperatureDrift = ConfigurationService.Get<double>(ConfigurationSetting.TrayTemperatureDrift);
-                TrayTargetTemperatureDriftMin = ConfigurationService.Get<double>(ConfigurationSetting.MinTrayTemperatureDrift);
-                TrayTargetTemperatureDriftMax = ConfigurationService.Get<double>(ConfigurationSetting.MaxTrayTemperatureDrift);
-                TrayTargetTemperatureDriftOn = ConfigurationService.Get<bool>(ConfigurationSetting.TrayTemperatureDriftOn);
+                TrayTargetTemperature = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature);
+                TrayTargetTemperatureMin = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureMin);
+                TrayTargetTemperatureMax = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureMax);
+                TrayTargetTemperatureDrift = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift);
+                TrayTargetTemperatureDriftMin = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDriftMin);
+                TrayTargetTemperatureDriftMax = ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDriftMax);
+                TrayTargetTemperatureDriftOn = ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn);
                 // Setting properties marks the form dirty, so the flag is cleared after all of
                 // them.
                 HeaterOn = ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn);
@@ -451,10 +451,10 @@ namespace MIRONO.Widgets.TemperatureWidget.ViewModel
             	// Drift is written with one decimal in invariant culture, e.g. 0.25 becomes "0.3"
             	// and 0.2 becomes "0.2"; the target is written without rounding.
             	string tempDrift = TrayTargetTemperatureDrift.ToString("F1", CultureInfo.InvariantCulture);
-				ConfigurationService.Set(ConfigurationSetting.TargetTrayTemperature, TrayTargetTemperature.ToString(CultureInfo.InvariantCulture), "");
-				ConfigurationService.Set(ConfigurationSetting.TrayTemperatureDrift, tempDrift, "");
+				ConfigurationService.Set(ConfigurationSetting.TrayTargetTemperature, TrayTargetTemperature.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(ConfigurationSetting.TrayTargetTemperatureDrift, tempDrift, "");
 				// Min and max limits are not written; only the editable values are saved.
-				ConfigurationService.Set(ConfigurationSetting.TrayTemperatureDriftOn, TrayTargetTemperatureDriftOn.ToString(CultureInfo.InvariantCulture), "");
+				ConfigurationService.Set(ConfigurationSetting.TrayTargetTemperatureDriftOn, TrayTargetTemperatureDriftOn.ToString(CultureInfo.InvariantCulture), "");
 				ConfigurationService.Set(ConfigurationSetting.HeaterOn, HeaterOn.ToString(CultureInfo.InvariantCulture), "");
 				_isDirty = false;
 				UpdateCommands();

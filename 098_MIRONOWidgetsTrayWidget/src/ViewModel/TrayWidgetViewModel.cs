@@ -8,9 +8,12 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Presentation.Controls;
 using MIRONO.Widgets.TrayWidget.Properties;
+using MIRONO.Infrastructure.Helpers;
 
 namespace MIRONO.Widgets.TrayWidget.ViewModel
 {
+    [Export(typeof(IWidget))]
+    [ExportOrderMap("3")]
     public class TrayWidgetViewModel : WidgetViewModelBase<ITrayPopupWindow>
     {
 

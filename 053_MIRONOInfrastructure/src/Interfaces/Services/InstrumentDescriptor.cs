@@ -235,6 +235,18 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         xf8 = 215,
         xf96 = 216,
         xfp24 = 217,
-        xfp96 = 218
+        xfp96 = 218,
+        // The names the noise test (041) and the voltage test (050) list.
+        ThermorackF = 219,
+        BlanksF = 220,
+        ReferenceF = 221,
+        SummationF = 222,
+        XYThetaStageF = 223,
+        ZStageF = 224,
+        GSCAlphaF = 225,
+        LSEAggregationF = 226,
+        XFe24Dev = 227,
+        XFe24PCR = 228,
+        XFe96PCR = 229
     }
 }

@@ -108,7 +108,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                 Duration = TimeSpan.FromSeconds(_calibrationModel.PrecalibrationDuration)
             };
 
-            Commands.Add(new PreCalibrationCommandViewModel(precalibrationCommand));
+            Commands.Add(new PreCalibrationCommandViewModel(precalibrationCommand, assayInstrument));
 
             if (_calibrationModel.EqualibrateAfterCalibrate)
             {
@@ -117,7 +117,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                     Duration = TimeSpan.FromMinutes(_calibrationModel.LoopCount * (_calibrationModel.MixTime + _calibrationModel.WaitTime + _calibrationModel.MeasureTime).TotalMinutes)
                 };
 
-                Commands.Add(new EquilibrateCommandViewModel(equilibrateCommand));
+                Commands.Add(new EquilibrateCommandViewModel(equilibrateCommand, assayInstrument));
             }
         }
         #endregion Methods

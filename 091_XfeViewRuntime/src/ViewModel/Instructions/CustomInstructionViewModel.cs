@@ -11,9 +11,6 @@ using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Interfaces.Commands;
-using MIRONO.Infrastructure.Interfaces.Core;
-using MIRONO.Infrastructure.Interfaces.Data;
 
 
 using Xfe.View.Runtime.ViewModel.Commands;

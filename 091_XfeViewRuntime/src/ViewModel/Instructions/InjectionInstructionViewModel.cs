@@ -6,7 +6,6 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Interfaces;

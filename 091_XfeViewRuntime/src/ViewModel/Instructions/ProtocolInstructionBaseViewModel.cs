@@ -10,7 +10,6 @@ using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Client.Domain.Assay.Protocol.Commands;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;

@@ -91,10 +91,10 @@ namespace Xfe.View.AnalyzeBase
             // over.
             _baselineRates.Clear();
 
-            // In BeginPeriod mode the baseline is a set of zero-based measurement indices. In
+            // In Rate mode the baseline is a set of zero-based measurement indices. In
             // group mode it is a set of well channels, so the list means different things
             // depending on BaselineMode.
-            if (BaselineMode == BaselineMode.BeginPeriod)
+            if (BaselineMode == BaselineMode.Rate)
             {
                 if (AvailableBaseLinePoints != null && AvailableBaseLinePoints.Count > 0)
                 {
@@ -206,8 +206,8 @@ namespace Xfe.View.AnalyzeBase
 
             _baselineRates.Clear();
 
-            // BeginPeriod stores zero-based period indices. Other modes store well channels.
-            if (BaselineMode == BaselineMode.BeginPeriod)
+            // Rate stores zero-based period indices. Other modes store well channels.
+            if (BaselineMode == BaselineMode.Rate)
             {
                 if (AvailableBaseLinePoints != null && AvailableBaseLinePoints.Count > 0)
                 {

@@ -109,7 +109,6 @@ namespace Xfe.View.AnalyzeBase
             GroupSettings.PropertyChanged += OnGroupOptionsDialogPropertyChanged;
 
             DoRefresh = true;
-            OnSelectionChange = SelectionChanged;
 
             RefreshCalculationCommand = new RelayCommand(ExecuteRefreshCalculation, CanRefreshCalculation);
             ToggleNormalizationCommand = new RelayCommand(ExecuteToggleNormalization, CanToggleNormalization);
@@ -319,11 +318,6 @@ namespace Xfe.View.AnalyzeBase
         public ObservableCollection<IDisplayPeriod> MeasurementPeriods
         {
             get { return _measurementPeriods; }
-        }
-
-        public ObservableCollection<IDisplayPeriod> Injections
-        {
-            get { return _injections; }
         }
 
         public int MeasurementCount

@@ -15,7 +15,7 @@ namespace MIRONO.Client.Domain.Assay.Data
             Valid = true;
         }
 
-        public DataPoint(int well, int measurement, double x, double y, double errorX, double errorY, double confidence, string label, bool valid)
+        public DataPoint(int well, int measurement, double x, double y, double errorX, double errorY, double confidence, string label = "", bool valid = true)
             : this(well, measurement, x, y, errorX, errorY, confidence, label, valid, false)
         {
         }

@@ -481,7 +481,7 @@ namespace Xfe.View.AnalyzeBase.Controls.ViewToolbar
 
             // The mode must be set before SelectionChanged so the request is built for period
             // baselines.
-            analyze.BaselineMode = BaselineMode.Period;
+            analyze.BaselineMode = BaselineMode.Rate;
             analyze.SelectionChanged(null);
             
             // The name must be set after the reset loops. An Unchecked handler fired by those

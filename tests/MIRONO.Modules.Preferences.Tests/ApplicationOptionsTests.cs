@@ -1,0 +1,108 @@
+using System.Linq;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Modules.Preferences.ViewModel;
+using Moq;
+using Xfe.Services.Configuration.Tests;
+using Xunit;
+
+namespace MIRONO.Modules.Preferences.Tests
+{
+    /// <summary>The application options page ("General") of the preferences, over the configuration service.</summary>
+    public class ApplicationOptionsTests
+    {
+        public ApplicationOptionsTests()
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+        }
+
+        internal static ApplicationOptionsViewModel General(PreferencesProgram program)
+        {
+            var preferences = program.ViewModel<PreferencesRootViewModel>();
+            return program.OnUi(() => preferences.Options.OfType<ApplicationOptionsViewModel>().Single());
+        }
+
+        [Fact]
+        public void AChangedOption_IsSavedThroughTheConfigurationService()
+        {
+            ComposedProgram.RunInstalled(() =>
+            {
+                using (var program = new PreferencesProgram())
+                {
+                    var preferences = program.ViewModel<PreferencesRootViewModel>();
+                    Assert.Equal(new[] { "General", "Instrument", "Advanced", "Automation" }, program.OnUi(() => preferences.Options.Select(o => o.Header).ToArray()));
+                    var general = General(program);
+                    program.OnUi(() =>
+                    {
+                        Assert.False(general.SaveCommand.CanExecute(null));
+                        general.TemplateDirectory = "/lab/templates/";
+                        general.CatalogDirectory = "/lab/catalog/";
+                        general.ShowWhatsNew = true;
+                        Assert.True(general.IsDirty);
+                        Assert.True(preferences.IsDirty);
+                        Assert.True(general.SaveCommand.CanExecute(null));
+                        general.SaveCommand.Execute(null);
+                        Assert.False(general.IsDirty);
+                    });
+
+                    Assert.Equal("/lab/templates/", program.Configuration.Get<string>(ConfigurationSetting.TemplateDirectory));
+                    // The catalog service's folder, and the start-up's what's-new flag off the instrument.
+                    Assert.Equal("/lab/catalog/", program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog));
+                    Assert.False(program.Configuration.Get<bool>(ConfigurationSetting.HideWhatsNew));
+                }
+            });
+        }
+
+        [Fact]
+        public void Cancel_DropsTheEdits_OnlyWhenConfirmed()
+        {
+            ComposedProgram.RunInstalled(() =>
+            {
+                using (var program = new PreferencesProgram())
+                {
+                    var general = General(program);
+                    string catalog = program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog);
+                    program.OnUi(() => general.CatalogDirectory = "/elsewhere/");
+
+                    StandIns.Dialogs.Setup(d => d.Question("Cancel Changes", It.IsAny<string>(), "Yes", "No")).Returns(false);
+                    program.OnUi(() => general.CancelCommand.Execute(null));
+                    Assert.Equal("/elsewhere/", program.OnUi(() => general.CatalogDirectory));
+                    Assert.True(program.OnUi(() => general.IsDirty));
+
+                    StandIns.Dialogs.Setup(d => d.Question("Cancel Changes", It.IsAny<string>(), "Yes", "No")).Returns(true);
+                    program.OnUi(() => general.CancelCommand.Execute(null));
+                    Assert.Equal(catalog, program.OnUi(() => general.CatalogDirectory));
+                    Assert.False(program.OnUi(() => general.IsDirty));
+                    Assert.Equal(catalog, program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog));
+                }
+            });
+        }
+
+        [Fact]
+        public void Defaults_RestoreTheConfiguredDefaults_WhenConfirmed()
+        {
+            ComposedProgram.RunInstalled(() =>
+            {
+                using (var program = new PreferencesProgram())
+                {
+                    string catalog = program.Configuration.GetDefault(ConfigurationSetting.PathToCatalog);
+                    var general = General(program);
+                    program.OnUi(() =>
+                    {
+                        general.CatalogDirectory = "/elsewhere/";
+                        general.ShowWhatsNew = true;
+                        general.SaveCommand.Execute(null);
+                    });
+
+                    StandIns.Dialogs.Setup(d => d.Question("Reset Defaults", It.IsAny<string>(), "Yes", "No")).Returns(true);
+                    program.OnUi(() => general.DefaultCommand.Execute(null));
+
+                    Assert.Equal(catalog, program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog));
+                    Assert.True(program.Configuration.Get<bool>(ConfigurationSetting.HideWhatsNew));
+                    Assert.Equal(catalog, program.OnUi(() => general.CatalogDirectory));
+                    Assert.False(program.OnUi(() => general.ShowWhatsNew));
+                    Assert.False(program.OnUi(() => general.IsDirty));
+                }
+            });
+        }
+    }
+}
