@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Controller.XFe_24Sim;
 using ControllerBase.Services;
 using MIRONO.Infrastructure;
@@ -29,6 +30,37 @@ namespace Controllers.XFe24.Tests
                 Assert.Single(versions.EOBoards);
                 Assert.Equal(program.Controller.ControllerCommunication.FirmwareRevision.ToString("F2"), versions.MainBoard);
                 Assert.Equal(program.Controller.ControllerCommunication.FirmwareRevision, program.Configuration.Data.VersionsSettings.MainBoard);
+            }
+        }
+
+        [Fact]
+        public void TheProgramFindsEachXFe24ControllerByTheNameTheManagerAsksFor()
+        {
+            using (var program = new Program24())
+            {
+                // The names the manager maps the attached instrument to, and in simulation those plus "Sim".
+                foreach (string name in new[] { "ControllerXFe_24", "ControllerXfe_24P", "ControllerXFe_24Sim", "ControllerXFe_24PSim" })
+                    Assert.Equal(name.ToLower(), program.Locator.GetController(name).Name.ToLower());
+                Assert.Throws<XfeMissingControllerException>(() => program.Locator.GetController("ControllerXFe_24PSimulator"));
+            }
+        }
+
+        [Fact]
+        public void TheXFe24PSimulatorConnectsWithTheXFe24PInstrumentType()
+        {
+            // 46 is the serial number prefix of the XFe24P.
+            using (var program = new Program24(settings => settings.Data.InstrumentManifest.serialNumber = "00460000"))
+            {
+                // As the manager does for the XFe24P in simulation.
+                IInstrumentController controller = program.Locator.GetController("ControllerXFe_24PSim");
+                IInstrumentType xfe24P = program.Locator.Instruments.Single(instrument => instrument.Device == InstrumentTypeID.X24flex);
+                controller.InitController(xfe24P.CalibrationConfiguration, program.Configuration, null, null, null, null, program.Locator,
+                    null, program.Events, null, program.AuditLog.Service, program.Tests.Service, null, false);
+
+                Assert.True(controller.Connect(xfe24P, true));
+                Assert.True(controller.AfterConnect(true));
+                Assert.Equal(InstrumentDescriptor.XFp24Controller, controller.Descriptor);
+                Assert.Equal("00460000", controller.InstrumentSerialNumber);
             }
         }
 

@@ -11,6 +11,7 @@ using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using System.Xml.Serialization;
 using CommonServiceLocator;
+using Controller.XFe_24;
 using Controller.XFe_24Sim;
 using ControllerBase.Services;
 using Microsoft.Practices.Prism.Events;
@@ -24,13 +25,14 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Model;
 using Xfe.Instruments.Xfe24;
+using Xfe.Instruments.Xfe24P;
 using Xfe.Services.Consumables;
 
 namespace Controllers.XFe24.Tests
 {
     /// <summary>
-    /// The controller side of the program as it is joined: a MEF container over the XFe24 simulator's
-    /// assembly, the instrument locator and the XFe24 instrument type, and the controller
+    /// The controller side of the program as it is joined: a MEF container over the XFe24 and XFe24P
+    /// controllers and simulators, the instrument locator and the two instrument types, and the controller
     /// manager that the service proxy builds over the locator (App.config: simulation, XFe24). The
     /// services the manager hands on are held in memory; a user answers each request for action.
     /// </summary>
@@ -41,7 +43,8 @@ namespace Controllers.XFe24.Tests
 
         public EventAggregator Events { get; } = new EventAggregator();
         public Settings Configuration { get; } = new Settings();
-        public IInstrumentType Instrument { get; }
+        public IAppAndInstrumentLocator Locator { get; }
+        public IInstrumentType Instrument => Manager.CurrentInstrument;
         public XfeNewControllerManager Manager { get; }
         public IInstrumentController Controller => Manager.GetController();
         public Recorded<IAuditLogFileManager> AuditLog { get; } = new Recorded<IAuditLogFileManager>();
@@ -68,8 +71,9 @@ namespace Controllers.XFe24.Tests
         {
             User = request => Manager.ContinueAssay(0);
             var catalog = new AggregateCatalog(
-                new AssemblyCatalog(typeof(ControllerXFe_24Sim).Assembly),
-                new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(Xfe24), typeof(XfeCartridgeService), typeof(XfePlateService)));
+                new AssemblyCatalog(typeof(ControllerXFe_24).Assembly), new AssemblyCatalog(typeof(ControllerXFe_24Sim).Assembly),
+                new AssemblyCatalog(typeof(ControllerXFe_24P.ControllerXFe_24P).Assembly), new AssemblyCatalog(typeof(ControllerXFe_24PSim.ControllerXFe_24PSim).Assembly),
+                new TypeCatalog(typeof(AppAndInstrumentLocator), typeof(Xfe24), typeof(Xfe24P), typeof(XfeCartridgeService), typeof(XfePlateService)));
             _container = new CompositionContainer(catalog);
             WriteConsumables(cartridgeInCatalog);
             var batch = new CompositionBatch();
@@ -80,7 +84,7 @@ namespace Controllers.XFe24.Tests
             batch.AddExportedValue(Tests.Service);
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
-            Instrument = _container.GetExportedValue<IInstrumentType>();
+            Locator = _container.GetExportedValue<IAppAndInstrumentLocator>();
             var cartridges = _container.GetExportedValue<IXfeCartridgeService>();
             var plates = _container.GetExportedValue<IXfePlateService>();
             // The catalogs read their folders in the background at start, as in the program.
@@ -101,7 +105,7 @@ namespace Controllers.XFe24.Tests
             Manager = new XfeNewControllerManager(Events, null, new Recorded<IXfeFileManager>().Service, AuditLog.Service,
                 new Recorded<ICalibrationDataFileManager>().Service, cartridges,
                 plates, Configuration, CartridgeBarcodes.Service,
-                new Recorded<IPlateBarcodeCacheProvider>().Service, _container.GetExportedValue<IAppAndInstrumentLocator>(),
+                new Recorded<IPlateBarcodeCacheProvider>().Service, Locator,
                 Tests.Service, null, new Recorded<IKitBarcodeCacheProvider>().Service);
         }
 

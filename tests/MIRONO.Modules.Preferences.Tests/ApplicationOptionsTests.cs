@@ -59,7 +59,9 @@ namespace MIRONO.Modules.Preferences.Tests
             {
                 using (var program = new PreferencesProgram())
                 {
-                    var general = General(program);
+                    ApplicationOptionsViewModel general = null;
+                    try { general = program.Get<PreferencesRootViewModel>().Options.OfType<ApplicationOptionsViewModel>().Single(); }
+                    catch (System.ComponentModel.Composition.CompositionException e) { foreach (var er in e.Errors) System.Console.WriteLine("ERR: " + er.Description + " / " + er.Exception); throw new System.Exception("x"); }
                     string catalog = program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog);
                     program.OnUi(() => general.CatalogDirectory = "/elsewhere/");
 

@@ -33,8 +33,8 @@ namespace MIRONO.Modules.Preferences.Tests
     /// <summary>
     /// The preferences as the program makes them: one MEF container, as ComposedProgram makes it,
     /// over the real configuration, compliance, catalog, security, test and data-QC test services,
-    /// the instrument locator and this part's exported view models (the part's types that load
-    /// under Mono: its views are WPF), with the services they import that are not built here as
+    /// the instrument locator and this part's exported view models (its types but the views,
+    /// which are WPF), with the services they import that are not built here as
     /// stand-ins (StandIns), the event aggregator, an instrument proxy that answers nothing, and the
     /// service locator over the container. The view models live on a UI thread of their own, as on
     /// the screens; the instrument is a mocked controller, the one the configuration names.
@@ -58,7 +58,7 @@ namespace MIRONO.Modules.Preferences.Tests
                 new AssemblyCatalog(typeof(TestServiceProvider).Assembly),
                 new AssemblyCatalog(typeof(DataQCTestServiceProvider).Assembly),
                 new TypeCatalog(typeof(AppAndInstrumentLocator)),
-                new TypeCatalog(LoadableTypes(typeof(PreferenceModule).Assembly)),
+                new TypeCatalog(ModelTypes(typeof(PreferenceModule).Assembly)),
                 new AssemblyCatalog(typeof(StandIns).Assembly));
             _container = new CompositionContainer(catalog);
             var batch = new CompositionBatch();
@@ -67,24 +67,28 @@ namespace MIRONO.Modules.Preferences.Tests
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
             // The configuration comes first, as in the program.
-            Get<IConfigurationService>();
+            try { Get<IConfigurationService>(); } catch (CompositionException e) { foreach (var er in e.Errors) Console.WriteLine("ERR: " + er.Description + " / " + er.Exception); throw new Exception("x"); }
         }
 
-        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        /// <summary>The part's types but its views (WPF, in the View namespace), which Mono does not load.</summary>
+        private static IEnumerable<Type> ModelTypes(Assembly assembly)
         {
+            Type[] types;
             try
             {
-                return assembly.GetTypes();
+                types = assembly.GetTypes();
             }
             catch (ReflectionTypeLoadException e)
             {
-                return e.Types.Where(t => t != null);
+                types = e.Types;
             }
+
+            return types.Where(t => t != null && t.Namespace != "MIRONO.Modules.Preferences.View");
         }
 
-        public IConfigurationService Configuration => _program.Get<IConfigurationService>();
+        public IConfigurationService Configuration => Get<IConfigurationService>();
 
-        public IEventAggregator Events => _program.Get<IEventAggregator>();
+        public IEventAggregator Events => Get<IEventAggregator>();
 
         /// <summary>The exported view model, as the screens get it, made on the UI thread.</summary>
         public T ViewModel<T>() => OnUi(() => Get<T>());

@@ -15,33 +15,26 @@ namespace Xfe.View.Runtime.ViewModel
     /// </summary>
     public partial class AssayMonitorViewModel
     {
-        private readonly ObservableCollection<IDisplayPeriod> _injections = new ObservableCollection<IDisplayPeriod>();
-        private readonly ObservableCollection<IHorizontalDisplayStrip> _horizontalStrips = new ObservableCollection<IHorizontalDisplayStrip>();
-        private readonly ObservableCollection<IChartGroup> _wellRateData = new ObservableCollection<IChartGroup>();
-        private readonly ObservableCollection<IChartGroup> _secondaryWellRateData = new ObservableCollection<IChartGroup>();
-        private readonly ObservableCollection<IWellViewModel> _wells = new ObservableCollection<IWellViewModel>();
-        private readonly ObservableCollection<IWellViewModel> _secondaryWells = new ObservableCollection<IWellViewModel>();
 
-        public ObservableCollection<IDisplayPeriod> Injections { get { return _injections; } }
+        public ObservableCollection<IDisplayPeriod> Injections { get; private set; }
 
-        public ObservableCollection<IHorizontalDisplayStrip> HorizontalStrips { get { return _horizontalStrips; } }
+        public ObservableCollection<IHorizontalDisplayStrip> HorizontalStrips { get; private set; }
 
-        public ObservableCollection<IChartGroup> WellRateData { get { return _wellRateData; } }
+        public ObservableCollection<IChartGroup> WellRateData { get; private set; }
 
-        public ObservableCollection<IChartGroup> SecondaryWellRateData { get { return _secondaryWellRateData; } }
+        public ObservableCollection<IChartGroup> SecondaryWellRateData { get; private set; }
 
-        public ObservableCollection<IWellViewModel> Wells { get { return _wells; } }
+        public ObservableCollection<IWellViewModel> Wells { get; private set; }
 
-        public ObservableCollection<IWellViewModel> SecondaryWells { get { return _secondaryWells; } }
+        public ObservableCollection<IWellViewModel> SecondaryWells { get; private set; }
 
         public KineticChartOptionsViewModelBase Settings { get; set; }
 
         public KineticChartOptionsViewModelBase EcarSettings { get; set; }
 
         private IDisplayPeriod _selectedMeasurement;
-        private readonly ObservableCollection<IDisplayPeriod> _measurementPeriods = new ObservableCollection<IDisplayPeriod>();
 
-        public ObservableCollection<IDisplayPeriod> MeasurementPeriods { get { return _measurementPeriods; } }
+        public ObservableCollection<IDisplayPeriod> MeasurementPeriods { get; private set; }
 
         /// <summary>The measurement the chart marks; the run sets it to the last one taken.</summary>
         public IDisplayPeriod SelectedMeasurement { get { return _selectedMeasurement; } }
