@@ -21,7 +21,7 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Presentation.Controls;
-using Xfe.View.Base.View.Summary;
+using Mirono.View.Base.View.Summary;
 using Xfe.View.Base.ViewModel.Summary;
 using Path = System.IO.Path;
 

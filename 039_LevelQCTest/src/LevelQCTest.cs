@@ -223,10 +223,10 @@ namespace LevelQCTest
                 {
                     switch (SubTestName)
                     {
-                        case "O2:Low Level Test":
+                        case "O2:O2 Low Level Test":
                             Reason = "O2 level data is " + testvalue.ToString("0.##") + " mmHg at " + resultTimeStampInMinutes.ToString("0.##") + " min. Acceptable O2 for ticks other than the first tick of a measurement period is above " + minimumO2.ToString("0.##") + " mmHg.";
                             break;
-                        case "O2:O2 Range Test":
+                        case "O2:Range Test":
                             Reason = "O2 level data is " + testvalue.ToString("0.##") + " mmHg at " + resultTimeStampInMinutes.ToString("0.##") + " min. Acceptable O2 level data for the first tick of a measurement period is between " + _minimumO2.ToString("0.##") + " - " + _maximumO2.ToString("0.##") + " mmHg.";
                             break;
                         case "pH:Range Test":

@@ -485,7 +485,7 @@ namespace OCRQCTest
                 {
                     switch(SubTestName)
                     {
-                        case "OCR:Outlier Test":
+                        case "OCR:Outlier":
                             error = "Based on the oxygen level curves, the OCR of " + OCR.ToString("0.##") + 
                                     " pmol/min at measurement cycle " + meas_cycle.ToString() + 
                                     " is considered an outlier and should be unassigned.";

@@ -53,6 +53,7 @@ namespace Controllers.XFe24.Tests
             {
                 // As the manager does for the XFe24P in simulation.
                 IInstrumentController controller = program.Locator.GetController("ControllerXFe_24PSim");
+                program.User = request => controller.ContinueAction(false);
                 IInstrumentType xfe24P = program.Locator.Instruments.Single(instrument => instrument.Device == InstrumentTypeID.X24flex);
                 controller.InitController(xfe24P.CalibrationConfiguration, program.Configuration, null, null, null, null, program.Locator,
                     null, program.Events, null, program.AuditLog.Service, program.Tests.Service, null, false);

@@ -15,7 +15,6 @@ using Controller.XFe_24;
 using Controller.XFe_24Sim;
 using ControllerBase.Services;
 using Microsoft.Practices.Prism.Events;
-using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Consumables;
 using MIRONO.Client.Domain.Instrument;
 using MIRONO.Infrastructure;
@@ -50,7 +49,6 @@ namespace Controllers.XFe24.Tests
         public Recorded<IAuditLogFileManager> AuditLog { get; } = new Recorded<IAuditLogFileManager>();
         public Recorded<IDialogService> Dialogs { get; } = new Recorded<IDialogService>();
         public Recorded<ITestServiceProvider> Tests { get; } = new Recorded<ITestServiceProvider>();
-
         public Recorded<ICartridgeBarcodeCacheProvider> CartridgeBarcodes { get; } = new Recorded<ICartridgeBarcodeCacheProvider>();
 
         /// <summary>The requests for action the controller made, in order.</summary>
@@ -164,7 +162,6 @@ namespace Controllers.XFe24.Tests
         private sealed class ContainerLocator : ServiceLocatorImplBase
         {
             private readonly CompositionContainer _container;
-        private readonly string _consumables = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
             public ContainerLocator(CompositionContainer container) => _container = container;
 
@@ -177,15 +174,14 @@ namespace Controllers.XFe24.Tests
     }
 
     /// <summary>
-    /// The program's settings held in memory: a setting not given reads as its type's default; the
-    /// instrument configuration data is kept and "saved" in place.
+    /// The program's settings held in memory: a setting not given reads as its type's default (an
+    /// empty text for a string); the instrument configuration data is kept and "saved" in place.
     /// </summary>
     internal sealed class Settings : IConfigurationService
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
         public XfeConfigurationData Data { get; } = new XfeConfigurationData();
-        public int Saves { get; private set; }
 
         public Settings With(object setting, object value)
         {
@@ -197,7 +193,8 @@ namespace Controllers.XFe24.Tests
 
         public T Get<T>(string setting)
         {
-            if (!_values.TryGetValue(setting, out string value)) return default(T);
+            if (!_values.TryGetValue(setting, out string value)) value = typeof(T) == typeof(string) ? string.Empty : null;
+            if (value == null) return default(T);
             return (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
         }
 
@@ -208,7 +205,7 @@ namespace Controllers.XFe24.Tests
         public string GetDefault(ConfigurationSetting settting) => string.Empty;
         public string GetDefault(string settting) => string.Empty;
         public IXfeConfigurationData InstrumentConfigurationData => Data;
-        public void SaveInstrumentConfigurationData() => Saves++;
+        public void SaveInstrumentConfigurationData() { }
         public void ReloadInstrumentConfigurationData() { }
         public void Reload() { }
     }

@@ -7,7 +7,11 @@ using Xunit;
 
 namespace MIRONO.Modules.Preferences.Tests
 {
-    /// <summary>The application options page ("General") of the preferences, over the configuration service.</summary>
+    /// <summary>
+    /// The application options page ("General") of the preferences, over the configuration service.
+    /// Mono's dependency properties call no change callbacks, so an edit of a folder marks the page
+    /// dirty only on WPF; the report style (the O2 calculation method) marks it dirty here too.
+    /// </summary>
     public class ApplicationOptionsTests
     {
         public ApplicationOptionsTests()
@@ -19,6 +23,12 @@ namespace MIRONO.Modules.Preferences.Tests
         {
             var preferences = program.ViewModel<PreferencesRootViewModel>();
             return program.OnUi(() => preferences.Options.OfType<ApplicationOptionsViewModel>().Single());
+        }
+
+        private static void ChooseAkos(ApplicationOptionsViewModel general)
+        {
+            general.IsLEAPSelected = false;
+            general.IsAKOSSelected = true;
         }
 
         [Fact]
@@ -34,7 +44,7 @@ namespace MIRONO.Modules.Preferences.Tests
                     program.OnUi(() =>
                     {
                         Assert.False(general.SaveCommand.CanExecute(null));
-                        general.TemplateDirectory = "/lab/templates/";
+                        ChooseAkos(general);
                         general.CatalogDirectory = "/lab/catalog/";
                         general.ShowWhatsNew = true;
                         Assert.True(general.IsDirty);
@@ -44,7 +54,8 @@ namespace MIRONO.Modules.Preferences.Tests
                         Assert.False(general.IsDirty);
                     });
 
-                    Assert.Equal("/lab/templates/", program.Configuration.Get<string>(ConfigurationSetting.TemplateDirectory));
+                    // LEAP is stored as its negation: true is the Akos method.
+                    Assert.True(program.Configuration.Get<bool>(ConfigurationSetting.LEAPReportStyle));
                     // The catalog service's folder, and the start-up's what's-new flag off the instrument.
                     Assert.Equal("/lab/catalog/", program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog));
                     Assert.False(program.Configuration.Get<bool>(ConfigurationSetting.HideWhatsNew));
@@ -59,11 +70,13 @@ namespace MIRONO.Modules.Preferences.Tests
             {
                 using (var program = new PreferencesProgram())
                 {
-                    ApplicationOptionsViewModel general = null;
-                    try { general = program.Get<PreferencesRootViewModel>().Options.OfType<ApplicationOptionsViewModel>().Single(); }
-                    catch (System.ComponentModel.Composition.CompositionException e) { foreach (var er in e.Errors) System.Console.WriteLine("ERR: " + er.Description + " / " + er.Exception); throw new System.Exception("x"); }
+                    var general = General(program);
                     string catalog = program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog);
-                    program.OnUi(() => general.CatalogDirectory = "/elsewhere/");
+                    program.OnUi(() =>
+                    {
+                        ChooseAkos(general);
+                        general.CatalogDirectory = "/elsewhere/";
+                    });
 
                     StandIns.Dialogs.Setup(d => d.Question("Cancel Changes", It.IsAny<string>(), "Yes", "No")).Returns(false);
                     program.OnUi(() => general.CancelCommand.Execute(null));
@@ -73,8 +86,10 @@ namespace MIRONO.Modules.Preferences.Tests
                     StandIns.Dialogs.Setup(d => d.Question("Cancel Changes", It.IsAny<string>(), "Yes", "No")).Returns(true);
                     program.OnUi(() => general.CancelCommand.Execute(null));
                     Assert.Equal(catalog, program.OnUi(() => general.CatalogDirectory));
+                    Assert.True(program.OnUi(() => general.IsLEAPSelected));
                     Assert.False(program.OnUi(() => general.IsDirty));
                     Assert.Equal(catalog, program.Configuration.Get<string>(ConfigurationSetting.PathToCatalog));
+                    Assert.False(program.Configuration.Get<bool>(ConfigurationSetting.LEAPReportStyle));
                 }
             });
         }
@@ -90,6 +105,7 @@ namespace MIRONO.Modules.Preferences.Tests
                     var general = General(program);
                     program.OnUi(() =>
                     {
+                        ChooseAkos(general);
                         general.CatalogDirectory = "/elsewhere/";
                         general.ShowWhatsNew = true;
                         general.SaveCommand.Execute(null);

@@ -35,7 +35,7 @@ namespace MIRONO.Modules.Preferences.Tests
     /// over the real configuration, compliance, catalog, security, test and data-QC test services,
     /// the instrument locator and this part's exported view models (its types but the views,
     /// which are WPF), with the services they import that are not built here as
-    /// stand-ins (StandIns), the event aggregator, an instrument proxy that answers nothing, and the
+    /// stand-ins (StandIns), the event aggregator and the
     /// service locator over the container. The view models live on a UI thread of their own, as on
     /// the screens; the instrument is a mocked controller, the one the configuration names.
     /// </summary>
@@ -62,12 +62,16 @@ namespace MIRONO.Modules.Preferences.Tests
                 new AssemblyCatalog(typeof(StandIns).Assembly));
             _container = new CompositionContainer(catalog);
             var batch = new CompositionBatch();
-            batch.AddExportedValue<IEventAggregator>(new EventAggregator());
-            batch.AddExportedValue(new Mock<IXFEServiceProxy>(MockBehavior.Strict).Object);
+            // Made on the UI thread, as the program makes it: its UI-thread subscribers are called there.
+            batch.AddExportedValue<IEventAggregator>(OnUi(() => new EventAggregator()));
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
-            // The configuration comes first, as in the program.
-            try { Get<IConfigurationService>(); } catch (CompositionException e) { foreach (var er in e.Errors) Console.WriteLine("ERR: " + er.Description + " / " + er.Exception); throw new Exception("x"); }
+            // The configuration comes first, as in the program. The general page's folder and
+            // database settings have values, as in a program in use: Mono's dependency properties
+            // refuse the null that the configuration gives for a setting never set.
+            var configuration = Get<IConfigurationService>();
+            configuration.Set(ConfigurationSetting.TemplateDirectory, "/lab/templates/");
+            configuration.Set(ConfigurationSetting.LastCloneDatabasePath, "/lab/cyclone.cyclonedb");
         }
 
         /// <summary>The part's types but its views (WPF, in the View namespace), which Mono does not load.</summary>
@@ -160,7 +164,8 @@ namespace MIRONO.Modules.Preferences.Tests
 
     /// <summary>
     /// The services the preferences import that are not built here, exported to the program's
-    /// container: the dialogs (answers set by each test), the automation service (idle), the image
+    /// container: the dialogs (answers set by each test), the automation service (idle), the
+    /// instrument's service proxy (no instrument connected to this computer), the image
     /// database services, a region manager, the services a diagnostic test reports through, and the
     /// instrument's controller, named as the configuration names it (a mock, as in the test base's
     /// tests). The file manager and report service name WPF types, which Mono does not load: they
@@ -174,11 +179,15 @@ namespace MIRONO.Modules.Preferences.Tests
 
         public static Mock<IInstrumentController> Controller { get; private set; }
 
+        public static Mock<IXFEServiceProxy> Proxy { get; private set; }
+
         internal static void Reset()
         {
             Dialogs = new Mock<IDialogService>();
             Automation = new Mock<IXfeAutomationService>();
             Controller = new Mock<IInstrumentController>();
+            Proxy = new Mock<IXFEServiceProxy>();
+            Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(false);
             var communication = new Mock<IControllerCommunication>();
             var monitoring = new Mock<IControllerMonitoring>();
             var motor = new Mock<IControllerMotor>();
@@ -203,6 +212,9 @@ namespace MIRONO.Modules.Preferences.Tests
 
         [Export(typeof(IXfeAutomationService))]
         public IXfeAutomationService AutomationService => Automation.Object;
+
+        [Export(typeof(IXFEServiceProxy))]
+        public IXFEServiceProxy ServiceProxy => Proxy.Object;
 
         [Export(typeof(IInstrumentController))]
         public IInstrumentController InstrumentController => Controller.Object;

@@ -22,5 +22,6 @@ namespace MIRONO.Infrastructure.Interfaces
     {
         None = 0,
         Attention = 1,
+        Acceptable = 2,
     };
 }

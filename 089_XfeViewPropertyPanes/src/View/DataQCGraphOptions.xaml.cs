@@ -6,13 +6,11 @@ using System.Windows.Input;
 using System.Transactions;
 using System.Threading;
 using MIRONO.Presentation.Controls;
-using MIRONO.Infrastructure.Interfaces.ExportService;
 using Infragistics.Controls.Interactions;
 using CommonServiceLocator;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Interfaces;
-using MIRONO.Infrastructure.Interfaces.ApplicationServices;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
 

@@ -2,15 +2,10 @@ using Xfe.View.Base;
 using Xfe.View.Base.ViewModel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
-using MIRONO.Client.Domain.Platemaps;
-using MIRONO.Infrastructure.Enums;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Events.Assay;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Presentation.Controls.Commands;
 using MIRONO.Presentation.Controls.LineChart;
 using CommonServiceLocator;
 using System;
@@ -22,14 +17,10 @@ using MIRONO.Infrastructure.Helpers;
 using System.Windows;
 using MIRONO.Client.Domain.Controls;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Infrastructure.Interfaces.Assay.Procedures;
 
 
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Client.Domain.Assay.Data;
 using System.Collections.ObjectModel;
-using MIRONO.Client.Domain.ChartOptions;
-using MIRONO.Client.Domain.Extensions;
 
 namespace Xfe.View.PropertyPanes.ViewModel
 {

@@ -3,26 +3,17 @@ using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using System.Linq.Expressions;
 using DataQCTestBase;
-using Infragistics.Windows.Chart;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Editors;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Infrastructure;
-using MIRONO.Infrastructure.BaseClassesAndInterfaces;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Interfaces.Loader;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Services;
-using MIRONO.Presentation.Controls.Base.Services;
-using MIRONO.Presentation.Controls.Boundary;
-using MIRONO.Presentation.Controls.Data;
-using MIRONO.Presentation.Controls.DataPresenter;
-using MIRONO.Presentation.Controls.Events;
 using Xfe.View.Base.ViewModel;
 
 namespace Xfe.View.PropertyPanes.ViewModel

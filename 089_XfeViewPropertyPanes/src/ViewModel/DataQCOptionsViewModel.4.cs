@@ -7,17 +7,12 @@ using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation.Infrastructure.Model;
 using Xfe.View.Base.ViewModel;
 using MIRONO.Client.Domain.Assay.Protocol;
-using MIRONO.Client.Domain.QcAssayAction;
-using MIRONO.Client.Domain.QcAssayAction.Default;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Groups.Conditions;
-using MIRONO.Infrastructure.Interfaces.AssayData;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls.LineChart;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Events.Test;
-using MIRONO.Infrastructure.Services;
 
 namespace Xfe.View.PropertyPanes.ViewModel
 {

@@ -14,7 +14,6 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Commands;
-using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
@@ -27,10 +26,7 @@ using Xfe.View.Base.ViewModel;
 using Xfe.View.PropertyPanes.View;
 
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.Assay.Plate;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Presentation.Infrastructure.Constants;
-using MIRONO.Presentation.Infrastructure.AttachedVocabulary;
 using DataQCTestBase;
 #endregion
 

@@ -13,7 +13,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Interfaces.Plate;
 using Xfe.View.Base.ViewModel;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
 

@@ -11,16 +11,12 @@ using Xfe.View.Base.ViewModel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Controls;
-using MIRONO.Client.Domain.Data;
-using MIRONO.Client.Domain.Results;
-using MIRONO.Infrastructure.Constants;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls;
-using MIRONO.Presentation.Controls.GridOption;
 using MIRONO.Presentation.Controls.LineChart;
 #endregion
 

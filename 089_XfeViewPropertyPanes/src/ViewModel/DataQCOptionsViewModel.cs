@@ -14,25 +14,18 @@ namespace Xfe.View.PropertyPanes.ViewModel
     using Xfe.View.Base.ViewModel;
     using MIRONO.Infrastructure.Model;
     using MIRONO.Infrastructure.Diagnostics;
-    using MIRONO.Presentation.Controls.ErrorsAndWarnings;
     using System.Threading;
     using DataQCTestBase;
     using Microsoft.Win32;
-    using MIRONO.Client.Domain.Analysis.Processing;
     using MIRONO.Client.Domain.Assay;
     using MIRONO.Client.Domain.Assay.Data;
-    using MIRONO.Infrastructure.Services;
-    using MIRONO.Presentation.Controls.Legend;
     using MIRONO.Infrastructure.Commands;
-    using MIRONO.Presentation.Controls.View;
     using MIRONO.Presentation.Controls.LineChart;
     using MIRONO.Infrastructure.Events;
-    using MIRONO.Infrastructure.Extensions;
     using MIRONO.Infrastructure.Helpers;
     using MIRONO.Infrastructure.Interfaces;
     using MIRONO.Infrastructure.Interfaces.Assay;
     using MIRONO.Infrastructure.Interfaces.Services;
-    using MIRONO.Client.Domain.Assay.Analysis;
 
     [Export(typeof(IAnalysisPropertyPane))]
     [Export(typeof(DataQCOptionsViewModel))]

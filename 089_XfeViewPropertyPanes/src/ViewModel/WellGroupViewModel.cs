@@ -4,11 +4,9 @@ using Microsoft.Practices.Prism.ViewModel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Controls;
-using MIRONO.Client.Domain.Extensions;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Presentation.Controls.EndpointSurface;
 using MIRONO.Presentation.Controls.LineChart;
 using Xfe.View.Base.ViewModel;
 

@@ -75,7 +75,7 @@ namespace Infragistics.Documents.Excel
             DefaultRowHeight = 300;
         }
 
-        public string Name { get; }
+        public string Name { get; set; }
 
         public WorksheetRowCollection Rows { get; }
 

@@ -262,11 +262,11 @@ namespace MIRONO.Client.Domain
     /// </summary>
     public enum Geometries { TwentyFour = 1, NinetySix = 2, Height = 3 }
 
-    public enum HeatMapOptions { Off, Group, Plate }
+    public enum HeatMapOptions { Off, Group, Plate, HeatMapNone, HeatMapQnR, HeatMapTM }
 
     public enum ImageIconType { None, Available, Imported, Disconnected, Unknown }
 
-    public enum ImagePlateState { HeatMapOff, HeatMapPlate, HeatMapPlateImages, HeatMapGroup, HeatMapGroupImages }
+    public enum ImagePlateState { HeatMapOff, HeatMapPlate, HeatMapPlateImages, HeatMapGroup, HeatMapGroupImages, Default, QnRImages, QnRNoImages, TMImages, TMNoImages }
 
     public enum InstrumentTypes { TwentyFour, TwentyFourPlus, NinetySix, Height, HeightPlus }
 

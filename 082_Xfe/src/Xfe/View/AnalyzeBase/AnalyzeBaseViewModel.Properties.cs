@@ -29,7 +29,7 @@ namespace Xfe.View.AnalyzeBase
     {
         #region Fields
 
-        private readonly ObservableCollection<IWellViewModel> _wells = new ObservableCollection<IWellViewModel>();
+        protected readonly ObservableCollection<IWellViewModel> _wells = new ObservableCollection<IWellViewModel>();
         private readonly ObservableCollection<IWellViewModel> _secondaryWells = new ObservableCollection<IWellViewModel>();
         private readonly ObservableCollection<IDisplayPeriod> _measurementPeriods = new ObservableCollection<IDisplayPeriod>();
         private readonly ObservableCollection<IDisplayPeriod> _injections = new ObservableCollection<IDisplayPeriod>();
@@ -155,6 +155,8 @@ namespace Xfe.View.AnalyzeBase
         }
 
         public Guid InstanceGuid { get; set; }
+
+        public bool CanClose { get; protected set; }
 
         public int RowCount { get; protected set; }
 
@@ -526,6 +528,7 @@ namespace Xfe.View.AnalyzeBase
         public double NormalizationFactor
         {
             get { return _normalizationFactor; }
+            set { _normalizationFactor = value; }
         }
 
         /// <summary>

@@ -450,7 +450,7 @@ namespace Xfe.View.AnalyzeBase
         /// <summary>
         /// Method to load well data
         /// </summary>
-        private void LoadWells()
+        protected void LoadWells()
         {
             LoadWells(_wells);
         }

@@ -1,17 +1,17 @@
 using System.Collections.Generic;
-using Mirono.View.AnalyzeBase.Data.PreV2Data;
-using Mirono.View.Data.ViewModel;
+using Xfe.View.AnalyzeBase.Data.PreV2Data;
+using Xfe.View.Data.ViewModel;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 
-namespace Mirono.View.Data
+namespace Xfe.View.Data
 {
     /// <summary>
     /// Session snapshot of the data view: one DataTab per result tab plus the index of the active
     /// tab, serialized and restored through VisualizationBase.
     /// </summary>
-    public class DataViewData : Mirono.View.AnalyzeBase.Data.VisualizationBase
+    public class DataViewData : Xfe.View.AnalyzeBase.Data.VisualizationBase
     {
         public DataViewData()
         {

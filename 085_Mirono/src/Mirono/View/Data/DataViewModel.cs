@@ -5,10 +5,10 @@ using System.Linq;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using Mirono.View.AnalyzeBase;
+using Xfe.View.AnalyzeBase;
 using System.Collections.ObjectModel;
 
-namespace Mirono.View.Data
+namespace Xfe.View.Data
 {
     /// <summary>
     /// The view model.

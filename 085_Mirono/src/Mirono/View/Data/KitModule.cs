@@ -4,7 +4,7 @@ using System.Reflection;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
 
-namespace Mirono.View.Data
+namespace Xfe.View.Data
 {
     [Export(typeof(IXfeResource))]
     public class KitModule : ModuleBase

@@ -2,10 +2,10 @@ using System;
 using System.ComponentModel.Composition;
 using System.Collections.Generic;
 using MIRONO.Infrastructure.Interfaces;
-using Mirono.View.AnalyzeBase.ViewModel;
-using Mirono.View.AnalyzeBase;
+using Xfe.View.AnalyzeBase.ViewModel;
+using Xfe.View.AnalyzeBase;
 
-namespace Mirono.View.Data
+namespace Xfe.View.Data
 {
     [PartCreationPolicy(CreationPolicy.NonShared)]
     [Export(typeof(VisualizationViewModel))]

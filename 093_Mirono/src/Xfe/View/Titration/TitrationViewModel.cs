@@ -4126,7 +4126,7 @@ namespace Xfe.View.Titration
                     break;
                 case "group":
                     result = XfeHelper.GetJpgFromImage(
-                        XfeGroupList.Export(
+                        MironoGroupList.Export(
                             this,
                             width,
                             height));

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MIRONO.Infrastructure.Diagnostics;
 
-namespace Mirono.View.Data.View
+namespace Xfe.View.Data.View
 {
     /// <summary>
     /// Interaction logic for CalibrationView.xaml

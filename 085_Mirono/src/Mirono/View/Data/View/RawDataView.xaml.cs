@@ -2,9 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Infragistics.Windows.DataPresenter.Events;
-using Mirono.View.Data.ViewModel;
+using Xfe.View.Data.ViewModel;
 
-namespace Mirono.View.Data.View
+namespace Xfe.View.Data.View
 {
     /// <summary>
     /// Interaction logic for RawData.xaml

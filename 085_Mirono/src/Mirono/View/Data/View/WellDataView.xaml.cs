@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace Mirono.View.Data.View
+namespace Xfe.View.Data.View
 {
     /// <summary>
     /// Interaction logic for WellData.xaml

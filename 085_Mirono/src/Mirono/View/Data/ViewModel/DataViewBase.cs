@@ -13,7 +13,6 @@ using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Exceptions;
-using MIRONO.Infrastructure.Interfaces.Exchange;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure.Interfaces;
@@ -21,10 +20,10 @@ using System.Windows;
 using System.Windows.Controls;
 using MIRONO.Client.Domain.Assay;
 using Application = System.Windows.Application;
-using Mirono.View.AnalyzeBase;
-using Mirono.View.Base.ViewModel;
+using Xfe.View.AnalyzeBase;
+using Xfe.View.Base.ViewModel;
 
-namespace Mirono.View.Data.ViewModel
+namespace Xfe.View.Data.ViewModel
 {
     /// <summary>
     /// Defines the DataViewBase, the common ancestor of the data table view models

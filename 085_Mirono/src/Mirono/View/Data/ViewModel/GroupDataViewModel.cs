@@ -10,7 +10,7 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
 
-namespace Mirono.View.Data.ViewModel
+namespace Xfe.View.Data.ViewModel
 {
    
     [Export(typeof(IVisualizationData))]

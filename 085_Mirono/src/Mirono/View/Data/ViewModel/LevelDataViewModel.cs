@@ -8,7 +8,7 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Assay;
 
-namespace Mirono.View.Data.ViewModel
+namespace Xfe.View.Data.ViewModel
 {
     [Export(typeof(IVisualizationData))]
     [Export(typeof(LevelDataViewModel))]

@@ -13,7 +13,6 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation;
 using Infragistics.Documents.Excel;
-using MIRONO.Infrastructure.Presentation;
 using Workbook = Infragistics.Documents.Excel.Workbook;
 using MIRONO.Infrastructure.Exceptions;
 

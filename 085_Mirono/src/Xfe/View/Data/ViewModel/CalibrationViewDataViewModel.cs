@@ -9,7 +9,6 @@ using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using MIRONO.Infrastructure.Presentation;
 using MIRONO.Presentation;
 using Infragistics.Documents.Excel;
 using Xfe.View.Base.ViewModel;

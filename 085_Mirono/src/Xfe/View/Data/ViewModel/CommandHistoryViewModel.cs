@@ -9,15 +9,12 @@ using System.Windows;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
-using MIRONO.Client.Domain.Extensions;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Presentation.Controls;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
-using MIRONO.Infrastructure.Services;
 using MIRONO.Infrastructure.Helpers;
 
 namespace Xfe.View.Data.ViewModel
@@ -204,7 +201,7 @@ namespace Xfe.View.Data.ViewModel
                     return;
                 }
 
-                var fileName = DialogService.GetSaveFileName("Export to Excel", "Excel|*.xlsx", "", autoAddExtension: true);
+                var fileName = DialogService.GetSaveFileName("Export to Excel", "Excel|*.xlsx", "");
                 // A cancelled or empty save dialog ends the export without writing a file.
                 if (string.IsNullOrWhiteSpace(fileName))
                     return;
@@ -387,7 +384,7 @@ namespace Xfe.View.Data.ViewModel
 
                 var viz = arg as Infragistics.Windows.DataPresenter.XamDataGrid;
                 // The print time goes in the page header and the run summary goes in the note.
-                ReportService.PreviewReport(viz, printNote: printNote, printHeader: printDate);
+                ReportService.PreviewReport(viz, false, printDate, printNote);
             }
             catch (Exception ex)
             {
