@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Drawing = DocumentFormat.OpenXml.Drawing;
+using A = DocumentFormat.OpenXml.Drawing;
 using DrawingWp = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
 namespace MIRONO.Infrastructure.Helpers
@@ -35,7 +35,7 @@ namespace MIRONO.Infrastructure.Helpers
                     {
                         var properties = drawing.Descendants<DrawingWp.DocProperties>().FirstOrDefault();
                         var extent = drawing.Descendants<DrawingWp.Extent>().FirstOrDefault();
-                        var blip = drawing.Descendants<Drawing.Blip>().FirstOrDefault();
+                        var blip = drawing.Descendants<A.Blip>().FirstOrDefault();
                         if (properties == null || extent == null || blip == null || blip.Embed == null)
                             continue;
 
