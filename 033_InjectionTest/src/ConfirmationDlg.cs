@@ -47,16 +47,13 @@ namespace InjectionTest
                 if (_selected[i])
                     panel.Children.Add(ports[i]);
             }
-            var ok = new Button { Content = "OK", IsDefault = true, Width = 80, Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
-            ok.Click += (sender, e) =>
-            {
-                for (int i = 0; i < 4; i++)
-                    Result[i] = _selected[i] && ports[i].IsChecked == true;
-                window.DialogResult = true;
-            };
-            panel.Children.Add(ok);
+            // OK closes the dialog, as a cancel button does; the check boxes are read once it is closed.
+            panel.Children.Add(new Button { Content = "OK", IsDefault = true, IsCancel = true, Width = 80, Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Right });
             window.Content = panel;
-            return window.ShowDialog();
+            window.ShowDialog();
+            for (int i = 0; i < 4; i++)
+                Result[i] = _selected[i] && ports[i].IsChecked == true;
+            return true;
         }
     }
 }

@@ -44,11 +44,6 @@ namespace Xfe.View.QuickView2
             {
                 VM.IsBackgroundCorrectionOn = data.BackgroundCorrection;
                 VM.SelectedMeasurementNumber = data.SelectedMeasurementPeriod;
-                if (data.SelectedGroups != null)
-                {
-                    foreach (var grp in VM.GroupRateData)
-                        grp.IsSelected = data.SelectedGroups.Contains(grp.WellGroup.Ordinal);
-                }
             }
 
             base.InitializeView(values, label, factor);

@@ -21,6 +21,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 using MIRONO.Modules.Preferences;
+using MIRONO.Presentation.Abstraction;
 using Mirono.Services.Catalog;
 using Moq;
 using Test.TestBase;
@@ -33,11 +34,11 @@ namespace MIRONO.Modules.Preferences.Tests
     /// <summary>
     /// The preferences as the program makes them: one MEF container, as ComposedProgram makes it,
     /// over the real configuration, compliance, catalog, security, test and data-QC test services,
-    /// the instrument locator and this part's exported view models (its types but the views,
-    /// which are WPF), with the services they import that are not built here as
-    /// stand-ins (StandIns), the event aggregator and the
-    /// service locator over the container. The view models live on a UI thread of their own, as on
-    /// the screens; the instrument is a mocked controller, the one the configuration names.
+    /// the instrument locator and this part's exported view models (its types but the views, which
+    /// are WPF), with the services they import that are not built here as stand-ins (StandIns), the
+    /// event aggregator and the service locator over the container. The view models live on a UI
+    /// thread of their own, as on the screens; the instrument is a mocked controller, the one the
+    /// configuration names.
     /// </summary>
     internal sealed class PreferencesProgram : IDisposable
     {
@@ -48,6 +49,8 @@ namespace MIRONO.Modules.Preferences.Tests
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
             StandIns.Reset();
+            // The pack: URI scheme, which a WPF application has registered before the modules load.
+            _ = System.IO.Packaging.PackUriHelper.UriSchemePack;
             _ui = StartUi();
             var catalog = new AggregateCatalog(
                 new AssemblyCatalog(typeof(ConfigurationService).Assembly),
@@ -165,11 +168,11 @@ namespace MIRONO.Modules.Preferences.Tests
     /// <summary>
     /// The services the preferences import that are not built here, exported to the program's
     /// container: the dialogs (answers set by each test), the automation service (idle), the
-    /// instrument's service proxy (no instrument connected to this computer), the image
-    /// database services, a region manager, the services a diagnostic test reports through, and the
-    /// instrument's controller, named as the configuration names it (a mock, as in the test base's
-    /// tests). The file manager and report service name WPF types, which Mono does not load: they
-    /// are absent (null), as in the test base's tests.
+    /// instrument's service proxy (no instrument connected to this computer), the application's
+    /// resource dictionaries, the image database services, a region manager, the services a
+    /// diagnostic test reports through, and the instrument's controller, named as the configuration
+    /// names it (a mock, as in the test base's tests). The file manager and report service name WPF
+    /// types, which Mono does not load: they are absent (null), as in the test base's tests.
     /// </summary>
     public class StandIns
     {
@@ -181,12 +184,15 @@ namespace MIRONO.Modules.Preferences.Tests
 
         public static Mock<IXFEServiceProxy> Proxy { get; private set; }
 
+        public static Mock<IResourceDictionaryManager> Dictionaries { get; private set; }
+
         internal static void Reset()
         {
             Dialogs = new Mock<IDialogService>();
             Automation = new Mock<IXfeAutomationService>();
             Controller = new Mock<IInstrumentController>();
             Proxy = new Mock<IXFEServiceProxy>();
+            Dictionaries = new Mock<IResourceDictionaryManager>();
             Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(false);
             var communication = new Mock<IControllerCommunication>();
             var monitoring = new Mock<IControllerMonitoring>();
@@ -212,6 +218,9 @@ namespace MIRONO.Modules.Preferences.Tests
 
         [Export(typeof(IXfeAutomationService))]
         public IXfeAutomationService AutomationService => Automation.Object;
+
+        [Export(typeof(IResourceDictionaryManager))]
+        public IResourceDictionaryManager ResourceDictionaries => Dictionaries.Object;
 
         [Export(typeof(IXFEServiceProxy))]
         public IXFEServiceProxy ServiceProxy => Proxy.Object;

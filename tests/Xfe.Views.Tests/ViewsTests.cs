@@ -53,15 +53,13 @@ namespace Xfe.Views.Tests
         }
 
         [Fact]
-        public void QuickView2KeepsItsBackgroundCorrectionAndSelectedGroupsInTheSession()
+        public void QuickView2KeepsItsBackgroundCorrectionInTheSession()
         {
             var view = Open(NewAssay(), (View.QuickView2.VisualizationViewModel)null);
             bool correction = !view.VM.IsBackgroundCorrectionOn;
             string data = OnUi(() =>
             {
                 view.VM.IsBackgroundCorrectionOn = correction;
-                foreach (var group in view.VM.GroupRateData)
-                    group.IsSelected = group.Key == 2;
                 return view.Serialize();
             });
 
@@ -70,7 +68,6 @@ namespace Xfe.Views.Tests
             Open(NewAssay(), again);
 
             Assert.Equal(correction, again.VM.IsBackgroundCorrectionOn);
-            Assert.Equal(new[] { 2 }, OnUi(() => again.VM.GroupRateData.Where(g => g.IsSelected).Select(g => g.Key).ToArray()));
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Xfe.View.Data.ViewModel
                         // Both analyte names must be present in the dictionary, or the lookup
                         // throws.
                         AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.O2.ToString()], index, plateTickDataSet, _rawData, true);
-                        AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.Ph.ToString()], index, plateTickDataSet, _rawData, false);
+                        AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.pH.ToString()], index, plateTickDataSet, _rawData, false);
                         UpdateRowCount();
                     }
                     index++;
