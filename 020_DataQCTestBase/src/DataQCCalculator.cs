@@ -426,10 +426,10 @@ namespace DataQCTestBase
                 CalculationService.LoadAssay(Assay);
 
                 Ocrcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ocrcalcservice, CalculationType.OxygenConsumptionRate, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(Ocrcalcservice, CalculationType.Ocr, SourceType.Well, BackgroundCorrection);
 
                 Ecarcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ecarcalcservice, CalculationType.ExtracellularAcidificationRate, SourceType.Well,
+                ConfigureCalculator(Ecarcalcservice, CalculationType.Ecar, SourceType.Well,
                                     BackgroundCorrection);
 
                 Percalcservice = CalculationService.GetCalculator();
@@ -442,11 +442,11 @@ namespace DataQCTestBase
                 ConfigureCalculator(O2calcservice, CalculationType.O2, SourceType.Well, BackgroundCorrection);
 
                 Ocrgroupcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ocrgroupcalcservice, CalculationType.OxygenConsumptionRate, SourceType.Group,
+                ConfigureCalculator(Ocrgroupcalcservice, CalculationType.Ocr, SourceType.Group,
                                     BackgroundCorrection);
 
                 Ecargroupcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ecargroupcalcservice, CalculationType.ExtracellularAcidificationRate, SourceType.Group,
+                ConfigureCalculator(Ecargroupcalcservice, CalculationType.Ecar, SourceType.Group,
                                     BackgroundCorrection);
 
                 Pergroupcalcservice = CalculationService.GetCalculator();
@@ -1193,10 +1193,10 @@ namespace DataQCTestBase
 
                             switch (calculationType)
                             {
-                                case CalculationType.OxygenConsumptionRate:
+                                case CalculationType.Ocr:
                                     currentData.OCR = point.Data2;
                                     break;
-                                case CalculationType.ExtracellularAcidificationRate:
+                                case CalculationType.Ecar:
                                     currentData.ECAR = point.Data2;
                                     break;
                                 case CalculationType.ProtonEfflux:
@@ -1243,11 +1243,11 @@ namespace DataQCTestBase
 
                         switch (calculationType)
                         {
-                            case CalculationType.OxygenConsumptionRate:
+                            case CalculationType.Ocr:
                                 currentData.OCR = point.Data2;
                                 currentData.O2Error = point.DataError2;
                                 break;
-                            case CalculationType.ExtracellularAcidificationRate:
+                            case CalculationType.Ecar:
                                 currentData.ECAR = point.Data2;
                                 currentData.PhError = point.DataError2;
                                 break;

@@ -2129,7 +2129,7 @@ namespace DataQCTestBase
             if (measurechunks == null)
                 return;
 
-            if (analyte == CalculationType.Both || analyte == CalculationType.OCR)
+            if (analyte == CalculationType.Both || analyte == CalculationType.Ocr)
             {
                 Xlsxwrapper.SetValue(SheetName, OpenXMLUtil.ColumnNumberToLabel(1), reportSheets[SheetName].CurrentRow, "OCR", StyleMap["BOLD_STYLE"]);
                 reportSheets[SheetName].CurrentRow++;
@@ -2182,7 +2182,7 @@ namespace DataQCTestBase
 
             }
 
-            if (analyte == CalculationType.Both || analyte == CalculationType.ECAR)
+            if (analyte == CalculationType.Both || analyte == CalculationType.Ecar)
             {
                 Xlsxwrapper.SetValue(SheetName, OpenXMLUtil.ColumnNumberToLabel(1), reportSheets[SheetName].CurrentRow, "ECAR", StyleMap["BOLD_STYLE"]);
                 reportSheets[SheetName].CurrentRow++;

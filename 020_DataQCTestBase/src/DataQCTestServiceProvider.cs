@@ -394,7 +394,7 @@ namespace DataQCTestBase
                     }
                     endMultipleTest = true;
                 }
-                else if (testStatusChange.Status == DataQCTestStatusChangeEventType.COMPLETED)
+                else if (testStatusChange.Status == DataQCTestStatusChangeEventType.COMPLETED || testStatusChange.Status == DataQCTestStatusChangeEventType.Failed)
                 {
                     // Grab the tests that have not run. There may have been some in the previous tests list.
                     if ((_CurrentTestList[_CurrentTestIndex] as DataQCTestBaseClass).ListOfNotRun.Count > 0)

@@ -158,8 +158,8 @@ namespace InjectionQCTest
                 }
                 if (sheet != "")
                 {
-                    WriteGroupData(sheet, measureChunks, wells, CalculationType.OCR, earlyInjectionDataBook1);
-                    WriteGroupData(sheet, measureChunks, wells, CalculationType.ECAR, earlyInjectionDataBook2);
+                    WriteGroupData(sheet, measureChunks, wells, CalculationType.Ocr, earlyInjectionDataBook1);
+                    WriteGroupData(sheet, measureChunks, wells, CalculationType.Ecar, earlyInjectionDataBook2);
                 }
             }
             return confidences;

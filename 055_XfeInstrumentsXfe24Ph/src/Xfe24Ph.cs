@@ -393,7 +393,7 @@ namespace Xfe.Instruments.Xfe24Ph
             // Injection
 			assay.Protocol.Instructions[0].IsLocked = true;
 			AssayHelper.AddInjectionInstruction(assay, "Hypoxia",
-				new List<PortLocations>() { PortLocations.PortA }, true,
+				new List<PortLocations>() { PortLocations.A }, true,
 				ConfigurationService.Get<int>(nameof(Xfe24PhSettings.HypoxiaLoopCount24Ph)),
 				TimeSpan.FromMinutes(ConfigurationService.Get<int>(nameof(Xfe24PhSettings.HypoxiaMixTime24Ph))),
 				TimeSpan.FromMinutes(ConfigurationService.Get<int>(nameof(Xfe24PhSettings.HypoxiaWaitTime24Ph))),

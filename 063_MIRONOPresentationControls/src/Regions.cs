@@ -33,6 +33,7 @@ namespace MIRONO.Presentation.Controls
         Ribbon,
         STARTUP,
         SlideInContainerRegion,
-        Title
+        Title,
+        AssayRunner
     }
 }

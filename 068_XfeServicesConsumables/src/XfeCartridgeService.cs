@@ -196,6 +196,7 @@ namespace Xfe.Services.Consumables
             try {                
                 TraceHelper.WriteInfo("Load; Load is called");
                 lock (LoadLock) {
+                    LoadFromResource();
                     // Only the path of each file is recorded here. The XML is parsed lazily on the
                     // first query for that type.
                     var allcartfiles = Directory.GetFiles(ConfigurationService.Get<string>(ConfigurationSetting.PathCartridge), "*" + CartridgeExtenstion);                    
@@ -206,6 +207,8 @@ namespace Xfe.Services.Consumables
                             {
                                 // When two files share a type character, the later file in
                                 // Directory.GetFiles order wins. That order is not guaranteed.
+                                // A file replaces the built-in definition of its type.
+                                _cartridges.Remove(FileCartridgeType);
                                 if (_cartridgesData.ContainsKey(FileCartridgeType)) {
                                     _cartridgesData[FileCartridgeType] = file;
                                 } else {
@@ -267,8 +270,8 @@ namespace Xfe.Services.Consumables
 
         /// <summary>
         /// This fills _cartridges from embedded ".Cartridge" resources, matched case-insensitively.
-        /// Resources map to no file, so IsCartridgeTypeAvailable still reports them missing unless
-        /// a file of the same type exists.
+        /// Load calls it before the folder scan; a type no file names yet is made available under
+        /// the resource's name, and a file of the same type found later replaces it.
         /// </summary>
         private void LoadFromResource()
         {
@@ -295,6 +298,8 @@ namespace Xfe.Services.Consumables
                                                     _cartridges[Cartridge.Name] = Cartridge;
                                                 else
                                                     _cartridges.Add(Cartridge.Name, Cartridge);
+                                                if (!_cartridgesData.ContainsKey(Cartridge.Name))
+                                                    _cartridgesData.Add(Cartridge.Name, sname);
                                             }
                                             // If DeserializeString returns null, this line throws,
                                             // and the catch below logs it.

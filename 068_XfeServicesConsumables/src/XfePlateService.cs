@@ -794,6 +794,7 @@ namespace Xfe.Services.Consumables
                 TraceHelper.WriteInfo("Load; Load is called");
                 lock (LoadLock)
                 {
+                    LoadFromResource();
                     var files = Directory.GetFiles(DefinitionsPath, @"*" + PlateExtenstion);
 
                     foreach (string fileName in files)
@@ -807,6 +808,8 @@ namespace Xfe.Services.Consumables
                             {
                                 // If two files carry the same type letter, the one enumerated last
                                 // wins, and Directory.GetFiles gives no ordering guarantee.
+                                // A file replaces the built-in definition of its type; it is read on first use.
+                                _plates.Remove(platetype);
                                 if (_platesData.ContainsKey(platetype))
                                 {
                                     _platesData[platetype] = fileName;
@@ -884,9 +887,9 @@ namespace Xfe.Services.Consumables
 
         /// <summary>
         /// Loads every embedded resource ending in ".plate" (the extension is compared
-        /// case-insensitively) straight into the parsed cache, replacing same-Type entries. Types
-        /// loaded this way are not added to _platesData, so IsPlateTypeAvailable does not report
-        /// them.
+        /// case-insensitively) straight into the parsed cache, replacing same-Type entries. Load
+        /// calls it before the folder scan; a type no file names yet is made available under the
+        /// resource's name, and a file of the same type found later replaces it.
         /// </summary>
         private void LoadFromResource()
         {
@@ -923,6 +926,8 @@ namespace Xfe.Services.Consumables
                                                 {
                                                     _plates.Add(p.Type, p);
                                                 }
+                                                if (!_platesData.ContainsKey(p.Type))
+                                                    _platesData.Add(p.Type, resourceName);
                                             }
                                             TraceHelper.WriteInfo(
                                                 "LoadFromResource; " +

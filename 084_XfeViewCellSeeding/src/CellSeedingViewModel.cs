@@ -27,6 +27,7 @@ using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.GroupList;
 using MIRONO.Presentation.Controls.LineChart;
@@ -44,6 +45,8 @@ namespace Xfe.View.CellSeeding
     public class CellSeedingViewModel : AnalyzeBase.AnalyzeBaseViewModel
     {
         private ICalculationParameter _chartCalculator;
+        private ICalculationParameter _ocrChartCalculator;
+        private ICalculationParameter _ecarChartCalculator;
         private KineticChartOptionsViewModelBase _optionsOcrDialog;
         private KineticChartOptionsViewModelBase _optionsEcarDialog;
         private bool _allowY2Selection;
@@ -72,7 +75,7 @@ namespace Xfe.View.CellSeeding
             {
                 ViewType = typeof(ICellSeedingGraphOptionsWindow),
                 GraphTitle = "OCR - Seeding Density",
-                Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.OxygenConsumptionRate }.Description,
+                Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.Ocr }.Description,
                 XAxisTitle = "Seeding Density times 1000",
                 ShowMeasurementBar = false,
                 ShowInjectionLines = false
@@ -82,7 +85,7 @@ namespace Xfe.View.CellSeeding
             {
                 ViewType = typeof(ICellSeedingGraphOptionsWindow),
                 GraphTitle = "ECAR - Seeding Density",
-                Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.ExtracellularAcidificationRate }.Description,
+                Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.Ecar }.Description,
                 XAxisTitle = "Seeding Density times 1000",
                 ShowMeasurementBar = false,
                 ShowInjectionLines = false
@@ -120,6 +123,10 @@ namespace Xfe.View.CellSeeding
             AddCellLineCommand = null;
             _chartCalculator?.Dispose();
             _chartCalculator = null;
+            _ocrChartCalculator?.Dispose();
+            _ocrChartCalculator = null;
+            _ecarChartCalculator?.Dispose();
+            _ecarChartCalculator = null;
             base.Dispose();
         }
 
@@ -205,16 +212,18 @@ namespace Xfe.View.CellSeeding
         }
 
         /// <summary>
-        /// Both rate types go through the one calculator and the one callback. OnChartData tells
-        /// the results apart by the CalculationType on the returned data, not by call order.
+        /// Each rate type has its own calculator, because a calculator is read when its request
+        /// runs, and the CV/mean pass reloads the shared one meanwhile. Both go through the one
+        /// callback. OnChartData tells the results apart by the CalculationType on the returned
+        /// data, not by call order.
         /// </summary>
         private void LoadChartData()
         {
-            LoadCalculator(_chartCalculator, SelectectedDisplayMode.SourceType, CalculationType.OxygenConsumptionRate);
-            _chartCalculator.GetData(OnChartData);
+            LoadCalculator(_ocrChartCalculator, SelectectedDisplayMode.SourceType, CalculationType.Ocr);
+            _ocrChartCalculator.GetData(OnChartData);
 
-            LoadCalculator(_chartCalculator, SelectectedDisplayMode.SourceType, CalculationType.ExtracellularAcidificationRate);
-            _chartCalculator.GetData(OnChartData);
+            LoadCalculator(_ecarChartCalculator, SelectectedDisplayMode.SourceType, CalculationType.Ecar);
+            _ecarChartCalculator.GetData(OnChartData);
         }
         #endregion
 
@@ -326,8 +335,10 @@ namespace Xfe.View.CellSeeding
         public override void GetCalculatedData()
         {
             base.GetCalculatedData();
-            // The calculator is fetched after the base calculation and is owned and disposed here.
+            // The calculators are fetched after the base calculation and are owned and disposed here.
             _chartCalculator = CalculationService.GetCalculator();
+            _ocrChartCalculator = CalculationService.GetCalculator();
+            _ecarChartCalculator = CalculationService.GetCalculator();
         }
 
         /// <summary>
@@ -408,7 +419,7 @@ namespace Xfe.View.CellSeeding
                 // Every point goes into the single chart group at index 0, which LoadGroupData
                 // creates. Each point gets its own marker brush, so the groups stay told apart by
                 // colour.
-                if (data.CalculationType == CalculationType.OxygenConsumptionRate)
+                if (data.CalculationType == CalculationType.Ocr)
                 {
                     OcrRateData[0].Data.Clear();
                     // IndexPosition counts from 1 and the data is indexed from 0, so measurement 3
@@ -428,7 +439,7 @@ namespace Xfe.View.CellSeeding
                         OcrRateData[0].Data.Add(point);
                     }
                 }
-                else if (data.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                else if (data.CalculationType == CalculationType.Ecar)
                 {
                     EcarRateData[0].Data.Clear();
                     foreach (IDataPoint dp in data[SelectedMeasurement.IndexPosition - 1])
@@ -467,7 +478,7 @@ namespace Xfe.View.CellSeeding
                 // measurement periods are set up during initialization.
                 if (IsInitialized)
                 {
-                    LoadCalculator(_chartCalculator, SourceType.Chart, CalculationType.OxygenConsumptionRate);
+                    LoadCalculator(_chartCalculator, SourceType.Chart, CalculationType.Ocr);
 
                     // CV and mean values are always taken at the last measurement period, whatever
                     // the user had selected.
@@ -511,7 +522,7 @@ namespace Xfe.View.CellSeeding
 
             // Reloading for ECAR must follow the OCR writes above, because the calculator holds
             // only one calculation type at a time.
-            LoadCalculator(_chartCalculator, SourceType.Chart, CalculationType.ExtracellularAcidificationRate);
+            LoadCalculator(_chartCalculator, SourceType.Chart, CalculationType.Ecar);
             _chartCalculator.CalculateCvMeanValues(OnCvMeanData2);
         }
 
@@ -819,7 +830,7 @@ namespace Xfe.View.CellSeeding
             //Report Header
             var reportHeader = new OutputHeader
             {
-                Title = $"{"OCR vs " + (SelectedDataType is null ? new CalculationDataType { CalculationType = CalculationType.ExtracellularAcidificationRate }.Name : SelectedDataType.Name)}",
+                Title = $"{"OCR vs " + (SelectedDataType is null ? new CalculationDataType { CalculationType = CalculationType.Ecar }.Name : SelectedDataType.Name)}",
                 Subtitle = Assay.Name,
                 Trititle = Assay.LastRunOn.HasValue ? Assay.LastRunOn.Value.ToString("G") : "",
                 Quadtitle = "Measurement: "

@@ -17,9 +17,6 @@ namespace Mirono.View.Screening
     using MIRONO.Client.Domain;
     using MIRONO.Client.Domain.Assay.Data;
     using MIRONO.Client.Domain.Controls;
-    using MIRONO.Client.Domain.Data;
-    using MIRONO.Client.Domain.Data.Draw;
-    using MIRONO.Client.Domain.Forecast;
     using MIRONO.Infrastructure;
     using MIRONO.Infrastructure.Commands;
     using MIRONO.Infrastructure.Diagnostics;
@@ -27,20 +24,18 @@ namespace Mirono.View.Screening
     using MIRONO.Infrastructure.Helpers;
     using MIRONO.Infrastructure.Interfaces;
     using MIRONO.Infrastructure.Interfaces.Assay;
-    using MIRONO.Infrastructure.Interfaces.AssaySettings;
     using MIRONO.Infrastructure.Interfaces.ChartOptions;
     using MIRONO.Infrastructure.Interfaces.Services;
     using MIRONO.Infrastructure.Model;
-    using MIRONO.Infrastructure.Services;
     using MIRONO.Presentation.Controls;
     using MIRONO.Presentation.Controls.BarChart;
     using MIRONO.Presentation.Controls.GroupList;
     using MIRONO.Presentation.Controls.LineChart;
     using MIRONO.Presentation.Controls.Output;
     using MIRONO.Presentation.Controls.WellMap;
-    using Mirono.View.AnalyzeBase;
-    using Mirono.View.AnalyzeBase.ViewModel;
-    using Mirono.View.Base.ViewModel;
+    using Xfe.View.AnalyzeBase;
+    using Xfe.View.AnalyzeBase.ViewModel;
+    using Xfe.View.Base.ViewModel;
 
     /// <summary>
     /// Screening ViewModel
@@ -81,12 +76,12 @@ namespace Mirono.View.Screening
             // Sets the line chart to the second display mode and the bar chart to the first.
             // LineChartSource is set to match right after.
             SelectectedDisplayMode = AvailableDisplayModes[1];
-            LineChartSource = SourceType.Measurement;
+            LineChartSource = SourceType.Well;
 
             LineChartPrimarySeries = new ObservableCollection<IChartGroup>();
             LineChartPrimaryDisplaySeries = new ObservableCollection<IChartGroup>();
             LineChartSecondarySeries = new ObservableCollection<IChartGroup>();
-            BarChartData = new ObservableCollection<IMironoBarChartData>();
+            BarChartData = new ObservableCollection<IXfeBarChartData>();
             Y1ValueMarkers = new ObservableCollection<double>();
             Y2ValueMarkers = new ObservableCollection<double>();
             // The first entry, None, is the default Y2 choice in InitializeView, so no secondary
@@ -460,7 +455,7 @@ namespace Mirono.View.Screening
 
             // Measurement data always loads. Y1 and the level data load for the current display
             // source.
-            LoadData(SourceType.Measurement, SelectedDataType.CalculationType);
+            LoadData(SourceType.Well, SelectedDataType.CalculationType);
             // In level mode, the rate data type is converted to its level counterpart before
             // loading.
             LoadY1Data(
@@ -565,7 +560,7 @@ namespace Mirono.View.Screening
 
                 // With the baseline on, the whole title is replaced by the percentage label,
                 // overriding both rules above.
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.Level)
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.Level)
                 {
                     Settings.Y1AxisTitle = SelectedDataType.PercentageLabel;
                 }
@@ -656,7 +651,7 @@ namespace Mirono.View.Screening
                     Settings.Y2AxisTitle += " Point to Point";
                 }
 
-                if (BaselineOn && !_selectedAnalyteY2.IsLevel)
+                if (BaselineState && !_selectedAnalyteY2.IsLevel)
                 {
                     Settings.Y2AxisTitle = SelectedAnalyteY2.PercentageLabel;
                 }
@@ -738,7 +733,7 @@ namespace Mirono.View.Screening
         /// <value>
         /// The bar chart data.
         /// </value>
-        public ObservableCollection<IMironoBarChartData> BarChartData { get; private set; }
+        public ObservableCollection<IXfeBarChartData> BarChartData { get; private set; }
 
         /// <summary>
         /// Gets the bar chart source.
@@ -1145,7 +1140,7 @@ namespace Mirono.View.Screening
 
                 // Baseline mode replaces the title with the percentage label, except in level
                 // mode.
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.Level)
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.Level)
                 {
                     dataType = SelectedDataType.PercentageLabel;
                 }
@@ -1295,7 +1290,7 @@ namespace Mirono.View.Screening
             // Data for a source other than the current line chart source is ignored.
             if (data.SourceType == LineChartSource)
             {
-                if (data.SourceType == SourceType.Measurement)
+                if (data.SourceType == SourceType.Well)
                 {
                     var dataSeries = GetDataPointsFromWellData(data);
                     UpdateWellData(LineChartPrimarySeries, dataSeries);
@@ -1319,7 +1314,7 @@ namespace Mirono.View.Screening
             // With the baseline on, point-to-point is disabled and forced off for both axes.
             // Without it, the dialog's choices are restored. This happens before the base
             // handling.
-            _optionsDialog.CanShowPointToPoint = !BaselineOn;
+            _optionsDialog.CanShowPointToPoint = !BaselineState;
 
             if (!_optionsDialog.CanShowPointToPoint)
             {
@@ -1344,7 +1339,7 @@ namespace Mirono.View.Screening
             // Only data for the currently selected Y2 type is applied.
             if (data.CalculationType == SelectedAnalyteY2.CalculationType)
             {
-                if (data.SourceType == SourceType.Measurement)
+                if (data.SourceType == SourceType.Well)
                 {
                     var dataSeries = GetDataPointsFromWellData(data);
                     UpdateWellData(LineChartSecondarySeries, dataSeries);
@@ -1523,7 +1518,7 @@ namespace Mirono.View.Screening
 
                 // The baseline line is always written to row 6, even when the normalization row
                 // above it is not written.
-                if (BaselineOn)
+                if (BaselineState)
                 {
                     sheet.MergedCellsRegions.Add(5, 0, 5, 1); // A6-B6
                     sheet.GetCell("A6").Value = "Baseline";
@@ -1576,7 +1571,7 @@ namespace Mirono.View.Screening
             int maxColumn = 3;
             int maxRow = row;
             int column = 2;
-            if (LineChartSource == SourceType.Measurement)
+            if (LineChartSource == SourceType.Well)
             {
                 bool firstDataLoop = true;
                 foreach (IChartGroup well in lineChartSeries)
@@ -1618,7 +1613,7 @@ namespace Mirono.View.Screening
                             // With the baseline on, Data2 is a percentage. It is divided by 100
                             // and given a percent format. For example, 45.5 is stored as 0.455 and
                             // shown as 45.50000%.
-                            if (BaselineOn)
+                            if (BaselineState)
                             {
                                 sheet.GetCell(ExcelExportHelper.GetCellID(row + i + 1, column)).Value = well.Data[i].Data2 / 100;
                                 sheet.GetCell(ExcelExportHelper.GetCellID(row + i + 1, column)).CellFormat.FormatString = "0.00000%";
@@ -1717,7 +1712,7 @@ namespace Mirono.View.Screening
                         }
 
                         sheet.GetCell(ExcelExportHelper.GetCellID(row + i + 1 + errorCorrectionOffset, column)).Value = group.Data[i].Data2;
-                        if (BaselineOn)
+                        if (BaselineState)
                         {
                             sheet.GetCell(ExcelExportHelper.GetCellID(row + i + 1 + errorCorrectionOffset, column)).Value = group.Data[i].Data2 / 100;
                             sheet.GetCell(ExcelExportHelper.GetCellID(row + i + 1 + errorCorrectionOffset, column)).CellFormat.FormatString = "0.00000%";
@@ -1803,7 +1798,7 @@ namespace Mirono.View.Screening
         protected override void OnWellRateData(ICalculatedData data, Exception exception)
         {
             base.OnWellRateData(data, exception);
-            if (BarChartSource == SourceType.Measurement)
+            if (BarChartSource == SourceType.Well)
             {
                 UpdateBarChartWellData();
             }
@@ -1814,7 +1809,7 @@ namespace Mirono.View.Screening
         /// </summary>
         private void UpdateBarChartData()
         {
-            if (BarChartSource == SourceType.Measurement)
+            if (BarChartSource == SourceType.Well)
             {
                 UpdateBarChartWellData();
                 return;
@@ -1872,7 +1867,7 @@ namespace Mirono.View.Screening
                             // kinds never share the collection.
                             if (BarChartData.All(g => g.Key != well.Group.Ordinal))
                             {
-                                var barItemData = new MironoBarChartDataItem
+                                var barItemData = new XfeBarChartDataItem
                                 {
                                     Key = well.Group.Ordinal,
                                     Title = well.Group.GroupName,
@@ -1981,7 +1976,7 @@ namespace Mirono.View.Screening
                         // index.
                         if (BarChartData.All(g => g.Key != well.Channel))
                         {
-                            var barItemData = new MironoBarChartDataItem
+                            var barItemData = new XfeBarChartDataItem
                             {
                                 Key = well.Channel,
                                 Title = well.Group.GroupName,
@@ -2046,7 +2041,7 @@ namespace Mirono.View.Screening
         /// For example, bars 2 + 0.5 and 3 + 1 give 6.5. Hidden bars, an empty collection or a null
         /// collection add nothing, and an exception leaves the result at 0.
         /// </summary>
-        private double GetBarChartMax(ObservableCollection<IMironoBarChartData> series)
+        private double GetBarChartMax(ObservableCollection<IXfeBarChartData> series)
         {
             double result = 0;
 
@@ -2627,7 +2622,7 @@ namespace Mirono.View.Screening
             try
             {
                 TraceHelper.WriteInfo("ExecuteDisplayHeatMapOptions;");
-                MironoHeatMapOptions ho = new MironoHeatMapOptions(CurrentGradient) { Owner = System.Windows.Application.Current.MainWindow, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
+                XfeHeatMapOptions ho = new XfeHeatMapOptions(CurrentGradient) { Owner = System.Windows.Application.Current.MainWindow, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
                 // The heat map is recoloured only when the dialog is confirmed and returns a
                 // gradient.
                 if (ho.ShowDialog() == true)
@@ -2680,7 +2675,7 @@ namespace Mirono.View.Screening
         public override void WellSelection(int channel, bool onOff)
         {
             base.WellSelection(channel, onOff);
-            if (LineChartSource == SourceType.Measurement)
+            if (LineChartSource == SourceType.Well)
             {
                 if (LineChartPrimarySeries != null)
                 {
@@ -2699,7 +2694,7 @@ namespace Mirono.View.Screening
                 }
             }
 
-            if (BarChartSource == SourceType.Measurement && BarChartData != null)
+            if (BarChartSource == SourceType.Well && BarChartData != null)
             {
                 foreach (var item in BarChartData.Where(c => c.Key == channel))
                 {
@@ -2751,7 +2746,7 @@ namespace Mirono.View.Screening
         public override void WellExclusion(int channel, bool onOff)
         {
             base.WellExclusion(channel, onOff);
-            if (LineChartSource == SourceType.Measurement)
+            if (LineChartSource == SourceType.Well)
             {
                 foreach (var item in LineChartSecondarySeries.Where(c => c.Key == channel))
                 {
@@ -2764,7 +2759,7 @@ namespace Mirono.View.Screening
                 }
             }
 
-            if (BarChartSource == SourceType.Measurement)
+            if (BarChartSource == SourceType.Well)
             {
                 foreach (var item in BarChartData.Where(c => c.Key == channel))
                 {
@@ -2781,7 +2776,7 @@ namespace Mirono.View.Screening
         public override void WellHighlight(int channel, bool onOff)
         {
             base.WellHighlight(channel, onOff);
-            if (LineChartSource == SourceType.Measurement)
+            if (LineChartSource == SourceType.Well)
             {
                 foreach (var item in LineChartSecondarySeries.Where(c => c.Key == channel))
                 {
@@ -2794,7 +2789,7 @@ namespace Mirono.View.Screening
                 }
             }
 
-            if (BarChartSource == SourceType.Measurement)
+            if (BarChartSource == SourceType.Well)
             {
                 foreach (var item in BarChartData.Where(c => c.Key == channel))
                 {
@@ -2943,16 +2938,16 @@ namespace Mirono.View.Screening
                     // The property names are passed as strings and must match the properties of
                     // this class. The kinetic image draws the display series, meaning only the
                     // selected wells.
-                    data = XfeHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimaryDisplaySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", string.Empty, string.Empty));
+                    data = XfeHelper.GetJpgFromImage(XfeLineChart.Export(this, width, height, "LineChartPrimaryDisplaySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", string.Empty, string.Empty));
                     break;
                 case "bar":
-                    data = XfeHelper.GetJpgFromImage(MironoBarChart.Export(this, width, height));
+                    data = XfeHelper.GetJpgFromImage(XfeBarChart.Export(this, width, height));
                     break;
                 case "group":
                     data = XfeHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, false, false));
                     break;
                 case "HeatPlate":
-                    data = XfeHelper.GetJpgFromImage(MironoHeatMapGrid.Export(this, "Wells", BarChartAxisTitle, width, height));
+                    data = XfeHelper.GetJpgFromImage(XfeHeatMapGrid.Export(this, "Wells", BarChartAxisTitle, width, height));
                     break;
             }
 

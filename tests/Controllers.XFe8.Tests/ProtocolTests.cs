@@ -24,7 +24,7 @@ namespace Controllers.XFe8.Tests
             CalibrationInstruction calibrate = (CalibrationInstruction)Assay.Protocol.Instructions[0];
             calibrate.EqualibrateAfterCalibrate = false;
             calibrate.LoadPlateAfterCalibration = false;
-            AssayHelper.AddInjectionInstruction(Assay, "Injection A", PortLocations.PORT_A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            AssayHelper.AddInjectionInstruction(Assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
             Simulator.Manager.StartAssay(Assay);
             Ended = Simulator.Until(() => Simulator.Asked(ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error), 240);
         }

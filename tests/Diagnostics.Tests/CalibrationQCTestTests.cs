@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading;
 using System.Collections.Generic;
 using DataQCTestBase;
 using MIRONO.Client.Domain;
@@ -32,6 +34,8 @@ namespace Diagnostics.Tests
             var calculator = new DataQCCalculator { Assay = assay };
 
             Assert.Equal(DataQCTestStatusChangeEventType.Error, harness.Run(test, assay, calculator));
+            // A failed test ends the provider's run as a passed one does.
+            Assert.True(SpinWait.SpinUntil(() => { lock (harness.Statuses) return harness.Statuses.Any(s => s.Status == DataQCTestStatusChangeEventType.ALL_TESTS_COMPLETED); }, 5000));
 
             Assert.Equal(2, test.NumBadWells);
             Assert.Equal(0, test.Results.GetWellConfidence("O2:Calibration", 1));

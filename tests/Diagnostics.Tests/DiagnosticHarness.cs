@@ -19,6 +19,7 @@ using MIRONO.Infrastructure.Instrument.Controller;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Moq;
+using Test.TestBase;
 using XFECore;
 using Xunit;
 
@@ -173,6 +174,9 @@ namespace Diagnostics.Tests
             test.InitializeTest(Instrument, fromUtility);
             Assert.True(test.StartTest(fromUtility));
             Assert.True(Ended.Wait(Timeout));
+            // An abort is announced before the test's thread has put the settings back.
+            var thread = (Thread)typeof(XFETestBase).GetField("_RunThreadProtocol", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(test);
+            thread?.Join(Timeout);
             return test.CurrentTestResult;
         }
 

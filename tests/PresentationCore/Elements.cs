@@ -1,4 +1,4 @@
-// Test helper: the WPF base types that the foundation's controls and animations derive from, and the visibility the analysis view model holds, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
+// Test helper: the WPF base types that the foundation's controls and animations derive from, the visibility the analysis view model holds and the visual an analysis view's output method returns, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
 namespace System.Windows
 {
     public class UIElement
@@ -10,6 +10,13 @@ namespace System.Windows
         Visible,
         Hidden,
         Collapsed
+    }
+}
+
+namespace System.Windows.Media
+{
+    public abstract class Visual
+    {
     }
 }
 

@@ -44,10 +44,16 @@ namespace System.Windows.Media
     {
         public static Color Black => Color.FromRgb(0, 0, 0);
 
+        public static Color LightCyan => Color.FromRgb(224, 255, 255);
+
         public static Color White => Color.FromRgb(255, 255, 255);
 
         public static Color LightGray => Color.FromRgb(211, 211, 211);
 
         public static Color Blue => Color.FromRgb(0, 0, 255);
+
+        public static Color Red => Color.FromRgb(255, 0, 0);
+
+        public static Color Gainsboro => Color.FromRgb(220, 220, 220);
     }
 }

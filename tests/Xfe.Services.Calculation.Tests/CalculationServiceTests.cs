@@ -44,7 +44,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void OcrOfEachRateIsTheTwoPointO2SlopeTimesVolumeAndDissolvedO2()
         {
-            CalculatedData data = Calculation.GetData(Load(TestAssay.Make(), CalculationType.OCR));
+            CalculatedData data = Calculation.GetData(Load(TestAssay.Make(), CalculationType.Ocr));
 
             Assert.Equal(SourceType.Well, data.SourceType);
             Assert.Equal(new[] { 0, 1 }, data.Keys.OrderBy(k => k));
@@ -63,7 +63,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void EcarOfEachRateIsTheTwoPointPhDropInMilliPhPerMinute()
         {
-            CalculatedData data = Calculation.GetData(Load(TestAssay.Make(), CalculationType.ECAR));
+            CalculatedData data = Calculation.GetData(Load(TestAssay.Make(), CalculationType.Ecar));
 
             for (int rate = 0; rate < 2; rate++)
             {
@@ -83,7 +83,7 @@ namespace Xfe.Services.Calculation.Tests
             media.RunningMedia.Add(new XFeMedia { BufferFactor = 2.5m });
             assay.Groups[1].RunningMediaCondition = media;
 
-            CalculatedData data = Calculation.GetData(Load(assay, CalculationType.PER));
+            CalculatedData data = Calculation.GetData(Load(assay, CalculationType.Per));
 
             // Sample wells: ECAR * 2.0 * 2.5 * 1.5; the background well has no buffer factor of its own and the
             // configured one cannot be read, so it takes 0.
@@ -96,7 +96,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void GroupDataIsTheMeanAndStandardDeviationOfTheGroupsWells()
         {
-            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.ECAR, SourceType.WellGroup);
+            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.Ecar, SourceType.Group);
             cp.ErrorType = ErrorType.StandardDeviation;
 
             CalculatedData data = Calculation.GetData(cp);
@@ -110,7 +110,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void CvMeanValuesGiveTheErrorAndMeanOfEachGroupForOneMeasurement()
         {
-            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.ECAR, SourceType.WellGroup);
+            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.Ecar, SourceType.Group);
             cp.ErrorType = ErrorType.StandardErrorOfMean;
             cp.MeasurementPeriod = 0;
             List<Tuple<double, double>> values = null;
@@ -131,7 +131,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void NormalizationDividesByTheWellsValueTimesTheFactorAndAZeroMarksTheWellInvalid()
         {
-            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.ECAR);
+            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.Ecar);
             cp.SetNormalizationRates(2.0, new List<double> { 5, 4, 0 });
 
             CalculatedData data = Calculation.GetData(cp);
@@ -146,7 +146,7 @@ namespace Xfe.Services.Calculation.Tests
         [Fact]
         public void RateBaselineGivesEachRateAsAPercentOfTheBaselineRate()
         {
-            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.ECAR);
+            ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.Ecar);
             cp.BaselineMode = BaselineMode.Rate;
             cp.SetBaseLineRates(new List<int> { 0 });
 
@@ -164,10 +164,10 @@ namespace Xfe.Services.Calculation.Tests
             assay.AssayDataSet.RateSpans.Add(new RateSpan(0, 0, false));
 
             Exception error;
-            CalculatedData data = Calculation.GetData(Load(assay, CalculationType.ECAR), out error);
+            CalculatedData data = Calculation.GetData(Load(assay, CalculationType.Ecar), out error);
 
             Assert.Null(error);
-            Assert.Equal(SourceType.Undefined, data.SourceType);
+            Assert.Equal(SourceType.Unknown, data.SourceType);
             Assert.Empty(data);
         }
 

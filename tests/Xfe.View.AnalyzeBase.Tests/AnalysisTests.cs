@@ -56,7 +56,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void OpeningAnAssayWithDataGivesEachGroupItsRateInEveryMeasurement()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             IChartGroup sample = OnUi(() => view.Rates.GroupRateData.Single(g => g.Key == 2));
             Assert.Equal("Sample", sample.GroupName);
@@ -67,7 +67,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void TheWellsShowTheSelectedMeasurement()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             Assert.Equal(1, OnUi(() => view.Rates.SelectedMeasurementNumber));
             Assert.Equal(10, OnUi(() => view.Rates.Wells[1].Y), 9);
@@ -79,7 +79,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void TheProtocolGivesNumberedMeasurementsWithItsInjectionBetween()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             IDisplayPeriod[] periods = OnUi(() => view.Rates.MeasurementPeriods.ToArray());
             Assert.Equal(new[] { "Baseline", "1", "Injection", "2" }, periods.Select(p => p.Name));
@@ -91,7 +91,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void AnExcludedWellLeavesItsGroupsRate()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             OnUi(() => view.Rates.Exclude(2, true));
 
@@ -103,7 +103,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void AMeasurementBaselineGivesTheRatesAsAPercentOfIt()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             OnUi(() =>
             {
@@ -120,7 +120,7 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void NormalizedRatesAreDividedByEachWellsValueTimesTheFactor()
         {
-            RatesVisualization view = program.Open(NewAssay(), CalculationType.ECAR, new List<double> { 3, 5, 4 }, 2.0);
+            RatesVisualization view = program.Open(NewAssay(), CalculationType.Ecar, new List<double> { 3, 5, 4 }, 2.0);
             WaitFor(() => view.Rates.GroupRateData.Any(g => g.Key == 2 && g.Data.Count == 2));
 
             Assert.True(OnUi(() => view.Rates.IsNormalized));
@@ -131,17 +131,17 @@ namespace Xfe.View.AnalyzeBase.Tests
         [Fact]
         public void WithoutNanodropItsPurityIsNotOffered()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
 
             CalculationType[] offered = OnUi(() => view.Rates.AvailableDataTypes.Select(t => t.CalculationType).ToArray());
             Assert.DoesNotContain(CalculationType.NanodropPurityA260280, offered);
-            Assert.Contains(CalculationType.PER, offered);     // no plate barcode says otherwise
+            Assert.Contains(CalculationType.Per, offered);     // no plate barcode says otherwise
         }
 
         [Fact]
         public void TheSessionKeepsEachViewsDataAndTheSelectedTab()
         {
-            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.ECAR));
+            RatesVisualization view = Loaded(program.Open(NewAssay(), CalculationType.Ecar));
             var views = new List<IVisualization> { view };
 
             string session = SessionSerializer.GetSerializedData("Analysis", null, views, 0);

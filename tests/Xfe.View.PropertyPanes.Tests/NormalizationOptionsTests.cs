@@ -47,7 +47,7 @@ namespace Xfe.View.PropertyPanes.Tests
             var service = container.GetExportedValue<IAssayCalculationService>();
             service.LoadAssay(assay);
             cp = service.GetCalculator();
-            cp.DataType = CalculationType.ECAR;
+            cp.DataType = CalculationType.Ecar;
             cp.Source = SourceType.Well;
 
             // What the analysis frame (082) does with the published values: hand them to its calculator.

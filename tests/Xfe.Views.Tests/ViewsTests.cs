@@ -34,7 +34,7 @@ namespace Xfe.Views.Tests
             AnalyzeBaseViewModel vm = view.ViewModel;
             OnUi(() =>
             {
-                vm.SelectedDataType = vm.AvailableDataTypes.First(t => t.CalculationType == CalculationType.ECAR);
+                vm.SelectedDataType = vm.AvailableDataTypes.First(t => t.CalculationType == CalculationType.Ecar);
                 view.SetAssay(assay);
                 view.InitializeView(null, string.Empty, 1);
             });

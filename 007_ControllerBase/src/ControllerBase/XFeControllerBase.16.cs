@@ -485,22 +485,22 @@ namespace ControllerBase
             // port numbers may be passed to ExecuteInject when none match.
             foreach(PortLocations location in injectCommand.AssociatedPorts )
             {
-                if(location == PortLocations.LeftPort)
+                if(location == PortLocations.A)
                 {
                     portNos.Add(0);
                     portStrings.Add("A");
                 }
-                else if (location == PortLocations.LowerShortPort)
+                else if (location == PortLocations.B)
                 {
                     portNos.Add(1);
                     portStrings.Add("B");
                 }
-                else if (location == PortLocations.MiddleShortPort)
+                else if (location == PortLocations.C)
                 {
                     portNos.Add(2);
                     portStrings.Add("C");
                 }
-                else if (location == PortLocations.RightPort)
+                else if (location == PortLocations.D)
                 {
                     portNos.Add(3);
                     portStrings.Add("D");

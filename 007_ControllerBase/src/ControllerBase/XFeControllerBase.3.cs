@@ -443,16 +443,16 @@ namespace ControllerBase
                 {
                     foreach (var assocport in (instruction as InjectionInstruction).AssociatedPorts)
                     {
-                        if (assocport == PortLocations.Port1)
+                        if (assocport == PortLocations.A)
                             PortFound.Add(0);
 
-                        else if (assocport == PortLocations.Port2)
+                        else if (assocport == PortLocations.B)
                             PortFound.Add(1);
 
-                        else if (assocport == PortLocations.Port3)
+                        else if (assocport == PortLocations.C)
                             PortFound.Add(2);
 
-                        else if (assocport == PortLocations.Port4)
+                        else if (assocport == PortLocations.D)
                             PortFound.Add(3);
                     }
                 }

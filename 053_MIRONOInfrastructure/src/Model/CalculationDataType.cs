@@ -91,7 +91,6 @@ namespace MIRONO.Infrastructure.Model
                     case CalculationType.EcarRate:
                     case CalculationType.PHSlope:
                     case CalculationType.BufferFactor:
-                    case CalculationType.ExtracellularAcidificationRate:
                     case CalculationType.ProtonEfflux:
                     case CalculationType.ProtonExcretionRate:
                     case CalculationType.ProtonFluxRate:

@@ -378,7 +378,7 @@ namespace MIRONO.Presentation.Controls.GroupList
 
                 // Passing the negation of the current state makes each double-click flip the group
                 // between included and excluded.
-                viewControl.Toggle(SourceType.GroupList, chartGroup.Key, !chartGroup.IsExcluded);
+                viewControl.Toggle(SourceType.Group, chartGroup.Key, !chartGroup.IsExcluded);
             }
             catch (Exception ex)
             {
@@ -410,7 +410,7 @@ namespace MIRONO.Presentation.Controls.GroupList
                 if (chartGroup == null) return;
 
                 // Passing the negation of IsSelected makes each single click flip the selection.
-                viewControl.Select(SourceType.GroupList, chartGroup.Key, !chartGroup.IsSelected);
+                viewControl.Select(SourceType.Group, chartGroup.Key, !chartGroup.IsSelected);
             }
             catch (Exception ex)
             {
@@ -469,7 +469,7 @@ namespace MIRONO.Presentation.Controls.GroupList
 
                 if (chartGroup == null) return;
 
-                viewControl.Highlight(SourceType.GroupList, chartGroup.Key, true);
+                viewControl.Highlight(SourceType.Group, chartGroup.Key, true);
             }
             catch (Exception ex)
             {
@@ -493,7 +493,7 @@ namespace MIRONO.Presentation.Controls.GroupList
 
                 if (chartGroup == null) return;
 
-                viewControl.Highlight(SourceType.GroupList, chartGroup.Key, false);
+                viewControl.Highlight(SourceType.Group, chartGroup.Key, false);
             }
             catch (Exception ex)
             {

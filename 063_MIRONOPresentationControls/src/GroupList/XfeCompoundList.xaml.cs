@@ -154,7 +154,7 @@ namespace MIRONO.Presentation.Controls.GroupList
                 {
                     // Highlights every well group of the hovered compound. The matching
                     // un-highlight happens in the tooltip-closing handler.
-                    childView.Highlight(SourceType.Compound, allGroup.Ordinal, true);
+                    childView.Highlight(SourceType.Group, allGroup.Ordinal, true);
                 }
 
                 CompoundStateEventArgs args = new CompoundStateEventArgs(
@@ -206,7 +206,7 @@ namespace MIRONO.Presentation.Controls.GroupList
 
                 foreach (WellGroup allGroup in titrateCompoundDataContext.AllGroups)
                 {
-                    childView.Highlight(SourceType.Compound, allGroup.Ordinal, false);
+                    childView.Highlight(SourceType.Group, allGroup.Ordinal, false);
                 }
 
                 // A selected compound keeps its highlight state visible to listeners. The state
@@ -278,8 +278,8 @@ namespace MIRONO.Presentation.Controls.GroupList
                         // are unselected before their exclusion is toggled.
                         titrateCompoundDataContext.IsSelected = false;
                         titrateCompoundDataContext.IsExcluded = setIsExcluded;
-                        childView.Select(SourceType.Compound, group.Ordinal, titrateCompoundDataContext.IsSelected);
-                        childView.Toggle(SourceType.Compound, group.Ordinal, titrateCompoundDataContext.IsExcluded);
+                        childView.Select(SourceType.Group, group.Ordinal, titrateCompoundDataContext.IsSelected);
+                        childView.Toggle(SourceType.Group, group.Ordinal, titrateCompoundDataContext.IsExcluded);
                 }
                 childView.DoRefresh = true;
                 childView.Refresh();
@@ -354,7 +354,7 @@ namespace MIRONO.Presentation.Controls.GroupList
                 {
                     if(!doubleclick)
                     {
-                        childView.Select(SourceType.Compound, group.Ordinal, Selected);
+                        childView.Select(SourceType.Group, group.Ordinal, Selected);
                     }
                 }
                 if(!doubleclick)
@@ -394,7 +394,7 @@ namespace MIRONO.Presentation.Controls.GroupList
                 {
                     foreach (int groupKey in args.GroupKeys)
                     {
-                        childView.Select(SourceType.Compound, groupKey, false);
+                        childView.Select(SourceType.Group, groupKey, false);
                     }
                 }
             }

@@ -34,6 +34,14 @@ namespace MIRONO.Presentation.Controls.LineChart
         }
 
         /// <summary>
+        /// A warning range on one axis (outside a target), drawn as defective.
+        /// </summary>
+        public ValueMarker(double start, double end, string label, Direction direction)
+            : this(start, end, label, direction, false)
+        {
+        }
+
+        /// <summary>
         /// Sets both axes; Direction and RangeType keep their default values.
         /// </summary>
         public ValueMarker(double startX, double endX, double startY, double endY, string label)

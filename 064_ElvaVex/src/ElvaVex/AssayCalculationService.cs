@@ -320,7 +320,7 @@ namespace ElvaVex
                 {
                     ConvertWellData(cp, dataCallback);
                 }
-                if (cp.Source == SourceType.WellGroup)
+                if (cp.Source == SourceType.Group)
                 {
                     string errorMessage;
                     var source = ConvertGroupData(cp, out errorMessage);
@@ -408,16 +408,16 @@ namespace ElvaVex
                         data = GetO2WellData(cp, requestedResultDataKey, out errorMessage);
                         if (baseLineWells.Count > 0) cp.BaseLineIndexes.AddRange(baseLineWells);
                         break;
-                    case CalculationType.OCR:
+                    case CalculationType.Ocr:
                         data = GetO2WellData(cp, requestedResultDataKey, out errorMessage);
                         break;
                     case CalculationType.pH:
                         data = GetPhWellData(cp, requestedResultDataKey);
                         break;
-                    case CalculationType.ECAR:
+                    case CalculationType.Ecar:
                         data = GetPhWellData(cp, requestedResultDataKey);
                         break;
-                    case CalculationType.PER:
+                    case CalculationType.Per:
                         data = GetPerWellData(cp, requestedResultDataKey, out errorMessage);
                         break;
                     // Calibration yields no data. The null result later reaches the callback as an
@@ -443,7 +443,7 @@ namespace ElvaVex
                 case CalculationType.O2:
                     key = "O2";
                     break;
-                case CalculationType.OCR:
+                case CalculationType.Ocr:
                     // Point-to-point requests select the "PP"-prefixed result set instead of the
                     // standard rate set. The same rule applies to ECAR and PER.
                     key = cp.PointToPoint ? "PPOCR" : "OCR";
@@ -451,10 +451,10 @@ namespace ElvaVex
                 case CalculationType.pH:
                     key = "pH";
                     break;
-                case CalculationType.ECAR:
+                case CalculationType.Ecar:
                     key = cp.PointToPoint ? "PPECAR" : "ECAR";
                     break;
-                case CalculationType.PER:
+                case CalculationType.Per:
                     key = cp.PointToPoint ? "PPPER" : "PER";
                     break;
                 case CalculationType.Calibration:
@@ -474,7 +474,7 @@ namespace ElvaVex
             {
                 dataCallback(new CalculatedData
                 {
-                    SourceType = SourceType.Undefined
+                    SourceType = SourceType.Unknown
                 }, null);
                 return;
             }
@@ -535,13 +535,13 @@ namespace ElvaVex
                 case CalculationType.pH:
                     data = GetPhWellData(cp, requestedResultDataKey);
                     break;
-                case CalculationType.OCR:
+                case CalculationType.Ocr:
                     data = GetO2WellData(cp, requestedResultDataKey, out errorMessage);
                     break;
-                case CalculationType.ECAR:
+                case CalculationType.Ecar:
                     data = GetPhWellData(cp, requestedResultDataKey);
                     break;
-                case CalculationType.PER:
+                case CalculationType.Per:
                     data = GetPerWellData(cp, requestedResultDataKey, out errorMessage);
                     break;
                 default:
@@ -557,7 +557,7 @@ namespace ElvaVex
             {
                 dataCallback(new CalculatedData
                 {
-                    SourceType = SourceType.Undefined
+                    SourceType = SourceType.Unknown
                 }, null);
                 return;
             }

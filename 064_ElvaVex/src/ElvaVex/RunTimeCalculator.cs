@@ -79,13 +79,13 @@ namespace ElvaVex
                 // only pH-good ones. Any other calculation type does nothing.
                 switch (calculationType)
                 {
-                    case CalculationType.OxygenConcentration:
+                    case CalculationType.O2:
                         CalculateO2(xfeAssay, backgroundO2Wells, ref wellData, ref groupData, wellExclusionList);
                         break;
                     case CalculationType.Ocr:
                         CalculateOcr(xfeAssay, backgroundO2Wells, ref wellData, ref groupData, wellExclusionList);
                         break;
-                    case CalculationType.PhConcentration:
+                    case CalculationType.pH:
                         CalculatePh(xfeAssay, backgroundPhWells, ref wellData, ref groupData, wellExclusionList);
                         break;
                     case CalculationType.Ecar:
@@ -273,7 +273,7 @@ namespace ElvaVex
             if (groupData != null)
             {
                 Dictionary<int, List<int>> wellsByGroup = AssayHelper.GetWellsByGroup(xfeAssay, wellExclusionList);
-                Dictionary<int, List<int>> wellList = AssayHelper.GetWellsByGroupForCalculation(xfeAssay, CalculationType.OxygenConcentration,
+                Dictionary<int, List<int>> wellList = AssayHelper.GetWellsByGroupForCalculation(xfeAssay, CalculationType.O2,
                              wellsByGroup); // We do not use the injection list when calculating for OCR
                 // Group results are built from wellData after the step above, so wellData must be
                 // ready first. If wellData is not a CalculatedResult, a null is passed on.
@@ -359,7 +359,7 @@ namespace ElvaVex
             if (groupData != null)
             {
                 Dictionary<int, List<int>> wellsByGroup = AssayHelper.GetWellsByGroup(xfeAssay, wellExclusionList);
-                Dictionary<int, List<int>> wellList = AssayHelper.GetWellsByGroupForCalculation(xfeAssay, CalculationType.PhConcentration, wellsByGroup);
+                Dictionary<int, List<int>> wellList = AssayHelper.GetWellsByGroupForCalculation(xfeAssay, CalculationType.pH, wellsByGroup);
                 groupData = GroupCalculator.Calculate(wellData as CalculatedResult, wellList, ErrorType.StandardDeviation);
             }
         }

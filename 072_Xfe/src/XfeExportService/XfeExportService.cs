@@ -729,10 +729,10 @@ namespace XfeExportService
                 CalculationService.LoadAssay(Assay);
                 
                 Ocrcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ocrcalcservice, CalculationType.OCR, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(Ocrcalcservice, CalculationType.Ocr, SourceType.Well, BackgroundCorrection);
 
                 Ecarcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ecarcalcservice, CalculationType.ECAR, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(Ecarcalcservice, CalculationType.Ecar, SourceType.Well, BackgroundCorrection);
 
                 string barcode = BarcodeDecoder.GetPlateType(assay.PlateBarcode);
                 string cBarcode = BarcodeDecoder.GetCartridgeType(assay.CartridgeBarcode);
@@ -809,7 +809,7 @@ namespace XfeExportService
                 if (!useper)
                 {
                     Percalcservice = CalculationService.GetCalculator();
-                    ConfigureCalculator(Percalcservice, CalculationType.PER, SourceType.Well, BackgroundCorrection);
+                    ConfigureCalculator(Percalcservice, CalculationType.Per, SourceType.Well, BackgroundCorrection);
                 }
 
                 Phcalcservice = CalculationService.GetCalculator();
@@ -819,15 +819,15 @@ namespace XfeExportService
                 ConfigureCalculator(O2calcservice, CalculationType.O2, SourceType.Well, BackgroundCorrection);
 
                 Ocrgroupcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ocrgroupcalcservice, CalculationType.OCR, SourceType.Group, BackgroundCorrection);
+                ConfigureCalculator(Ocrgroupcalcservice, CalculationType.Ocr, SourceType.Group, BackgroundCorrection);
 
                 Ecargroupcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Ecargroupcalcservice, CalculationType.ECAR, SourceType.Group, BackgroundCorrection);
+                ConfigureCalculator(Ecargroupcalcservice, CalculationType.Ecar, SourceType.Group, BackgroundCorrection);
 
                 if (!useper)
                 {
                     Pergroupcalcservice = CalculationService.GetCalculator();
-                    ConfigureCalculator(Pergroupcalcservice, CalculationType.PER, SourceType.Group, BackgroundCorrection);
+                    ConfigureCalculator(Pergroupcalcservice, CalculationType.Per, SourceType.Group, BackgroundCorrection);
                     Pergroupcalcservice.ErrorType = ErrorType;
                 }
 
@@ -1504,13 +1504,13 @@ namespace XfeExportService
                         var wd = WellData.FirstOrDefault(w => w.Key == index) ?? AddWell(p, index);
                         switch (calculationType)
                         {
-                            case CalculationType.OCR:
+                            case CalculationType.Ocr:
                                 wd.OCR = p.Data2;
                                 break;
-                            case CalculationType.ECAR:
+                            case CalculationType.Ecar:
                                 wd.ECAR = p.Data2;
                                 break;
-                            case CalculationType.PER:
+                            case CalculationType.Per:
                                 wd.Per = p.Data2;
                                 break;
                             case CalculationType.NA:
@@ -1551,15 +1551,15 @@ namespace XfeExportService
                         var wd = GroupData.FirstOrDefault(w => w.Key == index) ?? AddGroup(p, index);
                         switch (calculationType)
                         {
-                            case CalculationType.OCR:
+                            case CalculationType.Ocr:
                                 wd.OCR = p.Data2;
                                 wd.O2Error = p.DataError2;
                                 break;
-                            case CalculationType.ECAR:
+                            case CalculationType.Ecar:
                                 wd.ECAR = p.Data2;
                                 wd.PhError = p.DataError2;
                                 break;
-                            case CalculationType.PER:
+                            case CalculationType.Per:
                                 wd.Per = p.Data2;
                                 wd.PerError = p.DataError2;
                                 break;

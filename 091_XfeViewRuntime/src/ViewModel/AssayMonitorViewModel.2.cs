@@ -672,7 +672,7 @@ namespace Xfe.View.Runtime.ViewModel
 
             // The source types must already contain PlateWell, because First throws when there is
             // no match.
-            SelectedSourceType = SourceTypes.First(s => s == SourceType.PlateWell);
+            SelectedSourceType = SourceTypes.First(s => s == SourceType.Well);
         }
 
         /// <summary>

@@ -104,15 +104,15 @@ namespace Xfe.View.Runtime.ViewModel
             // asked for.
             switch (type)
             {
-                case CalculationType.OCR:
-                    Settings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.OCR}.Description;
+                case CalculationType.Ocr:
+                    Settings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.Ocr}.Description;
                     break;
                 case CalculationType.PPR:
                     EcarSettings.Y1AxisTitle =
                         new CalculationDataType {CalculationType = CalculationType.PPR}.Description;
                     break;
-                case CalculationType.ECAR:
-                    Settings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.ECAR}.Description;
+                case CalculationType.Ecar:
+                    Settings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.Ecar}.Description;
                     break;
                 case CalculationType.Acidification:
                     EcarSettings.Y1AxisTitle =

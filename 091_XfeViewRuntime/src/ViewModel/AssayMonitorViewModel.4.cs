@@ -290,7 +290,7 @@ namespace Xfe.View.Runtime.ViewModel
             {
                 if (this.SelectedDataMode.CalculatedResultType == CalculatedResultType.Rate)
                 {
-                    type = isLineChart ? CalculationType.OCR : CalculationType.Rate;
+                    type = isLineChart ? CalculationType.Ocr : CalculationType.Rate;
                 }
                 else if (this.SelectedDataMode.CalculatedResultType == CalculatedResultType.Statistic)
                 {
@@ -301,7 +301,7 @@ namespace Xfe.View.Runtime.ViewModel
             {
                 if (this.SelectedDataModeAlt.CalculatedResultType == CalculatedResultType.Rate)
                 {
-                    type = isLineChart ? CalculationType.ECAR : CalculationType.EcarRate;
+                    type = isLineChart ? CalculationType.Ecar : CalculationType.EcarRate;
                 }
                 else if (this.SelectedDataModeAlt.CalculatedResultType == CalculatedResultType.Statistic)
                 {
@@ -337,7 +337,7 @@ namespace Xfe.View.Runtime.ViewModel
 
             try
             {
-                if (calculationType == CalculationType.Rate || calculationType == CalculationType.OCR)
+                if (calculationType == CalculationType.Rate || calculationType == CalculationType.Ocr)
                 {
                     this.UpdateGroupExclude();
 
@@ -358,7 +358,7 @@ namespace Xfe.View.Runtime.ViewModel
 
                     this.UpdateY1Axis(true);
                 }
-                else if (calculationType == CalculationType.EcarRate || calculationType == CalculationType.ECAR)
+                else if (calculationType == CalculationType.EcarRate || calculationType == CalculationType.Ecar)
                 {
                     this.UpdateGroupExclude();
 

@@ -591,7 +591,7 @@ namespace Xfe.View.Runtime.ViewModel
 
             try
             {
-                if (type == SourceType.WellGroup)
+                if (type == SourceType.Group)
                 {
                     GroupSelection(key, onOff);
                 }
@@ -649,7 +649,7 @@ namespace Xfe.View.Runtime.ViewModel
                 // In group mode chart series are keyed by group ordinal; in well mode each series
                 // carries its well's group, and every well series must have a group or the ordinal
                 // lookup throws.
-                if (SelectectedDisplayMode.SourceType == SourceType.WellGroup)
+                if (SelectectedDisplayMode.SourceType == SourceType.Group)
                 {
                     foreach (var chartGroup in LineChartPrimarySeries.Where(chartGroup => chartGroup.Key == ordinal))
                     {

@@ -162,7 +162,7 @@ namespace Xfe.View.Runtime.ViewModel
                     },
                     new CalculationDataType
                     {
-                        CalculationType = CalculationType.OxygenConsumptionRate
+                        CalculationType = CalculationType.Ocr
                     },
                     new CalculationDataType
                     {
@@ -179,7 +179,7 @@ namespace Xfe.View.Runtime.ViewModel
             AvailableHeatMapDataTypes = new List<ICalculationDataType>
                                         {
                                             new CalculationDataType { CalculationType = CalculationType.Ecar },
-                                            new CalculationDataType {CalculationType = CalculationType.OxygenConsumptionRate}
+                                            new CalculationDataType {CalculationType = CalculationType.Ocr}
                                         };
 
             _availableDisplayModes = new List<DisplayMode>
@@ -462,7 +462,7 @@ namespace Xfe.View.Runtime.ViewModel
 
         private readonly object _initializationLock = new object();
 
-        private ICalculationDataType _secondaryCalculationType = new CalculationDataType() { CalculationType = CalculationType.OxygenConsumptionRate };
+        private ICalculationDataType _secondaryCalculationType = new CalculationDataType() { CalculationType = CalculationType.Ocr };
 
         private bool _doRefresh = true;
         #endregion

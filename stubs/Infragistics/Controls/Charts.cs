@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF control set: chart legend and axis scale mode (Infragistics.Controls.Charts).
+// Stand-in for the Infragistics WPF control set: chart legend, scatter line series and axis scale mode (Infragistics.Controls.Charts).
 using System.Windows.Controls;
 
 namespace Infragistics.Controls.Charts
@@ -13,6 +13,11 @@ namespace Infragistics.Controls.Charts
 
     /// <summary>A chart legend: a list of the entries placed in it.</summary>
     public class Legend : ItemsControl
+    {
+    }
+
+    /// <summary>A scatter series drawn as a line through its points; views hold a list of them.</summary>
+    public class ScatterLineSeries
     {
     }
 }

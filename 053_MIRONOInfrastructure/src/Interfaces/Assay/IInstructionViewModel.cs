@@ -40,7 +40,7 @@ namespace MIRONO.Infrastructure.Interfaces.Assay
         /// SetCurrentStatus takes the loop, the protocol index and the running sub-instruction, so
         /// the status text can follow the running protocol.
         /// </summary>
-        void SetCurrentStatus(int loop, int protocolIndex, ProtocolSubInstruction instruction, int EstimateDuration);
+        void SetCurrentStatus(int loop, int protocolIndex, ProtocolSubInstruction instruction, int EstimateDuration = 0);
         ObservableCollection<ICommandViewModelBase> Commands { get; }
         void InsertPause(int cycle);
         void RemoveEquilibrateInPause(int cycle);

@@ -108,7 +108,7 @@ namespace MIRONO.Client.Domain
 
     public enum CalculatedResultType { Unknown, Private, Level, Rate, PpRate, Measurement, DifferenceMeasurement, DifferenceRate, O2BackgroundNormalized, O2Rate, O2Base, PPO2Rate, PH, ECAR, PPECAR, Original, DataFromLists, AbsoluteData = 17, AdvNorm = 18, Concentration = 19, DataPoint = 20, DataValue = 21, LevelData = 22, Normalized = 23, PercentDelta = 24, RateData = 25, Statistic = 26 }
 
-    public enum CalculationType { None, O2, Co2, pH, Ocr, Ecar, Ppr, Per, OcrVEcar, Calibration, OxygenConcentration = O2, PhConcentration = pH, OCR = Ocr, ECAR = Ecar, PER = Per, A_B_C = 10, Acidification = 11, AcidificationRate = 12, Acidity = 13, AdvNorm = 14, AnalyteTimesBackground = 15, AverageRateDerivative = 16, BackgroundCorrected = 17, Both = 18, BufferFactor = 19, CARU = 20, DeltapHSPhHP = Per, DeltapHSpHP = Ppr, EcarRate = 23, ExtracellularAcidificationRate = 24, ExtracellularFluxRate = 25, FluorescenceToBackground = 26, H = 27, HPO = O2, HPh = pH, Level = 30, LevelFromFitCurve = 31, LevelFromThreshold = 32, LightUnitsminuteBkg = 33, NA = 34, NanodropPurityA260280 = 35, O2Channel = 36, O2Intensity = 37, O2V = 38, Oxygen = 39, OxygenConsumptionRate = 40, OxygenDifference = 41, OxygenLevel = 42, PH = 43, PHSlope = 44, PPR = 45, PercentileEnergy = 46, Ph = 47, PhIntensity = 48, PhV = 49, Phase = 50, ProtonEfflux = 51, ProtonExcretionRate = 52, ProtonFluxRate = 53, Rate = 54, RawData = 55, RelativeFR = 56, RelativeFluorescenceUnits = 57, Rotenone = 58, SPO = Ocr, SPh = Ecar, SignalToBackground = 61, StowMercerLevel = 62, Unknown = 63, ecar = 64, o2 = 65, pHChannel = 66 }
+    public enum CalculationType { None, O2, Co2, pH, Ocr, Ecar, Ppr, Per, OcrVEcar, Calibration, A_B_C = 10, Acidification = 11, AcidificationRate = 12, Acidity = 13, AdvNorm = 14, AnalyteTimesBackground = 15, AverageRateDerivative = 16, BackgroundCorrected = 17, Both = 18, BufferFactor = 19, CARU = 20, EcarRate = 23, ExtracellularFluxRate = 25, FluorescenceToBackground = 26, H = 27, Level = 30, LevelFromFitCurve = 31, LevelFromThreshold = 32, LightUnitsminuteBkg = 33, NA = 34, NanodropPurityA260280 = 35, O2Channel = 36, O2Intensity = 37, O2V = 38, Oxygen = 39, OxygenDifference = 41, OxygenLevel = 42, PH = 43, PHSlope = 44, PPR = 45, PercentileEnergy = 46, Ph = 47, PhIntensity = 48, PhV = 49, Phase = 50, ProtonEfflux = 51, ProtonExcretionRate = 52, ProtonFluxRate = 53, Rate = 54, RawData = 55, RelativeFR = 56, RelativeFluorescenceUnits = 57, Rotenone = 58, SignalToBackground = 61, StowMercerLevel = 62, Unknown = 63, ecar = 64, o2 = 65, pHChannel = 66 }
 
     /// <summary>
     /// Success is 2001, matching the success code of the load and move result enums. All failure
@@ -1012,7 +1012,10 @@ namespace MIRONO.Client.Domain
         Protocol_Add_Cycle_Measure = 420,
         Protocol_Add_Cycle_Wait = 421,
         Protocol_Edit_Cycle_Move_Down = 422,
-        Protocol_Edit_Cycle_Move_Up = 423
+        Protocol_Edit_Cycle_Move_Up = 423,
+        // The screening view's heat map options and its clearing of the selected wells.
+        HeatMapSettings = 424,
+        ClearSelectedWells = 425
     }
 
     /// <summary>
@@ -1059,10 +1062,10 @@ namespace MIRONO.Client.Domain
 
     public enum RoleType { Undefined, None, Admin, Operator, Applications }
 
-    public enum SourceType { Unknown, Well, Group, Measured, Raw, Processed, Normalized, GroupCalculation, Calced, Undefined = Unknown, WellGroup = Group,
-        // Where a selection came from. The group and compound lists pass group ordinals as keys,
-        // so they are groups to the views; the well map, plate position and control pass wells.
-        GroupList = Group, Compound = Group, XampView = 9, PlatePosition = 10, Control = 11, Fi = 12, RatesSecondary = Group }
+    public enum SourceType { Unknown, Well, Group, Measured, Raw, Processed, Normalized, GroupCalculation, Calced,
+        XampView = 9, PlatePosition = 10, Control = 11, Fi = 12,
+        // What the cell seeding view's line chart shows: the chart series or the plate map.
+        Chart = 13, PlatesMap = 14 }
 
     public enum TemplateSortMode { Name, Date }
 

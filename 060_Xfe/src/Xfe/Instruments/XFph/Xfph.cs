@@ -105,13 +105,13 @@ namespace Xfe.Instruments.XFph
             // KSV temperature correction is switched on for every new assay of this instrument.
             assay.AssayDataSet.O2DataModifiers.DoKsvTempCorrection = true;
             AssayHelper.AddMeasurementInstruction(assay, "Baseline", DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
-            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_a", "Injection 1"), PortLocations.PORT_A, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
+            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_a", "Injection 1"), PortLocations.A, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
             // Runs right after the port A instruction and before ports B to D; the hypoxia checks
             // read the condition it adds as Conditions[0].
             Xfph.AddInjectionStrategy(assay);
-            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_b", "Injection 2"), PortLocations.PORT_B, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
-            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_c", "Injection 3"), PortLocations.PORT_C, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
-            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_d", "Injection 4"), PortLocations.PORT_D, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
+            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_b", "Injection 2"), PortLocations.B, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
+            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_c", "Injection 3"), PortLocations.C, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
+            AssayHelper.AddInjectionInstruction(assay, LocalizationHelper.GetUIString("injection_name_d", "Injection 4"), PortLocations.D, DefaultCycleCount, DefaultMixTime, DefaultWaitTime, DefaultMeasureTime, false, true);
             AssayHelper.SetBackgroundWells(assay, Xfph.BackgroundWells);
 
             // The hypoxia group must be added before SetHypoxiaWells and before the numbered

@@ -172,7 +172,7 @@ namespace Xfe.View.AnalyzeBase
 
 				// Only secondary rate data is copied here; any other source leaves the group
 				// points untouched.
-				if (data.SourceType != SourceType.RatesSecondary)
+				if (data.SourceType != SourceType.Group)
 					return;
 
 				foreach (var group in groupData)
@@ -211,7 +211,7 @@ namespace Xfe.View.AnalyzeBase
                 var isExcluded = well.IsExcluded;
                 // OCR-type rates depend on the O2 sensor, acidification-type rates on the pH
                 // sensor; other calculation types apply no calibration check.
-                if ((SelectedDataType.CalculationType == CalculationType.OxygenConsumptionRate) || (SelectedDataType.CalculationType == CalculationType.ExtracellularFluxRate))
+                if ((SelectedDataType.CalculationType == CalculationType.Ocr) || (SelectedDataType.CalculationType == CalculationType.ExtracellularFluxRate))
                 {
                     if (Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[well.RowIndex][well.ColumnIndex] == CalibrationQuality.Failed)
                         isExcluded = true;

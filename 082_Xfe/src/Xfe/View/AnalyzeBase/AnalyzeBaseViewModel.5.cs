@@ -117,7 +117,7 @@ namespace Xfe.View.AnalyzeBase
                     value = Name;
                     break;
                 case "_Analyte2":
-                    value = SelectedDataType.CalculationType == CalculationType.OCR ? "PPR" : "ECAR";
+                    value = SelectedDataType.CalculationType == CalculationType.Ocr ? "PPR" : "ECAR";
                     break;
                 case "_Normalization":
                     value = IsNormalized ? "On" : "Off";

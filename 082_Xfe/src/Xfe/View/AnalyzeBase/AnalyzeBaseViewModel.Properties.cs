@@ -58,7 +58,7 @@ namespace Xfe.View.AnalyzeBase
         /// </summary>
         internal bool _perExceptionShown;
 
-        private ICalculationDataType _selectedDataType;
+        protected ICalculationDataType _selectedDataType;
         private DisplayMode _selectectedDisplayMode;
         private ErrorType _selectedErrorCorrection = ErrorType.Observed;
         private IDisplayPeriod _selectedMeasurement;
@@ -90,9 +90,9 @@ namespace Xfe.View.AnalyzeBase
 
             AvailableDataTypes = new ObservableCollection<ICalculationDataType>
             {
-                new CalculationDataType { CalculationType = CalculationType.OCR },
-                new CalculationDataType { CalculationType = CalculationType.ECAR },
-                new CalculationDataType { CalculationType = CalculationType.PER },
+                new CalculationDataType { CalculationType = CalculationType.Ocr },
+                new CalculationDataType { CalculationType = CalculationType.Ecar },
+                new CalculationDataType { CalculationType = CalculationType.Per },
                 new CalculationDataType { CalculationType = CalculationType.PercentileEnergy },
                 new CalculationDataType { CalculationType = CalculationType.NanodropPurityA260280 }
             };

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Telerik.Windows.Input;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
@@ -32,15 +31,14 @@ using MIRONO.Presentation.Controls;
 using MIRONO.Presentation.Controls.GroupList;
 using MIRONO.Presentation.Controls.LineChart;
 using MIRONO.Presentation.Controls.Output;
-using MIRONO.Presentation.Controls.RegionOfInterest;
 using MIRONO.Presentation.Controls.WellMap;
-using Mirono.View.AnalyzeBase;
-using Mirono.View.AnalyzeBase.Data.PreV2Data;
-using Mirono.View.AnalyzeBase.ViewModel;
-using Mirono.View.Base.ViewModel;
-using Mirono.View.OcrVsEcar.Properties;
+using Xfe.View.AnalyzeBase;
+using Xfe.View.AnalyzeBase.Data.PreV2Data;
+using Xfe.View.AnalyzeBase.ViewModel;
+using Xfe.View.Base.ViewModel;
+using Xfe.View.OcrVsEcar.Properties;
 
-namespace Mirono.View.OcrVsEcar
+namespace Xfe.View.OcrVsEcar
 {
 	/// <summary>
 	/// NonShared gives every view its own instance, and InstanceGuid below identifies that instance
@@ -118,8 +116,8 @@ namespace Mirono.View.OcrVsEcar
 
             // The second data type is limited to ECAR and PER, and ECAR is selected first.
             this.AvailableDataTypes.Clear();
-            this.AvailableDataTypes.Add(new CalculationDataType { CalculationType = CalculationType.ECAR });
-            this.AvailableDataTypes.Add(new CalculationDataType { CalculationType = CalculationType.PER });
+            this.AvailableDataTypes.Add(new CalculationDataType { CalculationType = CalculationType.Ecar });
+            this.AvailableDataTypes.Add(new CalculationDataType { CalculationType = CalculationType.Per });
 
             SelectedDataType = AvailableDataTypes[0];
         }
@@ -407,7 +405,7 @@ namespace Mirono.View.OcrVsEcar
 
             // Well-level rate data is always requested as OCR measurement data, whatever the
             // display mode.
-            LoadData(SourceType.Measurement, CalculationType.OCR);
+            LoadData(SourceType.Group, CalculationType.Ocr);
 
             LineChartSource = SelectectedDisplayMode.SourceType;
 
@@ -424,10 +422,10 @@ namespace Mirono.View.OcrVsEcar
         {
             // Both calculators report to OnChartData, which tells them apart by CalculationType.
             // Without a selected type the second one falls back to ECAR.
-            LoadCalculator(_chartCalculatorOcr, SelectectedDisplayMode.SourceType, CalculationType.OCR);
+            LoadCalculator(_chartCalculatorOcr, SelectectedDisplayMode.SourceType, CalculationType.Ocr);
             _chartCalculatorOcr.GetData(OnChartData);
 
-            LoadCalculator(_chartCalculatorEcar, SelectectedDisplayMode.SourceType, SelectedDataType == null ? CalculationType.ECAR : SelectedDataType.CalculationType);
+            LoadCalculator(_chartCalculatorEcar, SelectectedDisplayMode.SourceType, SelectedDataType == null ? CalculationType.Ecar : SelectedDataType.CalculationType);
             _chartCalculatorEcar.GetData(OnChartData);
         }
         /// <summary>
@@ -572,7 +570,7 @@ namespace Mirono.View.OcrVsEcar
                 if (SelectedDataType != null)
                     return SelectedDataType.Name;
 
-                return new CalculationDataType { CalculationType = CalculationType.ECAR }.Name;
+                return new CalculationDataType { CalculationType = CalculationType.Ecar }.Name;
             }
         }
 
@@ -583,7 +581,7 @@ namespace Mirono.View.OcrVsEcar
                 if (SelectedDataType != null)
                     return SelectedDataType.Description;
 
-                return new CalculationDataType { CalculationType = CalculationType.ECAR }.Description;
+                return new CalculationDataType { CalculationType = CalculationType.Ecar }.Description;
             }
         }
 
@@ -591,7 +589,7 @@ namespace Mirono.View.OcrVsEcar
         {
             get
             {
-                var analyte = new CalculationDataType { CalculationType = CalculationType.OCR };
+                var analyte = new CalculationDataType { CalculationType = CalculationType.Ocr };
 
                 var title = analyte.Description;
                 // Normalization replaces the title's last character, assumed to be ")", with
@@ -602,7 +600,7 @@ namespace Mirono.View.OcrVsEcar
 
                 // With a baseline applied to non-level data, the values are percentages, so the
                 // percentage label replaces the whole title, including any normalization suffix.
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
                     title = analyte.PercentageLabel;
 
                 return title;
@@ -617,8 +615,8 @@ namespace Mirono.View.OcrVsEcar
                 if (IsNormalized && !title.EndsWith(NormalizationLabel + ")"))
                     title = title.Substring(0, title.Length - 1) + "/" + NormalizationLabel + ")";
 
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
-                    title = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.ECAR }.PercentageLabel : SelectedDataType.PercentageLabel;
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
+                    title = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.Ecar }.PercentageLabel : SelectedDataType.PercentageLabel;
 
                 return title;
             }
@@ -686,11 +684,11 @@ namespace Mirono.View.OcrVsEcar
                 // OCR and the selected second type arrive through the same callback. Results of
                 // any other type add no points, but they still refresh the series and axes below
                 // when their source type matches the display mode.
-                if (data.CalculationType == CalculationType.OCR)
+                if (data.CalculationType == CalculationType.Ocr)
                 {
                     UpdateGroupData(data, false);
                 }
-                else if (data.CalculationType == (SelectedDataType == null ? CalculationType.ECAR : SelectedDataType.CalculationType))
+                else if (data.CalculationType == (SelectedDataType == null ? CalculationType.Ecar : SelectedDataType.CalculationType))
                 {
                     UpdateGroupData(data, true);
                 }
@@ -728,13 +726,13 @@ namespace Mirono.View.OcrVsEcar
                             // Measurement mode a key is a group ordinal, so there is one series
                             // per group. Otherwise it is a well channel, so there is one series
                             // per well.
-                            var ordinal = SelectectedDisplayMode.SourceType == SourceType.Measurement
+                            var ordinal = SelectectedDisplayMode.SourceType == SourceType.Group
                                 ? well.Group.Ordinal
                                 : well.Channel;
 
                             //remove unused wells
-                            if (SelectectedDisplayMode.SourceType == SourceType.Measurement &&
-                                     _wells.Where(w => w.Group != null && w.Group.Ordinal == ordinal).ToList().All(w => w.IsExcluded) || SelectectedDisplayMode.SourceType != SourceType.Measurement &&
+                            if (SelectectedDisplayMode.SourceType == SourceType.Group &&
+                                     _wells.Where(w => w.Group != null && w.Group.Ordinal == ordinal).ToList().All(w => w.IsExcluded) || SelectectedDisplayMode.SourceType != SourceType.Group &&
                                      _wells.Where(w => w.Channel == ordinal).ToList().All(w => w.IsExcluded))
 
                             {
@@ -870,11 +868,11 @@ namespace Mirono.View.OcrVsEcar
 
                 var wellData = GetDataPointsFromWellData(data);
 
-                if (data.CalculationType == CalculationType.OCR)
+                if (data.CalculationType == CalculationType.Ocr)
                 {
                     UpdateWellData(OcrRateData, wellData);
                 }
-                else if (data.CalculationType == (SelectedDataType == null ? CalculationType.ECAR : SelectedDataType.CalculationType))
+                else if (data.CalculationType == (SelectedDataType == null ? CalculationType.Ecar : SelectedDataType.CalculationType))
                 {
                     UpdateWellData(EcarRateData, wellData);
                 }
@@ -904,11 +902,11 @@ namespace Mirono.View.OcrVsEcar
             var ecarWells = SecondaryWells;
             var analyte = SelectedDataType as CalculationDataType;
             if (analyte == null)
-                analyte = new CalculationDataType { CalculationType = CalculationType.ECAR };
+                analyte = new CalculationDataType { CalculationType = CalculationType.Ecar };
 
             UpdateWellData(ecarRateData, ecarWells, analyte);
 
-            UpdateWellData(OcrRateData, OcrWells, new CalculationDataType { CalculationType = CalculationType.OCR });
+            UpdateWellData(OcrRateData, OcrWells, new CalculationDataType { CalculationType = CalculationType.Ocr });
 
 
             UpdateDisplaySeries();
@@ -922,7 +920,7 @@ namespace Mirono.View.OcrVsEcar
             {
                 if (IsInitialized && _cvCalculator != null)
                 {
-                    LoadCalculator(_cvCalculator, SourceType.Measurement, CalculationType.OCR);
+                    LoadCalculator(_cvCalculator, SourceType.Group, CalculationType.Ocr);
                     // SelectedMeasurementNumber is 1-based and the calculator period is 0-based.
                     // For example, measurement 4 becomes period 3.
                     _cvCalculator.MeasurementPeriod = SelectedMeasurementNumber - 1;
@@ -960,7 +958,7 @@ namespace Mirono.View.OcrVsEcar
                 }
             }
 
-            LoadCalculator(_chartCalculatorEcar, SourceType.Measurement, SelectedDataType == null ? CalculationType.ECAR : SelectedDataType.CalculationType);
+            LoadCalculator(_chartCalculatorEcar, SourceType.Group, SelectedDataType == null ? CalculationType.Ecar : SelectedDataType.CalculationType);
             _chartCalculatorEcar.MeasurementPeriod = SelectedMeasurementNumber - 1;
             _chartCalculatorEcar.CalculateCvMeanValues(OnCvMeanData2);
         }
@@ -1084,8 +1082,8 @@ namespace Mirono.View.OcrVsEcar
             }
 
             
-            Settings.Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.OCR }.Description;
-            Settings.XAxisTitle = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.ECAR }.Description : SelectedDataType.Description;
+            Settings.Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.Ocr }.Description;
+            Settings.XAxisTitle = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.Ecar }.Description : SelectedDataType.Description;
 
             Settings.DataName = SelectedDataType.Name + SelectedDataMode.Description;
 
@@ -1104,10 +1102,10 @@ namespace Mirono.View.OcrVsEcar
 
             // A baseline on non-level data switches both axes to percentage labels and overrides
             // the normalized titles set above.
-            if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
+            if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.LevelData)
             {
-                Settings.Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.OCR }.PercentageLabel;
-                Settings.XAxisTitle = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.ECAR }.PercentageLabel : SelectedDataType.PercentageLabel;
+                Settings.Y1AxisTitle = new CalculationDataType { CalculationType = CalculationType.Ocr }.PercentageLabel;
+                Settings.XAxisTitle = SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.Ecar }.PercentageLabel : SelectedDataType.PercentageLabel;
             }
 
             // The auto range is computed only when series exist. An empty chart keeps the previous
@@ -1436,7 +1434,7 @@ namespace Mirono.View.OcrVsEcar
             startPos++;
 
             //Export Data
-            if (LineChartSource == SourceType.WellData)
+            if (LineChartSource == SourceType.Well)
             {
                 foreach (var data in lineChartSeries)
                 {
@@ -1543,7 +1541,7 @@ namespace Mirono.View.OcrVsEcar
             // selected.
             OutputHeader outputHeader = new OutputHeader
             {
-                Title = string.Format("{0}", $"OCR vs {(SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.ECAR }.Name : SelectedDataType.Name)}"),
+                Title = string.Format("{0}", $"OCR vs {(SelectedDataType == null ? new CalculationDataType { CalculationType = CalculationType.Ecar }.Name : SelectedDataType.Name)}"),
                 Subtitle = Assay.Name,
                 Trititle = Assay.LastRunOn?.ToString("G") ?? "",
                 Quadtitle = "Measurement: " + SelectedMeasurement.IndexPosition + (IsNormalized ? " Normalized" : "")
@@ -1849,7 +1847,7 @@ namespace Mirono.View.OcrVsEcar
 
                 // LineChartData is keyed by group ordinal only in Measurement mode. In well mode
                 // its keys are channels and are matched below through WellGroup.Ordinal instead.
-                if (LineChartSource == SourceType.Measurement)
+                if (LineChartSource == SourceType.Group)
                 {
                     foreach (var group in LineChartData.Where(c => c.Key == ordinal))
                     {
@@ -1868,7 +1866,7 @@ namespace Mirono.View.OcrVsEcar
                     }
                 }
 
-                if (LineChartSource == SourceType.Measurement)
+                if (LineChartSource == SourceType.Group)
                 {
                     foreach (var group in LineChartPrimarySeries.Where(chartGroup => chartGroup.Key == ordinal))
                     {
@@ -1899,7 +1897,7 @@ namespace Mirono.View.OcrVsEcar
             {
                 base.GroupHighlight(ordinal, onOff, includeWells);
 
-                if (LineChartSource == SourceType.Measurement)
+                if (LineChartSource == SourceType.Group)
                 {
                     foreach (var group in LineChartData.Where(c => c.Key == ordinal))
                     {
@@ -1919,7 +1917,7 @@ namespace Mirono.View.OcrVsEcar
                     }
                 }
 
-                if (LineChartSource == SourceType.Measurement)
+                if (LineChartSource == SourceType.Group)
                 {
                     foreach (var group in LineChartPrimarySeries.Where(chartGroup => chartGroup.Key == ordinal))
                     {
@@ -1997,16 +1995,16 @@ namespace Mirono.View.OcrVsEcar
                     // The measurement bar is turned off before the chart image is taken, so it is
                     // not drawn into the report.
                     Settings.ShowMeasurementBar = false;
-                    image = XfeHelper.GetJpgFromImage(MironoLineChart.Export(this, width, height, "LineChartPrimarySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", "", ""));
+                    image = XfeHelper.GetJpgFromImage(XfeLineChart.Export(this, width, height, "LineChartPrimarySeries", "LineChartSecondarySeries", "Settings", "Y1ValueMarkers", "Y2ValueMarkers", "", ""));
                     break;
                 case "group":
                     image = XfeHelper.GetJpgFromImage(MironoGroupList.Export(this, width, height, true, true));
                     break;
                 case "ocrplate":
-                    image = XfeHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "OcrWells", OcrVsEcarTitle, width, height));
+                    image = XfeHelper.GetJpgFromImage(XfePlateGrid.Export(this, "OcrWells", OcrVsEcarTitle, width, height));
                     break;
                 case "ecarplate":
-                    image = XfeHelper.GetJpgFromImage(MironoPlateGrid.Export(this, "EcarWells", EcarTitle, width, height));
+                    image = XfeHelper.GetJpgFromImage(XfePlateGrid.Export(this, "EcarWells", EcarTitle, width, height));
                     break;
             }
             return image;

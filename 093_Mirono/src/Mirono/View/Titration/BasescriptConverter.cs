@@ -8,7 +8,7 @@ using Infragistics.Controls.Charts;
 using MIRONO.Presentation.Controls.LineChart;
 
 
-namespace Mirono.View.Titration
+namespace Xfe.View.Titration
 {
     public class BasescriptConverter : IValueConverter
     {

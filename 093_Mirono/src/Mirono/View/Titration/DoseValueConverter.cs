@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Globalization;
 
-namespace Mirono.View.Titration
+namespace Xfe.View.Titration
 {
     public class DoseValueConverter : IValueConverter
     {

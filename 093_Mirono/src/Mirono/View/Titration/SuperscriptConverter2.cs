@@ -4,10 +4,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 
-using Mirono.View.Titration;
+using Xfe.View.Titration;
 using MIRONO.Presentation.Controls.LineChart;
 
-namespace Mirono.View.Titration
+namespace Xfe.View.Titration
 {
     public class SuperscriptConverter2 : IValueConverter
     {

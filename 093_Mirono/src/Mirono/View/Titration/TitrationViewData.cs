@@ -3,10 +3,10 @@ using System.Linq;
 using Infragistics.Controls.Charts;
 using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Interfaces.Assay;
-using Mirono.View.AnalyzeBase;
-using Mirono.View.AnalyzeBase.Data;
+using Xfe.View.AnalyzeBase;
+using Xfe.View.AnalyzeBase.Data;
 
-namespace Mirono.View.Titration
+namespace Xfe.View.Titration
 {
     /// <summary>
     /// Holds the saved settings of a dose-response chart view. These include corrections, analytes,

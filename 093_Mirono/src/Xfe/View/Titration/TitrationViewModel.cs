@@ -18,19 +18,15 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Curve;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Assay.Groups;
-using MIRONO.Client.Domain.Assay.Results;
 using MIRONO.Client.Domain.Assay.Titration;
 using MIRONO.Client.Domain.Controls;
-using MIRONO.Infrastructure.Calculations.ModelFit;
 using MIRONO.Infrastructure.Commands;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
-using MIRONO.Infrastructure.Extensions;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.ChartOptions;
-using MIRONO.Infrastructure.Interfaces.SampleLists;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Model;
 using MIRONO.Presentation.Controls;
@@ -806,7 +802,7 @@ namespace Xfe.View.Titration
 
             if (SelectedDataMode.CalculatedResultType == CalculatedResultType.Normalized)
             {
-                _y1CalculationService.SetNormalizationRates(NormalizationFactor);
+                _y1CalculationService.SetNormalizationRates(NormalizationFactor, null);
             }
 
             _y1CalculationService.GetData(OnY1Data);
@@ -860,7 +856,7 @@ namespace Xfe.View.Titration
 
                 // A baseline title replaces any suffix added above, so these three steps run in
                 // this order.
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.Normalized)
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.Normalized)
                 {
                     Settings.Y1AxisTitle = SelectedDataType.PercentageLabel;
                     DoseSettings.Y1AxisTitle = Settings.Y1AxisTitle;
@@ -917,7 +913,7 @@ namespace Xfe.View.Titration
             // Level data on Y2 is normalized with the same factor as Y1.
             if (_selectedAnalyteY2.IsLevel)
             {
-                _y2CalculationService.SetNormalizationRates(NormalizationFactor);
+                _y2CalculationService.SetNormalizationRates(NormalizationFactor, null);
             }
 
             _y2CalculationService.GetData(OnY2Data);
@@ -962,7 +958,7 @@ namespace Xfe.View.Titration
                     Settings.Y2AxisTitle += " Point to Point";
                 }
 
-                if (BaselineOn && !_selectedAnalyteY2.IsLevel)
+                if (BaselineState && !_selectedAnalyteY2.IsLevel)
                 {
                     Settings.Y2AxisTitle = SelectedAnalyteY2.PercentageLabel;
                 }
@@ -1577,7 +1573,7 @@ namespace Xfe.View.Titration
                     yTitle += "/" + NormalizationLabel + ")";
                 }
 
-                if (BaselineOn && SelectedDataMode.CalculatedResultType != CalculatedResultType.Normalized)
+                if (BaselineState && SelectedDataMode.CalculatedResultType != CalculatedResultType.Normalized)
                 {
                     yTitle = SelectedDataType.PercentageLabel;
                 }
@@ -1702,7 +1698,7 @@ namespace Xfe.View.Titration
         {
             // Point-to-point is unavailable while baseline is on. The dose dialog's values are
             // applied last and win over the kinetic dialog's.
-            this._optionsDialog.CanShowPointToPoint = !BaselineOn;
+            this._optionsDialog.CanShowPointToPoint = !BaselineState;
             if (!this._optionsDialog.CanShowPointToPoint)
             {
                 IsPointToPoint = false;
@@ -1714,7 +1710,7 @@ namespace Xfe.View.Titration
                 Y2PointToPoint = _optionsDialog.Y2PointToPoint;
             }
 
-            this._doseOptionsDialog.CanShowPointToPoint = !BaselineOn;
+            this._doseOptionsDialog.CanShowPointToPoint = !BaselineState;
             if (!_doseOptionsDialog.CanShowPointToPoint)
             {
                 IsPointToPoint = false;
@@ -2068,7 +2064,7 @@ namespace Xfe.View.Titration
                     rowIdx = 6;
                 }
 
-                if (BaselineOn)
+                if (BaselineState)
                 {
                     sheet.MergedCellsRegions.Add(5, 0, 5, 1);
                     sheet.GetCell("A6").Value = "Baseline";
@@ -2181,7 +2177,7 @@ namespace Xfe.View.Titration
                             // Baseline values are percentages. Dividing by 100 suits the "%"
                             // format, which multiplies by 100 for display. Example: 85 is stored
                             // as 0.85 and shown as 85.00000%.
-                            if (BaselineOn)
+                            if (BaselineState)
                             {
                                 sheet.GetCell(ExcelExportHelper.GetCellID(rowIdx + i + 1, colIdx)).Value =
                                     data.Data[i].Data2 / 100;
@@ -2330,7 +2326,7 @@ namespace Xfe.View.Titration
 
                         sheet.GetCell(ExcelExportHelper.GetCellID(rowIdx + i + 1 + srcIdx, colIdx)).Value =
                             data.Data[i].Data2;
-                        if (BaselineOn)
+                        if (BaselineState)
                         {
                             sheet.GetCell(ExcelExportHelper.GetCellID(rowIdx + i + 1 + srcIdx, colIdx)).Value =
                                 data.Data[i].Data2 / 100;
@@ -2559,7 +2555,7 @@ namespace Xfe.View.Titration
                             sheet.GetCell(ExcelExportHelper.GetCellID(rowIdx + i + 1 + dataIdx, colIdx))
                                     .CellFormat.LeftBorderStyle =
                                 Infragistics.Documents.Excel.CellBorderLineStyle.Medium;
-                            if (BaselineOn)
+                            if (BaselineState)
                             {
                                 sheet.GetCell(ExcelExportHelper.GetCellID(rowIdx + i + 1 + dataIdx, colIdx + 1))
                                         .Value =

@@ -1397,16 +1397,16 @@ namespace MIRONO.Client.Domain.Assay
             AnalyteCalibration ac = null;
             switch (calculationType)
             {
-                case CalculationType.HPh:
-                case CalculationType.SPh:
-                case CalculationType.DeltapHSpHP:
-                case CalculationType.DeltapHSPhHP:
+                case CalculationType.pH:
+                case CalculationType.Ecar:
+                case CalculationType.Ppr:
+                case CalculationType.Per:
                     // This indexer throws if no pH calibration is loaded. The same holds for O2
                     // below.
                     ac = assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"];
                     break;
-                case CalculationType.HPO:
-                case CalculationType.SPO:
+                case CalculationType.O2:
+                case CalculationType.Ocr:
                     ac = assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
                     break;
                 // Rotenone leaves ac null, so every group comes back empty.
@@ -2557,14 +2557,14 @@ namespace MIRONO.Client.Domain.Assay
             AnalyteCalibration ac = null; 
             switch(calculationType)
             {
-                case CalculationType.HPh:
-                case CalculationType.SPh:
-                case CalculationType.DeltapHSpHP:
-                case CalculationType.DeltapHSPhHP:
+                case CalculationType.pH:
+                case CalculationType.Ecar:
+                case CalculationType.Ppr:
+                case CalculationType.Per:
                     ac = assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"];
                     break;
-                case CalculationType.HPO:
-                case CalculationType.SPO:
+                case CalculationType.O2:
+                case CalculationType.Ocr:
                     ac = assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
                     break;
                 case CalculationType.Rotenone:

@@ -84,11 +84,12 @@ namespace MIRONO.Client.Domain.Consumables
         /// <summary>
         /// Each read parses again with the invariant culture, so "0.5 1.25" always gives {0.5,
         /// 1.25} regardless of regional settings. The numbers must be separated by single spaces,
-        /// because an extra space produces an empty entry that cannot be parsed.
+        /// because an extra space produces an empty entry that cannot be parsed. A plate without
+        /// ALams gives null.
         /// </summary>
         public Double[] aLams
         {
-            get { return ALams.Split(' ').Select(n => Double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); }
+            get { return ALams?.Split(' ').Select(n => Double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); }
         }
 
         public double CalFactor { get; set; }

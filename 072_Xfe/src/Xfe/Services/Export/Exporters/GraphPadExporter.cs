@@ -791,29 +791,29 @@ namespace Xfe.Services.Export.Exporters
             Boolean wehaveratedata = false;
             CalculationType calcType = default(CalculationType);
             MIRONO.Client.Domain.ErrorType error_type = MIRONO.Client.Domain.ErrorType.None;
-            CalculationType wellgroup_calcType = CalculationType.OCR;
+            CalculationType wellgroup_calcType = CalculationType.Ocr;
 
 
             switch (AnalyteName)
             {
                 case "OCR":
                     wehaveratedata = Service.WehaveOCRratedata;
-                    calcType = CalculationType.OCR;
+                    calcType = CalculationType.Ocr;
                     error_type = Service.Ocrcalcservice.ErrorType;
-                    wellgroup_calcType = CalculationType.OCR;
+                    wellgroup_calcType = CalculationType.Ocr;
                     break;
                 case "ECAR":
                     wehaveratedata = Service.WehaveECARratedata;
-                    calcType = CalculationType.ECAR;
+                    calcType = CalculationType.Ecar;
                     error_type = Service.Ecarcalcservice.ErrorType;
-                    wellgroup_calcType = CalculationType.ECAR;
+                    wellgroup_calcType = CalculationType.Ecar;
                     break;
                 case "PER":
                     wehaveratedata = Service.WehavePERratedata;
-                    calcType = CalculationType.PER;
+                    calcType = CalculationType.Per;
                     if (Service.Percalcservice != null)
                         error_type = Service.Percalcservice.ErrorType;
-                    wellgroup_calcType = CalculationType.PER;
+                    wellgroup_calcType = CalculationType.Per;
                     break;
             }
 
@@ -895,18 +895,18 @@ namespace Xfe.Services.Export.Exporters
                                 switch (calcType)
                                 {
                                     // OCR NEEDS CALIBRATED O2, (H+)
-                                    case CalculationType.OCR:
+                                    case CalculationType.Ocr:
                                         // OCR needs a passing O2 calibration; ECAR, PER and A_B_C
                                         // need a passing pH calibration.
                                         bInvalid = !bPassedO2Cal;
                                         break;
-                                    case CalculationType.ECAR:
+                                    case CalculationType.Ecar:
                                         bInvalid = !bPassedPHCal;
                                         break;
                                     case CalculationType.A_B_C:
                                         bInvalid = !bPassedPHCal;
                                         break;
-                                    case CalculationType.PER:
+                                    case CalculationType.Per:
                                         bInvalid = !bPassedPHCal;
                                         break;
                                     default:
@@ -929,13 +929,13 @@ namespace Xfe.Services.Export.Exporters
 
                                     switch (calcType)
                                     {
-                                        case CalculationType.OCR:
+                                        case CalculationType.Ocr:
                                             rateVals[colIndex].Add(wd.OCR);
                                             break;
-                                        case CalculationType.ECAR:
+                                        case CalculationType.Ecar:
                                             rateVals[colIndex].Add(wd.ECAR);
                                             break;
-                                        case CalculationType.PER:
+                                        case CalculationType.Per:
                                             rateVals[colIndex].Add(wd.Per);
                                             break;
                                         default:
@@ -992,11 +992,11 @@ namespace Xfe.Services.Export.Exporters
                                         switch (calcType)
                                         {
                                             // OCR NEEDS CALIBRATED O2, PH
-                                            case CalculationType.OCR:
+                                            case CalculationType.Ocr:
                                                 bInvalid = !bPassedO2Cal;
                                                 break;
 
-                                            case CalculationType.ECAR:
+                                            case CalculationType.Ecar:
                                                 bInvalid = !bPassedPHCal;
                                                 break;
 
@@ -1004,7 +1004,7 @@ namespace Xfe.Services.Export.Exporters
                                                 bInvalid = !bPassedPHCal;
                                                 break;
 
-                                            case CalculationType.PER:
+                                            case CalculationType.Per:
                                                 bInvalid = !bPassedPHCal;
                                                 break;
 

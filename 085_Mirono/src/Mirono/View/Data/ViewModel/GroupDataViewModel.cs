@@ -113,12 +113,12 @@ namespace Xfe.View.Data.ViewModel
 
                             switch (calculationType)
                             {
-                                case CalculationType.OxygenConsumptionRate:
+                                case CalculationType.Ocr:
                                     groupData.Ocr = point.Data2;
                                     groupData.OcrError = point.DataError2;
                                     break;
 
-                                case CalculationType.ExtracellularAcidificationRate:
+                                case CalculationType.Ecar:
                                     groupData.Ecar = point.Data2;
                                     groupData.EcarError = point.DataError2;
                                     break;
@@ -167,8 +167,8 @@ namespace Xfe.View.Data.ViewModel
             // depends on it.
             LoadMultiplier = 3;
 
-            LoadData(CalculationType.OxygenConsumptionRate, SourceType.Raw, ErrorType.StdDev);
-            LoadData(CalculationType.ExtracellularAcidificationRate, SourceType.Raw, ErrorType.StdDev);
+            LoadData(CalculationType.Ocr, SourceType.Raw, ErrorType.StdDev);
+            LoadData(CalculationType.Ecar, SourceType.Raw, ErrorType.StdDev);
             LoadData(CalculationType.ProtonExcretionRate, SourceType.Raw, ErrorType.StdDev);
         }
 

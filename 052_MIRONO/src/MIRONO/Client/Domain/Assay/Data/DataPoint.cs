@@ -61,6 +61,22 @@ namespace MIRONO.Client.Domain.Assay.Data
 
         public bool Flag2 { get; set; }
 
+        /// <summary>The point belongs to a well whose data QC flags the user ignores.</summary>
+        public bool Ignored { get; set; }
+
+        /// <summary>
+        /// The brush a chart draws this point's marker with (null: the series' own). Held as an object so the
+        /// point loads where there is no WPF, and not serialized.
+        /// </summary>
+        [NonSerialized]
+        private object _markerBrush;
+
+        public System.Windows.Media.Brush MarkerBrush
+        {
+            get { return _markerBrush as System.Windows.Media.Brush; }
+            set { _markerBrush = value; }
+        }
+
         public override string ToString() => string.Format("Well {0}, measurement {1}: ({2}, {3})", SeriesID, MeasurementPeriod, Data1, Data2);
     }
 }

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using MIRONO.Client.Domain;
+
 namespace Xfe.View.AnalyzeBase.Data.PreV2Data
 {
     /// <summary>
@@ -5,5 +8,26 @@ namespace Xfe.View.AnalyzeBase.Data.PreV2Data
     /// </summary>
     public class OcrVEcar : VisualizationBase
     {
+        public OcrVEcar()
+        {
+            BaseLine = new List<int>();
+            VisibleGroups = new List<int>();
+            SelectedGroups = new List<int>();
+            GroupList = new GroupList();
+        }
+
+        public bool BackgroundCorrection { get; set; }
+
+        public ErrorType ErrorCorrection { get; set; }
+
+        public int SelectedMeasurementPeriod { get; set; }
+
+        public List<int> BaseLine { get; set; }
+
+        public List<int> VisibleGroups { get; set; }
+
+        public List<int> SelectedGroups { get; set; }
+
+        public GroupList GroupList { get; set; }
     }
 }

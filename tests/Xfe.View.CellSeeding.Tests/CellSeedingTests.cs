@@ -1,0 +1,92 @@
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Groups;
+using MIRONO.Client.Domain.Library;
+using MIRONO.Infrastructure.Interfaces.Services;
+using Moq;
+using Xfe.View.AnalyzeBase.Tests;
+using Xunit;
+using static Xfe.View.AnalyzeBase.Tests.AnalysisProgram;
+
+namespace Xfe.View.CellSeeding.Tests
+{
+    /// <summary>
+    /// The test assay (background group 1, sample group 2 seeded with 20000 HeLa cells; ECAR 10 and 20,
+    /// then 20 and 40 in the sample wells) opened in the cell seeding view as the analysis frame opens it.
+    /// </summary>
+    public class CellSeedingTests
+    {
+        private readonly AnalysisProgram program;
+        private readonly CompositionContainer container;
+
+        public CellSeedingTests()
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            program = AnalysisProgram.Start();
+            var plates = new Mock<IXfePlateService>();
+            plates.Setup(p => p.OcrTargetMin(It.IsAny<string>())).Returns(20);
+            plates.Setup(p => p.OcrTargetMax(It.IsAny<string>())).Returns(160);
+            plates.Setup(p => p.EcarTargetMin(It.IsAny<string>())).Returns(10);
+            plates.Setup(p => p.EcarTargetMax(It.IsAny<string>())).Returns(90);
+            program.Container.ComposeExportedValue(plates.Object);
+            container = new CompositionContainer(new TypeCatalog(typeof(VisualizationViewModel), typeof(CellSeedingViewModel)), program.Container);
+        }
+
+        private VisualizationViewModel Open()
+        {
+            XfeAssay assay = NewAssay();
+            WellGroup sample = assay.Groups.Single(g => g.Ordinal == 2);
+            sample.BioMaterialCondition = AssayHelper.AddCellLine(assay, "HeLa", "lab", 20);
+            // No colour of its own: the marker brush is then not frozen, which Mono's WPF cannot do.
+            sample.GroupColor = new byte[0];
+            var view = container.GetExportedValue<VisualizationViewModel>();
+            CellSeedingViewModel vm = view.VM;
+            OnUi(() =>
+            {
+                view.Initialize();
+                vm.SelectectedDisplayMode = vm.AvailableDisplayModes.First(m => m.SourceType == SourceType.Group);
+                view.SetAssay(assay);
+                view.InitializeView(null, string.Empty, 1);
+            });
+            WaitFor(() => vm.EcarRateData.Count == 1 && vm.EcarRateData[0].Data.Count == 1);
+            return view;
+        }
+
+        [Fact]
+        public void TheRatesOfEachSeededGroupArePlottedAtItsDensity()
+        {
+            CellSeedingViewModel vm = Open().VM;
+
+            // The background group has no cell line, so only the sample group is kept.
+            CellSeedingRateData seeded = Assert.Single(vm.CellSeedingData);
+            Assert.Equal(2, seeded.Group);
+            Assert.Equal("HeLa", seeded.CellLine);
+            Assert.Equal(20000, seeded.Density);
+            Assert.Equal(30, seeded.ECAR, 9);     // mean of 20 and 40 at the last measurement
+            var point = vm.EcarRateData[0].Data.Single();
+            Assert.Equal(20, point.Data1, 9);    // in thousands
+            Assert.Equal(30, point.Data2, 9);
+            // The axis reaches at least the lower plus the upper target, so the target markers show.
+            Assert.Equal(100, OnUi(() => vm.EcarSettings.Y1AutoMax), 9);
+            Assert.Equal(2, vm.EcarRangeHighlights.Count);
+        }
+
+        [Fact]
+        public void AChosenDensityIsSavedForTheCellLine()
+        {
+            CellSeedingViewModel vm = Open().VM;
+            Assert.False(OnUi(() => vm.AddCellLineCommand.CanExecute(null)));    // no density chosen yet
+
+            OnUi(() => vm.SelectedCellDensity = 15000m);
+            Assert.Equal(new[] { 15.0 }, vm.VerticalLines);
+            Assert.True(OnUi(() => vm.AddCellLineCommand.CanExecute(null)));
+            OnUi(() => vm.AddCellLineCommand.Execute(null));
+
+            var catalog = Mock.Get(program.Container.GetExportedValue<ICatalogDataService>());
+            catalog.Verify(c => c.Save<CellLine>(It.Is<CellLine>(l => l.Name == "HeLa 20K" && l.SeedingDensity == 15000m), false));
+        }
+    }
+}
