@@ -53,7 +53,7 @@ namespace Controllers.XFe24.Tests
         }
 
         [Fact]
-        public void ACartridgeTypeTheCatalogLacksIsRefusedUntilTheUserCancels()
+        public void ACartridgeOfAnotherInstrumentIsRefusedUntilTheUserCancels()
         {
             using (var program = new Program24(cartridgeInCatalog: false).Connected())
             {

@@ -86,7 +86,7 @@ namespace Controllers.XFe24.Tests
             var cartridges = _container.GetExportedValue<IXfeCartridgeService>();
             var plates = _container.GetExportedValue<IXfePlateService>();
             // The catalogs read their folders in the background at start, as in the program.
-            SpinWait.SpinUntil(() => plates.IsPlateTypeAvailable("J") && cartridges.IsCartridgeTypeAvailable("B") == cartridgeInCatalog, 5000);
+            SpinWait.SpinUntil(() => plates.IsPlateTypeAvailable("J") && cartridges.IsCartridgeTypeAvailable("B"), 5000);
 
             // The analyzer's stored serial number, an XFe24's (prefix 42), its tray at 37 C with the
             // heater on, and its calibration settings: the dark (offset) target, the LED targets of
@@ -129,17 +129,17 @@ namespace Controllers.XFe24.Tests
 
         /// <summary>
         /// The consumables the simulator's barcodes name: the XFe24 cartridge of type B and the XFe24
-        /// cell plate of type J, as definition files in the folders the configuration names.
+        /// cell plate of type J, as definition files in the folders the configuration names. Without
+        /// the cartridge in the catalog, its type B is defined for another instrument.
         /// </summary>
         private void WriteConsumables(bool cartridgeInCatalog)
         {
             Configuration.With(ConfigurationSetting.PathCartridge, _consumables).With(ConfigurationSetting.PlateDefinitionsFolder, _consumables);
             var cartridge = new XfeCartridge
             {
-                Version = 1, Name = "B", Rows = 4, Columns = 6, NumAnalytes = 2, NumPorts = 4, DefaultKsv = 0.0217, InstrumentsCompatibility = "XFe24"
+                Version = 1, Name = "B", Rows = 4, Columns = 6, NumAnalytes = 2, NumPorts = 4, DefaultKsv = 0.0217, InstrumentsCompatibility = cartridgeInCatalog ? "XFe24" : "XFe96"
             };
-            if (cartridgeInCatalog)
-                using (var file = File.Create(Path.Combine(_consumables, "XFe24CarB.cartridge")))
+            using (var file = File.Create(Path.Combine(_consumables, "XFe24CarB.cartridge")))
                     new XmlSerializer(typeof(XfeCartridge)).Serialize(file, cartridge);
             var plate = new XfePlate
             {

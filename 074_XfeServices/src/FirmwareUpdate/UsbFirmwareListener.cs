@@ -85,7 +85,7 @@ namespace Xfe.Services.FirmwareUpdate
         private void HandleDriveEvent(XfeDriveEventArgs e)
         {
             // Only do something if a drive is inserted.
-            if (e.EventType == DriveEventType.Arrived)
+            if (e.EventType == DriveEventType.Added)
             {
                 try
                 {
