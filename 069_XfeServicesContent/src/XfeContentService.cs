@@ -114,7 +114,8 @@ namespace Xfe.Services.Content
                     // through the listener's callbacks. A package without one deploys immediately.
                     if (!string.IsNullOrEmpty(e.ContentPackage.Message))
                     {
-                        var message = new ClientAttentionToServiceRequestedEventArgs(ClientAttentionRequest.DataTransferInitiated,
+                        // A report generator update goes to the dialog that lets the user pick the generators to update.
+                        var message = new ClientAttentionToServiceRequestedEventArgs(e.ContentPackage is ReportGeneratorMassUpdatePackage ? ClientAttentionRequest.ShowReportGeneratorUpdateDialog : ClientAttentionRequest.DataTransferInitiated,
                                                                                      e.ContentPackage.Message,
                                                                                      true,
                                                                                      e.ContentPackage,
@@ -173,6 +174,8 @@ namespace Xfe.Services.Content
                 new UsbAssayTemplateListener(this),
                 new WebReportGeneratorListener(this)
             };
+            // The shell imports this service but starts nothing: the service starts listening once composed.
+            Start();
         }
 
         public virtual void InstrumentRebootCallback(object arg)

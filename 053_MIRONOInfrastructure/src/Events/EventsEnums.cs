@@ -179,7 +179,7 @@ namespace MIRONO.Infrastructure.Events
     /// </summary>
     public enum RebootRequestType { In30Minutes, AfterAssay, Tomorrow, InOneWeek, Now, SnoozeSixHours = 5, AssayEnd = AfterAssay, RebootNow = Now, Snooze24Hours = Tomorrow, SnoozeOneWeek = InOneWeek }
 
-    public enum DriveEventType { Added, Removed, Arrived = 2, DeviceConnected = Added, DeviceDisconnected = Removed, DriveAdded = 5, Inserted = 6 };
+    public enum DriveEventType { Added, Removed, Arrived = Added, DeviceConnected = Added, DeviceDisconnected = Removed, DriveAdded = Added, Inserted = Added };
 
     public enum LoadFirmwareChangeType { Start, Loading, End, AskPowerCycle, Error, Warning, Abort, LoadCompleted, CONFIG_NOT_PRESENT = 8, FlashStartedFromHex = 9, IsOlder = 10, Reset = 11, Cancelled = Abort, Fail = Error, Failure = Error, Progress = Loading, StartLoading = Start, Success = LoadCompleted, ChangeBoard = 12, Complete = 13, Completed = 14, Failed = 15, Finished = 16, FirmSameOrOlderThanOnBoard = 17, FirmwareLoaded = 18, FirmwareLoading = 19, LoadProgress = 20, NotNewerFirmware = 21, NumberOfBlocks = 22, OpeningFail = 23, SkipFirmwareLoad = 24, StartOfOperation = 25, StartupMessage = 26, EndLoading = End, LoadControllerFirmwareError = Error };
 

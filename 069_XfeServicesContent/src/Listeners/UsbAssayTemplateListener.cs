@@ -18,7 +18,7 @@ namespace Xfe.Services.Content.Listeners
 
         public UsbAssayTemplateListener(IXfeContentService theServ) : base(theServ)
         {
-            Deployer = new AssayTemplateDeployer();
+            Deployer = new AssayTemplateDeployer { ConfigurationService = ((XfeContentService)theServ).ConfigurationService };
         }
 
         private void UsbAdded(XfeDriveEventArgs obj)
