@@ -32,6 +32,11 @@ namespace System.Windows.Controls
     {
     }
 
+    /// <summary>The base of the data grid (Infragistics' XamDataGrid) that the data views' event log takes in its copy methods.</summary>
+    public class ItemsControl : FrameworkElement
+    {
+    }
+
     /// <summary>The text box the log-in view hands its view model: the text typed, cleared after a log in.</summary>
     public class TextBox : FrameworkElement
     {

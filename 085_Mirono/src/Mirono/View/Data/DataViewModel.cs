@@ -59,6 +59,8 @@ namespace Xfe.View.Data
                 if (!view.SkipNormalization)
                     view.SetNormalizationValues(values);
                 view.NormalizationFactor = factor;
+                // A data tab loads its rows once it has its assay and normalization.
+                (view as IDataViewTab)?.Refresh();
             }
 
             // Called after every child is initialized and has its normalization inputs.

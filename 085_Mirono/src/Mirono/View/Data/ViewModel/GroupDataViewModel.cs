@@ -122,7 +122,7 @@ namespace Xfe.View.Data.ViewModel
                                     groupData.Ecar = point.Data2;
                                     groupData.EcarError = point.DataError2;
                                     break;
-                                case CalculationType.ProtonExcretionRate:
+                                case CalculationType.Per:
                                     groupData.Per = point.Data2;
                                     groupData.PerError = point.DataError2;
                                     break;
@@ -167,9 +167,9 @@ namespace Xfe.View.Data.ViewModel
             // depends on it.
             LoadMultiplier = 3;
 
-            LoadData(CalculationType.Ocr, SourceType.Raw, ErrorType.StdDev);
-            LoadData(CalculationType.Ecar, SourceType.Raw, ErrorType.StdDev);
-            LoadData(CalculationType.ProtonExcretionRate, SourceType.Raw, ErrorType.StdDev);
+            LoadData(CalculationType.Ocr, SourceType.Group, ErrorType.StandardDeviation);
+            LoadData(CalculationType.Ecar, SourceType.Group, ErrorType.StandardDeviation);
+            LoadData(CalculationType.Per, SourceType.Group, ErrorType.StandardDeviation);
         }
 
 

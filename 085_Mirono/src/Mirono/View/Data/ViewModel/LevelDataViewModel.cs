@@ -52,8 +52,8 @@ namespace Xfe.View.Data.ViewModel
             Clear();
             // Raised after Clear so the bound grid drops old rows before new data arrives.
             RaisePropertyChanged(() => LevelData);
-            LoadData(CalculationType.Oxygen);
-            LoadData(CalculationType.Ph);
+            LoadData(CalculationType.O2);
+            LoadData(CalculationType.pH);
         }
 
         protected override void GetData(Dictionary<int, List<MIRONO.Infrastructure.Interfaces.Services.IDataPoint>> data, CalculationType calculationType)

@@ -184,18 +184,18 @@ namespace Xfe.View.Data.ViewModel
 
                 // Without an O2 calibration the assay has no calibration to show, so the previous
                 // rows and header values stay as they were.
-                if (!AssayDataSet.AnalyteCalibrationsByAnalyteName.ContainsKey(CalculationType.O2Intensity.ToString()))
+                if (!AssayDataSet.AnalyteCalibrationsByAnalyteName.ContainsKey(CalculationType.O2.ToString()))
                 {
                     return;
                 }
 
                 RawData.Clear();
 
-                var o2 = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.O2Intensity.ToString()];
+                var o2 = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.O2.ToString()];
                 // Only the O2 key is checked above; a missing pH entry throws KeyNotFoundException
                 // here, which the catch hands to ExceptionHelper after RawData has already been
                 // cleared.
-                var ph = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.PhIntensity.ToString()];
+                var ph = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.pH.ToString()];
 
                 var calibration = o2;
 
@@ -290,7 +290,7 @@ namespace Xfe.View.Data.ViewModel
         {
             CurrentRow = 0;
 
-            var maxRows = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.O2Intensity.ToString()];
+            var maxRows = AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.O2.ToString()];
 
             MaxRows = maxRows.LedStatusValues.Sum(d => d.Count);
 

@@ -36,8 +36,8 @@ namespace Xfe.View.Data.ViewModel
         {
             Clear();
             RaisePropertyChanged(() => RateData);
-            LoadData(CalculationType.O2V);
-            LoadData(CalculationType.PhV);
+            LoadData(CalculationType.Ocr);
+            LoadData(CalculationType.Ecar);
             LoadData(CalculationType.Per);
         }
 

@@ -140,24 +140,23 @@ namespace Xfe.View.Data.ViewModel
                         wellData.O2Error = point.DataError2;
                         break;
                     case CalculationType.Ph:
+                    case CalculationType.pH:
                         wellData.Ph = point.Data2;
                         wellData.PhError = point.DataError2;
                         break;
                     case CalculationType.O2V:
+                    case CalculationType.Ocr:
                         wellData.O2 = point.Data2;
                         wellData.O2Error = point.DataError2;
                         break;
                     case CalculationType.PhV:
+                    case CalculationType.Ecar:
                         wellData.Ph = point.Data2;
                         wellData.PhError = point.DataError2;
                         break;
                     case CalculationType.Per:
                         wellData.Per = point.Data2;
                         wellData.PerError = point.DataError2;
-                        break;
-                    case CalculationType.Ocr:
-                    // OCR and ECAR points still create rows and set validity, but store no values.
-                    case CalculationType.Ecar:
                         break;
                     default:
                         throw new ArgumentOutOfRangeException("calculationType");
