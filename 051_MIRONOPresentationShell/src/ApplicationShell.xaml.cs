@@ -103,6 +103,11 @@ namespace MIRONO.Presentation.Shell
             {
                 TraceHelper.WriteInfo("ApplicationShell_Loaded; Audit Trail Enabled. Update Service and Content Service are unavailable.");
             }
+            else
+            {
+                UpdateService.Start();
+                ContentService.Start();
+            }
             // The shutdown mode is set only after the startup work is done, so any dialogs that
             // work shows and closes do not end the application.
             Application.Current.ShutdownMode = ShutdownMode.OnLastWindowClose;

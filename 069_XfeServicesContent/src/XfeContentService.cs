@@ -174,8 +174,6 @@ namespace Xfe.Services.Content
                 new UsbAssayTemplateListener(this),
                 new WebReportGeneratorListener(this)
             };
-            // The shell imports this service but starts nothing: the service starts listening once composed.
-            Start();
         }
 
         public virtual void InstrumentRebootCallback(object arg)

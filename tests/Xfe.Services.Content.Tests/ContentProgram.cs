@@ -70,6 +70,8 @@ namespace Xfe.Services.Content.Tests
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
 
             Service = _container.GetExportedValue<IXfeContentService>();
+            // As the shell starts it once it is shown.
+            Service.Start();
             started.Wait(10000);
         }
 

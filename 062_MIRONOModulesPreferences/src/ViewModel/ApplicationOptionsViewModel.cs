@@ -716,7 +716,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 this.ConfigurationService.Set(ConfigurationSetting.PERReportStyle, this.ConfigurationService.GetDefault(ConfigurationSetting.PERReportStyle), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.LEAPReportStyle, this.ConfigurationService.GetDefault(ConfigurationSetting.LEAPReportStyle), string.Empty);
 
-                this.ConfigurationService.Set(ConfigurationSetting.DownLoadSoftWareUpdates, this.ConfigurationService.GetDefault(ConfigurationSetting.DownLoadSoftWareUpdates), string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.DownloadSoftwareUpdates, this.ConfigurationService.GetDefault(ConfigurationSetting.DownloadSoftwareUpdates), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.LastCloneDatabasePath, this.ConfigurationService.GetDefault(ConfigurationSetting.LastCloneDatabasePath), string.Empty);
                 // Clearing initialized forces Initialize to reload every field from the defaults
                 // just written. Without it, Initialize would skip the reload.
@@ -868,8 +868,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
             // What's New is stored inverted: a stored true means the information is not shown.
             // SaveChanges writes the negation back.
             this.ShowWhatsNew = !this.ConfigurationService.Get<bool>(XfeSettings.IsRunningOnDevice ? ConfigurationSetting.HideWhatsNewOnDevice : ConfigurationSetting.HideWhatsNew);
-            this.DownloadSoftwareUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownLoadSoftWareUpdates);
-            this.DownloadContentUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownLoadContentUpdates);            
+            this.DownloadSoftwareUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownloadSoftwareUpdates);
+            this.DownloadContentUpdates = this.ConfigurationService.Get<bool>(ConfigurationSetting.DownloadContentUpdates);            
             this.DatabaseFile = this.ConfigurationService.Get<string>(ConfigurationSetting.LastCloneDatabasePath);
             // HideLEAP is never read from configuration, so every reload resets it to false.
             this.HideLEAP = false;
@@ -924,8 +924,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 // mirrors how Initialize reads them.
                 this.ConfigurationService.Set(ConfigurationSetting.PERReportStyle, (!this.IsPerSelected).ToString(), string.Empty);
                 this.ConfigurationService.Set(ConfigurationSetting.LEAPReportStyle, (!this.IsLEAPSelected).ToString(), string.Empty);
-                this.ConfigurationService.Set(ConfigurationSetting.DownLoadSoftWareUpdates, (this.DownloadSoftwareUpdates).ToString(), string.Empty);
-                this.ConfigurationService.Set(ConfigurationSetting.DownLoadContentUpdates, (this.DownloadContentUpdates).ToString(), string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.DownloadSoftwareUpdates, (this.DownloadSoftwareUpdates).ToString(), string.Empty);
+                this.ConfigurationService.Set(ConfigurationSetting.DownloadContentUpdates, (this.DownloadContentUpdates).ToString(), string.Empty);
                 // An empty path leaves the database service's current file unchanged. The
                 // configuration key below is still written either way.
                 if (!string.IsNullOrEmpty(this.DatabaseFile))

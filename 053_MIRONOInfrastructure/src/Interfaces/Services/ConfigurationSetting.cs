@@ -455,8 +455,6 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         DisableManifoldTargetTempDrift = 412,
         DisableXfeUpdate = 413,
         DoEmbeddedComplianceTesting = 414,
-        DownLoadContentUpdates = 415,
-        DownLoadSoftWareUpdates = 416,
         DualOffCalibrationAttempts24P = 417,
         DualOnCalibrationAttempts24P = 418,
         DumbCall0 = 419,

@@ -7,11 +7,11 @@ namespace Mirono.Services.Update
     {
         public static UpdateListener GetUpdateListener(UpdateListenerType _type, IXfeUpdateService service)
         {
-            if (_type == UpdateListenerType.Web)
+            if (_type == UpdateListenerType.Web || _type == UpdateListenerType.WebAPI)
             {
                 return new WebUpdateListener(service);
             }
-            if (_type == UpdateListenerType.Usb)
+            if (_type == UpdateListenerType.Usb || _type == UpdateListenerType.LocalStaged)
             {
                 return new UsbUpdateListener(service);
             }

@@ -482,7 +482,7 @@ namespace Xfe.Services.Update
             string manifestpath = Path.Combine(XfeSettings.UpdateDirectory, MainApplication.UpgradeCode, UpdateManifest);
             string updaterpath = Path.Combine(XfeSettings.UpdateDirectory, MainApplication.UpgradeCode,
                 MainApplication.UpdaterFilename);
-            string semaphorepath = Path.Combine(XfeSettings.DataDirectory, MainApplication.UpgradeCode, Semaphore);
+            string semaphorepath = Path.Combine(XfeSettings.UpdateDirectory, MainApplication.UpgradeCode, Semaphore);
 
             if (File.Exists(manifestpath))
             {
