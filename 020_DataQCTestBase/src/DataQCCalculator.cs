@@ -436,7 +436,7 @@ namespace DataQCTestBase
                 ConfigureCalculator(Percalcservice, CalculationType.ProtonEfflux, SourceType.Well, BackgroundCorrection);
 
                 Phcalcservice = CalculationService.GetCalculator();
-                ConfigureCalculator(Phcalcservice, CalculationType.H, SourceType.Well, BackgroundCorrection);
+                ConfigureCalculator(Phcalcservice, CalculationType.pH, SourceType.Well, BackgroundCorrection);
 
                 O2calcservice = CalculationService.GetCalculator();
                 ConfigureCalculator(O2calcservice, CalculationType.O2, SourceType.Well, BackgroundCorrection);
@@ -956,7 +956,7 @@ namespace DataQCTestBase
                 var o2Calibrated = analyteCalibration.WhenCalibrated;
                 var o2EmissionTarget = analyteCalibration.TargetEmissionValue;
                 var phEmissionTarget =
-                    Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.H.ToString()]
+                    Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[CalculationType.pH.ToString()]
                         .TargetEmissionValue;
 
                 for (int i = 0; i < analyteCalibration.LedValues.Count; i++) //Outer loop - well index
@@ -983,17 +983,17 @@ namespace DataQCTestBase
                                        PhStatus =
                                            Assay.AssayDataSet
                                            .AnalyteCalibrationsByAnalyteName[
-                                               CalculationType.H.ToString()].LedStatusValues[i][j].ToString(),
+                                               CalculationType.pH.ToString()].LedStatusValues[i][j].ToString(),
                                        PhLedValue =
                                            Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[
-                                               CalculationType.H.ToString()].LedValues[i][j],
+                                               CalculationType.pH.ToString()].LedValues[i][j],
                                        PhCalibrationEmissionValue =
                                            (int)
                                            Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[
-                                               CalculationType.H.ToString()].CalibrationEmissionValues[i][j],
+                                               CalculationType.pH.ToString()].CalibrationEmissionValues[i][j],
                                        PhInitialReferenceDeltaValue =
                                            Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName[
-                                               CalculationType.H.ToString()].IntialReferenceDeltaValues[i][j]
+                                               CalculationType.pH.ToString()].IntialReferenceDeltaValues[i][j]
                                    };
 
                         Calibrationdata.Add(data);
@@ -1036,9 +1036,9 @@ namespace DataQCTestBase
                     haveO2Dataset = true;
                 }
 
-                if (plateTick.AnalyteDataSetsByAnalyteName.ContainsKey(CalculationType.H.ToString()))
+                if (plateTick.AnalyteDataSetsByAnalyteName.ContainsKey(CalculationType.pH.ToString()))
                 {
-                    phDataSet = plateTick.AnalyteDataSetsByAnalyteName[CalculationType.H.ToString()];
+                    phDataSet = plateTick.AnalyteDataSetsByAnalyteName[CalculationType.pH.ToString()];
                     havePhDataset = true;
                 }
 
@@ -1295,7 +1295,7 @@ namespace DataQCTestBase
                             case CalculationType.O2:
                                 currentData.O2 = point.Data2;
                                 break;
-                            case CalculationType.H:
+                            case CalculationType.pH:
                                 currentData.Ph = point.Data2;
                                 break;
                             case CalculationType.Unknown:

@@ -27,7 +27,7 @@ namespace MIRONO.Infrastructure.Helpers
         {
             IsBusy = true;
             Mouse.OverrideCursor = Cursors.Wait;
-            dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = null; IsBusy = false; }), DispatcherPriority.ApplicationIdle);
+            dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => { Mouse.OverrideCursor = null; IsBusy = false; }));
         }
     }
 }

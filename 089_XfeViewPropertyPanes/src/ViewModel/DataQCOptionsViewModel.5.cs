@@ -246,18 +246,18 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         Assay.DoO2QC = UseO2InQC;
                         Assay.DopHQC = UsepHInQC;
                         EventAggregator.GetEvent<DataQCTestBase.DataQCTestStatusChanged>().Publish(new DataQCTestBase.DataQCTestStatusChange(
-                        Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.DataQCTestSaveAndExitClicked, null, ""));
+                        Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.ApplySelections, null, ""));
                     }
                     else if(promptResult == MessageDialogResult.No)
                     {
                         EventAggregator.GetEvent<DataQCTestBase.DataQCTestStatusChanged>().Publish(new DataQCTestBase.DataQCTestStatusChange(
-                        Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.DataQCTestExitClicked, null, ""));
+                        Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.CancelSelections, null, ""));
                     }
                 }
                 else
                 {
                     EventAggregator.GetEvent<DataQCTestBase.DataQCTestStatusChanged>().Publish(new DataQCTestBase.DataQCTestStatusChange(
-                    Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.DataQCTestExitClicked, null, ""));
+                    Guid.Empty, Path.GetFileName(Assay.FileName), DataQCTestBase.DataQCTestStatusChangeEventType.CancelSelections, null, ""));
                 }
             }
             catch (Exception ex)
@@ -370,9 +370,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
             await Task.Run(
                 () =>
                 {
-                    ((_Calculator as DataQCCalculator).ConfigureService(Assay, true));
-                    ((_CalculatorNormalized as DataQCCalculator).ConfigureService(Assay, true));
-                    ((_CalculatorNOBckgrndCorr as DataQCCalculator).ConfigureService(Assay, false));
+                    (_Calculator as DataQCCalculator).ConfigureService(Assay, true);
+                    (_CalculatorNormalized as DataQCCalculator).ConfigureService(Assay, true);
+                    (_CalculatorNOBckgrndCorr as DataQCCalculator).ConfigureService(Assay, false);
 
                     // Every test is given the three reconfigured calculators before it is
                     // initialised. Without this, DoTest would use calculators that were configured
@@ -414,9 +414,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 analytesToTest.Add("pH");
             }
 
-            ((_Calculator as DataQCCalculator).ConfigureService(Assay, true));
-            ((_CalculatorNormalized as DataQCCalculator).ConfigureService(Assay, true));
-            ((_CalculatorNOBckgrndCorr as DataQCCalculator).ConfigureService(Assay, false));
+            (_Calculator as DataQCCalculator).ConfigureService(Assay, true);
+            (_CalculatorNormalized as DataQCCalculator).ConfigureService(Assay, true);
+            (_CalculatorNOBckgrndCorr as DataQCCalculator).ConfigureService(Assay, false);
             
             foreach (IDataQCTestInterface test in _testsList)
             {

@@ -55,14 +55,14 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
                 // Only the two rate types change AxisTitle. Other types keep the previous title,
                 // which is still copied to Settings below.
-                if (SelectedDataType.CalculationType == CalculationType.OxygenConsumptionRate)
+                if (SelectedDataType.CalculationType == CalculationType.Ocr)
                 {
-                    CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.OxygenConsumptionRate };
+                    CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.Ocr };
                     AxisTitle = dataFilter.Description;
                 }
-                else if (SelectedDataType.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                else if (SelectedDataType.CalculationType == CalculationType.Ecar)
                 {
-                    CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.ExtracellularAcidificationRate };
+                    CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.Ecar };
                     AxisTitle = dataFilter.Description;
                 }
 
@@ -329,14 +329,14 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             });
                             AvailableDataModes.Add(new CalculationDataType()
                             {
-                                CalculationType = CalculationType.OxygenConsumptionRate,
+                                CalculationType = CalculationType.Ocr,
                                 IsAvailable = true,
                                 HasErrors = (testInstance as DataQCTestBaseClass).WellHasErrorsInTest(SelectedWellIndex, "OCR", SubErrorTitle, _testResults[testInstance.TestName]),
                                 HasWarnings = (testInstance as DataQCTestBaseClass).WellHasWarningsInTest(SelectedWellIndex, "OCR", SubErrorTitle, _testResults[testInstance.TestName])
                             });
                             AvailableDataModes.Add(new CalculationDataType()
                             {
-                                CalculationType = CalculationType.ExtracellularAcidificationRate,
+                                CalculationType = CalculationType.Ecar,
                                 IsAvailable = true,
                                 HasErrors = (testInstance as DataQCTestBaseClass).WellHasErrorsInTest(SelectedWellIndex, "ECAR", SubErrorTitle, _testResults[testInstance.TestName]),
                                 HasWarnings = (testInstance as DataQCTestBaseClass).WellHasWarningsInTest(SelectedWellIndex, "ECAR", SubErrorTitle, _testResults[testInstance.TestName])
@@ -396,7 +396,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                                     {
                                         foreach (DataPoint dataPoint in dict.Value)
                                         {
-                                            dataPoint.ChangeDataConfidence(wellConfidence);
+                                            dataPoint.DataConfidence = wellConfidence;
                                         }
                                     }
                                 }
@@ -411,7 +411,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
                             if (analyte == "OCR")
                             {
-                                CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.OxygenConsumptionRate };
+                                CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.Ocr };
                                 string title = dataFilter.Description;
                                 if (UseNormalization)
                                 {
@@ -426,7 +426,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             }
                             else if (analyte == "ECAR")
                             {
-                                CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.ExtracellularAcidificationRate };
+                                CalculationDataType dataFilter = new CalculationDataType() { CalculationType = CalculationType.Ecar };
                                 string title = dataFilter.Description;
                                 if (UseNormalization)
                                 {
@@ -573,7 +573,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.OxygenConsumptionRate || SelectedAnalyte.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }
@@ -595,7 +595,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.OxygenConsumptionRate || SelectedAnalyte.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }
@@ -610,7 +610,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.OxygenConsumptionRate || SelectedAnalyte.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }
@@ -745,11 +745,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 string analyte = "";
                 if (SelectedAnalyte != null)
                 {
-                    if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.OxygenConsumptionRate)
+                    if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.Ocr)
                     {
                         analyte = "O2";
                     }
-                    else if (SelectedAnalyte.CalculationType == CalculationType.Acidity || SelectedAnalyte.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                    else if (SelectedAnalyte.CalculationType == CalculationType.Acidity || SelectedAnalyte.CalculationType == CalculationType.Ecar)
                     {
                         analyte = "pH";
                     }
@@ -803,11 +803,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 string analyte = "";
                 if (SelectedAnalyte != null)
                 {
-                    if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.OxygenConsumptionRate)
+                    if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.Ocr)
                     {
                         analyte = "O2";
                     }
-                    else if (SelectedAnalyte.CalculationType == CalculationType.Acidity || SelectedAnalyte.CalculationType == CalculationType.ExtracellularAcidificationRate)
+                    else if (SelectedAnalyte.CalculationType == CalculationType.Acidity || SelectedAnalyte.CalculationType == CalculationType.Ecar)
                     {
                         analyte = "pH";
                     }

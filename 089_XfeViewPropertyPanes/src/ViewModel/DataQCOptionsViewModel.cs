@@ -200,7 +200,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
             _injections = new ObservableCollection<IDisplayPeriod>();
             _measurementPeriods = new ObservableCollection<IDisplayPeriod>();
             _horizontalStrips = new ObservableCollection<IHorizontalDisplayStrip>();
-            this.LineChartSource = SourceType.AssayAnalysisWell;
+            this.LineChartSource = SourceType.Well;
             // The graph starts in AdvNorm mode, matching one of the data modes added below.
             this.SelectedDataMode = new DataMode() { CalculatedResultType = CalculatedResultType.AdvNorm };
             this.LineChartPrimarySeries = new ObservableCollection<MIRONO.Client.Domain.Controls.IChartGroup>();

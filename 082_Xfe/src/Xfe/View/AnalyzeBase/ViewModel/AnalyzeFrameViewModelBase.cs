@@ -770,7 +770,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             TraceHelper.WriteInfo("GetNormalizationPane; Finding Normalization Property Pane: " + typeof(Xfe.View.PropertyPanes.ViewModel.NormalizationOptionsViewModel)?.ToString());
 
             INormalizationOptionsViewModel normalization = null;
-            var pane = ServiceLocator.Current.GetInstance<NormalizationOptionsViewModel>();
+            IAnalysisPropertyPane pane = ServiceLocator.Current.GetInstance<NormalizationOptionsViewModel>();
 
             if (null != pane)
             {
@@ -802,7 +802,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             TraceHelper.WriteInfo("GetDataQCPane; Finding Data Quality Pane: " + typeof(Xfe.View.PropertyPanes.ViewModel.DataQCOptionsViewModel)?.ToString());
 
             IDataQCOptionsViewModel dataQC = null;
-            var pane = ServiceLocator.Current.GetInstance<DataQCOptionsViewModel>();
+            IAnalysisPropertyPane pane = ServiceLocator.Current.GetInstance<DataQCOptionsViewModel>();
 
             if (null != pane)
             {
