@@ -77,6 +77,17 @@ namespace MIRONO.Widgets.Tests
         }
 
         [Fact]
+        public void NamesTheMissingBarcodeReaderThatTheInstrumentProxyReports()
+        {
+            var widget = (StatusWidgetViewModel)_statusWidget;
+
+            // As XFEServiceProxy.StartServices publishes it when the barcode reader does not answer.
+            _program.OnUi(() => _program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.BarcodeScannerNotConnected)));
+
+            Assert.Equal("Barcode: not connected", widget.Name);
+        }
+
+        [Fact]
         public void WarnsWhenTheAnalyzersTrayTemperatureLeavesItsRange()
         {
             var widget = (StatusWidgetViewModel)_statusWidget;
@@ -248,7 +259,58 @@ namespace MIRONO.Widgets.Tests
             Request(ClientAttentionRequest.ViewServiceLog2);
 
             _program.MetricsLog.Verify(m => m.WriteFSEEntry(It.Is<ServiceLogEntry>(e => e.FSE == "Ada, Byron" && e.Service == "Replaced the tray motor")));
-            Assert.Contains(ClientAttentionRequest.ServiceEventCompleted, requests);
+            Assert.Contains(ClientAttentionRequest.ServiceRequired, requests);
+        }
+
+        [Fact]
+        public void DoorPromptOfTheAnalyzerOpensAndClosesWithTheDoor()
+        {
+            MessageBoxViewModel shown = null;
+            WhenShown<IMessageBoxWindow, MessageBoxViewModel>(box => shown = box);
+
+            // Published as the XFe96 simulator publishes them when its door opens, then closes.
+            Request(ClientAttentionRequest.CloseDoor, "Please Close the door to prevent temperature loss.");
+            Assert.Equal("Close Door", shown.Title);
+            _program.Dialogs.Verify(d => d.CloseDialog<IMessageBoxWindow>(It.IsAny<Window>()), Times.Never());
+
+            Request(ClientAttentionRequest.CloseCoverAndCloseDoorRequired2);
+            _program.Dialogs.Verify(d => d.CloseDialog<IMessageBoxWindow>(It.IsAny<Window>()));
+        }
+
+        [Fact]
+        public void HomingPromptOfTheAnalyzerAsksForOk()
+        {
+            MessageBoxViewModel shown = null;
+            WhenShown<IMessageBoxWindow, MessageBoxViewModel>(box => shown = box);
+
+            Request(ClientAttentionRequest.ClickOKToHomeTray, "Please click OK when it is safe to home the tray.");
+
+            Assert.Equal("Home Tray", shown.Title);
+        }
+
+        [Fact]
+        public void TemperatureAlarmOfTheXFe24OpensTheAlarmWindow()
+        {
+            var shown = false;
+            WhenShown<ITrayTemperatureAlarmStatusWindow, TrayTemperatureAlarmStatusViewModel>(alarm => shown = true);
+
+            // Published as the XFe24 controller publishes it.
+            Request(ClientAttentionRequest.TemperatureError, "Temperature is out of acceptable range.");
+
+            Assert.True(shown);
+        }
+
+        [Fact]
+        public void ShowServiceLogCommandOpensTheServiceLog()
+        {
+            _program.MetricsLog.Setup(m => m.ReadAllServiceEntries()).Returns(new List<ServiceLogEntry>());
+            var shown = false;
+            WhenShown<IServiceLogWindow, ServiceLogWindowViewModel>(log => shown = true);
+
+            // Published as the shell's About page publishes it.
+            Request(ClientAttentionRequest.ShowServiceLog, "Display the service Log.");
+
+            Assert.True(shown);
         }
     }
 }

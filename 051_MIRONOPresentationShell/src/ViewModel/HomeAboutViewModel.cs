@@ -530,10 +530,10 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				return;
 			}
 
-			// Only LaunchServiceLog requests change the service state. The service date is
+			// Only ServiceRequired requests change the service state. The service date is
 			// refreshed whatever ShowCancel says, and ServiceRequired is set only when running on
 			// the device.
-			if ( e.ClientAttentionRequest == ClientAttentionRequest.LaunchServiceLog )
+			if ( e.ClientAttentionRequest == ClientAttentionRequest.ServiceRequired )
 			{                
 				//Show the service notification page if the cancel bar should be shown and if the software is running on 
 				//the device. 

@@ -405,7 +405,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // Fire an event to refresh the status in the background
             ClientAttentionRequestedEventArgs adEvent = null;
             adEvent = new ClientAttentionRequestedEventArgs(
-                                        ClientAttentionRequest.ServiceEventCompleted,
+                                        ClientAttentionRequest.ServiceRequired,
                                         "Service No longer needed", false, false, null);
             EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(adEvent);
 

@@ -375,7 +375,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     case SystemStatusChangeEventType.SystemConnected:
                         StepName = Properties.Resources.StatusWidgetViewModel_Status_Connected;
                         break;
-                    case SystemStatusChangeEventType.BarCodeNotConnected:
+                    case SystemStatusChangeEventType.BarcodeScannerNotConnected:
                         StepName = Properties.Resources.StatusWidgetViewModel_Status_BarcodeNotConnected;
                         break;
                 }
@@ -1402,6 +1402,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             IsPositiveButtonVisible = false
                         };
                         break;
+                    case ClientAttentionRequest.CloseCover: case ClientAttentionRequest.Request_Close_Cover: case ClientAttentionRequest.Listen3:
                     case ClientAttentionRequest.CoverIsNotClosed:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -1412,6 +1413,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             IsPositiveButtonVisible = false
                         };
                         break;
+                    case ClientAttentionRequest.CloseDoor: case ClientAttentionRequest.Request_Close_Door: case ClientAttentionRequest.CloseDoorToPreventTemperatureLoss: case ClientAttentionRequest.Listen2:
                     case ClientAttentionRequest.DoorIsNotClosed:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -1422,6 +1424,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             IsPositiveButtonVisible = false
                         };
                         break;
+                    case ClientAttentionRequest.CloseCoverAndDoor: case ClientAttentionRequest.Request_Close_Cover_And_Door: case ClientAttentionRequest.Listen:
                     case ClientAttentionRequest.DoorCoverIsNotClosed:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -1433,6 +1436,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         };
                         break;
 
+                    case ClientAttentionRequest.CloseCoverAndCloseDoorRequired2: case ClientAttentionRequest.DoorClosed: case ClientAttentionRequest.Desab3: case ClientAttentionRequest.Bad_Cover_With_Tray:
                     case ClientAttentionRequest.RequestDoorClosingOperation:
                         Status = _deviceStatus;
                         // The MessageBoxViewModel built here is only used to issue the close for
@@ -1445,6 +1449,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         messageWindow = null;
                         ComplianceService.Get<IProvideAuditTrail>()?.AddAuditTrailEntry("System closed Request Close Door dialog");
                         break;
+                    case ClientAttentionRequest.ClosedCover: case ClientAttentionRequest.Desab: case ClientAttentionRequest.Bad_Door_With_Carousel:
                     case ClientAttentionRequest.RequestCoverClosingOperation:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest);
                         // Same close-only pattern as the door case. Status is not restored here,
@@ -1454,6 +1459,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         messageWindow = null;
                         ComplianceService.Get<IProvideAuditTrail>()?.AddAuditTrailEntry("System closed Request Close Cover dialog");
                         break;
+                    case ClientAttentionRequest.CloseCoverAndCloseDoorRequired: case ClientAttentionRequest.Desab2: case ClientAttentionRequest.Bad_Door_With_Tray:
                     case ClientAttentionRequest.RequestDoorCloverClosingOperation:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest);
                         // Same close-only pattern. Clearing messageWindow keeps the show step
@@ -1956,6 +1962,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         messageWindow = null;
                         break;
 
+                    case ClientAttentionRequest.ClickOKToHomeTray: case ClientAttentionRequest.Request_Click_OK_Before_Home: case ClientAttentionRequest.UnableToHome:
                     case ClientAttentionRequest.TransportingPlates:
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -2134,6 +2141,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             _controllerMustBeRebootedViewModel = null;
                         }
                         break;
+                    case ClientAttentionRequest.ShowServiceLog:
                     case ClientAttentionRequest.ViewServiceLog2:
                         Status = SystemStatusChangeEventType.Pause;
                         if (_serviceLogWindowViewModel == null)
@@ -2150,6 +2158,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             ComplianceService.Get<IProvideAuditTrail>()?.AddAuditTrailEntry("User closed Service Log dialog");
                         }
                         break;
+                    case ClientAttentionRequest.FatalError: case ClientAttentionRequest.InvalidTempDetected: case ClientAttentionRequest.TemperatureError: case ClientAttentionRequest.SetOverlayInfo: case ClientAttentionRequest.Request_Temperature_Out_Of_Range: case ClientAttentionRequest.TemperatureOutofRange:
                     case ClientAttentionRequest.TemperatureAlarm:
                         if (_trayTemperatureAlarmStatusViewModel == null)
                         {

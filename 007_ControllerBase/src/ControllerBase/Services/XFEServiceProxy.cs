@@ -776,7 +776,7 @@ namespace ControllerBase.Services
         {
             if (e == null)
                 return;
-            if (e.ClientAttentionRequest == ClientAttentionRequest.ServiceRequiredWarning && e.ShowCancel == false)
+            if (e.ClientAttentionRequest == ClientAttentionRequest.ServiceRequired && e.ShowCancel == false)
             {
                 _xfeControllerManager.ResetServiveRequiredWarning();
             }
