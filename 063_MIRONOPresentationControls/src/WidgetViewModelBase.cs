@@ -139,9 +139,9 @@ namespace MIRONO.Presentation.Controls
         {
             try
             {
-                    // ClearOverlay and ConnectFail both end in not connecting and not connected.
+                    // ClearOverlay and InstrumentNotConnected both end in not connecting and not connected.
                     // Statuses not listed leave these two flags unchanged.
-                    if (obj.Status == SystemStatusChangeEventType.ClearOverlay || obj.Status == SystemStatusChangeEventType.ConnectFail)
+                    if (obj.Status == SystemStatusChangeEventType.ClearOverlay || obj.Status == SystemStatusChangeEventType.InstrumentNotConnected)
                     {
                         this.IsSystemConnecting = false;
                         this.IsSystemConnected = false;

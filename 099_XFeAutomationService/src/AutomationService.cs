@@ -743,7 +743,7 @@ namespace XFeAutomationService
                         ErrorList.Add("System Status Changed to: Instrument Not Connected!");
                         TraceHelper.WriteError("OnSystemStatusChangeEvent; Instrument Not Connected!");
                         break;
-                    case SystemStatusChangeEventType.BarCodeNotConnected:
+                    case SystemStatusChangeEventType.BarcodeScannerNotConnected:
                         ErrorList.Add("System Status Changed to: Barcode Not Connected!");
                         TraceHelper.WriteError("OnSystemStatusChangeEvent; Barcode Not Connected!");
                         break;

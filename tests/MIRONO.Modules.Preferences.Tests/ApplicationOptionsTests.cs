@@ -32,6 +32,29 @@ namespace MIRONO.Modules.Preferences.Tests
         }
 
         [Fact]
+        public void TheGeneralPageShowsTheAutomationStateThatTheStatusWidgetAnnounces()
+        {
+            ComposedProgram.RunInstalled(() =>
+            {
+                using (var program = new PreferencesProgram())
+                {
+                    var general = General(program);
+                    var changed = new System.Collections.Generic.List<string>();
+                    program.OnUi(() => general.PropertyChanged += (s, e) => changed.Add(e.PropertyName));
+                    Assert.Equal("General_Icon_48px", program.OnUi(() => general.Icon));
+
+                    // The status widget starts the automation service and announces it.
+                    StandIns.Automation.SetupGet(a => a.IsRunning).Returns(true);
+                    program.OnUi(() => program.Events.GetEvent<MIRONO.Infrastructure.Events.SystemStatusChangeEvent>().Publish(
+                        new MIRONO.Infrastructure.Events.SystemStatusChange(MIRONO.Infrastructure.Events.SystemStatusChangeEventType.AutomationModeChange, "True", "")));
+
+                    Assert.Contains("Icon", changed);
+                    Assert.Equal("D_General_Icon_48px", program.OnUi(() => general.Icon));
+                }
+            });
+        }
+
+        [Fact]
         public void AChangedOption_IsSavedThroughTheConfigurationService()
         {
             ComposedProgram.RunInstalled(() =>

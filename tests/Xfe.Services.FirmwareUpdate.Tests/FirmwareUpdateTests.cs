@@ -133,7 +133,7 @@ namespace Xfe.Services.FirmwareUpdate.Tests
             Directory.CreateDirectory(Path.Combine(_updates, BaseBoard));
             File.WriteAllText(Path.Combine(_updates, BaseBoard, BaseBoard + "_v1pt24.s19"), "S0");
 
-            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.Disabled));
+            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ServicesStarted));
 
             Assert.True(_savedSignal.Wait(10000));
             Assert.Equal(0, Subscribers(_events.GetEvent<DriveEvent>()));
@@ -146,7 +146,7 @@ namespace Xfe.Services.FirmwareUpdate.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(update));
             File.WriteAllText(update, "S0");
             File.WriteAllText(Path.Combine(_updates, BaseBoard, XfeFirmwareUpdateService.SEMAPHORE), "");
-            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.Disabled));
+            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ServicesStarted));
             _service.RunUpdate();
 
             _events.GetEvent<FirmwareLoadEvent>().Publish(new LoadFirmwareChange(LoadFirmwareChangeType.Failed, BoardAddress.Online, 0));
@@ -156,10 +156,10 @@ namespace Xfe.Services.FirmwareUpdate.Tests
             Assert.False(_service.UpdatePending);
         }
 
-        /// <summary>The instrument's status the service starts its drive listener on; it listens once its thread has subscribed.</summary>
+        /// <summary>What the instrument proxy publishes once the boards' versions are read (XFEServiceProxy.StartServices); the service starts its drive listener on it, and listens once its thread has subscribed.</summary>
         private void StartOnInstrument()
         {
-            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.Disabled));
+            _events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ServicesStarted));
             Assert.True(SpinWait.SpinUntil(() => Subscribers(_events.GetEvent<DriveEvent>()) > 0, 10000));
         }
 

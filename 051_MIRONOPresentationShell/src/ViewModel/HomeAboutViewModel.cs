@@ -675,7 +675,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
             {
 				ClientAttentionRequestedEventArgs retData = null;
 				// Publishes on the same event this class handles. The request type is
-				// ShowServiceLog, not LaunchServiceLog, so OnClientAttentionRequestedEvent leaves
+				// ShowServiceLog, not ServiceRequired, so OnClientAttentionRequestedEvent leaves
 				// ServiceRequired as it is and only refreshes commands.
 				retData = new ClientAttentionRequestedEventArgs(ClientAttentionRequest.ShowServiceLog, "Display the service Log.", false, false, null);
 				EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(retData);
@@ -1044,12 +1044,12 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		}
 
 		/// <summary>
-		/// Reacts only to ReadyToTest, Disconnecting and ProtocolExecutionCompleted; every other
+		/// Reacts only to ServicesStarted, Disconnecting and ProtocolExecutionCompleted; every other
 		/// status is ignored here.
 		/// </summary>
 		private void OnSystemStatusChanged(SystemStatusChange e)
         {
-            if (e.Status == SystemStatusChangeEventType.ReadyToTest)
+            if (e.Status == SystemStatusChangeEventType.ServicesStarted)
             {
                 IsConnected = true;
 
@@ -1140,7 +1140,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     UpdateCommands();
                 }
 				// Runs even when the proxy field is null, so MetricsLogService must have been
-				// imported by the time ReadyToTest arrives.
+				// imported by the time ServicesStarted arrives.
 				LastServiceDate = MetricsLogService.LastServiceDate.ToShortDateString();
 
 				RaisePropertyChanged(() => ServiceNotificationDelay);

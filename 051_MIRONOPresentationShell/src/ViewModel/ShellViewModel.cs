@@ -576,7 +576,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 		private void OnSystemStatusChanged(SystemStatusChange systemStatusChange)
 		{
-			if (systemStatusChange.Status == SystemStatusChangeEventType.AutomationModeChanged)
+			if (systemStatusChange.Status == SystemStatusChangeEventType.AutomationModeChange)
 			{
 				RaisePropertyChanged(() => AutomationMode);
 			}

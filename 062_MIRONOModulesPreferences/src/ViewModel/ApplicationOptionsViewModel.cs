@@ -524,7 +524,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
         /// <param name="systemStatusChange">System StatusChange.</param>
         private void OnSystemStatusChanged(SystemStatusChange systemStatusChange)
         {
-            if (systemStatusChange.Status == SystemStatusChangeEventType.SystemAutomationRunningStateChanged)
+            if (systemStatusChange.Status == SystemStatusChangeEventType.AutomationModeChange)
             {
                 this.RaisePropertyChanged(() => this.Icon);
                 this.RaisePropertyChanged(() => this.Enabled);

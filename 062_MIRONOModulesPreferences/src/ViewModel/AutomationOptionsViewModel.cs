@@ -296,7 +296,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 RaisePropertyChanged(() => Header);
                 // Listeners receive the final value, so after a failed start they see "False"
                 // rather than what the user checked.
-                EventAggregator.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.AutomationServiceChange, UseAutomationService.ToString(), ""));
+                EventAggregator.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.AutomationModeChange, UseAutomationService.ToString(), ""));
                 // IsDirty is cleared only after the reverts above, whose property changes would
                 // otherwise leave the page dirty.
                 IsDirty = false;

@@ -268,7 +268,7 @@ namespace Xfe.Services.FirmwareUpdate
             {
                 if (XfeSettings.IsSimulationMode) return;
 
-                if (se.Status != SystemStatusChangeEventType.Disabled) return;
+                if (se.Status != SystemStatusChangeEventType.ServicesStarted) return;
 
                 // Only do this the first time!
                 if (UpdateListeners != null && UpdateListeners.Any()) return;
