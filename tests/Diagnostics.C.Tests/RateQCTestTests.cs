@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using DataQCTestBase;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using MIRONO.Infrastructure;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
@@ -74,6 +81,44 @@ namespace Diagnostics.Tests
             test.FixConfiguration();
             Assert.Equal(13.0, test.GetParameter("MinimumOCR").Value);
             Assert.Equal(3.0, test.GetParameter("MinimumECAR").Value);
+        }
+
+        [Fact]
+        public void Run_WithExportOn_WritesTheTestsFiguresInTheNamedCellsOfItsReport()
+        {
+            harness.Run(test, assay, calculator, export: true);
+
+            // The report lies two levels above the program's data folder, under _sh/Tests; it is complete once
+            // the test has closed it.
+            string report = Path.Combine(new DirectoryInfo(XfeSettings.ApplicationDataFolder).Parent.Parent.FullName, "_sh", "Tests", "QC_Rate Test_qc.xlsx");
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try { using (File.Open(report, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return true; }
+                catch (IOException) { return false; }
+            }, DiagnosticHarness.Timeout));
+
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(report, false))
+            {
+                Assert.Equal("qc", Named(document, "FILE_NAME", 0).CellValue.Text);
+                Assert.Equal(DateTime.Today, DateTime.FromOADate(double.Parse(Named(document, "TEST_DATE", 0).CellValue.Text, CultureInfo.InvariantCulture)).Date);
+                Assert.Equal("1.19", Named(document, "TEST_VERSION", 2).CellValue.Text);
+                Assert.Equal("13", Named(document, "Minimum_OCR", 0).CellValue.Text);
+                Assert.Equal("3", Named(document, "Minimum_ECAR", 0).CellValue.Text);
+                // The subtests are listed from OUTPUTPLACE on, in the template's bold style.
+                Cell subtest = Named(document, "OUTPUTPLACE", 0);
+                Assert.Equal("OCR:Range Test", subtest.CellValue.Text);
+                Assert.Equal(Named(document, "BOLD_STYLE", 0).StyleIndex.Value, subtest.StyleIndex.Value);
+            }
+        }
+
+        /// <summary>The cell a defined name of the workbook points at, or one that many columns right of it.</summary>
+        static Cell Named(SpreadsheetDocument document, string name, int columnsRight)
+        {
+            string[] reference = document.WorkbookPart.Workbook.DefinedNames.Elements<DefinedName>().Single(n => n.Name == name).Text.Split('!');
+            Sheet sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single(s => s.Name == reference[0].Trim('\''));
+            string[] cell = reference[1].Split('$');
+            string at = OpenXMLUtil.ColumnNumberToLabel(OpenXMLUtil.ColumnLabelToNumber(cell[1]) + columnsRight) + cell[2];
+            return ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet.Descendants<Cell>().Single(c => c.CellReference == at);
         }
     }
 }

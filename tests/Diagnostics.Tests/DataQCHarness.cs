@@ -26,6 +26,9 @@ namespace Diagnostics.Tests
         public readonly ManualResetEventSlim Ended = new ManualResetEventSlim(false);
         public IDataQCTestServiceProviderInterface Provider;
 
+        // The reports go under the program's data folder (App.config), in the temporary folder DiagnosticHarness makes.
+        static DataQCHarness() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DiagnosticHarness).TypeHandle);
+
         public T Compose<T>() where T : DataQCTestBaseClass
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
@@ -52,10 +55,13 @@ namespace Diagnostics.Tests
             return test;
         }
 
-        /// <summary>Runs the test on the assay through the provider and waits until it has run.</summary>
-        public DataQCTestStatusChangeEventType Run(DataQCTestBaseClass test, XfeAssay assay, DataQCCalculator calculator)
+        /// <summary>
+        /// Runs the test on the assay through the provider and waits until it has run; with export on, as
+        /// the provider's GetAvailableTests initializes it, the test writes its report workbook.
+        /// </summary>
+        public DataQCTestStatusChangeEventType Run(DataQCTestBaseClass test, XfeAssay assay, DataQCCalculator calculator, bool export = true)
         {
-            Assert.True(test.InitializeTest(assay), test.InitError);
+            Assert.True(test.InitializeTest(assay, true, export), test.InitError);
             Assert.True(Provider.StartMultipleTest(assay, calculator, calculator, calculator, new List<IDataQCTestInterface> { test }, false));
             Assert.True(Ended.Wait(DiagnosticHarness.Timeout));
             lock (Statuses)
