@@ -67,6 +67,9 @@ namespace Xfe.Services.File.Tests
 
         public IXfeFileManager Files => _container.GetExportedValue<IXfeFileManager>();
 
+        /// <summary>Another service of the file part, as the container makes it.</summary>
+        public T Get<T>() => _container.GetExportedValue<T>();
+
         public void Dispose()
         {
             foreach (var open in Files.OpenAssays.Keys.ToList())

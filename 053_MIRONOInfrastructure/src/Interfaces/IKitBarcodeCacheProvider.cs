@@ -50,6 +50,6 @@ namespace MIRONO.Infrastructure.Interfaces
         UnknownKit,
         InvalidSWID,
         UnknownError,
-        UsageLimitExceeded = 5
+        UsageLimitExceeded = ExccedsUsageLimit
     }
 }

@@ -31,7 +31,7 @@ namespace Xfe.Services.File.FileCache
         {
             EventAggregator = eventAggregator;
             ConfigurationService = configurationService;
-            DataFile = ConfigurationService.Get<string>(ConfigurationSetting.DatafilePath) + "PlateBarcodes.xml";
+            DataFile = ConfigurationService.Get<string>(ConfigurationSetting.PathToMicroplateSaveFolder) + "PlateBarcodes.xml";
             Load(DataFile);
         }
 

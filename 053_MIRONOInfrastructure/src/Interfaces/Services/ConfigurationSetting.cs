@@ -388,7 +388,6 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         CycleMixTime = 345,
         CycleWaitTime = 346,
         CycloneDatabaseSetting = 347,
-        DatafilePath = 348,
         DefaultAtmPressure = 349,
         DefaultAtmosphericPressureMmHg = 350,
         DefaultBackgroundCellCount = 351,
