@@ -76,4 +76,29 @@ namespace Controllers.XFe8.Tests
             Assert.All(tick.AnalyteDataSetsByAnalyteName.Values, analyte => Assert.Equal(8, analyte.CorrectedEmissionValues.Count));
         }
     }
+
+    public class LoadPlateTests
+    {
+        [Fact]
+        public void CalibrationWithThePlateLoadedAfterItRunsToTheEndOfTheAssay()
+        {
+            // A new assay loads the cell plate after calibrating (LoadPlateAfterCalibration): the
+            // operator is asked to place the plate on the thermal tray, and the run goes on once the
+            // tray is there.
+            using (Simulator simulator = new Simulator().Connect())
+            {
+                var items = new List<ProtocolSubInstruction>();
+                simulator.Events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(item => { lock (items) items.Add(item.ProtocolIndex); }, true);
+                XfeAssay assay = AssayHelper.CreateNewAssay(simulator.Manager.CurrentInstrument, true);
+                ((CalibrationInstruction)assay.Protocol.Instructions[0]).EqualibrateAfterCalibrate = false;
+
+                simulator.Manager.StartAssay(assay);
+
+                Assert.True(Simulator.Until(() => simulator.Asked(ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error), 240));
+                Assert.True(simulator.Asked(ClientAttentionRequest.End_Assay_Success));
+                Assert.True(simulator.Asked(ClientAttentionRequest.PlaceCellPlateOnTray));
+                Assert.True(items.IndexOf(ProtocolSubInstruction.LoadPlate) > items.IndexOf(ProtocolSubInstruction.EndCalibrate));
+            }
+        }
+    }
 }

@@ -46,6 +46,7 @@ namespace Controllers.XFe8.Tests
             Plates = new Mock<IXfePlateService> { DefaultValue = DefaultValue.Mock };
             Plates.Setup(p => p.IsPlateTypeAvailable(It.IsAny<string>())).Returns(true);
             Plates.Setup(p => p.NumberOfWellFromPlateType("F")).Returns(8);
+            Plates.Setup(p => p.PlateName("F")).Returns("XFp Cell Culture Miniplate");
             Plates.Setup(p => p.IsPlateCompatibleWithInstrument("F", It.IsAny<IInstrumentType>())).Returns(true);
             Cartridges = new Mock<IXfeCartridgeService>();
             Cartridges.Setup(c => c.IsCartridgeTypeAvailable(It.IsAny<string>())).Returns(true);

@@ -99,7 +99,6 @@ namespace ControllerBase
                 case MotorPosition.MPOSITION_X_MEASURE:
                 case MotorPosition.MPOSITION_Y_MEASURE:
                 case MotorPosition.THERMO_POSITION:
-                case MotorPosition.Thermo:
                 case MotorPosition.Thermal:
                 case MotorPosition.InThermal:
                 case MotorPosition.In:

@@ -384,7 +384,9 @@ namespace MIRONO.Client.Domain
         Strip = 98,
         THERMO_POSITION = 99,
         Thermal = 100,
-        Thermo = 101,
+        // The controller base's name of the tray at its measure (thermal) position: the tray is
+        // brought to MEASURE_POS and then checked for Thermo, the same place.
+        Thermo = MEASURE_POS,
         Three = 102,
         ToGo = 103,
         TubeCapType1 = 104,
