@@ -1,10 +1,16 @@
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Library;
+using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Moq;
 using Xfe.View.AnalyzeBase.Tests;
@@ -87,6 +93,28 @@ namespace Xfe.View.CellSeeding.Tests
 
             var catalog = Mock.Get(program.Container.GetExportedValue<ICatalogDataService>());
             catalog.Verify(c => c.Save<CellLine>(It.Is<CellLine>(l => l.Name == "HeLa 20K" && l.SeedingDensity == 15000m), false));
+        }
+
+        [Fact]
+        public void TheReportTemplateIsFilledFromTheView()
+        {
+            CellSeedingViewModel vm = Open().VM;
+            var template = (byte[])typeof(CellSeedingViewModel).Assembly.GetType("Xfe.View.CellSeeding.Properties.Resources")
+                .GetProperty("cellseeding", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var getProperty = (Func<string, string>)typeof(CellSeedingViewModel)
+                .GetMethod("GetProperty", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(Func<string, string>), vm);
+
+            // The charts are WPF drawings, so the pictures keep the template's own.
+            byte[] report = DocxHelper.CreateReport(template, (name, width, height) => null, getProperty);
+
+            using (var doc = WordprocessingDocument.Open(new MemoryStream(report), false))
+            {
+                var texts = doc.MainDocumentPart.Document.Body.Descendants<Text>().Select(t => t.Text).ToList();
+                Assert.Contains("Cell Line: HeLa", texts);
+                Assert.Contains("20000", texts);                     // {Density1}: the seeded group's density
+                Assert.Contains("Background Correction: On", texts); // {_BackgroundCorrection}, from the base view
+                Assert.DoesNotContain(texts, t => t.Contains("{"));
+            }
         }
     }
 }

@@ -1,9 +1,13 @@
 using System;
 using System.ComponentModel.Composition.Hosting;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using DocumentFormat.OpenXml.Packaging;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Controls;
+using MIRONO.Infrastructure.Helpers;
 using Xfe.View.AnalyzeBase.Tests;
 using Xunit;
 using static Xfe.Services.Calculation.Tests.TestAssay;
@@ -76,6 +80,30 @@ namespace Xfe.View.OcrVsEcar.Tests
             Assert.Equal(new[] { 1, 2 }, OnUi(() => vm.LineChartPrimarySeries.Select(s => s.Key).OrderBy(k => k).ToArray()));
             AssertPoint(15, (Ocr(1) + Ocr(2)) / 2, Point(vm, 2));     // the sample group's means
             AssertPoint(2, Ocr(0), Point(vm, 1));
+        }
+
+        /// <summary>
+        /// The report template the view publishes, from the part's resources, filled as Publish
+        /// fills it (the pictures need WPF and are left as they are).
+        /// </summary>
+        [Fact]
+        public void TheReportTemplateIsFilledWithTheViewsFields()
+        {
+            OcrVsEcarViewModel vm = Open().LocalViewModel;
+            vm.Assay.Name = "Energy assay";
+            var template = (byte[])typeof(OcrVsEcarViewModel).Assembly.GetType("Xfe.View.OcrVsEcar.Properties.Resources")
+                .GetProperty("ocrvsecar", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            MethodInfo getProperty = typeof(OcrVsEcarViewModel).GetMethod("GetProperty", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            byte[] report = OnUi(() => DocxHelper.CreateReport(template, (name, width, height) => null, field => (string)getProperty.Invoke(vm, new object[] { field })));
+
+            using (var document = WordprocessingDocument.Open(new MemoryStream(report), false))
+            {
+                string text = document.MainDocumentPart.Document.Body.InnerText;
+                Assert.Contains("Assay: Energy assay", text);
+                Assert.Contains("Error: None", text);
+                Assert.DoesNotContain("{", text);
+            }
         }
 
         [Fact]

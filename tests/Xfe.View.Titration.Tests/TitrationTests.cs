@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition.Hosting;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using DocumentFormat.OpenXml.Packaging;
 using Infragistics.Controls.Charts;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
@@ -10,6 +13,7 @@ using MIRONO.Client.Domain.Assay.Curve;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Titration;
 using MIRONO.Infrastructure.Events;
+using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Model;
 using Xfe.View.AnalyzeBase.Tests;
 using Xunit;
@@ -164,6 +168,27 @@ namespace Xfe.View.Titration.Tests
             Assert.Equal(NumericScaleMode.Linear, OnUi(() => again.LocalViewModel.DoseSettings.XAxisType));
             Assert.True(OnUi(() => again.LocalViewModel.GroupRateData.Single(g => g.Key == 3).IsSelected));
         }
+
+        [Fact]
+        public void TheReportTemplateLoadsFromThePartAndItsFieldsAreFilledByTheView()
+        {
+            XfeAssay assay = TitrationAssay();
+            assay.Name = "Dose run";
+            TitrationViewModel vm = Open(assay).LocalViewModel;
+            var template = (byte[])typeof(TitrationViewModel).Assembly.GetType("Xfe.View.Titration.Properties.Resources")
+                .GetProperty("Titration", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var getProperty = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), vm, "GetProperty");
+
+            // As Publish fills it; the pictures are WPF renderings, so none is drawn here.
+            byte[] report = OnUi(() => DocxHelper.CreateReport(template, (name, width, height) => null, getProperty));
+
+            using (var doc = WordprocessingDocument.Open(new MemoryStream(report), false))
+            {
+                string text = doc.MainDocumentPart.Document.Body.InnerText;
+                Assert.Contains("Assay: Dose run", text);
+                Assert.Contains("Normalization: Off", text);
+                Assert.DoesNotContain("{", text);
+            }
+        }
     }
 }
-
