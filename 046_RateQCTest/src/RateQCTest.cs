@@ -7,6 +7,7 @@ using DataQCTestBase;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
@@ -276,6 +277,44 @@ namespace RateQCTest
         #endregion
 
         #region RunSubTest Methods
+        /// <summary>
+        /// Range Test: each grouped well's OCR and ECAR at each baseline measurement cycle (the
+        /// cycles before the first injection) below its minimum is an error (confidence 0). The
+        /// test sets no caution range, so it gives no warnings.
+        /// </summary>
+        public override void DoTest(object Data)
+        {
+            // Read first, so the report's header, written by BeginTest, shows the values used.
+            UpdateParameters();
+            if (BeginTest(Data))
+            {
+                CompleteTest(TestResult.Failed);
+                return;
+            }
+
+            XfeAssay xfeAssay = Assay as XfeAssay;
+            int baselineRates = AssayHelper.GetNumValidRate(xfeAssay);
+            int firstInjection = xfeAssay.Protocol.Instructions.FindIndex(i => i is InjectionInstruction);
+            if (firstInjection >= 0)
+                baselineRates = Math.Min(baselineRates, firstInjection == 0 ? 0 : AssayHelper.FindNumExpectedRates(xfeAssay, firstInjection - 1));
+
+            DataQCCalculator calc = UseNormalization ? NormalizedTestCalculator : TestCalculator;
+            List<int> groupedWells = xfeAssay.Plate.Wells.Where(w => w.ParentGroup != null && !w.IsBackground)
+                .Select(w => w.RowIndex * xfeAssay.Plate.ColumnCount + w.ColumnIndex).Where(IsWellValidForNormalization).ToList();
+
+            foreach (WellData rate in calc.WellData.Where(d => d.MeasurementPeriod <= baselineRates && groupedWells.Contains(d.WellIndex)))
+            {
+                // A true return (quick mode, a well that counts) ends the test at once.
+                if ((rate.OCR < _minOCR && SetTestValue(RANGE_SUBTEST, OCRKey, rate.WellIndex, rate.MeasurementPeriod, rate.OCR, 0)) ||
+                    (rate.ECAR < _minECAR && SetTestValue(RANGE_SUBTEST, ECARKey, rate.WellIndex, rate.MeasurementPeriod, rate.ECAR, 0)))
+                {
+                    CompleteTest(TestResult.Failed);
+                    return;
+                }
+            }
+            CompleteTest(NumErrorWellsNotIgnored == 0 ? TestResult.Passed : TestResult.Failed);
+        }
+
         /// <summary>
         /// Errors are measurements with confidence exactly 0. Warnings use confidence strictly
         /// between 0 and 1. A confidence of 1 or more is reported as neither.

@@ -35,6 +35,7 @@ namespace Diagnostics.Tests
         [Fact]
         public void Run_ChartsAWellsRatesAgainstTheOthersOfItsGroup()
         {
+            // Every grouped well is within the minimums (the background well A1, under them, is not tested): it passes.
             Assert.Equal(DataQCTestStatusChangeEventType.Finished, harness.Run(test, assay, calculator));
             Assert.Equal(0, test.NumBadWells);
 
@@ -51,11 +52,11 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
-        public void StoredResults_AreDescribedAndChartedForTheirMeasurementCycle()
+        public void Run_FailsTheRangeTestForAGroupedWellUnderTheMinimum()
         {
-            harness.Run(test, assay, calculator);
             // A2's OCR of the second cycle, under the minimum of 13 pmol/min of an XFe plate.
-            test.SetTestValue(Rate.RANGE_SUBTEST, "OCR", 1, 2, 9.5, 0);
+            calculator.WellData.Single(d => d.WellIndex == 1 && d.MeasurementPeriod == 2).OCR = 9.5;
+            Assert.Equal(DataQCTestStatusChangeEventType.Failed, harness.Run(test, assay, calculator));
 
             Assert.Equal(new List<string> { "OCR data is 9.5 pmol/min at measurement cycle 2, which is below the minimum acceptable baseline OCR of 13 pmol/min." },
                 test.GetWellSubTestErrorDetails(Rate.RANGE_SUBTEST, "OCR", 1));
