@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.IO;
 using System.Linq;
-using System.Xml;
-using System.Xml.Serialization;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
@@ -36,7 +33,6 @@ namespace Xfe.Services.File.FileCache
         private static readonly AnalyteType[] SensorAnalytes = { AnalyteType.pH, AnalyteType.BufferFactor, AnalyteType.O2, AnalyteType.CO2 };
 
         private static readonly object SettingsLock = new object();
-        private static readonly XmlSerializer CartridgeBarcodeInfoSerializerObj = new XmlSerializer(typeof(SerializableDictionary<string, CartridgeBarcodeInfo>));
         private SerializableDictionary<string, CartridgeBarcodeInfo> _barcodes = new SerializableDictionary<string, CartridgeBarcodeInfo>();
 
         [ImportingConstructor]
@@ -58,27 +54,8 @@ namespace Xfe.Services.File.FileCache
             {
                 DataFile = filePath;
                 TraceHelper.WriteInfo("Load; Cartridge Barcode File: {0}", DataFile);
-                _barcodes = new SerializableDictionary<string, CartridgeBarcodeInfo>();
-                if (!System.IO.File.Exists(DataFile))
-                {
-                    return true;
-                }
-
-                try
-                {
-                    using (var reader = new XmlTextReader(new StringReader(System.IO.File.ReadAllText(DataFile))) { DtdProcessing = DtdProcessing.Prohibit })
-                    {
-                        _barcodes = (SerializableDictionary<string, CartridgeBarcodeInfo>)CartridgeBarcodeInfoSerializerObj.Deserialize(reader);
-                    }
-                }
-                catch (Exception e)
-                {
-                    TraceHelper.WriteError("Load; Exception Error while attempting to read Cartridge barcode cache provider file. Operation will proceed with empty cache.\r\n{0}", e);
-                    return false;
-                }
+                return BarcodeCacheFile<CartridgeBarcodeInfo>.Read(DataFile, "Cartridge", out _barcodes);
             }
-
-            return true;
         }
 
         public void Refresh()
@@ -224,11 +201,7 @@ namespace Xfe.Services.File.FileCache
         {
             lock (SettingsLock)
             {
-                using (var tw = new StringWriter())
-                {
-                    CartridgeBarcodeInfoSerializerObj.Serialize(tw, _barcodes);
-                    System.IO.File.WriteAllText(DataFile, tw.ToString());
-                }
+                BarcodeCacheFile<CartridgeBarcodeInfo>.Write(DataFile, _barcodes);
             }
 
             Notify();

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.IO;
 using System.Linq;
-using System.Xml;
-using System.Xml.Serialization;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
@@ -30,7 +27,6 @@ namespace Xfe.Services.File.FileCache
         private const string SWIDSeparator = "@";
 
         private static readonly object SettingsLock = new object();
-        private static readonly XmlSerializer KitBarcodeInfoSerializerObj = new XmlSerializer(typeof(SerializableDictionary<string, KitBarcodeInfo>));
         private SerializableDictionary<string, KitBarcodeInfo> _kits = new SerializableDictionary<string, KitBarcodeInfo>();
 
         [ImportingConstructor]
@@ -52,27 +48,8 @@ namespace Xfe.Services.File.FileCache
             {
                 DataFile = filePath;
                 TraceHelper.WriteInfo("Load; Kit Barcode File: {0}", DataFile);
-                _kits = new SerializableDictionary<string, KitBarcodeInfo>();
-                if (!System.IO.File.Exists(DataFile))
-                {
-                    return true;
-                }
-
-                try
-                {
-                    using (var reader = new XmlTextReader(new StringReader(System.IO.File.ReadAllText(DataFile))) { DtdProcessing = DtdProcessing.Prohibit })
-                    {
-                        _kits = (SerializableDictionary<string, KitBarcodeInfo>)KitBarcodeInfoSerializerObj.Deserialize(reader);
-                    }
-                }
-                catch (Exception e)
-                {
-                    TraceHelper.WriteError("Load; Exception Error while attempting to read Kit barcode cache provider file. Operation will proceed with empty cache.\r\n{0}", e);
-                    return false;
-                }
+                return BarcodeCacheFile<KitBarcodeInfo>.Read(DataFile, "Kit", out _kits);
             }
-
-            return true;
         }
 
         public void Refresh()
@@ -206,11 +183,7 @@ namespace Xfe.Services.File.FileCache
         {
             lock (SettingsLock)
             {
-                using (var tw = new StringWriter())
-                {
-                    KitBarcodeInfoSerializerObj.Serialize(tw, _kits);
-                    System.IO.File.WriteAllText(DataFile, tw.ToString());
-                }
+                BarcodeCacheFile<KitBarcodeInfo>.Write(DataFile, _kits);
             }
 
             Notify();
