@@ -36,29 +36,8 @@ namespace Diagnostics.Tests
         /// <summary>Composes the part's assembly with the program's test locator and test service, and returns its test of type T.</summary>
         public T Compose<T>() where T : class, ITestInterface
         {
-            var configuration = new Mock<IConfigurationService>();
-            configuration.Setup(c => c.Get<bool>(ConfigurationSetting.ApplicationSimulationMode)).Returns(true);
-            var testLog = new Mock<ITestLogFileManager>();
-            testLog.Setup(t => t.AddTestLogEntry(It.IsAny<TestLogEntry>())).Callback<TestLogEntry>(e => Harness.TestLog.Add(e));
-
-            var batch = new CompositionBatch();
-            batch.AddExportedValue<IEventAggregator>(Harness.Events);
-            batch.AddExportedValue(configuration.Object);
-            batch.AddExportedValue(testLog.Object);
-            batch.AddExportedValue(new Mock<IXfeCartridgeService>().Object);
-            batch.AddExportedValue(new Mock<IXfePlateService>().Object);
-            batch.AddExportedValue(new Mock<IXfeExportService>().Object);
-            // These two name WPF types, which Mono does not load, so the test gives them no service.
-            batch.AddExportedValue<IXfeFileManager>(null);
-            batch.AddExportedValue<IDialogService>(null);
-            batch.AddExportedValue(new Mock<IAuditLogFileManager>().Object);
-            batch.AddExportedValue(new Mock<ICalibrationDataFileManager>().Object);
-            batch.AddExportedValue(new Mock<ICartridgeBarcodeCacheProvider>().Object);
-            batch.AddExportedValue(new Mock<IPlateBarcodeCacheProvider>().Object);
-            batch.AddExportedValue(new Mock<IXfeMetricsLogService>().Object);
-            var container = new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(typeof(T).Assembly),
+            var container = Harness.Container(new AggregateCatalog(new AssemblyCatalog(typeof(T).Assembly),
                 new TypeCatalog(typeof(TestServiceProvider), typeof(AppAndInstrumentLocator))));
-            container.Compose(batch);
             Provider = container.GetExportedValue<ITestServiceProvider>();
             T test = container.GetExportedValue<IAppAndInstrumentLocator>().Tests.OfType<T>().Single();
 
@@ -74,11 +53,6 @@ namespace Diagnostics.Tests
                     Harness.Ended.Set();
                 if (change.Status == TestStatusChangeEventType.MultiEnd)
                     RunEnded.Set();
-            }, ThreadOption.PublisherThread, true);
-            Harness.Events.GetEvent<TestProgressEventBackground>().Subscribe(p =>
-            {
-                lock (Harness.Progress)
-                    Harness.Progress.Add(p.ActionName);
             }, ThreadOption.PublisherThread, true);
             Harness.Events.GetEvent<TestNeedUserActionEvent>().Subscribe(r =>
             {

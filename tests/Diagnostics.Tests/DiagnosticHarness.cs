@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -119,8 +120,11 @@ namespace Diagnostics.Tests
             return harness;
         }
 
-        /// <summary>Composes the part's assembly with the services and returns its exported test of type T.</summary>
-        public T Compose<T>() where T : class
+        /// <summary>
+        /// The program's MEF container over the catalog, with the services a test imports: the
+        /// harness's events and test log, and mocks of the others. The test's progress is recorded.
+        /// </summary>
+        public CompositionContainer Container(ComposablePartCatalog catalog)
         {
             var configuration = new Mock<IConfigurationService>();
             configuration.Setup(c => c.Get<bool>(ConfigurationSetting.ApplicationSimulationMode)).Returns(true);
@@ -141,10 +145,23 @@ namespace Diagnostics.Tests
             batch.AddExportedValue(new Mock<ICalibrationDataFileManager>().Object);
             batch.AddExportedValue(new Mock<ICartridgeBarcodeCacheProvider>().Object);
             batch.AddExportedValue(new Mock<IPlateBarcodeCacheProvider>().Object);
-            batch.AddExportedValue(new Mock<IAppAndInstrumentLocator>().Object);
             batch.AddExportedValue(new Mock<IXfeMetricsLogService>().Object);
-            var container = new CompositionContainer(new AssemblyCatalog(typeof(T).Assembly));
+            var container = new CompositionContainer(catalog);
             container.Compose(batch);
+
+            Events.GetEvent<TestProgressEventBackground>().Subscribe(p =>
+            {
+                lock (Progress)
+                    Progress.Add(p.ActionName);
+            }, ThreadOption.PublisherThread, true);
+            return container;
+        }
+
+        /// <summary>Composes the part's assembly with the services and returns its exported test of type T.</summary>
+        public T Compose<T>() where T : class
+        {
+            CompositionContainer container = Container(new AssemblyCatalog(typeof(T).Assembly));
+            container.ComposeExportedValue(new Mock<IAppAndInstrumentLocator>().Object);
 
             var export = container.GetExports<ITestInterface, IExportOrderMap>().Single(e => e.Value is T);
             OrderId = export.Metadata.ID;
@@ -159,11 +176,6 @@ namespace Diagnostics.Tests
                     change.Status == TestStatusChangeEventType.Aborted ||
                     change.Status == TestStatusChangeEventType.Chilled)
                     Ended.Set();
-            }, ThreadOption.PublisherThread, true);
-            Events.GetEvent<TestProgressEventBackground>().Subscribe(p =>
-            {
-                lock (Progress)
-                    Progress.Add(p.ActionName);
             }, ThreadOption.PublisherThread, true);
             return (T)export.Value;
         }
