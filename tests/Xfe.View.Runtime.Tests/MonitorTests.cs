@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using MIRONO.Client.Domain;
@@ -10,7 +9,7 @@ using Moq;
 using Xfe.View.Runtime.ViewModel;
 using Xfe.View.Runtime.ViewModel.Instructions;
 using Xunit;
-using static Xfe.View.Runtime.Tests.RuntimeProgram;
+using static Xfe.View.AnalyzeBase.Tests.AnalysisProgram;
 
 namespace Xfe.View.Runtime.Tests
 {
@@ -25,20 +24,10 @@ namespace Xfe.View.Runtime.Tests
             program = RuntimeProgram.Start();
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!OnUi(condition))
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException();
-                Thread.Sleep(20);
-            }
-        }
-
         [Fact]
         public void AfterTheFirstMeasurementThePlateShowsEachWellsRate()
         {
-            XfeAssay assay = NewAssay();
+            XfeAssay assay = RuntimeProgram.NewAssay();
             AssayMonitorViewModel monitor = program.Monitor(assay);
 
             program.Events.GetEvent<ProtocolItemChangeEvent_BG>().Publish(
@@ -56,7 +45,7 @@ namespace Xfe.View.Runtime.Tests
         [Fact]
         public void AnEventOfAnotherAssayIsIgnored()
         {
-            XfeAssay assay = NewAssay();
+            XfeAssay assay = RuntimeProgram.NewAssay();
             AssayMonitorViewModel monitor = program.Monitor(assay);
 
             program.Events.GetEvent<ProtocolItemChangeEvent_BG>().Publish(
@@ -69,7 +58,7 @@ namespace Xfe.View.Runtime.Tests
         [Fact]
         public void CancelIsOfferedWhileTheAssayRunsAndNotOnceItIsComplete()
         {
-            AssayMonitorViewModel monitor = program.Monitor(NewAssay());
+            AssayMonitorViewModel monitor = program.Monitor(RuntimeProgram.NewAssay());
 
             Assert.True(OnUi(() => monitor.CancelRunningAssayCommand.CanExecute(null)));
             OnUi(() => { monitor.AssayComplete = true; });
@@ -81,7 +70,7 @@ namespace Xfe.View.Runtime.Tests
         public void CancelNeedsThePermission()
         {
             program.Security.Setup(s => s.CanDo(Permission.Assay_Cancel)).Returns(false);
-            AssayMonitorViewModel monitor = program.Monitor(NewAssay());
+            AssayMonitorViewModel monitor = program.Monitor(RuntimeProgram.NewAssay());
 
             Assert.False(OnUi(() => monitor.CancelRunningAssayCommand.CanExecute(null)));
         }
@@ -89,7 +78,7 @@ namespace Xfe.View.Runtime.Tests
         [Fact]
         public void PauseIsOfferedInARunningMeasurementButNotWithoutOneOrAtAPlannedPause()
         {
-            AssayMonitorViewModel monitor = program.Monitor(NewAssay());
+            AssayMonitorViewModel monitor = program.Monitor(RuntimeProgram.NewAssay());
             var measure = OnUi(() => (MeasureInstructionViewModel)monitor.ProtocolItems[0]);
 
             Assert.False(OnUi(() => monitor.PauseRunningAssayCommand.CanExecute(null)));
@@ -104,7 +93,7 @@ namespace Xfe.View.Runtime.Tests
         [Fact]
         public void TheInstructionEditorChangesTheCyclesOfTheRunAndItsTimeline()
         {
-            XfeAssay assay = NewAssay();
+            XfeAssay assay = RuntimeProgram.NewAssay();
             AssayMonitorViewModel monitor = program.Monitor(assay);
             var editor = OnUi(() => (ModifyNumCycleViewModel)program.Container.GetExportedValue<ModifyNumCycleViewModel>());
 

@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
 using CommonServiceLocator;
 using ElvaVex;
 using Microsoft.Practices.Prism.Events;
@@ -22,6 +19,7 @@ using MIRONO.Infrastructure.Interfaces.Services.Cyclone;
 using Moq;
 using Xfe.Services.Calculation.Tests;
 using Xfe.View.Runtime.ViewModel;
+using static Xfe.View.AnalyzeBase.Tests.AnalysisProgram;
 
 namespace Xfe.View.Runtime.Tests
 {
@@ -32,8 +30,6 @@ namespace Xfe.View.Runtime.Tests
     /// </summary>
     internal sealed class RuntimeProgram
     {
-        private static readonly UiThread ui = new UiThread();
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static RuntimeProgram Start()
         {
@@ -108,57 +104,6 @@ namespace Xfe.View.Runtime.Tests
                 monitor.Initialize(assay);
                 return monitor;
             });
-        }
-
-        /// <summary>Runs on the application's UI thread, where the monitor does its chart and plate work.</summary>
-        public static void OnUi(Action action)
-        {
-            try
-            {
-                Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, ui).Wait();
-            }
-            catch (AggregateException e)
-            {
-                throw new InvalidOperationException("On the UI thread: " + e.InnerException.Message, e.InnerException);
-            }
-        }
-
-        public static T OnUi<T>(Func<T> read)
-        {
-            T value = default(T);
-            OnUi(() => { value = read(); });
-            return value;
-        }
-
-        /// <summary>
-        /// The application's UI thread: the application is made on it, and it runs the tasks given
-        /// to it one after another. (Mono's dispatcher cannot take work from other threads.)
-        /// </summary>
-        private sealed class UiThread : TaskScheduler
-        {
-            private readonly BlockingCollection<Task> queue = new BlockingCollection<Task>();
-            private readonly Thread thread;
-
-            public UiThread()
-            {
-                Xfe.Tests.Shared.MonoWpfTypes.Register();
-                thread = new Thread(() =>
-                {
-                    new Application();
-                    foreach (Task task in queue.GetConsumingEnumerable())
-                    {
-                        TryExecuteTask(task);
-                    }
-                }) { IsBackground = true };
-                thread.Start();
-            }
-
-            protected override void QueueTask(Task task) => queue.Add(task);
-
-            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) =>
-                Thread.CurrentThread == thread && TryExecuteTask(task);
-
-            protected override IEnumerable<Task> GetScheduledTasks() => queue.ToArray();
         }
     }
 }
