@@ -208,14 +208,22 @@ namespace ControllerBase
 
         protected virtual void Move(MotorAxis Axis, MotorPosition Position)
         {
-            long value = MotorPositionToValue(Axis, Position);
-            if (PreMoveAction(Axis, Position, value))
+            GoTo(Axis, Position, MotorPositionToValue(Axis, Position));
+        }
+
+        /// <summary>
+        /// Takes the axis to the value, known by the named position, unless the move is refused
+        /// before it starts; true when it was refused or the action after it failed.
+        /// </summary>
+        private bool GoTo(MotorAxis Axis, MotorPosition Position, long Value)
+        {
+            if (PreMoveAction(Axis, Position, Value))
             {
                 MotionError = true;
-                return;
+                return true;
             }
-            SetPosition(Axis, Position, value);
-            PostMoveAction(Axis, Position);
+            SetPosition(Axis, Position, Value);
+            return PostMoveAction(Axis, Position);
         }
         #endregion
 
@@ -770,14 +778,7 @@ namespace ControllerBase
 
         public virtual bool MoveToPosition(MotorAxis Axis, long Position)
         {
-            MotorPosition named = ValueToMotorPosition(Axis, Position);
-            if (PreMoveAction(Axis, named, Position))
-            {
-                MotionError = true;
-                return true;
-            }
-            SetPosition(Axis, named, Position);
-            return PostMoveAction(Axis, named);
+            return GoTo(Axis, ValueToMotorPosition(Axis, Position), Position);
         }
 
         /// <summary>
