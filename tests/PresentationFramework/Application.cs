@@ -18,5 +18,8 @@ namespace System.Windows
         public static Application Current { get; private set; }
 
         public Window MainWindow { get; set; }
+
+        /// <summary>The program's resources: the parts' dictionaries are merged here (not read under Mono).</summary>
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
     }
 }

@@ -3,6 +3,9 @@ namespace System.Windows
 {
     public class ResourceDictionary
     {
+        public Uri Source { get; set; }
+
+        public System.Collections.ObjectModel.Collection<ResourceDictionary> MergedDictionaries { get; } = new System.Collections.ObjectModel.Collection<ResourceDictionary>();
     }
 }
 

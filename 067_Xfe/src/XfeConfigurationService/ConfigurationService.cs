@@ -488,6 +488,12 @@ namespace XfeConfigurationService
             {
                 Directory.CreateDirectory(xfpappfolder + @"\Reports\");
             }
+            // The content packages (export and report templates) live in the content folder the content service uses.
+            foreach (var contentSetting in new[] { ConfigurationSetting.ContentRootAbsolutePath, ConfigurationSetting.CustomerCDROutputPathRoot, ConfigurationSetting.ContentPackageStorageLocation, ConfigurationSetting.ReportGeneratorContentRootPath, ConfigurationSetting.ReportGeneratorFolder })
+            {
+                AddDefault(contentSetting, XfeSettings.ContentDirectory, string.Empty);
+            }
+            Directory.CreateDirectory(XfeSettings.ContentDirectory);
             // These paths join DataDirectory directly to the folder name without a separator,
             // unlike the settings file name.
             var configdatafolder = DataDirectory;

@@ -39,7 +39,7 @@ namespace Xfe.Services.Configuration
         protected IXfeComplianceService ComplianceService { get; set; }
         [Import(typeof(IXFEServiceProxy))]
 
-        protected IXFEServiceProxy ServiceProxy { get; set; }
+        protected Lazy<IXFEServiceProxy> ServiceProxy { get; set; }
 
         protected IEventAggregator EventAggregator { get; set; }
         protected IConfigurationService ConfigurationService { get; set; }
@@ -98,7 +98,7 @@ namespace Xfe.Services.Configuration
             if (ConfigurationService.Get<bool>(ConfigurationSetting.Compliance_Enabled))
             {
                 var storageProvider = ComplianceService.Get<IProvideAuditTrail>();
-                storageProvider?.AddAuditTrailEntry(string.Format("{0:G}\t{1}\t{2}", logEntry.TimeStamp, logEntry.ProcessItem, logEntry.Details), ServiceProxy?.InstrumentSerial);
+                storageProvider?.AddAuditTrailEntry(string.Format("{0:G}\t{1}\t{2}", logEntry.TimeStamp, logEntry.ProcessItem, logEntry.Details), ServiceProxy?.Value?.InstrumentSerial);
                 return;
             }
 
