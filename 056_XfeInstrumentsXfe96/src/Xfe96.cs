@@ -237,8 +237,8 @@ namespace Xfe.Instruments.Xfe96
             AddDefault(ConfigurationSetting.XMeasureOffset, "15000");
             AddDefault(ConfigurationSetting.XBarcode, "35000");
             // Booleans are stored as text; both "True" and "true" spellings appear in this list.
-            AddDefault(ConfigurationSetting.XBarcodeOffset, "false");
-            AddDefault(ConfigurationSetting.XMaximum, "false");
+            AddDefault(ConfigurationSetting.XBarcodeOffset, "0");
+            AddDefault(ConfigurationSetting.XMaximum, "0");
             AddDefault(ConfigurationSetting.ZHome, "30000");
             AddDefault(ConfigurationSetting.ZHomeOffset, "60000");
             AddDefault(ConfigurationSetting.ZLoad, "45000");
