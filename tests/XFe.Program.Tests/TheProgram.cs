@@ -132,6 +132,14 @@ namespace XFe.Program.Tests
                 if (XfeSettings.IsRunningOnDevice) container.GetExportedValue<IXFEServiceProxy>().Start();
             }
 
+            // What the shell window does once loaded (ApplicationShell_Loaded): the update and content services start
+            // unless the audit trail is on.
+            if (!container.GetExportedValue<IConfigurationService>().Get<bool>(ConfigurationSetting.AuditTrailEnabled))
+            {
+                container.GetExportedValue<IXfeUpdateService>().Start();
+                container.GetExportedValue<IXfeContentService>().Start();
+            }
+
             return container;
         }
 
