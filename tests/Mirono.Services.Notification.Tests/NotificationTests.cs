@@ -49,7 +49,6 @@ namespace Mirono.Services.Notification.Tests
             MIRONO.Infrastructure.Diagnostics.TraceHelper.Initialize();
             var configuration = new Mock<IConfigurationService>();
             configuration.Setup(c => c.Get<bool>(ConfigurationSetting.SendNotificationEmails)).Returns(sendNotificationEmails);
-            configuration.Setup(c => c.Get<string>(ConfigurationSetting.EmailFromAddress)).Returns("instrument@localhost");
             var container = new CompositionContainer(new AssemblyCatalog(typeof(XfeNotificationService).Assembly));
             container.ComposeExportedValue(configuration.Object);
             container.ComposeExportedValue(new Mock<IAuditLogFileManager>().Object);
@@ -70,10 +69,10 @@ namespace Mirono.Services.Notification.Tests
 
                 Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
                 List<string> lines = received.Result;
-                Assert.Contains("MAIL FROM:<instrument@localhost>", lines);
+                Assert.Contains("MAIL FROM:<xfe@localhost>", lines);
                 Assert.Equal(new[] { "RCPT TO:<lab@example.com>" }, lines.FindAll(l => l.StartsWith("RCPT")));
                 Assert.Contains(lines, l => l.StartsWith("Subject: Assay finished"));
-                Assert.Contains(lines, l => l.StartsWith("From: \"Run 7\" <instrument@localhost>") || l.StartsWith("From: Run 7 <instrument@localhost>"));
+                Assert.Contains(lines, l => l.StartsWith("From: \"Run 7\" <xfe@localhost>") || l.StartsWith("From: Run 7 <xfe@localhost>"));
             }
             finally
             {
