@@ -20,19 +20,13 @@ namespace Xfe.Services.Export.Tests
             Xfe.Tests.Shared.MonoWpfTypes.Register();
         }
 
-        private static void ExcelTemplate(string root) =>
-            Templates.Workbook(Path.Combine(root, ExportProgram.ExcelId, "AssayExportTemplateRedux.xlsx"));
-
-        private static void GraphPadTemplates(string root)
-        {
-            Templates.GraphPad(Path.Combine(root, ExportProgram.GraphPadId, "AssayExportNoPerTemplateRedux.pzfx"));
-            Templates.GraphPad(Path.Combine(root, ExportProgram.GraphPadId, "Norm AssayExportNoPerTemplateRedux.pzfx"));
-        }
+        /// <summary>The namespace of the GraphPad project the shipped templates hold.</summary>
+        private static readonly XNamespace P = "http://graphpad.com/prism/Prism.htm";
 
         private static List<double[]> Subcolumns(XDocument project, string table, string group) =>
-            project.Descendants("Table").Single(t => t.Element("Title").Value == table)
-                .Elements("YColumn").Single(c => c.Element("Title").Value == group)
-                .Elements("Subcolumn").Select(s => s.Elements("d").Select(d => double.Parse(d.Value)).ToArray()).ToList();
+            project.Descendants(P + "Table").Single(t => t.Element(P + "Title").Value == table)
+                .Elements(P + "YColumn").Single(c => c.Element(P + "Title").Value == group)
+                .Elements(P + "Subcolumn").Select(s => s.Elements(P + "d").Select(d => double.Parse(d.Value)).ToArray()).ToList();
 
         private static IEnumerable<string> Manifest(ExportProgram program) =>
             XDocument.Load(Path.Combine(program.Root, "ReportGeneratorManifest.xml")).Descendants("ReportGenerator")
@@ -41,7 +35,7 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void ExcelExportWritesTheAssayAndItsRatesAndLevelsIntoTheTemplate()
         {
-            using (var program = new ExportProgram(ExcelTemplate))
+            using (var program = new ExportProgram())
             {
                 string file = program.Output("assay.xlsx");
                 program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.ExcelId);
@@ -86,25 +80,25 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void GraphPadExportWritesOneReplicateColumnPerWellOfEachGroup()
         {
-            using (var program = new ExportProgram(GraphPadTemplates))
+            using (var program = new ExportProgram())
             {
                 string file = program.Output("assay.pzfx");
                 program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.GraphPadId);
 
                 XDocument project = XDocument.Load(file);
-                string Constant(string name) => project.Descendants("Constant").Single(c => c.Element("Name").Value == name).Element("Value").Value;
+                string Constant(string name) => project.Descendants(P + "Constant").Single(c => c.Element(P + "Name").Value == name).Element(P + "Value").Value;
                 Assert.Equal("Export <test>", Constant("Experiment ID"));
                 Assert.Equal("2021-3-5", Constant("Experiment Date"));
                 Assert.Contains("Group Name: Treated<BR/>Group Wells: E1, F1, G1, H1<BR/>", File.ReadAllText(file));
 
-                Assert.Equal(new[] { "OCR Data", "ECAR Data" }, project.Descendants("Table").Select(t => t.Element("Title").Value));
+                Assert.Equal(new[] { "OCR Data", "ECAR Data" }, project.Descendants(P + "Table").Select(t => t.Element(P + "Title").Value));
                 List<double[]> control = Subcolumns(project, "ECAR Data", "Control");
                 Assert.Equal(3, control.Count);
                 for (int i = 0; i < 3; i++)
                 {
                     Assert.Equal(new[] { MilliPhSlope[i + 1], MilliPhSlope[i + 1] * 2 }, control[i]);
                 }
-                Assert.DoesNotContain(project.Descendants("YColumn"), c => c.Element("Title").Value == "Background");
+                Assert.DoesNotContain(project.Descendants(P + "YColumn"), c => c.Element(P + "Title").Value == "Background");
             }
         }
 
@@ -140,7 +134,7 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void NormalizedGraphPadExportDividesTheRatesByEachWellsValueAndListsTheValues()
         {
-            using (var program = new ExportProgram(GraphPadTemplates))
+            using (var program = new ExportProgram())
             {
                 string file = program.Output("normalized.pzfx");
                 var values = Enumerable.Repeat(2.0, Wells).ToList();
@@ -156,7 +150,7 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void ExcludedWellsAreBracketedInTheLayoutAndLeftOutOfTheTables()
         {
-            using (var program = new ExportProgram(GraphPadTemplates))
+            using (var program = new ExportProgram())
             {
                 string file = program.Output("excluded.pzfx");
                 program.Export.ExportAssay(Make(), file, false, false, WellsToExclude: new List<int> { 1 }, ExportId: ExportProgram.GraphPadId);
@@ -183,8 +177,10 @@ namespace Xfe.Services.Export.Tests
         {
             using (var program = new ExportProgram())
             {
+                IXfeExportService export = program.Export;     // deploys the shipped templates when it is composed
+                Directory.Delete(Path.Combine(program.Root, ExportProgram.GraphPadId), true);
                 string file = program.Output("none.pzfx");
-                Assert.Throws<FileNotFoundException>(() => program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.GraphPadId));
+                Assert.Throws<FileNotFoundException>(() => export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.GraphPadId));
                 Assert.False(File.Exists(file));
             }
         }
@@ -201,7 +197,7 @@ namespace Xfe.Services.Export.Tests
         [Fact]
         public void OnlyPlatesOf8_24Or96WellsGoToExcel()
         {
-            using (var program = new ExportProgram(ExcelTemplate))
+            using (var program = new ExportProgram())
             {
                 var error = Assert.Throws<ApplicationException>(() => program.Export.ExportAssay(Make(rows: 3), program.Output("a.xlsx"), false, false, ExportId: ExportProgram.ExcelId));
                 Assert.Equal("Unknown Plate configuration having 3 wells", error.Message);

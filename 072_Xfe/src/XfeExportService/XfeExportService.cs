@@ -431,6 +431,7 @@ namespace XfeExportService
 
             string guid = "06e5a124-926b-468f-ba89-aa954b6f8a58";
             string folder = Path.Combine(appRoot, guid);
+            DeployShippedTemplates(folder);
             ReportGeneratorContentPackage excel = new ReportGeneratorContentPackage()
             {
                 Id = guid,
@@ -445,6 +446,7 @@ namespace XfeExportService
 
             guid = "251ea119-9c95-49b5-84e1-f9e6be5f4528";
             folder = Path.Combine(appRoot, guid);
+            DeployShippedTemplates(folder);
             ReportGeneratorContentPackage graphPad = new ReportGeneratorContentPackage()
             {
                 Id = guid,
@@ -507,6 +509,30 @@ namespace XfeExportService
                         ex.GetType().Name,
                         exportFile,
                         ex.Message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The Excel and GraphPad templates ship in the program's folder, under Content in a folder named after the
+        /// package id; each one missing from the package's folder under the content root is copied there, where the
+        /// exporters read it. A template already there (deployed by a content package) is kept.
+        /// </summary>
+        private static void DeployShippedTemplates(string folder)
+        {
+            string shipped = Path.Combine(XfeSettings.AppDirectory, "Content", Path.GetFileName(folder));
+            if (!Directory.Exists(shipped))
+            {
+                return;
+            }
+
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(shipped))
+            {
+                string target = Path.Combine(folder, Path.GetFileName(file));
+                if (!File.Exists(target))
+                {
+                    File.Copy(file, target);
                 }
             }
         }
