@@ -2,23 +2,28 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
+using CommonServiceLocator;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
+using MIRONO.Infrastructure.Interfaces.Services;
 
 namespace MIRONO.Infrastructure
 {
     /// <summary>
-    /// Sends mail through the SMTP server that the program settings name (SmtpHost, SmtpPort,
-    /// SmtpUseSsl, SenderEmail and SenderPassword, the password stored encrypted).
+    /// Sends mail through the SMTP server that the mail preferences keep in the program's configuration
+    /// (ServerAddress, PortNumber, UseSecureSocketLayer, EmailAddress and SenderPassword, the password stored encrypted).
     /// </summary>
     public static class SendMail
     {
+        private static string Setting(ConfigurationSetting setting) =>
+            ServiceLocator.Current.GetInstance<IConfigurationService>().Get<string>(setting);
+
         public static bool IsConfigured =>
-            !string.IsNullOrWhiteSpace(ProgramSettings.GetSetting("SmtpHost")) && !string.IsNullOrWhiteSpace(ProgramSettings.GetSetting("SenderEmail"));
+            !string.IsNullOrWhiteSpace(Setting(ConfigurationSetting.ServerAddress)) && !string.IsNullOrWhiteSpace(Setting(ConfigurationSetting.EmailAddress));
 
         public static bool Send(string to, string subject, string body, string attachmentPath)
         {
-            using (MailMessage message = new MailMessage(ProgramSettings.GetSetting("SenderEmail"), to, subject, body))
+            using (MailMessage message = new MailMessage(Setting(ConfigurationSetting.EmailAddress), to, subject, body))
             {
                 if (!string.IsNullOrEmpty(attachmentPath) && File.Exists(attachmentPath))
                 {
@@ -38,17 +43,17 @@ namespace MIRONO.Infrastructure
             try
             {
                 int port;
-                using (SmtpClient client = new SmtpClient(ProgramSettings.GetSetting("SmtpHost"), int.TryParse(ProgramSettings.GetSetting("SmtpPort"), out port) ? port : 25))
+                using (SmtpClient client = new SmtpClient(Setting(ConfigurationSetting.ServerAddress), int.TryParse(Setting(ConfigurationSetting.PortNumber), out port) ? port : 25))
                 {
-                    client.EnableSsl = string.Equals(ProgramSettings.GetSetting("SmtpUseSsl"), "true", StringComparison.OrdinalIgnoreCase);
-                    string password = ProgramSettings.GetSetting("SenderPassword");
+                    client.EnableSsl = string.Equals(Setting(ConfigurationSetting.UseSecureSocketLayer), "true", StringComparison.OrdinalIgnoreCase);
+                    string password = Setting(ConfigurationSetting.SenderPassword);
                     if (!string.IsNullOrEmpty(password))
                     {
-                        client.Credentials = new NetworkCredential(ProgramSettings.GetSetting("SenderEmail"), RijndaelSecurity.Decrypt(password));
+                        client.Credentials = new NetworkCredential(Setting(ConfigurationSetting.EmailAddress), RijndaelSecurity.Decrypt(password));
                     }
                     if (message.From == null)
                     {
-                        message.From = new MailAddress(ProgramSettings.GetSetting("SenderEmail"));
+                        message.From = new MailAddress(Setting(ConfigurationSetting.EmailAddress));
                     }
                     client.Send(message);
                 }

@@ -1,52 +1,62 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Xunit;
 
 namespace XFe.Program.Tests
 {
-    /// <summary>The composed program's notification mail, sent to the mail server its settings name on this machine.</summary>
+    /// <summary>The composed program's notification mail, sent to the mail server the mail preferences name on this machine.</summary>
     public class NotificationTests
     {
         [Fact]
-        public void AnAssayWithANotificationListMailsItFromTheSenderTheSettingsName()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            TheProgram.Run(MailsTheList, "SmtpHost=127.0.0.1", "SmtpPort=" + port, "SenderEmail=xfe@localhost");
-        }
+        public void AnAssayThatStartsMailsItsNotificationListFromThePreferencesSender() => TheProgram.Run(MailsTheList);
+
+        [Fact]
+        public void NoMailGoesOutWhenNotificationMailsAreOff() => TheProgram.Run(MailsNothing);
 
         private static void MailsTheList()
         {
-            var server = new TcpListener(IPAddress.Loopback, int.Parse(ConfigurationManager.AppSettings["SmtpPort"]));
+            Task<List<string>> received = StartAndPublish(true);
+            Assert.True(received.Wait(TimeSpan.FromSeconds(60)));
+            List<string> mail = received.Result;
+            Assert.Contains("MAIL FROM:<xfe@localhost>", mail);
+            Assert.Equal(new[] { "RCPT TO:<lab@example.com>" }, mail.FindAll(l => l.StartsWith("RCPT")));
+            Assert.Contains(mail, l => l.StartsWith("From: \"Run 7\" <xfe@localhost>") || l.StartsWith("From: Run 7 <xfe@localhost>"));
+            Assert.Contains(mail, l => l.StartsWith("Subject: ") && !l.Contains("Key:"));
+        }
+
+        private static void MailsNothing() => Assert.False(StartAndPublish(false).Wait(TimeSpan.FromSeconds(5)));
+
+        /// <summary>
+        /// Starts the program with a mail server on this machine saved in the mail preferences (as the preferences page
+        /// saves them), and publishes the start of an assay that has a notification list; the mail the server gets.
+        /// </summary>
+        private static Task<List<string>> StartAndPublish(bool notificationMails)
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
-            try
-            {
-                Task<List<string>> received = ReceiveOneMail(server);
-                TheProgram.Start();
-                // The user's choice to send notification mails, kept in the program's configuration.
-                TheProgram.Get<IConfigurationService>().Set(ConfigurationSetting.SendNotificationEmails, "True");
+            Task<List<string>> received = ReceiveOneMail(server);
+            TheProgram.Start();
+            var configuration = TheProgram.Get<IConfigurationService>();
+            configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);
+            configuration.Set(ConfigurationSetting.PortNumber, ((IPEndPoint)server.LocalEndpoint).Port.ToString(), string.Empty);
+            configuration.Set(ConfigurationSetting.EmailAddress, "xfe@localhost", string.Empty);
+            if (!notificationMails) configuration.Set(ConfigurationSetting.SendNotificationEmails, "False", string.Empty);
 
-                Assert.True(TheProgram.Get<IXfeNotificationService>().Send("Assay finished", "Done", new XfeAssay { Name = "Run 7", NotificationList = "lab@example.com" }, false));
-
-                Assert.True(received.Wait(TimeSpan.FromSeconds(60)));
-                Assert.Contains("MAIL FROM:<xfe@localhost>", received.Result);
-                Assert.Contains("RCPT TO:<lab@example.com>", received.Result);
-                Assert.Contains(received.Result, l => l.StartsWith("Subject: Assay finished"));
-            }
-            finally
+            TheProgram.Get<IEventAggregator>().GetEvent<AssayStateChangeEvent>().Publish(new AssayStateChangeEventArgs
             {
-                server.Stop();
-            }
+                ChangeType = AssayStateChangeType.AssayStarted,
+                Assay = new XfeAssay { Name = "Run 7", NotificationList = "lab@example.com" },
+            });
+            return received;
         }
 
         /// <summary>A mail server that takes one mail and returns the lines it was sent.</summary>

@@ -547,6 +547,7 @@ namespace XfeConfigurationService
             AddDefault(ConfigurationSetting.MailSMTPPort, "0", "Port number on the SMTP server to talk to");
             AddDefault(ConfigurationSetting.MailSMTPEnableSSL, "False",
                 "Use secure scocket layer or not");
+            AddDefault(ConfigurationSetting.SendNotificationEmails, "True", "Mail an assay's notification list as the assay changes state");
             AddDefault(ConfigurationSetting.FeatureTrackChangesIsEnabled, "False",
                 "Turn on or off tracking of changes.");
             AddDefault(ConfigurationSetting.FeatureEnhancedViewsIsEnabled, "False",

@@ -97,7 +97,7 @@ namespace Xfe.Services.Notification
                 }
 
                 string toAddress = assay.NotificationList;
-                string fromAddress = ProgramSettings.GetSetting("SenderEmail");
+                string fromAddress = ConfigurationService.Get<string>(ConfigurationSetting.EmailAddress);
 
                 if (string.IsNullOrWhiteSpace(fromAddress))
                 {
@@ -198,7 +198,7 @@ namespace Xfe.Services.Notification
             {
                 TraceHelper.WriteInfo("SendDiagnosticAsync; Send Diagnostics");
                 string toAddress = XfeSettings.DiagnosticTestResultsEmail;
-                string fromAddress = ProgramSettings.GetSetting("SenderEmail");
+                string fromAddress = ConfigurationService.Get<string>(ConfigurationSetting.EmailAddress);
 
                 if (string.IsNullOrWhiteSpace(fromAddress))
                 {
