@@ -117,6 +117,8 @@ namespace Xfe.Instruments.Xfe24P
 
             AddDefault(ConfigurationSetting.ServiceDoorStatusCheck24P, "true", string.Empty);
             AddDefault(ConfigurationSetting.LeapEnabled24P, "true", string.Empty);
+            // The serial number to write back to the EEPROM after a firmware load: none until one is saved.
+            AddDefault(ConfigurationSetting.InstrumentNewSerialNumber.ToString(), string.Empty);
         }
 
         /// <summary>
