@@ -565,16 +565,21 @@ namespace ControllerBase.Services
 
                     _xfeControllerManager.FillVersionInfo(_versionInfo);
 
-                    ManagementObjectSearcher theSerached = new ManagementObjectSearcher(new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'"));
-
                     DateTime dt = DateTime.Now;
-                    foreach (ManagementObject mo in theSerached.Get())
+                    // The boot time comes from WMI; where there is none (Mono), the start time stands for it.
+                    try
                     {
-                        dt = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                        ManagementObjectSearcher theSerached = new ManagementObjectSearcher(new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'"));
 
-                        string date1 = dt.ToLongDateString();
-                        string time1 = dt.ToLongTimeString();
+                        foreach (ManagementObject mo in theSerached.Get())
+                        {
+                            dt = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+
+                            string date1 = dt.ToLongDateString();
+                            string time1 = dt.ToLongTimeString();
+                        }
                     }
+                    catch (NotImplementedException) { }
 
                     MetricsLogService.StartService(_xfeControllerManager.IsConnectedToBarcode(),
                         _xfeControllerManager.IsInitialAutozeroValid(),
