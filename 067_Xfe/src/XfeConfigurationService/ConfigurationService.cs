@@ -471,7 +471,11 @@ namespace XfeConfigurationService
             {
                 Directory.CreateDirectory(xfpappfolder + @"\QCAssays\");    // PathToQCReadsSaveFolder
             }
-            AddDefault(ConfigurationSetting.PathToTemplates, xfpappfolder + @"\Templates\", string.Empty);
+            // The file service, the home screen and the content service read the templates folder under these names.
+            foreach (var templatesSetting in new[] { ConfigurationSetting.PathToTemplates, ConfigurationSetting.TemplatesDirectory, ConfigurationSetting.AssayTemplateFolder })
+            {
+                AddDefault(templatesSetting, xfpappfolder + @"\Templates\", string.Empty);
+            }
             if (!Directory.Exists(Get<string>(ConfigurationSetting.PathToTemplates)))
             {
                 Directory.CreateDirectory(xfpappfolder + @"\Templates\");
