@@ -1305,7 +1305,9 @@ namespace MIRONO.Presentation.Controls
 
         public static void BeginInvoke(Action cmd, params object[] args)
         {
-            Application.Current.Dispatcher.BeginInvoke(cmd, args);
+            // An Action takes no arguments: queued at Normal priority, as BeginInvoke(Delegate, object[]) queues it, in the
+            // priority-first form that Mono's WindowsBase implements (the other throws NotImplementedException there).
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, cmd);
         }
 
         public static void BeginInvoke(DispatcherPriority priority, Delegate cmd, params object[] args)

@@ -25,7 +25,7 @@ namespace Xfe.Services.File
         private static void Show(Dispatcher dispatcher)
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            dispatcher.BeginInvoke(new Action(() => Mouse.OverrideCursor = null), DispatcherPriority.ApplicationIdle);
+            dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => Mouse.OverrideCursor = null));
         }
     }
 }
