@@ -501,7 +501,11 @@ namespace XfeConfigurationService
             // These paths join DataDirectory directly to the folder name without a separator,
             // unlike the settings file name.
             var configdatafolder = DataDirectory;
-            AddDefault(ConfigurationSetting.PathToCartridgeSaveFolder, configdatafolder + @"Cartridges\", string.Empty);
+            // The cartridge service reads its cartridge files, and the content service deploys them, under these names too.
+            foreach (var cartridgesSetting in new[] { ConfigurationSetting.PathToCartridgeSaveFolder, ConfigurationSetting.PathCartridge, ConfigurationSetting.XFeCartridgeFolder })
+            {
+                AddDefault(cartridgesSetting, configdatafolder + @"Cartridges\", string.Empty);
+            }
             if (!Directory.Exists(Get<string>(ConfigurationSetting.PathToCartridgeSaveFolder)))
             {
                 Directory.CreateDirectory(configdatafolder + @"Cartridges\");
@@ -511,7 +515,11 @@ namespace XfeConfigurationService
             {
                 Directory.CreateDirectory(configdatafolder + @"Kits\");
             }
-            AddDefault(ConfigurationSetting.PathToMicroplateSaveFolder, configdatafolder + @"Plates\", string.Empty);
+            // The plate service reads its plate files, and the content service deploys them, under these names too.
+            foreach (var platesSetting in new[] { ConfigurationSetting.PathToMicroplateSaveFolder, ConfigurationSetting.PlateDefinitionsFolder, ConfigurationSetting.PlateModelFolder })
+            {
+                AddDefault(platesSetting, configdatafolder + @"Plates\", string.Empty);
+            }
             if (!Directory.Exists(Get<string>(ConfigurationSetting.PathToMicroplateSaveFolder)))
             {
                 Directory.CreateDirectory(configdatafolder + @"Plates\");
