@@ -23,6 +23,7 @@ namespace Xfe.Services.Content
         public UsbXmlContentPackageListener(MIRONO.Infrastructure.Interfaces.Services.IXfeContentService parentService)
             : base(parentService)
         {
+            Deployer = new InstrumentConfigurationItemDeployer { ConfigurationService = ((XfeContentService)parentService).ConfigurationService };
         }
 
         public override void StartListening()

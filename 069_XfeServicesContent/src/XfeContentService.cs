@@ -11,6 +11,7 @@ using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Update;
+using Mirono.Services.Content.Listeners;
 using Xfe.Services.Content.Listeners;
 
 namespace Xfe.Services.Content
@@ -36,6 +37,15 @@ namespace Xfe.Services.Content
 
         [Import]
         public IXfeExportService ExportService { get; set; }
+
+        [Import]
+        public IXfePlateService PlateService { get; set; }
+
+        [Import]
+        public IXfeCartridgeService CartridgeService { get; set; }
+
+        [Import]
+        public ICatalogDataService CatalogService { get; set; }
 
         public bool Busy { get; private set; }
 
@@ -172,6 +182,12 @@ namespace Xfe.Services.Content
             ContentListeners = new List<IListenForContent>
             {
                 new UsbAssayTemplateListener(this),
+                new UsbXmlContentPackageListener(this),
+                new UsbPlateFileListener(this),
+                new UsbCartridgeFileListener(this),
+                new UsbCatalogFileListener(this),
+                new UsbInstrumentConfigurationListener(this),
+                new WebGraphPadExportListener(this),
                 new WebReportGeneratorListener(this)
             };
         }

@@ -66,6 +66,9 @@ namespace Xfe.Services.Content.Tests
             batch.AddExportedValue(Instrument.Object);
             batch.AddExportedValue(new Mock<IDialogService>().Object);
             batch.AddExportedValue(Exports.Object);
+            batch.AddExportedValue(Mock.Of<IXfePlateService>());
+            batch.AddExportedValue(Mock.Of<IXfeCartridgeService>());
+            batch.AddExportedValue(Mock.Of<ICatalogDataService>());
             _container.Compose(batch);
             ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(_container));
 

@@ -17,6 +17,7 @@ namespace Xfe.Services.Content.Listeners
 
         public UsbCartridgeFileListener(IXfeContentService parentService) : base(parentService)
         {
+            Deployer = new CartridgeFileDeployer { ConfigurationService = ((XfeContentService)parentService).ConfigurationService, CartridgeService = ((XfeContentService)parentService).CartridgeService };
         }
 
         public override void StartListening()

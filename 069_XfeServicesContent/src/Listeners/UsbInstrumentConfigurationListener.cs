@@ -19,6 +19,7 @@ namespace Xfe.Services.Content.Listeners
 
         public UsbInstrumentConfigurationListener(IXfeContentService parentService) : base(parentService)
         {
+            Deployer = new InstrumentConfigurationItemDeployer { ConfigurationService = ((XfeContentService)parentService).ConfigurationService };
         }
 
         public virtual string TargetFilename

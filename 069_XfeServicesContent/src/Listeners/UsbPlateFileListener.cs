@@ -17,6 +17,7 @@ namespace Xfe.Services.Content.Listeners
 
         public UsbPlateFileListener(IXfeContentService parentService) : base(parentService)
         {
+            Deployer = new PlateFileDeployer { ConfigurationService = ((XfeContentService)parentService).ConfigurationService, PlateService = ((XfeContentService)parentService).PlateService };
         }
 
         public override void StartListening()

@@ -20,7 +20,7 @@ namespace Mirono.Services.Content.Listeners
     {
         public UsbCatalogFileListener(IXfeContentService parentService) : base(parentService)
         {
-
+            Deployer = new CatalogItemDeployer { ConfigurationService = ((XfeContentService)parentService).ConfigurationService, CatalogService = ((XfeContentService)parentService).CatalogService };
         }
 
         public override void StartListening()
