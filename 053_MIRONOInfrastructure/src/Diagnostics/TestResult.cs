@@ -21,8 +21,10 @@ namespace MIRONO.Infrastructure.Diagnostics
         Abort = Aborted,
         // A data-QC test (032) ends a run that went through as Completed: the data-QC base reads it as Passed.
         Completed = Passed,
-        DEVICE_ABORTED = 9,
-        DEVICE_NOT_STARTED = 10,
+        // The verdicts of a run that was stopped or never started, as the holding pressure (030),
+        // gripper (028) and EO drift (021) tests read them.
+        DEVICE_ABORTED = Aborted,
+        DEVICE_NOT_STARTED = NotStarted,
         ERROR = 11,
         Error = 12,
         FAIL = Failed,
@@ -35,7 +37,7 @@ namespace MIRONO.Infrastructure.Diagnostics
         NOT_STARTED = NotStarted,
         NoStatus = 21,
         None = 22,
-        NotTested = 23,
+        NotTested = NotStarted,
         PASS = Passed,
         PASSED = Passed,
         Pass = Passed,
@@ -45,7 +47,7 @@ namespace MIRONO.Infrastructure.Diagnostics
         UNKNOWN = 30,
         UNKNOWN_RESULT = 31,
         Undefined = 32,
-        Waiting = 33,
+        Waiting = NotStarted,
         // Names the diagnostic pages (063) read: an aborted test is a user cancel; an abort that
         // came after the test had ended (Ready) is a trace cancel.
         SSTSuccess = Passed,
