@@ -1077,11 +1077,15 @@ namespace Test.TestBase
             TraceHelper.WriteInfo("CompleteTest; Test " + TestName + " is completed " + TResult.ToString());
             // An abort while not Running, for example a second CompleteTest after an earlier abort
             // already finished, is downgraded to Ready. That publishes Chilled instead of Aborted
-            // and skips the homing in TestAbortTask.
+            // and skips the homing in TestAbortTask. Running is cleared before the abort task, whose
+            // unload completes the test a second time when the instrument refuses it.
             if (TResult == TestResult.Aborted)
             {
                 if (Running == true)
+                {
+                    Running = false;
                     TestAbortTask();
+                }
                 else
                     TResult = TestResult.Ready;
             }

@@ -45,25 +45,24 @@ namespace XFe.Program.Tests
                 ITestInterface test = locator.Tests.Single(t => t.GetType().Name == part);
                 string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
                 string verdict;
-                // Stopping the gripper or injection test as it loads the cartridge overflows the stack: not run here (see the README).
-                if (listed.Contains(test) && part != "GripperTest" && part != "InjectionTest")
+                if (listed.Contains(test))
                 {
                     // Started as the diagnostic pages start it, and stopped once it has begun: the test ends on its own thread with its report.
                     lock (statuses) statuses.Clear();
                     provider.StartMultipleTest(controller, new List<ITestInterface> { test });
                     Assert.True(SpinWait.SpinUntil(() => Seen(s => s.Id == test.TestId && s.Status == TestStatusChangeEventType.Start), Timeout), part);
                     provider.AbortMultipleTest();
-                    Assert.True(SpinWait.SpinUntil(() => Seen(s => s.Status == TestStatusChangeEventType.MultiEnd), Timeout), part);
+                    Assert.True(SpinWait.SpinUntil(() => Seen(s => s.Id == test.TestId && s.Status == TestStatusChangeEventType.Aborted), Timeout), part);
                     verdict = "ABORTED";
                 }
                 else
                 {
-                    // The program lists the injection zero test for no simulated instrument (only the injection testers): its report alone, as the others'.
+                    // The program lists the injection zero test for no simulated instrument (only the injection testers): its report alone.
                     Assert.True(test.CreateReport(), part);
                     verdict = "NOT STARTED";
                 }
 
-                string report = Directory.GetFiles(folder).Except(before).FirstOrDefault();
+                string report = Directory.GetFiles(folder).Except(before).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
                 if (report == null)
                 {
                     failures.Add(part + ": no report");
