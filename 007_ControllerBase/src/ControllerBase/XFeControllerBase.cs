@@ -487,6 +487,10 @@ namespace ControllerBase
                 TraceHelper.WriteInfo("DoConnect; Connecting Simulation");
                 // If we are in simulation, we connect to it and return connect even if it does not have a serial number.
                 this._controllerCommunication.ConnectSimulation(Instrument);
+                // The serial is kept in the configuration in simulation: on a configuration that
+                // has none, the simulated instrument takes its serial from the simulators' inventory.
+                if (InstrumentSerialNumber == "")
+                    InstrumentSerialNumber = GetSimulationInstrumentSerial();
                 // The reflectance-zero setting is chosen per device by its suffix; when it is true
                 // the XFe calibration engine is turned off, otherwise it is turned on.
                 string IRZsetting = ConfigurationSetting.SET_ANALYTE_INSTRUMENT_REFLECTANCE_ZERO.ToString() + this.InstrumentType.DeviceSuffix;

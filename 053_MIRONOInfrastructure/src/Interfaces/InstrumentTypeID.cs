@@ -25,11 +25,12 @@ namespace MIRONO.Infrastructure.Interfaces
         X24 = Xf24,
         X24e = 12,
         X24flex = Xf24P,
-        // The controller manager's name for the XFp (Xf8).
-        X8 = Xf8,
+        // The controller manager's names for the XFp and the XFe96P: the instrument types the code
+        // has for them are the XFp Hypoxia (Xf8H) and the XF Pro Hypoxia (Xf96PH).
+        X8 = Xf8H,
         // The controller manager's name for the XFe96 instrument type (Xfe96).
         X96 = Xfe96,
-        X96p = 16,
+        X96p = Xf96PH,
         XF24P = 17,
         XFE_24 = Xf24,
         XFE_24_TRIO = 19,

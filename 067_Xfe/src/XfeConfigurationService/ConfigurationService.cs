@@ -582,6 +582,7 @@ namespace XfeConfigurationService
             AddDefault(ConfigurationSetting.XfpGasCyclePrestartEnable, "true", string.Empty);
             AddDefault(ConfigurationSetting.XfpGasCyclePreequilibrateEnable, "true", string.Empty);
             AddDefault(ConfigurationSetting.XfpGasCyclePreAssayEnable, "true", string.Empty);
+            AddDefault(ConfigurationSetting.Analyzer_SerialNumberToReset, string.Empty, "Serial number written back to the instrument after a firmware load");
 
             #region Default logging directories for Config, Diag, and Audit
 

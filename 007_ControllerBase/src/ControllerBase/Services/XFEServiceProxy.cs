@@ -565,15 +565,22 @@ namespace ControllerBase.Services
 
                     _xfeControllerManager.FillVersionInfo(_versionInfo);
 
-                    ManagementObjectSearcher theSerached = new ManagementObjectSearcher(new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'"));
-
                     DateTime dt = DateTime.Now;
-                    foreach (ManagementObject mo in theSerached.Get())
+                    try
                     {
-                        dt = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                        ManagementObjectSearcher theSerached = new ManagementObjectSearcher(new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'"));
 
-                        string date1 = dt.ToLongDateString();
-                        string time1 = dt.ToLongTimeString();
+                        foreach (ManagementObject mo in theSerached.Get())
+                        {
+                            dt = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+
+                            string date1 = dt.ToLongDateString();
+                            string time1 = dt.ToLongTimeString();
+                        }
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // A platform without WMI (Mono) gives no boot time: it stays now, as when the query finds none.
                     }
 
                     MetricsLogService.StartService(_xfeControllerManager.IsConnectedToBarcode(),
