@@ -287,6 +287,18 @@ namespace Xfe.Instruments.Xfe96
             AddDefault(ConfigurationSetting.MixTime, "180");
             AddDefault(ConfigurationSetting.WaitTime, "0");
             AddDefault(ConfigurationSetting.MeasureTime, "180");
+            // The calibration settings InstrumentBase.CalibrationConfiguration reads: the dark target
+            // and the offset search range of the 12-bit offset DACs, the LED targets and limits.
+            AddDefault(ConfigurationSetting.DarkTarget, "1000");
+            AddDefault(ConfigurationSetting.AutozeroMin, "0");
+            AddDefault(ConfigurationSetting.AutozeroMax, "4095");
+            AddDefault(ConfigurationSetting.AutozeroDefault, "2000");
+            AddDefault(ConfigurationSetting.O2Target, "20000");
+            AddDefault(ConfigurationSetting.PHTarget, "20000");
+            AddDefault(ConfigurationSetting.MaximumLED, "4000");
+            AddDefault(ConfigurationSetting.ValidityPercentage, "10");
+            AddDefault(ConfigurationSetting.FinalValidityPercentage, "20");
+            AddDefault(ConfigurationSetting.NumCalibrationPoints, "2");
         }
         /// <summary>
         /// Fixes incorrect or obselete defaults
