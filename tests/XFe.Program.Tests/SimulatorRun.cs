@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Protocol;
+using MIRONO.Infrastructure.Events;
+using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Widgets.ProbeWidget.ViewModel;
+using MIRONO.Widgets.StatusWidget.ViewModel;
+using MIRONO.Widgets.TemperatureWidget.ViewModel;
+using MIRONO.Widgets.TrayWidget.ViewModel;
+using Xunit;
+
+namespace XFe.Program.Tests
+{
+    /// <summary>
+    /// One working session on the instrument of the program's configuration (its simulator), as a user
+    /// has it from the program's start: the proxy connects, an
+    /// assay (calibration with the plate loaded after it, a measurement with mix, wait and measure, one
+    /// injection) runs to its end and its measurements reach the assay; the status and temperature
+    /// widgets follow. (The cancel from the run monitor and the eject from the tray and probe widgets
+    /// are not reached yet: see the report of issue 12.) The user answers every
+    /// request of the instrument with OK, as the status widget's message box does.
+    /// </summary>
+    internal static class SimulatorRun
+    {
+        public static void Run()
+        {
+            TheProgram.Start();
+            Session();
+        }
+
+        /// <summary>The session, compiled once the start has let the tests' WPF copies load.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Session()
+        {
+            IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
+            IEventAggregator events = TheProgram.Get<IEventAggregator>();
+            var widgets = TheProgram.Container.GetExportedValues<IWidget>().ToList();
+            var probes = (ProbeWidgetViewModel)widgets.Single(w => w.GetType() == typeof(ProbeWidgetViewModel));
+            var tray = (TrayWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TrayWidgetViewModel));
+            var status = (StatusWidgetViewModel)widgets.Single(w => w.GetType() == typeof(StatusWidgetViewModel));
+            var temperature = (TemperatureWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TemperatureWidgetViewModel));
+            var statuses = new List<SystemStatusChangeEventType>();
+            status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
+
+            var requests = new List<ClientAttentionRequest>();
+            events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(request =>
+            {
+                lock (requests) requests.Add(request.ClientAttentionRequest);
+                proxy.ContinueAssay(0);
+            }, ThreadOption.BackgroundThread, true);
+            Func<ClientAttentionRequest[], bool> asked = kinds => { lock (requests) return requests.Any(kinds.Contains); };
+
+            Assert.True(Until(() => proxy.IsRunning), "the proxy did not start: " + string.Join("; ", TheProgram.Dialogs));
+
+            // The run. (The run monitor is not initialized with it: its handlers hand the run's events
+            // to the dispatcher from the instrument's threads, which Mono's dispatcher does not take.)
+            XfeAssay assay = ShortAssay(proxy);
+            var items = new List<ProtocolSubInstruction>();
+            events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(item => { lock (items) items.Add(item.ProtocolIndex); }, true);
+            proxy.StartAssay(assay);
+            Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 300), "the run did not end");
+            Assert.True(asked(new[] { ClientAttentionRequest.End_Assay_Success }), "the run failed: " + string.Join(", ", requests));
+            lock (items)
+            {
+                Assert.True(items.IndexOf(ProtocolSubInstruction.GainCalibrate) > 0, string.Join(", ", items));
+                Assert.True(items.IndexOf(ProtocolSubInstruction.LoadPlate) > items.IndexOf(ProtocolSubInstruction.GainCalibrate), string.Join(", ", items));
+                Assert.Equal("Mix Wait Measure Inject Measure", string.Join(" ", items.Where(i =>
+                    i == ProtocolSubInstruction.Mix || i == ProtocolSubInstruction.Wait || i == ProtocolSubInstruction.Measure || i == ProtocolSubInstruction.Inject)));
+            }
+
+            Assert.InRange(temperature.CurrentTemp, 15.0, 45.0);
+            Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
+            Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
+                analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
+            lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.ServicesStarted) && statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
+        }
+
+        /// <summary>
+        /// The instrument type's new assay, cut short: calibration (no equilibration, the plate loaded
+        /// after it), then one measurement (mix, wait, measure) and one injection from port A with a
+        /// measurement after it.
+        /// </summary>
+        private static XfeAssay ShortAssay(IXFEServiceProxy proxy)
+        {
+            var assay = (XfeAssay)proxy.CurrentInstrument.CreateAssay();
+            assay.FileName = Guid.NewGuid() + ".asyr";
+            var calibrate = (CalibrationInstruction)assay.Protocol.Instructions[0];
+            calibrate.EqualibrateAfterCalibrate = false;
+            calibrate.LoadPlateAfterCalibration = true;
+            while (assay.Protocol.Instructions.Count > 1)
+                AssayHelper.RemoveInstruction(assay, 1);
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            return assay;
+        }
+
+        /// <summary>Waits until the condition holds; the instrument works on its own threads.</summary>
+        private static bool Until(Func<bool> condition, int seconds = 60)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(50);
+            }
+
+            return true;
+        }
+    }
+}
