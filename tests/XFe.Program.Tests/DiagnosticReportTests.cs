@@ -25,41 +25,43 @@ namespace XFe.Program.Tests
         private static void WritesTheReports()
         {
             TheProgram.Start();
-            // The XFe96 simulator connects, or stops at the serial number check (an error dialog), in the background.
             var proxy = TheProgram.Get<IXFEServiceProxy>();
-            Assert.True(SpinWait.SpinUntil(() => proxy.IsRunning || TheProgram.Dialogs.Count > 0, Timeout));
+            Assert.True(SpinWait.SpinUntil(() => proxy.IsRunning, Timeout));
             var locator = TheProgram.Get<IAppAndInstrumentLocator>();
+            // The controller the diagnostic pages start their tests on (063 DiagnosticViewModelBase.ExecuteStartTest).
             var controller = locator.GetController(XfeSettings.ControllerName + "Sim");
             var provider = TheProgram.Get<ITestServiceProvider>();
             List<ITestInterface> listed = provider.GetAvailableTests(controller, false, "", true);
 
-            var statuses = new List<TestStatusChange>();
-            TheProgram.Get<IEventAggregator>().GetEvent<TestStatusChangedEventBackground>().Subscribe(change => { lock (statuses) statuses.Add(change); }, ThreadOption.PublisherThread, true);
-            bool Seen(Func<TestStatusChange, bool> what) { lock (statuses) return statuses.Any(what); }
+            IEventAggregator events = TheProgram.Get<IEventAggregator>();
+            var ended = new ManualResetEventSlim();
+            events.GetEvent<TestStatusChangedEventBackground>().Subscribe(c => { if (c.Status == TestStatusChangeEventType.MultiEnd) ended.Set(); }, ThreadOption.PublisherThread, true);
+            // The operator: says yes to each question and goes on at each request of the instrument.
+            ITestInterface test = null;
+            events.GetEvent<TestNeedUserActionEvent>().Subscribe(r => test.ContinueTest(r.Type == TestAnswerType.YesNoCancel ? TestAnswer.Yes : TestAnswer.OK), ThreadOption.BackgroundThread, true);
+            events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => controller.ContinueAction(), ThreadOption.BackgroundThread, true);
 
             string folder = Path.Combine(new DirectoryInfo(XfeSettings.ApplicationDataFolder).Parent.Parent.FullName, "_sh", "Tests");
             var failures = new List<string>();
             foreach (string part in new[] { "BarcodeTest", "CalibrationTest", "CommTest", "EODriftTest", "LEDDriftTest", "AutozeroTest", "GripperTest",
-                "HighGainRiseTimeTestt", "HoldingPressureTest", "InjectionTest", "InjectionZeroTest" })
+                "HighGainRiseTimeTestt", "HoldingPressureTest", "InjectionTest", "InjectionZeroTest", "LCDTest", "LEDAndFiberTest", "LEDNoiseTest",
+                "LEDReferenceTest", "LightLeakTest", "NoiseTest", "SolenoidTest", "TrayTemperatureTest", "VoltageTest", "ZProbesTest" })
             {
-                ITestInterface test = locator.Tests.Single(t => t.GetType().Name == part);
+                test = locator.Tests.Single(t => t.GetType().Name == part);
                 string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
-                string verdict;
                 if (listed.Contains(test))
                 {
-                    // Started as the diagnostic pages start it, and stopped once it has begun: the test ends on its own thread with its report.
-                    lock (statuses) statuses.Clear();
+                    // Started as the diagnostic pages start it; one that warms the instrument up for minutes is stopped by
+                    // the operator. The test ends on its own thread with its report.
+                    ended.Reset();
                     provider.StartMultipleTest(controller, new List<ITestInterface> { test });
-                    Assert.True(SpinWait.SpinUntil(() => Seen(s => s.Id == test.TestId && s.Status == TestStatusChangeEventType.Start), Timeout), part);
-                    provider.AbortMultipleTest();
-                    Assert.True(SpinWait.SpinUntil(() => Seen(s => s.Id == test.TestId && s.Status == TestStatusChangeEventType.Aborted), Timeout), part);
-                    verdict = "ABORTED";
+                    if (!ended.Wait(TimeSpan.FromSeconds(15))) provider.AbortMultipleTest();
+                    Assert.True(ended.Wait(Timeout), part);
                 }
                 else
                 {
-                    // The program lists the injection zero test for no simulated instrument (only the injection testers): its report alone.
+                    // Tests the program lists for no simulated instrument (the injection zero and LCD tests): their report alone.
                     Assert.True(test.CreateReport(), part);
-                    verdict = "NOT STARTED";
                 }
 
                 string report = Directory.GetFiles(folder).Except(before).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
@@ -69,10 +71,12 @@ namespace XFe.Program.Tests
                     continue;
                 }
 
+                string verdict = test.CurrentTestResult == TestResult.Passed ? "PASSED" : test.CurrentTestResult == TestResult.Failed ? "FAILED"
+                    : test.CurrentTestResult == TestResult.Aborted ? "ABORTED" : "NOT STARTED";
                 using (SpreadsheetDocument document = SpreadsheetDocument.Open(report, false))
                 {
-                    string found = Named(document, "FINAL_RESULT") + " " + Named(document, "SERIAL_NUMBER") + " " + Named(document, "SERIAL_NUMBER", -2);
-                    if (found != verdict + " " + controller.InstrumentSerialNumber + " " + test.TestVersion.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    string found = Named(document, "FINAL_RESULT") + " " + Named(document, "FINAL_RESULT", 0, "D") + " " + Named(document, "SERIAL_NUMBER") + " " + Named(document, "SERIAL_NUMBER", -2);
+                    if (found != verdict + " " + test.TestResultDescription + " " + controller.InstrumentSerialNumber + " " + test.TestVersion.ToString(System.Globalization.CultureInfo.InvariantCulture))
                         failures.Add(part + ": " + found);
                 }
             }
@@ -80,13 +84,13 @@ namespace XFe.Program.Tests
             Assert.Empty(failures);
         }
 
-        /// <summary>The text of the cell a defined name of the workbook points at, or of the one that many rows below it.</summary>
-        private static string Named(SpreadsheetDocument document, string name, int rowsBelow = 0)
+        /// <summary>The text of the cell a defined name of the workbook points at, or of the one that many rows below it (or in another column).</summary>
+        private static string Named(SpreadsheetDocument document, string name, int rowsBelow = 0, string column = null)
         {
             string[] reference = document.WorkbookPart.Workbook.DefinedNames.Elements<DefinedName>().Single(n => n.Name == name).Text.Split('!');
             Sheet sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single(s => s.Name == reference[0].Trim('\''));
             string[] cell = reference[1].Split('$');
-            string at = cell[1] + (int.Parse(cell[2]) + rowsBelow);
+            string at = (column ?? cell[1]) + (int.Parse(cell[2]) + rowsBelow);
             return ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet.Descendants<Cell>().SingleOrDefault(c => c.CellReference == at)?.CellValue?.Text;
         }
     }

@@ -295,6 +295,7 @@ namespace Xfe.View.Base.ViewModel
                                         success = false;
                                         break;
                                     }
+                                case ViewOperation.Run:
                                 case ViewOperation.Copy:
                                     assayFileName = DecodeString(navigationContext, "assayFileName");
                                     // The source is opened read-only, cloned, then closed and
