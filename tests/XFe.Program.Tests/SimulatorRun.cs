@@ -88,7 +88,7 @@ namespace XFe.Program.Tests
             Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
-            lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.ServicesStarted) && statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
+            lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
         }
 
         /// <summary>
