@@ -823,11 +823,6 @@ namespace ControllerXFe_24PSim
 					ConfigurationService.SaveInstrumentConfigurationData();
 				}
 
-				// A simulated analyzer whose configuration holds no instrument's serial number takes
-				// the serial number of the simulated instruments, which goes on to its EEPROM below.
-				if (InstrumentDescriptorFromSerial(InstrumentConfigurationData.InstrumentManifest.serialNumber) == InstrumentDescriptor.Unknown)
-					InstrumentSerialNumber = GetSimulationInstrumentSerial();
-
 				if (InstrumentSerialNumberEEPROM == "" && InstrumentSerialNumber != "")
 				{
 					MIRONO.Infrastructure.Diagnostics.AuditTrailManager.AddAuditTrailEntry(new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry()

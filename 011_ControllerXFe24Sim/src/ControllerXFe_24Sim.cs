@@ -559,11 +559,6 @@ namespace Controller.XFe_24Sim
                         );
                 }
 
-                // A simulated analyzer whose configuration holds no instrument's serial number takes
-                // the serial number of the simulated instruments, which its own check accepts.
-                if (InstrumentDescriptorFromSerial(InstrumentConfigurationData.InstrumentManifest.serialNumber) == InstrumentDescriptor.Unknown)
-                    InstrumentSerialNumber = GetSimulationInstrumentSerial();
-
                 return true;
             }
 

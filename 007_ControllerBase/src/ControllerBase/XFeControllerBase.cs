@@ -487,9 +487,9 @@ namespace ControllerBase
                 TraceHelper.WriteInfo("DoConnect; Connecting Simulation");
                 // If we are in simulation, we connect to it and return connect even if it does not have a serial number.
                 this._controllerCommunication.ConnectSimulation(Instrument);
-                // The serial is kept in the configuration in simulation: on a configuration that
-                // has none, the simulated instrument takes its serial from the simulators' inventory.
-                if (InstrumentSerialNumber == "")
+                // The serial is kept in the configuration in simulation: on a configuration that holds no
+                // instrument's serial, the simulated instrument takes its serial from the simulators' inventory.
+                if (InstrumentDescriptorFromSerial(InstrumentConfigurationData.InstrumentManifest.serialNumber) == InstrumentDescriptor.Unknown)
                     InstrumentSerialNumber = GetSimulationInstrumentSerial();
                 // The reflectance-zero setting is chosen per device by its suffix; when it is true
                 // the XFe calibration engine is turned off, otherwise it is turned on.
