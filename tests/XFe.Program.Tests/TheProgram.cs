@@ -83,6 +83,7 @@ namespace XFe.Program.Tests
         /// <summary>Composes the program as App.OnStartup does, up to showing the shell window.</summary>
         public static CompositionContainer Start()
         {
+            MIRONO.Infrastructure.Diagnostics.TraceHelper.Initialize();
             Xfe.Tests.Shared.MonoWpfTypes.Register();
             // WPF registers the pack: scheme that the parts' resource URIs use as it starts.
             _ = System.IO.Packaging.PackUriHelper.UriSchemePack;
