@@ -123,6 +123,19 @@ namespace Mirono.Instruments.XFph
             AddDefault(ConfigurationSetting.MixTime, "180");
             AddDefault(ConfigurationSetting.WaitTime, "0");
             AddDefault(ConfigurationSetting.MeasureTime, "180");
+            // The calibration settings InstrumentBase.CalibrationConfiguration reads (the controller's
+            // only source when there is no virtual EEPROM): the dark target and the offset search
+            // range, the LED targets and limits, as the XFe96's, whose EO board is of the same kind.
+            AddDefault(ConfigurationSetting.DarkTarget, "1000");
+            AddDefault(ConfigurationSetting.AutozeroMin, "0");
+            AddDefault(ConfigurationSetting.AutozeroMax, "4095");
+            AddDefault(ConfigurationSetting.AutozeroDefault, "2000");
+            AddDefault(ConfigurationSetting.O2Target, "20000");
+            AddDefault(ConfigurationSetting.PHTarget, "20000");
+            AddDefault(ConfigurationSetting.MaximumLED, "4000");
+            AddDefault(ConfigurationSetting.ValidityPercentage, "10");
+            AddDefault(ConfigurationSetting.FinalValidityPercentage, "20");
+            AddDefault(ConfigurationSetting.NumCalibrationPoints, "2");
         }
 
         /// <summary>
