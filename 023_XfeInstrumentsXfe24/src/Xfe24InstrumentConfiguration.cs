@@ -49,6 +49,18 @@ namespace Xfe.Instruments.Xfe24
          AddDefault(ConfigurationSetting.MixTime, "120", String.Empty);
          AddDefault(ConfigurationSetting.WaitTime, "0", String.Empty);
          AddDefault(ConfigurationSetting.MeasureTime, "180", String.Empty);
+         // The calibration settings InstrumentBase.CalibrationConfiguration reads: the dark target
+         // and the offset search range of the 12-bit offset DACs, the LED targets and limits.
+         AddDefault(ConfigurationSetting.DarkTarget, "1000", String.Empty);
+         AddDefault(ConfigurationSetting.AutozeroMin, "0", String.Empty);
+         AddDefault(ConfigurationSetting.AutozeroMax, "4095", String.Empty);
+         AddDefault(ConfigurationSetting.AutozeroDefault, "2000", String.Empty);
+         AddDefault(ConfigurationSetting.O2Target, "20000", String.Empty);
+         AddDefault(ConfigurationSetting.PHTarget, "20000", String.Empty);
+         AddDefault(ConfigurationSetting.MaximumLED, "4000", String.Empty);
+         AddDefault(ConfigurationSetting.ValidityPercentage, "10", String.Empty);
+         AddDefault(ConfigurationSetting.FinalValidityPercentage, "20", String.Empty);
+         AddDefault(ConfigurationSetting.NumCalibrationPoints, "2", String.Empty);
          AddDefault(ConfigurationSetting.PortFillTimeMin24, "0", String.Empty);               // Port fill time
          AddDefault(ConfigurationSetting.PortFillTimeMax24, "43200", String.Empty);           // Filltime maximum at 12 hours
          AddDefault(ConfigurationSetting.PortFillTime24, "180", String.Empty);                // Filltime defaults at 3 minutes
