@@ -165,6 +165,21 @@ namespace XF96Ph
 			AddDefault(ConfigurationSetting.MixTime, "180", string.Empty);
 			AddDefault(ConfigurationSetting.WaitTime, "0", string.Empty);
 			AddDefault(ConfigurationSetting.MeasureTime, "180", string.Empty);
+			// The calibration settings InstrumentBase.CalibrationConfiguration reads, as the XFe96's (the same
+			// 96-well, two-analyte optics): the dark target and the offset search range of the 12-bit offset
+			// DACs, the LED targets and limits. The simulator builds its calibration engines only with the new
+			// calibration method, the calibration configuration's own default.
+			AddDefault(ConfigurationSetting.DarkTarget, "1000", string.Empty);
+			AddDefault(ConfigurationSetting.AutozeroMin, "0", string.Empty);
+			AddDefault(ConfigurationSetting.AutozeroMax, "4095", string.Empty);
+			AddDefault(ConfigurationSetting.AutozeroDefault, "2000", string.Empty);
+			AddDefault(ConfigurationSetting.O2Target, "20000", string.Empty);
+			AddDefault(ConfigurationSetting.PHTarget, "20000", string.Empty);
+			AddDefault(ConfigurationSetting.MaximumLED, "4000", string.Empty);
+			AddDefault(ConfigurationSetting.ValidityPercentage, "10", string.Empty);
+			AddDefault(ConfigurationSetting.FinalValidityPercentage, "20", string.Empty);
+			AddDefault(ConfigurationSetting.NumCalibrationPoints, "2", string.Empty);
+			AddDefault(ConfigurationSetting.UseNewCalibrationMethod, "true", string.Empty);
 
 			
 
