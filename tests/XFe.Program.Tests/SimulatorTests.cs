@@ -13,6 +13,7 @@ namespace XFe.Program.Tests
         [InlineData("ControllerXFe_96")]
         [InlineData("ControllerXFe_8")]
         [InlineData("ControllerXFe_24")]
+        [InlineData("ControllerXFe_96P")]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
             TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
 
