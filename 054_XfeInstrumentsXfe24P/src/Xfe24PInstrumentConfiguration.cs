@@ -117,6 +117,20 @@ namespace Xfe.Instruments.Xfe24P
 
             AddDefault(ConfigurationSetting.ServiceDoorStatusCheck24P, "true", string.Empty);
             AddDefault(ConfigurationSetting.LeapEnabled24P, "true", string.Empty);
+            // The calibration settings InstrumentBase.CalibrationConfiguration reads (keys with the 24P
+            // suffix): the dark target, the offset search range of the XFe24 family, the LED targets
+            // and limits, and the calibration method whose engines the controller keeps.
+            AddDefault(ConfigurationSetting.DarkTarget, "1000", string.Empty);
+            AddDefault(ConfigurationSetting.AutozeroMin, "30000", string.Empty);
+            AddDefault(ConfigurationSetting.AutozeroMax, "60000", string.Empty);
+            AddDefault(ConfigurationSetting.AutozeroDefault, "45000", string.Empty);
+            AddDefault(ConfigurationSetting.O2Target, "20000", string.Empty);
+            AddDefault(ConfigurationSetting.PHTarget, "20000", string.Empty);
+            AddDefault(ConfigurationSetting.MaximumLED, "50000", string.Empty);
+            AddDefault(ConfigurationSetting.ValidityPercentage, "2", string.Empty);
+            AddDefault(ConfigurationSetting.FinalValidityPercentage, "10", string.Empty);
+            AddDefault(ConfigurationSetting.NumCalibrationPoints, "10", string.Empty);
+            AddDefault(ConfigurationSetting.UseNewCalibrationMethod, "True", string.Empty);
             // The serial number to write back to the EEPROM after a firmware load: none until one is saved.
             AddDefault(ConfigurationSetting.InstrumentNewSerialNumber.ToString(), string.Empty);
         }
