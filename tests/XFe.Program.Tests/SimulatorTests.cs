@@ -11,6 +11,7 @@ namespace XFe.Program.Tests
     {
         [Theory]
         [InlineData("ControllerXFe_96")]
+        [InlineData("ControllerXFe_24P")]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
             TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
 
