@@ -14,6 +14,7 @@ namespace XFe.Program.Tests
         [InlineData("ControllerXFe_8")]
         [InlineData("ControllerXFe_24")]
         [InlineData("ControllerXFe_96P")]
+        [InlineData("ControllerXFe_24P")]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
             TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
 
