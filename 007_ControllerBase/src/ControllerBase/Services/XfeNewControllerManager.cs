@@ -700,9 +700,9 @@ namespace ControllerBase.Services {
             // Starts at MotorPosition.NULL; the target is set from Outside before the move.
             var moveInfo = new MoveInfo( MotorAxis.TrayMotor, MotorPosition.NULL, true, true, true ); ;
             if( Outside )
-                moveInfo.PositionToGo = MotorPosition.Motor1UnLoadPosition;
+                moveInfo.PositionToGo = MotorPosition.EJECT_POS;
             else
-                moveInfo.PositionToGo = MotorPosition.Motor1LoadPosition;
+                moveInfo.PositionToGo = MotorPosition.HOME_POS;
             // The status is read after the move call returns.
             GetController().DoMoveTray( moveInfo, true );
             return GetController().ControllerMotor.GetMotorStatus( MotorAxis.TrayMotor );
