@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Input;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
@@ -33,6 +34,7 @@ namespace XFe.Program.Tests
         {
             Connect();
             Session();
+            Eject();
         }
 
         /// <summary>The program's start: the proxy starts its services and connects to the simulator without asking the user anything.</summary>
@@ -89,6 +91,44 @@ namespace XFe.Program.Tests
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
             lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
+        }
+
+        /// <summary>
+        /// After the run (which strips the cartridge and leaves the plate in the tray) the user ejects with the
+        /// widgets: the tray widget takes the tray out and in, so the plate counts as taken off; the probe widget
+        /// loads a cartridge and strips it, the plate and cartridge coming out together. Their commands follow the
+        /// instrument's device status events, and the status widget its actions.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Eject()
+        {
+            IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
+            var widgets = TheProgram.Container.GetExportedValues<IWidget>().ToList();
+            var probes = (ProbeWidgetViewModel)widgets.Single(w => w.GetType() == typeof(ProbeWidgetViewModel));
+            var tray = (TrayWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TrayWidgetViewModel));
+            var status = (StatusWidgetViewModel)widgets.Single(w => w.GetType() == typeof(StatusWidgetViewModel));
+            var statuses = new List<SystemStatusChangeEventType>();
+            status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
+            var requests = new List<ClientAttentionRequest>();
+            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(
+                request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
+            Func<bool> ended = () => { lock (statuses) return statuses.Contains(SystemStatusChangeEventType.AssayActionEnded); };
+            Action<ICommand> act = command => { lock (statuses) statuses.Clear(); Assert.True(command.CanExecute(null)); command.Execute(null); };
+
+            Assert.True(proxy.IsCellPlateLoaded());
+            Assert.True(probes.LoadCartridgeCommand.CanExecute(null) && !probes.StripCartridgeCommand.CanExecute(null));
+            act(tray.TrayOutCommand);
+            Assert.True(Until(() => ended() && tray.TrayInCommand.CanExecute(null)), "the tray did not go out");
+            act(tray.TrayInCommand);
+            Assert.True(Until(() => ended() && !proxy.IsCellPlateLoaded() && tray.TrayOutCommand.CanExecute(null)), "the plate was not taken off");
+
+            act(probes.LoadCartridgeCommand);
+            Assert.True(Until(() => ended() && probes.StripCartridgeCommand.CanExecute(null)), "no cartridge was loaded");
+            Assert.False(probes.LoadCartridgeCommand.CanExecute(null));
+            act(probes.StripCartridgeCommand);
+            Func<bool> unloaded = () => { lock (requests) return requests.Contains(ClientAttentionRequest.UnloadPlateFromTray); };
+            Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null)), "the cartridge was not stripped");
+            Assert.False(probes.StripCartridgeCommand.CanExecute(null));
         }
 
         /// <summary>
