@@ -287,6 +287,8 @@ namespace Xfe.Instruments.Xfe96
             AddDefault(ConfigurationSetting.MixTime, "180");
             AddDefault(ConfigurationSetting.WaitTime, "0");
             AddDefault(ConfigurationSetting.MeasureTime, "180");
+            // The longest measurement the design lets run: 20 min, as the XFe96 PH and XFp models have it.
+            AddDefault(ConfigurationSetting.MaxMeasureTime, "1200");
             // The calibration settings InstrumentBase.CalibrationConfiguration reads: the dark target
             // and the offset search range of the 12-bit offset DACs, the LED targets and limits.
             AddDefault(ConfigurationSetting.DarkTarget, "1000");

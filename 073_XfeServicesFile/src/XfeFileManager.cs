@@ -3713,6 +3713,8 @@ namespace Xfe.Services.File
                 assay.SetSoftwareVersion();
 
                 var runtimeDataDirectory = ConfigurationService.Get<bool>(ConfigurationSetting.UseWindowNameFilenames) ? ConfigurationService.Get<string>(ConfigurationSetting.InstRuntimeData) : XfeSettings.RuntimeDataDirectory;
+                // A fresh installation has no runtime folder yet, as the report folder is made when missing.
+                Directory.CreateDirectory(runtimeDataDirectory);
                 assay.FileName = runtimeDataDirectory + Path.GetFileNameWithoutExtension(newFileName) + ".asyx";
                 // Runtime files start with the configured default atmospheric pressure, copied
                 // into the environment modifiers.

@@ -303,7 +303,7 @@ namespace Xfe.View.Base.ViewModel
                                     // the source file untouched.
                                     var originalAssay = FileManager.Open(assayFileName, FileAccess.Read, true);
                                     assay = XfeAssaySerializer.Clone(originalAssay);
-                                    FileManager.Close(originalAssay);
+                                    FileManager.Close(originalAssay, false);
                                     originalAssay.Dispose();
 
                                     // A template copy is first given a new Guid string as its file
