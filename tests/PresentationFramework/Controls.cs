@@ -31,6 +31,11 @@ namespace System.Windows.Controls
     {
     }
 
+    /// <summary>The base of the program's views, which the frames look for among a region's views when they close one.</summary>
+    public class UserControl : ContentControl
+    {
+    }
+
     public class ListView : FrameworkElement
     {
     }

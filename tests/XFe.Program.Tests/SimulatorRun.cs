@@ -2,10 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Threading;
+using Microsoft.Practices.Prism.Regions;
+using MIRONO.Infrastructure.Interfaces.Assay;
+using MIRONO.Presentation.Controls;
+using Xfe.View.Design.ViewModel.AssayDesign.Summary;
+using Xfe.View.Runtime.ViewModel;
+using Xfe.View.Runtime.ViewModel.Instructions;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
@@ -23,8 +32,8 @@ namespace XFe.Program.Tests
     /// has it from the program's start: the proxy connects, an
     /// assay (calibration with the plate loaded after it, a measurement with mix, wait and measure, one
     /// injection) runs to its end and its measurements reach the assay; the status and temperature
-    /// widgets follow. (The cancel from the run monitor and the eject from the tray and probe widgets
-    /// are not reached yet: see the report of issue 12.) The user answers every
+    /// widgets follow; the run starts from the design and the run monitor follows it; a second run is cancelled from
+    /// the monitor. (The eject from the tray and probe widgets is not reached yet: see the report of issue 12.) The user answers every
     /// request of the instrument with OK, as the status widget's message box does.
     /// </summary>
     internal static class SimulatorRun
@@ -68,12 +77,13 @@ namespace XFe.Program.Tests
             }, ThreadOption.BackgroundThread, true);
             Func<ClientAttentionRequest[], bool> asked = kinds => { lock (requests) return requests.Any(kinds.Contains); };
 
-            // The run. (The run monitor is not initialized with it: its handlers hand the run's events
-            // to the dispatcher from the instrument's threads, which Mono's dispatcher does not take.)
-            XfeAssay assay = ShortAssay(proxy);
+            // The run, started from the design and followed by the run monitor.
             var items = new List<ProtocolSubInstruction>();
             events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(item => { lock (items) items.Add(item.ProtocolIndex); }, true);
-            proxy.StartAssay(assay);
+            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
+            XfeAssay assay = monitor.Assay;
+            var shown = new List<object>();
+            monitor.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentInstruction") lock (shown) shown.Add(monitor.CurrentInstruction); };
             Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 300), "the run did not end");
             Assert.True(asked(new[] { ClientAttentionRequest.End_Assay_Success }), "the run failed: " + string.Join(", ", requests));
             lock (items)
@@ -89,6 +99,53 @@ namespace XFe.Program.Tests
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
             lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
+            lock (shown) Assert.True(shown.OfType<MeasureInstructionViewModel>().Any(), string.Join(", ", shown));
+
+            Abort(proxy, requests, asked);
+        }
+
+        /// <summary>
+        /// The run as the design's Run starts it: the summary saves the run file and navigates the edit bay to the runtime
+        /// frame, which starts the run and initializes its monitor. (The frame's view is WPF: a plain element with the frame's
+        /// view model as its data context stands in the region for it, as the view holds it.)
+        /// </summary>
+        private static AssayMonitorViewModel RunFromTheDesign(XfeAssay assay)
+        {
+            var frame = (MonitorFrameViewModelBase)TheProgram.Get<IRuntimeFrameViewModel>();
+            IRegion bay = TheProgram.Get<IRegionManager>().Regions[Regions.EditBay.ToString()];
+            foreach (var earlier in bay.Views.OfType<System.Windows.FrameworkElement>().ToList()) bay.Remove(earlier);
+            bay.Add(new System.Windows.FrameworkElement { DataContext = frame }, typeof(IRuntimeFrameView).FullName);
+            // The user's new design (never saved: the user names its file as the run starts): the wells outside the background make one group.
+            assay.FileName = Guid.NewGuid().ToString();
+            TheProgram.Answers["GetSaveFileName"] = System.IO.Path.GetFullPath(Guid.NewGuid() + ".xflr");
+            var group = new WellGroup { GroupName = "Cells", Ordinal = assay.Groups.Max(g => g.Ordinal) + 1 };
+            assay.Groups.Add(group);
+            foreach (var well in assay.Plate.Wells.Where(w => w.ParentGroup == null)) well.ParentGroup = group;
+            var summary = TheProgram.Get<AssayDesignSummaryViewModel>();
+            summary.Initialize(assay);
+            Assert.True(summary.RunAssayCommand.CanExecute(null), string.Join("; ", summary.ErrorMessages));
+            summary.RunAssayCommand.Execute(null);
+            var monitor = (AssayMonitorViewModel)frame.AssayMonitorView;
+            // The frame traces its monitor's hash code before it initializes the monitor with the run's assay, and Mono's
+            // DependencyObject.GetHashCode throws NotImplementedException: the monitor is initialized as the frame does it.
+            if (monitor.Assay == null)
+                monitor.Initialize((IXfeAssay)typeof(Xfe.View.Base.ViewModel.FrameViewModelBase).GetProperty("Assay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(frame));
+            return monitor;
+        }
+
+        /// <summary>A second run, cancelled from its monitor as it measures (the user answers Yes): the run ends, not as a success.</summary>
+        private static void Abort(IXFEServiceProxy proxy, List<ClientAttentionRequest> requests, Func<ClientAttentionRequest[], bool> asked)
+        {
+            lock (requests) requests.Clear();
+            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
+            Assert.True(Until(() => monitor.CurrentInstruction is MeasureInstructionViewModel, 300), "the monitor did not show the measurement");
+            Assert.True(monitor.CancelRunningAssayCommand.CanExecute(null));
+            TheProgram.Answers["Question"] = true;
+            monitor.CancelRunningAssayCommand.Execute(null);
+            Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 120), "the cancelled run did not end: " + string.Join(", ", requests));
+            Assert.True(asked(new[] { ClientAttentionRequest.End_Assay_Error }), string.Join(", ", requests));
+            Assert.False(asked(new[] { ClientAttentionRequest.End_Assay_Success }), string.Join(", ", requests));
+            Assert.True(Until(() => !proxy.IsProtocolRunning), "the instrument did not stop");
         }
 
         /// <summary>
@@ -118,6 +175,10 @@ namespace XFe.Program.Tests
             {
                 if (DateTime.Now > end)
                     return false;
+                // What the program handed to the dispatcher runs, as App.Run's loop runs it.
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
                 Thread.Sleep(50);
             }
 

@@ -40,6 +40,9 @@ namespace XFe.Program.Tests
         /// <summary>What the program asked the dialog service, one line a call: the method and its arguments.</summary>
         public static readonly List<string> Dialogs = new List<string>();
 
+        /// <summary>The user's answers to the dialog service, by method name (the return type's default for the others).</summary>
+        public static readonly Dictionary<string, object> Answers = new Dictionary<string, object>();
+
         /// <summary>The parts of the program's folder that did not load under Mono (the reasons, per file).</summary>
         public static readonly List<string> NotLoaded = new List<string>();
 
@@ -199,7 +202,7 @@ namespace XFe.Program.Tests
             }
         }
 
-        /// <summary>Stands in for 070's dialog service (WPF windows): records each call and answers with the return type's default.</summary>
+        /// <summary>Stands in for 070's dialog service (WPF windows): records each call and answers as Answers says, else with the return type's default.</summary>
         private sealed class RecordingDialogs : RealProxy
         {
             public RecordingDialogs() : base(typeof(IDialogService)) { }
@@ -209,7 +212,9 @@ namespace XFe.Program.Tests
                 var call = (IMethodCallMessage)msg;
                 lock (Dialogs) Dialogs.Add(call.MethodName + "(" + string.Join(", ", call.InArgs) + ")");
                 Type returns = ((MethodInfo)call.MethodBase).ReturnType;
-                object value = returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
+                object value;
+                if (!Answers.TryGetValue(call.MethodName, out value))
+                    value = returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
                 return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
             }
         }
