@@ -49,6 +49,10 @@ namespace Xfe.Instruments.Xfe24
          AddDefault(ConfigurationSetting.MixTime, "120", String.Empty);
          AddDefault(ConfigurationSetting.WaitTime, "0", String.Empty);
          AddDefault(ConfigurationSetting.MeasureTime, "180", String.Empty);
+         // The design's limits InstrumentBase reads: the longest measurement as MeasureTimeMaximum24, the
+         // longest assay as the other models'.
+         AddDefault(ConfigurationSetting.MaxMeasureTime, "43200", String.Empty);
+         AddDefault(ConfigurationSetting.AssayDurationLimitInHours, "24", String.Empty);
          // The calibration settings InstrumentBase.CalibrationConfiguration reads: the dark target
          // and the offset search range of the 12-bit offset DACs, the LED targets and limits.
          AddDefault(ConfigurationSetting.DarkTarget, "1000", String.Empty);

@@ -165,6 +165,8 @@ namespace XF96Ph
 			AddDefault(ConfigurationSetting.MixTime, "180", string.Empty);
 			AddDefault(ConfigurationSetting.WaitTime, "0", string.Empty);
 			AddDefault(ConfigurationSetting.MeasureTime, "180", string.Empty);
+			// The longest assay the design lets run, as the other models'.
+			AddDefault(ConfigurationSetting.AssayDurationLimitInHours, "24", string.Empty);
 			// The calibration settings InstrumentBase.CalibrationConfiguration reads, as the XFe96's (the same
 			// 96-well, two-analyte optics): the dark target and the offset search range of the 12-bit offset
 			// DACs, the LED targets and limits. The simulator builds its calibration engines only with the new

@@ -123,6 +123,8 @@ namespace Mirono.Instruments.XFph
             AddDefault(ConfigurationSetting.MixTime, "180");
             AddDefault(ConfigurationSetting.WaitTime, "0");
             AddDefault(ConfigurationSetting.MeasureTime, "180");
+            // The longest assay the design lets run, as the other models'.
+            AddDefault(ConfigurationSetting.AssayDurationLimitInHours, "24");
             // The calibration settings InstrumentBase.CalibrationConfiguration reads (the controller's
             // only source when there is no virtual EEPROM): the dark target and the offset search
             // range, the LED targets and limits, as the XFe96's, whose EO board is of the same kind.
