@@ -979,12 +979,12 @@ namespace ElvaVex
                 double measureTimeSpan = (prevRateEndTime - prevRateStartTime).TotalSeconds / (assay.AssayDataSet.RateSpans[rateIndex - 1].EndTickIndex - assay.AssayDataSet.RateSpans[rateIndex - 1].StartTickIndex + 1);
                 double rateTimeSpan = (rateStartTime - prevRateEndTime).TotalSeconds;
                 // The tick interval is truncated to whole seconds. An interval under 1 s becomes 0
-                // and the following division throws.
+                // and the following (whole-second) division throws.
                 int iTickTimeSpan = (int)measureTimeSpan;
                 // This is the number of synthetic ticks that fit in the wait between rates,
                 // excluding the measured start tick. For example, a 600 s gap at 96 s per tick
                 // gives 6 - 1 = 5 ticks.
-                int numTicks = (int)(rateTimeSpan / iTickTimeSpan) - 1;
+                int numTicks = (int)rateTimeSpan / iTickTimeSpan - 1;
                 int listCount = tickDataOn.Count;
                 DateTime startTime = tickDataOn[listCount - 1].Time;
 
