@@ -9,13 +9,13 @@ namespace XFe.Program.Tests
     /// </summary>
     public class SimulatorTests
     {
-        /// <summary>The session on each simulator; a second run is cancelled from the monitor on the XFe96 (see the README for the others).</summary>
+        /// <summary>The session on each simulator; a second run is cancelled from the monitor on the XFe96, XFe24 and XFe24P (see the README for the others).</summary>
         [Theory]
         [InlineData("ControllerXFe_96", true)]
         [InlineData("ControllerXFe_8", false)]
-        [InlineData("ControllerXFe_24", false)]
+        [InlineData("ControllerXFe_24", true)]
         [InlineData("ControllerXFe_96P", false)]
-        [InlineData("ControllerXFe_24P", false)]
+        [InlineData("ControllerXFe_24P", true)]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller, bool cancel) =>
             TheProgram.Run(new Session(cancel).Body, "ControllerName=" + controller);
 
