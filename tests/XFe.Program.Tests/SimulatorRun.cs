@@ -64,11 +64,8 @@ namespace XFe.Program.Tests
         {
             IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
             IEventAggregator events = TheProgram.Get<IEventAggregator>();
-            var widgets = TheProgram.Container.GetExportedValues<IWidget>().ToList();
-            var probes = (ProbeWidgetViewModel)widgets.Single(w => w.GetType() == typeof(ProbeWidgetViewModel));
-            var tray = (TrayWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TrayWidgetViewModel));
-            var status = (StatusWidgetViewModel)widgets.Single(w => w.GetType() == typeof(StatusWidgetViewModel));
-            var temperature = (TemperatureWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TemperatureWidgetViewModel));
+            var status = Widget<StatusWidgetViewModel>();
+            var temperature = Widget<TemperatureWidgetViewModel>();
             var statuses = new List<SystemStatusChangeEventType>();
             status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
 
@@ -163,10 +160,9 @@ namespace XFe.Program.Tests
         private static void Eject()
         {
             IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
-            var widgets = TheProgram.Container.GetExportedValues<IWidget>().ToList();
-            var probes = (ProbeWidgetViewModel)widgets.Single(w => w.GetType() == typeof(ProbeWidgetViewModel));
-            var tray = (TrayWidgetViewModel)widgets.Single(w => w.GetType() == typeof(TrayWidgetViewModel));
-            var status = (StatusWidgetViewModel)widgets.Single(w => w.GetType() == typeof(StatusWidgetViewModel));
+            var probes = Widget<ProbeWidgetViewModel>();
+            var tray = Widget<TrayWidgetViewModel>();
+            var status = Widget<StatusWidgetViewModel>();
             var statuses = new List<SystemStatusChangeEventType>();
             status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
             var requests = new List<ClientAttentionRequest>();
@@ -209,6 +205,9 @@ namespace XFe.Program.Tests
             AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
             return assay;
         }
+
+        /// <summary>The program's widget of the given view model type.</summary>
+        private static T Widget<T>() => (T)TheProgram.Container.GetExportedValues<IWidget>().Single(w => w.GetType() == typeof(T));
 
         /// <summary>Waits until the condition holds; the instrument works on its own threads.</summary>
         private static bool Until(Func<bool> condition, int seconds = 60)
