@@ -39,12 +39,12 @@ namespace XFe.Program.Tests
     /// </summary>
     internal static class SimulatorRun
     {
-        public static void Run(bool cancel)
+        public static void Run()
         {
             Connect();
             Session();
             Eject();
-            if (cancel) Abort();
+            Abort();
         }
 
         /// <summary>The program's start: the proxy starts its services and connects to the simulator without asking the user anything.</summary>

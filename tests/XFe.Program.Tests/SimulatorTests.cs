@@ -9,15 +9,15 @@ namespace XFe.Program.Tests
     /// </summary>
     public class SimulatorTests
     {
-        /// <summary>The session on each simulator; a second run is cancelled from the monitor on the XFe96, XFe24 and XFe24P (see the README for the others).</summary>
+        /// <summary>The session on each simulator, a second run cancelled from the monitor.</summary>
         [Theory]
-        [InlineData("ControllerXFe_96", true)]
-        [InlineData("ControllerXFe_8", false)]
-        [InlineData("ControllerXFe_24", true)]
-        [InlineData("ControllerXFe_96P", false)]
-        [InlineData("ControllerXFe_24P", true)]
-        public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller, bool cancel) =>
-            TheProgram.Run(new Session(cancel).Body, "ControllerName=" + controller);
+        [InlineData("ControllerXFe_96")]
+        [InlineData("ControllerXFe_8")]
+        [InlineData("ControllerXFe_24")]
+        [InlineData("ControllerXFe_96P")]
+        [InlineData("ControllerXFe_24P")]
+        public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
+            TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
 
         /// <summary>A simulator on a fresh configuration takes the serial number of its model's simulated instrument (its first digits name the model).</summary>
         [Theory]
@@ -28,16 +28,6 @@ namespace XFe.Program.Tests
         [InlineData("ControllerXFe_24P", "00460000")]
         public void TheSimulatedInstrumentConnectsWithTheSerialNumberOfItsModel(string controller, string serial) =>
             TheProgram.Run(new Connects(serial).Body, "ControllerName=" + controller);
-
-        [Serializable]
-        private sealed class Session
-        {
-            private readonly bool _cancel;
-
-            public Session(bool cancel) => _cancel = cancel;
-
-            public void Body() => SimulatorRun.Run(_cancel);
-        }
 
         [Serializable]
         private sealed class Connects

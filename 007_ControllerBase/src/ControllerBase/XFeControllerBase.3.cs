@@ -653,16 +653,16 @@ namespace ControllerBase
             }
             ControllerMonitoring.Busy = true;
 
+            // The stop flags are cleared before the wait, so a stop requested during the 500 ms
+            // ends the action.
+            _endAction = false;
+            ControllerMotor.ForceStop = false;
+
             // The handle is never signalled, so this always blocks the calling thread for the full
             // 500 ms.
             EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.ManualReset);
             wait.Reset();
             wait.WaitOne(500);   // Give time for screens to Gray out properly. Until we use a progress bar to gray out the screen
-
-            // The stop flags are cleared only after the wait, so a stop requested during the 500
-            // ms is discarded.
-            _endAction = false;
-            ControllerMotor.ForceStop = false;
 
             // During a protocol run no per-action started event is published.
             if (!RunningProtocol)
