@@ -44,13 +44,9 @@ namespace MIRONO.Modules.Preferences.Tests
                 Assert.Same(system, program.OnUi(() => diagnostics.CurrentOption));
 
                 // On connection the controller manager gives the tests the controller; then the
-                // licence and the power mode are announced.
+                // proxy announces the started services (the page's licence and power mode).
                 program.Get<ITestServiceProvider>().InitializeTests(StandIns.Controller.Object);
-                program.OnUi(() =>
-                {
-                    program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.License));
-                    program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.Powermode));
-                });
+                program.OnUi(() => program.Events.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.ServicesStarted)));
 
                 var listed = program.OnUi(() => system.OverallSystemTests.Tests.ToList());
                 Assert.Equal(new[] { "Well Count Test" }, listed.Select(t => t.Test.TestName));

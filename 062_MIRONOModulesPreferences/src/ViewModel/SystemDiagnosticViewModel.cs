@@ -134,7 +134,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
         /// <summary>
         /// Instrument changes only refresh the bindings that depend on the instrument. License
-        /// changes build the test lists; the others go to the base page.
+        /// changes build the test lists.
         /// </summary>
         public override void OnSystemStatusChanged(SystemStatusChange systemStatusChange)
         {
@@ -191,11 +191,6 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 // Pushes the current SelectAll value onto the newly built headers and tests.
                 DoSelectAll();
 
-                base.OnSystemStatusChanged(systemStatusChange);
-            }
-            else
-            {
-                // The power mode (the instrument connected) enables Start and sets the estimates.
                 base.OnSystemStatusChanged(systemStatusChange);
             }
         }
