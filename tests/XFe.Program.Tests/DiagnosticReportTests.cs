@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -10,7 +11,11 @@ using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Modules.Preferences.ViewModel;
+using MIRONO.Presentation.Controls.TestResult;
+using MIRONO.Presentation.Shell.ViewModel;
 using Xunit;
+using TestStatus = MIRONO.Presentation.Controls.TestResult.TestStatus;
 
 namespace XFe.Program.Tests
 {
@@ -22,9 +27,12 @@ namespace XFe.Program.Tests
         [Fact]
         public void EachHardwareTestRunOnTheSimulatorWritesItsReportFromItsTemplate() => TheProgram.Run(WritesTheReports);
 
+        /// <summary>The System Check page of the diagnostic screen, made as the program starts.</summary>
+        private static object _systemCheck;
+
         private static void WritesTheReports()
         {
-            TheProgram.Start();
+            TheProgram.Start(MakeTheSystemCheck);
             var proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(SpinWait.SpinUntil(() => proxy.IsRunning, Timeout));
             var locator = TheProgram.Get<IAppAndInstrumentLocator>();
@@ -32,6 +40,9 @@ namespace XFe.Program.Tests
             var controller = locator.GetController(XfeSettings.ControllerName + "Sim");
             var provider = TheProgram.Get<ITestServiceProvider>();
             List<ITestInterface> listed = provider.GetAvailableTests(controller, false, "", true);
+
+            string folder = Path.Combine(new DirectoryInfo(XfeSettings.ApplicationDataFolder).Parent.Parent.FullName, "_sh", "Tests");
+            RunsTheSystemCheck(listed, folder);
 
             IEventAggregator events = TheProgram.Get<IEventAggregator>();
             var ended = new ManualResetEventSlim();
@@ -41,7 +52,6 @@ namespace XFe.Program.Tests
             events.GetEvent<TestNeedUserActionEvent>().Subscribe(r => test.ContinueTest(r.Type == TestAnswerType.YesNoCancel ? TestAnswer.Yes : TestAnswer.OK), ThreadOption.BackgroundThread, true);
             events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => controller.ContinueAction(), ThreadOption.BackgroundThread, true);
 
-            string folder = Path.Combine(new DirectoryInfo(XfeSettings.ApplicationDataFolder).Parent.Parent.FullName, "_sh", "Tests");
             var failures = new List<string>();
             foreach (string part in new[] { "BarcodeTest", "CalibrationTest", "CommTest", "EODriftTest", "LEDDriftTest", "AutozeroTest", "GripperTest",
                 "HighGainRiseTimeTestt", "HoldingPressureTest", "InjectionTest", "InjectionZeroTest", "LCDTest", "LEDAndFiberTest", "LEDNoiseTest",
@@ -82,6 +92,64 @@ namespace XFe.Program.Tests
             }
 
             Assert.Empty(failures);
+        }
+
+        /// <summary>Preferences, Diagnostic: the diagnostic screen and its pages (062), the System Check page the screen opens on; Start waits for the instrument.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void MakeTheSystemCheck()
+        {
+            var page = Assert.IsType<SystemDiagnosticViewModel>(TheProgram.Get<DiagnosticRootViewModel>().CurrentOption);
+            Assert.False(page.StartTestCommand.CanExecute(null));
+            _systemCheck = page;
+        }
+
+        /// <summary>
+        /// Once the instrument is connected, the System Check page lists the tests compatible with it in its groups, all
+        /// selected, and its Start is enabled; the user keeps two of them and starts them: the page follows them to their
+        /// results and each writes its report. The first-use wizard's system check lists the same tests, Start enabled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RunsTheSystemCheck(List<ITestInterface> listed, string folder)
+        {
+            var page = (SystemDiagnosticViewModel)_systemCheck;
+            Assert.True(SimulatorRun.Until(() => page.StartTestCommand.CanExecute(null), 60), "Start stays disabled: " + page.StartTestString);
+            MiroNoTestHeader[] groups = { page.OverallSystemTests, page.MeasurementSystemTests, page.ThermalTests };
+            Assert.Equal(new[] { "CommTest VoltageTest HoldingPressureTest SolenoidTest", "AutozeroTest NoiseTest HighGainRiseTimeTestt", "TrayTemperatureTest" },
+                groups.Select(g => string.Join(" ", g.Tests.Select(t => t.Test.GetType().Name))));
+            List<MironoTest> tests = groups.SelectMany(g => g.Tests).ToList();
+            Assert.All(tests, t => Assert.Contains(t.Test, listed));
+            Assert.Equal(tests.Count, page.NumTestsSelected);
+
+            // The user clears "Select all", ticks the communication and voltage tests and starts them.
+            page.SelectAll = false;
+            page.SelectAllCommand.Execute(null);
+            Assert.False(page.StartTestCommand.CanExecute(null));
+            MironoTest[] two = { tests[0], tests[1] };
+            foreach (MironoTest test in two) test.IsChecked = true;
+            string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+            Assert.True(page.StartTestCommand.CanExecute(null));
+            page.StartTestCommand.Execute(null);
+            Assert.True(SimulatorRun.Until(() => !page.AreTestsRunning, 180), "the page's run did not end: " + page.CurrentTestString);
+            Assert.All(two, t => Assert.True(t.IsComplete && (t.Status == TestStatus.Passed || t.Status == TestStatus.Failed), t.Test.TestName + ": " + t.Status));
+            Assert.All(tests.Except(two), t => Assert.False(t.IsComplete, t.Test.TestName));
+            string[] reports = Directory.GetFiles(folder).Except(before).ToArray();
+            Assert.Equal(2, reports.Length);
+            foreach (string report in reports)
+            {
+                using (SpreadsheetDocument document = SpreadsheetDocument.Open(report, false))
+                {
+                    string version = Named(document, "SERIAL_NUMBER", -2);
+                    MironoTest test = two.Single(t => t.Test.TestVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) == version);
+                    Assert.Equal(test.Status == TestStatus.Passed ? "PASSED" : "FAILED", Named(document, "FINAL_RESULT"));
+                }
+            }
+
+            // The first-use wizard (the view makes its model and fills its tabs) after the instrument's first run.
+            var welcome = new FirstUsageWelcomeViewModel();
+            welcome.FillTab();
+            var check = welcome.FirstUsageSystemCheckVM;
+            Assert.Equal(tests.Select(t => t.Test), new[] { check.OverallSystemTests, check.MeasurementSystemTests, check.ThermalTests }.SelectMany(g => g.Tests).Select(t => t.Test));
+            Assert.True(check.StartTestCommand.CanExecute(null));
         }
 
         /// <summary>The text of the cell a defined name of the workbook points at, or of the one that many rows below it (or in another column).</summary>

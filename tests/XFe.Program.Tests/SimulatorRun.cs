@@ -210,7 +210,7 @@ namespace XFe.Program.Tests
         private static T Widget<T>() => (T)TheProgram.Container.GetExportedValues<IWidget>().Single(w => w.GetType() == typeof(T));
 
         /// <summary>Waits until the condition holds; the instrument works on its own threads.</summary>
-        private static bool Until(Func<bool> condition, int seconds = 60)
+        internal static bool Until(Func<bool> condition, int seconds = 60)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition())

@@ -83,8 +83,11 @@ namespace XFe.Program.Tests
             }
         }
 
-        /// <summary>Composes the program as App.OnStartup does, up to showing the shell window.</summary>
-        public static CompositionContainer Start()
+        /// <summary>
+        /// Composes the program as App.OnStartup does, up to showing the shell window; screens is what the user has made
+        /// before the instrument's service agent connects (the screens of the shell that live from its start).
+        /// </summary>
+        public static CompositionContainer Start(Action screens = null)
         {
             MIRONO.Infrastructure.Diagnostics.TraceHelper.Initialize();
             Xfe.Tests.Shared.MonoWpfTypes.Register();
@@ -133,6 +136,7 @@ namespace XFe.Program.Tests
             {
                 foreach (IXfeResource resource in container.GetExportedValues<IXfeResource>()) resource.LoadResources();
                 foreach (IXfeService service in container.GetExportedValues<IXfeService>()) service.Initialize();
+                screens?.Invoke();
                 if (XfeSettings.IsRunningOnDevice) container.GetExportedValue<IXFEServiceProxy>().Start();
             }
 
