@@ -4,6 +4,7 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Serialization;
 using Xfe.Services.Content.Listeners;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Interfaces;
@@ -34,9 +35,11 @@ namespace Xfe.Services.Content
 
                         Type catType;
 
-                        catType = UsbCatalogFileListener.KnownTypes.FirstOrDefault(x => x.Name.Equals(catfile.Extension, StringComparison.OrdinalIgnoreCase));
+                        catType = UsbCatalogFileListener.KnownTypes.FirstOrDefault(x => x.Name.Equals(catfile.Extension.TrimStart('.'), StringComparison.OrdinalIgnoreCase));
 
                         var generic = catSaveMethod.MakeGenericMethod(new Type[] { catType });
+                        // A catalog file is a catalog item as the catalog writes it (XML of its type).
+                        generic.Invoke(CatalogService, new[] { new XmlSerializer(catType).Deserialize(new StringReader(jsonString)), false });
 
                         TraceHelper.WriteInfo("DeployContent; Copying Plate file {0}", catfile.Name);
                     }

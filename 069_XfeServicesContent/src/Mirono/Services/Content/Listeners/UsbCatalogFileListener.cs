@@ -56,7 +56,7 @@ namespace Mirono.Services.Content.Listeners
 
                 // Only files in the root folder are listed; subfolders are not searched.
                 var contents = Directory.GetFiles(_newUsbDriveDesignator)
-                                        .Where(x => KnownTypes.Any(t => t.Name.Equals(Path.GetExtension(x), StringComparison.OrdinalIgnoreCase))).ToArray();
+                                        .Where(x => KnownTypes.Any(t => t.Name.Equals(Path.GetExtension(x).TrimStart('.'), StringComparison.OrdinalIgnoreCase))).ToArray();
                 if (contents.Any())
                 {
                     var package = new FileContentPackage
