@@ -493,7 +493,7 @@ namespace XfeConfigurationService
                 Directory.CreateDirectory(xfpappfolder + @"\Reports\");
             }
             // The content packages (export and report templates) live in the content folder the content service uses.
-            foreach (var contentSetting in new[] { ConfigurationSetting.ContentRootAbsolutePath, ConfigurationSetting.CustomerCDROutputPathRoot, ConfigurationSetting.ContentPackageStorageLocation, ConfigurationSetting.ReportGeneratorContentRootPath, ConfigurationSetting.ReportGeneratorFolder })
+            foreach (var contentSetting in new[] { ConfigurationSetting.ContentRootAbsolutePath, ConfigurationSetting.CustomerCDROutputPathRoot, ConfigurationSetting.ContentPackageStorageLocation, ConfigurationSetting.ReportGeneratorContentRootPath, ConfigurationSetting.ReportGeneratorFolder, ConfigurationSetting.Client_Config_ReportGenerator_Directory })
             {
                 AddDefault(contentSetting, XfeSettings.ContentDirectory, string.Empty);
             }
@@ -524,7 +524,11 @@ namespace XfeConfigurationService
             {
                 Directory.CreateDirectory(configdatafolder + @"Plates\");
             }
-            AddDefault(ConfigurationSetting.PathToCatalog, configdatafolder + @"Catalog\", string.Empty);
+            // The catalog service keeps its items, and the content service names the catalog files it takes in, under these names too.
+            foreach (var catalogSetting in new[] { ConfigurationSetting.PathToCatalog, ConfigurationSetting.MediaRoot })
+            {
+                AddDefault(catalogSetting, configdatafolder + @"Catalog\", string.Empty);
+            }
             if (!Directory.Exists(Get<string>(ConfigurationSetting.PathToCatalog)))
             {
                 Directory.CreateDirectory(configdatafolder + @"Catalog\");
