@@ -40,7 +40,10 @@ namespace XFe.Program.Tests
         /// <summary>What the program asked the dialog service, one line a call: the method and its arguments.</summary>
         public static readonly List<string> Dialogs = new List<string>();
 
-        /// <summary>The user's answers to the dialog service, by method name (the return type's default for the others).</summary>
+        /// <summary>
+        /// The user's answers to the dialog service, by method name (the return type's default for the others); a
+        /// Func&lt;object[], object&gt; answers from the call's arguments.
+        /// </summary>
         public static readonly Dictionary<string, object> Answers = new Dictionary<string, object>();
 
         /// <summary>The parts of the program's folder that did not load under Mono (the reasons, per file).</summary>
@@ -215,6 +218,8 @@ namespace XFe.Program.Tests
                 object value;
                 if (!Answers.TryGetValue(call.MethodName, out value))
                     value = returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
+                else if (value is Func<object[], object> answer)
+                    value = answer(call.InArgs);
                 return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
             }
         }

@@ -452,8 +452,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 TraceHelper.WriteInfo("OnClientAttentionRequestedEvent; Client Attention: {0}-{1}",
                     e.ClientAttentionRequest, e.MessageText);
 
-                // Declared before the switch because it is only assigned in the
-                // ShowReportGeneratorUpdateDialog case. All case sections share one scope, which
+                // Declared before the switch because it is only assigned in the content service's
+                // request cases. All case sections share one scope, which
                 // is also why every case gives its image-name locals distinct names.
                 ClientAttentionToServiceRequestedEventArgs eServicesEventArgs;
                 // Cases fall into three kinds. Most build messageWindow, which is shown once after
@@ -2203,6 +2203,17 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             // below follows the close and this UI-thread call waits until then.
                             rgDialog.ShowDialog();
                             ComplianceService.Get<IProvideAuditTrail>()?.AddAuditTrailEntry("User or system has closed Report Generator Update dialog");
+                        }
+                        break;
+                    case ClientAttentionRequest.DataTransferInitiated:
+                    case ClientAttentionRequest.RebootRequested:
+                        // The content service asks before it deploys content found on a drive or the web, and
+                        // before it reboots for deployed content; the callback of the answer given gets the package.
+                        eServicesEventArgs = e as ClientAttentionToServiceRequestedEventArgs;
+                        if (eServicesEventArgs != null)
+                        {
+                            bool yes = DialogService.Question("Content Update", eServicesEventArgs.MessageText, eServicesEventArgs.PositiveButtonLabel ?? "Yes", eServicesEventArgs.NegativeButtonLabel ?? "No");
+                            (yes ? eServicesEventArgs.YesCommand : eServicesEventArgs.NoCommand)?.Invoke(eServicesEventArgs.Data);
                         }
                         break;
                     default:
