@@ -3,7 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using ClosedXML.Excel;
+using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using Xfe.View.AnalyzeBase.ViewModel;
 using Xfe.Services.Export.Tests;
 using Xunit;
 
@@ -14,6 +16,21 @@ namespace XFe.Program.Tests
     {
         [Fact]
         public void AnAssayIsExportedToExcelAndGraphPadFromTheShippedTemplates() => TheProgram.Run(Exports);
+
+        [Fact]
+        public void TheExportDialogListsExcelAndGraphPadForAnAssayWithData() => TheProgram.Run(ListsExports);
+
+        private static void ListsExports()
+        {
+            TheProgram.Start();
+            // The program's data view given an assay with data, as the analysis frame gives it; the export dialog of its
+            // toolbar makes this view model with it.
+            var view = TheProgram.Container.GetExportedValues<IVisualization>().OfType<Xfe.View.Data.VisualizationViewModel>().Single();
+            view.SetAssay(TestAssay.Make());
+            var dialog = new ExportReportGeneratorViewModel(view.ViewModel);
+
+            Assert.Equal(new[] { "Microsoft Excel", "GraphPad Prism" }, dialog.ReportGenerators.Select(g => g.GeneratorName));
+        }
 
         private static void Exports()
         {
