@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds every project of Xfe.slnx and runs every test under Mono.
+# Builds every project of Xfe.slnx and runs every test under Mono, on a virtual display (xvfb-run) for Windows Forms.
 set -euo pipefail
 export MONO_IOMAP=all
 cd "$(dirname "$0")"
@@ -11,7 +11,7 @@ failed=0
 for project in $(grep -o 'tests/[^"]*\.Tests\.csproj' Xfe.slnx); do
   tests="$(dirname "$project")/bin/Release/$(basename "$project" .csproj).dll"
   out="$(mktemp)"
-  mono "$runner" "$tests" -parallel none | tee "$out" || status=1
+  xvfb-run -a mono "$runner" "$tests" -parallel none | tee "$out" || status=1
   read -r total errors fails < <(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\).*/\1 \2 \3/p' "$out" | tail -1)
   passed=$((passed + ${total:-0} - ${errors:-0} - ${fails:-0}))
   failed=$((failed + ${errors:-0} + ${fails:-0}))
