@@ -56,8 +56,8 @@ namespace MIRONO.Infrastructure.Diagnostics
         {
             foreach (IAppender appender in LogManager.GetRepository(typeof(TraceHelper).Assembly).GetAppenders())
             {
+                // The file appender (minimal lock) closes its file after each message: flushing that stream throws.
                 (appender as BufferingAppenderSkeleton)?.Flush();
-                (appender as TextWriterAppender)?.Writer?.Flush();
             }
         }
 
