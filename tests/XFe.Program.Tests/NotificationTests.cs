@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Presentation.Shell.ViewModel;
+using Xfe.Services.Export.Tests;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -21,6 +25,10 @@ namespace XFe.Program.Tests
 
         [Fact]
         public void NoMailGoesOutWhenNotificationMailsAreOff() => TheProgram.Run(MailsNothing);
+
+        [Fact]
+        public void TheRunTestAssayScreenMailsTheResultsWithTheirFilesToTheRecipientOfTheInstallation() =>
+            TheProgram.Run(MailsTheTestResults, "DiagnosticTestResultsEmail=service@example.com");
 
         private static void MailsTheList()
         {
@@ -45,10 +53,7 @@ namespace XFe.Program.Tests
             server.Start();
             Task<List<string>> received = ReceiveOneMail(server);
             TheProgram.Start();
-            var configuration = TheProgram.Get<IConfigurationService>();
-            configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);
-            configuration.Set(ConfigurationSetting.PortNumber, ((IPEndPoint)server.LocalEndpoint).Port.ToString(), string.Empty);
-            configuration.Set(ConfigurationSetting.EmailAddress, "xfe@localhost", string.Empty);
+            var configuration = MailPreferences(server);
             if (!notificationMails) configuration.Set(ConfigurationSetting.SendNotificationEmails, "False", string.Empty);
 
             TheProgram.Get<IEventAggregator>().GetEvent<AssayStateChangeEvent>().Publish(new AssayStateChangeEventArgs
@@ -57,6 +62,60 @@ namespace XFe.Program.Tests
                 Assay = new XfeAssay { Name = "Run 7", NotificationList = "lab@example.com" },
             });
             return received;
+        }
+
+        /// <summary>The mail preferences as the preferences page saves them: the mail server on this machine, the sender.</summary>
+        private static IConfigurationService MailPreferences(TcpListener server)
+        {
+            var configuration = TheProgram.Get<IConfigurationService>();
+            configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);
+            configuration.Set(ConfigurationSetting.PortNumber, ((IPEndPoint)server.LocalEndpoint).Port.ToString(), string.Empty);
+            configuration.Set(ConfigurationSetting.EmailAddress, "xfe@localhost", string.Empty);
+            return configuration;
+        }
+
+        private static void MailsTheTestResults()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task<List<string>> received = ReceiveOneMail(server);
+            TheProgram.Start();
+            MailPreferences(server);
+            SendsTheTestResults(received);
+        }
+
+        /// <summary>
+        /// The Run Test Assay screen at the end of its run: the result file is checked and mailed with the system
+        /// information, the audit log and the trace log to the installation's recipient (XFe.exe.config).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SendsTheTestResults(Task<List<string>> received)
+        {
+            // The run's result file: an assay with its calibration and measurements.
+            XfeAssay assay = TestAssay.Make();
+            AssayHelper.AddMeasurementInstruction(assay, "Measure", 2, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromMinutes(5));
+            string file = Path.GetFullPath("TestAssay.xflr");
+            Assert.True(Task.Run(() => TheProgram.Get<IXfeFileManager>().Save(assay, file)).Result);
+            var screen = TheProgram.Get<RunTestAssayViewModel>();
+            screen.OperatorName = "J. Doe";
+            screen.Notes = "After the service visit";
+
+            // The end of the run as the screen waits for it, with the result file; the screen sends on the UI thread (this one).
+            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Publish(
+                new ClientAttentionRequestedEventArgs(ClientAttentionRequest.ExecutionFinished, file, false));
+            Assert.True(TemplateTests.WhileTheUiRuns(() => received.IsCompleted), string.Join("; ", TheProgram.Dialogs));
+            List<string> mail = received.Result;
+            Assert.Equal(new[] { "RCPT TO:<service@example.com>" }, mail.FindAll(l => l.StartsWith("RCPT")));
+            Assert.Contains("Subject: J. Doe - Diagnostic Test", mail);
+            // The body (quoted-printable) holds the check of the result file and the notes; the files go with it.
+            string body = string.Join("\n", mail).Replace("=\n", string.Empty);
+            Assert.Contains("<b>O2 Target:</b> 10000<br/><b>pH Target:</b> 20000<br/>8 Wells passed O2 calibration", body);
+            Assert.Contains("<strong>Notes:</strong> After the service visit", body);
+            const string attachment = "content-disposition: attachment; filename=";
+            Assert.Matches(@"^TestAssay\.xflr tmp\w+\.tmp\.txt AuditLog\.dat XfeTrace\.log$", string.Join(" ",
+                mail.Where(l => l.StartsWith(attachment, StringComparison.OrdinalIgnoreCase)).Select(l => l.Substring(attachment.Length))));
+            // The screen goes on to save its report.
+            Assert.Contains(TheProgram.Dialogs, d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip"));
         }
 
         /// <summary>A mail server that takes one mail and returns the lines it was sent.</summary>

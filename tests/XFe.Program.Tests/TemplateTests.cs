@@ -67,7 +67,7 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>Runs what the program handed to the UI thread (this thread) until the condition holds, for up to 30 s.</summary>
-        private static bool WhileTheUiRuns(Func<bool> condition)
+        internal static bool WhileTheUiRuns(Func<bool> condition)
         {
             for (int i = 0; i < 300 && !condition(); i++)
             {
