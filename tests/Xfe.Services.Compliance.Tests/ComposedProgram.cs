@@ -47,7 +47,7 @@ namespace Xfe.Services.Compliance.Tests
             var configFile = Path.GetTempFileName();
             File.WriteAllText(configFile, "<configuration><appSettings>" +
                 $"<add key=\"IsRunningOnDevice\" value=\"{onDevice}\" />" +
-                $"<add key=\"UseCompliantSoftware\" value=\"{useCompliantSoftware}\" />" +
+                $"<add key=\"{ConfigurationSetting.UseCompliantSoftware}\" value=\"{useCompliantSoftware}\" />" +
                 $"<add key=\"LicenseDirectory\" value=\"{SecurityElement.Escape(licenseDirectory)}\" />" +
                 "</appSettings></configuration>");
             var domain = AppDomain.CreateDomain("installed", null,
