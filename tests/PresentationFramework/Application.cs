@@ -19,6 +19,11 @@ namespace System.Windows
 
         public Window MainWindow { get; set; }
 
+        /// <summary>The program's assembly, which a page starts anew before it shuts the program down: the tests start the program anew themselves.</summary>
+        public static Assembly ResourceAssembly => throw new NotSupportedException("The tests start the program anew themselves.");
+
+        public void Shutdown() { }
+
         /// <summary>The program's resources: the parts' dictionaries are merged here (not read under Mono).</summary>
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
     }

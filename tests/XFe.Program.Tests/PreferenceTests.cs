@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.IO;
+using System.Linq;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Infrastructure.Diagnostics;
+using MIRONO.Infrastructure.Exceptions;
+using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Interfaces.Options;
+using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Modules.Preferences.ViewModel;
+using Xfe.Services.Export.Tests;
+using Xfe.View.AnalyzeBase.Data;
+using Xfe.View.Base.ViewModel.Summary;
+using Xunit;
+
+namespace XFe.Program.Tests
+{
+    /// <summary>What the preference pages save, read by the parts that act on it, from the program's start.</summary>
+    public class PreferenceTests
+    {
+        [Fact]
+        public void ComplianceSavedOnTheLicencePageHoldsFromTheNextStartUnderTheLicenceCheck()
+        {
+            string data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "XFe", "Application");
+            try
+            {
+                TheProgram.Run(RefusedOnTheDeviceWithoutLicence, "ApplicationDataFolder=" + data);
+                TheProgram.Run(SavedOffTheDevice, "IsRunningOnDevice=False", "ApplicationDataFolder=" + data);
+                TheProgram.Run(StartsOnTheDeviceWithTheBuiltInProviders, "ApplicationDataFolder=" + data);
+                TheProgram.Run(StartsOffTheDeviceWithTheSharedServices, "IsRunningOnDevice=False", "ApplicationDataFolder=" + data);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(data)), true);
+            }
+        }
+
+        [Fact]
+        public void TheAssayAuditTrailSavedOnTheAdvancedPageRecordsAnAssaysChangeAndTheSummaryShowsIt() => TheProgram.Run(RecordsAndShows);
+
+        /// <summary>On the device the page turns compliance on only with a licence file: without one it says so and saves nothing.</summary>
+        private static void RefusedOnTheDeviceWithoutLicence()
+        {
+            TheProgram.Start();
+            var licence = Page<LicenseOptionsViewModel>();
+            licence.UseAuditTrail = true;
+            licence.SaveChanges();
+            Assert.Contains(TheProgram.Dialogs, d => d.StartsWith("ShowError(License file missing"));
+            Assert.False(TheProgram.Get<IConfigurationService>().Get<bool>(ConfigurationSetting.ComplianceActive));
+        }
+
+        /// <summary>
+        /// Off the device (where the preferences list the page only on the device) the page asks, saves, and starts the
+        /// program anew (the tests' WPF copy has no program to start: the runs that follow are the new starts).
+        /// </summary>
+        private static void SavedOffTheDevice()
+        {
+            TheProgram.Start();
+            var licence = Page<LicenseOptionsViewModel>();
+            licence.UseAuditTrail = true;
+            TheProgram.Answers["Question"] = true;
+            Assert.Throws<NotSupportedException>(() => licence.SaveChanges());
+            Assert.Contains(TheProgram.Dialogs, d => d.StartsWith("Question(Activate Feature"));
+        }
+
+        /// <summary>No licence on the device: the built-in providers stay; the shell's start leaves the update and content services off.</summary>
+        private static void StartsOnTheDeviceWithTheBuiltInProviders()
+        {
+            TheProgram.Start();
+            var compliance = TheProgram.Get<IXfeComplianceService>();
+            Assert.Null(((ILicenseUsage)compliance).License);
+            Assert.Equal("DefaultAuthenticator", compliance.Get<IAuthenticateUsers>().GetType().Name);
+            Assert.True(TheProgram.Get<IUserManager>().IsLoggedIn);
+            // What the shell's start reads (ApplicationShell_Loaded) to leave them off.
+            Assert.True(TheProgram.Get<IConfigurationService>().Get<bool>(ConfigurationSetting.AuditTrailEnabled));
+        }
+
+        /// <summary>
+        /// Off the device the shared services' providers serve: their initializer finds no installation of them on this
+        /// machine, which stops the start as the configuration first asks for them; their sign-in refuses.
+        /// </summary>
+        private static void StartsOffTheDeviceWithTheSharedServices()
+        {
+            var stop = Assert.Throws<CompositionException>(() => TheProgram.Start());
+            Assert.IsType<ComplianceConfigurationException>(Cause(stop));
+            Assert.Equal("OpenLabSharedServicesAuthenticator", TheProgram.Get<IXfeComplianceService>().Get<IAuthenticateUsers>().GetType().Name);
+            Assert.False(TheProgram.Get<IUserManager>().Login());
+        }
+
+        private static void RecordsAndShows()
+        {
+            TheProgram.Start();
+            // Under Mono the page's loading stops at the first setting a fresh configuration leaves empty (a string
+            // dependency property refuses null), so its other fields keep their defaults; its save writes them all.
+            var advanced = Page<AdvancedOptionsViewModel>();
+            advanced.UseAuditTrail = true;
+            advanced.SaveChanges();
+
+            // The assay summary, as the design's and the analysis' summaries take it.
+            Assert.True(TheProgram.Get<AssayGeneralSummaryViewModel>().UseAuditTrail);
+
+            // A change to an assay's analysis session, audited as the analysis frame audits it when it saves the session
+            // (the frame does so only under EnableComplianceFeatures, which nothing saves: README).
+            var assay = TestAssay.Make();
+            assay.FileName = Path.GetFullPath("assay.asyr");
+            assay.SessionData = SessionSerializer.GetSerializedData(assay.Name, null, new List<IVisualization>(), 0);
+            new XfeAssaySessionAuditHelper(assay, SessionSerializer.GetSerializedData(assay.Name, null, new List<IVisualization>(), 1), TheProgram.Get<IUserManager>().CurrentUser).Run();
+            Assert.Contains(AuditTrailManager.GetTrailEntriesForComponent(assay.FileName), e => e.Description.Contains("SelectedTabIndex"));
+        }
+
+        private static Exception Cause(Exception e) =>
+            e is CompositionException c ? Cause(c.Errors.Single().Exception) : e.InnerException == null ? e : Cause(e.InnerException);
+
+        /// <summary>A preference page as the preferences screen makes it (one at a time: under Mono the general page can't be made).</summary>
+        private static T Page<T>() => TheProgram.Container.GetExports<IXfeOptionsPart>()
+            .Select(e => { try { return e.Value; } catch (CompositionException) { return null; } }).OfType<T>().Single();
+    }
+}
