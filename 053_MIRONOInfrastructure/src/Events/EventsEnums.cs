@@ -7,9 +7,10 @@ namespace MIRONO.Infrastructure.Events
 
     /// <summary>
     /// Values are implicit. StartAssay is 0 and Error is 8, so the order of members fixes their
-    /// numbers.
+    /// numbers. The run monitor (091) publishes and the notification service (075) handles some
+    /// states under added names, which take the value of the first ones' state.
     /// </summary>
-    public enum AssayStateChangeType { StartAssay, CancelAssay, RunAssay, CalibrationComplete, PauseAssay, RestartAssay, AnalysisAssay, RunCompleted, Error, AssayCanceled = 9, AssayCompleted = 10, AssayFailed = 11, AssayInAnalysis = 12, AssayPaused = 13, AssayStarted = 14, Calibrated = 15, CalibrationDone = 16, Complete = 17, Failed = 18, Running = 19, StopAssay = 20 }
+    public enum AssayStateChangeType { StartAssay, CancelAssay, RunAssay, CalibrationComplete, PauseAssay, RestartAssay, AnalysisAssay, RunCompleted, Error, AssayCanceled = 9, AssayCompleted = RunCompleted, AssayFailed = Error, AssayInAnalysis = 12, AssayPaused = 13, AssayStarted = StartAssay, Calibrated = CalibrationComplete, CalibrationDone = CalibrationComplete, Complete = 17, Failed = Error, Running = 19, StopAssay = RunCompleted }
 
     /// <summary>
     /// The QC navigation members come after Close and take the values following it, not a separate
