@@ -1323,7 +1323,7 @@ namespace Xfe.Services.File
         {
             // Picks the target directory. The filter argument and the assay's template path do not
             // affect the name.
-            var path = ConfigurationService.Get<bool>(ConfigurationSetting.UseWindowNameFilenames) ? ConfigurationService.Get<string>(ConfigurationSetting.InstAssaysDirectory) : ConfigurationService.Get<string>(ConfigurationSetting.AssaysDirectorySetting);
+            var path = ConfigurationService.Get<bool>(ConfigurationSetting.UseWindowNameFilenames) ? ConfigurationService.Get<string>(ConfigurationSetting.InstAssaysDirectory) : ConfigurationService.Get<string>(ConfigurationSetting.PathToAssaySaveFolder);
             string templatePart = assay.AssayTemplate;                          // example: \custom kit\Test Seahorse Template.asyt
             string fileNamePart = assay.Name;                                   // NOTE: does not include the extension
             string directoryOnly = Path.GetFullPath(fileNamePart);              // example: \custom kit\    -or- C:\dir\*.*
@@ -3827,7 +3827,7 @@ namespace Xfe.Services.File
                     Save(assay, path, false, false, true, true, false);
                 }
 
-                path = (autoNameFiles ? ConfigurationService.Get<string>(ConfigurationSetting.InstAssaysDirectory) : XfeSettings.AssaysDirectory) + Path.GetFileName(path);
+                path = ConfigurationService.Get<string>(autoNameFiles ? ConfigurationSetting.InstAssaysDirectory : ConfigurationSetting.PathToAssaySaveFolder) + Path.GetFileName(path);
 
                 //Determine the name of a QC Assay
                 if (assay.AssayType == AssayType.QCAssay)
@@ -3953,7 +3953,7 @@ namespace Xfe.Services.File
                         }
                         else
                         {
-                            adjustedPath = ConfigurationService.Get<string>(autofilename ? ConfigurationSetting.InstAssaysDirectory : ConfigurationSetting.AssaysDirectory);
+                            adjustedPath = ConfigurationService.Get<string>(autofilename ? ConfigurationSetting.InstAssaysDirectory : ConfigurationSetting.PathToAssaySaveFolder);
                         }
 
                         // Both branches build the same .xflr path.

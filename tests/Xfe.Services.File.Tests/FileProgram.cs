@@ -37,7 +37,7 @@ namespace Xfe.Services.File.Tests
             Directory.CreateDirectory(Folder + "Assays");
             Directory.CreateDirectory(Folder + "Templates");
 
-            Configuration.Setup(c => c.Get<string>(ConfigurationSetting.AssaysDirectory)).Returns(Folder + "Assays/");
+            Configuration.Setup(c => c.Get<string>(ConfigurationSetting.PathToAssaySaveFolder)).Returns(Folder + "Assays/");
             Configuration.Setup(c => c.Get<string>(ConfigurationSetting.TemplatesDirectory)).Returns(Folder + "Templates/");
 
             _container = new CompositionContainer(new AggregateCatalog(

@@ -61,7 +61,7 @@ namespace Xfe.View.Design.Tests
             Folder = Path.Combine(Root, Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(Folder + "Templates");
             Configuration.Setup(c => c.Get<string>(ConfigurationSetting.TemplatesDirectory)).Returns(Folder + "Templates/");
-            Configuration.Setup(c => c.Get<string>(ConfigurationSetting.AssaysDirectory)).Returns(Folder);
+            Configuration.Setup(c => c.Get<string>(ConfigurationSetting.PathToAssaySaveFolder)).Returns(Folder);
 
             Instrument.SetupGet(i => i.Id).Returns(Guid.NewGuid());
             Instrument.SetupGet(i => i.RowCount).Returns(8);

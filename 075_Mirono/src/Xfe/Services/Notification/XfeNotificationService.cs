@@ -144,12 +144,12 @@ namespace Xfe.Services.Notification
                             // The result file is expected in the assays directory under the
                             // assay's file name with the extension changed, e.g. "Run1.asy"
                             // becomes "<AssaysDirectory>Run1.asyr".
-                            tempAssayFileName = XfeSettings.AssaysDirectory +
+                            tempAssayFileName = ConfigurationService.Get<string>(ConfigurationSetting.PathToAssaySaveFolder) +
                                                 Path.ChangeExtension(fileName, ".asyr");
                         }
                         else
                         {
-                            tempAssayFileName = XfeSettings.AssaysDirectory +
+                            tempAssayFileName = ConfigurationService.Get<string>(ConfigurationSetting.PathToAssaySaveFolder) +
                                                 Path.ChangeExtension(fileName, ".xflr");
                         }
 
