@@ -135,17 +135,17 @@ namespace Xfe.Services.Notification
                         TraceHelper.WriteInfo("SendAsync; Attaching assay");
                         var fileName = Path.GetFileName(assay.FileName);
 
-                        // The assay is cast to XfeAssay here. The O2 calculation method picks the
-                        // result file's extension: .xflr for FRCSPartial, .asyr for every other
+                        // The assay is cast to XfeAssay here. Both branches name the result file
+                        // as the file manager saves it, always .xflr, whatever the O2 calculation
                         // method.
                         if ((assay as XfeAssay).AssayDataSet.O2DataModifiers.O2CalculationMethod !=
                             O2CalculationMethod.FRCSPartial)
                         {
                             // The result file is expected in the assays directory under the
                             // assay's file name with the extension changed, e.g. "Run1.asy"
-                            // becomes "<AssaysDirectory>Run1.asyr".
+                            // becomes "<AssaysDirectory>Run1.xflr".
                             tempAssayFileName = ConfigurationService.Get<string>(ConfigurationSetting.PathToAssaySaveFolder) +
-                                                Path.ChangeExtension(fileName, ".asyr");
+                                                Path.ChangeExtension(fileName, ".xflr");
                         }
                         else
                         {
@@ -179,15 +179,6 @@ namespace Xfe.Services.Notification
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
-            }
-            finally
-            {
-                // The finally block runs after the message, and so the attachment's file handle,
-                // has been disposed. It deletes the result file whether or not the send succeeded.
-                if (!string.IsNullOrWhiteSpace(tempAssayFileName))
-                {
-                    File.Delete(tempAssayFileName);
-                }
             }
         }
 
