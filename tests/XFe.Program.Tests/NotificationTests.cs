@@ -60,7 +60,7 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>A mail server that takes one mail and returns the lines it was sent.</summary>
-        private static async Task<List<string>> ReceiveOneMail(TcpListener server)
+        internal static async Task<List<string>> ReceiveOneMail(TcpListener server)
         {
             var lines = new List<string>();
             using (TcpClient client = await server.AcceptTcpClientAsync())

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Practices.Prism.Regions;
@@ -14,12 +18,16 @@ using Xfe.View.Design.ViewModel.AssayDesign.Summary;
 using Xfe.View.Runtime.ViewModel;
 using Xfe.View.Runtime.ViewModel.Instructions;
 using Microsoft.Practices.Prism.Events;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Protocol;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Presentation.Shell.ViewModel;
 using MIRONO.Widgets.ProbeWidget.ViewModel;
 using MIRONO.Widgets.StatusWidget.ViewModel;
 using MIRONO.Widgets.TemperatureWidget.ViewModel;
@@ -35,16 +43,126 @@ namespace XFe.Program.Tests
     /// injection) runs to its end and its measurements reach the assay; the status and temperature
     /// widgets follow; the run starts from the design and the run monitor follows it; then the user ejects the plate
     /// and a cartridge with the tray and probe widgets, and a second run is cancelled from the monitor. The user answers every
-    /// request of the instrument with OK, as the status widget's message box does.
+    /// request of the instrument with OK, as the status widget's message box does. The finished run is complete, saved in the
+    /// assays folder, listed at home and mailed to its notification list; the cancelled one is not saved as complete.
     /// </summary>
     internal static class SimulatorRun
     {
         public static void Run()
         {
             Connect();
+            Home();
             Session();
+            Saved();
             Eject();
             Abort();
+            Recovered();
+        }
+
+        /// <summary>The run monitor of the last run started from the design.</summary>
+        private static object _lastRun;
+
+        /// <summary>The mail server on this machine that the mail preferences name, and the mails it took (each as the lines it was sent).</summary>
+        private static TcpListener _mailServer;
+        private static readonly List<List<string>> Mails = new List<List<string>>();
+
+        /// <summary>The session's result in the assays folder.</summary>
+        private static string _result;
+
+        /// <summary>
+        /// Before the session, the program at home: the home screen's files dashboard shows, and the mail preferences name a
+        /// mail server on this machine, as the preferences page saves them (it takes up to ten mails).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Home()
+        {
+            TheProgram.Get<FileOpenViewModel>();
+            _mailServer = new TcpListener(IPAddress.Loopback, 0);
+            _mailServer.Start();
+            Task.Run(async () => { for (int i = 0; i < 10; i++) { List<string> mail = await NotificationTests.ReceiveOneMail(_mailServer); lock (Mails) Mails.Add(mail); } });
+            var configuration = TheProgram.Get<IConfigurationService>();
+            configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);
+            configuration.Set(ConfigurationSetting.PortNumber, ((IPEndPoint)_mailServer.LocalEndpoint).Port.ToString(), string.Empty);
+            configuration.Set(ConfigurationSetting.EmailAddress, "xfe@localhost", string.Empty);
+        }
+
+        /// <summary>
+        /// The session's run after its end (End_Assay_Success, then End_Assay_Fully): the monitor shows it complete; its result
+        /// is written in the assays folder of the fresh configuration, the run is listed in the home screen's recent files, and
+        /// the result opens with its measurements and its groups' ECAR; the assay's notification list got a mail as the run
+        /// started (calibration done) and one at its completion, with the result.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Saved()
+        {
+            var monitor = (AssayMonitorViewModel)_lastRun;
+            Assert.True(Until(() => monitor.AssayComplete && monitor.ProtocolItems.All(i => i.IsComplete)), "the monitor did not show the run complete");
+            string name = Path.GetFileName(monitor.Assay.FileName);
+            List<List<string>> mails = null;
+            Func<bool> mailed = () => { lock (Mails) return (mails = Mails.Where(m => m.Any(l => l.StartsWith("From: ") && l.Contains(monitor.Assay.Name))).ToList()).Count == 2; };
+            Assert.True(Until(mailed), string.Join(Environment.NewLine, Mails.Select(m => string.Join(" ", m))));
+            Assert.All(mails, mail => Assert.Equal(new[] { "RCPT TO:<lab@example.com>" }, mail.Where(l => l.StartsWith("RCPT"))));
+            Assert.Equal(new[] { "Subject: Calibration Complete!", "Subject: Run Completed!" }, mails.Select(m => m.First(l => l.StartsWith("Subject: "))));
+            Assert.Contains(mails[1], l => l.Contains("attachment; filename=" + name));
+
+            _result = TheProgram.Get<IConfigurationService>().Get<string>(ConfigurationSetting.PathToAssaySaveFolder) + name;
+            Assert.True(File.Exists(_result), _result);
+            // At home, the user picks the recent assays (picking the place that is selected reloads its list).
+            var home = TheProgram.Get<FileOpenViewModel>();
+            Func<bool> listed = () => home.RecentAssayItems.Any(i => i.FileName == monitor.Assay.FileName);
+            Assert.True(Until(() => { home.SelectedRecentPlaceItem = home.SelectedRecentPlaceItem; return Until(listed, 15); }, 120), string.Join(", ", home.RecentAssayItems.Select(i => i.FileName)));
+
+            IXfeFileManager files = TheProgram.Get<IXfeFileManager>();
+            // Read only: Mono's MailMessage.Dispose leaves its attachments open, so the mailed result stays open for reading.
+            var opened = (XfeAssay)files.Open(_result, FileAccess.Read);
+            Assert.Equal(monitor.Assay.AssayDataSet.PlateTickDataSets.Count(), opened.AssayDataSet.PlateTickDataSets.Count());
+            Assert.Equal(2, opened.AssayDataSet.RateSpans.Count);
+            var calculation = TheProgram.Get<IAssayCalculationService>();
+            calculation.LoadAssay(opened);
+            ICalculationParameter ecar = calculation.GetCalculator();
+            ecar.DataType = CalculationType.Ecar;
+            ecar.Source = SourceType.Group;
+            CalculatedData data = null;
+            Exception failed = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                ecar.GetData((result, error) => { data = (CalculatedData)result; failed = error; done.Set(); });
+                Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no ECAR");
+            }
+            Assert.Null(failed);
+            var groups = opened.Plate.Wells.Where(w => w.ParentGroup != null).Select(w => w.ParentGroup.Ordinal).Distinct().OrderBy(o => o);
+            Assert.Equal(2, data.Count);
+            Assert.All(data.Values, rate => Assert.Equal(groups, rate.Select(p => p.SeriesID).OrderBy(o => o)));
+            Assert.All(data.Values.SelectMany(rate => rate), p => Assert.False(double.IsNaN(p.Data2)));
+            files.Close(opened, false);
+        }
+
+        /// <summary>
+        /// The cancelled run is not saved as a completed run: its runtime file stays, abandoned, and the shell's recovery at
+        /// the start on the device (ShellViewModel.RecoverFilesBackground) makes it a template. The runtime file of a run the
+        /// program stopped in after its measurements (the controller saves it after each) is recovered into the assays folder.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Recovered()
+        {
+            _mailServer.Stop();
+            var monitor = (AssayMonitorViewModel)_lastRun;
+            var configuration = TheProgram.Get<IConfigurationService>();
+            string assays = configuration.Get<string>(ConfigurationSetting.PathToAssaySaveFolder);
+            string name = Path.GetFileNameWithoutExtension((string)monitor.Assay.Tag);
+            Assert.False(monitor.AssayComplete);
+            Assert.False(File.Exists(assays + name + ".xflr"));
+
+            IXfeFileManager files = TheProgram.Get<IXfeFileManager>();
+            var stopped = (XfeAssay)files.ReadAssay(_result);
+            stopped.FileName = XfeSettings.RuntimeDataDirectory + "Stopped.asyx";
+            Assert.True(files.SaveRuntimeFile(stopped));
+            List<string> abandoned;
+            Assert.True(files.CheckForAbandonedRunFiles(out abandoned));
+            Assert.Equal(new[] { name + ".asyx", "Stopped.asyx" }.OrderBy(f => f), abandoned.Select(Path.GetFileName).OrderBy(f => f));
+            Assert.True(files.RecoverRunfiles(abandoned, false));
+            Assert.True(File.Exists(assays + "Stopped(RECOVERED).xflr"), string.Join(", ", Directory.GetFiles(assays)));
+            Assert.True(File.Exists(configuration.Get<string>(ConfigurationSetting.TemplatesDirectory) + name + "(RECOVERED).asyt"));
         }
 
         /// <summary>The program's start: the proxy starts its services and connects to the simulator without asking the user anything.</summary>
@@ -95,7 +213,7 @@ namespace XFe.Program.Tests
             }
 
             Assert.InRange(temperature.CurrentTemp, 15.0, 45.0);
-            Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
+            Assert.Equal(6, assay.AssayDataSet.PlateTickDataSets.Count());
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
             lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
@@ -128,6 +246,7 @@ namespace XFe.Program.Tests
             // DependencyObject.GetHashCode throws NotImplementedException: the monitor is initialized as the frame does it.
             if (monitor.Assay == null)
                 monitor.Initialize((IXfeAssay)typeof(Xfe.View.Base.ViewModel.FrameViewModelBase).GetProperty("Assay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(frame));
+            _lastRun = monitor;
             return monitor;
         }
 
@@ -190,19 +309,20 @@ namespace XFe.Program.Tests
         /// <summary>
         /// The instrument type's new assay, cut short: calibration (no equilibration, the plate loaded
         /// after it), then one measurement (mix, wait, measure) and one injection from port A with a
-        /// measurement after it.
+        /// measurement after it, each measurement of three ticks (a rate needs several); a notification list.
         /// </summary>
         private static XfeAssay ShortAssay(IXFEServiceProxy proxy)
         {
             var assay = (XfeAssay)proxy.CurrentInstrument.CreateAssay();
             assay.FileName = Guid.NewGuid() + ".asyr";
+            assay.NotificationList = "lab@example.com";
             var calibrate = (CalibrationInstruction)assay.Protocol.Instructions[0];
             calibrate.EqualibrateAfterCalibrate = false;
             calibrate.LoadPlateAfterCalibration = true;
             while (assay.Protocol.Instructions.Count > 1)
                 AssayHelper.RemoveInstruction(assay, 1);
-            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-            AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3));
+            AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(3));
             return assay;
         }
 
