@@ -7,9 +7,10 @@ namespace MIRONO.Infrastructure.Events
 
     /// <summary>
     /// Values are implicit. StartAssay is 0 and Error is 8, so the order of members fixes their
-    /// numbers.
+    /// numbers. The run monitor (091) publishes and the notification service (075) handles some
+    /// states under added names, which take the value of the first ones' state.
     /// </summary>
-    public enum AssayStateChangeType { StartAssay, CancelAssay, RunAssay, CalibrationComplete, PauseAssay, RestartAssay, AnalysisAssay, RunCompleted, Error, AssayCanceled = 9, AssayCompleted = 10, AssayFailed = 11, AssayInAnalysis = 12, AssayPaused = 13, AssayStarted = 14, Calibrated = 15, CalibrationDone = 16, Complete = 17, Failed = 18, Running = 19, StopAssay = 20 }
+    public enum AssayStateChangeType { StartAssay, CancelAssay, RunAssay, CalibrationComplete, PauseAssay, RestartAssay, AnalysisAssay, RunCompleted, Error, AssayCanceled = 9, AssayCompleted = RunCompleted, AssayFailed = Error, AssayInAnalysis = 12, AssayPaused = 13, AssayStarted = StartAssay, Calibrated = CalibrationComplete, CalibrationDone = CalibrationComplete, Complete = 17, Failed = Error, Running = 19, StopAssay = RunCompleted }
 
     /// <summary>
     /// The QC navigation members come after Close and take the values following it, not a separate
@@ -454,10 +455,15 @@ namespace MIRONO.Infrastructure.Events
         ERR_MOVE_TRAY_EJECT = 191,
         ERR_MOVE_TRAY_LOAD = 192,
         ERR_MOVE_TRAY_MOVING_GRIPPER = 193,
-        End_Assay_After_Error = 194,
+        // The controller ends a run with End_Assay_Success (the runtime file becomes the result in
+        // the assays folder, as for ValidateAssayResults; the run monitor saves on AssayCompleted),
+        // then End_Assay_Fully (the monitor marks the run complete on GoodAssayData, the automation
+        // service on AssayCompletedSuccess), or after an error with End_Assay_After_Error (the
+        // monitor's BadAssayData).
+        End_Assay_After_Error = RequestSendBadAssayNotification,
         End_Assay_Error = 195,
-        End_Assay_Fully = 196,
-        End_Assay_Success = 197,
+        End_Assay_Fully = RequestSendGoodAssayNotification,
+        End_Assay_Success = RequestGoodAssayCompletion,
         EnterCartridgeScannedBarcode = 198,
         ErrorNoMagnet = 199,
         ExpiredCartridge = 200,
@@ -604,7 +610,7 @@ namespace MIRONO.Infrastructure.Events
         PrepareForRunRun = 338,
         ProcessCompleteAssayType1AndAssayType2Plate = 339,
         ProcessCompleteCartridgeAssayPlate = 340,
-        ValidateAssayResults = 341,
+        ValidateAssayResults = RequestGoodAssayCompletion,
         // Names the test base (048) uses.
         EjectBothCartridgeAndPlate = 342,
         EjectCartridgeAndHit = 343,
@@ -624,11 +630,11 @@ namespace MIRONO.Infrastructure.Events
         AssayComplete = 355,
         AssayComplete2 = 356,
         AssayComplete3 = 357,
-        AssayCompleted = 358,
-        AssayCompletedSuccess = 359,
+        AssayCompleted = RequestGoodAssayCompletion,
+        AssayCompletedSuccess = RequestSendGoodAssayNotification,
         AssayCompletedWithErrors = 360,
         AssayPause = 361,
-        BadAssayData = 362,
+        BadAssayData = RequestSendBadAssayNotification,
         BadData = 363,
         BadDataInAssay = 364,
         Bad_Cover_With_Carousel = 365,
@@ -727,7 +733,7 @@ namespace MIRONO.Infrastructure.Events
         FirmwareversionNotNewer = 457,
         GeneralRuntimeError = 458,
         GenericRetry = 459,
-        GoodAssayData = 460,
+        GoodAssayData = RequestSendGoodAssayNotification,
         GoodO2CalibrationData = 461,
         GripperBarcodeReadError = 462,
         GripperBarcodeReadError1Load2 = 463,
