@@ -412,6 +412,16 @@ namespace MIRONO.Client.Domain.Assay
             assay.Cartridge.Ports.Add(new PortInfo() { PortLocation = PortLocations.C, PortVolume = portVolume });
             assay.Cartridge.Ports.Add(new PortInfo() { PortLocation = PortLocations.D, PortVolume = portVolume });
 
+            // The 7-point Savitzky-Golay weights the O2 calculation reads (O2Calculator.CalculateSavitzkyGolay), oldest
+            // tick first, as the XFD importers give them: first derivative of O2 and of time, second derivative, smoothing.
+            O2DataModifiers o2 = assay.AssayDataSet.O2DataModifiers;
+            double[] firstDerivative = { 3 / 28.0, 2 / 28.0, 1 / 28.0, 0, -1 / 28.0, -2 / 28.0, -3 / 28.0 };
+            o2.SGA1 = new List<double>(firstDerivative);
+            o2.SGB1 = new List<double>(firstDerivative);
+            o2.SGB2 = new List<double>(firstDerivative);
+            o2.SGA2 = new List<double> { 5 / 84.0, 0, -3 / 84.0, -4 / 84.0, -3 / 84.0, 0, 5 / 84.0 };
+            o2.Smoothing = new List<double> { -2 / 21.0, 3 / 21.0, 6 / 21.0, 7 / 21.0, 6 / 21.0, 3 / 21.0, -2 / 21.0 };
+
             return assay;
         }
 
