@@ -2159,7 +2159,7 @@ namespace ControllerXFe_24P
             get
             {
                 if (this.ControllerCommunication.FirmwareRevision < 0.34)
-                    return this.ConfigurationService.Get<double>(ConfigurationSetting.DefaultAtmPressure);
+                    return this.ConfigurationService.Get<double>(ConfigurationSetting.AtmosphericPressure);
 
                 double dVal = ControllerMonitoring.XFECommunication.FetchOutboundIEEE754Float(0x34);
                 if (dVal < 1)

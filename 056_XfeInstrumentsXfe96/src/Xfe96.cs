@@ -93,7 +93,7 @@ namespace Xfe.Instruments.Xfe96
             // Zero-based corner wells of the 8 x 12 plate: 0 is the first well of row 1, 11 its
             // last, 84 the first of row 8 (7 * 12), 95 the last.
             AssayHelper.SetBackgroundWells(assay, new List<int> { 0, 11, 84, 95 });
-            assay.AtmosphericPressure = ConfigurationService.Get<double>(ConfigurationSetting.AtmosphericPressureMillitorr);
+            assay.AtmosphericPressure = ConfigurationService.Get<double>(ConfigurationSetting.AtmosphericPressure);
 
             return assay;
         }

@@ -3718,7 +3718,7 @@ namespace Xfe.Services.File
                 assay.FileName = runtimeDataDirectory + Path.GetFileNameWithoutExtension(newFileName) + ".asyx";
                 // Runtime files start with the configured default atmospheric pressure, copied
                 // into the environment modifiers.
-                assay.AtmosphericPressure = ConfigurationService.Get<double>(ConfigurationSetting.DefaultAtmosphericPressureMmHg);
+                assay.AtmosphericPressure = ConfigurationService.Get<double>(ConfigurationSetting.AtmosphericPressure);
                 (assay as XfeAssay).AssayDataSet.EnvironmentDataModifiers.AtmosphericPressure = assay.AtmosphericPressure;
             }
 

@@ -134,7 +134,7 @@ namespace Instruments.Tests
         public void Xfe96AssayHasTheFourCornersAsBackground()
         {
             _program.StoreProtocolDefaults("96", 3, 180, 0, 180);
-            _program.Settings.Values["AtmosphericPressureMillitorr"] = "760";
+            _program.Settings.Values["AtmosphericPressure"] = "760";
 
             XfeAssay assay = CreateAssay(AppAndInstrumentLocator.Xfe96Guid);
 

@@ -703,7 +703,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
                     // in that culture's number format. On a device the default pressure goes to
                     // the proxy rather than to a configuration key.
                     ServiceLocator.Current.GetInstance<IXFEServiceProxy>().DefaultAtmPressure =
-                        Double.Parse(this.ConfigurationService.GetDefault(ConfigurationSetting.AtmPressure));
+                        Double.Parse(this.ConfigurationService.GetDefault(ConfigurationSetting.AtmosphericPressure));
                     // The device and standalone builds keep separate What's New keys. DoInitialize
                     // and SaveChanges pick the same key by the same test.
                     this.ConfigurationService.Set(ConfigurationSetting.HideWhatsNewOnDevice, this.ConfigurationService.GetDefault(ConfigurationSetting.HideWhatsNewOnDevice), string.Empty);
@@ -849,12 +849,12 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 }
                 else
                 {
-                    this.AtmosphericPressure = this.ConfigurationService.Get<decimal>(ConfigurationSetting.AtmPressure);
+                    this.AtmosphericPressure = this.ConfigurationService.Get<decimal>(ConfigurationSetting.AtmosphericPressure);
                 }
             }
             catch (Exception)
             {
-                this.AtmosphericPressure = this.ConfigurationService.Get<decimal>(ConfigurationSetting.AtmPressure);
+                this.AtmosphericPressure = this.ConfigurationService.Get<decimal>(ConfigurationSetting.AtmosphericPressure);
             }
 
             this.AtmosphericPressureMin = this.ConfigurationService.Get<double>(ConfigurationSetting.AtmPressureMin);

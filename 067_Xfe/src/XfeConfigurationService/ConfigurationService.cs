@@ -398,6 +398,7 @@ namespace XfeConfigurationService
             AddDefault(ConfigurationSetting.MaxRecentResults, "50", "The number of items in the recent result list");
             AddDefault(ConfigurationSetting.MaxRecentMicroplates, "10", "The number of items in the recent places list");
             AddDefault(ConfigurationSetting.PressureAtSeaLevel, "760", "Atmospheric pressure in mmHg at sea level");
+            AddDefault(ConfigurationSetting.AtmosphericPressure, "760", "Atmospheric pressure in mmHg: the instrument's default, which new runs take");
             AddDefault(ConfigurationSetting.PressureAtFiftyThousandFeet, "83", "Atmospheric pressure in mmHg at 50,000 ft");
             AddDefault(ConfigurationSetting.PressureAtNegativeFiveThousandFeet, "908", "Atmospheric pressure in mmHg at -5,000 ft");
             AddDefault(ConfigurationSetting.MinBufferCapacity, "0", "The minimum allowed buffer capacity");
