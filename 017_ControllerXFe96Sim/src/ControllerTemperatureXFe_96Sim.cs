@@ -44,11 +44,11 @@ namespace Controller.XFe_96Sim
         {
             // Sets the tray set point first, so the environmental set point logged below already
             // includes it.
-            double TrayTemperature = _configurationService.Get<double>(ConfigurationSetting.AnalyzerTWell);
+            double TrayTemperature = _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature);
             TrayHeaterSetTemperature = TrayTemperature;
 
-            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}",_configurationService.Get<bool>(ConfigurationSetting.AnalyzerStartHeaterOn).ToString(),EnvHeaterSetTemperature.ToString(),TrayHeaterSetTemperature.ToString());
-            if (_configurationService.Get<bool>(ConfigurationSetting.AnalyzerStartHeaterOn))
+            TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}",_configurationService.Get<bool>(ConfigurationSetting.HeaterOn).ToString(),EnvHeaterSetTemperature.ToString(),TrayHeaterSetTemperature.ToString());
+            if (_configurationService.Get<bool>(ConfigurationSetting.HeaterOn))
             {
                 TrayHeaterStatus = true;
                 EnvHeaterStatus = true;

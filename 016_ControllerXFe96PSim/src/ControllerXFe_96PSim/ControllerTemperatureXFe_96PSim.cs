@@ -219,18 +219,18 @@ namespace ControllerXFe_96PSim
                 SaveAllSettingsToEEPROM();          
             }
 
-            double trayTargetTemp = _configurationService.Get<double>(ConfigurationSetting.TemperatureTrayTargetTemperature);
+            double trayTargetTemp = _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature);
             // Assigning through the override also updates the manifold setpoint from the offset.
             TrayHeaterSetTemperature = trayTargetTemp; 
 
             TraceHelper.WriteInfo("InitTemperatures; {0} {1} {2}",
-                _configurationService.Get<bool>(ConfigurationSetting.XFeHeatEnvelope).ToString(),
+                _configurationService.Get<bool>(ConfigurationSetting.HeaterOn).ToString(),
                 EnvHeaterSetTemperature.ToString(),
                 TrayHeaterSetTemperature.ToString());            
             
             // Tray and envelope heaters follow the same single flag; the manifold heater is not
             // touched here.
-            if (_configurationService.Get<bool>(ConfigurationSetting.XFeHeatEnvelope))
+            if (_configurationService.Get<bool>(ConfigurationSetting.HeaterOn))
             {
                 TrayHeaterStatus = true;
                 EnvHeaterStatus = true;
@@ -314,7 +314,7 @@ namespace ControllerXFe_96PSim
                 double trayTargetTemperatureEEPROM = (double)ReadSettingFromEEPROM("TrayTargetTemperature");
                 // Invariant culture keeps the decimal point a period regardless of the machine
                 // locale.
-                _configurationService.Set(ConfigurationSetting.TemperatureTrayTargetTemperature, trayTargetTemperatureEEPROM.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperature, trayTargetTemperatureEEPROM.ToString(CultureInfo.InvariantCulture), "");
 
                 double manifoldTargetOffsetEEPROM = (double)ReadSettingFromEEPROM("ManifoldTargetOffset");
                 // The offset goes straight into the configuration object instead of through Set,
@@ -322,7 +322,7 @@ namespace ControllerXFe_96PSim
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = manifoldTargetOffsetEEPROM;
 
                 bool heaterONEEPROM = (bool)ReadSettingFromEEPROM("HeaterON");
-                _configurationService.Set(ConfigurationSetting.XFeHeatEnvelope, heaterONEEPROM.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(ConfigurationSetting.HeaterOn, heaterONEEPROM.ToString(CultureInfo.InvariantCulture), "");
 
                 bool manifoldHeaterONEEPROM = (bool)ReadSettingFromEEPROM("ManifoldHeaterON");
                 _configurationService.Set(ConfigurationSetting.ManifoldHeater, manifoldHeaterONEEPROM.ToString(CultureInfo.InvariantCulture), "");
@@ -330,10 +330,10 @@ namespace ControllerXFe_96PSim
                 double trayTargetTemperatureDriftEEPROM = (double)ReadSettingFromEEPROM("TrayTargetTemperatureDrift");
                 // Formatted to one decimal, so a drift of 0.25 is stored in configuration as 0.2
                 // or 0.3 per rounding.
-                _configurationService.Set(ConfigurationSetting.TemperatureTrayTargetTempDrift, trayTargetTemperatureDriftEEPROM.ToString("F1", CultureInfo.InvariantCulture), "");
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperatureDrift, trayTargetTemperatureDriftEEPROM.ToString("F1", CultureInfo.InvariantCulture), "");
 
                 bool trayTargetTemperatureDriftONEEPROM = (bool)ReadSettingFromEEPROM("TrayTargetTemperatureDriftON");
-                _configurationService.Set(ConfigurationSetting.TemperatureHeaterONOff, trayTargetTemperatureDriftONEEPROM.ToString(CultureInfo.InvariantCulture), "");
+                _configurationService.Set(ConfigurationSetting.TrayTargetTemperatureDriftOn, trayTargetTemperatureDriftONEEPROM.ToString(CultureInfo.InvariantCulture), "");
 
                 // Skipped if any read above throws, leaving earlier Set calls unsaved.
                 _configurationService.SaveInstrumentConfigurationData();
@@ -353,14 +353,12 @@ namespace ControllerXFe_96PSim
         {
             try
             {
-                SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(ConfigurationSetting.TemperatureTrayTargetTemperature));
+                SaveSettingToEEPROM("TrayTargetTemperature", _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
                 SaveSettingToEEPROM("ManifoldTargetOffset", InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset);
-                SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(ConfigurationSetting.XFeHeatEnvelope));
+                SaveSettingToEEPROM("HeaterON", _configurationService.Get<bool>(ConfigurationSetting.HeaterOn));
                 SaveSettingToEEPROM("ManifoldHeaterON", _configurationService.Get<bool>(ConfigurationSetting.ManifoldHeater));
-                SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(ConfigurationSetting.TemperatureTrayTargetTempDrift));
-                // The drift-on flag is sourced from the heater on/off setting, matching the read
-                // path.
-                SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(ConfigurationSetting.TemperatureHeaterONOff)); 
+                SaveSettingToEEPROM("TrayTargetTemperatureDrift", _configurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift));
+                SaveSettingToEEPROM("TrayTargetTemperatureDriftON", _configurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn)); 
             }
             catch (Exception ex)
             {

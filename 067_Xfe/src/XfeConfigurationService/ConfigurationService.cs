@@ -417,13 +417,13 @@ namespace XfeConfigurationService
             AddDefault(ConfigurationSetting.BufferFactor, "0.0", "The buffer factor used as part of the PER calculation");
             AddDefault(ConfigurationSetting.IgnorePER, "True", string.Empty);
             AddDefault(ConfigurationSetting.MaxBufferFactor, "10", "The maximum allowed buffer factor");
-            AddDefault(ConfigurationSetting.IncubatorTargetTemperature, "37", "Tray target temperature in degree centegrade");
-            AddDefault(ConfigurationSetting.IncubatorTargetTempMin, "16", "Minimum tray target temperature in degree centegrade");
-            AddDefault(ConfigurationSetting.IncubatorTargetTempMax, "42", "Maximum tray target temperature in degree centegrade");
-            AddDefault(ConfigurationSetting.IncubatorTargetTempDrift, "0.4", "Target temperature drift");
+            AddDefault(ConfigurationSetting.TrayTargetTemperature, "37", "Tray target temperature in degree centegrade");
+            AddDefault(ConfigurationSetting.TrayTargetTemperatureMin, "16", "Minimum tray target temperature in degree centegrade");
+            AddDefault(ConfigurationSetting.TrayTargetTemperatureMax, "42", "Maximum tray target temperature in degree centegrade");
+            AddDefault(ConfigurationSetting.TrayTargetTemperatureDrift, "0.4", "Target temperature drift");
 
-            AddDefault(ConfigurationSetting.IncubatorTargetTempDriftMin, "0.2", "Target temperature drift Min");
-            AddDefault(ConfigurationSetting.IncubatorTargetTempDriftMax, "9.9", "Target temperature drift Max");
+            AddDefault(ConfigurationSetting.TrayTargetTemperatureDriftMin, "0.2", "Target temperature drift Min");
+            AddDefault(ConfigurationSetting.TrayTargetTemperatureDriftMax, "9.9", "Target temperature drift Max");
 
             AddDefault(ConfigurationSetting.UseMetricSystem, "False", string.Empty);
             AddDefault(ConfigurationSetting.DisableManifoldTargetTempDrift, "True", string.Empty);
@@ -724,14 +724,14 @@ namespace XfeConfigurationService
                         saveSettings |= changed;
                 }
 
-                // After every version change, the incubator limits are reset to 42 and 16 without
+                // After every version change, the tray target temperature limits are reset to 42 and 16 without
                 // flagging them as modified, which overrides any stored values.
-                var setting3 = ConfigurationSetting.IncubatorTargetTempMax;
+                var setting3 = ConfigurationSetting.TrayTargetTemperatureMax;
                 var settingMax = "42";
                 var settingDesMax = "Maximum tray target temperature in degree centegrade";
                 Set(setting3.ToString(), settingMax, settingDesMax, false);
 
-                var setting2 = ConfigurationSetting.IncubatorTargetTempMin;
+                var setting2 = ConfigurationSetting.TrayTargetTemperatureMin;
                 var settingMin = "16";
                 var settingDesMin = "Minimum tray target temperature in degree centegrade";
                 Set(setting2.ToString(), settingMin, settingDesMin, false);
