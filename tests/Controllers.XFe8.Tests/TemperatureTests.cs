@@ -12,8 +12,7 @@ namespace Controllers.XFe8.Tests
         private static Simulator Heated()
         {
             return new Simulator(settings => settings
-                .With(ConfigurationSetting.TrayTargetTemperature, 37).With(ConfigurationSetting.HeaterOn, true)
-                .With(ConfigurationSetting.Temperature_TemperatureMonitoring, true).With(ConfigurationSetting.Tray_EquilibrateTargetTemp, 37)).Connect();
+                .With(ConfigurationSetting.TrayTargetTemperature, 37).With(ConfigurationSetting.HeaterOn, true)).Connect();
         }
 
         [Fact]
