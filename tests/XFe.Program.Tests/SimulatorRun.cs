@@ -7,6 +7,9 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Input;
 using System.Windows.Threading;
+using ControllerBase;
+using ControllerBase.Services;
+using MIRONO.Infrastructure.Instrument.Controller;
 using Microsoft.Practices.Prism.Regions;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation.Controls;
@@ -42,6 +45,7 @@ namespace XFe.Program.Tests
         public static void Run()
         {
             Connect();
+            Temperature();
             Session();
             Eject();
             Abort();
@@ -51,11 +55,45 @@ namespace XFe.Program.Tests
         public static IXFEServiceProxy Connect()
         {
             TheProgram.Start();
+            // The widgets, made as the program starts, follow the connection (the temperature widget saves once a status has reached it).
+            TheProgram.Container.GetExportedValues<IWidget>();
             IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(Until(() => proxy.IsRunning, 120), "the proxy did not start: " + string.Join("; ", TheProgram.Dialogs));
             Assert.True(proxy.IsConnectedToInstrument);
             Assert.Empty(TheProgram.Dialogs);
             return proxy;
+        }
+
+        /// <summary>
+        /// The tray temperature the user sets reaches the instrument: on the fresh configuration the controller's set point is
+        /// the default; the temperature widget saves 36.5 with the heater on and the controller's temperature monitoring takes
+        /// them. The controller manager's monitoring loop pushes them to the instrument with MonitorTemperatureRange (called
+        /// with the last tray reading, as its pass calls it); under Mono that loop stops at User32 (it asks Windows for the
+        /// user's idle time), so the step is called here: the simulator's heater is set to 36.5 and the loop's next reading of
+        /// the tray (MonitorTemperature) is near it. The session's run then records 36.5 as its assay's set temperature.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Temperature()
+        {
+            IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
+            var manager = (XfeNewControllerManager)proxy.GetType().GetField("_xfeControllerManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(proxy);
+            IInstrumentController controller = manager.GetController();
+            TemperatureMonitoringInfo monitoring = ((XFeControllerBase)controller)._TemperatureMonitoringInfo;
+            Assert.Equal(37.0, proxy.CurrentSetTemperature);
+
+            var widget = Widget<TemperatureWidgetViewModel>();
+            widget.TrayTargetTemperature = 36.5;
+            widget.HeaterOn = true;
+            Assert.True(widget.SaveCommand.CanExecute(null));
+            widget.SaveCommand.Execute(null);
+            Assert.Equal(36.5, monitoring.TemperatureTarget);
+            Assert.True(monitoring.HeaterStatus);
+
+            ((XFeControllerBase)controller).MonitorTemperatureRange(controller.ControllerTemperature.LastTrayTemperature, false);
+            Assert.Equal(36.5, proxy.CurrentSetTemperature);
+            Assert.True(controller.ControllerTemperature.TrayHeaterStatus);
+            double tray = 0;
+            Assert.True(Until(() => (tray = controller.MonitorTemperature()) >= 36.5 && tray < 37.5, 35), "the tray reads " + tray);
         }
 
         /// <summary>The session, compiled once the start has let the tests' WPF copies load.</summary>
@@ -95,6 +133,7 @@ namespace XFe.Program.Tests
             }
 
             Assert.InRange(temperature.CurrentTemp, 15.0, 45.0);
+            Assert.Equal(36.5, assay.SetTemperature); // the tray temperature the user set before the run (Temperature)
             Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));

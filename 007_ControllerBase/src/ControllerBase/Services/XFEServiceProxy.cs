@@ -846,10 +846,10 @@ namespace ControllerBase.Services
 
         private void OnTrayTemperatureSettingsChange(DateTime ChangeTime)
         {
-            TraceHelper.WriteInfo("OnTrayTemperatureSettingsChange; {0}", ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureMonitoringEnabled));
-            _xfeControllerManager.SetTemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureMonitoringEnabled), ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureCalibrationEnabled),
-                                                            ConfigurationService.Get<double>(ConfigurationSetting.TemperatureHighThreshold),
-                                                            ConfigurationService.Get<double>(ConfigurationSetting.TemperatureLowThreshold));
+            TraceHelper.WriteInfo("OnTrayTemperatureSettingsChange; {0}", ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn));
+            _xfeControllerManager.SetTemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn), ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn),
+                                                            ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift),
+                                                            ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
         }
 
         private void OnRuntimeCalculationSettingsChange(bool DoBackgroundCorrection)
