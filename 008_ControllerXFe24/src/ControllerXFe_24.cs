@@ -228,7 +228,7 @@ namespace Controller.XFe_24
                 // Built only once per controller instance, so reconnecting keeps any target or
                 // heater state that RunTemperature changed.
                 if (_TemperatureMonitoringInfo == null)
-                    _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<Boolean>(ConfigurationSetting.TemperatureHeaterStatus), ConfigurationService.Get<Boolean>(ConfigurationSetting.TemperatureMonitoringActive), ConfigurationService.Get<Double>(ConfigurationSetting.TemperatureDrift), ConfigurationService.Get<Double>(ConfigurationSetting.TemperatureTarget));
+                    _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<Boolean>(ConfigurationSetting.HeaterOn), ConfigurationService.Get<Boolean>(ConfigurationSetting.TrayTargetTemperatureDriftOn), ConfigurationService.Get<Double>(ConfigurationSetting.TrayTargetTemperatureDrift), ConfigurationService.Get<Double>(ConfigurationSetting.TrayTargetTemperature));
                 return true;
             }
             else {

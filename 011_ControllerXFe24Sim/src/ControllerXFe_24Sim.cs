@@ -552,10 +552,10 @@ namespace Controller.XFe_24Sim
                     // non-null.
                     _TemperatureMonitoringInfo = new TemperatureMonitoringInfo
                         (
-                        ConfigurationService.Get<bool>(ConfigurationSetting.IsTemperatureTrackingEnabled),// Active
-                        ConfigurationService.Get<bool>(ConfigurationSetting.EnableHeaterOnConnect),
-                        ConfigurationService.Get<double>(ConfigurationSetting.TemperatureDrift),
-                        ConfigurationService.Get<double>(ConfigurationSetting.TemperatureTarget)
+                        ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn),
+                        ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn),
+                        ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift),
+                        ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature)
                         );
                 }
 

@@ -789,10 +789,10 @@ namespace Controller.XFe_8
 
             if (_TemperatureMonitoringInfo == null)
             {
-                _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureHeaterStatus),
-                                                                           ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureMonitoringActive),
-                                                                           ConfigurationService.Get<double>(ConfigurationSetting.TemperatureDrift),
-                                                                           ConfigurationService.Get<double>(ConfigurationSetting.TemperatureTarget));
+                _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn),
+                                                                           ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn),
+                                                                           ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift),
+                                                                           ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
             }
 
             // Detection needs the tray at End. A cartridge left in at startup is unloaded, after

@@ -794,7 +794,7 @@ namespace Controller.XFe_8Sim
 
             if (this._TemperatureMonitoringInfo == null)
             {
-                _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.Temperature_TemperatureMonitoring), ConfigurationService.Get<bool>(ConfigurationSetting.Temperature_IsMotherboardHeaterROn), ConfigurationService.Get<double>(ConfigurationSetting.Temperature_TemperatureDrift), ConfigurationService.Get<double>(ConfigurationSetting.Tray_EquilibrateTargetTemp));
+                _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn), ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn), ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift), ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
             }
 
             this.CartridgeDetected = DetectCartridge("O2", 0, 0, false);

@@ -634,7 +634,7 @@ namespace Controller.XFe_96 {
 
         // Setup user temperature milestone range values.
         if (this._TemperatureMonitoringInfo == null) {
-          this._TemperatureMonitoringInfo = new TemperatureMonitoringInfo(this.ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureMilestoneRangeActive), this.ConfigurationService.Get<bool>(ConfigurationSetting.TrayTemperatureControlActive), this.ConfigurationService.Get<double>(ConfigurationSetting.TemperatureMilestoneRangeTemperatureDrift), this.ConfigurationService.Get<double>(ConfigurationSetting.TrayTemperatureControlTarget));
+          this._TemperatureMonitoringInfo = new TemperatureMonitoringInfo(this.ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn), this.ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn), this.ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift), this.ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
         }
 
 

@@ -166,10 +166,10 @@ namespace Controller.XFe_96Sim
 
                 if (_TemperatureMonitoringInfo == null)
                 {
-                    _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.TemperatureMilestoneRangeActive),
-                        ConfigurationService.Get<bool>(ConfigurationSetting.TrayTemperatureControlActive),
-                        ConfigurationService.Get<double>(ConfigurationSetting.TemperatureMilestoneRangeTemperatureDrift),
-                        ConfigurationService.Get<double>(ConfigurationSetting.TrayTemperatureControlTarget));
+                    _TemperatureMonitoringInfo = new TemperatureMonitoringInfo(ConfigurationService.Get<bool>(ConfigurationSetting.HeaterOn),
+                        ConfigurationService.Get<bool>(ConfigurationSetting.TrayTargetTemperatureDriftOn),
+                        ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperatureDrift),
+                        ConfigurationService.Get<double>(ConfigurationSetting.TrayTargetTemperature));
                 }
                 return true;
             }

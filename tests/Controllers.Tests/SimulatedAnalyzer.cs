@@ -51,9 +51,8 @@ namespace Controllers.Tests
             Configuration.Data.InstrumentManifest.serialNumber = "00410000";
             foreach (var setting in new Dictionary<string, object>
             {
-                { "AnalyzerTWell", 37.0 }, { "AnalyzerStartHeaterOn", true },
-                { "TrayTemperatureControlActive", true }, { "TrayTemperatureControlTarget", 37.0 },
-                { "TemperatureMilestoneRangeActive", true }, { "TemperatureMilestoneRangeTemperatureDrift", 1.0 },
+                { "TrayTargetTemperature", 37.0 }, { "HeaterOn", true },
+                { "TrayTargetTemperatureDriftOn", true }, { "TrayTargetTemperatureDrift", 1.0 },
                 { "DarkTarget96", 1000 }, { "O2Target96", 20000 }, { "PHTarget96", 20000 }, { "ValidityPercentage96", 10.0 },
                 { "MaximumLED96", 4000 }, { "FinalValidityPercentage96", 20.0 }, { "NumCalibrationPoints96", 2 },
                 { "AutozeroMin96", 0 }, { "AutozeroMax96", 4095 }, { "AutozeroDefault96", 2000 },

@@ -29,17 +29,14 @@ namespace MIRONO.Widgets.Tests
         [Fact]
         public void TemperatureWidgetRaisesItsAlarmFromTheAnalyzersReading()
         {
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
             var widget = _program.Widget<TemperatureWidgetViewModel>();
             Assert.False(widget.IsTempOutOfRange);
 
-            // The simulated tray holds its own target of 37 degrees.
-            _program.OnUi(() =>
-            {
-                _program.Analyzer.Connected();
-                _program.Analyzer.Controller.MonitorTemperature();
-            });
+            // The simulated tray holds the target of 37 degrees it connected with; the target is then 32.
+            _program.OnUi(() => _program.Analyzer.Connected());
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
+            _program.OnUi(() => _program.Analyzer.Controller.MonitorTemperature());
 
             Assert.InRange(widget.CurrentTemp, 37.0, 38.0);
             Assert.True(widget.IsTempOutOfRange);

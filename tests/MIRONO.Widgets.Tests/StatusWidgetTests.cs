@@ -91,8 +91,6 @@ namespace MIRONO.Widgets.Tests
         public void WarnsWhenTheAnalyzersTrayTemperatureLeavesItsRange()
         {
             var widget = (StatusWidgetViewModel)_statusWidget;
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
-            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
             _program.OnUi(() =>
             {
                 _program.Analyzer.Connected();
@@ -102,7 +100,9 @@ namespace MIRONO.Widgets.Tests
             });
             Assert.Equal("Ready", widget.StatusIcon);
 
-            // The simulated tray holds its own target of 37 degrees.
+            // The simulated tray holds the target of 37 degrees it connected with; the target is then 32.
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperature, "32");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "1");
             _program.OnUi(() => _program.Analyzer.Controller.MonitorTemperature());
 
             Assert.InRange(widget.CurrentTemp, 37.0, 38.0);

@@ -65,12 +65,13 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>
-        /// The tray temperature the user sets reaches the instrument: on the fresh configuration the controller's set point is
-        /// the default; the temperature widget saves 36.5 with the heater on and the controller's temperature monitoring takes
-        /// them. The controller manager's monitoring loop pushes them to the instrument with MonitorTemperatureRange (called
+        /// The tray temperature the user sets reaches the instrument. The controller manager's monitoring loop pushes the
+        /// controller's temperature monitoring (set point and heater) to the instrument with MonitorTemperatureRange (called
         /// with the last tray reading, as its pass calls it); under Mono that loop stops at User32 (it asks Windows for the
-        /// user's idle time), so the step is called here: the simulator's heater is set to 36.5 and the loop's next reading of
-        /// the tray (MonitorTemperature) is near it. The session's run then records 36.5 as its assay's set temperature.
+        /// user's idle time), so the step is called here. On the fresh configuration the controller's set point is the default,
+        /// and stays so through the step; the temperature widget saves 36.5 with the heater on and the controller's monitoring
+        /// takes them; the step sets the simulator's heater to 36.5 and the loop's next reading of the tray (MonitorTemperature)
+        /// is near it. The session's run then records 36.5 as its assay's set temperature.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Temperature()
@@ -79,6 +80,9 @@ namespace XFe.Program.Tests
             var manager = (XfeNewControllerManager)proxy.GetType().GetField("_xfeControllerManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(proxy);
             IInstrumentController controller = manager.GetController();
             TemperatureMonitoringInfo monitoring = ((XFeControllerBase)controller)._TemperatureMonitoringInfo;
+            Action loopStep = () => ((XFeControllerBase)controller).MonitorTemperatureRange(controller.ControllerTemperature.LastTrayTemperature, false);
+            Assert.Equal(37.0, proxy.CurrentSetTemperature);
+            loopStep();
             Assert.Equal(37.0, proxy.CurrentSetTemperature);
 
             var widget = Widget<TemperatureWidgetViewModel>();
@@ -89,7 +93,7 @@ namespace XFe.Program.Tests
             Assert.Equal(36.5, monitoring.TemperatureTarget);
             Assert.True(monitoring.HeaterStatus);
 
-            ((XFeControllerBase)controller).MonitorTemperatureRange(controller.ControllerTemperature.LastTrayTemperature, false);
+            loopStep();
             Assert.Equal(36.5, proxy.CurrentSetTemperature);
             Assert.True(controller.ControllerTemperature.TrayHeaterStatus);
             double tray = 0;

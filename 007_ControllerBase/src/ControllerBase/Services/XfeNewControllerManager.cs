@@ -458,7 +458,7 @@ namespace ControllerBase.Services {
 
                         // up is true only on the first pass that reaches this point, so the heater
                         // question is asked at most once per monitoring task, and only when
-                        // HEATER_STATUS is false.
+                        // HeaterOn is false.
                         if( up ) {
                             IConfigurationService _configurationService = ServiceLocator.Current.GetInstance<IConfigurationService>();
                             IDialogService _dialogService = ServiceLocator.Current.GetInstance<IDialogService>();
@@ -471,18 +471,18 @@ namespace ControllerBase.Services {
                                 message = "The XFe Analyzer heater was previously deactivated. Would you like to turn it on now? Heater controls are also available on the widget panel to the right at any time.";
 
                             if( _configurationService != null && _dialogService != null &&
-                                !(bool)_configurationService.Get<bool>( ConfigurationSetting.HEATER_STATUS ) &&
+                                !(bool)_configurationService.Get<bool>( ConfigurationSetting.HeaterOn ) &&
                                 _dialogService.Question( "Application Startup", message, "Yes", "No" ) ) {
                                 bool status = true;
                                 // The setting is stored as the invariant-culture string "True",
                                 // then read back as typed values to push all four monitoring
                                 // settings to the controller together.
-                                _configurationService.Set( ConfigurationSetting.HEATER_STATUS, status.ToString( CultureInfo.InvariantCulture ), "" );
+                                _configurationService.Set( ConfigurationSetting.HeaterOn, status.ToString( CultureInfo.InvariantCulture ), "" );
                                 _controller.SetTemperatureMonitoringInfo(
-                                           _configurationService.Get<bool>( ConfigurationSetting.HEATER_STATUS ),
-                                           _configurationService.Get<bool>( ConfigurationSetting.TEMPERATURE_MONITORING_ENABLED ),
-                                           _configurationService.Get<double>( ConfigurationSetting.TEMPERATURE_MONITORING_THRESHOLD ),
-                                           _configurationService.Get<double>( ConfigurationSetting.TEMPERATURE_MONITORING_TARGET ) );
+                                           _configurationService.Get<bool>( ConfigurationSetting.HeaterOn ),
+                                           _configurationService.Get<bool>( ConfigurationSetting.TrayTargetTemperatureDriftOn ),
+                                           _configurationService.Get<double>( ConfigurationSetting.TrayTargetTemperatureDrift ),
+                                           _configurationService.Get<double>( ConfigurationSetting.TrayTargetTemperature ) );
                                 ((CompositePresentationEvent<bool>)EventAggregator.GetEvent<HeaterStatusChangeEvent_BG>()).Publish( true );
                             }
 
