@@ -20,6 +20,10 @@ using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Infrastructure;
+using Xfe.View.Data.ViewModel;
 using MIRONO.Widgets.ProbeWidget.ViewModel;
 using MIRONO.Widgets.StatusWidget.ViewModel;
 using MIRONO.Widgets.TemperatureWidget.ViewModel;
@@ -80,7 +84,9 @@ namespace XFe.Program.Tests
             // The run, started from the design and followed by the run monitor.
             var items = new List<ProtocolSubInstruction>();
             events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(item => { lock (items) items.Add(item.ProtocolIndex); }, true);
-            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
+            // On the XFe8 the measurements are of 7 ticks, the fewest the O2 levels and OCR are calculated from (O2LevelsAndOcr).
+            bool o2 = XfeSettings.ControllerName == "ControllerXFe_8";
+            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy, o2 ? 7 : 1));
             XfeAssay assay = monitor.Assay;
             var shown = new List<object>();
             monitor.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentInstruction") lock (shown) shown.Add(monitor.CurrentInstruction); };
@@ -95,11 +101,66 @@ namespace XFe.Program.Tests
             }
 
             Assert.InRange(temperature.CurrentTemp, 15.0, 45.0);
-            Assert.Equal(2, assay.AssayDataSet.PlateTickDataSets.Count());
+            Assert.Equal(o2 ? 14 : 2, assay.AssayDataSet.PlateTickDataSets.Count());
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
             lock (statuses) Assert.True(statuses.Contains(SystemStatusChangeEventType.AssayBeingStarted), string.Join(", ", statuses));
             lock (shown) Assert.True(shown.OfType<MeasureInstructionViewModel>().Any(), string.Join(", ", shown));
+            if (o2) O2LevelsAndOcr(assay);
+        }
+
+        /// <summary>
+        /// The run's O2 levels and OCR, asked for through the program's calculation service as the analysis views ask (the
+        /// background wells corrected for), are numbers for every well and group in every tick and measurement; the data
+        /// view made from the container shows them for every well.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void O2LevelsAndOcr(XfeAssay assay)
+        {
+            int wells = assay.Plate.Wells.Count, ticks = assay.AssayDataSet.PlateTickDataSets.Count, rates = assay.AssayDataSet.RateSpans.Count;
+            List<int> background = Enumerable.Range(0, wells).Where(w => assay.Plate.Wells[w].IsBackground).ToList();
+            // The groups of the wells whose O2 calibration is good (the group calculation leaves the others out).
+            List<List<CalibrationQuality>> calibration = assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues;
+            Func<Well, bool> good = w => calibration[w.RowIndex][w.ColumnIndex] == CalibrationQuality.Good;
+            int groups = assay.Plate.Wells.Where(w => w.ParentGroup != null && good(w)).Select(w => w.ParentGroup.Ordinal).Distinct().Count();
+            Func<double, bool> number = value => !double.IsNaN(value) && !double.IsInfinity(value);
+            var service = TheProgram.Get<IAssayCalculationService>();
+            service.LoadAssay(assay);
+            foreach (CalculationType type in new[] { CalculationType.O2, CalculationType.Ocr })
+            {
+                foreach (SourceType source in new[] { SourceType.Well, SourceType.Group })
+                {
+                    ICalculationParameter calculator = service.GetCalculator();
+                    calculator.DataType = type;
+                    calculator.Source = source;
+                    calculator.SetBackgroundWells(true, background);
+                    CalculatedData data = null;
+                    Exception failure = null;
+                    using (var done = new ManualResetEventSlim())
+                    {
+                        calculator.GetData((result, error) => { data = result as CalculatedData; failure = error; done.Set(); });
+                        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), type + " " + source);
+                    }
+                    Assert.True(data != null, type + " " + source + ": " + failure);
+                    List<IDataPoint> points = data.Values.SelectMany(p => p).ToList();
+                    Assert.Equal((type == CalculationType.O2 ? ticks : rates) * (source == SourceType.Well ? wells : groups), points.Count);
+                    Assert.All(points, p => Assert.True(number(p.Data2), type + " " + source + " " + p.SeriesID + ": " + p.Data2));
+                }
+            }
+
+            var view = TheProgram.Get<Xfe.View.Data.VisualizationViewModel>();
+            view.SetAssay(assay);
+            view.InitializeView(null, string.Empty, 1);
+            RateDataViewModel ocr = view.VM.Views.OfType<RateDataViewModel>().Single();
+            LevelDataViewModel levels = view.VM.Views.OfType<LevelDataViewModel>().Single();
+            // A row for every well in each measurement and tick; the OCR of the measured wells (not background, calibrated) is not 0.
+            List<string> measured = Enumerable.Range(0, wells).Where(w => !background.Contains(w) && good(assay.Plate.Wells[w]))
+                .Select(w => AssayHelper.GetWellText(assay, w)).ToList();
+            Assert.True(Until(() => ocr.RateData.Count == rates * wells && ocr.RateData.Where(r => measured.Contains(r.WellText)).All(r => r.O2 != 0)),
+                "the data view's OCR: " + string.Join(" ", ocr.RateData.Select(r => r.WellText + "/" + r.MeasurementPeriod + "=" + r.O2)));
+            Assert.True(Until(() => levels.LevelData.Count == ticks * wells && levels.LevelData.All(r => r.O2 != 0)),
+                "the data view's O2 levels: " + string.Join(" ", levels.LevelData.Select(r => r.WellText + "=" + r.O2)));
+            Assert.All(ocr.RateData.Concat(levels.LevelData), r => Assert.True(number(r.O2), r.WellText + ": " + r.O2));
         }
 
         /// <summary>
@@ -190,9 +251,9 @@ namespace XFe.Program.Tests
         /// <summary>
         /// The instrument type's new assay, cut short: calibration (no equilibration, the plate loaded
         /// after it), then one measurement (mix, wait, measure) and one injection from port A with a
-        /// measurement after it.
+        /// measurement after it; the measurements take the given seconds.
         /// </summary>
-        private static XfeAssay ShortAssay(IXFEServiceProxy proxy)
+        private static XfeAssay ShortAssay(IXFEServiceProxy proxy, int measure = 1)
         {
             var assay = (XfeAssay)proxy.CurrentInstrument.CreateAssay();
             assay.FileName = Guid.NewGuid() + ".asyr";
@@ -201,8 +262,8 @@ namespace XFe.Program.Tests
             calibrate.LoadPlateAfterCalibration = true;
             while (assay.Protocol.Instructions.Count > 1)
                 AssayHelper.RemoveInstruction(assay, 1);
-            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-            AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(measure));
+            AssayHelper.AddInjectionInstruction(assay, "Injection A", PortLocations.A, 1, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(measure));
             return assay;
         }
 
