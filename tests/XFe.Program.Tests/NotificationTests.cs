@@ -65,7 +65,7 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>The mail preferences as the preferences page saves them: the mail server on this machine, the sender.</summary>
-        private static IConfigurationService MailPreferences(TcpListener server)
+        internal static IConfigurationService MailPreferences(TcpListener server)
         {
             var configuration = TheProgram.Get<IConfigurationService>();
             configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);

@@ -88,10 +88,7 @@ namespace XFe.Program.Tests
             _mailServer = new TcpListener(IPAddress.Loopback, 0);
             _mailServer.Start();
             Task.Run(async () => { for (int i = 0; i < 10; i++) { List<string> mail = await NotificationTests.ReceiveOneMail(_mailServer); lock (Mails) Mails.Add(mail); } });
-            var configuration = TheProgram.Get<IConfigurationService>();
-            configuration.Set(ConfigurationSetting.ServerAddress, "127.0.0.1", string.Empty);
-            configuration.Set(ConfigurationSetting.PortNumber, ((IPEndPoint)_mailServer.LocalEndpoint).Port.ToString(), string.Empty);
-            configuration.Set(ConfigurationSetting.EmailAddress, "xfe@localhost", string.Empty);
+            NotificationTests.MailPreferences(_mailServer);
         }
 
         /// <summary>
@@ -193,7 +190,7 @@ namespace XFe.Program.Tests
         /// user's idle time), so the step is called here. On the fresh configuration the controller's set point is the default,
         /// and stays so through the step; the temperature widget saves 36.5 with the heater on and the controller's monitoring
         /// takes them; the step sets the simulator's heater to 36.5 and the loop's next reading of the tray (MonitorTemperature)
-        /// is near it. The session's run then records 36.5 as its assay's set temperature.
+        /// is near it. The session's run then records 36.5 as its assay's set temperature (on the XFe8 the user sets 37 back first).
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Temperature()
@@ -220,6 +217,13 @@ namespace XFe.Program.Tests
             Assert.True(controller.ControllerTemperature.TrayHeaterStatus);
             double tray = 0;
             Assert.True(Until(() => (tray = controller.MonitorTemperature()) >= 36.5 && tray < 37.5, 35), "the tray reads " + tray);
+
+            // The XFe8 computes no temperature-corrected Ksv (README): its O2 run (O2LevelsAndOcr) goes at 37.
+            if (XfeSettings.ControllerName != "ControllerXFe_8") return;
+            widget.TrayTargetTemperature = 37.0;
+            widget.SaveCommand.Execute(null);
+            loopStep();
+            Assert.Equal(37.0, proxy.CurrentSetTemperature);
         }
 
         /// <summary>The session, compiled once the start has let the tests' WPF copies load.</summary>
@@ -261,7 +265,7 @@ namespace XFe.Program.Tests
             }
 
             Assert.InRange(temperature.CurrentTemp, 15.0, 45.0);
-            Assert.Equal(36.5, assay.SetTemperature); // the tray temperature the user set before the run (Temperature)
+            Assert.Equal(o2 ? 37.0 : 36.5, assay.SetTemperature); // the tray temperature the user set before the run (Temperature)
             Assert.Equal(o2 ? 14 : 6, assay.AssayDataSet.PlateTickDataSets.Count());
             Assert.All(assay.AssayDataSet.PlateTickDataSets, tick => Assert.All(tick.AnalyteDataSetsByAnalyteName.Values,
                 analyte => Assert.Equal(proxy.CurrentInstrument.NumberOfWells, analyte.CorrectedEmissionValues.Count)));
