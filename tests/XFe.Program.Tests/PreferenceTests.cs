@@ -4,15 +4,18 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Modules.Preferences.ViewModel;
 using Xfe.Services.Export.Tests;
 using Xfe.View.AnalyzeBase.Data;
 using Xfe.View.Base.ViewModel.Summary;
+using Xfe.View.Design.ViewModel.AssayDesign.Summary;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -38,7 +41,7 @@ namespace XFe.Program.Tests
         }
 
         [Fact]
-        public void TheAssayAuditTrailSavedOnTheAdvancedPageRecordsAnAssaysChangeAndTheSummaryShowsIt() => TheProgram.Run(RecordsAndShows);
+        public void TheAssayAuditTrailAndTheRecipientsSavedOnTheAdvancedPageReachTheAssays() => TheProgram.Run(RecordsAndShows);
 
         /// <summary>On the device the page turns compliance on only with a licence file: without one it says so and saves nothing.</summary>
         private static void RefusedOnTheDeviceWithoutLicence()
@@ -96,7 +99,23 @@ namespace XFe.Program.Tests
             // dependency property refuses null), so its other fields keep their defaults; its save writes them all.
             var advanced = Page<AdvancedOptionsViewModel>();
             advanced.UseAuditTrail = true;
+            // Two recipients, saved while a new assay's Email Notification settings are open: its list takes them.
+            var open = NewAssay();
+            TheProgram.Container.GetExportedValues<IAssaySettingPart>().OfType<NotificationSettingsViewModel>().Single().Initialize(open);
+            foreach (string address in new[] { "lab@example.com", "pi@example.org" })
+            {
+                advanced.EmailAddressToAdd = address;
+                advanced.AddRecipientCommand.Execute(null);
+            }
             advanced.SaveChanges();
+            Assert.Equal("lab@example.com;pi@example.org;", open.NotificationList);
+
+            // The next new assay's review (the design's summary) takes them as its notification list, which the run mails.
+            var next = NewAssay();
+            var review = TheProgram.Get<AssayDesignSummaryViewModel>();
+            review.Initialize(next);
+            Assert.NotNull(review.AssayGeneralSummary);
+            Assert.Equal("lab@example.com;pi@example.org", next.NotificationList);
 
             // The assay summary, as the design's and the analysis' summaries take it.
             Assert.True(TheProgram.Get<AssayGeneralSummaryViewModel>().UseAuditTrail);
@@ -109,6 +128,10 @@ namespace XFe.Program.Tests
             new XfeAssaySessionAuditHelper(assay, SessionSerializer.GetSerializedData(assay.Name, null, new List<IVisualization>(), 1), TheProgram.Get<IUserManager>().CurrentUser).Run();
             Assert.Contains(AuditTrailManager.GetTrailEntriesForComponent(assay.FileName), e => e.Description.Contains("SelectedTabIndex"));
         }
+
+        /// <summary>A new assay on the XFe96, as the home screen's new assay makes it from the blank kit.</summary>
+        private static XfeAssay NewAssay() => (XfeAssay)TheProgram.Container.GetExportedValues<IKit>().Single(k => k.Id == Guid.Empty)
+            .CreateAssay(TheProgram.Container.GetExportedValues<IInstrumentType>().Single(i => i.Id == AppAndInstrumentLocator.Xfe96Guid), -1);
 
         private static Exception Cause(Exception e) =>
             e is CompositionException c ? Cause(c.Errors.Single().Exception) : e.InnerException == null ? e : Cause(e.InnerException);
