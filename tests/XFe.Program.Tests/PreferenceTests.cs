@@ -1,17 +1,23 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.Practices.Prism.Regions;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Options;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Modules.Preferences.ViewModel;
+using MIRONO.Presentation.Controls;
+using MIRONO.Presentation.Shell.ViewModel;
 using Xfe.Services.Export.Tests;
-using Xfe.View.AnalyzeBase.Data;
+using Xfe.View.AnalyzeBase.ViewModel;
 using Xfe.View.Base.ViewModel.Summary;
 using Xunit;
 
@@ -38,7 +44,7 @@ namespace XFe.Program.Tests
         }
 
         [Fact]
-        public void TheAssayAuditTrailSavedOnTheAdvancedPageRecordsAnAssaysChangeAndTheSummaryShowsIt() => TheProgram.Run(RecordsAndShows);
+        public void TheAssayAuditTrailSavedOnTheAdvancedPageIsShownByTheAssaySummary() => TheProgram.Run(Shows);
 
         /// <summary>On the device the page turns compliance on only with a licence file: without one it says so and saves nothing.</summary>
         private static void RefusedOnTheDeviceWithoutLicence()
@@ -65,7 +71,10 @@ namespace XFe.Program.Tests
             Assert.Contains(TheProgram.Dialogs, d => d.StartsWith("Question(Activate Feature"));
         }
 
-        /// <summary>No licence on the device: the built-in providers stay; the shell's start leaves the update and content services off.</summary>
+        /// <summary>
+        /// No licence on the device: the built-in providers stay; the shell's start leaves the update and content services
+        /// off; the home screen and the analysis act on compliance as saved.
+        /// </summary>
         private static void StartsOnTheDeviceWithTheBuiltInProviders()
         {
             TheProgram.Start();
@@ -75,7 +84,54 @@ namespace XFe.Program.Tests
             Assert.True(TheProgram.Get<IUserManager>().IsLoggedIn);
             // What the shell's start reads (ApplicationShell_Loaded) to leave them off.
             Assert.True(TheProgram.Get<IConfigurationService>().Get<bool>(ConfigurationSetting.AuditTrailEnabled));
+            ActsOnCompliance();
         }
+
+        /// <summary>
+        /// Compliance on: the templates dashboard removes no template; the analysis frame asks the reason of each save and,
+        /// with the Advanced page's assay audit trail on, records the changes to the assay's analysis session.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ActsOnCompliance()
+        {
+            IXfeFileManager files = TheProgram.Get<IXfeFileManager>();
+            var assay = TestAssay.Make();
+            assay.Instrument = AppAndInstrumentLocator.Xfe96Guid;
+            assay.CreatedOn = DateTime.Now;
+            AssayHelper.AddMeasurementInstruction(assay, "Baseline", 2, TimeSpan.FromMinutes(3), TimeSpan.Zero, TimeSpan.FromMinutes(5));
+
+            files.SaveNewTemplate(assay, "Compliant", "Tester", "", false);
+            var dashboard = TheProgram.Get<FileNewViewModel>();
+            dashboard.SelectedInstrument = dashboard.AvailableInstruments.Single(i => i.Id == AppAndInstrumentLocator.Xfe96Guid);
+            Assert.True(TemplateTests.WhileTheUiRuns(() => dashboard.AvailableTemplates.Any(t => t.Name == "Compliant")), string.Join(", ", dashboard.AvailableTemplates.Select(t => t.Name)));
+            dashboard.SelectedTemplate = dashboard.AvailableTemplates.Single(t => t.Name == "Compliant");
+            Assert.False(dashboard.RemoveTemplateCommand.CanExecute(null));
+
+            var advanced = Page<AdvancedOptionsViewModel>();
+            advanced.UseAuditTrail = true;
+            advanced.SaveChanges();
+            // A result opened in the analysis frame as the home screen opens it (the frame's view is WPF: an object stands for
+            // it in the region); the user saves it, adds the Data view and saves again.
+            string file = Path.GetFullPath("compliant.xflr");
+            Assert.True(Task.Run(() => files.Save(assay, file)).Result);
+            var frame = (AnalyzeDesktopFrameViewModel)TheProgram.Get<IAnalyzeDesktopFrameViewModel>();
+            var region = new Region { Name = Regions.AssayDetailsView.ToString() };
+            var view = new object();
+            region.Add(view);
+            region.Activate(view);
+            frame.OnNavigatedTo(new NavigationContext(region, new Uri("AnalyzeDesktopFrameView?operation=" + Encode("Open") +
+                "&assayFileName=" + Uri.EscapeDataString(Encode(file)), UriKind.Relative)));
+            Assert.True(TemplateTests.WhileTheUiRuns(() => frame.CurrentVisualizations.Count == 1), string.Join(", ", TheProgram.Dialogs));
+            frame.SaveCommand.Execute(null);
+            frame.AddVisualizationCommand.Execute(frame.AvailableVisualizations.Single(v => v.Name == "Data"));
+            Assert.True(TemplateTests.WhileTheUiRuns(() => frame.CurrentVisualizations.Count == 2));
+            frame.SaveCommand.Execute(null);
+
+            Assert.Equal(2, TheProgram.Dialogs.Count(d => d.StartsWith("GetInputDialog(")));
+            Assert.Contains(AuditTrailManager.GetTrailEntriesForComponent(file), e => e.Description == "View Added Data");
+        }
+
+        private static string Encode(string value) => Convert.ToBase64String(Encoding.Unicode.GetBytes(value));
 
         /// <summary>
         /// Off the device the shared services' providers serve: their initializer finds no installation of them on this
@@ -89,7 +145,7 @@ namespace XFe.Program.Tests
             Assert.False(TheProgram.Get<IUserManager>().Login());
         }
 
-        private static void RecordsAndShows()
+        private static void Shows()
         {
             TheProgram.Start();
             // Under Mono the page's loading stops at the first setting a fresh configuration leaves empty (a string
@@ -98,16 +154,9 @@ namespace XFe.Program.Tests
             advanced.UseAuditTrail = true;
             advanced.SaveChanges();
 
-            // The assay summary, as the design's and the analysis' summaries take it.
+            // The assay summary, as the design's and the analysis' summaries take it (the analysis frame's audit of an
+            // assay's session under it: ActsOnCompliance).
             Assert.True(TheProgram.Get<AssayGeneralSummaryViewModel>().UseAuditTrail);
-
-            // A change to an assay's analysis session, audited as the analysis frame audits it when it saves the session
-            // (the frame does so only under EnableComplianceFeatures, which nothing saves: README).
-            var assay = TestAssay.Make();
-            assay.FileName = Path.GetFullPath("assay.asyr");
-            assay.SessionData = SessionSerializer.GetSerializedData(assay.Name, null, new List<IVisualization>(), 0);
-            new XfeAssaySessionAuditHelper(assay, SessionSerializer.GetSerializedData(assay.Name, null, new List<IVisualization>(), 1), TheProgram.Get<IUserManager>().CurrentUser).Run();
-            Assert.Contains(AuditTrailManager.GetTrailEntriesForComponent(assay.FileName), e => e.Description.Contains("SelectedTabIndex"));
         }
 
         private static Exception Cause(Exception e) =>
