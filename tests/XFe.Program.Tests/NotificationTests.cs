@@ -12,7 +12,6 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Shell.ViewModel;
-using Xfe.Services.Export.Tests;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -79,43 +78,57 @@ namespace XFe.Program.Tests
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
             Task<List<string>> received = ReceiveOneMail(server);
-            TheProgram.Start();
+            IXFEServiceProxy proxy = SimulatorRun.Connect();
             MailPreferences(server);
-            SendsTheTestResults(received);
+            SendsTheTestResults(proxy, received);
         }
 
         /// <summary>
-        /// The Run Test Assay screen at the end of its run: the result file is checked and mailed with the system
-        /// information, the audit log and the trace log to the installation's recipient (XFe.exe.config).
+        /// The About page's Run Test Assay opens its screen (a dialog until the screen closes it), which runs the instrument's
+        /// test assay on the simulator (the user answers every request of the instrument with OK and names the result); at the
+        /// run's end the screen checks the result file and mails it with the system information, the audit log and the trace
+        /// log to the installation's recipient (XFe.exe.config), and closes.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SendsTheTestResults(Task<List<string>> received)
+        private static void SendsTheTestResults(IXFEServiceProxy proxy, Task<List<string>> received)
         {
-            // The run's result file: an assay with its calibration and measurements.
-            XfeAssay assay = TestAssay.Make();
-            AssayHelper.AddMeasurementInstruction(assay, "Measure", 2, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromMinutes(5));
-            string file = Path.GetFullPath("TestAssay.xflr");
-            Assert.True(Task.Run(() => TheProgram.Get<IXfeFileManager>().Save(assay, file)).Result);
-            var screen = TheProgram.Get<RunTestAssayViewModel>();
-            screen.OperatorName = "J. Doe";
-            screen.Notes = "After the service visit";
+            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => proxy.ContinueAssay(0), ThreadOption.BackgroundThread, true);
+            TheProgram.Answers["GetSaveFileName"] = (Func<object[], object>)(args => (string)args[0] == "Save Assay" ? Path.GetFullPath("TestAssay.xflr") : null);
+            Func<int> closed = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d == "CloseDialog()"); };
+            Func<int> reports = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip")); };
+            Action<RunTestAssayViewModel> user = null;
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args => { if (args[0] is RunTestAssayViewModel screen) user(screen); return null; });
+            var about = TheProgram.Get<HomeAboutViewModel>();
 
-            // The end of the run as the screen waits for it, with the result file; the screen sends on the UI thread (this one).
-            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Publish(
-                new ClientAttentionRequestedEventArgs(ClientAttentionRequest.ExecutionFinished, file, false));
-            Assert.True(TemplateTests.WhileTheUiRuns(() => received.IsCompleted), string.Join("; ", TheProgram.Dialogs));
+            bool wasRunning = false, isRunning = true;
+            user = screen =>
+            {
+                screen.OperatorName = "J. Doe";
+                screen.Notes = "After the service visit";
+                screen.RunTestAssayCommand.Execute(null);
+                wasRunning = screen.IsRunning;
+                SimulatorRun.Until(() => closed() > 0, 300);
+                isRunning = screen.IsRunning;
+            };
+            Assert.True(about.RunTestAssayCommand.CanExecute(null));
+            about.RunTestAssayCommand.Execute(null);
+            Assert.True(wasRunning, string.Join("; ", TheProgram.Dialogs));
+            Assert.Equal(1, closed());
+            Assert.False(isRunning);
+            Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
             List<string> mail = received.Result;
             Assert.Equal(new[] { "RCPT TO:<service@example.com>" }, mail.FindAll(l => l.StartsWith("RCPT")));
             Assert.Contains("Subject: J. Doe - Diagnostic Test", mail);
-            // The body (quoted-printable) holds the check of the result file and the notes; the files go with it.
+            // The body (quoted-printable) holds the check of the run's result file and the notes; the files go with it.
             string body = string.Join("\n", mail).Replace("=\n", string.Empty);
-            Assert.Contains("<b>O2 Target:</b> 10000<br/><b>pH Target:</b> 20000<br/>8 Wells passed O2 calibration", body);
+            Assert.Matches(@"<b>O2 Target:</b> \d+<br/><b>pH Target:</b> \d+<br/>\d+ Wells passed O2 calibration", body);
+            Assert.Contains("<b>Instrument Serial Number:</b> " + proxy.InstrumentSerial, body);
             Assert.Contains("<strong>Notes:</strong> After the service visit", body);
             const string attachment = "content-disposition: attachment; filename=";
             Assert.Matches(@"^TestAssay\.xflr tmp\w+\.tmp\.txt AuditLog\.dat XfeTrace\.log$", string.Join(" ",
                 mail.Where(l => l.StartsWith(attachment, StringComparison.OrdinalIgnoreCase)).Select(l => l.Substring(attachment.Length))));
             // The screen goes on to save its report.
-            Assert.Contains(TheProgram.Dialogs, d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip"));
+            Assert.NotEqual(0, reports());
         }
 
         /// <summary>A mail server that takes one mail and returns the lines it was sent.</summary>

@@ -721,7 +721,9 @@ namespace MIRONO.Infrastructure.Events
         ErrorCartridgeStatus = 445,
         ErrorDeckProcessing = 446,
         ErrorMovingPlateToFinal = 447,
-        ExecutionFinished = 448,
+        // The Run Test Assay screen (051) ends its run on ExecutionFinished, with the result file
+        // End_Assay_Success hands on.
+        ExecutionFinished = RequestGoodAssayCompletion,
         ExitDialog = 449,
         ExpiredPlate = 450,
         FailedToWriteHistory = 451,
