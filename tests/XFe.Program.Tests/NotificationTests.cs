@@ -87,13 +87,15 @@ namespace XFe.Program.Tests
         /// The About page's Run Test Assay opens its screen (a dialog until the screen closes it), which runs the instrument's
         /// test assay on the simulator (the user answers every request of the instrument with OK and names the result); at the
         /// run's end the screen checks the result file and mails it with the system information, the audit log and the trace
-        /// log to the installation's recipient (XFe.exe.config), and closes.
+        /// log to the installation's recipient (XFe.exe.config), and closes. A second test run, cancelled by the user, closes
+        /// the screen at its end with no report.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void SendsTheTestResults(IXFEServiceProxy proxy, Task<List<string>> received)
         {
             TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => proxy.ContinueAssay(0), ThreadOption.BackgroundThread, true);
-            TheProgram.Answers["GetSaveFileName"] = (Func<object[], object>)(args => (string)args[0] == "Save Assay" ? Path.GetFullPath("TestAssay.xflr") : null);
+            string result = "TestAssay.xflr";
+            TheProgram.Answers["GetSaveFileName"] = (Func<object[], object>)(args => (string)args[0] == "Save Assay" ? Path.GetFullPath(result) : null);
             Func<int> closed = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d == "CloseDialog()"); };
             Func<int> reports = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip")); };
             Action<RunTestAssayViewModel> user = null;
@@ -128,7 +130,23 @@ namespace XFe.Program.Tests
             Assert.Matches(@"^TestAssay\.xflr tmp\w+\.tmp\.txt AuditLog\.dat XfeTrace\.log$", string.Join(" ",
                 mail.Where(l => l.StartsWith(attachment, StringComparison.OrdinalIgnoreCase)).Select(l => l.Substring(attachment.Length))));
             // The screen goes on to save its report.
-            Assert.NotEqual(0, reports());
+            int saved = reports();
+            Assert.NotEqual(0, saved);
+
+            result = "Cancelled.xflr";
+            user = screen =>
+            {
+                screen.OperatorName = "J. Doe";
+                screen.RunTestAssayCommand.Execute(null);
+                SimulatorRun.Until(() => proxy.IsProtocolRunning);
+                TheProgram.Answers["Question"] = true;
+                screen.CancelCommand.Execute(null);
+                SimulatorRun.Until(() => closed() > 1, 300);
+            };
+            Assert.True(SimulatorRun.Until(() => about.RunTestAssayCommand.CanExecute(null)));
+            about.RunTestAssayCommand.Execute(null);
+            Assert.Equal(2, closed());
+            Assert.Equal(saved, reports());
         }
 
         /// <summary>A mail server that takes one mail and returns the lines it was sent.</summary>

@@ -722,7 +722,7 @@ namespace MIRONO.Infrastructure.Events
         ErrorDeckProcessing = 446,
         ErrorMovingPlateToFinal = 447,
         // The Run Test Assay screen (051) ends its run on ExecutionFinished, with the result file
-        // End_Assay_Success hands on.
+        // End_Assay_Success hands on, and on ProtocolOperationFailed (End_Assay_After_Error).
         ExecutionFinished = RequestGoodAssayCompletion,
         ExitDialog = 449,
         ExpiredPlate = 450,
@@ -961,7 +961,7 @@ namespace MIRONO.Infrastructure.Events
         PromptUserForPermissionToAbortAllTests = ConfirmAllTestsAbort,
         PromptUserForPermissionToCompleteAbortCurrentTest = ConfirmCurrentTestAbort,
         ProtocolFailure = 685,
-        ProtocolOperationFailed = 686,
+        ProtocolOperationFailed = RequestSendBadAssayNotification,
         QualityThresholdChanged = 687,
         Question = 688,
         ReOpenDoorTimerClosed = 689,
