@@ -721,7 +721,9 @@ namespace MIRONO.Infrastructure.Events
         ErrorCartridgeStatus = 445,
         ErrorDeckProcessing = 446,
         ErrorMovingPlateToFinal = 447,
-        ExecutionFinished = 448,
+        // The Run Test Assay screen (051) ends its run on ExecutionFinished, with the result file
+        // End_Assay_Success hands on, and on ProtocolOperationFailed (End_Assay_After_Error).
+        ExecutionFinished = RequestGoodAssayCompletion,
         ExitDialog = 449,
         ExpiredPlate = 450,
         FailedToWriteHistory = 451,
@@ -959,7 +961,7 @@ namespace MIRONO.Infrastructure.Events
         PromptUserForPermissionToAbortAllTests = ConfirmAllTestsAbort,
         PromptUserForPermissionToCompleteAbortCurrentTest = ConfirmCurrentTestAbort,
         ProtocolFailure = 685,
-        ProtocolOperationFailed = 686,
+        ProtocolOperationFailed = RequestSendBadAssayNotification,
         QualityThresholdChanged = 687,
         Question = 688,
         ReOpenDoorTimerClosed = 689,
