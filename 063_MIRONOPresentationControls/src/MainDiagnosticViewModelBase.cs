@@ -24,6 +24,7 @@ namespace MIRONO.Presentation.Controls
             this.EventAggregator.GetEvent<TestStatusChangedEventBackground>().Subscribe(this.OnTestStatusChange, ThreadOption.UIThread, true);
             this.EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(this.OnClientAttentionRequested, ThreadOption.UIThread, true);
             this.EventAggregator.GetEvent<DisplayXFeTestsResultsEvent>().Subscribe(this.OnDisplayTestsResults, ThreadOption.UIThread, true);
+            this.EventAggregator.GetEvent<SystemStatusChangeEvent>().Subscribe(this.OnSystemStatusChanged, true);
         }
 
         /// <summary>
@@ -36,6 +37,7 @@ namespace MIRONO.Presentation.Controls
             {
                 _isConnected = value;
                 RaisePropertyChanged(() => IsConnected);
+                RaisePropertyChanged(() => Enabled);
             }
         }
 
@@ -99,6 +101,15 @@ namespace MIRONO.Presentation.Controls
             }
         }
 
+        /// <summary>
+        /// The instrument is connected once the service proxy has started its services, as the diagnostic pages take it.
+        /// </summary>
+        private void OnSystemStatusChanged(SystemStatusChange e)
+        {
+            if (e.Status == SystemStatusChangeEventType.ServicesStarted)
+                this.IsConnected = true;
+        }
+
         private void OnDisplayTestsResults(DisplayTestsResultsArgs args)
         {
             if (args == null || !this.TestOwner)
@@ -115,6 +126,7 @@ namespace MIRONO.Presentation.Controls
                 this.EventAggregator.GetEvent<TestStatusChangedEventBackground>().Unsubscribe(this.OnTestStatusChange);
                 this.EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Unsubscribe(this.OnClientAttentionRequested);
                 this.EventAggregator.GetEvent<DisplayXFeTestsResultsEvent>().Unsubscribe(this.OnDisplayTestsResults);
+                this.EventAggregator.GetEvent<SystemStatusChangeEvent>().Unsubscribe(this.OnSystemStatusChanged);
                 base.Dispose();
             }
             catch (Exception ex)
