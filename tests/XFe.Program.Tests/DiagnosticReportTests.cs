@@ -35,6 +35,9 @@ namespace XFe.Program.Tests
             TheProgram.Start(MakeTheSystemCheck);
             var proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(SpinWait.SpinUntil(() => proxy.IsRunning, Timeout));
+            // The screens made before the instrument connected are enabled once the proxy has started its services.
+            Assert.True(TheProgram.Get<DiagnosticRootViewModel>().Enabled);
+            Assert.True(TheProgram.Get<PreferencesRootViewModel>().Enabled);
             var locator = TheProgram.Get<IAppAndInstrumentLocator>();
             // The controller the diagnostic pages start their tests on (063 DiagnosticViewModelBase.ExecuteStartTest).
             var controller = locator.GetController(XfeSettings.ControllerName + "Sim");
@@ -94,11 +97,22 @@ namespace XFe.Program.Tests
             Assert.Empty(failures);
         }
 
-        /// <summary>Preferences, Diagnostic: the diagnostic screen and its pages (062), the System Check page the screen opens on; Start waits for the instrument.</summary>
+        /// <summary>
+        /// Preferences, Diagnostic: the diagnostic screen and its pages (062), the System Check page the screen opens on, and
+        /// the preferences screen; they and Start wait for the instrument.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void MakeTheSystemCheck()
         {
-            var page = Assert.IsType<SystemDiagnosticViewModel>(TheProgram.Get<DiagnosticRootViewModel>().CurrentOption);
+            var root = TheProgram.Get<DiagnosticRootViewModel>();
+            Assert.False(root.Enabled);
+            // The general page's folder and database as a user has saved them there (Mono's dependency properties refuse the
+            // null a fresh configuration gives, and the preferences screen makes every page).
+            var configuration = TheProgram.Get<IConfigurationService>();
+            configuration.Set(ConfigurationSetting.TemplateDirectory, Path.GetFullPath("Templates"), "");
+            configuration.Set(ConfigurationSetting.LastCloneDatabasePath, Path.GetFullPath("cyclone.cyclonedb"), "");
+            Assert.False(TheProgram.Get<PreferencesRootViewModel>().Enabled);
+            var page = Assert.IsType<SystemDiagnosticViewModel>(root.CurrentOption);
             Assert.False(page.StartTestCommand.CanExecute(null));
             _systemCheck = page;
         }
