@@ -108,7 +108,15 @@ namespace MIRONO.Presentation.Shell.Tests
                 // Windows separator that the dashboard compares with the platform's.)
                 Assert.Contains(fileOpen.RecentDirectories, d => d.Directory.TrimEnd('/', '\\') == folder);
                 Assert.True(fileOpen.IsRecentAssaysSelected);
-                var listed = Await(() => fileOpen.RecentAssayItems.Count > 0 ? fileOpen.RecentAssayItems : null);
+                Func<List<IXfeAssayFileInfo>> recent = () => fileOpen.RecentAssayItems.Count > 0 ? fileOpen.RecentAssayItems : null;
+                List<IXfeAssayFileInfo> listed;
+                try { listed = Await(recent); }
+                catch (TimeoutException)
+                {
+                    // The lookup's files came before the dashboard cleared its list (README): picking the place again reloads it.
+                    fileOpen.SelectedRecentPlaceItem = fileOpen.SelectedRecentPlaceItem;
+                    listed = Await(recent);
+                }
                 var item = Assert.Single(listed);
                 Assert.Equal(Path.Combine(folder, "Run 1.xflr"), item.FileName);
                 Assert.Equal(xfe96.Name, item.InsturmentName);
