@@ -396,21 +396,22 @@ namespace XFe.Program.Tests
             TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(
                 request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
             Func<bool> ended = () => { lock (statuses) return statuses.Contains(SystemStatusChangeEventType.AssayActionEnded); };
+            // Each action is given 3 minutes: under load a simulator's move has outlasted one (the plate, the cartridge).
             Action<ICommand> act = command => { lock (statuses) statuses.Clear(); Assert.True(command.CanExecute(null)); command.Execute(null); };
 
             Assert.True(proxy.IsCellPlateLoaded());
             Assert.True(probes.LoadCartridgeCommand.CanExecute(null) && !probes.StripCartridgeCommand.CanExecute(null));
             act(tray.TrayOutCommand);
-            Assert.True(Until(() => ended() && tray.TrayInCommand.CanExecute(null)), "the tray did not go out");
+            Assert.True(Until(() => ended() && tray.TrayInCommand.CanExecute(null), 180), "the tray did not go out");
             act(tray.TrayInCommand);
-            Assert.True(Until(() => ended() && !proxy.IsCellPlateLoaded() && tray.TrayOutCommand.CanExecute(null)), "the plate was not taken off");
+            Assert.True(Until(() => ended() && !proxy.IsCellPlateLoaded() && tray.TrayOutCommand.CanExecute(null), 180), "the plate was not taken off");
 
             act(probes.LoadCartridgeCommand);
-            Assert.True(Until(() => ended() && probes.StripCartridgeCommand.CanExecute(null)), "no cartridge was loaded");
+            Assert.True(Until(() => ended() && probes.StripCartridgeCommand.CanExecute(null), 180), "no cartridge was loaded");
             Assert.False(probes.LoadCartridgeCommand.CanExecute(null));
             act(probes.StripCartridgeCommand);
             Func<bool> unloaded = () => { lock (requests) return requests.Contains(ClientAttentionRequest.UnloadPlateFromTray); };
-            Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null)), "the cartridge was not stripped");
+            Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null), 180), "the cartridge was not stripped");
             Assert.False(probes.StripCartridgeCommand.CanExecute(null));
         }
 
