@@ -178,7 +178,7 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>A new assay on the XFe96, as the home screen's new assay makes it from the blank kit.</summary>
-        private static XfeAssay NewAssay() => (XfeAssay)TheProgram.Container.GetExportedValues<IKit>().Single(k => k.Id == Guid.Empty)
+        internal static XfeAssay NewAssay() => (XfeAssay)TheProgram.Container.GetExportedValues<IKit>().Single(k => k.Id == Guid.Empty)
             .CreateAssay(TheProgram.Container.GetExportedValues<IInstrumentType>().Single(i => i.Id == AppAndInstrumentLocator.Xfe96Guid), -1);
 
         private static Exception Cause(Exception e) =>

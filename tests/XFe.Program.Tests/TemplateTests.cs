@@ -26,8 +26,7 @@ namespace XFe.Program.Tests
             IXfeFileManager files = TheProgram.Get<IXfeFileManager>();
 
             // A new XFe96 assay from the kit, with three groups of eight wells, as the design screen numbers them.
-            IInstrumentType xfe96 = TheProgram.Container.GetExportedValues<IInstrumentType>().Single(i => i.Id == AppAndInstrumentLocator.Xfe96Guid);
-            var assay = (XfeAssay)TheProgram.Container.GetExportedValues<IKit>().Single(k => k.Id == Guid.Empty).CreateAssay(xfe96, -1);
+            XfeAssay assay = PreferenceTests.NewAssay();
             for (int g = 0; g < 3; g++)
             {
                 var group = new WellGroup { GroupName = "Group " + g, Ordinal = assay.Groups.Max(x => x.Ordinal) + 1 };
