@@ -219,12 +219,18 @@ namespace XFe.Program.Tests
             Assert.True(Until(() => (tray = controller.MonitorTemperature()) >= 36.5 && tray < 37.5, 35), "the tray reads " + tray);
 
             // The XFe8 computes no temperature-corrected Ksv (README): its O2 run (O2LevelsAndOcr) goes at 37.
-            if (XfeSettings.ControllerName != "ControllerXFe_8") return;
+            if (!O2Run) return;
             widget.TrayTargetTemperature = 37.0;
             widget.SaveCommand.Execute(null);
             loopStep();
             Assert.Equal(37.0, proxy.CurrentSetTemperature);
         }
+
+        /// <summary>
+        /// Whether the session's run is the O2 run (on the XFe8): its measurements are of 7 ticks, the fewest the O2 levels and
+        /// OCR are calculated from (O2LevelsAndOcr).
+        /// </summary>
+        private static bool O2Run => XfeSettings.ControllerName == "ControllerXFe_8";
 
         /// <summary>The session, compiled once the start has let the tests' WPF copies load.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -248,8 +254,7 @@ namespace XFe.Program.Tests
             // The run, started from the design and followed by the run monitor.
             var items = new List<ProtocolSubInstruction>();
             events.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe(item => { lock (items) items.Add(item.ProtocolIndex); }, true);
-            // On the XFe8 the measurements are of 7 ticks, the fewest the O2 levels and OCR are calculated from (O2LevelsAndOcr).
-            bool o2 = XfeSettings.ControllerName == "ControllerXFe_8";
+            bool o2 = O2Run;
             AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy, o2 ? 7 : 3));
             XfeAssay assay = monitor.Assay;
             var shown = new List<object>();
