@@ -96,11 +96,10 @@ namespace XFe.Program.Tests
 
         /// <summary>
         /// A drive with two plate files, a cartridge file, two cell lines of the catalog and an instrument configuration;
-        /// the shell's widgets made, as the shell makes them (the status widget asks the user about what a drive holds).
+        /// the shell's widgets made as the start makes them (the status widget asks the user about what a drive holds).
         /// </summary>
         private static string FilledDrive()
         {
-            TheProgram.Container.GetExportedValues<IWidget>();
             // The catalog's listener and deployer know the catalog's types from the types of every loaded assembly, which
             // Mono can't list for the parts that name WPF types (the catalog's own among them): they get the types that load
             // (the catalog's all), as the program's catalog is read here.

@@ -174,8 +174,6 @@ namespace XFe.Program.Tests
         public static IXFEServiceProxy Connect()
         {
             TheProgram.Start();
-            // The widgets, made as the program starts, follow the connection (the temperature widget saves once a status has reached it).
-            TheProgram.Container.GetExportedValues<IWidget>();
             IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(Until(() => proxy.IsRunning, 120), "the proxy did not start: " + string.Join("; ", TheProgram.Dialogs));
             Assert.True(proxy.IsConnectedToInstrument);
@@ -441,7 +439,7 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>The program's widget of the given view model type.</summary>
-        private static T Widget<T>() => (T)TheProgram.Container.GetExportedValues<IWidget>().Single(w => w.GetType() == typeof(T));
+        private static T Widget<T>() => (T)TheProgram.Widgets.Single(w => w.GetType() == typeof(T));
 
         /// <summary>Waits until the condition holds; the instrument works on its own threads.</summary>
         internal static bool Until(Func<bool> condition, int seconds = 60)

@@ -27,7 +27,7 @@ namespace XFe.Program.Tests
             Assert.NotNull(TheProgram.Get<IXfeContentService>());
             Assert.NotNull(TheProgram.Get<ITestServiceProvider>());
             Assert.Equal(new[] { "HeaterWidgetViewModel", "ProbeWidgetViewModel", "StatusWidgetViewModel", "TemperatureWidgetViewModel", "TrayWidgetViewModel" },
-                container.GetExportedValues<IWidget>().Select(w => w.GetType().Name).OrderBy(n => n));
+                TheProgram.Widgets.Select(w => w.GetType().Name).OrderBy(n => n));
             Assert.Equal(5, container.GetExportedValues<IModule>().Count());
             Assert.Equal(9, container.GetExportedValues<IVisualization>().Count());
 

@@ -51,6 +51,24 @@ namespace XFe.Program.Tests
 
         public static T Get<T>() => Container.GetExportedValue<T>();
 
+        /// <summary>The widgets the shell's window shows (its view model's Widgets), made as the start shows the window.</summary>
+        public static List<IWidget> Widgets { get; private set; }
+
+        /// <summary>
+        /// The user's answer to a dialog launched through the dialog service (LaunchDialog's view model, as the status widget
+        /// launches its message boxes): the dialog's positive button, or its negative one (Cancel) where Negative says so.
+        /// </summary>
+        public static object Press(object[] launched) => Press(launched, "PositiveResponseCommand");
+
+        public static object PressNegative(object[] launched) => Press(launched, "NegativeResponseCommand");
+
+        private static object Press(object[] launched, string button)
+        {
+            var command = launched[0].GetType().GetProperty(button)?.GetValue(launched[0]) as System.Windows.Input.ICommand;
+            if (command != null && command.CanExecute(null)) command.Execute(null);
+            return null;
+        }
+
         /// <summary>
         /// Runs body in an application domain over the program's folder whose configuration is the shipped XFe.exe.config
         /// with a new empty application data folder (a fresh configuration) and the given appSettings ("key=value").
@@ -143,6 +161,9 @@ namespace XFe.Program.Tests
                 if (XfeSettings.IsRunningOnDevice) container.GetExportedValue<IXFEServiceProxy>().Start();
             }
 
+            // The shell's window shows its view model's widgets (ApplicationShell.xaml's items bound to ShellViewModel.Widgets).
+            Widgets = ShellWidgets(container);
+
             // What the shell window does once loaded (ApplicationShell_Loaded): the update and content services start
             // unless the audit trail is on.
             if (!container.GetExportedValue<IConfigurationService>().Get<bool>(ConfigurationSetting.AuditTrailEnabled))
@@ -153,6 +174,13 @@ namespace XFe.Program.Tests
 
             return container;
         }
+
+        /// <summary>
+        /// What ShellViewModel.Widgets gives the window: every widget export made, in the order of its ID (the view model
+        /// itself does not load under Mono: it holds a WPF view).
+        /// </summary>
+        private static List<IWidget> ShellWidgets(CompositionContainer container) =>
+            container.GetExports<IWidget, IExportOrderMap>().OrderBy(s => s.Metadata.ID).Select(lazy => lazy.Value).ToList();
 
         /// <summary>The WPF application the start runs in (the tests' copy under Mono), made once the copies load.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
