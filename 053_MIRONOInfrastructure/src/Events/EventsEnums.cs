@@ -434,7 +434,9 @@ namespace MIRONO.Infrastructure.Events
         CartridgeRemovalRequest = 170,
         ClientDsconnected = 171,
         CodeTargetNotFound = 172,
-        Comment = 173,
+        // The controller's cartridge preload (007 PreLoadCartridgeOperation) asks whether the user is ready to load the calibrant
+        // plate and cartridge under this name; the status widget (096) shows that question as LoadCartridgeAndPlate.
+        Comment = LoadCartridgeAndPlate,
         Confirm = 174,
         ConfirmRetryAbort = 175,
         ControllerBusy = 176,
@@ -612,7 +614,9 @@ namespace MIRONO.Infrastructure.Events
         ProcessCompleteCartridgeAssayPlate = 340,
         ValidateAssayResults = RequestGoodAssayCompletion,
         // Names the test base (048) uses.
-        EjectBothCartridgeAndPlate = 342,
+        // The test base (048) asks to remove the plate and cartridge under this name; the status widget (096) shows that
+        // dialog as UnloadCartridgeAndPlate. The hardware tests that ask the same under their own names are joined to it too.
+        EjectBothCartridgeAndPlate = UnloadCartridgeAndPlate,
         EjectCartridgeAndHit = 343,
         EjectPlate = 344,
         LoadCartridge = 345,
@@ -651,7 +655,8 @@ namespace MIRONO.Infrastructure.Events
         BarCodeReadErrorLoad2 = 376,
         BarCodeVerifyCartridgeError = 377,
         BarCodeVerifyPlateError = 378,
-        BlockUntilAcknowledged = 379,
+        // The solenoid test (047) asks to remove the plate and cartridge (the widget's UnloadCartridgeAndPlate).
+        BlockUntilAcknowledged = UnloadCartridgeAndPlate,
         Blocking = 380,
         ButtonCloseClicked = 381,
         ButtonShowMeFirstClicked = 382,
@@ -660,19 +665,26 @@ namespace MIRONO.Infrastructure.Events
         CalibrationErrors = 385,
         Cancel = 386,
         CartridgeExpiredWarning = 387,
-        CartridgeFailure = 388,
+        // The calibration test (005) asks to remove the cartridge and calibrant plate under this name and RequestCartridge
+        // (the widget's UnloadCartridgeAndPlate).
+        CartridgeFailure = UnloadCartridgeAndPlate,
         CartridgeInformationIssue = 389,
-        CartridgeLoadChangeMessage = 390,
-        CartridgeLoadChangeMessageOption1 = 391,
-        CartridgeLoadChangeMessageOption2 = 392,
-        CartridgeLoadChangeMessageOption3 = 393,
-        CartridgeLoadMessage = 394,
+        // The barcode test (003) asks for a cartridge with a valid barcode on the tray under these four names, one a load message
+        // option; the status widget (096) shows the barcode test's load dialog as LoadBarcodeTest.
+        CartridgeLoadChangeMessage = LoadBarcodeTest,
+        CartridgeLoadChangeMessageOption1 = LoadBarcodeTest,
+        CartridgeLoadChangeMessageOption2 = LoadBarcodeTest,
+        CartridgeLoadChangeMessageOption3 = LoadBarcodeTest,
+        // The barcode test's (003) cartridge load; the widget shows it as LoadCartridgeDiagnostics.
+        CartridgeLoadMessage = LoadCartridgeDiagnostics,
         CartridgeReadyRemove = 395,
         CartridgeRemoved = 396,
         CartridgeShouldBeStripped = 397,
         CartridgeShouldNotBeStripped = 398,
         CartridgeToInstrument = 399,
-        CartridgeUnloadRunningChangeMessage = 400,
+        // The barcode test (003) asks to remove what is on the tray under this name and PlateUnloadChangeMessage; the widget
+        // shows the barcode test's unload dialog as LoadAfterLoadCartridgeDiagnostics.
+        CartridgeUnloadRunningChangeMessage = LoadAfterLoadCartridgeDiagnostics,
         CellPlateToInstrumentTimedOut = 401,
         CheckPlateNotDetected = 402,
         ChoseCorrectFirmwareFile = 403,
@@ -712,8 +724,9 @@ namespace MIRONO.Infrastructure.Events
         DoorIsNotClosed = 436,
         EOFirmwarewrongVersion = 437,
         ERR_PROTOCOLABORT = 438,
-        Eject = 439,
-        EjectEndOfTest = 440,
+        // The light leak test (040) asks to remove the cartridge and its plate (the widget's UnloadCartridgeAndPlate).
+        Eject = UnloadCartridgeAndPlate,
+        EjectEndOfTest = UnloadCartridgeAndPlate,
         EmailFileFailed = 441,
         EnvironmentalConditionError = 442,
         ErrorAssayStartFailure = 443,
@@ -770,7 +783,9 @@ namespace MIRONO.Infrastructure.Events
         LaunchServiceLog = 492,
         LidShouldBeOff = 493,
         LidShouldBeOn = 494,
-        LiquidPlateNotDetectedYesNo = 495,
+        // The calibration test (005) asks to load the cartridge under these two names; the widget shows a test's cartridge
+        // load as LoadCartridgeTest.
+        LiquidPlateNotDetectedYesNo = LoadCartridgeTest,
         Listen = 496,
         Listen2 = 497,
         Listen3 = 498,
@@ -778,7 +793,7 @@ namespace MIRONO.Infrastructure.Events
         LoadBarcodeTest = 500,
         LoadCartridgeDiagnostics = 501,
         LoadCartridgeFlush = 502,
-        LoadCartridgeNotDetectedYesNo = 503,
+        LoadCartridgeNotDetectedYesNo = LoadCartridgeTest,
         LoadCartridgePlateTest = 504,
         LoadCartridgeTest = 505,
         LoadCellPlateAfterQCConditioning = 506,
@@ -798,8 +813,10 @@ namespace MIRONO.Infrastructure.Events
         LoadUtilityPlateTest = 520,
         LoadingTimedOut = 521,
         LogWriteFileFailed = 522,
-        ManualCartridgeRemoval = 523,
-        MotorClientAttentionPressOK = 524,
+        // The injection zero (034) and z-probes (101) tests ask to remove the plate and cartridge (the widget's
+        // UnloadCartridgeAndPlate).
+        ManualCartridgeRemoval = UnloadCartridgeAndPlate,
+        MotorClientAttentionPressOK = UnloadCartridgeAndPlate,
         MotorError = 525,
         MotorTypeNotSet = 526,
         MotorTypeRequired = 527,
@@ -814,13 +831,15 @@ namespace MIRONO.Infrastructure.Events
         MoveProbesHomeFailureDialogInterlockBlocking2 = 536,
         MovingPlateToFinalPosition = 537,
         NoAssayDataToProcess = 538,
-        NoCartridgeDetected = 539,
+        // The gripper test (028) asks to remove the plate and cartridge (the widget's UnloadCartridgeAndPlate).
+        NoCartridgeDetected = UnloadCartridgeAndPlate,
         NoMessage = 540,
         NonBioQCDataReady = 541,
         NonBioQCRunTestComplete = 542,
         O2CalibrationCompleted = 543,
         O2CalibrationCompleted2385 = 544,
-        OVERALL_SYSTEM_TEST3_REMOVE_INTERFACE = 545,
+        // The holding pressure test (030) asks to remove the plate and cartridge (the widget's UnloadCartridgeAndPlate).
+        OVERALL_SYSTEM_TEST3_REMOVE_INTERFACE = UnloadCartridgeAndPlate,
         Ok = 546,
         Ok_Cancel = 547,
         OpenDiagnosticResultsLocation = 548,
@@ -830,13 +849,17 @@ namespace MIRONO.Infrastructure.Events
         PhCalComplete = 552,
         PhCalibrationCompleted = 553,
         PickUpUtilityPlate = 554,
-        PlaceCartridge = 555,
+        // The injection test (033) asks to place its cartridge under this name; the widget shows it as LoadInjectionTest.
+        PlaceCartridge = LoadInjectionTest,
         PlateBarCodeOpenClosedError = 556,
         PlateBarCodeReadError = 557,
         PlateBarCodeReadError2 = 558,
-        PlateLoadChangeMessage = 559,
+        // The barcode test (003, from the service utility) asks for a plate with a valid barcode (the widget's
+        // LoadUtilityPlateBarcodeTest).
+        PlateLoadChangeMessage = LoadUtilityPlateBarcodeTest,
         PlateNotFound = 560,
-        PlateUnloadChangeMessage = 561,
+        // See CartridgeUnloadRunningChangeMessage.
+        PlateUnloadChangeMessage = LoadAfterLoadCartridgeDiagnostics,
         PlateWillBeEjected = 562,
         PleaseCheckPlateTypeIsCorrect = 563,
         PleaseCheckSiliconeInserts = 564,
@@ -970,7 +993,8 @@ namespace MIRONO.Infrastructure.Events
         ReanalyzedOnInstrument = 692,
         RebootRequested = 693,
         RemovePlateAndCartridge = 694,
-        RequestCartridge = 695,
+        // See CartridgeFailure.
+        RequestCartridge = UnloadCartridgeAndPlate,
         RequestCoverClosingOperation = 696,
         RequestDoorClosingOperation = 697,
         RequestDoorCloverClosingOperation = 698,
