@@ -14,6 +14,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Modules.Preferences.ViewModel;
 using MIRONO.Presentation.Controls.TestResult;
 using MIRONO.Presentation.Shell.ViewModel;
+using MIRONO.Widgets.StatusWidget.ViewModel;
 using Xunit;
 using TestStatus = MIRONO.Presentation.Controls.TestResult.TestStatus;
 
@@ -50,10 +51,15 @@ namespace XFe.Program.Tests
             IEventAggregator events = TheProgram.Get<IEventAggregator>();
             var ended = new ManualResetEventSlim();
             events.GetEvent<TestStatusChangedEventBackground>().Subscribe(c => { if (c.Status == TestStatusChangeEventType.MultiEnd) ended.Set(); }, ThreadOption.PublisherThread, true);
-            // The operator: says yes to each question and goes on at each request of the instrument.
+            // The operator: says yes to each question and answers each of the status widget's dialogs with its positive button.
             ITestInterface test = null;
             events.GetEvent<TestNeedUserActionEvent>().Subscribe(r => test.ContinueTest(r.Type == TestAnswerType.YesNoCancel ? TestAnswer.Yes : TestAnswer.OK), ThreadOption.BackgroundThread, true);
-            events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => controller.ContinueAction(), ThreadOption.BackgroundThread, true);
+            var shown = new List<ClientAttentionRequest>();
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(launched =>
+            {
+                if (launched[0] is MessageBoxViewModel box) lock (shown) shown.Add(box.Status);
+                return TheProgram.Press(launched);
+            });
 
             var failures = new List<string>();
             foreach (string part in new[] { "BarcodeTest", "CalibrationTest", "CommTest", "EODriftTest", "LEDDriftTest", "AutozeroTest", "GripperTest",
@@ -64,12 +70,18 @@ namespace XFe.Program.Tests
                 string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
                 if (listed.Contains(test))
                 {
-                    // Started as the diagnostic pages start it; one that warms the instrument up for minutes is stopped by
-                    // the operator. The test ends on its own thread with its report.
+                    // Started as the diagnostic pages start it; one that warms the instrument up for minutes, or waits for a
+                    // request that no dialog shows, is stopped by the operator. The gripper test loads and unloads the cartridge
+                    // ten times to its result, its prompts answered in the widget's dialogs. The test ends on its own thread with
+                    // its report.
                     ended.Reset();
+                    lock (shown) shown.Clear();
                     provider.StartMultipleTest(controller, new List<ITestInterface> { test });
-                    if (!ended.Wait(TimeSpan.FromSeconds(15))) provider.AbortMultipleTest();
-                    Assert.True(ended.Wait(Timeout), part);
+                    if (part != "GripperTest" && !SimulatorRun.Until(() => ended.IsSet, 15)) provider.AbortMultipleTest();
+                    Assert.True(SimulatorRun.Until(() => ended.IsSet, (int)Timeout.TotalSeconds), part);
+                    if (part == "GripperTest")
+                        Assert.True(test.CurrentTestResult != TestResult.Aborted && shown.Contains(ClientAttentionRequest.LoadCartridge)
+                            && shown.Contains(ClientAttentionRequest.UnloadCartridgeAndPlate), test.TestResultDescription + ": " + string.Join(", ", shown));
                 }
                 else
                 {
