@@ -433,7 +433,7 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         DefaultScanZOffset = 391,
         DefaultScan_ScanZCommand_Command = 392,
         DefaultScan_ScanZCommand_Velocity = 393,
-        DefaultUnitsList = 394,
+        DefaultUnitsList = PrimaryConcUnit,
         DefaultWaitTime = 395,
         DefaultWaitTimePE = 396,
         DefaultWellExc = 397,
@@ -1228,8 +1228,8 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         ZcAxisReferencingLimitSteps = 1188,
         ZcAxisReferencingOffsetSteps = 1189,
         BufferFactorWetDry = 1190,
-        LiquidInjectionUnits = 1191,
-        UnitOfMeasures = 1192,
+        LiquidInjectionUnits = PrimaryConcUnit,
+        UnitOfMeasures = PrimaryConcUnit,
         UsePPRinReports = 1193,
         // Named by the XFe8 controller (012).
         TrayTargetTemperatureTolerance = 1194
