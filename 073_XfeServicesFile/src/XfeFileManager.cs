@@ -3833,7 +3833,7 @@ namespace Xfe.Services.File
                 if (assay.AssayType == AssayType.QCAssay)
                 {
                     var dateTime = DateTime.Now;
-                    var insLotPathPart = autoNameFiles ? ConfigurationService.Get<string>(ConfigurationSetting.InstQcAssaysDirectory) : XfeSettings.QCAssaysDirectory;
+                    var insLotPathPart = ConfigurationService.Get<string>(autoNameFiles ? ConfigurationSetting.InstQcAssaysDirectory : ConfigurationSetting.QCAssaysDirectory);
                     // Unlike GetSaveFileName, the date parts here are not zero-padded. For
                     // example, month 3, day 7 gives "37" in place of "0307".
                     path = insLotPathPart + "QCAssay_" + assay.InstrumentSerialNumber + "_" + dateTime.Year.ToString() + dateTime.Month.ToString() + dateTime.Day.ToString() + "_" + dateTime.Hour.ToString() + dateTime.Minute.ToString() + "_" + BarcodeDecoder.GetCartridgeLot(assay.CartridgeBarcode) + "_" + assay.PlateBarcode + ".xflr";

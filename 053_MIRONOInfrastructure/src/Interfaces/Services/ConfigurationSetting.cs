@@ -987,7 +987,7 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         PurgeStabilizationTime = 947,
         PurgeTicks = 948,
         PurgeVol = 949,
-        QCAssaysDirectory = 950,
+        QCAssaysDirectory = PathToQCReadsSaveFolder,
         ReadDelayTime = 951,
         ReadableTime96h = 952,
         ReadyRequestTimeOut96h = 953,

@@ -8,7 +8,7 @@ namespace MIRONO.Client.Domain
     /// </summary>
     public enum Analytes { O2 = 1, PH = 2, CO2 = 3 }
 
-    public enum AssayType { Experimental, Screening, Titration, QC, AFL_CALIBRANT = 4, CartridgeAssay = 5, ConditionerLoad = 6, DataQC = 7, DataViewer = 8, ECAR = 9, InFusion = 10, KineticFluospheres = 11, KitAssay = 12, OxygenConsumption = 13, Pharmacology = 14, Plating = 15, Protocol = 16, QCAssay = 17, QCKitAssay = 18, Shunt = 19, TITRATION = 20, Test = 21, InvalidAssay = 22, ENZYME_ACTIVITY = 23, XFE_CL8_STRIP_ASSAY = 24, Equilibration = 25, ProbeCalibration = 26 }
+    public enum AssayType { Experimental, Screening, Titration, QC, AFL_CALIBRANT = 4, CartridgeAssay = 5, ConditionerLoad = 6, DataQC = 7, DataViewer = 8, ECAR = 9, InFusion = 10, KineticFluospheres = 11, KitAssay = 12, OxygenConsumption = 13, Pharmacology = 14, Plating = 15, Protocol = 16, QCAssay = QCKitAssay, QCKitAssay = 18, Shunt = 19, TITRATION = 20, Test = 21, InvalidAssay = 22, ENZYME_ACTIVITY = 23, XFE_CL8_STRIP_ASSAY = 24, Equilibration = 25, ProbeCalibration = 26 }
 
     /// <summary>
     /// Numbering starts at 1, so 0 is not a defined barcode type.
