@@ -230,6 +230,8 @@ namespace NoiseTest {
             //Calibration
             try
             {
+                // The calibration reads the controller's current assay: set it as the other calibrating tests do.
+                Controller.CurrentAssay = Controller.InstrumentType.CreateAssay();
                 // Calibration runs after the stage moves and before any reading. A true result is
                 // treated as a failed calibration and aborts the test.
                 if (Controller.DoCalibration(Controller.ControllerEO.GetAvailableAnalytes(), true))

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Diagnostics;
+using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using Moq;
 using Xunit;
@@ -16,6 +18,9 @@ namespace Diagnostics.Tests
         public NoiseTestTests()
         {
             harness.Communication.SetupGet(c => c.InstrumentDescriptor).Returns(InstrumentDescriptor.ThermorackF);
+            var instrument = new Mock<IInstrumentType>();
+            instrument.Setup(i => i.CreateAssay()).Returns(new XfeAssay());
+            harness.Controller.SetupGet(c => c.InstrumentType).Returns(instrument.Object);
             program = new ProgramHarness(harness);
             test = program.Compose<NoiseTest.NoiseTest>();
             test.InitializeTest(harness.Instrument, false);
@@ -45,6 +50,8 @@ namespace Diagnostics.Tests
             Assert.Equal(new List<double> { 0, 1 }, DiagnosticHarness.Field<Dictionary<string, List<double>>>(test, "_StdDevRef")["O2"]);
             Assert.Equal(new List<int> { 12, 21 }, DiagnosticHarness.Field<Dictionary<string, List<List<int>>>>(test, "_testData")["O2"][1]);
             harness.EO.Verify(e => e.AllLEDOff(string.Empty, false));
+            // The calibration reads the controller's current assay: the test sets the instrument's new assay first.
+            Assert.IsType<XfeAssay>(harness.Controller.Object.CurrentAssay);
             harness.Controller.Verify(c => c.DoCalibration(It.Is<IList<string>>(a => a.Count == 1 && a[0] == "O2"), true, true, false, false, false, false, true, true, false, false));
             Assert.False(test.AvailableInUtility);
         }
