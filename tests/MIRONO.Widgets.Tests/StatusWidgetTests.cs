@@ -55,7 +55,7 @@ namespace MIRONO.Widgets.Tests
             _program.OnUi(() => _program.Analyzer.Connected());
 
             Assert.Equal(SystemStatusChangeEventType.SystemNotBusy, widget.Status);
-            Assert.Equal(new[] { "System started", "SystemNotBusy " }, widget.StatusMessages.Select(m => m.Message));
+            Assert.Equal(new[] { "System started", SystemStatusChangeEventType.SystemNotBusy + " " }, widget.StatusMessages.Select(m => m.Message));
         }
 
         [Fact]

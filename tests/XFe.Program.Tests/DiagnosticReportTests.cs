@@ -115,7 +115,12 @@ namespace XFe.Program.Tests
             var page = Assert.IsType<SystemDiagnosticViewModel>(root.CurrentOption);
             Assert.False(page.StartTestCommand.CanExecute(null));
             _systemCheck = page;
+            // The About page, made with the shell's menu: the Enabled it shows at each change.
+            var about = TheProgram.Get<HomeAboutViewModel>();
+            about.PropertyChanged += (s, e) => { if (e.PropertyName == "Enabled") _aboutEnabled = about.Enabled; };
         }
+
+        private static bool? _aboutEnabled;
 
         /// <summary>
         /// Once the instrument is connected, the System Check page lists the tests compatible with it in its groups, all
@@ -142,8 +147,10 @@ namespace XFe.Program.Tests
             foreach (MironoTest test in two) test.IsChecked = true;
             string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
             Assert.True(page.StartTestCommand.CanExecute(null));
+            _aboutEnabled = null;
             page.StartTestCommand.Execute(null);
             Assert.True(SimulatorRun.Until(() => !page.AreTestsRunning, 180), "the page's run did not end: " + page.CurrentTestString);
+            Assert.True(SimulatorRun.Until(() => _aboutEnabled == true), "the About page is not enabled again");
             Assert.All(two, t => Assert.True(t.IsComplete && (t.Status == TestStatus.Passed || t.Status == TestStatus.Failed), t.Test.TestName + ": " + t.Status));
             Assert.All(tests.Except(two), t => Assert.False(t.IsComplete, t.Test.TestName));
             string[] reports = Directory.GetFiles(folder).Except(before).ToArray();

@@ -171,9 +171,9 @@ namespace XFe.Program.Tests
         }
 
         /// <summary>The program's start: the proxy starts its services and connects to the simulator without asking the user anything.</summary>
-        public static IXFEServiceProxy Connect()
+        public static IXFEServiceProxy Connect(Action screens = null)
         {
-            TheProgram.Start();
+            TheProgram.Start(screens);
             IXFEServiceProxy proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(Until(() => proxy.IsRunning, 120), "the proxy did not start: " + string.Join("; ", TheProgram.Dialogs));
             Assert.True(proxy.IsConnectedToInstrument);

@@ -1,4 +1,6 @@
 using System;
+using MIRONO.Infrastructure.Instrument.Controller;
+using MIRONO.Infrastructure.Interfaces.Services;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -19,24 +21,49 @@ namespace XFe.Program.Tests
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
             TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
 
-        /// <summary>A simulator on a fresh configuration takes the serial number of its model's simulated instrument (its first digits name the model).</summary>
+        /// <summary>
+        /// A simulator on a fresh configuration takes the serial number of its model's simulated instrument (its first digits name the
+        /// model). An instrument whose memory holds the first-use flag (the XFe96P's) has the shell show its first-use view once,
+        /// after it connects, and the flag is then cleared.
+        /// </summary>
         [Theory]
-        [InlineData("ControllerXFe_96", "00410000")]
-        [InlineData("ControllerXFe_96P", "00450000")]
-        [InlineData("ControllerXFe_8", "00440000")]
-        [InlineData("ControllerXFe_24", "00420000")]
-        [InlineData("ControllerXFe_24P", "00460000")]
-        public void TheSimulatedInstrumentConnectsWithTheSerialNumberOfItsModel(string controller, string serial) =>
-            TheProgram.Run(new Connects(serial).Body, "ControllerName=" + controller);
+        [InlineData("ControllerXFe_96", "00410000", false)]
+        [InlineData("ControllerXFe_96P", "00450000", true)]
+        [InlineData("ControllerXFe_8", "00440000", false)]
+        [InlineData("ControllerXFe_24", "00420000", false)]
+        [InlineData("ControllerXFe_24P", "00460000", false)]
+        public void TheSimulatedInstrumentConnectsWithTheSerialNumberOfItsModel(string controller, string serial, bool firstUse) =>
+            TheProgram.Run(new Connects(serial, firstUse).Body, "ControllerName=" + controller);
 
         [Serializable]
         private sealed class Connects
         {
             private readonly string _serial;
+            private readonly bool _firstUse;
 
-            public Connects(string serial) => _serial = serial;
+            public Connects(string serial, bool firstUse)
+            {
+                _serial = serial;
+                _firstUse = firstUse;
+            }
 
-            public void Body() => Assert.Equal(_serial, SimulatorRun.Connect().InstrumentSerial);
+            public void Body()
+            {
+                Assert.Equal(_serial, SimulatorRun.Connect(_firstUse ? FirstUseInMemory : (Action)null).InstrumentSerial);
+                Assert.Equal(_firstUse ? 1 : 0, TheProgram.FirstUseViews);
+                Assert.False(TheProgram.Get<IConfigurationService>().Get<bool>(ConfigurationSetting.IsFirstUse));
+            }
+
+            /// <summary>
+            /// The XFe96P's memory as the instrument comes new: its measurement settings (the atmospheric pressure it keeps) and the
+            /// first-use flag, written with the controller's own writer before the program connects.
+            /// </summary>
+            private static void FirstUseInMemory()
+            {
+                IInstrumentController instrument = TheProgram.Get<IAppAndInstrumentLocator>().GetController("ControllerXFe_96PSim");
+                instrument.SaveSettingToEEPROM("AtmosphericPressure", TheProgram.Get<IConfigurationService>().Get<double>(ConfigurationSetting.AtmosphericPressure));
+                instrument.SaveSettingToEEPROM("FirstUse", true);
+            }
         }
     }
 }

@@ -17,6 +17,7 @@ using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Regions;
 using MIRONO.Infrastructure;
 using MIRONO.Infrastructure.Behaviors;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -50,6 +51,9 @@ namespace XFe.Program.Tests
         public static readonly List<string> NotLoaded = new List<string>();
 
         public static T Get<T>() => Container.GetExportedValue<T>();
+
+        /// <summary>How often the shell showed its first-use view (FirstUsageWelcomeView, a WPF window).</summary>
+        public static int FirstUseViews { get; private set; }
 
         /// <summary>The widgets the shell's window shows (its view model's Widgets), made as the start shows the window.</summary>
         public static List<IWidget> Widgets { get; private set; }
@@ -157,6 +161,15 @@ namespace XFe.Program.Tests
             {
                 foreach (IXfeResource resource in container.GetExportedValues<IXfeResource>()) resource.LoadResources();
                 foreach (IXfeService service in container.GetExportedValues<IXfeService>()) service.Initialize();
+                // The shell's view model as it is made subscribes to the system statuses (ShellViewModel.OnSystemStatusChanged,
+                // which does not load here): once the instrument's configuration has finished on its first use, it clears the
+                // flag through the proxy and shows the first-use view.
+                container.GetExportedValue<IEventAggregator>().GetEvent<SystemStatusChangeEvent>().Subscribe(s =>
+                {
+                    if (s.Status != SystemStatusChangeEventType.MethodHasFinished || !container.GetExportedValue<IConfigurationService>().Get<bool>(ConfigurationSetting.IsFirstUse)) return;
+                    ServiceLocator.Current.GetInstance<IXFEServiceProxy>().SetFirstUseFlag(false);
+                    FirstUseViews++;
+                }, true);
                 screens?.Invoke();
                 if (XfeSettings.IsRunningOnDevice) container.GetExportedValue<IXFEServiceProxy>().Start();
             }

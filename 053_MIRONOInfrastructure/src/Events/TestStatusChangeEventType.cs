@@ -32,7 +32,7 @@ namespace MIRONO.Infrastructure.Events
         ProbeStop = 16,
         ProbeStopComplete = 17,
         StartTests = MultiStarted,
-        Stopped = 19,
+        Stopped = MultiEnd,
         TerminateAllTest = MultiStarted,
         TestAborted = Aborted,
         TestAllDone = MultiEnd,
