@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain.Assay;
@@ -12,6 +13,7 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Shell.ViewModel;
+using MIRONO.Widgets.StatusWidget.ViewModel;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -78,9 +80,26 @@ namespace XFe.Program.Tests
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
             Task<List<string>> received = ReceiveOneMail(server);
-            IXFEServiceProxy proxy = SimulatorRun.Connect();
+            IXFEServiceProxy proxy = SimulatorRun.Connect(() => TheProgram.Get<HomeAboutViewModel>());
             MailPreferences(server);
+            ShowsTheInstrument(proxy, received);
+        }
+
+        /// <summary>
+        /// Once the instrument has connected, the About page (made with the shell's menu) is enabled, and the status widget says
+        /// so; from the Run Test Assay's run it says Running, and Assay Cancelled as the user cancels the second.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowsTheInstrument(IXFEServiceProxy proxy, Task<List<string>> received)
+        {
+            Assert.True(TheProgram.Get<HomeAboutViewModel>().Enabled);
+            StatusWidgetViewModel status = TheProgram.Widgets.OfType<StatusWidgetViewModel>().Single();
+            Assert.Equal("Connected", status.Name);
+            var shown = new List<string>();
+            status.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") lock (shown) shown.Add(status.Name); };
             SendsTheTestResults(proxy, received);
+            Assert.Equal("Running", shown.First());
+            Assert.Contains("Assay Cancelled", shown);
         }
 
         /// <summary>
@@ -124,6 +143,10 @@ namespace XFe.Program.Tests
             // The body (quoted-printable) holds the check of the run's result file and the notes; the files go with it.
             string body = string.Join("\n", mail).Replace("=\n", string.Empty);
             Assert.Matches(@"<b>O2 Target:</b> \d+<br/><b>pH Target:</b> \d+<br/>\d+ Wells passed O2 calibration", body);
+            // A 96-well test assay: every well counted, the failed ones by name.
+            Match o2 = Regex.Match(body, @"(\d+) Wells passed O2 calibration<br/>(\d+) Wells failed O2 calibration<br/>(?:\t([A-H]\d\d(?:,[A-H]\d\d)*)<br/>)?");
+            Assert.Equal(96, int.Parse(o2.Groups[1].Value) + int.Parse(o2.Groups[2].Value));
+            Assert.Equal(int.Parse(o2.Groups[2].Value), o2.Groups[3].Success ? o2.Groups[3].Value.Split(',').Length : 0);
             Assert.Contains("<b>Instrument Serial Number:</b> " + proxy.InstrumentSerial, body);
             Assert.Contains("<strong>Notes:</strong> After the service visit", body);
             const string attachment = "content-disposition: attachment; filename=";

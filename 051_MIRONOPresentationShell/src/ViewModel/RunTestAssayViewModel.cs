@@ -634,9 +634,8 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     _assayCancelled = false;
                 }
 
-                // First throws when no instrument is listed. The catch shows the error and the run
-                // does not start.
-                var service = AppAndInstrumentLocator.Instruments.First();
+                // The test assay of the connected instrument's type, as the proxy reports it.
+                var service = InstrumentController.CurrentInstrument;
                 Assay = service.GetTestAssay(OperatorName, Notes);
                 // The test assay is saved to a temporary .asyd file and then closed in the file
                 // manager before the run starts.

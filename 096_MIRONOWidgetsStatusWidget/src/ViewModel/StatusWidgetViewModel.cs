@@ -2319,7 +2319,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             if (!Application.Current.Dispatcher.CheckAccess())
             {
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => AddUpdateMessage(id, message)));
+                // Queued at Normal priority, in the priority-first form Mono's WindowsBase implements.
+                Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => AddUpdateMessage(id, message)));
             }
             else
             {
