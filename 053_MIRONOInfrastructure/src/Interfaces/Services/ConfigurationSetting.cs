@@ -254,7 +254,7 @@ namespace MIRONO.Infrastructure.Interfaces.Services
         AppCountRecentDirs = 211,
         AppCountRecentFiles = 212,
         ApplicationDataPath = 213,
-        ApplicationEmailAddress = 214,
+        ApplicationEmailAddress = EmailAddress,
         ApplicationSimulationMode = 215,
         AssayCatalogDirectory = 216,
         AssayCleanWhileEquilibrateReconfigurable = 217,
