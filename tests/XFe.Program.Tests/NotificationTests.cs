@@ -12,6 +12,7 @@ using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Shell.ViewModel;
+using MIRONO.Widgets.StatusWidget.ViewModel;
 using Xunit;
 
 namespace XFe.Program.Tests
@@ -85,7 +86,7 @@ namespace XFe.Program.Tests
 
         /// <summary>
         /// The About page's Run Test Assay opens its screen (a dialog until the screen closes it), which runs the instrument's
-        /// test assay on the simulator (the user answers every request of the instrument with OK and names the result); at the
+        /// test assay on the simulator (the user presses the positive button of each prompt the status widget shows and names the result); at the
         /// run's end the screen checks the result file and mails it with the system information, the audit log and the trace
         /// log to the installation's recipient (XFe.exe.config), and closes. A second test run, cancelled by the user, closes
         /// the screen at its end with no report.
@@ -93,13 +94,18 @@ namespace XFe.Program.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void SendsTheTestResults(IXFEServiceProxy proxy, Task<List<string>> received)
         {
-            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(r => proxy.ContinueAssay(0), ThreadOption.BackgroundThread, true);
             string result = "TestAssay.xflr";
             TheProgram.Answers["GetSaveFileName"] = (Func<object[], object>)(args => (string)args[0] == "Save Assay" ? Path.GetFullPath(result) : null);
             Func<int> closed = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d == "CloseDialog()"); };
             Func<int> reports = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip")); };
             Action<RunTestAssayViewModel> user = null;
-            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args => { if (args[0] is RunTestAssayViewModel screen) user(screen); return null; });
+            int prompts = 0;
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
+            {
+                if (args[0] is RunTestAssayViewModel screen) user(screen);
+                else if (args[0] is MessageBoxViewModel) { prompts++; TheProgram.Press(args); }
+                return null;
+            });
             var about = TheProgram.Get<HomeAboutViewModel>();
 
             bool wasRunning = false, isRunning = true;
@@ -115,6 +121,7 @@ namespace XFe.Program.Tests
             Assert.True(about.RunTestAssayCommand.CanExecute(null));
             about.RunTestAssayCommand.Execute(null);
             Assert.True(wasRunning, string.Join("; ", TheProgram.Dialogs));
+            Assert.NotEqual(0, prompts);
             Assert.Equal(1, closed());
             Assert.False(isRunning);
             Assert.True(received.Wait(TimeSpan.FromSeconds(30)));

@@ -49,8 +49,8 @@ namespace XFe.Program.Tests
     /// assay (calibration with the plate loaded after it, a measurement with mix, wait and measure, one
     /// injection) runs to its end and its measurements reach the assay; the status and temperature
     /// widgets follow; the run starts from the design and the run monitor follows it; then the user ejects the plate
-    /// and a cartridge with the tray and probe widgets, and a second run is cancelled from the monitor. The user answers every
-    /// request of the instrument with OK, as the status widget's message box does. The finished run is complete, saved in the
+    /// and a cartridge with the tray and probe widgets, and a second run is cancelled (from the monitor, or from a prompt's Cancel). The user answers
+    /// the instrument's requests only through the prompts the status widget shows (the message box's positive button). The finished run is complete, saved in the
     /// assays folder, listed at home and mailed to its notification list; the cancelled one is not saved as complete.
     /// </summary>
     internal static class SimulatorRun
@@ -73,6 +73,10 @@ namespace XFe.Program.Tests
         /// <summary>The mail server on this machine that the mail preferences name, and the mails it took (each as the lines it was sent).</summary>
         private static TcpListener _mailServer;
         private static readonly List<List<string>> Mails = new List<List<string>>();
+
+        /// <summary>The status widget's prompts the user answered (each launched message box's request), and whether the user cancels the next one.</summary>
+        private static readonly List<ClientAttentionRequest> Prompts = new List<ClientAttentionRequest>();
+        private static bool _cancel;
 
         /// <summary>The session's result in the assays folder.</summary>
         private static string _result;
@@ -242,11 +246,16 @@ namespace XFe.Program.Tests
             status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
 
             var requests = new List<ClientAttentionRequest>();
-            events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(request =>
+            events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
             {
-                lock (requests) requests.Add(request.ClientAttentionRequest);
-                proxy.ContinueAssay(0);
-            }, ThreadOption.BackgroundThread, true);
+                var prompt = args[0] as MessageBoxViewModel;
+                if (prompt == null) return null;
+                lock (Prompts) Prompts.Add(prompt.Status);
+                if (!_cancel) return TheProgram.Press(args);
+                _cancel = false;
+                return TheProgram.PressNegative(args);
+            });
             Func<ClientAttentionRequest[], bool> asked = kinds => { lock (requests) return requests.Any(kinds.Contains); };
 
             // The run, started from the design and followed by the run monitor.
@@ -257,7 +266,8 @@ namespace XFe.Program.Tests
             XfeAssay assay = monitor.Assay;
             var shown = new List<object>();
             monitor.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentInstruction") lock (shown) shown.Add(monitor.CurrentInstruction); };
-            Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 300), "the run did not end");
+            Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 300),
+                "the run did not end: " + string.Join(", ", requests) + "; prompts: " + string.Join(", ", Prompts));
             Assert.True(asked(new[] { ClientAttentionRequest.End_Assay_Success }), "the run failed: " + string.Join(", ", requests));
             lock (items)
             {
@@ -361,7 +371,10 @@ namespace XFe.Program.Tests
             return monitor;
         }
 
-        /// <summary>A second run, cancelled from its monitor as soon as the monitor shows it (the user answers Yes): the run ends, not as a success.</summary>
+        /// <summary>
+        /// A second run, cancelled from its monitor as soon as the monitor shows it, or (XFe96P, XFe24P) with its first prompt's Cancel
+        /// (the user answers Yes): the run ends, not as a success, with the widget's prompt of its end on the error.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Abort()
         {
@@ -370,14 +383,28 @@ namespace XFe.Program.Tests
             TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(
                 request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
             Func<ClientAttentionRequest[], bool> asked = kinds => { lock (requests) return requests.Any(kinds.Contains); };
-            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
-            Assert.True(Until(() => monitor.CurrentInstruction != null && monitor.CancelRunningAssayCommand.CanExecute(null), 300), "the monitor did not show the run");
+            // The user cancels at the run's first prompt on the XFe96P and XFe24P, from the monitor on the others.
+            bool fromPrompt = XfeSettings.ControllerName.EndsWith("P");
+            int prompts;
+            lock (Prompts) prompts = Prompts.Count;
             TheProgram.Answers["Question"] = true;
-            monitor.CancelRunningAssayCommand.Execute(null);
+            _cancel = fromPrompt;
+            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
+            if (!fromPrompt)
+            {
+                Assert.True(Until(() => monitor.CurrentInstruction != null && monitor.CancelRunningAssayCommand.CanExecute(null), 300), "the monitor did not show the run");
+                monitor.CancelRunningAssayCommand.Execute(null);
+            }
             Assert.True(Until(() => asked(new[] { ClientAttentionRequest.End_Assay_Fully, ClientAttentionRequest.End_Assay_After_Error }), 300), "the cancelled run did not end: " + string.Join(", ", requests));
             Assert.True(asked(new[] { ClientAttentionRequest.End_Assay_Error }), string.Join(", ", requests));
             Assert.False(asked(new[] { ClientAttentionRequest.End_Assay_Success }), string.Join(", ", requests));
             Assert.True(Until(() => !proxy.IsProtocolRunning), "the instrument did not stop");
+            // The user cancelled the first prompt, or the monitor's run; the run's end on the error is a prompt too.
+            lock (Prompts)
+            {
+                if (fromPrompt) Assert.Equal(ClientAttentionRequest.LoadCartridgeAndPlate, Prompts[prompts]);
+                Assert.Contains(ClientAttentionRequest.End_Assay_Error, Prompts.Skip(prompts));
+            }
         }
 
         /// <summary>
@@ -411,9 +438,10 @@ namespace XFe.Program.Tests
 
             act(probes.LoadCartridgeCommand);
             Assert.True(Until(() => ended() && probes.StripCartridgeCommand.CanExecute(null), 180), "no cartridge was loaded");
+            lock (Prompts) Assert.Contains(ClientAttentionRequest.LoadCartridgePlateTest, Prompts);
             Assert.False(probes.LoadCartridgeCommand.CanExecute(null));
             act(probes.StripCartridgeCommand);
-            Func<bool> unloaded = () => { lock (requests) return requests.Contains(ClientAttentionRequest.UnloadPlateFromTray); };
+            Func<bool> unloaded = () => { lock (Prompts) return Prompts.Contains(ClientAttentionRequest.UnloadCartridgeAndPlate); };
             Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null), 180), "the cartridge was not stripped");
             Assert.False(probes.StripCartridgeCommand.CanExecute(null));
         }

@@ -9,7 +9,7 @@ namespace XFe.Program.Tests
     /// </summary>
     public class SimulatorTests
     {
-        /// <summary>The session on each simulator, a second run cancelled from the monitor.</summary>
+        /// <summary>The session on each simulator, a second run cancelled from the monitor or from a prompt's Cancel.</summary>
         [Theory]
         [InlineData("ControllerXFe_96")]
         [InlineData("ControllerXFe_8")]
