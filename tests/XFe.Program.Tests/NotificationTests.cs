@@ -96,10 +96,11 @@ namespace XFe.Program.Tests
         {
             string result = "TestAssay.xflr";
             TheProgram.Answers["GetSaveFileName"] = (Func<object[], object>)(args => (string)args[0] == "Save Assay" ? Path.GetFullPath(result) : null);
-            Func<int> closed = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d == "CloseDialog()"); };
+            // The screen's closes: each prompt the user answers closes too.
+            int prompts = 0;
+            Func<int> closed = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d == "CloseDialog()") - prompts; };
             Func<int> reports = () => { lock (TheProgram.Dialogs) return TheProgram.Dialogs.Count(d => d.StartsWith("GetSaveFileName(Diagnostic Report, Zip|*.zip")); };
             Action<RunTestAssayViewModel> user = null;
-            int prompts = 0;
             TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
             {
                 if (args[0] is RunTestAssayViewModel screen) user(screen);
