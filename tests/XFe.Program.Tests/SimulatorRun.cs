@@ -422,9 +422,6 @@ namespace XFe.Program.Tests
             var status = Widget<StatusWidgetViewModel>();
             var statuses = new List<SystemStatusChangeEventType>();
             status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") lock (statuses) statuses.Add(status.Status); };
-            var requests = new List<ClientAttentionRequest>();
-            TheProgram.Get<IEventAggregator>().GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(
-                request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
             Func<bool> ended = () => { lock (statuses) return statuses.Contains(SystemStatusChangeEventType.AssayActionEnded); };
             // Each action is given 3 minutes: under load a simulator's move has outlasted one (the plate, the cartridge).
             Action<ICommand> act = command => { lock (statuses) statuses.Clear(); Assert.True(command.CanExecute(null)); command.Execute(null); };
@@ -436,13 +433,16 @@ namespace XFe.Program.Tests
             act(tray.TrayInCommand);
             Assert.True(Until(() => ended() && !proxy.IsCellPlateLoaded() && tray.TrayOutCommand.CanExecute(null), 180), "the plate was not taken off");
 
+            int prompts;
+            lock (Prompts) prompts = Prompts.Count;
+            Func<ClientAttentionRequest, bool> prompted = request => { lock (Prompts) return Prompts.Skip(prompts).Contains(request); };
             act(probes.LoadCartridgeCommand);
             Assert.True(Until(() => ended() && probes.StripCartridgeCommand.CanExecute(null), 180), "no cartridge was loaded");
-            lock (Prompts) Assert.Contains(ClientAttentionRequest.LoadCartridgePlateTest, Prompts);
+            Assert.True(prompted(ClientAttentionRequest.LoadCartridgePlateTest));
             Assert.False(probes.LoadCartridgeCommand.CanExecute(null));
+            lock (Prompts) prompts = Prompts.Count;
             act(probes.StripCartridgeCommand);
-            Func<bool> unloaded = () => { lock (Prompts) return Prompts.Contains(ClientAttentionRequest.UnloadCartridgeAndPlate); };
-            Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null), 180), "the cartridge was not stripped");
+            Assert.True(Until(() => prompted(ClientAttentionRequest.UnloadCartridgeAndPlate) && ended() && probes.LoadCartridgeCommand.CanExecute(null), 180), "the cartridge was not stripped");
             Assert.False(probes.StripCartridgeCommand.CanExecute(null));
         }
 
