@@ -483,15 +483,15 @@ namespace ControllerBase
             {
                 switch (MotorPositionMap.Slot(Axis, Position))
                 {
-                    case MotorPosition.POS_Home: return data.MotorPositionsZ.Home;
-                    case MotorPosition.POS_Load: return data.MotorPositionsZ.Load;
-                    case MotorPosition.POS_Measure: return data.MotorPositionsZ.Measure;
+                    case MotorPosition.POS_Home: return data.MotorPositionsZ2.Home;
+                    case MotorPosition.POS_Load: return data.MotorPositionsZ2.StallDetect;
+                    case MotorPosition.POS_Measure: return data.MotorPositionsZ2.Measure;
                     case MotorPosition.POS_Barcode: return _zBarcode;
-                    case MotorPosition.POS_Strip: return data.MotorPositionsZ.Strip;
-                    case MotorPosition.POS_Inject: return data.MotorPositionsZ.Inject;
-                    case MotorPosition.POS_Wait: return data.MotorPositionsZ.Wait;
-                    case MotorPosition.POS_BottomMix: return data.MotorPositionsZ.BottomMix;
-                    case MotorPosition.POS_Main: return data.MotorPositionsZ.Main;
+                    case MotorPosition.POS_Strip: return data.MotorPositionsZ2.Load_Unload;
+                    case MotorPosition.POS_Inject: return data.MotorPositionsZ2.Inject;
+                    case MotorPosition.POS_Wait: return data.MotorPositionsZ2.Wait;
+                    case MotorPosition.POS_BottomMix: return data.MotorPositionsZ2.BottomMix;
+                    case MotorPosition.POS_Main: return data.MotorPositionsZ2.Main;
                 }
             }
             else
@@ -514,13 +514,13 @@ namespace ControllerBase
             {
                 switch (MotorPositionMap.Slot(Axis, Position))
                 {
-                    case MotorPosition.POS_Home: return data.MotorPositionsZ.HomeOffset;
-                    case MotorPosition.POS_Load: return data.MotorPositionsZ.LoadOffset;
-                    case MotorPosition.POS_Measure: return data.MotorPositionsZ.MeasureOffset;
-                    case MotorPosition.POS_Strip: return data.MotorPositionsZ.StripOffset;
-                    case MotorPosition.POS_Inject: return data.MotorPositionsZ.InjectOffset;
-                    case MotorPosition.POS_Wait: return data.MotorPositionsZ.WaitOffset;
-                    case MotorPosition.POS_BottomMix: return data.MotorPositionsZ.BottomMixOffset;
+                    case MotorPosition.POS_Home: return data.MotorPositionsZ2.HomeOffset;
+                    case MotorPosition.POS_Load: return data.MotorPositionsZ2.StallDetectOffset;
+                    case MotorPosition.POS_Measure: return data.MotorPositionsZ2.MeasureOffset;
+                    case MotorPosition.POS_Strip: return data.MotorPositionsZ2.Load_UnloadOffset;
+                    case MotorPosition.POS_Inject: return data.MotorPositionsZ2.InjectOffset;
+                    case MotorPosition.POS_Wait: return data.MotorPositionsZ2.WaitOffset;
+                    case MotorPosition.POS_BottomMix: return data.MotorPositionsZ2.BottomMixOffset;
                 }
             }
             else
@@ -543,15 +543,15 @@ namespace ControllerBase
             {
                 switch (MotorPositionMap.Slot(Axis, Position))
                 {
-                    case MotorPosition.POS_Home: data.MotorPositionsZ.Home = Value; break;
-                    case MotorPosition.POS_Load: data.MotorPositionsZ.Load = Value; break;
-                    case MotorPosition.POS_Measure: data.MotorPositionsZ.Measure = Value; break;
+                    case MotorPosition.POS_Home: data.MotorPositionsZ2.Home = Value; break;
+                    case MotorPosition.POS_Load: data.MotorPositionsZ2.StallDetect = Value; break;
+                    case MotorPosition.POS_Measure: data.MotorPositionsZ2.Measure = Value; break;
                     case MotorPosition.POS_Barcode: _zBarcode = Value; break;
-                    case MotorPosition.POS_Strip: data.MotorPositionsZ.Strip = Value; break;
-                    case MotorPosition.POS_Inject: data.MotorPositionsZ.Inject = Value; break;
-                    case MotorPosition.POS_Wait: data.MotorPositionsZ.Wait = Value; break;
-                    case MotorPosition.POS_BottomMix: data.MotorPositionsZ.BottomMix = Value; break;
-                    case MotorPosition.POS_Main: data.MotorPositionsZ.Main = Value; break;
+                    case MotorPosition.POS_Strip: data.MotorPositionsZ2.Load_Unload = Value; break;
+                    case MotorPosition.POS_Inject: data.MotorPositionsZ2.Inject = Value; break;
+                    case MotorPosition.POS_Wait: data.MotorPositionsZ2.Wait = Value; break;
+                    case MotorPosition.POS_BottomMix: data.MotorPositionsZ2.BottomMix = Value; break;
+                    case MotorPosition.POS_Main: data.MotorPositionsZ2.Main = Value; break;
                     default: return;
                 }
             }
@@ -579,13 +579,13 @@ namespace ControllerBase
             {
                 switch (MotorPositionMap.Slot(Axis, Position))
                 {
-                    case MotorPosition.POS_Home: data.MotorPositionsZ.HomeOffset = Value; break;
-                    case MotorPosition.POS_Load: data.MotorPositionsZ.LoadOffset = Value; break;
-                    case MotorPosition.POS_Measure: data.MotorPositionsZ.MeasureOffset = Value; break;
-                    case MotorPosition.POS_Strip: data.MotorPositionsZ.StripOffset = Value; break;
-                    case MotorPosition.POS_Inject: data.MotorPositionsZ.InjectOffset = Value; break;
-                    case MotorPosition.POS_Wait: data.MotorPositionsZ.WaitOffset = Value; break;
-                    case MotorPosition.POS_BottomMix: data.MotorPositionsZ.BottomMixOffset = Value; break;
+                    case MotorPosition.POS_Home: data.MotorPositionsZ2.HomeOffset = Value; break;
+                    case MotorPosition.POS_Load: data.MotorPositionsZ2.StallDetectOffset = Value; break;
+                    case MotorPosition.POS_Measure: data.MotorPositionsZ2.MeasureOffset = Value; break;
+                    case MotorPosition.POS_Strip: data.MotorPositionsZ2.Load_UnloadOffset = Value; break;
+                    case MotorPosition.POS_Inject: data.MotorPositionsZ2.InjectOffset = Value; break;
+                    case MotorPosition.POS_Wait: data.MotorPositionsZ2.WaitOffset = Value; break;
+                    case MotorPosition.POS_BottomMix: data.MotorPositionsZ2.BottomMixOffset = Value; break;
                     default: return;
                 }
             }
