@@ -40,6 +40,8 @@ using MIRONO.Widgets.StatusWidget.ViewModel;
 using MIRONO.Widgets.TemperatureWidget.ViewModel;
 using MIRONO.Widgets.TrayWidget.ViewModel;
 using Xunit;
+using System.Xml.Linq;
+using XFEInstrumentControler.Configuration.Model;
 
 namespace XFe.Program.Tests
 {
@@ -416,6 +418,51 @@ namespace XFe.Program.Tests
             Func<bool> unloaded = () => { lock (requests) return requests.Contains(ClientAttentionRequest.UnloadPlateFromTray); };
             Assert.True(Until(() => unloaded() && ended() && probes.LoadCartridgeCommand.CanExecute(null), 180), "the cartridge was not stripped");
             Assert.False(probes.StripCartridgeCommand.CanExecute(null));
+        }
+
+        /// <summary>
+        /// A second start of the program on the data folder the session left (TheProgram.Run's next domain): the configuration
+        /// it loads keeps the probe positions the first start saved in MotorPositionsZ2 alone, the proxy connects to the
+        /// simulator over them, the tray widget takes the tray out and in, the probe widget loads and strips a cartridge, and on
+        /// the XFe96 a run goes to its end, the user answering the status widget's dialogs; the probe positions stay those saved.
+        /// </summary>
+        public static void SecondStart()
+        {
+            XElement saved = XDocument.Parse(File.ReadAllText(XfeSettings.DataDirectory + "InstrumentConfiguration.xml")).Root.Element("MotorPositionsZ2");
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)TheProgram.Press;
+            IXFEServiceProxy proxy = Connect();
+            Moved(proxy, saved);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Moved(IXFEServiceProxy proxy, XElement saved)
+        {
+            IXfeConfigurationData data = TheProgram.Get<IConfigurationService>().InstrumentConfigurationData;
+            Action kept = () => Assert.All(saved.Elements(), e => Assert.Equal((long)e, (long)typeof(NewProbe).GetProperty(e.Name.LocalName).GetValue(data.MotorPositionsZ2)));
+            kept();
+            Assert.Null(data.MotorPositionsZ);
+            var probes = Widget<ProbeWidgetViewModel>();
+            var tray = Widget<TrayWidgetViewModel>();
+            var status = Widget<StatusWidgetViewModel>();
+            bool ended = false;
+            status.PropertyChanged += (s, e) => { if (e.PropertyName == "Status" && status.Status == SystemStatusChangeEventType.AssayActionEnded) ended = true; };
+            Action<ICommand, Func<bool>, string> act = (command, done, what) =>
+            {
+                ended = false;
+                Assert.True(command.CanExecute(null), what);
+                command.Execute(null);
+                Assert.True(Until(() => ended && done(), 180), what + ": " + string.Join("; ", TheProgram.Dialogs));
+            };
+            act(tray.TrayOutCommand, () => tray.TrayInCommand.CanExecute(null), "the tray did not go out");
+            act(tray.TrayInCommand, () => tray.TrayOutCommand.CanExecute(null), "the tray did not come in");
+            act(probes.LoadCartridgeCommand, () => probes.StripCartridgeCommand.CanExecute(null), "no cartridge was loaded");
+            act(probes.StripCartridgeCommand, () => probes.LoadCartridgeCommand.CanExecute(null), "the cartridge was not stripped");
+            if (XfeSettings.ControllerName == "ControllerXFe_96")
+            {
+                AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
+                Assert.True(Until(() => monitor.AssayComplete && !proxy.IsProtocolRunning, 600), "the run did not end: " + string.Join("; ", TheProgram.Dialogs));
+            }
+            kept();
         }
 
         /// <summary>

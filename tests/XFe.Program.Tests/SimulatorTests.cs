@@ -9,7 +9,7 @@ namespace XFe.Program.Tests
     /// </summary>
     public class SimulatorTests
     {
-        /// <summary>The session on each simulator, a second run cancelled from the monitor.</summary>
+        /// <summary>The session on each simulator, a second run cancelled from the monitor; then a second start on its data folder.</summary>
         [Theory]
         [InlineData("ControllerXFe_96")]
         [InlineData("ControllerXFe_8")]
@@ -17,7 +17,7 @@ namespace XFe.Program.Tests
         [InlineData("ControllerXFe_96P")]
         [InlineData("ControllerXFe_24P")]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
-            TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
+            TheProgram.Run(SimulatorRun.Run, SimulatorRun.SecondStart, "ControllerName=" + controller);
 
         /// <summary>A simulator on a fresh configuration takes the serial number of its model's simulated instrument (its first digits name the model).</summary>
         [Theory]

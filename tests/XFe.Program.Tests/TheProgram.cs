@@ -73,7 +73,14 @@ namespace XFe.Program.Tests
         /// Runs body in an application domain over the program's folder whose configuration is the shipped XFe.exe.config
         /// with a new empty application data folder (a fresh configuration) and the given appSettings ("key=value").
         /// </summary>
-        public static void Run(CrossAppDomainDelegate body, params string[] settings)
+        public static void Run(CrossAppDomainDelegate body, params string[] settings) => Run(body, null, settings);
+
+        /// <summary>
+        /// Runs body as Run does and then, where next is given, next in a new domain on the folder the first left (a second
+        /// start of the program on its data), once the first domain is unloaded with its instrument configuration saved and
+        /// released.
+        /// </summary>
+        public static void Run(CrossAppDomainDelegate body, CrossAppDomainDelegate next, params string[] settings)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
@@ -88,18 +95,28 @@ namespace XFe.Program.Tests
 
             string configFile = Path.Combine(root, "XFe.exe.config");
             config.Save(configFile);
-            AppDomain domain = AppDomain.CreateDomain("XFe", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = configFile });
+            Func<AppDomain> create = () => AppDomain.CreateDomain("XFe", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = configFile });
+            AppDomain domain = create();
             string directory = Environment.CurrentDirectory;
             try
             {
                 // Fixed Windows paths the defaults name land below the temporary folder.
                 Environment.CurrentDirectory = root;
                 domain.DoCallBack(new Reported(body).Run);
+                if (next != null)
+                {
+                    AppDomain.Unload(domain);
+                    domain = null;
+                    string saved = Directory.GetFiles(root, "InstrumentConfiguration.xml", SearchOption.AllDirectories).Single();
+                    File.Open(saved, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                    domain = create();
+                    domain.DoCallBack(new Reported(next).Run);
+                }
             }
             finally
             {
                 Environment.CurrentDirectory = directory;
-                AppDomain.Unload(domain);
+                if (domain != null) AppDomain.Unload(domain);
                 try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
