@@ -632,10 +632,8 @@ namespace ControllerBase
                 {
                     n = ControllerBarcode.ReadPlateBarcode(false);
 
-                    // This assumes CurrentAssay is an XfeAssay. Any other type makes the cast null
-                    // and throws. The simulated barcode's first character is replaced to suit the
-                    // descriptor.
-                    if (SimulationMode && (CurrentAssay as XfeAssay).AssayType == AssayType.ConditionerLoad && n.Length > 0)
+                    // The simulated barcode's first character is replaced to suit the descriptor.
+                    if (SimulationMode && (CurrentAssay as XfeAssay)?.AssayType == AssayType.ConditionerLoad && n.Length > 0)
                     {
                         if (Descriptor == MIRONO.Infrastructure.Interfaces.Services.InstrumentDescriptor.DESCRIPTOR_WAVEORACLE1D)
                             ControllerBarcode.CurrentPlateBarcode = "Q" + ControllerBarcode.CurrentPlateBarcode.Substring(1, ControllerBarcode.CurrentPlateBarcode.Length - 1);

@@ -741,7 +741,7 @@ namespace ControllerBase
             ControllerMotor.ForceStop = false;
 
             // Strip Assay is special case 
-            if ((CurrentAssay as XfeAssay).AssayType == MIRONO.Client.Domain.AssayType.XFE_CL8_STRIP_ASSAY &&
+            if ((CurrentAssay as XfeAssay)?.AssayType == MIRONO.Client.Domain.AssayType.XFE_CL8_STRIP_ASSAY &&
                 Request == ClientAttentionRequest.STRIP_CARTRIDGE)
             {
                 // For the CL8 strip assay the default strip prompt becomes a clean-tray request;
