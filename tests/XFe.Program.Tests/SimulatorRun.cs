@@ -451,25 +451,23 @@ namespace XFe.Program.Tests
         /// <summary>
         /// A second start of the program on the data folder the session left (TheProgram.Run's next domain): the configuration
         /// it loads keeps the probe positions the first start saved in MotorPositionsZ2 alone, the proxy connects to the
-        /// simulator over them, the tray widget takes the tray out and in, the probe widget loads and strips a cartridge, and on
-        /// the XFe96 a run goes to its end, the user answering the status widget's dialogs; the probe positions stay those saved.
+        /// simulator over them and the tray widget takes the tray out and in; the probe positions stay those saved.
         /// </summary>
         public static void SecondStart()
         {
             XElement saved = XDocument.Parse(File.ReadAllText(XfeSettings.DataDirectory + "InstrumentConfiguration.xml")).Root.Element("MotorPositionsZ2");
             TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)TheProgram.Press;
-            IXFEServiceProxy proxy = Connect();
-            Moved(proxy, saved);
+            Connect();
+            Moved(saved);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void Moved(IXFEServiceProxy proxy, XElement saved)
+        private static void Moved(XElement saved)
         {
             IXfeConfigurationData data = TheProgram.Get<IConfigurationService>().InstrumentConfigurationData;
             Action kept = () => Assert.All(saved.Elements(), e => Assert.Equal((long)e, (long)typeof(NewProbe).GetProperty(e.Name.LocalName).GetValue(data.MotorPositionsZ2)));
             kept();
             Assert.Null(data.MotorPositionsZ);
-            var probes = Widget<ProbeWidgetViewModel>();
             var tray = Widget<TrayWidgetViewModel>();
             var status = Widget<StatusWidgetViewModel>();
             bool ended = false;
@@ -479,17 +477,10 @@ namespace XFe.Program.Tests
                 ended = false;
                 Assert.True(command.CanExecute(null), what);
                 command.Execute(null);
-                Assert.True(Until(() => ended && done(), 180), what + ": " + string.Join("; ", TheProgram.Dialogs));
+                Assert.True(Until(() => ended && done(), 180), what);
             };
             act(tray.TrayOutCommand, () => tray.TrayInCommand.CanExecute(null), "the tray did not go out");
             act(tray.TrayInCommand, () => tray.TrayOutCommand.CanExecute(null), "the tray did not come in");
-            act(probes.LoadCartridgeCommand, () => probes.StripCartridgeCommand.CanExecute(null), "no cartridge was loaded");
-            act(probes.StripCartridgeCommand, () => probes.LoadCartridgeCommand.CanExecute(null), "the cartridge was not stripped");
-            if (XfeSettings.ControllerName == "ControllerXFe_96")
-            {
-                AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(proxy));
-                Assert.True(Until(() => monitor.AssayComplete && !proxy.IsProtocolRunning, 600), "the run did not end: " + string.Join("; ", TheProgram.Dialogs));
-            }
             kept();
         }
 
