@@ -11,7 +11,7 @@ namespace XFe.Program.Tests
     /// </summary>
     public class SimulatorTests
     {
-        /// <summary>The session on each simulator, a second run cancelled from the monitor or from a prompt's Cancel.</summary>
+        /// <summary>The session on each simulator, a second run cancelled from the monitor or from a prompt's Cancel; then a second start on its data folder.</summary>
         [Theory]
         [InlineData("ControllerXFe_96")]
         [InlineData("ControllerXFe_8")]
@@ -19,7 +19,7 @@ namespace XFe.Program.Tests
         [InlineData("ControllerXFe_96P")]
         [InlineData("ControllerXFe_24P")]
         public void TheSimulatedInstrumentConnectsCalibratesAndRunsAShortProtocol(string controller) =>
-            TheProgram.Run(SimulatorRun.Run, "ControllerName=" + controller);
+            TheProgram.Run(SimulatorRun.Run, SimulatorRun.SecondStart, "ControllerName=" + controller);
 
         /// <summary>
         /// A simulator on a fresh configuration takes the serial number of its model's simulated instrument (its first digits name the
