@@ -451,14 +451,29 @@ namespace XFe.Program.Tests
         /// <summary>
         /// A second start of the program on the data folder the session left (TheProgram.Run's next domain): the configuration
         /// it loads keeps the probe positions the first start saved in MotorPositionsZ2 alone, the proxy connects to the
-        /// simulator over them and the tray widget takes the tray out and in; the probe positions stay those saved.
+        /// simulator over them, the tray widget takes the tray out and in and the probe widget loads a cartridge and strips
+        /// it (the user answering the status widget's dialogs); the probe positions stay those saved. On the XFe96 a run
+        /// from the design then goes to its end.
         /// </summary>
         public static void SecondStart()
         {
             XElement saved = XDocument.Parse(File.ReadAllText(XfeSettings.DataDirectory + "InstrumentConfiguration.xml")).Root.Element("MotorPositionsZ2");
-            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)TheProgram.Press;
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
+            {
+                if (args[0] is MessageBoxViewModel prompt) lock (Prompts) Prompts.Add(prompt.Status);
+                return TheProgram.Press(args);
+            });
             Connect();
             Moved(saved);
+            if (XfeSettings.ControllerName == "ControllerXFe_96") RunsAgain();
+        }
+
+        /// <summary>A run from the design on the second start goes to its end, its prompts answered in the status widget's dialogs.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RunsAgain()
+        {
+            AssayMonitorViewModel monitor = RunFromTheDesign(ShortAssay(TheProgram.Get<IXFEServiceProxy>()));
+            Assert.True(Until(() => monitor.AssayComplete, 420), "the second start's run did not end: " + string.Join(", ", Prompts));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -481,8 +496,14 @@ namespace XFe.Program.Tests
             };
             act(tray.TrayOutCommand, () => tray.TrayInCommand.CanExecute(null), "the tray did not go out");
             act(tray.TrayInCommand, () => tray.TrayOutCommand.CanExecute(null), "the tray did not come in");
+            var probes = Widget<ProbeWidgetViewModel>();
+            // The simulators' cartridges are expired: the load ends once the user has said OK to that.
+            act(probes.LoadCartridgeCommand, () => probes.StripCartridgeCommand.CanExecute(null) && Prompted(ClientAttentionRequest.ExpiredCartridge), "no cartridge was loaded");
+            act(probes.StripCartridgeCommand, () => probes.LoadCartridgeCommand.CanExecute(null) && Prompted(ClientAttentionRequest.UnloadCartridgeAndPlate), "the cartridge was not stripped");
             kept();
         }
+
+        private static bool Prompted(ClientAttentionRequest request) { lock (Prompts) return Prompts.Contains(request); }
 
         /// <summary>
         /// The instrument type's new assay, cut short: calibration (no equilibration, the plate loaded
