@@ -249,15 +249,7 @@ namespace XFe.Program.Tests
 
             var requests = new List<ClientAttentionRequest>();
             events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(request => { lock (requests) requests.Add(request.ClientAttentionRequest); }, ThreadOption.BackgroundThread, true);
-            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
-            {
-                var prompt = args[0] as MessageBoxViewModel;
-                if (prompt == null) return null;
-                lock (Prompts) Prompts.Add(prompt.Status);
-                if (!_cancel) return TheProgram.Press(args);
-                _cancel = false;
-                return TheProgram.PressNegative(args);
-            });
+            AnswerPrompts();
             Func<ClientAttentionRequest[], bool> asked = kinds => { lock (requests) return requests.Any(kinds.Contains); };
 
             // The run, started from the design and followed by the run monitor.
@@ -458,11 +450,7 @@ namespace XFe.Program.Tests
         public static void SecondStart()
         {
             XElement saved = XDocument.Parse(File.ReadAllText(XfeSettings.DataDirectory + "InstrumentConfiguration.xml")).Root.Element("MotorPositionsZ2");
-            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
-            {
-                if (args[0] is MessageBoxViewModel prompt) lock (Prompts) Prompts.Add(prompt.Status);
-                return TheProgram.Press(args);
-            });
+            AnswerPrompts();
             Connect();
             Moved(saved);
             if (XfeSettings.ControllerName == "ControllerXFe_96") RunsAgain();
@@ -502,6 +490,20 @@ namespace XFe.Program.Tests
             act(probes.StripCartridgeCommand, () => probes.LoadCartridgeCommand.CanExecute(null) && Prompted(ClientAttentionRequest.UnloadCartridgeAndPlate), "the cartridge was not stripped");
             kept();
         }
+
+        /// <summary>
+        /// The user answers the status widget's dialogs: each prompt shown is recorded in Prompts and answered with its positive
+        /// button, or with its Cancel where _cancel says so (once).
+        /// </summary>
+        private static void AnswerPrompts() => TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args =>
+        {
+            var prompt = args[0] as MessageBoxViewModel;
+            if (prompt == null) return null;
+            lock (Prompts) Prompts.Add(prompt.Status);
+            if (!_cancel) return TheProgram.Press(args);
+            _cancel = false;
+            return TheProgram.PressNegative(args);
+        });
 
         private static bool Prompted(ClientAttentionRequest request) { lock (Prompts) return Prompts.Contains(request); }
 
