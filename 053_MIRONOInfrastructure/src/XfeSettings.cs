@@ -19,7 +19,8 @@ namespace MIRONO.Infrastructure
 
         public static string ControllerName => Get(nameof(ControllerName), "ControllerXFe_96");
 
-        public static string AppDirectory => GetFolder(nameof(AppDirectory), AppDomain.CurrentDomain.BaseDirectory);
+        /// <summary>The program's data folder (its Data and Logs folders), the application data folder unless set.</summary>
+        public static string AppDirectory => GetFolder(nameof(AppDirectory), ApplicationDataFolder);
 
         public static string ApplicationDataFolder => GetFolder(nameof(ApplicationDataFolder),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XFe", "Application"));
@@ -42,7 +43,7 @@ namespace MIRONO.Infrastructure
 
         public static string LicenseDirectory => GetFolder(nameof(LicenseDirectory), Path.Combine(ApplicationDataFolder, "License"));
 
-        public static string HelpDirectory => GetFolder(nameof(HelpDirectory), Path.Combine(AppDirectory, "Help"));
+        public static string HelpDirectory => GetFolder(nameof(HelpDirectory), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help"));
 
         public static string WhatsNewDocument => Get(nameof(WhatsNewDocument), Path.Combine(HelpDirectory, "WhatsNew.pdf"));
 

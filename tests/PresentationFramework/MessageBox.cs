@@ -1,4 +1,7 @@
-// Test helper: the System.Windows types of the message box and window signatures, and the window members the status widget's dialogs use (owner, start location, shown as a dialog), for Mono runs only.
+// Test helper: the System.Windows types of the message box and window signatures, and the window members the status widget's dialogs use (owner, start location, shown as a dialog) and the dialogs that close themselves (the main window's owned windows), for Mono runs only.
+using System.Collections;
+using System.Collections.Generic;
+
 namespace System.Windows
 {
     public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
@@ -27,5 +30,27 @@ namespace System.Windows
         public void Close()
         {
         }
+
+        public bool IsActive { get; }
+
+        /// <summary>No window is shown under Mono, so none is owned.</summary>
+        public WindowCollection OwnedWindows { get; } = new WindowCollection();
+    }
+
+    public sealed class WindowCollection : ICollection
+    {
+        private readonly List<Window> _windows = new List<Window>();
+
+        public Window this[int index] => _windows[index];
+
+        public int Count => _windows.Count;
+
+        public bool IsSynchronized => false;
+
+        public object SyncRoot => _windows;
+
+        public void CopyTo(Array array, int index) => ((ICollection)_windows).CopyTo(array, index);
+
+        public IEnumerator GetEnumerator() => _windows.GetEnumerator();
     }
 }

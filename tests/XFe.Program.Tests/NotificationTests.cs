@@ -12,6 +12,7 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Modules.Preferences.ViewModel;
 using MIRONO.Presentation.Shell.ViewModel;
 using MIRONO.Widgets.StatusWidget.ViewModel;
 using Xunit;
@@ -28,8 +29,8 @@ namespace XFe.Program.Tests
         public void NoMailGoesOutWhenNotificationMailsAreOff() => TheProgram.Run(MailsNothing);
 
         [Fact]
-        public void TheRunTestAssayScreenMailsTheResultsWithTheirFilesToTheRecipientOfTheInstallation() =>
-            TheProgram.Run(MailsTheTestResults, "DiagnosticTestResultsEmail=service@example.com");
+        public void TheRunTestAssayScreenAndTheAboutPageMailTheirFilesToTheRecipientsOfTheInstallation() =>
+            TheProgram.Run(MailsTheTestResults, "DiagnosticTestResultsEmail=service@example.com", "SupportEmail=support@example.com");
 
         private static void MailsTheList()
         {
@@ -83,6 +84,39 @@ namespace XFe.Program.Tests
             IXFEServiceProxy proxy = SimulatorRun.Connect(() => TheProgram.Get<HomeAboutViewModel>());
             MailPreferences(server);
             ShowsTheInstrument(proxy, received);
+            MailsTheSupportFiles(server, proxy);
+        }
+
+        /// <summary>
+        /// The sender saved on the Advanced page; the About page's files (the Help page opens it as a dialog), whose Mail
+        /// zips the data folder's logs and data into C:\Temp\ and mails the zip from that sender to the support address.
+        /// Under Mono the mail stops after its headers (Mono's SmtpClient can't write a mail with attachments and no body),
+        /// so the zip is checked where it was written.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void MailsTheSupportFiles(TcpListener server, IXFEServiceProxy proxy)
+        {
+            // Under Mono C:\Temp\ is a path under the working folder (TheProgram's root) and the file opens read its backslashes
+            // as slashes: the Windows drive's folder stands there as C:/Temp, where DotNetZip writes the zip before it renames
+            // it to the name as given (C:\Temp\Diagnostic Report_..., a file of the working folder, opened by that name).
+            Directory.CreateDirectory("C:/Temp");
+            Task<List<string>> received = ReceiveOneMail(server);
+            var advanced = PreferenceTests.Page<AdvancedOptionsViewModel>();
+            advanced.FromAddress = "about@localhost";
+            advanced.ServerAddress = "127.0.0.1";
+            advanced.Port = ((IPEndPoint)server.LocalEndpoint).Port;
+            advanced.SaveChanges();
+            // The shell's window, which owns the dialog that the Mail button closes.
+            System.Windows.Application.Current.MainWindow = new System.Windows.Window();
+            TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(args => { ((AboutViewModel)args[0]).MailZipCommand.Execute(null); return null; });
+            TheProgram.Get<HomeAboutViewModel>().ShowZipFilesCommand.Execute(null);
+            Assert.True(received.Wait(TimeSpan.FromSeconds(60)), string.Join("; ", TheProgram.Dialogs));
+            List<string> mail = received.Result;
+            Assert.Equal(new[] { "MAIL FROM:<about@localhost>", "RCPT TO:<support@example.com>" }, mail.FindAll(l => l.StartsWith("MAIL") || l.StartsWith("RCPT")));
+            Assert.Contains("Subject: Diagnostic Reports " + proxy.InstrumentSerial, mail);
+            string name = @"C:\Temp\" + Path.GetFileName(Directory.GetFiles(".", "*Diagnostic Report_*_Desktop.zip").Single());
+            using (var zip = Ionic.Zip.ZipFile.Read(File.OpenRead(name)))
+                Assert.Contains(zip.EntryFileNames, n => n.EndsWith("XfeTrace.log"));
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace XFe.Program.Tests
             e is CompositionException c ? Cause(c.Errors.Single().Exception) : e.InnerException == null ? e : Cause(e.InnerException);
 
         /// <summary>A preference page as the preferences screen makes it (one at a time: under Mono the general page can't be made).</summary>
-        private static T Page<T>() => TheProgram.Container.GetExports<IXfeOptionsPart>()
+        internal static T Page<T>() => TheProgram.Container.GetExports<IXfeOptionsPart>()
             .Select(e => { try { return e.Value; } catch (CompositionException) { return null; } }).OfType<T>().Single();
     }
 }

@@ -17,9 +17,8 @@ namespace MIRONO.Infrastructure.Diagnostics
         private static readonly ILog Log = LogManager.GetLogger(typeof(TraceHelper));
         private static RollingFileAppender _fileAppender;
 
-        /// <summary>The trace log file: XfeTrace.log in the program's folder under the user's local application data.</summary>
-        public static string LogFileName { get; set; } =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "XFe", "Log", "XfeTrace.log");
+        /// <summary>The trace log file: XfeTrace.log in the Logs folder of the program's data folder.</summary>
+        public static string LogFileName { get; set; } = Path.Combine(XfeSettings.AppDirectory, "Logs", "XfeTrace.log");
 
         public static void Initialize()
         {

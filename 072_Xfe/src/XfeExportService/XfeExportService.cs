@@ -520,7 +520,7 @@ namespace XfeExportService
         /// </summary>
         private static void DeployShippedTemplates(string folder)
         {
-            string shipped = Path.Combine(XfeSettings.AppDirectory, "Content", Path.GetFileName(folder));
+            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", Path.GetFileName(folder));
             if (!Directory.Exists(shipped))
             {
                 return;
