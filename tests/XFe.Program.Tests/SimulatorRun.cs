@@ -443,7 +443,7 @@ namespace XFe.Program.Tests
         /// <summary>
         /// A second start of the program on the data folder the session left (TheProgram.Run's next domain): the configuration
         /// it loads keeps the probe positions the first start saved in MotorPositionsZ2 alone, the proxy connects to the
-        /// simulator over them, the tray widget takes the tray out and in and the probe widget loads a cartridge and strips
+        /// simulator over them (the model's defaults), the tray widget takes the tray out and in and the probe widget loads a cartridge and strips
         /// it (the user answering the status widget's dialogs); the probe positions stay those saved. On the XFe96 a run
         /// from the design then goes to its end.
         /// </summary>
@@ -451,7 +451,9 @@ namespace XFe.Program.Tests
         {
             XElement saved = XDocument.Parse(File.ReadAllText(XfeSettings.DataDirectory + "InstrumentConfiguration.xml")).Root.Element("MotorPositionsZ2");
             AnswerPrompts();
-            Connect();
+            IInstrumentType model = Connect().CurrentInstrument;
+            // On the fresh configuration the first start took the model's probe positions.
+            Assert.Equal(new long[] { model.ZHome, model.ZLoad, model.ZMeasure, model.ZWait, model.ZHomeOffset }, new[] { "Home", "StallDetect", "Measure", "Wait", "HomeOffset" }.Select(n => (long)saved.Element(n)));
             Moved(saved);
             if (XfeSettings.ControllerName == "ControllerXFe_96") RunsAgain();
         }

@@ -688,7 +688,8 @@ namespace ControllerBase
         }
 
         /// <summary>
-        /// Unset positions (-1) take the instrument's defaults; true when one was set.
+        /// Unset positions (a fresh configuration's: -1 for the tray, 0 for the probes) take the
+        /// instrument's defaults; true when one was set.
         /// </summary>
         public bool InitXDefaultPositions(int home, int load, int measure, int barcode, int maximum)
         {
@@ -864,7 +865,8 @@ namespace ControllerBase
 
         private bool InitPosition(MotorAxis Axis, MotorPosition Position, int Value)
         {
-            if (GetMotorPositionValue(Axis, Position) != -1)
+            long unset = MotorPositionMap.IsZ(Axis) ? 0 : -1;
+            if (GetMotorPositionValue(Axis, Position) != unset || Value == unset)
             {
                 return false;
             }
@@ -874,7 +876,8 @@ namespace ControllerBase
 
         private bool InitOffset(MotorAxis Axis, MotorPosition Position, int Value)
         {
-            if (GetMotorPositionOffsetValue(Axis, Position) != -1)
+            long unset = MotorPositionMap.IsZ(Axis) ? 0 : -1;
+            if (GetMotorPositionOffsetValue(Axis, Position) != unset || Value == unset)
             {
                 return false;
             }
