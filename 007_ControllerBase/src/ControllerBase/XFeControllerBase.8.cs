@@ -316,7 +316,9 @@ namespace ControllerBase
 
             if (CalibData.LoadCartridge)
             {
-                LoadCartridgeInfo LoadCartridgeData = new LoadCartridgeInfo(CalibData.ReadBarcode, true, true, false, "", ClientAttentionRequest.None, true, false, true, "", true);
+                // The user places the cartridge when asked under the load request of the tests' loads (048 LoadCartridge), which
+                // the status widget shows; asked under None, no dialog showed it and the calibration waited for ever.
+                LoadCartridgeInfo LoadCartridgeData = new LoadCartridgeInfo(CalibData.ReadBarcode, true, true, false, "", ClientAttentionRequest.LoadCartridge, true, false, true, "", true);
                 this.ExecuteLoadCartridge(LoadCartridgeData);
             }
 
