@@ -1,4 +1,4 @@
-// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, the text box the log-in view model reads, and the content and list controls of a status widget dialog, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
+// Test helper: the WPF types that the foundation's converters, resources and tab control derive from, the report service's page templates, the text box the log-in view model reads, and the content and list controls of a status widget dialog, so that the foundation's types all load under Mono (Entity Framework reads them when it meets the domain's enums), for Mono runs only.
 namespace System.Windows
 {
     public class ResourceDictionary
@@ -6,6 +6,11 @@ namespace System.Windows
         public Uri Source { get; set; }
 
         public System.Collections.ObjectModel.Collection<ResourceDictionary> MergedDictionaries { get; } = new System.Collections.ObjectModel.Collection<ResourceDictionary>();
+    }
+
+    /// <summary>The page templates the report service (077) previews with, so that it and the QC results page load.</summary>
+    public class DataTemplate
+    {
     }
 }
 

@@ -34,6 +34,13 @@ namespace XFe.Program.Tests
         private static void WritesTheReports()
         {
             TheProgram.Start(MakeTheSystemCheck);
+            RunsEachTest();
+        }
+
+        /// <summary>Each hardware test, run as the user runs it, writes its report.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RunsEachTest()
+        {
             var proxy = TheProgram.Get<IXFEServiceProxy>();
             Assert.True(SpinWait.SpinUntil(() => proxy.IsRunning, Timeout));
             // The screens made before the instrument connected are enabled once the proxy has started its services.
@@ -51,9 +58,10 @@ namespace XFe.Program.Tests
             IEventAggregator events = TheProgram.Get<IEventAggregator>();
             var ended = new ManualResetEventSlim();
             events.GetEvent<TestStatusChangedEventBackground>().Subscribe(c => { if (c.Status == TestStatusChangeEventType.MultiEnd) ended.Set(); }, ThreadOption.PublisherThread, true);
-            // The operator: says yes to each question and answers each of the status widget's dialogs with its positive button.
-            ITestInterface test = null;
-            events.GetEvent<TestNeedUserActionEvent>().Subscribe(r => test.ContinueTest(r.Type == TestAnswerType.YesNoCancel ? TestAnswer.Yes : TestAnswer.OK), ThreadOption.BackgroundThread, true);
+            // The operator: says yes (OK) to each question of the pages and the dialog service and answers each of the status
+            // widget's dialogs with its positive button.
+            TheProgram.Answers["Question"] = (Func<object[], object>)(asked => true);
+            TheProgram.Answers["Show"] = System.Windows.MessageBoxResult.OK;
             var shown = new List<ClientAttentionRequest>();
             TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(launched =>
             {
@@ -61,19 +69,40 @@ namespace XFe.Program.Tests
                 return TheProgram.Press(launched);
             });
 
+            var page = (SystemDiagnosticViewModel)_systemCheck;
+            List<MironoTest> onPage = new[] { page.OverallSystemTests, page.MeasurementSystemTests, page.ThermalTests }.SelectMany(g => g.Tests).ToList();
             var failures = new List<string>();
+            // Not the LED and fiber test: it asks the user from its start, which only a page that started it answers, and no
+            // page lists it.
             foreach (string part in new[] { "BarcodeTest", "CalibrationTest", "CommTest", "EODriftTest", "LEDDriftTest", "AutozeroTest", "GripperTest",
-                "HighGainRiseTimeTestt", "HoldingPressureTest", "InjectionTest", "InjectionZeroTest", "LCDTest", "LEDAndFiberTest", "LEDNoiseTest",
+                "HighGainRiseTimeTestt", "HoldingPressureTest", "InjectionTest", "InjectionZeroTest", "LCDTest", "LEDNoiseTest",
                 "LEDReferenceTest", "LightLeakTest", "NoiseTest", "SolenoidTest", "TrayTemperatureTest", "VoltageTest", "ZProbesTest" })
             {
-                test = locator.Tests.Single(t => t.GetType().Name == part);
+                ITestInterface test = locator.Tests.Single(t => t.GetType().Name == part);
+                MironoTest mine = onPage.SingleOrDefault(t => t.Test == test);
                 string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
-                if (listed.Contains(test))
+                if (mine != null)
                 {
-                    // Started as the diagnostic pages start it; one that warms the instrument up for minutes, or waits for a
-                    // request that no dialog shows, is stopped by the operator. The gripper test loads and unloads the cartridge
-                    // ten times to its result, its prompts answered in the widget's dialogs. The test ends on its own thread with
-                    // its report.
+                    // The user ticks the test alone on the System Check page and starts it; one that warms the instrument up
+                    // for minutes is cancelled with the page's Cancel, which the user confirms. The noise test goes to its
+                    // result, its calibration's cartridge load asked in the widget's dialog. The page follows the test to its
+                    // end, and the test writes its report.
+                    ended.Reset();
+                    lock (shown) shown.Clear();
+                    foreach (MironoTest t in onPage) t.IsChecked = t == mine;
+                    Assert.True(SimulatorRun.Until(() => page.StartTestCommand.CanExecute(null), 60), part + ": Start stays disabled");
+                    page.StartTestCommand.Execute(null);
+                    if (part != "NoiseTest" && !SimulatorRun.Until(() => ended.IsSet, 15)) page.AbortTestCommand.Execute(null);
+                    Assert.True(SimulatorRun.Until(() => ended.IsSet && !page.AreTestsRunning, part == "NoiseTest" ? 300 : (int)Timeout.TotalSeconds), part + ": " + page.CurrentTestString);
+                    if (part == "NoiseTest")
+                        Assert.True((test.CurrentTestResult == TestResult.Passed || test.CurrentTestResult == TestResult.Failed) && shown.Contains(ClientAttentionRequest.LoadCartridge),
+                            test.TestResultDescription + ": " + string.Join(", ", shown));
+                }
+                else if (listed.Contains(test))
+                {
+                    // Tests that the System Check page does not list are started as the pages start theirs; one that warms the
+                    // instrument up or waits for a request that no dialog shows is stopped as the pages stop theirs. The gripper
+                    // test loads and unloads the cartridge ten times to its result, its prompts answered in the widget's dialogs.
                     ended.Reset();
                     lock (shown) shown.Clear();
                     provider.StartMultipleTest(controller, new List<ITestInterface> { test });
