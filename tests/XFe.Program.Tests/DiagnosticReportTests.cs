@@ -60,7 +60,7 @@ namespace XFe.Program.Tests
             events.GetEvent<TestStatusChangedEventBackground>().Subscribe(c => { if (c.Status == TestStatusChangeEventType.MultiEnd) ended.Set(); }, ThreadOption.PublisherThread, true);
             // The operator: says yes (OK) to each question of the pages and the dialog service and answers each of the status
             // widget's dialogs with its positive button.
-            TheProgram.Answers["Question"] = (Func<object[], object>)(asked => true);
+            TheProgram.Answers["Question"] = true;
             TheProgram.Answers["Show"] = System.Windows.MessageBoxResult.OK;
             var shown = new List<ClientAttentionRequest>();
             TheProgram.Answers["LaunchDialog"] = (Func<object[], object>)(launched =>

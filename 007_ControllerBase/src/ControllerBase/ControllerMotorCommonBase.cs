@@ -863,10 +863,12 @@ namespace ControllerBase
             return new[] { MotorPosition.POS_Home, MotorPosition.POS_Load, MotorPosition.POS_Measure, MotorPosition.POS_Barcode };
         }
 
+        /// <summary>A fresh configuration's value of an unset position or offset: -1 for the tray, 0 for the probes.</summary>
+        private static long Unset(MotorAxis Axis) => MotorPositionMap.IsZ(Axis) ? 0 : -1;
+
         private bool InitPosition(MotorAxis Axis, MotorPosition Position, int Value)
         {
-            long unset = MotorPositionMap.IsZ(Axis) ? 0 : -1;
-            if (GetMotorPositionValue(Axis, Position) != unset || Value == unset)
+            if (GetMotorPositionValue(Axis, Position) != Unset(Axis) || Value == Unset(Axis))
             {
                 return false;
             }
@@ -876,8 +878,7 @@ namespace ControllerBase
 
         private bool InitOffset(MotorAxis Axis, MotorPosition Position, int Value)
         {
-            long unset = MotorPositionMap.IsZ(Axis) ? 0 : -1;
-            if (GetMotorPositionOffsetValue(Axis, Position) != unset || Value == unset)
+            if (GetMotorPositionOffsetValue(Axis, Position) != Unset(Axis) || Value == Unset(Axis))
             {
                 return false;
             }
