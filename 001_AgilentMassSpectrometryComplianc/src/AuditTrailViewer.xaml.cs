@@ -142,7 +142,7 @@ namespace Agilent.MassSpectrometry.Compliance
         public void LoadConfiguration(Stream fileStream)
         {
             // A null or empty stream falls back to the app default layout, or else to the built-in
-            // one. That layout is then saved into the stream so the caller keeps a copy.
+            // one. When a stream is given, that layout is then saved into it so the caller keeps a copy.
             if (fileStream != null && fileStream.Length > 0)
             {
                 DgAuditTrail.LoadCustomizations(fileStream, CustomizationType.All);
@@ -150,12 +150,12 @@ namespace Agilent.MassSpectrometry.Compliance
             else if (!string.IsNullOrEmpty(AppDefaultLayout))
             {
                 DgAuditTrail.LoadCustomizations(AppDefaultLayout, CustomizationType.All);
-                DgAuditTrail.SaveCustomizations(fileStream);
+                if (fileStream != null) DgAuditTrail.SaveCustomizations(fileStream);
             }
             else
             {
                 DgAuditTrail.LoadCustomizations(ATVResource.audittraillayout, CustomizationType.All);
-                DgAuditTrail.SaveCustomizations(fileStream);
+                if (fileStream != null) DgAuditTrail.SaveCustomizations(fileStream);
             }
         }
 
