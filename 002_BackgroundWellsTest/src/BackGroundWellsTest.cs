@@ -753,11 +753,10 @@ namespace BackgroundWellsTest
                                 confidence = results.GetWellConfidence(result, ld.Well, ld.Tick);
                         }
 
-                        // Every well except the selected one is given confidence 20, whatever its
-                        // result, so the averaging below only drops a point when the selected
-                        // well... no, when its own result is 0: this overwrite happens first, so
-                        // other wells are never dropped for a failed result.
-                        if (SelectedWellIndex != backgroundWell)
+                        // Every well except the selected one is given confidence 20 unless its
+                        // result failed with confidence 0, so the averaging below drops the failed
+                        // points of the other wells.
+                        if (SelectedWellIndex != backgroundWell && confidence != 0)
                             confidence = 20;
 
                         DataPoint point = new DataPoint(ld.Well, measPeriod, span.TotalMinutes, data, 0, 0, confidence, "", true, false);
@@ -841,19 +840,18 @@ namespace BackgroundWellsTest
                             {
                                 // For the tick-based subtests a rate point takes the lowest
                                 // confidence of any tick in its rate span, so one failed tick
-                                // marks the whole rate as failed. This loop always reads Results
-                                // and ignores the results argument.
+                                // marks the whole rate as failed.
                                 for (int t = firstRateTick; t <= lastRateTick; t++)
                                 {
-                                    var tickconf = Results.GetWellConfidence(result, backgroundWell, t);
+                                    double tickconf = results == null ? Results.GetWellConfidence(result, backgroundWell, t) : results.GetWellConfidence(result, backgroundWell, t);
                                     if (tickconf < confidence)
                                         confidence = tickconf;
                                 }
                             }
 
                             // As in the level branch, the confidence of wells other than the
-                            // selected one is replaced by 20 before the point is stored.
-                            if (SelectedWellIndex != backgroundWell)
+                            // selected one is replaced by 20 unless it is 0 before the point is stored.
+                            if (SelectedWellIndex != backgroundWell && confidence != 0)
                                 confidence = 20;
 
 
