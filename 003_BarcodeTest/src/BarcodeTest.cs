@@ -623,12 +623,13 @@ namespace BarcodeTest
             uint row = uint.Parse(cycleResult.StartRow);
             int numResults;
             numResults = _cartridgeBarcode.Count;
-            if(Result == TestResult.Aborted)
+            if(Result != TestResult.Passed)
             {
-                // An aborted run may have added its cartridge entry before stopping, leaving that
-                // last cycle without plate data; dropping one row keeps the loop from reading past
-                // the end of the plate lists.
-                numResults--;
+                // A run that stopped early may have added its cartridge entry before stopping,
+                // leaving that last cycle without plate data; limiting the rows to the shortest
+                // list keeps the loop from reading past the end of the plate lists.
+                numResults = Math.Min(numResults, Math.Min(Math.Min(_cartridgeCaptureTime.Count, _ImageFile.Count),
+                    Math.Min(_plateBarcode.Count, Math.Min(_plateCaptureTime.Count, _ImageFile2.Count))));
             }
             // Nothing recorded (or only the partial aborted cycle) leaves no rows to write.
             if (numResults <= 0)
