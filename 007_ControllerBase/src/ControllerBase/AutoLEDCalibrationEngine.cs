@@ -769,7 +769,7 @@ namespace ControllerBase
                                 {
                                     emissions[i] = _EOController.GetHighGainPINDiodeData(BA, column[i]);
                                     reference[i] = _EOController.GetReferencePINDiodeData(BA, column[i]);
-                                    bool saturation = false;
+                                    bool saturation = !AcceptSaturation && reference[i] > 65000;
 
                                     if (_createDebugFile)
                                     {
@@ -1274,12 +1274,20 @@ namespace ControllerBase
                 }
 
                 IList<string> booo = (IList<string>)Boards;
+                var realBoards = new List<string>();
+                foreach (string AnalyteName in booo)
+                {
+                    if ((int)_EOController.MapBoard(AnalyteName) != -1)
+                    {
+                        realBoards.Add(AnalyteName);
+                    }
+                }
 
                 int numWells = 0;
                 numWells = _EOController.NumChannelsPerAnalyte;
-                // Unlike AutoLED, boards are not filtered through MapBoard, so the progress total
-                // counts every name passed in.
-                int numBoards = booo.Count;
+                // As in AutoLED, boards are filtered through MapBoard, so the progress total
+                // counts only mapped names.
+                int numBoards = realBoards.Count;
                 StartActionProgressMode("Calib. LED", _EOController.NumWellsPerAnalyte * numBoards);
                 var zeroLongs = new List<long>();
                 var zeroInts = new List<int>();
@@ -1296,7 +1304,7 @@ namespace ControllerBase
                 var Index = new List<int>(numWells);
                 Index.AddRange(zeroInts);
 
-                foreach (string AnalyteName in booo)
+                foreach (string AnalyteName in realBoards)
                 {
                     if (!ControllerMonitoring.XFECommunication.SimulationMode)
                     {
