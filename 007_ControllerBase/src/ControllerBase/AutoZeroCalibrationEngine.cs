@@ -940,6 +940,8 @@ namespace ControllerBase
                             channelDone[i] = true;
                             numChannelAutoZeroDone++;
 
+                            chOffsets.Add(new List<long>());
+                            chEmissions.Add(new List<long>());
                         }
 
                         chIntercepts.Add(0);
@@ -1003,9 +1005,8 @@ namespace ControllerBase
                             List<long> offsets = new List<long>();
                             List<long> emissions = new List<long>();
 
-                            // chOffsets and chEmissions get one entry per calibrated channel only,
-                            // yet later code indexes them by channel number. The indexes line up
-                            // only when ChannelsToCalibrate covers every channel.
+                            // chOffsets and chEmissions get one entry per channel, empty for
+                            // skipped channels, so later code can index them by channel number.
                             chOffsets.Add(offsets);
                             chEmissions.Add(emissions);
                         }
