@@ -473,7 +473,7 @@ namespace ControllerBase
             _barcodeScanner.Snapshot();
             _barcodeScanner.Trigger = true;
             WaitForCompletion();
-            if (_ImagePath.Length > 0)
+            if (_ImagePath.Length > 0 && _CurrentImage != null)
                 _CurrentImage.Image.Save(_ImagePath);
 
             _barcodeScanner.Dispose();
