@@ -119,15 +119,14 @@ namespace ControllerBase
     //*************************************************************
     public string CurrentKitBarcode
     {
-      // This reads and writes the plate barcode, not _currentKitBarcode, so setting the kit code
-      // overwrites the current plate code.
+      // This reads and writes _currentKitBarcode, kept apart from the current plate code.
       get
       {
-        return _lastPlateBarcode;
+        return _currentKitBarcode;
       }
       set
       {
-        _lastPlateBarcode = value.ToUpper();
+        _currentKitBarcode = value.ToUpper();
       }
     }
 
@@ -530,8 +529,7 @@ namespace ControllerBase
               {
                 // The first four digits are the mantissa and the last two a signed power of ten.
                 // For example, "012302" gives 123 * 100 = 12300, and "1234-2" gives 1234 / 100 =
-                // 12.34. With an exponent of zero, nums[i] stays 0.0 rather than becoming the
-                // mantissa.
+                // 12.34. With an exponent of zero, nums[i] is the mantissa.
                 string numStr = str.Substring(ret, 6);
                 try
                 {
@@ -546,7 +544,7 @@ namespace ControllerBase
                   {
                     nums[i] = num1 * num3;
                   }
-                  else if (num2 < 0)
+                  else
                   {
                     nums[i] = num1 / num3;
                   }
