@@ -1086,6 +1086,7 @@ namespace ControllerBase
 
                             try
                             {
+                                _CurrentBoardRevision = 0;
                                 if (FirmwareRevision == 0)
                                 {
                                     TraceHelper.WriteDebug("FindInstrument; Trying to get firmware revision from board = NO SUCCESS");
@@ -1336,7 +1337,7 @@ namespace ControllerBase
                     {
                         try
                         {
-                            if (string.Equals(GetEOFirmwarePartNumber(InstrumentDescriptor.InstrumentDescriptorXfSt, BoardAddress.Board_AC2), "102869-251"))
+                            if (!string.Equals(GetEOFirmwarePartNumber(InstrumentDescriptor.InstrumentDescriptorXfSt, BoardAddress.Board_AC2), "102869-251"))
                             {
                                 correctInstrument = false;
                                 errorNumber = 5;
