@@ -38,9 +38,8 @@ namespace ControllerBase
         private long[,] _LEDValues;              //* value last sent to DAC
         private bool[,] _LEDStatus;              //* LED Status (on/off)
         /// <summary>
-        /// The first index is the acquisition number minus one, sized to the number of analytes.
-        /// EnableLEDForAcquisition only accepts acquisitions 1..6, so an acquisition above the
-        /// analyte count would index past this array.
+        /// The first index is the acquisition number minus one, sized to the larger of the number
+        /// of analytes and 6, because EnableLEDForAcquisition accepts acquisitions 1..6.
         /// </summary>
         private bool[,] _LEDMask;                      //* Mask that applies to all LEDs that are enable for a particular sample 
         private long[,] _sHighGain;
@@ -122,7 +121,7 @@ namespace ControllerBase
             // constructor. A derived override runs before the derived constructor body, so it must
             // not depend on derived fields.
             int NumAnalytes = GetAvailableAnalytes().Count;
-            _LEDMask = new bool[NumAnalytes, 96];
+            _LEDMask = new bool[Math.Max(NumAnalytes, 6), 96];
             _sHighGain = new long[(_numEOBoards), 96];
 
             for (int Board = 0; Board < _numEOBoards; Board++)
