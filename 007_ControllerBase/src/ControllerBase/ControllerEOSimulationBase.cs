@@ -248,8 +248,8 @@ namespace ControllerBase
             List<Int64> returnValue = new List<Int64>();
             returnValue.Add(0);
             returnValue.Add(0);
-            // Only channels 0 and 1 pass this check. The result list is [high gain, reference].
-            if( Channel < 0 || Channel > 1 )
+            // Only channels 0 to 11 pass this check. The result list is [high gain, reference].
+            if( Channel < 0 || Channel > 11 )
             {
                 throw new XFEApplicationException("Invalid Parameter (GetHighGainPINDiodeData)", XFEApplicationExceptionType.InvalidParameter);
             }
