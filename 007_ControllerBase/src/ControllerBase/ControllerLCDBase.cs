@@ -356,17 +356,17 @@ namespace ControllerBase
                 throw new Xfe.Instrument.Controller.Exceptions.XFEInstrumentControllerException("Lost communication (LCDEraseToEnd)", Xfe.Instrument.Controller.Enums.XFEInstrumentControllerExceptionType.LostCommunication);
             }
 
-            // Cursor row and column are read from the device here. Substring requires the column
-            // to be no greater than the cached text length. LCDWrite and LCDEraseRow set the
+            // Cursor row and column are read from the device here. A column past the cached text
+            // length keeps the whole cached text. LCDWrite and LCDEraseRow set the
             // column to 0 before calling this.
             if (LCDCursorPositionY == 0)
             {
-                _Row1Text = _Row1Text.Substring(0, LCDCursorPositionX);
+                _Row1Text = _Row1Text.Substring(0, Math.Min(LCDCursorPositionX, _Row1Text.Length));
             }
 
             if (LCDCursorPositionY == 1)
             {
-                _Row2Text = _Row2Text.Substring(0, LCDCursorPositionX);
+                _Row2Text = _Row2Text.Substring(0, Math.Min(LCDCursorPositionX, _Row2Text.Length));
             }
 
             // The cache is truncated before the erase command is sent, so the cache changes even
