@@ -291,9 +291,8 @@ namespace ControllerBase
                 L = s[i];
                 doInstrumentLoaderProgress(i, Counter);
 
-                // Lines beginning "S0" are not sent. Only the first two characters are checked, so
-                // an empty line throws here.
-                if ((L[0] != 'S') || (L[1] != '0'))
+                // Lines beginning "S0" are not sent. Only the first two characters are checked.
+                if ((L.Length < 2) || (L[0] != 'S') || (L[1] != '0'))
                 {
                     TraceHelper.WriteInfo("LoadFirmware; Writing " + L);
 
