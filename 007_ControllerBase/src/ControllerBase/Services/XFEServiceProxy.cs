@@ -511,6 +511,7 @@ namespace ControllerBase.Services
 
                 if (serviceResult == SystemStatusChangeEventType.ServicesFailedToStart)
                 {
+                    _initializing = false;
                     return;
                 }
 
@@ -528,6 +529,7 @@ namespace ControllerBase.Services
                     ExceptionHelper.ShowException(exception);
                     TraceHelper.WriteInfo("StartServices; Instrument is not connected");
                     EventAggregator.GetEvent<SystemStatusChangeEvent>().Publish(new SystemStatusChange(SystemStatusChangeEventType.InstrumentNotConnected));
+                    _initializing = false;
                     return;
                 }
 
