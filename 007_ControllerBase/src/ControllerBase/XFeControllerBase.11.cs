@@ -266,10 +266,14 @@ namespace ControllerBase
                 DateTime MeasureStartTime = DateTime.Now;
                 while (Mixing && EndCurrentAction == false)
                 {
-                    // MonitorInstrument returning true leaves the method without calling EndAction
-                    // and without switching agitation off.
+                    // MonitorInstrument returning true switches agitation off and ends the action
+                    // as failed before leaving the method.
                     if (MonitorInstrument(true))
+                    {
+                        _controllerMotor.AgitateStatus = false;
+                        EndAction(false, 8);
                         return;
+                    }
                     //Cacluclate Time Span
                     TimeSpan TSpan = DateTime.Now - MeasureStartTime;
                     long TotalSecs = (long)TSpan.TotalSeconds;
