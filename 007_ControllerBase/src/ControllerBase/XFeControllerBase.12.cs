@@ -545,7 +545,7 @@ namespace ControllerBase
                             }//<-- xfial376
                         } while (true);
 
-                        return false;
+                        break;
                     }//end if we continue;
 
                     if (this.EndCurrentAction == true)
