@@ -223,7 +223,7 @@ namespace ControllerBase
             {
                 case ProtocolChangeType.Delete:
                     // Instruction 1 is never deleted, which matches CanDeleteInstruction.
-                    if (ChaneRequest.InstructionIndex <= 1)
+                    if ((ChaneRequest.InstructionIndex <= 1) || (ChaneRequest.InstructionIndex <= _runningCurrentInstruction.Position))
                     {
                         return 0;
                     }
@@ -316,10 +316,11 @@ namespace ControllerBase
                                         }
                                     }
 
-                                    if (canBeZero == false)
-                                    {
-                                        return 0;
-                                    }
+                                }
+
+                                if (canBeZero == false)
+                                {
+                                    return 0;
                                 }
                             }
                         }
@@ -724,12 +725,12 @@ namespace ControllerBase
             InstrumentCommandBase TempCmd = (_runningProtocolList[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands[OldCommandPosition];
             (_runningProtocolList[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands.RemoveAt(OldCommandPosition);
             TempCmd.IndexPosition = NewCommandPosition;
-            // After RemoveAt, every slot beyond the old position has moved down by one, so a
-            // forward move inserts at New-1. For example, moving slot 1 to slot 3 inserts at list
-            // slot 2.
+            // After RemoveAt, every slot beyond the old position has moved down by one, matching
+            // the shifted IndexPosition values, so a forward move also inserts at New. For example,
+            // moving slot 1 to slot 3 inserts at list slot 3.
             if (NewCommandPosition > OldCommandPosition)
             {
-                (_runningProtocolList[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands.Insert(NewCommandPosition - 1, TempCmd);
+                (_runningProtocolList[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands.Insert(NewCommandPosition, TempCmd);
             }
             else
             {
