@@ -387,7 +387,8 @@ namespace ControllerBase
             // Calibration ticks are neither stored in the assay nor published as tick events.
             if (CalibrationTick == false)
             {
-                SendTickToAssay(NewTick, NewRate, VisibleTick);
+                if (NewTick != null)
+                    SendTickToAssay(NewTick, NewRate, VisibleTick);
             }
             else
             {
