@@ -290,7 +290,7 @@ namespace ControllerBase
                     return true;
                 }
 
-                // The loop body always returns, so only the board cast from 1 is loaded here. This
+                // Each EO board is loaded in turn, stopping at the first failure. This
                 // relies on the BoardAddress values for the EO boards starting at 1.
                 for (int i = 1; i <= ControllerEO.NumEOBoards; i++)
                 {
@@ -305,7 +305,10 @@ namespace ControllerBase
                         var evtData = new LoadFirmwareChange(LoadFirmwareChangeType.Reset, BoardAddress.MASTER, 1);
                         evt.Publish(evtData);
                     }
-                    return retOK;
+                    if (!retOK || i == ControllerEO.NumEOBoards)
+                    {
+                        return retOK;
+                    }
                 }
             }
             // A part number matching neither board returns false without loading anything.
