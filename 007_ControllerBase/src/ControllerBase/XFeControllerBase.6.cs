@@ -271,11 +271,15 @@ namespace ControllerBase
 
                 TraceHelper.WriteInfo("CheckCurrentAutozero; Autozero time {0}", Delta.TotalSeconds);
 
-                // Any completion code other than Passed leaves Result false; a pass here does not
-                // set it back to true, so a failed initial check still returns false.
+                // Any completion code other than Passed leaves Result false; a pass here sets it
+                // to true, so a successful automatic autozero returns true.
                 if (completionCode != CalibrationCompletionCode.Passed)
                 {
                     Result = false;
+                }
+                else
+                {
+                    Result = true;
                 }
 
 
