@@ -192,6 +192,7 @@ namespace ControllerBase
                                         _Request = GetRequestForMovementError(true);
                                         break;
                                     case XFELoadCartridgeResultType.Unknown:
+                                    case XFELoadCartridgeResultType.InstrumentError:
                                         _Request = ClientAttentionRequest.LoadCartridgeGenericError;
                                         break;
                                     case XFELoadCartridgeResultType.DoorOpen:
