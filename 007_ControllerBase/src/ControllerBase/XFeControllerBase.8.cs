@@ -348,6 +348,8 @@ namespace ControllerBase
                 // thrown.
                 if(this.ExecutePreCalibration(CalibData))
                 {
+                    EndAction(false);
+                    Calibrating = false;
                     if (! this.RunningProtocol)
                     { 
                         TimeSpan Duration = DateTime.Now - StartTime;
@@ -696,9 +698,9 @@ namespace ControllerBase
 
             this.doControllerProtocolItemCompleted(ProtocolSubInstruction.GainCalibrate, "Success", -1);
 
-            // Total time is measured from the calibration start, with the pre-calibration soak
-            // duration added on top.
-            TimeSpan TotalCalibTime = DateTime.Now - Calibration.CalibrationDate + PreCalibrationDuration;
+            // Total time is measured from the calibration start, which already includes any
+            // pre-calibration soak.
+            TimeSpan TotalCalibTime = DateTime.Now - Calibration.CalibrationDate;
 
             if (CalibData.AddToCurrentAssay)
             {
