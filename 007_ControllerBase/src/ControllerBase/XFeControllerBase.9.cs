@@ -68,8 +68,7 @@ namespace ControllerBase
                         int chan = ControllerEO.MapChannelOnBoard(Analyte, i, j);
                         // Cells are numbered row-major across the analyte block. goodGain,
                         // however, is filled in column-major order by these loops, so
-                        // goodGain[cellNumber] lines up with the cell only when rows and columns
-                        // agree in how cells are indexed.
+                        // the later passes read it at j * NumRowsPerAnalyte + i, not at cellNumber.
                         int cellNumber = i * ControllerEO.NumColumnsPerAnalyte + j;
 
                         ControllerEO.SetLEDValue(BA, vb.Row, vb.Column, (long)Calibration.GetCalibrationData(Analyte).LEDValues[cellNumber]);
@@ -156,7 +155,7 @@ namespace ControllerBase
                         int cellNumber = i * ControllerEO.NumColumnsPerAnalyte + j;
                         // Each well waits 400 ms after its gain is set and before the LED-off
                         // reading, so the dark baseline reflects the new gain.
-                        ControllerEO.SetReferenceGain(BA, chan, goodGain[cellNumber]);
+                        ControllerEO.SetReferenceGain(BA, chan, goodGain[j * ControllerEO.NumRowsPerAnalyte + i]);
                         ewh.Reset();
                         ewh.WaitOne(400);
                         zeroData.Add(ControllerEO.GetReferencePINDiodeData(BA, chan));
@@ -172,7 +171,7 @@ namespace ControllerBase
                         int cellNumber = i * ControllerEO.NumColumnsPerAnalyte + j;
                         // The gain is set again before the LED turns on, so that the emission
                         // reading and the dark reading use the same gain.
-                        ControllerEO.SetReferenceGain(BA, chan, goodGain[cellNumber]);
+                        ControllerEO.SetReferenceGain(BA, chan, goodGain[j * ControllerEO.NumRowsPerAnalyte + i]);
                         ControllerEO.SetLEDValue(BA, vb.Row, vb.Column, (long)Calibration.GetCalibrationData(Analyte).LEDValues[cellNumber]);
                         ControllerEO.SetLEDStatus(BA, vb.Row, vb.Column, true);
                     }
@@ -185,15 +184,16 @@ namespace ControllerBase
                         int cellNumber = i * ControllerEO.NumColumnsPerAnalyte + j;
                         long emData = ControllerEO.GetReferencePINDiodeData(BA, chan);
                         ControllerEO.SetLEDStatus(BA, vb.Row, vb.Column, false);
-                        doCalibrationReferenceGainSearch(Analyte, cellNumber, goodGain[cellNumber], (int)emData, true);
+                        int listIndex = j * ControllerEO.NumRowsPerAnalyte + i;
+                        doCalibrationReferenceGainSearch(Analyte, cellNumber, goodGain[listIndex], (int)emData, true);
                         // The stored reference delta is the LED-on reading minus the LED-off
                         // reading at the chosen gain. Both readings come from lists built with the
                         // same loop order.
-                        Calibration.GetCalibrationData(Analyte).InitialReferenceDeltas[cellNumber] = (int)(emData - zeroData[cellNumber]);
-                        Calibration.GetCalibrationData(Analyte).GainValues[cellNumber] = goodGain[cellNumber];
+                        Calibration.GetCalibrationData(Analyte).InitialReferenceDeltas[cellNumber] = (int)(emData - zeroData[listIndex]);
+                        Calibration.GetCalibrationData(Analyte).GainValues[cellNumber] = goodGain[listIndex];
                         if (CreateCalibrationDebugFile)
                         {
-                            TraceHelper.WriteInfo("ExecuteReferenceGainAdjust; " + Analyte + " gain for well : " + cellNumber.ToString() + " is : " + goodGain[cellNumber].ToString());
+                            TraceHelper.WriteInfo("ExecuteReferenceGainAdjust; " + Analyte + " gain for well : " + cellNumber.ToString() + " is : " + goodGain[listIndex].ToString());
                         }
                     }
                 }
@@ -260,11 +260,11 @@ namespace ControllerBase
                 // the calibration flag are set.
                 if(measureData.UseNewCalibration  && measureData.Calibration)
                 {
-                  Measure2(measureData);
+                  if (Measure2(measureData)) return;
                 }
                 else
                 {
-                  Measure(measureData);
+                  if (Measure(measureData)) return;
                 }
 
                 EndAction(true);
