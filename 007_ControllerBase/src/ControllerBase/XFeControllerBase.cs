@@ -614,16 +614,13 @@ namespace ControllerBase
         public bool DoProtocol(List<object> Protocol, bool initializeDelegates = true, IList<string> AnalytesSet = null, bool SeperatedThread = true, bool KeepLoadedCartridge = false)
         {
             TraceHelper.WriteInfo("DoProtocol; Do Protocal Was Called");
-            // The raw data is reset before the busy check below, so calling this while a protocol
-            // thread is alive still clears _RawData even though no new run starts.
-            _RawData.Reset();
-            // The analyte set and the keep-cartridge flag are stored in fields before the thread
-            // starts, so a call rejected as busy still overwrites the values the running protocol
-            // reads.
-            _AnalytesSetForRun = AnalytesSet;
-            _keepLoadedCartridge = KeepLoadedCartridge;
+            // The raw data is reset and the analyte set and the keep-cartridge flag are stored in
+            // fields just before the run starts.
             if (SeperatedThread == false)
             {
+                _RawData.Reset();
+                _AnalytesSetForRun = AnalytesSet;
+                _keepLoadedCartridge = KeepLoadedCartridge;
                 // Run inline, the call blocks until the protocol ends and the busy guard is
                 // skipped, so it can overlap a protocol already running on the thread.
                 RunProtocol(Protocol);
@@ -643,6 +640,10 @@ namespace ControllerBase
                         _RunThreadProtocol = null;
                     }
                 }
+
+                _RawData.Reset();
+                _AnalytesSetForRun = AnalytesSet;
+                _keepLoadedCartridge = KeepLoadedCartridge;
 
                 // Start Run Protocol Thread.
                 _RunThreadProtocol = new Thread(new ParameterizedThreadStart(RunProtocol));
