@@ -139,6 +139,7 @@ namespace XFECore
             _LEDCalibrationDone = CalibrationData.LEDCalibrationDone;
             _DarkEmissionTarget = CalibrationData.DarkEmissionTarget;
             _EmissionTarget = CalibrationData.EmissionTarget;
+            _NumWells = CalibrationData.NumWells;
             _NumChannels = CalibrationData.NumChannels;
             _Offsets = ListCloner<int>.Clone(CalibrationData.Offsets);
             _DarkEmissions = ListCloner<int>.Clone(CalibrationData.DarkEmissions);
