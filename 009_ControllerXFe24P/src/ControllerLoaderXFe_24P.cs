@@ -323,7 +323,15 @@ namespace ControllerXFe_24P
 
             // Sent even after an aborted download, so the board is always told to leave the
             // download and return to its application.
-            EndPIC24Download();
+            try
+            {
+                EndPIC24Download();
+            }
+            catch
+            {
+                if (!FirmwarePortLossOfCommunication)
+                    throw;
+            }
 
             if (FirmwarePortLossOfCommunication)
             {
@@ -398,9 +406,10 @@ namespace ControllerXFe_24P
 
                 BytesToLoad[Add] = (byte)BinData;
 
-                // The total counts bytes rather than the highest address, so overlapping records
-                // inflate it and gaps make it too small.
-                _NumBytesToLoad++;
+                // The total is the highest address written plus one, so gaps between records
+                // still count toward it.
+                if (Add + 1 > _NumBytesToLoad)
+                    _NumBytesToLoad = Add + 1;
                 Add++;
                 j += 2;
                 i++;
