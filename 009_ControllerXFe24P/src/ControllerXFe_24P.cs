@@ -1023,7 +1023,7 @@ namespace ControllerXFe_24P
                 byte[] array = new byte[]
                 {
                         0xA3,
-                        0xA3,
+                        0xA9,
                         0,
                         0
                 };
@@ -1053,7 +1053,7 @@ namespace ControllerXFe_24P
                 byte[] array = new byte[]
                 {
                         0xA3,
-                        0xA2,
+                        0xA8,
                         0,
                         0
                 };
@@ -2830,6 +2830,8 @@ namespace ControllerXFe_24P
                 if (preCalibrationFailed)
                 {
                     // Critical error during the pre-calibration, we can't continue the assay
+                    this.EndAction(false, 10);
+                    this.Calibrating = false;
                     if (!RunningProtocol)
                     {
                         TimeSpan Dur = System.DateTime.Now - ProtocolStartTime;
@@ -3660,7 +3662,7 @@ namespace ControllerXFe_24P
                             doCalibrationReferenceGainSearch(aBoard, well, opt[well], (int)(RawPINOn), true);
                             // The initial reference delta is the diode reading with the LED on
                             // minus the reading taken at the same gain with it off.
-                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[well]);
+                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[col * ControllerEO.NumRowsPerAnalyte + ind]);
                             Calibration.GetCalibrationData(aBoard).GainValues[well] = opt[well];
                             if (CreateCalibrationDebugFile)
                             {
