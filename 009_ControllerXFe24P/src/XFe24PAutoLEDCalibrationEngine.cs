@@ -285,7 +285,7 @@ namespace ControllerXFe_24P
                         {
                             // Storage is channel-major, e.g. channel 2, detector 1 with 3
                             // detectors gives index 7. PassFailStatus was filled detector-major,
-                            // so the two layouts match only when numDetectors is 1.
+                            // so it is read with its own detector-major index.
                             int wellIndex = i * numDetectors + DetectIncr;
                             // emissions_well receives the LED DAC and excitationTimes_well
                             // receives the ADC emission. The names are swapped, but the stored
@@ -298,7 +298,7 @@ namespace ControllerXFe_24P
                             if (_createDebugFile == true)
                                 MIRONO.Infrastructure.Diagnostics.TraceHelper.WriteInfo("AutoLED; Well: " + wellIndex.ToString() + " led: " + emissions_well[wellIndex].ToString() + " emission: " + excitationTimes_well[wellIndex].ToString());
 
-                            if (PassFailStatus[wellIndex])
+                            if (PassFailStatus[DetectIncr * 4 + i])
                             {
                                 _Calibration.GetCalibrationData(analyte).LEDCalibrationQuality[wellIndex] = Domain.CalibrationQuality.Verified;
                                 doCalibrationFoundLED(analyte, (Int32)wellIndex, _Calibration.GetCalibrationData(analyte).LEDValues[wellIndex], _Calibration.GetCalibrationData(analyte).Emissions[wellIndex], _Calibration.GetCalibrationData(analyte).LEDCalibrationQuality[wellIndex], "LED Row: " + i.ToString() + " Col: " + DetectIncr.ToString() + " PASSED");
