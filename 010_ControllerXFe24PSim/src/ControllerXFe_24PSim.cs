@@ -1551,7 +1551,10 @@ namespace ControllerXFe_24PSim
 
 				List<string> boardsToCalibrate = MeasureData.AnalytesToMeasure;
 
-				FineAutoLED(boardsToCalibrate);
+				if (FineAutoLED(boardsToCalibrate) != CalibrationCompletionCode.Successful)
+				{
+					throw new Exception("Fine Cal. Failure");
+				}
 
 				EndAction(true, -1);
 			}
@@ -1942,7 +1945,7 @@ namespace ControllerXFe_24PSim
 								true);
 							// The initial reference delta is the reading with the LED on minus the
 							// dark reading taken at the same gain and index.
-							Calibration.GetCalibrationData(boardName).InitialReferenceDeltas[adjusted_index] = (int)(refer - referenceCounts[adjusted_index]);
+							Calibration.GetCalibrationData(boardName).InitialReferenceDeltas[adjusted_index] = (int)(refer - referenceCounts[i * ControllerEO.NumRowsPerAnalyte + j]);
 							Calibration.GetCalibrationData(boardName).GainValues[adjusted_index] = wells_values[adjusted_index];
 
 							if (CreateCalibrationDebugFile)
