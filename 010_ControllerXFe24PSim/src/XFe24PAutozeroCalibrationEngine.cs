@@ -238,6 +238,10 @@ namespace ControllerXFe_24PSim
                     //end pass condition
                     for (Int32 chl = 0; chl < NumberOfChannelsPerArgus; chl++)
                     {
+                        if (!ChannelsToCalibrate.Contains(chl))
+                        {
+                            continue;
+                        }
                         // The mapping is refreshed per analyte because each analyte can place its
                         // software channels on different board channels.
                         mappedChannels[chl] = _EOController.MapChannelOnBoard(analyte, chl);                        
