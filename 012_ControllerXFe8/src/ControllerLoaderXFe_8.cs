@@ -564,10 +564,9 @@ namespace Controller.XFe_8
                     {
                         byte Buffer = DownloadPack(Convert.ToByte(Line[9 + (2 * i)]), Convert.ToByte(Line[9 + (2 * i) + 1]));
                         BytesToLoad[Address] = Buffer;
-                        // This counts every decoded data byte, not the highest address, so
-                        // overlapping records inflate it and gaps shrink it compared with the real
-                        // image span.
-                        _NumBytesToLoad++;
+                        // This tracks one past the highest address written, so it covers the real
+                        // image span, gaps included.
+                        _NumBytesToLoad = Math.Max(_NumBytesToLoad, Address + 1);
                         Address++;
                         i++;
                     } while (i < HexCount);
