@@ -248,10 +248,11 @@ namespace Controller.XFe_8
                doMotorStateChange(Axis, false, GetMotorStatus(Axis), false);
                return true;
             }
-            // A true result from the post-move check inside the try is returned directly, so the
-            // final state change and trace below are skipped on that path.
+            // A true result from the post-move check inside the try clears the moving state and is
+            // returned directly, so the trace below is skipped on that path.
             if (PostMoveAction(Axis, MotorPosition.Invalid) == true)
             {
+               doMotorStateChange(Axis, false, GetMotorStatus(Axis), false);
                return true;
             }
          }
@@ -1882,10 +1883,9 @@ namespace Controller.XFe_8
 
             MaximumDoorOpenTimeEEPROM = MaximumDoorOpenTime;
 
-            // These two copy the other way, from the stored EEPROM values into the live DAC
-            // counts.
-            ZStallDACCount = ZStallCurrentEEPROM;
-            ZOperationDACCount = ZOperationCurrentEEPROM;
+            // These two copy the live DAC counts into the stored EEPROM values.
+            ZStallCurrentEEPROM = (Int32)ZStallDACCount;
+            ZOperationCurrentEEPROM = (Int32)ZOperationDACCount;
 
             MixDwellTimeEEPROM = AgitationDwellTime;
             MixStrokeLengthEEPROM = AgitationStrokeLength;
@@ -1901,8 +1901,8 @@ namespace Controller.XFe_8
       }
 
       /// <summary>
-      /// The name is matched case-sensitively. An unknown name or an unavailable store returns the
-      /// Int32 0, which the typed Int64 properties below cannot unbox.
+      /// The name is matched case-sensitively. An unknown name returns the Int32 0. An unavailable
+      /// store returns 0 boxed as the type of the named setting.
       /// </summary>
       public override Object ReadSettingFromEEPROM(String Name)
       {
@@ -1911,7 +1911,11 @@ namespace Controller.XFe_8
             Boolean motorsAvailable = (Boolean)ControllerMonitoring.GetSpecialProperty("VirtualEEPROMAvailable");
             if (motorsAvailable == false)
             {
-               return 0;
+               if (Name == "MaximumDoorOpenTime" || Name == "ZStallCurrent" || Name == "ZOperationCurrent")
+               {
+                  return 0;
+               }
+               return (Int64)0;
             }
 
             switch (Name)
@@ -2039,7 +2043,7 @@ namespace Controller.XFe_8
 
       /// <summary>
       /// The typed wrappers unbox the result of ReadSettingFromEEPROM. When the store is
-      /// unavailable it returns the Int32 0, so the Int64 getters throw InvalidCastException.
+      /// unavailable it returns 0 boxed as the setting's type, so these getters read 0.
       /// </summary>
       public Int64 XMeasurePosEEPROM
       {
