@@ -67,10 +67,11 @@ namespace Controller.XFe_8
             //Verifica se ManifoldTargetOffset = -1 (aplica 0.0 default, caso firmware seja >= 0.5)
             if ((InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset == -1) && (this.ControllerMonitoring.XFECommunication.FirmwareRevision >= 0.5))
             {
-                // An offset of -1 marks an unset value; it is replaced by 0.0 only in the
-                // in-memory configuration, so nothing here saves it.
+                // An offset of -1 marks an unset value; it is replaced by 0.0 and the setter
+                // saves it and writes it to the board.
                 bFirmwareUpdated = true;
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset = 0.0;
+                this.ManifoldHeaterOffset = 0.0;
             }
 
             var tempSetting = _configurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TrayTargetTemperature);
