@@ -592,8 +592,8 @@ namespace Controller.XFe_8
 
             var analytes = new List<string>();
             analytes.AddRange(ControllerEO.GetAvailableAnalytes());
-            // A successful load of the virtual EEPROM from the X drive is written straight back
-            // through the settings save.
+            // When the virtual EEPROM cannot be loaded from the X drive, the settings are saved
+            // to it instead.
             if ((ControllerMonitoring as ControllerMonitoringXFe_8).LoadVirtualEEPROMFromXDrive())
                 SaveAllSettingsToEEPROM();
 
@@ -2874,7 +2874,7 @@ namespace Controller.XFe_8
                     }
                     else if (MeasureData.Duration < 30)
                     {
-                        if (measuredPoints < MeasureData.Duration - 1)
+                        if (measuredPoints < MeasureData.Duration)
                             measuring = true;
                         else
                             measuring = false;
@@ -3355,7 +3355,7 @@ namespace Controller.XFe_8
                 }
                 return retval;
             }
-            if (partNumberFromFile == "102869251")
+            if (partNumberFromFile == "102869-251")
             {
                 // Tries each EO board from 1 up and stops at the first one for which the load
                 // returns true.
