@@ -205,7 +205,7 @@ namespace Controller.XFe_8Sim
                 {
                     ch = DownloadPack(Convert.ToByte(Line[ptr]), Convert.ToByte(Line[ptr + 1]));
                     BytesToLoad[idx] = (byte)ch;
-                    _NumBytesToLoad++;
+                    _NumBytesToLoad = Math.Max(_NumBytesToLoad, idx + 1);
                     idx++;
                     ptr += 2;
                     CharsDownloaded++;
