@@ -967,8 +967,8 @@ namespace Controller.XFe_8Sim {
                 // The remaining settings go through the EEPROM properties, which call
                 // SaveSettingToEEPROM and therefore also skip autosave while it is off.
                 this.MaximumDoorOpenTimeEEPROM = this.MaximumDoorOpenTime;
-                this.ZStallDACCount = this.ZStallCurrentEEPROM;
-                this.ZOperationDACCount = this.ZOperationCurrentEEPROM;
+                this.ZStallCurrentEEPROM = Convert.ToInt32(this.ZStallDACCount);
+                this.ZOperationCurrentEEPROM = Convert.ToInt32(this.ZOperationDACCount);
                 this.MixDwellTimeEEPROM = this.AgitationDwellTime;
                 this.MixStrokeLengthEEPROM = this.AgitationStrokeLength;
                 this.MixSpeedEEPROM = this.AgitationSpeed;
@@ -987,9 +987,10 @@ namespace Controller.XFe_8Sim {
         /// <returns></returns>
         public override object ReadSettingFromEEPROM(string Name) {
             try {
-                // Unavailable or unknown names return a boxed int 0. The Int64 properties below
-                // unbox with (Int64) and expect a boxed long.
-                if (!(bool)ControllerMonitoring.GetSpecialProperty("VirtualEEPROMAvailable")) return 0;
+                // Unavailable returns a zero boxed as the setting's stored type; unknown names
+                // return a boxed int 0. The Int64 properties below unbox with (Int64) and expect a
+                // boxed long.
+                if (!(bool)ControllerMonitoring.GetSpecialProperty("VirtualEEPROMAvailable")) return DefaultSettingValue(Name);
                 // Names are case-sensitive here, unlike GetSpecialProperty.
                 switch (Name) {
                     case "XMeasure":
@@ -1029,8 +1030,16 @@ namespace Controller.XFe_8Sim {
             }
             catch (Exception ex) {
                 ControllerMonitoring.XFECommunication.PublishError("ControllerMotorXFe_8Sim (ReadSettingFromEEPROM) Exception {0} ", ex.Message);
-                return 0;
+                return DefaultSettingValue(Name);
             }
+        }
+
+        /// <summary>
+        /// Zero boxed as the stored type of the named setting
+        /// </summary>
+        private static object DefaultSettingValue(string Name) {
+            if (Name == "MaximumDoorOpenTime" || Name == "ZStallCurrent" || Name == "ZOperationCurrent") return (Int32)0;
+            return (Int64)0;
         }
 
         /// <summary>
