@@ -1007,9 +1007,9 @@ namespace Controller.XFe_8Sim
             ControllerLCD.LCDWrite(0, "Ready", true);
             ControllerLCD.LCDTemperatureDisplayStatus = true;
             this.RunningProtocol = false;
-            // Reports Disconnected with the barcode flag true here; Connected is sent earlier, at
+            // Reports Connected with the barcode flag true here; Connected is also sent earlier, at
             // the first serial check.
-            doConnectionStatus(ConnectionDescriptor.Disconnected, true);
+            doConnectionStatus(ConnectionDescriptor.Connected, true);
 
             if (CheckSerialNumber && (false == this.IsSerialNumberValid(null, false)))
             {
@@ -2946,7 +2946,7 @@ namespace Controller.XFe_8Sim
             // is refused for Main.
             if (!string.Equals(partN, "102276-251"))
             {
-                if ((Board == BoardAddress.Main) && (!string.Equals(partN, "102276253")))
+                if ((Board == BoardAddress.Main) && (!string.Equals(partN, "102276-253")))
                 {
                     return false;
                 }
