@@ -667,7 +667,7 @@ namespace Controller.XFe_96
         }
 
         /// <summary>
-        /// Index 0 is bit 4 of status byte 1, index 1 is bit 2 of status byte 2, and index 2 is bit
+        /// Index 0 is bit 5 of status byte 1, index 1 is bit 2 of status byte 2, and index 2 is bit
         /// 7 of status byte 2; these match the Stripper, Tray Heater and Gripper labels.
         /// </summary>
         public override bool[] CheckOverloadVoltageStatus()
@@ -675,7 +675,7 @@ namespace Controller.XFe_96
             bool[] Result = new bool[3];
             GetBoardStatus();
 
-            Result[0] = BitStatus(4, LastBoardStatus(1));
+            Result[0] = BitStatus(5, LastBoardStatus(1));
             Result[1] = BitStatus(2, LastBoardStatus(2));
             Result[2] = BitStatus(7, LastBoardStatus(2));
 
