@@ -1523,7 +1523,7 @@ namespace Controller.XFe_96 {
               if (minimumGain != AnalytesGainDictionary[AnalyteName][Channel])
               {
                 // Reduce initial gain in instrument to initial calibration values.
-                this.ControllerEO.SetReferenceGain(BoardAddress, this.ControllerEO.MapChannelOnBoard(AnalyteName, Acq, Channel), minimumGain, false);
+                this.ControllerEO.SetReferenceGain(BoardAddress, this.ControllerEO.MapChannelOnBoard(AnalyteName, Channel), minimumGain, false);
                 AnalytesGainDictionary[AnalyteName][Channel] = minimumGain;
               }
 
@@ -2211,7 +2211,7 @@ namespace Controller.XFe_96 {
               if (minimumGain != analytesGainDictionary[AnalyteName][Channel])
               {
                 // Reduce initial gain in instrument to initial calibration values.
-                this.ControllerEO.SetReferenceGain(BoardAddress, this.ControllerEO.MapChannelOnBoard(AnalyteName, Acq, Channel), minimumGain, false);
+                this.ControllerEO.SetReferenceGain(BoardAddress, this.ControllerEO.MapChannelOnBoard(AnalyteName, Channel), minimumGain, false);
                 analytesGainDictionary[AnalyteName][Channel] = minimumGain;
               }
 
