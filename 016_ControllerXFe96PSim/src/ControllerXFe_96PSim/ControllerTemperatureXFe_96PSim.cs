@@ -141,6 +141,7 @@ namespace ControllerXFe_96PSim
                 // Example: offset 2.0 with a tray setpoint of 37.0 gives a manifold target of
                 // 39.0.
                 InstrumentConfigurationData.TemperatureSettings.manifoldTargetTemperature = InstrumentConfigurationData.TemperatureSettings.manifoldTargetOffset + TrayHeaterSetTemperature;
+                ManifoldHeaterSetTemperature = InstrumentConfigurationData.TemperatureSettings.manifoldTargetTemperature;
                 // Every offset change writes the configuration out immediately.
                 _configurationService.SaveInstrumentConfigurationData();
             }
