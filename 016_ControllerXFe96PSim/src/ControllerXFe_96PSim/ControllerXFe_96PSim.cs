@@ -490,6 +490,7 @@ namespace ControllerXFe_96PSim
                 base.InstrumentConfigurationData.PowerSettings.amberLEDPower = 90;
                 base.InstrumentConfigurationData.PowerSettings.blueLEDPower = 90;
                 base.InstrumentConfigurationData.PowerSettings.redLEDPower = 90;
+                base.LoadPowerSettings(false);
 
                 //Saves the value to the EEPROM on PIC instead of updating the PicLED array
                 SavePowerSettings();
@@ -1652,7 +1653,11 @@ namespace ControllerXFe_96PSim
                 }
                 List<string> AnalytesToCal = MeasureData.AnalytesToMeasure;
 
-                FineAutoLED(AnalytesToCal);
+                CalibrationCompletionCode fineRes = FineAutoLED(AnalytesToCal);
+                if (fineRes != CalibrationCompletionCode.OperationOK)
+                {
+                    throw new Exception("Fine Calibration failure: " + fineRes.ToString());
+                }
 
                 EndAction(true);
             }
