@@ -235,9 +235,9 @@ namespace ControllerXFe_96PSim
 
                             _Calibration.GetCalibrationData(Analyte).LEDValues[index] = (int)ledAssay[index];
                             _Calibration.GetCalibrationData(Analyte).Emissions[index] = (int)emAssay[index];
-                            // Uses the same flattened index as the validity list, which holds only
-                            // when columns equals 12.
-                            if (isValid[index])
+                            // Reads the pass flag of the same physical column as the values above,
+                            // at 12 flags per row in the validity list.
+                            if (isValid[Row * 12 + _EOController.MapAnalyteOnBoard(Analyte, Row, col).Column])
                             {
                                 _Calibration.GetCalibrationData(Analyte).LEDCalibrationQuality[index] = CalibrationQuality.LED_NORMAL;
                                 doCalibrationFoundLED(Analyte, index, _Calibration.GetCalibrationData(Analyte).LEDValues[index], _Calibration.GetCalibrationData(Analyte).Emissions[index], _Calibration.GetCalibrationData(Analyte).LEDCalibrationQuality[index], "LED Row: " + Row.ToString() + " Col: " + col.ToString() + " PASSED");
