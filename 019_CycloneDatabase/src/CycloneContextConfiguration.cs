@@ -109,7 +109,7 @@ namespace Cyclone.Database
         /// </summary>
         public void CreateDatabase()
         {
-            var dir = Path.GetDirectoryName(PathToDatabaseFile);
+            var dir = Path.GetDirectoryName(Path.GetFullPath(PathToDatabaseFile));
             // A directory ending in a backslash is a drive root such as C:\, which cannot be
             // created, so a missing drive only logs and returns.
             if (dir[dir.Length - 1] == '\\')
