@@ -28,13 +28,12 @@ namespace Cyclone.Database.Db
 		/// <param name="latestScanCutoff">exclusive timestamp for deletion</param>
 		public void DeletePlates(System.DateTime latestScanCutoff)
         {
-            // A plate qualifies when any one of its scans is strictly earlier than the cutoff.
+            // A plate qualifies when its latest scan is strictly earlier than the cutoff.
             // Plates with no scans, or only null Scanned values, are never selected.
             var oldplates = from p in Context.PlateDBs
-                        join w in Context.PlateScanDBs
-                            on p.Barcode equals w.PlateID
                         where
-                            latestScanCutoff > w.Scanned
+                            Context.PlateScanDBs.Any(w => w.PlateID == p.Barcode && latestScanCutoff > w.Scanned)
+                            && !Context.PlateScanDBs.Any(w => w.PlateID == p.Barcode && w.Scanned >= latestScanCutoff)
                         select p;
 
             Context.PlateDBs.RemoveRange(oldplates);   
