@@ -12,7 +12,7 @@ namespace Cyclone.Database.Db
 	{
 		public IEnumerable<ICycloneImageSet> GetImageSetsForPlate(string barcode)
 		{
-			// Unlike GetImageSets, PlateID is not copied onto the results, so it stays unset.
+			// As in GetImageSets, PlateID is copied onto the results.
 			return (from s in Context.ImageSetDBs
 					join p in Context.PlateDBs on s.PlateID equals p.Barcode
 					where p.Barcode.Equals(barcode)
@@ -22,6 +22,7 @@ namespace Cyclone.Database.Db
 						Notes = s.Notes,
 						Type = (ImageSetType)s.Type.Value,
 						Name = s.Name,
+						PlateID = s.PlateID,
 						Created = s.Created.Value
 					}).ToList().AsEnumerable();
 		}
