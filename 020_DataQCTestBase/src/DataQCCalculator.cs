@@ -556,14 +556,14 @@ namespace DataQCTestBase
                 Percalcservice.GetData(OnRateData);
 
                 // The proton efflux wait is allowed 50 times the normal timeout, 3000 × 50 =
-                // 150000 ms. Both branches leave WehavePERratedata false.
+                // 150000 ms. WehavePERratedata follows the wait result.
                 if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS*50))
                 {
                     WehavePERratedata = false;
                 }
                 else
                 {
-                    WehavePERratedata = false;
+                    WehavePERratedata = true;
                 }
 
                 Ocrgroupcalcservice.GetData(OnGroupData);
@@ -590,15 +590,14 @@ namespace DataQCTestBase
                 WehavePPRgroupratedata = false;
                 Pergroupcalcservice.GetData(OnGroupData);
 
-                // Both branches leave WehavePERgroupratedata false here, whatever the wait
-                // returns.
+                // WehavePERgroupratedata follows the wait result.
                 if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERgroupratedata = false;
                 }
                 else
                 {
-                    WehavePERgroupratedata = false;
+                    WehavePERgroupratedata = true;
                 }
             }
         }
@@ -620,6 +619,10 @@ namespace DataQCTestBase
                 Ocrgroupcalcservice.SetNormalizationRates(NormalizationFactor, null);
                 Ecargroupcalcservice.SetNormalizationRates(NormalizationFactor, null);
                 Pergroupcalcservice.SetNormalizationRates(NormalizationFactor, null);
+
+                Ocrgroupcalcservice.SetBaseLineRates(null);
+                Ecargroupcalcservice.SetBaseLineRates(null);
+                Pergroupcalcservice.SetBaseLineRates(null);
 
                 WehaveOCRratedata = false;
                 WehaveECARratedata = false;
@@ -855,8 +858,8 @@ namespace DataQCTestBase
                     Pergroupcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                // The PPR group flag is always false. In this method the PER group flag does
-                // follow the wait result.
+                // The PPR group flag is always false. As in ConfigureService, the PER group flag
+                // follows the wait result.
                 WehavePPRgroupratedata = false;
                 Pergroupcalcservice.GetData(OnGroupData);
 
