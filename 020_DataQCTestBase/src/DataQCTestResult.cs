@@ -162,9 +162,11 @@ namespace DataQCTestBase
             newResults.TestName = this.TestName;
             // Dispose on this class empties every dictionary, so the Add calls below cannot hit a
             // key already in the target. It leaves the test name alone, which is why the name can
-            // be set first. It also empties the target's AnalytesToRecord, and that list is not
-            // copied back.
+            // be set first. It also empties the target's AnalytesToRecord, so this object's list is
+            // copied into it afterwards.
             newResults.Dispose();
+            DataQCTestResult target = newResults as DataQCTestResult;
+            if( target != null && target != this ) { target.SetAnalytesToRecord( this.AnalytesToRecord ); }
             foreach( KeyValuePair<int, List<int>> pair in _warningWells )
             {
                 newResults.WarningWells.Add( pair.Key, new List<int>( ));
@@ -463,7 +465,7 @@ namespace DataQCTestBase
             // Unknown test or an index past the end gives -1. A negative index is read as the
             // first well.
             if( _results.Keys.Contains( TestName ) == false ) { return -1.0; }
-            if( WellIndex >= this.NumberOfWells ) { return -1.0; }
+            if( WellIndex >= _results[TestName].Count ) { return -1.0; }
             if (WellIndex < 0) { WellIndex = 0; }
 
             // A well with no recorded results counts as full confidence.
@@ -474,7 +476,7 @@ namespace DataQCTestBase
         public double GetWellConfidence(string TestName, int WellIndex, int tickOrRate)
         {
             if (_results.Keys.Contains(TestName) == false) { return -1.0; }
-            if (WellIndex >= this.NumberOfWells) { return -1.0; }
+            if (WellIndex >= _results[TestName].Count) { return -1.0; }
             if (WellIndex < 0) { WellIndex = 0; }
 
             if (_results[TestName][WellIndex].QCResults.Count == 0) { return 1.0; }
@@ -550,7 +552,7 @@ namespace DataQCTestBase
         public double GetWellValue(string TestName, int WellIndex)
         {
             if( _results.Keys.Contains( TestName ) == false ) { return -1.0; }
-            if( WellIndex >= this.NumberOfWells ) { return -1.0; }
+            if( WellIndex >= _results[TestName].Count ) { return -1.0; }
             if (WellIndex < 0) { WellIndex = 0; }
 
             // With no results, the value, text and rate/tick fall back to 0.0, a fixed message and
@@ -561,7 +563,7 @@ namespace DataQCTestBase
         public string GetWellText(string TestName, int WellIndex)
         {
             if (_results.Keys.Contains(TestName) == false) { return ""; }
-            if (WellIndex >= this.NumberOfWells) { return ""; }
+            if (WellIndex >= _results[TestName].Count) { return ""; }
             if (WellIndex < 0) { WellIndex = 0; }
 
             if (_results[TestName][WellIndex].QCResults.Count == 0) { return "No Errors or Warnings"; }
@@ -571,7 +573,7 @@ namespace DataQCTestBase
         public int GetWellRateOrTick(string TestName, int WellIndex)
         {
             if (_results.Keys.Contains(TestName) == false) { return -1; }
-            if (WellIndex >= this.NumberOfWells) { return -1; }
+            if (WellIndex >= _results[TestName].Count) { return -1; }
             if (WellIndex < 0) { WellIndex = 0; }
 
             if (_results[TestName][WellIndex].QCResults.Count == 0) { return 0; }
