@@ -241,6 +241,8 @@ namespace DataQCTestBase
 
                 if (_CurrentTestList.Count == 0)
                 {
+                    _Running = false;
+                    EventAggregator.GetEvent<DataQCTestStatusChanged>().Publish(new DataQCTestStatusChange(Guid.Empty, _currentAssayName, DataQCTestStatusChangeEventType.ALL_TESTS_COMPLETED, null, ""));
                     return false;
                 }
 
@@ -392,6 +394,7 @@ namespace DataQCTestBase
                             _CurrentTestList[_CurrentTestIndex].CompleteTest(TestResult.ERROR, "Aborting all tests");
                         }
                     }
+                    _AbortAll = false;
                     endMultipleTest = true;
                 }
                 else if (testStatusChange.Status == DataQCTestStatusChangeEventType.COMPLETED || testStatusChange.Status == DataQCTestStatusChangeEventType.Failed)
@@ -872,7 +875,7 @@ namespace DataQCTestBase
 
             string sname = dnv.SheetName;
             uint refrow = uint.Parse(dnv.StartRow);
-            if (numWellsWithErrorsOrWarnings != 0)
+            if (numWellsWithErrorsOrWarnings != 0 || _reportData.ContainsKey("Temperature"))
             {
                 refrow = WriteData(sname, refrow, Assay);
             }
@@ -1085,7 +1088,8 @@ namespace DataQCTestBase
                             }
                             else
                             {
-                                analyte = AssayHelper.GetGroupForWell(Assay as XfeAssay, qcrd.WellIndex).GroupName;
+                                WellGroup wg = AssayHelper.GetGroupForWell(Assay as XfeAssay, qcrd.WellIndex);
+                                if (wg != null) analyte = wg.GroupName;
                             }
                             try
                             {
