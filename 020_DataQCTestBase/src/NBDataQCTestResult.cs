@@ -708,9 +708,8 @@ namespace DataQCTestBase
         }
 
         /// <summary>
-        /// Only "OCR" can count bad wells; the threshold here is half the target activity rather
-        /// than the stored well minimum, and background wells and badly calibrated wells are
-        /// skipped.
+        /// Only "OCR" can count bad wells; the threshold here is the stored well minimum, and
+        /// background wells and badly calibrated wells are skipped.
         /// </summary>
         public int NumBadWellsRate(string Key)
         {
@@ -727,7 +726,7 @@ namespace DataQCTestBase
                 // Assumes the calibration list is at least as long as the rate list; a shorter
                 // list throws.
                 if (!(BackgroundWells.Contains(index)) && _wellCalibration[CalibrationKey][index] &&
-                    (Key == "OCR") && (wellRate < (_targetActivity[Key] / 2)))
+                    (Key == "OCR") && (wellRate < _wellRateRangeMin[Key]))
                     numBadWells++;
             }
             return numBadWells;
