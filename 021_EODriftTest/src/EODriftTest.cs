@@ -412,10 +412,11 @@ namespace EODriftTest
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception gotException)
             {
-                // Exceptions during LED-off or moves end DoTest silently, without calling
-                // CompleteTest.
+                // Exceptions during LED-off or moves abort the test.
+                TraceHelper.WriteInfo("DoTest; Exception : {0}", gotException.Message);
+                CompleteTest(TestResult.Aborted, "Exception was thrown during LED-off or motor move");
                 return;
             }
 
