@@ -278,9 +278,9 @@ namespace LEDDriftTest
                     {
                         if (Controller.ControllerEO.NumWellsPerAnalyte == 24)
                         {
-                            // Cell colouring uses the same positive-only comparison against the
-                            // limit that AnalyzeTestResults uses.
-                            if (_RowDatas[analyte][x].Slope[y] > (double)TestParameters[3].Value)
+                            // Cell colouring uses the same absolute-value comparison against the limit
+                            // that AnalyzeTestResults uses.
+                            if (Math.Abs(_RowDatas[analyte][x].Slope[y]) > (double)TestParameters[3].Value)
                             {
                                 Xlsxwrapper.SetValue(outputSheet, OpenXMLUtil.ColumnNumberToLabel(column), outputStartingRow, _RowDatas[analyte][x].Slope[y], StyleMap["GRID_ERROR_STYLE"]);
                             }
@@ -291,7 +291,7 @@ namespace LEDDriftTest
                         }
                         else
                         {
-                            if (_RowDatas[analyte][y].Slope[x] > (double)TestParameters[3].Value)
+                            if (Math.Abs(_RowDatas[analyte][y].Slope[x]) > (double)TestParameters[3].Value)
                             {
                                 Xlsxwrapper.SetValue(outputSheet, OpenXMLUtil.ColumnNumberToLabel(column), outputStartingRow , _RowDatas[analyte][y].Slope[x], StyleMap["GRID_ERROR_STYLE"]);
                             }
@@ -495,6 +495,7 @@ namespace LEDDriftTest
                 }
                 catch (Exception)
                 {
+                    CompleteTest(TestResult.Aborted, "Exception was thrown during LED-off or motor move");
                     return;
                 }
                 
@@ -582,17 +583,16 @@ namespace LEDDriftTest
                         // the two up would index out of range on non-square grids.
                         if (Controller.ControllerEO.NumWellsPerAnalyte == 24)
                         {
-                            // Only a positive slope above the limit fails the test. A negative
-                            // drift of any size passes here, even though the description speaks of
-                            // the absolute value.
-                            if (_RowDatas[analyte][y].Slope[x] > (double)TestParameters[3].Value)
+                            // A slope whose absolute value is above the limit fails the test, as
+                            // the description specifies.
+                            if (Math.Abs(_RowDatas[analyte][y].Slope[x]) > (double)TestParameters[3].Value)
                             {
                                 result = TestResult.Fail;
                             }
                         }
                         else
                         {
-                            if (_RowDatas[analyte][x].Slope[y] > (double)TestParameters[3].Value)
+                            if (Math.Abs(_RowDatas[analyte][x].Slope[y]) > (double)TestParameters[3].Value)
                             {
                                 result = TestResult.Fail;
                             }

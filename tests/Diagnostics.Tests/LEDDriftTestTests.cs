@@ -64,13 +64,13 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
-        public void Run_PassesAnLEDThatBrightensHoweverFast()
+        public void Run_FailsAnLEDThatBrightensFast()
         {
             var harness = Harness(0, 100);
             var test = Compose(harness);
 
-            Assert.Equal(TestResult.Passed, harness.Run(test));
-            Assert.Equal("Test Passed.", test.ResultDescription);
+            Assert.Equal(TestResult.Failed, harness.Run(test));
+            Assert.Equal("Test Failed.", test.ResultDescription);
         }
 
         [Fact]
