@@ -213,6 +213,7 @@ namespace Xfe.View.Summary
                     using (var stream = new MemoryStream())
                     {
                         stream.Write(jpgData, 0, jpgData.Length);
+                        stream.Position = 0;
                         rtf.Document.InsertLineBreak();
                         rtf.Document.InsertInline(new ImageInline(stream));
                         rtf.Document.InsertLineBreak();
@@ -252,7 +253,7 @@ namespace Xfe.View.Summary
                             {
                                 var paraBlock = (Paragraph)block;
 
-                                foreach (var inline in paraBlock.Inlines)
+                                foreach (var inline in paraBlock.Inlines.ToList())
                                 {
                                     if (inline is ImageInline || inline is FloatingImageBlock || inline is AnnotationMarkerBase)
                                         paraBlock.Inlines.Remove(inline);
