@@ -363,7 +363,7 @@ namespace HighGainRiseTimeTest
             foreach (String analyte in Controller.ControllerEO.GetAvailableAnalytes())
             {
                 // Analytes without a full set of channels are left out of the summary sheet.
-                if (_testData[analyte].Count == Controller.ControllerEO.NumChannelsPerAnalyte)
+                if (_testData.ContainsKey(analyte) && _testData[analyte].Count == Controller.ControllerEO.NumChannelsPerAnalyte)
                 {
                     Xlsxwrapper.SetValue(sheetName, outputPosition.StartColumn, codeRow, "Analyte:", StyleMap["BOLD_STYLE"]);
                     Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(2), codeRow, analyte, StyleMap["NORMAL_STYLE"]);
@@ -660,6 +660,10 @@ namespace HighGainRiseTimeTest
 
             foreach (String analyte in Controller.ControllerEO.GetAvailableAnalytes())
             {
+                if (!_testData.ContainsKey(analyte))
+                {
+                    continue;
+                }
                 uint firstHeaderRawDataRow = start;
                 Xlsxwrapper.SetValue(rawDataSheetName, OpenXMLUtil.ColumnNumberToLabel(analyteColumn), firstHeaderRawDataRow, "Analyte:", StyleMap["BOLD_STYLE"]);
                 Xlsxwrapper.SetValue(rawDataSheetName, OpenXMLUtil.ColumnNumberToLabel(analyteColumn + 1), firstHeaderRawDataRow, analyte, StyleMap["NORMAL_STYLE"]);
@@ -740,6 +744,7 @@ namespace HighGainRiseTimeTest
             }
             catch (Exception)
             {
+                CompleteTest(TestResult.Aborted, "Exception was thrown during motor positioning");
                 return;
             }
 
@@ -991,6 +996,8 @@ namespace HighGainRiseTimeTest
                     { 
                         EstimateSettlingtime(analyte, channel, data[channel], ref mFinalResult);
                     }
+                    _nominalCounts = (int)TestParameters[9].Value;
+                    _countsFromNominal = (int)TestParameters[10].Value;
                     // NOTE channel median is based on counts, not calibrated counts
                     foreach (double chanMedian in chanListDriftMedian)
                     {
