@@ -14,7 +14,7 @@ namespace ImageViewer
 {
     /// <summary>
     /// Builds the tile list for the viewer from the command-line arguments; DisplayImages holds
-    /// only images whose file opened without an IOException.
+    /// only images whose file opened and decoded without an exception.
     /// </summary>
     public class ImageViewModel
     {
@@ -129,7 +129,6 @@ namespace ImageViewer
                 bitmapImage.CacheOption = BitmapCacheOption.None;
                 bitmapImage.UriCachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.BypassCache);
                 bitmapImage.DecodePixelWidth = 2000;
-                bitmapImage.DecodePixelHeight = 2000;
 
                 // OnLoad decodes the whole image during EndInit, which lets the stream be disposed
                 // and the temp file deleted in the finally block.
@@ -137,7 +136,7 @@ namespace ImageViewer
                 bitmapImage.StreamSource = fs;
                 bitmapImage.EndInit();
             }
-            catch (IOException e)
+            catch (Exception e)
             {
                 ExceptionHelper.HandleException(e);
                 bitmapImage = null;
