@@ -442,7 +442,7 @@ namespace InjectionTest
                             CompleteTest();
                             return;
                         }
-                        if (ans == TestAnswer.Yes)
+                        if (ans == TestAnswer.No)
                         {
                             // A true return from UnloadCartridge ends the test here. The same rule
                             // applies to LoadCartridge below.
