@@ -443,6 +443,10 @@ namespace InjectionZeroTest
             {
                 return "Test Failed. The returned zero count = " + _zeroCount.ToString();
             }
+            else if (Result == TestResult.NotStarted)
+            {
+                return "Test not started";
+            }
             else
             {
                 return "Test Passed. The returned zero count = " + _zeroCount.ToString();
