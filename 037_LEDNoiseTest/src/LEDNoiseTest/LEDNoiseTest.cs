@@ -231,23 +231,33 @@ namespace LEDNoiseTest
             // exit after this point must call RestoreCurrentSettings, because capture overwrites
             // the LED power values.
             SaveCurrentSettings();
-            if ((Controller.ControllerEO.NumWellsPerAnalyte == 8) || (Controller.ControllerEO.NumWellsPerAnalyte == 96))
+            try
             {
-                // A return value of true means the run was aborted. The original settings are
-                // still restored before returning, and CompleteTest is skipped.
-                if (CaptureRowData())
+                if ((Controller.ControllerEO.NumWellsPerAnalyte == 8) || (Controller.ControllerEO.NumWellsPerAnalyte == 96))
                 {
-                    RestoreCurrentSettings();
-                    return;
+                    // A return value of true means the run was aborted. The original settings are
+                    // still restored before returning, and CompleteTest is skipped.
+                    if (CaptureRowData())
+                    {
+                        RestoreCurrentSettings();
+                        return;
+                    }
+                }
+                else
+                {
+                    if (CaptureColumnData())
+                    {
+                        RestoreCurrentSettings();
+                        return;
+                    }
                 }
             }
-            else
+            catch (Exception)
             {
-                if (CaptureColumnData())
-                {
-                    RestoreCurrentSettings();
-                    return;
-                }
+                Controller.ControllerEO.AllLEDOff("", false);
+                RestoreCurrentSettings();
+                CompleteTest(TestResult.Fail, "Exception during data capture");
+                return;
             }
             RestoreCurrentSettings();
             CompleteTest();
