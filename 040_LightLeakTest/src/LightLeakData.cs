@@ -39,6 +39,7 @@ namespace LightLeakTest
             ChSD.Clear();
             ChDiff.Clear();
             ChCV.Clear();
+            PrctDiffData.Clear();
             Average = 0;
             if (NumWells == 24)
             {
@@ -118,7 +119,7 @@ namespace LightLeakTest
                 for (int Col = 0; Col < NumColumns; Col++)
                 {
                     int Index = Row * NumColumns + Col;
-                    // PrctDiffData is appended, not cleared, so repeated calls add more entries.
+                    // PrctDiffData is cleared at the start of each call and rebuilt here.
                     PrctDiffData.Add((Data[Index] - Average) / Average * 100);
                     if (Data[Index] < LowLimit || Data[Index] > HighLimit)
                     {
