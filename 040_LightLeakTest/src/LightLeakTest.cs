@@ -923,6 +923,7 @@ namespace LightLeakTest
         /// </summary>
         public override void DoManualTest()
         {
+            _TestData.Clear();
             AnalyzeTestResults(); // bypass the release
         }
 
