@@ -1,6 +1,8 @@
 using MIRONO.Infrastructure.Interfaces;
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace DataQCTest.Database
@@ -129,15 +131,32 @@ namespace DataQCTest.Database
         }
 
         /// <summary>
-        /// Explicit interface view of the wells. Setting a collection that is not an
-        /// ICollection&lt;WellResults&gt; stores null, and the getter relies on the runtime list
-        /// also implementing ICollection&lt;IQCWellResults&gt;.
+        /// Explicit interface view of the wells. The getter wraps the stored list; setting copies
+        /// the items that are WellResults into a new list.
         /// </summary>
         [NotMapped]
         ICollection<IQCWellResults> IQCAssayTestResults.WellResults
         {
-            get => WellResults as ICollection<IQCWellResults>;
-            set => WellResults = value as ICollection<WellResults>;
+            get => WellResults == null ? null : new WellResultsView(WellResults);
+            set => WellResults = value == null ? null : new List<WellResults>(value.OfType<WellResults>());
+        }
+
+        private sealed class WellResultsView : ICollection<IQCWellResults>
+        {
+            private readonly ICollection<WellResults> _inner;
+            public WellResultsView(ICollection<WellResults> inner) { _inner = inner; }
+            public int Count => _inner.Count;
+            public bool IsReadOnly => _inner.IsReadOnly;
+            public void Add(IQCWellResults item) => _inner.Add((WellResults)item);
+            public void Clear() => _inner.Clear();
+            public bool Contains(IQCWellResults item) => item is WellResults w && _inner.Contains(w);
+            public bool Remove(IQCWellResults item) => item is WellResults w && _inner.Remove(w);
+            public void CopyTo(IQCWellResults[] array, int arrayIndex)
+            {
+                foreach (var w in _inner) array[arrayIndex++] = w;
+            }
+            public IEnumerator<IQCWellResults> GetEnumerator() => _inner.GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
     }
 }
