@@ -249,10 +249,22 @@ namespace RateQCTest
             }
             else
             {
-                // Outside DX, the 13 and 3 defaults are restored even for S or R plates.
-                // InitializeTest sets those plates differently.
-                ModifyParameter("MinimumOCR", 13.0);
-                ModifyParameter("MinimumECAR", 3.0);
+                // Outside DX, the 13 and 3 defaults are restored unless the plate is S or R.
+                // Those plates get the same values InitializeTest sets.
+                _minOCR = 13;
+                _minECAR = 3;
+                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
+                {
+                    _minOCR = 500;
+                    _minECAR = 5.5;
+                }
+                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "R")
+                {
+                    _minOCR = 30;
+                    _minECAR = 5.5;
+                }
+                ModifyParameter("MinimumOCR", _minOCR);
+                ModifyParameter("MinimumECAR", _minECAR);
             }
         }
         private void UpdateParameters()

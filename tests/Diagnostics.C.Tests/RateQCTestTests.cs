@@ -78,10 +78,10 @@ namespace Diagnostics.Tests
             Assert.Equal(500.0, test.GetParameter("MinimumOCR").Value);
             Assert.Equal(5.5, test.GetParameter("MinimumECAR").Value);
 
-            // Outside the XFe96 (DX) the fixed configuration puts the XFe minimums back.
+            // Outside the XFe96 (DX) the fixed configuration keeps the minimums of an S plate.
             test.FixConfiguration();
-            Assert.Equal(13.0, test.GetParameter("MinimumOCR").Value);
-            Assert.Equal(3.0, test.GetParameter("MinimumECAR").Value);
+            Assert.Equal(500.0, test.GetParameter("MinimumOCR").Value);
+            Assert.Equal(5.5, test.GetParameter("MinimumECAR").Value);
         }
 
         [Fact]
