@@ -161,7 +161,7 @@ namespace TrayTemperatureTest
             bool OutOfTeminalRange = true;
 
             double trayTarget = Controller.ControllerTemperature.TrayHeaterSetTemperature;
-            _inRange2 = false;
+            _inRange2 = true; // Manifold always assume true when not present.
             _inRange3 = false;
             int count = 0;
             int total;
@@ -334,7 +334,7 @@ namespace TrayTemperatureTest
                 }
                 else if (Controller.Descriptor == InstrumentDescriptor.HATT_96P || Controller.Descriptor == InstrumentDescriptor.ELUX_96E)
                 {
-                    temperature2InC = (double)Controller.ControllerTemperature.GetSpecialProperty("currentenvtemperature");
+                    temperature2InC = (double)Controller.ControllerTemperature.GetSpecialProperty("CurrentStripTemperature");
                     _temperatureData2.Add(temperature2InC);
                     double ambient = (double)Controller.ControllerTemperature.GetSpecialProperty("CurrentAmbientTemperature");
                     _temperatureData3.Add(ambient);
