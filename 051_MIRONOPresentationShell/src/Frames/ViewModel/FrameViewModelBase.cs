@@ -87,8 +87,8 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
         protected FrameViewModelBase()
         {
             this.CancelAssayCommand = new RelayCommand(this.ExecuteCancelAssay, this.CanCancelAssay);
-            this.SaveAssayAsCommand = new RelayCommand(this.ExecuteSaveAssayAs, this.CanSaveAssay);
-            this.SaveAssayCommand = new RelayCommand(this.ExecuteSaveAssay, this.CanSaveAssayAs);
+            this.SaveAssayAsCommand = new RelayCommand(this.ExecuteSaveAssayAs, this.CanSaveAssayAs);
+            this.SaveAssayCommand = new RelayCommand(this.ExecuteSaveAssay, this.CanSaveAssay);
             this.SaveAssayAsTemplateCommand = new RelayCommand(this.ExecuteSaveAssayAsTemplate, this.CanSaveAssayAsTemplate);
             this.CloseTabViewCommand = new RelayCommand(this.ExecuteCloseTabView, this.CanCloseTabView);
         }
@@ -315,9 +315,9 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
 
             // Pull a list of all the docuement workspace objects
             var regions = this.RegionManager.Regions;
-            // The loop body removes views from the collection being enumerated. Any change to this
-            // loop must keep that in mind.
-            foreach (var view in regions[Regions.AssayWorkspaceRegion.ToString()].Views)
+            // The loop body removes views from the region, so a snapshot of the views is
+            // enumerated.
+            foreach (var view in regions[Regions.AssayWorkspaceRegion.ToString()].Views.ToList())
             {
                 if (view is FrameworkElement)
                 {
@@ -370,9 +370,9 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                             "CloseView; Removing view from workspace region at index {0} from total view count {1}",
                             foundIndex.ToString(), remainingViews.Count().ToString());
                         // When one or no active view is left, the first remaining view is
-                        // activated. First() throws if the region has become empty.
+                        // activated, provided the region still holds a view.
                         if (this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].ActiveViews.Count() <=
-                            1)
+                            1 && this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views.Any())
                         {
                             this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Activate(
                                 this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views.First());
@@ -408,7 +408,7 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
             {
                 // Pull a list of all the docuement workspace objects
                 var regions = this.RegionManager.Regions;
-                foreach (var view in regions[Regions.AssayWorkspaceRegion.ToString()].Views)
+                foreach (var view in regions[Regions.AssayWorkspaceRegion.ToString()].Views.ToList())
                 {
                     if (view != null)
                     {
