@@ -266,6 +266,8 @@ namespace MIRONO.Presentation.Shell.ViewModel
             catch (Exception)
             { }
 
+            try
+            {
             var hostname = Environment.MachineName;
             // Written once before the loop and not added to any zip below.
             string textPath = GetSystemInformation();
@@ -416,33 +418,33 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     #region Adding Catridge and Plate Barcodes
                     string cartridgeBarcodesPath = appdir + @"\Data\Cartridges\CartridgeBarcodes.xml";
                     if (File.Exists(cartridgeBarcodesPath))
-                      zip.AddEntry("CartridgeBarcodes.xml", new FileStream(cartridgeBarcodesPath, FileMode.Open));
+                      zip.AddFile(cartridgeBarcodesPath, "");
 
                     string plateBarcodesPath = appdir + @"\Data\Plates\PlateBarcodes.xml";
                     if (File.Exists(plateBarcodesPath))
-                        zip.AddEntry("PlateBarcodes.xml", new FileStream(plateBarcodesPath, FileMode.Open));
+                        zip.AddFile(plateBarcodesPath, "");
 
 					
 					string configuration = dataFolder + "configuration.dat";
 					
 					if (File.Exists(configuration))
-						zip.AddEntry("configuration.dat", new FileStream(configuration, FileMode.Open));
+						zip.AddFile(configuration, "");
 
 					string InstrumentConfiguration = dataFolder + "InstrumentConfiguration.xml";
 							
 					if (File.Exists(InstrumentConfiguration))
-						zip.AddEntry("InstrumentConfiguration.xml", new FileStream(InstrumentConfiguration, FileMode.Open));
+						zip.AddFile(InstrumentConfiguration, "");
 					#endregion
 
 					#region KitBarcodes
 					string kitBarcodesPath = appdir + @"\Data\Kits\KitBarcodes.xml";
                     if (File.Exists(kitBarcodesPath))
-                        zip.AddEntry("KitBarcodes.xml", new FileStream(kitBarcodesPath, FileMode.Open));
+                        zip.AddFile(kitBarcodesPath, "");
                     #endregion
 
                     #region get eventviewer logs with base method
                     // Writes to appdir\Logs; if that folder does not exist the StreamWriter throws
-                    // and report creation stops with monitoring still paused.
+                    // and report creation stops; the finally block below resumes monitoring.
                     StreamWriter sr = new StreamWriter(windowsEventLogPathFileName);
                     StringBuilder sb = new StringBuilder();
                     string sEventLog = "Application";
@@ -462,7 +464,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     }
                     sr.Close();
                     sr.Dispose();
-                    zip.AddEntry("WindowsEventLog.log", new FileStream(windowsEventLogPathFileName, FileMode.Open));
+                    zip.AddFile(windowsEventLogPathFileName, "");
                     #endregion
 
                     #region Get Serial number for naming of zip file.
@@ -511,11 +513,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                         // everything else becomes DesktopController.zip.
                         if (f.Contains("Controller"))
                         {
-                            zip.AddEntry("SystemController.zip", new FileStream(@"C:\Temp\" + f, FileMode.Open));
+                            zip.AddEntry("SystemController.zip", File.ReadAllBytes(@"C:\Temp\" + f));
                         }
                         else
                         {
-                            zip.AddEntry("DesktopController.zip", new FileStream(@"C:\Temp\" + f, FileMode.Open));
+                            zip.AddEntry("DesktopController.zip", File.ReadAllBytes(@"C:\Temp\" + f));
                         }
                     }
                    
@@ -564,8 +566,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					}
 					catch (Exception)
 					{ }
-					// Early return, so monitoring is resumed here because the final resume below
-					// is skipped.
+					// Early return; monitoring is resumed here and again by the finally block below.
 					return;
 				}
 
@@ -601,6 +602,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			}
 
 			
+            }
+            finally
+            {
             try
             {
                 ServiceProxy.PauseMonitoring = false;
@@ -609,6 +613,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
             { }
            
 
+            }
 		}
 		#endregion private methods
 
