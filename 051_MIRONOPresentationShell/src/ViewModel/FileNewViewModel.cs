@@ -1463,9 +1463,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                         // The current user is recorded as the reviewer of any entry that already
                         // has a reviewer. Entries without one stay unreviewed.
                         entry.ReviewedBy = (string.IsNullOrEmpty(item.ReviewedBy)) ? "" : _userManager.CurrentUser;  //Empty user check is in case of track changes and not review
-                        // ReviewTime is read through .Value without a check, so an entry with no
-                        // review time throws here.
-                        entry.ReviewTime = item.ReviewTime.Value.DateTime;
+                        // ReviewTime is copied only when the entry has one.
+                        if (item.ReviewTime.HasValue)
+                        {
+                            entry.ReviewTime = item.ReviewTime.Value.DateTime;
+                        }
                         entry.ReviewComment = item.ReviewComment;
 
                         thisAssay.AuditTrail.Add(entry);
