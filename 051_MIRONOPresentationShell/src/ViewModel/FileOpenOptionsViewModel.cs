@@ -44,8 +44,8 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			 new PropertyMetadata(1, OnPropertyValueChanged));
 
 		/// <summary>
-		/// The default collection in metadata is one instance shared by every view model, and
-		/// Initialize clears and refills that same instance rather than replacing it.
+		/// The default collection in metadata is one instance shared by every view model, so the
+		/// constructor gives each view model its own collection before Initialize refills it.
 		/// </summary>
 		public static readonly DependencyProperty FavoritePlacesProperty =
 			DependencyProperty.Register("FavoritePlaces", typeof(ObservableCollection<string>), typeof(FileOpenOptionsViewModel),
@@ -228,6 +228,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		#region Constructors
 		public FileOpenOptionsViewModel() : base()
 		{
+			FavoritePlaces = new ObservableCollection<string>();
 			AddFolderCommand = new RelayCommand(ExecuteAddFolder, CanAddFolder);
 			RemoveFolderCommand = new RelayCommand(ExecuteRemoveFolder, CanRemoveFolder);
 			BrowseFolderCommand = new RelayCommand(ExecuteBrowseFolder, CanBrowseFolder);
