@@ -713,10 +713,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				// Entries are removed from the end so the indices still to be visited stay valid.
 				// Locked entries survive every rebuild, and that includes the "Recent Assays"
 				// entry created in the constructor.
-				for (var i = _allDirectories.Count - 1; i >= 0; i--)
+				var rebuilt = new List<IXfeDirectoryInfo>(_allDirectories);
+				for (var i = rebuilt.Count - 1; i >= 0; i--)
 				{
-					if (_allDirectories[i].IsLocked == false)
-						_allDirectories.RemoveAt(i);
+					if (rebuilt[i].IsLocked == false)
+						rebuilt.RemoveAt(i);
 				}
 
 				// All recent directories are requested here, and the display limit is applied
@@ -724,7 +725,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				// skipped, so duplicates are never added.
 				foreach (var directory in FileManager.GetRecentDirectories(Int32.MaxValue))
 				{
-					if (DirectoryAlreadyExists(directory.Directory))
+					if (DirectoryAlreadyExists(rebuilt, directory.Directory))
 						continue;
 
 					try
@@ -739,12 +740,12 @@ namespace MIRONO.Presentation.Shell.ViewModel
 						ExceptionHelper.HandleException(ex);
 					}
 					
-					_allDirectories.Add(directory);
+					rebuilt.Add(directory);
 				}
-				// The list is replaced with a fresh copy once it has been rebuilt. Code that
+				// The list is replaced with the rebuilt copy once it is complete. Code that
 				// already holds the previous instance keeps enumerating that instance, not the new
 				// one.
-				_allDirectories = new List<IXfeDirectoryInfo>(_allDirectories);
+				_allDirectories = rebuilt;
 
 				var last = ConfigurationService.Get<string>(ConfigurationSetting.LastOpenFileDirectory);
 				// If the saved last directory is no longer listed, selection falls back to index
@@ -768,10 +769,10 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		/// Checks whether a directory is already in the directory list.
 		/// </summary>
 		/// <param name="directory"></param>
-		private bool DirectoryAlreadyExists(string directory)
+		private bool DirectoryAlreadyExists(List<IXfeDirectoryInfo> directories, string directory)
 		{
 			var exist = false;
-			foreach (var dir in _allDirectories)
+			foreach (var dir in directories)
 			{
 				if (dir.Type == DirectoryType.RecentAssaysFile)
 					continue;
@@ -1043,7 +1044,10 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				}
 
 				if (XfeSettings.IsRunningOnDevice)
+				{
 					OpenFileInWaveDesktop(iAssayItemViewModel.FileName);
+					return;
+				}
 
 				// if the file is already in the assay list, let the user know this isn't allowed and get out
 				if (FileManager.IsAssayFileOpen(iAssayItemViewModel.FileName))
@@ -1517,8 +1521,8 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					foreach (var entry in fileAssay.AuditTrail)
 					{
 						// Templates hide their Settings entries and other files hide their Create
-						// entries. The save path writes entries back under exactly the hidden
-						// type.
+						// entries. The save path keeps the hidden entries and writes the shown ones
+						// back under a type that stays shown.
 						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate))
 						{
 							// only skip settings as templates don't need this level of detail
@@ -1619,9 +1623,14 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				}
 
 				var fileAssay = (XfeAssay) assay;
-				// The file's audit trail is cleared and rewritten from the reviewed copy. Entries
-				// in the "Audit trail review" category are not written back.
+				// The file's audit trail is rewritten from the reviewed copy. Entries the viewer
+				// hides and "Audit trail review" entries are kept from the file; review entries
+				// from the copy are not written back.
+				var isTemplateFile = (fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate);
+				var originalEntries = fileAssay.AuditTrail.ToList();
 				fileAssay.AuditTrail.Clear();
+				foreach (var kept in originalEntries.Where(e => string.Equals(e.Category, "Audit trail review", StringComparison.OrdinalIgnoreCase) || e.AuditTrailType == (isTemplateFile ? EventType.Settings : EventType.Create)))
+					fileAssay.AuditTrail.Add(kept);
 
 				foreach (var entry in audit.AuditTrailEntries)
 				{
@@ -1629,7 +1638,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					if (!entry.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
 					{
 						MIRONO.Infrastructure.Diagnostics.AuditTrailEntry aEntry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
-						// The type written back is the one the viewer skips for this kind of file.
+						// The type written back is one the viewer shows for this kind of file.
 						// Templates get Create and other files get Settings.
 						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate))
 							aEntry.AuditTrailType = EventType.Create;
@@ -1650,9 +1659,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 						// Any entry that already records a reviewer is stamped with the current
 						// user. Entries without a reviewer get an empty string.
 						aEntry.ReviewedBy = string.IsNullOrEmpty(entry.ReviewedBy) ? "" : _userManager.CurrentUser;
-						// ReviewTime must have a value for every entry written back; .Value throws
-						// otherwise.
-						aEntry.ReviewTime = entry.ReviewTime.Value.DateTime; 
+						// ReviewTime is copied only when the entry has one.
+						if (entry.ReviewTime.HasValue)
+							aEntry.ReviewTime = entry.ReviewTime.Value.DateTime; 
 						aEntry.ReviewComment = entry.ReviewComment;
 
 						fileAssay.AuditTrail.Add(aEntry);
