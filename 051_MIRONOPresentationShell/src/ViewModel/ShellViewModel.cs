@@ -81,11 +81,10 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				{
 					try
 					{
-						// A UNC path that already starts with two backslashes gets two more
-						// prepended, so the stored value keeps its leading separator. A null
-						// setting throws here, and the catch only logs it.
+						// A UNC path that already starts with two backslashes is used as stored.
+						// A null setting throws here, and the catch only logs it.
 						if (val.StartsWith(@"\\"))
-							val = @"\\" + val;
+							TraceHelper.WriteInfo("Constructor; Using network database path " + val);
 
 						CycloneDatabaseConfigurationService.PathToDatabaseFile = val;
 					}
