@@ -1003,7 +1003,7 @@ namespace MIRONO.Client.Domain.Assay
             }
 
             // For example, moving the command at 1 to 3 shifts 2 and 3 down to 1 and 2, removes
-            // the command at 1 and reinserts it at list index 2. Moving it back from 3 to 1 shifts
+            // the command at 1 and reinserts it at list index 3. Moving it back from 3 to 1 shifts
             // 1 and 2 up and reinserts it at index 1.
             foreach (InstrumentCommandBase CommandItem in (assay.Protocol.Instructions[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands)
             {
@@ -1036,7 +1036,7 @@ namespace MIRONO.Client.Domain.Assay
 
             if (NewCommandPosition > OldCommandPosition)
             {
-                (assay.Protocol.Instructions[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands.Insert(NewCommandPosition - 1, TempCommand);
+                (assay.Protocol.Instructions[InstructionPosition - 1] as CustomCycleInstruction).InstrumentCommands.Insert(NewCommandPosition, TempCommand);
             }
             else
             {
@@ -2412,6 +2412,7 @@ namespace MIRONO.Client.Domain.Assay
             {
                 TraceHelper.WriteError("VerifyAssay; EXCEPTION {0}", excpt.Message);
                 ExceptionHelper.HandleException(excpt);
+                return false;
             }
 
             return warnings.Count <= 0 && errorMessage.Count <= 0;
@@ -2594,9 +2595,8 @@ namespace MIRONO.Client.Domain.Assay
 
                 int wellIdx = (RowIdx * assay.Plate.ColumnCount) + ColIdx;
 
-                // ac is dereferenced with no null check, so a Rotenone calculation type fails here
-                // once a matching well is found.
-                if (ac.LedStatusValues[RowIdx][ColIdx] == CalibrationQuality.Good)         
+                // ac is null for a Rotenone calculation type, so no well is included then.
+                if (ac != null && ac.LedStatusValues[RowIdx][ColIdx] == CalibrationQuality.Good)         
                 {
 
                     bool IncludeWell = true;
