@@ -94,14 +94,19 @@ namespace MIRONO.Client.Domain.Assay.Groups
         }
 
         /// <summary>
-        /// The getter returns the name with ControlLabel appended but the setter stores only the
-        /// base name, so reading a value and writing it back repeats the label. For example, "Ctrl"
-        /// with the label "(+)" becomes "Ctrl(+)(+)".
+        /// The getter returns the name with ControlLabel appended and the setter drops a trailing
+        /// ControlLabel before storing the base name, so reading a value and writing it back keeps
+        /// one label. For example, "Ctrl(+)" with the label "(+)" is stored as "Ctrl".
         /// </summary>
         public string GroupName
         {
             get { return _groupName + _controlLabel; }
-            set { _groupName = value; }
+            set
+            {
+                _groupName = !string.IsNullOrEmpty(_controlLabel) && value != null && value.EndsWith(_controlLabel, StringComparison.Ordinal)
+                    ? value.Substring(0, value.Length - _controlLabel.Length)
+                    : value;
+            }
         }
 
         public string ControlLabel
