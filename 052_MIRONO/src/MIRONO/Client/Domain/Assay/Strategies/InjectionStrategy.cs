@@ -41,12 +41,18 @@ namespace MIRONO.Client.Domain.Assay.Strategies
         }
 
         /// <summary>
-        /// The base clone is a MemberwiseClone, so the copy's Ports is the same collection as the
-        /// original's, not a separate one.
+        /// The base clone is a MemberwiseClone, so the copy's Ports is rebuilt here as a separate
+        /// collection of separate ports.
         /// </summary>
         public override object DeepClone()
         {
-            return (InjectionStrategy)base.DeepClone();
+            var clone = (InjectionStrategy)base.DeepClone();
+            clone.Ports = new ObservableCollection<PortData>();
+            foreach (var port in Ports)
+            {
+                clone.Ports.Add(new PortData { IsAssociated = port.IsAssociated, PortLocation = port.PortLocation });
+            }
+            return clone;
         }
     }
 }
