@@ -329,6 +329,10 @@ namespace MIRONO.Client.Domain.Assay
                         DifferenceList.Add(new DiffElement(kvp.Key, DiffElement.DiffType.Edited, kvp.Value.Value, current.Main[kvp.Key].Value));
                     }
                 }
+                else
+                {
+                    DifferenceList.Add(new DiffElement(kvp.Key, DiffElement.DiffType.Removed, kvp.Value.Value, string.Empty));
+                }
             }
             //look for new Assay Entries that didn't exist
             foreach(KeyValuePair<string, SessionValue> kvp in current.Main)
