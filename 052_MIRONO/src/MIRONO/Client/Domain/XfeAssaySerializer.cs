@@ -56,7 +56,7 @@ namespace MIRONO.Client.Domain
                 catch (Exception ex)
                 {
                     TraceHelper.WriteInfo("Serialize; Exception in Serialize " + ex.Message);
-                    return;
+                    throw;
                 }
                 arrXfe = ms.ToArray();
 
@@ -77,7 +77,7 @@ namespace MIRONO.Client.Domain
                 catch (Exception ex)
                 {
                     TraceHelper.WriteInfo("Serialize; Exception in WriteAssayFolder " + ex.Message);
-                    return;
+                    throw;
                 }
             }
 
