@@ -79,13 +79,12 @@ namespace XFEInstrumentControler.Configuration.Model
       // unlike an instance Equals call.
       if (object.Equals(existingValue, newValue))
         return;
-      // A null new value still reaches newValue.ToString() here and would throw before any entry
-      // is added.
+      // A null old or new value is written as an empty string in the description.
       AuditTrailManager.AddAuditTrailEntry(new AuditTrailEntry()
       {
         TimeStamp = DateTime.Now,
         Component = "Configuration Data",
-        Description = "Property " + property + " changed from " + existingValue.ToString() + "  to " + newValue.ToString(),
+        Description = "Property " + property + " changed from " + existingValue?.ToString() + "  to " + newValue?.ToString(),
         Queue = true
       });
     }
