@@ -22,14 +22,14 @@ namespace XFEInstrumentControler.Configuration.Model
       {
         string str1 = string.Empty;
         string str2 = string.Empty;
-        // Lists with zero or one entry are recorded as an empty string, so changing a single gain,
-        // or null to empty, is never audited.
-        if (this._referenceGains != null && this._referenceGains.Count > 1)
+        // Null and empty lists are both recorded as an empty string, so null to empty is never
+        // audited.
+        if (this._referenceGains != null && this._referenceGains.Count > 0)
           str1 = string.Join(",", System.Linq.Enumerable.Select<int, string>((IEnumerable<int>) this._referenceGains, (Func<int, string>) (n => n.ToString())).ToArray<string>());
         // The list reference is stored, not copied, so changes made through it later bypass the
         // audit trail.
         this._referenceGains = value;
-        if (this._referenceGains != null && this._referenceGains.Count > 1)
+        if (this._referenceGains != null && this._referenceGains.Count > 0)
           str2 = string.Join(",", System.Linq.Enumerable.Select<int, string>((IEnumerable<int>) this._referenceGains, (Func<int, string>) (n => n.ToString())).ToArray<string>());
         this.AddEntryToAuditTrail(nameof (referenceGains), (object) str1, (object) str2);
       }
