@@ -103,20 +103,20 @@ namespace MIRONO.Infrastructure.Behaviors
 
                 case SystemGesture.Flick:
                     // Uses the direction stored by OnTouchMove. With None no command runs. An
-                    // unbound command property is null, and calling Execute on it would throw.
+                    // unbound command property is null and is skipped.
                     switch (_direction)
                     {
                         case FlickDirection.Left:
-                            FlickLeft.Execute(null);
+                            if (FlickLeft != null) FlickLeft.Execute(null);
                             break;
                         case FlickDirection.Right:
-                            FlickRight.Execute(null);
+                            if (FlickRight != null) FlickRight.Execute(null);
                             break;
                         case FlickDirection.Up:
-                            FlickUp.Execute(null);
+                            if (FlickUp != null) FlickUp.Execute(null);
                             break;
                         case FlickDirection.Down:
-                            FlickDown.Execute(null);
+                            if (FlickDown != null) FlickDown.Execute(null);
                             break;
                     }
                     break;
@@ -297,6 +297,11 @@ namespace MIRONO.Infrastructure.Behaviors
                 if (scrollViewer == null)
                 {
                     TraceHelper.WriteDebug("OnTouchUp; no scrollviewer");
+                    return;
+                }
+
+                if (tp.Position == _touchStart.Position)
+                {
                     return;
                 }
 
