@@ -148,7 +148,7 @@ namespace MIRONO.Infrastructure.Behaviors
                         MouseFlickRight.Execute(null);
                         break;
                     case FlickDirection.Up:
-                        MouseFlickeUp.Execute(null);
+                        MouseFlickUp.Execute(null);
                         break;
                     case FlickDirection.Down:
                         MouseFlickDown.Execute(null);
@@ -249,11 +249,7 @@ namespace MIRONO.Infrastructure.Behaviors
                                         typeof(MouseFlickBehavior),
                                         new FrameworkPropertyMetadata(null, MouseFlickUpPropertyChanged));
 
-        /// <summary>
-        /// Backed by MouseFlickUpProperty, so bindings must target the registered name
-        /// "MouseFlickUp".
-        /// </summary>
-        public ICommand MouseFlickeUp
+        public ICommand MouseFlickUp
         {
             get { return (ICommand)GetValue(MouseFlickUpProperty); }
             set { SetValue(MouseFlickUpProperty, value); }
