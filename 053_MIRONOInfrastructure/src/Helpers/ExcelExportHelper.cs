@@ -219,7 +219,7 @@ namespace MIRONO.Infrastructure.Helpers
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
             {
                 FileName = ExcelExportHelper.GetExcelBinPath(),
-                Arguments = string.Format("{0}\"{1}\"", OpenAsTemplate ? @"\t " : string.Empty, (templatepath ?? string.Empty).Replace("\"", string.Empty))
+                Arguments = string.Format("{0}\"{1}\"", OpenAsTemplate ? @"/t " : string.Empty, (templatepath ?? string.Empty).Replace("\"", string.Empty))
             });
         }
 
