@@ -24,7 +24,13 @@ namespace MIRONO.Infrastructure.Helpers
                 l = new List<AutomationPeer>();
             }
             // Base children come first, followed by peers found in the visual tree.
-            l.AddRange(GetChildPeers(Owner as UIElement));
+            foreach (AutomationPeer p in GetChildPeers(Owner as UIElement))
+            {
+                if (!l.Contains(p))
+                {
+                    l.Add(p);
+                }
+            }
             return l;
         }
 
