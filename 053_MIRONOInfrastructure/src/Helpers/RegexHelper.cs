@@ -1,5 +1,6 @@
 using MIRONO.Infrastructure.Diagnostics;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -32,7 +33,7 @@ namespace MIRONO.Infrastructure.Helpers
                 MatchCollection mc = objRegex.Matches(input);
                 nums = new double[mc.Count];
                 for (int i = 0; i < mc.Count; i++)
-                    nums[i] = Convert.ToDouble(mc[i].Value);
+                    nums[i] = Convert.ToDouble(mc[i].Value, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
