@@ -185,6 +185,7 @@ namespace MIRONO.Infrastructure
 
 
             }
+            sheetData.InsertBefore(clonedRow, row);
             return clonedRow;
         }
 
@@ -192,13 +193,13 @@ namespace MIRONO.Infrastructure
         {
             var sheetData = GetWorksheetPart(sheetname).Worksheet.GetFirstChild<SheetData>();
             // New rows are numbered after the highest existing RowIndex. With a last row of 10 and
-            // rowcount 3, rows 11 and 12 are appended, each with cellsperrow empty cells from
+            // rowcount 3, rows 11, 12 and 13 are appended, each with cellsperrow empty cells from
             // column A.
             var rowstart = sheetData.Elements<Row>().Max(r => (uint)r.RowIndex);
 
             var rows = new List<Row>();
 
-            for (uint i = 1; i < rowcount; i++)
+            for (uint i = 1; i <= rowcount; i++)
             {
                 var row = new Row { RowIndex = rowstart + i, Spans = new ListValue<StringValue>() { InnerText = "1:1" } };
 
