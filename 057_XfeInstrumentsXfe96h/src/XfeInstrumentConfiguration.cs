@@ -112,10 +112,8 @@ namespace Xfe.Instruments.Xfe96h
             AddDefault(ConfigurationSetting.Co2Pulse, "0", string.Empty);
             AddDefault(ConfigurationSetting.CO2DefaultVolume, "11900", string.Empty);
             AddDefault(ConfigurationSetting.CO2AdjustBeforeVol, "200", string.Empty);
-            AddDefault(ConfigurationSetting.CO2DefaultVolMaxLimit, "6000", string.Empty);
-            // As written, the min limit of 13001 is larger than the max limit of 6000; both are
-            // stored exactly as given.
-            AddDefault(ConfigurationSetting.CO2DefaultVolMinLimit, "13001", string.Empty);
+            AddDefault(ConfigurationSetting.CO2DefaultVolMaxLimit, "13001", string.Empty);
+            AddDefault(ConfigurationSetting.CO2DefaultVolMinLimit, "6000", string.Empty);
 
             AddDefault(ConfigurationSetting.InjectorPrefillPurgein96h, "0", string.Empty);
             AddDefault(ConfigurationSetting.LowerA02Vol, "86000", string.Empty);
