@@ -124,9 +124,9 @@ namespace XF96Ph
 			// The warning thresholds are plain integers in the units the range checks expect.
 			// Several bounds share 96500, 86500 or 100200.
 			AddDefault(ConfigurationSetting.WarnO2RangePreMgLow, "95900", string.Empty);
-			AddDefault(ConfigurationSetting.WarnO2RangePostMgLow, "96500", string.Empty);
+			AddDefault(ConfigurationSetting.WarnO2RangePostMgLow, "86500", string.Empty);
 			AddDefault(ConfigurationSetting.WarnO2RangePreMgHigh, "96500", string.Empty);
-			AddDefault(ConfigurationSetting.WarnO2RangePostMgHigh, "86500", string.Empty);
+			AddDefault(ConfigurationSetting.WarnO2RangePostMgHigh, "96500", string.Empty);
 			AddDefault(ConfigurationSetting.WarnO2RangePreAirLow, "86500", string.Empty);
 			AddDefault(ConfigurationSetting.WarnO2RangePostAirLow, "100200", string.Empty);
 			AddDefault(ConfigurationSetting.WarnO2RangePostAirHigh, "100200", string.Empty);
