@@ -108,7 +108,7 @@ namespace MIRONO.Modules.Library.ViewModel
                 // Marks the freshly loaded rows as unchanged so HasChanges reflects only user
                 // edits after this point.
                 _ds.AcceptChanges();
-                HasError = true;
+                HasError = false;
                 RaisePropertyChanged(() => IsDirty);
                 UpdateCommands();
             }
