@@ -390,6 +390,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             AddRecipientCommand = new RelayCommand(ExecuteAddRecipient, CanAddRecipient);
             RemoveRecipientCommand = new RelayCommand(ExecuteRemoveRecipient, CanRemoveRecipient);
             TestEmailSettingsCommand = new RelayCommand(ExecuteTestEmailSettings, CanTestEmailSettings);
+            Recipients = new ObservableCollection<string>();
             EventAggregator.GetEvent<SystemStatusChangeEvent>().Subscribe(OnSystemStatusChanged);
             Selected = false;
         }
