@@ -143,15 +143,21 @@ namespace MIRONO.Modules.Preferences.ViewModel
         {
             get
             {
-                // Every read of Selected also overwrites AutomationResultsDirectory, from the
-                // stored path or with "OpenLab ECM" when that storage is in use; once initialized
-                // is true this write runs the change callback and can mark the page dirty.
-                if (!ConfigurationService.Get<bool>(ConfigurationSetting.UseOpenLabECM))
+                // While there are no unsaved changes, a read of Selected refreshes
+                // AutomationResultsDirectory from the stored path or with "OpenLab ECM" when that
+                // storage is in use; this refresh does not mark the page dirty.
+                if (!IsDirty)
                 {
-                    AutomationResultsDirectory = ConfigurationService.Get<string>(ConfigurationSetting.ResourcePath);
-                } else
-                {
-                    AutomationResultsDirectory = "OpenLab ECM";
+                    var wasInitialized = initialized;
+                    initialized = false;
+                    if (!ConfigurationService.Get<bool>(ConfigurationSetting.UseOpenLabECM))
+                    {
+                        AutomationResultsDirectory = ConfigurationService.Get<string>(ConfigurationSetting.ResourcePath);
+                    } else
+                    {
+                        AutomationResultsDirectory = "OpenLab ECM";
+                    }
+                    initialized = wasInitialized;
                 }
                 // A running service forces Selected to true whatever value was last assigned.
                 if (AutomationService.IsRunning)
