@@ -655,10 +655,11 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       bool KeepOwnership = false;
 
       // Anything other than both tests counts as a QC file that cannot be checked. The run stops
-      // before any test starts, and IsRunningDataQCTests stays set.
+      // before any test starts, and IsRunningDataQCTests is cleared.
       if (_dataQCtestToRun.Count != 2)
       {
         InvalidQCFile = true;
+        IsRunningDataQCTests = false;
         return;
       }
       else
@@ -672,6 +673,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       {
         var e = new MIRONO.Infrastructure.Events.DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
         EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(e);
+        IsRunningDataQCTests = false;
         return;
       }
     }
@@ -1388,9 +1390,9 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
           {
             
             HistoryList = new List<IQCAssayTestResults>();
-            // Keeps at most the final 20 entries of the combined list. For example, 35 results
-            // keep indices 15 to 34.
-            for (var i = Math.Max(results.Count - 20, 0); i < results.Count; i++)
+            // Keeps at most the final 10 entries of the combined list. For example, 35 results
+            // keep indices 25 to 34.
+            for (var i = Math.Max(results.Count - 10, 0); i < results.Count; i++)
             {
               HistoryList.Add(results[i]);
             }
