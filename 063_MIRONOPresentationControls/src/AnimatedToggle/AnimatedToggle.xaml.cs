@@ -35,7 +35,7 @@ namespace MIRONO.Presentation.Controls.AnimatedToggle
 
         /// <summary>
         /// Registers every dependency property once per type, before any instance exists. Each uses
-        /// FrameworkPropertyMetadata with a null default and no change callback.
+        /// FrameworkPropertyMetadata with the type's default value (null for references) and no change callback.
         /// </summary>
         static AnimatedToggle()
         {
@@ -54,12 +54,12 @@ namespace MIRONO.Presentation.Controls.AnimatedToggle
             CheckedToggleTextProperty = DependencyProperty.Register("CheckedToggleText", typeof(string),
                 typeof(AnimatedToggle), CheckedToggleText);
 
-            var ToggleTextFontSize = new FrameworkPropertyMetadata(null);
+            var ToggleTextFontSize = new FrameworkPropertyMetadata(default(double));
 
             ToggleTextFontSizeProperty = DependencyProperty.Register("ToggleTextFontSize", typeof(double),
                 typeof(AnimatedToggle), ToggleTextFontSize);
 
-            var ToggleTextFontWeight = new FrameworkPropertyMetadata(null);
+            var ToggleTextFontWeight = new FrameworkPropertyMetadata(default(System.Windows.FontStyle));
 
             ToggleTextFontWeightProperty = DependencyProperty.Register("ToggleTextFontWeight", typeof(System.Windows.FontStyle),
                 typeof(AnimatedToggle), ToggleTextFontWeight);
