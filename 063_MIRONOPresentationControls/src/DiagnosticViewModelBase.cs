@@ -208,6 +208,8 @@ namespace MIRONO.Presentation.Controls
             this.SaveCommand.OnCanExecuteChanged();
             this.CancelCommand.OnCanExecuteChanged();
             this.DefaultCommand.OnCanExecuteChanged();
+            this.AbortTestCommand.OnCanExecuteChanged();
+            this.SelectAllCommand.OnCanExecuteChanged();
         }
 
 
