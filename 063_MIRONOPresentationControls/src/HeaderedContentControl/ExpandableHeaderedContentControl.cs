@@ -113,7 +113,8 @@ namespace MIRONO.Presentation.Controls.HeaderedContentControl
 
                 //calculate min height based on header height
                 var headerGrid = (System.Windows.Controls.Grid)Template.FindName("HorizontalHeaderGrid", this);
-                initialParentRowHeight = expandedParentRowHeight = ParentRow.ActualHeight;
+                if (Math.Round(ParentRow.ActualHeight) != ParentRow.MinHeight)
+                    initialParentRowHeight = expandedParentRowHeight = ParentRow.ActualHeight;
                 // Rounded so that it compares exactly with the rounded ActualHeight in
                 // Border_SizeChanged. The collapsed row is just tall enough for the header, its
                 // margins and its border.
@@ -131,7 +132,8 @@ namespace MIRONO.Presentation.Controls.HeaderedContentControl
 
                 //calculate min width based on header width
                 var headerGrid = (System.Windows.Controls.Grid)Template.FindName("VerticalHeaderGrid", this);
-                initialParentColumnWidth = expandedParentColumnWidth = ParentColumn.ActualWidth;
+                if (Math.Round(ParentColumn.ActualWidth) != ParentColumn.MinWidth)
+                    initialParentColumnWidth = expandedParentColumnWidth = ParentColumn.ActualWidth;
                 ParentColumn.MinWidth = Math.Round(headerGrid.ActualWidth + Margin.Left + Margin.Right + BorderThickness.Left + BorderThickness.Right);
             }
 
