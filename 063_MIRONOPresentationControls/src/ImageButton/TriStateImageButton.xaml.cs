@@ -380,7 +380,8 @@ namespace MIRONO.Presentation.Controls.ImageButton
                     return;
                 }
 
-                // Entering shows Hover even while pressed. Leaving always returns to Normal.
+                // Entering shows Hover even while pressed. Leaving returns to Pressed while pressed,
+                // otherwise to Normal.
                 if (boolValue)
                 {
                     triStateButton.Disabled.Visibility = Visibility.Hidden;
@@ -391,9 +392,9 @@ namespace MIRONO.Presentation.Controls.ImageButton
                 else
                 {
                     triStateButton.Disabled.Visibility = Visibility.Hidden;
-                    triStateButton.Pressed.Visibility = Visibility.Hidden;
+                    triStateButton.Pressed.Visibility = triStateButton.IsPressed ? Visibility.Visible : Visibility.Hidden;
                     triStateButton.Hover.Visibility = Visibility.Hidden;
-                    triStateButton.Normal.Visibility = Visibility.Visible;
+                    triStateButton.Normal.Visibility = triStateButton.IsPressed ? Visibility.Hidden : Visibility.Visible;
                 }
             }
             catch (Exception ex)
