@@ -2083,8 +2083,8 @@ namespace MIRONO.Presentation.Controls.LineChart
             {
                 // On a log axis the top is one LogBase step above the highest dose, and the bottom
                 // is the lowest dose. For example, HighDose 50 with LogBase 10 gives 500.
-                this.XAutoMax = this.HighDose * this.LogBase;
-                this.XAutoMin = this.LowDose;
+                this.XAutoLogMax = this.HighDose * this.LogBase;
+                this.XAutoLogMin = this.LowDose;
             }
             else
             {
