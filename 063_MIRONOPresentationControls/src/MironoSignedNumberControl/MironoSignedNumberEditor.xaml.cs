@@ -157,7 +157,9 @@ namespace MIRONO.Presentation.Controls.MironoSignedNumberControl
             if((e.Key >= Key.D0 && e.Key <= Key.D9)
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
                 || e.Key == culturalKey
-                || (e.Key == Key.Decimal && cultureDecimalSeparator == "."))
+                || (e.Key == Key.Decimal && cultureDecimalSeparator == ".")
+                || e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab
+                || e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down)
             {
                 e.Handled = false;
             }
