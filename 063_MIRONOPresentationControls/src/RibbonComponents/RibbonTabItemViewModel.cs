@@ -821,10 +821,9 @@ namespace MIRONO.Presentation.Controls.RibbonComponents
             // CheckPermissions uses the new value.
             CanRunDataQC = DataQCStatus.CanRunDataQC;
 
-            // This path sets the DataQC button from CanRunDataQC alone. The permission check is
-            // applied only in CheckPermissions.
+            // This path sets the DataQC button from CanRunDataQC and the RunDataQC permission.
             if (!CanRunDataQC) IsRibbonTabItemEnabledDataQC = false;
-            else IsRibbonTabItemEnabledDataQC = true;
+            else IsRibbonTabItemEnabledDataQC = SecurityService != null && SecurityService.CanDo(Permission.RunDataQC);
 
             DataQCToolTipMessage = DataQCStatus.ToolTipMessage;
         }
@@ -860,6 +859,7 @@ namespace MIRONO.Presentation.Controls.RibbonComponents
                     }
 
                     //sync
+                    if (CurrentVisualizations.Count == 0) return;
                     RibbonAnalysisVisualizationItem lastvis = (RibbonAnalysisVisualizationItem)CurrentVisualizations.Last();
                     // Whether or not the close was confirmed, the last remaining view becomes
                     // selected and the workspace is switched to it.
@@ -988,7 +988,8 @@ namespace MIRONO.Presentation.Controls.RibbonComponents
         {
             string guidstring = typeGuid.ToString().ToUpper();
             // Summary, data and well-image views allow neither export nor send-to-summary.
-            // Screening views allow only send-to-summary, and every other view type allows both.
+            // Screening views allow only send-to-summary, and every other view type allows both,
+            // each only where its permission allows it.
             if (guidstring == SummaryTypeGuidString || guidstring == DataTypeGuidString || guidstring == WellImageTypeGuidString)
             {
                 IsExportEnabled = false;
@@ -997,12 +998,12 @@ namespace MIRONO.Presentation.Controls.RibbonComponents
             else if (guidstring == ScreeningTypeGuidString)
             {
                 IsExportEnabled = false;
-                IsSendToSummaryEnabled = true;
+                IsSendToSummaryEnabled = SecurityService != null && SecurityService.CanDo(Permission.SendAssayToSummary);
             }
             else
             {
-                IsExportEnabled = true;
-                IsSendToSummaryEnabled = true;
+                IsExportEnabled = SecurityService != null && SecurityService.CanDo(Permission.ExportAssay);
+                IsSendToSummaryEnabled = SecurityService != null && SecurityService.CanDo(Permission.SendAssayToSummary);
             }
         }
 
