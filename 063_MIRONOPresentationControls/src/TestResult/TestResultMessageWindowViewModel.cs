@@ -706,9 +706,9 @@ namespace MIRONO.Presentation.Controls.TestResult
         }
 
         /// <summary>
-        /// This builds a zip in memory from recent test files plus the top-level files in the _sh
-        /// folder. Monitoring is paused while it runs, and it returns true unless an exception
-        /// occurred. The saveToUsb argument is not read.
+        /// This writes a zip of recent test files plus the top-level files in the _sh folder to the
+        /// parent of the application data folder. Monitoring is paused while it runs, and it
+        /// returns true unless an exception occurred. The saveToUsb argument is not read.
         /// </summary>
         private bool SaveDiagnosticFiles(bool saveToUsb)
         {
@@ -811,9 +811,9 @@ namespace MIRONO.Presentation.Controls.TestResult
 
 
                         
-                        // Success is set once the entries and the name are ready. The zip is
-                        // disposed when the using block ends, and this method never writes it
-                        // anywhere.
+                        // Success is set once the zip has been written to baseDir under this
+                        // name. The zip is disposed when the using block ends.
+                        zip.Save(System.IO.Path.Combine(baseDir, fileName));
                         Success = true;
                         
                         
