@@ -109,9 +109,8 @@ namespace MIRONO.Presentation.Controls
         /// <param name="newContent">Content of the new.</param>
         private void BeginTransition(object oldContent, object newContent)
         {
-            // The first content, when old content is null, is not copied into the named presenter;
-            // only a replacement of existing content is.
-            if (oldContent != null)
+            // Every content change, including one from null, is copied into the named presenter.
+            if (_currentContentPresentationSite != null)
             {
                 _currentContentPresentationSite.Content = newContent;
             }
