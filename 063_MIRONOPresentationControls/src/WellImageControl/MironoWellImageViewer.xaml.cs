@@ -195,8 +195,8 @@ namespace MIRONO.Presentation.Controls.WellImageControl
                 var control = (MironoWellImageViewer)d;
                 var newValue = (System.Boolean)e.NewValue;
                 
-                // Both ShowWellFlag and IsCurrentImageFlagged drive this same button's visibility,
-                // so whichever changed last wins.
+                // IsCurrentImageFlagged reapplies ShowWellFlag to this same button, so it stays in
+                // step with this setting.
                 control.FlagToggleButton.Visibility = newValue ? Visibility.Visible : Visibility.Collapsed;
             }
             catch (Exception exception)  
@@ -212,7 +212,7 @@ namespace MIRONO.Presentation.Controls.WellImageControl
                 var control = (MironoWellImageViewer)d;
                 var newValue = (System.Boolean)e.NewValue;
 
-                control.FlagToggleButton.Visibility = newValue ? Visibility.Visible : Visibility.Collapsed;
+                control.FlagToggleButton.Visibility = control.ShowWellFlag ? Visibility.Visible : Visibility.Collapsed;
                 // Copies the flagged state into WellFlagOn, which in turn shows or hides the flag
                 // marker.
                 control.WellFlagOn = newValue;
@@ -272,7 +272,7 @@ namespace MIRONO.Presentation.Controls.WellImageControl
         } 
 
         public static readonly DependencyProperty CellCountProperty = DependencyProperty.Register(
-            "CellCount", typeof(System.Int32), typeof(MironoWellImageViewer), new PropertyMetadata(null));
+            "CellCount", typeof(System.Int32), typeof(MironoWellImageViewer), new PropertyMetadata(0));
 
         public int CellCount
         { 
@@ -294,7 +294,7 @@ namespace MIRONO.Presentation.Controls.WellImageControl
         } 
 
         public static readonly DependencyProperty CellCountPositiveProperty = DependencyProperty.Register(
-            "CellCountPositive", typeof(System.Boolean), typeof(MironoWellImageViewer), new PropertyMetadata(null));
+            "CellCountPositive", typeof(System.Boolean), typeof(MironoWellImageViewer), new PropertyMetadata(false));
 
         public bool CellCountPositive
         { 
