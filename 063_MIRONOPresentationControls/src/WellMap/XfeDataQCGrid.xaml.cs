@@ -202,8 +202,8 @@ namespace MIRONO.Presentation.Controls.WellMap
                     brush = (Brush)Application.Current.TryFindResource("AgilentMediumGrayBrush");
                 }
 
-                // Header buttons are rebuilt by OnXfePlateGridLoaded without a brush, so a rebuild
-                // after this handler has run leaves them in their style's default border.
+                // Header buttons rebuilt by OnXfePlateGridLoaded get this brush again while a
+                // temperature fault is set.
                 grid.cornerButton.BorderBrush = brush;
                 for (var i = 0; i < grid.ColumnHeaders.Children.Count; i++)
                 {
@@ -429,6 +429,11 @@ namespace MIRONO.Presentation.Controls.WellMap
                 button.Style = (Style)this.FindResource("AgilentPlateGridRowHeaderButtonStyle2");
 
                 this.RowHeaders.Children.Add(button);
+            }
+
+            if (this.TemperatureError)
+            {
+                TemperatureErrorPropertyChanged(this, new DependencyPropertyChangedEventArgs(TemperatureErrorProperty, this.TemperatureError, this.TemperatureError));
             }
 
             // ** 8 wells, move things a little bit
