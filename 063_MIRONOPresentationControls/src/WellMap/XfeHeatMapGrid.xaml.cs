@@ -119,13 +119,17 @@ namespace MIRONO.Presentation.Controls.WellMap
                 if (string.IsNullOrWhiteSpace((string)e.NewValue))
                 {
                     // A blank or whitespace title collapses the title row to zero height; a later
-                    // non-blank title sets the text but leaves that height at 0.
+                    // non-blank title sets the text and clears that height again.
                     control.title.Height = 0;
                 }
                 else
                 {
                     var title = (string)e.NewValue;
                     control.title.Text = title;
+                    if (control.title.Height == 0)
+                    {
+                        control.title.ClearValue(FrameworkElement.HeightProperty);
+                    }
                 }
             }
             catch (Exception ex)
