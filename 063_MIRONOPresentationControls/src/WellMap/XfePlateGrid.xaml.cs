@@ -97,8 +97,8 @@ namespace MIRONO.Presentation.Controls.WellMap
                 var control = (XfePlateGrid)d;
 
                 // A null, empty or whitespace title collapses the title element to zero height
-                // instead of showing a blank line. A later non-blank title only sets the text and
-                // does not restore the height.
+                // instead of showing a blank line. A later non-blank title sets the text and
+                // restores automatic height.
                 if (String.IsNullOrWhiteSpace((string)e.NewValue))
                 {
                     control.title.Height = 0;
@@ -107,6 +107,7 @@ namespace MIRONO.Presentation.Controls.WellMap
                 {
                     var newValue = (string)e.NewValue;
 
+                    control.title.Height = double.NaN;
                     control.title.Text = newValue;
                 }
             }
