@@ -179,9 +179,9 @@ namespace MIRONO.Presentation.Controls.WellMap
                 if (viewModel != null && button != null && button.Tag != null)
                 {
                     int index;
-                    // A tag with no number after its first letter stops here, including the corner
-                    // button's "A", so the ToggleAll branch below is never reached.
-                    if (!int.TryParse(button.Tag.ToString().Substring(1), out index))
+                    // A tag with no number after its first letter stops here, except the corner
+                    // button's "A", which goes on to the ToggleAll branch below.
+                    if (!int.TryParse(button.Tag.ToString().Substring(1), out index) && !button.Tag.ToString().StartsWith("A"))
                         return;
 
                     if (button.Tag.ToString().StartsWith("R"))
