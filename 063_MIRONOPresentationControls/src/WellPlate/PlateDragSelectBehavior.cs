@@ -44,8 +44,8 @@ namespace MIRONO.Presentation.Controls.WellPlate
 
         protected override void OnAttached()
         {
-            // The adorner layer is looked up once at attach time; if none exists yet, Start and
-            // Release will fail on a null layer.
+            // The adorner layer is looked up at attach time; if none exists yet, Start looks it
+            // up again once the grid is in the visual tree.
             _AdornerLayer = AdornerLayer.GetAdornerLayer(AssociatedObject);
             _HitResults = new List<object>();
 
@@ -120,9 +120,9 @@ namespace MIRONO.Presentation.Controls.WellPlate
 
                 if (_LastHitResults != null)
                 {
-                    // Deselection is reported only when the hit count shrank; a move that swaps
-                    // items at equal count reports none leaving.
-                    if (_LastHitResults.Count > _HitResults.Count)
+                    // Deselection is reported for every item in the last hit list that is no
+                    // longer hit, whatever the change in count.
+                    if (_LastHitResults.Count > 0)
                     {
                         var deselectedItems = _LastHitResults.Select(l => l).Except(_HitResults);
                         if (deselectedItems.Count() > 0)
@@ -192,6 +192,10 @@ namespace MIRONO.Presentation.Controls.WellPlate
         {
             _HitResults.Clear();
             _SelectionAdorner = new PlateDragSelectionAdorner(AssociatedObject);
+            if (_AdornerLayer == null)
+            {
+                _AdornerLayer = AdornerLayer.GetAdornerLayer(AssociatedObject);
+            }
             _AdornerLayer.Add(_SelectionAdorner);
 
             // Clearing _MouseStarted stops the move counter while dragging; the order matters
