@@ -496,7 +496,7 @@ namespace MIRONO.Presentation.Controls
                     return;
                 }
 
-                // Checks the probe, tray and temperature view models by type name, as in
+                // Checks the probe, tray, temperature and heater view models by type name, as in
                 // ExecuteShowWidgetDialog.
                 bool IsTheWidgetSecurityAssigned = true;
 
@@ -532,6 +532,16 @@ namespace MIRONO.Presentation.Controls
                                 if (this.SecurityService != null)
                                 {
                                     if (!this.SecurityService.CanDo(Permission.ViewTemperatureConfiguration))
+                                    {
+                                        IsTheWidgetSecurityAssigned = false;
+                                    }
+                                }
+                            }
+                            if (widget.DataContext.GetType().ToString() == "XFE.Widgets.TemperatureWidget.ViewModel.HeaterWidgetViewModel")
+                            {
+                                if (this.SecurityService != null)
+                                {
+                                    if (!this.SecurityService.CanDo(Permission.ViewHeaterControl))
                                     {
                                         IsTheWidgetSecurityAssigned = false;
                                     }
