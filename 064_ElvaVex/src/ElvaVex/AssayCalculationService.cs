@@ -235,6 +235,8 @@ namespace ElvaVex
         public void SetBackgroundWells(bool backgroundCorrectionOn, List<int> wells)
         {
             lock (_backgroundDataLock)
+            lock (_o2DataLock)
+            lock (_phDataLock)
             {
                 if (!backgroundCorrectionOn)
                 {
@@ -819,20 +821,29 @@ namespace ElvaVex
 
         private void ClearPPR()
         {
-            _pprData?.Dispose();
-            _pprData = null;
+            lock (_phDataLock)
+            {
+                _pprData?.Dispose();
+                _pprData = null;
+            }
         }
 
         private void ClearPER()
         {
-            _perData?.Dispose();
-            _perData = null;
+            lock (_phDataLock)
+            {
+                _perData?.Dispose();
+                _perData = null;
+            }
         }
 
         private void ClearPh()
         {
-            _phData?.Dispose();
-            _phData = null;
+            lock (_phDataLock)
+            {
+                _phData?.Dispose();
+                _phData = null;
+            }
         }
 
         /// <summary>
