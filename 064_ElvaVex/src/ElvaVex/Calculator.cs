@@ -175,12 +175,13 @@ namespace ElvaVex
                 throw new ArgumentException("Bad Rate", "rateIndex");
             }
 
-            // The offset is clamped against the total tick count, not the span length. The
-            // returned tick can therefore run past the end of the span. For example, start 10,
-            // offset 3 and tick count 12 return 13.
-            if (offset >= tickCount)
+            // The offset is clamped so the returned tick stays within both the span and the
+            // counted ticks. For example, start 10, offset 3, span end 11 and tick count 12
+            // return 11.
+            var lastTick = Math.Min(assay.AssayDataSet.RateSpans[rateIndex].EndTickIndex, tickCount - 1);
+            if (tick + offset > lastTick)
             {
-                offset = tickCount - 1;
+                offset = lastTick - tick;
             }
 
             return tick + offset;
