@@ -599,6 +599,7 @@ namespace ElvaVex
             {
                 double p1 = 0;
                 double p2 = 0;
+                rate = 0;
 
                 //Average the first m ticks of the window
                 for (var tick=tick1;tick < tick1+avg;tick++)
@@ -878,9 +879,9 @@ namespace ElvaVex
 
                 if (rateIndex == 0)
                 {
-                    // Ticks of rate 0 are timed from the start of rate 0, not from tick 0, so
-                    // earlier ticks get negative times.
-                    firstTickTime = CalculateIntervalFirstRate(assay, o2RateRange, plateTickDataSets);
+                    // Ticks are timed from tick 0, so ticks before the start of rate 0 keep
+                    // non-negative times.
+                    CalculateIntervalFirstRate(assay, o2RateRange, plateTickDataSets);
                 }
                 else
                 {
@@ -1219,7 +1220,7 @@ namespace ElvaVex
                     {
                         // This maps the resampled tick back to the assay tick, counting from the
                         // start of the rate, for the timestamp.
-                        int realTick = realfirstTick + tick - tick1;
+                        int realTick = realfirstTick + tick - o2RateRange[rate2].StartTickIndex;
 
                         TimeSpan timeSpanOffset = plateTickDataSets[realTick].TimeStamp - t0;
                         var row = new List<DataPoint>();
