@@ -822,7 +822,7 @@ namespace ElvaVex
                     interpVals[k] = yVals[0]; continue;
                 }
 
-                if (interpPt > xVals[xVals.Length - 1])
+                if (interpPt >= xVals[xVals.Length - 1])
                 {
                     interpVals[k] = yVals[yVals.Count - 1]; continue;
                 }
