@@ -356,7 +356,7 @@ namespace ElvaVex
             int plateSuffix = assay.AssayDataSet.pHDataModifiers.Plate.StopTicks;
             // Ticks at or past the trimmed end of their span get no value. This also stops the
             // tick+1 read from crossing into the next span.
-            if (tick >= assay.AssayDataSet.RateSpans[rateSpanCount].EndTickIndex - plateSuffix)
+            if (tick >= assay.AssayDataSet.RateSpans[rateSpanCount].EndTickIndex - plateSuffix || tick + 1 >= data.Count)
             {
                 return null;
             }
