@@ -114,7 +114,7 @@ namespace ElvaVex
             // Make sure we have an ECAR data set first
             var ecarResultSet = PhCalculator.GetEcar(assay, IsRuntimeCalculator);
             // Now calculate PER
-            var perDataResult = CalculatePer(assay, ecarResultSet.DataMatrix);
+            var perDataResult = CalculatePer(assay, ecarResultSet.DataMatrix, IsRuntimeCalculator);
 
             // The PER result is null when the assay has fewer than two ticks, and it is stored as
             // null.
