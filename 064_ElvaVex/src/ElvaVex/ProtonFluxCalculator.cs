@@ -47,7 +47,7 @@ namespace ElvaVex
             // Make sure we have an ECAR data set first
             var ecarResultSet = PhCalculator.GetEcar(assay, IsRuntimeCalculator);
             // Now calculate PPR
-            var pprDataResult = CalculatePpr(assay, ecarResultSet.DataMatrix);
+            var pprDataResult = CalculatePpr(assay, ecarResultSet.DataMatrix, IsRuntimeCalculator);
             CalculatedResultSet.Add(pprDataKey, pprDataResult);
             //  Now we calculate ppECAR
             var ppEcarResultSet = PhCalculator.GetPpEcar(assay, IsRuntimeCalculator);
