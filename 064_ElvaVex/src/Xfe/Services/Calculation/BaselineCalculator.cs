@@ -48,11 +48,11 @@ namespace Xfe.Services.Calculation
                 {
                     if (backgroundWellIndices.Contains(dp.SeriesID))
                     {
-                        // Background wells are forced to 100 before correction, so they are still
-                        // passed through BaselineCorrection with their own reference value.
+                        // Background wells are forced to 100 and are not passed through
+                        // BaselineCorrection.
                         dp.Data2 = 100;
                     }
-                    if (baseLineValues.Keys.Contains(dp.SeriesID))
+                    else if (baseLineValues.Keys.Contains(dp.SeriesID))
                     {
                         double baseLineValue = MathExtensions.BaselineCorrection(dp.Data2, baseLineValues[dp.SeriesID]);
                         dp.Data2 = baseLineValue;
