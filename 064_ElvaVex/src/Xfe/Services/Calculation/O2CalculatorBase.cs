@@ -38,10 +38,16 @@ namespace Xfe.Services.Calculation
         internal const string ppocrDataKey = "PPOCR";
         internal const string lcoro2DataKey = "LCOR_O2";
         /// <summary>
-        /// Static field, so every instance shares one background list, and the latest constructor
-        /// call or any Dispose replaces it for all of them.
+        /// Static field, so every instance shares one background list; the latest constructor
+        /// call replaces it for all of them, and it is cleared once the last live instance is disposed.
         /// </summary>
         private static List<int> _backgroundWellIndices;
+
+        private static readonly object _backgroundLock = new object();
+
+        private static int _liveInstanceCount;
+
+        private bool _holdsBackground;
 
         public static List<int> BackgroundWellIndices
         {
@@ -60,13 +66,18 @@ namespace Xfe.Services.Calculation
             : base(runTimeCalculator)
         {
             // Copies the list so later changes to the caller's list do not affect the stored one.
-            BackgroundWellIndices = new List<int>(backgroundWellIndices);
+            lock (_backgroundLock)
+            {
+                BackgroundWellIndices = new List<int>(backgroundWellIndices);
+                _liveInstanceCount++;
+                _holdsBackground = true;
+            }
         }
 
         ~O2CalculatorBase()
         {
-            // The finalizer calls Dispose, which clears the shared static background list for
-            // every instance.
+            // The finalizer calls Dispose, which clears the shared static background list only
+            // when no other live instance remains.
             this.Dispose();
         }
         #endregion
@@ -82,10 +93,19 @@ namespace Xfe.Services.Calculation
                     this.CalculatedResultSet = null;
                 }
 
-                if (BackgroundWellIndices != null)
+                lock (_backgroundLock)
                 {
-                    BackgroundWellIndices.Clear();
-                    BackgroundWellIndices = null;
+                    if (_holdsBackground)
+                    {
+                        _holdsBackground = false;
+                        _liveInstanceCount--;
+
+                        if (_liveInstanceCount == 0 && BackgroundWellIndices != null)
+                        {
+                            BackgroundWellIndices.Clear();
+                            BackgroundWellIndices = null;
+                        }
+                    }
                 }
             }
             catch (Exception ex)
