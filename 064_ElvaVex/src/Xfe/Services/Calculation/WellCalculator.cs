@@ -62,12 +62,12 @@ namespace Xfe.Services.Calculation
                                     if (measurementDataPoints != null && measurementDataPoints.Count > wellIndex)
                                     {
                                         var includeMeasurement = measurementDataPoints[wellIndex].Valid;
-                                        if (normalizationValues != null && normalizationValues.Count > 0)
+                                        if (normalizationValues != null && normalizationValues.Count > wellIndex)
                                         {
                                             // A zero normalization value marks a non-background
-                                            // well invalid. This check runs whenever the list is
-                                            // non-empty, and it indexes the list by well number.
-                                            if (normalizationValues[wellIndex] == 0 && !backgroundWellIndices.Contains(wellIndex))
+                                            // well invalid. This check runs whenever the list has
+                                            // an entry for the well, indexing it by well number.
+                                            if (normalizationValues[wellIndex] == 0 && (backgroundWellIndices == null || !backgroundWellIndices.Contains(wellIndex)))
                                             {
                                                 includeMeasurement = false;
                                             }
