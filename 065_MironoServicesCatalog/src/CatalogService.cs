@@ -64,18 +64,30 @@ namespace Mirono.Services.Catalog
                         FileSecurity fileSecurity = fileInfo.GetAccessControl();
                         SecurityIdentifier worldIdentity = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                         FileSystemRights fsRight = FileSystemRights.FullControl;
-                        // The rule scan checks only for full-control rights and does not look at
-                        // the identity on each rule.
+                        // The rule scan checks only allow rules with full-control rights and does
+                        // not look at the identity on each rule.
                         bool found = fileSecurity.GetAccessRules(true, true,
                                                                  worldIdentity.GetType()).OfType
                                                                  <FileSystemAccessRule>
                                                                  ().Where
-                                                                 (r => r.FileSystemRights == fsRight).Any();
+                                                                 (r => r.AccessControlType == AccessControlType.Allow && r.FileSystemRights == fsRight).Any();
                         // The full-control scan decides the result only when append permission is
                         // not granted.
-                        if (!SecurityManager.IsGranted(new FileIOPermission(FileIOPermissionAccess.Append, fullFileName)))
+                        bool canAppend;
+                        try
                         {
-                            return found;
+                            using (new FileStream(fullFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                            {
+                            }
+                            canAppend = true;
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            canAppend = false;
+                        }
+                        if (!canAppend)
+                        {
+                            return found && !fileInfo.IsReadOnly;
                         }
                     }
                     catch
@@ -117,7 +129,7 @@ namespace Mirono.Services.Catalog
 
         /// <summary>
         /// Every file with the type-name extension in the type folder is deserialized. A bad file
-        /// stops the loop, so the files after it are never delivered.
+        /// is skipped, and the files after it are still delivered.
         /// </summary>
         public void Get<T>(Action<T> callback) where T : ILibraryElement
         {
@@ -125,7 +137,16 @@ namespace Mirono.Services.Catalog
             {
                 foreach (string fileName in Directory.GetFiles(GetDirectory<T>(), "*." + typeof (T).Name))
                 {
-                    T libElement = CatalogSerializer.Deserialize<T>(File.ReadAllText(fileName));
+                    T libElement;
+                    try
+                    {
+                        libElement = CatalogSerializer.Deserialize<T>(File.ReadAllText(fileName));
+                    }
+                    catch (Exception ex)
+                    {
+                        ExceptionHelper.HandleException(ex);
+                        continue;
+                    }
                     if (libElement != null)
                     {
                         // Invoke the callback routine
@@ -276,7 +297,9 @@ namespace Mirono.Services.Catalog
         private void _fsw_Handle(object sender, FileSystemEventArgs fileSystemEventArgs)
         {
             // Fire the event to the client
-            if (!File.Exists(fileSystemEventArgs.FullPath)) // Ignore directories
+            if (fileSystemEventArgs.ChangeType == WatcherChangeTypes.Deleted
+                    ? !Path.HasExtension(fileSystemEventArgs.FullPath)
+                    : !File.Exists(fileSystemEventArgs.FullPath)) // Ignore directories
             {
                 return;
             }
