@@ -69,7 +69,7 @@ using IDisposable = System.IDisposable;
         /// </summary>
         internal Project GetInstrumentProject()
         {
-            return _olproject ?? (_olproject = GetInstrumentProjects().FirstOrDefault(x => x.Name == InstrumentSerial));
+            return _olproject ?? (_olproject = GetInstrumentProjects()?.FirstOrDefault(x => x.Name == InstrumentSerial));
         }
 
         /// <summary>
