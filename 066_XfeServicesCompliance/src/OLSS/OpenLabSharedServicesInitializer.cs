@@ -216,7 +216,7 @@ namespace Xfe.Services.Compliance.OLSS
                 Application = app,
                 Controller = conn.Controllers.GetAllControllers().FirstOrDefault(x => x.NetworkLocation == nwLoc),
                 Description = "Simulated XFe96",
-                Driver = conn.Drivers.GetAllDrivers().FirstOrDefault()
+                Driver = conn.Drivers.GetAllDrivers().FirstOrDefault(x => x.UniqueKey == "Wave_XFe96P")
             };
             x2p.Name = doc.XPathSelectElement("//InstrumentManifest/serialNumber")?.Value;
             var loc = conn.Instruments.GetLocation(25);
