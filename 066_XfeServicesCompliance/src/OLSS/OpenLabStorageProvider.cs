@@ -93,15 +93,15 @@ namespace Xfe.Services.Compliance.OLSS
         public char PathSeparator => Path.AltDirectorySeparatorChar;
 
         /// <summary>
-        /// Any write access opens for writing without a download. Truncate replaces the file; every
-        /// other mode uses CheckedCreate.
+        /// Write access opens for writing without a download, except ReadWrite with Open, which reads
+        /// the existing file. Truncate replaces the file; every other mode uses CheckedCreate.
         /// </summary>
         public Stream Open(string path, System.IO.FileMode fmd = System.IO.FileMode.Open, System.IO.FileAccess fac = System.IO.FileAccess.ReadWrite, System.IO.FileShare fsh = System.IO.FileShare.ReadWrite)
         {
             var ext = Path.GetExtension(path);
             var fullPath = BuildFullPath(path);
             var p = fullPath.ToWorkAreaPath(PathHelper);
-            if ((fac & System.IO.FileAccess.Write) != 0)
+            if ((fac & System.IO.FileAccess.Write) != 0 && !(fac == System.IO.FileAccess.ReadWrite && fmd == System.IO.FileMode.Open))
             {
                 return PrimaryWorkArea.OpenWrite(p, fmd == System.IO.FileMode.Truncate ? WriteMode.AlwaysCreate : WriteMode.CheckedCreate);
             }
@@ -128,12 +128,14 @@ namespace Xfe.Services.Compliance.OLSS
         }
 
         /// <summary>
-        /// The source is read from the local file system, not the work area. The target is always
-        /// overwritten, whatever the overwrite flag says.
+        /// The source is read from the local file system, not the work area. An existing target is
+        /// overwritten only when the overwrite flag is set.
         /// </summary>
         public void Copy(string infile, string outfile, bool overwrite)
         {
             var outf = BuildFullPath(outfile);
+            if (!overwrite && (Exists(outfile) || DownloadFileIfExists(outf)))
+                throw new IOException($"File already exists: {outfile}");
 
             using (var f1 = PrimaryWorkArea.OpenWrite(outf.ToWorkAreaPath(PathHelper), WriteMode.AlwaysCreate))
             {
