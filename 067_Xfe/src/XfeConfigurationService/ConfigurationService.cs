@@ -634,9 +634,11 @@ namespace XfeConfigurationService
                 if (File.Exists(DatabeseFileName))
                 {
                     // Cleared first so rows removed from the file do not survive in memory. If
-                    // ReadXml then fails, the table stays empty until the next reload.
+                    // ReadXml fails, the table in memory is kept as it is.
+                    var loaded = new Xfe.Services.Configuration.XfeConfiguration();
+                    loaded.ReadXml(DatabeseFileName);
                     _data.Clear();
-                    _data.ReadXml(DatabeseFileName);
+                    _data.Merge(loaded);
                 }
             }
             catch (Exception ex)
