@@ -32,7 +32,7 @@ namespace Xfe.Services.Content
                                                         file.Name);
                     if (!File.Exists(destFileName) || Overwrite)
                     {
-                        file.CopyTo(destFileName);
+                        file.CopyTo(destFileName, true);
                     }
                     else
                     {
