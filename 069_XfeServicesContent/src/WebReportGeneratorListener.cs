@@ -206,8 +206,7 @@ namespace Xfe.Services.Content
 
                                 using (var book = new XLWorkbook(xlsm))
                                 {
-                                    var version = book.Worksheet("Version");
-                                    if (version != null)
+                                    if (book.TryGetWorksheet("Version", out var version))
                                     {
                                         var v = new Version(version.Cell("RG_VERSION").Value.ToString());
                                         var deployedVersion = new SerializableVersion(v.Major, v.Minor, v.Build, v.Revision);
