@@ -31,14 +31,14 @@ namespace MIRONO.Service.ClientServices.DialogService
 
 
         /// <summary>
-        /// Closes without setting DialogResult, so ShowDialog returns false here just as for
-        /// Cancel; exceptions go to ExceptionHelper instead of the event caller.
+        /// Sets DialogResult to true, which closes the window, so ShowDialog reports a confirmed
+        /// choice; exceptions go to ExceptionHelper instead of the event caller.
         /// </summary>
         private void OkClick(object sender, RoutedEventArgs e)
         {
             try
             {
-                    this.Close();
+                    this.DialogResult = true;
             }
             catch (Exception ex)
             {
