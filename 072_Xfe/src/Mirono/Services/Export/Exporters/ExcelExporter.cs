@@ -36,8 +36,9 @@ namespace Xfe.Services.Export.Exporters
 			foreach (var group in Groups)
 			{
 				var curCol = 1;
-				// Holds one entry per written column, each equal to 1. The merge step below walks
-				// this list to choose each column's style and merge range.
+				// Holds one entry per written column: the rows written in it, 1 except for port
+				// columns. The merge step below walks this list to choose each column's style and
+				// merge range.
 				var colNums = new List<int>();
 
 				// write group name
@@ -127,6 +128,13 @@ namespace Xfe.Services.Export.Exporters
 									OpenXMLUtil.ColumnNumberToLabel(curCol2 + 5), rowN,
 									contents.SolventPercentage, StyleMap["NUMBER_GRID_STYLE3B"]);
 								rowN++;
+							}
+
+							// The port's six columns hold one row per content, so only the rows
+							// below them are blanked, and they are merged only for one content.
+							for (var k = 0; k < 6; k++)
+							{
+								colNums[curCol2 - 1 + k] = port.PortContents.Count;
 							}
 						}
 					}
