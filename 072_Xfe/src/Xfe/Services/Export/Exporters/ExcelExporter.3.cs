@@ -315,8 +315,8 @@ namespace Xfe.Services.Export.Exporters
                     // equilibrateTime is set only by a calibration step and is read by the pause
                     // rows of later measurement and injection steps. Before any calibration it
                     // stays zero. For example, 3 minutes between checks, 5 loops and 1 tick per
-                    // minute give (3 + 5) * 1 = 8 minutes.
-                    equilibrateTime = TimeSpan.FromMinutes(( timeBetweenPhChecks + loops) * ticksPerMinute);
+                    // minute give (3 * 5) * 1 = 15 minutes.
+                    equilibrateTime = TimeSpan.FromMinutes(( timeBetweenPhChecks * loops) * ticksPerMinute);
                 }
                 else if (instruction is MeasurementInstruction)
                 {
