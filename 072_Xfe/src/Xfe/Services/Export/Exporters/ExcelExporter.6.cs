@@ -319,10 +319,12 @@ namespace Xfe.Services.Export.Exporters
                                 // The ECAR offset is colsize. For example, with 12 columns, plate
                                 // column 0 lands in column 17.
                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colsize + 3 + column), row + entrypoint, "N/A", phareaofinterest);
-                                // On a pH error or a zero normalization value, the PER cell gets 0
-                                // rather than N/A. This write does not depend on whether PER data
-                                // exists.
-                                Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel((2 * colsize) + 3 + column), row + entrypoint, 0, peareaofinterest);
+                                // On a pH error or a zero normalization value, the PER cell gets
+                                // N/A, and only when PER data exists.
+                                if (Service.WehavePERratedata)
+                                {
+                                    Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel((2 * colsize) + 3 + column), row + entrypoint, "N/A", peareaofinterest);
+                                }
                             }
                             else
                             {
