@@ -579,7 +579,7 @@ namespace Xfe.Services.Export.Exporters
                             {
                                 WellGroup wellGroup = AssayHelper.GetGroupForWell(Service.Assay, Service.BaselineRates[0]);
                                 if (wellGroup != null)
-                                    sBaselineGroupName = wellGroup.GroupName;
+                                    sBaselineGroupName = SecurityElement.Escape(wellGroup.GroupName);
                             }
                             else
                                 sBaselineGroupName = Service.BaselineRates[0].ToString();
@@ -859,9 +859,9 @@ namespace Xfe.Services.Export.Exporters
                             // make the columns
                             for (int i = 0; i < wells.Count; i++)
                             {
-                                // One list is made per selected well; wells with failed
-                                // calibration still get a list here, even though they get no
-                                // values below.
+                                // One list is made per selected well; wells whose calibration
+                                // for this rate is not Good are not in the list of wells, and
+                                // their rows below are skipped too.
                                 int wellIndex = wells[i].RowIndex * Service.Assay.Plate.ColumnCount + wells[i].ColumnIndex;
                                 if (Service.WellsToExclude == null || Service.WellsToExclude.Contains(wellIndex) == false)
                                 {
@@ -881,11 +881,11 @@ namespace Xfe.Services.Export.Exporters
                                 bool bPassedO2Cal = true;
                                 bool bPassedPHCal = true;
                                 bool bInvalid = false;
-                                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, wd.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, wd.WellIndex)] == CalibrationQuality.Failed)
+                                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, wd.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, wd.WellIndex)] != CalibrationQuality.Good)
                                 {
                                     bPassedO2Cal = false;
                                 }
-                                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, wd.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, wd.WellIndex)] == CalibrationQuality.Failed)
+                                if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, wd.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, wd.WellIndex)] != CalibrationQuality.Good)
                                 {
                                     bPassedPHCal = false;
                                 }
