@@ -5,6 +5,7 @@ using System;
 using Microsoft.Practices.Prism.Events;
 
 using MIRONO.Client.Domain;
+using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Services;
 
@@ -83,7 +84,8 @@ namespace Xfe.Services.File
 
         /// <summary>
         /// Writes one calibration snapshot to a new timestamped file and announces it for commit;
-        /// every failure is swallowed, so callers get no signal that nothing was saved.
+        /// every failure is written to the trace log, as the calibration that calls this must still
+        /// complete.
         /// </summary>
         public void AddCalibrationDataEntry(ICalibrationData calibrationData)
         {
@@ -100,9 +102,9 @@ namespace Xfe.Services.File
                 // publish commit ready event
                 this.EventAggregator.GetEvent<CommitReadyEvent>().Publish(new CommitReadyEventArgs(fileName, "Published automatically"));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Do nothing
+                ExceptionHelper.HandleException(ex);
             }
         }
 
