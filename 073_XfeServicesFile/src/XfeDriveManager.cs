@@ -47,7 +47,7 @@ namespace Xfe.Services.File
             var drives = new DriveInfo[2];
 
             // step-1: get the removable drive
-            var removableDrive = this.GetRemovableDrives().OrderBy(x => x.AvailableFreeSpace).Where(x => x.DriveType == DriveType.Removable).LastOrDefault();
+            var removableDrive = this.GetRemovableDrives().OrderBy(x => x.AvailableFreeSpace).LastOrDefault();
             if (removableDrive != null)
             {
                 drives[0] = removableDrive;
