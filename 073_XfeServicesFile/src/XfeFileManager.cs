@@ -519,6 +519,10 @@ namespace Xfe.Services.File
             // Opened read-only with autoClose, so the template file is not held open or registered
             // while it is cloned.
             var template = Open(fileName, FileAccess.Read, true);
+            if (template == null)
+            {
+                return null;
+            }
 
             var newAssay = XfeAssaySerializer.Clone(template) as XfeAssay;
 
