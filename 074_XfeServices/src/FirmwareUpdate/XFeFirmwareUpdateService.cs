@@ -344,7 +344,7 @@ namespace Xfe.Services.FirmwareUpdate
             if (string.Empty == val) return new Version();
             var words = val.Split(Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
             return new Version(0, 0, words.Length > 1 ? Int32.Parse(words[0]) : 0,
-                Int32.Parse(words[1]));
+                Int32.Parse(words[words.Length > 1 ? 1 : 0]));
         }
 
         public static string GetBoardVersion(UpdateProduct target, IXFeVersionInfo vi)
