@@ -177,8 +177,17 @@ namespace Mirono.Service.RemoteMonitoring
                     _web = null;
                 }
 
+                //Report a failed download instead of starting the executable
+                if (e.Error != null)
+                {
+                    ExceptionHelper.HandleException(e.Error);
+                    if (_progressCallback != null)
+                        _progressCallback(ProgressStep.RmTvError, -1, string.Empty);
+                    return;
+                }
+
                 //Start TV Quick Support executable
-                if (!e.Cancelled)
+                if (!e.Cancelled && _progressCallback != null)
                 {
                     //Set download progress to 100 %
                     _progressCallback(ProgressStep.RmTvDownload, 100, string.Empty);
@@ -208,7 +217,8 @@ namespace Mirono.Service.RemoteMonitoring
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
-                _progressCallback(ProgressStep.RmTvError, -1, string.Empty);
+                if (_progressCallback != null)
+                    _progressCallback(ProgressStep.RmTvError, -1, string.Empty);
             }
         }
 
