@@ -72,9 +72,11 @@ namespace Xfe.Services.Report
             try
             {
                 PdfFormatProvider formatProvider = new PdfFormatProvider();
-                // Only the temp file's name is reused with a .pdf extension, so the PDF is written
-                // relative to the current directory; CreateNew throws if that file already exists.
-                string filename = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + ".pdf";
+                // The temp file's path is reused with a .pdf extension, so the PDF is written
+                // to the temp directory; CreateNew throws if that file already exists.
+                string tempFile = Path.GetTempFileName();
+                string filename = Path.ChangeExtension(tempFile, ".pdf");
+                File.Delete(tempFile);
                 using (Stream output = File.Open(filename, FileMode.CreateNew))
                 {
                     formatProvider.Export(this.rtf.Document, output);
