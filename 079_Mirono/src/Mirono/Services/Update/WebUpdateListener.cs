@@ -94,6 +94,7 @@ namespace Mirono.Services.Update
                         catch (Exception)
                         {
                             if (response != null) { response.Close(); }
+                            throw;
                         }
                         OnSavedUpdate(_updateCandidateVersion, targetfile);
                     }
@@ -168,7 +169,7 @@ namespace Mirono.Services.Update
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
         }
 
