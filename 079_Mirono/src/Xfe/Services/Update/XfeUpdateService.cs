@@ -486,9 +486,17 @@ namespace Xfe.Services.Update
 
             if (File.Exists(manifestpath))
             {
-                XDocument manifestdoc = XDocument.Load(manifestpath);
+                XDocument manifestdoc = null;
+                try
+                {
+                    manifestdoc = XDocument.Load(manifestpath);
+                }
+                catch (Exception err)
+                {
+                    TraceHelper.WriteError("CleanOldAssets; Could not read update manifest: " + err.Message);
+                }
                 // does the manifest indicate an upgrade?
-                if (!XmlManifestIndicatesUpdate(manifestdoc) || !File.Exists(updaterpath))
+                if (manifestdoc == null || !XmlManifestIndicatesUpdate(manifestdoc) || !File.Exists(updaterpath))
                 {
                     try
                     {
