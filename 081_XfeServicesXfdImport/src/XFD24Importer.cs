@@ -377,7 +377,7 @@ namespace Xfe.Services.XfdImport
                                 }
                                 if (MinorVersion > 1.1)
                                 {
-                                    if (dVersionNumber <= 1.3 || dVersionNumber > 1.4)
+                                    if (MinorVersion <= 1.3 || MinorVersion > 1.4)
                                     {
                                         for (int j = 0; j < 24; ++j)
                                         {
@@ -517,7 +517,7 @@ namespace Xfe.Services.XfdImport
                             }
                             if (MinorVersion > 1.1)
                             {
-                                if (dVersionNumber <= 1.3 || dVersionNumber > 1.4)
+                                if (MinorVersion <= 1.3 || MinorVersion > 1.4)
                                 {
                                     for (int j = 0; j < 24; ++j)
                                     {
