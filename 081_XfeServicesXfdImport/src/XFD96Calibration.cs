@@ -297,7 +297,7 @@ namespace Xfe.Services.XfdImport
                         // of 1040 is within it, while 1060 is not.
                         double dp = m_currentCalibrationCO2.TargetEmission * validity1;
 
-                        if (Math.Abs(percent) <= dp || !m_currentCalibrationCO2.ValidCalibration[counter])
+                        if (Math.Abs(percent) <= dp && m_currentCalibrationCO2.ValidCalibration[counter])
                             LedStatusRow.Add(CalibrationQuality.GOOD);
                         else
                             LedStatusRow.Add(CalibrationQuality.OUTSIDE_CALIBRATION_RANGE);
@@ -359,7 +359,7 @@ namespace Xfe.Services.XfdImport
                         // This uses the same tolerance as CO2: target times validity1.
                         double dp = m_currentCalibrationPH.TargetEmission * validity1;
 
-                        if (Math.Abs(percent) <= dp || !m_currentCalibrationPH.ValidCalibration[counter])
+                        if (Math.Abs(percent) <= dp && m_currentCalibrationPH.ValidCalibration[counter])
                             LedStatusRow.Add(CalibrationQuality.GOOD);
                         else
                             LedStatusRow.Add(CalibrationQuality.OUTSIDE_CALIBRATION_RANGE);
