@@ -139,6 +139,11 @@ namespace Xfe.Services.XfdImport
             }
             if (iCalibrateIndex < 0)
             {
+                if (nbrPc == 0)
+                {
+                    ClearProtocolCommands(false);
+                    nbrPc++;
+                }
                 InsertProtocolCommand(1, pcCalibrate);
                 iCalibrateIndex = 1;
                 nbrPc++;
