@@ -48,6 +48,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             SingleInstance = false;
             IsDefault = false;
             IsDeprecated = false;
+            OnSelectionChange = SelectionChanged;
 
             // Strong subscription: the aggregator holds this instance alive until Dispose
             // unsubscribes, so a visualization that is never disposed is never collected.
@@ -504,12 +505,8 @@ namespace Xfe.View.AnalyzeBase.ViewModel
 
                 _isHeaderInEditMode = value;
 
-                // A change notification is raised only on entering edit mode; leaving it updates
-                // the field silently.
-                if (_isHeaderInEditMode)
-                {
-                    RaisePropertyChanged(() => IsHeaderInEditMode);
-                }
+                // A change notification is raised both on entering and on leaving edit mode.
+                RaisePropertyChanged(() => IsHeaderInEditMode);
             }
         }
 
