@@ -421,6 +421,14 @@ namespace Xfe.View.AnalyzeBase
             // change.
             if (wellViewModel != null && wellViewModel.Group != null)
             {
+                // While normalized, a well that cannot be normalized and is not a background well
+                // stays excluded, so the services receive the same state as the UI.
+                if (IsNormalized)
+                {
+                    RefreshWellNormalizationStatus(wellViewModel.Channel);
+                    if (!_wells[wellViewModel.Channel].CanBeNormalized && !_wells[wellViewModel.Channel].IsBackground) onOff = true;
+                }
+
                 // ensure exclusion in all associated services
                 if (wellViewModel.Group != null)
                 {
