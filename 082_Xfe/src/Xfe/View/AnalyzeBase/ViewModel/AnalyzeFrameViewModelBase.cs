@@ -2705,6 +2705,11 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             {
                 if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCtestToRun, useNormalization))
                 {
+                    IsRunningDataQCTests = false;
+                    if (_dataQCData != null)
+                    {
+                        _dataQCData.RunningTests = false;
+                    }
                     var error = new DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
                     this.EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(error);
                     return;
