@@ -200,6 +200,11 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
       {
          AssayStrategiesViewModel vm = this.DataContext as AssayStrategiesViewModel;
          var items = e.AddedItems;
+         if (items.Count == 0)
+         {
+            return;
+         }
+
          vm.SelectedAssayType = (AssayType)items[0];
       }
 
@@ -207,12 +212,17 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
       {
          AssayStrategiesViewModel vm = this.DataContext as AssayStrategiesViewModel;
          var items = e.AddedItems;
+         if (items.Count == 0)
+         {
+            return;
+         }
+
          vm.SelectedTitrateSource = (TitrateSource)items[0];
       }
 
       private void CompoundTree_MouseDoubleClick(object sender, MouseButtonEventArgs e)
       {
-         CompoundTree.SelectedContainer.BeginEdit();
+         CompoundTree.SelectedContainer?.BeginEdit();
       }
 
 
@@ -366,11 +376,11 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
       }
 
       /// <summary>
-      /// Lets only digits from the main row or the keypad, plus the decimal key for the current
-      /// culture, reach the numeric box. Everything else is swallowed, including minus, Tab and
-      /// Backspace. The keypad Decimal key is accepted only when the culture separator is "."; with
-      /// a "," culture only OemComma works. With any other separator there is no decimal key at
-      /// all.
+      /// Lets only digits from the main row or the keypad, editing and navigation keys (Back,
+      /// Delete, Tab, arrows), plus the decimal key for the current culture, reach the numeric box.
+      /// Everything else is swallowed, including minus. The keypad Decimal key is accepted only
+      /// when the culture separator is "."; with a "," culture only OemComma works. With any other
+      /// separator there is no decimal key at all.
       /// </summary>
       private void HandleKey(KeyEventArgs e)
       {
@@ -387,6 +397,8 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
          }
 
          if ((((e.Key >= Key.D0) && (e.Key <= Key.D9)) || ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))) ||
+               e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab ||
+               e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down ||
                ((e.Key == decimalkey) || ((e.Key == Key.Decimal) && (numberDecimalStringValue == "."))))
          {
             e.Handled = false;
