@@ -38,11 +38,13 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies.Pretreatments
                 numDecimal = Key.OemPeriod;
             }
 
-            // Only digit keys, the main-row key matching the separator and, for a "." culture, the
-            // numeric keypad decimal key pass through; anything else, including Back, Delete and
-            // Tab, is marked handled and swallowed.
+            // Only digit keys, editing and navigation keys (Back, Delete, Tab, arrows), the main-row
+            // key matching the separator and, for a "." culture, the numeric keypad decimal key pass
+            // through; anything else is marked handled and swallowed.
             if (((e.Key >= Key.D0 && e.Key <= Key.D9) ||
                 (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) ||
+                e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab ||
+                e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down ||
                 e.Key == numDecimal ||
                 (e.Key == Key.Decimal && decimalSeparator == ".")))
             {
