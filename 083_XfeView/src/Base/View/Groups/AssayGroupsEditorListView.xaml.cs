@@ -270,8 +270,8 @@ namespace Xfe.View.Base.View.Groups
                 var target = e.DropTarget as Border;
                 var src = e.DragSource as Border;
                 var vm = DataContext as AssayGroupsViewModel;
-                var targetgrp = target.DataContext as WellGroupBaseViewModel;
-                if (string.Compare(target.Name, "GrpFrame") != 0 || targetgrp.IsBackground)
+                var targetgrp = target?.DataContext as WellGroupBaseViewModel;
+                if (null == target || null == targetgrp || string.Compare(target.Name, "GrpFrame") != 0 || targetgrp.IsBackground)
                 {
                     e.OperationType = OperationType.None;
                 }
