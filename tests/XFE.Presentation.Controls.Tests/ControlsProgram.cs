@@ -9,7 +9,7 @@ namespace XFE.Presentation.Controls.Tests
 {
     /// <summary>
     /// What the controls' view models find through the service locator in the program: the event
-    /// aggregator, the dialog service and the service proxy (the last two as mocks).
+    /// aggregator, the dialog service, the service proxy and the instrument locator (the last three as mocks).
     /// </summary>
     internal sealed class ControlsProgram
     {
@@ -21,6 +21,7 @@ namespace XFE.Presentation.Controls.Tests
                 { typeof(IEventAggregator), Events },
                 { typeof(IDialogService), Dialogs.Object },
                 { typeof(IXFEServiceProxy), ServiceProxy.Object },
+                { typeof(IAppAndInstrumentLocator), Instruments.Object },
             };
             ServiceLocator.SetLocatorProvider(() => new Locator(services));
         }
@@ -30,6 +31,8 @@ namespace XFE.Presentation.Controls.Tests
         public Mock<IDialogService> Dialogs { get; } = new Mock<IDialogService>();
 
         public Mock<IXFEServiceProxy> ServiceProxy { get; } = new Mock<IXFEServiceProxy>();
+
+        public Mock<IAppAndInstrumentLocator> Instruments { get; } = new Mock<IAppAndInstrumentLocator>();
 
         private sealed class Locator : ServiceLocatorImplBase
         {
