@@ -9,7 +9,8 @@ namespace XFE.Presentation.Controls.Tests
 {
     /// <summary>
     /// What the controls' view models find through the service locator in the program: the event
-    /// aggregator, the dialog service, the service proxy and the instrument locator (the last three as mocks).
+    /// aggregator, the dialog service, the service proxy, the instrument locator and the security service (the last four as
+    /// mocks).
     /// </summary>
     internal sealed class ControlsProgram
     {
@@ -22,6 +23,7 @@ namespace XFE.Presentation.Controls.Tests
                 { typeof(IDialogService), Dialogs.Object },
                 { typeof(IXFEServiceProxy), ServiceProxy.Object },
                 { typeof(IAppAndInstrumentLocator), Instruments.Object },
+                { typeof(ISecurityService), Security.Object },
             };
             ServiceLocator.SetLocatorProvider(() => new Locator(services));
         }
@@ -33,6 +35,8 @@ namespace XFE.Presentation.Controls.Tests
         public Mock<IXFEServiceProxy> ServiceProxy { get; } = new Mock<IXFEServiceProxy>();
 
         public Mock<IAppAndInstrumentLocator> Instruments { get; } = new Mock<IAppAndInstrumentLocator>();
+
+        public Mock<ISecurityService> Security { get; } = new Mock<ISecurityService>();
 
         private sealed class Locator : ServiceLocatorImplBase
         {
