@@ -297,10 +297,7 @@ namespace Xfe.Services.XfdImport
                             }
                             if (version > 1.1)
                             {
-                                // This condition tests the file version, not the block version,
-                                // unlike the checks around it. Changing it would shift the read
-                                // position.
-                                if (dVersionNumber <= 1.3 || dVersionNumber > 1.4)
+                                if (version <= 1.3 || version > 1.4)
                                 {
                                     for (var k = 0; k < 96; k++)
                                     {
@@ -457,7 +454,7 @@ namespace Xfe.Services.XfdImport
                             }
                             if (version > 1.1)
                             {
-                                if (dVersionNumber <= 1.3 || dVersionNumber > 1.4)
+                                if (version <= 1.3 || version > 1.4)
                                 {
                                     for (var k = 0; k < 96; k++)
                                     {
