@@ -704,9 +704,9 @@ namespace Xfe.Services.XfdImport
                         var dRelativeDifferenceE2 = dDifferenceE2 / m_currentCalibrationO2.TargetEmission;
 
 
-                        // A well whose ValidCalibration flag is false is graded Good whatever its
+                        // A well whose ValidCalibration flag is false is graded Bad whatever its
                         // emission.
-                        if ((Math.Abs(dDifferenceE2) <= dDifferenceE2Min) || !m_currentCalibrationO2.ValidCalibration[ledValueMatrixRow])
+                        if ((Math.Abs(dDifferenceE2) <= dDifferenceE2Min) && m_currentCalibrationO2.ValidCalibration[ledValueMatrixRow])
                         {
                             calibQualRow.Add(MIRONO.Client.Domain.CalibrationQuality.Good);
                         }
@@ -750,8 +750,8 @@ namespace Xfe.Services.XfdImport
             }
 
             // The placeholder pH record built for O2-only files has CalibrationDone set, so a pH
-            // entry with zero values is produced for such files as well. With target 0 and zero
-            // emissions, every well grades Good.
+            // entry with zero values is produced for such files as well. Its wells are all marked
+            // invalid, so every well grades Bad.
             if (m_currentCalibrationPH.CalibrationDone)
             {
                 List<int> offsets = new List<int>();
@@ -794,7 +794,7 @@ namespace Xfe.Services.XfdImport
                                             var dRelativeDifferenceE2 = dDifferenceE2 / m_currentCalibrationPH.TargetEmission;
 
 
-                                            if ((Math.Abs(dDifferenceE2) <= dDifferenceE2Min) || !m_currentCalibrationPH.ValidCalibration[ledValueMatrixRow])
+                                            if ((Math.Abs(dDifferenceE2) <= dDifferenceE2Min) && m_currentCalibrationPH.ValidCalibration[ledValueMatrixRow])
                                             {
                                                 calibQualRow.Add(MIRONO.Client.Domain.CalibrationQuality.Good);
                                             }
@@ -941,7 +941,7 @@ namespace Xfe.Services.XfdImport
                 CurrentCalibration.CALCON2[i] = .0;
                 CurrentCalibration.FirstRatio[i] = .0;
                 CurrentCalibration.SecondRatio[i] = .0;
-                // Placeholder wells are marked invalid, which GetDictionary grades as Good.
+                // Placeholder wells are marked invalid, which GetDictionary grades as Bad.
                 CurrentCalibration.ValidCalibration[i] = false;
                 CurrentCalibration.Offset[i] = 0;
                 CurrentCalibration.CalibEmissions2[i] = .0;
