@@ -26,8 +26,8 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies.Media
 
         private void HandleKey(System.Windows.Input.KeyEventArgs e)
         {
-            // Same key filter as the pretreatment view: digits plus the culture's decimal key
-            // only.
+            // Same key filter as the pretreatment view: digits, editing and navigation keys
+            // (Back, Delete, Tab, arrows) and the culture's decimal key only.
             string decimalSeparator = Convert.ToString(System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
             Key numDecimal = Key.None;
@@ -43,6 +43,8 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies.Media
 
             if (((e.Key >= Key.D0 && e.Key <= Key.D9) ||
                 (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) ||
+                e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab ||
+                e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down ||
                 e.Key == numDecimal ||
                 (e.Key == Key.Decimal && decimalSeparator == ".")))
             {
