@@ -39,6 +39,7 @@ namespace Xfe.Services.XfdImport.Tests
         public int[] GroupWells = { 1, 2, 13 };
         public double O2FileFo = 0.214, O2FileKsv = 0.0217, DirectKsvC1 = 48000, DirectKsvC2 = 0.019;
         public int BadO2Well = 5;
+        public int BadPhWell = -1;
 
         public static int Signal(int array, int tick, int well)
         {
@@ -146,8 +147,8 @@ namespace Xfe.Services.XfdImport.Tests
             for (int i = 0; i < wells; i++)
             {
                 w.Write(true);
-                // One O2 well is 4 % off its target.
-                w.Write(type == 0 && i == BadO2Well ? target * 1.04 : target);
+                // One O2 well (and one pH well, if set) is 4 % off its target.
+                w.Write(i == (type == 0 ? BadO2Well : BadPhWell) ? target * 1.04 : target);
                 w.Write(0);
                 w.Write(1.0);
             }

@@ -138,6 +138,16 @@ namespace Xfe.Services.XfdImport.Tests
         }
 
         [Fact]
+        public void PhWellOffItsTarget_IsOutsideTheCalibrationRange()
+        {
+            // 4 % off is within the 5 % tolerance, but not within the 2 % that keeps a well valid.
+            var ph = Import(Write(new XfdFile { BadPhWell = 5 })).AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"];
+
+            Assert.Equal(CalibrationQuality.OUTSIDE_CALIBRATION_RANGE, ph.LedStatusValues[0][5]);
+            Assert.Equal(CalibrationQuality.GOOD, ph.LedStatusValues[0][4]);
+        }
+
+        [Fact]
         public void MissingFile_IsRefused()
         {
             Assert.Throws<XfeFileNotFoundException>(() => Import(Path.Combine(_folder, "none.xfd")));
