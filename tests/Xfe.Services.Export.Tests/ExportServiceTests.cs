@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -158,6 +159,23 @@ namespace Xfe.Services.Export.Tests
                 Assert.Contains("Group Wells: [B1], C1, D1<BR/>", File.ReadAllText(file));
                 List<double[]> control = Subcolumns(XDocument.Load(file), "ECAR Data", "Control");
                 Assert.Equal(new[] { MilliPhSlope[2], MilliPhSlope[3] }, control.Select(c => c[0]));
+            }
+        }
+
+        [Fact]
+        public void AWellWhosePhCalibrationIsNotGoodIsLeftOutOfTheEcarTableOnly()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("failed.pzfx");
+                XfeAssay assay = Make();
+                assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[1][0] = CalibrationQuality.OUTSIDE_CALIBRATION_RANGE;
+                program.Export.ExportAssay(assay, file, false, false, ExportId: ExportProgram.GraphPadId);
+
+                XDocument project = XDocument.Load(file);
+                Assert.Equal(new[] { new[] { MilliPhSlope[2], MilliPhSlope[2] * 2 }, new[] { MilliPhSlope[3], MilliPhSlope[3] * 2 } },
+                    Subcolumns(project, "ECAR Data", "Control"));
+                Assert.Equal(3, Subcolumns(project, "OCR Data", "Control").Count);
             }
         }
 
