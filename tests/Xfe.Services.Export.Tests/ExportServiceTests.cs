@@ -5,6 +5,8 @@ using System.Linq;
 using System.Xml.Linq;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Groups.Conditions;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Update;
@@ -74,6 +76,29 @@ namespace Xfe.Services.Export.Tests
                     Assert.True(book.IsHidden("Normalized Rate"));
                     Assert.True(book.IsHidden("Baselined Rate (Groups)"));
                     Assert.True(book.IsHidden("styles"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ExcelExportListsEachContentOfAPortOnItsOwnRowOfTheGroupsStrategy()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("ports.xlsx");
+                XfeAssay assay = Make();
+                var port = new PortInjection(PortLocations.A);
+                port.PortContents.Add(new PortContent { PortContentName = "Oligo" });
+                port.PortContents.Add(new PortContent { PortContentName = "FCCP" });
+                assay.Groups[1].InjectionCondition = new InjectionCondition { ConditionName = "Inject", Injections = { port } };
+                program.Export.ExportAssay(assay, file, false, false, ExportId: ExportProgram.ExcelId);
+
+                using (var book = new Workbook(file))
+                {
+                    Dictionary<string, string>[] rows = book.Rows("Protocol", 1).ToArray();
+                    int control = Array.FindIndex(rows, r => r.ContainsKey("A") && r["A"] == "Control");
+                    Assert.Equal("Oligo", rows[control]["C"]);
+                    Assert.Equal("FCCP", rows[control + 1]["C"]);
                 }
             }
         }
