@@ -40,6 +40,7 @@ namespace Mirono.Services.Update.Tests
 
         public string Manifest { get; set; }
         public byte[] Installer { get; set; }
+        public int InstallerStatus { get; set; } = 200;
         public string Request { get; private set; }
         public ManualResetEventSlim ManifestServed { get; } = new ManualResetEventSlim();
 
@@ -62,6 +63,7 @@ namespace Mirono.Services.Update.Tests
                 {
                     using (var reader = new StreamReader(context.Request.InputStream)) Request = reader.ReadToEnd();
                     body = Installer ?? new byte[0];
+                    context.Response.StatusCode = InstallerStatus;
                 }
                 else
                 {

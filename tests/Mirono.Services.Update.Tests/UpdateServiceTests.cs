@@ -152,6 +152,25 @@ namespace Mirono.Services.Update.Tests
         }
 
         [Fact]
+        public void ADownloadTheServerRefuses_IsSavedWithItsError_AndIsNotPending()
+        {
+            var service = Compose(true);
+            using (var server = new UpdateServer())
+            {
+                server.Manifest = $"<products><product name=\"{Product}\" latest=\"{Newer(service.MainApplication.CurrentVersion)}\" /></products>";
+                server.InstallerStatus = 500;
+                var saved = new List<UpdateEventArgs>();
+                var savedRaised = Watch<UpdateSaved>(saved);
+
+                service.Start();
+
+                Assert.True(savedRaised.Wait(Wait));
+                Assert.NotNull(saved[0].Error);
+                Assert.False(service.UpdatePending);
+            }
+        }
+
+        [Fact]
         public void AnOlderInstallerOnAUsbDrive_IsNotOffered()
         {
             var service = Compose(false);
