@@ -1503,7 +1503,7 @@ namespace CalibrationTest
                 else
                 {
                     // When a cartridge is already loaded, parameter 15 and interaction decide
-                    // whether to ask. A Yes answer unloads the present cartridge first, so the
+                    // whether to ask. A No answer unloads the present cartridge first, so the
                     // loading step below runs with a fresh one.
                     if ((bool)TestParameters[15].Value)
                     {
@@ -1517,7 +1517,7 @@ namespace CalibrationTest
                                 CompleteTest();
                                 return;
                             }
-                            else if (temp == TestAnswer.Yes)
+                            else if (temp == TestAnswer.No)
                             {
                                 if (UnloadCartridge(_position, _range, "Please remove the plate and cartridge from the thermal tray. Press OK when it is done.", true, true, ClientAttentionRequest.RequestCartridge, true, true))
                                 {
@@ -1876,7 +1876,7 @@ namespace CalibrationTest
             }
 
             // Spot and swap checks are evaluated only when every per-well test already passed.
-            if ((bool)TestParameters[6].Value == true)
+            if ((bool)TestParameters[6].Value == true || (bool)TestParameters[8].Value == true)
             {
                 if (result == TestResult.PASS)
                 {
