@@ -61,6 +61,21 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
+        public void Run_InjectsWithTheLoadedCartridgeTheOperatorChoosesToUse()
+        {
+            harness.Controller.SetupGet(c => c.CartridgeDetected).Returns(true);
+            var test = Compose();
+            harness.Events.GetEvent<TestNeedUserActionEvent>().Subscribe(request =>
+                test.ContinueTest(request.Type == TestAnswerType.YesNo ? TestAnswer.Yes : TestAnswer.OK, (byte)0x0E),
+                Microsoft.Practices.Prism.Events.ThreadOption.PublisherThread, true);
+
+            Assert.Equal(TestResult.Passed, harness.Run(test));
+
+            // Only the unload at the end of the test: the cartridge in use is not taken out first.
+            harness.Controller.Verify(c => c.DoStripCartridge(false, true, true, It.IsAny<string>(), ClientAttentionRequest.EjectBothCartridgeAndPlate, false, true, false), Times.Once());
+        }
+
+        [Fact]
         public void Run_FailsWhenTheInjectionReportsAnError()
         {
             harness.Controller.Setup(c => c.DoInject(It.IsAny<List<int>>(), true)).Returns(true);
