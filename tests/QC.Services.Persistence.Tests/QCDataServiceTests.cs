@@ -67,6 +67,15 @@ namespace QC.Services.Persistence.Tests
         }
 
         [Fact]
+        public void AResultsWellsAreReadThroughItsInterface()
+        {
+            _service.AddAssayTestResults(Run("XF100", Day));
+
+            var wells = Assert.Single(_service.GetAssayTestResults()).WellResults;
+            Assert.Equal(new[] { 151.2, 149.8 }, wells.OrderBy(w => w.WellIndex).Select(w => w.O2));
+        }
+
+        [Fact]
         public void RunsOfOneInstrumentShareItsRecord()
         {
             _service.AddAssayTestResults(Run("XF100", Day));
