@@ -145,6 +145,18 @@ namespace Cyclone.Services.Persistence.Tests
         }
 
         [Fact]
+        public void ImageSetListedForItsPlateCanBeRenamed()
+        {
+            Scan("P1");
+            AddSet("P1", "Day 1");
+
+            var listed = Data.GetImageSetsForPlate("P1").Single();
+            listed.Name = "Day 2";
+            Data.UpdateImageSet(listed);
+            Assert.Equal("Day 2", Data.GetImageSetsForPlate("P1").Single().Name);
+        }
+
+        [Fact]
         public void WithoutADatabaseFileThereIsNoContext()
         {
             using (new CycloneProgram(withDatabase: false))
