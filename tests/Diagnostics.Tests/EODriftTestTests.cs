@@ -64,6 +64,18 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
+        public void Run_AbortsWhenTheLEDsCannotBeSwitchedOff()
+        {
+            var harness = new DiagnosticHarness();
+            harness.EO.Setup(e => e.AllLEDOff(It.IsAny<string>(), It.IsAny<bool>())).Throws(new InvalidOperationException("No reply"));
+            var test = Compose(harness);
+
+            Assert.Equal(TestResult.Aborted, harness.Run(test));
+
+            Assert.Equal("Exception was thrown during LED-off or motor move", test.ResultDescription);
+        }
+
+        [Fact]
         public void AbortTest_DuringTheCaptureEndsTheRunAborted()
         {
             var harness = new DiagnosticHarness();
