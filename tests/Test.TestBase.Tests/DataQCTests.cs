@@ -106,6 +106,17 @@ namespace Test.TestBase.Tests
         }
 
         [Fact]
+        public void StartMultipleTest_WithNoTestToRunEndsTheRun()
+        {
+            var provider = new DataQCTestServiceProvider();
+            Compose(provider);
+            var calculator = new DataQCCalculator();
+
+            Assert.False(provider.StartMultipleTest(MakeAssay(), calculator, calculator, calculator, new List<IDataQCTestInterface>(), false));
+            Assert.False(provider.RunningTests);
+        }
+
+        [Fact]
         public void SetTestValue_RecordsOnlyTheAnalytesAskedFor()
         {
             var assay = MakeAssay();
