@@ -1429,8 +1429,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 }
                 XfeAssay thisAssay = (XfeAssay)assay;
 
-                //Update existing audit trail
-                thisAssay.AuditTrail.Clear();                               //Clear out the old entries
+                //Update existing audit trail. Entries the viewer hides and review entries are kept
+                //from the file; the shown ones are cleared and pushed in again from the viewer.
+                var isTemplateFile = thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate;
+                thisAssay.AuditTrail.RemoveAll(e => !string.Equals(e.Category, "Audit trail review", StringComparison.OrdinalIgnoreCase)
+                                                    && e.AuditTrailType != (isTemplateFile ? EventType.File : EventType.Template));
                 foreach (IAuditTrailEntry item in a.AuditTrailEntries)      //Push in the new
                 {
                     //Skip Review Entries, as their comments will not be added otherwise
