@@ -25,14 +25,15 @@ namespace XFEInstrumentControler.Configuration.Model
 
     public void AddEntryToAuditTrail(string property, string existingValue, string newValue)
     {
-      // String == compares contents; a null new value would throw at ToString below.
+      // String == compares contents; a null old or new value is written as an empty string in
+      // the description.
       if (existingValue == newValue)
         return;
       AuditTrailManager.AddAuditTrailEntry(new AuditTrailEntry()
       {
         TimeStamp = DateTime.Now,
         Component = "Configuration Data",
-        Description = "Property " + property + " changed from " + existingValue.ToString() + "  to " + newValue.ToString(),
+        Description = "Property " + property + " changed from " + existingValue?.ToString() + "  to " + newValue?.ToString(),
         Queue = true
       });
     }
