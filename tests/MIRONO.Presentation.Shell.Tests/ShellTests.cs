@@ -4,15 +4,18 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Controls;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Infrastructure;
+using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Presentation.Shell.Kits;
 using MIRONO.Presentation.Shell.ViewModel;
+using Moq;
 using Xfe.Services.Configuration.Tests;
 using Xunit;
 
@@ -121,6 +124,67 @@ namespace MIRONO.Presentation.Shell.Tests
                 Assert.Equal(Path.Combine(folder, "Run 1.xflr"), item.FileName);
                 Assert.Equal(xfe96.Name, item.InsturmentName);
             }
+        }
+
+        [Fact]
+        public void ReviewingAnAuditTrailKeepsTheEntriesTheViewerHides() => ComposedProgram.RunInstalled(() => Installed(KeepsHiddenEntries));
+
+        /// <summary>
+        /// The results page hides a result's Create entries and the templates page a template's File
+        /// entries. Each page shows the trail, its viewer marks what it showed as reviewed, and
+        /// closing it writes the review to the file.
+        /// </summary>
+        private static void KeepsHiddenEntries()
+        {
+            using (var program = new ShellProgram(typeof(Xfe.Instruments.Xfe96.Xfe96).Assembly, typeof(FileOpenViewModel), typeof(FileNewViewModel), typeof(StandardKit)))
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "Reviewed")).FullName;
+                var files = program.Get<IXfeFileManager>();
+                var xfe96 = program.Get<IAppAndInstrumentLocator>().GetInstrument(AppAndInstrumentLocator.Xfe96Guid);
+
+                var fileOpen = program.Get<FileOpenViewModel>();
+                string result = Saved(files, RunAssay(xfe96), Path.Combine(folder, "Run 1.xflr"), EventType.Create);
+                fileOpen.SelectedResultFile = Mock.Of<IXfeAssayFileInfo>(i => i.FileName == result);
+                fileOpen.ViewAuditTrailCommand.Execute(null);
+                Review(fileOpen.AuditTrail);
+                fileOpen.AuditTrailReviewed = true;
+                fileOpen.CloseAuditTrailViewCommand.Execute(null);
+                AssertKept(files, result);
+
+                var fileNew = program.Get<FileNewViewModel>();
+                string template = Saved(files, (XfeAssay)xfe96.CreateAssay(), Path.Combine(folder, "Template 1.asyt"), EventType.File);
+                fileNew.SelectedTemplate = Mock.Of<IXfeAssayFileInfo>(i => i.FileName == template);
+                fileNew.ViewAuditTrailCommand.Execute(null);
+                Review(fileNew.AuditTrail);
+                fileNew.AuditTrailReviewed = true;
+                fileNew.CloseAuditTrailViewCommand.Execute(null);
+                AssertKept(files, template);
+            }
+        }
+
+        /// <summary>Saves the assay with an entry "1" of the type the page hides and an entry "2" that it shows.</summary>
+        private static string Saved(IXfeFileManager files, XfeAssay assay, string file, EventType hidden)
+        {
+            assay.AuditTrail.Add(new AuditTrailEntry { ID = "1", AuditTrailType = hidden, Category = "General", Description = "Assay created", IsNew = true });
+            assay.AuditTrail.Add(new AuditTrailEntry { ID = "2", AuditTrailType = EventType.DataCollect, Category = "General", Description = "Assay data recorded", IsNew = true });
+            Assert.True(files.Save(assay, file, autoclose: true));
+            return file;
+        }
+
+        /// <summary>What the viewer's review does to the one entry the page showed.</summary>
+        private static void Review(Agilent.MassSpectrometry.Compliance.AuditTrail shown)
+        {
+            var entry = Assert.Single(shown.AuditTrailEntries);
+            entry.IsNew = false;
+            entry.ReviewedBy = "admin";
+            entry.ReviewTime = DateTimeOffset.Now;
+        }
+
+        private static void AssertKept(IXfeFileManager files, string file)
+        {
+            var saved = (XfeAssay)files.Open(file, FileAccess.Read, true);
+            Assert.Equal(new[] { "1", "2" }, saved.AuditTrail.Select(e => e.ID).OrderBy(id => id));
+            Assert.False(saved.AuditTrail.Single(e => e.ID == "2").IsNew);
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Test helper: the System.Windows types of the message box and window signatures, and the window members the status widget's dialogs use (owner, start location, shown as a dialog) and the dialogs that close themselves (the main window's owned windows), for Mono runs only.
+// Test helper: the System.Windows types of the message box and window signatures, a message box that answers OK, and the window members the status widget's dialogs use (owner, start location, shown as a dialog) and the dialogs that close themselves (the main window's owned windows), for Mono runs only.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -9,6 +9,12 @@ namespace System.Windows
     public enum MessageBoxImage { None = 0, Hand = 16, Stop = 16, Error = 16, Question = 32, Exclamation = 48, Warning = 48, Asterisk = 64, Information = 64 }
 
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    /// <summary>No screen under Mono: the box closes at once with OK.</summary>
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageBoxText, string caption) => MessageBoxResult.OK;
+    }
 
     public class FrameworkElement
     {
