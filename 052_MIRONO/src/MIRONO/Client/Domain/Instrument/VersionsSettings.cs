@@ -68,20 +68,19 @@ namespace MIRONO.Client.Domain.Instrument
 
     
         /// <summary>
-        /// Both values must be non-null when they differ, since Equals and ToString are called on
-        /// them; setting Version to null throws here before the field changes.
+        /// A null old or new value is written as an empty string in the description.
         /// </summary>
         public void AddEntryToAuditTrail(string property, object existingValue, object newValue)
         {
             // Boxed doubles compare by value, so re-setting the same number writes no entry.
-            if (existingValue.Equals(newValue))
+            if (object.Equals(existingValue, newValue))
                 return;
 
             var entry = new AuditTrailEntry
             {
                 TimeStamp = DateTime.Now,
                 Component = "Configuration Data",
-                Description = string.Format("Property {0} changed from {1}  to {2}", property, existingValue.ToString(), newValue.ToString()),
+                Description = string.Format("Property {0} changed from {1}  to {2}", property, existingValue, newValue),
                 Queue = true
             };
 
