@@ -1061,15 +1061,14 @@ namespace ControllerBase
                                     int iExponent = System.Convert.ToInt32(strVariable.Substring(4, 2));
                                     // The power is built by repeated multiplication, so a negative
                                     // exponent divides by the same power. An exponent of zero
-                                    // leaves the variable at its default of 0, not at the
-                                    // mantissa.
+                                    // gives the mantissa.
                                     double power = 1;
                                     for (int i = 0; i < Math.Abs(iExponent); i++)
                                         power *= 10;
 
                                     if (iExponent > 0)
                                         variable[index] = iK * power;
-                                    else if (iExponent < 0)
+                                    else
                                         variable[index] = iK / power;
                                 }
                                 catch
