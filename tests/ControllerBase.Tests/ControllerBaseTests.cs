@@ -219,6 +219,25 @@ namespace ControllerBase.Tests
         }
     }
 
+    public class BarcodeSimulationTests
+    {
+        private class Barcode : ControllerBarcodeSimulationBase
+        {
+            public Barcode() : base("", "", null, null)
+            {
+            }
+        }
+
+        [Fact]
+        public void SensorNumberWithExponentZeroIsItsMantissa()
+        {
+            // The O2 block (third) of a cartridge code: "+123+0" is 123 * 10^0, "+240-2" is 2.40.
+            BarcodeSensorInfo o2 = new Barcode().GetO2SensorInfo("B0008411024&&A+123+0+240-2**125&");
+            Assert.Equal(123.0, o2.SensorOther);
+            Assert.Equal(2.40, o2.SensorVariable1, 6);
+        }
+    }
+
     public class ControllerManagerTests
     {
         [Fact]
