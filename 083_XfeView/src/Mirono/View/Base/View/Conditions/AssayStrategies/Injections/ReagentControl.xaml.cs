@@ -68,13 +68,15 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.Injections
 
             // The numpad Decimal key is accepted only when the separator is ".".
             if (((e.Key >= Key.D0) && (e.Key <= Key.D9)) || ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9)) ||
+                (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab) ||
+                (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down) ||
                 (e.Key == decimalKey) || ((e.Key == Key.Decimal) && (decimalSeparator == ".")))
             {
                 e.Handled = false;
             }
             else
             {
-                // Handled suppresses every other key, including editing and navigation keys.
+                // Handled suppresses every other key.
                 e.Handled = true;
             }
         }
