@@ -109,8 +109,8 @@ namespace Xfe.View.PropertyPanes.View
         }
 
         /// <summary>
-        /// Lets digits, the culture's decimal separator and minus through to the numeric field;
-        /// every other key is marked handled and swallowed.
+        /// Lets digits, editing and navigation keys, the culture's decimal separator and minus
+        /// through to the numeric field; every other key is marked handled and swallowed.
         /// </summary>
         private void HandleKey(KeyEventArgs e)
         {
@@ -136,6 +136,10 @@ namespace Xfe.View.PropertyPanes.View
                 ||
                 ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))
                 ||
+                 (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab)
+                 ||
+                 (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down)
+                 ||
                  (e.Key == decSep)
                  || 
                  ((e.Key == Key.Decimal) && (decSepStr == "."))
@@ -175,6 +179,10 @@ namespace Xfe.View.PropertyPanes.View
                 ||
                 ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))
                 ||
+                 (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab)
+                 ||
+                 (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down)
+                 ||
                  (e.Key == decSep)
                  ||
                  ((e.Key == Key.Decimal) && (decSepStr == ".")))
