@@ -58,8 +58,8 @@ namespace MIRONO.Widgets.StatusWidget.View
 
 
         /// <summary>
-        /// Lets digits, the culture's decimal key and optionally minus through; every other key is
-        /// marked handled and never reaches the control.
+        /// Lets digits, editing and navigation keys, the culture's decimal key and optionally minus
+        /// through; every other key is marked handled and never reaches the control.
         /// </summary>
         private void HandleKey(KeyEventArgs e, bool acceptNeg = false)
         {
@@ -79,6 +79,8 @@ namespace MIRONO.Widgets.StatusWidget.View
             // it would type the wrong character.
             if ((e.Key >= Key.D0 && e.Key <= Key.D9) //Allow only numeric values
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
+                || e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab //editing and navigation keys
+                || e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down
                 || (e.Key == code)
                 || (e.Key == Key.Decimal && (decSeperator == "."))
                 || (e.Key == Key.OemMinus && acceptNeg)
