@@ -519,28 +519,17 @@ namespace ZProbesTest
                         "A cartridge is already loaded. Do you want to use this cartridge?",
                         TestAnswerType.YesNo);
 
-                // Answering No aborts the test. Answering Yes still goes through an unload prompt,
-                // so a fresh cartridge is then loaded below.
+                // Answering No aborts the test. Answering Yes uses the loaded cartridge.
                 if (TR == TestAnswer.No)
                     {
                         AbortTest();
                         CompleteTest();
                         return;
                     }
-                else if (TR == TestAnswer.Yes)
-                    {
-                        if (UnloadCartridge(_position, _range,
-                                            "Please remove the plate and cartridge from the thermal tray. Press OK when it is done.",
-                                            true, true, ClientAttentionRequest.MotorClientAttentionPressOK, false))
-                        {
-                            return;
-                        }
-                    }
                 }
 
 
-                // Checked again after the branch above, because the unload may have removed the
-                // cartridge.
+                // A cartridge is loaded when none is in.
                 if (!Controller.CartridgeDetected)
                 {
                     if (LoadCartridge(true,
