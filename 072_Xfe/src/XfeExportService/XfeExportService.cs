@@ -1018,10 +1018,7 @@ namespace XfeExportService
                     }
                     else
                     {
-                        // Both branches leave WehavePERgroupratedata false, so the initial export
-                        // never reports group PER data;
-                        // ConfigureServiceForNormalizationAndBaseline can set it to true later.
-                        WehavePERgroupratedata = false;
+                        WehavePERgroupratedata = true;
                     }
                 }
                 else
@@ -1060,6 +1057,13 @@ namespace XfeExportService
                 if (Pergroupcalcservice != null)
                 {
                     Pergroupcalcservice.SetNormalizationRates(NormalizationFactor, null);
+                }
+
+                Ocrgroupcalcservice.SetBaseLineRates(null);
+                Ecargroupcalcservice.SetBaseLineRates(null);
+                if (Pergroupcalcservice != null)
+                {
+                    Pergroupcalcservice.SetBaseLineRates(null);
                 }
 
                 WehaveOCRratedata = false;
