@@ -325,10 +325,11 @@ namespace Xfe.View.Design.ViewModel.QCAssay
 				};
 						// Every view in the Document region is removed before the runtime view is
 						// added, so the design document does not remain beside it. Each removal
-						// has its own try, so one failure does not stop the rest.
+						// has its own try, so one failure does not stop the rest; a snapshot of the
+						// views is enumerated, as the loop removes them from the region.
 						if (RegionManager.Regions[Regions.Document.ToString()].ActiveViews.Any())
 						{
-							foreach (var view in RegionManager.Regions[Regions.Document.ToString()].Views)
+							foreach (var view in RegionManager.Regions[Regions.Document.ToString()].Views.ToList())
 							{
 								try
 								{
