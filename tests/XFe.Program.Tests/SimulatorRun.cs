@@ -141,7 +141,10 @@ namespace XFe.Program.Tests
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no ECAR");
             }
             Assert.Null(failed);
-            var groups = opened.Plate.Wells.Where(w => w.ParentGroup != null).Select(w => w.ParentGroup.Ordinal).Distinct().OrderBy(o => o);
+            // The groups of the wells whose pH calibration is good (the simulated calibration marks some wells bad at random).
+            List<List<CalibrationQuality>> ph = opened.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues;
+            var groups = opened.Plate.Wells.Where(w => w.ParentGroup != null && ph[w.RowIndex][w.ColumnIndex] == CalibrationQuality.Good)
+                .Select(w => w.ParentGroup.Ordinal).Distinct().OrderBy(o => o);
             Assert.Equal(2, data.Count);
             Assert.All(data.Values, rate => Assert.Equal(groups, rate.Select(p => p.SeriesID).OrderBy(o => o)));
             Assert.All(data.Values.SelectMany(rate => rate), p => Assert.False(double.IsNaN(p.Data2)));
