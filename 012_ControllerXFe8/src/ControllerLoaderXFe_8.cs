@@ -473,7 +473,15 @@ namespace Controller.XFe_8
 
             // The end-of-download command is sent whether or not a block failed, so the board
             // leaves the download either way.
-            EndPIC24Download();
+            try
+            {
+                EndPIC24Download();
+            }
+            catch
+            {
+                if (!Error)
+                    throw;
+            }
 
             if ( Error )
             {
