@@ -3365,7 +3365,7 @@ namespace Controller.XFe_8
                         return true;
                 }
             }
-            else if (partNumberFromFile == "102276253")
+            else if (partNumberFromFile == "102276-253")
             {
                 return LoadFirmwareOnBoard(BoardAddress.CHSPECIAL, FileName, false, askUserInput);
             }
@@ -3380,7 +3380,7 @@ namespace Controller.XFe_8
             var partNumberFromFile = GetPartNumberFromS19FileName(FileName);
 
             TraceHelper.WriteDebug("IsFirmwareCompatible; PartNumber = {0}", FileName);
-            if (partNumberFromFile != "102276-251" && Board == BoardAddress.CHSPECIAL && partNumberFromFile != "102276253")
+            if (partNumberFromFile != "102276-251" && Board == BoardAddress.CHSPECIAL && partNumberFromFile != "102276-253")
             {
                 return false;
             }
