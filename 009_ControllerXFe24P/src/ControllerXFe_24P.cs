@@ -3270,8 +3270,8 @@ namespace ControllerXFe_24P
                 List<string> boardsToMeasure = MeasureData.AnalytesToMeasure;
 
 
-                // The completion code FineAutoLED returns is not checked here.
-                FineAutoLED(boardsToMeasure);
+                if (FineAutoLED(boardsToMeasure) != CalibrationCompletionCode.CalSuccess)
+                    throw new Exception("Fine Cal. Failure");
 
                 base.EndAction(true);
             }
