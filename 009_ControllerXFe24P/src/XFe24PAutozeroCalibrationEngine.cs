@@ -54,8 +54,8 @@ namespace ControllerXFe_24P
             _Calibrating = true;
             _AbortCalibration = false;
             _lastTrayTemperature = CurrentTemperature;
-            // A null channel list is replaced with every channel 0..NumChannelsPerAnalyte-1. The
-            // later loops iterate NumChannels, not this list.
+            // A null channel list is replaced with every channel 0..NumChannelsPerAnalyte-1; the
+            // channels not in the list keep their stored offsets.
             if (ChannelsToCalibrate == null)
             {
                 ChannelsToCalibrate = new List<Int32>();
@@ -214,6 +214,8 @@ namespace ControllerXFe_24P
                     // Obtain the offsets and raw darks once the autozero is complete
                     for (Int32 chanelIncr = 0; chanelIncr < NumChannels; chanelIncr++)
                     {
+                        if (!ChannelsToCalibrate.Contains(chanelIncr))
+                            continue;
                         // The offset is read by physical channel, while the result is stored by
                         // logical channel index.
                         channel_mappings[chanelIncr] = _EOController.MapChannelOnBoard(analyte, chanelIncr);
