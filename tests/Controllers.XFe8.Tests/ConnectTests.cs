@@ -1,4 +1,5 @@
 using System.Linq;
+using MIRONO.Client.Domain;
 using MIRONO.Infrastructure.Exceptions;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -35,6 +36,16 @@ namespace Controllers.XFe8.Tests
             {
                 Assert.False(sim.Manager.IsConnectedToInstrument());
                 sim.Dialogs.Verify(d => d.ShowError("Invalid Serial Number", It.IsAny<string>()));
+            }
+        }
+
+        [Fact]
+        public void MainBoardFirmwareOfItsSecondPartNumberIsCompatible()
+        {
+            using (Simulator sim = new Simulator().Connect())
+            {
+                // The file name begins with the part number, then the revision (here 9.99).
+                Assert.True(sim.Controller.IsFirmwareCompatible("102276-253_v9.099.s19", BoardAddress.Main));
             }
         }
 
