@@ -2381,7 +2381,7 @@ namespace Controller.XFe_8Sim
                     }
                     else if (MeasureData.Duration < 30)
                     {
-                        if (numberOfCycles < MeasureData.Duration - 1)
+                        if (numberOfCycles < MeasureData.Duration)
                         {
                             doLoop = true;
                         }
