@@ -1152,6 +1152,8 @@ namespace ControllerXFe_24PSim
 						if (ExecutePreCalibration(x))
 						{
 							// Pre Calibration failed.
+							EndAction(false, 10);
+							Calibrating = false;
 							if (!RunningProtocol)
 							{
 								TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
@@ -1496,9 +1498,9 @@ namespace ControllerXFe_24PSim
 						doControllerProtocolItemCompleted(ProtocolSubInstruction.CalFine, "Success", -1);
 					}
 					ControllerEO.AllLEDOff();
-					// The total calibration time includes the pre-calibration duration, which is
-					// stored as the last duration with pre-calibration.
-					TimeSpan inst_Cal_Dur = DateTime.Now - Calibration.CalibrationDate + this.PreCalibrationDuration;
+					// The total calibration time is measured from the calibration start, which
+					// already includes any pre-calibration.
+					TimeSpan inst_Cal_Dur = DateTime.Now - Calibration.CalibrationDate;
 					if (x.AddToCurrentAssay)
 					{
 						_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.DurationOfLastCalibrationUsed24P, inst_Cal_Dur.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
