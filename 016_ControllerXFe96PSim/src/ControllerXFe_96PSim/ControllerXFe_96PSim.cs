@@ -1202,6 +1202,8 @@ namespace ControllerXFe_96PSim
             {
                 if(ExecutePreCalibration(cali))
                 {
+                    EndAction(false, 10);
+                    Calibrating = false;
                     if (RunningProtocol == false)
                     {
                         TimeSpan totalRunTime = DateTime.Now - startTime;
@@ -1595,8 +1597,9 @@ namespace ControllerXFe_96PSim
 
             ControllerEO.AllLEDOff("", false /* OneWellOnly*/);  // else locked in any further weirdness
 
-            // The recorded duration adds PreCalibrationDuration to the time since CalibrationDate.
-            runTime = DateTime.Now - Calibration.CalibrationDate + PreCalibrationDuration;
+            // The recorded duration is the time since CalibrationDate, which already includes any
+            // pre-calibration.
+            runTime = DateTime.Now - Calibration.CalibrationDate;
 
             if (cali.AddToCurrentAssay)
             {
