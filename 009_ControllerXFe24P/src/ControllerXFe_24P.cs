@@ -3207,9 +3207,9 @@ namespace ControllerXFe_24P
             // Calibration done. shut off LEDS.
             ControllerEO.AllLEDOff();
 
-            // The pre-calibration time is added, so the recorded duration covers the whole
-            // calibration.
-            TimeSpan Duration = System.DateTime.Now - Calibration.CalibrationDate + PreCalibrationDuration;
+            // The recorded duration is measured from the calibration start, so it covers the whole
+            // calibration, pre-calibration included.
+            TimeSpan Duration = System.DateTime.Now - Calibration.CalibrationDate;
             if (Data.AddToCurrentAssay)
             {
                 ConfigurationService.Set(ConfigurationSetting.DurationOfLastCalibrationUsed24P, Duration.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
