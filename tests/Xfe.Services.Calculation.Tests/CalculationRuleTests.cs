@@ -38,6 +38,18 @@ namespace Xfe.Services.Calculation.Tests
             Assert.Equal(mmHgPerMinute * OcrPerMmHgPerMinute, ocr.DataMatrix[0][1].Data2, 6);
         }
 
+        [Fact]
+        public void ATwoPointOcrOfAWellWhoseO2FallsBelowZeroIsZeroNotThePreviousWellsRate()
+        {
+            // Well 2 falls 40 mmHg a minute in rate 0, so its last level is 150 - 160 = -10.
+            XfeAssay assay = TestAssay.Make(o2Drop: (w, rate, t) => w == 2 && rate == 0 ? 40 * t : O2Drop(w, rate, t));
+
+            CalculatedResult ocr = O2Calculator.GetOcr(assay, O2CalculationMethod.O2KsvO2, new List<int>());
+
+            Assert.Equal(5 * OcrPerMmHgPerMinute, ocr.DataMatrix[0][1].Data2, 6);
+            Assert.Equal(0, ocr.DataMatrix[0][2].Data2);
+        }
+
         [Theory]
         // Two points: 60 milli-pH / 4 min.
         [InlineData(RateTechnique.TwoPoint, 0, 1, 0, 15)]
