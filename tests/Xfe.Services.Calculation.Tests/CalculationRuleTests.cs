@@ -4,6 +4,7 @@ using ElvaVex;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Infrastructure.Interfaces.Services;
 using Xfe.Services.Calculation;
 using Xunit;
 using static Xfe.Services.Calculation.Tests.TestAssay;
@@ -105,6 +106,14 @@ namespace Xfe.Services.Calculation.Tests
             CalculatedResult corrected = WellCalculator.Calculate(Rates(CalculatedResultType.O2Rate, 4, 6, 20, 30), 4, new List<double>(), 1, new List<int> { 0, 1 });
 
             Assert.Equal(new double[] { 0, 0, 15, 25 }, corrected.DataMatrix[0].Select(p => p.Data2));
+        }
+
+        [Fact]
+        public void ARateBaselineLeavesTheBackgroundWellsAt100()
+        {
+            CalculatedResult baseline = BaselineCalculator.Calculate(Rates(CalculatedResultType.ECAR, 4, 6, 20), BaselineMode.Rate, new List<int> { 0 }, new List<int> { 0 });
+
+            Assert.Equal(new double[] { 100, 100, 100 }, baseline.DataMatrix[0].Select(p => p.Data2));
         }
 
         [Fact]
