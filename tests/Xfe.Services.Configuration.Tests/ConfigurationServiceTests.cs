@@ -33,6 +33,30 @@ namespace Xfe.Services.Configuration.Tests
         }
 
         [Fact]
+        public void AFileCutShortInItsFirstSetting_OnReload_LosesNoSetting()
+        {
+            ComposedProgram.RunInstalled(() =>
+            {
+                using (var program = new ComposedProgram())
+                {
+                    var configuration = program.Get<IConfigurationService>();
+                    configuration.Set(ConfigurationSetting.MaxRecentResults, "7");
+                    var file = XfeSettings.DataDirectory + "\\configuration.dat";
+                    var contents = System.IO.File.ReadAllText(file);
+                    System.IO.File.WriteAllText(file, contents.Substring(0, contents.IndexOf("<GlobalDefaults>") + 20));
+
+                    configuration.Reload();
+                    configuration.Set(ConfigurationSetting.PressureAtSeaLevel, "750");
+                }
+
+                using (var program = new ComposedProgram())
+                {
+                    Assert.Equal(7, program.Get<IConfigurationService>().Get<int>(ConfigurationSetting.MaxRecentResults));
+                }
+            });
+        }
+
+        [Fact]
         public void AnOldFile_HasItsInjectionTimesRenamed_TheNumbersKept()
         {
             ComposedProgram.RunInstalled(() =>
