@@ -48,7 +48,7 @@ using MIRONO.Infrastructure.Interfaces.Services;
         /// </summary>
         public IEnumerable<string> GetProjects()
         {
-            return OpenLabConnectionManager.Instance.GetInstrumentProjects().Select(x => x.Name);
+            return OpenLabConnectionManager.Instance.GetInstrumentProjects()?.Select(x => x.Name) ?? Enumerable.Empty<string>();
         }
 
         /// <summary>
