@@ -51,6 +51,23 @@ namespace Xfe.Services.Calculation.Tests
             Assert.Equal(0, ocr.DataMatrix[0][2].Data2);
         }
 
+        [Fact]
+        public void PointToPointOcrRowsAreStampedAtTheirOwnTicks()
+        {
+            XfeAssay assay = TestAssay.Make();
+            assay.AssayDataSet.RateSpans.Clear();
+            assay.AssayDataSet.RateSpans.Add(new RateSpan(0, 9, false));
+            O2DataModifiers modifiers = assay.AssayDataSet.O2DataModifiers;
+            modifiers.O2CalculationMethod = O2CalculationMethod.StudyOption;
+            // Only the times are checked here, so any seven smoothing weights do.
+            modifiers.SGA1 = modifiers.SGA2 = modifiers.SGB1 = modifiers.SGB2 = modifiers.Smoothing = Enumerable.Repeat(1.0, 7).ToList();
+
+            CalculatedResult ppocr = O2Calculator.GetPpOcr(assay, O2CalculationMethod.StudyOption, new List<int>());
+
+            // Ticks 3..6 of the ten-minute rate keep a rate once three are trimmed from each end.
+            Assert.Equal(new double[] { 3, 4, 5, 6 }, ppocr.DataMatrix.Select(row => row[0].Data1));
+        }
+
         [Theory]
         // Two points: 60 milli-pH / 4 min.
         [InlineData(RateTechnique.TwoPoint, 0, 1, 0, 15)]
