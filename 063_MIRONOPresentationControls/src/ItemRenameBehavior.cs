@@ -14,6 +14,7 @@ namespace MIRONO.Presentation.Controls
     {
         private ListBoxItem _lbItem;
         private bool _IsInEditMode;
+        private bool _IsWrapped;
 
         protected override void OnAttached()
         {
@@ -31,7 +32,7 @@ namespace MIRONO.Presentation.Controls
             ContentPresenter cp = this.FindChildControl<ContentPresenter>(this._lbItem);
             TextBlock tb = this.FindChildControl<TextBlock>(cp);
 
-            if (tb != null)
+            if (tb != null && !this._IsWrapped)
             {
                 TextBox tbNew = new TextBox();
 
@@ -64,6 +65,7 @@ namespace MIRONO.Presentation.Controls
                     g.Children.Add(tb);
                     g.Children.Add(tbNew);
                     panel.Children.Add(g);
+                    this._IsWrapped = true;
                 }
             }
         }
