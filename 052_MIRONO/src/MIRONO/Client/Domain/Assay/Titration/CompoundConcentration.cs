@@ -183,6 +183,8 @@ namespace MIRONO.Client.Domain.Assay.Titration
             double conversionFactor = FindConversionFactor(this.ConcentrationUnit, "M");
             Decimal conc = (Decimal)this.Concentration * (Decimal)conversionFactor;
             this.Concentration = (double)conc;
+            if (IsMolarUnit(this.ConcentrationUnit))
+                this.ConcentrationUnit = "M";
             this.ConcentrationString = BuildConcentrationString();
             this.DisplayName = CompoundName + " " + this.ConcentrationString + " " + this.ConcentrationUnit;
             return failedName;
