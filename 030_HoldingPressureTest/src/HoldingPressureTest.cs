@@ -364,8 +364,8 @@ namespace HoldingPressureTest
         public override string GetResultDescription()
         {
             string ret = string.Empty;
-            // NOT_STARTED returns an empty string. Results other than abort and fail, including
-            // DEVICE_NOT_STARTED, fall through to the pass message.
+            // NOT_STARTED (DEVICE_NOT_STARTED is the same verdict) returns an empty string.
+            // Results other than abort and fail fall through to the pass message.
             if (Result == TestResult.NOT_STARTED)
                 return "";
             if (Result == TestResult.DEVICE_ABORTED)
