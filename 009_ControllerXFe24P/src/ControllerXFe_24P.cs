@@ -1023,7 +1023,7 @@ namespace ControllerXFe_24P
                 byte[] array = new byte[]
                 {
                         0xA3,
-                        0xA3,
+                        0xA9,
                         0,
                         0
                 };
@@ -1053,7 +1053,7 @@ namespace ControllerXFe_24P
                 byte[] array = new byte[]
                 {
                         0xA3,
-                        0xA2,
+                        0xA8,
                         0,
                         0
                 };
@@ -2830,6 +2830,8 @@ namespace ControllerXFe_24P
                 if (preCalibrationFailed)
                 {
                     // Critical error during the pre-calibration, we can't continue the assay
+                    this.EndAction(false, 10);
+                    this.Calibrating = false;
                     if (!RunningProtocol)
                     {
                         TimeSpan Dur = System.DateTime.Now - ProtocolStartTime;
@@ -3205,9 +3207,9 @@ namespace ControllerXFe_24P
             // Calibration done. shut off LEDS.
             ControllerEO.AllLEDOff();
 
-            // The pre-calibration time is added, so the recorded duration covers the whole
-            // calibration.
-            TimeSpan Duration = System.DateTime.Now - Calibration.CalibrationDate + PreCalibrationDuration;
+            // The recorded duration is measured from the calibration start, so it covers the whole
+            // calibration, pre-calibration included.
+            TimeSpan Duration = System.DateTime.Now - Calibration.CalibrationDate;
             if (Data.AddToCurrentAssay)
             {
                 ConfigurationService.Set(ConfigurationSetting.DurationOfLastCalibrationUsed24P, Duration.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
@@ -3268,8 +3270,8 @@ namespace ControllerXFe_24P
                 List<string> boardsToMeasure = MeasureData.AnalytesToMeasure;
 
 
-                // The completion code FineAutoLED returns is not checked here.
-                FineAutoLED(boardsToMeasure);
+                if (FineAutoLED(boardsToMeasure) != CalibrationCompletionCode.CalSuccess)
+                    throw new Exception("Fine Cal. Failure");
 
                 base.EndAction(true);
             }
@@ -3660,7 +3662,7 @@ namespace ControllerXFe_24P
                             doCalibrationReferenceGainSearch(aBoard, well, opt[well], (int)(RawPINOn), true);
                             // The initial reference delta is the diode reading with the LED on
                             // minus the reading taken at the same gain with it off.
-                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[well]);
+                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[col * ControllerEO.NumRowsPerAnalyte + ind]);
                             Calibration.GetCalibrationData(aBoard).GainValues[well] = opt[well];
                             if (CreateCalibrationDebugFile)
                             {

@@ -4,6 +4,7 @@ using ElvaVex;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Infrastructure.Interfaces.Services;
 using Xfe.Services.Calculation;
 using Xunit;
 using static Xfe.Services.Calculation.Tests.TestAssay;
@@ -36,6 +37,35 @@ namespace Xfe.Services.Calculation.Tests
             CalculatedResult ocr = O2Calculator.GetOcr(assay, O2CalculationMethod.O2KsvO2, new List<int>());
 
             Assert.Equal(mmHgPerMinute * OcrPerMmHgPerMinute, ocr.DataMatrix[0][1].Data2, 6);
+        }
+
+        [Fact]
+        public void ATwoPointOcrOfAWellWhoseO2FallsBelowZeroIsZeroNotThePreviousWellsRate()
+        {
+            // Well 2 falls 40 mmHg a minute in rate 0, so its last level is 150 - 160 = -10.
+            XfeAssay assay = TestAssay.Make(o2Drop: (w, rate, t) => w == 2 && rate == 0 ? 40 * t : O2Drop(w, rate, t));
+
+            CalculatedResult ocr = O2Calculator.GetOcr(assay, O2CalculationMethod.O2KsvO2, new List<int>());
+
+            Assert.Equal(5 * OcrPerMmHgPerMinute, ocr.DataMatrix[0][1].Data2, 6);
+            Assert.Equal(0, ocr.DataMatrix[0][2].Data2);
+        }
+
+        [Fact]
+        public void PointToPointOcrRowsAreStampedAtTheirOwnTicks()
+        {
+            XfeAssay assay = TestAssay.Make();
+            assay.AssayDataSet.RateSpans.Clear();
+            assay.AssayDataSet.RateSpans.Add(new RateSpan(0, 9, false));
+            O2DataModifiers modifiers = assay.AssayDataSet.O2DataModifiers;
+            modifiers.O2CalculationMethod = O2CalculationMethod.StudyOption;
+            // Only the times are checked here, so any seven smoothing weights do.
+            modifiers.SGA1 = modifiers.SGA2 = modifiers.SGB1 = modifiers.SGB2 = modifiers.Smoothing = Enumerable.Repeat(1.0, 7).ToList();
+
+            CalculatedResult ppocr = O2Calculator.GetPpOcr(assay, O2CalculationMethod.StudyOption, new List<int>());
+
+            // Ticks 3..6 of the ten-minute rate keep a rate once three are trimmed from each end.
+            Assert.Equal(new double[] { 3, 4, 5, 6 }, ppocr.DataMatrix.Select(row => row[0].Data1));
         }
 
         [Theory]
@@ -93,6 +123,14 @@ namespace Xfe.Services.Calculation.Tests
             CalculatedResult corrected = WellCalculator.Calculate(Rates(CalculatedResultType.O2Rate, 4, 6, 20, 30), 4, new List<double>(), 1, new List<int> { 0, 1 });
 
             Assert.Equal(new double[] { 0, 0, 15, 25 }, corrected.DataMatrix[0].Select(p => p.Data2));
+        }
+
+        [Fact]
+        public void ARateBaselineLeavesTheBackgroundWellsAt100()
+        {
+            CalculatedResult baseline = BaselineCalculator.Calculate(Rates(CalculatedResultType.ECAR, 4, 6, 20), BaselineMode.Rate, new List<int> { 0 }, new List<int> { 0 });
+
+            Assert.Equal(new double[] { 100, 100, 100 }, baseline.DataMatrix[0].Select(p => p.Data2));
         }
 
         [Fact]

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Groups.Conditions;
+using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces.Services;
 using MIRONO.Infrastructure.Update;
@@ -73,6 +76,29 @@ namespace Xfe.Services.Export.Tests
                     Assert.True(book.IsHidden("Normalized Rate"));
                     Assert.True(book.IsHidden("Baselined Rate (Groups)"));
                     Assert.True(book.IsHidden("styles"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ExcelExportListsEachContentOfAPortOnItsOwnRowOfTheGroupsStrategy()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("ports.xlsx");
+                XfeAssay assay = Make();
+                var port = new PortInjection(PortLocations.A);
+                port.PortContents.Add(new PortContent { PortContentName = "Oligo" });
+                port.PortContents.Add(new PortContent { PortContentName = "FCCP" });
+                assay.Groups[1].InjectionCondition = new InjectionCondition { ConditionName = "Inject", Injections = { port } };
+                program.Export.ExportAssay(assay, file, false, false, ExportId: ExportProgram.ExcelId);
+
+                using (var book = new Workbook(file))
+                {
+                    Dictionary<string, string>[] rows = book.Rows("Protocol", 1).ToArray();
+                    int control = Array.FindIndex(rows, r => r.ContainsKey("A") && r["A"] == "Control");
+                    Assert.Equal("Oligo", rows[control]["C"]);
+                    Assert.Equal("FCCP", rows[control + 1]["C"]);
                 }
             }
         }
@@ -158,6 +184,23 @@ namespace Xfe.Services.Export.Tests
                 Assert.Contains("Group Wells: [B1], C1, D1<BR/>", File.ReadAllText(file));
                 List<double[]> control = Subcolumns(XDocument.Load(file), "ECAR Data", "Control");
                 Assert.Equal(new[] { MilliPhSlope[2], MilliPhSlope[3] }, control.Select(c => c[0]));
+            }
+        }
+
+        [Fact]
+        public void AWellWhosePhCalibrationIsNotGoodIsLeftOutOfTheEcarTableOnly()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("failed.pzfx");
+                XfeAssay assay = Make();
+                assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[1][0] = CalibrationQuality.OUTSIDE_CALIBRATION_RANGE;
+                program.Export.ExportAssay(assay, file, false, false, ExportId: ExportProgram.GraphPadId);
+
+                XDocument project = XDocument.Load(file);
+                Assert.Equal(new[] { new[] { MilliPhSlope[2], MilliPhSlope[2] * 2 }, new[] { MilliPhSlope[3], MilliPhSlope[3] * 2 } },
+                    Subcolumns(project, "ECAR Data", "Control"));
+                Assert.Equal(3, Subcolumns(project, "OCR Data", "Control").Count);
             }
         }
 

@@ -490,6 +490,7 @@ namespace ControllerXFe_96PSim
                 base.InstrumentConfigurationData.PowerSettings.amberLEDPower = 90;
                 base.InstrumentConfigurationData.PowerSettings.blueLEDPower = 90;
                 base.InstrumentConfigurationData.PowerSettings.redLEDPower = 90;
+                base.LoadPowerSettings(false);
 
                 //Saves the value to the EEPROM on PIC instead of updating the PicLED array
                 SavePowerSettings();
@@ -1201,6 +1202,8 @@ namespace ControllerXFe_96PSim
             {
                 if(ExecutePreCalibration(cali))
                 {
+                    EndAction(false, 10);
+                    Calibrating = false;
                     if (RunningProtocol == false)
                     {
                         TimeSpan totalRunTime = DateTime.Now - startTime;
@@ -1594,8 +1597,9 @@ namespace ControllerXFe_96PSim
 
             ControllerEO.AllLEDOff("", false /* OneWellOnly*/);  // else locked in any further weirdness
 
-            // The recorded duration adds PreCalibrationDuration to the time since CalibrationDate.
-            runTime = DateTime.Now - Calibration.CalibrationDate + PreCalibrationDuration;
+            // The recorded duration is the time since CalibrationDate, which already includes any
+            // pre-calibration.
+            runTime = DateTime.Now - Calibration.CalibrationDate;
 
             if (cali.AddToCurrentAssay)
             {
@@ -1652,7 +1656,11 @@ namespace ControllerXFe_96PSim
                 }
                 List<string> AnalytesToCal = MeasureData.AnalytesToMeasure;
 
-                FineAutoLED(AnalytesToCal);
+                CalibrationCompletionCode fineRes = FineAutoLED(AnalytesToCal);
+                if (fineRes != CalibrationCompletionCode.OperationOK)
+                {
+                    throw new Exception("Fine Calibration failure: " + fineRes.ToString());
+                }
 
                 EndAction(true);
             }

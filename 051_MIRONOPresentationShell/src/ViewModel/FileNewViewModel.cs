@@ -1429,8 +1429,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 }
                 XfeAssay thisAssay = (XfeAssay)assay;
 
-                //Update existing audit trail
-                thisAssay.AuditTrail.Clear();                               //Clear out the old entries
+                //Update existing audit trail. Entries the viewer hides and review entries are kept
+                //from the file; the shown ones are cleared and pushed in again from the viewer.
+                var isTemplateFile = thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate;
+                thisAssay.AuditTrail.RemoveAll(e => !string.Equals(e.Category, "Audit trail review", StringComparison.OrdinalIgnoreCase)
+                                                    && e.AuditTrailType != (isTemplateFile ? EventType.File : EventType.Template));
                 foreach (IAuditTrailEntry item in a.AuditTrailEntries)      //Push in the new
                 {
                     //Skip Review Entries, as their comments will not be added otherwise
@@ -1463,9 +1466,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                         // The current user is recorded as the reviewer of any entry that already
                         // has a reviewer. Entries without one stay unreviewed.
                         entry.ReviewedBy = (string.IsNullOrEmpty(item.ReviewedBy)) ? "" : _userManager.CurrentUser;  //Empty user check is in case of track changes and not review
-                        // ReviewTime is read through .Value without a check, so an entry with no
-                        // review time throws here.
-                        entry.ReviewTime = item.ReviewTime.Value.DateTime;
+                        // ReviewTime is copied only when the entry has one.
+                        if (item.ReviewTime.HasValue)
+                        {
+                            entry.ReviewTime = item.ReviewTime.Value.DateTime;
+                        }
                         entry.ReviewComment = item.ReviewComment;
 
                         thisAssay.AuditTrail.Add(entry);
