@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Windows.Input;
 using MIRONO.Infrastructure.Diagnostics;
 
 namespace MIRONO.Infrastructure.Helpers
@@ -27,6 +28,17 @@ namespace MIRONO.Infrastructure.Helpers
         [DllImport("User32.dll")]
         private static extern int SendMessage(int hWnd, int Msg, int wParam,
             ref COPYDATASTRUCT lParam);
+
+        /// <summary>
+        /// The editing and navigation keys (Back, Delete, Tab and the arrows), which a numeric
+        /// field's key filter lets through beside the digits and the decimal key.
+        /// </summary>
+        public static bool IsEditingKey(Key key)
+        {
+            return key == Key.Back || key == Key.Delete || key == Key.Tab ||
+                   key == Key.Left || key == Key.Right ||
+                   key == Key.Up || key == Key.Down;
+        }
 
         public static void LockKeyboardOptions(bool onOff)
         {

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MIRONO.Infrastructure.Helpers;
 using Microsoft.Practices.Prism.ViewModel;
 using Telerik.Windows.Controls;
 
@@ -158,8 +159,7 @@ namespace MIRONO.Presentation.Controls.MironoSignedNumberControl
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
                 || e.Key == culturalKey
                 || (e.Key == Key.Decimal && cultureDecimalSeparator == ".")
-                || e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab
-                || e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down)
+                || KeyboardHelper.IsEditingKey(e.Key))
             {
                 e.Handled = false;
             }

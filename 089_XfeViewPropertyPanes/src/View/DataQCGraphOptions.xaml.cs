@@ -3,6 +3,7 @@ using System.ComponentModel.Composition;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MIRONO.Infrastructure.Helpers;
 using System.Transactions;
 using System.Threading;
 using MIRONO.Presentation.Controls;
@@ -136,9 +137,7 @@ namespace Xfe.View.PropertyPanes.View
                 ||
                 ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))
                 ||
-                 (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab)
-                 ||
-                 (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down)
+                 KeyboardHelper.IsEditingKey(e.Key)
                  ||
                  (e.Key == decSep)
                  || 
@@ -179,9 +178,7 @@ namespace Xfe.View.PropertyPanes.View
                 ||
                 ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))
                 ||
-                 (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab)
-                 ||
-                 (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down)
+                 KeyboardHelper.IsEditingKey(e.Key)
                  ||
                  (e.Key == decSep)
                  ||

@@ -5,6 +5,7 @@ using System.Windows;
 using MIRONO.Widgets.StatusWidget.ViewModel;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MIRONO.Infrastructure.Helpers;
 using Telerik.Windows.Controls;
 using MIRONO.Infrastructure.Interfaces;
 using CommonServiceLocator;
@@ -79,8 +80,7 @@ namespace MIRONO.Widgets.StatusWidget.View
             // it would type the wrong character.
             if ((e.Key >= Key.D0 && e.Key <= Key.D9) //Allow only numeric values
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
-                || e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab //editing and navigation keys
-                || e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down
+                || KeyboardHelper.IsEditingKey(e.Key)
                 || (e.Key == code)
                 || (e.Key == Key.Decimal && (decSeperator == "."))
                 || (e.Key == Key.OemMinus && acceptNeg)

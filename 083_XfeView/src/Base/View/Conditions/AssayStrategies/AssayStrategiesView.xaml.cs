@@ -20,6 +20,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
    using MIRONO.Client.Domain.Assay.Titration;
    using MIRONO.Infrastructure;
    using MIRONO.Infrastructure.Events;
+   using MIRONO.Infrastructure.Helpers;
    using MIRONO.Infrastructure.Interfaces.Services;
    using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions;
 
@@ -397,8 +398,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies
          }
 
          if ((((e.Key >= Key.D0) && (e.Key <= Key.D9)) || ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9))) ||
-               e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab ||
-               e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down ||
+               KeyboardHelper.IsEditingKey(e.Key) ||
                ((e.Key == decimalkey) || ((e.Key == Key.Decimal) && (numberDecimalStringValue == "."))))
          {
             e.Handled = false;

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MIRONO.Infrastructure.Helpers;
 using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments;
 
 namespace Xfe.View.Base.View.Conditions.AssayStrategies.Pretreatments
@@ -43,8 +44,7 @@ namespace Xfe.View.Base.View.Conditions.AssayStrategies.Pretreatments
             // through; anything else is marked handled and swallowed.
             if (((e.Key >= Key.D0 && e.Key <= Key.D9) ||
                 (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) ||
-                e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Tab ||
-                e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down ||
+                KeyboardHelper.IsEditingKey(e.Key) ||
                 e.Key == numDecimal ||
                 (e.Key == Key.Decimal && decimalSeparator == ".")))
             {

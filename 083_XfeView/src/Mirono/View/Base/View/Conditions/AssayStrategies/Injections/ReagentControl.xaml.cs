@@ -68,8 +68,7 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.Injections
 
             // The numpad Decimal key is accepted only when the separator is ".".
             if (((e.Key >= Key.D0) && (e.Key <= Key.D9)) || ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9)) ||
-                (e.Key == Key.Back) || (e.Key == Key.Delete) || (e.Key == Key.Tab) ||
-                (e.Key == Key.Left) || (e.Key == Key.Right) || (e.Key == Key.Up) || (e.Key == Key.Down) ||
+                KeyboardHelper.IsEditingKey(e.Key) ||
                 (e.Key == decimalKey) || ((e.Key == Key.Decimal) && (decimalSeparator == ".")))
             {
                 e.Handled = false;
