@@ -233,39 +233,27 @@ namespace RateQCTest
                 //NOTE: These are also modified in initializeTest, which are equivalent
                 _minECAR = 10;
                 _minOCR = 30;
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
-                {
-                    _minOCR = 500;
-                    _minECAR = 5.5;
-                }
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "R")
-                {
-                    _minOCR = 30;
-                    _minECAR = 5.5;
-                }
-
-                ModifyParameter("MinimumOCR", _minOCR);
-                ModifyParameter("MinimumECAR", _minECAR);
             }
             else
             {
                 // Outside DX, the 13 and 3 defaults are restored unless the plate is S or R.
-                // Those plates get the same values InitializeTest sets.
                 _minOCR = 13;
                 _minECAR = 3;
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
-                {
-                    _minOCR = 500;
-                    _minECAR = 5.5;
-                }
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "R")
-                {
-                    _minOCR = 30;
-                    _minECAR = 5.5;
-                }
-                ModifyParameter("MinimumOCR", _minOCR);
-                ModifyParameter("MinimumECAR", _minECAR);
             }
+            // S and R plates get the same values on every instrument, as InitializeTest sets them.
+            if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
+            {
+                _minOCR = 500;
+                _minECAR = 5.5;
+            }
+            if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "R")
+            {
+                _minOCR = 30;
+                _minECAR = 5.5;
+            }
+
+            ModifyParameter("MinimumOCR", _minOCR);
+            ModifyParameter("MinimumECAR", _minECAR);
         }
         private void UpdateParameters()
         {
