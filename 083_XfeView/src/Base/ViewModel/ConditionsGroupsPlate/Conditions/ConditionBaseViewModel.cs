@@ -45,11 +45,12 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                 // Check if Name is being used
                 if (ParentStrategyViewModel._assayStrategy.Conditions.Any(c => c.ConditionName == value))
                 {
-                    // The warning does not stop the rename: the duplicate name is still assigned
-                    // and published below. Requires ParentStrategyViewModel to be set before the
+                    // The warning stops the rename: the duplicate name is not assigned or
+                    // published. Requires ParentStrategyViewModel to be set before the
                     // name is edited.
                     DialogService.ShowWarning("Name in Use",
                         "The name you have entered is already being used. Please enter a unique name.", "Ok");
+                    return;
                 }
 
 
