@@ -75,9 +75,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
         {
             get
             {
-                // Throws NullReferenceException when nothing is selected; the setter guards
-                // against this but the getter doesn't.
-                return SelectedMedia.ConditionName;
+                // Returns null when nothing is selected, as the setter also guards against.
+                return SelectedMedia == null ? null : SelectedMedia.ConditionName;
             }
             set
             {
