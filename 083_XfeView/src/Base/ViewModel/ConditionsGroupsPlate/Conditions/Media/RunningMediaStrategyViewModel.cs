@@ -68,7 +68,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
 
         public RunningMediaCondition AddCSVCondition(GroupData media)
         {
-            string name = "Assay Media ";
+            string name = GetNextDefaultConditionName("Assay Media ");
             if (!string.IsNullOrEmpty(media.MediaName))
             {
                 name = media.MediaName;
