@@ -435,10 +435,10 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
             {
                 // A null compound throws here, and the catch handles it. Fields are copied one at
                 // a time, so if a setter throws, the earlier fields stay changed.
-                CompoundName = compound.CompoundName;
                 // Setting Concentration before ConcentrationUnit means the concentration event
                 // reports the unit that was in place before this reagent was chosen.
                 Concentration = compound.WorkingConcentration;
+                CompoundName = compound.CompoundName;
                 ConcentrationUnit = compound.WorkingUnitMeasure;
                 SolventPercentage = compound.SolventPercentage;
                 Solvent = compound.Solvent;
@@ -567,8 +567,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
                     // change and refreshes the commands.
                     Description = element.Details;
 
-                    CompoundName = element.CompoundName;
                     Concentration = element.Concentration;
+                    CompoundName = element.CompoundName;
                     ConcentrationUnit = element.ConcentrationUnit;
 
                     Solvent = element.Solvent;
@@ -630,14 +630,13 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
                                            "Are you sure you want to clear this compound?",
                                             "Yes", "No"))
                 {
-                    CompoundName = string.Empty;
-                    RaisePropertyChanged(() => CompoundName);
-
                     // The setter already raises the change, so each extra RaisePropertyChanged
                     // here only repeats it. Clearing a known concentration also publishes the
                     // concentration event with a new value of 0.
                     Concentration = 0;
                     RaisePropertyChanged(() => Concentration);
+                    CompoundName = string.Empty;
+                    RaisePropertyChanged(() => CompoundName);
                     ConcentrationUnit = string.Empty;
                     RaisePropertyChanged(() => ConcentrationUnit);
 
@@ -673,14 +672,15 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
         {
             try
             {
-                // New collection instances replace the old ones. Views bound to the old
-                // collections, which have a private setter and raise no change, keep showing the
-                // earlier lists.
+                // New collection instances replace the old ones, and a change is raised for each
+                // so that bound views pick up the new lists.
                 LibraryPretreatments = new ObservableCollection<Pretreatment>();
+                RaisePropertyChanged(() => LibraryPretreatments);
 
                 CatalogDataService.Get<Pretreatment>(AddPretreatment);
 
                 Reagents = new ObservableCollection<Compound>();
+                RaisePropertyChanged(() => Reagents);
 
                 CatalogDataService.Get<Compound>(AddReagent);
 
@@ -707,6 +707,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
 
                     UnitsOfMeasure.Add(unitValue);
                 }
+                RaisePropertyChanged(() => UnitsOfMeasure);
 
             }
             catch (Exception ex)
