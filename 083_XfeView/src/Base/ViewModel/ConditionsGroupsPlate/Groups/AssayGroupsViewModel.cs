@@ -277,21 +277,21 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
                 foreach (var group in Assay.Groups.OrderBy(p => p.Ordinal).ToList())
                 {
 
-                    // This count check is evaluated now, before any queued Clear or Add has run.
-                    if (_groups.Count < Assay.Groups.Count)
+                    // This count check is evaluated when the queued add runs, after the queued Clear.
+                    ViewModelBase.BeginInvoke(new Action(() =>
                     {
-                        ViewModelBase.BeginInvoke(new Action(() =>
+                        if (_groups.Count < Assay.Groups.Count)
                         {
                             _groups.Add(AddNewGroup(Assay, group));
-                        }));
-                    }
+                        }
+                    }));
                 }
             }
             else
             {
                 // The synchronous path rebuilds the view models from scratch. Group ordering is
                 // left to Ordinal and ColumnPosition, which are carried by each WellGroup.
-                foreach (var group in Assay.Groups.OrderBy(p => p.Ordinal).ToList())
+                foreach (var group in _groups)
                 {
                     group.Dispose();
                 }
@@ -370,7 +370,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
             PopulateGroupViewModelsFromAssayGroups();
             if (!string.IsNullOrEmpty(group) && Groups.Count > 0 && !(SelectedGroup is null) && !IsImportBusy)
             {
-                this.SelectedGroup = Groups.First(i => i.Id.ToString() == group);
+                this.SelectedGroup = Groups.FirstOrDefault(i => i.Id.ToString() == group);
             }
             if (SelectedGroup is null && Groups.Count > 0)
             {
@@ -753,14 +753,14 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
 
         }
         /// <summary>
-        /// Walks the palette from index count-1, wrapping to 0 at 99, for up to 99 tries, and takes
+        /// Walks the palette from index count-1 (0 with no groups), wrapping to 0 at 99, for up to 99 tries, and takes
         /// the first color no group already has. If the index passes the end of the palette, the
         /// item keeps its current color. After 99 tries, a random color is used.
         /// </summary>
         private void SetGroupColor(WellGroup item, int count)
         {
             // add next group color if not used
-            var index = count - 1;
+            var index = Math.Max(0, count - 1);
 
             var trials = 0;
             do
@@ -2061,17 +2061,19 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
 
                 if (!DialogService.Question("Are you sure?", "Are you sure you want to remove all the groups?", "Yes", "No")) return;
 
-                // Wells of every non-background group are detached, locked ones included.
-                foreach (var well in Assay.Plate.Wells.Where(well => !well.IsBackground))
+                // Wells of editable groups are detached. Background and locked wells keep their group.
+                foreach (var well in Assay.Plate.Wells.Where(well => !well.IsBackground && !well.IsLocked))
                 {
                     //DO NOT reset background wells!
                     // change reference only
                     well.ParentGroup = null;
                 }
 
-                // Only Assay.Groups is cleared here. The view model list is rebuilt when
-                // GroupsInfoChangeEvent reaches other instances.
-                Assay.Groups.Clear();
+                // Editable groups are removed from Assay.Groups and this view model list is rebuilt.
+                // Other instances rebuild when GroupsInfoChangeEvent reaches them.
+                Assay.Groups.RemoveAll(g => g.IsBackground == false && g.IsLocked == false);
+                PopulateGroupViewModelsFromAssayGroups();
+                SelectedGroup = Groups.FirstOrDefault();
                 EventAggregator.GetEvent<GroupsInfoChangeEvent>().Publish(new Tuple<string, string>(Assay.Guid, ObjectId));
 
 
@@ -2145,8 +2147,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
                 if (g.IsBackground)
                 {
                     PlateMap.ActiveGroup = g;
+                    return;
                 }
-                return;
             }
         }
 
