@@ -273,6 +273,8 @@ namespace Xfe.View.Base.ViewModel
 				_wellGroup.GroupColor[2] = value[2];
 
 				RaisePropertyChanged(() => GroupColor);
+				_groupColorBrush = null;
+				RaisePropertyChanged(() => GroupColorBrush);
 
 				if (FireGroupEvents)
 				{
@@ -317,8 +319,8 @@ namespace Xfe.View.Base.ViewModel
 		{
 			get
 			{
-				// Cached on first read and never rebuilt, so later GroupColor changes do not alter
-				// this brush.
+				// Cached on first read; the GroupColor setter clears the cache so the brush is
+				// rebuilt on the next read.
 				_groupColorBrush = _groupColorBrush ?? ColorHelper.GetBrushFromRGB(GroupColor);
 				return _groupColorBrush;
 			}
