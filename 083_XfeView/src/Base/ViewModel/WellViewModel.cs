@@ -152,6 +152,8 @@ namespace Xfe.View.Base.ViewModel
         CalibrationData.CollectionChanged -= CalibrationData_CollectionChanged;
         CalibrationData.Clear();
 
+        EventAggregator.GetEvent<GroupsInfoChangeEvent>().Unsubscribe(OnGroupInfoChanged);
+
         Ports.Clear();
 
         // Exceptions from teardown, including those from base.Dispose, are passed to the exception
@@ -230,12 +232,12 @@ namespace Xfe.View.Base.ViewModel
             foreach (TitrateCompound tc in Assay.TitrateCompounds)
             {
               // A compound matches only when it has a single concentration whose display name
-              // equals the group name, and all four of its role flags differ from the group's
+              // equals the group name, and at least one of its role flags differs from the group's
               // flags.
               if ((tc.AllConcentrations.Count == 1) 
                   && (tc.TitrateConcentrations[0].DisplayName == wellGroup.GroupName)
-                  && (wellGroup.IsNegativeControl != tc.IsNegativeControl) && (wellGroup.IsPositiveControl != tc.IsPositiveControl)
-                  && (wellGroup.IsVehicleControl != tc.IsVehicleControl) && (wellGroup.IsRotenoneControl != tc.IsRotenoneControl))
+                  && ((wellGroup.IsNegativeControl != tc.IsNegativeControl) || (wellGroup.IsPositiveControl != tc.IsPositiveControl)
+                  || (wellGroup.IsVehicleControl != tc.IsVehicleControl) || (wellGroup.IsRotenoneControl != tc.IsRotenoneControl)))
               {
                 tc.IsNegativeControl = wellGroup.IsNegativeControl;
                 tc.IsPositiveControl = wellGroup.IsPositiveControl;
