@@ -76,7 +76,10 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                     // the source.
                     var newcmd = CopyCycleCommand(cmd);
                     if (newcmd !=null)
+                    {
+                        newcmd.IndexPosition = cmd.IndexPosition;
                         _customCycleModel.InstrumentCommands.Add(newcmd);
+                    }
                 }
             }
             
@@ -109,9 +112,9 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
              foreach (var item in occurances)
              {
                  // Skips saved positions that no longer exist after the rebuild.
-                 if (item < Commands.Count)
+                 if (item > 0 && item <= Commands.Count)
                  {
-                     Commands[item].HasOccured = true;
+                     Commands[item - 1].HasOccured = true;
                  }
              }
         }
@@ -474,7 +477,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Protocol_Add_Cycle_Measure))
                 {
-                    flag = false;
+                    flag = true;
                 }
             }
             catch (Exception ex)
@@ -673,6 +676,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 // Closes the gap left by the removal. Removing position 2 from 1..4 renumbers the
                 // rest to 1, 2, 3.
+                LoadCommands();
                 Reorder();
 
                 // Selects the first command, or null when the list is now empty.
