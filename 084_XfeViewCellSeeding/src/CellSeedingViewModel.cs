@@ -558,7 +558,7 @@ namespace Xfe.View.CellSeeding
             // (pmol/min/cells)".
             if (IsNormalized)
             {
-                if (!settings.Y1AxisTitle.EndsWith(NormalizationLabel))
+                if (!settings.Y1AxisTitle.EndsWith($"/{NormalizationLabel})"))
                 {
                     var title = settings.Y1AxisTitle.Substring(0, settings.Y1AxisTitle.Length - 1);
                     title = $"{title}/{NormalizationLabel})";
