@@ -355,8 +355,8 @@ namespace Xfe.View.Data.ViewModel
                 sheet.GetCell("C6").Value = TargetEmissionValuePh;
                 sheet.GetCell("C7").Value = WhenCalibrated.ToString("g");
                 sheet.GetCell("C8").Value = Assay.CartridgeBarcode.Substring(0, 1);
-                sheet.GetCell("C9").Value = Assay.CartridgeBarcode.Substring(1, 5);
-                sheet.GetCell("C10").Value = Assay.CartridgeBarcode.Substring(6, 5);
+                sheet.GetCell("C9").Value = Assay.CartridgeBarcode.Substring(6, 5);
+                sheet.GetCell("C10").Value = Assay.CartridgeBarcode.Substring(1, 5);
                 // Unlike the screen and print, the raw temperatures are written here, so 0 appears
                 // as 0 rather than "N.R.".
                 sheet.GetCell("C11").Value = Assay.AssayDataSet.CalibrationStartTemperature;
