@@ -442,10 +442,10 @@ namespace Xfe.View.Data.ViewModel
             {
                 if (outputString == null)
                 {
-                    // The first cell sets the current record. Unlike the later cells, its value is
-                    // read without a null check.
+                    // The first cell sets the current record. An empty value starts the text as an
+                    // empty string.
                     row = x.Record.DataItemIndex;
-                    outputString = x.Value.ToString();
+                    outputString = x.Value?.ToString() ?? "";
                 }
                 else if (x.Record.DataItemIndex == row)
                 {
@@ -522,12 +522,12 @@ namespace Xfe.View.Data.ViewModel
                 {
                     if (outputString == null || first)
                     {
-                        // Reads the value without a null check.
-                        outputString = outputString + dataRecord.Cells[field].Value.ToString();
+                        // An empty value adds nothing.
+                        outputString = outputString + dataRecord.Cells[field].Value?.ToString();
                         first = false;
                     }
                     else
-                        outputString = outputString + "\t" + dataRecord.Cells[field].Value.ToString(); // new column
+                        outputString = outputString + "\t" + dataRecord.Cells[field].Value?.ToString(); // new column
                 }
 
                 first = true; 
@@ -865,12 +865,15 @@ namespace Xfe.View.Data.ViewModel
                 depDate = DateTime.Now;
             else
             {
-                // Both Substring calls need at least five characters in the lot. int.Parse needs
-                // those characters to be digits.
+                // A lot shorter than five characters, or whose first five characters are not
+                // numbers, cannot be dated and gives "???".
+                if (CartridgeLot.Length < 5)
+                    return "???";
                 var jdayString = CartridgeLot.Substring(0, 3);
                 var yearString = CartridgeLot.Substring(3, 2);
-                var jday = int.Parse(jdayString);
-                var year = int.Parse(yearString);
+                int jday, year;
+                if (!int.TryParse(jdayString, out jday) || !int.TryParse(yearString, out year))
+                    return "???";
                 // A day number outside 1 to 366 cannot be a day of the year. Such lots are treated
                 // as the older numbering and always reported as valid.
                 if ((jday < 1) || (jday > 366))
@@ -932,10 +935,13 @@ namespace Xfe.View.Data.ViewModel
                 depDate = DateTime.Now;
             else
             {
+                if (PlateLot.Length < 5)
+                    return "???";
                 var jdayString = PlateLot.Substring(0, 3);
                 var yearString = PlateLot.Substring(3, 2);
-                var jday = int.Parse(jdayString);
-                var year = int.Parse(yearString);
+                int jday, year;
+                if (!int.TryParse(jdayString, out jday) || !int.TryParse(yearString, out year))
+                    return "???";
                 // Out-of-range day numbers are reported as valid, as for cartridges.
                 if ((jday < 1) || (jday > 366))
                     return "Valid";
