@@ -24,9 +24,10 @@ namespace Mirono.View.Design.View
             // Subscription to the view model's PropertyChanged happens only when the DataContext
             // is set, which the imported ViewModel setter does.
             DataContextChanged += OnDataContextChanged;
-            // Unloaded triggers Dispose, so a view that is unloaded and loaded again no longer
-            // follows its view model.
+            // Unloaded triggers Dispose; Loaded hooks the handlers up again, so a view that is
+            // unloaded and loaded again still follows its view model.
             Unloaded += StandardDesignFrameView_Unloaded;
+            Loaded += StandardDesignFrameView_Loaded;
         }
         #endregion
         #region Public members
@@ -58,6 +59,27 @@ namespace Mirono.View.Design.View
         #endregion
 
         #region StandardDesignFrameView Unloaded 
+
+        private void StandardDesignFrameView_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                DataContextChanged -= OnDataContextChanged;
+                DataContextChanged += OnDataContextChanged;
+                Unloaded -= StandardDesignFrameView_Unloaded;
+                Unloaded += StandardDesignFrameView_Unloaded;
+                INotifyPropertyChanged notifyPropertyChanged = DataContext as INotifyPropertyChanged;
+                if (notifyPropertyChanged != null)
+                {
+                    notifyPropertyChanged.PropertyChanged -= OnPropertyChanged;
+                    notifyPropertyChanged.PropertyChanged += OnPropertyChanged;
+                }
+            }
+            catch (Exception exception)
+            {
+                ExceptionHelper.HandleException(exception);
+            }
+        }
 
         private void StandardDesignFrameView_Unloaded(object sender, RoutedEventArgs e)
         {
