@@ -111,7 +111,7 @@ namespace Xfe.View.Design.ViewModel
                 // unassigne design view from assay if tab close event is
                 // successful or user selects 'no' when prompted about
                 // changes in the assay
-                Assay = null;
+                if (!_saveFailed) Assay = null;
             }
         }
 
@@ -208,6 +208,8 @@ namespace Xfe.View.Design.ViewModel
         #endregion Parts
 
         #region Save
+        private bool _saveFailed;
+
         /// <summary>
         /// New assays, assays without a file, assays with the default template name and
         /// IsSeahorseTemplate assays all go through the template dialog instead of overwriting a
@@ -290,6 +292,7 @@ namespace Xfe.View.Design.ViewModel
                 DialogService.Show("Invalid Path",
                     "Unable to save as template. Please check the access to Templates folder.", MessageBoxButton.OK,
                     MessageBoxImage.Exclamation);
+                _saveFailed = true;
                 return;
             }
             catch (Exception ex)
@@ -297,6 +300,7 @@ namespace Xfe.View.Design.ViewModel
 
                 // Any other failure shows the same message as a file error and is also logged.
                 DialogService.Show("Invalid Path", "Unable to save as template. Please check the access to Templates folder.", MessageBoxButton.OK,MessageBoxImage.Exclamation);
+                _saveFailed = true;
                 ExceptionHelper.HandleException(ex);
             }
         }
@@ -363,19 +367,21 @@ namespace Xfe.View.Design.ViewModel
         #region Overrides of FrameViewModelBase
 
         /// <summary>
-        /// Asks about pending changes first. The view closes whether the answer is yes or no. If
+        /// Asks about pending changes first. The view closes whether the answer is yes or no, unless the save fails. If
         /// the save opens the template dialog and the user cancels, the view still closes.
         /// </summary>
         public override void ExecuteCloseTabView(object arg)
         {
             try
             {
+                _saveFailed = false;
                 var save = DialogService.WarningQuestion("Save Assay",
 "Save any pending changes to the current assay?", "Yes", "No", true);
 
                 if (save)
                 {
                     ExecuteSaveAssay(null);
+                    if (_saveFailed) return;
                 }
                 CloseView(FrameViewType.design, true, false); // close
            
@@ -383,6 +389,8 @@ namespace Xfe.View.Design.ViewModel
             }
             catch (Exception ex)
             {
+                // A save that throws leaves the view open, so the assay stays with it.
+                _saveFailed = true;
                 ExceptionHelper.ShowException(ex);
             }
         }
