@@ -998,7 +998,7 @@ namespace Xfe.View.OcrVsEcar
 
                     if (lineGroup == null)
                     {
-                        lineGroup = new WellGroupViewModel(Assay, group.WellGroup) { Key = group.Key, Tag = "@group.Tag" };
+                        lineGroup = new WellGroupViewModel(Assay, group.WellGroup) { Key = group.Key, Tag = group.Tag };
                         LineChartPrimarySeries.Add(lineGroup);
                     }
 
@@ -1840,10 +1840,9 @@ namespace Xfe.View.OcrVsEcar
         {
             try
             {
-                // The base is always asked to include wells, whatever includeWells says. The
-                // parameter only controls the OCR and ECAR well lists and the well-mode series
-                // below.
-                base.GroupSelection(ordinal, onOff, true);
+                // The base is passed includeWells as given. The parameter also controls the OCR
+                // and ECAR well lists and the well-mode series below.
+                base.GroupSelection(ordinal, onOff, includeWells);
 
                 // LineChartData is keyed by group ordinal only in Measurement mode. In well mode
                 // its keys are channels and are matched below through WellGroup.Ordinal instead.
