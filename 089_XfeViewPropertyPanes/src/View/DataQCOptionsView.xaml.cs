@@ -181,11 +181,12 @@ namespace Xfe.View.PropertyPanes.View
             }
         }
         /// <summary>
-        /// Focus toggles the same way as clicking, so one click that focuses and releases can
-        /// toggle twice and leave the item as it was.
+        /// Focus toggles the same way as clicking, except focus gained by a mouse press, which
+        /// is left to the button release so one click toggles once.
         /// </summary>
         private void ErrorInfo_GotFocus(object sender, RoutedEventArgs e)
         {
+            if (Mouse.LeftButton == MouseButtonState.Pressed) return;
             IDataQCOptionsViewModel viewModel = this.DataContext as IDataQCOptionsViewModel;
             if (viewModel == null) return;
             foreach (IDataQCSubErrorAndWarningViewModel item in viewModel.SelectedSubErrorList)
