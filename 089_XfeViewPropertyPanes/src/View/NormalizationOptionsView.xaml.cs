@@ -126,13 +126,16 @@ namespace Xfe.View.PropertyPanes.View
                     // nested call do nothing.
                     _internal = true;
                     int len = myTextBox.Text.Length;
-                    if (currentCaret <= len)
+                    // Text that ends in the decimal separator, or in a zero after it, is left as
+                    // typed, so that fractions such as 1.05 can be entered digit by digit.
+                    string separator = System.Globalization.CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
+                    if (currentCaret <= len && !(myTextBox.Text.Contains(separator) && (myTextBox.Text.EndsWith(separator) || myTextBox.Text.EndsWith("0"))))
                     {
                         // The Text is set to "0" before the parsed value is written back. This
                         // makes the second assignment a real change even when the normalized text
                         // equals the text already typed.
                         myTextBox.Text = "0";
-                        myTextBox.Text = d.ToString();
+                        myTextBox.Text = d.ToString(System.Globalization.CultureInfo.CurrentUICulture);
                         myTextBox.SelectionStart = currentCaret;
                     }
                     _lastValue = myTextBox.Text;
@@ -206,6 +209,10 @@ namespace Xfe.View.PropertyPanes.View
                 // hides field indexes 8 to 11. The grid is assumed to always generate 12 fields,
                 // and a plate with 12 or more columns hides nothing.
                 var cols = 12 - assay.Plate.ColumnCount;
+                for (int i = 0; i < 12 - Math.Max(cols, 0); i++)
+                {
+                    DataGrid.FieldLayouts[0].Fields[i].Visibility = Visibility.Visible;
+                }
                 if (cols > 0)
                 {
                     for (int i = 12 - cols; i < 12; i++)
