@@ -173,12 +173,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     return;
 
                 // The group name is resolved once, on the first switch to group view, and kept in
-                // _displayedGroup for later toggles. This lookup reads
-                // DataQCWells[SelectedWellIndex] before the -1 and empty-list checks further down.
-                if (value && _displayedGroup.Length == 0)
+                // _displayedGroup for later toggles. This lookup is skipped while no well in the
+                // list is selected or the well belongs to no group.
+                if (value && _displayedGroup.Length == 0 && SelectedWellIndex >= 0 && SelectedWellIndex < DataQCWells.Count)
                 {
                     var group = AssayHelper.GetGroupForWell(Assay, DataQCWells[SelectedWellIndex].Channel);
-                    _displayedGroup = group.GroupName;
+                    if (group != null) _displayedGroup = group.GroupName;
                 }
                 this._displayGroup = value;
 
@@ -713,9 +713,8 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         this._QCGrids.RemoveAt(0);
                     }
                 }
-                // This runs on every set. With the background tab removed, index 0 is whichever
-                // tab now comes first.
-                this._QCGrids[0].TabVisible = value; 
+                // With background failures, index 0 is the background tab and is made visible.
+                if (value) this._QCGrids[0].TabVisible = value; 
 
                 if (_hasBackgroundFailures == value) return;
                 _hasBackgroundFailures = value;
