@@ -120,7 +120,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         upper = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[2].Value) + (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[4].Value);
 
                         // Update final strip limits
-                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } else if(upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
+                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if(upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
                         double max = Settings.Y1AutoMin;
                         double min = Settings.Y1AutoMax;
@@ -188,7 +188,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         }
 
                         // Update final strip limits
-                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } else if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
+                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
                         double max = Settings.Y1AutoMin;
                         double min = Settings.Y1AutoMax;
@@ -285,7 +285,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         upper = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[3].Value);
 
                         // Update final strip limits
-                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } else if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
+                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
                         double max = Settings.Y1AutoMin;
                         double min = Settings.Y1AutoMax;
@@ -339,7 +339,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         upper = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[11].Value);
 
                         // Update final strip limits
-                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } else if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
+                        if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
                         double max = Settings.Y1AutoMin;
                         double min = Settings.Y1AutoMax;
