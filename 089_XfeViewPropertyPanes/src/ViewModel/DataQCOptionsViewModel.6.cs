@@ -490,6 +490,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     Status = Flag.Normal,
                     WellId = well.WellText,
+                    AssayFileName = Assay.FileName
                 });
             }
 		}
