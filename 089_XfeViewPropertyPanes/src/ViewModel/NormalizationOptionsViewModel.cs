@@ -321,8 +321,8 @@ namespace Xfe.View.PropertyPanes.ViewModel
             CellCounts = GetWholeWellCellCounts(RawCellCounts);
             for (var i = 0; i < Assay.Plate.Wells.Count; i++)
             {
-                // Wells in no group are zeroed here but not in the raw counts, so these wells will
-                // not match in DoRecordsMatchCellCounts if their raw count is nonzero.
+                // Wells in no group are zeroed here but not in the raw counts. DoRecordsMatchCellCounts
+                // zeroes the same wells before comparing.
                 if (Assay.Plate.Wells[i].IsBackground || Assay.Plate.Wells[i].ParentGroup == null)
                 {
                     CellCounts[i] = 0;
@@ -964,6 +964,13 @@ namespace Xfe.View.PropertyPanes.ViewModel
             if (RawCellCounts.Count > 0)
             {
                 var cellCountsNormalized = GetWholeWellCellCounts(RawCellCounts);
+                for (var i = 0; i < Assay.Plate.Wells.Count; i++)
+                {
+                    if (Assay.Plate.Wells[i].ParentGroup == null)
+                    {
+                        cellCountsNormalized[i] = 0;
+                    }
+                }
                 for (int r = 0; r < Records.Count; r++)
                 {
                     for (int c = 0; c < Records[r].ColumnCount; c++)
