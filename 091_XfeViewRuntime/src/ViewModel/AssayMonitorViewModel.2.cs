@@ -50,8 +50,8 @@ namespace Xfe.View.Runtime.ViewModel
                 _protocolTimer.Elapsed -= OnProtocolTimerElapsed;
 
                 // Everything after this point touches bound collections, so it runs only on the UI
-                // thread. The finally block still runs on the early return, so ResizeMode is reset
-                // on both passes.
+                // thread. The finally block still runs on the early return, but ResizeMode is reset
+                // only on the UI thread pass.
                 if (NeedInvoke)
                 {
                     BeginInvoke(Dispose);
@@ -205,9 +205,12 @@ namespace Xfe.View.Runtime.ViewModel
             }
             finally
             {
-                // This runs on every exit, including a failure above, so the main window can be
-                // resized again after this view closes.
-                Application.Current.MainWindow.ResizeMode = ResizeMode.CanResize;
+                // On the UI thread this runs on every exit, including a failure above, so the main
+                // window can be resized again after this view closes.
+                if (!NeedInvoke)
+                {
+                    Application.Current.MainWindow.ResizeMode = ResizeMode.CanResize;
+                }
             }
         }
 
@@ -667,7 +670,10 @@ namespace Xfe.View.Runtime.ViewModel
             }
 
             //let the lineplot know which one is selected
-            _selectedMeasurement = MeasurementPeriods[0];
+            if (MeasurementPeriods.Count > 0)
+            {
+                _selectedMeasurement = MeasurementPeriods[0];
+            }
             RaisePropertyChanged(() => SelectedMeasurement);
 
             // The source types must already contain PlateWell, because First throws when there is
