@@ -490,10 +490,9 @@ namespace Xfe.View.Runtime.ViewModel
 
 					if (this.WellPlateData != null)
 					{
-						// The lookup is by group ordinal, so every well in a group takes the state
-						// of the first matching plate entry and overrides the well's own
-						// IsExcluded.
-						var grp = this.WellPlateData.FirstOrDefault(o => o.Ordinal == group2.Ordinal);
+						// The lookup is by key (the well's channel), so each well takes the state
+						// of its own plate entry.
+						var grp = this.WellPlateData.FirstOrDefault(o => o.Key == group2.Key);
 						if (grp != null)
 						{
 							group2.IsHover = grp.IsHover;
