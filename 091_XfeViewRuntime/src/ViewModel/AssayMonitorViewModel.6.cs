@@ -182,10 +182,12 @@ namespace Xfe.View.Runtime.ViewModel
                             new ClientAttentionRequestedEventArgs(ClientAttentionRequest.NonBioQCRunTestComplete, String.Empty, false, false));
 
                         // Building results to show to user
-                        NonBioQCAssayTest.NonBioQCAssayTest NBQCAssayTest = qcTest as NonBioQCAssayTest.NonBioQCAssayTest;
-                        // Takes the results from whichever test reported last. If that test is not
-                        // a NonBioQCAssayTest, the as-cast gives null.
-                        DataQCTest.Database.AssayTestResults assayTestResults = NBQCAssayTest.GetAssayTestResults();
+                        NonBioQCAssayTest.NonBioQCAssayTest NBQCAssayTest = (qcTest as NonBioQCAssayTest.NonBioQCAssayTest)
+                            ?? _dataQCtestToRun.OfType<NonBioQCAssayTest.NonBioQCAssayTest>().FirstOrDefault();
+                        // Takes the results, here and for the results window, from the test that
+                        // reported last. If that test is not a NonBioQCAssayTest, the QC assay test
+                        // from the test list is used.
+                        DataQCTest.Database.AssayTestResults assayTestResults = NBQCAssayTest?.GetAssayTestResults();
 
                         try
                         {
@@ -220,7 +222,7 @@ namespace Xfe.View.Runtime.ViewModel
                             // note: we cannot just check "DataQCService == null" because a bad communicationn leaves the channel broken, but not null
                         }
 
-                        NBDataQCTestResult DataQCTestResultWin = new NBDataQCTestResult(qcTest, assayCopy);
+                        NBDataQCTestResult DataQCTestResultWin = new NBDataQCTestResult(NBQCAssayTest, assayCopy);
                         ObservableCollection<NBQCResult> results = new ObservableCollection<NBQCResult>();
                         ObservableCollection<NBQCResult> resultsLevel = new ObservableCollection<NBQCResult>();
 
