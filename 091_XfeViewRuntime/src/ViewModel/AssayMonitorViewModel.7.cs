@@ -247,9 +247,8 @@ namespace Xfe.View.Runtime.ViewModel
                     result = true;
                 }
 
-                // Instruction type overrides the permission result: with no permission but a
-                // measure or injection step that is not at a planned pause, the result is still
-                // true.
+                // Instruction type narrows the permission result: only a measure or injection
+                // step that is not at a planned pause can be paused.
                 if (CurrentInstruction is CalibrationInstructionViewModel)
                 {
                     result = false;
@@ -265,7 +264,7 @@ namespace Xfe.View.Runtime.ViewModel
                     }
                     else
                     {
-                        result = true;
+                        result = (SecurityService != null) && SecurityService.CanDo(Permission.Assay_Pause) && !AssayComplete;
                     }
                 }
                 else if (CurrentInstruction is InjectionInstructionViewModel)
@@ -276,7 +275,7 @@ namespace Xfe.View.Runtime.ViewModel
                     }
                     else
                     {
-                        result = true;
+                        result = (SecurityService != null) && SecurityService.CanDo(Permission.Assay_Pause) && !AssayComplete;
                     }
                 }
                 else
@@ -657,8 +656,9 @@ namespace Xfe.View.Runtime.ViewModel
                     }
 
                     // The ECAR series is assumed present whenever the primary series is; only the
-                    // primary series is null-checked.
-                    foreach (var chartGroup in LineChartEcarSeries.Where(chartGroup => chartGroup.Key == ordinal))
+                    // primary series is null-checked. It is matched by each series' group, as its
+                    // own display mode may show wells.
+                    foreach (var chartGroup in LineChartEcarSeries.Where(chartGroup => chartGroup.WellGroup.Ordinal == ordinal))
                     {
                         chartGroup.IsSelected = onOff;
                     }
