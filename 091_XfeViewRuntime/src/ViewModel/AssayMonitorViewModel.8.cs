@@ -47,8 +47,7 @@ namespace Xfe.View.Runtime.ViewModel
                 if (LineChartPrimarySeries != null)
                 {
                     // Primary chart keys are well channels in Well mode and group ordinals
-                    // otherwise; the ECAR series is assumed to follow the same mode as the primary
-                    // one.
+                    // otherwise; the ECAR series is keyed by its own display mode in the same way.
                     if (this.SelectectedDisplayMode.SourceType == SourceType.Well)
                     {
                         foreach (var chartItem in from chartItem in LineChartPrimarySeries where chartItem.Key == channel select chartItem)
@@ -56,7 +55,7 @@ namespace Xfe.View.Runtime.ViewModel
                             chartItem.IsSelected = onOff;
                         }
 
-                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == channel select chartItem)
+                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == (this.SelectedDisplayModeAlt.SourceType == SourceType.Well ? channel : groupOrdinal) select chartItem)
                         {
                             chartItem.IsSelected = onOff;
                         }
@@ -69,7 +68,7 @@ namespace Xfe.View.Runtime.ViewModel
                             chartItem.IsSelected = onOff;
                         }
 
-                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == groupOrdinal select chartItem)
+                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == (this.SelectedDisplayModeAlt.SourceType == SourceType.Well ? channel : groupOrdinal) select chartItem)
                         {
                             chartItem.IsSelected = onOff;
                         }
