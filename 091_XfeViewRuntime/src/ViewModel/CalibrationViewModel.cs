@@ -89,8 +89,7 @@ namespace Xfe.View.Runtime.ViewModel
         {
             try
             {
-                // Only three of the four subscriptions made in the constructor are removed here.
-                // The calibration-completed handler stays subscribed.
+                // All four subscriptions made in the constructor are removed here.
                 EventAggregator.GetEvent<CalibrationEvent_BG>()
                     .Unsubscribe(OnCalibrationData);
 
@@ -99,6 +98,9 @@ namespace Xfe.View.Runtime.ViewModel
 
                 EventAggregator.GetEvent<CalibrationLEDSearchEvent_BG>()
                     .Unsubscribe(OnCalibrationLEDSearchData);
+
+                EventAggregator.GetEvent<ControllerCalibrationCompletedEvent_BG>()
+                    .Unsubscribe(OnCalibrationCompleted);
 
                 if (Wells != null)
                 {
