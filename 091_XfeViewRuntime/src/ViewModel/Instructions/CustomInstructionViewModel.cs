@@ -102,18 +102,20 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             // captured by position first and put back afterwards.
             List<int> hasOccured = new List<int>();
             int isActiveIndex = -1;
+            int position = 0;
 
             foreach (var command in Commands)
             {
                 if (command.HasOccured)
                 {
-                    hasOccured.Add(command.IndexPosition);
+                    hasOccured.Add(position);
                 }
 
                 if (command.IsActive)
                 {
-                    isActiveIndex = command.IndexPosition;
+                    isActiveIndex = position;
                 }
+                position++;
             }
 
 
