@@ -29,8 +29,8 @@ namespace Xfe.View.Runtime.ViewModel.Instructions {
       _injectionModel = instruction;
       Icon = "/XFE.Presentation.Styles;component/Images/inject-Icon-64.png";
       IsEditable = !instruction.IsLocked;
-      _minMeasureTime = assayInstrument.MinMeasureTime.Seconds;
-      _minMixTime = assayInstrument.MinMixTime.Seconds;
+      _minMeasureTime = (int)assayInstrument.MinMeasureTime.TotalSeconds;
+      _minMixTime = (int)assayInstrument.MinMixTime.TotalSeconds;
       IsEnabled = true;
       LoadCommands();
     }
@@ -52,6 +52,8 @@ namespace Xfe.View.Runtime.ViewModel.Instructions {
       Icon = "/XFE.Presentation.Styles;component/Images/inject-Icon-64.png";
       IsEditable = !obj.IsLocked;
       IsEnabled = obj.IsEnabled;
+      _minMeasureTime = obj._minMeasureTime;
+      _minMixTime = obj._minMixTime;
       LoadCommands();
     }
     #endregion
@@ -250,7 +252,8 @@ namespace Xfe.View.Runtime.ViewModel.Instructions {
             MixTime = assayInstrument.DefaultMixTime;
             WaitTime = assayInstrument.DefaultWaitTime;
             MeasureTime = assayInstrument.DefaultMeasureTime;
-            MeasurementCycleCount = 0;
+            _injectionModel.LoopCount = 0;
+            RaisePropertyChanged(() => MeasurementCycleCount);
           }
           else {
             // The cycle count is set before the times, so each later time setter rebuilds the
