@@ -291,7 +291,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                         int measurementInterval = ConfigurationService.Get<int>(ConfigurationSetting.MeasurementInterval);
                         int settlingMeasurements = ConfigurationService.Get<int>(ConfigurationSetting.SettlingMeasurements);
 
-                        Commands.Add(new EquilibrateCommandViewModel(new EquilibrateCommand { Duration = TimeSpan.FromMinutes((measurementInterval + settlingMeasurements) * measurementsPerCycle), IndexPosition = commandIndex }, assayInstrument));
+                        Commands.Add(new EquilibrateCommandViewModel(new EquilibrateCommand { Duration = TimeSpan.FromMinutes((measurementInterval * settlingMeasurements) * measurementsPerCycle), IndexPosition = commandIndex }, assayInstrument));
                         ++commandIndex;
                     }
                 }
