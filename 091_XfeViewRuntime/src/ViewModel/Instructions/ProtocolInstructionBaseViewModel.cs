@@ -97,8 +97,11 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
         protected ProtocolInstructionBaseViewModel(ProtocolInstructionBaseViewModel obj) : 
                 base((IXfeAssay)obj.Assay)
         {
-            // The copy gets its own empty command collection, and only IsEnabled is taken from the
-            // source.
+            // The copy gets its own empty command collection, and only the instruction and
+            // IsEnabled are taken from the source.
+            Instruction = obj.Instruction;
+            _timingList = new List<double> { 0 };
+            _currentCommand = -1;
             Commands = new System.Collections.ObjectModel.ObservableCollection<ICommandViewModelBase>();
             IsEnabled = obj.IsEnabled;
         }
@@ -410,7 +413,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                         double actualTimeBeforeEquilibrate = _timingList[steps - 1];
                         _timingList.Insert(steps, actualTimeBeforeEquilibrate);
                         _timingList.Insert(steps + 1, actualTimeBeforeEquilibrate + totalBaselineDuration);
-
+                        NumberOfProtocolSteps += totalBaselineDuration;
                         break;
                     }
                     else if (PauseBeforeCycles.Contains(i))
@@ -898,6 +901,23 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             }
         }
 
+        /// <summary>
+        /// Removes the timing entries of the pause before the given cycle, the last in the list:
+        /// its equilibrate entry, with the baseline's minutes, when it has one, then the pause entry.
+        /// </summary>
+        private void RemovePauseTimings(int cycle)
+        {
+            if (EquilibrateAfterPauses[PauseBeforeCycles.IndexOf(cycle)])
+            {
+                int numLoops = ConfigurationService.Get<int>(ConfigurationSetting.BaselineLoopCount);
+                int numMeasure = ConfigurationService.Get<int>(ConfigurationSetting.BaselineMinutes);
+                int numWait = ConfigurationService.Get<int>(ConfigurationSetting.BaselineCycleDurationMinutes);
+                _timingList.RemoveAt(_timingList.Count() - 1);
+                NumberOfProtocolSteps -= numLoops * (numWait + numMeasure);
+            }
+            _timingList.RemoveAt(_timingList.Count() - 1);
+        }
+
         private int _currentCycle;
         public int CurrentCycle
         {
@@ -940,15 +960,15 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                         double mixTime = (Instruction as MeasurementInstruction).MixTime.TotalMinutes;
                         double waitTime = (Instruction as MeasurementInstruction).WaitTime.TotalMinutes;
                         // Cycles are removed from the end in the reverse order they were added
-                        // (pause entry, then measure, wait, mix), so the list's last entries
-                        // always belong to the highest cycle.
+                        // (equilibrate and pause entries, then measure, wait, mix), so the list's
+                        // last entries always belong to the highest cycle.
                         for (int i = oldCount; i > _cycleCount; i--)
                         {
                             // A pause entry is removed only while entries remain beyond the
                             // command already running, so boundaries that have already passed are
                             // kept.
                             if (PauseBeforeCycles.Contains(i - 1) && _timingList.Count() - 1 > _currentCommand)
-                                _timingList.RemoveAt(_timingList.Count() - 1);
+                                RemovePauseTimings(i - 1);
 
                             if (measurementTime != 0)
                                 _timingList.RemoveAt(_timingList.Count() - 1);
@@ -973,7 +993,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                             for (int i = oldCount; i > _cycleCount; i--)
                             {
                                 if (PauseBeforeCycles.Contains(i - 1))
-                                    _timingList.RemoveAt(_timingList.Count() - 1);
+                                    RemovePauseTimings(i - 1);
 
                                 if (measurementTime != 0)
                                     _timingList.RemoveAt(_timingList.Count() - 1);
