@@ -188,6 +188,8 @@ namespace Xfe.View.Runtime.ViewModel
                 _wellGroup.GroupColor[1] = value[1];
                 _wellGroup.GroupColor[2] = value[2];
                 RaisePropertyChanged(() => GroupColor);
+                _groupColorBrush = null;
+                RaisePropertyChanged(() => GroupColorBrush);
             }
         }
 
@@ -197,8 +199,8 @@ namespace Xfe.View.Runtime.ViewModel
 
         public Brush GroupColorBrush
         {
-            // The brush is built once from the colour and cached; later changes to GroupColor,
-            // including through UpdateGroupProperties, do not rebuild it.
+            // The brush is built from the colour and cached until GroupColor changes,
+            // including through UpdateGroupProperties.
             get { return _groupColorBrush ?? (_groupColorBrush = ColorHelper.GetBrushFromRGB(GroupColor)); }
         }
 
@@ -590,6 +592,8 @@ namespace Xfe.View.Runtime.ViewModel
             // of copying bytes into the existing array.
             _wellGroup.GroupColor = group.GroupColor;
             RaisePropertyChanged(() => GroupColor);
+            _groupColorBrush = null;
+            RaisePropertyChanged(() => GroupColorBrush);
 
             _wellGroup.Ordinal = group.Ordinal;
             RaisePropertyChanged(() => Ordinal);
