@@ -2037,9 +2037,9 @@ namespace Mirono.View.Screening
         }
 
         /// <summary>
-        /// Despite the name, this returns the sum of Data2 plus DataError2 over the visible bars.
-        /// For example, bars 2 + 0.5 and 3 + 1 give 6.5. Hidden bars, an empty collection or a null
-        /// collection add nothing, and an exception leaves the result at 0.
+        /// Returns the largest Data2 plus DataError2 over the visible bars.
+        /// For example, bars 2 + 0.5 and 3 + 1 give 4. Hidden bars are ignored, an empty collection or a null
+        /// collection gives 0, and an exception leaves the result at 0.
         /// </summary>
         private double GetBarChartMax(ObservableCollection<IXfeBarChartData> series)
         {
@@ -2049,7 +2049,7 @@ namespace Mirono.View.Screening
             {
                 if (series != null && series.Any())
                 {
-                    result += series.Where(s => s.IsVisible).Sum(p => p.BarChartData.Data2 + p.BarChartData.DataError2);
+                    result = series.Where(s => s.IsVisible).Select(p => p.BarChartData.Data2 + p.BarChartData.DataError2).DefaultIfEmpty(0).Max();
                 }
             }
             catch (Exception ex)
@@ -2763,7 +2763,7 @@ namespace Mirono.View.Screening
             {
                 foreach (var item in BarChartData.Where(c => c.Key == channel))
                 {
-                    item.IsVisible = onOff;
+                    item.IsVisible = !onOff;
                 }
             }
         }

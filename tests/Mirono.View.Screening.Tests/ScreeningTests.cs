@@ -49,7 +49,7 @@ namespace Mirono.View.Screening.Tests
                 }
 
                 Assert.NotEqual(vm.BarChartData.First(b => b.Key == 1).BarChartData.Data2, vm.BarChartData.First(b => b.Key == 2).BarChartData.Data2);
-                Assert.Equal(vm.BarChartData.Where(b => b.IsVisible).Sum(b => b.BarChartData.Data2 + b.BarChartData.DataError2), vm.BarChartAxisScale);
+                Assert.Equal(vm.BarChartData.Where(b => b.IsVisible).Max(b => b.BarChartData.Data2 + b.BarChartData.DataError2), vm.BarChartAxisScale);
 
                 // The heat map spans the sample wells; the background well is black.
                 var samples = vm.Wells.Where(w => !w.IsBackground).ToList();
