@@ -20,7 +20,7 @@ namespace Xfe.View.Titration
             if (value != null)
             {
                 Double d = (Double)value;
-                String strvalue = value.ToString();
+                String strvalue = d.ToString(CultureInfo.InvariantCulture);
                 if (AxisType.ScaleMode == NumericScaleMode.Logarithmic)
                 {
                     // On a log axis every label reads as a power of ten, so the base is always
@@ -31,14 +31,16 @@ namespace Xfe.View.Titration
                 {
                     if (strvalue.Contains("E"))
                     {
-                        // The mantissa is kept, and "x10" is added unless it is exactly "1":
-                        // "2.5E-05" gives "2.5x10" and "1E-05" gives "1".
+                        // The mantissa is kept, and "x10" is added unless it is exactly "1", which
+                        // becomes "10": "2.5E-05" gives "2.5x10" and "1E-05" gives "10".
                         string returnvalue = strvalue.Split('E')[0];
                         if (returnvalue != "1")
                             returnvalue += "x10";
+                        else
+                            returnvalue = "10";
                         return returnvalue;
                     }
-                    else if (strvalue.Contains(".") && d < 1.0)
+                    else if (strvalue.Contains(".") && d > 0.0 && d < 1.0)
                     {
                         int count = 0;
                         while (d < 1.0)
