@@ -20,9 +20,9 @@ namespace Xfe.View.Titration
             if (value != null)
             {
                 Double d = (Double)value;
-                // ToString uses the current culture, and the "E" and "." checks below depend on
+                // ToString uses the invariant culture, and the "E" and "." checks below depend on
                 // that text form; tiny values come out as, for example, "1E-05".
-                String strvalue = value.ToString();
+                String strvalue = d.ToString(CultureInfo.InvariantCulture);
 
                 // The mode is read from the shared AxisType, not from the binding, so both
                 // converters follow the same axis setting.
@@ -37,7 +37,7 @@ namespace Xfe.View.Titration
                             returnvalue = returnvalue.Substring(1);
                         return "-" + returnvalue;
                     }
-                    else if (strvalue.Contains(".") && d<1.0)
+                    else if (strvalue.Contains(".") && d > 0.0 && d<1.0)
                     {
                         // Counts the multiplications by ten needed to reach 1 or more: 0.005 needs
                         // 3, so the result is "-3".
