@@ -44,6 +44,7 @@ namespace Xfe.View.Titration
             ErrorCorrection = preV2Data.ErrorCorrection;
             SelectedMeasurementPeriod = preV2Data.SelectedMeasurementPeriod;
             Analyte = preV2Data.Analyte;
+            AnalyteY2 = preV2Data.AnalyteY2;
 
             VerticalSplitter = preV2Data.VerticalSplitter;
             HorizontalGroupChartSplitter = preV2Data.HorizontalGroupChartSplitter;
@@ -52,6 +53,7 @@ namespace Xfe.View.Titration
             // The lists are appended into new list instances, so later edits to this object's
             // lists do not affect the source lists.
             BaseLine.AddRange(preV2Data.BaseLine);
+            BaseLineGroup = preV2Data.BaseLineGroup;
             BackgroundWells.AddRange(preV2Data.BackgroundWells);
             VisibleGroups.AddRange(preV2Data.VisibleGroups);
             SelectedGroups.AddRange(preV2Data.SelectedGroups);
