@@ -2921,10 +2921,10 @@ namespace Xfe.View.Titration
             {
                 if (series != null && series.Any())
                 {
-                    // The scale is the sum over visible bars of value plus error, not the largest
-                    // bar. Example: bars 3 ± 0.5 and 4 ± 1 give 8.5. Empty or null input gives 0.
+                    // The scale is the largest visible bar's value plus error. Example: bars
+                    // 3 ± 0.5 and 4 ± 1 give 5. Empty or null input gives 0.
                     max += series.Where(s => s.IsVisible)
-                        .Sum(p => p.BarChartData.Data2 + p.BarChartData.DataError2);
+                        .Select(p => p.BarChartData.Data2 + p.BarChartData.DataError2).DefaultIfEmpty(0).Max();
                 }
             }
             catch (Exception exception)
@@ -3858,9 +3858,9 @@ namespace Xfe.View.Titration
             {
                 foreach (var barData in BarChartData.Where(c => c.Key == channel))
                 {
-                    // In well mode an exclusion flag of true makes the bar visible. This is the
-                    // same value passed to IsExcluded on the line series above.
-                    barData.IsVisible = onOff;
+                    // In well mode an exclusion flag of true hides the bar. This is the inverse
+                    // of the value passed to IsExcluded on the line series above.
+                    barData.IsVisible = !onOff;
                 }
             }
         }
