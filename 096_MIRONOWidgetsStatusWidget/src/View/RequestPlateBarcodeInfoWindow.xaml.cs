@@ -106,6 +106,13 @@ namespace MIRONO.Widgets.StatusWidget.View
                     bool containsErrors = false;
                     string plateType = newText.Substring(11, 1);
                     bool isCorrectVessel = false;
+                    for (int i = 1; i < 11; i++)
+                    {
+                        if (newText[i] < '0' || newText[i] > '9')
+                        {
+                            containsErrors = true;
+                        }
+                    }
                     if (plateType[0] < '0' || plateType[0] > '9')
                     {
                         if (plateType[0] != 'V' && plateType[0] != 'K')
@@ -158,9 +165,16 @@ namespace MIRONO.Widgets.StatusWidget.View
                 {// last check for alpha
                     bool containsErrors = false;
                     char stepO = newText.Substring(17, 1)[0];
-                    if (firstChar < 'A' || firstChar > 'Z')
+                    if (stepO < 'A' || stepO > 'Z')
                     {
                         containsErrors = true;
+                    }
+                    for (int i = 1; i < 17; i++)
+                    {
+                        if (newText[i] < '0' || newText[i] > '9')
+                        {
+                            containsErrors = true;
+                        }
                     }
                     viewModel.EntryError = containsErrors;
                     if (containsErrors)
