@@ -221,8 +221,19 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
 
                 _displayTimer = value;
 
-                // Setting this to false after it was true also starts a new timer, because the
-                // code below runs on any change.
+                // Setting this to false after it was true stops the running countdown instead of
+                // starting another one.
+                if (!value)
+                {
+                    if (_timer != null && TimerId == 1)
+                    {
+                        _timer.Elapsed -= new ElapsedEventHandler(OnTimer);
+                        _timer.Stop();
+                        _timer.Dispose();
+                    }
+                    return;
+                }
+
                 TimerId = 1;
                 _timer = new Timer(1000);
                 _timer.Elapsed += new ElapsedEventHandler(OnTimer);
@@ -248,6 +259,17 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // it to false does nothing.
                 if (value == _displayTimer2) return;
                 _displayTimer2 = value;
+                // As with DisplayTimer, setting this back to false stops the running countdown.
+                if (!value)
+                {
+                    if (_timer != null && TimerId == 2)
+                    {
+                        _timer.Elapsed -= new ElapsedEventHandler(OnTimer2);
+                        _timer.Stop();
+                        _timer.Dispose();
+                    }
+                    return;
+                }
                 TimerId = 2;
                 _timer = new Timer(1000);
                 _timer.Elapsed += new ElapsedEventHandler(OnTimer2);
