@@ -1004,10 +1004,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             }
             else
             {
-                // On a miss, clears exactly the fields CanAcceptInput requires, so Accept stays
-                // disabled until the user fills them in. It also marks the entry as user-entered.
-                // The other coefficients keep their previous values.
-                CartridgeType = null;
+                // On a miss, clears the fields CanAcceptInput requires, except the serial's type
+                // letter, so Accept stays disabled until the user fills them in. It also marks the
+                // entry as user-entered. The other coefficients keep their previous values.
+                CartridgeType = _cartridgeType ?? string.Empty;
                 O2Coefficient0 = null;
                 O2Target = null;
                 PHCoefficient2 = null;
@@ -1047,8 +1047,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             O2Coefficient0 = ConvertCoefficientStringToDouble(analyte.Variable0);
             if (O2Coefficient0 == null)
             {
-                // CartridgeType is set to null on a cache miss, but this method only runs after a
-                // hit has assigned barcode.Type.
+                // This method only runs after a cache hit has assigned barcode.Type.
                 if (CartridgeType.Length != 0)
                 {
                     O2Coefficient0 = CartridgeService.DefaultKsvFromCartridgeType(CartridgeType);
