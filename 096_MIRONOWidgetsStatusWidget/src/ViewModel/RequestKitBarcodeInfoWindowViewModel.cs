@@ -665,9 +665,11 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             string str;
             // The kit barcode part is 19 or 20 characters long, and the SW # follows after the "@"
             // separator. If position 19 is "@", the kit part is characters 0-18; otherwise it is
-            // 0-19 and the separator is at position 20. A barcode shorter than 20 characters makes
-            // Substring throw.
-            if (barcode.Substring(19, 1) == "@")
+            // 0-19 and the separator is at position 20. A barcode shorter than 20 characters is
+            // all kit part, with no SW #.
+            if (barcode.Length < 20)
+                str = barcode;
+            else if (barcode.Substring(19, 1) == "@")
             {
                 str = barcode.Substring(0, 19);
                 SWID = barcode.Substring(20, barcode.Length - 20);
@@ -675,7 +677,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             else
             {
                 str = barcode.Substring(0, 20);
-                SWID = barcode.Substring(21, barcode.Length - 21);
+                SWID = barcode.Length > 21 ? barcode.Substring(21, barcode.Length - 21) : string.Empty;
             } 
             PartNumber = BarcodeDecoder.KitPartNumberFromKitBarcode(str);
             LotNumber = BarcodeDecoder.KitLotNumberFromKitBarcode(str);
