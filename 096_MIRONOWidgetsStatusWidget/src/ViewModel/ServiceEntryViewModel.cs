@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Globalization;
 using System.Text;
 using System.Windows;
 using Microsoft.Practices.Prism.ViewModel;
@@ -50,8 +51,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             }
 
             // A date string in any other layout throws here and stops construction. The parse uses
-            // the current culture through the null provider.
-            EntryDate = DateTime.ParseExact(dateString, "MM/dd/yyyy", null);
+            // the invariant culture.
+            EntryDate = DateTime.ParseExact(dateString, "MM/dd/yyyy", CultureInfo.InvariantCulture);
         }
 
         #region Properties
