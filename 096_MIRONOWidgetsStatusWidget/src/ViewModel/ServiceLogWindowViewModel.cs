@@ -374,14 +374,14 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         }
 
         /// <summary>
-        /// Entries are written with the current culture's short date. ServiceEntryViewModel parses
+        /// Entries are written as MM/dd/yyyy with the invariant culture. ServiceEntryViewModel parses
         /// dates as MM/dd/yyyy, so this format has to agree with that parser.
         /// </summary>
         public void ExecuteAddServiceEntry(object arg)
         {
             // Create a service log entry
             var serviceEntry = new ServiceLogEntry();
-            serviceEntry.Date = DateTime.Now.ToShortDateString();
+            serviceEntry.Date = DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             // Both name parts are stored as one "first, last" string, so the log keeps no separate
             // name fields.
             serviceEntry.FSE = FSE + ", " + FSE2;
@@ -428,9 +428,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             // Get the file name
             var filter = "Excel files (*.xlsx)|*.xlsx";
-            // The filename is passed on without a check, so a cancelled dialog also reaches
-            // ExportServiceLog.
+            // A cancelled dialog gives no filename, and then nothing is exported.
             var filename = DialogService.GetSaveFileName("Export Service Log", filter, "", true);
+            if (string.IsNullOrEmpty(filename))
+                return;
 
             // Extract the service entries to write out
             var addToList = new List<ServiceLogEntry>();
