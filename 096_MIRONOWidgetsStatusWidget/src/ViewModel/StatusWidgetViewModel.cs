@@ -1013,7 +1013,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                                 Description = e.MessageText,
                                 IsNegativeButtonVisible = true, 
                                 NegativeButtonLabel = GetCancelLabel(e),
-                                IsPositiveButtonVisible = false
+                                IsPositiveButtonVisible = true
                             };
 
                             break;
