@@ -95,6 +95,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             {
                 _isDirty = true;
                 _trayTargetTemperatureDriftOn = value;
+                // A flip the user makes re-enables Save. OnUpdateToggle's read-back runs on a
+                // background thread, where a button's CanExecuteChanged handler must not run.
+                if (System.Windows.Application.Current.Dispatcher.CheckAccess())
+                    SaveCommand.OnCanExecuteChanged();
                 RaisePropertyChanged(() => TrayTargetTemperatureDriftOn);
                 RaisePropertyChanged(() => TrayTargetTemperatureDriftOnLabel);
             }
@@ -202,7 +206,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             // Only the value before the step is checked, so a drift that is not on the 0.1 grid
             // can pass Max by less than one step; for example, 1.95 becomes 2.05 when Max is 2.0.
-            TemperatureDrift = TemperatureDrift + 0.1; 
+            TemperatureDrift = (double)((decimal)TemperatureDrift + 0.1m); 
         }
 
         /// <summary>
@@ -235,7 +239,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         protected virtual void ExecuteToleranceMinus(object arg)
         {
             // The same rule applies here: the step can fall below Min by less than 0.1.
-            TemperatureDrift = TemperatureDrift - 0.1;
+            TemperatureDrift = (double)((decimal)TemperatureDrift - 0.1m);
         }
 
         /// <summary>
