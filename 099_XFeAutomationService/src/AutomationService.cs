@@ -276,6 +276,7 @@ namespace XFeAutomationService
                 string errMsg = string.Empty;
                 errMsg = string.Format("Run Request Error!!! Illegal Transition: Current State: {0}, Tray Status: {1}.", stateMachine.State.ToString(), TrayStatus.ToString());
                 ErrorList.Add(errMsg);
+                return false;
             }
             return true;
         }
@@ -296,6 +297,7 @@ namespace XFeAutomationService
                 string errMsg = string.Empty;
                 errMsg = string.Format("Cancel Request Error!!! Illegal Transition: Current State: {0}, Tray Status: {1}.", stateMachine.State.ToString(), TrayStatus.ToString());
                 ErrorList.Add(errMsg);
+                return false;
             }
             return true;
         }
