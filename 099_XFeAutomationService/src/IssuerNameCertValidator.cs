@@ -22,6 +22,7 @@ namespace XFeAutomationService
             {
                 throw new ArgumentNullException("certificate");
             }
+            X509CertificateValidator.ChainTrust.Validate(certificate);
             if (allowedIssuerName != certificate.IssuerName.Name)
             {
                 throw new SecurityTokenValidationException("Certificate was not issued by a trusted issuer");
