@@ -155,8 +155,8 @@ namespace XFeAutomationService
 
                 // Add MEX endpoint
                 ServiceMetadataBehavior metadataBehavior = new ServiceMetadataBehavior();
-                metadataBehavior.HttpGetEnabled = true;
-                metadataBehavior.HttpsGetEnabled = true;
+                metadataBehavior.HttpGetEnabled = !this.UseSSL();
+                metadataBehavior.HttpsGetEnabled = this.UseSSL();
                 this.selfHost.Description.Behaviors.Add(metadataBehavior);
 
                 // Add the ServiceDiscoveryBehavior
