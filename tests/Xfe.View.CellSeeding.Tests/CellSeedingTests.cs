@@ -2,6 +2,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DocumentFormat.OpenXml.Packaging;
@@ -41,7 +42,7 @@ namespace Xfe.View.CellSeeding.Tests
             container = new CompositionContainer(new TypeCatalog(typeof(VisualizationViewModel), typeof(CellSeedingViewModel)), program.Container);
         }
 
-        private VisualizationViewModel Open()
+        private VisualizationViewModel Open(List<double> normalization = null)
         {
             XfeAssay assay = NewAssay();
             WellGroup sample = assay.Groups.Single(g => g.Ordinal == 2);
@@ -55,7 +56,7 @@ namespace Xfe.View.CellSeeding.Tests
                 view.Initialize();
                 vm.SelectectedDisplayMode = vm.AvailableDisplayModes.First(m => m.SourceType == SourceType.Group);
                 view.SetAssay(assay);
-                view.InitializeView(null, string.Empty, 1);
+                view.InitializeView(normalization, normalization == null ? string.Empty : "cells", 1);
             });
             WaitFor(() => vm.EcarRateData.Count == 1 && vm.EcarRateData[0].Data.Count == 1);
             return view;
@@ -78,6 +79,18 @@ namespace Xfe.View.CellSeeding.Tests
             // The axis reaches at least the lower plus the upper target, so the target markers show.
             Assert.Equal(100, OnUi(() => vm.EcarSettings.Y1AutoMax), 9);
             Assert.Equal(2, vm.EcarRangeHighlights.Count);
+        }
+
+        [Fact]
+        public void NormalizedTheRateAxisNamesItsLabelOnceHoweverOftenItIsRedrawn()
+        {
+            CellSeedingViewModel vm = Open(new List<double> { 3, 5, 4 }).VM;
+            OnUi(() => vm.Refresh());
+            WaitFor(() => vm.EcarRateData.Count == 1 && vm.EcarRateData[0].Data.Count == 1);
+
+            string title = OnUi(() => vm.EcarSettings.Y1AxisTitle);
+            Assert.EndsWith("/cells)", title);
+            Assert.Equal(title.IndexOf("cells"), title.LastIndexOf("cells"));
         }
 
         [Fact]
