@@ -124,6 +124,20 @@ namespace Xfe.View.OcrVsEcar.Tests
             Assert.Equal(new[] { 0, 1, 2 }, OnUi(() => vm.LineChartPrimarySeries.Select(s => s.Key).OrderBy(k => k).ToArray()));
             AssertPoint(10, Ocr(1), Point(vm, 1));
             AssertPoint(20, Ocr(2), Point(vm, 2));
+            // Each well's series is labelled with the well's name, as the graph data export writes it.
+            Assert.Equal(OnUi(() => vm.Wells[2].WellText), OnUi(() => vm.LineChartPrimarySeries.Single(s => s.Key == 2).Tag));
+        }
+
+        [Fact]
+        public void SelectingAWellLeavesItsGroupMatesUnselected()
+        {
+            OcrVsEcarViewModel vm = Open(SourceType.Well).LocalViewModel;
+
+            OnUi(() => vm.WellSelection(1, true));
+
+            Assert.True(OnUi(() => vm.Wells[1].IsSelected));
+            Assert.False(OnUi(() => vm.Wells[2].IsSelected));
+            Assert.False(OnUi(() => vm.LineChartPrimarySeries.Single(s => s.Key == 2).IsSelected));
         }
 
         [Fact]
