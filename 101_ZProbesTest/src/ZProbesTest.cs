@@ -519,17 +519,28 @@ namespace ZProbesTest
                         "A cartridge is already loaded. Do you want to use this cartridge?",
                         TestAnswerType.YesNo);
 
-                // Answering No aborts the test. Answering Yes uses the loaded cartridge.
-                if (TR == TestAnswer.No)
+                // Answering Yes keeps the loaded cartridge. Answering No goes through an unload
+                // prompt, so a fresh cartridge is then loaded below. Any other answer aborts.
+                if (TR != TestAnswer.Yes && TR != TestAnswer.No)
                     {
                         AbortTest();
                         CompleteTest();
                         return;
                     }
+                else if (TR == TestAnswer.No)
+                    {
+                        if (UnloadCartridge(_position, _range,
+                                            "Please remove the plate and cartridge from the thermal tray. Press OK when it is done.",
+                                            true, true, ClientAttentionRequest.MotorClientAttentionPressOK, false))
+                        {
+                            return;
+                        }
+                    }
                 }
 
 
-                // A cartridge is loaded when none is in.
+                // Checked again after the branch above, because the unload may have removed the
+                // cartridge.
                 if (!Controller.CartridgeDetected)
                 {
                     if (LoadCartridge(true,
@@ -981,11 +992,22 @@ namespace ZProbesTest
                     }
                 }
 
-                // Unlike the 96 and 8 well paths, this branch never moves the motor. It only
-                // updates the tracked height, so every 24-well reading is taken at the same
-                // physical height.
                 if (position >= 1)
                 {
+                    int direction = 1;
+                    long moveTo = Math.Abs(_currentHeight - _Positions[position]);
+
+                    if (_currentHeight < _Positions[position])
+                    {
+                        direction = 0;
+                    }
+
+                    if ((bool)TestParameters[4].Value == false)
+                    {
+                        Controller.ControllerMotor.MoveMotorNumSteps(MotorAxis.Z, direction,
+                                                                     moveTo, _Positions[position]);
+                    }
+
                     if (position == 1 && (bool)TestParameters[5].Value == false)
                     {
                         Controller.ControllerMonitoring.StripperStatus = false;
