@@ -61,6 +61,21 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
+        public void Run_MovesTheProbesToEachHeightItReadsAt()
+        {
+            // Heights 12000 (the cartridge's) and 11000.
+            DiagnosticHarness.SetParameter(test, "MaximumDistance", 1000, 1000);
+            DiagnosticHarness.SetParameter(test, "StepSize", 2000, 500);
+            harness.EO.Setup(e => e.ReadHighGains("O2")).Returns(() => new List<long> { 1, 1, 1, 1 });
+            harness.EO.Setup(e => e.ReadLowGains("O2")).Returns(() => new List<long> { 7, 7, 7, 7 });
+
+            Assert.Equal(TestResult.Passed, program.Run(test));
+
+            Assert.Equal(new List<long> { 12000, 11000 }, DiagnosticHarness.Field<List<long>>(test, "_Positions"));
+            harness.Motor.Verify(m => m.MoveMotorNumSteps(MotorAxis.Z, It.IsAny<long>(), It.IsAny<long>(), 11000), Times.Once());
+        }
+
+        [Fact]
         public void Run_AbortsWhenTheCalibrationFailsBeforeAnyReading()
         {
             harness.Controller.Setup(c => c.DoCalibration(It.IsAny<IList<string>>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<bool>(),
