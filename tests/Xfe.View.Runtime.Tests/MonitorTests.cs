@@ -91,6 +91,21 @@ namespace Xfe.View.Runtime.Tests
         }
 
         [Fact]
+        public void PauseNeedsThePermissionInAMeasurementAndAnInjection()
+        {
+            program.Security.Setup(s => s.CanDo(Permission.Assay_Pause)).Returns(false);
+            AssayMonitorViewModel monitor = program.Monitor(RuntimeProgram.NewAssay());
+            var measure = OnUi(() => (MeasureInstructionViewModel)monitor.ProtocolItems[0]);
+            var injection = OnUi(() => (InjectionInstructionViewModel)monitor.ProtocolItems[1]);
+
+            OnUi(() => { measure.CurrentCycle = 1; monitor.CurrentInstruction = measure; });
+            Assert.False(OnUi(() => monitor.PauseRunningAssayCommand.CanExecute(null)));
+
+            OnUi(() => { injection.CurrentCycle = 1; monitor.CurrentInstruction = injection; });
+            Assert.False(OnUi(() => monitor.PauseRunningAssayCommand.CanExecute(null)));
+        }
+
+        [Fact]
         public void TheInstructionEditorChangesTheCyclesOfTheRunAndItsTimeline()
         {
             XfeAssay assay = RuntimeProgram.NewAssay();
