@@ -125,6 +125,35 @@ namespace Xfe.View.Titration.Tests
             Assert.Equal(NumericScaleMode.Logarithmic, OnUi(() => vm.DoseSettings.XAxisType));
         }
 
+        /// <summary>The bar chart starts by well: background 2, the 1 µM well 10, the 5 µM well 20.</summary>
+        private TitrationViewModel OpenBars()
+        {
+            TitrationViewModel vm = Open(TitrationAssay()).LocalViewModel;
+            WaitFor(() => vm.BarChartData.Count == 3 && vm.BarChartData.All(b => b.BarChartData.Data2 > 0));
+            return vm;
+        }
+
+        [Fact]
+        public void TheBarChartAxisEndsAtTheTallestBar()
+        {
+            TitrationViewModel vm = OpenBars();
+
+            Assert.Equal(20.0, OnUi(() => vm.BarChartAxisScale), 9);
+        }
+
+        [Fact]
+        public void ExcludingAWellHidesItsBarAndIncludingItShowsItAgain()
+        {
+            TitrationViewModel vm = OpenBars();
+
+            OnUi(() => vm.SetWellExclusion(vm.Wells[1], true));
+            Assert.False(OnUi(() => vm.BarChartData.Single(b => b.Key == 1).IsVisible));
+            Assert.True(OnUi(() => vm.BarChartData.Single(b => b.Key == 2).IsVisible));
+
+            OnUi(() => vm.SetWellExclusion(vm.Wells[1], false));
+            Assert.True(OnUi(() => vm.BarChartData.Single(b => b.Key == 1).IsVisible));
+        }
+
         [Fact]
         public void TheCompoundListSelectsACompoundOfItsOwnAssayOnly()
         {
