@@ -329,17 +329,16 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections
         }
 
         /// <summary>
-        /// Setting Concentration here can publish GroupConcentrationChangeEvent while Reagent
-        /// already holds the new compound name, so listeners receive the new name with the old
-        /// concentration.
+        /// Concentration is set before Reagent, so a GroupConcentrationChangeEvent published here
+        /// carries the compound that the old concentration belonged to.
         /// </summary>
         public void SetReagent          (Compound compound)
         {
             try
             {
                 PortContentName = compound.Name;
-                Reagent = compound.CompoundName;
                 Concentration = compound.WorkingConcentration;
+                Reagent = compound.CompoundName;
                 ConcentrationUnit = compound.WorkingUnitMeasure;
                 SolventPercentage = compound.SolventPercentage;
                 Solvent = compound.Solvent;
@@ -387,10 +386,10 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections
             if (compound != null)
             {
                 PortContentName = compound.Name;
+                Concentration = compound.WorkingConcentration;
                 Reagent = compound.CompoundName;
                 Solvent = compound.Solvent;
                 SolventPercentage = compound.SolventPercentage;
-                Concentration = compound.WorkingConcentration;
                 ConcentrationUnit = compound.WorkingUnitMeasure;
                 // Saves the loaded values straight back with the event flag set, so catalogue
                 // listeners are notified after a load.
