@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups.Conditions;
 using MIRONO.Client.Domain.Assay.Protocol;
 using MIRONO.Infrastructure.Events;
 using Moq;
 using Xfe.View.Base.ViewModel.ConditionsGroupsPlate;
+using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.BioMaterial;
 using Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups;
 using Xfe.View.Base.ViewModel.Protocol;
 using Xfe.View.Design.ViewModel.AssayDesign.Protocol;
@@ -65,6 +67,20 @@ namespace Xfe.View.Base.Tests
         }
 
         [Fact]
+        public void RenamingAConditionToANameInUseIsRefused()
+        {
+            var assay = _program.NewAssay();
+            var cells = new BioMaterialStrategyViewModel(assay, assay.AssayStrategies.BioMaterialStrategy);
+            cells.AddCondition();
+            cells.AddCondition();
+
+            cells.Conditions[1].ConditionName = "Cell Type 1";
+
+            Assert.Equal(new[] { "Cell Type 1", "Cell Type 2" }, assay.AssayStrategies.BioMaterialStrategy.Conditions.Select(c => c.ConditionName));
+            _program.Dialogs.Verify(d => d.ShowWarning("Name in Use", It.IsAny<string>(), "Ok"), Times.Once);
+        }
+
+        [Fact]
         public void AStepThatTakesTheProtocolPastTheInstrumentsTimeLimitIsRefused()
         {
             _program.Instrument.SetupGet(i => i.AssayDurationLimitInHours).Returns(1);
@@ -122,6 +138,45 @@ namespace Xfe.View.Base.Tests
             Assert.Equal(new[] { "Initialization", "Injection", "Baseline" }, assay.Protocol.Instructions.Select(i => i.InstructionName));
             Assert.Equal(new[] { 1, 2, 3 }, assay.Protocol.Instructions.Select(i => i.Position));
             Assert.Empty(((InjectionInstruction)assay.Protocol.Instructions[1]).AssociatedPorts);
+        }
+
+        [Fact]
+        public void RemovingAMiddleCommandOfACycleNumbersTheRestWithoutAGap()
+        {
+            var assay = _program.NewAssay();
+            AssayHelper.AddCustomCycleInstruction(assay, "Cycle", false);
+            var cycle = _program.DesignPart<AssayDesignProtocolViewModel>(assay).ProtocolDesignItems.OfType<CustomInstructionViewModel>().Single();
+            cycle.AddMixCommand.Execute(null);
+            cycle.AddWaitCommand.Execute(null);
+            cycle.AddMixCommand.Execute(null);
+            cycle.AddWaitCommand.Execute(null);
+            _program.Dialogs.Setup(d => d.Question("Are you sure?", It.IsAny<string>(), "Yes", "No")).Returns(true);
+
+            cycle.SelectedCommand = cycle.Commands[1];
+            cycle.RemoveItemCommand.Execute(null);
+
+            var commands = ((CustomCycleInstruction)cycle.Instruction).InstrumentCommands.OrderBy(c => c.IndexPosition);
+            Assert.Equal(new[] { 1, 2, 3 }, commands.Select(c => c.IndexPosition));
+            Assert.Equal(new[] { "MixCommand", "MixCommand", "WaitCommand" }, commands.Select(c => c.GetType().Name));
+        }
+
+        [Fact]
+        public void ACopiedCycleRemovesTheCommandThatIsSelected()
+        {
+            var assay = _program.NewAssay();
+            AssayHelper.AddCustomCycleInstruction(assay, "Cycle", false);
+            var protocol = _program.DesignPart<AssayDesignProtocolViewModel>(assay);
+            var cycle = protocol.ProtocolDesignItems.OfType<CustomInstructionViewModel>().Single();
+            cycle.AddMixCommand.Execute(null);
+            cycle.AddWaitCommand.Execute(null);
+            protocol.ExecuteDuplicateInstruction(cycle);
+            var copy = protocol.ProtocolDesignItems.OfType<CustomInstructionViewModel>().Last();
+            _program.Dialogs.Setup(d => d.Question("Are you sure?", It.IsAny<string>(), "Yes", "No")).Returns(true);
+
+            copy.SelectedCommand = copy.Commands[1];
+            copy.RemoveItemCommand.Execute(null);
+
+            Assert.Equal(new[] { "MixCommand" }, ((CustomCycleInstruction)copy.Instruction).InstrumentCommands.Select(c => c.GetType().Name));
         }
     }
 }

@@ -104,6 +104,25 @@ namespace Xfe.View.Design.Tests
             Assert.False(summary.IsAllSet);
         }
 
+        [Fact]
+        public void RemovingAllGroupsKeepsTheBackgroundAndEmptiesTheGroupList()
+        {
+            OpenNewAssay();
+            var editor = _program.DesignPart<PlateMapViewModel>().GroupEditor;
+            _program.Dialogs.Setup(d => d.Question("Are you sure?", It.IsAny<string>(), "Yes", "No")).Returns(true);
+
+            var groups = _program.OnUi(() =>
+            {
+                editor.AddGroupCommand.Execute(null);
+                editor.AddGroupCommand.Execute(null);
+                editor.RemoveAllGroupsCommand.Execute(null);
+                return editor.Groups.Select(g => g.GroupName).ToList();
+            });
+
+            Assert.Equal(new[] { "Background" }, groups);
+            Assert.Equal(new[] { "Background" }, _program.Assay.Groups.Select(g => g.GroupName));
+        }
+
         private DesignFrameViewModelBase OpenNewAssay() =>
             _program.Open<IDesignFrameViewModel, DesignFrameViewModelBase>(typeof(IStandardDesignFrameView), Regions.WorkspaceRegion,
                 _program.CreateRequest(_program.Kit.Object.Id));
