@@ -331,7 +331,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     {
                         // also find the group associated with wellindex
                         WellGroup group = AssayHelper.GetGroupForWell(this.Assay, DataQCWells[_currentErrorView.WellIndex].Channel);
-                        _displayedGroup = group.GroupName;
+                        if (group != null) _displayedGroup = group.GroupName;
                         // Matching is by display name. If no available data mode has the worst
                         // analyte's name, the selected analyte is left unchanged.
                         foreach (ICalculationDataType analyte in AvailableDataModes)
@@ -343,7 +343,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                                 break;
                             }
                         }
-                        _displayedGroup = group.GroupName;
+                        if (group != null) _displayedGroup = group.GroupName;
                     }
 
                     // Only the first test whose id matches the current error view's test is
