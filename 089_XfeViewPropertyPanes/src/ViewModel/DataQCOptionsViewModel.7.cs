@@ -361,7 +361,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             }
 
                             WellGroup selectedGroup = AssayHelper.GetGroupForWell(Assay, DataQCWells[SelectedWellIndex].Channel);
-                            List<Well> groupWells = AssayHelper.GetWellsForGroup(Assay, selectedGroup.Ordinal);
+                            List<Well> groupWells = selectedGroup == null ? new List<Well>() : AssayHelper.GetWellsForGroup(Assay, selectedGroup.Ordinal);
 
                             // The check below looks only at the selected well's points. Any
                             // confidence other than exactly 1 counts as an error on the graph.
