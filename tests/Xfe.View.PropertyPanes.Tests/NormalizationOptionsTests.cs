@@ -95,5 +95,34 @@ namespace Xfe.View.PropertyPanes.Tests
             Assert.Equal(0, published);
             dialogs.Verify(d => d.ShowMessage(It.Is<string>(m => m.Contains("Scale Factor")), "OK"), Times.Once());
         }
+
+        [Fact]
+        public void ImportingCountsThatIncludeAWellInNoGroupMarksThemImportedAndTakesTheImagerFlags()
+        {
+            // Well 2 is left in no group, and the imager counted cells in it as in the others.
+            assay.Plate.Wells[2].ParentGroup = null;
+            var cyclone = new Mock<ICycloneDataService>();
+            cyclone.Setup(c => c.GetCountsForPlate(It.IsAny<string>())).Returns(new Dictionary<string, long> { { "A01", 100 }, { "A02", 200 }, { "A03", 300 } });
+            cyclone.Setup(c => c.GetFlags(It.IsAny<string>())).Returns(new Dictionary<string, ImageFlags>());
+            var configuration = new Mock<IConfigurationService>();
+            configuration.Setup(c => c.Get<double>(It.IsAny<ConfigurationSetting>())).Returns(1);
+            var batch = new CompositionBatch();
+            batch.AddExportedValue<IEventAggregator>(events);
+            batch.AddExportedValue(dialogs.Object);
+            batch.AddExportedValue(cyclone.Object);
+            batch.AddExportedValue(configuration.Object);
+            using (var imaging = new CompositionContainer())
+            {
+                imaging.Compose(batch);
+                ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(imaging));
+                var importing = new NormalizationOptionsViewModel();
+                ((IAnalysisPropertyPane)importing).SetAssay(assay);
+
+                importing.ExecuteImport(null);
+
+                cyclone.Verify(c => c.GetFlags(It.IsAny<string>()), Times.Once());
+                Assert.False(importing.ImportButtonEnabled);
+            }
+        }
     }
 }
