@@ -1710,12 +1710,19 @@ namespace XfeExportService
                 return "Valid";
             }
             DateTime valid;
+            // A lot shorter than five characters, or whose first five characters are not numbers,
+            // cannot be dated and gives "???".
+            if (Assay.Cartridge.Lot.Length < 5)
+            {
+                return "???";
+            }
             string date = Assay.Cartridge.Lot.Substring(0, 3);
             string year = Assay.Cartridge.Lot.Substring(3, 2);
-            // int.Parse throws on non-digit characters, and Substring throws on lots shorter than
-            // five characters; neither is caught here.
-            int day = int.Parse(date);
-            int cyear = int.Parse(year);
+            int day, cyear;
+            if (!int.TryParse(date, out day) || !int.TryParse(year, out cyear))
+            {
+                return "???";
+            }
             if (day < 1 || day > 366)
             {
                 return "Valid";
@@ -1764,11 +1771,17 @@ namespace XfeExportService
                 return "Valid";
             }
             DateTime valid;
-            // Five-character-minimum assumption as above: a shorter lot throws in Substring.
+            if (Assay.Plate.Lot.Length < 5)
+            {
+                return "???";
+            }
             string date = Assay.Plate.Lot.Substring(0, 3);
             string year = Assay.Plate.Lot.Substring(3, 2);
-            int day = int.Parse(date);
-            int cyear = int.Parse(year);
+            int day, cyear;
+            if (!int.TryParse(date, out day) || !int.TryParse(year, out cyear))
+            {
+                return "???";
+            }
             if (day < 1 || day > 366)
             {
                 return "Valid";
