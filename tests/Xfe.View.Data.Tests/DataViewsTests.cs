@@ -228,6 +228,18 @@ namespace Xfe.View.Data.Tests
         }
 
         [Fact]
+        public void AnImportedPlateLotOfFourDigitsHasNoValidityAndTheEventLogStillShowsTheRest()
+        {
+            XfeAssay assay = Assay();
+            assay.Plate.Lot = "1234";     // as an XFD file's consumable info may hold it
+            assay.InstrumentSerialNumber = "X1";
+            CommandHistoryViewModel log = Tab<CommandHistoryViewModel>(Open(assay));
+
+            Assert.Equal("???", log.PlateValidity);
+            Assert.Equal("X1", log.DeviceSerial);
+        }
+
+        [Fact]
         public void NormalizedRatesAreDividedByEachWellsValueTimesTheFactorButRawDataIsNot()
         {
             XfeAssay assay = Assay();
