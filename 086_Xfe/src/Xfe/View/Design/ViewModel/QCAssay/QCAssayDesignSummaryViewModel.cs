@@ -414,9 +414,9 @@ namespace Xfe.View.Design.ViewModel.QCAssay
 		{
 			var status = args.Status;
 			TraceHelper.WriteInfo("OnAutomationStateChangeEvent; " + args.Message);
-			// Only RunningIndefinitely starts the run. It goes through the same confirmation
-			// dialog as the Run button.
-			if (status == AutomationStateChangeEventType.RunningIndefinitely)
+			// Only RunningIndefinitely starts the run. It goes through the same checks and
+			// confirmation dialog as the Run button.
+			if (status == AutomationStateChangeEventType.RunningIndefinitely && CanRunAssay(null))
 			{
 				// automation service successfully started, now start the plate
 				try
