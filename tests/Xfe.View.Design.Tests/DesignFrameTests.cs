@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Windows;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
@@ -79,6 +80,32 @@ namespace Xfe.View.Design.Tests
             Assert.Equal(new[] { "Design", "Design" }, offered);
             Assert.Equal(new[] { "Existing.asyt" }, Directory.GetFiles(templates).Select(Path.GetFileName));
             Assert.Equal("New", _program.Assay.AssayTemplate);
+        }
+
+        [Fact]
+        public void ClosingWithASaveThatFailsKeepsTheAssayInTheFrame()
+        {
+            OpenNewAssay();
+            // A folder where the template file would go: the file cannot be written.
+            Directory.CreateDirectory(_program.Folder + "Templates/Glycolysis.asyt");
+            _program.Dialogs.Setup(d => d.WarningQuestion("Save Assay", It.IsAny<string>(), "Yes", "No", true)).Returns(true);
+            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((model, owner) =>
+                {
+                    var dialog = (SaveTemplateViewModel)model;
+                    dialog.Name = "Glycolysis";
+                    dialog.SaveCommand.Execute(null);
+                })
+                .Returns(true);
+
+            // Off the UI thread, as the save above.
+            _program.Events.GetEvent<AssayCloseEvent>().Publish(new AssayCloseArgs(System.Guid.Empty, "Design.asyt", RibbonTabType.Design));
+
+            _program.Dialogs.Verify(d => d.Show("Invalid Path", It.IsAny<string>(), MessageBoxButton.OK, MessageBoxImage.Exclamation), Times.Once);
+            // The frame still holds the assay: once the folder is out of the way, the ribbon's Save saves it.
+            Directory.Delete(_program.Folder + "Templates/Glycolysis.asyt");
+            _program.Events.GetEvent<DesignTabButtonClickEvent>().Publish(new DesignTabButtonClick(0, "Design.asyt", DesignTabButtonEventType.Save));
+            Assert.True(File.Exists(_program.Folder + "Templates/Glycolysis.asyt"));
         }
 
         [Fact]
