@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
@@ -138,6 +140,25 @@ namespace MIRONO.Widgets.Tests
         }
 
         [Fact]
+        public void TolerancePlusOfTheAlarmWindowStopsAtTheConfiguredMaximum()
+        {
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDrift, "0.5");
+            _program.Settings.Set(ConfigurationSetting.TrayTargetTemperatureDriftMax, "1");
+            double drift = 0;
+            WhenShown<ITrayTemperatureAlarmStatusWindow, TrayTemperatureAlarmStatusViewModel>(alarm =>
+            {
+                // The user presses plus until the button is disabled.
+                for (int i = 0; i < 20 && alarm.TolerancePlus.CanExecute(null); i++)
+                    alarm.TolerancePlus.Execute(null);
+                drift = alarm.TemperatureDrift;
+            });
+
+            Request(ClientAttentionRequest.TemperatureError, "Temperature is out of acceptable range.");
+
+            Assert.Equal(1.0, drift);
+        }
+
+        [Fact]
         public void AttentionRequestShowsAMessageBoxWhoseAnswerResumesTheAssay()
         {
             MessageBoxViewModel shown = null;
@@ -260,6 +281,32 @@ namespace MIRONO.Widgets.Tests
 
             _program.MetricsLog.Verify(m => m.WriteFSEEntry(It.Is<ServiceLogEntry>(e => e.FSE == "Ada, Byron" && e.Service == "Replaced the tray motor")));
             Assert.Contains(ClientAttentionRequest.ServiceRequired, requests);
+        }
+
+        [Fact]
+        public void ServiceEntryAddedUnderACultureWithDotDatesShowsTodaysDate()
+        {
+            _program.MetricsLog.Setup(m => m.ReadAllServiceEntries()).Returns(new List<ServiceLogEntry>());
+            var shown = new List<DateTime>();
+            WhenShown<IServiceLogWindow, ServiceLogWindowViewModel>(log =>
+            {
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    log.RefreshServiceDescription("Description", "Replaced the tray motor");
+                    log.ExecuteAddServiceEntry(null);
+                    shown.AddRange(log.ServiceLogEntries.Select(e => e.EntryDate));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+            });
+
+            Request(ClientAttentionRequest.ShowServiceLog, "Display the service Log.");
+
+            Assert.Equal(new[] { DateTime.Today }, shown);
         }
 
         [Fact]
