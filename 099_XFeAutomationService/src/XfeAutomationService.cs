@@ -4,6 +4,7 @@ namespace XFeAutomationService
     using System.ComponentModel;
     using System.ComponentModel.Composition;
     using System.Diagnostics;
+    using System.Globalization;
     using System.Net.NetworkInformation;
     using System.ServiceModel;
     using System.ServiceModel.Description;
@@ -102,7 +103,7 @@ namespace XFeAutomationService
             TraceHelper.WriteInfo("StartWSHttp; Starting Automation Service.");
 
             ServiceLogEntry serviceLog = new ServiceLogEntry();
-            serviceLog.Date = DateTime.Now.ToShortDateString();
+            serviceLog.Date = DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             serviceLog.FSE = "User";
             serviceLog.Service = "Automation Service Started.";
 
@@ -260,7 +261,7 @@ namespace XFeAutomationService
                 TraceHelper.WriteInfo("Stop; Stopping Automation Service.");
 
                 ServiceLogEntry serviceLog = new ServiceLogEntry();
-                serviceLog.Date = DateTime.Now.ToShortDateString();
+                serviceLog.Date = DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                 serviceLog.FSE = "User";
                 serviceLog.Service = "Automation Service Stopped.";
 
