@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Windows;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Presentation.Abstraction;
 using MIRONO.Presentation.Controls;
@@ -82,6 +83,32 @@ namespace Xfe.View.Design.Tests
         }
 
         [Fact]
+        public void ClosingWithASaveThatFailsKeepsTheAssayInTheFrame()
+        {
+            OpenNewAssay();
+            // A folder where the template file would go: the file cannot be written.
+            Directory.CreateDirectory(_program.Folder + "Templates/Glycolysis.asyt");
+            _program.Dialogs.Setup(d => d.WarningQuestion("Save Assay", It.IsAny<string>(), "Yes", "No", true)).Returns(true);
+            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((model, owner) =>
+                {
+                    var dialog = (SaveTemplateViewModel)model;
+                    dialog.Name = "Glycolysis";
+                    dialog.SaveCommand.Execute(null);
+                })
+                .Returns(true);
+
+            // Off the UI thread, as the save above.
+            _program.Events.GetEvent<AssayCloseEvent>().Publish(new AssayCloseArgs(System.Guid.Empty, "Design.asyt", RibbonTabType.Design));
+
+            _program.Dialogs.Verify(d => d.Show("Invalid Path", It.IsAny<string>(), MessageBoxButton.OK, MessageBoxImage.Exclamation), Times.Once);
+            // The frame still holds the assay: once the folder is out of the way, the ribbon's Save saves it.
+            Directory.Delete(_program.Folder + "Templates/Glycolysis.asyt");
+            _program.Events.GetEvent<DesignTabButtonClickEvent>().Publish(new DesignTabButtonClick(0, "Design.asyt", DesignTabButtonEventType.Save));
+            Assert.True(File.Exists(_program.Folder + "Templates/Glycolysis.asyt"));
+        }
+
+        [Fact]
         public void TheReviewRefusesToRunAProtocolThatFailsValidation()
         {
             _program.Proxy.SetupGet(p => p.IsConnectedToInstrument).Returns(true);
@@ -102,6 +129,25 @@ namespace Xfe.View.Design.Tests
             Assert.False(_program.OnUi(() => summary.RunAssayCommand.CanExecute(null)));
             Assert.Contains("No measurements in protocol instructions", summary.ErrorMessages);
             Assert.False(summary.IsAllSet);
+        }
+
+        [Fact]
+        public void RemovingAllGroupsKeepsTheBackgroundAndEmptiesTheGroupList()
+        {
+            OpenNewAssay();
+            var editor = _program.DesignPart<PlateMapViewModel>().GroupEditor;
+            _program.Dialogs.Setup(d => d.Question("Are you sure?", It.IsAny<string>(), "Yes", "No")).Returns(true);
+
+            var groups = _program.OnUi(() =>
+            {
+                editor.AddGroupCommand.Execute(null);
+                editor.AddGroupCommand.Execute(null);
+                editor.RemoveAllGroupsCommand.Execute(null);
+                return editor.Groups.Select(g => g.GroupName).ToList();
+            });
+
+            Assert.Equal(new[] { "Background" }, groups);
+            Assert.Equal(new[] { "Background" }, _program.Assay.Groups.Select(g => g.GroupName));
         }
 
         private DesignFrameViewModelBase OpenNewAssay() =>
