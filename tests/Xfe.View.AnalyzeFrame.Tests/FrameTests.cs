@@ -147,6 +147,19 @@ namespace Xfe.View.AnalyzeFrame.Tests
         }
 
         [Fact]
+        public void AWellFlaggedInTheDataQualityPaneIsFlaggedInTheViews()
+        {
+            AnalyzeDesktopFrameViewModel frame = Open();
+            shell.Run(() => frame.ShowDataQCPaneCommand.Execute(null));
+            var pane = (DataQCOptionsViewModel)frame.ActivePropertyPane;
+
+            shell.Run(() => pane.ToggleWellFlaggedState(1));
+
+            var rates = ((RatesVisualization)frame.CurrentVisualizations.Single()).Rates;
+            Assert.Equal(Flag.Manual, OnUi(() => rates.Wells[1].WellFlag));
+        }
+
+        [Fact]
         public void AFileWithoutBackgroundWellsHasNoDataQuality()
         {
             assay.Groups.Single(g => g.IsBackground).IsBackground = false;

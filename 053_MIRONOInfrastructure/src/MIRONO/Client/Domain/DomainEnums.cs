@@ -255,7 +255,7 @@ namespace MIRONO.Client.Domain
 
     public enum EventType { System, Template, Result, Manual, Create = 4, DataCollect = 5, File = 6, Good = 7, Settings = 8 }
 
-    public enum Flag { Off, On, Bad = 2, Flagged = 3, FlaggedOnFault = 4, GREY = 5, Good = 6, Manual = 7, None = 8, Normal = 9, NotFlagged = 10, Set = 11, UserExcluded = 12 }
+    public enum Flag { Off, On, Bad = 2, Flagged = 3, FlaggedOnFault = 4, GREY = 5, Good = 6, Manual = 7, None = 8, Normal = 9, NotFlagged = 10, Set = Flagged, UserExcluded = 12 }
 
     /// <summary>
     /// Values start at 1, so 0 is not a named geometry.
