@@ -151,8 +151,7 @@ namespace RateQCTest
             // user has edited survive later calls.
             if (!Initialized)
             {
-                _minOCR = 13;
-                _minECAR = 3;
+                SetMinimums();
 
                 _OCRBaselinePrctMax = 40.0;
                 _ECARBaselinePrctMax = 50.0;
@@ -166,25 +165,6 @@ namespace RateQCTest
                 _ECARStdDevBaselineP1 = 0.0095;
                 _ECARStdDevBaselineP2 = -0.9257;
                 _ECARStdDevBaselineP3 = 25.511;
-
-                // The plate-type checks run after the instrument check and override it. An "S" or
-                // "R" plate sets the minimums whatever the instrument is.
-                if (InstrumentFromAssay() == InstrumentDescriptor.DX)
-                {
-                    _minOCR = 30;
-                    _minECAR = 10;
-                }
-                // In the range comments above, S and R plates match the XFSVP and R 5.5% rows.
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
-                {
-                    _minOCR = 500;
-                    _minECAR = 5.5;
-                }
-                if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "R")
-                {
-                    _minOCR = 30;
-                    _minECAR = 5.5;
-                }
 
                 //Declare the test parameters
                 TestParameters.Clear();
@@ -228,19 +208,26 @@ namespace RateQCTest
         /// </summary>
         public override void FixConfiguration()
         {
+            SetMinimums();
+            ModifyParameter("MinimumOCR", _minOCR);
+            ModifyParameter("MinimumECAR", _minECAR);
+        }
+
+        /// <summary>
+        /// The minimums for the assay's instrument and plate, as InitializeTest and
+        /// FixConfiguration set them: 13 and 3, or 30 and 10 on the DX. The plate-type checks run
+        /// after the instrument check and override it: an "S" or "R" plate sets the minimums
+        /// whatever the instrument is (in the range comments above, the XFSVP and R 5.5% rows).
+        /// </summary>
+        private void SetMinimums()
+        {
+            _minOCR = 13;
+            _minECAR = 3;
             if (InstrumentFromAssay() == InstrumentDescriptor.DX)
             {
-                //NOTE: These are also modified in initializeTest, which are equivalent
-                _minECAR = 10;
                 _minOCR = 30;
+                _minECAR = 10;
             }
-            else
-            {
-                // Outside DX, the 13 and 3 defaults are restored unless the plate is S or R.
-                _minOCR = 13;
-                _minECAR = 3;
-            }
-            // S and R plates get the same values on every instrument, as InitializeTest sets them.
             if (BarcodeDecoder.GetPlateType(Assay.PlateBarcode) == "S")
             {
                 _minOCR = 500;
@@ -251,9 +238,6 @@ namespace RateQCTest
                 _minOCR = 30;
                 _minECAR = 5.5;
             }
-
-            ModifyParameter("MinimumOCR", _minOCR);
-            ModifyParameter("MinimumECAR", _minECAR);
         }
         private void UpdateParameters()
         {
