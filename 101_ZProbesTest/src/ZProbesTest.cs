@@ -748,6 +748,33 @@ namespace ZProbesTest
             return TestResult.PASSED;
         }
 
+        /// <summary>
+        /// Moves the probes from the tracked height to the height of the given position, and
+        /// tracks it. Moves are relative: the distance is the absolute difference from the tracked
+        /// height, and direction 0 means upward, toward a larger position. _currentHeight must be
+        /// correct, or every later move is off by the same error. DontMove keeps the motor still,
+        /// but the height is still tracked and recorded as if it had moved; the report then shows
+        /// nominal positions, not real ones.
+        /// </summary>
+        private void MoveToPosition(int position)
+        {
+            int direction = 1;
+            long moveTo = Math.Abs(_currentHeight - _Positions[position]);
+
+            if (_currentHeight < _Positions[position])
+            {
+                direction = 0;
+            }
+
+            if ((bool)TestParameters[4].Value == false)
+            {
+                Controller.ControllerMotor.MoveMotorNumSteps(MotorAxis.Z, direction,
+                                                             moveTo, _Positions[position]);
+            }
+
+            _currentHeight = _Positions[position];
+        }
+
         private void Capture96Data(int run)
         {
             List<Int64> gain;
@@ -801,26 +828,7 @@ namespace ZProbesTest
 
                 if (position >= 1)
                 {
-                    int direction = 1;
-                    // Moves are relative. The distance is the absolute difference from the tracked
-                    // height, and direction 0 means upward, toward a larger position.
-                    // _currentHeight must be correct, or every later move is off by the same
-                    // error.
-                    long moveTo = Math.Abs(_currentHeight - _Positions[position]);
-
-                    if (_currentHeight < _Positions[position])
-                    {
-                        direction = 0;
-
-                    }
-
-                    // DontMove keeps the motor still, but the height is still tracked and recorded
-                    // as if it had moved. The report then shows nominal positions, not real ones.
-                    if ((bool) TestParameters[4].Value == false)
-                    {
-                        Controller.ControllerMotor.MoveMotorNumSteps(MotorAxis.Z, direction,
-                                                                     moveTo, _Positions[position]);
-                    }
+                    MoveToPosition(position);
 
                     // When DoHome is off, the stripper that was enabled before the first move is
                     // released only after that move.
@@ -828,8 +836,6 @@ namespace ZProbesTest
                     {
                         Controller.ControllerMonitoring.StripperStatus = false;
                     }
-                    
-                    _currentHeight = _Positions[position];
                 }
 
                 foreach (string ANALYTE in
@@ -994,26 +1000,12 @@ namespace ZProbesTest
 
                 if (position >= 1)
                 {
-                    int direction = 1;
-                    long moveTo = Math.Abs(_currentHeight - _Positions[position]);
-
-                    if (_currentHeight < _Positions[position])
-                    {
-                        direction = 0;
-                    }
-
-                    if ((bool)TestParameters[4].Value == false)
-                    {
-                        Controller.ControllerMotor.MoveMotorNumSteps(MotorAxis.Z, direction,
-                                                                     moveTo, _Positions[position]);
-                    }
+                    MoveToPosition(position);
 
                     if (position == 1 && (bool)TestParameters[5].Value == false)
                     {
                         Controller.ControllerMonitoring.StripperStatus = false;
                     }
-                    
-                    _currentHeight = _Positions[position];
                 }
 
 
@@ -1159,21 +1151,7 @@ namespace ZProbesTest
 
                 if (position >= 1)
                 {
-                    int direction = 1;
-                    long moveTo = Math.Abs(_currentHeight - _Positions[position]);
-
-                    if (_currentHeight < _Positions[position])
-                    {
-                        direction = 0;
-                    }
-                    if ((bool)TestParameters[4].Value == false)
-                    {
-                        Controller.ControllerMotor.MoveMotorNumSteps(MotorAxis.Z, direction,
-                                                                         moveTo, _Positions[position]);
-                    }
-                    
-                    
-                    _currentHeight = _Positions[position];
+                    MoveToPosition(position);
                 }
 
 
