@@ -26,14 +26,7 @@ namespace Xfe.View.Design.Tests
         {
             var frame = OpenNewAssay();
             DesignGroupAndProtocol();
-            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
-                .Callback<object, Window>((model, owner) =>
-                {
-                    var dialog = (SaveTemplateViewModel)model;
-                    dialog.Name = "Glycolysis";
-                    dialog.SaveCommand.Execute(null);
-                })
-                .Returns(true);
+            SaveTemplateAs("Glycolysis");
 
             // Off the UI thread: the file service's wait cursor needs WPF's dispatcher, which Mono does not have.
             frame.SaveAssayAsTemplateCommand.Execute(null);
@@ -89,14 +82,7 @@ namespace Xfe.View.Design.Tests
             // A folder where the template file would go: the file cannot be written.
             Directory.CreateDirectory(_program.Folder + "Templates/Glycolysis.asyt");
             _program.Dialogs.Setup(d => d.WarningQuestion("Save Assay", It.IsAny<string>(), "Yes", "No", true)).Returns(true);
-            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
-                .Callback<object, Window>((model, owner) =>
-                {
-                    var dialog = (SaveTemplateViewModel)model;
-                    dialog.Name = "Glycolysis";
-                    dialog.SaveCommand.Execute(null);
-                })
-                .Returns(true);
+            SaveTemplateAs("Glycolysis");
 
             // Off the UI thread, as the save above.
             _program.Events.GetEvent<AssayCloseEvent>().Publish(new AssayCloseArgs(System.Guid.Empty, "Design.asyt", RibbonTabType.Design));
@@ -148,6 +134,19 @@ namespace Xfe.View.Design.Tests
 
             Assert.Equal(new[] { "Background" }, groups);
             Assert.Equal(new[] { "Background" }, _program.Assay.Groups.Select(g => g.GroupName));
+        }
+
+        /// <summary>The save template dialog answered with the name and Save.</summary>
+        private void SaveTemplateAs(string name)
+        {
+            _program.Dialogs.Setup(d => d.LaunchDialog<ISaveTemplateView>(It.IsAny<object>(), It.IsAny<Window>()))
+                .Callback<object, Window>((model, owner) =>
+                {
+                    var dialog = (SaveTemplateViewModel)model;
+                    dialog.Name = name;
+                    dialog.SaveCommand.Execute(null);
+                })
+                .Returns(true);
         }
 
         private DesignFrameViewModelBase OpenNewAssay() =>
