@@ -225,12 +225,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // starting another one.
                 if (!value)
                 {
-                    if (_timer != null && TimerId == 1)
-                    {
-                        _timer.Elapsed -= new ElapsedEventHandler(OnTimer);
-                        _timer.Stop();
-                        _timer.Dispose();
-                    }
+                    if (TimerId == 1) StopTimer();
                     return;
                 }
 
@@ -262,12 +257,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 // As with DisplayTimer, setting this back to false stops the running countdown.
                 if (!value)
                 {
-                    if (_timer != null && TimerId == 2)
-                    {
-                        _timer.Elapsed -= new ElapsedEventHandler(OnTimer2);
-                        _timer.Stop();
-                        _timer.Dispose();
-                    }
+                    if (TimerId == 2) StopTimer();
                     return;
                 }
                 TimerId = 2;
@@ -491,6 +481,23 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         }
 
         /// <summary>
+        /// Stops and disposes the countdown, detaching the handler that matches TimerId, so that a
+        /// tick still queued cannot answer the dialog a second time.
+        /// </summary>
+        private void StopTimer()
+        {
+            if (_timer == null) return;
+            switch (TimerId)
+            {
+                case 1: _timer.Elapsed -= new ElapsedEventHandler(OnTimer); break;
+                case 2: _timer.Elapsed -= new ElapsedEventHandler(OnTimer2); break;
+                case 3: _timer.Elapsed -= new ElapsedEventHandler(OnTimer3); break;
+            }
+            _timer.Stop();
+            _timer.Dispose();
+        }
+
+        /// <summary>
         /// Handler to execute the second positive response with regards to the client attention message.
         /// </summary>
         /// <param name="arg"></param>
@@ -498,19 +505,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             try
             {
-                if (_timer != null)
-                {
-                    // Detaches the handler that matches TimerId, so that a tick still queued
-                    // cannot answer the dialog a second time.
-                    switch (TimerId)
-                    {
-                        case 1: _timer.Elapsed -= new ElapsedEventHandler(OnTimer); break;
-                        case 2: _timer.Elapsed -= new ElapsedEventHandler(OnTimer2); break;
-                        case 3: _timer.Elapsed -= new ElapsedEventHandler(OnTimer3); break;
-                    }
-                    _timer.Stop();
-                    _timer.Dispose();
-                }
+                StopTimer();
 
                 TraceHelper.WriteInfo("ExecutePositive2Response;");
                 this.IsConfirmed = true;
