@@ -252,77 +252,77 @@ namespace VoltageTest
             Xlsxwrapper.SetValueForNamedRange("VOLTAGE_RESULT", _hasVoltageErrors ? "FAILED" : "PASSED", _hasVoltageErrors ? StyleMap["GRID_ERROR_STYLE"] : StyleMap["GRID_GOOD_STYLE"]);
             Xlsxwrapper.SetValueForNamedRange("RESULT2", _hasOverloadVoltageErrors ? "FAILED" : "PASSED", _hasOverloadVoltageErrors ? StyleMap["GRID_ERROR_STYLE"] : StyleMap["GRID_GOOD_STYLE"]);
 
-            DefinedNameVal Dn2 = Xlsxwrapper.GetDefinedNameByKey("UNDER_VOLTAGE_BITS");
-            string sheetName11 = Dn2.SheetName;
-            uint startRow2 = uint.Parse(Dn2.StartRow);
-            int num2 = OpenXMLUtil.ColumnLabelToNumber(Dn2.StartColumn) + 1;
+            DefinedNameVal underVoltageBits = Xlsxwrapper.GetDefinedNameByKey("UNDER_VOLTAGE_BITS");
+            string underVoltageSheet = underVoltageBits.SheetName;
+            uint underVoltageRow = uint.Parse(underVoltageBits.StartRow);
+            int underVoltageColumn = OpenXMLUtil.ColumnLabelToNumber(underVoltageBits.StartColumn) + 1;
             // The flags are written in reverse index order, so the highest bit lands in the
             // leftmost column after the named range's start column and bit 0 in the rightmost.
             for (int i = _underVoltage.Count(); i > 0; i--)
             {
-                string str3 = OpenXMLUtil.ColumnNumberToLabel(num2);
+                string columnLabel = OpenXMLUtil.ColumnNumberToLabel(underVoltageColumn);
                 // The bit description goes in the row above the flag value; the named range marks
-                // the value row, so it must not sit in the sheet's first row or startRow2 - 1
+                // the value row, so it must not sit in the sheet's first row or underVoltageRow - 1
                 // would underflow.
-                Xlsxwrapper.SetValue(sheetName11, str3, startRow2 - 1, Controller.ControllerMonitoring.GetUnderVoltageDescription(i - 1), StyleMap["CENTER_GRID_STYLE"]);
+                Xlsxwrapper.SetValue(underVoltageSheet, columnLabel, underVoltageRow - 1, Controller.ControllerMonitoring.GetUnderVoltageDescription(i - 1), StyleMap["CENTER_GRID_STYLE"]);
                 if (_underVoltage[i - 1])
                 {
-                    Xlsxwrapper.SetValue(sheetName11, str3, startRow2, _underVoltage[i - 1].ToString(), StyleMap["GRID_ERROR_STYLE"]);
+                    Xlsxwrapper.SetValue(underVoltageSheet, columnLabel, underVoltageRow, _underVoltage[i - 1].ToString(), StyleMap["GRID_ERROR_STYLE"]);
                 }
                 else
                 {
-                    Xlsxwrapper.SetValue(sheetName11, str3, startRow2, _underVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
+                    Xlsxwrapper.SetValue(underVoltageSheet, columnLabel, underVoltageRow, _underVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
                 }
-                num2++;
+                underVoltageColumn++;
             }
 
-            DefinedNameVal Dn3 = Xlsxwrapper.GetDefinedNameByKey("OVERLOAD_VOLTAGE_BITS");
-            string sheetName12 = Dn3.SheetName;
-            uint startRow3 = uint.Parse(Dn3.StartRow);
-            int num3 = OpenXMLUtil.ColumnLabelToNumber(Dn3.StartColumn) + 1;
+            DefinedNameVal overloadVoltageBits = Xlsxwrapper.GetDefinedNameByKey("OVERLOAD_VOLTAGE_BITS");
+            string overloadVoltageSheet = overloadVoltageBits.SheetName;
+            uint overloadVoltageRow = uint.Parse(overloadVoltageBits.StartRow);
+            int overloadVoltageColumn = OpenXMLUtil.ColumnLabelToNumber(overloadVoltageBits.StartColumn) + 1;
             // Same reverse layout as the under-voltage bits: highest bit in the leftmost column.
             for (int i = _overloadVoltage.Count(); i > 0; i--)
             {
-                string str3 = OpenXMLUtil.ColumnNumberToLabel(num3);
-                Xlsxwrapper.SetValue(sheetName12, str3, startRow3 - 1, Controller.ControllerMonitoring.GetOverloadDescription(i - 1), StyleMap["CENTER_GRID_STYLE"]);
+                string columnLabel = OpenXMLUtil.ColumnNumberToLabel(overloadVoltageColumn);
+                Xlsxwrapper.SetValue(overloadVoltageSheet, columnLabel, overloadVoltageRow - 1, Controller.ControllerMonitoring.GetOverloadDescription(i - 1), StyleMap["CENTER_GRID_STYLE"]);
                 // The plain value written here is overwritten right after with the style picked
                 // from the flag.
-                Xlsxwrapper.SetValue(sheetName12, str3, startRow3, _overloadVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
+                Xlsxwrapper.SetValue(overloadVoltageSheet, columnLabel, overloadVoltageRow, _overloadVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
                 if (_overloadVoltage[i - 1])
                 {
-                    Xlsxwrapper.SetValue(sheetName12, str3, startRow3, _overloadVoltage[i - 1].ToString(), StyleMap["GRID_ERROR_STYLE"]);
+                    Xlsxwrapper.SetValue(overloadVoltageSheet, columnLabel, overloadVoltageRow, _overloadVoltage[i - 1].ToString(), StyleMap["GRID_ERROR_STYLE"]);
                 }
                 else
                 {
-                    Xlsxwrapper.SetValue(sheetName12, str3, startRow3, _overloadVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
+                    Xlsxwrapper.SetValue(overloadVoltageSheet, columnLabel, overloadVoltageRow, _overloadVoltage[i - 1].ToString(), StyleMap["CENTER_GRID_STYLE"]);
                 }
-                num3++;
+                overloadVoltageColumn++;
             }
 
-            DefinedNameVal Dn = Xlsxwrapper.GetDefinedNameByKey("VOLTAGE_BITS");
-            string sheetName13 = Dn.SheetName;
-            uint startRow = uint.Parse(Dn.StartRow);
-            int num = OpenXMLUtil.ColumnLabelToNumber(Dn.StartColumn) + 1;
+            DefinedNameVal voltageBits = Xlsxwrapper.GetDefinedNameByKey("VOLTAGE_BITS");
+            string voltageSheet = voltageBits.SheetName;
+            uint voltageRow = uint.Parse(voltageBits.StartRow);
+            int voltageColumn = OpenXMLUtil.ColumnLabelToNumber(voltageBits.StartColumn) + 1;
             // Voltages are written in forward order, unlike the flag bits. Each column holds, top
             // to bottom, description, high limit, low limit, then the reading in the named range's
             // own row, so that row must be at least the fourth.
             for (int i = 0; i < _voltages.Count(); i++)
             {
-                string str3 = OpenXMLUtil.ColumnNumberToLabel(num);
+                string columnLabel = OpenXMLUtil.ColumnNumberToLabel(voltageColumn);
                 // Rows above the value row are reached by subtraction on uint; a named range in
                 // row 1, 2 or 3 wraps around instead of going negative.
-                Xlsxwrapper.SetValue(sheetName13, str3, startRow - 3, _description[i], StyleMap["CENTER_GRID_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName13, str3, startRow - 2, _highLimit[i], StyleMap["CENTER_GRID_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName13, str3, startRow - 1, _lowLimit[i], StyleMap["CENTER_GRID_STYLE"]);
+                Xlsxwrapper.SetValue(voltageSheet, columnLabel, voltageRow - 3, _description[i], StyleMap["CENTER_GRID_STYLE"]);
+                Xlsxwrapper.SetValue(voltageSheet, columnLabel, voltageRow - 2, _highLimit[i], StyleMap["CENTER_GRID_STYLE"]);
+                Xlsxwrapper.SetValue(voltageSheet, columnLabel, voltageRow - 1, _lowLimit[i], StyleMap["CENTER_GRID_STYLE"]);
                 if (_VoltageErrorChannel[i])
                 {
-                    Xlsxwrapper.SetValue(sheetName13, str3, startRow, _voltages[i], StyleMap["GRID_ERROR_STYLE"]);
+                    Xlsxwrapper.SetValue(voltageSheet, columnLabel, voltageRow, _voltages[i], StyleMap["GRID_ERROR_STYLE"]);
                 }
                 else
                 {
-                    Xlsxwrapper.SetValue(sheetName13, str3, startRow, _voltages[i], StyleMap["CENTER_GRID_STYLE"]);
+                    Xlsxwrapper.SetValue(voltageSheet, columnLabel, voltageRow, _voltages[i], StyleMap["CENTER_GRID_STYLE"]);
                 }
-                num++;
+                voltageColumn++;
             }
         }
 
