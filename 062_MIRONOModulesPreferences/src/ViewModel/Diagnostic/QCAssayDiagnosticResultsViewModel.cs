@@ -1421,8 +1421,8 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         double probeData2 = 0;
         double probeError = 0;
         double probeError2 = 0;
-        bool flag2 = false;
-        bool flag3 = false;
+        bool ocrPass = false;
+        bool pHGainPass = false;
         string day;
 
         if (Chart == 0 || Chart == 1)
@@ -1447,10 +1447,10 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
           probeData2 = 0;
           probeError = 0;
           probeError2 = 0;
-          flag2 = false;
-          flag3 = false;
-          var month = Path.GetFileName(item.ResultFileName);
-          var date = item.GlobalPass;
+          ocrPass = false;
+          pHGainPass = false;
+          var resultFile = Path.GetFileName(item.ResultFileName);
+          var globalPass = item.GlobalPass;
           day = item.Created.ToShortDateString();
 
           if (Chart == 0 || Chart == 1)
@@ -1464,7 +1464,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
                 probeError2 = item.OCRAverageError;
                 OCRAxisTitle = "(pmol/min)";
                 OCRChartTitle = "Difference of Averaged OCR Activity from Target";
-                flag2 = item.OCRAveragePass;
+                ocrPass = item.OCRAveragePass;
 
                 break;
               // CV bars carry no error value, because probeError2 stays 0.
@@ -1472,7 +1472,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
                 probeData2 = item.OCRCV;
                 OCRAxisTitle = "CV";
                 OCRChartTitle = "OCR Coeficient of Variation (CV)";
-                flag2 = item.OCRCVPass;
+                ocrPass = item.OCRCVPass;
 
                 break;
             }
@@ -1490,9 +1490,9 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
             ItemBarChartTuple.BarChartData.Data2 = probeData2;
             ItemBarChartTuple.BarChartData.DataError2 = probeError2;
-            ItemBarChartTuple.BarChartData.SourceFile = month;
-            ItemBarChartTuple.BarChartData.Flag = date;
-            ItemBarChartTuple.BarChartData.Flag2 = flag2;
+            ItemBarChartTuple.BarChartData.SourceFile = resultFile;
+            ItemBarChartTuple.BarChartData.Flag = globalPass;
+            ItemBarChartTuple.BarChartData.Flag2 = ocrPass;
 
             OCRBarChartData2.Add(ItemBarChartTuple);
           }
@@ -1506,14 +1506,14 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
                 pHGainAxisTitle = "(cnts/min)";
                 probeError = item.pHGainCalculatedError;
                 pHGainChartTitle = "Averaged pH Gain Calculated";
-                flag3 = item.pHGainCalculatedPass;
+                pHGainPass = item.pHGainCalculatedPass;
 
                 break;
               case NBQCSourceType.PHGainCalculatedCV:
                 probeData = item.pHGainCalculatedCV;
                 pHGainAxisTitle = "CV";
                 pHGainChartTitle = "pH Gain Coeficient of Variation (CV)";
-                flag3 = item.pHGainCalculatedCVPass;
+                pHGainPass = item.pHGainCalculatedCVPass;
                 break;
             }
 
@@ -1530,9 +1530,9 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
             ItemBarChartTuple.BarChartData.Data2 = probeData;
             ItemBarChartTuple.BarChartData.DataError2 = probeError;
-            ItemBarChartTuple.BarChartData.SourceFile = month;
-            ItemBarChartTuple.BarChartData.Flag = date;
-            ItemBarChartTuple.BarChartData.Flag2 = flag3;
+            ItemBarChartTuple.BarChartData.SourceFile = resultFile;
+            ItemBarChartTuple.BarChartData.Flag = globalPass;
+            ItemBarChartTuple.BarChartData.Flag2 = pHGainPass;
 
             pHGainBarChartData2.Add(ItemBarChartTuple);
           }
