@@ -45,9 +45,9 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             index = dateString.LastIndexOf('/');
             if (index < 5)
             {
-                var str1 = dateString.Substring(0, index - 1);
-                var str2 = dateString.Substring(index - 1, dateString.Length - index + 1);
-                dateString = str1 + "0" + str2;
+                var monthPart = dateString.Substring(0, index - 1);
+                var dayAndYear = dateString.Substring(index - 1, dateString.Length - index + 1);
+                dateString = monthPart + "0" + dayAndYear;
             }
 
             // A date string in any other layout throws here and stops construction. The parse uses
