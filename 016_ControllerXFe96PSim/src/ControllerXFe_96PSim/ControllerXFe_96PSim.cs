@@ -261,33 +261,31 @@ namespace ControllerXFe_96PSim
             }
             set
             {
-                string value1 = value;
-
                 // A serial number is kept as three parts, the last three characters in part 3, the
                 // three before in part 2 and the rest in part 1. Missing parts are filled with
                 // "000". For example "12345678" gives part1 "12", part2 "345" and part3 "678", and
                 // "123" gives "000", "000", "123", which reads back as "000000123".
-                if (value1.Length <= 3)
+                if (value.Length <= 3)
                 {
-                    InstrumentSerialPart3 = value1;
+                    InstrumentSerialPart3 = value;
                     InstrumentSerialPart2 = "000";
                     InstrumentSerialPart1 = "000";
                 }
-                else if (value1.Length <= 6)
+                else if (value.Length <= 6)
                 {
-                    string part3 = value1.Substring(value1.Length - 3, 3);
+                    string part3 = value.Substring(value.Length - 3, 3);
                     InstrumentSerialPart3 = part3;
-                    string part2 = value1.Substring(0, value1.Length - 3);
+                    string part2 = value.Substring(0, value.Length - 3);
                     InstrumentSerialPart2 = part2;
                     InstrumentSerialPart1 = "000";
                 }
-                else if (value1.Length <= 9)
+                else if (value.Length <= 9)
                 {
-                    string part3 = value1.Substring(value1.Length - 3, 3);
+                    string part3 = value.Substring(value.Length - 3, 3);
                     InstrumentSerialPart3 = part3;
-                    string part2 = value1.Substring(value1.Length - 6, 3);
+                    string part2 = value.Substring(value.Length - 6, 3);
                     InstrumentSerialPart2 = part2;
-                    string part1 = value1.Substring(0, value1.Length - 6);
+                    string part1 = value.Substring(0, value.Length - 6);
                     InstrumentSerialPart1 = part1;
                 }
             }
