@@ -83,8 +83,8 @@ namespace BarcodeTest
                 // Initial Test Parameters
 
                 List<object> TriList = new List<object>();
-                TriList.Add((object)true);
-                TriList.Add((object)false);
+                TriList.Add(true);
+                TriList.Add(false);
 
                 bool DoCartridgeDefaultVal = true;
                 bool DoPlateDefaultVal = true;

@@ -1260,11 +1260,11 @@ namespace DataQCTestBase
         private void WriteTestGeneralInfo(int numErrors, bool UseNormalization, bool useO2, bool usepH)
         {
 
-            _xlsxwrapper.SetValueForNamedRange("ASSAY_FILE_NAME_CELL", (object)_currentAssayName, null);
-            _xlsxwrapper.SetValueForNamedRange("TEST_DATE_CELL", (object)DateTime.Now.ToShortDateString(), null);
-            _xlsxwrapper.SetValueForNamedRange("NUM_ERROR_CELL", (object)numErrors, null);
-            _xlsxwrapper.SetValueForNamedRange("USEO2", (object)useO2.ToString(), null);
-            _xlsxwrapper.SetValueForNamedRange("USEPH", (object)usepH.ToString(), null);
+            _xlsxwrapper.SetValueForNamedRange("ASSAY_FILE_NAME_CELL", _currentAssayName, null);
+            _xlsxwrapper.SetValueForNamedRange("TEST_DATE_CELL", DateTime.Now.ToShortDateString(), null);
+            _xlsxwrapper.SetValueForNamedRange("NUM_ERROR_CELL", numErrors, null);
+            _xlsxwrapper.SetValueForNamedRange("USEO2", useO2.ToString(), null);
+            _xlsxwrapper.SetValueForNamedRange("USEPH", usepH.ToString(), null);
             _xlsxwrapper.SetValueForNamedRange("USENORMALIZATION", (object)UseNormalization.ToString(), null);
 
             DefinedNameVal dnv = Xlsxwrapper.GetDefinedNameByKey("NUM_ERROR_CELL");

@@ -16,7 +16,7 @@ namespace Cyclone.Services.Persistence.Services
             // The database object comes from the service locator rather than being constructed
             // here.
             var imdb = ServiceLocator.Current.GetInstance<IAddImageSetDB>();
-            ((CycloneDBQueryObject)(object)imdb).Context = Context;
+            ((CycloneDBQueryObject)imdb).Context = Context;
             this._writer = new DBWriter<ICycloneImageSet, ICycloneImageSet>(new AddImageSet(imdb), Context);
         }
 

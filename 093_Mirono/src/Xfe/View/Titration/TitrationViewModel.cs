@@ -3289,7 +3289,7 @@ namespace Xfe.View.Titration
                 DoseResponseMeasurements.Where(
                         drm => drm.MeasurementNumber == SelectedMeasurementNumber).ToList())
                 {
-                    var args = new DoseResponseUpdateEventArgs((object)doseResponseMeasurement, AssayName);
+                    var args = new DoseResponseUpdateEventArgs(doseResponseMeasurement, AssayName);
                     EventAggregator.GetEvent<DoseResponseUpdateEvent>().Publish(args);
                 }
                 if (_doseOptionsDialog.ShowY1ZeroLine)

@@ -21,7 +21,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
 
         protected override ConditionBaseViewModel GetViewModel(ConditionBase condition)
         {
-            return new RunningMediaConditionViewModel(Assay, (object)condition as RunningMediaCondition);
+            return new RunningMediaConditionViewModel(Assay, condition as RunningMediaCondition);
         }
 
         /// <summary>

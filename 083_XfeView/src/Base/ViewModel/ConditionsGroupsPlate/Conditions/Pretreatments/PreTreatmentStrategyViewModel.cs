@@ -19,7 +19,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
 
         protected override ConditionBaseViewModel GetViewModel(ConditionBase condition)
         {
-            return new PretreatmentConditionDetailViewModel(Assay, (object)condition as PretreatmentCondition);
+            return new PretreatmentConditionDetailViewModel(Assay, condition as PretreatmentCondition);
         }
 
         public override void AddCondition()
