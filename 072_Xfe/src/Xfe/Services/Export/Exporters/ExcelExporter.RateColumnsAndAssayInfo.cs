@@ -70,18 +70,16 @@ namespace Xfe.Services.Export.Exporters
                 case 2:
                     rowstart = Xlsxwrapper.GetDefinedNameByKey("FIRST_RATE_COLUMN_BL");
                     //adding normalization and baselining information
-                    DefinedNameVal x2 = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_COL_BL");
+                    DefinedNameVal baselineInfo = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_COL_BL");
                     // Baselined sheets also get a one-line summary of the baseline mode and its
                     // reference rates or group.
-                    string bstring2 = BuildBaselineInfoString();
-                    Xlsxwrapper.SetValue(x2.SheetName, x2.StartColumn, uint.Parse(x2.StartRow), bstring2);
+                    Xlsxwrapper.SetValue(baselineInfo.SheetName, baselineInfo.StartColumn, uint.Parse(baselineInfo.StartRow), BuildBaselineInfoString());
                     break;
                 case 3:
                     rowstart = Xlsxwrapper.GetDefinedNameByKey("FIRST_RATE_COLUMN_NBL");
                     //adding normalization and baselining information
-                    DefinedNameVal x3 = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_COL_NBL");
-                    string bstring3 = BuildBaselineInfoString();
-                    Xlsxwrapper.SetValue(x3.SheetName, x3.StartColumn, uint.Parse(x3.StartRow), bstring3);
+                    DefinedNameVal normBaselineInfo = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_COL_NBL");
+                    Xlsxwrapper.SetValue(normBaselineInfo.SheetName, normBaselineInfo.StartColumn, uint.Parse(normBaselineInfo.StartRow), BuildBaselineInfoString());
                     break;
             }
             string sheetname = rowstart.SheetName;
@@ -153,7 +151,7 @@ namespace Xfe.Services.Export.Exporters
                 // Each block (OCR, ECAR, PPR/PER) takes one row per rate span plus 5 rows for
                 // title, headers and spacing. With 12 spans the ECAR block starts at 7 + 17 = 24
                 // and the third block at 7 + 34 = 41.
-                uint rowincr2 = ((uint)Service.Assay.AssayDataSet.RateSpans.Count()) + 5;
+                uint blockRowIncrement = ((uint)Service.Assay.AssayDataSet.RateSpans.Count()) + 5;
                 // One grouping per measurement period; each grouping is then indexed by well
                 // index, so every period must hold an entry for every plate well.
                 IEnumerable<IGrouping<int, XfeExportService.WellData>> wellDataGroup =
@@ -162,30 +160,30 @@ namespace Xfe.Services.Export.Exporters
                 if (Type == 2 || Type == 3)
                 {
                     Xlsxwrapper.SetValue(sheetname, "A", startrow, "OCR (%)", StyleMap["BOLD_STYLE"]);
-                    Xlsxwrapper.SetValue(sheetname, "A", startrow + rowincr2, "ECAR (%)", StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", startrow + blockRowIncrement, "ECAR (%)", StyleMap["BOLD_STYLE"]);
                     if (Service.WehavePPRratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PPR (%)",
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PPR (%)",
                             StyleMap["BOLD_STYLE"]); 
                     }
                     else if (Service.WehavePERratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PER (%)",
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PER (%)",
                             StyleMap["BOLD_STYLE"]);
                     }
                 }
                 else if (Type == 0)
                 {
                     Xlsxwrapper.SetValue(sheetname, "A", startrow, "OCR (pmol/min)", StyleMap["BOLD_STYLE"]);
-                    Xlsxwrapper.SetValue(sheetname, "A", startrow + rowincr2, "ECAR (mpH/min)", StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", startrow + blockRowIncrement, "ECAR (mpH/min)", StyleMap["BOLD_STYLE"]);
                     if (Service.WehavePPRratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PPR (pmol/min)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PPR (pmol/min)", StyleMap["BOLD_STYLE"]);
                     }
                     else
                     {
                         //Here PPR is reported as PER.
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PER (pmol/min)", StyleMap["BOLD_STYLE"]);    
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PER (pmol/min)", StyleMap["BOLD_STYLE"]);    
                     } 
                 }
                 else if (Type == 1)
@@ -193,29 +191,29 @@ namespace Xfe.Services.Export.Exporters
                     if (Service.NormalizationUnit.Length == 0)
                     {
                         Xlsxwrapper.SetValue(sheetname, "A", startrow, "OCR (pmol/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + rowincr2, "ECAR (mpH/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + blockRowIncrement, "ECAR (mpH/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
                         if (Service.WehavePPRratedata)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PPR (pmol/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PPR (pmol/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
                         }
                         else if (Service.WehavePERratedata)
                         {
                             //Here PPR is reported as PER.
-                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PER (pmol/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PER (pmol/min/Norm. Unit)", StyleMap["BOLD_STYLE"]);
                         }
                     }
                     else
                     {
                         Xlsxwrapper.SetValue(sheetname, "A", startrow, "OCR (pmol/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);
-                        Xlsxwrapper.SetValue(sheetname, "A", startrow + rowincr2, "ECAR (mpH/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", startrow + blockRowIncrement, "ECAR (mpH/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);
                         if (Service.WehavePPRratedata)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PPR (pmol/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PPR (pmol/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);
                         }
                         else if (Service.WehavePERratedata)
                         {
                             //Here PPR is reported as PER.
-                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * rowincr2, "PER (pmol/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);    
+                            Xlsxwrapper.SetValue(sheetname, "A", startrow + 2 * blockRowIncrement, "PER (pmol/min/" + Service.NormalizationUnit + ")", StyleMap["BOLD_STYLE"]);    
                         }
                     }
                 }
@@ -228,7 +226,7 @@ namespace Xfe.Services.Export.Exporters
                         break;
                     }
 
-                    Xlsxwrapper.SetValue(sheetname, "A", startrow + 1 + (uint)j * rowincr2, string.Format("Time"),
+                    Xlsxwrapper.SetValue(sheetname, "A", startrow + 1 + (uint)j * blockRowIncrement, string.Format("Time"),
                         StyleMap["CENTER_BOLD_STYLE"]);
                     // Column A holds the time; groups start in column B.
                     int colnumber = 2;
@@ -239,16 +237,16 @@ namespace Xfe.Services.Export.Exporters
                         {
                             // The group name spans one merged cell across all of that group's well
                             // columns.
-                            Xlsxwrapper.MergeCells(sheetname, (int)startrow + 1 + j * (int)rowincr2, colnumber,
-                                (int)startrow + 1 + j * (int)rowincr2, colnumber + GroupWells[i].Count() - 1);
-                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber), startrow + 1 + (uint)j * rowincr2,
+                            Xlsxwrapper.MergeCells(sheetname, (int)startrow + 1 + j * (int)blockRowIncrement, colnumber,
+                                (int)startrow + 1 + j * (int)blockRowIncrement, colnumber + GroupWells[i].Count() - 1);
+                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber), startrow + 1 + (uint)j * blockRowIncrement,
                                 "Group Name: " + GroupNames[i], StyleMap["CENTER_BOLD_STYLE"]);
                             for (int l = 0; l < GroupWells[i].Count(); l++)
                             {
                                 int wellindex = GroupWells[i][l].RowIndex * Service.Assay.Plate.ColumnCount + GroupWells[i][l].ColumnIndex;
                                 string wellposition = GetWellText(wellindex);
                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                    startrow + 2 + (uint)j * rowincr2, wellposition, StyleMap["CENTER_BOLD_STYLE"]);
+                                    startrow + 2 + (uint)j * blockRowIncrement, wellposition, StyleMap["CENTER_BOLD_STYLE"]);
 
                                 uint ratenumber = 0;
                                 // Rows below the well header run one per measurement period, in
@@ -259,15 +257,15 @@ namespace Xfe.Services.Export.Exporters
                                     // The time value in column A is rewritten for every well; the
                                     // last write wins, so all wells in a period are assumed to
                                     // share the same time.
-                                    Xlsxwrapper.SetValue(sheetname, "A", startrow + 3 + (uint)j * rowincr2 + ratenumber, groupedrate[wellindex].X, StyleMap["BOLD_NERD_STYLE"]);
+                                    Xlsxwrapper.SetValue(sheetname, "A", startrow + 3 + (uint)j * blockRowIncrement + ratenumber, groupedrate[wellindex].X, StyleMap["BOLD_NERD_STYLE"]);
 
-                                    UInt32Value ratestyle = StyleMap["BLUE_FILL_STYLE2"];
-                                    UInt32Value _ratestyle = StyleMap["ORANGE_FILL_STYLE2"];
-                                    UInt32Value __ratestyle = StyleMap["TAN_FILL_STYLE2"];
+                                    UInt32Value ocrStyle = StyleMap["BLUE_FILL_STYLE2"];
+                                    UInt32Value ecarStyle = StyleMap["ORANGE_FILL_STYLE2"];
+                                    UInt32Value perStyle = StyleMap["TAN_FILL_STYLE2"];
 
-                                    bool _issue_o2 = false;
-                                    bool _issue_ph = false;
-                                    bool _possibleissue = false;
+                                    bool o2Error = false;
+                                    bool phError = false;
+                                    bool zeroNormalization = false;
                                     if (Type == 1 || Type == 3)
                                     {
                                         // In normalized tables, a zero normalization value on a
@@ -276,16 +274,16 @@ namespace Xfe.Services.Export.Exporters
                                         if (Service.NormalizationValues != null && Service.NormalizationValues.Count > 0 &&
                                             Service.NormalizationValues[wellindex] == 0 && !backgroundWells.Contains(wellindex))
                                         {
-                                            _possibleissue = true;
+                                            zeroNormalization = true;
                                         }
                                     }
                                     // Excluded wells keep their numbers but use the unselected
                                     // style in all three blocks.
                                     if (!GroupedWellMask[i][l])
                                     {
-                                        ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
-                                        _ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
-                                        __ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                        ocrStyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                        ecarStyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                        perStyle = StyleMap["UNSELECTED_WELL_DATA"];
                                     }
                                     else
                                     {
@@ -294,56 +292,56 @@ namespace Xfe.Services.Export.Exporters
                                         // from pH.
                                         if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"].LedStatusValues[GroupWells[i][l].RowIndex][GroupWells[i][l].ColumnIndex] == CalibrationQuality.Error)
                                         {
-                                            ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
-                                            _issue_o2 = true;
+                                            ocrStyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                            o2Error = true;
                                         }
                                         if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"].LedStatusValues[GroupWells[i][l].RowIndex][GroupWells[i][l].ColumnIndex] == CalibrationQuality.Error)
                                         {
-                                            _ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
-                                            __ratestyle = StyleMap["UNSELECTED_WELL_DATA"];
-                                            _issue_ph = true;
+                                            ecarStyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                            perStyle = StyleMap["UNSELECTED_WELL_DATA"];
+                                            phError = true;
                                         }
                                     }
 
                                     if (j == 0) //OCR
                                     {
-                                        if (_issue_o2 || _possibleissue)
+                                        if (o2Error || zeroNormalization)
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, "N/A", ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, "N/A", ocrStyle);
                                         }
                                         else
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, groupedrate[wellindex].OCR, ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, groupedrate[wellindex].OCR, ocrStyle);
                                         }
                                     }
                                     else if (j == 1)//ECAR
                                     {
-                                        if (_issue_ph || _possibleissue)
+                                        if (phError || zeroNormalization)
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, "N/A", _ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, "N/A", ecarStyle);
                                         }
                                         else
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, groupedrate[wellindex].ECAR, _ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, groupedrate[wellindex].ECAR, ecarStyle);
                                         }
                                     }
                                     else if (j == 2)//PPR / PER
                                     {
                                         // When neither condition holds and PER data is missing,
                                         // the cell is left empty.
-                                        if (_issue_ph || _possibleissue)
+                                        if (phError || zeroNormalization)
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, "N/A", __ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, "N/A", perStyle);
                                         }
                                         else if (Service.WehavePERratedata)
                                         {
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(colnumber + l),
-                                            startrow + 3 + (uint)j * rowincr2 + ratenumber, groupedrate[wellindex].Per, __ratestyle);
+                                            startrow + 3 + (uint)j * blockRowIncrement + ratenumber, groupedrate[wellindex].Per, perStyle);
                                         }
                                     }
 
@@ -369,11 +367,11 @@ namespace Xfe.Services.Export.Exporters
                                                .FileVersion;
 
             Xlsxwrapper.SetValueForNamedRange("ASSAY_VERSION_INFO", Service.Assay.SWVersion ?? "");
-            DefinedNameVal av1 = Xlsxwrapper.GetDefinedNameByKey("ASSAY_VERSION_INFO");
-            string sheetname = av1.SheetName;
+            DefinedNameVal versionInfo = Xlsxwrapper.GetDefinedNameByKey("ASSAY_VERSION_INFO");
+            string sheetname = versionInfo.SheetName;
             // Assay Type and the cancel warning are placed three rows below the version cell
             // instead of in named ranges.
-            uint startrow = uint.Parse(av1.StartRow);
+            uint startrow = uint.Parse(versionInfo.StartRow);
 
             Xlsxwrapper.SetValueForNamedRange("ASSAY_VERSION_INFO2", assemblyVersion ?? "");
 
@@ -413,8 +411,8 @@ namespace Xfe.Services.Export.Exporters
                 }
                 else
                 {
-                    IXfeCartridge _cartridgefile = Service.FileManager.GetCartridgeFileFromAssay(Service.Assay);
-                    Xlsxwrapper.SetValueForNamedRange("CARTRIDGE_FILE_VERSION", _cartridgefile.Version.ToString());
+                    IXfeCartridge cartridgeFile = Service.FileManager.GetCartridgeFileFromAssay(Service.Assay);
+                    Xlsxwrapper.SetValueForNamedRange("CARTRIDGE_FILE_VERSION", cartridgeFile.Version.ToString());
                 }
                 // The assay's own plate barcode wins over the plate record's barcode.
                 Xlsxwrapper.SetValueForNamedRange("PLATE_BARCODE", Service.Assay.PlateBarcode ?? Service.Assay.Plate.Barcode ?? "");
@@ -431,8 +429,8 @@ namespace Xfe.Services.Export.Exporters
                 }
                 else
                 {
-                    IXfePlate _plate = Service.FileManager.GetPlateFileFromAssay(Service.Assay);
-                    Xlsxwrapper.SetValueForNamedRange("PLATE_FILE_VERSION", _plate.Version.ToString());
+                    IXfePlate plateFile = Service.FileManager.GetPlateFileFromAssay(Service.Assay);
+                    Xlsxwrapper.SetValueForNamedRange("PLATE_FILE_VERSION", plateFile.Version.ToString());
                 }
                 // Some templates lack PLATE_VALIDITY. When the named write throws, the label and
                 // value go to columns C and D on the PLATE_BARCODE row.
@@ -443,10 +441,10 @@ namespace Xfe.Services.Export.Exporters
                 catch (Exception)
                 {
                     // Adding Plate Validity if it is not exist
-                    DefinedNameVal dnv12 = Xlsxwrapper.GetDefinedNameByKey("PLATE_BARCODE");
-                    uint row = Convert.ToUInt32(dnv12.StartRow);
-                    Xlsxwrapper.SetValue(dnv12.SheetName, OpenXMLUtil.ColumnNumberToLabel(3), row, "Plate Validity");
-                    Xlsxwrapper.SetValue(dnv12.SheetName, OpenXMLUtil.ColumnNumberToLabel(4), row, Service.GetPlateValidity() ?? "");
+                    DefinedNameVal plateBarcode = Xlsxwrapper.GetDefinedNameByKey("PLATE_BARCODE");
+                    uint row = Convert.ToUInt32(plateBarcode.StartRow);
+                    Xlsxwrapper.SetValue(plateBarcode.SheetName, OpenXMLUtil.ColumnNumberToLabel(3), row, "Plate Validity");
+                    Xlsxwrapper.SetValue(plateBarcode.SheetName, OpenXMLUtil.ColumnNumberToLabel(4), row, Service.GetPlateValidity() ?? "");
 
                 }
                 // The mold ID falls back the same way, one row below PLATE_BARCODE.
@@ -457,10 +455,10 @@ namespace Xfe.Services.Export.Exporters
                 catch (Exception)
                 {
                     // Adding plate moldid to sheet if it  doesn't exist
-                    DefinedNameVal dnv13 = Xlsxwrapper.GetDefinedNameByKey("PLATE_BARCODE");
-                    uint rownumber = Convert.ToUInt32(dnv13.StartRow) + 1;
-                    Xlsxwrapper.SetValue(dnv13.SheetName, OpenXMLUtil.ColumnNumberToLabel(3), rownumber, "Plate Mold Id");
-                    Xlsxwrapper.SetValue(dnv13.SheetName, OpenXMLUtil.ColumnNumberToLabel(4), rownumber, Service.Assay.Plate.MoldID ?? "");
+                    DefinedNameVal plateBarcode = Xlsxwrapper.GetDefinedNameByKey("PLATE_BARCODE");
+                    uint rownumber = Convert.ToUInt32(plateBarcode.StartRow) + 1;
+                    Xlsxwrapper.SetValue(plateBarcode.SheetName, OpenXMLUtil.ColumnNumberToLabel(3), rownumber, "Plate Mold Id");
+                    Xlsxwrapper.SetValue(plateBarcode.SheetName, OpenXMLUtil.ColumnNumberToLabel(4), rownumber, Service.Assay.Plate.MoldID ?? "");
                 }
 
                 // The same run timestamp fills both cells; the date and time styles show different
