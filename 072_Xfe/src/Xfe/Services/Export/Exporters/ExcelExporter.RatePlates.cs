@@ -239,7 +239,7 @@ namespace Xfe.Services.Export.Exporters
                             // The well index is row-major. For example, with 12 columns, row 1 and
                             // column 3 give index 15. Both the buckets and the plate well list are
                             // indexed this way.
-                            index = (int)Service.Assay.Plate.ColumnCount * (int)row + column;
+                            index = Service.Assay.Plate.ColumnCount * (int)row + column;
 
                             // Indicates whether the well in the location on the assay plate has an O2 error flagged.
                             bool o2haserror = false;
@@ -354,7 +354,7 @@ namespace Xfe.Services.Export.Exporters
                 IEnumerable<IGrouping<int, XfeExportService.WellData>> wellratemeasurements = from mrate in Service.GroupData group mrate by mrate.MeasurementPeriod into ratebuckets select ratebuckets;
 
                 // Row distance between the group tables: number of groups plus 4.
-                uint groupistance = (uint)(Service.Assay.Groups.Count<WellGroup>() + 4);
+                uint groupDistance = (uint)(Service.Assay.Groups.Count<WellGroup>() + 4);
                 int mcol;
                 bool firstpass = true;
 
@@ -370,42 +370,42 @@ namespace Xfe.Services.Export.Exporters
 
                     if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "OCR Group Error (%)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "OCR Group Error (%)", StyleMap["BOLD_STYLE"]);
                         // Column B next to each error label names the error type that was used.
-                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                         mod++;
                     }
 
                     // Set the metadata label for the ECAR group data.
-                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "ECAR Group Data (%)", StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "ECAR Group Data (%)", StyleMap["BOLD_STYLE"]);
                     mod++;
 
                     if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "ECAR Group Error (%)", StyleMap["BOLD_STYLE"]);
-                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "ECAR Group Error (%)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                         mod++;
                     }
 
                     if (Service.WehavePPRratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PPR Group Data (%)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PPR Group Data (%)", StyleMap["BOLD_STYLE"]);
                         mod++;
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PPR Group Error (%)", StyleMap["BOLD_STYLE"]);
-                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PPR Group Error (%)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                             mod++;
                         }
                     }
                     else if (Service.WehavePERratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PER Group Data (%)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PER Group Data (%)", StyleMap["BOLD_STYLE"]);
                         mod++;
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PER Group Error (%)", StyleMap["BOLD_STYLE"]);
-                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PER Group Error (%)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                             mod++;
                         }
                     }
@@ -419,41 +419,41 @@ namespace Xfe.Services.Export.Exporters
 
                     if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "OCR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
-                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "OCR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                         mod++;
                     }
 
                     // Set the metadata label for the ECAR group data.
-                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "ECAR Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "ECAR Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
                     mod++;
 
                     if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "ECAR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
-                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "ECAR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                         mod++;
                     }
 
                     if (Service.WehavePPRratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PPR Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PPR Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
                         mod++;
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PPR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
-                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PPR Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                             mod++;
                         }
                     }
                     else if (Service.WehavePERratedata)
                     {
-                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PER Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PER Group Data (pmol/min)", StyleMap["BOLD_STYLE"]);
                         mod++;
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupistance, "PER Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
-                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mod * groupDistance, "PER Group Error (pmol/min)", StyleMap["BOLD_STYLE"]);
+                            Xlsxwrapper.SetValue(sheetname, "B", entrypoint + mod * groupDistance, Service.ErrorType.ToString(), StyleMap["BOLD_STYLE"]);
                             mod++;
                         }
                     }
@@ -470,7 +470,7 @@ namespace Xfe.Services.Export.Exporters
                     // OCR, ECAR and optionally PER.
                     if (mdlabel >= 4 && !Service.WehavePERratedata) break;
 
-                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mdlabel * groupistance, "Measurement:", StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mdlabel * groupDistance, "Measurement:", StyleMap["BOLD_STYLE"]);
                 }
                 entrypoint++;
 
@@ -480,7 +480,7 @@ namespace Xfe.Services.Export.Exporters
                     // OCR, ECAR and optionally PER.
                     if (mdlabel >= 4 && !Service.WehavePERratedata) break;
 
-                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mdlabel * groupistance, "Time (min):", this.StyleMap["BOLD_STYLE"]);
+                    Xlsxwrapper.SetValue(sheetname, "A", entrypoint + mdlabel * groupDistance, "Time (min):", this.StyleMap["BOLD_STYLE"]);
                 }
                 entrypoint++;
 
@@ -497,10 +497,10 @@ namespace Xfe.Services.Export.Exporters
                         if (cgrt >= 4 && !Service.WehavePERratedata) break;
 
                         // Label the grouping header ("Measurement 2")
-                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint - 2 + cgrt * groupistance, String.Format("Measurement {0}", buckets[0].MeasurementPeriod), this.StyleMap["BOLD_STYLE"]);
+                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint - 2 + cgrt * groupDistance, String.Format("Measurement {0}", buckets[0].MeasurementPeriod), this.StyleMap["BOLD_STYLE"]);
 
                         // Label the grouping time in minutes.
-                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint - 1 + cgrt * groupistance, buckets[0].X, this.StyleMap["GRID_DOUBLE_FORMAT"]);
+                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint - 1 + cgrt * groupDistance, buckets[0].X, this.StyleMap["GRID_DOUBLE_FORMAT"]);
                     }
 
 
@@ -508,9 +508,9 @@ namespace Xfe.Services.Export.Exporters
                     // in the bucket.
                     uint offset = 0;
 
-                    DocumentFormat.OpenXml.UInt32Value tick = this.StyleMap["BLUE_FILL_STYLE2"];
-                    DocumentFormat.OpenXml.UInt32Value tock = this.StyleMap["ORANGE_FILL_STYLE2"];
-                    DocumentFormat.OpenXml.UInt32Value tuck = this.StyleMap["TAN_FILL_STYLE2"];
+                    DocumentFormat.OpenXml.UInt32Value ocrStyle = this.StyleMap["BLUE_FILL_STYLE2"];
+                    DocumentFormat.OpenXml.UInt32Value ecarStyle = this.StyleMap["ORANGE_FILL_STYLE2"];
+                    DocumentFormat.OpenXml.UInt32Value perStyle = this.StyleMap["TAN_FILL_STYLE2"];
 
                     foreach (XfeExportService.WellData xfdw in buckets)
                     {
@@ -522,38 +522,38 @@ namespace Xfe.Services.Export.Exporters
                             {
                                 if (cgrt >= 4 && !Service.WehavePERratedata) break;
 
-                                Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(1), entrypoint + offset + cgrt * groupistance, xfdw.GroupName, this.StyleMap["RIGHT_JUSTIFY_GRID_STYLE"]);
+                                Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(1), entrypoint + offset + cgrt * groupDistance, xfdw.GroupName, this.StyleMap["RIGHT_JUSTIFY_GRID_STYLE"]);
                             }
                         }
 
                         // Windex walks the tables in the same order that mod used for the labels.
-                        // A value is written one groupistance further down for each table present.
+                        // A value is written one groupDistance further down for each table present.
                         uint windex = 1;
 
-                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset, xfdw.OCR, tick);
+                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset, xfdw.OCR, ocrStyle);
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupistance, xfdw.O2Error, tick);
+                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupDistance, xfdw.O2Error, ocrStyle);
                             windex++;
                         }
-                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupistance, xfdw.ECAR, tock);
+                        Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupDistance, xfdw.ECAR, ecarStyle);
                         windex++;
 
                         if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                         {
-                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupistance, xfdw.PhError, tock);
+                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupDistance, xfdw.PhError, ecarStyle);
                             windex++;
                         }
 
                         if (Service.WehavePERratedata)
                         {
-                            // This value gets the same tan style that tuck holds.
-                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupistance, xfdw.Per, this.StyleMap["TAN_FILL_STYLE2"]);
+                            // This value gets the same tan style that perStyle holds.
+                            Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupDistance, xfdw.Per, this.StyleMap["TAN_FILL_STYLE2"]);
                             windex++;
 
                             if (Service.ErrorType != MIRONO.Client.Domain.ErrorType.None)
                             {
-                                Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupistance, xfdw.PerError, tuck);
+                                Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(mcol), entrypoint + offset + windex * groupDistance, xfdw.PerError, perStyle);
                                 windex++;
                             }
                         }
