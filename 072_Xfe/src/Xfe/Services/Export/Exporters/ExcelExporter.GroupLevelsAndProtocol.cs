@@ -31,12 +31,12 @@ namespace Xfe.Services.Export.Exporters
         {
             if (Service.Leveldata != null)
             {
-                DefinedNameVal weekNumberColumn = Xlsxwrapper.GetDefinedNameByKey("MEASUREMENT_DATA_GROUP_LZ");
+                DefinedNameVal measurementColumn = Xlsxwrapper.GetDefinedNameByKey("MEASUREMENT_DATA_GROUP_LZ");
                 DefinedNameVal tickColumn = Xlsxwrapper.GetDefinedNameByKey("LEVEL_DATA_GROUP_LZ");
                 DefinedNameVal wellColumn = Xlsxwrapper.GetDefinedNameByKey("WELL_LEVEL_GROUP_DATUM");
                 DefinedNameVal groupColumn = Xlsxwrapper.GetDefinedNameByKey("GROUP_LEVEL_GROUP_DATUM");
                 DefinedNameVal timeColumn = Xlsxwrapper.GetDefinedNameByKey("TIME_LEVEL_GROUP_DATUM2");
-                DefinedNameVal O2TimeColumn = Xlsxwrapper.GetDefinedNameByKey("PH_TIME_LEVEL_GROUP_DATUM");
+                DefinedNameVal phTimeColumn = Xlsxwrapper.GetDefinedNameByKey("PH_TIME_LEVEL_GROUP_DATUM");
                 DefinedNameVal O2TimeTitle = Xlsxwrapper.GetDefinedNameByKey("O2_TIMESTAMP_GROUP_TITLE");
                 DefinedNameVal PhTimeTitle = Xlsxwrapper.GetDefinedNameByKey("PH_TIMESTAMP_GROUP_TITLE");
 
@@ -57,7 +57,7 @@ namespace Xfe.Services.Export.Exporters
                 DefinedNameVal phLightColumn = Xlsxwrapper.GetDefinedNameByKey("PH_LIGHT_GROUP_DATUM");
                 DefinedNameVal phCorEmColumn = Xlsxwrapper.GetDefinedNameByKey("PH_COR_EM_GROUP_DATUM");
 
-                uint level = 0;
+                uint rowOffset = 0;
                 IList<Row> rows = new List<Row>();
 
                 Dictionary<string, Dictionary<string, List<double>>> O2ValuesByGroupAndWell = new Dictionary<string, Dictionary<string, List<double>>>();
@@ -97,8 +97,8 @@ namespace Xfe.Services.Export.Exporters
                         wellIndexOrder.Add(i);
                 }
 
-                var l = Service.Assay.AssayDataSet.RateSpans.Count;
-                for (int spanNumber = 1; spanNumber <= l; spanNumber++)
+                var rateSpanCount = Service.Assay.AssayDataSet.RateSpans.Count;
+                for (int spanNumber = 1; spanNumber <= rateSpanCount; spanNumber++)
                 {
                     var startTick = Service.Assay.AssayDataSet.RateSpans[spanNumber - 1].StartTickIndex;
                     var endTick = Service.Assay.AssayDataSet.RateSpans[spanNumber - 1].EndTickIndex;
@@ -115,8 +115,8 @@ namespace Xfe.Services.Export.Exporters
                             var data =
                                 Service.Leveldata.Where(x => x.Well == wIndex && x.Tick == tick)
                                     .ToList()[0];
-                            var o2IsOnScale = false;
-                            var phIsOnScale = false;
+                            var o2OutOfRange = false;
+                            var phOutOfRange = false;
 
 
                             // LedStatusValues is indexed [row][column]. When this well's
@@ -129,7 +129,7 @@ namespace Xfe.Services.Export.Exporters
                                         AssayHelper.ColumnIndexFromWellIndex(Service.Assay, data.Well)]
                                 == CalibrationQuality.OutOfRange)
                             {
-                                o2IsOnScale = true;
+                                o2OutOfRange = true;
                             }
 
                             if (Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"]
@@ -138,7 +138,7 @@ namespace Xfe.Services.Export.Exporters
                                         AssayHelper.ColumnIndexFromWellIndex(Service.Assay, data.Well)]
                                 == CalibrationQuality.OutOfRange)
                             {
-                                phIsOnScale = true;
+                                phOutOfRange = true;
                             }
 
                             // The span index found from the tick is written 1-based in the first
@@ -146,12 +146,12 @@ namespace Xfe.Services.Export.Exporters
                             int rateSpanNumberFromTick;
                             Service.Assay.AssayDataSet.GetRateSpanIndexByTickIndex(data.Tick,
                                 out rateSpanNumberFromTick);
-                            // Rows are numbered consecutively from the template's start row. level
+                            // Rows are numbered consecutively from the template's start row. rowOffset
                             // counts every row written, across all spans and wells.
-                            uint rowIndex = uint.Parse(tickColumn.StartRow) + level;
+                            uint rowIndex = uint.Parse(tickColumn.StartRow) + rowOffset;
                             Row singleRow = new Row() { RowIndex = rowIndex };
 
-                            Xlsxwrapper.AddCell(singleRow, weekNumberColumn.StartColumn, rateSpanNumberFromTick + 1);
+                            Xlsxwrapper.AddCell(singleRow, measurementColumn.StartColumn, rateSpanNumberFromTick + 1);
                             Xlsxwrapper.AddCell(singleRow, tickColumn.StartColumn, data.Tick);
                             Xlsxwrapper.AddCell(singleRow, wellColumn.StartColumn, data.WellText);
                             Xlsxwrapper.AddCell(singleRow, groupColumn.StartColumn, data.GroupName);
@@ -180,7 +180,7 @@ namespace Xfe.Services.Export.Exporters
                             {
                                 Xlsxwrapper.AddCell(singleRow, timeColumn.StartColumn,
                                     data.O2TimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
-                                Xlsxwrapper.AddCell(singleRow, O2TimeColumn.StartColumn,
+                                Xlsxwrapper.AddCell(singleRow, phTimeColumn.StartColumn,
                                     data.PhTimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
                             }
                             else
@@ -197,7 +197,7 @@ namespace Xfe.Services.Export.Exporters
                             if (Service.Wehaveo2leveldata)
                             {
 
-                                if (o2IsOnScale)
+                                if (o2OutOfRange)
                                 {
                                     Xlsxwrapper.AddCell(singleRow, o2Column.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                                 }
@@ -226,7 +226,7 @@ namespace Xfe.Services.Export.Exporters
                                 data.PhIsValid ? "Y" : "N", StyleMap["CENTER_STYLE"]);
                             if (Service.WehavepHleveldata)
                             {
-                                if (phIsOnScale)
+                                if (phOutOfRange)
                                 {
                                     Xlsxwrapper.AddCell(singleRow, phColumn.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                                 }
@@ -247,7 +247,7 @@ namespace Xfe.Services.Export.Exporters
                                 data.PhLedOnEmissionValue, StyleMap["INTEGER_STYLE"]);
                             Xlsxwrapper.AddCell(singleRow, phCorEmColumn.StartColumn,
                                 data.PhCorrectedEmissionValue, StyleMap["NUMBER_STYLE"]);
-                            level++;
+                            rowOffset++;
                             rows.Add(singleRow);
                         }
                     }
