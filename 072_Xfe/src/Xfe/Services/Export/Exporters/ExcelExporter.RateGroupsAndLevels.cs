@@ -172,10 +172,10 @@ namespace Xfe.Services.Export.Exporters
                     // every period from 1 to validRate. Otherwise indexing [0] on the empty list
                     // throws ArgumentOutOfRangeException.
                     var dataListRate = Service.WellData.Where(x => (x.WellIndex == wellIndex) && (x.MeasurementPeriod == i)).ToList();
-                    var dAtumRate = dataListRate[0];
-                    var SwapEntry = false;
-                    var SwapOCRECAREntry = false;
-                    var SwapPPREntry = false;
+                    var rateDatum = dataListRate[0];
+                    var o2PoorCalibration = false;
+                    var zeroNormalization = false;
+                    var phPoorCalibration = false;
 
                     var BackgroundWells = AssayHelper.GetBackgroundWells(Service.Assay);
                     //a zero normalization value on a non-background well makes its normalized rates N/A
@@ -184,71 +184,71 @@ namespace Xfe.Services.Export.Exporters
                         // NormalizationValues is indexed by flat well index. A null or empty list
                         // skips this check, so no well is marked N/A for normalization. Background
                         // wells keep their values even with a zero normalization value.
-                        if (Service.NormalizationValues != null && Service.NormalizationValues.Count > 0 && Service.NormalizationValues[dAtumRate.WellIndex] == 0 && !BackgroundWells.Contains(dAtumRate.WellIndex))
+                        if (Service.NormalizationValues != null && Service.NormalizationValues.Count > 0 && Service.NormalizationValues[rateDatum.WellIndex] == 0 && !BackgroundWells.Contains(rateDatum.WellIndex))
                         {
-                            SwapOCRECAREntry = true;
+                            zeroNormalization = true;
                         }
                     }
                     var o2Data = Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
                     var phData = Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"];
                     // LedStatusValues is indexed [row][column], so the flat index is split back
                     // into row and column. Poor O2 calibration blanks only the OCR cell.
-                    if (o2Data.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, dAtumRate.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, dAtumRate.WellIndex)] == CalibrationQuality.Poor)
+                    if (o2Data.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, rateDatum.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, rateDatum.WellIndex)] == CalibrationQuality.Poor)
                     {
-                        SwapEntry = true;
+                        o2PoorCalibration = true;
                     }
                     // Poor pH calibration blanks both the ECAR and the PER cells.
-                    if (phData.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, dAtumRate.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, dAtumRate.WellIndex)] == CalibrationQuality.Poor)
+                    if (phData.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, rateDatum.WellIndex)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, rateDatum.WellIndex)] == CalibrationQuality.Poor)
                     {
-                        SwapPPREntry = true;
+                        phPoorCalibration = true;
                     }
                     // The sheet row is the template's start row plus a running count across all
                     // periods and wells. For example, start row 5 with 9 rows already written
                     // gives row 14.
                     var rowindexRate = uint.Parse(datumRate.StartRow) + datrowIndRate;
-                    var innerrRate = new Row { RowIndex = rowindexRate };
-                    Xlsxwrapper.AddCell(innerrRate, datumRate.StartColumn, dAtumRate.MeasurementPeriod);
-                    Xlsxwrapper.AddCell(innerrRate, timeRate.StartColumn, dAtumRate.X, StyleMap["NUMBER_STYLE"]);
-                    Xlsxwrapper.AddCell(innerrRate, regionIDRate.StartColumn, dAtumRate.WellText);
-                    Xlsxwrapper.AddCell(innerrRate, groupRate.StartColumn, dAtumRate.GroupName);
+                    var rateRow = new Row { RowIndex = rowindexRate };
+                    Xlsxwrapper.AddCell(rateRow, datumRate.StartColumn, rateDatum.MeasurementPeriod);
+                    Xlsxwrapper.AddCell(rateRow, timeRate.StartColumn, rateDatum.X, StyleMap["NUMBER_STYLE"]);
+                    Xlsxwrapper.AddCell(rateRow, regionIDRate.StartColumn, rateDatum.WellText);
+                    Xlsxwrapper.AddCell(rateRow, groupRate.StartColumn, rateDatum.GroupName);
                     if(Service.WehaveOCRratedata)
                     {
                         // OCR is N/A for poor O2 calibration or for zero normalization in types 1
                         // and 3.
-                        if (SwapEntry || SwapOCRECAREntry)
+                        if (o2PoorCalibration || zeroNormalization)
                         {
-                            Xlsxwrapper.AddCell(innerrRate, ocrRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, ocrRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                         }
                         else
                         {
-                            Xlsxwrapper.AddCell(innerrRate, ocrRate.StartColumn, dAtumRate.OCR, StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, ocrRate.StartColumn, rateDatum.OCR, StyleMap["NUMBER_STYLE"]);
                         }
                     }
                     if (Service.WehaveECARratedata)
                     {
                         // ECAR and PER share the pH-calibration and normalization conditions.
-                        if (SwapPPREntry || SwapOCRECAREntry)
+                        if (phPoorCalibration || zeroNormalization)
                         {
-                            Xlsxwrapper.AddCell(innerrRate, ecarRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, ecarRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                         }
                         else
                         {
-                            Xlsxwrapper.AddCell(innerrRate, ecarRate.StartColumn, dAtumRate.ECAR, StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, ecarRate.StartColumn, rateDatum.ECAR, StyleMap["NUMBER_STYLE"]);
                         }
                     }
                     if (Service.WehavePERratedata)
                     {
-                        if (SwapPPREntry || SwapOCRECAREntry)
+                        if (phPoorCalibration || zeroNormalization)
                         {
-                            Xlsxwrapper.AddCell(innerrRate, pprRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, pprRate.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                         }
                         else
                         {
-                            Xlsxwrapper.AddCell(innerrRate, pprRate.StartColumn, dAtumRate.Per, StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(rateRow, pprRate.StartColumn, rateDatum.Per, StyleMap["NUMBER_STYLE"]);
                         }
                     }
 
-                    DatumListRate.Add(innerrRate);
+                    DatumListRate.Add(rateRow);
                     datrowIndRate++;
                 }
             }
@@ -268,7 +268,7 @@ namespace Xfe.Services.Export.Exporters
             if (Service.Leveldata != null)
             {
                 var Measurementsnumber = Xlsxwrapper.GetDefinedNameByKey("MEASUREMENT_DATA_LZ");
-                var Plate24Datum = Xlsxwrapper.GetDefinedNameByKey("LEVEL_DATA_LZ");
+                var tickDatum = Xlsxwrapper.GetDefinedNameByKey("LEVEL_DATA_LZ");
                 var RegionIdDatum = Xlsxwrapper.GetDefinedNameByKey("WELL_LEVEL_DATUM");
                 var groupDatum = Xlsxwrapper.GetDefinedNameByKey("GROUP_LEVEL_DATUM");
                 var timeStampDatum = Xlsxwrapper.GetDefinedNameByKey("TIME_LEVEL_DATUM");
@@ -316,125 +316,125 @@ namespace Xfe.Services.Export.Exporters
                     Xlsxwrapper.SetValue(phTimeStampTitleCell.SheetName, phTimeStampTitleCell.StartColumn, 1, "", null);
                 }
 
-                foreach (var dAtum in Service.Leveldata)
+                foreach (var levelDatum in Service.Leveldata)
                 {
-                    var SwapOCREntry = false;
-                    var SwapECAREntry = false;
+                    var o2PoorCalibration = false;
+                    var phPoorCalibration = false;
                     var o2Data = Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"];
                     var phData = Service.Assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"];
-                    if (o2Data.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, dAtum.Well)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, dAtum.Well)] == CalibrationQuality.Poor)
+                    if (o2Data.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, levelDatum.Well)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, levelDatum.Well)] == CalibrationQuality.Poor)
                     {
-                        SwapOCREntry = true;
+                        o2PoorCalibration = true;
                     }
-                    if (phData.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, dAtum.Well)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, dAtum.Well)] == CalibrationQuality.Poor)
+                    if (phData.LedStatusValues[AssayHelper.RowIndexFromWellIndex(Service.Assay, levelDatum.Well)][AssayHelper.ColumnIndexFromWellIndex(Service.Assay, levelDatum.Well)] == CalibrationQuality.Poor)
                     {
-                        SwapECAREntry = true;
+                        phPoorCalibration = true;
                     }
 
                     int rateSpanIndex;
                     // The rate span index is zero-based. It is shown one-based in the measurement
                     // column, so span 0 is written as 1.
-                    Service.Assay.AssayDataSet.GetRateSpanIndexByTickIndex(dAtum.Tick, out rateSpanIndex);
+                    Service.Assay.AssayDataSet.GetRateSpanIndexByTickIndex(levelDatum.Tick, out rateSpanIndex);
 
                     // The row number is the template start row plus the count of rows already
                     // built, in the order of Leveldata.
-                    var rowindex = uint.Parse(Plate24Datum.StartRow) + datrowindLevel;
+                    var rowindex = uint.Parse(tickDatum.StartRow) + datrowindLevel;
 
-                    var inner = new Row { RowIndex = rowindex };
+                    var levelRow = new Row { RowIndex = rowindex };
 
 
-                    Xlsxwrapper.AddCell(inner, Measurementsnumber.StartColumn, rateSpanIndex + 1);
-                    Xlsxwrapper.AddCell(inner, Plate24Datum.StartColumn, dAtum.Tick);
-                    Xlsxwrapper.AddCell(inner, RegionIdDatum.StartColumn, dAtum.WellText);
-                    Xlsxwrapper.AddCell(inner, groupDatum.StartColumn, dAtum.GroupName);
+                    Xlsxwrapper.AddCell(levelRow, Measurementsnumber.StartColumn, rateSpanIndex + 1);
+                    Xlsxwrapper.AddCell(levelRow, tickDatum.StartColumn, levelDatum.Tick);
+                    Xlsxwrapper.AddCell(levelRow, RegionIdDatum.StartColumn, levelDatum.WellText);
+                    Xlsxwrapper.AddCell(levelRow, groupDatum.StartColumn, levelDatum.GroupName);
                     // Both dictionaries are created together under the same keys. That keeps the
                     // O2 and pH lists for a group and well the same length.
-                    if(!groupWelldatalevel.Keys.Contains(dAtum.GroupName))
+                    if(!groupWelldatalevel.Keys.Contains(levelDatum.GroupName))
                     {
-                        groupWelldatalevel.Add(dAtum.GroupName, new Dictionary<string, List<double>>());
-                        groupWelldatalevelPh.Add(dAtum.GroupName, new Dictionary<string, List<double>>());
+                        groupWelldatalevel.Add(levelDatum.GroupName, new Dictionary<string, List<double>>());
+                        groupWelldatalevelPh.Add(levelDatum.GroupName, new Dictionary<string, List<double>>());
                     }
-                    if(!groupWelldatalevel[dAtum.GroupName].Keys.Contains(dAtum.WellText))
+                    if(!groupWelldatalevel[levelDatum.GroupName].Keys.Contains(levelDatum.WellText))
                     {
-                        groupWelldatalevel[dAtum.GroupName].Add(dAtum.WellText, new List<double>());
-                        groupWelldatalevelPh[dAtum.GroupName].Add(dAtum.WellText, new List<double>());
+                        groupWelldatalevel[levelDatum.GroupName].Add(levelDatum.WellText, new List<double>());
+                        groupWelldatalevelPh[levelDatum.GroupName].Add(levelDatum.WellText, new List<double>());
                     }
-                    groupWelldatalevel[dAtum.GroupName][dAtum.WellText].Add(dAtum.O2);
-                    groupWelldatalevelPh[dAtum.GroupName][dAtum.WellText].Add(dAtum.Ph);
+                    groupWelldatalevel[levelDatum.GroupName][levelDatum.WellText].Add(levelDatum.O2);
+                    groupWelldatalevelPh[levelDatum.GroupName][levelDatum.WellText].Add(levelDatum.Ph);
                     if ((Service.Assay.Instrument == AppAndInstrumentLocator.Xfe96PGuid) || (Service.Assay.Instrument == AppAndInstrumentLocator.RalriVikGuid) ||
                     (Service.Assay.Instrument == AppAndInstrumentLocator.Xfe24PGuid) || (Service.Assay.Instrument == AppAndInstrumentLocator.Xfe24PHGuid))
                     {
                         // Backslashes escape the separators in the custom format, so the output
                         // looks like 01:02:03.045.
-                        Xlsxwrapper.AddCell(inner, timeStampDatum.StartColumn, dAtum.O2TimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
-                        Xlsxwrapper.AddCell(inner, phTimeStampDatum.StartColumn, dAtum.PhTimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
+                        Xlsxwrapper.AddCell(levelRow, timeStampDatum.StartColumn, levelDatum.O2TimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
+                        Xlsxwrapper.AddCell(levelRow, phTimeStampDatum.StartColumn, levelDatum.PhTimeStamp.ToString("hh\\:mm\\:ss\\.fff"));
                     } else
                     {
                         // Other instruments get whole seconds only, for example 01:02:03.
-                        Xlsxwrapper.AddCell(inner, timeStampDatum.StartColumn, dAtum.TimeStamp.ToString("hh\\:mm\\:ss"));
+                        Xlsxwrapper.AddCell(levelRow, timeStampDatum.StartColumn, levelDatum.TimeStamp.ToString("hh\\:mm\\:ss"));
                     }
-                    Xlsxwrapper.AddCell(inner, envTemperatueDatum.StartColumn, dAtum.EnvironmentalTemperature, StyleMap["NUMBER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, trayTemperatueDatum.StartColumn, dAtum.WellTemperature, StyleMap["NUMBER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, envTemperatueDatum.StartColumn, levelDatum.EnvironmentalTemperature, StyleMap["NUMBER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, trayTemperatueDatum.StartColumn, levelDatum.WellTemperature, StyleMap["NUMBER_STYLE"]);
                     // The validity flags are written whatever the calibration quality and
                     // whichever data flags are set.
-                    Xlsxwrapper.AddCell(inner, O2isValidData.StartColumn, (dAtum.O2IsValid) ? "Y" : "N", StyleMap["CENTER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2isValidData.StartColumn, (levelDatum.O2IsValid) ? "Y" : "N", StyleMap["CENTER_STYLE"]);
                     if (Service.Wehaveo2leveldata)
                     {
-                        if (SwapOCREntry)
+                        if (o2PoorCalibration)
                         {
                             // Poor O2 calibration takes precedence over the infinity and NaN
                             // substitution.
-                            Xlsxwrapper.AddCell(inner, O2levelData.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
+                            Xlsxwrapper.AddCell(levelRow, O2levelData.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                         }
-                        else if (Double.IsInfinity(dAtum.O2) || Double.IsNaN(dAtum.O2))
+                        else if (Double.IsInfinity(levelDatum.O2) || Double.IsNaN(levelDatum.O2))
                         {
                             // An infinite or NaN O2 reading is replaced by the largest
                             // non-infinite O2 value across all level data. If every O2 value is
                             // infinite, Max has an empty sequence and throws
                             // InvalidOperationException.
-                            Xlsxwrapper.AddCell(inner, O2levelData.StartColumn, Service.Leveldata.Where(x => !Double.IsInfinity(x.O2)).Max(x => x.O2), StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(levelRow, O2levelData.StartColumn, Service.Leveldata.Where(x => !Double.IsInfinity(x.O2)).Max(x => x.O2), StyleMap["NUMBER_STYLE"]);
                         }
                         else
                         {
-                            Xlsxwrapper.AddCell(inner, O2levelData.StartColumn, dAtum.O2, StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(levelRow, O2levelData.StartColumn, levelDatum.O2, StyleMap["NUMBER_STYLE"]);
                         }
                     }
                     // The reference and emission counts are written even when the O2 level shows
                     // N/A.
-                    Xlsxwrapper.AddCell(inner, O2ledoffreferencedata.StartColumn, dAtum.O2LedOffReferenceValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, O2ledonreferencedata.StartColumn, dAtum.O2LedOnReferenceValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, O2ledoffreferencedemiss.StartColumn, dAtum.O2LedOffEmissionValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, O2ledonreferencedemiss.StartColumn, dAtum.O2LedOnEmissionValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, O2ledemiscordatum.StartColumn, dAtum.O2CorrectedEmissionValue, StyleMap["NUMBER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2ledoffreferencedata.StartColumn, levelDatum.O2LedOffReferenceValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2ledonreferencedata.StartColumn, levelDatum.O2LedOnReferenceValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2ledoffreferencedemiss.StartColumn, levelDatum.O2LedOffEmissionValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2ledonreferencedemiss.StartColumn, levelDatum.O2LedOnEmissionValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, O2ledemiscordatum.StartColumn, levelDatum.O2CorrectedEmissionValue, StyleMap["NUMBER_STYLE"]);
 
                     // Now do the stuff for pH
-                    Xlsxwrapper.AddCell(inner, PhisvalidData.StartColumn, (dAtum.PhIsValid) ? "Y" : "N", StyleMap["CENTER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhisvalidData.StartColumn, (levelDatum.PhIsValid) ? "Y" : "N", StyleMap["CENTER_STYLE"]);
                     if (Service.WehavepHleveldata)
                     {
-                        if (SwapECAREntry)
+                        if (phPoorCalibration)
                         {
                             // Poor pH calibration writes N/A. Unlike O2, infinite or NaN pH values
                             // are written as they are.
-                            Xlsxwrapper.AddCell(inner, PhlevelData.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
+                            Xlsxwrapper.AddCell(levelRow, PhlevelData.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                         }
                         else
                         {
-                            Xlsxwrapper.AddCell(inner, PhlevelData.StartColumn, dAtum.Ph, StyleMap["NUMBER_STYLE"]);
+                            Xlsxwrapper.AddCell(levelRow, PhlevelData.StartColumn, levelDatum.Ph, StyleMap["NUMBER_STYLE"]);
                         }
                     }
-                    Xlsxwrapper.AddCell(inner, PhledoffreferencedataLevel.StartColumn, dAtum.PhLedOffReferenceValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, PhledonreferencedataLevel.StartColumn, dAtum.PhLedOnReferenceValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, PhledoffreferencedemissLevel.StartColumn, dAtum.PhLedOffEmissionValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, PhledonreferencedemissLevel.StartColumn, dAtum.PhLedOnEmissionValue, StyleMap["INTEGER_STYLE"]);
-                    Xlsxwrapper.AddCell(inner, PhledemiscordatumLevel.StartColumn, dAtum.PhCorrectedEmissionValue, StyleMap["NUMBER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhledoffreferencedataLevel.StartColumn, levelDatum.PhLedOffReferenceValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhledonreferencedataLevel.StartColumn, levelDatum.PhLedOnReferenceValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhledoffreferencedemissLevel.StartColumn, levelDatum.PhLedOffEmissionValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhledonreferencedemissLevel.StartColumn, levelDatum.PhLedOnEmissionValue, StyleMap["INTEGER_STYLE"]);
+                    Xlsxwrapper.AddCell(levelRow, PhledemiscordatumLevel.StartColumn, levelDatum.PhCorrectedEmissionValue, StyleMap["NUMBER_STYLE"]);
 
                     datrowindLevel++;
-                    DatumlistLevel.Add(inner);
+                    DatumlistLevel.Add(levelRow);
                 }
 
                 // All level rows are appended in one call to the sheet that holds the level data
                 // range, after the template's existing rows.
-                var sheetDataLevel = Xlsxwrapper.GetWorksheetPart(Plate24Datum.SheetName).Worksheet.GetFirstChild<SheetData>();
+                var sheetDataLevel = Xlsxwrapper.GetWorksheetPart(tickDatum.SheetName).Worksheet.GetFirstChild<SheetData>();
                 sheetDataLevel.Append(DatumlistLevel);
             }
         }
