@@ -249,7 +249,7 @@ namespace Xfe.Services.Export.Exporters
                         // A background well overrides the default only when it carries a capacity.
                         // Any stored value is used, including zero.
                         if (well.BufferCapacity.HasValue)
-                            valuesList[index] = (Double)well.BufferCapacity.Value;
+                            valuesList[index] = well.BufferCapacity.Value;
                     }
                     else if (well.ParentGroup != null &&
                              well.ParentGroup?.RunningMediaCondition != null &&
