@@ -484,10 +484,10 @@ namespace Xfe.Services.Export.Exporters
                     ocrUnit = "%";
                     ecarUnit = "%";
                     pprUnit = "%";
-                    DefinedNameVal Nbaselined = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_NBL");
+                    DefinedNameVal normBaselineInfo = Xlsxwrapper.GetDefinedNameByKey("BASELINE_INFO_NBL");
                     // The normalized-baselined sheet gets its own copy of the baseline
                     // description.
-                    Xlsxwrapper.SetValue(Nbaselined.SheetName, Nbaselined.StartColumn, uint.Parse(Nbaselined.StartRow), BuildBaselineInfoString());
+                    Xlsxwrapper.SetValue(normBaselineInfo.SheetName, normBaselineInfo.StartColumn, uint.Parse(normBaselineInfo.StartRow), BuildBaselineInfoString());
                     #endregion
                     break;
             }
@@ -534,24 +534,24 @@ namespace Xfe.Services.Export.Exporters
 
                 // Rows are built off-sheet and appended in one batch at the end, so the cells go
                 // straight into SheetData instead of through per-cell lookups.
-                Row dropit = new Row { RowIndex = nextRow };
+                Row rateRow = new Row { RowIndex = nextRow };
                 
                 //Data For PER, PPR and OCR/ECAR type template workbook
-                Xlsxwrapper.AddCell(dropit, dName.StartColumn, well.MeasurementPeriod);
-                Xlsxwrapper.AddCell(dropit, timeName.StartColumn, well.X, StyleMap["NUMBER_STYLE"]);
-                Xlsxwrapper.AddCell(dropit, wellName.StartColumn, well.WellText);
-                Xlsxwrapper.AddCell(dropit, groupName.StartColumn, well.GroupName);
+                Xlsxwrapper.AddCell(rateRow, dName.StartColumn, well.MeasurementPeriod);
+                Xlsxwrapper.AddCell(rateRow, timeName.StartColumn, well.X, StyleMap["NUMBER_STYLE"]);
+                Xlsxwrapper.AddCell(rateRow, wellName.StartColumn, well.WellText);
+                Xlsxwrapper.AddCell(rateRow, groupName.StartColumn, well.GroupName);
                 if (Service.WehaveOCRratedata)
                 {
                     // A failed O2 calibration for this well, or a zero normalization value,
                     // replaces the OCR number with a right-justified N/A text cell.
                     if (ThisO2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(dropit, ocrName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, ocrName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
                     }
                     else
                     {
-                        Xlsxwrapper.AddCell(dropit, ocrName.StartColumn, well.OCR, StyleMap["NUMBER_STYLE"]);
+                        Xlsxwrapper.AddCell(rateRow, ocrName.StartColumn, well.OCR, StyleMap["NUMBER_STYLE"]);
                     }
                 }
                 if (Service.WehaveECARratedata)
@@ -559,11 +559,11 @@ namespace Xfe.Services.Export.Exporters
                     // ECAR is tied to the pH calibration, so a failed pH LED blanks it to N/A.
                     if (ThisPH2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(dropit, ecarName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, ecarName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
                     }
                     else
                     {
-                        Xlsxwrapper.AddCell(dropit, ecarName.StartColumn, well.ECAR, StyleMap["NUMBER_STYLE"]);
+                        Xlsxwrapper.AddCell(rateRow, ecarName.StartColumn, well.ECAR, StyleMap["NUMBER_STYLE"]);
                     }
                 }
                 // The PER value is written into the column named by the PPR key and is gated on
@@ -572,15 +572,15 @@ namespace Xfe.Services.Export.Exporters
                 {
                     if (ThisPH2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(dropit, pprName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, pprName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
                     }
                     else
                     {
-                        Xlsxwrapper.AddCell(dropit, pprName.StartColumn, well.Per, StyleMap["NUMBER_STYLE"]);
+                        Xlsxwrapper.AddCell(rateRow, pprName.StartColumn, well.Per, StyleMap["NUMBER_STYLE"]);
                     }
                 }
                 //Adding Row to List for appending to sheet
-                rows.Add(dropit);
+                rows.Add(rateRow);
 
                 iOffset++;
             }
