@@ -1381,24 +1381,24 @@ namespace XfeExportService
                     continue;
                 }
 
-                AnalyteDataSet ds1 = null;
-                AnalyteDataSet ds2 = null;
-                bool has1 = false;
-                bool has2 = false;
+                AnalyteDataSet o2DataSet = null;
+                AnalyteDataSet phDataSet = null;
+                bool hasO2 = false;
+                bool hasPh = false;
 
                 if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey("O2"))
                 {
-                    ds1 = plateTickDataSet.AnalyteDataSetsByAnalyteName["O2"];
-                    has1 = true;
+                    o2DataSet = plateTickDataSet.AnalyteDataSetsByAnalyteName["O2"];
+                    hasO2 = true;
                 }
 
                 if (plateTickDataSet.AnalyteDataSetsByAnalyteName.ContainsKey("pH"))
                 {
-                    ds2 = plateTickDataSet.AnalyteDataSetsByAnalyteName["pH"];
-                    has2 = true;
+                    phDataSet = plateTickDataSet.AnalyteDataSetsByAnalyteName["pH"];
+                    hasPh = true;
                 }
 
-                if (!has1 && !has2)
+                if (!hasO2 && !hasPh)
                 {
                     // A tick with neither oxygen nor pH data ends the whole load, not just this
                     // tick, so later ticks are never added to Leveldata.
@@ -1408,7 +1408,7 @@ namespace XfeExportService
                 // The well count comes from the oxygen data set when present, otherwise from pH;
                 // both are assumed to have the same length, since the same index is used on both
                 // below.
-                int count = (has1 ? ds1 : ds2).LedOnEmissionValues.Count();
+                int count = (hasO2 ? o2DataSet : phDataSet).LedOnEmissionValues.Count();
 
                 for (int i = 0; i < count; i++)
                 {
@@ -1422,25 +1422,25 @@ namespace XfeExportService
                         EnvironmentalTemperature = plateTickDataSet.EnvironmentalTemperature,
                         WellTemperature = plateTickDataSet.TrayTemperature,
                     };
-                    if (has1)
+                    if (hasO2)
                     {
-                        data.O2LedOffReferenceValue = ds1.LedOffReferenceValues[i];
-                        data.O2LedOnReferenceValue = ds1.LedOnReferenceValues[i];
-                        data.O2LedOnEmissionValue = ds1.LedOnEmissionValues[i];
-                        data.O2LedOffEmissionValue = ds1.LedOffEmissionValues[i];
-                        data.O2CorrectedEmissionValue = ds1.CorrectedEmissionValues[i];
-                        data.O2IsValid = ds1.IsValid;
-                        data.O2TimeStamp = ds1.TimeStamps[i];
+                        data.O2LedOffReferenceValue = o2DataSet.LedOffReferenceValues[i];
+                        data.O2LedOnReferenceValue = o2DataSet.LedOnReferenceValues[i];
+                        data.O2LedOnEmissionValue = o2DataSet.LedOnEmissionValues[i];
+                        data.O2LedOffEmissionValue = o2DataSet.LedOffEmissionValues[i];
+                        data.O2CorrectedEmissionValue = o2DataSet.CorrectedEmissionValues[i];
+                        data.O2IsValid = o2DataSet.IsValid;
+                        data.O2TimeStamp = o2DataSet.TimeStamps[i];
                     }
-                    if (has2)
+                    if (hasPh)
                     {
-                        data.PhLedOffReferenceValue = ds2.LedOffReferenceValues[i];
-                        data.PhLedOnReferenceValue = ds2.LedOnReferenceValues[i];
-                        data.PhLedOnEmissionValue = ds2.LedOnEmissionValues[i];
-                        data.PhLedOffEmissionValue = ds2.LedOffEmissionValues[i];
-                        data.PhCorrectedEmissionValue = ds2.CorrectedEmissionValues[i];
-                        data.PhIsValid = ds2.IsValid;
-                        data.PhTimeStamp = ds2.TimeStamps[i];
+                        data.PhLedOffReferenceValue = phDataSet.LedOffReferenceValues[i];
+                        data.PhLedOnReferenceValue = phDataSet.LedOnReferenceValues[i];
+                        data.PhLedOnEmissionValue = phDataSet.LedOnEmissionValues[i];
+                        data.PhLedOffEmissionValue = phDataSet.LedOffEmissionValues[i];
+                        data.PhCorrectedEmissionValue = phDataSet.CorrectedEmissionValues[i];
+                        data.PhIsValid = phDataSet.IsValid;
+                        data.PhTimeStamp = phDataSet.TimeStamps[i];
                     }
                     Leveldata.Add(data);
                 }
