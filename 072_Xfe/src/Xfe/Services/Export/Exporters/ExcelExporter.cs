@@ -206,8 +206,7 @@ namespace Xfe.Services.Export.Exporters
                     WriteRateColumns(3);
 
 
-                    //PW-322: xfe 50: assay export - need to show command history on 
-                    // export for Test Stand assays
+                    // The assay export shows the command history, for Test Stand assays.
                     WriteCommandHistory();
 
                     // The styles sheet is only a style source, so it is hidden once the style map
@@ -547,7 +546,7 @@ namespace Xfe.Services.Export.Exporters
                     // replaces the OCR number with a right-justified N/A text cell.
                     if (ThisO2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(rateRow, ocrName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, ocrName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                     }
                     else
                     {
@@ -559,7 +558,7 @@ namespace Xfe.Services.Export.Exporters
                     // ECAR is tied to the pH calibration, so a failed pH LED blanks it to N/A.
                     if (ThisPH2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(rateRow, ecarName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, ecarName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                     }
                     else
                     {
@@ -572,7 +571,7 @@ namespace Xfe.Services.Export.Exporters
                 {
                     if (ThisPH2WellNoCal || isNA)
                     {
-                        Xlsxwrapper.AddCell(rateRow, pprName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]); //pW-184
+                        Xlsxwrapper.AddCell(rateRow, pprName.StartColumn, "N/A", StyleMap["RIGHT_JUSTIFY_STYLE"]);
                     }
                     else
                     {
