@@ -404,20 +404,20 @@ namespace Xfe.Services.Export.Exporters
 			var tempstart = Xlsxwrapper.GetDefinedNameByKey("Start_Temperature");
 			var tempend = Xlsxwrapper.GetDefinedNameByKey("End_Temperature");
 
-			var row1 = UInt32.Parse(tempstart.StartRow);
-			var row2 = UInt32.Parse(tempend.StartRow);
+			var startTempRow = UInt32.Parse(tempstart.StartRow);
+			var endTempRow = UInt32.Parse(tempend.StartRow);
 
 			Xlsxwrapper.SetValue(tempstart.SheetName,
 				OpenXMLUtil.ColumnNumberToLabel(2),
-				row1, Service.Assay.AssayDataSet.CalibrationStartTemperature, StyleMap["DOUBLE_FORMAT"]);
+				startTempRow, Service.Assay.AssayDataSet.CalibrationStartTemperature, StyleMap["DOUBLE_FORMAT"]);
 			Xlsxwrapper.SetValue(tempstart.SheetName, OpenXMLUtil.ColumnNumberToLabel(5),
-				row1, "Version:", StyleMap["BOLD_STYLE"]);
+				startTempRow, "Version:", StyleMap["BOLD_STYLE"]);
 			Xlsxwrapper.SetValue(tempstart.SheetName, OpenXMLUtil.ColumnNumberToLabel(6),
-				row1, Service.Assay.AssayDataSet.CalibrationMethod, StyleMap["NUMBER_STYLE"]);
+				startTempRow, Service.Assay.AssayDataSet.CalibrationMethod, StyleMap["NUMBER_STYLE"]);
 
 			Xlsxwrapper.SetValue(tempend.SheetName,
 				OpenXMLUtil.ColumnNumberToLabel(2),
-				row2, Service.Assay.AssayDataSet.CalibrationEndTemperature, StyleMap["DOUBLE_FORMAT"]);
+				endTempRow, Service.Assay.AssayDataSet.CalibrationEndTemperature, StyleMap["DOUBLE_FORMAT"]);
 
 			// A set temperature of exactly 0.0 means none. The extra row goes directly below the
 			// end temperature.
@@ -428,15 +428,15 @@ namespace Xfe.Services.Export.Exporters
 				// sheet.
 				Xlsxwrapper.SetValue(tempstart.SheetName,
 					OpenXMLUtil.ColumnNumberToLabel(1),
-					row2 + 1, "Set Temperature:", StyleMap["BOLD_STYLE"]);
+					endTempRow + 1, "Set Temperature:", StyleMap["BOLD_STYLE"]);
 
 				Xlsxwrapper.SetValue(tempend.SheetName,
 					OpenXMLUtil.ColumnNumberToLabel(2),
-					row2 + 1, Service.Assay.SetTemperature, StyleMap["DOUBLE_FORMAT"]);
+					endTempRow + 1, Service.Assay.SetTemperature, StyleMap["DOUBLE_FORMAT"]);
 
 				Xlsxwrapper.SetValue(tempend.SheetName,
 					OpenXMLUtil.ColumnNumberToLabel(3),
-					row2 + 1, "C", StyleMap["NORMAL_STYLE"]);
+					endTempRow + 1, "C", StyleMap["NORMAL_STYLE"]);
 			}
 		}
 
