@@ -140,12 +140,12 @@ namespace FendaVan
 
                 if (header != null)
                 {
-                    report.PageHeaderTemplate = header as DataTemplate;
+                    report.PageHeaderTemplate = header;
                 }
 
                 if (footer != null)
                 {
-                    report.PageFooterTemplate = footer as DataTemplate;
+                    report.PageFooterTemplate = footer;
                 }
 
 
