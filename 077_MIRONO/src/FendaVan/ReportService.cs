@@ -224,21 +224,21 @@ namespace FendaVan
                 // Casting truncates the size. An element with no layout yet has ActualWidth 0, and
                 // a zero-size bitmap throws. The catch below still returns the report, with an
                 // empty body.
-                var bmpCopied = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
+                var snapshot = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
 
-                var dv = new DrawingVisual();
-                using (var dc = dv.RenderOpen())
+                var drawingVisual = new DrawingVisual();
+                using (var drawingContext = drawingVisual.RenderOpen())
                 {
-                    var vb = new VisualBrush(sourceVisual);
+                    var visualBrush = new VisualBrush(sourceVisual);
                     // Drawn at the descendant bounds, not at the bitmap size, so any extra bitmap
                     // width past the content stays transparent.
-                    dc.DrawRectangle(vb, null, new Rect(new System.Windows.Point(), bounds.Size));
+                    drawingContext.DrawRectangle(visualBrush, null, new Rect(new System.Windows.Point(), bounds.Size));
                 }
-                bmpCopied.Render(dv);
+                snapshot.Render(drawingVisual);
 
                 // set the chart as the source of the image in the 
                 // single chart report 
-                report.body.Source = bmpCopied;
+                report.body.Source = snapshot;
             }
             catch (Exception ex)
             {
@@ -304,9 +304,9 @@ namespace FendaVan
         {
             // Unlike the preview methods, this has no catch, so build or save failures reach the
             // caller. BuildReport must run before SaveToPdf.
-            PdfReportGenerator _pdfReportGenerator = new PdfReportGenerator(results, instrumentGuid);
-            _pdfReportGenerator.BuildReport();
-            _pdfReportGenerator.SaveToPdf();
+            PdfReportGenerator generator = new PdfReportGenerator(results, instrumentGuid);
+            generator.BuildReport();
+            generator.SaveToPdf();
         }
 
         #endregion
