@@ -165,8 +165,8 @@ namespace FendaVan
                 // Pixel sizes are truncated to int at 96 DPI, so a zero-size source gives an empty
                 // bitmap or an exception that is only handled below.
                 RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int) targetWidth, (int) targetHeight, 96d, 96d, PixelFormats.Pbgra32);
-                DrawingVisual dirtyBasementImage = new DrawingVisual();
-                using (DrawingContext ctx = dirtyBasementImage.RenderOpen())
+                DrawingVisual drawingVisual = new DrawingVisual();
+                using (DrawingContext ctx = drawingVisual.RenderOpen())
                 {
                     VisualBrush visualBrush = new VisualBrush(sourceVisual);
                     // Drawn at the descendant bounds' size from the origin, so content beyond the
@@ -174,7 +174,7 @@ namespace FendaVan
                     ctx.DrawRectangle(visualBrush, null, new Rect(new Point(0, 0), visualSize.Size));
                 }
 
-                renderTargetBitmap.Render(dirtyBasementImage);
+                renderTargetBitmap.Render(drawingVisual);
 
                 page.body.Source = renderTargetBitmap;
             }
