@@ -570,8 +570,8 @@ namespace FendaVan
             // These are the comparison points for the 0.01 bump below, in display units. Example:
             // 7.4 + LevelRangePos("pH") of 0.2 = 7.6, and 151.69 + LevelRange("O2") of 20 =
             // 171.69.
-            double O2range_pos = correctionpH + result.LevelRangePos("pH");
-            double O2range_neg = correctionO2 + result.LevelRange("O2");
+            double pHLimit = correctionpH + result.LevelRangePos("pH");
+            double O2Limit = correctionO2 + result.LevelRange("O2");
 
             int columns = 12;
             if (InstrumentFromSerialNumber(result.InstrumentSerial) == InstrumentDescriptor.Xfe8)
@@ -625,10 +625,10 @@ namespace FendaVan
                     well_level *= 100;
                     well_level = (double)decimal.Truncate((decimal)well_level);
                     well_level /= 100;
-                    // If the truncated value lands exactly on O2range_pos, 0.01 is added so a
-                    // failing well does not print the same as the limit. Example: with O2range_pos
+                    // If the truncated value lands exactly on pHLimit, 0.01 is added so a
+                    // failing well does not print the same as the limit. Example: with pHLimit
                     // at 7.60, a truncated 7.60 prints as 7.61.
-                    if (well_level == O2range_pos)
+                    if (well_level == pHLimit)
                     {
                         well_level += 0.01;
                     }
@@ -653,12 +653,12 @@ namespace FendaVan
                     // This is just used for report
                     double well_level = correctionO2 + result.WellLevel("O2",i);
                     // Same truncation as the pH branch. Example: 171.696 becomes 17169.6, then
-                    // 17169, then 171.69. If that equals O2range_neg exactly, 0.01 is added and it
+                    // 17169, then 171.69. If that equals O2Limit exactly, 0.01 is added and it
                     // prints 171.70, so it does not read as the limit itself.
                     well_level *= 100;
                     well_level = (double)decimal.Truncate((decimal)well_level);
                     well_level /= 100;
-                    if (well_level == O2range_neg)
+                    if (well_level == O2Limit)
                     {
                         well_level += 0.01;
                     }
@@ -884,8 +884,8 @@ namespace FendaVan
             double correctionpH = 7.4;
             double targetOCR = TargetOCR;
 
-            double O2range_pos = correctionpH + result.LevelRangePos("pH");
-            double O2range_neg = correctionO2 + result.LevelRange("O2");
+            double pHLimit = correctionpH + result.LevelRangePos("pH");
+            double O2Limit = correctionO2 + result.LevelRange("O2");
 
             int columns = 12;
             if (InstrumentFromSerialNumber(result.InstrumentSerial) == InstrumentDescriptor.Xfe8)
@@ -960,7 +960,7 @@ namespace FendaVan
                     level_O2 *= 100;
                     level_O2 = (double)decimal.Truncate((decimal)level_O2);
                     level_O2 /= 100;
-                    if (level_O2 == O2range_neg)
+                    if (level_O2 == O2Limit)
                     {
                         level_O2 += 0.01;
                     }
@@ -997,7 +997,7 @@ namespace FendaVan
                     level_pH *= 100;
                     level_pH = (double)decimal.Truncate((decimal)level_pH);
                     level_pH /= 100;
-                    if (level_pH == O2range_pos)
+                    if (level_pH == pHLimit)
                     {
                         level_pH += 0.01;
                     }
