@@ -1137,61 +1137,61 @@ namespace FendaVan
         {
             Paragraph p1 = new Paragraph();
 
-            Span span = new Span();
-            Span span2 = new Span();
-            Span span3 = new Span();
+            Span beforeSpan = new Span();
+            Span subscriptSpan = new Span();
+            Span afterSpan = new Span();
             var text = string.Format("{0}", title);
             int pos = text.IndexOf("O2");
-            string text1 = text.Substring(0, pos+1);
-            string text3 = text.Substring(pos +2, text.Length - 2 );
+            string beforeSubscript = text.Substring(0, pos+1);
+            string afterSubscript = text.Substring(pos +2, text.Length - 2 );
 
-            span.FontFamily = new FontFamily("Arial");
-            span2.FontFamily = new FontFamily("Arial");
-            span3.FontFamily = new FontFamily("Arial");
-            span2.BaselineAlignment = Telerik.Windows.Documents.Model.BaselineAlignment.Subscript;
+            beforeSpan.FontFamily = new FontFamily("Arial");
+            subscriptSpan.FontFamily = new FontFamily("Arial");
+            afterSpan.FontFamily = new FontFamily("Arial");
+            subscriptSpan.BaselineAlignment = Telerik.Windows.Documents.Model.BaselineAlignment.Subscript;
 
             if (header == 1)
             {
-                span.FontSize = 14;
-                span2.FontSize = 14;
-                span3.FontSize = 14;
+                beforeSpan.FontSize = 14;
+                subscriptSpan.FontSize = 14;
+                afterSpan.FontSize = 14;
             }
             else if (header == 2)
             {
-                span.FontSize = 12;
-                span2.FontSize = 12;
-                span3.FontSize = 12;
+                beforeSpan.FontSize = 12;
+                subscriptSpan.FontSize = 12;
+                afterSpan.FontSize = 12;
             }
             else if (header == 3)
             {
-                span.FontSize = 10;
-                span2.FontSize = 10;
-                span3.FontSize = 10;
+                beforeSpan.FontSize = 10;
+                subscriptSpan.FontSize = 10;
+                afterSpan.FontSize = 10;
             }
             else if (header == 4)
             {
-                span.FontSize = 8;
-                span2.FontSize = 8;
-                span3.FontSize = 8;
+                beforeSpan.FontSize = 8;
+                subscriptSpan.FontSize = 8;
+                afterSpan.FontSize = 8;
             }
 
             if (header <= 2)
             {
-                span.FontWeight = System.Windows.FontWeights.Bold;
-                span2.FontWeight = System.Windows.FontWeights.Bold;
-                span3.FontWeight = System.Windows.FontWeights.Bold;
+                beforeSpan.FontWeight = System.Windows.FontWeights.Bold;
+                subscriptSpan.FontWeight = System.Windows.FontWeights.Bold;
+                afterSpan.FontWeight = System.Windows.FontWeights.Bold;
             }
 
             else
             {
-                span.FontWeight = System.Windows.FontWeights.Normal;
-                span2.FontWeight = System.Windows.FontWeights.Normal;
-                span3.FontWeight = System.Windows.FontWeights.Normal;
+                beforeSpan.FontWeight = System.Windows.FontWeights.Normal;
+                subscriptSpan.FontWeight = System.Windows.FontWeights.Normal;
+                afterSpan.FontWeight = System.Windows.FontWeights.Normal;
             }
 
-            span.Text = text1;
-            span2.Text = "2";
-            span3.Text = text3;
+            beforeSpan.Text = beforeSubscript;
+            subscriptSpan.Text = "2";
+            afterSpan.Text = afterSubscript;
 
             if (indent == 1)
             {
@@ -1206,9 +1206,9 @@ namespace FendaVan
                 p1.LeftIndent = 70;
                 p1.LineSpacing = 2.0;
             }
-            p1.Inlines.Add(span);
-            p1.Inlines.Add(span2);
-            p1.Inlines.Add(span3);
+            p1.Inlines.Add(beforeSpan);
+            p1.Inlines.Add(subscriptSpan);
+            p1.Inlines.Add(afterSpan);
             section.Blocks.Add(p1);
         }
         /// <summary>
@@ -1822,21 +1822,21 @@ namespace FendaVan
         {
 
             int pos = text.IndexOf("O2");
-            string text1 = "";
-            string text3 = "";
+            string beforeSubscript = "";
+            string afterSubscript = "";
 
-            text1 = text.Substring(0, pos + 1);
-            text3 = text.Substring(pos + 2, text.Length - 2);
+            beforeSubscript = text.Substring(0, pos + 1);
+            afterSubscript = text.Substring(pos + 2, text.Length - 2);
 
             TableCell cell = new TableCell();
             Paragraph p1 = new Paragraph();
-            Span span = CreateSpan(text1, forecolor, weight, size);
-            Span span2 = CreateSpan("2", forecolor, weight, size);
-            Span span3 = CreateSpan(text3, forecolor, weight, size);
-            span2.BaselineAlignment = Telerik.Windows.Documents.Model.BaselineAlignment.Subscript;
-            p1.Inlines.Add(span);
-            p1.Inlines.Add(span2);
-            p1.Inlines.Add(span3);
+            Span beforeSpan = CreateSpan(beforeSubscript, forecolor, weight, size);
+            Span subscriptSpan = CreateSpan("2", forecolor, weight, size);
+            Span afterSpan = CreateSpan(afterSubscript, forecolor, weight, size);
+            subscriptSpan.BaselineAlignment = Telerik.Windows.Documents.Model.BaselineAlignment.Subscript;
+            p1.Inlines.Add(beforeSpan);
+            p1.Inlines.Add(subscriptSpan);
+            p1.Inlines.Add(afterSpan);
             p1.TextAlignment = alignment;
             cell.Blocks.Add(p1);
             cell.Background = background;
