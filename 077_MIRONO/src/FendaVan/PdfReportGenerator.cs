@@ -882,7 +882,6 @@ namespace FendaVan
 
             double correctionO2 = 151.69;
             double correctionpH = 7.4;
-            double targetOCR = TargetOCR;
 
             double pHLimit = correctionpH + result.LevelRangePos("pH");
             double O2Limit = correctionO2 + result.LevelRange("O2");
@@ -1028,7 +1027,7 @@ namespace FendaVan
                 {
                     // Math.Round plus default ToString lets the number of decimals vary, so 200
                     // prints "200" and 200.5 prints "200.5". The level columns always use F2.
-                    cell = CreateCell(Math.Round(targetOCR,2).ToString(), System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
+                    cell = CreateCell(Math.Round(TargetOCR,2).ToString(), System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
                 }
                 if (lastWell)
                 {
@@ -1428,8 +1427,7 @@ namespace FendaVan
             int wellnumber = 0;
             for(int i = 1; i <= RowCount; i++)
             {
-                char convertch = (char)rowletter;
-               string rowtext = convertch.ToString();
+               string rowtext = ((char)rowletter).ToString();
                 TableRow row = new TableRow();
                 table.Rows.Add(row);
 
@@ -1822,11 +1820,8 @@ namespace FendaVan
         {
 
             int pos = text.IndexOf("O2");
-            string beforeSubscript = "";
-            string afterSubscript = "";
-
-            beforeSubscript = text.Substring(0, pos + 1);
-            afterSubscript = text.Substring(pos + 2, text.Length - 2);
+            string beforeSubscript = text.Substring(0, pos + 1);
+            string afterSubscript = text.Substring(pos + 2, text.Length - 2);
 
             TableCell cell = new TableCell();
             Paragraph p1 = new Paragraph();
