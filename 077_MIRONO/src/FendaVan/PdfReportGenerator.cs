@@ -1075,7 +1075,7 @@ namespace FendaVan
         /// </summary>
         private void AddTitle(string title, int header, int indent, Section section)
         {
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
 
             Span span = new Span();
             var text = string.Format("{0}", title);
@@ -1112,19 +1112,19 @@ namespace FendaVan
 
             if (indent == 1)
             {
-                p1.LeftIndent = 30;
+                paragraph.LeftIndent = 30;
             }
             else if (indent == 2)
             {
-                p1.LeftIndent = 50;
+                paragraph.LeftIndent = 50;
             }
             else
             {
-                p1.LeftIndent = 70;
-                p1.LineSpacing = 2.0;
+                paragraph.LeftIndent = 70;
+                paragraph.LineSpacing = 2.0;
             }
-            p1.Inlines.Add(span);
-            section.Blocks.Add(p1);
+            paragraph.Inlines.Add(span);
+            section.Blocks.Add(paragraph);
         }
         /// <summary>
         /// Same split as CreateO2Cell, so the title must begin with "O2" or the second Substring
@@ -1134,7 +1134,7 @@ namespace FendaVan
         /// </summary>
         private void AddO2Title(string title, int header, int indent, Section section)
         {
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
 
             Span beforeSpan = new Span();
             Span subscriptSpan = new Span();
@@ -1194,21 +1194,21 @@ namespace FendaVan
 
             if (indent == 1)
             {
-                p1.LeftIndent = 30;
+                paragraph.LeftIndent = 30;
             }
             else if (indent == 2)
             {
-                p1.LeftIndent = 50;
+                paragraph.LeftIndent = 50;
             }
             else
             {
-                p1.LeftIndent = 70;
-                p1.LineSpacing = 2.0;
+                paragraph.LeftIndent = 70;
+                paragraph.LineSpacing = 2.0;
             }
-            p1.Inlines.Add(beforeSpan);
-            p1.Inlines.Add(subscriptSpan);
-            p1.Inlines.Add(afterSpan);
-            section.Blocks.Add(p1);
+            paragraph.Inlines.Add(beforeSpan);
+            paragraph.Inlines.Add(subscriptSpan);
+            paragraph.Inlines.Add(afterSpan);
+            section.Blocks.Add(paragraph);
         }
         /// <summary>
         /// One row, two cells: text on the left, logo on the right. The full-size form has two text
@@ -1228,43 +1228,43 @@ namespace FendaVan
             table.Rows.Add(headerrow);
             TableCell cell = new TableCell();
 
-            Paragraph p3;
+            Paragraph textParagraph;
 
             if (fullSize)
             {
-                Span span1 = CreateSpan("Agilent Technologies", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
-                Span span2 = CreateSpan("Seahorse XF Analyzer QC Test Report", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
-                p3 = new Paragraph();
-                p3.Inlines.Add(span1);
-                p3.Inlines.Add(new Span(FormattingSymbolLayoutBox.LINE_BREAK));
-                p3.Inlines.Add(span2);
-                cell.Blocks.Add(p3);
+                Span companySpan = CreateSpan("Agilent Technologies", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
+                Span titleSpan = CreateSpan("Seahorse XF Analyzer QC Test Report", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
+                textParagraph = new Paragraph();
+                textParagraph.Inlines.Add(companySpan);
+                textParagraph.Inlines.Add(new Span(FormattingSymbolLayoutBox.LINE_BREAK));
+                textParagraph.Inlines.Add(titleSpan);
+                cell.Blocks.Add(textParagraph);
                 cell.Padding = new Padding(0, 20, 0, 0);
                 headerrow.Cells.Add(cell);
             }
             else
             {
-                Span span1 = CreateSpan("Agilent Technologies", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
+                Span companySpan = CreateSpan("Agilent Technologies", System.Windows.Media.Color.FromRgb(0, 0, 0), FontWeights.Normal, 10);
           
-                p3 = new Paragraph();
-                p3.Inlines.Add(span1);
+                textParagraph = new Paragraph();
+                textParagraph.Inlines.Add(companySpan);
           
-                cell.Blocks.Add(p3);
+                cell.Blocks.Add(textParagraph);
                 cell.Padding = new Padding(0, 10, 0, 0);
                 headerrow.Cells.Add(cell);
             }
 
             cell = new TableCell();
-            Paragraph p1 = this.GetLogo(fullSize);
+            Paragraph logoParagraph = this.GetLogo(fullSize);
 
-            cell.Blocks.Add(p1);
+            cell.Blocks.Add(logoParagraph);
             headerrow.Cells.Add(cell);
 
             section.Blocks.Add(table);
         }
         private Paragraph GetZPrime(bool whitebackground = true)
         {
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
 
 
             Assembly assem = Assembly.GetExecutingAssembly();
@@ -1282,9 +1282,9 @@ namespace FendaVan
             }
             ImageInline image = new ImageInline(logo);
             image.Size = new System.Windows.Size(90, 40);
-            p1.Inlines.Add(image);
+            paragraph.Inlines.Add(image);
 
-            return p1;
+            return paragraph;
 
         }
         /// <summary>
@@ -1294,7 +1294,7 @@ namespace FendaVan
         private Paragraph GetLogo(bool fullSize)
         {
 
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
 
 
             Stream logo = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Xfe.Services.Report.images.Agilent_Long_Signature.png");
@@ -1307,9 +1307,9 @@ namespace FendaVan
             {
                 image.Size = new System.Windows.Size(150, 30);
             }
-            p1.Inlines.Add(image);
+            paragraph.Inlines.Add(image);
 
-            return p1;
+            return paragraph;
         }
         /// <summary>
         /// There is always one paragraph with a few spaces, even when length is 0. Each unit of
@@ -1317,15 +1317,15 @@ namespace FendaVan
         /// </summary>
         private void AddSpaceing(Section section, int length = 2)
         {
-            Paragraph p1 = new Paragraph();
-            Span span1 = new Span("    ");
-            p1.Inlines.Add(span1);
+            Paragraph paragraph = new Paragraph();
+            Span span = new Span("    ");
+            paragraph.Inlines.Add(span);
             
             for (int j = 0; j < length; j++)
             {
-                p1.Inlines.Add(new Span(FormattingSymbolLayoutBox.LINE_BREAK));
+                paragraph.Inlines.Add(new Span(FormattingSymbolLayoutBox.LINE_BREAK));
             }
-            section.Blocks.Add(p1);
+            section.Blocks.Add(paragraph);
         }
 
         /// <summary>
@@ -1333,10 +1333,10 @@ namespace FendaVan
         /// </summary>
         private void AddPageBreak(Section section)
         {
-            Paragraph p1 = new Paragraph();
-            Span span1 = new Span(FormattingSymbolLayoutBox.LINE_BREAK);
-            p1.Inlines.Add(span1);
-            section.Blocks.Add(p1);
+            Paragraph paragraph = new Paragraph();
+            Span span = new Span(FormattingSymbolLayoutBox.LINE_BREAK);
+            paragraph.Inlines.Add(span);
+            section.Blocks.Add(paragraph);
         }
         /// <summary>
         /// Two rows of tiny text. Only the first row's 2-pt light gray bottom border shows, so the
@@ -1359,11 +1359,11 @@ namespace FendaVan
 
             cell.Borders = new TableCellBorders(border, border, border, border2);
 
-            Paragraph p1 = new Paragraph();
-            Span span1 = new Span("      ");
-            span1.FontSize = 4;
-            p1.Inlines.Add(span1);
-            cell.Blocks.Add(p1);
+            Paragraph paragraph = new Paragraph();
+            Span span = new Span("      ");
+            span.FontSize = 4;
+            paragraph.Inlines.Add(span);
+            cell.Blocks.Add(paragraph);
             headerrow.Cells.Add(cell);
 
 
@@ -1371,11 +1371,11 @@ namespace FendaVan
             table.Rows.Add(headerrow);
             cell = new TableCell();
 
-            p1 = new Paragraph();
-            span1 = new Span("     ");
-            span1.FontSize = 4;
-            p1.Inlines.Add(span1);
-            cell.Blocks.Add(p1);
+            paragraph = new Paragraph();
+            span = new Span("     ");
+            span.FontSize = 4;
+            paragraph.Inlines.Add(span);
+            cell.Blocks.Add(paragraph);
             headerrow.Cells.Add(cell);
 
 
@@ -1800,11 +1800,11 @@ namespace FendaVan
         private TableCell CreateCell(string text, System.Windows.Media.Color forecolor, System.Windows.Media.Color background, FontWeight weight, double size = 10, RadTextAlignment alignment = RadTextAlignment.Center)
         {
             TableCell cell = new TableCell();
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
             Span span = CreateSpan(text, forecolor, weight, size);
-            p1.Inlines.Add(span);
-            p1.TextAlignment = alignment;
-            cell.Blocks.Add(p1);
+            paragraph.Inlines.Add(span);
+            paragraph.TextAlignment = alignment;
+            cell.Blocks.Add(paragraph);
             cell.Background = background;
             return cell;
         }
@@ -1824,16 +1824,16 @@ namespace FendaVan
             string afterSubscript = text.Substring(pos + 2, text.Length - 2);
 
             TableCell cell = new TableCell();
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
             Span beforeSpan = CreateSpan(beforeSubscript, forecolor, weight, size);
             Span subscriptSpan = CreateSpan("2", forecolor, weight, size);
             Span afterSpan = CreateSpan(afterSubscript, forecolor, weight, size);
             subscriptSpan.BaselineAlignment = Telerik.Windows.Documents.Model.BaselineAlignment.Subscript;
-            p1.Inlines.Add(beforeSpan);
-            p1.Inlines.Add(subscriptSpan);
-            p1.Inlines.Add(afterSpan);
-            p1.TextAlignment = alignment;
-            cell.Blocks.Add(p1);
+            paragraph.Inlines.Add(beforeSpan);
+            paragraph.Inlines.Add(subscriptSpan);
+            paragraph.Inlines.Add(afterSpan);
+            paragraph.TextAlignment = alignment;
+            cell.Blocks.Add(paragraph);
             cell.Background = background;
             return cell;
         }
@@ -1858,13 +1858,13 @@ namespace FendaVan
 
         private Paragraph GetZPrime()
         {
-            Paragraph p1 = new Paragraph();
+            Paragraph paragraph = new Paragraph();
             Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Xfe.Services.Report.images.zprimeequation.jpg");
             ImageInline image = new ImageInline(stream);
             image.Size = new System.Windows.Size(90, 40);
-            p1.Inlines.Add(image);
+            paragraph.Inlines.Add(image);
 
-            return p1;
+            return paragraph;
 
         }
     }
