@@ -1350,14 +1350,14 @@ namespace FendaVan
             table.CellSpacing = 0;
             table.CellPadding = new Padding(0, 0, 0, 0);
 
-            Border border = new Border(1, BorderStyle.Single, System.Windows.Media.Colors.White);
-            Border border2 = new Border(2, BorderStyle.Single, System.Windows.Media.Colors.LightGray);
+            Border whiteBorder = new Border(1, BorderStyle.Single, System.Windows.Media.Colors.White);
+            Border ruleBorder = new Border(2, BorderStyle.Single, System.Windows.Media.Colors.LightGray);
 
             TableRow headerrow = new TableRow();
             table.Rows.Add(headerrow);
             TableCell cell = new TableCell();
 
-            cell.Borders = new TableCellBorders(border, border, border, border2);
+            cell.Borders = new TableCellBorders(whiteBorder, whiteBorder, whiteBorder, ruleBorder);
 
             Paragraph paragraph = new Paragraph();
             Span span = new Span("      ");
@@ -1556,20 +1556,20 @@ namespace FendaVan
             table.PreferredWidth = new TableWidthUnit(TableWidthUnitType.Percent, 90);
             
 
-            Border border2 = new Border(BorderStyle.Single, System.Windows.Media.Colors.Black);
-            TableBorders borders = new TableBorders(border2, border2, border2, border2, null, null);
+            Border border = new Border(BorderStyle.Single, System.Windows.Media.Colors.Black);
+            TableBorders borders = new TableBorders(border, border, border, border, null, null);
             table.Borders = borders;
 
             TableRow headerrow = new TableRow();
             table.Rows.Add(headerrow);
             TableCell cell = CreateCell("Metric", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(border2, border2, border2, border2);
+            cell.Borders = new TableCellBorders(border, border, border, border);
             headerrow.Cells.Add(cell);
             cell = CreateCell("Target Value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(border2, border2, border2, border2);
+            cell.Borders = new TableCellBorders(border, border, border, border);
             headerrow.Cells.Add(cell);
             cell = CreateCell("Description", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
-            cell.Borders = new TableCellBorders(border2, border2, border2, border2);
+            cell.Borders = new TableCellBorders(border, border, border, border);
             headerrow.Cells.Add(cell);
 
 
@@ -1581,10 +1581,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("OCR Average (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell(OCRval, System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("Average OCR for each well at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1592,10 +1592,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("OCR C.V.% (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell(OCRres, System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("OCR CV at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1603,10 +1603,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("pH gain calculated (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell(">= 13.00 cnts/min", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("Averaged pH gain calculated for all wells at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1614,10 +1614,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("pH gain C.V.% (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("< 10.0%", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("pH gain CV at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1625,10 +1625,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateO2Cell("O2 level (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("151.69 ± 20mmHg", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateO2Cell("O2 level data, in mmHg, for each well as compared to the calibrated value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1636,13 +1636,13 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("OCR (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             // Math.Round rounds midpoints to even, while the summary row uses F2. Example:
             // TargetOCR 201.25 gives 100.625, shown here as "100.62" and in the summary as
             // "100.63".
             cell = CreateCell("> " + Math.Round(TargetOCR / 2.0,2).ToString()  + " pmol/min", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("OCR at measurement 4 compared to 50% of Target OCR", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
@@ -1650,10 +1650,10 @@ namespace FendaVan
             headerrow = new TableRow();
             table.Rows.Add(headerrow);
             cell = CreateCell("pH level (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("7.40+" + pHRangePos.ToString("F1") + "/-" + pHRangeNeg.ToString("F1") + " pH", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            cell.Borders = new TableCellBorders(null, null, border2, null);
+            cell.Borders = new TableCellBorders(null, null, border, null);
             headerrow.Cells.Add(cell);
             cell = CreateCell("pH level data for each well as compared to the calibrated value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
             headerrow.Cells.Add(cell);
