@@ -192,15 +192,15 @@ namespace FendaVan
             string lot = BarcodeDecoder.GetPlateLot(result.QCPlateBarcode);
             string serial = BarcodeDecoder.GetPlateSerial(result.QCPlateBarcode);
             string moldid = BarcodeDecoder.GetPlateMoldID(result.QCPlateBarcode);
-            string expd = BarcodeDecoder.GetExpirationDate(result.QCPlateBarcode, false).ToShortDateString();
+            string expirationDate = BarcodeDecoder.GetExpirationDate(result.QCPlateBarcode, false).ToShortDateString();
             // The Mold ID part is printed only when the decoder returns a non-empty id.
             if (moldid.Length > 0)
             {
-                AddTitle("QC Plate Info - Serial: " + serial + " Lot: " + lot + " Mold ID: " + moldid + " Expiration date : " + expd, 1, 2, section);
+                AddTitle("QC Plate Info - Serial: " + serial + " Lot: " + lot + " Mold ID: " + moldid + " Expiration date : " + expirationDate, 1, 2, section);
             }
             else
             {
-                AddTitle("QC Plate Info - Serial: " + serial + " Lot: " + lot + " Expiration date : " + expd, 1, 2, section);
+                AddTitle("QC Plate Info - Serial: " + serial + " Lot: " + lot + " Expiration date : " + expirationDate, 1, 2, section);
             }
          
             
@@ -757,25 +757,25 @@ namespace FendaVan
             {
                 return InstrumentDescriptor.Unknown;
             }
-            string sub = serialNumber.Substring(0, 4);
-            string subshort = serialNumber.Substring(0, 2);
-            if (sub == "0046" || subshort == "46")
+            string prefix = serialNumber.Substring(0, 4);
+            string shortPrefix = serialNumber.Substring(0, 2);
+            if (prefix == "0046" || shortPrefix == "46")
             {
                 return InstrumentDescriptor.Xfe8;
             }
-            else if (sub == "0045" || subshort == "45")
+            else if (prefix == "0045" || shortPrefix == "45")
             {
                 return InstrumentDescriptor.Xfp;
             }
-            else if (sub == "0044" || subshort == "44")
+            else if (prefix == "0044" || shortPrefix == "44")
             {
                 return InstrumentDescriptor.Flux;
             }
-            else if (sub == "0042" || subshort == "42")
+            else if (prefix == "0042" || shortPrefix == "42")
             {
                 return InstrumentDescriptor.Xfe96;
             }
-            else if (sub == "0041" || subshort == "41")
+            else if (prefix == "0041" || shortPrefix == "41")
             {
                 return InstrumentDescriptor.Flex;
             }
@@ -902,7 +902,7 @@ namespace FendaVan
 
                 double rate_ocr = result.WellRate("OCR", i);
 
-                bool wellok = result.WellLevelSuccess("O2", i);
+                bool wellokO2 = result.WellLevelSuccess("O2", i);
                 bool wellokpH = result.WellLevelSuccess("pH", i);
 
                 result.WellRateSuccess("OCR", i);
@@ -951,7 +951,7 @@ namespace FendaVan
                 headerrow.Cells.Add(cell);
 
                 // Add all the O2 measurements
-                if (!wellok)
+                if (!wellokO2)
                 {
                     // Failing levels are truncated, not rounded, to two places before F2
                     // formatting: 131.685 shows as 131.68 rather than 131.69. Passing levels go
@@ -1267,20 +1267,20 @@ namespace FendaVan
             Paragraph paragraph = new Paragraph();
 
 
-            Assembly assem = Assembly.GetExecutingAssembly();
-            Stream logo = null;
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            Stream stream = null;
              
             if (whitebackground)
             {
                 // Both resource names must match embedded files. GetManifestResourceStream returns
                 // null for an unknown name.
-                logo = assem.GetManifestResourceStream("Xfe.Services.Report.images.zprimeequation.jpg");
+                stream = assembly.GetManifestResourceStream("Xfe.Services.Report.images.zprimeequation.jpg");
             }
             else
             {
-                logo = assem.GetManifestResourceStream("Xfe.Services.Report.images.zprimeequation2.jpg");
+                stream = assembly.GetManifestResourceStream("Xfe.Services.Report.images.zprimeequation2.jpg");
             }
-            ImageInline image = new ImageInline(logo);
+            ImageInline image = new ImageInline(stream);
             image.Size = new System.Windows.Size(90, 40);
             paragraph.Inlines.Add(image);
 
