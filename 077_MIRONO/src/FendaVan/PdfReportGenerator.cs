@@ -799,31 +799,31 @@ namespace FendaVan
 
             Border border = new Border(BorderStyle.Single, System.Windows.Media.Colors.Black);
 
-            TableRow headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            TableRow row = new TableRow();
+            table.Rows.Add(row);
             TableCell cell = CreateCell("  ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateO2Cell("O2 Level", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.ColumnSpan = 2;
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell("pH Level", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.ColumnSpan = 2;
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell("OCR", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.ColumnSpan = 2;
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
 
 
@@ -837,39 +837,39 @@ namespace FendaVan
 
             
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("Well", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Target", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             // Leaving out the border between Target and Actual makes each pair read as one box.
             cell.Borders = new TableCellBorders(border, border, null, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Actual", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(null, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell("Target", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, null, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Actual", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(null, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
 
             cell = CreateCell("Target", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, null, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Actual", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(null, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             // Indexes 3 and 6 are the two spacer columns between the value pairs.
             table.SetGridColumnWidth(3, new TableWidthUnit(TableWidthUnitType.Fixed, 8));
             table.SetGridColumnWidth(6, new TableWidthUnit(TableWidthUnitType.Fixed, 8));
@@ -921,8 +921,8 @@ namespace FendaVan
                 // just side borders so each column runs unbroken.
                 bool lastWell = i == WellCount - 1;
 
-                headerrow = new TableRow();
-                table.Rows.Add(headerrow);
+                row = new TableRow();
+                table.Rows.Add(row);
 
 
                 System.Windows.Media.Color color = System.Windows.Media.Colors.White;
@@ -941,14 +941,14 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(border, null, border, null);
                 }
                
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 cell = CreateCell(Math.Round(correctionO2, 2).ToString(), System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
                 if (lastWell)
                 {
                     cell.Borders = new TableCellBorders(null, null, null, border);
                 }
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 // Add all the O2 measurements
                 if (!wellokO2)
@@ -974,10 +974,10 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(null, null, border, null);
                 }
                
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 cell = CreateCell(Math.Round(correctionpH, 2).ToString(), System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
                 if (lastWell)
@@ -989,7 +989,7 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(border, null, null, null);
                 }
                
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 if (!wellokpH)
                 {
@@ -1011,11 +1011,11 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(null, null, border, null);
                 }
              
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
 
                 cell = CreateCell(" ", System.Windows.Media.Colors.White, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 // Background wells show N/A for OCR target and actual, but their O2 and pH levels
                 // are still printed.
@@ -1038,7 +1038,7 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(border, null, null, null);
                 }
                
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
                 if (backgroundWell)
                 {
                     cell = CreateCell("N/A", System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
@@ -1056,7 +1056,7 @@ namespace FendaVan
                     cell.Borders = new TableCellBorders(null, null, border, null);
                 }
                
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
 
 
@@ -1490,20 +1490,20 @@ namespace FendaVan
             table.CellPadding = new Padding(0, 9, 0, 0);
             table.PreferredWidth = new TableWidthUnit(TableWidthUnitType.Percent, 100);
 
-            TableRow headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            TableRow row = new TableRow();
+            table.Rows.Add(row);
             TableCell cell = CreateCell("Printed Name", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Signature", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Role/Responsibility", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Date", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             bool grey = false;
 
@@ -1512,8 +1512,8 @@ namespace FendaVan
             {
 
 
-                headerrow = new TableRow();
-                table.Rows.Add(headerrow);
+                row = new TableRow();
+                table.Rows.Add(row);
 
 
                 System.Windows.Media.Color color = System.Windows.Media.Colors.White;
@@ -1523,16 +1523,16 @@ namespace FendaVan
                 }
                 cell = CreateCell("       ", System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
 
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
                 cell = CreateCell("       ", System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
 
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
                 cell = CreateCell("       ", System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
 
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
                 cell = CreateCell("       ", System.Windows.Media.Colors.Black, color, FontWeights.Normal, 10, RadTextAlignment.Center);
 
-                headerrow.Cells.Add(cell);
+                row.Cells.Add(cell);
 
                 grey = grey ? false : true;
             }
@@ -1560,17 +1560,17 @@ namespace FendaVan
             TableBorders borders = new TableBorders(border, border, border, border, null, null);
             table.Borders = borders;
 
-            TableRow headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            TableRow row = new TableRow();
+            table.Rows.Add(row);
             TableCell cell = CreateCell("Metric", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Target Value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Description", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray, FontWeights.Bold, 10, RadTextAlignment.Center);
             cell.Borders = new TableCellBorders(border, border, border, border);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
 
             // Default ToString is used. Example: 100 and 250.5 give "Valid range (100-250.5 )
@@ -1578,85 +1578,85 @@ namespace FendaVan
             string OCRval = "Valid range (" + MinOCR.ToString() + "-" + MaxOCR.ToString() +" ) pmol/min";
             string OCRres = "(20 % of Std Kit) " + TargetOCR.ToString() + " pmol/min (from QC info entered)";
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("OCR Average (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(OCRval, System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Average OCR for each well at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("OCR C.V.% (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(OCRres, System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("OCR CV at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("pH gain calculated (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(">= 13.00 cnts/min", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("Averaged pH gain calculated for all wells at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("pH gain C.V.% (plate)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("< 10.0%", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("pH gain CV at measurement 4", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateO2Cell("O2 level (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("151.69 ± 20mmHg", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateO2Cell("O2 level data, in mmHg, for each well as compared to the calibrated value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("OCR (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             // Math.Round rounds midpoints to even, while the summary row uses F2. Example:
             // TargetOCR 201.25 gives 100.625, shown here as "100.62" and in the summary as
             // "100.63".
             cell = CreateCell("> " + Math.Round(TargetOCR / 2.0,2).ToString()  + " pmol/min", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("OCR at measurement 4 compared to 50% of Target OCR", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("pH level (well)", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("7.40+" + pHRangePos.ToString("F1") + "/-" + pHRangeNeg.ToString("F1") + " pH", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("pH level data for each well as compared to the calibrated value", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Center);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             section.Blocks.Add(table);
         }
