@@ -46,32 +46,31 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     Settings.Y1AutoMax = Math.Max(Settings.Y1AutoMax, upper);
                     Settings.Y1AutoMax = Settings.Y1AutoMax + 1;
 
-                    // Here max holds the current axis minimum and min holds the axis maximum. The
-                    // RoundFloor/RoundCeiling calls below take them in this order, so the two must
-                    // be kept paired if renamed.
-                    double max = Settings.Y1AutoMin;
-                    double min = Settings.Y1AutoMax;
+                    // The RoundFloor/RoundCeiling calls below take the axis minimum and maximum in
+                    // this order.
+                    double axisMin = Settings.Y1AutoMin;
+                    double axisMax = Settings.Y1AutoMax;
                     // Custom tick spacing is only worked out when the axis goes below zero.
                     // Otherwise the interval is handed back to the chart in auto mode.
-                    if (max < 0)
+                    if (axisMin < 0)
                     {
                        // Construct number of intervals
-                        double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                        double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
+                        double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                        double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
                         // The two loops keep the tick count between 5 and 15 while keeping count
                         // times spacing equal to the span. For example, a floor of -2 and a
                         // ceiling of 40 give spacing 2 and a count of 21. One halving of the count
                         // gives 10.5 ticks of spacing 4.
-                        while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                        while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
+                        while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                        while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
                         // The loops always finish inside 5..15 for a finite count. A NaN count
                         // skips both loops and fails this check, which leaves only the ±1 widening
                         // in place.
-                        if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                        if (tickCount >= 5 && tickCount <= 15)
                         {
-                            Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                            Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                            Settings.Y1Interval = calcInterval;
+                            Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                            Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                            Settings.Y1Interval = interval;
                         }
                     }
                     else
@@ -122,20 +121,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // Update final strip limits
                         if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if(upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -190,20 +189,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // Update final strip limits
                         if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -242,20 +241,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // Update final strip limits
                         if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -287,20 +286,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // Update final strip limits
                         if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -341,20 +340,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // Update final strip limits
                         if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; } if (upper >= Settings.Y1AutoMax) { Settings.Y1AutoMax = upper + 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -408,20 +407,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
                         if (lower >= Settings.Y1AutoMax) { Settings.Y1AutoMax = lower + 1; } else if (lower <= Settings.Y1AutoMin) { Settings.Y1AutoMin = lower - 1; }
 
-                        double max = Settings.Y1AutoMin;
-                        double min = Settings.Y1AutoMax;
-                        if (max < 0)
+                        double axisMin = Settings.Y1AutoMin;
+                        double axisMax = Settings.Y1AutoMax;
+                        if (axisMin < 0)
                         {
                             // Construct number of intervals
-                            double calcInterval = MathExtensions.RoundFloor(max, min) * -1;
-                            double calcInterval2 = (MathExtensions.RoundCeiling(min, max) - MathExtensions.RoundFloor(max, min)) / calcInterval;
-                            while (calcInterval2 < 5) { calcInterval2 *= 2.0; calcInterval /= 2.0; }
-                            while (calcInterval2 > 15) { calcInterval2 /= 2.0; calcInterval *= 2.0; }
-                            if (calcInterval2 >= 5 && calcInterval2 <= 15)
+                            double interval = MathExtensions.RoundFloor(axisMin, axisMax) * -1;
+                            double tickCount = (MathExtensions.RoundCeiling(axisMax, axisMin) - MathExtensions.RoundFloor(axisMin, axisMax)) / interval;
+                            while (tickCount < 5) { tickCount *= 2.0; interval /= 2.0; }
+                            while (tickCount > 15) { tickCount /= 2.0; interval *= 2.0; }
+                            if (tickCount >= 5 && tickCount <= 15)
                             {
-                                Settings.Y1AutoMin = MathExtensions.RoundFloor(max, min);
-                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(min, max);
-                                Settings.Y1Interval = calcInterval;
+                                Settings.Y1AutoMin = MathExtensions.RoundFloor(axisMin, axisMax);
+                                Settings.Y1AutoMax = MathExtensions.RoundCeiling(axisMax, axisMin);
+                                Settings.Y1Interval = interval;
                             }
                         }
                         else
@@ -463,15 +462,15 @@ namespace Xfe.View.PropertyPanes.ViewModel
             TraceHelper.WriteDebug("AddNewInjectionInstruction; Injection instrunction {0}", instruction.AssociatedPorts[0]);
             // This is the 1-based position this injection will take, counted from the entries
             // already in Injections. It is matched against the failure and leak index sets.
-            int test = Injections.Count + 1;
+            int injectionNumber = Injections.Count + 1;
             int failure = 0;
             // A failure gives code 2 and a leak gives code 1. When both apply, the leak is checked
             // last, so code 1 wins.
-            if (_InjectionFailureIndexes.Contains(test))
+            if (_InjectionFailureIndexes.Contains(injectionNumber))
             {
                 failure = 2;
             }
-            if (_InjectionLeakIndexes.Contains(test))
+            if (_InjectionLeakIndexes.Contains(injectionNumber))
             {
                 failure = 1;
             }
@@ -523,11 +522,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // with nothing in this port still shows its name with no reagents under
                         // it.
                         desc += group.InjectionCondition.ConditionName + "\n";
-                        foreach (PortInjection injectionpi in group.InjectionCondition.Injections)
+                        foreach (PortInjection portInjection in group.InjectionCondition.Injections)
                         {
-                            if (injectionpi.Port.PortLocation == port)
+                            if (portInjection.Port.PortLocation == port)
                             {
-                                foreach (PortContent portContent in injectionpi.PortContents)
+                                foreach (PortContent portContent in portInjection.PortContents)
                                 {
                                     // Concentration and unit are joined with no space. For
                                     // example, a reagent with 10 and "uM" is written as a tab, the
