@@ -502,7 +502,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
             bool isEstimate;
             // Start is recomputed here and replaces estimatedStartTime. The ref argument itself is
             // not changed by this method.
-            injection.Start = GetIjectionStart(injection, out isEstimate);
+            injection.Start = GetInjectionStart(injection, out isEstimate);
 
             // "F2" follows the current culture. For example, 12.5 becomes "12.50 (est)" when the
             // time is an estimate.

@@ -116,7 +116,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
         }
 
 
-        private double GetIjectionStart(IDisplayPeriod injectionPeriod, out bool isEstimated)
+        private double GetInjectionStart(IDisplayPeriod injectionPeriod, out bool isEstimated)
         {
 
             double retVal = 0;
@@ -139,20 +139,20 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 // names are covered by Contains as well.
                 if (lastInjectionCommand != null)
                 {
-                    CommandHistory lastMeasurmentCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>( h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject" ||  h.CommandName.Contains("Inject")) );
-                    CommandHistory firstMeasurmentCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h => h.CommandName =="Measure" || h.CommandName == "XF - PC_Measure");
-                    if (firstMeasurmentCommand != null)
+                    CommandHistory firstInjectCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>( h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject" ||  h.CommandName.Contains("Inject")) );
+                    CommandHistory firstMeasureCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h => h.CommandName =="Measure" || h.CommandName == "XF - PC_Measure");
+                    if (firstMeasureCommand != null)
                     {
                         // The reference time is whichever comes first, the first inject or the
                         // first measure. The result is minutes from that point, so it can be
                         // compared with the period starts, which are also in minutes.
-                        if (lastMeasurmentCommand.StartTime < firstMeasurmentCommand.StartTime)
+                        if (firstInjectCommand.StartTime < firstMeasureCommand.StartTime)
                         {
-                            retVal = (lastInjectionCommand.StartTime - lastMeasurmentCommand.StartTime).TotalMinutes;
+                            retVal = (lastInjectionCommand.StartTime - firstInjectCommand.StartTime).TotalMinutes;
                         }
                         else
                         {
-                            retVal = (lastInjectionCommand.StartTime - firstMeasurmentCommand.StartTime).TotalMinutes;
+                            retVal = (lastInjectionCommand.StartTime - firstMeasureCommand.StartTime).TotalMinutes;
                         }
                     }
                 }
