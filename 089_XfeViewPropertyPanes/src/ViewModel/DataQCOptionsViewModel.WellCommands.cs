@@ -33,7 +33,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
         {
             // The background grid is the only one where wells that are not and never were
             // background get locked out; every other combination below is decided case by case.
-            bool pressureMap = CurrentGrid == "Background Wells";
+            bool isBackgroundGrid = CurrentGrid == "Background Wells";
 
             foreach (IDataQCWellViewModel w in DataQCWells)
             {
@@ -48,7 +48,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     // had.
                     if (w.HasErrors || w.HasWarnings || w.IsUnselected)
                     {
-                        if ((w.IsBackground == false && w.WasBackground == false) && pressureMap == true)
+                        if ((w.IsBackground == false && w.WasBackground == false) && isBackgroundGrid == true)
                         {
                             w.IsSelectable = false;
                         }
@@ -56,15 +56,15 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         {
                             w.IsSelectable = true;
                         }
-                        else if (w.IsBackground == false && pressureMap == false)
+                        else if (w.IsBackground == false && isBackgroundGrid == false)
                         {
                             w.IsSelectable = true;
                         }
-                        else if (w.IsBackground == true && pressureMap == false)
+                        else if (w.IsBackground == true && isBackgroundGrid == false)
                         {
                             w.IsSelectable = false;
                         }
-                        else if (w.IsBackground == true && pressureMap == true)
+                        else if (w.IsBackground == true && isBackgroundGrid == true)
                         {
                             w.IsSelectable = true;
                         }
@@ -89,13 +89,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
         /// </summary>
         public void ToggleMouseOver(int wellIdx)
         {
-            bool isHovering = true;
-
             IDataQCWellViewModel well = DataQCWells[wellIdx];
 
-            isHovering = !well.IsHover;
-
-            well.IsHover = isHovering;
+            well.IsHover = !well.IsHover;
         }
 
         /// <summary>
@@ -121,7 +117,6 @@ namespace Xfe.View.PropertyPanes.ViewModel
         /// </summary>
         public void Toggle(int wellIdx)
         {
-            bool isSelectable = true;
             bool isSelected = true;
 
             IDataQCWellViewModel well = DataQCWells[wellIdx];
@@ -650,11 +645,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             // Error entries are matched by well index, so for the temperature case entries with
             // WellIndex -1 are updated.
-            foreach (IDataQCErrorAndWarningViewModel m in DataQCErrorsAndWarningsList)
+            foreach (IDataQCErrorAndWarningViewModel entry in DataQCErrorsAndWarningsList)
             {
-                if (m.WellIndex == wellIdx)
+                if (entry.WellIndex == wellIdx)
                 {
-                    m.IsIgnored = isIgnored;
+                    entry.IsIgnored = isIgnored;
                 }
             }
 
@@ -711,13 +706,13 @@ namespace Xfe.View.PropertyPanes.ViewModel
             try
             {
                 int numberOfErrorsAndWarnings = 0;
-                foreach (IDataQCErrorAndWarningViewModel m in DataQCErrorsAndWarningsList)
+                foreach (IDataQCErrorAndWarningViewModel entry in DataQCErrorsAndWarningsList)
                 {
-                    if (m.WellIndex >= 0)
+                    if (entry.WellIndex >= 0)
                     {
                         numberOfErrorsAndWarnings++;
                     }
-                    if (m.WellIndex == -1)
+                    if (entry.WellIndex == -1)
                     {
                         numberOfErrorsAndWarnings++;
                     }
@@ -837,12 +832,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         if (error.SubTestErrorResults.Count > 0)
                         {
                             action_string += "Errors : ";
-                            foreach (KeyValuePair<string, Dictionary<string, List<string>>>error2 in error.SubTestErrorResults)
+                            foreach (KeyValuePair<string, Dictionary<string, List<string>>>subTestResults in error.SubTestErrorResults)
                             {
-                                action_string += error2.Key;
+                                action_string += subTestResults.Key;
                                 action_string += " {";
                                 bool non_first = false;
-                                foreach (string key in error2.Value.Keys)
+                                foreach (string key in subTestResults.Value.Keys)
                                 {
                                     if (non_first)
                                     {
@@ -858,12 +853,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         if (error.SubTestWarningResults.Count > 0)
                         {
                             action_string += "Warnings : ";
-                            foreach (KeyValuePair<string, Dictionary<string, List<string>>> error2 in error.SubTestWarningResults)
+                            foreach (KeyValuePair<string, Dictionary<string, List<string>>> subTestResults in error.SubTestWarningResults)
                             {
-                                action_string += error2.Key;
+                                action_string += subTestResults.Key;
                                 action_string += " {";
                                 bool non_first = false;
-                                foreach(string key in error2.Value.Keys)
+                                foreach(string key in subTestResults.Value.Keys)
                                 {
                                     if (non_first)
                                     {
