@@ -260,9 +260,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // ignored.
                         if (TemperatureErrorIgnored)
                         {
-                            foreach (KeyValuePair<int, List<DataPoint>> dict in dataPoints)
+                            foreach (KeyValuePair<int, List<DataPoint>> wellPoints in dataPoints)
                             {
-                                foreach (DataPoint datapoint in dict.Value)
+                                foreach (DataPoint datapoint in wellPoints.Value)
                                 {
                                     datapoint.Ignored = true;                             
                                 }                        
@@ -294,9 +294,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             // points of the selected well.
                             if (currentWell.IsIgnored)                                
                             {
-                                foreach (KeyValuePair<int, List<DataPoint>> dict in dataPoints)
+                                foreach (KeyValuePair<int, List<DataPoint>> wellPoints in dataPoints)
                                 {
-                                    foreach (DataPoint datapoint in dict.Value)
+                                    foreach (DataPoint datapoint in wellPoints.Value)
                                     {
                                         datapoint.Ignored = true;
                                     }                                    
@@ -367,11 +367,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             // confidence other than exactly 1 counts as an error on the graph.
                             var dataPointsOfTheSelectedWell = dataPoints.Where((KeyValuePair<int, List<DataPoint>> a) => { return a.Key == SelectedWellIndex; });
                             CurrentWellHasErrorsOnGraph = false;
-                            foreach (KeyValuePair<int, List<DataPoint>> dict in dataPointsOfTheSelectedWell)
+                            foreach (KeyValuePair<int, List<DataPoint>> wellPoints in dataPointsOfTheSelectedWell)
                             {
-                                if (dict.Key == SelectedWellIndex)
+                                if (wellPoints.Key == SelectedWellIndex)
                                 {
-                                    foreach (DataPoint datapoint in dict.Value)
+                                    foreach (DataPoint datapoint in wellPoints.Value)
                                     {
                                         if (datapoint.DataConfidence != 1d)
                                         {
@@ -390,11 +390,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
                                 double wellConfidence = GetWellConfidenceForSerie(normWellIndex);
 
-                                foreach (KeyValuePair<int, List<DataPoint>> dict in dataPoints)
+                                foreach (KeyValuePair<int, List<DataPoint>> wellPoints in dataPoints)
                                 {
-                                    if (dict.Key == normWellIndex)
+                                    if (wellPoints.Key == normWellIndex)
                                     {
-                                        foreach (DataPoint dataPoint in dict.Value)
+                                        foreach (DataPoint dataPoint in wellPoints.Value)
                                         {
                                             dataPoint.DataConfidence = wellConfidence;
                                         }
@@ -645,7 +645,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     // group color.
                     if (wellIndex == currentWell)
                     {
-                        WellGroupViewModel v1 = new WellGroupViewModel(Assay, selectedGroup, false)
+                        WellGroupViewModel currentWellSeries = new WellGroupViewModel(Assay, selectedGroup, false)
                         {
                             FireGroupEvents = false,
                             Key = wellIndex,
@@ -657,16 +657,16 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             IsSelected = false,
                             IsRate = _isRate
                         };
-                        groupData.Add(v1);
+                        groupData.Add(currentWellSeries);
                     }
                     else
                     {
-                        bool displayGroup = true;
+                        bool excludeWell = true;
                         // Other group wells are excluded from the chart unless DisplayGroup is on
                         // and DisplayGroupAverage is off.
                         if (DisplayGroup && !DisplayGroupAverage)
                         {
-                            displayGroup = false;
+                            excludeWell = false;
                         }
 
                         // A well is treated as ignored only when it has an entry in
@@ -677,7 +677,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         {
                             wellIsIgnored = Assay.AssayDataSet.DataQCIgnoreWellFlags[wellTextOfIgnoredWell];
                         }
-                        WellGroupViewModel v2 = new WellGroupViewModel(Assay, otherGroup, false)
+                        WellGroupViewModel groupWellSeries = new WellGroupViewModel(Assay, otherGroup, false)
                         {
                             FireGroupEvents = false,
                             Key = wellIndex,
@@ -685,12 +685,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             GroupName = "",
                             GroupColor = GetWellColorForSerie(wellIndex, wellIsIgnored),
                             IsPrimarySeries = false,
-                            IsExcluded = displayGroup,
+                            IsExcluded = excludeWell,
                             IsPrimaryQCChart = false,
                             IsSelected = false,
                             IsRate = _isRate
                         };
-                        groupData.Add(v2);
+                        groupData.Add(groupWellSeries);
                     }
 
                 }
@@ -702,13 +702,13 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             // The average series is shown only when both DisplayGroup and DisplayGroupAverage are
             // on.
-            bool displayAverageGroup = true;
+            bool excludeAverage = true;
             if (DisplayGroup && DisplayGroupAverage)
             {
-                displayAverageGroup = false;
+                excludeAverage = false;
             }
 
-            WellGroupViewModel v3 = new WellGroupViewModel(Assay, averageGroup, false)
+            WellGroupViewModel averageSeries = new WellGroupViewModel(Assay, averageGroup, false)
             {
                 FireGroupEvents = false,
                 Key = -1,
@@ -716,12 +716,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 GroupName = "",
                 GroupColor = wellColor,
                 IsPrimarySeries = false,
-                IsExcluded = displayAverageGroup,
+                IsExcluded = excludeAverage,
                 IsPrimaryQCChart = false,
                 IsSelected = false,
                 IsRate = _isRate
             };
-            groupData.Add(v3);
+            groupData.Add(averageSeries);
 
             RefreshWellData(groupData, dataPoints);
         }
