@@ -57,26 +57,26 @@ namespace Xfe.View.PropertyPanes.ViewModel
             // unless the start step is zero or not finite.
             if (min < 0)
             {
-                var tempInterval = (min.RoundFloor(max)) * -1;
-                var rangeInterval = ((max.RoundCeiling(min) - min.RoundFloor(max)) / tempInterval);
+                var interval = (min.RoundFloor(max)) * -1;
+                var tickCount = ((max.RoundCeiling(min) - min.RoundFloor(max)) / interval);
 
-                while (rangeInterval < 5)
+                while (tickCount < 5)
                 {
-                    rangeInterval = rangeInterval * 2;
-                    tempInterval = tempInterval / 2;
+                    tickCount = tickCount * 2;
+                    interval = interval / 2;
                 }
 
-                while (rangeInterval > 15)
+                while (tickCount > 15)
                 {
-                    rangeInterval = rangeInterval / 2;
-                    tempInterval = tempInterval * 2;
+                    tickCount = tickCount / 2;
+                    interval = interval * 2;
                 }
 
-                if (rangeInterval >= 5 && rangeInterval <= 15)
+                if (tickCount >= 5 && tickCount <= 15)
                 {
                     Settings.Y1AutoMin = min.RoundFloor(max);
                     Settings.Y1AutoMax = max.RoundCeiling(min);
-                    Settings.Y1Interval = tempInterval;
+                    Settings.Y1Interval = interval;
                     return;
                 }
             }
@@ -304,11 +304,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             // Only the background view passes true, so the worst well is searched among background
             // tests. The assay and temperature views pass false.
-            bool SendMessage = true;
+            bool searchBackground = true;
 
             if (GridName == "Assay Wells")
             {
-                SendMessage = false;
+                searchBackground = false;
 
                 foreach (var well in DataQCWells)
                 {
@@ -341,7 +341,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
             }
             else if (GridName == "Temperature")
             {
-                SendMessage = false;
+                searchBackground = false;
 
                 foreach (var well in DataQCWells)
                 {
@@ -352,7 +352,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 TempFailureSelected = true;
             }
 
-            SetSelectionsToWorst(SendMessage);
+            SetSelectionsToWorst(searchBackground);
 
             // If no worst well is found on the assay tab, the first unselected assay well is
             // tried, then the first unselected background well. Its Channel is passed as the well
@@ -775,8 +775,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
         /// </summary>
         private int GetExportHeader(Worksheet sheet)
         {
-            int rowIdx = 5;
-            return rowIdx;
+            return 5;
         }
 
         private void ExportData(Worksheet sheet, string calcType, IEnumerable<IChartGroup> lineChartSeries)
