@@ -83,9 +83,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             SubErrorTitle = "";
             // resetting whole error list entry-test/sub-test selected entries
-             foreach (var e in SelectedErrorList)
+             foreach (var entry in SelectedErrorList)
              {
-                 e.CurrentSubTest = null;
+                 entry.CurrentSubTest = null;
              }
 
             // Add only one temperature failure; and there can be only one
@@ -93,12 +93,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
             {
                 // Only the first TemperatureFailure entry is taken; any others are ignored. The
                 // well index is not used in this case.
-                foreach (var w in DataQCErrorsAndWarningsList)
+                foreach (var entry in DataQCErrorsAndWarningsList)
                 {
-                    if (w.EntryType == DataQCEntryType.TemperatureFailure)
+                    if (entry.EntryType == DataQCEntryType.TemperatureFailure)
                     {
-                        w.CurrentSubTest = null;
-                        SelectedErrorList.Add(w);
+                        entry.CurrentSubTest = null;
+                        SelectedErrorList.Add(entry);
                         break;
                     }
 
@@ -109,14 +109,14 @@ namespace Xfe.View.PropertyPanes.ViewModel
             }
             else
             {
-                foreach (var w in DataQCErrorsAndWarningsList)
+                foreach (var entry in DataQCErrorsAndWarningsList)
                 {
                     // Each entry's current sub-test is cleared, including entries for other wells,
                     // so no entry keeps a sub-test from the earlier selection.
-                    w.CurrentSubTest = null;
-                    if (w.WellIndex == wellIndex)
+                    entry.CurrentSubTest = null;
+                    if (entry.WellIndex == wellIndex)
                     {
-                        SelectedErrorList.Add(w);
+                        SelectedErrorList.Add(entry);
                     }
                 }
                 AllowY1Selection = true;
@@ -237,11 +237,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                                 {
                                     if (errorAndWarning.TestName == TestName && errorAndWarning.SubTestErrorResults.ContainsKey(SubTestName))
                                     {
-                                        foreach (var list in errorAndWarning.SubTestErrorResults[SubTestName])
+                                        foreach (var resultMessages in errorAndWarning.SubTestErrorResults[SubTestName])
                                         {
-                                            if (list.Key == subtestkey)
+                                            if (resultMessages.Key == subtestkey)
                                             {
-                                                foreach (var errorInfoString in list.Value)
+                                                foreach (var errorInfoString in resultMessages.Value)
                                                 {
 
                                                     subErrorAndWarningViewModel.SubTestErrorInfoList.Add(new DataQCSubErrorInfoViewModel(errorInfoString,
@@ -296,11 +296,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             {
                                 if (errorAndWarning.TestName == TestName && errorAndWarning.SubTestWarningResults.ContainsKey(SubTestName))
                                 {
-                                    foreach (var list in errorAndWarning.SubTestWarningResults[SubTestName])
+                                    foreach (var resultMessages in errorAndWarning.SubTestWarningResults[SubTestName])
                                     {
-                                        if (list.Key == subtestkey)
+                                        if (resultMessages.Key == subtestkey)
                                         {
-                                            foreach (var warningInfoString in list.Value)
+                                            foreach (var warningInfoString in resultMessages.Value)
                                             {
 
                                                 subErrorAndWarningViewModel_warning.SubTestErrorInfoList.Add(new DataQCSubErrorInfoViewModel(warningInfoString,
