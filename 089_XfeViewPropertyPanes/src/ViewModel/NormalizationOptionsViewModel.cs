@@ -348,7 +348,6 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     if (_cellCountsImported && CycloneDataService != null)
                     {
-                        ImageFlags imageFlag;
                         var wellsWithFlags = CycloneDataService.GetFlags(Assay.PlateBarcode);
                         foreach (var flag in wellsWithFlags)
                         {
@@ -356,8 +355,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                             // with one event.
                             if (!Assay.AssayDataSet.WellFlags.ContainsKey(flag.Key))
                             {
-                                imageFlag = flag.Value;
-                                Assay.AssayDataSet.WellFlags.Add(flag.Key, imageFlag == ImageFlags.Acceptable);
+                                Assay.AssayDataSet.WellFlags.Add(flag.Key, flag.Value == ImageFlags.Acceptable);
                                 EventAggregator.GetEvent<AssayWellFlagChangedEvent>().Publish(new AssayWellFlagChangedEventArgs
                                 {
                                     Status = Flag.GREY,
@@ -671,10 +669,10 @@ namespace Xfe.View.PropertyPanes.ViewModel
         {
             // Only the plate type "J" switches the banner to the disabled-import text.
             var plateType = BarcodeDecoder.GetPlateType(Assay.PlateBarcode);
-            var imagesAvailable = false;
+            var isJPlate = false;
             if (plateType == "J")
             {
-                imagesAvailable = true;
+                isJPlate = true;
             }
 
             var matches = DoRecordsMatchCellCounts();
@@ -689,14 +687,14 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 ImportButtonEnabled = true;
                 ShowCellCountAlert = true;
             }
-            else if (!matches && CellCountsAvailable && !_cellCountsImported && !imagesAvailable)
+            else if (!matches && CellCountsAvailable && !_cellCountsImported && !isJPlate)
             {
                 CellCountInfoText = Strings.CELL_COUNT_DATA_AVAILABLE;
                 ImportButtonText = Strings.IMPORT_BUTTON_IMPORT;
                 ImportButtonEnabled = true;
                 ShowCellCountAlert = true;
             }
-            else if (!matches && CellCountsAvailable && !_cellCountsImported && imagesAvailable)
+            else if (!matches && CellCountsAvailable && !_cellCountsImported && isJPlate)
             {
                 CellCountInfoText = Strings.CELL_COUNT_DATA_JPLATE;
                 ImportButtonText = Strings.IMPORT_BUTTON_IMPORT;
@@ -809,22 +807,22 @@ namespace Xfe.View.PropertyPanes.ViewModel
             bool afterElemCreation = true;
 
             // Read all seleted records
-            foreach (Record x in myGrid.SelectedItems.Records)
+            foreach (Record record in myGrid.SelectedItems.Records)
             {
                 // Read each cell
-                foreach (Cell cells in ((DataRecord)x).Cells)
+                foreach (Cell cell in ((DataRecord)record).Cells)
                 {
                     // Add value to clipboard string
                     if (clipboardValue == null || afterElemCreation)
                     {
                         // afterElemCreation marks the first cell of each row, so no row begins
                         // with a tab.
-                        clipboardValue += "" + cells.Value;
+                        clipboardValue += "" + cell.Value;
                         afterElemCreation = false;
                     }
                     else
                     {
-                        clipboardValue = clipboardValue + "	" + cells.Value;
+                        clipboardValue = clipboardValue + "	" + cell.Value;
                     }
                 }
                 afterElemCreation = true;
