@@ -56,12 +56,12 @@ namespace Xfe.View.PropertyPanes.View
     /// </summary>
     public partial class NormalizationOptionsView
     {
-        private bool _internal;
+        private bool _rewritingText;
         private string _lastValue;
 
         public NormalizationOptionsView()
         {
-            _internal = false;
+            _rewritingText = false;
             _lastValue = "1";
             InitializeComponent();
 
@@ -105,26 +105,26 @@ namespace Xfe.View.PropertyPanes.View
             int currentCaret = 0;
             try
             {
-                if (!_internal)
+                if (!_rewritingText)
                 {
                     currentCaret = myTextBox.SelectionStart;
                     // Any text that does not parse throws, and the catch block restores the last
                     // accepted value. An empty box also fails to parse and is reset in the same
                     // way.
-                    var d = double.Parse(myTextBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentUICulture);
+                    var value = double.Parse(myTextBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentUICulture);
 
-                    if (!NegativeAllowed && d < 0)
+                    if (!NegativeAllowed && value < 0)
                     {
                         // When negatives are not allowed, a negative entry is flipped to its
                         // absolute value rather than rejected, so "-2" becomes "2".
-                        d *= -1;
+                        value *= -1;
                     }
 
 
                     // The guard flag is raised before the Text is rewritten, because each rewrite
                     // fires TextChanged again and re-enters this method. The flag makes that
                     // nested call do nothing.
-                    _internal = true;
+                    _rewritingText = true;
                     int len = myTextBox.Text.Length;
                     // Text that ends in the decimal separator, or in a zero after it, is left as
                     // typed, so that fractions such as 1.05 can be entered digit by digit.
@@ -135,11 +135,11 @@ namespace Xfe.View.PropertyPanes.View
                         // makes the second assignment a real change even when the normalized text
                         // equals the text already typed.
                         myTextBox.Text = "0";
-                        myTextBox.Text = d.ToString(System.Globalization.CultureInfo.CurrentUICulture);
+                        myTextBox.Text = value.ToString(System.Globalization.CultureInfo.CurrentUICulture);
                         myTextBox.SelectionStart = currentCaret;
                     }
                     _lastValue = myTextBox.Text;
-                    _internal = false;
+                    _rewritingText = false;
 
                 }
             }
@@ -243,53 +243,53 @@ namespace Xfe.View.PropertyPanes.View
                 if (e.Key == Key.Tab)
                 {
                     // move to the next cell and start editing it
-                    var d = (XamDataGrid)sender;
-                    if (d.ActiveCell != null)
+                    var grid = (XamDataGrid)sender;
+                    if (grid.ActiveCell != null)
                     {
                         // The command runs before ActiveCell is read again, so the editor that
                         // gets opened belongs to the destination cell.
                         DataGrid.ExecuteCommand(DataPresenterCommands.CellNextByTab);
-                        CellStartEditing(d.ActiveCell);
+                        CellStartEditing(grid.ActiveCell);
                         e.Handled = true;
                     }
                 }
                 else if (e.Key == Key.Up)
                 {
-                    var d = (XamDataGrid)sender;
-                    if (d.ActiveCell != null)
+                    var grid = (XamDataGrid)sender;
+                    if (grid.ActiveCell != null)
                     {
                         DataGrid.ExecuteCommand(DataPresenterCommands.CellAbove);
-                        CellStartEditing(d.ActiveCell);
+                        CellStartEditing(grid.ActiveCell);
                         e.Handled = true;
                     }
                 } 
                 else if (e.Key == Key.Down || e.Key == Key.Return)
                 {
-                    var d = (XamDataGrid)sender;
-                    if (d.ActiveCell != null)
+                    var grid = (XamDataGrid)sender;
+                    if (grid.ActiveCell != null)
                     {
                         DataGrid.ExecuteCommand(DataPresenterCommands.CellBelow);
-                        CellStartEditing(d.ActiveCell);
+                        CellStartEditing(grid.ActiveCell);
                         e.Handled = true;
                     }
                 }
                 else if (e.Key == Key.Right)
                 {
-                    var d = (XamDataGrid)sender;
-                    if (d.ActiveCell != null)
+                    var grid = (XamDataGrid)sender;
+                    if (grid.ActiveCell != null)
                     {
                         DataGrid.ExecuteCommand(DataPresenterCommands.CellRight);
-                        CellStartEditing(d.ActiveCell);
+                        CellStartEditing(grid.ActiveCell);
                         e.Handled = true;
                     }
                 }
                 else if (e.Key == Key.Left)
                 {
-                    var d = (XamDataGrid)sender;
-                    if (d.ActiveCell != null)
+                    var grid = (XamDataGrid)sender;
+                    if (grid.ActiveCell != null)
                     {
                         DataGrid.ExecuteCommand(DataPresenterCommands.CellLeft);
-                        CellStartEditing(d.ActiveCell);
+                        CellStartEditing(grid.ActiveCell);
                         e.Handled = true;
                     }
                 }
@@ -349,7 +349,7 @@ namespace Xfe.View.PropertyPanes.View
             {
                 foreach (Cell cell in ((DataRecord)item).Cells)
                 {
-                    if ((Visibility)cell.Field.Visibility == Visibility.Visible && !cell.IsSelected)
+                    if (cell.Field.Visibility == Visibility.Visible && !cell.IsSelected)
                     {
                         return false;
                     }
@@ -393,9 +393,9 @@ namespace Xfe.View.PropertyPanes.View
                                 //if the record selected is above the cell already selecting
                                 for (int i = row; i <= startIndex; ++i)
                                 {
-                                    foreach (var rec in ((DataRecord)DataGrid.Records[i]).Cells)
+                                    foreach (var cell in ((DataRecord)DataGrid.Records[i]).Cells)
                                     {
-                                        rec.IsSelected = rec.Field.Visibility == Visibility.Visible;
+                                        cell.IsSelected = cell.Field.Visibility == Visibility.Visible;
                                     }
                                 }
                             }
@@ -403,18 +403,18 @@ namespace Xfe.View.PropertyPanes.View
                             {
                                 for (int i = startIndex; i <= row; ++i)
                                 {
-                                    foreach (var rec in ((DataRecord)DataGrid.Records[i]).Cells)
+                                    foreach (var cell in ((DataRecord)DataGrid.Records[i]).Cells)
                                     {
-                                        rec.IsSelected = rec.Field.Visibility == Visibility.Visible;
+                                        cell.IsSelected = cell.Field.Visibility == Visibility.Visible;
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            foreach (var c in record.Cells)
+                            foreach (var cell in record.Cells)
                             {
-                                c.IsSelected = c.Field.Visibility == Visibility.Visible;
+                                cell.IsSelected = cell.Field.Visibility == Visibility.Visible;
                             }
                         }
                     }
