@@ -81,12 +81,12 @@ namespace Xfe.View.PropertyPanes.View
 
         private void RadNumericUpDown_KeyDown_2(object sender, KeyEventArgs e)
         {
-            HandleKey2(e);
+            HandleKeyWithoutMinus(e);
         }
 
         private void RadNumericUpDown_KeyDown_3(object sender, KeyEventArgs e)
         {
-            HandleKey2(e);
+            HandleKeyWithoutMinus(e);
         }
 
         private void RadNumericUpDown_KeyDown_4(object sender, KeyEventArgs e)
@@ -101,12 +101,12 @@ namespace Xfe.View.PropertyPanes.View
 
         private void RadNumericUpDown_KeyDown_6(object sender, KeyEventArgs e)
         {
-            HandleKey2(e);
+            HandleKeyWithoutMinus(e);
         }
 
         private void RadNumericUpDown_KeyDown_7(object sender, KeyEventArgs e)
         {
-            HandleKey2(e);
+            HandleKeyWithoutMinus(e);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace Xfe.View.PropertyPanes.View
         {
             // The separator follows the current thread culture, so with "," only the comma key
             // passes and with "." the period and numpad decimal keys pass.
-            String decSepStr = Convert.ToString(Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+            String decSepStr = Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             // With any other separator decSep stays None, so no separator key is accepted.
             Key decSep = Key.None;
 
@@ -159,9 +159,9 @@ namespace Xfe.View.PropertyPanes.View
         /// Same filter as HandleKey but without minus, for fields that take only non-negative
         /// values.
         /// </summary>
-        private void HandleKey2(KeyEventArgs e)
+        private void HandleKeyWithoutMinus(KeyEventArgs e)
         {
-            String decSepStr = Convert.ToString(Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+            String decSepStr = Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             Key decSep = Key.None;
 
 
