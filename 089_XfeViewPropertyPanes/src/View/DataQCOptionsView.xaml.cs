@@ -96,15 +96,15 @@ namespace Xfe.View.PropertyPanes.View
             // Returns before layout when the pane is too small to fit any well.
             if (parentWidth <= 0 || parentHeight <= 0) return;
 
-            bool defW = false;
+            bool widthChanged = false;
             if (_oldWidth != MainWellGrid.ActualWidth)
             {
-                defW = true;
+                widthChanged = true;
                 _oldWidth = MainWellGrid.ActualWidth;
             }
             // After a width change the cell size is first taken from width; otherwise from height;
             // whichever would overflow the other side is replaced, so wells stay square.
-            if (defW)
+            if (widthChanged)
             {
                 double widthHeightRatio = parentWidth / ColumnCount;
                 // Width-based cells would be too tall, so the height-based size is used. Example:
