@@ -61,7 +61,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
             // holds a reference to it.
             if (this.GroupEditor != null)
             {
-                ((ViewModelBase)this.GroupEditor).Dispose();
+                this.GroupEditor.Dispose();
             }
 
             this.GroupEditor = new AssayGroupsViewModel(Assay);
@@ -84,7 +84,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 // handed to the exception helper rather than thrown to the caller.
                 if (_groupEditor != null)
                 {
-                    ((ViewModelBase)_groupEditor).Dispose();
+                    _groupEditor.Dispose();
                 }
 
                 base.Dispose();
