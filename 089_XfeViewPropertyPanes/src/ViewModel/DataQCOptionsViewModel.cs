@@ -411,13 +411,13 @@ namespace Xfe.View.PropertyPanes.ViewModel
         /// </summary>
         public async void ExportDataQC()
         {
-            SaveFileDialog SFD = new SaveFileDialog();
-            SFD.Filter = "Excel Files (*.xlsx)|*.xlsx|All files (*.*)|*.*";
+            SaveFileDialog saveDialog = new SaveFileDialog();
+            saveDialog.Filter = "Excel Files (*.xlsx)|*.xlsx|All files (*.*)|*.*";
             string initialpath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string assayName = "";
             string assayPath = "";
             assayName = Assay.Name;
-            assayPath = (string)Assay.FileName;
+            assayPath = Assay.FileName;
             // Any failure resolving the assay folder is swallowed and the user's documents folder
             // stays the starting point.
             if (string.IsNullOrEmpty(assayPath) == false)
@@ -435,17 +435,17 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 }
             }
 
-            SFD.InitialDirectory = initialpath;
+            saveDialog.InitialDirectory = initialpath;
             // Example: an assay named Plate1 suggests Plate1_DQR, and the filter adds the .xlsx
             // extension.
-            SFD.FileName = assayName + "_DQR";
-            SFD.OverwritePrompt = true;
+            saveDialog.FileName = assayName + "_DQR";
+            saveDialog.OverwritePrompt = true;
 
             // The amber LED stays on only while the modal save dialog is open; it is restored
             // whether or not the user confirms.
             InstrumentStatusAmberLED_ON();
 
-            var result = SFD.ShowDialog();
+            var result = saveDialog.ShowDialog();
 
             RestoresInstrumentStatusLED();
 
@@ -459,7 +459,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     try
                     {
-                        ServiceLocator.Current.GetInstance<IDataQCTestServiceProviderInterface>().ExportDataQC(SFD.FileName, Assay, TestResults, UseNormalization);
+                        ServiceLocator.Current.GetInstance<IDataQCTestServiceProviderInterface>().ExportDataQC(saveDialog.FileName, Assay, TestResults, UseNormalization);
                     }
                     catch (Exception ex)
                     {
