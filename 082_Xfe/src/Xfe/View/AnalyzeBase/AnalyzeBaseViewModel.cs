@@ -251,7 +251,7 @@ namespace Xfe.View.AnalyzeBase
             {
                 // Rows are 1-based and Wells is in row-major order. With 12 columns, row 2 and col
                 // 0 give index 12*(2-1)+0 = 12.
-                var idx = (int)((ColumnCount) * (rowIdx - 1) + col);
+                var idx = ColumnCount * (rowIdx - 1) + col;
 
                 IWellViewModel well = Wells[idx];
                 // Wells with no group and background wells are ignored, both when deciding and
@@ -265,7 +265,7 @@ namespace Xfe.View.AnalyzeBase
 
             for (int col = 0; col < ColumnCount; ++col)
             {
-                var idx = (int)((ColumnCount) * (rowIdx - 1) + col);
+                var idx = ColumnCount * (rowIdx - 1) + col;
 
                 IWellViewModel well = Wells[idx];
 
@@ -290,7 +290,7 @@ namespace Xfe.View.AnalyzeBase
             {
                 // Columns are 1-based here. With 12 columns, row 1 and column 3 give index
                 // 12*1+3-1 = 14.
-                var idx = (int)((ColumnCount) * row + columnIdx - 1);
+                var idx = ColumnCount * row + columnIdx - 1;
 
                 IWellViewModel well = Wells[idx];
                 if ((well.IsExcluded == false) && (well.Group != null) && (well.Group.IsBackground == false))
@@ -302,7 +302,7 @@ namespace Xfe.View.AnalyzeBase
 
             for (int row = 0; row < RowCount; ++row)
             {
-                var idx = (int)((ColumnCount) * row + columnIdx - 1);
+                var idx = ColumnCount * row + columnIdx - 1;
 
                 IWellViewModel well = Wells[idx];
 
