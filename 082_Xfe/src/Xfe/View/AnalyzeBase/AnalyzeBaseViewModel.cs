@@ -353,7 +353,7 @@ namespace Xfe.View.AnalyzeBase
                 {
                     if (titrateCompound.IsExcluded)
                     {
-                        var isvalid = false;
+                        var anyWellExcluded = false;
                         foreach (var wellGroup in titrateCompound.AllGroups)
                         {
                             foreach (var wellViewModel in Wells)
@@ -361,12 +361,12 @@ namespace Xfe.View.AnalyzeBase
                                 // A group ordinal with no entry in wellsByGroup contributes no
                                 // wells to the compound.
                                 if (wellsByGroup.ContainsKey(wellGroup.Ordinal) && wellsByGroup[wellGroup.Ordinal].Contains(wellViewModel.Channel) && wellViewModel.IsExcluded)
-                                    isvalid = true;
+                                    anyWellExcluded = true;
 
                             }
                         }
 
-                        if (isvalid == false)
+                        if (anyWellExcluded == false)
                         {
                             titrateCompound.IsExcluded = false;
                         }
@@ -380,18 +380,18 @@ namespace Xfe.View.AnalyzeBase
                 {
                     if (titrateCompound.IsExcluded == false)
                     {
-                        var isvalid = true;
+                        var allWellsExcluded = true;
                         foreach (var wellGroup in titrateCompound.AllGroups)
                         {
                             foreach (var wellViewModel in Wells)
                             {
                                 if (wellsByGroup.ContainsKey(wellGroup.Ordinal) && wellsByGroup[wellGroup.Ordinal].Contains(wellViewModel.Channel) && wellViewModel.IsExcluded == false)
-                                    isvalid = false;
+                                    allWellsExcluded = false;
 
                             }
                         }
 
-                        if (isvalid)
+                        if (allWellsExcluded)
                         {
                             titrateCompound.IsExcluded = true;
                             titrateCompound.IsSelected = false;
@@ -506,24 +506,24 @@ namespace Xfe.View.AnalyzeBase
 
                 // The secondary list gets its own view model built from the same plate well, so
                 // both lists stay aligned at WellIndex.
-                var secwellViewModel = new WellViewModel(Assay, Assay.Plate.Wells[WellIndex], WellDisplayMode);
-                secwellViewModel.IsSelected = false;
+                var secondaryWellViewModel = new WellViewModel(Assay, Assay.Plate.Wells[WellIndex], WellDisplayMode);
+                secondaryWellViewModel.IsSelected = false;
                 if (NewGroupOrdinal == -1)
-                    secwellViewModel.IsExcluded = true;
+                    secondaryWellViewModel.IsExcluded = true;
                 else
-                    secwellViewModel.IsExcluded = false;
-                secwellViewModel.PreviousGroupOrdinal = CurrentGroupOrdinal;
+                    secondaryWellViewModel.IsExcluded = false;
+                secondaryWellViewModel.PreviousGroupOrdinal = CurrentGroupOrdinal;
 
                 for (int i = 0; i < SecondaryWells[WellIndex].CalibrationData.Count; ++i)
                 {
-                    secwellViewModel.CalibrationData.Add(new MIRONO.Infrastructure.Interfaces.AnalyteCalibrationData()
+                    secondaryWellViewModel.CalibrationData.Add(new MIRONO.Infrastructure.Interfaces.AnalyteCalibrationData()
                     {
                         Analyte = SecondaryWells[WellIndex].CalibrationData[i].Analyte,
                         Quality = SecondaryWells[WellIndex].CalibrationData[i].Quality
                     });
                 }
                 SecondaryWells.RemoveAt(WellIndex);
-                SecondaryWells.Insert(WellIndex, secwellViewModel);
+                SecondaryWells.Insert(WellIndex, secondaryWellViewModel);
             }
         }
 
@@ -579,14 +579,14 @@ namespace Xfe.View.AnalyzeBase
                     // The channel counter runs across all LED groups in order and restarts for
                     // each analyte. With two groups of 4 status values, the first value of the
                     // second group maps to channel 4.
-                    int tick = 0;
+                    int channel = 0;
                     for (int j = 0; j < analyteCalibration.LedValues.Count; ++j)
                     {
                         for (int i = 0; i < analyteCalibration.LedStatusValues[j].Count; ++i)
                         {
                             // Status values whose channel has no well are skipped, but they still
                             // advance the counter.
-                            var wellViewModel = wells.FirstOrDefault(w => w.Channel == tick);
+                            var wellViewModel = wells.FirstOrDefault(w => w.Channel == channel);
 
                             if (wellViewModel != null)
                             {
@@ -598,7 +598,7 @@ namespace Xfe.View.AnalyzeBase
                                 });
                             }
 
-                            tick++;
+                            channel++;
                         }
                     }
                 }
@@ -628,12 +628,12 @@ namespace Xfe.View.AnalyzeBase
                 {
                     AnalyteCalibration analyteCalibration = AssayDataSet.AnalyteCalibrationsByAnalyteName[analytename];
 
-                    int tick = 0;
+                    int channel = 0;
                     for (int j = 0; j < analyteCalibration.LedValues.Count; ++j)
                     {
                         for (int i = 0; i < analyteCalibration.LedStatusValues[j].Count; ++i)
                         {
-                            var wellViewModel = SecondaryWells.FirstOrDefault(w => w.Channel == tick);
+                            var wellViewModel = SecondaryWells.FirstOrDefault(w => w.Channel == channel);
 
                             if (wellViewModel != null)
                             {
@@ -645,7 +645,7 @@ namespace Xfe.View.AnalyzeBase
                                 });
                             }
 
-                            tick++;
+                            channel++;
                         }
                     }
                 }
@@ -676,12 +676,12 @@ namespace Xfe.View.AnalyzeBase
                 {
                     AnalyteCalibration analyteCalibration = AssayDataSet.AnalyteCalibrationsByAnalyteName[analytename];
 
-                    int tick = 0;
+                    int channel = 0;
                     for (int j = 0; j < analyteCalibration.LedValues.Count; ++j)
                     {
                         for (int i = 0; i < analyteCalibration.LedStatusValues[j].Count; ++i)
                         {
-                            var wellViewModel = wells.FirstOrDefault(w => w.Channel == tick);
+                            var wellViewModel = wells.FirstOrDefault(w => w.Channel == channel);
 
                             if (wellViewModel != null)
                             {
@@ -693,7 +693,7 @@ namespace Xfe.View.AnalyzeBase
                                 });
                             }
 
-                            tick++;
+                            channel++;
                         }
                     }
                 }
