@@ -62,7 +62,6 @@ namespace Xfe.View.AnalyzeBase
 								{
 									if (groupData.Any(g => g.Key == well.Group.Ordinal))
 									{
-										var current = well;
 										// Iterates backwards so RemoveAt does not shift the
 										// entries still to be checked.
 										for (var i = groupData.Count - 1; i >= 0; i--)
@@ -70,7 +69,7 @@ namespace Xfe.View.AnalyzeBase
 											var cur = groupData[i];
 											if (cur != null)
 											{
-												if (cur.Key == current.Group.Ordinal)
+												if (cur.Key == well.Group.Ordinal)
 												{
 													groupData.RemoveAt(i);
 												}
@@ -531,12 +530,12 @@ namespace Xfe.View.AnalyzeBase
                 IsInjection = true
             };
 
-            bool est;
-            info.Start = GetIjectionStart(info, out est);
+            bool isEstimated;
+            info.Start = GetIjectionStart(info, out isEstimated);
 
             // The tooltip starts with the start time in minutes to two decimals, tagged when
             // estimated, then lists each port's reagents per injection condition.
-            string tip = info.Start.ToString("F2") + (est ? " (est)" : "") + "\n";
+            string tip = info.Start.ToString("F2") + (isEstimated ? " (est)" : "") + "\n";
 
             foreach (var port in instruction.AssociatedPorts)
             {
@@ -590,7 +589,7 @@ namespace Xfe.View.AnalyzeBase
 
         private double GetIjectionStart(IDisplayPeriod injectionPeriod, out bool isEstimated)
         {
-            double res = 0;
+            double start = 0;
             isEstimated = false;
             try
             {
@@ -602,29 +601,29 @@ namespace Xfe.View.AnalyzeBase
 
                 // Looks up the recorded injection command for this protocol step; if none was
                 // logged, the start time has to be estimated.
-                var injStart = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
+                var injectionCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
                     (h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject" || h.CommandName.Contains("Inject")) &&
                     h.CommandIndex == injectionPeriod.ProtocolIndex);
 
-                if (injStart != null)
+                if (injectionCommand != null)
                 {
                     // Finds the first injection of the run, regardless of protocol index, to serve
                     // as the time base when it precedes the first measurement.
-                    var injStarts = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
+                    var firstInjection = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
                     (h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject" || h.CommandName.Contains("Inject")));
 
-                    var meaStart = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
+                    var firstMeasurement = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>
                     (h.CommandName == "Measure" || h.CommandName == "XF - PC_Measure"));
 
-                    if (injStarts != null && meaStart != null)
+                    if (firstInjection != null && firstMeasurement != null)
                     {
                         // The time base is whichever of the first injection or the first
                         // measurement began earlier, so an injection at 30 min after a first
                         // measure logged at 2 min shows as 28.
-                        if (injStarts.StartTime < meaStart.StartTime)
-                            res = (injStart.StartTime - injStarts.StartTime).TotalMinutes;
+                        if (firstInjection.StartTime < firstMeasurement.StartTime)
+                            start = (injectionCommand.StartTime - firstInjection.StartTime).TotalMinutes;
                         else
-                            res = (injStart.StartTime - meaStart.StartTime).TotalMinutes;
+                            start = (injectionCommand.StartTime - firstMeasurement.StartTime).TotalMinutes;
                     }
                         
                 }
@@ -636,10 +635,10 @@ namespace Xfe.View.AnalyzeBase
                         // Falls back to ten seconds after the end of the last period recorded for
                         // the preceding protocol step, e.g. a measurement ending at 12.5 min gives
                         // 12.5 + 0.1667 = 12.67 min.
-                        res = measurement.End + TimeSpan.FromSeconds(10).TotalMinutes;
+                        start = measurement.End + TimeSpan.FromSeconds(10).TotalMinutes;
                     }
                     else
-                        res = injectionPeriod.Start;
+                        start = injectionPeriod.Start;
 
 
                     // Both the period and the out flag are marked, so the tooltip can add "(est)"
@@ -662,7 +661,7 @@ namespace Xfe.View.AnalyzeBase
             }
 
 
-            return res;
+            return start;
         }
     }
 
