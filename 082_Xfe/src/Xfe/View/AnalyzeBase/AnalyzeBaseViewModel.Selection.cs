@@ -455,13 +455,13 @@ namespace Xfe.View.AnalyzeBase
                 {
                     // Only included series that have data count toward the range. Each point is
                     // widened by its Y error bar.
-                    IList<IChartGroup> lst = series.Where(s => s.IsExcluded == false && s.Data != null &&
+                    IList<IChartGroup> includedSeries = series.Where(s => s.IsExcluded == false && s.Data != null &&
                                                                s.Data.Count > 0).ToList();
-                    if (lst == null) return autoMin;
+                    if (includedSeries == null) return autoMin;
 
                     // An empty list here makes Min throw; the handler below then leaves the result
                     // at 0.
-                    autoMin = lst.Min(p => p.Data.Min(
+                    autoMin = includedSeries.Min(p => p.Data.Min(
                                                 d => d.Data2 - d.DataError2));
                 }
 
@@ -483,10 +483,10 @@ namespace Xfe.View.AnalyzeBase
             {
                 if (series != null && series.Any())
                 {
-                    IList<IChartGroup> lst = series.Where(s => s.IsExcluded == false && s.Data != null &&
+                    IList<IChartGroup> includedSeries = series.Where(s => s.IsExcluded == false && s.Data != null &&
                                                                s.Data.Count > 0).ToList();
-                    if (lst == null) return autoMax;
-                    autoMax = lst.Max(p => p.Data.Max(
+                    if (includedSeries == null) return autoMax;
+                    autoMax = includedSeries.Max(p => p.Data.Max(
                                                 d => d.Data2 + d.DataError2));
                 }
 
@@ -509,12 +509,12 @@ namespace Xfe.View.AnalyzeBase
             {
                 if (series != null && series.Any())
                 {
-                    IList<IChartGroup> lst = series.Where(s => s.IsExcluded == false && s.Data != null &&
+                    IList<IChartGroup> includedSeries = series.Where(s => s.IsExcluded == false && s.Data != null &&
                                                                s.Data.Count > 0).ToList();
-                    if (lst == null) return autoMin;
+                    if (includedSeries == null) return autoMin;
                     // In Fi mode the X error is ignored, so the range covers only the point
                     // values. In other modes the error bar is subtracted.
-                    autoMin = lst.Min(p => p.Data.Min(
+                    autoMin = includedSeries.Min(p => p.Data.Min(
                         d => d.Data1 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
                 }
 
@@ -536,11 +536,11 @@ namespace Xfe.View.AnalyzeBase
             {
                 if (series != null && series.Any())
                 {
-                    IList<IChartGroup> lst = series.Where(s => s.IsExcluded == false && s.Data != null &&
+                    IList<IChartGroup> includedSeries = series.Where(s => s.IsExcluded == false && s.Data != null &&
                                                                s.Data.Count > 0).ToList();
-                    if (lst == null) return autoMax;
+                    if (includedSeries == null) return autoMax;
                     // Same Fi rule as the X minimum, with the error added on the upper side.
-                    autoMax = lst.Max(p => p.Data.Max(
+                    autoMax = includedSeries.Max(p => p.Data.Max(
                         d => d.Data1 + (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
                 }
 
@@ -562,11 +562,11 @@ namespace Xfe.View.AnalyzeBase
             {
                 if (series != null && series.Any())
                 {
-                    IList<IChartGroup> lst = series.Where(s => s.IsExcluded == false && s.Data != null &&
+                    IList<IChartGroup> includedSeries = series.Where(s => s.IsExcluded == false && s.Data != null &&
                                                                s.Data.Count > 0).ToList();
-                    if (lst == null) return autoMin;
+                    if (includedSeries == null) return autoMin;
                     // Unlike GetAutoMin, the Y error widens the range only outside Fi mode.
-                    autoMin = lst.Min(p => p.Data.Min(
+                    autoMin = includedSeries.Min(p => p.Data.Min(
                         d => d.Data2 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError2)));
                 }
 
