@@ -48,18 +48,18 @@ namespace Xfe.View.AnalyzeBase
                 {
 
                     //remove any excluded series from the list of series
-                    IList<IChartGroup> filteredSeries1 = series
+                    IList<IChartGroup> filteredSeries = series
                         .Where(s => !s.IsExcluded && s.Data != null && s.Data.Count > 0)
                         .ToList()
                         ;
 
                     // ToList never returns null; an empty filtered list makes Max throw, which the
                     // catch turns into a result of 0.
-                    if (filteredSeries1 == null)
+                    if (filteredSeries == null)
                         return maxY;
 
                     //Get the max amoung visible groups
-                    maxY = filteredSeries1.Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Well ? 0 : d.DataError2)));
+                    maxY = filteredSeries.Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Well ? 0 : d.DataError2)));
                 }
 
                 // Values strictly between -1 and 1 are returned unrounded so small ranges are not
@@ -134,8 +134,7 @@ namespace Xfe.View.AnalyzeBase
                     value = IsBackgroundCorrectionOn ? "On" : "Off";
                     break;
                 case "_Measurement":
-                    int measurement = SelectedMeasurementNumber;
-                    value = measurement.ToString(CultureInfo.InvariantCulture);
+                    value = SelectedMeasurementNumber.ToString(CultureInfo.InvariantCulture);
                     break;
                 case "_Rate":
                     value = SelectedDataType.Description;
@@ -511,29 +510,28 @@ namespace Xfe.View.AnalyzeBase
 
                             if (!tc.IsExcluded)
                             {
-                                var gps = new List<int>();
+                                var groupOrdinals = new List<int>();
                                 foreach (var wg in tc.AllGroups)
                                 {
-                                    gps.Add(wg.Ordinal);
+                                    groupOrdinals.Add(wg.Ordinal);
                                 }
-                                if (gps.Contains(Wells[key].Group.Ordinal))
+                                if (groupOrdinals.Contains(Wells[key].Group.Ordinal))
                                 {
                                     foundIt = true;
 
                                     var wells = new List<Well>();
-                                    foreach (int gpIndex in gps)
+                                    foreach (int groupOrdinal in groupOrdinals)
                                     {
-                                        List<Well> lstwells = AssayHelper.GetWellsForGroup(Assay, gpIndex);
-                                        wells.AddRange(lstwells);
+                                        wells.AddRange(AssayHelper.GetWellsForGroup(Assay, groupOrdinal));
                                     }
 
                                     var wellChannels = new List<int>();
-                                    foreach (Well w1 in wells)
+                                    foreach (Well well in wells)
                                     {
                                         // Channel is the row-major well index: on a 12-column
                                         // plate, row 1 column 3 gives 1 * 12 + 3 = 15, which must
                                         // match IWellViewModel.Channel.
-                                        wellChannels.Add(w1.RowIndex * Assay.Plate.ColumnCount + w1.ColumnIndex);
+                                        wellChannels.Add(well.RowIndex * Assay.Plate.ColumnCount + well.ColumnIndex);
                                     }
                                     bool allWellsExcluded = true;
                                     foreach (var wellViewModel in Wells)
@@ -626,10 +624,10 @@ namespace Xfe.View.AnalyzeBase
         /// </summary>
         public virtual void SetFlag(string wellid, bool flag, bool sendToAssay = false)
         {
-            int theWell = AssayHelper.ParseLabel(Assay, wellid);
-            if (theWell < 0 || theWell >= Assay.Plate.RowCount * Assay.Plate.ColumnCount) return;
+            int wellIndex = AssayHelper.ParseLabel(Assay, wellid);
+            if (wellIndex < 0 || wellIndex >= Assay.Plate.RowCount * Assay.Plate.ColumnCount) return;
 
-            Well well = Assay.Plate.Wells[theWell];
+            Well well = Assay.Plate.Wells[wellIndex];
 
             if (well == null)
             {
@@ -640,7 +638,7 @@ namespace Xfe.View.AnalyzeBase
 
             // Flag.Manual is used for user-set flags; clearing sets None whatever the earlier flag
             // type was.
-            Wells[theWell].WellFlag = flag ? Flag.Manual : Flag.None;
+            Wells[wellIndex].WellFlag = flag ? Flag.Manual : Flag.None;
             // The assay's WellFlags only gains entries for set flags and loses them on clear, so
             // adding or clearing an already-matching state does nothing.
             if (sendToAssay)
@@ -729,8 +727,7 @@ namespace Xfe.View.AnalyzeBase
 
         private bool IsPrimaryWellExcluded(IWellViewModel well)
         {
-            bool isWellExcluded = well.IsExcluded;
-            return isWellExcluded;
+            return well.IsExcluded;
         }
     }
 }
