@@ -356,7 +356,7 @@ namespace Xfe.View.AnalyzeBase.Controls.ViewToolbar
 
         {
 
-            string headerFileName = (string)exportData.Header;
+            string headerFileName = exportData.Header;
 
             int tabIndex = exportData.TabIndex;
             AnalysisTabButtonEventType evtType = exportData.ClickEventType;
