@@ -370,8 +370,8 @@ namespace Xfe.View.AnalyzeBase.ViewModel
 
         private void SyncVisualizationWithRibbon()
         {
-            var er = new RibbonSyncVisualizationArgs(GetCurrentViewIndex(), SelectedTabIndex, ObjectId, Path.GetFileName(Assay.FileName));
-            this.EventAggregator.GetEvent<RibbonSyncVisualizationEvent>().Publish(er);
+            var syncArgs = new RibbonSyncVisualizationArgs(GetCurrentViewIndex(), SelectedTabIndex, ObjectId, Path.GetFileName(Assay.FileName));
+            this.EventAggregator.GetEvent<RibbonSyncVisualizationEvent>().Publish(syncArgs);
         }
         #endregion
 
@@ -498,11 +498,11 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                 if (AtmPressureStatus.AskToConfirm)
                 {
                     //ask user to confirm that he wants to apply change !!!
-                    bool res = this.DialogService.InfoQuestion("Atmospheric pressure correction",
+                    bool confirmed = this.DialogService.InfoQuestion("Atmospheric pressure correction",
                         "Quantitative data has been adjusted to account for atmospheric pressure variations associated with changes in altitude.", "Confirm", "Revert", true);
                     // On Revert the same event object is reused with Status false and republished,
                     // which takes this handler back through the apply path.
-                    if (!res)
+                    if (!confirmed)
                     {
                         // User did not accept the change -> revert all changes !!!
                         AtmPressureStatus.Status = false;
@@ -513,9 +513,9 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
         }
 
-        private void OnAnalysisDataQCExport(AnalysisViewDataQCExportArgs obj)
+        private void OnAnalysisDataQCExport(AnalysisViewDataQCExportArgs args)
         {
-            var assayName = obj.Header;
+            var assayName = args.Header;
             if ((this.Assay == null) || (string.Compare(Path.GetFileName(this.Assay.FileName), assayName, true) != 0))
             {
                 return;
@@ -610,12 +610,12 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
         }
 
-        private void OnAnalysisTabButtonClicked(AnalysisTabButtonClick obj)
+        private void OnAnalysisTabButtonClicked(AnalysisTabButtonClick args)
         {
-            var targetViewHeader = obj.Header;
-            var buttonEvent = obj.ClickEventType;
-            var targetViewToAdd = obj.ViewToAdd;
-            var navIndex = obj.NavigationIndex;
+            var targetViewHeader = args.Header;
+            var buttonEvent = args.ClickEventType;
+            var targetViewToAdd = args.ViewToAdd;
+            var navIndex = args.NavigationIndex;
 
             if (Assay != null)
             {
@@ -673,7 +673,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
         }
 
-        private void OnRemoveVisualization(RibbonVisualizationRemovalArgs obj)
+        private void OnRemoveVisualization(RibbonVisualizationRemovalArgs args)
         {
             if (Assay == null)
             {
@@ -682,9 +682,9 @@ namespace Xfe.View.AnalyzeBase.ViewModel
 
             // The ribbon addresses views by file name, compared case-insensitively, and by tab
             // index.
-            if (this.Assay != null && string.Compare(Path.GetFileName(this.Assay.FileName), obj.AssayViewHeader, true) == 0)
+            if (this.Assay != null && string.Compare(Path.GetFileName(this.Assay.FileName), args.AssayViewHeader, true) == 0)
             {
-                var visualizationToRemove = this.CurrentVisualizations.ElementAt(obj.VisualizationItemIndex);
+                var visualizationToRemove = this.CurrentVisualizations.ElementAt(args.VisualizationItemIndex);
 
                 if (CanRemoveVisualization(visualizationToRemove))
                 {
@@ -693,16 +693,16 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
         }
 
-        private void OnDuplicateVisualization(RibbonVisualizationRemovalArgs obj)
+        private void OnDuplicateVisualization(RibbonVisualizationRemovalArgs args)
         {
             if (Assay == null)
             {
                 return;
             }
 
-            if (this.Assay != null && string.Compare(Path.GetFileName(this.Assay.FileName), obj.AssayViewHeader, true) == 0)
+            if (this.Assay != null && string.Compare(Path.GetFileName(this.Assay.FileName), args.AssayViewHeader, true) == 0)
             {
-                var visualizationToDuplicate = this.CurrentVisualizations.ElementAt(obj.VisualizationItemIndex);
+                var visualizationToDuplicate = this.CurrentVisualizations.ElementAt(args.VisualizationItemIndex);
 
                 if (CanDuplicateTab(visualizationToDuplicate))
                 {
@@ -827,10 +827,10 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         {
             string versionStamp = "";
             int dots = 0;
-            string str = Assay.VersionStamp;
-            for (int i = 0; i < str.Length; i++)
+            string stamp = Assay.VersionStamp;
+            for (int i = 0; i < stamp.Length; i++)
             {
-                char ch = str[i];
+                char ch = stamp[i];
                 if (ch == '.') { dots++; }
                 if (dots == 2) { break; }
                 versionStamp = versionStamp + ch;
@@ -2302,7 +2302,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                 var visualization = arg as IVisualization;
                 if (visualization != null)
                 {
-                    ((IVisualization)visualization).IsHeaderInEditMode = true;
+                    visualization.IsHeaderInEditMode = true;
                 }
             }
             catch (Exception ee)
