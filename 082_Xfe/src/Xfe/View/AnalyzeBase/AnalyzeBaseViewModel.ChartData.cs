@@ -531,7 +531,7 @@ namespace Xfe.View.AnalyzeBase
             };
 
             bool isEstimated;
-            info.Start = GetIjectionStart(info, out isEstimated);
+            info.Start = GetInjectionStart(info, out isEstimated);
 
             // The tooltip starts with the start time in minutes to two decimals, tagged when
             // estimated, then lists each port's reagents per injection condition.
@@ -587,7 +587,7 @@ namespace Xfe.View.AnalyzeBase
         }
 
 
-        private double GetIjectionStart(IDisplayPeriod injectionPeriod, out bool isEstimated)
+        private double GetInjectionStart(IDisplayPeriod injectionPeriod, out bool isEstimated)
         {
             double start = 0;
             isEstimated = false;
