@@ -376,23 +376,23 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.GetInstrumentSerialPart1; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetInstrumentSerialPart1)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         164,
                         1,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                     string text = "";
                     // The part is always read as exactly 3 characters, so stored padding zeros are
                     // kept.
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
-                        char c = (char)array2[i];
+                        char c = (char)receiveBuffer[i];
                         text += c.ToString();
                     }
                     return text;
@@ -417,14 +417,14 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.SetInstrumentSerialPart1; bad value");
                     throw new XFEInstrumentControllerException("Invalid value (SetInstrumentSerialPart1)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_InvalidTask);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
             172,
             0,
             0,
             0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 string text = value;
                 // Left-pads with '0' to exactly 3 characters. For example "7" becomes "007", so
                 // the three bytes sent are always filled.
@@ -450,11 +450,11 @@ namespace ControllerXFe_24P
                 for (int i = 0; i < 3; i++)
                 {
                     char c = text[i];
-                    array[i + 1] = (byte)c;
+                    sendBuffer[i + 1] = (byte)c;
                 }
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -476,21 +476,21 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.GetInstrumentSerialPart2; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetInstrumentSerialPart2)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         164,
                         2,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                     string text = "";
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
-                        char c = (char)array2[i];
+                        char c = (char)receiveBuffer[i];
                         text += c.ToString();
                     }
                     return text;
@@ -513,14 +513,14 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.SetInstrumentSerialPart2; bad value");
                     throw new XFEInstrumentControllerException("Invalid value (SetInstrumentSerialPart2)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_InvalidTask);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
             173,
             0,
             0,
             0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 string text = value;
                 if (value.Length == 2)
                 {
@@ -543,11 +543,11 @@ namespace ControllerXFe_24P
                 for (int i = 0; i < 3; i++)
                 {
                     char c = text[i];
-                    array[i + 1] = (byte)c;
+                    sendBuffer[i + 1] = (byte)c;
                 }
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -568,21 +568,21 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.GetInstrumentSerialPart3; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetInstrumentSerialPart3)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         164,
                         3,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                     string text = "";
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
-                        char c = (char)array2[i];
+                        char c = (char)receiveBuffer[i];
                         text += c.ToString();
                     }
                     return text;
@@ -605,14 +605,14 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("ControllerMotorBase.SetInstrumentSerialPart2; bad value");
                     throw new XFEInstrumentControllerException("Invalid value (SetInstrumentSerialPart2)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_InvalidTask);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
             174,
             0,
             0,
             0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 string text = value;
                 if (value.Length == 2)
                 {
@@ -635,11 +635,11 @@ namespace ControllerXFe_24P
                 for (int i = 0; i < 3; i++)
                 {
                     char c = text[i];
-                    array[i + 1] = (byte)c;
+                    sendBuffer[i + 1] = (byte)c;
                 }
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -743,20 +743,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateMixTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetEquilibrateMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA3,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    // MakeLong joins the low byte (array2[3]) and the high byte (array2[2]). For
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    // MakeLong joins the low byte (receiveBuffer[3]) and the high byte (receiveBuffer[2]). For
                     // example, 0x01 and 0x2C give 300.
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -775,22 +775,22 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetEquilibrateMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA2,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 // Only the low 16 bits are sent. The value goes high byte first in byte 2, then
                 // low byte in byte 3.
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -816,18 +816,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateWaitTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetEquilibrateWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA5,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -845,20 +845,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateWaitTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetEquilibrateWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA4,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -884,18 +884,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (EquilibrateCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA1,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -913,20 +913,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetEquilibrateCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA0,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -953,18 +953,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("InitialEquilibrateCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (InitialEquilibrateCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA7,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -982,20 +982,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("InitialEquilibrateCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetInitialEquilibrateCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA6,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1020,18 +1020,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("InitialEquilibrateMixTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetInitialEquilibrateMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA9,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1050,20 +1050,20 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetInitialEquilibrateMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xA8,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1088,18 +1088,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("InitialEquilibrateWaitTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetInitialEquilibrateWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xAB,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1118,20 +1118,20 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetInitialEquilibrateWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xAA,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1157,18 +1157,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("EquilibrateON_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (EquilibrateON_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x9F,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    if ((int)BitHelper.MakeLong(array2[3], array2[2]) == 1)
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    if ((int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]) == 1)
                         return true;
                     return false;
                 }
@@ -1189,23 +1189,23 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetEquilibrateON_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x9E,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 // The flag travels in the low byte, and the high byte is forced to 0.
                 if (value)
-                    array[3] = 1;
+                    sendBuffer[3] = 1;
                 else
-                    array[3] = 0;
-                array[2] = 0;
+                    sendBuffer[3] = 0;
+                sendBuffer[2] = 0;
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1335,18 +1335,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("MaximumLED_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetMaximumLED_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x7F,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1364,20 +1364,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("MaximumLED_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetMaximumLED_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x7E,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1402,18 +1402,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("DarkTarget_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetDarkTarget_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x81,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1431,20 +1431,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("DarkTarget_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetDarkTarget_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x80,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1469,18 +1469,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("NumCalibrationPoint_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetNumCalibrationPoint_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x93,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1498,20 +1498,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("NumCalibrationPoint_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetNumCalibrationPoint_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x92,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1537,18 +1537,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroDefault_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetAutoZeroDefault_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x91,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1566,20 +1566,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroDefault_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetAutoZeroDefault_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x90,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 long iData = (long)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1603,18 +1603,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroMinimum_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetAutoZeroMinimum_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8D,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1632,20 +1632,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroMinimum_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetAutoZeroMinimum_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8C,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 long iData = (long)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1669,18 +1669,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroMaximum_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetAutoZeroMaximum_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8F,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1698,20 +1698,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("AutoZeroMaximum_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetAutoZeroMaximum_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8E,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 long iData = (long)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1735,18 +1735,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetPreCalibrationCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x83,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1764,20 +1764,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationCycleCount_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetPreCalibrationCycleCount_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x82,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1801,18 +1801,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationMixTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetPreCalibrationMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x85,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1830,20 +1830,20 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationMixTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (SetPreCalibrationMixTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x84,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1867,18 +1867,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationWaitTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetPreCalibrationWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x87,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1897,20 +1897,20 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetPreCalibrationWaitTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x86,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -1934,18 +1934,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("PreCalibrationWaitAfterTempAdjustmentLoadTime_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetPreCalibrationWaitAfterTempAdjustmentLoadTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8B,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -1964,20 +1964,20 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetPreCalibrationWaitAfterTempAdjustmentLoadTime_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x8A,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -2001,18 +2001,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("WaitAfterLoadingDuration_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (GetWaitAfterLoadingDuration_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x89,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    return (int)BitHelper.MakeLong(array2[3], array2[2]);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    return (int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]);
                 }
                 catch
                 {
@@ -2031,20 +2031,20 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetWaitAfterLoadingDuration_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0x88,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 int iData = (int)value;
-                array[2] = BitHelper.HiByte((short)iData);
-                array[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)iData);
+                sendBuffer[3] = BitHelper.LoByte((short)iData);
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
@@ -2191,18 +2191,18 @@ namespace ControllerXFe_24P
                     this.ControllerMonitoring.XFECommunication.PublishError("FirstUse_EEPROM; Lost communication");
                     throw new XFEInstrumentControllerException("Lost communication (FirstUse_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xAD,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
-                    if ((int)BitHelper.MakeLong(array2[3], array2[2]) == 1)
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
+                    if ((int)BitHelper.MakeLong(receiveBuffer[3], receiveBuffer[2]) == 1)
                         return true;
                     return false;
                 }
@@ -2224,22 +2224,22 @@ namespace ControllerXFe_24P
                     throw new XFEInstrumentControllerException("Lost communication (SetFirstUse_EEPROM)", XFEInstrumentControllerExceptionType.InstrumentControllerExceptionType_CommunicationIssue);
                 }
 
-                byte[] array = new byte[]
+                byte[] sendBuffer = new byte[]
                 {
                         0xA3,
                         0xAC,
                         0,
                         0
                 };
-                byte[] array2 = new byte[4];
+                byte[] receiveBuffer = new byte[4];
                 if (value)
-                    array[3] = 1;
+                    sendBuffer[3] = 1;
                 else
-                    array[3] = 0;
-                array[2] = 0;
+                    sendBuffer[3] = 0;
+                sendBuffer[2] = 0;
                 try
                 {
-                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, array, array2, true);
+                    this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
                 }
                 catch
                 {
