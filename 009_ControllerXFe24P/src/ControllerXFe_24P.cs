@@ -276,13 +276,9 @@ namespace ControllerXFe_24P
                     string part2 = InstrumentSerialPart2;
                     string part3 = InstrumentSerialPart3;
 
-                    string serialNumber = "";
-                    string part1s = part1.ToString();
-                    string part2s = part2.ToString();
-                    string part3s = part3.ToString();
                     // Parts are joined high to low. For example "012" + "345" + "678" gives
                     // "012345678".
-                    serialNumber = part1s + part2s + part3s;
+                    string serialNumber = part1 + part2 + part3;
 
                     // The setter left-pads part 1 to three characters, so a 9-character join drops
                     // its first character. For example "012345678" becomes "12345678".
@@ -319,39 +315,29 @@ namespace ControllerXFe_24P
             {
                 try
                 {
-                    string value2 = value;
                     // Up to 3 characters go into part 3 only, and parts 1 and 2 are zeroed.
-                    if (value2.Length <= 3)
+                    if (value.Length <= 3)
                     {
-                        string S3 = value2;
-                        InstrumentSerialPart3 = (value2.Length < 3) ? value2 : S3;
+                        InstrumentSerialPart3 = value;
 
-                        string S2 = "000";
-                        InstrumentSerialPart2 = S2;
-                        string S1 = "000";
-                        InstrumentSerialPart1 = S1;
+                        InstrumentSerialPart2 = "000";
+                        InstrumentSerialPart1 = "000";
                     }
-                    else if (value2.Length <= 6)
+                    else if (value.Length <= 6)
                     {
-                        string S3 = value2.Substring(value2.Length - 3, 3);
-                        InstrumentSerialPart3 = S3;
+                        InstrumentSerialPart3 = value.Substring(value.Length - 3, 3);
 
-                        string S2 = value2.Substring(0, value2.Length - 3);
-                        InstrumentSerialPart2 = S2;
+                        InstrumentSerialPart2 = value.Substring(0, value.Length - 3);
 
-                        string S1 = "000";
-                        InstrumentSerialPart1 = S1;
+                        InstrumentSerialPart1 = "000";
                     }
-                    else if (value2.Length <= 9)
+                    else if (value.Length <= 9)
                     {
-                        string S3 = value2.Substring(value2.Length - 3, 3);
-                        InstrumentSerialPart3 = S3;
+                        InstrumentSerialPart3 = value.Substring(value.Length - 3, 3);
 
-                        string S2 = value2.Substring(value2.Length - 6, 3);
-                        InstrumentSerialPart2 = S2;
+                        InstrumentSerialPart2 = value.Substring(value.Length - 6, 3);
 
-                        string S1 = value2.Substring(0, value2.Length - 6);
-                        InstrumentSerialPart1 = S1;
+                        InstrumentSerialPart1 = value.Substring(0, value.Length - 6);
                     }
                 }
                 catch (Exception e)
@@ -387,15 +373,15 @@ namespace ControllerXFe_24P
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
-                    string text = "";
+                    string part = "";
                     // The part is always read as exactly 3 characters, so stored padding zeros are
                     // kept.
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
                         char c = (char)receiveBuffer[i];
-                        text += c.ToString();
+                        part += c.ToString();
                     }
-                    return text;
+                    return part;
                 }
                 catch
                 {
@@ -425,31 +411,31 @@ namespace ControllerXFe_24P
             0
                 };
                 byte[] receiveBuffer = new byte[4];
-                string text = value;
+                string paddedValue = value;
                 // Left-pads with '0' to exactly 3 characters. For example "7" becomes "007", so
                 // the three bytes sent are always filled.
                 if (value.Length == 2)
                 {
-                    text = "0" + value;
+                    paddedValue = "0" + value;
                 }
                 else
                 {
                     if (value.Length == 1)
                     {
-                        text = "00" + value;
+                        paddedValue = "00" + value;
                     }
                     else
                     {
                         if (value.Length == 0)
                         {
-                            text = "000";
+                            paddedValue = "000";
                         }
                     }
                 }
                 // Each character is sent as its low byte in bytes 1 to 3 of the request.
                 for (int i = 0; i < 3; i++)
                 {
-                    char c = text[i];
+                    char c = paddedValue[i];
                     sendBuffer[i + 1] = (byte)c;
                 }
                 try
@@ -487,13 +473,13 @@ namespace ControllerXFe_24P
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
-                    string text = "";
+                    string part = "";
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
                         char c = (char)receiveBuffer[i];
-                        text += c.ToString();
+                        part += c.ToString();
                     }
-                    return text;
+                    return part;
                 }
                 catch
                 {
@@ -521,28 +507,28 @@ namespace ControllerXFe_24P
             0
                 };
                 byte[] receiveBuffer = new byte[4];
-                string text = value;
+                string paddedValue = value;
                 if (value.Length == 2)
                 {
-                    text = "0" + value;
+                    paddedValue = "0" + value;
                 }
                 else
                 {
                     if (value.Length == 1)
                     {
-                        text = "00" + value;
+                        paddedValue = "00" + value;
                     }
                     else
                     {
                         if (value.Length == 0)
                         {
-                            text = "000";
+                            paddedValue = "000";
                         }
                     }
                 }
                 for (int i = 0; i < 3; i++)
                 {
-                    char c = text[i];
+                    char c = paddedValue[i];
                     sendBuffer[i + 1] = (byte)c;
                 }
                 try
@@ -579,13 +565,13 @@ namespace ControllerXFe_24P
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
-                    string text = "";
+                    string part = "";
                     for (int i = 1; i < 4; i++) // read not 0 fixed lenght 
                     {
                         char c = (char)receiveBuffer[i];
-                        text += c.ToString();
+                        part += c.ToString();
                     }
-                    return text;
+                    return part;
                 }
                 catch
                 {
@@ -613,28 +599,28 @@ namespace ControllerXFe_24P
             0
                 };
                 byte[] receiveBuffer = new byte[4];
-                string text = value;
+                string paddedValue = value;
                 if (value.Length == 2)
                 {
-                    text = "0" + value;
+                    paddedValue = "0" + value;
                 }
                 else
                 {
                     if (value.Length == 1)
                     {
-                        text = "00" + value;
+                        paddedValue = "00" + value;
                     }
                     else
                     {
                         if (value.Length == 0)
                         {
-                            text = "000";
+                            paddedValue = "000";
                         }
                     }
                 }
                 for (int i = 0; i < 3; i++)
                 {
-                    char c = text[i];
+                    char c = paddedValue[i];
                     sendBuffer[i + 1] = (byte)c;
                 }
                 try
