@@ -771,9 +771,8 @@ namespace ControllerXFe_24P
                 byte[] receiveBuffer = new byte[4];
                 // Only the low 16 bits are sent. The value goes high byte first in byte 2, then
                 // low byte in byte 3.
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -839,9 +838,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -907,9 +905,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -976,9 +973,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1044,9 +1040,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1112,9 +1107,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1358,9 +1352,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1425,9 +1418,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1492,9 +1484,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1560,9 +1551,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                long iData = (long)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1626,9 +1616,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                long iData = (long)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1692,9 +1681,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                long iData = (long)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1758,9 +1746,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1824,9 +1811,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1891,9 +1877,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -1958,9 +1943,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
@@ -2025,9 +2009,8 @@ namespace ControllerXFe_24P
                         0
                 };
                 byte[] receiveBuffer = new byte[4];
-                int iData = (int)value;
-                sendBuffer[2] = BitHelper.HiByte((short)iData);
-                sendBuffer[3] = BitHelper.LoByte((short)iData);
+                sendBuffer[2] = BitHelper.HiByte((short)value);
+                sendBuffer[3] = BitHelper.LoByte((short)value);
                 try
                 {
                     this.ControllerMonitoring.XFECommunication.SendAndGet(BoardAddress.Analyzer, sendBuffer, receiveBuffer, true);
