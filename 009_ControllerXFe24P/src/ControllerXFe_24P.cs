@@ -648,7 +648,7 @@ namespace ControllerXFe_24P
             if (this.ControllerCommunication.FirmwareRevision < 0.34)
                 return false;
 
-            int ICount = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
+            int initialCycleCount = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
             // A count of 0 or less is taken to mean the EEPROM was never written.
             if ((int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount") <= 0 || forceEEPROMUpdate)
             {
@@ -664,29 +664,29 @@ namespace ControllerXFe_24P
             }
             else
             {
-                int ICount2 = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
+                int storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
                 // Values are stored with the invariant culture so the config file parses the same
                 // under any locale.
-                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateCount24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateCount24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-                ICount2 = (int)ReadSettingFromEEPROM("InitialEquilibrateMixTime");
-                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateMixTime24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateMixTime");
+                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateMixTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-                ICount2 = (int)ReadSettingFromEEPROM("InitialEquilibrateWaitTime");
-                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateWaitTime24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateWaitTime");
+                this.ConfigurationService.Set(ConfigurationSetting.InitialEquilibrateWaitTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
 
-                ICount2 = (int)ReadSettingFromEEPROM("EquilibrateCycleCount");
-                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateCount24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                storedValue = (int)ReadSettingFromEEPROM("EquilibrateCycleCount");
+                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateCount24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-                ICount2 = (int)ReadSettingFromEEPROM("EquilibrateMixTime");
-                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateMixTime24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                storedValue = (int)ReadSettingFromEEPROM("EquilibrateMixTime");
+                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateMixTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-                ICount2 = (int)ReadSettingFromEEPROM("EquilibrateWaitTime");
-                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateWaitTime24P, ICount2.ToString(CultureInfo.InvariantCulture), "");
+                storedValue = (int)ReadSettingFromEEPROM("EquilibrateWaitTime");
+                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateWaitTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-                bool EqON = (bool)ReadSettingFromEEPROM("EquilibrateON");
-                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateON24P, EqON.ToString(CultureInfo.InvariantCulture), "");
+                bool equilibrateOn = (bool)ReadSettingFromEEPROM("EquilibrateON");
+                this.ConfigurationService.Set(ConfigurationSetting.EquilibrateON24P, equilibrateOn.ToString(CultureInfo.InvariantCulture), "");
 
                 this.ConfigurationService.SaveInstrumentConfigurationData();
             }
@@ -1245,10 +1245,10 @@ namespace ControllerXFe_24P
 
                 // The autozero values come back boxed as long but are narrowed to int. They came
                 // from 16-bit EEPROM words, so they fit.
-                long default0 = (long)ReadSettingFromEEPROM("AutozeroDefault");
-                long MIN0 = (long)ReadSettingFromEEPROM("AutozeroMin");
-                long MAX0 = (long)ReadSettingFromEEPROM("AutozeroMax");
-                SetDefaultOffsetTarget((int)default0, (int)MIN0, (int)MAX0);
+                long autozeroDefault = (long)ReadSettingFromEEPROM("AutozeroDefault");
+                long autozeroMin = (long)ReadSettingFromEEPROM("AutozeroMin");
+                long autozeroMax = (long)ReadSettingFromEEPROM("AutozeroMax");
+                SetDefaultOffsetTarget((int)autozeroDefault, (int)autozeroMin, (int)autozeroMax);
 
                 PreCalibrationStepsSettings.NumMixWaitCycles = (int)ReadSettingFromEEPROM("PreCalibrationCycleCountTime");
                 PreCalibrationStepsSettings.MixTime = (int)ReadSettingFromEEPROM("PreCalibrationMixTime");
@@ -1278,8 +1278,8 @@ namespace ControllerXFe_24P
             if (saveToEEPROM)
             {
                 // The EEPROM holds one dark target, taken from the O2 analyte.
-                int temp = (int)GetDarkOffsetTarget("O2");
-                SaveSettingToEEPROM("DarkTarget", temp);
+                int darkTarget = (int)GetDarkOffsetTarget("O2");
+                SaveSettingToEEPROM("DarkTarget", darkTarget);
 
                 SaveSettingToEEPROM("MaximumLEDExcitation", CalibrationMaximumLED);
                 SaveSettingToEEPROM("CalibrationTolerance", CalibrationValidityPercentage);
@@ -2102,8 +2102,8 @@ namespace ControllerXFe_24P
                 // The EEPROM value replaces DefaultAtmPressure, and FirstUse is copied into
                 // config. The config is not saved here.
                 DefaultAtmPressure = (double)ReadSettingFromEEPROM("AtmosphericPressure");
-                bool fUse = (bool)ReadSettingFromEEPROM("FirstUse");
-                ConfigurationService.Set(ConfigurationSetting.FirstUse, fUse.ToString(CultureInfo.InvariantCulture), "");
+                bool firstUse = (bool)ReadSettingFromEEPROM("FirstUse");
+                ConfigurationService.Set(ConfigurationSetting.FirstUse, firstUse.ToString(CultureInfo.InvariantCulture), "");
             }
             return false;
         }
