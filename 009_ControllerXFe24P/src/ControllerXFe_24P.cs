@@ -3575,12 +3575,12 @@ namespace ControllerXFe_24P
                         wh.Reset();
                         // Lets the LED settle for 800 ms before the reference diode is read.
                         wh.WaitOne(800);
-                        for (int max = 0; max < ControllerEO.NumRowsPerAnalyte; max++)
+                        for (int row = 0; row < ControllerEO.NumRowsPerAnalyte; row++)
                         {
-                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, max, col);
-                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, max, col);
+                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, row, col);
+                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, row, col);
                             int gain = ControllerEO.GetReferenceGain(Board, Channel);
-                            int well = max * ControllerEO.NumColumnsPerAnalyte + col;
+                            int well = row * ControllerEO.NumColumnsPerAnalyte + col;
                             long RawPINOn = ControllerEO.GetReferencePINDiodeData(Board, Channel);
                             ControllerEO.SetLEDStatus(Board, Map.Row, Map.Column, Status: false);
                             // The gain chosen is 4 for pH and 8 for every other analyte.
@@ -3596,11 +3596,11 @@ namespace ControllerXFe_24P
                     for (int col = 0; col < ControllerEO.NumColumnsPerAnalyte; col++)
                     {
                         gainAe.SetActionProgress("");
-                        for (int ind = 0; ind < ControllerEO.NumRowsPerAnalyte; ind++)
+                        for (int row = 0; row < ControllerEO.NumRowsPerAnalyte; row++)
                         {
-                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, ind, col);
-                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, ind, col);
-                            int well = ind * ControllerEO.NumColumnsPerAnalyte + col;
+                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, row, col);
+                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, row, col);
+                            int well = row * ControllerEO.NumColumnsPerAnalyte + col;
                             ControllerEO.SetReferenceGain(Board, Channel, opt[well]);
                             wh.Reset();
                             wh.WaitOne(800);
@@ -3610,28 +3610,28 @@ namespace ControllerXFe_24P
                     for (int col = 0; col < ControllerEO.NumColumnsPerAnalyte; col++)
                     {
                         gainAe.SetActionProgress("");
-                        for (int m = 0; m < ControllerEO.NumRowsPerAnalyte; m++)
+                        for (int row = 0; row < ControllerEO.NumRowsPerAnalyte; row++)
                         {
-                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, m, col);
-                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, m, col);
-                            int well = m * ControllerEO.NumColumnsPerAnalyte + col;
+                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, row, col);
+                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, row, col);
+                            int well = row * ControllerEO.NumColumnsPerAnalyte + col;
                             ControllerEO.SetReferenceGain(Board, Channel, opt[well]);
                             ControllerEO.SetLEDValue(Board, Map.Row, Map.Column, Calibration.GetCalibrationData(aBoard).LEDValues[well]);
                             ControllerEO.SetLEDStatus(Board, Map.Row, Map.Column, Status: true);
                         }
                         wh.Reset();
                         wh.WaitOne(800);
-                        for (int ind = 0; ind < ControllerEO.NumRowsPerAnalyte; ind++)
+                        for (int row = 0; row < ControllerEO.NumRowsPerAnalyte; row++)
                         {
-                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, ind, col);
-                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, ind, col);
-                            int well = ind * ControllerEO.NumColumnsPerAnalyte + col;
+                            IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(aBoard, row, col);
+                            int Channel = ControllerEO.MapChannelOnBoard(aBoard, row, col);
+                            int well = row * ControllerEO.NumColumnsPerAnalyte + col;
                             long RawPINOn = ControllerEO.GetReferencePINDiodeData(Board, Channel);
                             ControllerEO.SetLEDStatus(Board, Map.Row, Map.Column, Status: false);
                             doCalibrationReferenceGainSearch(aBoard, well, opt[well], (int)(RawPINOn), true);
                             // The initial reference delta is the diode reading with the LED on
                             // minus the reading taken at the same gain with it off.
-                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[col * ControllerEO.NumRowsPerAnalyte + ind]);
+                            Calibration.GetCalibrationData(aBoard).InitialReferenceDeltas[well] = (int)(RawPINOn - PINOffList[col * ControllerEO.NumRowsPerAnalyte + row]);
                             Calibration.GetCalibrationData(aBoard).GainValues[well] = opt[well];
                             if (CreateCalibrationDebugFile)
                             {
@@ -3669,13 +3669,13 @@ namespace ControllerXFe_24P
                         BLAlgoFinished = true;
                 }
 
-                for (int index1 = 0; index1 < ControllerEO.NumColumnsPerAnalyte; index1++)
+                for (int col = 0; col < ControllerEO.NumColumnsPerAnalyte; col++)
                 {
                     ae.SetActionProgress(boardName);
-                    for (int index2 = 0; index2 < ControllerEO.NumRowsPerAnalyte; index2++)
+                    for (int row = 0; row < ControllerEO.NumRowsPerAnalyte; row++)
                     {
-                        IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(boardName, index2, index1);
-                        int flatIndex = (index2 * ControllerEO.NumColumnsPerAnalyte) + index1;
+                        IXfePoint2D Map = ControllerEO.MapAnalyteOnBoard(boardName, row, col);
+                        int flatIndex = (row * ControllerEO.NumColumnsPerAnalyte) + col;
                         
                         ((ControllerEOXFe_24P)ControllerEO).GetLowGainDark_ADC(TheBoard, Map.Column);
 
