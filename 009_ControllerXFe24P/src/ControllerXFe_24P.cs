@@ -3712,7 +3712,7 @@ namespace ControllerXFe_24P
                 ActionEngine ae = new ActionEngine("Measure", ControllerMonitoring, ControllerLCD);
                 EventWaitHandle wh = new EventWaitHandle(false, EventResetMode.ManualReset);
                 TraceHelper.WriteInfo("Measure; Measure was called");
-                System.DateTime TS1 = System.DateTime.Now;
+                System.DateTime measureStartTime = System.DateTime.Now;
                 long[] adcOut = new long[12];
 
                 int NumChannels = 4;
@@ -3769,9 +3769,9 @@ namespace ControllerXFe_24P
                     {
                         for (int col = 0; col < NumChannels; col++)
                         {
-                            IXfePoint2D map2 = ControllerEO.MapAnalyteOnBoard(aBoard, col, row);
+                            IXfePoint2D map = ControllerEO.MapAnalyteOnBoard(aBoard, col, row);
                             // Stored at channel × 6 + row, the same layout as FineAutoLED.
-                            PlateTick.GetTickData(aBoard).Reference_OFF[col * NumRows + row] = (int)(adcOut[map2.Column]);
+                            PlateTick.GetTickData(aBoard).Reference_OFF[col * NumRows + row] = (int)(adcOut[map.Column]);
                         }
                     }
                 
@@ -3784,8 +3784,8 @@ namespace ControllerXFe_24P
                     {
                         for (int col = 0; col < NumChannels; col++)
                         {
-                            IXfePoint2D map2 = ControllerEO.MapAnalyteOnBoard(aBoard, col, row);
-                            PlateTick.GetTickData(aBoard).Emission_OFF[col * NumRows + row] = (int)(adcOut[map2.Column]);
+                            IXfePoint2D map = ControllerEO.MapAnalyteOnBoard(aBoard, col, row);
+                            PlateTick.GetTickData(aBoard).Emission_OFF[col * NumRows + row] = (int)(adcOut[map.Column]);
                         }
                     }
                 }
@@ -3815,7 +3815,7 @@ namespace ControllerXFe_24P
                     ((ControllerEOXFe_24P)ControllerEO).SetMeasureParametersEOBoard(Board, dwellTime);                
                 }
 
-                System.DateTime T1 = System.DateTime.Now;
+                System.DateTime loopStartTime = System.DateTime.Now;
                 while (measuring)
                 {
                     CXFE_PlateTickData LocalPlateTick = new CXFE_PlateTickData(24, boards);
@@ -3856,8 +3856,8 @@ namespace ControllerXFe_24P
                         }
 
                         //check time
-                        System.TimeSpan duration0 = System.DateTime.Now - TS1;
-                        ticks = (long)duration0.TotalSeconds;
+                        System.TimeSpan elapsed = System.DateTime.Now - measureStartTime;
+                        ticks = (long)elapsed.TotalSeconds;
 
                         if (MeasureData.Duration < 30)
                         {
@@ -3908,10 +3908,10 @@ namespace ControllerXFe_24P
                         else
                             sec = seconds.ToString();
 
-                        string T = hr + min + sec;
+                        string remainingTime = hr + min + sec;
 
                         if (MeasureData.Duration > 30)
-                            ae.SetActionProgress(T, "");
+                            ae.SetActionProgress(remainingTime, "");
                         else
                             ae.SetActionProgress("");
 
@@ -3970,9 +3970,9 @@ namespace ControllerXFe_24P
 
                             int timeStampSeconds = (int)((ControllerEOXFe_24P)ControllerEO).GetTimeStampSeconds(Board, argusRow);
                             int timeStampMilliseconds = (int)((ControllerEOXFe_24P)ControllerEO).GetTimeStampMilliseconds(Board, argusRow);
-                            // Board timestamps are offsets from the start of the loop (T1), which
+                            // Board timestamps are offsets from the start of the loop (loopStartTime), which
                             // relies on the time synchronisation at the start.
-                            System.DateTime timeStamp = T1.AddSeconds(timeStampSeconds);
+                            System.DateTime timeStamp = loopStartTime.AddSeconds(timeStampSeconds);
                             timeStamp = timeStamp.AddMilliseconds(timeStampMilliseconds);
                             // The tick's creation time comes from row 0 of the O2 board only.
                             if ((i == 0) && (aBoard == "O2"))
