@@ -4224,29 +4224,29 @@ namespace ControllerXFe_24P
 
         public override string GetPartNumberFromS19FileName(string FileName)
         {
-            string PartNumber = System.IO.Path.GetFileName(FileName);
+            string fileOnly = System.IO.Path.GetFileName(FileName);
 
             // The first 11 characters of the file name are the part number. Names shorter than 14
             // give "".
-            if (PartNumber.Length < 14)
+            if (fileOnly.Length < 14)
                 return "";
             else
-                return PartNumber.Substring(0, 11);
+                return fileOnly.Substring(0, 11);
         }
 
         public override double GetRevisionFromS19FileName(string FileName)
         {
-            string PartNumber = System.IO.Path.GetFileName(FileName);
+            string fileOnly = System.IO.Path.GetFileName(FileName);
             // The revision is the digit at position 13 plus the two digits at 16 and 17 divided by
             // 100. For example, digits "1" and "05" give 1.05. Names shorter than 21 give 0, and
             // non-digits there make Convert throw.
-            if (PartNumber.Length < 21)
+            if (fileOnly.Length < 21)
                 return 0;
             else
             {
-                int P1 = System.Convert.ToInt32(PartNumber.Substring(13, 1));
-                int P2 = System.Convert.ToInt32(PartNumber.Substring(16, 2));
-                return P1 + ((P2) / (100d));
+                int majorRev = System.Convert.ToInt32(fileOnly.Substring(13, 1));
+                int minorRev = System.Convert.ToInt32(fileOnly.Substring(16, 2));
+                return majorRev + ((minorRev) / (100d));
             }
         }
 
