@@ -4070,7 +4070,7 @@ namespace ControllerXFe_24P
         /// </summary>
         public override void MonitorTemperatureRange(double currentTemperature, bool FireAlararm = true)
         {
-            if ((object)this.ControllerTemperature == null)
+            if (this.ControllerTemperature == null)
             {
                 return;
             }
