@@ -1456,30 +1456,30 @@ namespace ControllerXFe_24P
                 SavePositionToEEPROM(MotorAxis.Z, MotorPosition.Main, pos);
 
                 // Z Load Offset
-                Int64 pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Load);
+                Int64 offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Load);
                 // Only the Z load offset uses the three-byte command; the other offsets are
                 // limited to 16 bits.
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Load, pos1);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Load, offset);
 
                 // Z Wait Offset
-                pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Wait);
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Wait, pos1);
+                offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Wait);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Wait, offset);
 
                 // Z Bottom Mix
-                pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.BottomMix);
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.BottomMix, pos1);
+                offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.BottomMix);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.BottomMix, offset);
 
                 // Z Measure
-                pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Measure);
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Measure, pos1);
+                offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Measure);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Measure, offset);
 
                 // Z Strip
-                pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Strip);
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Strip, pos1);
+                offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Strip);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Strip, offset);
 
                 // Z Inject
-                pos1 = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Inject);
-                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Inject, pos1);
+                offset = GetMotorPositionOffsetValue(MotorAxis.Z, MotorPosition.Inject);
+                SaveOffsetToEEPROM(MotorAxis.Z, MotorPosition.Inject, offset);
 
                 // Misc
                 MaximumDoorOpenTimeEEPROM = MaximumDoorOpenTime;
@@ -1574,9 +1574,7 @@ namespace ControllerXFe_24P
                         XLoadPosEEPROM = (Int64)Value;
                         return;
                     case "ZMain":
-                        // Same unboxing as the other cases; the local variable changes nothing.
-                        Int64 pos = (Int64)Value;
-                        ZMainPosEEPROM = pos;
+                        ZMainPosEEPROM = (Int64)Value;
                         return;
 
                     case "ZMeasureOffset":
