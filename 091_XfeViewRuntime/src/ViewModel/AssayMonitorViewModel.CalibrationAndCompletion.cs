@@ -172,7 +172,7 @@ namespace Xfe.View.Runtime.ViewModel
                         // Makes a clone of the assay for the results window, so the view-model's
                         // own Assay is not what the window holds. The clone is disposed after the
                         // dialog call.
-                        var assayCopy = XfeAssaySerializer.Clone(Assay) as XfeAssay;
+                        var assayCopy = XfeAssaySerializer.Clone(Assay);
 
                         TraceHelper.WriteInfo("OnTestStatusChange; Ending QC Test");
                         // The flag is cleared before the results are built, so a later event

@@ -468,7 +468,7 @@ namespace Xfe.View.Runtime.ViewModel
                 // (CurrentCycle 3 gives 2), so the progress display reflects the new cycle total.
                 if (protocolItem.IsActiveAndRunning)
                 {
-                    protocolItem.SetCurrentStatus((int)protocolItem.CurrentCycle - 1, e.ProtocolIndex, protocolItem.CurrentOperation);
+                    protocolItem.SetCurrentStatus(protocolItem.CurrentCycle - 1, e.ProtocolIndex, protocolItem.CurrentOperation);
                 }
                 
                 IDisplayPeriod targetPeriod = null;
@@ -522,7 +522,7 @@ namespace Xfe.View.Runtime.ViewModel
 
                 if (protocolItem.IsActiveAndRunning)
                 {
-                    protocolItem.SetCurrentStatus((int)protocolItem.CurrentCycle - 1, e.ProtocolIndex, protocolItem.CurrentOperation);
+                    protocolItem.SetCurrentStatus(protocolItem.CurrentCycle - 1, e.ProtocolIndex, protocolItem.CurrentOperation);
                 }
 
                 IDisplayPeriod targetPeriod = null;

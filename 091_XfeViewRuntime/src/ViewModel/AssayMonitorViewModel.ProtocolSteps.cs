@@ -408,7 +408,7 @@ namespace Xfe.View.Runtime.ViewModel
         private void LoopEnd(ProtocolItemChange obj)
         {
             // Custom instructions are not completed at loop end.
-            if (ProtocolItems[obj.Instruction - 1] as ProtocolInstructionBaseViewModel is CustomInstructionViewModel)
+            if (ProtocolItems[obj.Instruction - 1] is CustomInstructionViewModel)
                 return;
 
             ClearActiveCommand(obj);
@@ -532,7 +532,7 @@ namespace Xfe.View.Runtime.ViewModel
             ICommandViewModelBase wCommand = null;
             // Custom instructions take their next unrun wait command, while other instructions
             // pick the wait command by loop pass.
-            if (ProtocolItems[obj.Instruction - 1] as ProtocolInstructionBaseViewModel is CustomInstructionViewModel)
+            if (ProtocolItems[obj.Instruction - 1] is CustomInstructionViewModel)
             {
                 var wCommands = ProtocolItems[obj.Instruction - 1].Commands
                     .Where(c => c is WaitCommandViewModel && !c.HasOccured).ToList();

@@ -66,7 +66,7 @@ namespace Xfe.View.Runtime.ViewModel
                 // them any more.
                 foreach (var item in ProtocolItems)
                 {
-                    ((IDisposable)item).Dispose();
+                    item.Dispose();
                 }
 
                 ProtocolItems.Clear();
@@ -74,14 +74,14 @@ namespace Xfe.View.Runtime.ViewModel
 
                 foreach (IWellViewModel wellViewModel in Wells)
                 {
-                    ((IDisposable)wellViewModel).Dispose();
+                    wellViewModel.Dispose();
                 }
 
                 Wells.Clear();
 
                 foreach (IWellViewModel wellViewModel in SecondaryWells)
                 {
-                    ((IDisposable)wellViewModel).Dispose();
+                    wellViewModel.Dispose();
                 }
 
                 SecondaryWells.Clear();
@@ -190,12 +190,12 @@ namespace Xfe.View.Runtime.ViewModel
 
                 GroupDetailsData.Clear();
 
-                ((IDisposable)_groupDetailsCalculationService).Dispose();
-                ((IDisposable)_groupDetailsEcarCalculationService).Dispose();
+                _groupDetailsCalculationService.Dispose();
+                _groupDetailsEcarCalculationService.Dispose();
 
                 AvailableY2DataTypes.Clear();
 
-                ((ViewModelBase)CalibrationData).Dispose();
+                CalibrationData.Dispose();
                 Assay.Dispose();
                 base.Dispose();
             }
@@ -234,7 +234,7 @@ namespace Xfe.View.Runtime.ViewModel
                 CanShowMeasurementBar = false
             };
 
-            ((ViewModelBase)_optionsDialog).PropertyChanged += SettingsPropertyChanged;
+            _optionsDialog.PropertyChanged += SettingsPropertyChanged;
             // The chart starts with the zero line marker present.
             Y1ValueMarkers.Add(0.0);
         }
