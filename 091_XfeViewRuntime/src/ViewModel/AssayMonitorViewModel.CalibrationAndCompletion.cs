@@ -43,17 +43,17 @@ namespace Xfe.View.Runtime.ViewModel
         {
             get
             {
-                return _idRunningDataQCTests;
+                return _isRunningDataQCTests;
             }
             set
             {
-                _idRunningDataQCTests = value;
+                _isRunningDataQCTests = value;
                 RaisePropertyChanged(() => IsRunningDataQCTests);
             }
         }
 
         /// <summary>
-        /// Rebuilds _dataQCtestToRun from scratch, keeping only the calibration test and the QC
+        /// Rebuilds _dataQCTestsToRun from scratch, keeping only the calibration test and the QC
         /// assay test. Its Count is what OnTestStatusChange compares against to detect that the
         /// last test has reported, so any test added here must also report Finish or Error.
         /// </summary>
@@ -61,15 +61,15 @@ namespace Xfe.View.Runtime.ViewModel
         {
             var availableTests = DataQCTestServiceProvider.GetAvailableTests(Assay);
 
-            _dataQCtestToRun.Clear();
+            _dataQCTestsToRun.Clear();
 
             foreach (var test in availableTests)
             {
                 if (test.TestId == CalibrationTestId)
-                    _dataQCtestToRun.Add(test);
+                    _dataQCTestsToRun.Add(test);
 
                 if (test.TestId == QCAssayTestId)
-                    _dataQCtestToRun.Add(test);
+                    _dataQCTestsToRun.Add(test);
             }
         }
 
@@ -83,7 +83,7 @@ namespace Xfe.View.Runtime.ViewModel
             BuildTestList();
 
             IsRunningDataQCTests = true;
-            _numDataQCTestRunned = 0;
+            _dataQCTestsReported = 0;
 
             // A single empty exclusion list is shared by both calculators, so adding a well to one
             // calculator's list also excludes it in the other.
@@ -116,7 +116,7 @@ namespace Xfe.View.Runtime.ViewModel
             if (!DataQCTestServiceProvider.StartMultipleTest(this.Assay, QCCalculator,
                                                QCCalculatorNormalized,
                                                QCCalculatorNoBackgroundCorrection,
-                                               _dataQCtestToRun,
+                                               _dataQCTestsToRun,
                                                isRuntime))
             {
                 var updateRibbonData = new DataQCUpdate(Path.GetFileName(this.Assay.FileName), false, false, false, "No Data Quality test available for this file");
@@ -138,7 +138,7 @@ namespace Xfe.View.Runtime.ViewModel
             QCCalculatorNormalized = new DataQCTestBase.DataQCCalculator();
             QCCalculatorNoBackgroundCorrection = new DataQCTestBase.DataQCCalculator();
 
-            _dataQCtestToRun = new List<IDataQCTestInterface>();
+            _dataQCTestsToRun = new List<IDataQCTestInterface>();
         }
 
         /// <summary>
@@ -163,11 +163,11 @@ namespace Xfe.View.Runtime.ViewModel
                 if (testStatusChange.Status == DataQCTestStatusChangeEventType.Finish ||
                     testStatusChange.Status == DataQCTestStatusChangeEventType.Error)
                 {
-                    _numDataQCTestRunned++;
+                    _dataQCTestsReported++;
 
                     var qcTest = AppAndInstrumentLocator.GetDataQCTest(testStatusChange.Id);
 
-                    if (_numDataQCTestRunned == _dataQCtestToRun.Count)
+                    if (_dataQCTestsReported == _dataQCTestsToRun.Count)
                     {
                         // Makes a clone of the assay for the results window, so the view-model's
                         // own Assay is not what the window holds. The clone is disposed after the
@@ -183,7 +183,7 @@ namespace Xfe.View.Runtime.ViewModel
 
                         // Building results to show to user
                         NonBioQCAssayTest.NonBioQCAssayTest NBQCAssayTest = (qcTest as NonBioQCAssayTest.NonBioQCAssayTest)
-                            ?? _dataQCtestToRun.OfType<NonBioQCAssayTest.NonBioQCAssayTest>().FirstOrDefault();
+                            ?? _dataQCTestsToRun.OfType<NonBioQCAssayTest.NonBioQCAssayTest>().FirstOrDefault();
                         // Takes the results, here and for the results window, from the test that
                         // reported last. If that test is not a NonBioQCAssayTest, the QC assay test
                         // from the test list is used.

@@ -31,12 +31,12 @@ namespace Xfe.View.Runtime.ViewModel
         private IXFEServiceProxy _serviceProxy;
         private IEnumerable<Lazy<IWidget, IExportOrderMap>> _widgets;
         private bool _isInitialized;
-        private bool _complainceMode;
+        private bool _complianceMode;
         private readonly DispatcherTimer _timer;
         private readonly System.Timers.Timer _protocolTimer;
         private DateTime _startDateTime;
         private string _estimatedTimeOfCompletion;
-        private GroupOptionsViewModelBase _goupOptionsDialog;
+        private GroupOptionsViewModelBase _groupOptionsDialog;
         private readonly IAssayCalculationService _groupDetailsCalculationService;
         private readonly IAssayCalculationService _groupDetailsEcarCalculationService;
         private ICalculationParameter _calculator;
@@ -46,9 +46,9 @@ namespace Xfe.View.Runtime.ViewModel
         private bool _firstMeasurementTaken;
         private List<int> _ocrExclusions;
         private List<int> _ecarExclusions;
-        private List<IDataQCTestInterface> _dataQCtestToRun;
-        private int _numDataQCTestRunned;
-        private bool _idRunningDataQCTests;
+        private List<IDataQCTestInterface> _dataQCTestsToRun;
+        private int _dataQCTestsReported;
+        private bool _isRunningDataQCTests;
         private bool _showOptionsDialog;
         private XfeLineChartOptions _chartOptions;
         private ModifyNumCycleViewModel _instructionEditor;

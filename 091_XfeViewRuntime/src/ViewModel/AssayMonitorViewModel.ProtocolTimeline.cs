@@ -374,7 +374,7 @@ namespace Xfe.View.Runtime.ViewModel
 
                     // Compliance mode overrides every other rule, so nothing in the list is
                     // editable.
-                    if (_complainceMode)
+                    if (_complianceMode)
                     {
                         isEditable = false;
                     }
@@ -404,7 +404,7 @@ namespace Xfe.View.Runtime.ViewModel
                         }
                     }
 
-                    if (_complainceMode)
+                    if (_complianceMode)
                     {
                         isEditable = false;
                     }

@@ -134,7 +134,7 @@ namespace Xfe.View.Runtime.ViewModel
             GroupDetailsGroupRateData = new ObservableCollection<IChartGroup>();
             GroupDetailsWellRateData = new ObservableCollection<IChartGroup>();
 
-            _goupOptionsDialog = new GroupOptionsViewModelBase();
+            _groupOptionsDialog = new GroupOptionsViewModelBase();
             _groupDetailsCalculationService = ServiceLocator.Current.GetInstance<IAssayCalculationService>();
             _groupDetailsEcarCalculationService = ServiceLocator.Current.GetInstance<IAssayCalculationService>();
 
@@ -232,7 +232,7 @@ namespace Xfe.View.Runtime.ViewModel
             // the hypoxia icon is shown.
             if (ConfigurationService.Get<bool>(ConfigurationSetting.AssayCompliance))
             {
-                _complainceMode = true;
+                _complianceMode = true;
             }
         }
 
@@ -327,7 +327,7 @@ namespace Xfe.View.Runtime.ViewModel
                 //Assay compliance
                 if (AssayHelper.IsHypoxiaAssay(Assay))
                 {
-                    if (_complainceMode)
+                    if (_complianceMode)
                     {
                         HypoxiaIconVisibility = Visibility.Visible;
                     }
