@@ -43,10 +43,10 @@ namespace Xfe.View.Runtime.ViewModel
 					this._groupDetailsEcarCalculationService.LoadAssay(this.Assay);
 					this._ecarCalculator = this._groupDetailsEcarCalculationService.GetCalculator();
 
-					var backgroundW = new List<int>();
+					var backgroundChannels = new List<int>();
 					if (this.Wells != null)
 					{
-						backgroundW.AddRange(
+						backgroundChannels.AddRange(
 							this.Wells.Where(
 								well => well.Group != null &&
 								        well.Group.IsBackground &&
@@ -55,8 +55,8 @@ namespace Xfe.View.Runtime.ViewModel
 
 					// The same background channel list is handed to both calculators so the two
 					// measurement types subtract background from the same wells.
-					this._calculator.SetBackgroundWells(true, backgroundW);
-					this._ecarCalculator.SetBackgroundWells(true, backgroundW);
+					this._calculator.SetBackgroundWells(true, backgroundChannels);
+					this._ecarCalculator.SetBackgroundWells(true, backgroundChannels);
 
 					// Excluded background wells are switched off in group 1, the group the
 					// calculator uses for background, instead of their own group ordinal.
@@ -171,20 +171,20 @@ namespace Xfe.View.Runtime.ViewModel
 		/// <returns>The channels, or null when no well is excluded.</returns>
 		private List<int> GetWellExclusionList()
 		{
-			var backgroundW = new List<int>();
+			var excludedChannels = new List<int>();
 			if (this.Wells != null && this.Wells.Count > 0)
 			{
-				backgroundW.AddRange(
+				excludedChannels.AddRange(
 					this.Wells.Where(well => well.IsExcluded).Select(well => well.Channel));
 			}
 
 			// Null, not an empty list, signals that no well is excluded.
-			if (backgroundW.Count == 0)
+			if (excludedChannels.Count == 0)
 			{
 				return null;
 			}
 
-			return backgroundW;
+			return excludedChannels;
 		}
 
 		/// <summary>
@@ -218,10 +218,10 @@ namespace Xfe.View.Runtime.ViewModel
 				}
 
 				bool isBackgroundIndex = true;
-				List<int> backgroundW = AssayHelper.GetBackgroundWells(this.Assay);
+				List<int> backgroundWells = AssayHelper.GetBackgroundWells(this.Assay);
 
 				int count = data.Count;
-				if (backgroundW.Count == 0)
+				if (backgroundWells.Count == 0)
 				{
 					isBackgroundIndex = false;
 					count--;
@@ -235,14 +235,14 @@ namespace Xfe.View.Runtime.ViewModel
 					// When background wells exist, the first entry of data is the background group
 					// and is written into the last row of GroupDetailsGroupRateData, matching the
 					// background-last order built in SetupWellAndGroupRateData.
-					int k = isBackgroundIndex ? i - 1 : i;
-					if (k < 0)
-						k = data.Count - 1;
+					int row = isBackgroundIndex ? i - 1 : i;
+					if (row < 0)
+						row = data.Count - 1;
 
-					if (data[i] != null && this.GroupDetailsGroupRateData.Count > i && k < this.GroupDetailsGroupRateData.Count && k >= 0)
+					if (data[i] != null && this.GroupDetailsGroupRateData.Count > i && row < this.GroupDetailsGroupRateData.Count && row >= 0)
 					{
-						this.GroupDetailsGroupRateData[k].GroupSD = data[i].Item1;
-						this.GroupDetailsGroupRateData[k].GroupMean = data[i].Item2;
+						this.GroupDetailsGroupRateData[row].GroupSD = data[i].Item1;
+						this.GroupDetailsGroupRateData[row].GroupMean = data[i].Item2;
 					}
 				}
 			}
@@ -275,10 +275,10 @@ namespace Xfe.View.Runtime.ViewModel
 			}
 
 			bool isBackgroundIndex = true;
-			List<int> backgroundW = AssayHelper.GetBackgroundWells(this.Assay);
+			List<int> backgroundWells = AssayHelper.GetBackgroundWells(this.Assay);
 
 			int count = data.Count;
-			if (backgroundW.Count == 0)
+			if (backgroundWells.Count == 0)
 			{
 				isBackgroundIndex = false;
 				count--;
@@ -288,14 +288,14 @@ namespace Xfe.View.Runtime.ViewModel
 			// row, otherwise the final entry is dropped.
 			for (var i = 0; i < count; i++)
 			{
-				int k = isBackgroundIndex ? i - 1 : i;
-				if (k < 0)
-					k = data.Count - 1;
+				int row = isBackgroundIndex ? i - 1 : i;
+				if (row < 0)
+					row = data.Count - 1;
 
-				if (data[i] != null && this.GroupDetailsGroupRateData.Count > i && k < this.GroupDetailsGroupRateData.Count && k < this.GroupDetailsGroupRateData.Count && k >= 0)
+				if (data[i] != null && this.GroupDetailsGroupRateData.Count > i && row < this.GroupDetailsGroupRateData.Count && row < this.GroupDetailsGroupRateData.Count && row >= 0)
 				{
-					this.GroupDetailsGroupRateData[k].GroupSD2 = data[i].Item1;
-					this.GroupDetailsGroupRateData[k].GroupMean2 = data[i].Item2;
+					this.GroupDetailsGroupRateData[row].GroupSD2 = data[i].Item1;
+					this.GroupDetailsGroupRateData[row].GroupMean2 = data[i].Item2;
 				}
 			}
 		}
@@ -340,22 +340,22 @@ namespace Xfe.View.Runtime.ViewModel
 							continue;
 						}
 
-						var wellData2 = well.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod);
-						var wellData3 = well.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod && i.Data1 == dataPoint.Data1 && i.Data2 == dataPoint.Data2 && i.DataError1 == dataPoint.DataError1 && i.DataError2 == dataPoint.DataError2);
+						var pointInPeriod = well.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod);
+						var samePoint = well.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod && i.Data1 == dataPoint.Data1 && i.Data2 == dataPoint.Data2 && i.DataError1 == dataPoint.DataError1 && i.DataError2 == dataPoint.DataError2);
 
 						// Non-DataPoint results update the existing point for the measurement
 						// period in place; DataPoint results are appended unless an identical
 						// point already exists, so repeated calls add no duplicates.
-						if (wellData2 != null && calcType != CalculatedResultType.DataPoint)
+						if (pointInPeriod != null && calcType != CalculatedResultType.DataPoint)
 						{
-							wellData2.Data1 = dataPoint.Data1;
-							wellData2.DataError1 = dataPoint.DataError1;
-							wellData2.Data2 = dataPoint.Data2;
-							wellData2.DataError2 = dataPoint.DataError2;
+							pointInPeriod.Data1 = dataPoint.Data1;
+							pointInPeriod.DataError1 = dataPoint.DataError1;
+							pointInPeriod.Data2 = dataPoint.Data2;
+							pointInPeriod.DataError2 = dataPoint.DataError2;
 						}
 						else
 						{
-							if (wellData3 == null)
+							if (samePoint == null)
 								well.Data.Add(dataPoint);
 						}
 					}
@@ -390,21 +390,21 @@ namespace Xfe.View.Runtime.ViewModel
 
 						if (dataPoint.SeriesID == group.Key)
 						{
-							var groupData2 = group.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod);
-							var groupData3 = group.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod && i.Data1 == dataPoint.Data1 && i.Data2 == dataPoint.Data2 && i.DataError1 == dataPoint.DataError1 && i.DataError2 == dataPoint.DataError2);
+							var pointInPeriod = group.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod);
+							var samePoint = group.Data.FirstOrDefault(i => i.MeasurementPeriod == dataPoint.MeasurementPeriod && i.Data1 == dataPoint.Data1 && i.Data2 == dataPoint.Data2 && i.DataError1 == dataPoint.DataError1 && i.DataError2 == dataPoint.DataError2);
 
 							// Same update-or-append rule as AddWellRateData: in place per period,
 							// or append only a point not already present.
-							if (groupData2 != null && calcType != CalculatedResultType.DataPoint)
+							if (pointInPeriod != null && calcType != CalculatedResultType.DataPoint)
 							{
-								groupData2.Data1 = dataPoint.Data1;
-								groupData2.DataError1 = dataPoint.DataError1;
-								groupData2.Data2 = dataPoint.Data2;
-								groupData2.DataError2 = dataPoint.DataError2;
+								pointInPeriod.Data1 = dataPoint.Data1;
+								pointInPeriod.DataError1 = dataPoint.DataError1;
+								pointInPeriod.Data2 = dataPoint.Data2;
+								pointInPeriod.DataError2 = dataPoint.DataError2;
 							}
 							else
 							{
-								if (groupData3 == null)
+								if (samePoint == null)
 									group.Data.Add(dataPoint);
 							}
 						}
@@ -440,13 +440,13 @@ namespace Xfe.View.Runtime.ViewModel
 
 					if (this.GroupDetailsGroupRateData != null)
 					{
-						var grp = this.GroupDetailsGroupRateData.FirstOrDefault(o => o.Ordinal == group.Ordinal);
-						if (grp != null)
+						var existing = this.GroupDetailsGroupRateData.FirstOrDefault(o => o.Ordinal == group.Ordinal);
+						if (existing != null)
 						{
-							groupRate.IsHover = grp.IsHover;
-							groupRate.IsExcluded = grp.IsExcluded;
-							groupRate.IsSelected = grp.IsSelected;
-							groupRate.IsVisible = grp.IsVisible;
+							groupRate.IsHover = existing.IsHover;
+							groupRate.IsExcluded = existing.IsExcluded;
+							groupRate.IsSelected = existing.IsSelected;
+							groupRate.IsVisible = existing.IsVisible;
 						}
 					}
 
@@ -478,7 +478,7 @@ namespace Xfe.View.Runtime.ViewModel
 					if (well.Group == null)
 						continue;
 
-					WellGroupViewModel group2 = new WellGroupViewModel(this.Assay, new WellGroup() { Ordinal = well.Group.Ordinal, GroupName = well.Group.GroupName, GroupColor = well.WellGroupColor, IsBackground = well.IsBackground })
+					WellGroupViewModel wellRate = new WellGroupViewModel(this.Assay, new WellGroup() { Ordinal = well.Group.Ordinal, GroupName = well.Group.GroupName, GroupColor = well.WellGroupColor, IsBackground = well.IsBackground })
 					{
 						// Well rows are keyed by channel, not group ordinal, so data points match
 						// by SeriesID to the well's channel.
@@ -492,17 +492,17 @@ namespace Xfe.View.Runtime.ViewModel
 					{
 						// The lookup is by key (the well's channel), so each well takes the state
 						// of its own plate entry.
-						var grp = this.WellPlateData.FirstOrDefault(o => o.Key == group2.Key);
-						if (grp != null)
+						var existing = this.WellPlateData.FirstOrDefault(o => o.Key == wellRate.Key);
+						if (existing != null)
 						{
-							group2.IsHover = grp.IsHover;
-							group2.IsExcluded = grp.IsExcluded;
-							group2.IsSelected = grp.IsSelected;
-							group2.IsVisible = grp.IsVisible;
+							wellRate.IsHover = existing.IsHover;
+							wellRate.IsExcluded = existing.IsExcluded;
+							wellRate.IsSelected = existing.IsSelected;
+							wellRate.IsVisible = existing.IsVisible;
 						}
 					}
 
-					wellRateData.Add(group2);
+					wellRateData.Add(wellRate);
 				}
 			}
 		}
