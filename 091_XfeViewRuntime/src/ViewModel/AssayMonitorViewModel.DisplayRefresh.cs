@@ -18,32 +18,32 @@ namespace Xfe.View.Runtime.ViewModel
     {
         #region Methods
 
-        private void Mix(ProtocolItemChange obj)
+        private void Mix(ProtocolItemChange change)
         {
             // update the protocol progress
-            this.ActivateInstruction(obj.Instruction, obj.LoopStatus);
+            this.ActivateInstruction(change.Instruction, change.LoopStatus);
 
             // Runs before the mix command is marked, so the Calibrated state change is published
             // once, on the first mix after calibration, whatever the loop position.
             this.CalibrationIsDone();
 
-            this.ClearActiveCommand(obj);
+            this.ClearActiveCommand(change);
 
             ICommandViewModelBase commandVm = null;
 
-            // ProtocolItems is indexed from zero while obj.Instruction counts from one, so
+            // ProtocolItems is indexed from zero while change.Instruction counts from one, so
             // instruction 1 is item 0; an instruction of 0 or past the end throws here.
-            if (this.ProtocolItems[obj.Instruction - 1] is CustomInstructionViewModel)
+            if (this.ProtocolItems[change.Instruction - 1] is CustomInstructionViewModel)
             {
                 // A custom instruction can hold mix commands in any arrangement, so the next one
                 // not yet run is taken rather than indexing by loop count.
-                var mixCommads = this.ProtocolItems[obj.Instruction - 1].Commands
+                var pendingMixCommands = this.ProtocolItems[change.Instruction - 1].Commands
                     .Where(c => c is MixCommandViewModel && !c.HasOccured)
                     .ToList();
 
-                if (mixCommads.Count > 0)
+                if (pendingMixCommands.Count > 0)
                 {
-                    commandVm = mixCommads[0];
+                    commandVm = pendingMixCommands[0];
                 }
             }
             else
@@ -51,13 +51,13 @@ namespace Xfe.View.Runtime.ViewModel
                 // For other instructions each loop has one mix command, so the loop status selects
                 // it directly. Loop 2 picks the third mix command, and a loop past the last
                 // command marks nothing.
-                var mixCommandsArray = this.ProtocolItems[obj.Instruction - 1].Commands
+                var mixCommands = this.ProtocolItems[change.Instruction - 1].Commands
                     .Where(c => c is MixCommandViewModel)
                     .ToList();
 
-                if (mixCommandsArray.Count > obj.LoopStatus)
+                if (mixCommands.Count > change.LoopStatus)
                 {
-                    commandVm = mixCommandsArray[obj.LoopStatus];
+                    commandVm = mixCommands[change.LoopStatus];
                 }
             }
 
@@ -71,35 +71,35 @@ namespace Xfe.View.Runtime.ViewModel
 
         }
 
-        private void CoarseCalibrate(ProtocolItemChange obj)
+        private void CoarseCalibrate(ProtocolItemChange change)
         {
             this.PreCalibrating = false;
             this.GettingStarted = false;
 
-            var calibrateInstruction = this.ProtocolItems[obj.Instruction - 1] as CalibrationInstructionViewModel;
+            var calibrateInstruction = this.ProtocolItems[change.Instruction - 1] as CalibrationInstructionViewModel;
 
         }
 
-        private void OffsetCalibrate(ProtocolItemChange obj)
+        private void OffsetCalibrate(ProtocolItemChange change)
         {
             this.PreCalibrating = false;
             this.GettingStarted = false;
 
-            var calibrateInstruction = this.ProtocolItems[obj.Instruction - 1] as CalibrationInstructionViewModel;
+            var calibrateInstruction = this.ProtocolItems[change.Instruction - 1] as CalibrationInstructionViewModel;
             if (calibrateInstruction != null)
             {
                 // The step count is set only for estimate durations of 24, 8 and 2; any other
                 // value leaves the previous count in place before the per-well steps are added
                 // below.
-                if (obj.EstimateDuration == 24)
+                if (change.EstimateDuration == 24)
                 {
                     calibrateInstruction.NumberOfProtocolSteps = 226;
                 }
-                else if (obj.EstimateDuration == 8)
+                else if (change.EstimateDuration == 8)
                 {
                     calibrateInstruction.NumberOfProtocolSteps = 66;
                 }
-                else if (obj.EstimateDuration == 2)
+                else if (change.EstimateDuration == 2)
                 {
                     calibrateInstruction.NumberOfProtocolSteps = 28;
                 }
@@ -111,21 +111,21 @@ namespace Xfe.View.Runtime.ViewModel
 
         }
 
-        private void FineCalibrate(ProtocolItemChange obj)
+        private void FineCalibrate(ProtocolItemChange change)
         {
             this.PreCalibrating = false;
             this.GettingStarted = false;
 
-            var calibrateInstruction = this.ProtocolItems[obj.Instruction - 1] as CalibrationInstructionViewModel;
+            var calibrateInstruction = this.ProtocolItems[change.Instruction - 1] as CalibrationInstructionViewModel;
 
         }
 
-        private void GainCalibrate(ProtocolItemChange obj)
+        private void GainCalibrate(ProtocolItemChange change)
         {
             this.PreCalibrating = false;
             this.GettingStarted = false;
 
-            var calibrateInstruction = this.ProtocolItems[obj.Instruction - 1] as CalibrationInstructionViewModel;
+            var calibrateInstruction = this.ProtocolItems[change.Instruction - 1] as CalibrationInstructionViewModel;
 
         }
 

@@ -202,10 +202,10 @@ namespace Xfe.View.Runtime.ViewModel
             if (Calibrating)
                 totalRunTime += TimeSpan.FromMinutes(25);
 
-            var dt = DateTime.Now;
-            dt = dt.AddMinutes(totalRunTime.TotalMinutes);
+            var completionTime = DateTime.Now;
+            completionTime = completionTime.AddMinutes(totalRunTime.TotalMinutes);
 
-            _estimatedTimeOfCompletion = dt.ToShortTimeString();
+            _estimatedTimeOfCompletion = completionTime.ToShortTimeString();
             if (sendNotify)
                 RaisePropertyChanged(() => EstimatedTimeOfCompletion);
             return totalRunTime.TotalMinutes;
@@ -227,13 +227,13 @@ namespace Xfe.View.Runtime.ViewModel
 
         #region Guts for Event Switch
 
-        protected void OnProtocolItemChangeEvent(ProtocolItemChange obj)
+        protected void OnProtocolItemChangeEvent(ProtocolItemChange change)
         {
             try
             {
                 // Events for other assay files, or that arrive while no acquisition is running,
                 // are ignored.
-                if (obj.AssayFileName != Assay.FileName)
+                if (change.AssayFileName != Assay.FileName)
                     return;
 
                 //Only process events if we are running an acquisition
@@ -242,56 +242,56 @@ namespace Xfe.View.Runtime.ViewModel
 
 
                 TraceHelper.WriteDebug("OnProtocolItemChangeEvent; Instruction={0} Command={1} Time: {2}",
-                    obj.Instruction,
-                    obj.ProtocolIndex, obj.TimeSinceStart.TotalMinutes);
+                    change.Instruction,
+                    change.ProtocolIndex, change.TimeSinceStart.TotalMinutes);
 
 
-                switch (obj.ProtocolIndex)
+                switch (change.ProtocolIndex)
                 {
                     case ProtocolSubInstruction.PreCalibration:
-                        PreCalibrate(obj);
+                        PreCalibrate(change);
                         break;
                     case ProtocolSubInstruction.MainCalibration:
-                        CoarseCalibrate(obj);
+                        CoarseCalibrate(change);
                         break;
                     case ProtocolSubInstruction.OffsetCalibration:
-                        OffsetCalibrate(obj);
+                        OffsetCalibrate(change);
                         break;
                     case ProtocolSubInstruction.CalibrationStabilization:
-                        FineCalibrate(obj);
+                        FineCalibrate(change);
                         break;
                     case ProtocolSubInstruction.GainCalibration:
-                        GainCalibrate(obj);
+                        GainCalibrate(change);
                         break;
                     case ProtocolSubInstruction.Done:
                         CalibrationIsDone();
                         break;
                     case ProtocolSubInstruction.Inject:
-                        Inject(obj);
+                        Inject(change);
                         break;
                     case ProtocolSubInstruction.Mix:
-                        Mix(obj);
+                        Mix(change);
                         break;
                     case ProtocolSubInstruction.Wait:
-                        Wait(obj);
+                        Wait(change);
                         break;
                     case ProtocolSubInstruction.Measure:
-                        Measure(obj);
+                        Measure(change);
                         break;
                     case ProtocolSubInstruction.LoopEnd:
-                        LoopEnd(obj);
+                        LoopEnd(change);
                         break;
                     case ProtocolSubInstruction.Calibrate:
-                        Calibrate(obj);
+                        Calibrate(change);
                         break;
                     case ProtocolSubInstruction.Equilibrate:
-                        Equilibrate(obj);
+                        Equilibrate(change);
                         break;
                     case ProtocolSubInstruction.LoadPlate:
                         LoadPlate();
                         break;
                     case ProtocolSubInstruction.Interrupt:
-                        Interrupt(obj);
+                        Interrupt(change);
                         break;
                     case ProtocolSubInstruction.CalibrationDone:
                     case ProtocolSubInstruction.Photobleach:
@@ -300,13 +300,13 @@ namespace Xfe.View.Runtime.ViewModel
                         break;
                     default:
                         TraceHelper.WriteError("OnProtocolItemChangeEvent; Un handled protocol instruction: ",
-                            obj.ProtocolIndex);
+                            change.ProtocolIndex);
                         break;
                 }
 
                 // Progress is updated after every handled event, including the ignored
                 // sub-instructions and unknown ones.
-                UpdateProgress(obj);
+                UpdateProgress(change);
             }
             catch (Exception e)
             {
@@ -314,23 +314,23 @@ namespace Xfe.View.Runtime.ViewModel
             }
         }
 
-        private void Inject(ProtocolItemChange obj)
+        private void Inject(ProtocolItemChange change)
         {
-            ActivateInstruction(obj.Instruction, -1, obj.KineticTimeSpan);
+            ActivateInstruction(change.Instruction, -1, change.KineticTimeSpan);
         }
 
-        private void Interrupt(ProtocolItemChange obj)
+        private void Interrupt(ProtocolItemChange change)
         {
-            ActivateInstruction(obj.Instruction, obj.LoopStatus, null);
+            ActivateInstruction(change.Instruction, change.LoopStatus, null);
 
             CalibrationIsDone();
-            ClearActiveCommand(obj);
+            ClearActiveCommand(change);
 
             //Mark the last interrupt command as done
-            var wCommands = ProtocolItems[obj.Instruction - 1].Commands.Where(c => c is InterruptCommandViewModel)
+            var interruptCommands = ProtocolItems[change.Instruction - 1].Commands.Where(c => c is InterruptCommandViewModel)
                 .ToList();
-            wCommands[wCommands.Count - 1].HasOccured = true;
-            wCommands[wCommands.Count - 1].IsActive = true;
+            interruptCommands[interruptCommands.Count - 1].HasOccured = true;
+            interruptCommands[interruptCommands.Count - 1].IsActive = true;
 
             _selectedMeasurement =
                 MeasurementPeriods.LastOrDefault(mp => mp.HasOccurred);
@@ -345,40 +345,40 @@ namespace Xfe.View.Runtime.ViewModel
             RaisePropertyChanged(() => EstimatedTimeOfCompletion);
         }
 
-        private void PreCalibrate(ProtocolItemChange obj)
+        private void PreCalibrate(ProtocolItemChange change)
         {
             PreCalibrating = true;
             GettingStarted = false;
-            var calInstruction = ProtocolItems[obj.Instruction - 1] as CalibrationInstructionViewModel;
+            var calInstruction = ProtocolItems[change.Instruction - 1] as CalibrationInstructionViewModel;
             if (calInstruction != null)
-                calInstruction.NumberOfProtocolSteps = obj.EstimateDuration;
+                calInstruction.NumberOfProtocolSteps = change.EstimateDuration;
 
             // Pre-calibration always marks the command in the first protocol item, not the one the
             // event names.
-            var cCommand = ProtocolItems[0].Commands.FirstOrDefault(c => c is PreCalibrationCommandViewModel) as
+            var preCalibrationCommand = ProtocolItems[0].Commands.FirstOrDefault(c => c is PreCalibrationCommandViewModel) as
                 PreCalibrationCommandViewModel;
-            if (cCommand != null)
+            if (preCalibrationCommand != null)
             {
-                cCommand.HasOccured = true;
-                cCommand.IsActive = true;
+                preCalibrationCommand.HasOccured = true;
+                preCalibrationCommand.IsActive = true;
             }
         }
 
-        private void Equilibrate(ProtocolItemChange obj)
+        private void Equilibrate(ProtocolItemChange change)
         {
             // Equilibration is always applied to the first protocol item, whatever the event
             // carries, so the zero check below never returns.
-            obj.Instruction = 1;
-            ActivateInstruction(obj.Instruction, obj.LoopStatus, null);
+            change.Instruction = 1;
+            ActivateInstruction(change.Instruction, change.LoopStatus, null);
             CalibrationIsDone();
-            ClearActiveCommand(obj);
-            if (obj.Instruction == 0)
+            ClearActiveCommand(change);
+            if (change.Instruction == 0)
                 return;
 
-            var wCommands = ProtocolItems[obj.Instruction - 1].Commands.Where(c => c is EquilibrateCommandViewModel)
+            var equilibrateCommands = ProtocolItems[change.Instruction - 1].Commands.Where(c => c is EquilibrateCommandViewModel)
                 .ToList();
-            wCommands[wCommands.Count - 1].HasOccured = true;
-            wCommands[wCommands.Count - 1].IsActive = true;
+            equilibrateCommands[equilibrateCommands.Count - 1].HasOccured = true;
+            equilibrateCommands[equilibrateCommands.Count - 1].IsActive = true;
 
             _selectedMeasurement =
                 MeasurementPeriods.LastOrDefault(mp => mp.HasOccurred);
@@ -387,7 +387,7 @@ namespace Xfe.View.Runtime.ViewModel
             RaisePropertyChanged(() => EstimatedTimeOfCompletion);
         }
 
-        private void Calibrate(ProtocolItemChange obj)
+        private void Calibrate(ProtocolItemChange change)
         {
             PreCalibrating = true;
             Calibrating = true;
@@ -396,32 +396,32 @@ namespace Xfe.View.Runtime.ViewModel
             // Cleared so that a calibration notification can be sent again for this run.
             _calibrationNotificationIsSent = false;
             GettingStarted = false;
-            var cCommand = ProtocolItems[obj.Instruction - 1].Commands.FirstOrDefault(c => c is CalibrationCommandViewModel) as
+            var calibrationCommand = ProtocolItems[change.Instruction - 1].Commands.FirstOrDefault(c => c is CalibrationCommandViewModel) as
                 CalibrationCommandViewModel;
-            if (cCommand != null)
+            if (calibrationCommand != null)
             {
-                cCommand.HasOccured = true;
-                cCommand.IsActive = true;
+                calibrationCommand.HasOccured = true;
+                calibrationCommand.IsActive = true;
             }
         }
 
-        private void LoopEnd(ProtocolItemChange obj)
+        private void LoopEnd(ProtocolItemChange change)
         {
             // Custom instructions are not completed at loop end.
-            if (ProtocolItems[obj.Instruction - 1] is CustomInstructionViewModel)
+            if (ProtocolItems[change.Instruction - 1] is CustomInstructionViewModel)
                 return;
 
-            ClearActiveCommand(obj);
+            ClearActiveCommand(change);
 
-            for (var i = 0; i <= obj.Instruction - 1; i++)
+            for (var i = 0; i <= change.Instruction - 1; i++)
             {
-                var proItem = ProtocolItems[i] as ProtocolInstructionBaseViewModel;
-                if (proItem != null)
+                var protocolItem = ProtocolItems[i] as ProtocolInstructionBaseViewModel;
+                if (protocolItem != null)
                 {
                     // Earlier items are always completed; the current item only once the loop
                     // status has reached its last cycle, for example a 3-cycle item completes at
                     // loop status 2.
-                    if (obj.Instruction - 1 > i || (obj.Instruction - 1 == i && proItem.CycleCount - 1 <= obj.LoopStatus))
+                    if (change.Instruction - 1 > i || (change.Instruction - 1 == i && protocolItem.CycleCount - 1 <= change.LoopStatus))
                         ProtocolItems[i].IsComplete = true;
                 }
                 else
@@ -431,11 +431,11 @@ namespace Xfe.View.Runtime.ViewModel
             }
         }
 
-        private void UpdateProgress(ProtocolItemChange obj)
+        private void UpdateProgress(ProtocolItemChange change)
         {
             // Items before the current one are marked complete and only their first active command
             // is cleared.
-            for (var i = 0; i < obj.Instruction - 1; i++)
+            for (var i = 0; i < change.Instruction - 1; i++)
                 if (ProtocolItems[i] as ProtocolInstructionBaseViewModel != null)
                 {
                     ProtocolItems[i].IsComplete = true;
@@ -444,7 +444,7 @@ namespace Xfe.View.Runtime.ViewModel
                         activeCommands[0].IsActive = false;
                 }
 
-            CurrentProtocolSubInstruction = obj.ProtocolIndex;
+            CurrentProtocolSubInstruction = change.ProtocolIndex;
             CalculateEstimatedTime();
             RaisePropertyChanged(() => EstimatedTimeOfCompletion);
             RefreshDisplay(true);
@@ -452,16 +452,16 @@ namespace Xfe.View.Runtime.ViewModel
             GC.Collect();
         }
 
-        private void ClearActiveCommand(ProtocolItemChange obj)
+        private void ClearActiveCommand(ProtocolItemChange change)
         {
-            if (obj.Instruction == 0)
+            if (change.Instruction == 0)
                 return;
 
-            var previousCommand = ProtocolItems[obj.Instruction - 1].Commands.Where(c => c.IsActive).ToList();
+            var previousCommand = ProtocolItems[change.Instruction - 1].Commands.Where(c => c.IsActive).ToList();
             // When the current item has no active command, the previous item is checked, since the
             // active command may still belong to it.
-            if (previousCommand.Count == 0 && obj.Instruction - 1 > 0)
-                previousCommand = ProtocolItems[obj.Instruction - 2].Commands.Where(c => c.IsActive).ToList();
+            if (previousCommand.Count == 0 && change.Instruction - 1 > 0)
+                previousCommand = ProtocolItems[change.Instruction - 2].Commands.Where(c => c.IsActive).ToList();
 
             if (previousCommand.Count > 0)
                 previousCommand[0].IsActive = false;
@@ -480,20 +480,20 @@ namespace Xfe.View.Runtime.ViewModel
         }
 
 
-        private void Measure(ProtocolItemChange obj)
+        private void Measure(ProtocolItemChange change)
         {
-            ActivateInstruction(obj.Instruction, obj.LoopStatus, null);
+            ActivateInstruction(change.Instruction, change.LoopStatus, null);
 
             CalibrationIsDone();
-            ClearActiveCommand(obj);
-            var wCommands = ProtocolItems[obj.Instruction - 1].Commands.Where(c => c is MeasureCommandViewModel)
+            ClearActiveCommand(change);
+            var measureCommands = ProtocolItems[change.Instruction - 1].Commands.Where(c => c is MeasureCommandViewModel)
                 .ToList();
             // The measure command picked is the one for the current loop pass; a loop status past
             // the command count leaves all unmarked.
-            if (wCommands.Count > obj.LoopStatus)
+            if (measureCommands.Count > change.LoopStatus)
             {
-                wCommands[obj.LoopStatus].HasOccured = true;
-                wCommands[obj.LoopStatus].IsActive = true;
+                measureCommands[change.LoopStatus].HasOccured = true;
+                measureCommands[change.LoopStatus].IsActive = true;
             }
 
             _firstMeasurementTaken = true;
@@ -523,34 +523,34 @@ namespace Xfe.View.Runtime.ViewModel
             return index;
         }
 
-        private void Wait(ProtocolItemChange obj)
+        private void Wait(ProtocolItemChange change)
         {
-            ActivateInstruction(obj.Instruction, obj.LoopStatus, null);
+            ActivateInstruction(change.Instruction, change.LoopStatus, null);
 
             CalibrationIsDone();
-            ClearActiveCommand(obj);
-            ICommandViewModelBase wCommand = null;
+            ClearActiveCommand(change);
+            ICommandViewModelBase waitCommand = null;
             // Custom instructions take their next unrun wait command, while other instructions
             // pick the wait command by loop pass.
-            if (ProtocolItems[obj.Instruction - 1] is CustomInstructionViewModel)
+            if (ProtocolItems[change.Instruction - 1] is CustomInstructionViewModel)
             {
-                var wCommands = ProtocolItems[obj.Instruction - 1].Commands
+                var waitCommands = ProtocolItems[change.Instruction - 1].Commands
                     .Where(c => c is WaitCommandViewModel && !c.HasOccured).ToList();
-                if (wCommands.Count > 0)
-                    wCommand = wCommands[0];
+                if (waitCommands.Count > 0)
+                    waitCommand = waitCommands[0];
             }
             else
             {
-                var wCommands = ProtocolItems[obj.Instruction - 1].Commands.Where(c => c is WaitCommandViewModel)
+                var waitCommands = ProtocolItems[change.Instruction - 1].Commands.Where(c => c is WaitCommandViewModel)
                     .ToList();
-                if (wCommands.Count > obj.LoopStatus)
-                    wCommand = wCommands[obj.LoopStatus];
+                if (waitCommands.Count > change.LoopStatus)
+                    waitCommand = waitCommands[change.LoopStatus];
             }
 
-            if (wCommand != null)
+            if (waitCommand != null)
             {
-                wCommand.HasOccured = true;
-                wCommand.IsActive = true;
+                waitCommand.HasOccured = true;
+                waitCommand.IsActive = true;
             }
         }
 
