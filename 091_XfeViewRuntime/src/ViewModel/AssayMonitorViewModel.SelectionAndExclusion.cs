@@ -532,12 +532,10 @@ namespace Xfe.View.Runtime.ViewModel
 
         private void OnAutomationStateChangeEvent(AutomationStateChangeEventArgs args)
         {
-            var status = args.Status;
-            var txt = args.Message;
-            TraceHelper.WriteDebug("OnAutomationStateChangeEvent; " + txt);
+            TraceHelper.WriteDebug("OnAutomationStateChangeEvent; " + args.Message);
             // The only event state handled here is the pause/cancel click; every other automation
             // state is just traced.
-            if (status == AutomationStateChangeEventType.PuaseCancelClicked)
+            if (args.Status == AutomationStateChangeEventType.PuaseCancelClicked)
             {
                 if (CanCancelRunningAssay())
                 {
