@@ -87,9 +87,9 @@ namespace Xfe.View.Runtime.ViewModel
 
             // A single empty exclusion list is shared by both calculators, so adding a well to one
             // calculator's list also excludes it in the other.
-            List<int> tempList = new List<int>();
-            QCCalculator.WellsToExclude = tempList;
-            QCCalculatorNormalized.WellsToExclude = tempList;
+            List<int> wellsToExclude = new List<int>();
+            QCCalculator.WellsToExclude = wellsToExclude;
+            QCCalculatorNormalized.WellsToExclude = wellsToExclude;
 
             // Normalization is reset to the neutral values (factor 1.0, no values, empty unit)
             // before every run, so settings from an earlier run cannot leak into this one.
@@ -228,9 +228,9 @@ namespace Xfe.View.Runtime.ViewModel
 
                         // The results fill covers every well position on the plate, which is rows
                         // times columns. For example, 8 rows by 12 columns gives 96 wells.
-                        var showWells = Assay.Plate.RowCount * Assay.Plate.ColumnCount;
+                        var wellCount = Assay.Plate.RowCount * Assay.Plate.ColumnCount;
 
-                        DataQCTestResultWin.FillResultsCollection(results, resultsLevel, showWells);
+                        DataQCTestResultWin.FillResultsCollection(results, resultsLevel, wellCount);
 
                         var testResultModel = new NBQCAssayResultsWindowViewModel()
                         {
@@ -253,7 +253,7 @@ namespace Xfe.View.Runtime.ViewModel
 
         public FrameworkElement StatusWidgetElement { get; set; }
 
-		void OnCalibrationData(CalibrationEventData obj)
+		void OnCalibrationData(CalibrationEventData calibration)
 		{
 			// _executeEvents acts as a gate. When it is false, calibration events are dropped
 			// without any effect.
@@ -264,17 +264,17 @@ namespace Xfe.View.Runtime.ViewModel
             // and properties.
             if (ViewModelBase.NeedInvoke)
             {
-                ViewModelBase.BeginInvoke(new Action(() => OnCalibrationData(obj)));
+                ViewModelBase.BeginInvoke(new Action(() => OnCalibrationData(calibration)));
                 return;
             }
 
             PreCalibrating = false;
 
-            if (obj.Step == CalibrationStep.O2Cal || obj.Step == CalibrationStep.PHCal)
+            if (calibration.Step == CalibrationStep.O2Cal || calibration.Step == CalibrationStep.PHCal)
             {
                 try
                 {
-                    if (obj.Step == CalibrationStep.O2Cal)
+                    if (calibration.Step == CalibrationStep.O2Cal)
                     {
                         // ProtocolItems[0] is expected to be the instruction whose step count
                         // tracks calibration progress. An empty list throws here, and the
@@ -286,28 +286,28 @@ namespace Xfe.View.Runtime.ViewModel
 
 
                     // update wells calibration status
-                    var wellVM = Wells.FirstOrDefault(w => (w.Channel == obj.Channel));
+                    var wellVM = Wells.FirstOrDefault(w => (w.Channel == calibration.Channel));
                     // A well's per-analyte quality is updated in place, or added if the well has
                     // no entry for that analyte yet, so each well keeps at most one entry per
                     // analyte. Wells whose CalibrationData is null are skipped.
                     if (wellVM != null && wellVM.CalibrationData != null)
                     {
-                        var wellAnalyteData = wellVM.CalibrationData.FirstOrDefault(i => i.Analyte == obj.Analyte);
+                        var wellAnalyteData = wellVM.CalibrationData.FirstOrDefault(i => i.Analyte == calibration.Analyte);
                         if (wellAnalyteData == null)
-                            wellVM.CalibrationData.Add(new AnalyteCalibrationData { Analyte = obj.Analyte, Quality = (int)obj.Quality });
+                            wellVM.CalibrationData.Add(new AnalyteCalibrationData { Analyte = calibration.Analyte, Quality = (int)calibration.Quality });
                         else
-                            wellAnalyteData.Quality = (int)obj.Quality;
+                            wellAnalyteData.Quality = (int)calibration.Quality;
                     }
 
                     // update secondary wells calibration status
-                    var secondaryVM = SecondaryWells.FirstOrDefault(w => (w.Channel == obj.Channel));
+                    var secondaryVM = SecondaryWells.FirstOrDefault(w => (w.Channel == calibration.Channel));
                     if (secondaryVM != null && secondaryVM.CalibrationData != null)
                     {
-                        var wellAnalyteData = secondaryVM.CalibrationData.FirstOrDefault(i => i.Analyte == obj.Analyte);
+                        var wellAnalyteData = secondaryVM.CalibrationData.FirstOrDefault(i => i.Analyte == calibration.Analyte);
                         if (wellAnalyteData == null)
-                            secondaryVM.CalibrationData.Add(new AnalyteCalibrationData { Analyte = obj.Analyte, Quality = (int)obj.Quality });
+                            secondaryVM.CalibrationData.Add(new AnalyteCalibrationData { Analyte = calibration.Analyte, Quality = (int)calibration.Quality });
                         else
-                            wellAnalyteData.Quality = (int)obj.Quality;
+                            wellAnalyteData.Quality = (int)calibration.Quality;
                     }
                 }
                 catch (Exception ex)
@@ -317,7 +317,7 @@ namespace Xfe.View.Runtime.ViewModel
                     ExceptionHelper.HandleException(ex);
                 }
             }
-            else if (obj.Step == CalibrationStep.CalibrationStarted)
+            else if (calibration.Step == CalibrationStep.CalibrationStarted)
             {
                 try
                 {
@@ -332,7 +332,7 @@ namespace Xfe.View.Runtime.ViewModel
                     ExceptionHelper.HandleException(ex);
                 }
             }
-            else if (obj.Step == CalibrationStep.O2CalibrationStarted)
+            else if (calibration.Step == CalibrationStep.O2CalibrationStarted)
             {
                 try
                 {
@@ -376,14 +376,14 @@ namespace Xfe.View.Runtime.ViewModel
             UpdateY1Axis(false);
         }
 
-        void OnCalibrationLedSearchData(CalibrationLEDSearchEventData obj)
+        void OnCalibrationLedSearchData(CalibrationLEDSearchEventData ledSearch)
         {
 			if (!_executeEvents)
 				return;
 
 			// Only the first O2 LED search event advances the protocol step. That event is the one
 			// with LED index 0 and a negative search position; all others are ignored.
-			if (obj.Analyte=="O2" && obj.LEDIndex == 0 && obj.SearchPosition < 0)
+			if (ledSearch.Analyte=="O2" && ledSearch.LEDIndex == 0 && ledSearch.SearchPosition < 0)
             {
                 // indicates that we are executing first O2 calibration instruction
                 var proto = ProtocolItems[0] as ProtocolInstructionBaseViewModel;
