@@ -50,11 +50,11 @@ namespace Xfe.View.Runtime.ViewModel
             _executeEvents = false;
         }
 
-        private void OnSystemStatusChangeEvent(SystemStatusChange obj)
+        private void OnSystemStatusChangeEvent(SystemStatusChange statusChange)
         {
             try
             {
-                switch (obj.Status)
+                switch (statusChange.Status)
                 {
                     case SystemStatusChangeEventType.Offline:          // 0,
                         TraceHelper.WriteDebug($"OnSystemStatusChangeEvent; Status = Offline"); break;

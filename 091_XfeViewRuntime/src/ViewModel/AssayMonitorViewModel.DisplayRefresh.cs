@@ -148,7 +148,7 @@ namespace Xfe.View.Runtime.ViewModel
             this._calibrationNotificationIsSent = true;
         }
 
-        private void OnNewRateRangeEvent(RateRangeEventData obj)
+        private void OnNewRateRangeEvent(RateRangeEventData rateRange)
         {
             try
             {
@@ -163,7 +163,7 @@ namespace Xfe.View.Runtime.ViewModel
                 // plates and group details only follow the measurement the user is viewing.
                 this.AsyncRefreshDisplayLineChart(true);
                 this.AsyncRefreshDisplayEcarLineChart(true);
-                if (this.SelectedMeasurement.IndexPosition == obj.RateID)
+                if (this.SelectedMeasurement.IndexPosition == rateRange.RateID)
                 {
                     this.AsyncRefreshDisplaySecondaryWellPlate();
 
