@@ -124,7 +124,7 @@ namespace Xfe.View.Runtime.ViewModel
         {
             try
             {
-                ((IDisposable)AssayMonitorView).Dispose();
+                AssayMonitorView.Dispose();
                 Dispose();
             }
             catch (Exception ex)

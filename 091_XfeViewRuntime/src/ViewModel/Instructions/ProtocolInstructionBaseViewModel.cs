@@ -95,7 +95,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
         }
 
         protected ProtocolInstructionBaseViewModel(ProtocolInstructionBaseViewModel obj) : 
-                base((IXfeAssay)obj.Assay)
+                base(obj.Assay)
         {
             // The copy gets its own empty command collection, and only the instruction and
             // IsEnabled are taken from the source.
