@@ -1104,29 +1104,29 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             }
         }
 
-        private void OnProtocolItemChangeEvent(ProtocolItemChange obj)
+        private void OnProtocolItemChangeEvent(ProtocolItemChange change)
         {
             try
             {
-                if (obj != null)
+                if (change != null)
                 {
                     // Every instance receives every protocol event, so events for other assay
                     // files are dropped.
-                    if (obj.AssayFileName != Assay.FileName) // this is not my event
+                    if (change.AssayFileName != Assay.FileName) // this is not my event
                     {
                         return;
                     }
                     else
                     {
-                        TraceHelper.WriteDebug("OnProtocolItemChangeEvent; Protocol Idx: {0} Loop Count: {1} Step: {2}", obj.Instruction, obj.LoopStatus, obj.ProtocolIndex);
+                        TraceHelper.WriteDebug("OnProtocolItemChangeEvent; Protocol Idx: {0} Loop Count: {1} Step: {2}", change.Instruction, change.LoopStatus, change.ProtocolIndex);
                     }
 
-                    var myPosition = obj.Instruction;
+                    var myPosition = change.Instruction;
                     // A switch from Equilibrate to a cycle phase marks the end of equilibration,
                     // and the time it took is passed on.
                     if (_previousIndex == ProtocolSubInstruction.Equilibrate)
                     {
-                        if (obj.ProtocolIndex == ProtocolSubInstruction.Mix || obj.ProtocolIndex == ProtocolSubInstruction.Wait || obj.ProtocolIndex == ProtocolSubInstruction.Measure)
+                        if (change.ProtocolIndex == ProtocolSubInstruction.Mix || change.ProtocolIndex == ProtocolSubInstruction.Wait || change.ProtocolIndex == ProtocolSubInstruction.Measure)
                         {
                             SetEquilibratonTime(DateTime.Now - _equilibrateStart);
                         }
@@ -1134,11 +1134,11 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
 
                     // The previous phase is recorded before the ignored status values are filtered
                     // out, so None and CommandStart also count as the previous phase.
-                    _previousIndex = obj.ProtocolIndex;
+                    _previousIndex = change.ProtocolIndex;
 
                     // These status values are not shown. They return after _previousIndex has
                     // already been updated.
-                    if (obj.ProtocolIndex == ProtocolSubInstruction.None || obj.ProtocolIndex == ProtocolSubInstruction.CommandStart)
+                    if (change.ProtocolIndex == ProtocolSubInstruction.None || change.ProtocolIndex == ProtocolSubInstruction.CommandStart)
                     {
                         //these are status variables ignored by the GUI.. or just meant to be ignored by. and should not be passed to the GUI
                         return;
@@ -1147,10 +1147,10 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                     // Equilibrate and OptimizeRamp are excluded here and accepted only through the
                     // extra rules below. This lets a calibration instruction at position 1 react
                     // to the equilibration reported for position 0.
-                    bool isMyEvent = (this.Position == myPosition) && obj.ProtocolIndex != ProtocolSubInstruction.Equilibrate && obj.ProtocolIndex != ProtocolSubInstruction.OptimizeRamp;
-                    if (isMyEvent || (obj.ProtocolIndex == ProtocolSubInstruction.Equilibrate && (this.Instruction is CalibrationInstruction) && myPosition == 0 && this.Position == 1)
-                        || (obj.ProtocolIndex == ProtocolSubInstruction.OptimizeRamp && (this.Instruction is CalibrationInstruction))
-                        || (obj.ProtocolIndex == ProtocolSubInstruction.Equilibrate && (this.Position == myPosition))
+                    bool isMyEvent = (this.Position == myPosition) && change.ProtocolIndex != ProtocolSubInstruction.Equilibrate && change.ProtocolIndex != ProtocolSubInstruction.OptimizeRamp;
+                    if (isMyEvent || (change.ProtocolIndex == ProtocolSubInstruction.Equilibrate && (this.Instruction is CalibrationInstruction) && myPosition == 0 && this.Position == 1)
+                        || (change.ProtocolIndex == ProtocolSubInstruction.OptimizeRamp && (this.Instruction is CalibrationInstruction))
+                        || (change.ProtocolIndex == ProtocolSubInstruction.Equilibrate && (this.Position == myPosition))
                         )
                     {
                         // The running flag is recomputed only while the timer is stopped, so a
@@ -1158,23 +1158,23 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                         if (!_timerRunning)
                         {
                             IsActiveAndRunning =
-                                obj.ProtocolIndex == ProtocolSubInstruction.Mix
-                                || obj.ProtocolIndex == ProtocolSubInstruction.Measure
-                                || obj.ProtocolIndex == ProtocolSubInstruction.Wait
-                                || obj.ProtocolIndex == ProtocolSubInstruction.Stabilize
-                                || obj.ProtocolIndex == ProtocolSubInstruction.OptimizeRamp
-                                || obj.ProtocolIndex == ProtocolSubInstruction.Equilibrate
-                                || obj.ProtocolIndex == ProtocolSubInstruction.CoarseCalibration
-                                || obj.ProtocolIndex == ProtocolSubInstruction.FineCalibration
-                                || obj.ProtocolIndex == ProtocolSubInstruction.GainCalibration
-                                || obj.ProtocolIndex == ProtocolSubInstruction.DarkOffsetCalibration
-                                || obj.ProtocolIndex == ProtocolSubInstruction.PauseInProgress;
+                                change.ProtocolIndex == ProtocolSubInstruction.Mix
+                                || change.ProtocolIndex == ProtocolSubInstruction.Measure
+                                || change.ProtocolIndex == ProtocolSubInstruction.Wait
+                                || change.ProtocolIndex == ProtocolSubInstruction.Stabilize
+                                || change.ProtocolIndex == ProtocolSubInstruction.OptimizeRamp
+                                || change.ProtocolIndex == ProtocolSubInstruction.Equilibrate
+                                || change.ProtocolIndex == ProtocolSubInstruction.CoarseCalibration
+                                || change.ProtocolIndex == ProtocolSubInstruction.FineCalibration
+                                || change.ProtocolIndex == ProtocolSubInstruction.GainCalibration
+                                || change.ProtocolIndex == ProtocolSubInstruction.DarkOffsetCalibration
+                                || change.ProtocolIndex == ProtocolSubInstruction.PauseInProgress;
                         }
                         if (!(Instruction is MeasurementInstruction) && !(Instruction is InjectionInstruction) &&
                             !(Instruction is CustomCycleInstruction) &&
-                            obj.ProtocolIndex != ProtocolSubInstruction.CoarseCalibration &&
-                            obj.ProtocolIndex != ProtocolSubInstruction.FineCalibration &&
-                            obj.ProtocolIndex != ProtocolSubInstruction.GainCalibration )
+                            change.ProtocolIndex != ProtocolSubInstruction.CoarseCalibration &&
+                            change.ProtocolIndex != ProtocolSubInstruction.FineCalibration &&
+                            change.ProtocolIndex != ProtocolSubInstruction.GainCalibration )
                         {
                             CurrentProtocolStep = 0;
                         }
@@ -1187,11 +1187,11 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                             if (Instruction is MeasurementInstruction || Instruction is InjectionInstruction ||
                                 Instruction is CustomCycleInstruction)
                             {
-                                if (obj.ProtocolIndex == ProtocolSubInstruction.Mix ||
-                                    obj.ProtocolIndex == ProtocolSubInstruction.Wait ||
-                                    obj.ProtocolIndex == ProtocolSubInstruction.Measure ||
-                                    obj.ProtocolIndex == ProtocolSubInstruction.Equilibrate ||
-                                    obj.ProtocolIndex == ProtocolSubInstruction.PauseInProgress)
+                                if (change.ProtocolIndex == ProtocolSubInstruction.Mix ||
+                                    change.ProtocolIndex == ProtocolSubInstruction.Wait ||
+                                    change.ProtocolIndex == ProtocolSubInstruction.Measure ||
+                                    change.ProtocolIndex == ProtocolSubInstruction.Equilibrate ||
+                                    change.ProtocolIndex == ProtocolSubInstruction.PauseInProgress)
                                 {
                                     // Tells the CurrentProtocolStep setter to advance to the next
                                     // cumulative offset on its next write.
@@ -1200,15 +1200,15 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
                             }
 
                             // Calibration phases run without the progress timer.
-                            if (obj.ProtocolIndex != ProtocolSubInstruction.CoarseCalibration &&
-                                obj.ProtocolIndex != ProtocolSubInstruction.FineCalibration &&
-                                obj.ProtocolIndex != ProtocolSubInstruction.GainCalibration &&
-                                obj.ProtocolIndex != ProtocolSubInstruction.DarkOffsetCalibration && !_timerRunning)
+                            if (change.ProtocolIndex != ProtocolSubInstruction.CoarseCalibration &&
+                                change.ProtocolIndex != ProtocolSubInstruction.FineCalibration &&
+                                change.ProtocolIndex != ProtocolSubInstruction.GainCalibration &&
+                                change.ProtocolIndex != ProtocolSubInstruction.DarkOffsetCalibration && !_timerRunning)
                             {
                                 _progressTimer.Start();
                                 _timerRunning = true;
                             }
-                            SetCurrentStatus(obj.LoopStatus, Position, obj.ProtocolIndex, obj.EstimateDuration);
+                            SetCurrentStatus(change.LoopStatus, Position, change.ProtocolIndex, change.EstimateDuration);
                         }
                     }
                     else if (!_timerRunning)
