@@ -32,12 +32,12 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             IsEditable = true;
             IsEnabled = true;
         }
-        public CustomInstructionViewModel(CustomInstructionViewModel obj)
-            : base(obj)
+        public CustomInstructionViewModel(CustomInstructionViewModel source)
+            : base(source)
         {
             Icon = "/XFE.Presentation.Styles;component/Images/cycle-Icon-64.png";
 
-            CustomCycleInstruction orig = obj.Instruction as CustomCycleInstruction;
+            CustomCycleInstruction orig = source.Instruction as CustomCycleInstruction;
             if (orig != null)
             {
                 var newcustomCycle = new CustomCycleInstruction
@@ -62,7 +62,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             // The copy points at its own new instruction, so edits do not reach the source cycle.
             Instruction = _customCycleModel;
             IsEditable = true;
-            IsEnabled = obj.IsEnabled;
+            IsEnabled = source.IsEnabled;
         }
 
         

@@ -39,21 +39,21 @@ namespace Xfe.View.Runtime.ViewModel.Instructions {
     /// Copy constructor. It creates a fresh InjectionInstruction so edits to the copy never touch
     /// the source model. Only name, measure flag, loop count and times are carried over.
     /// </summary>
-    public InjectionInstructionViewModel(InjectionInstructionViewModel obj)
-      : base(obj) {
-      _injectionModel = new InjectionInstruction() { InstructionName = obj.InstructionName, MeasureAfterInjection = obj.MeasureAfterInjection };
-      if (obj._injectionModel != null) {
-        _injectionModel.LoopCount = obj._injectionModel.LoopCount;
-        _injectionModel.WaitTime = obj._injectionModel.WaitTime;
-        _injectionModel.MeasureTime = obj._injectionModel.MeasureTime;
-        _injectionModel.MixTime = obj._injectionModel.MixTime;
+    public InjectionInstructionViewModel(InjectionInstructionViewModel source)
+      : base(source) {
+      _injectionModel = new InjectionInstruction() { InstructionName = source.InstructionName, MeasureAfterInjection = source.MeasureAfterInjection };
+      if (source._injectionModel != null) {
+        _injectionModel.LoopCount = source._injectionModel.LoopCount;
+        _injectionModel.WaitTime = source._injectionModel.WaitTime;
+        _injectionModel.MeasureTime = source._injectionModel.MeasureTime;
+        _injectionModel.MixTime = source._injectionModel.MixTime;
       }
       Instruction = _injectionModel;
       Icon = "/XFE.Presentation.Styles;component/Images/inject-Icon-64.png";
-      IsEditable = !obj.IsLocked;
-      IsEnabled = obj.IsEnabled;
-      _minMeasureTime = obj._minMeasureTime;
-      _minMixTime = obj._minMixTime;
+      IsEditable = !source.IsLocked;
+      IsEnabled = source.IsEnabled;
+      _minMeasureTime = source._minMeasureTime;
+      _minMixTime = source._minMixTime;
       LoadCommands();
     }
     #endregion

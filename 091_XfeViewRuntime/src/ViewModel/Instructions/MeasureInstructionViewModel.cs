@@ -49,14 +49,14 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
         /// <summary>
         /// Copy constructor.
         /// </summary>
-        /// <param name="obj">The MeasureInstructionViewModel to copy.</param>
-        public MeasureInstructionViewModel(MeasureInstructionViewModel obj) : base(obj)
+        /// <param name="source">The MeasureInstructionViewModel to copy.</param>
+        public MeasureInstructionViewModel(MeasureInstructionViewModel source) : base(source)
         {
             // The copy gets a fresh MeasurementInstruction and takes the values through the
             // property setters, so commands are rebuilt for the copy. Only the loop count and the
             // times are copied; pauses and equilibration flags start with the new model's
             // defaults.
-            var model = obj._measureModel;
+            var model = source._measureModel;
             if (model != null)
             {
                 _measureModel = new MeasurementInstruction();
@@ -72,7 +72,7 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             InstructionName = model.InstructionName;
             Icon = "/XFE.Presentation.Styles;component/Images/measure-Icon-64.png";
             LoadCommands();
-            IsEditable = !obj.IsLocked;
+            IsEditable = !source.IsLocked;
         }
 
         /// <summary>

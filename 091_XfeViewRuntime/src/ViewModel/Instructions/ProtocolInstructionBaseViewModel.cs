@@ -94,16 +94,16 @@ namespace Xfe.View.Runtime.ViewModel.Instructions
             _newCommand = false;
         }
 
-        protected ProtocolInstructionBaseViewModel(ProtocolInstructionBaseViewModel obj) : 
-                base(obj.Assay)
+        protected ProtocolInstructionBaseViewModel(ProtocolInstructionBaseViewModel source) : 
+                base(source.Assay)
         {
             // The copy gets its own empty command collection, and only the instruction and
             // IsEnabled are taken from the source.
-            Instruction = obj.Instruction;
+            Instruction = source.Instruction;
             _timingList = new List<double> { 0 };
             _currentCommand = -1;
             Commands = new System.Collections.ObjectModel.ObservableCollection<ICommandViewModelBase>();
-            IsEnabled = obj.IsEnabled;
+            IsEnabled = source.IsEnabled;
         }
 
         /// <summary>
