@@ -154,15 +154,15 @@ namespace Xfe.View.Runtime.ViewModel
         ///     Handles received calibration events. XFE calibration events will update the UI representation of
         ///     the plate if the viewmodel instance data.
         /// </summary>
-        /// <param name="obj">The calibration eventdata instance.</param>
-        private void OnCalibrationData(CalibrationEventData obj)
+        /// <param name="calibration">The calibration eventdata instance.</param>
+        private void OnCalibrationData(CalibrationEventData calibration)
         {
             // Once assay execution has completed, late calibration events are ignored so that the
             // grid stops changing.
             if (!_executeEvents) return;
 
-            if (obj.Step == CalibrationStep.Optical ||
-                obj.Step == CalibrationStep.TemperatureChannels)
+            if (calibration.Step == CalibrationStep.Optical ||
+                calibration.Step == CalibrationStep.TemperatureChannels)
             {
 
                 // The same handler is re-queued onto the UI thread, and it re-runs the step checks
@@ -170,7 +170,7 @@ namespace Xfe.View.Runtime.ViewModel
                 // that thread.
                 if (NeedInvoke)
                 {
-                    BeginInvoke(new Action(() => OnCalibrationData(obj)));
+                    BeginInvoke(new Action(() => OnCalibrationData(calibration)));
                     return;
                 }
 
@@ -183,21 +183,21 @@ namespace Xfe.View.Runtime.ViewModel
                         WaitMessage = "Calibrating Sensors";
 
                     TraceHelper.WriteDebug("OnCalibrationData; Analyte={0} Quality={1}",
-                                           obj.Analyte, obj.Quality);
+                                           calibration.Analyte, calibration.Quality);
 
                     // Get the well to update.
-                    WellCalibrationData wellCalibrationData = Wells.FirstOrDefault(w => w.Channel == obj.Channel);
+                    WellCalibrationData wellCalibrationData = Wells.FirstOrDefault(w => w.Channel == calibration.Channel);
                     // Events whose channel or analyte does not match a well entry are silently
                     // dropped.
                     if (wellCalibrationData != null)
                     {
                         // Get the analyte quality
                         AnalyteCalibrationData analyteCalibrationData =
-                            wellCalibrationData.CalibrationData.FirstOrDefault(cd => cd.Analyte == obj.Analyte);
+                            wellCalibrationData.CalibrationData.FirstOrDefault(cd => cd.Analyte == calibration.Analyte);
 
                         if (analyteCalibrationData != null)
                         {
-                            analyteCalibrationData.Quality = (int)obj.Quality;
+                            analyteCalibrationData.Quality = (int)calibration.Quality;
                             UpdateCommands();
                         }
                     }
@@ -210,11 +210,11 @@ namespace Xfe.View.Runtime.ViewModel
 
             // LED-search events are only marshalled to the UI thread here. Once there they fall
             // through with no update.
-            if (obj.Step == CalibrationStep.LEDsearch)
+            if (calibration.Step == CalibrationStep.LEDsearch)
             {
                 if (NeedInvoke)
                 {
-                    BeginInvoke(new Action(() => OnCalibrationData(obj)));
+                    BeginInvoke(new Action(() => OnCalibrationData(calibration)));
                     return;
                 }
             }
