@@ -14,40 +14,40 @@ namespace Xfe.View.Titration
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            string st = "";
+            string text = "";
             if (value != null)
             {
-                double dd = (double)value;
-                if ((dd < 0.01 && dd != 0) || (dd >= 10000))
+                double dose = (double)value;
+                if ((dose < 0.01 && dose != 0) || (dose >= 10000))
                 {
                     // Invariant culture keeps "." as the decimal sign and "e" as the separator
                     // that Split depends on.
-                    st = dd.ToString("e2", CultureInfo.InvariantCulture);
+                    text = dose.ToString("e2", CultureInfo.InvariantCulture);
 
-                    string[] str = st.Split('e');
-                    String st2 = str[1];
+                    string[] parts = text.Split('e');
+                    String exponent = parts[1];
                     // Removes the sign and leading zeros but always keeps at least one character:
                     // "1.23e-005" becomes "1.23e-5", and "1.23e+004" becomes "1.23e+4".
-                    while ((st2.StartsWith("0") || st2.StartsWith("-") || st2.StartsWith("+")) && st2.Length>1)
+                    while ((exponent.StartsWith("0") || exponent.StartsWith("-") || exponent.StartsWith("+")) && exponent.Length>1)
                     {
-                        st2= st2.Substring(1);
+                        exponent= exponent.Substring(1);
                     }
 
-                    if (st2 == "0")
-                        st = str[0];
-                    else if (str[1].StartsWith("-"))
-                        st = str[0] + "e-" + st2;
-                    else if (str[1].StartsWith("+"))
-                        st = str[0] + "e+" + st2;
+                    if (exponent == "0")
+                        text = parts[0];
+                    else if (parts[1].StartsWith("-"))
+                        text = parts[0] + "e-" + exponent;
+                    else if (parts[1].StartsWith("+"))
+                        text = parts[0] + "e+" + exponent;
                     else
-                        st = str[0] + "e" + st2;
+                        text = parts[0] + "e" + exponent;
                 }
                 else
                 {
-                    st = dd.ToString("F2", CultureInfo.InvariantCulture);
+                    text = dose.ToString("F2", CultureInfo.InvariantCulture);
                 }
             }
-            return st;
+            return text;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
