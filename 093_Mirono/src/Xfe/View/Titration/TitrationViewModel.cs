@@ -1935,7 +1935,7 @@ namespace Xfe.View.Titration
                         if (convertedConcentration < 1)
                         {
                             if (convertedConcentration < low)
-                                low = (double)convertedConcentration;
+                                low = convertedConcentration;
                         }
                     }
                 }
@@ -3075,7 +3075,7 @@ namespace Xfe.View.Titration
                             }
                             else
                             {
-                                double convertedConcentration = (double)(titratePoint.Concentration) * normalizeFactor;
+                                double convertedConcentration = titratePoint.Concentration * normalizeFactor;
                                 dataPoint = new DoseDataPoint(titratePoint.CompoundName, titratePoint.DisplayName,
                                     titratePoint.DisplayName, measureNo,
                                     convertedConcentration, NormalizedUnit);
