@@ -3086,7 +3086,7 @@ namespace Xfe.View.Titration
                                 // Group names are compared after lowercasing and removing '-',
                                 // spaces, braces and parentheses. Example: "Cpd-A (1)" and "cpd a
                                 // 1" both become "cpda1" and match.
-                                var groupName1 = lineData.GroupName
+                                var seriesGroupName = lineData.GroupName
                                     .ToLower()
                                     .Replace("-", string.Empty)
                                     .Replace(" ", string.Empty)
@@ -3095,7 +3095,7 @@ namespace Xfe.View.Titration
                                     .Replace("(", string.Empty)
                                     .Replace(")", string.Empty);
 
-                                var groupName2 = dataPoint.GroupName
+                                var pointGroupName = dataPoint.GroupName
                                     .ToLower()
                                     .Replace("-", string.Empty)
                                     .Replace(" ", string.Empty)
@@ -3104,7 +3104,7 @@ namespace Xfe.View.Titration
                                     .Replace("(", string.Empty)
                                     .Replace(")", string.Empty);
 
-                                if (groupName1 == groupName2)
+                                if (seriesGroupName == pointGroupName)
                                 {
                                     // A series without data for this measurement ends the search
                                     // for this point, so the point is left out of
@@ -3117,10 +3117,8 @@ namespace Xfe.View.Titration
                                     // The dose response value is the Y (Data2) of the matching
                                     // group series at this measurement, and its error is
                                     // DataError2.
-                                    var rateValue = lineData.Data[measureNo - 1].Data2;
-                                    var ratError = lineData.Data[measureNo - 1].DataError2;
-                                    dataPoint.RateValue = rateValue;
-                                    dataPoint.RateError = ratError;
+                                    dataPoint.RateValue = lineData.Data[measureNo - 1].Data2;
+                                    dataPoint.RateError = lineData.Data[measureNo - 1].DataError2;
                                     compoundDataPoints.DoseResponseData.Add(dataPoint);
                                     break;
                                 }
