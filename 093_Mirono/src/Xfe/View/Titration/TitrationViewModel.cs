@@ -1868,7 +1868,7 @@ namespace Xfe.View.Titration
             }
 
             concentrationUnit = NormalizedUnit;
-            DoseSettings.LowDose = SetLowValue();
+            DoseSettings.LowDose = GetLowDose();
             DoseSettings.HighDose = maxConcentration;
             // Assigning the property to itself re-raises its change notification for the options
             // dialog bindings.
@@ -1913,7 +1913,7 @@ namespace Xfe.View.Titration
         /// 0.003 is scaled to 0.03, 0.3 and then 3, giving exp -3 and a result of 0.001. If no
         /// value is under 1, low stays 1 and the result is 0.1.
         /// </summary>
-        private double SetLowValue()
+        private double GetLowDose()
         {
             double low = 1;
             foreach (TitrateCompound compound in TitrateCompounds)
@@ -3003,9 +3003,9 @@ namespace Xfe.View.Titration
         {
             foreach (TitrateCompound compound in TitrateCompounds)
             {
-                var cU = compound.ConcentrationUnit;
-                if (!TitrateUnits.Contains(cU))
-                    TitrateUnits.Add(cU);
+                var unit = compound.ConcentrationUnit;
+                if (!TitrateUnits.Contains(unit))
+                    TitrateUnits.Add(unit);
             }
 
             if (TitrateUnits.Count == 1)
