@@ -85,11 +85,11 @@ namespace Xfe.View.Titration
                     List<IWellViewModel> wells = this.LocalViewModel.Wells.Where(w => w.Group != null && w.Group.Ordinal == well.Group.Ordinal).ToList();
                     if (this.LocalViewModel.GroupRateData.Any(g => g.Key == well.Group.Ordinal))
                         continue;
-                    WellGroupViewModel copyData = new WellGroupViewModel(this.LocalViewModel.Assay, well.Group, false);
-                    copyData.Key = well.Group.Ordinal; copyData.Tag = well.WellText; copyData.GroupName = well.Group.GroupName; copyData.GroupColor = well.Group.GroupColor;
+                    WellGroupViewModel groupViewModel = new WellGroupViewModel(this.LocalViewModel.Assay, well.Group, false);
+                    groupViewModel.Key = well.Group.Ordinal; groupViewModel.Tag = well.WellText; groupViewModel.GroupName = well.Group.GroupName; groupViewModel.GroupColor = well.Group.GroupColor;
                     // A group is marked excluded only when every one of its wells is excluded.
-                    copyData.IsExcluded = wells.All(w => w.IsExcluded);
-                    this.LocalViewModel.GroupRateData.Add(copyData);
+                    groupViewModel.IsExcluded = wells.All(w => w.IsExcluded);
+                    this.LocalViewModel.GroupRateData.Add(groupViewModel);
                 }
                 catch (Exception ex) { ExceptionHelper.HandleException(ex); }
             // Selection is restored by group ordinal across the rate data and both line chart
@@ -217,7 +217,7 @@ namespace Xfe.View.Titration
             if (id == this.OldViewId)
             {
                 var oldData = VisualizationBase.Deserialize<TitrationViewData>(data);
-                this.SessionData = new TitrationViewData(oldData as TitrationViewData);
+                this.SessionData = new TitrationViewData(oldData);
                 return;
             }
             this.SessionData = VisualizationBase.Deserialize<TitrationViewData>(data);
