@@ -47,8 +47,7 @@ namespace Xfe.View.Titration
                           d *= 10.0;
                           count++;
                         }
-                        strvalue = "-" + count.ToString();
-                        return strvalue;
+                        return "-" + count.ToString();
                     }
                     else
                         return "";
