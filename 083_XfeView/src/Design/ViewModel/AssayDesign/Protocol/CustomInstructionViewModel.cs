@@ -358,7 +358,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand AddMixCommand { get; private set; }
         public virtual bool CanAddMix(object arg)
         {
-            var flag = false;
+            var canExecute = false;
 
             try
             {
@@ -366,7 +366,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Protocol_Add_Cycle_Fluidics))
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
@@ -374,7 +374,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 ExceptionHelper.HandleException(ex);
             }
 
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteAddMix(object arg)
         {
@@ -414,7 +414,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand AddWaitCommand { get; private set; }
         public virtual bool CanAddWait(object arg)
         {
-            var flag = false;
+            var canExecute = false;
 
             try
             {
@@ -422,7 +422,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Protocol_Add_Cycle_Wait))
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
@@ -430,7 +430,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 ExceptionHelper.HandleException(ex);
             }
 
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteAddWait(object arg)
         {
@@ -469,7 +469,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand AddMeasureCommand { get; private set; }
         public virtual bool CanAddMeasure(object arg)
         {
-            var flag = false;
+            var canExecute = false;
 
             try
             {
@@ -477,7 +477,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Protocol_Add_Cycle_Measure))
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
@@ -485,7 +485,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 ExceptionHelper.HandleException(ex);
             }
 
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteAddMeasure(object arg)
         {
@@ -509,7 +509,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand AddInterruptCommand { get; private set; }
         public virtual bool CanAddInterrupt(object arg)
         {
-            var flag = false;
+            var canExecute = false;
 
             try
             {
@@ -517,7 +517,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
 
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Protocol_Add_Cycle_Interrupt))
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
@@ -525,7 +525,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 ExceptionHelper.HandleException(ex);
             }
 
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteAddInterrupt(object arg)
         {
@@ -549,7 +549,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand MoveItemDownCommand { get; private set; }
         public virtual bool CanMoveItemDown(object arg)
         {
-            var flag = false;
+            var canExecute = false;
             try
             {
                 if (SecurityService == null) return false;
@@ -557,14 +557,14 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                     && SelectedCommand != null
                     && SelectedCommand.IndexPosition < Commands.Count)
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
             }
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteMoveItemDown(object arg)
         {
@@ -586,7 +586,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand MoveItemUpCommand { get; private set; }
         public virtual bool CanMoveItemUp(object arg)
         {
-            var flag = false;
+            var canExecute = false;
             try
             {
                 if (SecurityService == null) return false;
@@ -594,14 +594,14 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                     && SelectedCommand != null
                     && SelectedCommand.IndexPosition > 1)
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
             }
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteMoveItemUp(object arg)
         {
@@ -633,7 +633,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand RemoveItemCommand { get; private set; }
         public virtual bool CanRemoveItem(object arg)
         {
-            var flag = false;
+            var canExecute = false;
             try
             {
                 if (SecurityService == null) return false;
@@ -641,14 +641,14 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Assay_Design_Protocol_Cycle_Remove_Instruction)
                     && SelectedCommand != null)
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
             }
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteRemoveItem(object arg)
         {
@@ -693,7 +693,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         public RelayCommand DuplicateItemCommand { get; private set; }
         public virtual bool CanDuplicateItem(object arg)
         {
-            var flag = false;
+            var canExecute = false;
             try
             {
                 if (SecurityService == null) return false;
@@ -701,14 +701,14 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 if (SecurityService.CanDo(MIRONO.Client.Domain.Permission.Assay_Design_Protocol_Cycle_Edit_Duplicate_Command)
                     && SelectedCommand != null)
                 {
-                    flag = true;
+                    canExecute = true;
                 }
             }
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
             }
-            return flag;
+            return canExecute;
         }
         public virtual void ExecuteDuplicateItem(object arg)
         {
