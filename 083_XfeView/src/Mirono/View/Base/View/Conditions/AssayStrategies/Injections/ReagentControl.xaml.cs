@@ -31,7 +31,6 @@ namespace Mirono.View.Base.View.Conditions.AssayStrategies.Injections
         /// </summary>
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
-            var obj = DataContext;
             var viewModel = XfeHelper.FindAncestor<PortLocationViewModel>(this);
 
             viewModel?.ExecuteRemoveContent(null);
