@@ -46,10 +46,9 @@ namespace Mirono.View.Base.View.PlateMap
                 var viewModel = this.DataContext as PlateMapEditorViewModel;
                 if (viewModel != null && viewModel.ColumnCount == 1)
                 {
-                    var x = viewModel.ColumnCount;
                     // With one column this gives 15 * 3 + 60 * 1 = 105 for the plate width;
                     // layouts with more columns keep the default width.
-                    this.Plate.Width = 15 * 3 + 60 * x;
+                    this.Plate.Width = 15 * 3 + 60 * viewModel.ColumnCount;
                 }
                
 
