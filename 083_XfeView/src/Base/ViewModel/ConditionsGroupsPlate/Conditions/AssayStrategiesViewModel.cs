@@ -3689,15 +3689,15 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
 
             while(loop)
             {
-                int test = copyString.IndexOf(";");
+                int separatorIndex = copyString.IndexOf(";");
 
                 string well;
-                if (test >= 0)
+                if (separatorIndex >= 0)
                 {
-                    well = copyString.Substring(0, test);
+                    well = copyString.Substring(0, separatorIndex);
                     // An entry of length 2 such as "A1" becomes "A01". Longer entries are left as
                     // written.
-                    if (test == 2)
+                    if (separatorIndex == 2)
                         well = well.Insert(1, "0");
                 }
                 else
@@ -3712,9 +3712,9 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                     WellList.Add(well);
                 // The loop stops at the end of the string or after a trailing ";". Without the
                 // second check the final Substring would loop on an empty remainder.
-                if (test + 1 == copyString.Length || test < 0)
+                if (separatorIndex + 1 == copyString.Length || separatorIndex < 0)
                     break;
-                copyString = copyString.Substring(test + 1, copyString.Length - (test + 1));
+                copyString = copyString.Substring(separatorIndex + 1, copyString.Length - (separatorIndex + 1));
             }
             return WellList;
         }
@@ -3732,12 +3732,12 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
 
             while (loop)
             {
-                int test = copyString.IndexOf(";");
+                int separatorIndex = copyString.IndexOf(";");
 
                 string port;
-                if (test >= 0)
+                if (separatorIndex >= 0)
                 {
-                    port = copyString.Substring(0, test);
+                    port = copyString.Substring(0, separatorIndex);
                 }
                 else
                 {
@@ -3761,9 +3761,9 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                         break;
                 }
 
-                if (test + 1 == copyString.Length || test < 0)
+                if (separatorIndex + 1 == copyString.Length || separatorIndex < 0)
                     break;
-                copyString = copyString.Substring(test + 1, copyString.Length - (test + 1));
+                copyString = copyString.Substring(separatorIndex + 1, copyString.Length - (separatorIndex + 1));
             }
             return portList;
         }
@@ -3782,32 +3782,32 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
 
             while (loop)
             {
-                int test = copyString.IndexOf(";");
+                int separatorIndex = copyString.IndexOf(";");
 
                 string well;
-                if (test >= 0)
+                if (separatorIndex >= 0)
                 {
-                    well = copyString.Substring(0, test);
+                    well = copyString.Substring(0, separatorIndex);
                 }
                 else
                 {
                     well = copyString;
                 }
-                int test2 = well.IndexOf("(");
+                int directionIndex = well.IndexOf("(");
 
                 // At least two characters must come before "(", so a bare "(" or a one-letter well
                 // is ignored.
-                if (test2 >= 2)
+                if (directionIndex >= 2)
                 {
-                    string well2 = well.Substring(0, test2);
+                    string wellLabel = well.Substring(0, directionIndex);
                     // A two-character well part is zero-padded here as well, giving "A1(H>)" the
                     // well A01.
-                    if (test2 == 2)
-                        well2 = well2.Insert(1, "0");
+                    if (directionIndex == 2)
+                        wellLabel = wellLabel.Insert(1, "0");
 
-                    string fill = well.Substring(test2, well.Length - test2);
+                    string fill = well.Substring(directionIndex, well.Length - directionIndex);
 
-                    if (ValidWell(well2) && this.ValidFillDirection(fill))
+                    if (ValidWell(wellLabel) && this.ValidFillDirection(fill))
                     {
                         bool isDecreasing = true;
                         bool isVertical = false;
@@ -3820,15 +3820,15 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                             isVertical = true;
                         }
                         WellFillInfo wellInfo = new WellFillInfo();
-                        wellInfo.Well = well2;
+                        wellInfo.Well = wellLabel;
                         wellInfo.IsDecreasing = isDecreasing;
                         wellInfo.IsVertical = isVertical;
                         WellFillList.Add(wellInfo);
                     }
                 }
-                if (test + 1 == copyString.Length || test < 0)
+                if (separatorIndex + 1 == copyString.Length || separatorIndex < 0)
                     break;
-                copyString = copyString.Substring(test + 1, copyString.Length - (test + 1));
+                copyString = copyString.Substring(separatorIndex + 1, copyString.Length - (separatorIndex + 1));
             }
             return WellFillList;
         }
@@ -3850,8 +3850,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
             }
             // Convert.ToInt32 runs even when the length check has failed. A short string throws on
             // Substring, and non-digits throw a FormatException.
-            int num = Convert.ToInt32(well.Substring(1, 2));
-            if ((num < 0) || (num > 12))
+            int column = Convert.ToInt32(well.Substring(1, 2));
+            if ((column < 0) || (column > 12))
             {
                 valid = false;
             }
@@ -4006,11 +4006,11 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                     continue;
 
                 int Cycles = 0;
-                double seconds = 0;
+                double mixSeconds = 0;
                 TimeSpan mixTime = new TimeSpan();
-                double seconds1 = 0;
+                double waitSeconds = 0;
                 TimeSpan waitTime = new TimeSpan();
-                double seconds2 = 0;
+                double measureSeconds = 0;
                 TimeSpan measureTime = new TimeSpan();
 
                 switch (command.CommandType.ToLower())
@@ -4037,32 +4037,32 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                         // Cycle counts are capped at 99. A negative count skips the command.
                         if (Cycles > 99)
                             Cycles = 99;
-                        seconds = 0;
+                        mixSeconds = 0;
                         if (command.MixDuration.Length > 0)
                         {
-                            seconds = Convert.ToDouble(command.MixDuration);
+                            mixSeconds = Convert.ToDouble(command.MixDuration);
                         }
-                        mixTime = TimeSpan.FromSeconds(seconds);
+                        mixTime = TimeSpan.FromSeconds(mixSeconds);
                         // A mix time under 120 s skips the whole measure command. So do blank mix
                         // and measure cells, since they become 0.
-                        if (seconds < 120)
+                        if (mixSeconds < 120)
                             break;
 
-                        seconds1 = 0;
+                        waitSeconds = 0;
                         if (command.WaitDuration.Length > 0)
                         {
-                            seconds1 = Convert.ToDouble(command.WaitDuration);
+                            waitSeconds = Convert.ToDouble(command.WaitDuration);
                         }
-                        waitTime = TimeSpan.FromSeconds(seconds1);
-                        seconds2 = 0;
+                        waitTime = TimeSpan.FromSeconds(waitSeconds);
+                        measureSeconds = 0;
                         if (command.MeasureDuration.Length > 0)
                         {
-                            seconds2 = Convert.ToDouble(command.MeasureDuration);
+                            measureSeconds = Convert.ToDouble(command.MeasureDuration);
                         }
-                        measureTime = TimeSpan.FromSeconds(seconds2);
+                        measureTime = TimeSpan.FromSeconds(measureSeconds);
                         // A measure duration under 120 s skips the command as well. The wait time
                         // has no lower limit.
-                        if (seconds2 < 120)
+                        if (measureSeconds < 120)
                             break;
 
                         AssayHelper.AddMeasurementInstruction(Assay, command.CommandName, Cycles, mixTime, waitTime, measureTime, false, true);
@@ -4108,29 +4108,29 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                         // 120 s minimums as for measure apply.
                         if (condition)
                         {
-                            seconds = 0;
+                            mixSeconds = 0;
                             if (command.MixDuration.Length > 0)
                             {
-                                seconds = Convert.ToDouble(command.MixDuration);
+                                mixSeconds = Convert.ToDouble(command.MixDuration);
                             }
-                            mixTime = TimeSpan.FromSeconds(seconds);
-                            if (seconds < 120)
+                            mixTime = TimeSpan.FromSeconds(mixSeconds);
+                            if (mixSeconds < 120)
                                 break;
 
-                            seconds1 = 0;
+                            waitSeconds = 0;
                             if (command.WaitDuration.Length > 0)
 
                             {
-                                seconds1 = Convert.ToDouble(command.WaitDuration);
+                                waitSeconds = Convert.ToDouble(command.WaitDuration);
                             }
-                            waitTime = TimeSpan.FromSeconds(seconds1);
-                            seconds2 = 0;
+                            waitTime = TimeSpan.FromSeconds(waitSeconds);
+                            measureSeconds = 0;
                             if (command.MeasureDuration.Length > 0)
                             {
-                                seconds2 = Convert.ToDouble(command.MeasureDuration);
+                                measureSeconds = Convert.ToDouble(command.MeasureDuration);
                             }
-                            measureTime = TimeSpan.FromSeconds(seconds2);
-                            if (seconds2 < 120)
+                            measureTime = TimeSpan.FromSeconds(measureSeconds);
+                            if (measureSeconds < 120)
                                 break;
                         }
                         AssayHelper.AddInjectionInstruction(Assay, command.CommandName, PortList, condition, Cycles, mixTime, waitTime, measureTime, false, true, true);
@@ -4453,14 +4453,14 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
             // the flags set on screen are used.
             if (this.IsImportBusy)
             {
-                string temp = groupData.ControlGroupType;
-                if (!(string.IsNullOrEmpty(temp)))
+                string controlType = groupData.ControlGroupType;
+                if (!(string.IsNullOrEmpty(controlType)))
                 {
-                    temp = groupData.ControlGroupType.ToLower();
-                    temp = temp.Replace(" ", "");
+                    controlType = groupData.ControlGroupType.ToLower();
+                    controlType = controlType.Replace(" ", "");
                     // Types are matched case- and space-insensitively: "Rot / AA" matches
                     // "rot/aa". An unknown type makes the group a normal, non-control group.
-                    switch (temp)
+                    switch (controlType)
                     {
                         case "positive":
                             IsControlPositive = true;
@@ -5381,18 +5381,18 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                             // third decimal or beyond, such as very small molar values, can match
                             // the wrong dose.
                             string oldConc = string.Format("{0:F2}", args.OldConcentration);
-                            string c = string.Format("{0:F2}", conc.Concentration);
+                            string currentConc = string.Format("{0:F2}", conc.Concentration);
                             // When the event names a port, it must also be the titrated port.
                             if (args.PortLocation != null)
                             {
-                                if (conc.CompoundName == args.Compound && c == oldConc && conc.ConcentrationUnit == args.ConcentrationUnit && this.SelectedTitratePort == args.PortLocation)
+                                if (conc.CompoundName == args.Compound && currentConc == oldConc && conc.ConcentrationUnit == args.ConcentrationUnit && this.SelectedTitratePort == args.PortLocation)
                                 {
                                     stop = true;
                                 }
                             }
                             else
                             {
-                                if (conc.CompoundName == args.Compound && c == oldConc && conc.ConcentrationUnit == args.ConcentrationUnit)
+                                if (conc.CompoundName == args.Compound && currentConc == oldConc && conc.ConcentrationUnit == args.ConcentrationUnit)
                                 {
                                     stop = true;
                                 }
