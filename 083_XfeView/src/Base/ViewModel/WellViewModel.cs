@@ -283,10 +283,9 @@ namespace Xfe.View.Base.ViewModel
     {
       get
       {
-        bool value = false;
-        value = AutoExclude(Analyte);
+        bool autoExcluded = AutoExclude(Analyte);
 
-        return _isExcluded || value;
+        return _isExcluded || autoExcluded;
       }
       set
       {
@@ -327,12 +326,10 @@ namespace Xfe.View.Base.ViewModel
     /// </summary>
     public bool AutoExclude(CalculationType analyte)
     {
-      bool value = false;
-
       if (Group == null)
         return true;
 
-      return value;
+      return false;
 
     }
 
