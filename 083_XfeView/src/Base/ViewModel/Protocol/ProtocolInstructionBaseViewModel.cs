@@ -500,15 +500,15 @@ namespace Xfe.View.Base.ViewModel.Protocol
                     CurrentOperation = instruction;
                     // Indexes the command list by loop. A loop at or past the command count
                     // throws, and the catch handles it before the status is updated.
-                    var temp = cci.InstrumentCommands[loop];
-                    TimeSpan duratuion = TimeSpan.FromMinutes(0);
+                    var currentCommand = cci.InstrumentCommands[loop];
+                    TimeSpan duration = TimeSpan.FromMinutes(0);
                     // The progress total is the sum of all commands in the cycle, not just the
                     // current command.
-                    foreach (InstrumentCommandBase obj in cci.InstrumentCommands)
+                    foreach (InstrumentCommandBase command in cci.InstrumentCommands)
                     {
-                        duratuion = duratuion.Add(TimeSpan.FromMinutes(obj.Duration.TotalMinutes));
+                        duration = duration.Add(TimeSpan.FromMinutes(command.Duration.TotalMinutes));
                     }
-                    NumberOfProtocolSteps = duratuion.TotalMinutes;
+                    NumberOfProtocolSteps = duration.TotalMinutes;
                     CurrentStatus = $@"Command  {loop + 1} of {cci.InstrumentCommands.Count}: {CurrentOperation}";
                 }
             }
