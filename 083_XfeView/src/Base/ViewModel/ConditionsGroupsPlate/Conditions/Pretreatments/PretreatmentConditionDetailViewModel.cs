@@ -694,15 +694,15 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
                     var unitValue=string.Empty;
                     var unitText=string.Empty;
 
-                    var d= units.Split('|');
-                    if (d.Length>0)
+                    var unitParts= units.Split('|');
+                    if (unitParts.Length>0)
                     {
-                        unitValue = d[0];
+                        unitValue = unitParts[0];
                     }
 
-                    if (d.Length > 1)
+                    if (unitParts.Length > 1)
                     {
-                        unitText= d[1];
+                        unitText= unitParts[1];
                     }
 
                     UnitsOfMeasure.Add(unitValue);
