@@ -276,14 +276,14 @@ namespace Xfe.View.Base.ViewModel.Summary
 
                 foreach (var lazy in LazySettingsParts)
                 {
-                    var p = lazy.Value;
+                    var settingsPart = lazy.Value;
 
-                    if (p == null || !p.IsAvailable(Assay.Instrument, Assay.AppId))
+                    if (settingsPart == null || !settingsPart.IsAvailable(Assay.Instrument, Assay.AppId))
                     {
                         continue;
                     }
 
-                    p.Initialize(Assay);
+                    settingsPart.Initialize(Assay);
                 }
 
                 // Unlike the loop above, this filter calls IsAvailable on each part without a null
