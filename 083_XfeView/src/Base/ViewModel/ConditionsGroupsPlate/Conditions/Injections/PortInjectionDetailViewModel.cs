@@ -88,13 +88,13 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections
                 // a null concentration.
                 if (_portContent.PortConcentration != null && value != null)
                 {
-                    var oldValue = (double)_portContent.PortConcentration.Value;
+                    var oldValue = _portContent.PortConcentration.Value;
 
                     var eventArg = new GroupConcentrationChangeEventArgs();
                     eventArg.AssayID = Assay.Guid;
                     eventArg.Compound = Reagent;
                     eventArg.OldConcentration = oldValue;
-                    eventArg.NewConcentration = (double)value.Value;
+                    eventArg.NewConcentration = value.Value;
                     eventArg.ConcentrationUnit = ConcentrationUnit;
                     eventArg.PortLocation = PortLocation;
                     // Published before the new value is stored, so a handler that reads
