@@ -1730,7 +1730,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                 testCompound.CompoundName = CompoundName;
                 // The top concentration is stored in molar, while the dose names keep the unit
                 // that was entered.
-                testCompound.HighestConcentration = (double)MaxConcentration * conversionFactor;
+                testCompound.HighestConcentration = MaxConcentration * conversionFactor;
                 testCompound.ConcentrationUnit = ConcentrationUnit;
                 testCompound.CompoundColor = new byte[3] { CompoundColor.R, CompoundColor.G, CompoundColor.B };
 
@@ -1993,7 +1993,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
                 testCompound.CompoundName = CompoundName;
                 // Only molar units are stored as "M". Other units keep their text, and
                 // FindConversionFactor returns 1 for them.
-                testCompound.HighestConcentration = (double)MaxConcentration * FindConversionFactor(ConcentrationUnit, "M");
+                testCompound.HighestConcentration = MaxConcentration * FindConversionFactor(ConcentrationUnit, "M");
                 if (CompoundConcentration.IsMolarUnit(ConcentrationUnit))
                 {
                     testCompound.ConcentrationUnit = "M";
@@ -4724,7 +4724,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
             if (IsSerialDilution == false && IsCompoundDefined)
             {
                 bool emptyDoses = false;
-                double startingConcentration = (double)MaxConcentration;
+                double startingConcentration = MaxConcentration;
                 int doseNumber = 0;
                 for (int i = 0; i < DoseCount; i++)
                 {
