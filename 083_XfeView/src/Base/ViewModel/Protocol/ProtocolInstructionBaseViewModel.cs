@@ -130,7 +130,7 @@ namespace Xfe.View.Base.ViewModel.Protocol
 
         public double ItemWidth { get; set; }
 
-        private int _editWidth = (int)250;
+        private int _editWidth = 250;
         public int EditWidth
         {
             get { return _editWidth; }
