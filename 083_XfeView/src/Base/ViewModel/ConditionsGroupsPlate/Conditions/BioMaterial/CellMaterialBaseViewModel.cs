@@ -347,10 +347,10 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.BioMaterial
 			// Uses the field, not the property, so this throws if the service was never resolved
 			// or imported.
 			bool exist = _catalogDataService.Exist<CellLine>(cellLine);
-			string ss = "Cell line " + name + " exists in the Cell line catalog. Do you want to use the content of the catalog?";
+			string question = "Cell line " + name + " exists in the Cell line catalog. Do you want to use the content of the catalog?";
 			if (exist)
 			{
-				if (DialogService.Question("Cell Line Catalog", ss, "Yes", "No"))
+				if (DialogService.Question("Cell Line Catalog", question, "Yes", "No"))
 				{
 					_catalogDataService.Get<CellLine>(cellLine, LoadElement);
 				}
