@@ -748,11 +748,11 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
         {
             // SolventPercentage must lie between 0 and 100 inclusive. A null value passes this
             // check, because comparisons with null are false.
-            const int MaxLength = 100;
+            const int MaxPercentage = 100;
 
             if (columnName == "SolventPercentage")
             {
-                if (SolventPercentage > MaxLength || SolventPercentage < 0)
+                if (SolventPercentage > MaxPercentage || SolventPercentage < 0)
                 {
                     return "Percentage out of range";
                 }
