@@ -143,7 +143,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
         public RelayCommand SaveLibraryMediumCommand { get; private set; }
         public virtual bool CanSaveLibraryMediumCommand(object arg)
         {
-            bool can_execute = false;
+            bool canExecute = false;
 
             try
             {
@@ -151,7 +151,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
                 // disabled.
                 if ((SecurityService != null) && SecurityService.CanDo(Permission.UpdateMedia) && (SelectedMedia != null))
                 {
-                    can_execute = true;
+                    canExecute = true;
                 }
             }
             catch (Exception except)
@@ -159,7 +159,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
                 ExceptionHelper.HandleException(except);
             }
 
-            return can_execute;
+            return canExecute;
         }
         public virtual void ExecuteSaveLibraryMediumCommand(object arg)
         {
@@ -198,13 +198,13 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
         public RelayCommand AddMediaCommand { get; private set; }
         public virtual bool CanAddMedia(object arg)
         {
-            bool can_execute = false;
+            bool canExecute = false;
 
             try
             {
                 if ((SecurityService != null) && SecurityService.CanDo(Permission.CreateMedia))
                 {
-                    can_execute = true;
+                    canExecute = true;
                 }
             }
             catch (Exception except)
@@ -212,7 +212,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
                 ExceptionHelper.HandleException(except);
             }
 
-            return can_execute;
+            return canExecute;
         }
         public virtual void ExecuteAddMedia(object arg)
         {
@@ -235,13 +235,13 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
         public RelayCommand RemoveMediaCommand { get; private set; }
         public virtual bool CanRemoveMedia(object arg)
         {
-            bool can_execute = false;
+            bool canExecute = false;
 
             try
             {
                 if ((SecurityService != null) && SecurityService.CanDo(Permission.DeleteMedia) && (SelectedMedia != null))
                 {
-                    can_execute = true;
+                    canExecute = true;
                 }
             }
             catch (Exception except)
@@ -249,7 +249,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Media
                 ExceptionHelper.HandleException(except);
             }
 
-            return can_execute;
+            return canExecute;
         }
         public virtual void ExecuteRemoveMedia(object arg)
         {
