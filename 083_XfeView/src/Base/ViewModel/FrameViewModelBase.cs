@@ -482,9 +482,9 @@ namespace Xfe.View.Base.ViewModel
         /// <param name="assayfilename"></param>
         private void ActivateView(string assayfilename)
         {
-            var regionManager = RegionManager.Regions[Regions.WorkspaceRegion.ToString()];
+            var workspaceRegion = RegionManager.Regions[Regions.WorkspaceRegion.ToString()];
             var tabIndex = 0;
-            foreach (var o in regionManager.Views)
+            foreach (var o in workspaceRegion.Views)
             {
                 var ufe = o as FrameworkElement;
 
@@ -504,7 +504,7 @@ namespace Xfe.View.Base.ViewModel
                     continue;
                 }
 
-                regionManager.Activate(o);
+                workspaceRegion.Activate(o);
                 EventAggregator.GetEvent<AssaySelectionChangeEvent>().Publish(new AssaySelectionChangeEventArgs()
                 {
                     Filename = assayfilename,
@@ -525,9 +525,9 @@ namespace Xfe.View.Base.ViewModel
             // later view is also treated as changed.
             var sessionData = false;
 
-            var regionManager = RegionManager.Regions[Regions.WorkspaceRegion.ToString()];
+            var workspaceRegion = RegionManager.Regions[Regions.WorkspaceRegion.ToString()];
 
-            foreach (var o in regionManager.Views)
+            foreach (var o in workspaceRegion.Views)
             {
                 // when asking the user for a save prompt, we only ask if there are changes in the view
                 var ufe = o as FrameworkElement;
@@ -602,15 +602,15 @@ namespace Xfe.View.Base.ViewModel
                     }
                 }
 
-                var regionManager = RegionManager.Regions[Regions.WorkspaceRegion.ToString()].Views;
-                var viewCount = regionManager.Count();
+                var workspaceViews = RegionManager.Regions[Regions.WorkspaceRegion.ToString()].Views;
+                var viewCount = workspaceViews.Count();
 
                 // The index is taken before Remove so subscribers can drop the matching tab at the
                 // same position; -1 means the view was not found.
                 var viewIndex = -1;
                 for (var i = 0; i < viewCount; i++)
                 {
-                    if (regionManager.ElementAt(i) == view)
+                    if (workspaceViews.ElementAt(i) == view)
                     {
                         viewIndex = i;
                         break;
@@ -645,8 +645,8 @@ namespace Xfe.View.Base.ViewModel
         {
             try
             {
-                var regionManager = RegionManager.Regions;
-                foreach (var v in regionManager[Regions.WorkspaceRegion.ToString()].Views)
+                var regions = RegionManager.Regions;
+                foreach (var v in regions[Regions.WorkspaceRegion.ToString()].Views)
                 {
                     if (v != null)
                     {
@@ -664,13 +664,13 @@ namespace Xfe.View.Base.ViewModel
                                     TraceHelper.WriteInfo("CloseView; Closing view {0} for {1}", v, avm.Assay.Name);
 
                                     // need view index for TabControl removal mechaism
-                                    var regionManager2 = RegionManager.Regions[Regions.WorkspaceRegion.ToString()].Views;
-                                    var viewCount = regionManager2.Count();
+                                    var workspaceViews = RegionManager.Regions[Regions.WorkspaceRegion.ToString()].Views;
+                                    var viewCount = workspaceViews.Count();
 
                                     var viewIndex = -1;
                                     for (var i = 0; i < viewCount; i++)
                                     {
-                                        if (regionManager2.ElementAt(i) == v)
+                                        if (workspaceViews.ElementAt(i) == v)
                                         {
                                             viewIndex = i;
                                             break;
