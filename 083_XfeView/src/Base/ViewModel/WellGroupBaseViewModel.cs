@@ -128,7 +128,7 @@ namespace Xfe.View.Base.ViewModel
 
                     // The fallback value is only used if the conversion yields null, in which case
                     // no entry is added.
-                    string l_Result = baseColor;
+                    string colorHex = baseColor;
                     
 
                     object result = System.Windows.Media.ColorConverter.ConvertFromString(baseColor);
@@ -146,10 +146,10 @@ namespace Xfe.View.Base.ViewModel
                             l = 1.0;
                         }
                         ColorConversionHelper.ColorRGB newRGB = ColorConversionHelper.HSL2RGB(h, s, l);
-                        Color new_col = Color.FromArgb(255, newRGB.R, newRGB.G, newRGB.B);
+                        Color newColor = Color.FromArgb(255, newRGB.R, newRGB.G, newRGB.B);
 
-                        l_Result = ColorToHex(new_col);
-                        AvailableGroupColors.Add(new ColorItem(new_col, l_Result));
+                        colorHex = ColorToHex(newColor);
+                        AvailableGroupColors.Add(new ColorItem(newColor, colorHex));
                     }
                 }
             }
