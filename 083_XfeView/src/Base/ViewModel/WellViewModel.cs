@@ -911,21 +911,21 @@ namespace Xfe.View.Base.ViewModel
 
     public virtual bool CanSelectWell(object arg)
     {
-      bool bRtn = false;
+      bool canSelect = false;
 
       try
       {
         // Selection needs a security service that grants the data-analysis permission; if the
         // check throws, selection is denied.
         if (SecurityService != null && SecurityService.CanDo(Permission.DataAnalysis))
-          bRtn = true;
+          canSelect = true;
       }
       catch (Exception ex)
       {
         ExceptionHelper.HandleException(ex);
       }
 
-      return bRtn;
+      return canSelect;
     }
 
     public virtual void ExecuteSelectWell(object arg)
