@@ -310,27 +310,21 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
             InstrumentCommandBase newCmd = null;
             if (cmd is MixCommand)
             {
-                var existingCommand1 = cmd as MixCommand;
+                var existingMix = cmd as MixCommand;
 
-                var copyCommand = new MixCommand { Duration = existingCommand1.Duration };
-
-                newCmd = copyCommand;
+                newCmd = new MixCommand { Duration = existingMix.Duration };
             }
             else if (cmd is WaitCommand)
             {
-                var existingCommand2 = cmd as WaitCommand;
+                var existingWait = cmd as WaitCommand;
 
-                var copyCommand = new WaitCommand { Duration = existingCommand2.Duration };
-
-                newCmd = copyCommand;
+                newCmd = new WaitCommand { Duration = existingWait.Duration };
             }
             else if (cmd is MeasureCommand)
             {
-                var existingCommand3 = cmd as MeasureCommand;
+                var existingMeasure = cmd as MeasureCommand;
 
-                var copyCommand = new MeasureCommand {Duration = existingCommand3.Duration};
-
-                newCmd = copyCommand;
+                newCmd = new MeasureCommand {Duration = existingMeasure.Duration};
             }
             return newCmd;
         }
