@@ -335,15 +335,15 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections
                 TraceHelper.WriteInfo("ExecuteDuplicateContent;");
                 PortContent newInj = new PortContent();
                 newInj.PortLocation = _portInjection.Port.PortLocation;
-                var objPort = arg as PortInjectionDetailViewModel;
+                var sourceContent = arg as PortInjectionDetailViewModel;
                 // The name is read through the view model, the rest straight from PortContent;
                 // IsLocked is not copied, so the copy starts with its default lock state.
-                newInj.PortContentName = objPort.PortContentName;
-                newInj.PortConcentration = objPort.PortContent.PortConcentration;
-                newInj.PortConcentrationUnit = objPort.PortContent.PortConcentrationUnit;
-                newInj.ReagentName = objPort.PortContent.ReagentName;
-                newInj.Solvent = objPort.PortContent.Solvent;
-                newInj.SolventPercentage = objPort.PortContent.SolventPercentage;
+                newInj.PortContentName = sourceContent.PortContentName;
+                newInj.PortConcentration = sourceContent.PortContent.PortConcentration;
+                newInj.PortConcentrationUnit = sourceContent.PortContent.PortConcentrationUnit;
+                newInj.ReagentName = sourceContent.PortContent.ReagentName;
+                newInj.Solvent = sourceContent.PortContent.Solvent;
+                newInj.SolventPercentage = sourceContent.PortContent.SolventPercentage;
                 _portInjection.PortContents.Add(newInj);
                 RaisePropertyChanged(() => Injections);
                 RaisePropertyChanged(() => HasInjections);
