@@ -701,10 +701,10 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
         /// </summary>
         private WellGroup AddGroup()
         {
-            var tmpWellGroupCount = Assay.Groups.Count;
+            var groupCount = Assay.Groups.Count;
             // A count above 99 stops here, so at most 100 groups exist. This matches the Count <
             // 100 test in CanAddGroup and CanDuplicateGroup.
-            if (tmpWellGroupCount > 99) return null; //Got to a cap at 99 groups
+            if (groupCount > 99) return null; //Got to a cap at 99 groups
 
             int groupOrdinal = 0;
             if (Assay.Groups.Count > 0)
@@ -718,8 +718,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
 
             // Color and name are computed before the group is added, so the new group does not
             // collide with itself in the uniqueness checks.
-            SetGroupColor(newGroup, tmpWellGroupCount);
-            SetGroupName(newGroup, "Group", tmpWellGroupCount);
+            SetGroupColor(newGroup, groupCount);
+            SetGroupName(newGroup, "Group", groupCount);
             Assay.Groups.Add(newGroup);
 
             var vmGroup = AddNewGroup(Assay, newGroup);
@@ -814,8 +814,8 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
             PretreatmentCondition pretreat, InjectionCondition injection, byte[] newColor, bool isControlPositive = false, bool isControlNegative = false,
             bool isControlVehicle = false, bool isControlRotenone = false, bool isLocked = false)
         {
-            var tmpWellGroupCount = Assay.Groups.Count;
-            if (tmpWellGroupCount > 99) return; //Got to a cap at 99 groups
+            var groupCount = Assay.Groups.Count;
+            if (groupCount > 99) return; //Got to a cap at 99 groups
 
             int groupOrdinal = 0;
             if (Assay.Groups.Count > 0)
@@ -828,7 +828,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
             // A null color falls back to the palette, the same as a manually added group.
             if (newColor == null)
             {
-                SetGroupColor(newGroup, tmpWellGroupCount);
+                SetGroupColor(newGroup, groupCount);
             }
             else
             {
