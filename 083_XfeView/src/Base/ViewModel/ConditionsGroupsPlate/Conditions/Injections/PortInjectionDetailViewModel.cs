@@ -361,10 +361,10 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Injections
             // earlier property access having set the field.
             var result = _catalogDataService.Exist<Compound>(element);
 
-            string strMessageBoxMessage = "Compound " + name + " exists in the Compound catalog. Do you want to use the content of the catalog?";
+            string question = "Compound " + name + " exists in the Compound catalog. Do you want to use the content of the catalog?";
             if (result)
             {
-                if (this.DialogService.Question("Compound Catalog", strMessageBoxMessage, "Yes", "No"))
+                if (this.DialogService.Question("Compound Catalog", question, "Yes", "No"))
                 {
                     // Loading happens through a callback, so the fields may change after this
                     // method has returned.
