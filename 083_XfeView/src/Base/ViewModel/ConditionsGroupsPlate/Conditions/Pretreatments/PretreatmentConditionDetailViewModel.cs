@@ -496,7 +496,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
             {
                 TraceHelper.WriteInfo("ExecuteSavePretreatmentCommand;");
 
-                var pretratment = new Pretreatment
+                var pretreatment = new Pretreatment
                 {
                     Name = ConditionName,
                     Details = Description,
@@ -509,7 +509,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions.Pretreatments
 
                 // Passing false to Save tells the service not to send an event for this save.
                 // LoadData then rebuilds the library lists by itself.
-                CatalogDataService.Save<Pretreatment>(pretratment, false);
+                CatalogDataService.Save<Pretreatment>(pretreatment, false);
                 LoadData();
             }
             catch (Exception ex)
