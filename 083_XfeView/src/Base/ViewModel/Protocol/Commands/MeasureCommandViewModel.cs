@@ -28,8 +28,8 @@ namespace Xfe.View.Base.ViewModel.Protocol.Commands
         {
             get
             {
-                int reducedAssayDuration = assayInstrument.AssayDurationLimitInHours;
-                return "This step cannot be added to the Instrument Protocol. The maximum total time for an assay is " + reducedAssayDuration.ToString() + " hours.";
+                int limitInHours = assayInstrument.AssayDurationLimitInHours;
+                return "This step cannot be added to the Instrument Protocol. The maximum total time for an assay is " + limitInHours.ToString() + " hours.";
             }
         }
 
