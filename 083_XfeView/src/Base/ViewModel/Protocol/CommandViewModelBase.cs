@@ -48,8 +48,8 @@ namespace Xfe.View.Base.ViewModel.Protocol
       // h limit gives 13 h and is refused.
       var totalDuration = AssayHelper.GetAssayTotalTimeDuration(Assay);
       totalDuration += duration;
-      var time = assayInstrument.AssayDurationLimitInHours;
-      if (totalDuration.TotalHours > time)
+      var limitInHours = assayInstrument.AssayDurationLimitInHours;
+      if (totalDuration.TotalHours > limitInHours)
       {
         return false;
       }
