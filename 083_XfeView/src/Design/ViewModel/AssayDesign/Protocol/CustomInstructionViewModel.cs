@@ -65,9 +65,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
                 var instruction = (CustomCycleInstruction)obj.Instruction;
 
                 // make a deep copy of the model
-                var newInstruction = new CustomCycleInstruction { InstructionName = instruction.InstructionName };
-
-                _customCycleModel = newInstruction;
+                _customCycleModel = new CustomCycleInstruction { InstructionName = instruction.InstructionName };
 
                 foreach (var cmd in instruction.InstrumentCommands)
                 {
