@@ -307,8 +307,7 @@ namespace Xfe.View.Design.ViewModel.AssayDesign.Protocol
         {
             try
             {
-                var associatedPorts = AssociatedPorts;
-                foreach (var portInfoViewModel in associatedPorts)
+                foreach (var portInfoViewModel in AssociatedPorts)
                 {
                     portInfoViewModel.UpdateInjectionInfo();
                 }
