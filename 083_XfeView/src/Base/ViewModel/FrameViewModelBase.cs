@@ -645,8 +645,7 @@ namespace Xfe.View.Base.ViewModel
         {
             try
             {
-                var regions = RegionManager.Regions;
-                foreach (var v in regions[Regions.WorkspaceRegion.ToString()].Views)
+                foreach (var v in RegionManager.Regions[Regions.WorkspaceRegion.ToString()].Views)
                 {
                     if (v != null)
                     {
