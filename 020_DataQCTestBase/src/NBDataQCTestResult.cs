@@ -475,20 +475,20 @@ namespace DataQCTestBase
             ResultsCollection.Clear();
             ResultsCollectionLevel.Clear();
 
-            NBQCResult qcResult1 = new NBQCResult();
-            qcResult1.Description = "OCR Avg (plate)";
-            NBQCResult qcResult2 = new NBQCResult();
-            qcResult2.Description = "OCR CV% (plate)";
-            NBQCResult qcResult3 = new NBQCResult();
-            qcResult3.Description = "pH gain calculated (plate)";
-            NBQCResult qcResult4 = new NBQCResult();
-            qcResult4.Description = "pH gain CV% (plate)";
-            NBQCResult qcResult5 = new NBQCResult();
-            qcResult5.Description = "O2 Level (well)";
-            NBQCResult qcResult6 = new NBQCResult();
-            qcResult6.Description = "OCR (well)";
-            NBQCResult qcResult7 = new NBQCResult();
-            qcResult7.Description = "pH Level (well)";
+            NBQCResult ocrAvgResult = new NBQCResult();
+            ocrAvgResult.Description = "OCR Avg (plate)";
+            NBQCResult ocrCVResult = new NBQCResult();
+            ocrCVResult.Description = "OCR CV% (plate)";
+            NBQCResult pHGainResult = new NBQCResult();
+            pHGainResult.Description = "pH gain calculated (plate)";
+            NBQCResult pHGainCVResult = new NBQCResult();
+            pHGainCVResult.Description = "pH gain CV% (plate)";
+            NBQCResult o2LevelResult = new NBQCResult();
+            o2LevelResult.Description = "O2 Level (well)";
+            NBQCResult wellOcrResult = new NBQCResult();
+            wellOcrResult.Description = "OCR (well)";
+            NBQCResult pHLevelResult = new NBQCResult();
+            pHLevelResult.Description = "pH Level (well)";
 
             double range;
             double rangeMax;
@@ -500,19 +500,19 @@ namespace DataQCTestBase
             range = RateRangeMin("OCR");
             rangeMax = RateRangeMax("OCR");
             tempStr = range.ToString("F0") + "-" + rangeMax.ToString("F0") + " pmol/min";
-            qcResult1.Target = tempStr;
+            ocrAvgResult.Target = tempStr;
 
             range = CVRange("OCR");
             double pHGainCVRange = this.pHGainCVRange;
-            qcResult3.Target = ">= " + this.pHGainMinimum.ToString("F0") + " cnts/min";
-            qcResult2.Target = "< " + range.ToString("F0") + "%";
-            qcResult4.Target = "< " + pHGainCVRange.ToString("F0") + "%";
+            pHGainResult.Target = ">= " + this.pHGainMinimum.ToString("F0") + " cnts/min";
+            ocrCVResult.Target = "< " + range.ToString("F0") + "%";
+            pHGainCVResult.Target = "< " + pHGainCVRange.ToString("F0") + "%";
 
             range = LevelRange("O2");
             considerPos = LevelRangePos("pH");
             considerNeg = LevelRangeNeg("pH");
-            qcResult5.Target = "151.69 ±" + range.ToString("F1") + "mmHg";
-            qcResult7.Target = "7.40 +" + considerPos.ToString("F1") + " -" + considerNeg.ToString("F1") + " pH";
+            o2LevelResult.Target = "151.69 ±" + range.ToString("F1") + "mmHg";
+            pHLevelResult.Target = "7.40 +" + considerPos.ToString("F1") + " -" + considerNeg.ToString("F1") + " pH";
 
             // The displayed level value is compared with these upper limits so that a truncated
             // reading sitting exactly on the limit does not print as in range.
@@ -521,27 +521,27 @@ namespace DataQCTestBase
 
             // set up level target
             range = WellRateRangeMin("OCR");
-            qcResult6.Target = "> " + range.ToString("F1") + " pmol/min";
+            wellOcrResult.Target = "> " + range.ToString("F1") + " pmol/min";
 
             // set up plate results
             double result = PlateRate("OCR");
-            qcResult1.Result = result.ToString("F1");
-            qcResult1.Status = PlateRateSuccess("OCR");
+            ocrAvgResult.Result = result.ToString("F1");
+            ocrAvgResult.Status = PlateRateSuccess("OCR");
 
             result = PlateCV("OCR");
-            qcResult2.Result = result.ToString("F1");
-            qcResult2.Status = PlateCVSuccess("OCR");
+            ocrCVResult.Result = result.ToString("F1");
+            ocrCVResult.Status = PlateCVSuccess("OCR");
 
             result = this.pHGain;
-            qcResult3.Result = result.ToString("F1");
-            qcResult3.Status = pHGainSuccess;
+            pHGainResult.Result = result.ToString("F1");
+            pHGainResult.Status = pHGainSuccess;
 
             result = this.pHGainCV;
-            qcResult4.Result = result.ToString("F1");
-            qcResult4.Status = pHGainCVSuccess;
+            pHGainCVResult.Result = result.ToString("F1");
+            pHGainCVResult.Status = pHGainCVSuccess;
 
             int numBadWells = NumBadWellsRate("OCR");
-            qcResult6.Status = PlateWellRateSuccess("OCR");
+            wellOcrResult.Status = PlateWellRateSuccess("OCR");
 
             // Start value for the minimum search; if every well is skipped, or none is below it,
             // the row reports 10000 with an empty well label.
@@ -634,41 +634,41 @@ namespace DataQCTestBase
                 }
             }
 
-            qcResult6.Result = "Min OCR = " + minRate.ToString("F1") + " pmol/min at well (" + minRateWell + ")";
+            wellOcrResult.Result = "Min OCR = " + minRate.ToString("F1") + " pmol/min at well (" + minRateWell + ")";
 
             numBadWells = NumBadWellsLevel("pH");
-            qcResult7.Status = PlateWellLevelSuccess("pH");
+            pHLevelResult.Status = PlateWellLevelSuccess("pH");
             // A failing level row is still passed when there are at most two outlier wells and
             // each of them passes the well rate check.
-            if (!qcResult7.Status && _numOutliers <= 2 && !failedRate.Contains(false))
-                qcResult7.Status = true;
+            if (!pHLevelResult.Status && _numOutliers <= 2 && !failedRate.Contains(false))
+                pHLevelResult.Status = true;
             // Failing well text is only shown when the per-analyte count sees a failure; the count
             // is never negative, so one of the two branches always sets the result.
             if (numBadWells >= 1)
             {
-                qcResult7.Result = failedWellsPH;
+                pHLevelResult.Result = failedWellsPH;
             }
             else if (numBadWells == 0)
-                qcResult7.Result = "Pass";
+                pHLevelResult.Result = "Pass";
 
             numBadWells = NumBadWellsLevel("O2");
-            qcResult5.Status = PlateWellLevelSuccess("O2");
-            if (!qcResult5.Status && _numOutliers <= 2 && !failedRate.Contains(false))
-                qcResult5.Status = true;
+            o2LevelResult.Status = PlateWellLevelSuccess("O2");
+            if (!o2LevelResult.Status && _numOutliers <= 2 && !failedRate.Contains(false))
+                o2LevelResult.Status = true;
             if (numBadWells >= 1)
             {
-                qcResult5.Result = failedWellsO2;
+                o2LevelResult.Result = failedWellsO2;
             }
             else if (numBadWells == 0)
-                qcResult5.Result = "Pass";
+                o2LevelResult.Result = "Pass";
 
-            ResultsCollection.Add(qcResult1);
-            ResultsCollection.Add(qcResult2);
-            ResultsCollection.Add(qcResult3);
-            ResultsCollection.Add(qcResult4);
-            ResultsCollectionLevel.Add(qcResult5);
-            ResultsCollection.Add(qcResult6);
-            ResultsCollectionLevel.Add(qcResult7);
+            ResultsCollection.Add(ocrAvgResult);
+            ResultsCollection.Add(ocrCVResult);
+            ResultsCollection.Add(pHGainResult);
+            ResultsCollection.Add(pHGainCVResult);
+            ResultsCollectionLevel.Add(o2LevelResult);
+            ResultsCollection.Add(wellOcrResult);
+            ResultsCollectionLevel.Add(pHLevelResult);
 
             return TestSuccess;
         }
