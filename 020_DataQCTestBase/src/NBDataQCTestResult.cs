@@ -92,18 +92,14 @@ namespace DataQCTestBase
             _pHGainCV = 0.0;
             double? newValue;
 
-            string kitLotNumber;
-
             double range, rangeMin, rangeMax;
 
             this.TestDate = Assay.LastRunOn.GetValueOrDefault();
             this.InstrumentSerial = Assay.InstrumentSerialNumber;
             newValue = AssayHelper.GetAssayExtraParameterByName(Assay, "QCAssayKitLotNumber");
-            if (newValue.HasValue && newValue.HasValue)
+            if (newValue.HasValue)
             {
-                double val = newValue.Value;
-                kitLotNumber = val.ToString();
-                this.KitLotNumber = kitLotNumber;
+                this.KitLotNumber = newValue.Value.ToString();
             }
             else
                 this.KitLotNumber = "";
@@ -260,8 +256,7 @@ namespace DataQCTestBase
             }
             _wellCalibration.Add("pH", callibrationQual);
 
-            XfeAssay nbAssay = Assay;
-            _backgroundWells = AssayHelper.GetBackgroundWells(nbAssay);
+            _backgroundWells = AssayHelper.GetBackgroundWells(Assay);
         }
 
         #endregion
@@ -494,19 +489,16 @@ namespace DataQCTestBase
             double rangeMax;
             double considerPos;
             double considerNeg;
-            string tempStr;
-            
+
             // set up rate target
             range = RateRangeMin("OCR");
             rangeMax = RateRangeMax("OCR");
-            tempStr = range.ToString("F0") + "-" + rangeMax.ToString("F0") + " pmol/min";
-            ocrAvgResult.Target = tempStr;
+            ocrAvgResult.Target = range.ToString("F0") + "-" + rangeMax.ToString("F0") + " pmol/min";
 
             range = CVRange("OCR");
-            double pHGainCVRange = this.pHGainCVRange;
             pHGainResult.Target = ">= " + this.pHGainMinimum.ToString("F0") + " cnts/min";
             ocrCVResult.Target = "< " + range.ToString("F0") + "%";
-            pHGainCVResult.Target = "< " + pHGainCVRange.ToString("F0") + "%";
+            pHGainCVResult.Target = "< " + this.pHGainCVRange.ToString("F0") + "%";
 
             range = LevelRange("O2");
             considerPos = LevelRangePos("pH");
