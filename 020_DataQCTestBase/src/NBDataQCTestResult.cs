@@ -134,7 +134,7 @@ namespace DataQCTestBase
             rangeMin = Assay.ExtraParameters[0].Value / 2.0;
             _wellRateRangeMin.Add("OCR", rangeMin);
 
-            IDataQCTestResult _result = Test.CurrentTestResult;
+            IDataQCTestResult currentResult = Test.CurrentTestResult;
             List<IQCWellResult> wellsResults;
 
             double double_value;
@@ -144,25 +144,25 @@ namespace DataQCTestBase
             // Plate-level values are read from the second well entry's first QC result, so each of
             // these results must hold at least two entries; a zero confidence there fails the
             // whole test.
-            wellsResults = _result.GetWellsResults("OCR:Plate Activity Test");
+            wellsResults = currentResult.GetWellsResults("OCR:Plate Activity Test");
             double_value = wellsResults[1].QCResults[0].TestValue;
             _plateRate.Add("OCR", double_value);
             if (wellsResults[1].QCResults[0].Confidence == 0)
                 TestSuccess = false;
 
-            wellsResults = _result.GetWellsResults("OCR:Rate CV Test");
+            wellsResults = currentResult.GetWellsResults("OCR:Rate CV Test");
             double_value = wellsResults[1].QCResults[0].TestValue;
             _plateCV.Add("OCR", double_value);
             if (wellsResults[1].QCResults[0].Confidence == 0)
                 TestSuccess = false;
 
-            wellsResults = _result.GetWellsResults("pH:Plate Gain Test");
+            wellsResults = currentResult.GetWellsResults("pH:Plate Gain Test");
             double_value = wellsResults[1].QCResults[0].TestValue;
             _pHGain = double_value;
             if (wellsResults[1].QCResults[0].Confidence == 0)
                 TestSuccess = false;
 
-            wellsResults = _result.GetWellsResults("pH:Gain CV Test");
+            wellsResults = currentResult.GetWellsResults("pH:Gain CV Test");
             double_value = wellsResults[1].QCResults[0].TestValue;
             _pHGainCV = double_value;
             if (wellsResults[1].QCResults[0].Confidence == 0)
@@ -170,7 +170,7 @@ namespace DataQCTestBase
 
             // Values are flattened in result order, skipping wells with no results, so a list
             // index matches a plate well index only when every well has results.
-            wellsResults = _result.GetWellsResults("O2:Level Test");
+            wellsResults = currentResult.GetWellsResults("O2:Level Test");
             List<double> well_double_values = new List<double>();
             foreach (IQCWellResult well_result in wellsResults)
             {
@@ -184,7 +184,7 @@ namespace DataQCTestBase
             }
             _wellLevel.Add("O2", well_double_values);
 
-            wellsResults = _result.GetWellsResults("OCR:Well Rate Test");
+            wellsResults = currentResult.GetWellsResults("OCR:Well Rate Test");
             well_double_values = new List<double>();
             foreach (IQCWellResult well_result in wellsResults)
             {
@@ -203,7 +203,7 @@ namespace DataQCTestBase
             _wellRate.Add("OCR", well_double_values);
 
 
-            wellsResults = _result.GetWellsResults("pH:Level Test");
+            wellsResults = currentResult.GetWellsResults("pH:Level Test");
             well_double_values = new List<double>();
             foreach (IQCWellResult well_result in wellsResults)
             {
