@@ -43,7 +43,7 @@ namespace DataQCTestBase
 
         private List<NotRunError> _notRunError = new List<NotRunError>();
 
-        private List<NotRunError> _notRunError2 = new List<NotRunError>();
+        private List<NotRunError> _notRunErrorsToReport = new List<NotRunError>();
 
         [Import]
         public IAppAndInstrumentLocator AppAndInstrumentLocator { get; set; }
@@ -204,8 +204,8 @@ namespace DataQCTestBase
 
             // Starts from the init errors found by GetAvailableTests. Tests that then report
             // not-run entries add to this list.
-            _notRunError2.Clear();
-            _notRunError2.AddRange(_notRunError);
+            _notRunErrorsToReport.Clear();
+            _notRunErrorsToReport.AddRange(_notRunError);
 
             _currentAssayName = Path.GetFileName(Assay.FileName);
             _currentAssay = Assay;
@@ -402,7 +402,7 @@ namespace DataQCTestBase
                     // Grab the tests that have not run. There may have been some in the previous tests list.
                     if ((_CurrentTestList[_CurrentTestIndex] as DataQCTestBaseClass).ListOfNotRun.Count > 0)
                     {
-                        _notRunError2.AddRange((_CurrentTestList[_CurrentTestIndex] as DataQCTestBaseClass).ListOfNotRun);
+                        _notRunErrorsToReport.AddRange((_CurrentTestList[_CurrentTestIndex] as DataQCTestBaseClass).ListOfNotRun);
                     }
                     // This is the last test in the list
                     if (_CurrentTestIndex + 1 >= _CurrentTestList.Count)
@@ -888,7 +888,7 @@ namespace DataQCTestBase
             // Leaves two blank rows before the not-run section.
             refrow = refrow + 2;
 
-            refrow = (uint)WriteTestsNotRun(sname, (int)refrow, _notRunError2);
+            refrow = (uint)WriteTestsNotRun(sname, (int)refrow, _notRunErrorsToReport);
 
             WriteNotes(sname, (int)refrow, (Assay as XfeAssay).DataQCNotes);
         }
