@@ -133,15 +133,15 @@ namespace DataQCTestBase
         /// </summary>
         public List<IDataQCTestInterface> GetAvailableTests(IXfeAssay Assay)
         {
-            List<IDataQCTestInterface> _AvailableTests = new List<IDataQCTestInterface>();
+            List<IDataQCTestInterface> availableTests = new List<IDataQCTestInterface>();
 
-            XfeAssay ass = Assay as XfeAssay;
+            XfeAssay xfeAssay = Assay as XfeAssay;
 
             // With no plate tick data, nothing is initialized and the earlier not-run list is left
             // as it was.
-            if (ass.AssayDataSet.PlateTickDataSets.Count == 0)
+            if (xfeAssay.AssayDataSet.PlateTickDataSets.Count == 0)
             {
-                return _AvailableTests;
+                return availableTests;
             }
 
             _notRunError.Clear();
@@ -150,7 +150,7 @@ namespace DataQCTestBase
             {
                 if (test.InitializeTest(Assay, true, noMessage))
                 {
-                    _AvailableTests.Add(test);
+                    availableTests.Add(test);
                 }
                 else
                 {
@@ -167,7 +167,7 @@ namespace DataQCTestBase
             LoadTestsConfiguration();
             SaveTestsConfiguration();
 
-            return _AvailableTests;
+            return availableTests;
 
         }
 
