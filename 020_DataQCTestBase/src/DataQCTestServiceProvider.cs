@@ -1330,22 +1330,22 @@ namespace DataQCTestBase
                                 // Temperature is read at well 0 and stored with index -1, to mark
                                 // data for the whole test.
                                 QCReportData qcrd = new QCReportData(TestName, -1); //-1 for the test level data
-                                foreach (KeyValuePair<string, SubtestInfo> idit in (test as DataQCTestBaseClass).SubTestsInfoList)
+                                foreach (KeyValuePair<string, SubtestInfo> subTest in (test as DataQCTestBaseClass).SubTestsInfoList)
                                 {
                                     Dictionary<string, List<string>> errors = new Dictionary<string, List<string>>();
                                     Dictionary<string, List<string>> warnings = new Dictionary<string, List<string>>();
-                                    foreach (string ResultKeyItem in idit.Value.ResultKeys)
+                                    foreach (string ResultKeyItem in subTest.Value.ResultKeys)
                                     {
-                                        List<string> errrs = (test as DataQCTestBaseClass).GetWellSubTestErrorDetails(idit.Key, ResultKeyItem, 0, sTestResult); //well 0
-                                        List<int> errrsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasErrorList(idit.Key, ResultKeyItem, 0, sTestResult);
+                                        List<string> errrs = (test as DataQCTestBaseClass).GetWellSubTestErrorDetails(subTest.Key, ResultKeyItem, 0, sTestResult); //well 0
+                                        List<int> errrsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasErrorList(subTest.Key, ResultKeyItem, 0, sTestResult);
                                         if (errrs.Count > 0)
                                         {
                                             errors.Add(ResultKeyItem, errrs);
-                                            qcrd.AddErrors(idit.Key, errrs, errrsmeas);
+                                            qcrd.AddErrors(subTest.Key, errrs, errrsmeas);
                                         }
 
-                                        List<string> wrngs = (test as DataQCTestBaseClass).GetWellSubTestWarningDetails(idit.Key, ResultKeyItem, 0, sTestResult); //well 0
-                                        List<int> wrngsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasWarningList(idit.Key, ResultKeyItem, 0, sTestResult);
+                                        List<string> wrngs = (test as DataQCTestBaseClass).GetWellSubTestWarningDetails(subTest.Key, ResultKeyItem, 0, sTestResult); //well 0
+                                        List<int> wrngsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasWarningList(subTest.Key, ResultKeyItem, 0, sTestResult);
                                         if (wrngs.Count > 0)
                                         {
                                             warnings.Add(ResultKeyItem, wrngs);
@@ -1394,17 +1394,17 @@ namespace DataQCTestBase
                                     }
                                     QCReportData qcrd = new QCReportData(TestName, wellIndex);
 
-                                    foreach (KeyValuePair<string, SubtestInfo> idit in (test as DataQCTestBaseClass).SubTestsInfoList) //the subtest info
+                                    foreach (KeyValuePair<string, SubtestInfo> subTest in (test as DataQCTestBaseClass).SubTestsInfoList) //the subtest info
                                     {
                                         Dictionary<string, List<string>> errors = new Dictionary<string, List<string>>();
                                         Dictionary<string, List<string>> warnings = new Dictionary<string, List<string>>();
 
-                                        foreach (string ResultKeyItem in idit.Value.ResultKeys)
+                                        foreach (string ResultKeyItem in subTest.Value.ResultKeys)
                                         {
-                                            List<string> errrs = (test as DataQCTestBaseClass).GetWellSubTestErrorDetails(idit.Key, ResultKeyItem, wellIndex, sTestResult);
-                                            List<int> errrsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasErrorList(idit.Key, ResultKeyItem, wellIndex, sTestResult);
-                                            List<string> testname2 = new List<string>();
-                                            List<int> errrsmeas2 = new List<int>();
+                                            List<string> errrs = (test as DataQCTestBaseClass).GetWellSubTestErrorDetails(subTest.Key, ResultKeyItem, wellIndex, sTestResult);
+                                            List<int> errrsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasErrorList(subTest.Key, ResultKeyItem, wellIndex, sTestResult);
+                                            List<string> uniqueErrors = new List<string>();
+                                            List<int> uniqueErrorMeas = new List<int>();
                                             if (errrs.Count > 0)
                                             {
                                                 // Drops messages that repeat a measurement value and
@@ -1413,21 +1413,21 @@ namespace DataQCTestBase
                                                 int index = 0;
                                                 foreach (int a in errrsmeas)
                                                 {
-                                                    if (!errrsmeas2.Contains(a))
+                                                    if (!uniqueErrorMeas.Contains(a))
                                                     {
-                                                        errrsmeas2.Add(a);
-                                                        testname2.Add(errrs[index]);
+                                                        uniqueErrorMeas.Add(a);
+                                                        uniqueErrors.Add(errrs[index]);
                                                     }
                                                     index++;
                                                 }
-                                                errors.Add(ResultKeyItem, testname2);
+                                                errors.Add(ResultKeyItem, uniqueErrors);
 
-                                                qcrd.AddErrors(idit.Key, testname2, errrsmeas2); //add it to the report for the well!
+                                                qcrd.AddErrors(subTest.Key, uniqueErrors, uniqueErrorMeas); //add it to the report for the well!
                                                 // An error counts as a calibration error (code 1)
                                                 // when the test or the sub-test is Calibration. Any
                                                 // other error sets code 0. A later error overwrites
                                                 // the well's earlier code.
-                                                if (TestName != "Calibration" && idit.Key != "Calibration")
+                                                if (TestName != "Calibration" && subTest.Key != "Calibration")
                                                 {
                                                     //otherwise calib errors are just warnings when used for creating wells w errors
                                                     if (!_wellsErrorTypes.ContainsKey(wellIndex))
@@ -1453,26 +1453,26 @@ namespace DataQCTestBase
 
                                             }
 
-                                            List<string> wrngs = (test as DataQCTestBaseClass).GetWellSubTestWarningDetails(idit.Key, ResultKeyItem, wellIndex, sTestResult);
-                                            List<int> wrngsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasWarningList(idit.Key, ResultKeyItem, wellIndex, sTestResult);
-                                            List<string> testnamew2 = new List<string>();
-                                            List<int> wrngsmeas2 = new List<int>();
+                                            List<string> wrngs = (test as DataQCTestBaseClass).GetWellSubTestWarningDetails(subTest.Key, ResultKeyItem, wellIndex, sTestResult);
+                                            List<int> wrngsmeas = (test as DataQCTestBaseClass).GetWellSubTestMeasWarningList(subTest.Key, ResultKeyItem, wellIndex, sTestResult);
+                                            List<string> uniqueWarnings = new List<string>();
+                                            List<int> uniqueWarningMeas = new List<int>();
                                             if (wrngs.Count > 0)
                                             {
                                                 int index2 = 0;
                                                 foreach (int b in wrngsmeas)
                                                 {
-                                                    if (!wrngsmeas2.Contains(b))
+                                                    if (!uniqueWarningMeas.Contains(b))
                                                     {
-                                                        wrngsmeas2.Add(b);
-                                                        testnamew2.Add(wrngs[index2]);
+                                                        uniqueWarningMeas.Add(b);
+                                                        uniqueWarnings.Add(wrngs[index2]);
                                                     }
                                                     index2++;
                                                 }
-                                                warnings.Add(ResultKeyItem, testnamew2);
+                                                warnings.Add(ResultKeyItem, uniqueWarnings);
 
 
-                                                qcrd.AddWarnings(idit.Key, testnamew2, wrngsmeas2);
+                                                qcrd.AddWarnings(subTest.Key, uniqueWarnings, uniqueWarningMeas);
                                                 // A warning only sets code 2 when the well has no
                                                 // code yet, so it never hides an error already
                                                 // recorded.
