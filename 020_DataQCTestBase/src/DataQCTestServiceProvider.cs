@@ -675,7 +675,7 @@ namespace DataQCTestBase
                 {
                     if (_xlsxwrapper != null) _xlsxwrapper.Document.WorkbookPart.Workbook.Save();
 
-                    ((IDisposable)_xlsxwrapper).Dispose();
+                    _xlsxwrapper.Dispose();
                 }
             }
         }
@@ -1265,7 +1265,7 @@ namespace DataQCTestBase
             _xlsxwrapper.SetValueForNamedRange("NUM_ERROR_CELL", numErrors, null);
             _xlsxwrapper.SetValueForNamedRange("USEO2", useO2.ToString(), null);
             _xlsxwrapper.SetValueForNamedRange("USEPH", usepH.ToString(), null);
-            _xlsxwrapper.SetValueForNamedRange("USENORMALIZATION", (object)UseNormalization.ToString(), null);
+            _xlsxwrapper.SetValueForNamedRange("USENORMALIZATION", UseNormalization.ToString(), null);
 
             DefinedNameVal dnv = Xlsxwrapper.GetDefinedNameByKey("NUM_ERROR_CELL");
             uint refrow = (uint.Parse(dnv.StartRow)) + 2;
