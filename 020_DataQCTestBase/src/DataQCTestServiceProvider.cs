@@ -1516,7 +1516,6 @@ namespace DataQCTestBase
         /// </summary>
         public bool ModifyTestParameter(string TestName, string ParameterName, object Value)
         {
-            bool Success = false;
             foreach (IDataQCTestInterface test in AppAndInstrumentLocator.DataQCTests)
             {
                 if (String.Equals(test.TestName, TestName))
@@ -1526,7 +1525,7 @@ namespace DataQCTestBase
                 }
             }
 
-            return Success;
+            return false;
         }
 
         /// <summary>
