@@ -919,13 +919,13 @@ namespace DataQCTestBase
             StartRow++;
 
 
-            foreach (NotRunError ne1 in TestsNotRun)
+            foreach (NotRunError notRunError in TestsNotRun)
             {
-                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol), uint.Parse(StartRow.ToString()), ne1.TestName, StyleMap["NORMAL_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 1), uint.Parse(StartRow.ToString()), ne1.SubTestName, StyleMap["NORMAL_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 2), uint.Parse(StartRow.ToString()), ne1.Analyte, StyleMap["NORMAL_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 3), uint.Parse(StartRow.ToString()), ne1.GroupName, StyleMap["NORMAL_STYLE"]);
-                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 4), uint.Parse(StartRow.ToString()), ne1.Message, StyleMap["NORMAL_STYLE"]);
+                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol), uint.Parse(StartRow.ToString()), notRunError.TestName, StyleMap["NORMAL_STYLE"]);
+                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 1), uint.Parse(StartRow.ToString()), notRunError.SubTestName, StyleMap["NORMAL_STYLE"]);
+                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 2), uint.Parse(StartRow.ToString()), notRunError.Analyte, StyleMap["NORMAL_STYLE"]);
+                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 3), uint.Parse(StartRow.ToString()), notRunError.GroupName, StyleMap["NORMAL_STYLE"]);
+                Xlsxwrapper.SetValue(sheetName, OpenXMLUtil.ColumnNumberToLabel(startcol + 4), uint.Parse(StartRow.ToString()), notRunError.Message, StyleMap["NORMAL_STYLE"]);
                 StartRow++;
             }
 
@@ -1038,7 +1038,7 @@ namespace DataQCTestBase
                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, s, StyleMap["GRID_STYLE"]);
                                 // The five cells covered by the merge still get empty values with
                                 // the grid style, so the merged block has a border all round.
-                                for (int ic2 = 0; ic2 < 5; ic2++)
+                                for (int coveredCell = 0; coveredCell < 5; coveredCell++)
                                 {
                                     c = c + 1;
                                     Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, "", StyleMap["GRID_STYLE"]);
@@ -1135,7 +1135,7 @@ namespace DataQCTestBase
                                             {
                                                 Xlsxwrapper.MergeCells(sheetname, (int)refrow, c, (int)refrow, c + 5);
                                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, s, StyleMap["GRID_STYLE"]);
-                                                for (int ic2 = 0; ic2 < 5; ic2++)
+                                                for (int coveredCell = 0; coveredCell < 5; coveredCell++)
                                                 {
                                                     c = c + 1;
                                                     Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, "", StyleMap["GRID_STYLE"]);
@@ -1185,7 +1185,7 @@ namespace DataQCTestBase
                                             c = 7;
                                             Xlsxwrapper.MergeCells(sheetname, (int)refrow, c, (int)refrow, c + 5);
                                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, s, StyleMap["GRID_STYLE"]);
-                                            for (int ic2 = 0; ic2 < 5; ic2++)
+                                            for (int coveredCell = 0; coveredCell < 5; coveredCell++)
                                             {
                                                 c = c + 1;
                                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, "", StyleMap["GRID_STYLE"]);
@@ -1228,7 +1228,7 @@ namespace DataQCTestBase
                             c = 7;
                             Xlsxwrapper.MergeCells(sheetname, (int)refrow, c, (int)refrow, c + 5);
                             Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, "N/A", StyleMap["GRID_STYLE"]);
-                            for (int ic2 = 0; ic2 < 5; ic2++)
+                            for (int coveredCell = 0; coveredCell < 5; coveredCell++)
                             {
                                 c = c + 1;
                                 Xlsxwrapper.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(c), refrow, "", StyleMap["GRID_STYLE"]);
