@@ -692,8 +692,8 @@ namespace DataQCTestBase
 
             // Builds the "key:subtest" result name, for example "OCR:Drift", and passes it to the
             // overload that subclasses override.
-            string index = key + ":" + SubTestName;
-            return GetWellSubTestErrorDetails(index, WellIndex, results);
+            string resultName = key + ":" + SubTestName;
+            return GetWellSubTestErrorDetails(resultName, WellIndex, results);
         }
         public virtual List<string> GetWellSubTestErrorDetails(string SubTestName, int WellIndex, IDataQCTestResult results = null)
         {
@@ -703,8 +703,8 @@ namespace DataQCTestBase
 
         public List<int> GetWellSubTestMeasErrorList(string SubTestName, string key, int WellIndex, IDataQCTestResult results = null)
         {
-            string index = key + ":" + SubTestName;
-            return GetWellSubTestMeasErrorList(index, WellIndex, results);
+            string resultName = key + ":" + SubTestName;
+            return GetWellSubTestMeasErrorList(resultName, WellIndex, results);
 
         }
         public virtual List<int> GetWellSubTestMeasErrorList(string SubTestName, int WellIndex, IDataQCTestResult results = null)
@@ -716,15 +716,15 @@ namespace DataQCTestBase
 
         public List<string> GetWellSubTestWarningDetails(string SubTestName, string key, int WellIndex, IDataQCTestResult results = null)
         {
-            string index = key + ":" + SubTestName;
-            return GetWellSubTestWarningDetails(index, WellIndex, results);
+            string resultName = key + ":" + SubTestName;
+            return GetWellSubTestWarningDetails(resultName, WellIndex, results);
 
         }
         public List<int> GetWellSubTestMeasWarningList(string SubTestName, string key, int WellIndex, IDataQCTestResult results = null)
         {
-            string index = key + ":" + SubTestName;
+            string resultName = key + ":" + SubTestName;
 
-            return GetWellSubTestMeasWarningList(index, WellIndex, results);
+            return GetWellSubTestMeasWarningList(resultName, WellIndex, results);
         }
 
         public virtual List<string> GetWellSubTestWarningDetails(string SubTestName, int WellIndex, IDataQCTestResult results = null)
@@ -1012,8 +1012,8 @@ namespace DataQCTestBase
                 foreach (string key in subTest.Value.ResultKeys)
                 {
                     // Unlike ResetTest, this key has no "*" suffix.
-                    string index = key + ":" + subTest.Key;
-                    List<IQCWellResult> resultsList = Results.GetWellsResults(index);
+                    string resultName = key + ":" + subTest.Key;
+                    List<IQCWellResult> resultsList = Results.GetWellsResults(resultName);
 
                     // A group result list is indexed by group ordinal, and a well result list by
                     // plate well index.
@@ -1179,11 +1179,11 @@ namespace DataQCTestBase
 
                 foreach (string key in subTest.Value.ResultKeys)
                 {
-                    string index = key + ":" + subTest.Key;
+                    string resultName = key + ":" + subTest.Key;
                     if (subTest.Value.IsGroupSubTest)
-                        index = index + "*";
+                        resultName = resultName + "*";
 
-                    subTestKeys.Add(index);
+                    subTestKeys.Add(resultName);
                 }
 
             }
@@ -1532,9 +1532,9 @@ namespace DataQCTestBase
             List<IQCWellResult> wellResults;
             if ((dataType == O2Key) || (dataType == OCRKey))
             {
-                String index = O2Key + ":" + subTestName;
+                String resultName = O2Key + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     // SelectedWellIndex must be a valid well index for the plate.
@@ -1544,9 +1544,9 @@ namespace DataQCTestBase
                             numErrors++;
                     }
                 }
-                index = OCRKey + ":" + subTestName;
+                resultName = OCRKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1558,9 +1558,9 @@ namespace DataQCTestBase
             }
             if ((dataType == pHKey) || (dataType == ECARKey))
             {
-                String index = pHKey + ":" + subTestName;
+                String resultName = pHKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1569,9 +1569,9 @@ namespace DataQCTestBase
                             numErrors++;
                     }
                 }
-                index = ECARKey + ":" + subTestName;
+                resultName = ECARKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1600,9 +1600,9 @@ namespace DataQCTestBase
             List<IQCWellResult> wellResults;
             if ((dataType == O2Key) || (dataType == OCRKey))
             {
-                String index = O2Key + ":" + subTestName;
+                String resultName = O2Key + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1612,9 +1612,9 @@ namespace DataQCTestBase
                             numWarnings++;
                     }
                 }
-                index = OCRKey + ":" + subTestName;
+                resultName = OCRKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1627,9 +1627,9 @@ namespace DataQCTestBase
             }
             if ((dataType == pHKey) || (dataType == ECARKey))
             {
-                String index = pHKey + ":" + subTestName;
+                String resultName = pHKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1639,9 +1639,9 @@ namespace DataQCTestBase
                             numWarnings++;
                     }
                 }
-                index = ECARKey + ":" + subTestName;
+                resultName = ECARKey + ":" + subTestName;
 
-                wellResults = Results.GetWellsResults(index);
+                wellResults = Results.GetWellsResults(resultName);
                 if (wellResults != null)
                 {
                     foreach (KeyValuePair<int, QCResult> result in wellResults[SelectedWellIndex].QCResults)
@@ -1675,15 +1675,15 @@ namespace DataQCTestBase
             // The subtest name must be registered, or this indexer throws.
             foreach (string key in SubTestsInfoList[subTestName].ResultKeys)
             {
-                string index = key + ":" + subTestName;
+                string resultName = key + ":" + subTestName;
                 double val = 0.0;
                 if (results == null)
                 {
-                    val = Results.GetWellConfidence(index, wellIndex);
+                    val = Results.GetWellConfidence(resultName, wellIndex);
                 }
                 else
                 {
-                    val = results.GetWellConfidence(index, wellIndex);
+                    val = results.GetWellConfidence(resultName, wellIndex);
                 }
                 if (val < conf)
                 {
