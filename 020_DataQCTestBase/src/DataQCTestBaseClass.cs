@@ -377,7 +377,7 @@ namespace DataQCTestBase
         {
             get
             {
-                return (_Assay as IXfeAssay);
+                return _Assay;
             }
             set
             {
@@ -1156,8 +1156,7 @@ namespace DataQCTestBase
                 resultString = resultString + x.ToString();
             }
 
-            double versionStamp = Convert.ToDouble(resultString, System.Globalization.CultureInfo.InvariantCulture);
-            return versionStamp;
+            return Convert.ToDouble(resultString, System.Globalization.CultureInfo.InvariantCulture);
 
         }
 
@@ -1957,14 +1956,13 @@ namespace DataQCTestBase
             }
             for (uint i = 1; i <= rows; i++)
             {
-                Xlsxwrapper.SetValue(sheetname, columnName, (uint)(rowIndex  + i), Convert.ToChar(64 + i), StyleMap["RIGHT_JUSTIFY_BOLD_STYLE"]);
+                Xlsxwrapper.SetValue(sheetname, columnName, rowIndex + i, Convert.ToChar(64 + i), StyleMap["RIGHT_JUSTIFY_BOLD_STYLE"]);
 
             }
         }
 
         public virtual void WriteErrorsToReport()
         {
-            OpenXMLUtil exporter = Xlsxwrapper;
         }
 
 
