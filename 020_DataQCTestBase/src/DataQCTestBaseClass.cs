@@ -1441,13 +1441,13 @@ namespace DataQCTestBase
                     if (xmlTestNodeName.Contains(" Test"))
                     {
                         int pos = xmlTestNodeName.IndexOf(" Test");
-                        string newStr = xmlTestNodeName.Substring(0, pos);
+                        string pathWithoutTest = xmlTestNodeName.Substring(0, pos);
                         // Joins the text before and after " Test". Five is the length of " Test".
-                        newStr += xmlTestNodeName.Substring(pos + 5, xmlTestNodeName.Length - pos - 5);
+                        pathWithoutTest += xmlTestNodeName.Substring(pos + 5, xmlTestNodeName.Length - pos - 5);
 
                         try
                         {
-                            pNodes = node.SelectNodes(newStr);
+                            pNodes = node.SelectNodes(pathWithoutTest);
                         }
                         catch (Exception)
                         {
@@ -1464,20 +1464,20 @@ namespace DataQCTestBase
                     //First get the param from its name
                     String name = pNode.Attributes["Name"].Value;
                     TraceHelper.WriteDebug("LoadConfiguration; Param Name. " + name);
-                    TestParameter xTemp = GetParameter(name);
+                    TestParameter testParameter = GetParameter(name);
 
                     // Parameters in the file that the test does not define are ignored.
-                    if (xTemp != null)
+                    if (testParameter != null)
                     {
                         //Then set the vale of the parameter by type   (make sure we only have these two types in our test)
-                        if (xTemp.Value is double)
+                        if (testParameter.Value is double)
                         {
                             // Parsed with the invariant culture, so the value must use a dot as
                             // the decimal separator.
                             double value = Convert.ToDouble(pNode.InnerText, System.Globalization.CultureInfo.InvariantCulture);
-                            xTemp.Modify(value);
+                            testParameter.Modify(value);
                         }
-                        else if (xTemp.Value is bool)
+                        else if (testParameter.Value is bool)
                         {
                             bool value = false;
                             // Only the exact text "True", which is what bool.ToString writes,
@@ -1486,7 +1486,7 @@ namespace DataQCTestBase
                             {
                                 value = true;
                             }
-                            xTemp.Modify(value);
+                            testParameter.Modify(value);
                         }
                     }
                 }
@@ -1993,12 +1993,12 @@ namespace DataQCTestBase
                 int row = AssayHelper.RowIndexFromWellIndex(Assay as XfeAssay, i);
                 int col = AssayHelper.ColumnIndexFromWellIndex(Assay as XfeAssay, i);
                 // Well names take the form letter plus one-based column. Row 0, column 2 gives
-                // "C3"... no: row 0, column 2 gives "A3".
-                string wellIndex = ((char)(65 + row)) + (col + 1).ToString();
+                // "A3".
+                string wellName = ((char)(65 + row)) + (col + 1).ToString();
 
                 List<int> bad = new List<int>();
                 List<int> warning = new List<int>();
-                int col2 = 1;
+                int sheetColumn = 1;
                 foreach (KeyValuePair<int, QCResult> result in Wells[i].QCResults)
 
                 {
@@ -2010,16 +2010,16 @@ namespace DataQCTestBase
                     if (conf == 0)
                         bad.Add(tick);
                 }
-                col2 = 1;
+                sheetColumn = 1;
                 // Only wells with at least one warning or error get a line.
                 if (warning.Count > 0 || bad.Count > 0)
                 {
                     // The group's Ordinal is one-based, so 1 is subtracted before indexing Groups.
                     string GName = (Assay as XfeAssay).Groups[(Assay as XfeAssay).Plate.Wells[i].ParentGroup.Ordinal - 1].GroupName;
-                    exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(col2), rownum, wellIndex + " (" + GName + ")", StyleMap["BOLD_STYLE"]);
+                    exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(sheetColumn), rownum, wellName + " (" + GName + ")", StyleMap["BOLD_STYLE"]);
                     if (bad.Count > 0)
                     {
-                        col2++;
+                        sheetColumn++;
                         string str = "";
                         for (int k = 0; k < bad.Count; k++)
                         {
@@ -2027,11 +2027,11 @@ namespace DataQCTestBase
                                 str += "; ";
                             str += bad[k];
                         }
-                        exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(col2), rownum, "Warnings: " + str, StyleMap["NORMAL_STYLE"]);
+                        exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(sheetColumn), rownum, "Warnings: " + str, StyleMap["NORMAL_STYLE"]);
                     }
                     if (warning.Count > 0)
                     {
-                        col2++;
+                        sheetColumn++;
                         string str = "";
                         for (int k = 0; k < warning.Count; k++)
                         {
@@ -2039,7 +2039,7 @@ namespace DataQCTestBase
                                 str += "; ";
                             str += warning[k];
                         }
-                        exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(col2), rownum, "Cautions: " + str, StyleMap["NORMAL_STYLE"]);
+                        exporter.SetValue(sheetname, OpenXMLUtil.ColumnNumberToLabel(sheetColumn), rownum, "Cautions: " + str, StyleMap["NORMAL_STYLE"]);
                     }
                     rownum++;
 
