@@ -142,9 +142,9 @@ namespace DataQCTestBase
             if (_results != null){
                 foreach( KeyValuePair<string, List<IQCWellResult>> cell in _results )
                 {
-                    foreach( IQCWellResult cell1 in cell.Value )
+                    foreach( IQCWellResult wellResult in cell.Value )
                     {
-                        cell1.Dispose();
+                        wellResult.Dispose();
                     }
                     cell.Value.Clear();
                 }
