@@ -23,10 +23,8 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._trayTargetTemperature;
       set
       {
-        // Old and new are captured as doubles and boxed, so the check compares values exactly.
-        double num1 = this._trayTargetTemperature;
-        double num2 = value;
-        this.AddEntryToAuditTrail(nameof (trayTargetTemperature), (object) num1, (object) num2);
+        // Old and new are boxed as doubles, so the check compares values exactly.
+        this.AddEntryToAuditTrail(nameof (trayTargetTemperature), this._trayTargetTemperature, value);
         this._trayTargetTemperature = value;
       }
     }
@@ -36,9 +34,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._manifoldTargetTemperature;
       set
       {
-        double num1 = this._manifoldTargetTemperature;
-        double num2 = value;
-        this.AddEntryToAuditTrail(nameof (manifoldTargetTemperature), (object) num1, (object) num2);
+        this.AddEntryToAuditTrail(nameof (manifoldTargetTemperature), this._manifoldTargetTemperature, value);
         this._manifoldTargetTemperature = value;
       }
     }
@@ -48,9 +44,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._environmentalTargetOffset;
       set
       {
-        double num1 = this._environmentalTargetOffset;
-        double num2 = value;
-        this.AddEntryToAuditTrail(nameof (environmentalTargetOffset), (object) num1, (object) num2);
+        this.AddEntryToAuditTrail(nameof (environmentalTargetOffset), this._environmentalTargetOffset, value);
         this._environmentalTargetOffset = value;
       }
     }
@@ -60,9 +54,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._manifoldTargetOffset;
       set
       {
-        double num1 = this._manifoldTargetOffset;
-        double num2 = value;
-        this.AddEntryToAuditTrail(nameof (manifoldTargetOffset), (object) num1, (object) num2);
+        this.AddEntryToAuditTrail(nameof (manifoldTargetOffset), this._manifoldTargetOffset, value);
         this._manifoldTargetOffset = value;
       }
     }
