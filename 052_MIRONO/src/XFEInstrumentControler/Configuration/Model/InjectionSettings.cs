@@ -22,11 +22,8 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._targetPressure;
       set
       {
-        // Old and new are captured before the store so the audit entry shows the value being
-        // replaced.
-        double num1 = this._targetPressure;
-        double num2 = value;
-        this.AddEntryToAuditTrail(nameof (targetPressure), (object) num1, (object) num2);
+        // The audit entry is written before the store so it shows the value being replaced.
+        this.AddEntryToAuditTrail(nameof (targetPressure), this._targetPressure, value);
         this._targetPressure = value;
       }
     }
@@ -36,7 +33,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._openTimeInMilliseconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (openTimeInMilliseconds), (object) this._openTimeInMilliseconds, (object) value);
+        this.AddEntryToAuditTrail(nameof (openTimeInMilliseconds), this._openTimeInMilliseconds, value);
         this._openTimeInMilliseconds = value;
       }
     }
@@ -46,7 +43,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._timeoutInMilliseconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (timeoutInMilliseconds), (object) this._timeoutInMilliseconds, (object) value);
+        this.AddEntryToAuditTrail(nameof (timeoutInMilliseconds), this._timeoutInMilliseconds, value);
         this._timeoutInMilliseconds = value;
       }
     }
