@@ -20,18 +20,18 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._referenceGains;
       set
       {
-        string str1 = string.Empty;
-        string str2 = string.Empty;
+        string oldGains = string.Empty;
+        string newGains = string.Empty;
         // Null and empty lists are both recorded as an empty string, so null to empty is never
         // audited.
         if (this._referenceGains != null && this._referenceGains.Count > 0)
-          str1 = string.Join(",", System.Linq.Enumerable.Select<int, string>((IEnumerable<int>) this._referenceGains, (Func<int, string>) (n => n.ToString())).ToArray<string>());
+          oldGains = string.Join(",", this._referenceGains.Select(n => n.ToString()).ToArray());
         // The list reference is stored, not copied, so changes made through it later bypass the
         // audit trail.
         this._referenceGains = value;
         if (this._referenceGains != null && this._referenceGains.Count > 0)
-          str2 = string.Join(",", System.Linq.Enumerable.Select<int, string>((IEnumerable<int>) this._referenceGains, (Func<int, string>) (n => n.ToString())).ToArray<string>());
-        this.AddEntryToAuditTrail(nameof (referenceGains), (object) str1, (object) str2);
+          newGains = string.Join(",", this._referenceGains.Select(n => n.ToString()).ToArray());
+        this.AddEntryToAuditTrail(nameof (referenceGains), oldGains, newGains);
       }
     }
 
