@@ -28,7 +28,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._barcodeTimeout;
       set
       {
-        this.AddEntryToAuditTrail(nameof (barcodeTimeout), (object) this._barcodeTimeout, (object) value);
+        this.AddEntryToAuditTrail(nameof (barcodeTimeout), this._barcodeTimeout, value);
         this._barcodeTimeout = value;
       }
     }
@@ -38,7 +38,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._barcodeRetryTimeout;
       set
       {
-        this.AddEntryToAuditTrail(nameof (barcodeRetryTimeout), (object) this._barcodeRetryTimeout, (object) value);
+        this.AddEntryToAuditTrail(nameof (barcodeRetryTimeout), this._barcodeRetryTimeout, value);
         this._barcodeRetryTimeout = value;
       }
     }
@@ -58,7 +58,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._imageResolution;
       set
       {
-        this.AddEntryToAuditTrail(nameof (imageResolution), (object) this._imageResolution, (object) value);
+        this.AddEntryToAuditTrail(nameof (imageResolution), this._imageResolution, value);
         this._imageResolution = value;
       }
     }
@@ -68,7 +68,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._imageEnhancement;
       set
       {
-        this.AddEntryToAuditTrail(nameof (imageEnhancement), (object) this._imageEnhancement, (object) value);
+        this.AddEntryToAuditTrail(nameof (imageEnhancement), this._imageEnhancement, value);
         this._imageEnhancement = value;
       }
     }

@@ -27,7 +27,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._zStallCurrent;
       set
       {
-        this.AddEntryToAuditTrail(nameof (zStallCurrent), (object) this._zStallCurrent, (object) value);
+        this.AddEntryToAuditTrail(nameof (zStallCurrent), this._zStallCurrent, value);
         this._zStallCurrent = value;
       }
     }
@@ -37,7 +37,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._zOperationCurrent;
       set
       {
-        this.AddEntryToAuditTrail(nameof (zOperationCurrent), (object) this._zOperationCurrent, (object) value);
+        this.AddEntryToAuditTrail(nameof (zOperationCurrent), this._zOperationCurrent, value);
         this._zOperationCurrent = value;
       }
     }
@@ -47,7 +47,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._zNewStallCurrent;
       set
       {
-        this.AddEntryToAuditTrail(nameof (zNewStallCurrent), (object) this._zNewStallCurrent, (object) value);
+        this.AddEntryToAuditTrail(nameof (zNewStallCurrent), this._zNewStallCurrent, value);
         this._zNewStallCurrent = value;
       }
     }
@@ -57,7 +57,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._zNewOperationCurrent;
       set
       {
-        this.AddEntryToAuditTrail(nameof (zNewOperationCurrent), (object) this._zNewOperationCurrent, (object) value);
+        this.AddEntryToAuditTrail(nameof (zNewOperationCurrent), this._zNewOperationCurrent, value);
         this._zNewOperationCurrent = value;
       }
     }
@@ -67,7 +67,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._RefreshMotorCurrents;
       set
       {
-        this.AddEntryToAuditTrail(nameof (RefreshMotorCurrents), (object) this._RefreshMotorCurrents, (object) value);
+        this.AddEntryToAuditTrail(nameof (RefreshMotorCurrents), this._RefreshMotorCurrents, value);
         this._RefreshMotorCurrents = value;
       }
     }
