@@ -32,7 +32,7 @@ namespace XFEInstrumentControler.Configuration.Model
       {
         // The audit entry is written before the field changes, so the old value in the description
         // is the one in force until now.
-        this.AddEntryToAuditTrail(nameof (waitAfterLoadingInMilliseconds), (long) this._waitAfterLoadingInMilliseconds, (long) value);
+        this.AddEntryToAuditTrail(nameof (waitAfterLoadingInMilliseconds), this._waitAfterLoadingInMilliseconds, value);
         this._waitAfterLoadingInMilliseconds = value;
       }
     }
@@ -42,7 +42,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._waitAfterLoadingTempAdjustmentInMilliseconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (waitAfterLoadingTempAdjustmentInMilliseconds), (long) this._waitAfterLoadingTempAdjustmentInMilliseconds, (long) value);
+        this.AddEntryToAuditTrail(nameof (waitAfterLoadingTempAdjustmentInMilliseconds), this._waitAfterLoadingTempAdjustmentInMilliseconds, value);
         this._waitAfterLoadingTempAdjustmentInMilliseconds = value;
       }
     }
@@ -52,7 +52,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._numberOfMixWaitCycles;
       set
       {
-        this.AddEntryToAuditTrail(nameof (numberOfMixWaitCycles), (long) this._numberOfMixWaitCycles, (long) value);
+        this.AddEntryToAuditTrail(nameof (numberOfMixWaitCycles), this._numberOfMixWaitCycles, value);
         this._numberOfMixWaitCycles = value;
       }
     }
@@ -62,7 +62,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._mixTimeInSeconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (mixTimeInSeconds), (long) this._mixTimeInSeconds, (long) value);
+        this.AddEntryToAuditTrail(nameof (mixTimeInSeconds), this._mixTimeInSeconds, value);
         this._mixTimeInSeconds = value;
       }
     }
@@ -72,7 +72,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._waitTimeInSeconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (waitTimeInSeconds), (long) this._waitTimeInSeconds, (long) value);
+        this.AddEntryToAuditTrail(nameof (waitTimeInSeconds), this._waitTimeInSeconds, value);
         this._waitTimeInSeconds = value;
       }
     }
@@ -82,7 +82,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._O2StartLEDValue;
       set
       {
-        this.AddEntryToAuditTrail(nameof (O2StartLEDValue), (long) this._O2StartLEDValue, (long) value);
+        this.AddEntryToAuditTrail(nameof (O2StartLEDValue), this._O2StartLEDValue, value);
         this._O2StartLEDValue = value;
       }
     }
@@ -92,7 +92,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._pHStartLEDValue;
       set
       {
-        this.AddEntryToAuditTrail(nameof (pHStartLEDValue), (long) this._pHStartLEDValue, (long) value);
+        this.AddEntryToAuditTrail(nameof (pHStartLEDValue), this._pHStartLEDValue, value);
         this._pHStartLEDValue = value;
       }
     }

@@ -19,7 +19,7 @@ namespace XFEInstrumentControler.Configuration.Model
       get => this._maximumDoorOpenTimeInSeconds;
       set
       {
-        this.AddEntryToAuditTrail(nameof (maximumDoorOpenTimeInSeconds), (long) this._maximumDoorOpenTimeInSeconds, (long) value);
+        this.AddEntryToAuditTrail(nameof (maximumDoorOpenTimeInSeconds), this._maximumDoorOpenTimeInSeconds, value);
         this._maximumDoorOpenTimeInSeconds = value;
       }
     }
