@@ -14,7 +14,7 @@ namespace MIRONO.Client.Domain.Assay.Groups.Conditions
         #region Private fields
 
         private List<PortInjection> _injections;
-        private List<ConditionBase> v;
+        private List<ConditionBase> _conditions;
 
         #endregion
 
@@ -27,12 +27,12 @@ namespace MIRONO.Client.Domain.Assay.Groups.Conditions
         }
 
         /// <summary>
-        /// This constructor stores the list in v and leaves Injections null, so Dispose and
+        /// This constructor stores the list in _conditions and leaves Injections null, so Dispose and
         /// DeepClone throw on such an instance.
         /// </summary>
-        public InjectionCondition(List<ConditionBase> v)
+        public InjectionCondition(List<ConditionBase> conditions)
         {
-            this.v = v;
+            this._conditions = conditions;
         }
 
         #endregion
@@ -74,9 +74,9 @@ namespace MIRONO.Client.Domain.Assay.Groups.Conditions
         /// <summary>
         /// The cast does not convert elements; it wraps the list through the constructor above.
         /// </summary>
-        public static explicit operator InjectionCondition(List<ConditionBase> v)
+        public static explicit operator InjectionCondition(List<ConditionBase> conditions)
         {
-            return new InjectionCondition(v);
+            return new InjectionCondition(conditions);
         }
 
         #endregion

@@ -8,15 +8,15 @@ namespace MIRONO.Client.Domain.Assay.Groups.Conditions
     /// </summary>
     public class PretreatmentCondition : ConditionBase
     {
-        private List<ConditionBase> v;
+        private List<ConditionBase> _conditions;
 
         /// <summary>
-        /// Stores only v; Pretreatment stays null, so DeepClone throws a NullReferenceException on
+        /// Stores only _conditions; Pretreatment stays null, so DeepClone throws a NullReferenceException on
         /// such an instance.
         /// </summary>
-        public PretreatmentCondition(List<ConditionBase> v)
+        public PretreatmentCondition(List<ConditionBase> conditions)
         {
-            this.v = v;
+            this._conditions = conditions;
         }
         public PretreatmentCondition()
         {
@@ -36,9 +36,9 @@ namespace MIRONO.Client.Domain.Assay.Groups.Conditions
         /// Wraps the list through the constructor above, so the resulting object has no
         /// Pretreatment.
         /// </summary>
-        public static explicit operator PretreatmentCondition(List<ConditionBase> v)
+        public static explicit operator PretreatmentCondition(List<ConditionBase> conditions)
         {
-            return new PretreatmentCondition(v);
+            return new PretreatmentCondition(conditions);
         }
     }
 }
