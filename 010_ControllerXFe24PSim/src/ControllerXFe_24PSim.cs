@@ -251,54 +251,47 @@ namespace ControllerXFe_24PSim
 		{
 			get
 			{
-				string serial_part1 = InstrumentSerialPart1;
-				string serial_part2 = InstrumentSerialPart2;
-				string serial_part3 = InstrumentSerialPart3;
-				string serial = "";
-				serial = serial_part1.ToString() + serial_part2.ToString() + serial_part3.ToString();
+				string part1 = InstrumentSerialPart1;
+				string part2 = InstrumentSerialPart2;
+				string part3 = InstrumentSerialPart3;
+				string serialNumber = part1 + part2 + part3;
 
 
 				// An invalid combined serial is also cleared in storage, so every later read
 				// returns "".
-				if (!IsSerialNumberValid(serial, false))
+				if (!IsSerialNumberValid(serialNumber, false))
 				{
 					InstrumentSerialNumberEEPROM = "";
 					return "";
 				}
 				else
-					return serial;
+					return serialNumber;
 			}
 			set
 			{
-				string fullSerial = value;
 				// Splits the serial into three parts of up to 3 characters from the right.
 				// "12345678" becomes "12", "345", "678", and "1234" becomes "000", "1", "234".
 				// Strings longer than 9 characters change nothing.
-				if (fullSerial.Length <= 3)
+				if (value.Length <= 3)
 				{
 					// 987
-					InstrumentSerialPart3 = fullSerial;
+					InstrumentSerialPart3 = value;
 					InstrumentSerialPart2 = "000";
 					InstrumentSerialPart1 = "000";
 				}
-				else if (fullSerial.Length <= 6)
+				else if (value.Length <= 6)
 				{
 					// 654987
-					string tInstrumentSerialPart3 = fullSerial.Substring(fullSerial.Length - 3, 3);
-					InstrumentSerialPart3 = tInstrumentSerialPart3;
-					string tInstrumentSerialPart2 = fullSerial.Substring(0, fullSerial.Length - 3);
-					InstrumentSerialPart2 = tInstrumentSerialPart2;
+					InstrumentSerialPart3 = value.Substring(value.Length - 3, 3);
+					InstrumentSerialPart2 = value.Substring(0, value.Length - 3);
 					InstrumentSerialPart1 = "000";
 				}
-				else if (fullSerial.Length <= 9)
+				else if (value.Length <= 9)
 				{
 					// 321654987
-					string tInstrumentSerialPart3 = fullSerial.Substring(fullSerial.Length - 3, 3);
-					InstrumentSerialPart3 = tInstrumentSerialPart3;
-					string tInstrumentSerialPart2 = fullSerial.Substring(fullSerial.Length - 6, 3);
-					InstrumentSerialPart2 = tInstrumentSerialPart2;
-					string tInstrumentSerialPart1 = fullSerial.Substring(0, fullSerial.Length - 6);
-					InstrumentSerialPart1 = tInstrumentSerialPart1;
+					InstrumentSerialPart3 = value.Substring(value.Length - 3, 3);
+					InstrumentSerialPart2 = value.Substring(value.Length - 6, 3);
+					InstrumentSerialPart1 = value.Substring(0, value.Length - 6);
 				}
 			}
 		}
