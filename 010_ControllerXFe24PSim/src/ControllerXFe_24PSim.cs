@@ -331,23 +331,21 @@ namespace ControllerXFe_24PSim
 			}
 			else
 			{
-				int tmpValue;
-				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateCount24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
-				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateMixTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateMixTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
-				tmpValue = (int)ReadSettingFromEEPROM("InitialEquilibrateWaitTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateWaitTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
-				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateCycleCount");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateCount24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
-				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateMixTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateMixTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
-				tmpValue = (int)ReadSettingFromEEPROM("EquilibrateWaitTime");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateWaitTime24P, tmpValue.ToString(CultureInfo.InvariantCulture), "");
+				int storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateCycleCount");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateCount24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
+				storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateMixTime");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateMixTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
+				storedValue = (int)ReadSettingFromEEPROM("InitialEquilibrateWaitTime");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.InitialEquilibrateWaitTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
+				storedValue = (int)ReadSettingFromEEPROM("EquilibrateCycleCount");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateCount24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
+				storedValue = (int)ReadSettingFromEEPROM("EquilibrateMixTime");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateMixTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
+				storedValue = (int)ReadSettingFromEEPROM("EquilibrateWaitTime");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateWaitTime24P, storedValue.ToString(CultureInfo.InvariantCulture), "");
 
-				bool tmpValueBool;
-				tmpValueBool = (bool)ReadSettingFromEEPROM("EquilibrateON");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateON24P, tmpValueBool.ToString(CultureInfo.InvariantCulture), "");
+				bool equilibrateOn = (bool)ReadSettingFromEEPROM("EquilibrateON");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.EquilibrateON24P, equilibrateOn.ToString(CultureInfo.InvariantCulture), "");
 			}
 
 			return false;
@@ -422,8 +420,8 @@ namespace ControllerXFe_24PSim
 			else
 			{
 				DefaultAtmPressure = (double)ReadSettingFromEEPROM("AtmosphericPressure");
-				bool FirstUse=(bool)ReadSettingFromEEPROM("FirstUse");
-				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.FirstUse, FirstUse.ToString(CultureInfo.InvariantCulture), "");
+				bool firstUse=(bool)ReadSettingFromEEPROM("FirstUse");
+				ConfigurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.FirstUse, firstUse.ToString(CultureInfo.InvariantCulture), "");
 
 			}
 			return false;
