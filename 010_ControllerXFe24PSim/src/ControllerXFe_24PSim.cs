@@ -1035,24 +1035,24 @@ namespace ControllerXFe_24PSim
 			// the new ones. If the base call throws, the old engines stay installed.
 			if (SwitchToXFeCalibrationEngine)
 			{
-				IAutoZeroCalibrationEngine old1 = AutoZeroCalibrationEngine;
-				IAutoLEDCalibrationEngine old2 = AutoLEDCalibrationEngine;
+				IAutoZeroCalibrationEngine currentAutoZeroEngine = AutoZeroCalibrationEngine;
+				IAutoLEDCalibrationEngine currentAutoLEDEngine = AutoLEDCalibrationEngine;
 				AutoZeroCalibrationEngine = OldAutoZeroCalibrationEngine;
 				AutoLEDCalibrationEngine = OldAutoLEDCalibrationEngine;
 				TraceHelper.WriteInfo("ExecuteCalibrate; Calling ExecuteCalibrate in ControllerXfe_24");
 				base.ExecuteCalibrate(BoardToCalibrate);
-				AutoZeroCalibrationEngine = old1;
-				AutoLEDCalibrationEngine = old2;
+				AutoZeroCalibrationEngine = currentAutoZeroEngine;
+				AutoLEDCalibrationEngine = currentAutoLEDEngine;
 			}
 			else
 			{
-				CalibrationInfo x = (CalibrationInfo)BoardToCalibrate;
+				CalibrationInfo calibrationInfo = (CalibrationInfo)BoardToCalibrate;
 
 				// The first call with UseNewCalibration false only sets the flag and returns
 				// without calibrating. The caller is expected to call again.
-				if (x.UseNewCalibration == false)
+				if (calibrationInfo.UseNewCalibration == false)
 				{
-					x.UseNewCalibration = true;
+					calibrationInfo.UseNewCalibration = true;
 					return;
 				}
 				else
@@ -1061,7 +1061,7 @@ namespace ControllerXFe_24PSim
 
 					AssayHelper.ClearAssay(_currentAssay, true, false);
 
-					IList<string> boardsToCalibrate = x.AnalytesToCalibrate;
+					IList<string> boardsToCalibrate = calibrationInfo.AnalytesToCalibrate;
 
 					StartAction("Calibrate");
 					Calibrating = true;
@@ -1079,16 +1079,16 @@ namespace ControllerXFe_24PSim
 					Calibration.InstrumentSerial = this.InstrumentSerialNumber;
 
 					bool modifyKsv = false;
-					double temp = ControllerTemperature.TrayHeaterSetTemperature;
+					double trayTemperature = ControllerTemperature.TrayHeaterSetTemperature;
 					double tolerance = ConfigurationService.Get<double>(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.TemperatureTolerance);
 					// Any tray setpoint other than exactly 37 turns on the Ksv temperature
 					// correction. The comparison is exact, so 37.0001 also counts.
-					if (temp != 37)
+					if (trayTemperature != 37)
 					{
 						modifyKsv = true;
 					}
 					_currentAssay.AssayDataSet.O2DataModifiers.DoKsvTempCorrection = modifyKsv;
-					_currentAssay.AssayDataSet.EnvironmentDataModifiers.Temperature = temp;
+					_currentAssay.AssayDataSet.EnvironmentDataModifiers.Temperature = trayTemperature;
 					_currentAssay.AssayDataSet.EnvironmentDataModifiers.TemperatureTolerance = tolerance;
 					_currentAssay.AssayDataSet.CalibrationMethod = 2;
 					DateTime startCalibrationAction = DateTime.Now;
@@ -1106,9 +1106,9 @@ namespace ControllerXFe_24PSim
 					// Turn off LED's in preparation for autozero.
 					ControllerEO.AllLEDOff();
 
-					if (x.LoadCartridge == true)
+					if (calibrationInfo.LoadCartridge == true)
 					{
-						LoadCartridgeInfo info = new LoadCartridgeInfo(x.ReadBarcode, true, true, false, "", ClientAttentionRequest.Blocking, true, false, true);
+						LoadCartridgeInfo info = new LoadCartridgeInfo(calibrationInfo.ReadBarcode, true, true, false, "", ClientAttentionRequest.Blocking, true, false, true);
 						ExecuteLoadCartridge(info);
 					}
 
@@ -1129,7 +1129,7 @@ namespace ControllerXFe_24PSim
 							TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
 							doControllerCalibrationCompleted(false, CalibrationCompletionCode.CartridgeTypeDifferent, "Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min", false);
 						}
-						if (x.ThrowError == true)
+						if (calibrationInfo.ThrowError == true)
 						{
 							throw new XFEApplicationException("Load Cartridge failure", XFEApplicationExceptionType.CartridgeTooOld);
 						}
@@ -1138,9 +1138,9 @@ namespace ControllerXFe_24PSim
 					}
 					#endregion
 
-					if (x.DoPreCalibration)
+					if (calibrationInfo.DoPreCalibration)
 					{
-						if (ExecutePreCalibration(x))
+						if (ExecutePreCalibration(calibrationInfo))
 						{
 							// Pre Calibration failed.
 							EndAction(false, 10);
@@ -1150,7 +1150,7 @@ namespace ControllerXFe_24PSim
 								TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
 								doControllerCalibrationCompleted(false, CalibrationCompletionCode.CartridgeTypeDifferent, "Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min", false);
 							}
-							if (x.ThrowError)
+							if (calibrationInfo.ThrowError)
 							{
 								throw new XFEApplicationException("AutoZero failure", XFEApplicationExceptionType.AutoZeroFailure);
 							}
@@ -1169,19 +1169,19 @@ namespace ControllerXFe_24PSim
 						EndAction(false, 10);
 						Calibrating = false;
 						TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-						if (x.AddToCurrentAssay)
+						if (calibrationInfo.AddToCurrentAssay)
 						{
 							SendCalibrationToCurrentAssay(false);
 							doControllerCalibrationCompleted(false, CalibrationCompletionCode.CartridgeTypeDifferent, "Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min", false);
 						}
-						if (x.ThrowError == true)
+						if (calibrationInfo.ThrowError == true)
 						{
 							throw new XFEApplicationException("AutoZero failure", XFEApplicationExceptionType.AutoZeroFailure);
 						}
 						WaitForUserAction("", false, ClientAttentionRequest.ClientDialog, "Autozero Failure", true);
 						return;
 					}
-					if (x.DoLed)
+					if (calibrationInfo.DoLed)
 						ControllerMotor.ZMotorPosition = MotorPosition.Calibration;
 
 					// Wait for robotics to finish moving.
@@ -1193,14 +1193,14 @@ namespace ControllerXFe_24PSim
 						TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
 						Calibrating = false;
 
-						if (x.AddToCurrentAssay)
+						if (calibrationInfo.AddToCurrentAssay)
 						{
 							SendCalibrationToCurrentAssay(false);
 							doControllerCalibrationCompleted(false, CalibrationCompletionCode.CartridgeTypeDifferent,
 									"Duration : " + eTime_L.TotalMinutes.ToString("F2"),
 									false);
 						}
-						if (x.ThrowError == true)
+						if (calibrationInfo.ThrowError == true)
 						{
 							throw new XFEApplicationException("AutoZero failure", XFEApplicationExceptionType.AutoZeroFailure);
 						}
@@ -1216,7 +1216,7 @@ namespace ControllerXFe_24PSim
 					try
 					{
 						Calibration.Temperature = ControllerTemperature.CurrentSampleTrayTemperature;
-						if (x.AddToCurrentAssay)
+						if (calibrationInfo.AddToCurrentAssay)
 						{
 							_currentAssay.AssayDataSet.CalibrationStartTemperature = Calibration.Temperature;
 							_currentAssay.AssayDataSet.CalibrationValidityPercentage = CalibrationConfig.ValidityPercentage;
@@ -1228,13 +1228,13 @@ namespace ControllerXFe_24PSim
 					{
 						Thread.Sleep(50);
 						Calibration.Temperature = ControllerTemperature.CurrentSampleTrayTemperature;
-						if (x.AddToCurrentAssay)
+						if (calibrationInfo.AddToCurrentAssay)
 						{
 							_currentAssay.AssayDataSet.CalibrationStartTemperature = Calibration.Temperature;
 						}
 					}
 
-					if (x.DoOffset)
+					if (calibrationInfo.DoOffset)
 					{
 						TraceHelper.WriteInfo("ExecuteCalibrate; DOING CALIBRATION OFFSET");
 						// Run the Autozero until complete.
@@ -1245,7 +1245,7 @@ namespace ControllerXFe_24PSim
 							doControllerNextProtocolItem(nextProtocolItem, true);
 
 							AutoZeroCalibrationEngine.CreateDebugFile = CreateCalibrationDebugFile;
-							CalibrationCompletionCode retVal = AutoZeroCalibrationEngine.DoAutozero(ControllerTemperature.CurrentSampleTrayTemperature, boardsToCalibrate, x.ManualOffsetCalibration, null, x.UseNewCalibration);
+							CalibrationCompletionCode retVal = AutoZeroCalibrationEngine.DoAutozero(ControllerTemperature.CurrentSampleTrayTemperature, boardsToCalibrate, calibrationInfo.ManualOffsetCalibration, null, calibrationInfo.UseNewCalibration);
 
 							if (retVal != CalibrationCompletionCode.Successful)
 							{
@@ -1253,7 +1253,7 @@ namespace ControllerXFe_24PSim
 								EndAction(false, 12);
 								Calibrating = false;
 								TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-								if (x.AddToCurrentAssay)
+								if (calibrationInfo.AddToCurrentAssay)
 								{
 									SendCalibrationToCurrentAssay(false);
 									doControllerCalibrationCompleted(false, retVal,
@@ -1264,7 +1264,7 @@ namespace ControllerXFe_24PSim
 								string message = "Critical error during the Dark Offset Calibration: " +
 								retVal.ToString() + ". The assay cannot continue.";
 
-								if (x.ThrowError == true)
+								if (calibrationInfo.ThrowError == true)
 								{
 									throw new XFEApplicationException(message, XFEApplicationExceptionType.AutoZeroFailure);
 								}
@@ -1279,7 +1279,7 @@ namespace ControllerXFe_24PSim
 							EndAction(false, 13);
 							Calibrating = false;
 							TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-							if (x.AddToCurrentAssay)
+							if (calibrationInfo.AddToCurrentAssay)
 							{
 								SendCalibrationToCurrentAssay(false);
 								doControllerCalibrationCompleted(false, CalibrationCompletionCode.AutozeroGeneralFailure,
@@ -1287,7 +1287,7 @@ namespace ControllerXFe_24PSim
 									false);
 							}
 
-							if (x.ThrowError == true)
+							if (calibrationInfo.ThrowError == true)
 							{
 								throw new XFEApplicationException(ex.Message, XFEApplicationExceptionType.AutoZeroFailure);
 							}
@@ -1301,7 +1301,7 @@ namespace ControllerXFe_24PSim
 					// The LED sequence is: coarse AutoLED, reference gain, a second coarse AutoLED
 					// with the new gains, then fine. Each AutoLED run writes its start values back
 					// to the configuration, so the next run starts from them.
-					if (x.DoLed)
+					if (calibrationInfo.DoLed)
 					{
 						try
 						{
@@ -1319,7 +1319,7 @@ namespace ControllerXFe_24PSim
 							CalibrationCompletionCode completionCode1 = CalibrationCompletionCode.CartridgeTypeDifferent;
 							if (!EndCurrentAction)
 							{
-								completionCode1 = AutoLEDCalibrationEngine.DoAutoLED(boardsToCalibrate, x.ManualLEDCalibration, x.AcceptSaturation, x.UseNewCalibration);
+								completionCode1 = AutoLEDCalibrationEngine.DoAutoLED(boardsToCalibrate, calibrationInfo.ManualLEDCalibration, calibrationInfo.AcceptSaturation, calibrationInfo.UseNewCalibration);
 
 								InstrumentConfigurationData.Calibration.O2StartLEDValue = AutoLEDCalibrationEngine.O2StartDefault;
 								InstrumentConfigurationData.Calibration.pHStartLEDValue = AutoLEDCalibrationEngine.pHStartDefault;
@@ -1332,14 +1332,14 @@ namespace ControllerXFe_24PSim
 								EndAction(false, 14);
 								Calibrating = false;
 								TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-								if (x.AddToCurrentAssay)
+								if (calibrationInfo.AddToCurrentAssay)
 								{
 									SendCalibrationToCurrentAssay(false);
 									doControllerCalibrationCompleted(false, completionCode1,
 										   "AutoLED returned an error. Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min",
 										   false);
 								}
-								if (x.ThrowError == true)
+								if (calibrationInfo.ThrowError == true)
 								{
 									throw new XFEApplicationException("AutoLED failure", XFEApplicationExceptionType.AutoLEDFailure);
 								}
@@ -1354,14 +1354,14 @@ namespace ControllerXFe_24PSim
 							EndAction(false, 15);
 							Calibrating = false;
 							TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-							if (x.AddToCurrentAssay)
+							if (calibrationInfo.AddToCurrentAssay)
 							{
 								SendCalibrationToCurrentAssay(false);
 								doControllerCalibrationCompleted(false, CalibrationCompletionCode.LedCalibrationFailed_Other,
 									   "AutoLED Error thrown. Duration : " + eTime_L.TotalMinutes.ToString("F2"),
 									   false);
 							}
-							if (x.ThrowError == true)
+							if (calibrationInfo.ThrowError == true)
 							{
 								throw new XFEApplicationException(ex.Message, XFEApplicationExceptionType.AutoLEDFailure);
 							}
@@ -1378,7 +1378,7 @@ namespace ControllerXFe_24PSim
 
 
 						TraceHelper.WriteInfo("ExecuteCalibrate; DOING LED REFERENCE GAIN");
-						ExecuteReferenceGainAdjust(x.AnalytesToCalibrate);
+						ExecuteReferenceGainAdjust(calibrationInfo.AnalytesToCalibrate);
 						doControllerProtocolItemCompleted(ProtocolSubInstruction.CalGain, "Success", -1);
 						protocolTime = DateTime.Now - _protocolStartTime;
 
@@ -1396,7 +1396,7 @@ namespace ControllerXFe_24PSim
 							CalibrationCompletionCode completionCode2 = CalibrationCompletionCode.CartridgeTypeDifferent;
 							if (!EndCurrentAction)
 							{
-								completionCode2 = AutoLEDCalibrationEngine.DoAutoLED(boardsToCalibrate, x.ManualLEDCalibration, x.AcceptSaturation, x.UseNewCalibration);
+								completionCode2 = AutoLEDCalibrationEngine.DoAutoLED(boardsToCalibrate, calibrationInfo.ManualLEDCalibration, calibrationInfo.AcceptSaturation, calibrationInfo.UseNewCalibration);
 
 								InstrumentConfigurationData.Calibration.O2StartLEDValue = AutoLEDCalibrationEngine.O2StartDefault;
 								InstrumentConfigurationData.Calibration.pHStartLEDValue = AutoLEDCalibrationEngine.pHStartDefault;
@@ -1409,14 +1409,14 @@ namespace ControllerXFe_24PSim
 								EndAction(false, 14);
 								Calibrating = false;
 								TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-								if (x.AddToCurrentAssay)
+								if (calibrationInfo.AddToCurrentAssay)
 								{
 									SendCalibrationToCurrentAssay(false);
 									doControllerCalibrationCompleted(false, completionCode2,
 										   "AutoLED returned an error. Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min",
 										   false);
 								}
-								if (x.ThrowError == true)
+								if (calibrationInfo.ThrowError == true)
 								{
 									throw new XFEApplicationException("AutoLED failure", XFEApplicationExceptionType.AutoLEDFailure);
 								}
@@ -1431,14 +1431,14 @@ namespace ControllerXFe_24PSim
 							EndAction(false, 15);
 							Calibrating = false;
 							TimeSpan eTime_L = DateTime.Now - startCalibrationAction;
-							if (x.AddToCurrentAssay)
+							if (calibrationInfo.AddToCurrentAssay)
 							{
 								SendCalibrationToCurrentAssay(false);
 								doControllerCalibrationCompleted(false, CalibrationCompletionCode.LedCalibrationFailed_Other,
 									   "AutoLED Error thrown. Duration : " + eTime_L.TotalMinutes.ToString("F2"),
 									   false);
 							}
-							if (x.ThrowError == true)
+							if (calibrationInfo.ThrowError == true)
 							{
 								throw new XFEApplicationException(ex.Message, XFEApplicationExceptionType.AutoLEDFailure);
 							}
@@ -1472,14 +1472,14 @@ namespace ControllerXFe_24PSim
 							ControllerEO.AllLEDOff();
 							EndAction(false, 16);
 							Calibrating = false;
-							if (x.AddToCurrentAssay)
+							if (calibrationInfo.AddToCurrentAssay)
 							{
 								SendCalibrationToCurrentAssay(false);
 								doControllerCalibrationCompleted(false, CalibrationCompletionCode.FineCalibrationFailed,
 									"DoMeasure Error thrown. Duration : " + eTime_L.TotalMinutes.ToString("F2") + "min",
 									false);
 							}
-							if (x.ThrowError == true)
+							if (calibrationInfo.ThrowError == true)
 							{
 								throw new XFEApplicationException(ex.Message, XFEApplicationExceptionType.AutoLEDFailure);
 							}
@@ -1492,7 +1492,7 @@ namespace ControllerXFe_24PSim
 					// The total calibration time is measured from the calibration start, which
 					// already includes any pre-calibration.
 					TimeSpan inst_Cal_Dur = DateTime.Now - Calibration.CalibrationDate;
-					if (x.AddToCurrentAssay)
+					if (calibrationInfo.AddToCurrentAssay)
 					{
 						_configurationService.Set(MIRONO.Infrastructure.Interfaces.Services.ConfigurationSetting.DurationOfLastCalibrationUsed24P, inst_Cal_Dur.TotalMinutes.ToString(CultureInfo.InvariantCulture), "");
 						_configurationService.SaveInstrumentConfigurationData();
