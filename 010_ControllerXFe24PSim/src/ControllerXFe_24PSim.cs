@@ -848,14 +848,14 @@ namespace ControllerXFe_24PSim
 				else
 				{
 					bool wasOldFormat = false;
-					string tempStr=InstrumentSerialNumberEEPROM;
-					if (tempStr.Length == 6)
+					string value=InstrumentSerialNumberEEPROM;
+					if (value.Length == 6)
 					{
 						// old format
-						if ((tempStr[0] != '0') && (tempStr[1] != '0'))
+						if ((value[0] != '0') && (value[1] != '0'))
 						{
-							tempStr = "00" + tempStr;
-							InstrumentSerialNumberEEPROM = tempStr;
+							value = "00" + value;
+							InstrumentSerialNumberEEPROM = value;
 							wasOldFormat = true;
 						}
 					}
