@@ -2204,7 +2204,7 @@ namespace ControllerXFe_24PSim
 					// is Ceiling(duration / 1.134), so 120 s gives Ceiling(105.8) = 106 bins. The
 					// wait at the end of each loop casts this to int, so it sleeps 1000 ms, not
 					// 1134 ms.
-					decimal x = 1.134m;
+					decimal tickPeriod = 1.134m;
 
 					long numBins = 0;
 
@@ -2214,7 +2214,7 @@ namespace ControllerXFe_24PSim
 					}
 					else
 					{
-						numBins = (long)Math.Ceiling(duration / x);
+						numBins = (long)Math.Ceiling(duration / tickPeriod);
 					}
 
 					foreach (string board in using_boards)
@@ -2457,7 +2457,7 @@ namespace ControllerXFe_24PSim
 							}
 
 							eventWaitHandle.Reset();
-							eventWaitHandle.WaitOne((int)(x) * 1000);
+							eventWaitHandle.WaitOne((int)(tickPeriod) * 1000);
 							FirstLoop = false;
 						}
 					}
