@@ -2582,13 +2582,13 @@ namespace ControllerXFe_24PSim
 			TraceHelper.WriteInfo("LoadFirmwareOnBoard; Board = {0}, File = {1} force = {2}", Board.ToString(), FileName, ForcePowerCycle.ToString());
 			TraceHelper.WriteInfo("LoadFirmwareOnBoard; LoadFirmwareOnBoard Board = {0}, File = {1} force = {2}", Board.ToString(), FileName, ForcePowerCycle.ToString());
 			int oldbaudrate = this.ControllerCommunication.BaudRate;
-			MIRONO.Infrastructure.Events.FirmwareLoadEvent firwmareEvent = this.EventAggregator.GetEvent<MIRONO.Infrastructure.Events.FirmwareLoadEvent>();
+			MIRONO.Infrastructure.Events.FirmwareLoadEvent firmwareEvent = this.EventAggregator.GetEvent<MIRONO.Infrastructure.Events.FirmwareLoadEvent>();
 
 			if (!ControllerCommunication.Connected)
 			{
-				MIRONO.Infrastructure.Events.LoadFirmwareChange Change1 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(
+				MIRONO.Infrastructure.Events.LoadFirmwareChange change = new MIRONO.Infrastructure.Events.LoadFirmwareChange(
 					MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
-				firwmareEvent.Publish(Change1);
+				firmwareEvent.Publish(change);
 				throw new Xfe.Instrument.Controller.Exceptions.XFEInstrumentControllerException("Lost communication", Xfe.Instrument.Controller.Enums.XFEInstrumentControllerExceptionType.LostCommunications);
 			}
 			double newRevision = GetRevisionFromS19FileName(FileName);
@@ -2598,9 +2598,9 @@ namespace ControllerXFe_24PSim
 				{
 					this.RequestDisplayError("Load Firmware Failure", "Revision is not compatible.", MIRONO.Infrastructure.Events.ClientAttentionRequest.GenericError, LEDColor.Red);
 				}
-				MIRONO.Infrastructure.Events.LoadFirmwareChange Change2 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled,
+				MIRONO.Infrastructure.Events.LoadFirmwareChange change = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled,
 					Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isIncompatibleFirmware);
-				firwmareEvent.Publish(Change2);
+				firmwareEvent.Publish(change);
 				// Returning true here means the load was not done: incompatible, declined, aborted
 				// or prepare failed. Only the final return carries the LoadFirmware result.
 				return true;
@@ -2630,26 +2630,26 @@ namespace ControllerXFe_24PSim
 			{
 				if (newRevision <= boardRevision)
 				{
-					MIRONO.Infrastructure.Events.LoadFirmwareChange Change3 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder,
+					MIRONO.Infrastructure.Events.LoadFirmwareChange change = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder,
 						Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
 
-					firwmareEvent.Publish(Change3);
+					firmwareEvent.Publish(change);
 					if (askForUserInput)
 					{
 						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.FirmwareUpdateDone, "", true);
 						if (EndCurrentAction == true)
 						{
-							Change3.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
-							Change3.Info = 1;
-							firwmareEvent.Publish(Change3);
+							change.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
+							change.Info = 1;
+							firmwareEvent.Publish(change);
 							return true;
 						}
 						
 					} else
 					{
-						Change3.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Abort;
-						Change3.Info = 1;
-						firwmareEvent.Publish(Change3);
+						change.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Abort;
+						change.Info = 1;
+						firmwareEvent.Publish(change);
 						return true;
 					}
 
@@ -2660,24 +2660,24 @@ namespace ControllerXFe_24PSim
 			{
 				if (newRevision <= ControllerCommunication.GetEOFirmwareRevision(Board))
 				{
-					MIRONO.Infrastructure.Events.LoadFirmwareChange Change4 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
+					MIRONO.Infrastructure.Events.LoadFirmwareChange change = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.IsOlder, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.askingForLoadingTheSame);
 
-					firwmareEvent.Publish(Change4);
+					firmwareEvent.Publish(change);
 					if (askForUserInput)
 					{
 						this.WaitForUserAction("Firmware is not newer. Load it anyway?", true, MIRONO.Infrastructure.Events.ClientAttentionRequest.FirmwareUpdateDone, "", true);
 						if (EndCurrentAction == true)
 						{
-							Change4.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
-							Change4.Info = 1;
-							firwmareEvent.Publish(Change4);
+							change.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Success;
+							change.Info = 1;
+							firmwareEvent.Publish(change);
 							return true;
 						}
 					} else
 					{
-						Change4.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Abort;
-						Change4.Info = 1;
-						firwmareEvent.Publish(Change4);
+						change.Type = MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Abort;
+						change.Info = 1;
+						firmwareEvent.Publish(change);
 						return true;
 					}
 
@@ -2686,8 +2686,8 @@ namespace ControllerXFe_24PSim
 
 			if (ControllerLoader.PrepareLoadFirmwareOnBoard(Board, FileName))
 			{
-				MIRONO.Infrastructure.Events.LoadFirmwareChange Change5 = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
-				firwmareEvent.Publish(Change5);
+				MIRONO.Infrastructure.Events.LoadFirmwareChange change = new MIRONO.Infrastructure.Events.LoadFirmwareChange(MIRONO.Infrastructure.Events.LoadFirmwareChangeType.Cancelled, Board, (int)MIRONO.Infrastructure.Events.LoadFirmwareInfo.isComunicationLost);
+				firmwareEvent.Publish(change);
 				return true;
 			}
 			// Non-HEX images load at 9600 baud. The previous rate is restored afterwards, with
