@@ -1870,7 +1870,7 @@ namespace ControllerXFe_24PSim
 							int thisChannel = ControllerEO.MapChannelOnBoard(boardName, j, i);
 
 							int gainCheck = ControllerEO.GetReferenceGain(board, thisChannel);
-							int wells_value = j * ControllerEO.NumColumnsPerAnalyte + i;
+							int adjusted_index = j * ControllerEO.NumColumnsPerAnalyte + i;
 							long PINDiodeRef = ControllerEO.GetReferencePINDiodeData(board, thisChannel);
 							ControllerEO.SetLEDStatus(board, thisAnalyte.Row, thisAnalyte.Column, false);
 
@@ -1886,7 +1886,7 @@ namespace ControllerXFe_24PSim
 							{
 								wells_values.Add(8);
 							}
-							doCalibrationReferenceGainSearch(boardName, wells_value, gainCheck, (int)PINDiodeRef, false);
+							doCalibrationReferenceGainSearch(boardName, adjusted_index, gainCheck, (int)PINDiodeRef, false);
 						}
 					}
 					referenceCounts.Clear();
@@ -1970,13 +1970,13 @@ namespace ControllerXFe_24PSim
 					actionEngine.SetActionProgress(boardName);
 					for (int j = 0; j < ControllerEO.NumRowsPerAnalyte; j++)
 					{
-						int indexC;
+						int gainStep;
 						// Both values start at 0 for every well, so each well's search begins from
 						// the lowest gain step.
-						int gainValue = indexC = 0;
+						int gainValue = gainStep = 0;
 
 						IXfePoint2D thisAnalyte = ControllerEO.MapAnalyteOnBoard(boardName, j, i);
-						int number_wells = j * ControllerEO.NumColumnsPerAnalyte + i;
+						int adjusted_index = j * ControllerEO.NumColumnsPerAnalyte + i;
 						bool found = false;
 
 						while (!found)
@@ -2000,11 +2000,11 @@ namespace ControllerXFe_24PSim
 							// This is a stepwise gain search. Below 1000 counts the gain is
 							// raised, following 0→1→2→4→…→64. Above 25000 counts it is lowered one
 							// step. If the signal is still too dim at 64, or still too bright at
-							// 0, the search stops without accepting that level. indexC only
+							// 0, the search stops without accepting that level. gainStep only
 							// follows gainValue while the level is not yet accepted.
 							if (count_difference < 1000) // Signal detector counts are to dim, raise accordingly
 							{
-								switch (indexC)
+								switch (gainStep)
 								{
 									case 0:
 										gainValue = 1;
@@ -2034,7 +2034,7 @@ namespace ControllerXFe_24PSim
 							}
 							else if (count_difference > 25000) // Signal detector counts are to bright.
 							{
-								switch (indexC)
+								switch (gainStep)
 								{
 									case 0:
 										found = true;
@@ -2069,16 +2069,16 @@ namespace ControllerXFe_24PSim
 								accepted = true;
 							}
 
-							doCalibrationReferenceGainSearch(boardName, number_wells, gainValue, (int)light_count, true);
+							doCalibrationReferenceGainSearch(boardName, adjusted_index, gainValue, (int)light_count, true);
 							if (!accepted)
 							{
-								indexC = gainValue;
+								gainStep = gainValue;
 							}
-							Calibration.GetCalibrationData(boardName).GainValues[number_wells] = gainValue;
+							Calibration.GetCalibrationData(boardName).GainValues[adjusted_index] = gainValue;
 
 							if (CreateCalibrationDebugFile)
 							{
-								TraceHelper.WriteInfo("ExecuteReferenceGainAdjust; " + boardName + " gain for well : " + number_wells.ToString() + " is : " + gainValue.ToString());
+								TraceHelper.WriteInfo("ExecuteReferenceGainAdjust; " + boardName + " gain for well : " + adjusted_index.ToString() + " is : " + gainValue.ToString());
 							}
 						}
 					}
