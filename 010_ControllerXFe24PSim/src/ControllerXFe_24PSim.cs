@@ -1784,7 +1784,7 @@ namespace ControllerXFe_24PSim
 							{
 								long ledValue = Calibration.GetCalibrationData(boardName).LEDValues[index];
 								long emission = ticksData.GetTickData(boardName).EmissionDelta(index);
-								doCalibrationLEDSearch(boardName, index, ledValue, emission, (long)ticksData.GetTickData(boardName).Reference_ON[index], -1, 1);
+								doCalibrationLEDSearch(boardName, index, ledValue, emission, ticksData.GetTickData(boardName).Reference_ON[index], -1, 1);
 								Calibration.GetCalibrationData(boardName).Emissions[index] = (int)emission;
 								long referenceDelta = ticksData.GetTickData(boardName).ReferenceDelta(index);
 								Calibration.GetCalibrationData(boardName).InitialReferenceDeltas[index] = (int)referenceDelta;
@@ -1857,7 +1857,7 @@ namespace ControllerXFe_24PSim
 							// columns + column, unlike the column-major tick layout used
 							// elsewhere.
 							int adjusted_index = j * ControllerEO.NumColumnsPerAnalyte + i;
-							ControllerEO.SetLEDValue(board, thisAnalyte.Row, thisAnalyte.Column, (long)Calibration.GetCalibrationData(boardName).LEDValues[adjusted_index]);
+							ControllerEO.SetLEDValue(board, thisAnalyte.Row, thisAnalyte.Column, Calibration.GetCalibrationData(boardName).LEDValues[adjusted_index]);
 							ControllerEO.SetLEDStatus(board, thisAnalyte.Row, thisAnalyte.Column, true);
 						}
 						// Waits 800 ms after switching a column of LEDs on, so the reference PIN
@@ -1920,7 +1920,7 @@ namespace ControllerXFe_24PSim
 							int adjusted_index = j * ControllerEO.NumColumnsPerAnalyte + i;
 
 							ControllerEO.SetReferenceGain(board, channel, wells_values[adjusted_index], false);
-							ControllerEO.SetLEDValue(board, thisAnalyte.Row, thisAnalyte.Column, (long)Calibration.GetCalibrationData(boardName).LEDValues[adjusted_index]);
+							ControllerEO.SetLEDValue(board, thisAnalyte.Row, thisAnalyte.Column, Calibration.GetCalibrationData(boardName).LEDValues[adjusted_index]);
 							ControllerEO.SetLEDStatus(board, thisAnalyte.Row, thisAnalyte.Column, true);
 						}
 						eventWaitHandle.Reset();
