@@ -175,25 +175,25 @@ namespace ControllerXFe_24PSim
                         _waitHandle.Reset();
                         _waitHandle.WaitOne(100 * 8);
                         byte[] status = _EOController.GetArgusBoardStatus(board);
-                        if (!ControllerMonitoring.BitStatus(1, (Byte)status[2]))
+                        if (!ControllerMonitoring.BitStatus(1, status[2]))
                         {
                             StopProcedure = true;
                         }
                     }
                     // The two status bytes are overwritten before they are decoded, so the bit
                     // masks below come from these constants rather than from the board.
-                    byte[] st = ((ControllerEOXFe_24PSim)_EOController).GetAutozeroStatus(board);
+                    byte[] autozeroStatus = ((ControllerEOXFe_24PSim)_EOController).GetAutozeroStatus(board);
                     //forze pass condition
                     if (analyte == "O2")
                     {
-                        st[0] = 0x49;
-                        st[1] = 0x02;
+                        autozeroStatus[0] = 0x49;
+                        autozeroStatus[1] = 0x02;
 
                     }
                     else
                     {
-                        st[0] = 0x24;
-                        st[1] = 0x9;
+                        autozeroStatus[0] = 0x24;
+                        autozeroStatus[1] = 0x9;
                     }
                     if (_createDebugFile)
                     {
@@ -201,8 +201,9 @@ namespace ControllerXFe_24PSim
                     }
                     List<Boolean> validData = new List<bool>();
                     // Validity bits are read in reverse per byte: channels 0-3 take bits 3..0 of
-                    // st[1] and channels 4-11 take bits 7..0 of st[0], so channel 5 reads bit 6 of
-                    // st[0]. The list always has 12 entries, whatever the channel count.
+                    // autozeroStatus[1] and channels 4-11 take bits 7..0 of autozeroStatus[0], so
+                    // channel 5 reads bit 6 of autozeroStatus[0]. The list always has 12 entries,
+                    // whatever the channel count.
                     for (int k = 0; k < 12; k++)
                     {
                         if (k <= 3)
@@ -213,7 +214,7 @@ namespace ControllerXFe_24PSim
                                 TraceHelper.WriteInfo("AutoZero; channel " + k + " Bit " + controllerchannel);
                             }
 
-                              validData.Add(ControllerMonitoring.BitStatus(controllerchannel, (Byte)st[1]));
+                              validData.Add(ControllerMonitoring.BitStatus(controllerchannel, autozeroStatus[1]));
                             
                         }
                         else
@@ -224,7 +225,7 @@ namespace ControllerXFe_24PSim
                                 TraceHelper.WriteInfo("AutoZero; channel " + k + " Bit " + controllerchannel);
                             }
 
-                              validData.Add(ControllerMonitoring.BitStatus(controllerchannel, (Byte)st[0]));
+                              validData.Add(ControllerMonitoring.BitStatus(controllerchannel, autozeroStatus[0]));
                           
                         }
                     }
