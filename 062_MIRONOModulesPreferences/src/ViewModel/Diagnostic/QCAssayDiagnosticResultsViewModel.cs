@@ -580,9 +580,9 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
     private DataQCCalculator QCCalculator;
     private DataQCCalculator QCCalculatorNormalized;
     private DataQCCalculator QCCalculatorNoBackgroundCorrection;
-    private List<IDataQCTestInterface> _dataQCtestToRun;
-    private bool _idRunningDataQCTests;
-    private int _numDataQCTestRunned;
+    private List<IDataQCTestInterface> _dataQCTestsToRun;
+    private bool _isRunningDataQCTests;
+    private int _dataQCTestsReported;
     private readonly Guid CalibrationTestId = new Guid("{FB0CDADB-5BB0-45D0-97BD-A96E597CE390}");
     private readonly Guid QCAssayTestId = new Guid("{B751D5E7-ECE6-421A-B969-A866B01F7463}");
 
@@ -593,10 +593,10 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
     public bool IsRunningDataQCTests
     {
-      get { return _idRunningDataQCTests; }
+      get { return _isRunningDataQCTests; }
       set
       {
-        _idRunningDataQCTests = value;
+        _isRunningDataQCTests = value;
         RaisePropertyChanged(() => IsRunningDataQCTests);
       }
     }
@@ -608,17 +608,17 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
     private void BuildTestList(XfeAssay Assay)
     {
       List<IDataQCTestInterface> AvailableTests = DataQCTestServiceProvider.GetAvailableTests(Assay);
-      _dataQCtestToRun.Clear();
+      _dataQCTestsToRun.Clear();
       foreach (IDataQCTestInterface Test in AvailableTests)
       {
         if (Test.TestId == CalibrationTestId)
         {
-          _dataQCtestToRun.Add(Test);
+          _dataQCTestsToRun.Add(Test);
         }
 
         if (Test.TestId == QCAssayTestId)
         {
-          _dataQCtestToRun.Add(Test);
+          _dataQCTestsToRun.Add(Test);
         }
       }
     }
@@ -632,7 +632,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       BuildTestList(Assay);
 
       IsRunningDataQCTests = true;
-      _numDataQCTestRunned = 0;
+      _dataQCTestsReported = 0;
       List<int> WellsToExclude = new List<int>();
 
       QCCalculator.WellsToExclude = WellsToExclude;
@@ -656,7 +656,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
       // Anything other than both tests counts as a QC file that cannot be checked. The run stops
       // before any test starts, and IsRunningDataQCTests is cleared.
-      if (_dataQCtestToRun.Count != 2)
+      if (_dataQCTestsToRun.Count != 2)
       {
         InvalidQCFile = true;
         IsRunningDataQCTests = false;
@@ -669,7 +669,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
       // If the provider refuses to start, the ribbon is told that no data quality test exists for
       // this file.
-      if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCtestToRun, KeepOwnership))
+      if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCTestsToRun, KeepOwnership))
       {
         var e = new MIRONO.Infrastructure.Events.DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
         EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(e);
@@ -686,7 +686,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       QCCalculatorNormalized = new DataQCCalculator();
       QCCalculatorNoBackgroundCorrection = new DataQCCalculator();
 
-      _dataQCtestToRun = new List<IDataQCTestInterface>();
+      _dataQCTestsToRun = new List<IDataQCTestInterface>();
     }
 
     /// <summary>
@@ -704,18 +704,16 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         if (testStatusChange.Status == DataQCTestStatusChangeEventType.AllTestsComplete || testStatusChange.Status == DataQCTestStatusChangeEventType.AllTestsAborted)
         {
           //это, чтобы определить окончание всех тестов
-          _numDataQCTestRunned++;
+          _dataQCTestsReported++;
           // Index 1 is taken as the QC assay test, following the order BuildTestList produced.
           // With fewer than two entries this index throws.
-          IDataQCTestInterface theTest = _dataQCtestToRun[1]; //QCAssayTest - последний в списке
+          IDataQCTestInterface qcAssayTest = _dataQCTestsToRun[1]; //QCAssayTest - последний в списке
           // Results are built only after as many completion or abort events as there are tests
           // (two). Aborted runs also count toward that total.
-          if (_numDataQCTestRunned == _dataQCtestToRun.Count)
+          if (_dataQCTestsReported == _dataQCTestsToRun.Count)
           {
             IsRunningDataQCTests = false;
-            var resultsInterface = new NBDataQCTestResult(theTest, SelectedAssay);
-
-            ResultsInterface = resultsInterface;
+            ResultsInterface = new NBDataQCTestResult(qcAssayTest, SelectedAssay);
             UpdateResults();
           }
         }
