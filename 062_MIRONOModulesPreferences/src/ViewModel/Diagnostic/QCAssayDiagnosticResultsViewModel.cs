@@ -66,8 +66,6 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       _showHistory = false;
       HistoryButtonLabel = "Test History";
 
-      var test2 = new NBDataQCTestResult();
-
       _availableOCRHistoryDataTypes = new List<NBQCHistoryDataType>();
       _availableOCRHistoryDataTypes.Add(new NBQCHistoryDataType() {SourceType = NBQCSourceType.OCRAverage});
       _availableOCRHistoryDataTypes.Add(new NBQCHistoryDataType() { SourceType = NBQCSourceType.OCRCV });
@@ -276,20 +274,18 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       {
         _scrollValue = value;
         RaisePropertyChanged(() => ScrollValue);
-        var Change = new NBQCChartChange();
-        Change.SenderName = "";
-        Change.Type = NBQCChartChangeType.Drag;
+        var change = new NBQCChartChange();
+        change.SenderName = "";
+        change.Type = NBQCChartChangeType.Drag;
 
-        var NewValue = ScrollValue / 1000.0;
-        var NewScrollWidth = (1000 - ScrollMaximum) / 1000.0;
+        var windowStart = ScrollValue / 1000.0;
+        var windowWidth = (1000 - ScrollMaximum) / 1000.0;
 
-        var R = new Rect(NewValue, 0, NewScrollWidth, 1);
-
-        Change.NewRect = R;
-        Change.Type = NBQCChartChangeType.Drag;
+        change.NewRect = new Rect(windowStart, 0, windowWidth, 1);
+        change.Type = NBQCChartChangeType.Drag;
 
         // Every charts listener receives the drag change, even when the value did not change.
-        EventAggregator.GetEvent<NBQCHistoryDragModeChange>().Publish(Change);
+        EventAggregator.GetEvent<NBQCHistoryDragModeChange>().Publish(change);
       }
     }
 
@@ -671,8 +667,8 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       // this file.
       if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCTestsToRun, KeepOwnership))
       {
-        var e = new MIRONO.Infrastructure.Events.DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
-        EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(e);
+        var update = new MIRONO.Infrastructure.Events.DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
+        EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(update);
         IsRunningDataQCTests = false;
         return;
       }
@@ -759,10 +755,10 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
       // Shifts the window by half the new maximum, clamped to the maximum. For example, going from
       // 2x to 4x with value 100 gives 100 + 250 = 350.
-      double Value = ScrollValue;
-      Value += ScrollMaximum / 2.0;
-      if (Value > ScrollMaximum) Value = ScrollMaximum;
-      ScrollValue = Value;
+      double scrollValue = ScrollValue;
+      scrollValue += ScrollMaximum / 2.0;
+      if (scrollValue > ScrollMaximum) scrollValue = ScrollMaximum;
+      ScrollValue = scrollValue;
     }
 
     protected virtual bool CanZoomInCommand(Object arg)
@@ -804,10 +800,10 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         default: break;
       }
 
-      double Value = ScrollValue;
-      Value -= ScrollMaximum / 2.0;
-      if (Value < 0) Value = 0;
-      ScrollValue = Value;
+      double scrollValue = ScrollValue;
+      scrollValue -= ScrollMaximum / 2.0;
+      if (scrollValue < 0) scrollValue = 0;
+      ScrollValue = scrollValue;
     }
 
     protected virtual bool CanZoomOutCommand(Object arg)
@@ -847,10 +843,10 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       // sees an error instead.
       if (FileSelected && _selectedTemplateFile != null)
       {
-        var a = ResultsInterface;
-        if (a != null)
+        var results = ResultsInterface;
+        if (results != null)
         {
-          _reportService.CreateNBQCPDFReport(a, SelectedAssay.Instrument);
+          _reportService.CreateNBQCPDFReport(results, SelectedAssay.Instrument);
         }
         else
         {
@@ -1053,9 +1049,9 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         return;
       }
 
-      int n = SelectedAssay.Plate.RowCount * SelectedAssay.Plate.ColumnCount;
+      int wellCount = SelectedAssay.Plate.RowCount * SelectedAssay.Plate.ColumnCount;
 
-      ((NBDataQCTestResult)ResultsInterface).FillResultsCollection(Results, ResultsLevel, n);
+      ((NBDataQCTestResult)ResultsInterface).FillResultsCollection(Results, ResultsLevel, wellCount);
 
       RaisePropertyChanged(() => Results);
       RaisePropertyChanged(() => ResultsLevel);
