@@ -1256,32 +1256,32 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
 
         string sqlPath = Path.GetDirectoryName(sqlDBFile);
         string sqlNameWithoutExt = Path.GetFileNameWithoutExtension(sqlDBFile);
-        string sqlExtentsion = Path.GetExtension(sqlDBFile);
+        string sqlExtension = Path.GetExtension(sqlDBFile);
         
 
-        string dbName = "";
-        string dbNewName = "";
-        int n = 0;
-        bool found = true;
-        while (found)
+        string copyPath = "";
+        string copyName = "";
+        int copyNumber = 0;
+        bool nameTaken = true;
+        while (nameTaken)
         {
-          if (n == 0)
+          if (copyNumber == 0)
           {
-            dbNewName = sqlNameWithoutExt + " - Copy ";
+            copyName = sqlNameWithoutExt + " - Copy ";
           }
           else
           {
-            dbNewName = sqlNameWithoutExt + " - Copy " + n.ToString();
+            copyName = sqlNameWithoutExt + " - Copy " + copyNumber.ToString();
           }
-          dbName = sqlPath + "\\" + dbNewName + sqlExtentsion;
-          if (!File.Exists(dbName)) found = false;
-          n++;
+          copyPath = sqlPath + "\\" + copyName + sqlExtension;
+          if (!File.Exists(copyPath)) nameTaken = false;
+          copyNumber++;
         }
 
-        File.Copy(sqlDBFile, dbName);
+        File.Copy(sqlDBFile, copyPath);
         File.Delete(sqlDBFile);
 
-        base.DialogService.ShowError("QC Database Error", ex.Message + " Please contact Agilent Cell Analysis Technical Support. The old database was renamed " + dbNewName + " and an empty database was created. Please restart Wave");
+        base.DialogService.ShowError("QC Database Error", ex.Message + " Please contact Agilent Cell Analysis Technical Support. The old database was renamed " + copyName + " and an empty database was created. Please restart Wave");
       }
     }
 
@@ -1303,17 +1303,17 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
       string serial = service.InstrumentSerial;
       DateTime now = DateTime.Now;
 
-      TimeSpan t;
-      DateTime d1;
-      string InstrumentSerial4 = "";
+      TimeSpan lookBack;
+      DateTime startDate;
+      string shortSerial = "";
       // An 8-character serial also yields a 6-character form (characters 2 to 7), and results
       // stored under either form are combined. Results under the short form come first.
       if (serial.Length == 8)
       {
-        InstrumentSerial4 = serial.Substring(2, 6);
+        shortSerial = serial.Substring(2, 6);
       }
 
-      List<IQCAssayTestResults> testResults4 = null; //по инструменту
+      List<IQCAssayTestResults> shortSerialResults = null; //по инструменту
       List<IQCAssayTestResults> testResults = null; //по буферу
 
       
@@ -1323,61 +1323,61 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
           case NBQCTimePeriod.Current:
             HistoryList = new List<IQCAssayTestResults>();
             testResults =  DataQCService.GetAssayTestResults(serial);
-            if (InstrumentSerial4.Length > 0) testResults4 = DataQCService.GetAssayTestResults(InstrumentSerial4);
-            if (testResults4 != null && testResults4.Count > 0) HistoryList.AddRange(testResults4);
+            if (shortSerial.Length > 0) shortSerialResults = DataQCService.GetAssayTestResults(shortSerial);
+            if (shortSerialResults != null && shortSerialResults.Count > 0) HistoryList.AddRange(shortSerialResults);
             HistoryList.AddRange(testResults);
             break;
         case NBQCTimePeriod.Last90Days:
           // Window from 90 days before now up to now.
-          t = new TimeSpan(90, 0, 0, 0);
-          d1 = now - t;
+          lookBack = new TimeSpan(90, 0, 0, 0);
+          startDate = now - lookBack;
           HistoryList = new List<IQCAssayTestResults>();
 
-          if (InstrumentSerial4.Length > 0) testResults4 = DataQCService.GetAssayTestResults(InstrumentSerial4, d1, now);
-          if (testResults4!=null && testResults4.Count > 0) HistoryList.AddRange(testResults4);
+          if (shortSerial.Length > 0) shortSerialResults = DataQCService.GetAssayTestResults(shortSerial, startDate, now);
+          if (shortSerialResults!=null && shortSerialResults.Count > 0) HistoryList.AddRange(shortSerialResults);
 
-          testResults = DataQCService.GetAssayTestResults(serial,d1,now);
+          testResults = DataQCService.GetAssayTestResults(serial,startDate,now);
           HistoryList.AddRange(testResults);
 
           break;
         case NBQCTimePeriod.Last1Year:
           // Window of 365 days back from now.
-          t = new TimeSpan(365, 0, 0, 0);
-          d1 = now - t;
+          lookBack = new TimeSpan(365, 0, 0, 0);
+          startDate = now - lookBack;
           HistoryList = new List<IQCAssayTestResults>();
 
-          if (InstrumentSerial4.Length > 0) testResults4 = DataQCService.GetAssayTestResults(InstrumentSerial4, d1, now);
-          if (testResults4 != null && testResults4.Count > 0) HistoryList.AddRange(testResults4);
+          if (shortSerial.Length > 0) shortSerialResults = DataQCService.GetAssayTestResults(shortSerial, startDate, now);
+          if (shortSerialResults != null && shortSerialResults.Count > 0) HistoryList.AddRange(shortSerialResults);
 
-          testResults = DataQCService.GetAssayTestResults(serial, d1, now);
+          testResults = DataQCService.GetAssayTestResults(serial, startDate, now);
           HistoryList.AddRange(testResults);
 
           break;
         case NBQCTimePeriod.All:
           testResults =  DataQCService.GetAssayTestResults(serial, null, now);
-          if (InstrumentSerial4.Length > 0) testResults4 = DataQCService.GetAssayTestResults(InstrumentSerial4, null, now);
+          if (shortSerial.Length > 0) shortSerialResults = DataQCService.GetAssayTestResults(shortSerial, null, now);
 
-          List<IQCAssayTestResults> results2 = new List<IQCAssayTestResults>();
-          if (testResults4 != null && testResults4.Count > 0) results2.AddRange(testResults4);
-          results2.AddRange(testResults);
+          List<IQCAssayTestResults> combinedResults = new List<IQCAssayTestResults>();
+          if (shortSerialResults != null && shortSerialResults.Count > 0) combinedResults.AddRange(shortSerialResults);
+          combinedResults.AddRange(testResults);
 
-          if (results2 != null)
+          if (combinedResults != null)
           {
             HistoryList = new List<IQCAssayTestResults>();
             // Keeps at most the final 10 entries of the combined list. For example, 25 results
             // keep indices 15 to 24.
-            for (var i = Math.Max(results2.Count - 10, 0); i < results2.Count; i++)
+            for (var i = Math.Max(combinedResults.Count - 10, 0); i < combinedResults.Count; i++)
             {
-              HistoryList.Add(results2[i]);
+              HistoryList.Add(combinedResults[i]);
             }
           }
           break;
         case NBQCTimePeriod.Last10:
           testResults = DataQCService.GetAssayTestResults(serial, null, now);
-          if (InstrumentSerial4.Length > 0) testResults4 = DataQCService.GetAssayTestResults(InstrumentSerial4, null, now);
+          if (shortSerial.Length > 0) shortSerialResults = DataQCService.GetAssayTestResults(shortSerial, null, now);
 
           List<IQCAssayTestResults> results = new List<IQCAssayTestResults>();
-          if (testResults4 != null && testResults4.Count > 0) results.AddRange(testResults4);
+          if (shortSerialResults != null && shortSerialResults.Count > 0) results.AddRange(shortSerialResults);
           results.AddRange(testResults);
 
           if (results != null)
