@@ -450,7 +450,7 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
         }
         #endregion  #region LoadCartridgeCommand command property
 
-        private void OnDeviceStatusChangeEvent(DeviceStatusChange obj)
+        private void OnDeviceStatusChangeEvent(DeviceStatusChange deviceStatusChange)
         {
             try
             {
@@ -462,13 +462,13 @@ namespace MIRONO.Modules.Preferences.ViewModel.Diagnostic
                     return;
                 }
 
-                TraceHelper.WriteInfo("OnDeviceStatusChangeEvent; Device Change: {0}-{1}", obj.Status, obj.Message);
+                TraceHelper.WriteInfo("OnDeviceStatusChangeEvent; Device Change: {0}-{1}", deviceStatusChange.Status, deviceStatusChange.Message);
                 // This relies on the declared order of DeviceStatusChangeEventType. Only values at
                 // or below DebugMessage reach the switch; any later value leaves StopActionVisible
                 // unchanged.
-                if (obj.Status <= DeviceStatusChangeEventType.DebugMessage)
+                if (deviceStatusChange.Status <= DeviceStatusChangeEventType.DebugMessage)
                 {
-                    switch (obj.Status)
+                    switch (deviceStatusChange.Status)
                     {
                         // An error or a stop-action message shows the stop control. Complete and
                         // every other handled status hide it.
