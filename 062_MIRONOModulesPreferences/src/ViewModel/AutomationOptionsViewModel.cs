@@ -49,10 +49,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
             }
             set
             {
-                // The GetValue read into temp has no effect on the value; SetValue runs the change
-                // callback when the value differs.
+                // SetValue runs the change callback when the value differs.
                 _useAutomation = value;
-                var temp = (bool)GetValue(useAutomationServiceProperty);
                 SetValue(useAutomationServiceProperty, value);
             }
         }
@@ -368,14 +366,14 @@ namespace MIRONO.Modules.Preferences.ViewModel
         /// </summary>
         private static new void OnPropertyValueChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
-            var obj = o as AutomationOptionsViewModel;
-            if (obj.initialized)
+            var viewModel = o as AutomationOptionsViewModel;
+            if (viewModel.initialized)
             {
-                if (obj.IsDirty != true)
+                if (viewModel.IsDirty != true)
                 {
-                    obj.IsDirty = true;
+                    viewModel.IsDirty = true;
                 }
-                obj.UpdateCommands();
+                viewModel.UpdateCommands();
             }
 
         }
