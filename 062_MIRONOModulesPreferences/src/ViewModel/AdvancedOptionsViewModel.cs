@@ -197,15 +197,15 @@ namespace MIRONO.Modules.Preferences.ViewModel
             return canRemove;
         }
 
-        public void ExecuteRemoveRecipient(object sender)
+        public void ExecuteRemoveRecipient(object arg)
         {
-            if (sender == null)
+            if (arg == null)
             {
                 return;
             }
 
             int selectedIndex = -1;
-            int.TryParse(sender.ToString(), out selectedIndex);
+            int.TryParse(arg.ToString(), out selectedIndex);
 
             Recipients.RemoveAt(selectedIndex);
 
@@ -303,7 +303,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
             // Launches a folder browser to allow user to select a folder
             // to return as the data recipient.
-            string folderToReturn = DialogService.GetFolder(true);
+            DialogService.GetFolder(true);
         }
 
         public override bool CanSave(object arg)
