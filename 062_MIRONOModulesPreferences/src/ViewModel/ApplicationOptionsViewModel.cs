@@ -488,9 +488,8 @@ namespace MIRONO.Modules.Preferences.ViewModel
                 this.CanBrowseFile);
             // Configuration is read here, at construction, so the database path is filled in
             // before Initialize runs.
-            var tempDbPath = this.ConfigurationService.Get<string>(
+            this.DatabaseFile = this.ConfigurationService.Get<string>(
                 ConfigurationSetting.LastCloneDatabasePath);
-            this.DatabaseFile = tempDbPath;
 
             // Subscribe to ConfigurationChangedEvent
             this.EventAggregator.GetEvent<ConfigurationChangedEvent>().Subscribe(HandleConfigurationChange);
