@@ -23,7 +23,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
     public class DiagnosticRootViewModel : MainDiagnosticViewModelBase
     {
         // these are the Diagnostic options that are exported.
-        private EnterPasswordViewModel pwdWnd;
+        private EnterPasswordViewModel _passwordViewModel;
         IEnumerable<Lazy<IXfeDiagnosticPart, IExportOrderMap>> optionsParts;
 
         [ImportMany]
@@ -85,7 +85,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
             if (!XfeSettings.IsRunningOnDevice)
                 IsConnected = true;
 
-            pwdWnd = new EnterPasswordViewModel();
+            _passwordViewModel = new EnterPasswordViewModel();
             EventAggregator.GetEvent<EnableQCEvent>().Subscribe(OnEnableQC);
             EventAggregator.GetEvent<AskQCPasswordEvent>().Subscribe(OnAskQCPassword);
         }
@@ -124,7 +124,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
         private void OnAskQCPassword(int eventArgs)
         {
-            DialogService.LaunchDialog<IEnterPasswordView>(pwdWnd, null);
+            DialogService.LaunchDialog<IEnterPasswordView>(_passwordViewModel, null);
         }
 
         public bool IsHidden
@@ -222,7 +222,7 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
         public void CheckPassword()
         {
-            DialogService.LaunchDialog<IEnterPasswordView>(pwdWnd, null);
+            DialogService.LaunchDialog<IEnterPasswordView>(_passwordViewModel, null);
         }
     }
 }
