@@ -161,22 +161,22 @@ namespace MIRONO.Modules.Preferences.ViewModel
         /// <summary>
         /// Change callback for subclass dependency properties. Changes before initialized is set,
         /// such as loading values, do not mark the view dirty. o is expected to be an
-        /// XfeOptionsViewModelBase; any other type would make s null.
+        /// XfeOptionsViewModelBase; any other type would make viewModel null.
         /// </summary>
         private static void OnPropertyValueChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
-            var s = o as XfeOptionsViewModelBase;
+            var viewModel = o as XfeOptionsViewModelBase;
 
-            if (s.initialized)
+            if (viewModel.initialized)
             {
-                if (!s.IsDirty)
+                if (!viewModel.IsDirty)
                 {
-                    s.IsDirty = true;
+                    viewModel.IsDirty = true;
                 }
 
                 // The subclass hook runs after IsDirty is set, so it already sees the dirty state.
-                s.OnXfeOptionsViewModelBasePropertyChanged(e);
-                s.UpdateCommands();
+                viewModel.OnXfeOptionsViewModelBasePropertyChanged(e);
+                viewModel.UpdateCommands();
             }
         }
 
