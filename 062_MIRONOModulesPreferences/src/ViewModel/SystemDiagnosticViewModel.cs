@@ -219,24 +219,24 @@ namespace MIRONO.Modules.Preferences.ViewModel
         {
             get
             {
-                string flexImageName = "MediumInstrumentPicture.png";
+                string imageName = "MediumInstrumentPicture.png";
 
                 if (IsXFPro)
                 {
-                    flexImageName = "XFProInstrumentImage.png";
+                    imageName = "XFProInstrumentImage.png";
                 }
 
                 if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                 {
-                    flexImageName = "MediumInstrumentPicture.png";
+                    imageName = "MediumInstrumentPicture.png";
 
                     if (IsXFPro)
                     {
-                        flexImageName = "XF-Flex-w-controller-2medium.png";
+                        imageName = "XF-Flex-w-controller-2medium.png";
                     }
                 }
 
-                return flexImageName;
+                return imageName;
             }
         }
 
@@ -839,17 +839,17 @@ namespace MIRONO.Modules.Preferences.ViewModel
             List<MironoTest> tempList = new List<MironoTest>();
             tempList.AddRange(_overallSystemTests.Tests);
 
-            foreach (MironoTest xfeTest in tempList)
+            foreach (MironoTest test in tempList)
             {
-                if (!xfeTest.Test.IsTestCompatible())
+                if (!test.Test.IsTestCompatible())
                 {
-                    _overallSystemTests.Tests.Remove(xfeTest);
+                    _overallSystemTests.Tests.Remove(test);
                     continue;
                 }
 
-                if (xfeTest.IsChecked)
+                if (test.IsChecked)
                 {
-                    _overallSystemTests.EstimatedTime += xfeTest.EstimatedTime;
+                    _overallSystemTests.EstimatedTime += test.EstimatedTime;
                 }
             }
 
