@@ -485,7 +485,7 @@ namespace ControllerBase
             handler.Reset();
             handler.WaitOne(800);
             //Read PIN Diod idata when LED is off..
-            var value = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
+            var offReading = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
 
             //Read Led Values
             var LEDValue = ControllerEO.GetLEDValue(Board, nRow, nColumn);
@@ -495,23 +495,23 @@ namespace ControllerBase
             handler.Reset();
             handler.WaitOne(800);
 
-            var value1 = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
+            var onReading = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
 
-            _cartridgeDetectionON = value1;
+            _cartridgeDetectionON = onReading;
 
 
             // 65535 is the top of a 16-bit reading, so the diode is saturated; it is read again at
             // half power so the rise can be measured.
-            if (value1 == 65535)
+            if (onReading == 65535)
             {
                 ControllerEO.SetLEDValue(Board, nRow, nColumn, LEDPower / 2);
                 ControllerEO.SetLEDStatus(Board, nRow, nColumn, true);
                 handler.Reset();
                 handler.WaitOne(800);
 
-                value1 = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
+                onReading = ControllerEO.GetHighGainPINDiodeData(Board, PinDiodIndex);
 
-                _cartridgeDetectionON = value1;
+                _cartridgeDetectionON = onReading;
 
             }
 
@@ -522,14 +522,14 @@ namespace ControllerBase
 
             // E.g. OFF 1000 and ON 2500 gives 150%, above the default 120. With OFF equal to 0 the
             // double division gives infinity or NaN, and NaN never passes the threshold.
-            double PercentChange = ((double)(value1 - value)) / value * 100;
+            double PercentChange = ((double)(onReading - offReading)) / offReading * 100;
             if (PercentChange > Threshold)
             {
                 Result = true;
             }
 
-            CartridgeDetectionOFF = value;
-            CartridgeDetectionON = value1;
+            CartridgeDetectionOFF = offReading;
+            CartridgeDetectionON = onReading;
             CartridgeDetectionRatio = PercentChange;
             // The probes monitor is told only when the state changes.
             if (CartridgeDetected != Result)
@@ -537,7 +537,7 @@ namespace ControllerBase
                 CartridgeDetected = Result;
                 XFEProbesMonitor.SetCartridgeStatus(CartridgeDetected);
             }
-            TraceHelper.WriteInfo("DetectCartridge; OFF = {0} ON = {1} PRCT = {2} Detection = {3} Power = {4}", value, value1, PercentChange, CartridgeDetected, LEDPower);
+            TraceHelper.WriteInfo("DetectCartridge; OFF = {0} ON = {1} PRCT = {2} Detection = {3} Power = {4}", offReading, onReading, PercentChange, CartridgeDetected, LEDPower);
             return CartridgeDetected;
         }
 
