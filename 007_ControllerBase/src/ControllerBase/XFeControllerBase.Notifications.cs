@@ -173,14 +173,13 @@ namespace ControllerBase
                 // then shows as a second, modal request that follows the first one.
                 if (args.ClientAttentionRequest == MIRONO.Infrastructure.Events.ClientAttentionRequest.LoadAssayPackage)
                 {
-                    String value = "";
-                    if (!AssayHelper.ValidateData(AppAndInstrumentLocator, (MIRONO.Infrastructure.Interfaces.IXfeAssay)_currentAssay, out value))
+                    String errorMessage = "";
+                    if (!AssayHelper.ValidateData(AppAndInstrumentLocator, (MIRONO.Infrastructure.Interfaces.IXfeAssay)_currentAssay, out errorMessage))
                     {
-                        MIRONO.Infrastructure.Events.ClientAttentionRequestedEventArgs args3 = null;
-                        args3 = new MIRONO.Infrastructure.Events.ClientAttentionRequestedEventArgs(MIRONO.Infrastructure.Events.ClientAttentionRequest.AssayDataProblemModal, value, ShowCancel, runningTests, Qualifier);
+                        MIRONO.Infrastructure.Events.ClientAttentionRequestedEventArgs dataProblemArgs = new MIRONO.Infrastructure.Events.ClientAttentionRequestedEventArgs(MIRONO.Infrastructure.Events.ClientAttentionRequest.AssayDataProblemModal, errorMessage, ShowCancel, runningTests, Qualifier);
                         EventAggregator.GetEvent<
                             MIRONO.Infrastructure.Events.
-                                ClientAttentionRequestedEvent_BG>().Publish(args3);
+                                ClientAttentionRequestedEvent_BG>().Publish(dataProblemArgs);
                     }
                 }
             }
