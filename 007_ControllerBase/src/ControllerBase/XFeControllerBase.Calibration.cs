@@ -630,7 +630,7 @@ namespace ControllerBase
                     MeasureData = new MeasureInfo(analytesToCalibrate, 10, 800, CalibData.ManualLEDCalibration, true, true, true);
                 else
                     MeasureData = new MeasureInfo(analytesToCalibrate, CalibrationConfig.NumCalibrationPoints, 800, CalibData.ManualLEDCalibration, true, false, true);
-                CControllerProtocolItemStatus protocolItemStatus1 = new
+                CControllerProtocolItemStatus fineCalibrateStatus = new
                  CControllerProtocolItemStatus(
                     ProtocolSubInstruction.FineCalibrate,
                     CommandsTime,
@@ -640,7 +640,7 @@ namespace ControllerBase
                     (int)MeasureData.Duration,
                     "");
 
-                this.doControllerNextProtocolItem(protocolItemStatus1, true);
+                this.doControllerNextProtocolItem(fineCalibrateStatus, true);
                 try
                 {
                     DateTime StartTimeMeasure = DateTime.Now;
@@ -681,7 +681,7 @@ namespace ControllerBase
             // steps were skipped.
             ControllerEO.AllLEDOff();
 
-            CControllerProtocolItemStatus protocolItemStatus2 = new
+            CControllerProtocolItemStatus gainCalibrateStatus = new
               CControllerProtocolItemStatus(
               ProtocolSubInstruction.GainCalibrate,
               CommandsTime,
@@ -692,7 +692,7 @@ namespace ControllerBase
               "");
             // The gain step's progress estimate is 0, and any exception from the adjustment is not
             // caught here.
-            this.doControllerNextProtocolItem(protocolItemStatus2, true);
+            this.doControllerNextProtocolItem(gainCalibrateStatus, true);
 
             ExecuteReferenceGainAdjust(CalibData.AnalytesToCalibrate);
 
