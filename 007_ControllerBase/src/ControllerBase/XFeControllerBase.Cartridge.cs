@@ -555,10 +555,10 @@ namespace ControllerBase
                 if (EjectSupportPlate)
                 {
                     MoveInfo minfoEJ = new MoveInfo(MotorAxis.XMotor, MotorPosition.Eject, false, false, false);
-                    XFEMoveResultType moveResult2 = PerformeMove(minfoEJ);
+                    XFEMoveResultType ejectMoveResult = PerformeMove(minfoEJ);
                     // An operator stop during the eject move counts as a move error, as does a
                     // failed move.
-                    if (EndCurrentAction || (moveResult2 != XFEMoveResultType.Success))
+                    if (EndCurrentAction || (ejectMoveResult != XFEMoveResultType.Success))
                     {
                         ControllerCommunication.PublishError("XFeControllerBase.LoadCartridge; Eject Aborted.");
                         EndAction(false, 52);
