@@ -247,8 +247,8 @@ namespace ControllerBase
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Mix Not completed. (" + mResult.ToString() + ")", Xfe.Instrument.Controller.Enums.XFEApplicationExceptionType.MixFailure);
                 }
 
-                MoveInfo mInfo2 = new MoveInfo(MotorAxis.Z, MotorPosition.UP_POSITION, false, false, false);
-                mResult = PerformeMove(mInfo2, false);
+                MoveInfo zUpMoveInfo = new MoveInfo(MotorAxis.Z, MotorPosition.UP_POSITION, false, false, false);
+                mResult = PerformeMove(zUpMoveInfo, false);
 
                 if (mResult != XFEMoveResultType.MOVE_RESULT_COMPLETED)
                 {
