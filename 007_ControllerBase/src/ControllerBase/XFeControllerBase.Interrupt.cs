@@ -267,9 +267,9 @@ namespace ControllerBase
                                             }
 
                                             //move the X device
-                                            MoveInfo myMoveInfo1 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                            MoveInfo retryMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                            XFEMoveResultType retryOutputMove = this.PerformeMove(myMoveInfo1, false);
+                                            XFEMoveResultType retryOutputMove = this.PerformeMove(retryMoveInfo, false);
 
                                             if (this.EndCurrentAction == true || retryOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                             {
@@ -338,9 +338,9 @@ namespace ControllerBase
                                             // Position1. Only then is the load retried.
                                             do
                                             {
-                                                MoveInfo myMoveInfo2 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                                MoveInfo replaceMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                                XFEMoveResultType replaceOutputMove = this.PerformeMove(myMoveInfo2, false);
+                                                XFEMoveResultType replaceOutputMove = this.PerformeMove(replaceMoveInfo, false);
 
                                                 if (this.EndCurrentAction == true || replaceOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                                 {
@@ -512,9 +512,9 @@ namespace ControllerBase
                                     // is retried.
                                     do
                                     {
-                                        MoveInfo myMoveInfo2 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                        MoveInfo replaceMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                        XFEMoveResultType replaceOutputMove = this.PerformeMove(myMoveInfo2, false);
+                                        XFEMoveResultType replaceOutputMove = this.PerformeMove(replaceMoveInfo, false);
 
                                         if (this.EndCurrentAction == true || replaceOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                         {
@@ -669,7 +669,7 @@ namespace ControllerBase
                 //<--XFIAL1301 we have a oldPlateBarcode read it
                 string oldPlateBarcodeAfterPause = ControllerBarcode.CurrentPlateBarcode;
 
-                XFELoadPlateResultType resultx = XFELoadPlateResultType.XFELoadPlateResultProblemNotDefined;
+                XFELoadPlateResultType reloadResult = XFELoadPlateResultType.XFELoadPlateResultProblemNotDefined;
 
                 
                 // The barcode prompt state is reset again so the reload does not inherit the state
@@ -680,14 +680,14 @@ namespace ControllerBase
                 {
                     // The same verification steps as the utility-plate loop are used here. A short
                     // home move again counts as success.
-                    resultx = LoadPlate(true, "", MotorPosition.XMotorPosition0);
+                    reloadResult = LoadPlate(true, "", MotorPosition.XMotorPosition0);
 
-                    if (resultx == XFELoadPlateResultType.XFELoadPlateResultShortHomeMove)
+                    if (reloadResult == XFELoadPlateResultType.XFELoadPlateResultShortHomeMove)
                     {
-                        resultx = XFELoadPlateResultType.XFELoadPlateResultSuccess;
+                        reloadResult = XFELoadPlateResultType.XFELoadPlateResultSuccess;
                     }
                     
-                    if (resultx == XFELoadPlateResultType.XFELoadPlateResultSuccess)
+                    if (reloadResult == XFELoadPlateResultType.XFELoadPlateResultSuccess)
                     {
                         //<--XFIAL1301
                         //If plate barcode information are new, it seems we may have problem by removing the thermalTray and place an utility plate whch he should nt have to do after pausing
@@ -702,12 +702,12 @@ namespace ControllerBase
 
                         if (!string.Equals(currentPlateLot, oldPlateLot) || !string.Equals(currentPlateSerial, oldPlateSerial))
                         {
-                            resultx = XFELoadPlateResultType.XFELoadPlateResultMismatchcurrentPlate;
+                            reloadResult = XFELoadPlateResultType.XFELoadPlateResultMismatchcurrentPlate;
                             ActionCanBeRetried = true;
                         }
                         else if (!string.Equals(currentPlateOrientation, oldPlateOrientation))
                         {
-                            resultx = XFELoadPlateResultType.XFELoadPlateResultMismatchCurrentPlateOrientation;
+                            reloadResult = XFELoadPlateResultType.XFELoadPlateResultMismatchCurrentPlateOrientation;
                             ActionCanBeRetried = true;
                         }
                         else
@@ -716,12 +716,12 @@ namespace ControllerBase
                         }
                     }
 
-                    if (resultx != XFELoadPlateResultType.XFELoadPlateResultSuccess)//<--XFIAL1301 add here a barcode readings comparisons
+                    if (reloadResult != XFELoadPlateResultType.XFELoadPlateResultSuccess)//<--XFIAL1301 add here a barcode readings comparisons
                     {
                         //XFIAL402
                         ClientAttentionRequest request = ClientAttentionRequest.None;
 
-                        switch (resultx)
+                        switch (reloadResult)
                         {
                             case XFELoadPlateResultType.XFELoadPlateResultErrorClampArm1TimeOut:
                                 request = ClientAttentionRequest.LoadPlateErrorNoClick;
@@ -776,7 +776,7 @@ namespace ControllerBase
                         if (ActionCanBeRetried)
                         {
                             string title = "Load Plate Failure";
-                            string description = title + XFELoadPlateResult.XFELoadPlateResultDescription(resultx);
+                            string description = title + XFELoadPlateResult.XFELoadPlateResultDescription(reloadResult);
                             do
                             {
                                 if (request == ClientAttentionRequest.PlateBentOrBrokenRetryRequest
@@ -795,9 +795,9 @@ namespace ControllerBase
                                     }
 
                                     //move the X device
-                                    MoveInfo myMoveInfo1 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                    MoveInfo retryMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                    XFEMoveResultType retryOutputMove = this.PerformeMove(myMoveInfo1, false);
+                                    XFEMoveResultType retryOutputMove = this.PerformeMove(retryMoveInfo, false);
 
                                     if (this.EndCurrentAction == true || retryOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                     {
@@ -810,7 +810,7 @@ namespace ControllerBase
 
                                 }
 
-                                RequestDisplayError(title, XFELoadPlateResult.XFELoadPlateResultDescription(resultx), request, LEDColor.LEDColorRed);
+                                RequestDisplayError(title, XFELoadPlateResult.XFELoadPlateResultDescription(reloadResult), request, LEDColor.LEDColorRed);
 
                                 if (this.EndCurrentAction == true)
                                 {
@@ -854,9 +854,9 @@ namespace ControllerBase
                                 {
                                     do
                                     {
-                                        MoveInfo myMoveInfo2 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                        MoveInfo replaceMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                        XFEMoveResultType replaceOutputMove = this.PerformeMove(myMoveInfo2, false);
+                                        XFEMoveResultType replaceOutputMove = this.PerformeMove(replaceMoveInfo, false);
 
                                         if (this.EndCurrentAction == true || replaceOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                         {
@@ -869,7 +869,7 @@ namespace ControllerBase
 
                                         if (AskForBarcode)
                                         {
-                                            this.WaitForUserAction("Load Plate Failure : " + XFELoadPlateResult.XFELoadPlateResultDescription(resultx),
+                                            this.WaitForUserAction("Load Plate Failure : " + XFELoadPlateResult.XFELoadPlateResultDescription(reloadResult),
                                                                    false, request, request.ToString());
                                         }
                                         else
@@ -899,7 +899,7 @@ namespace ControllerBase
                         }
                     }
 
-                    if (resultx == XFELoadPlateResultType.XFELoadPlateResultSuccess)
+                    if (reloadResult == XFELoadPlateResultType.XFELoadPlateResultSuccess)
                     {
                         CartridgePlatePairingResult can = CartridgeBarcodeService.CanPairCartridgeAndPlate(_controllerBarcode.GetCartridgeLot(null),
                                                                              _controllerBarcode.GetCartridgeSerial(null), _controllerBarcode.GetPlateLot(null), _controllerBarcode.GetPlateSerial(null), false, _controllerBarcode.GetCurrentOrientation(null));
@@ -1003,9 +1003,9 @@ namespace ControllerBase
                             }
                             do
                             {
-                                MoveInfo myMoveInfo2 = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
+                                MoveInfo replaceMoveInfo = new MoveInfo(MotorAxis.MotorAxisX, MotorPosition.XMotorPosition1, false, false, false);     //Position Left position  (move where Cell plate used to be)
 
-                                XFEMoveResultType replaceOutputMove = this.PerformeMove(myMoveInfo2, false);
+                                XFEMoveResultType replaceOutputMove = this.PerformeMove(replaceMoveInfo, false);
 
                                 if (this.EndCurrentAction == true || replaceOutputMove != XFEMoveResultType.XFEMoveResultSuccess)
                                 {
@@ -1045,11 +1045,11 @@ namespace ControllerBase
                 // returns false.
                 this.ControllerCommunication.PublishError("ControllerBase.Interrupt; Exception Caught. Ending Assay  {0} {1}", e.Message, e.InnerException);
                 this.EndAction(false, (int)XFandangoMessageType.METHODEXCEPTION);
-                bool b = ReportInstrumentControlerAndApplicationExceptions(e);
+                bool reported = ReportInstrumentControlerAndApplicationExceptions(e);
 
                 ReportLocalApplicationException("Wait failure", XFEApplicationExceptionType.WaitFailure);
 
-                if (!b)
+                if (!reported)
                 {
                     throw e;
                 }
