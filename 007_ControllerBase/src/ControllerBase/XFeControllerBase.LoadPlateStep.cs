@@ -161,14 +161,14 @@ namespace ControllerBase
 
 
             // Publish command to history
-            DateTime time1 = DateTime.Now;
+            DateTime loadStartTime = DateTime.Now;
             // Elapsed time is measured from the protocol start, so history entries line up with
             // the run clock. For example, with a start at 10:00:00 and a load at 10:02:30, it
             // gives 00:02:30.
-            TimeSpan elapsed = time1 - _protocolStartTime;
+            TimeSpan elapsed = loadStartTime - _protocolStartTime;
             CControllerProtocolItemStatus status = new CControllerProtocolItemStatus((int)ProtocolSubInstruction.LoadPlate,
                                                                                      elapsed,
-                                                                                     time1,
+                                                                                     loadStartTime,
                                                                                      1,
                                                                                      "Load Plate",
                                                                                      0,
@@ -190,7 +190,7 @@ namespace ControllerBase
             if (EndCurrentAction)
             {
                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
             }
 
@@ -209,7 +209,7 @@ namespace ControllerBase
                 if (EndCurrentAction || result != XFEMoveResultType.OK)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                    doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                 }
 
@@ -224,7 +224,7 @@ namespace ControllerBase
                 if (EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                    doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                 }
                 //Check if Plate is on tray and reask for plate if not
@@ -348,7 +348,7 @@ namespace ControllerBase
                             if (EndCurrentAction)
                             {
                                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                                doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                             }
                         }
@@ -369,7 +369,7 @@ namespace ControllerBase
                                     if (EndCurrentAction)
                                     {
                                         ControllerCommunication.PublishError("ControllerBase.RunLoadCartridge; End operation was asked");
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                                        doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -379,7 +379,7 @@ namespace ControllerBase
                                     if (EndCurrentAction || result != XFEMoveResultType.OK)
                                     {
                                         ControllerCommunication.PublishError("ControllerBase.RunLoadCartridge; End operation was asked");
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                                        doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -390,7 +390,7 @@ namespace ControllerBase
                                 if (EndCurrentAction)
                                 {
                                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                                    doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                 }
 
@@ -429,7 +429,7 @@ namespace ControllerBase
                             if (EndCurrentAction)
                             {
                                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                                doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                             }
                         }
@@ -446,7 +446,7 @@ namespace ControllerBase
                                     XFEMoveResultType result = PerformeMove(move);
                                     if (EndCurrentAction || result != XFEMoveResultType.OK)
                                     {
-                                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                                        doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                                     }
 
@@ -474,7 +474,7 @@ namespace ControllerBase
                                 if (EndCurrentAction)
                                 {
                                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                                    doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                                 }
                                 //Check if Plate is on tray and reask for plate if not
@@ -488,7 +488,7 @@ namespace ControllerBase
 
                         string textToLookUp = "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(LoadPlateResult); ;
 
-                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
+                        doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, textToLookUp, -1);
                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                     }
                 }
@@ -561,7 +561,7 @@ namespace ControllerBase
                         // A wrong-product cartridge cannot be fixed by reseating the plate, so the
                         // user is only told about it and the run is aborted.
                         WaitForUserAction("Load Plate Failure", false, Request, XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult));
-                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult), -1);
+                        doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Load Plate Failure" + XFELoadPlateResult.XFELoadPlateResultDescription(loadPlateResult), -1);
                         throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
 
                     }
@@ -579,7 +579,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -595,7 +595,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -609,7 +609,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
                     }
@@ -628,7 +628,7 @@ namespace ControllerBase
                         if (EndCurrentAction || result != XFEMoveResultType.OK)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -644,7 +644,7 @@ namespace ControllerBase
                         if (EndCurrentAction)
                         {
                             ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Aborted", -1);
                             throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
                         }
 
@@ -665,7 +665,7 @@ namespace ControllerBase
                 if (EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
+                    doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadCartridgeFailure);
                 }
                 else
@@ -676,12 +676,12 @@ namespace ControllerBase
             }
 
             // Required for press of detection tray open button
-            XFELoadPlateResultType result2 = CompleteLoadPlate();
-            if (result2 != XFELoadPlateResultType.PaceLoadPlateOk)
+            XFELoadPlateResultType completeResult = CompleteLoadPlate();
+            if (completeResult != XFELoadPlateResultType.PaceLoadPlateOk)
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadPlateFailure);
 
             //Publish completion to history
-            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "", -1);
+            doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "", -1);
 
             //Now let the implementer of the Plate Loaded item do something
             string plateType = _controllerBarcode.GetPlateType();
@@ -693,7 +693,7 @@ namespace ControllerBase
             {
 
                 ControllerCommunication.PublishError("ControllerBase.RunLoadPlate; End operation was asked");
-                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
+                doControllerProtocolItemCompleted(ProtocolSubInstruction.LoadPlate, "Command Was aborted", -1);
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Load Plate Failure", XFEApplicationExceptionType.LoadCartridgeFailure);
             }
 
