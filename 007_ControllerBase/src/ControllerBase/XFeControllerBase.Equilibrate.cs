@@ -155,7 +155,7 @@ namespace ControllerBase
                     ControllerCommunication.PublishError("ControllerBase.RunEquilibrate; Monitor Instrument returned true");
                     // The step is reported as aborted before the exception is thrown, whatever the
                     // value of fromProtocol.
-                    doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.Equilibrate, "Command Aborted", -1);
+                    doControllerProtocolItemCompleted(ProtocolSubInstruction.Equilibrate, "Command Aborted", -1);
                     string sCause = "Unknown error";
                     // MonitoringError codes 1 to 3 map to specific causes, and any other value is
                     // reported as "Unknown error". Every case is raised as a MixFailure.
@@ -186,7 +186,7 @@ namespace ControllerBase
                     _controllerMotor.WaitWhileMoving(MotorAxis.Agitator);
                     if (fromProtocol)
                     {
-                        doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.Equilibrate,
+                        doControllerProtocolItemCompleted(ProtocolSubInstruction.Equilibrate,
                                                                         "Command Aborted", -1);
                         throw new XFEApplicationException("Mix Not completed", XFEApplicationExceptionType.MixFailure);
                     }
@@ -221,7 +221,7 @@ namespace ControllerBase
                         
                         if (fromProtocol)
                         {
-                            doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.Equilibrate,
+                            doControllerProtocolItemCompleted(ProtocolSubInstruction.Equilibrate,
                                                                             "Command Aborted", -1);
                             throw new XFEApplicationException("Wait Not completed", XFEApplicationExceptionType.WaitFailure);
                         }
@@ -282,7 +282,7 @@ namespace ControllerBase
                             
                             if (fromProtocol)
                             {
-                                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.Equilibrate,
+                                doControllerProtocolItemCompleted(ProtocolSubInstruction.Equilibrate,
                                                                                "Command Aborted", -1);
                                 // This abort after a measurement is raised as a WaitFailure with
                                 // the message "Wait Not completed", the same as an abort after the
@@ -304,7 +304,7 @@ namespace ControllerBase
             // reported "Command Aborted" and then thrown or returned.
             if (fromProtocol)
             {
-                doControllerProtocolItemCompleted((ProtocolSubInstruction)ProtocolSubInstruction.Equilibrate,string.Empty, -1);
+                doControllerProtocolItemCompleted(ProtocolSubInstruction.Equilibrate,string.Empty, -1);
             }
         }
 
