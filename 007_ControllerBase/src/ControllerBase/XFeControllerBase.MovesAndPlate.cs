@@ -439,8 +439,8 @@ namespace ControllerBase
                             {
                                 if (ControllerMotor.XMotorPosition != MotorPosition.EJECT_POS)
                                 {
-                                    XFEMoveResultType rs2 = PerformeMove(mInfo, false);
-                                    if (EndCurrentAction || rs2 != XFEMoveResultType.OK)
+                                    XFEMoveResultType retryResult = PerformeMove(mInfo, false);
+                                    if (EndCurrentAction || retryResult != XFEMoveResultType.OK)
                                     {
                                         throw new XFEApplicationException("Load Plate failure", XFEApplicationExceptionType.LoadPlateFailure);
 
