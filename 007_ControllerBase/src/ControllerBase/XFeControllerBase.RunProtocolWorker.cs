@@ -39,8 +39,8 @@ namespace ControllerBase
             // The worker takes an untyped argument, which fits a thread start. The argument must
             // be a List<object> whose items are all InstructionBase, or the casts throw before any
             // state is touched.
-            foreach (Object obj in (List<object>)Protocol)
-                protocol.Add((InstructionBase)obj); //cast the objects to InstructionBase
+            foreach (Object instruction in (List<object>)Protocol)
+                protocol.Add((InstructionBase)instruction); //cast the objects to InstructionBase
 
             // Return before RunningProtocol, the start action or the audit log are touched, so an
             // empty protocol leaves no trace of a run.
@@ -73,9 +73,9 @@ namespace ControllerBase
             else
                 {
                 LDescriptors = new List<string>();
-                foreach (string str in _AnalytesSetForRun)
-                    if (CalibrationConfig.Descriptors.Contains(str))
-                        LDescriptors.Add(str);
+                foreach (string analyte in _AnalytesSetForRun)
+                    if (CalibrationConfig.Descriptors.Contains(analyte))
+                        LDescriptors.Add(analyte);
                 }
 
             _currentAssay.SetTemperature = _controllerTemperature.CurrentTrayTargetTemperature;
@@ -139,10 +139,10 @@ namespace ControllerBase
                         }
                     }
 
-                    string strErr2 = CheckCalibration(CalibInfo);
-                    if (strErr2.Length > 0)
+                    string calibrationError = CheckCalibration(CalibInfo);
+                    if (calibrationError.Length > 0)
                     {
-                        WaitForUserAction(strErr2, true, (ClientAttentionRequest.Calibration_Error), "", true);
+                        WaitForUserAction(calibrationError, true, (ClientAttentionRequest.Calibration_Error), "", true);
                         if (EndCurrentAction)
                         {
                             this.ControllerCommunication.PublishError("ControllerBase.RunCalibrate; End operation was asked 8");
