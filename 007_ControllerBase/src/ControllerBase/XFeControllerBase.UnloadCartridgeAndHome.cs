@@ -273,21 +273,21 @@ namespace ControllerBase
 
             // Z is checked before X, and the first motor whose status is not exactly OK ends the
             // command; unlike the unload loops, MovingTrue is also treated as a failure here.
-            MotorStatus status0 = _controllerMotor.GetMotorStatus(MotorAxis.Z);
-            if (status0 != MotorStatus.OK)
+            MotorStatus motorStatus = _controllerMotor.GetMotorStatus(MotorAxis.Z);
+            if (motorStatus != MotorStatus.OK)
             {
-                this.ControllerCommunication.PublishError("ControllerBase.RunHomeCommand; Z Home Faile {0}.", status0.ToString());
-                doControllerProtocolItemCompleted(ProtocolSubInstruction.HOME, "Z Start MOTOR STATUS " + status0.ToString());
+                this.ControllerCommunication.PublishError("ControllerBase.RunHomeCommand; Z Home Faile {0}.", motorStatus.ToString());
+                doControllerProtocolItemCompleted(ProtocolSubInstruction.HOME, "Z Start MOTOR STATUS " + motorStatus.ToString());
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Home Error", Xfe.Instrument.Controller.Enums.XFEApplicationExceptionType.MotorStatus);
             }
 
-            status0 = _controllerMotor.GetMotorStatus(MotorAxis.X);
+            motorStatus = _controllerMotor.GetMotorStatus(MotorAxis.X);
             // For X the completed item is reported before the error is published, the reverse of
             // the Z branch; both throw a MotorStatus exception.
-            if (status0 != MotorStatus.OK)
+            if (motorStatus != MotorStatus.OK)
             {
-                doControllerProtocolItemCompleted(ProtocolSubInstruction.HOME, "X Start MOTOR STATUS " + status0.ToString());
-                this.ControllerCommunication.PublishError("ControllerBase.RunHomeCommand; X Home Faile {0}.", status0.ToString());
+                doControllerProtocolItemCompleted(ProtocolSubInstruction.HOME, "X Start MOTOR STATUS " + motorStatus.ToString());
+                this.ControllerCommunication.PublishError("ControllerBase.RunHomeCommand; X Home Faile {0}.", motorStatus.ToString());
                 throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Home Error", Xfe.Instrument.Controller.Enums.XFEApplicationExceptionType.MotorStatus);
             }
 
