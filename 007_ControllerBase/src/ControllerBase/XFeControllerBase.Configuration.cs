@@ -286,8 +286,8 @@ namespace ControllerBase
                     ControllerMonitoring.XFECommunication.AddEntryToAuditLog(AuditLogEntryType.Abort,
                         "Measurement: Cancelling because Plate Type " + CurrentPlateType +
                         " is missing information or corrupted.");
-                    IDialogService service1 = ServiceLocator.Current.GetInstance<IDialogService>();
-                    service1.ShowWarning("Error", "Cancelling the Assay because the plate file is missing information or is corrupted. Please report this to Agilent Cell Analysis Technical Support.", "Ok");
+                    IDialogService dialogService = ServiceLocator.Current.GetInstance<IDialogService>();
+                    dialogService.ShowWarning("Error", "Cancelling the Assay because the plate file is missing information or is corrupted. Please report this to Agilent Cell Analysis Technical Support.", "Ok");
                     return true;
                 }
                 else
