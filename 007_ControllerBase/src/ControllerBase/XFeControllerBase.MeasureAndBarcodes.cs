@@ -354,15 +354,15 @@ namespace ControllerBase
                     {
                         if (ControllerBarcode.ReadPlateBarcode(false).Length != 0)
                         {
-                            string pt = ControllerBarcode.GetPlateType();
-                            if (!ValidPlateType(pt))
+                            string plateType = ControllerBarcode.GetPlateType();
+                            if (!ValidPlateType(plateType))
                             {
                                 ControllerMotor.XMotorPosition = MotorPosition.XDefault;
                                 ActionCanBeRetried = true;
                                 ControllerCommunication.PublishError("ControllerBase(CheckTrayContent) The plate type is not found.");
                                 return XFEMoveResultType.xeUseProfile_BarcodeMismatch;
                             }
-                            if (!IsPlateCompatible(pt))
+                            if (!IsPlateCompatible(plateType))
                             {
                                 ControllerMotor.XMotorPosition = MotorPosition.XDefault;
                                 ActionCanBeRetried = true;
@@ -373,9 +373,9 @@ namespace ControllerBase
                             // The height and mix offsets follow the plate type that was read. With
                             // no plate barcode both are reset to zero, so earlier values are not
                             // reused.
-                            ControllerMotor.CurrentPlateHeightOffset = (long)HeightOffsetFromPlate(pt);
-                            ControllerMotor.CurrentBottomMixOffset = (long)BottomMixOffsetFromPlate(pt);
-                            AKOSPlateInfoFromType(pt);
+                            ControllerMotor.CurrentPlateHeightOffset = (long)HeightOffsetFromPlate(plateType);
+                            ControllerMotor.CurrentBottomMixOffset = (long)BottomMixOffsetFromPlate(plateType);
+                            AKOSPlateInfoFromType(plateType);
                         }
                         else
                         {
@@ -386,13 +386,13 @@ namespace ControllerBase
 
                     if (CartridgeDetected)
                     {
-                        string s = ControllerBarcode.ReadCartridgeBarcode(true, true);
+                        string cartridgeBarcode = ControllerBarcode.ReadCartridgeBarcode(true, true);
 
                         // In simulation the cartridge barcode is forced empty, so an already
                         // loaded cartridge is never reported.
-                        if (SimulationMode ) s = ""; // force  simulation.
+                        if (SimulationMode ) cartridgeBarcode = ""; // force  simulation.
 
-                        if (s.Length > 0)
+                        if (cartridgeBarcode.Length > 0)
                         {
                             // SELECTOR OUT
                             MInfo = new MoveInfo(MotorAxis.Selector, MotorPosition.Inject, false, false);
@@ -605,7 +605,7 @@ namespace ControllerBase
 
         public XFELoadPlateResultType ReadPlateBarcode(bool ReadBarcode = true, bool ThrowError = true)
         {
-            string n;
+            string plateBarcode;
 
             TraceHelper.WriteInfo("ReadPlateBarcode; Read Plate Barcode was called");
 
@@ -617,7 +617,7 @@ namespace ControllerBase
                 return XFELoadPlateResultType.xePlate_BadXMotorPosition;
             }
 
-            n = _barcodeFromUser;
+            plateBarcode = _barcodeFromUser;
             if (_barcodeFromUser.Length == 0)
             {
                 if (!ControllerBarcode.Connected)
@@ -630,23 +630,23 @@ namespace ControllerBase
                 }
                 try
                 {
-                    n = ControllerBarcode.ReadPlateBarcode(false);
+                    plateBarcode = ControllerBarcode.ReadPlateBarcode(false);
 
                     // The simulated barcode's first character is replaced to suit the descriptor.
-                    if (SimulationMode && (CurrentAssay as XfeAssay)?.AssayType == AssayType.ConditionerLoad && n.Length > 0)
+                    if (SimulationMode && (CurrentAssay as XfeAssay)?.AssayType == AssayType.ConditionerLoad && plateBarcode.Length > 0)
                     {
                         if (Descriptor == MIRONO.Infrastructure.Interfaces.Services.InstrumentDescriptor.DESCRIPTOR_WAVEORACLE1D)
                             ControllerBarcode.CurrentPlateBarcode = "Q" + ControllerBarcode.CurrentPlateBarcode.Substring(1, ControllerBarcode.CurrentPlateBarcode.Length - 1);
                         else if (Descriptor == MIRONO.Infrastructure.Interfaces.Services.InstrumentDescriptor.DESCRIPTOR_WAVEORACLE2D)
                             ControllerBarcode.CurrentPlateBarcode = "R" + ControllerBarcode.CurrentPlateBarcode.Substring(1, ControllerBarcode.CurrentPlateBarcode.Length - 1);
-                        n = ControllerBarcode.CurrentPlateBarcode;
+                        plateBarcode = ControllerBarcode.CurrentPlateBarcode;
                     }
 
 
 
                     // When ThrowError is false an empty barcode does not stop the method; the
                     // plate type checks below then run on whatever the reader holds.
-                    if (n.Length == 0)  // No plate barcode detected
+                    if (plateBarcode.Length == 0)  // No plate barcode detected
                     {
                         ActionCanBeRetried = true;
                         if (ThrowError)
@@ -656,7 +656,7 @@ namespace ControllerBase
                             return XFELoadPlateResultType.xePlate_InvalidBarcode;
                         }
                     }
-                    else if (!BarcodeDecoder.IsValidPlateBarcode(n))
+                    else if (!BarcodeDecoder.IsValidPlateBarcode(plateBarcode))
                     {
                         return XFELoadPlateResultType.xePlate_BarcodeIsNotValid;
                     }
@@ -715,7 +715,7 @@ namespace ControllerBase
            
                 // The plate barcode is added to the service only after the type and compatibility
                 // checks pass.
-                PlateBarcodeService.Add(n);
+                PlateBarcodeService.Add(plateBarcode);
             }
             catch (Exception e)
             {
@@ -810,10 +810,10 @@ namespace ControllerBase
                     // on for the prompt and then restored to its previous value.
                     if (MInfo.DisplayErrors)
                     {
-                        bool aa = _abortAvailable;
+                        bool abortWasAvailable = _abortAvailable;
                         _abortAvailable = true;
                         RequestDisplayError("Move Probes Failure", XFEMoveResult.XFEMoveResultDescription(res), ClientAttentionRequest.ConfirmRetryAbort, LEDColor.Red);
-                        _abortAvailable = aa;
+                        _abortAvailable = abortWasAvailable;
                     }
                     else return;
 
