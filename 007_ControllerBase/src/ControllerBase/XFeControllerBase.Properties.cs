@@ -561,34 +561,34 @@ namespace ControllerBase
         {
             // Without an explicit serialNumber, the stored serial is checked through the getter,
             // which may clear the stored value if it is invalid.
-            var ss = InstrumentSerialNumber;
+            var serial = InstrumentSerialNumber;
             errorMessage = "";
-            if (serialNumber != null) ss = serialNumber;
+            if (serialNumber != null) serial = serialNumber;
 
             // 6 or 8 digits are accepted here, while IsSerialNumberValid and the
             // InstrumentSerialNumber getter accept only 8; a 6-digit serial can pass this check
             // and still be cleared later by the getter.
-            if (ss.Length != 8 && ss.Length != 6)
+            if (serial.Length != 8 && serial.Length != 6)
             {
                 if (forceDouble0)
                     errorMessage = "Serial number consists of 8 digits.";
                 else
                     errorMessage = "Serial number must have 8 or 6 digits.";
-                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", ss.Length);
+                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", serial.Length);
                 return false;
             }
 
             // With forceDouble0 only 8 digits pass, so a 6-digit serial is rejected here even
             // though it passed the length check above.
-            if (ss.Length != 8 && forceDouble0)
+            if (serial.Length != 8 && forceDouble0)
             {
                 errorMessage = "Serial number consists of 8 digits.";
-                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", ss.Length);
+                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", serial.Length);
                 return false;
             }
 
             //  only numbers
-            foreach (var ch in ss)
+            foreach (var ch in serial)
                 if ((ch < 48) || (ch > 57))
                 {
                     errorMessage = "Serial number consists of 8 digits (0-9).";
@@ -596,9 +596,9 @@ namespace ControllerBase
                     return false;
                 }
 
-            // Indexing ss[0] and ss[1] is safe at this point because the length has already been
+            // Indexing serial[0] and serial[1] is safe at this point because the length has already been
             // checked to be 6 or 8.
-            if ((ss[0] != '0' || ss[1] != '0') && forceDouble0)
+            if ((serial[0] != '0' || serial[1] != '0') && forceDouble0)
             {
                 errorMessage = "Serial number must start with 00.";
                 TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : it should start by 00 ");
@@ -607,12 +607,12 @@ namespace ControllerBase
 
             // The last check ties the serial to this controller: a well-formed serial whose prefix
             // belongs to another instrument type is still rejected.
-            var temp = InstrumentDescriptorFromSerial(ss);
-            if (temp != Descriptor)
+            var serialDescriptor = InstrumentDescriptorFromSerial(serial);
+            if (serialDescriptor != Descriptor)
             {
                 errorMessage = "Invalid serial number for this instrument type.";
                 TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Descriptor does not match: " +
-                                       Descriptor + " " + temp);
+                                       Descriptor + " " + serialDescriptor);
                 return false;
             }
 
@@ -626,40 +626,40 @@ namespace ControllerBase
         /// </summary>
         public bool IsSerialNumberValid(string serialNumber = null, bool forceDouble0 = false)
         {
-            var ss = "";
+            var serial = "";
             if (serialNumber != null)
-                ss = serialNumber;
+                serial = serialNumber;
             else
-                ss = InstrumentSerialNumber;
+                serial = InstrumentSerialNumber;
 
-            // Only 8 digits pass here, and that length also guarantees ss[0] and ss[1] exist for
+            // Only 8 digits pass here, and that length also guarantees serial[0] and serial[1] exist for
             // the 00 check below.
-            if (ss.Length != 8)
+            if (serial.Length != 8)
             {
-                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", ss.Length);
+                TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Length is {0}", serial.Length);
                 return false;
             }
 
             //  only numbers
-            foreach (var ch in ss)
+            foreach (var ch in serial)
                 if ((ch < 48) || (ch > 57))
                 {
                     TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : NOT A NUMBER");
                     return false;
                 }
 
-            if ((ss[0] != '0' || ss[1] != '0') && forceDouble0)
+            if ((serial[0] != '0' || serial[1] != '0') && forceDouble0)
             {
                 TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : it should start by 00 ");
                 return false;
             }
 
 
-            var temp = InstrumentDescriptorFromSerial(ss);
-            if (temp != Descriptor)
+            var serialDescriptor = InstrumentDescriptorFromSerial(serial);
+            if (serialDescriptor != Descriptor)
             {
                 TraceHelper.WriteError("IsSerialNumberValid; INVALID SERIAL NUMBER : Descriptor does not match: " +
-                                       Descriptor + " " + temp);
+                                       Descriptor + " " + serialDescriptor);
                 return false;
             }
 
@@ -673,10 +673,10 @@ namespace ControllerBase
             // Leading zeros are trimmed before the first two digits are read, so "00460000" and
             // "460000" give the same descriptor. Fewer than two digits left after trimming, or an
             // unlisted prefix, gives Unknown.
-            var temp = serial.TrimStart(new[] {'0'});
-            if (temp.Length < 2)
+            var trimmedSerial = serial.TrimStart(new[] {'0'});
+            if (trimmedSerial.Length < 2)
                 return InstrumentType;
-            switch (temp.Substring(0, 2))
+            switch (trimmedSerial.Substring(0, 2))
             {
                 case "46":
                     InstrumentType = InstrumentDescriptor.Ventana;
