@@ -303,16 +303,14 @@ namespace ControllerBase
     {
       if(CartridgeBarcode==null)
         CartridgeBarcode = _lastCartridgeBarcode;
-      string cret = BarcodeDecoder.GetCartridgeType(CartridgeBarcode);
-      return cret;
+      return BarcodeDecoder.GetCartridgeType(CartridgeBarcode);
     }
     //****************************************************************
     public string GetCartridgeSerial(string CartridgeBarcode = null)
     {
       if (CartridgeBarcode == null)
         CartridgeBarcode = _lastCartridgeBarcode;
-      string cret = BarcodeDecoder.GetCartridgeSerial(CartridgeBarcode);
-      return cret;
+      return BarcodeDecoder.GetCartridgeSerial(CartridgeBarcode);
     }
 
     //****************************************************************
@@ -320,8 +318,7 @@ namespace ControllerBase
     {
       if (CartridgeBarcode == null)
         CartridgeBarcode = _lastCartridgeBarcode;
-      string cret = BarcodeDecoder.GetCartridgeLot(CartridgeBarcode);
-      return cret;
+      return BarcodeDecoder.GetCartridgeLot(CartridgeBarcode);
     }
     //****************************************************************
     public DateTime GetExpirationDate(string Barcode = null, bool IsCartridge = true)
@@ -400,40 +397,35 @@ namespace ControllerBase
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      string cret = BarcodeDecoder.GetPlateType(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateType(PlateBarcode);
     }
     //****************************************************************
     public string GetPlateSerial(string PlateBarcode = null)
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      string cret = BarcodeDecoder.GetPlateSerial(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateSerial(PlateBarcode);
     }
     //****************************************************************
     public string GetPlateLot(string PlateBarcode = null)
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      string cret = BarcodeDecoder.GetPlateLot(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateLot(PlateBarcode);
     }
     //**************************************************************
     public double GetPlateChamberVolume(string PlateBarcode = null)
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      double cret = BarcodeDecoder.GetPlateChamberVolume(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateChamberVolume(PlateBarcode);
     }
     //****************************************************************
     public double GetPlateKVolume(string PlateBarcode = null)
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      double cret = BarcodeDecoder.GetPlateKVolume(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateKVolume(PlateBarcode);
     }
 
     //****************************************************************
@@ -441,8 +433,7 @@ namespace ControllerBase
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      string cret = BarcodeDecoder.GetPlateOrientation(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateOrientation(PlateBarcode);
     }
 
     //****************************************************************
@@ -450,16 +441,14 @@ namespace ControllerBase
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      bool cret = BarcodeDecoder.IsValidPlateBarcode(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.IsValidPlateBarcode(PlateBarcode);
     }
     //****************************************************************
     public bool IsCartridgeBarcodeValid(string CartridgeBarcode = null)
     {
       if (CartridgeBarcode == null)
         CartridgeBarcode = _lastCartridgeBarcode;
-      bool cret = BarcodeDecoder.IsValidCartridgeBarcode(CartridgeBarcode);
-      return cret;
+      return BarcodeDecoder.IsValidCartridgeBarcode(CartridgeBarcode);
     }
 
 
@@ -468,16 +457,14 @@ namespace ControllerBase
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      string cret = BarcodeDecoder.GetPlateMoldID(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetPlateMoldID(PlateBarcode);
     }
     //****************************************************************
     public PlateOrientation GetCurrentOrientation(string PlateBarcode = null)
     {
       if (PlateBarcode == null)
         PlateBarcode = _lastPlateBarcode;
-      PlateOrientation cret = BarcodeDecoder.GetCurrentOrientation(PlateBarcode);
-      return cret;
+      return BarcodeDecoder.GetCurrentOrientation(PlateBarcode);
     }
 
     #endregion public member methods
