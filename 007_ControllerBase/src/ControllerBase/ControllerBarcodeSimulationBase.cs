@@ -282,14 +282,14 @@ namespace ControllerBase
     {
       // The event is raised with the new code before the previous one is restored. Handlers
       // therefore see the simulated code even when KeepPreviousBarcode is true.
-      var prevC = _lastCartridgeBarcode;
+      var previousBarcode = _lastCartridgeBarcode;
       _lastCartridgeBarcode = _simulationCartridgeBarcode;
       doBarcode(BarcodeType.XFE_BARCODE_CARTRIDGE, _lastCartridgeBarcode);
       var returnString = _lastCartridgeBarcode;
 
       if (KeepPreviousBarcode)
       {
-        _lastCartridgeBarcode = prevC;
+        _lastCartridgeBarcode = previousBarcode;
       }
 
       // When KeepPreviousBarcode is set, the trace logs the restored code, not the returned one.
@@ -487,29 +487,29 @@ namespace ControllerBase
       if (CartridgeBarcode == "")
         return bf;
 
-      int ret = 11;
-      string str = CartridgeBarcode;
+      int offset = 11;
+      string barcode = CartridgeBarcode;
       double[] nums = new double[4];
       // Earlier blocks must still be stepped over, because fields can be absent and have no fixed
       // width.
       for (int j = 0; j <= Position; j++)
       {
-        if (str[ret] == '&')
-          ret++;
+        if (barcode[offset] == '&')
+          offset++;
         else
         {
           if (j == Position)
           {
-            bf.SensorType = str.Substring(ret, 1);
+            bf.SensorType = barcode.Substring(offset, 1);
 
           }
-          ret++;
+          offset++;
           /****************/
           int i = 0;
           for (i = 0; i < 4; i++)
           {
-            if (str[ret] == '*')
-              ret++;
+            if (barcode[offset] == '*')
+              offset++;
             else
             {
               if (j == Position)
@@ -517,23 +517,23 @@ namespace ControllerBase
                 // The first four digits are the mantissa and the last two a signed power of ten.
                 // For example, "012302" gives 123 * 100 = 12300, and "1234-2" gives 1234 / 100 =
                 // 12.34. With an exponent of zero, nums[i] is the mantissa.
-                string numStr = str.Substring(ret, 6);
+                string numStr = barcode.Substring(offset, 6);
                 try
                 {
-                  int num1 = Convert.ToInt32(numStr.Substring(0, 4));
-                  int num2 = Convert.ToInt32(numStr.Substring(4, 2));
-                  double num3 = 1.0;
-                  for (int k = 0; k < Math.Abs(num2); k++)
+                  int mantissa = Convert.ToInt32(numStr.Substring(0, 4));
+                  int exponent = Convert.ToInt32(numStr.Substring(4, 2));
+                  double scale = 1.0;
+                  for (int k = 0; k < Math.Abs(exponent); k++)
                   {
-                    num3 *= 10.0;
+                    scale *= 10.0;
                   }
-                  if (num2 > 0)
+                  if (exponent > 0)
                   {
-                    nums[i] = num1 * num3;
+                    nums[i] = mantissa * scale;
                   }
                   else
                   {
-                    nums[i] = num1 / num3;
+                    nums[i] = mantissa / scale;
                   }
                 }
                 catch
@@ -542,29 +542,29 @@ namespace ControllerBase
                   nums[i] = 0.0;
                 }
               }
-              ret += 6;
+              offset += 6;
             }
           }
           /*****************/
-          if (str[ret] == '%')
-            ret++;
+          if (barcode[offset] == '%')
+            offset++;
           else
           {
             if (j == Position)
             {
-              string per = str.Substring(ret, 3);
+              string targetText = barcode.Substring(offset, 3);
               try
               {
-                int j1 = Convert.ToInt32(per);
+                int target = Convert.ToInt32(targetText);
                 // Three digits are scaled by 100, for example "045" gives 4500. On a parse
                 // failure, SensorTarget keeps its default.
-                bf.SensorTarget = j1 * 100.0;
+                bf.SensorTarget = target * 100.0;
               }
               catch
               {
               }
             }
-            ret += 3;
+            offset += 3;
           }
           if (j == Position)
           {
