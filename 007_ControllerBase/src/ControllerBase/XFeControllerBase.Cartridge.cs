@@ -722,8 +722,6 @@ namespace ControllerBase
                     do
                     {
                         
-                        MoveInfo minfo1 = new MoveInfo(MotorAxis.XMotor,
-                            MotorPosition.Eject, false, false, true);
                         MoveInfo minfo = new MoveInfo(MotorAxis.XMotor,
                             MotorPosition.Eject, false, false, false);
                         XFEMoveResultType moveResult = PerformeMove(minfo);
@@ -745,8 +743,6 @@ namespace ControllerBase
                     ControllerMotor.ForceStop = false;
                     EndCurrentAction = false;
 
-                    MoveInfo minfo2 = new MoveInfo(MotorAxis.XMotor,
-                        MotorPosition.XHomePosition, false, false, true);
 
                     // On the XFe96 run from the utility, the tray content is checked again before
                     // homing.
