@@ -50,7 +50,6 @@ namespace ControllerBase
                 // Move Up
                 _controllerMotor.ZMotorPosition = MotorPosition.ZMotorPositionUp;
 
-                //<!--start xfial965-->
                 if (this.MonitorInstrument(false) == true)
                 {
                     //Error!
@@ -59,7 +58,6 @@ namespace ControllerBase
                     this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                     return false;
                 }
-                //<!--end xfial965-->
 
                 // Point to User to remove Cell plate
                 this.WaitForUserAction("Press OK when ready to remove the cell plate or Cancel to terminate the run.",
@@ -85,7 +83,6 @@ namespace ControllerBase
                 // The Z axis is lowered before the instrument is monitored again, and any
                 // monitoring fault aborts the interrupt.
                 ControllerMotor.ZMotorPosition = MotorPosition.ZMotorPositionDown;
-                //<!--start xfial965-->
                 if (this.MonitorInstrument(false) == true)
                 {
                     //Error!
@@ -94,7 +91,6 @@ namespace ControllerBase
                     this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                     return false;
                 }
-                //<!--end xfial965-->
 
                 this.doControllerProtocolItemCompleted(ProtocolSubInstruction.Pause, "", -1);
                 // The elapsed time is measured from the protocol start. For example, a start at
@@ -128,7 +124,6 @@ namespace ControllerBase
                                             true, ClientAttentionRequest.ReplaceCellPlateOKCancelRequest, "");
                     if (this.GetContinueCondition() == (int)MessageBoxResult.OK)
                     {
-                        // XFIAL_402
                         string oldPlateBarcode = ControllerBarcode.CurrentPlateBarcode;
                         // The barcode prompt state is cleared before the first load attempt so
                         // that a request left over from an earlier load does not trigger a manual
@@ -138,7 +133,6 @@ namespace ControllerBase
                         XFELoadPlateResultType result = XFELoadPlateResultType.XFELoadPlateResultProblemNotDefined;
                         do
                         {
-                            // XFIAL_402
                             result = LoadPlate(true, "", MotorPosition.XMotorPosition0);
 
                             // A short home move counts as a successful load in this loop, so the
@@ -184,7 +178,6 @@ namespace ControllerBase
 
                             if(result != XFELoadPlateResultType.XFELoadPlateResultSuccess)
                             {
-                                //XFIAL402
                                 ClientAttentionRequest request = ClientAttentionRequest.None;
 
                                 // This maps each load failure to the attention request shown to
@@ -202,7 +195,7 @@ namespace ControllerBase
                                         break;
                                     case XFELoadPlateResultType.XFELoadPlateResultErrorFootSupportTimeOut:
                                         request = ClientAttentionRequest.PlateInstrumentSpaceRequest;
-                                        break;//<-- xfial1301
+                                        break;
                                     
                                     case XFELoadPlateResultType.XFELoadPlateResultPlateBentOrBroken:
                                         request = ClientAttentionRequest.PlateBentOrBrokenRequest;
@@ -307,17 +300,15 @@ namespace ControllerBase
                                     // again after the operator acts.
                                     if (request == ClientAttentionRequest.PlateBentOrBrokenRetryRequest)
                                     {
-                                        //<--XFIAL385 2012 06 08
                                         continue;
                                     }
                                     else if (request == ClientAttentionRequest.PlateInstrumentSpaceRetryRequest)
                                     {
-                                        //<--XFIAL385 2012 06 11
                                         continue;
                                     }
                                     else
                                     {
-                                        //<-- xfial1301 in the situation in which a barcode readbarcode failure occured, wether it's of a plate ocrue XFIAL376
+                                        // in the situation in which a barcode readbarcode failure occured, wether it's of a plate ocrue
                                         //<-- in the situation in which a user intervention is required to invalidate the actioncompleted
                                         if (AskForBarcode)
                                         {
@@ -461,7 +452,7 @@ namespace ControllerBase
                                             this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                                             return false;
                                         }
-                                        //  XFIAL 303 The plate is good for re-use if forced
+                                        //  The plate is good for re-use if forced
 
                                         if (can == CartridgePlatePairingResult.IsReuseForever)
                                         {
@@ -485,7 +476,7 @@ namespace ControllerBase
                                             this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                                             return false;
                                         }
-                                        //  XFIAL 303 In orientationissue:  The good plate is in wrong orientation
+                                        //  In orientationissue:  The good plate is in wrong orientation
                                     }
                                     if (can == CartridgePlatePairingResult.CartridgePlateIssue || can == CartridgePlatePairingResult.CartridgePlateMismatch)
                                     {
@@ -542,7 +533,7 @@ namespace ControllerBase
                                     break;
                                 }
 
-                            }//<-- xfial376
+                            }
                         } while (true);
 
                         break;
@@ -666,7 +657,7 @@ namespace ControllerBase
                     }
                 } while (ControllerMotor.XMotorPosition != MotorPosition.XMotorPosition1);
 
-                //<--XFIAL1301 we have a oldPlateBarcode read it
+                // we have a oldPlateBarcode read it
                 string oldPlateBarcodeAfterPause = ControllerBarcode.CurrentPlateBarcode;
 
                 XFELoadPlateResultType reloadResult = XFELoadPlateResultType.XFELoadPlateResultProblemNotDefined;
@@ -689,7 +680,6 @@ namespace ControllerBase
                     
                     if (reloadResult == XFELoadPlateResultType.XFELoadPlateResultSuccess)
                     {
-                        //<--XFIAL1301
                         //If plate barcode information are new, it seems we may have problem by removing the thermalTray and place an utility plate whch he should nt have to do after pausing
                         string currentPlateLot = ControllerBarcode.GetPlateLot(null);
                         string currentPlateSerial = ControllerBarcode.GetPlateSerial(null);
@@ -716,9 +706,8 @@ namespace ControllerBase
                         }
                     }
 
-                    if (reloadResult != XFELoadPlateResultType.XFELoadPlateResultSuccess)//<--XFIAL1301 add here a barcode readings comparisons
+                    if (reloadResult != XFELoadPlateResultType.XFELoadPlateResultSuccess)// add here a barcode readings comparisons
                     {
-                        //XFIAL402
                         ClientAttentionRequest request = ClientAttentionRequest.None;
 
                         switch (reloadResult)
@@ -734,7 +723,7 @@ namespace ControllerBase
                                 break;
                             case XFELoadPlateResultType.XFELoadPlateResultErrorFootSupportTimeOut:
                                 request = ClientAttentionRequest.PlateInstrumentSpaceRequest;
-                                break;//<-- xfial1301
+                                break;
                         
                             case XFELoadPlateResultType.XFELoadPlateResultPlateBentOrBroken:
                                 request = ClientAttentionRequest.PlateBentOrBrokenRequest;
@@ -960,7 +949,7 @@ namespace ControllerBase
                                     this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                                     return false;
                                 }
-                                //  XFIAL 303 The plate is good for re-use if forced
+                                //  The plate is good for re-use if forced
 
                                 if (can == CartridgePlatePairingResult.IsReuseForever)
                                 {
@@ -981,7 +970,7 @@ namespace ControllerBase
                                     this.EndAction(false, (int)XFandangoMessageType.PROTOCOL_INTERRUPT_FAILURE);
                                     return false;
                                 }
-                                //  XFIAL 303 In orientationissue:  The good plate is in wrong orientation
+                                //  In orientationissue:  The good plate is in wrong orientation
                             }
                             if (can == CartridgePlatePairingResult.CartridgePlateIssue || can == CartridgePlatePairingResult.CartridgePlateMismatch)
                             {
@@ -1032,7 +1021,7 @@ namespace ControllerBase
                         {
                             break;
                         }
-                    }//<-- xfial1301 no more mistatchingbarcodeReadinngfailure here
+                    }// no more mistatchingbarcodeReadinngfailure here
                 } while (true);
                 // This is the only path that returns true. It is reached when a pairing result
                 // leaves the reload loop through a break.
