@@ -46,14 +46,12 @@ namespace ControllerBase
                 doControllerNextProtocolItem(itemStartStatus, true);
             }
 
-            //1.6.2 correction bug 233 (logfailurereport)
             if (IncreaseUsage)
             {
                 IncreaseBarcodeUsage();
                 IncreaseUsage = false;
             }
 
-            //1.9.2
             long value;
             string plateTypeBarcode = _controllerBarcode.GetPlateType();
             // With loopCount of zero or less no cycle runs, but the step is still reported as
@@ -144,12 +142,10 @@ namespace ControllerBase
 
                 _controllerMotor.AutoSave = true; //Turn on AutoSave
 
-                //Fin de 1.9.2
 
 
                 /// Surveille l'état du l'instruement (fond de plateau, couvercle ouvert, etc...) pour validé si l'assay 
                 /// peux continuer normalement
-                /// (bloc4)
                 if (this.MonitorInstrument(false))
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunEquilibrate; Monitor Instrument returned true");
@@ -176,7 +172,7 @@ namespace ControllerBase
                 }
 
                 //Vérifie s'il est possible de continuer l'assay.
-                //Attend un peu pour arrêter les vibrations...(bloc5)
+                //Attend un peu pour arrêter les vibrations...
                 if (this.EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunEquilibrate; End Operation was asked");
@@ -213,7 +209,6 @@ namespace ControllerBase
                         this.Wait(value);
                     }
                     //Vérifie s'il est possible de continuer l'assay.
-                    //(bloc5)
                     if (this.EndCurrentAction)
                     {
                        
@@ -274,7 +269,6 @@ namespace ControllerBase
                         doSaveAssay(false);
                        
                         //Vérifie s'il est possible de continuer l'assay.
-                        //(bloc5)
                         if (this.EndCurrentAction)
                         {
                             
@@ -328,7 +322,6 @@ namespace ControllerBase
             ActionEngine engine = new ActionEngine(ActionName, this.ControllerMonitoring, this.ControllerLCD);
             engine.StartActionProgressMode(ActionName, -1);
 
-            //1.9.2
             string plateTypeBarcode = _controllerBarcode.GetPlateType();
 
             for (int j = 0; j < loopCount; j++)
@@ -404,11 +397,9 @@ namespace ControllerBase
 
                 _controllerMotor.AutoSave = true; //Turn on AutoSave
 
-                //Fin de 1.9.2
 
                 /// Surveille l'état du l'instruement (fond de plateau, couvercle ouvert, etc...) pour validé si l'assay 
                 /// peux continuer normalement
-                /// (bloc4)
                 if (this.MonitorInstrument(false))
                 {
                     ControllerCommunication.PublishError("ControllerBase.Interrupt; MonitorInstrument returned true.");
@@ -417,7 +408,7 @@ namespace ControllerBase
                 }
 
                 //Vérifie s'il est possible de continuer l'assay.
-                //Attend un peu pour arrêter les vibrations...(bloc5)
+                //Attend un peu pour arrêter les vibrations...
                 if (this.EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.RunEquilibrate; End Operation was asked");
@@ -436,7 +427,6 @@ namespace ControllerBase
                     this.Wait(value);
                 }
                 //Vérifie s'il est possible de continuer l'assay.
-                //(bloc5)
                 if (this.EndCurrentAction)
                 {
                     ControllerCommunication.PublishError("ControllerBase.Interrupt; MonitorInstrument returned true.");
@@ -471,7 +461,6 @@ namespace ControllerBase
                     doSaveAssay(false);
                    
                     //Vérifie s'il est possible de continuer l'assay.
-                    //(bloc5)
                     if (this.EndCurrentAction)
                     {
                         ControllerCommunication.PublishError("ControllerBase.Interrupt; MonitorInstrument returned true.");
