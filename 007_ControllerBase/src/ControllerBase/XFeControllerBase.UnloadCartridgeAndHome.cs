@@ -28,10 +28,9 @@ namespace ControllerBase
 
             doControllerNextProtocolItem(protocolStatusItem);
 
-            // #4820 changed
             if (AskForUtilityPlate && CartridgeWasLoaded)
             {
-                // #6722 new method to move both assays [don't change this method]
+                // new method to move both assays [don't change this method]
                 MoveInfo mInfo = new MoveInfo(MotorAxis.X, MotorPosition.Out, false, false, true);
 
                 // The tray move and operator prompt repeat until the X motor reports Out; the loop
@@ -41,7 +40,7 @@ namespace ControllerBase
                 {
                     this.ExecuteMoveTray(mInfo);
 
-                    // #5435 This request must be sent in any situation but in simulation mode
+                    // This request must be sent in any situation but in simulation mode
                     WaitForUserAction("Please put Utility plate on the tray.", false, ClientAttentionRequest.LoadUtilityPlate);
 
 #pragma warning disable S127 // "for" loop stop conditions should be invariant
@@ -143,16 +142,15 @@ namespace ControllerBase
 
                     // RemoveCartridge is the fallback request, so a result without its own case
                     // above still marks the unload as failed but shows no error dialog.
-                    if (attentionRequest != ClientAttentionRequest.RemoveCartridge) // #4014
+                    if (attentionRequest != ClientAttentionRequest.RemoveCartridge)
                         this.RequestDisplayError("Unload Cartridge Failure", strippingErrorMessage, attentionRequest);
                 }
             }
 
 
-            // Added to avoid overriding the stripping alert message bug#0003120
+            // Added to avoid overriding the stripping alert message
             if (_cartridgeOnTray && successed)
             {
-                // #3755
                 if ((CurrentAssay as MIRONO.Client.Domain.Assay.XfeAssay).AssayType == MIRONO.Client.Domain.AssayType.ENZYME_ACTIVITY)
                 {
                     WaitForUserAction("Ready to eject cartridge. Press OK when ready.", false, ClientAttentionRequest.PleaseFindActivityCompletedPlate);
@@ -166,12 +164,11 @@ namespace ControllerBase
                     WaitForUserAction("Ready to eject cartridge. Press OK when ready.", false, ClientAttentionRequest.PleaseFindCompletedPlate);
                 }
 
-                // #5908 ; No need to add PleaseFindUtilityPlate because the user will see the MOTOR_Y_NOT_ZERO message.
+                // No need to add PleaseFindUtilityPlate because the user will see the MOTOR_Y_NOT_ZERO message.
                 // we're already waiting to the user for this in any situation, no matter what is the loaded plate.
 
                 if (EndCurrentAction)
                 {
-                    // #6360
                     ControllerCommunication.PublishError("ControllerBase.RunUnloadCartridge; End operation was asked");
                     this.doControllerProtocolItemCompleted(ProtocolSubInstruction.UnloadCartridge, "Command Aborted");
                     throw new Xfe.Instrument.Controller.Exceptions.XFEApplicationException("Unload Cartridge Failure", Xfe.Instrument.Controller.Enums.XFEApplicationExceptionType.LoadPlateFailure);
@@ -182,7 +179,7 @@ namespace ControllerBase
                 // reaches the final move in and the completed report.
                 try
                 {
-                    // #6722 new method to move both assays [don't change this method]
+                    // new method to move both assays [don't change this method]
                     MoveInfo mInfo = new MoveInfo(MotorAxis.X, MotorPosition.Out, false, false, true);
 
                     // Same retry rule as the utility plate loop: repeat while X is not Out, stop
@@ -191,10 +188,9 @@ namespace ControllerBase
                     {
                         this.ExecuteMoveTray(mInfo);
 
-                        // #4707 Show a different message if there is not any plate under the cartridge
+                        // Show a different message if there is not any plate under the cartridge
                         if (_plateWasLoaded)
                         {
-                            // #5016
                             if ((CurrentAssay as MIRONO.Client.Domain.Assay.XfeAssay).AssayType == MIRONO.Client.Domain.AssayType.ENZYME_ACTIVITY)
                             {
                                 WaitForUserAction("Please Remove the used activity plate and cartridge from the tray.", false, ClientAttentionRequest.RemoveUsedActivityPlate);
@@ -206,7 +202,6 @@ namespace ControllerBase
                         }
                         else
                         {
-                            // #5016
                             WaitForUserAction("Please Remove the utility plate and cartridge from the tray.", false, ClientAttentionRequest.RemoveUtilityPlate);
                         }
 
@@ -230,9 +225,9 @@ namespace ControllerBase
 
             // The tray goes back in only when the caller asks for it and stripping did not fail;
             // after a strip failure the tray is left where it is.
-            if (GoInAfterEject  && successed) // #4793
+            if (GoInAfterEject  && successed)
             {
-                // #6722 new method to move both assays
+                // new method to move both assays
                 MoveInfo mInfo = new MoveInfo(MotorAxis.X, MotorPosition.In, false, false, true);
                 this.ExecuteMoveTray(mInfo);
             }
@@ -260,7 +255,7 @@ namespace ControllerBase
 
             // The X position is set to In before any status check, so it reads In even when this
             // method then throws for a motor fault.
-            _controllerMotor.XMotorPosition = MotorPosition.In; // #17637
+            _controllerMotor.XMotorPosition = MotorPosition.In;
 
             // An abort request is reported as a completed HOME item with "Home Failure" and then
             // raised as a MoveError exception.
