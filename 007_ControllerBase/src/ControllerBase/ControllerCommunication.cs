@@ -1066,22 +1066,22 @@ namespace ControllerBase
             var Found = false;
             while ((!Found) && (sIndex < 2))
             {
-                foreach (var s in ports)
+                foreach (var portName in ports)
                 {
                     if (!Found)
                     {
-                        foreach (var b in baudrates)
+                        foreach (var baudRate in baudrates)
                         {
-                            PortName = s;
-                            BaudRate = b;
+                            PortName = portName;
+                            BaudRate = baudRate;
                             if (!Connect())
                             {
-                                TraceHelper.WriteDebug("FindInstrument; Testing Port {0} BaudRate {1} Is Bad", s, b);
+                                TraceHelper.WriteDebug("FindInstrument; Testing Port {0} BaudRate {1} Is Bad", portName, baudRate);
                                 continue;
                             }
                             else
                             {
-                                TraceHelper.WriteDebug("FindInstrument; Testing Port {0} BaudRate {1} is Good", s, b);
+                                TraceHelper.WriteDebug("FindInstrument; Testing Port {0} BaudRate {1} is Good", portName, baudRate);
                             }
 
                             try
@@ -1105,7 +1105,7 @@ namespace ControllerBase
                                     }
                                     TraceHelper.WriteInfo("FindInstrument; Trying to get firmware revision from board = SUCCESS");
                                     Found = true;
-                                    TraceHelper.WriteInfo("FindInstrument; Connected on Port {0}", s);
+                                    TraceHelper.WriteInfo("FindInstrument; Connected on Port {0}", portName);
                                     _InstrumentDescriptor = InstrumentDescriptor.InstrumentDescriptorXfSt;
                                     _NumberOfWells = 8;
                                     _needReloadFirmware = true;
@@ -1115,7 +1115,7 @@ namespace ControllerBase
 
                                 Found = true;
                                 _connectionTime = DateTime.Now;
-                                TraceHelper.WriteInfo("FindInstrument; Connected on Port {0} at {1}", s, BaudRate);
+                                TraceHelper.WriteInfo("FindInstrument; Connected on Port {0} at {1}", portName, BaudRate);
                                 break;
                             }
 
@@ -2020,13 +2020,13 @@ namespace ControllerBase
 
                         if (_FileWriter != null)
                         {
-                            var str = " ";
+                            var hexDump = " ";
 
                             for (int i = 0; i < Response.Count(); i++)
                             {
-                                str = str + Response[i].ToString("X") + " ";
+                                hexDump = hexDump + Response[i].ToString("X") + " ";
                             }
-                            _FileWriter.WriteLine("Receiving: " + str);
+                            _FileWriter.WriteLine("Receiving: " + hexDump);
                         }
                     }
                     catch (Exception e)
@@ -2092,13 +2092,13 @@ namespace ControllerBase
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending: " + str);
+                        _FileWriter.WriteLine("Sending: " + hexDump);
                     }
                     SendMessage(outbuf);
 
@@ -2146,13 +2146,13 @@ namespace ControllerBase
                     {
                         if (_FileWriter != null)
                         {
-                            var str = " ";
+                            var hexDump = " ";
 
                             for (int i = 0; i < Response.Count(); i++)
                             {
-                                str = str + Response[i].ToString("X") + " ";
+                                hexDump = hexDump + Response[i].ToString("X") + " ";
                             }
-                            _FileWriter.WriteLine("Receiving: " + str);
+                            _FileWriter.WriteLine("Receiving: " + hexDump);
                         }
                         failed = false;
                         break;
@@ -2221,13 +2221,13 @@ namespace ControllerBase
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending 1: " + str);
+                        _FileWriter.WriteLine("Sending 1: " + hexDump);
                     }
                     SendMessage(outbuf);
 
@@ -2246,26 +2246,26 @@ namespace ControllerBase
 
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving 1: " + str);
+                        _FileWriter.WriteLine("Receiving 1: " + hexDump);
                     }
                 }
                 else if (Index == -1)
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending last: " + str);
+                        _FileWriter.WriteLine("Sending last: " + hexDump);
                     }
                     SendMessage(outbuf, false);
 
@@ -2284,26 +2284,26 @@ namespace ControllerBase
 
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving last: " + str);
+                        _FileWriter.WriteLine("Receiving last: " + hexDump);
                     }
                 }
                 else
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending: " + str);
+                        _FileWriter.WriteLine("Sending: " + hexDump);
                     }
 
                     SendMessage(outbuf, false);
@@ -2327,13 +2327,13 @@ namespace ControllerBase
                     }
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving: " + str);
+                        _FileWriter.WriteLine("Receiving: " + hexDump);
                     }
 
                     if (_FileWriter != null)
@@ -2368,13 +2368,13 @@ namespace ControllerBase
                     _FileWriter.WriteLine("SendAndGetLong ThreadID: " + Thread.CurrentThread.ManagedThreadId.ToString());
                     string GetSenderName = new System.Diagnostics.StackTrace().GetFrames()[1].ToString();
                     _FileWriter.WriteLine("Sender : " + GetSenderName);
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < outbuf.Count(); i++)
                     {
-                        str = str + outbuf[i].ToString("X") + " ";
+                        hexDump = hexDump + outbuf[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Sending: " + str);
+                    _FileWriter.WriteLine("Sending: " + hexDump);
                 }
 
                 SendMessage(outbuf);
@@ -2390,13 +2390,13 @@ namespace ControllerBase
                 }
                 if (_FileWriter != null)
                 {
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < Response.Count(); i++)
                     {
-                        str = str + Response[i].ToString("X") + " ";
+                        hexDump = hexDump + Response[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Receiving: " + str);
+                    _FileWriter.WriteLine("Receiving: " + hexDump);
                 }
 
                 if (_FileWriter != null)
@@ -2429,13 +2429,13 @@ namespace ControllerBase
                     _FileWriter.WriteLine("SendAndGetVariable Thread: " + Thread.CurrentThread.ManagedThreadId.ToString());
                     string GetSenderName = new System.Diagnostics.StackTrace().GetFrames()[1].ToString();
                     _FileWriter.WriteLine("Sender : " + GetSenderName);
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < outbuf.Count(); i++)
                     {
-                        str = str + outbuf[i].ToString("X") + " ";
+                        hexDump = hexDump + outbuf[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Sending: " + str);
+                    _FileWriter.WriteLine("Sending: " + hexDump);
                 }
                 SendMessage(outbuf);
 
@@ -2451,13 +2451,13 @@ namespace ControllerBase
 
                 if (_FileWriter != null)
                 {
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < Response.Count(); i++)
                     {
-                        str = str + Response[i].ToString("X") + " ";
+                        hexDump = hexDump + Response[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Receiving: " + str);
+                    _FileWriter.WriteLine("Receiving: " + hexDump);
                 }
 
                 if (_FileWriter != null)
@@ -2488,13 +2488,13 @@ namespace ControllerBase
                 if (_FileWriter != null)
                 {
                     _FileWriter.WriteLine("SendAndGetMedium Thread: " + Thread.CurrentThread.ManagedThreadId.ToString());
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < outbuf.Count(); i++)
                     {
-                        str = str + outbuf[i].ToString("X") + " ";
+                        hexDump = hexDump + outbuf[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Sending: " + str);
+                    _FileWriter.WriteLine("Sending: " + hexDump);
                 }
 
                 SendMessage(outbuf);
@@ -2510,13 +2510,13 @@ namespace ControllerBase
                 }
                 if (_FileWriter != null)
                 {
-                    var str = " ";
+                    var hexDump = " ";
 
                     for (int i = 0; i < Response.Count(); i++)
                     {
-                        str = str + Response[i].ToString("X") + " ";
+                        hexDump = hexDump + Response[i].ToString("X") + " ";
                     }
-                    _FileWriter.WriteLine("Receiving: " + str);
+                    _FileWriter.WriteLine("Receiving: " + hexDump);
                 }
 
                 if (_FileWriter != null)
@@ -2553,13 +2553,13 @@ namespace ControllerBase
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending: " + str);
+                        _FileWriter.WriteLine("Sending: " + hexDump);
                     }
                     SendMessage(outbuf);
 
@@ -2609,13 +2609,13 @@ namespace ControllerBase
                     {
                         if (_FileWriter != null)
                         {
-                            var str = " ";
+                            var hexDump = " ";
 
                             for (int i = 0; i < Response.Count(); i++)
                             {
-                                str = str + Response[i].ToString("X") + " ";
+                                hexDump = hexDump + Response[i].ToString("X") + " ";
                             }
-                            _FileWriter.WriteLine("Receiving: " + str);
+                            _FileWriter.WriteLine("Receiving: " + hexDump);
                         }
                         failed = false;
                         break;
@@ -2671,13 +2671,13 @@ namespace ControllerBase
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending: " + str);
+                        _FileWriter.WriteLine("Sending: " + hexDump);
                     }
                     SendLongMessage(outbuf, NumBytes + 6);
 
@@ -2726,13 +2726,13 @@ namespace ControllerBase
                     {
                         if (_FileWriter != null)
                         {
-                            var str = " ";
+                            var hexDump = " ";
 
                             for (int i = 0; i < Response.Count(); i++)
                             {
-                                str = str + Response[i].ToString("X") + " ";
+                                hexDump = hexDump + Response[i].ToString("X") + " ";
                             }
-                            _FileWriter.WriteLine("Receiving: " + str);
+                            _FileWriter.WriteLine("Receiving: " + hexDump);
                         }
 
                         failed = false;
@@ -2805,13 +2805,13 @@ namespace ControllerBase
                         string GetSenderName = new System.Diagnostics.StackTrace().GetFrames()[1].ToString();
                         _FileWriter.WriteLine("Sender : " + GetSenderName);
 
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending first: " + str);
+                        _FileWriter.WriteLine("Sending first: " + hexDump);
                     }
                     SendMessage(outbuf);
 
@@ -2825,26 +2825,26 @@ namespace ControllerBase
                     }
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving first: " + str);
+                        _FileWriter.WriteLine("Receiving first: " + hexDump);
                     }
                 }
                 else if (Index == -1)
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending last: " + str);
+                        _FileWriter.WriteLine("Sending last: " + hexDump);
                     }
 
                     SendMessage(outbuf, false);
@@ -2859,26 +2859,26 @@ namespace ControllerBase
 
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving last: " + str);
+                        _FileWriter.WriteLine("Receiving last: " + hexDump);
                     }
                 }
                 else
                 {
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < outbuf.Count(); i++)
                         {
-                            str = str + outbuf[i].ToString("X") + " ";
+                            hexDump = hexDump + outbuf[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Sending: " + str);
+                        _FileWriter.WriteLine("Sending: " + hexDump);
                     }
 
                     SendMessage(outbuf, false);
@@ -2893,13 +2893,13 @@ namespace ControllerBase
                     }
                     if (_FileWriter != null)
                     {
-                        var str = " ";
+                        var hexDump = " ";
 
                         for (int i = 0; i < Response.Count(); i++)
                         {
-                            str = str + Response[i].ToString("X") + " ";
+                            hexDump = hexDump + Response[i].ToString("X") + " ";
                         }
-                        _FileWriter.WriteLine("Receiving: " + str);
+                        _FileWriter.WriteLine("Receiving: " + hexDump);
                     }
 
                     if (_FileWriter != null)
@@ -3070,13 +3070,13 @@ namespace ControllerBase
 
             if (_FileWriter != null)
             {
-                var str = " ";
+                var hexDump = " ";
 
                 for (int i = 0; i <= cnt; i++)
                 {
-                    str = str + message[i].ToString("X") + " ";
+                    hexDump = hexDump + message[i].ToString("X") + " ";
                 }
-                _FileWriter.WriteLine("Sending: " + str);
+                _FileWriter.WriteLine("Sending: " + hexDump);
             }
 
             if (this.SimulationMode)
@@ -3151,13 +3151,13 @@ namespace ControllerBase
 
             if (_FileWriter != null)
             {
-                var str = " ";
+                var hexDump = " ";
 
                 for (int i = 0; i <= cnt; i++)
                 {
-                    str = str + message[i].ToString("X") + " ";
+                    hexDump = hexDump + message[i].ToString("X") + " ";
                 }
-                _FileWriter.WriteLine("Sending: " + str);
+                _FileWriter.WriteLine("Sending: " + hexDump);
             }
 
             if (this.SimulationMode)
