@@ -126,9 +126,9 @@ namespace ControllerBase
         /// </summary>
         protected void CheckGainForZero(object Boards)
         {
-            IList<string> b = (IList<string>)Boards;
+            IList<string> analytes = (IList<string>)Boards;
             var realChannels = new List<string>();
-            foreach (string AnalyteName in b)
+            foreach (string AnalyteName in analytes)
             {
                 // MapBoard returns -1 for an analyte with no board, so unmapped names are filtered
                 // out before any hardware call.
@@ -1912,7 +1912,7 @@ namespace ControllerBase
 
                     //Getting mean LED value for a board
                     long sum = 0;
-                    long num = 0;
+                    long goodWellCount = 0;
                     // The mean over GOOD wells only becomes the start default for the next run of
                     // this analyte. With no GOOD well, the default is left unchanged.
                     for (int i = 0; i < _EOController.NumWellsPerAnalyte; ++i)
@@ -1920,12 +1920,12 @@ namespace ControllerBase
                         if (_Calibration.GetCalibrationData(AnalyteName).LEDCalibrationQuality[i] == CalibrationQuality.GOOD)
                         {
                             sum += _Calibration.GetCalibrationData(AnalyteName).LEDValues[i];
-                            num++;
+                            goodWellCount++;
                         }
                     }
-                    if (num > 0)
+                    if (goodWellCount > 0)
                     {
-                        sum /= num;
+                        sum /= goodWellCount;
                         if (string.Equals(AnalyteName, "O2"))
                         {
                             O2StartDefault = (int)sum;
