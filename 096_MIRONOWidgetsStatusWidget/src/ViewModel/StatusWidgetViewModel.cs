@@ -190,8 +190,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// <summary>
         ///     Display the current protocol step in the message
         /// </summary>
-        /// <param name="obj"><see cref="ProtocolItemChange" /></param>
-        private void OnProtocolItemChangeEvent(ProtocolItemChange obj)
+        /// <param name="change"><see cref="ProtocolItemChange" /></param>
+        private void OnProtocolItemChangeEvent(ProtocolItemChange change)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 Status = _deviceStatus;
 
                 string shortMessage = string.Empty;
-                switch (obj.ProtocolIndex)
+                switch (change.ProtocolIndex)
                 {
                     case ProtocolSubInstruction.None:
                         shortMessage = string.Empty;
@@ -254,13 +254,13 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         default:
                         // Steps without their own resource show the enum name split at case
                         // changes; a member named LoadCartridge would read "Load Cartridge".
-                        shortMessage = SplitCamelCase(obj.ProtocolIndex.ToString());
+                        shortMessage = SplitCamelCase(change.ProtocolIndex.ToString());
                         break;
                 }
                 // The entry id is the step resource prefix followed by the enum name, not the
                 // localized step text.
-                AddUpdateMessage(Properties.Resources.StatusWidgetViewModel_OnProtocolItemChangeEvent_Protocol_Step__ + obj.ProtocolIndex, shortMessage);
-                TraceHelper.WriteInfo("OnProtocolItemChangeEvent; Protocol Step: " + obj.ProtocolIndex, shortMessage);
+                AddUpdateMessage(Properties.Resources.StatusWidgetViewModel_OnProtocolItemChangeEvent_Protocol_Step__ + change.ProtocolIndex, shortMessage);
+                TraceHelper.WriteInfo("OnProtocolItemChangeEvent; Protocol Step: " + change.ProtocolIndex, shortMessage);
             }
             catch (Exception ex)
             {
@@ -271,23 +271,23 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// <summary>
         ///     Display the current system status in the message
         /// </summary>
-        /// <param name="obj"><see cref="SystemStatusChange" /></param>
-        private void OnSystemStatusChangeEvent(SystemStatusChange obj)
+        /// <param name="statusChange"><see cref="SystemStatusChange" /></param>
+        private void OnSystemStatusChangeEvent(SystemStatusChange statusChange)
         {
             try
             {
-                Status = obj.Status;
+                Status = statusChange.Status;
                 // _deviceStatus only changes here. Attention requests write Status alone, so the
                 // protocol step handler and RequestDoorClosingOperation can fall back to this
                 // value.
-                _deviceStatus = obj.Status;
+                _deviceStatus = statusChange.Status;
 
                 // Every status is appended to the history, including ones with no case below such
                 // as Ready or AutomationModeChange. For those, StepName keeps its previous value.
                 AddUpdateMessage(Properties.Resources.StatusWidgetViewModel_InitializeEvents_Status,
-                    string.Format("{0} {1}", obj.Status, obj.Message));
+                    string.Format("{0} {1}", statusChange.Status, statusChange.Message));
 
-                switch (obj.Status)
+                switch (statusChange.Status)
                 {
                     case SystemStatusChangeEventType.DeviceDisconnected:
                         StepName = Properties.Resources.StatusWidgetViewModel_Status_Offline;                        
@@ -333,7 +333,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     case SystemStatusChangeEventType.Error:
                         // Status has already been set to Error above, so the status icon still
                         // changes for these two codes; only the step text is kept.
-                        if (obj.Message != "141" && obj.Message != "54") //Calibration failed, keep Ready or Protocol finished status
+                        if (statusChange.Message != "141" && statusChange.Message != "54") //Calibration failed, keep Ready or Protocol finished status
                         {
                             StepName = Properties.Resources.StatusWidgetViewModel_Status_Error;
                         }
@@ -380,7 +380,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         break;
                 }
 
-                TraceHelper.WriteInfo("OnSystemStatusChangeEvent; {0} {1}", obj.Status, obj.Message);
+                TraceHelper.WriteInfo("OnSystemStatusChangeEvent; {0} {1}", statusChange.Status, statusChange.Message);
             }
             catch (Exception ex)
             {
