@@ -502,19 +502,19 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         };
                         break;
                     case ClientAttentionRequest.LoadBarcodeTest:
-                        string reMoveLidLoadPlateImageNameBarcodeTest2 = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageBarcodeTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         // Any well count other than 24 gets the default images. CurrentInstrument
                         // is read unchecked, so a null instrument throws into the catch below and
                         // no dialog is shown.
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageNameBarcodeTest2 = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageBarcodeTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string LoadCartridgePlateImageNameBarcodeTest2 = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageBarcodeTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            LoadCartridgePlateImageNameBarcodeTest2 = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageBarcodeTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -525,21 +525,21 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             PositiveButtonLabel = "Continue",
                             NegativeButtonLabel = GetCancelLabel(e),
                             IsNegativeButtonVisible = true,
-                            Image1Name = reMoveLidLoadPlateImageNameBarcodeTest2,
-                            Image2Name = LoadCartridgePlateImageNameBarcodeTest2
+                            Image1Name = removeLidImageBarcodeTest,
+                            Image2Name = loadCartridgeImageBarcodeTest
                         };
                         break;
                     case ClientAttentionRequest.LoadGripperTest:
-                        string reMoveLidLoadPlateImageNameGripperTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageGripperTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageNameGripperTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageGripperTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string loadCartridgePlateImageNameGripperTest = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageGripperTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            loadCartridgePlateImageNameGripperTest = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageGripperTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -550,21 +550,21 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             PositiveButtonLabel = "Continue",
                             NegativeButtonLabel = GetCancelLabel(e),
                             IsNegativeButtonVisible = true,
-                            Image1Name = reMoveLidLoadPlateImageNameGripperTest,
-                            Image2Name = loadCartridgePlateImageNameGripperTest
+                            Image1Name = removeLidImageGripperTest,
+                            Image2Name = loadCartridgeImageGripperTest
                         };
                         break;
                     case ClientAttentionRequest.LoadProbesTest:
-                        string reMoveLidLoadPlateImageNameProbesTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageProbesTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageNameProbesTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageProbesTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string loadCartridgePlateImageNameProbesTest = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageProbesTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            loadCartridgePlateImageNameProbesTest = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageProbesTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -575,21 +575,21 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             PositiveButtonLabel = "Continue",
                             NegativeButtonLabel = GetCancelLabel(e),
                             IsNegativeButtonVisible = true,
-                            Image1Name = reMoveLidLoadPlateImageNameProbesTest,
-                            Image2Name = loadCartridgePlateImageNameProbesTest
+                            Image1Name = removeLidImageProbesTest,
+                            Image2Name = loadCartridgeImageProbesTest
                         };
                         break;
                     case ClientAttentionRequest.LoadTrayTest:
-                        string reMoveLidLoadPlateImageNameTrayTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageTrayTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageNameTrayTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageTrayTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string loadCartridgePlateImageNameTrayTest = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageTrayTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            loadCartridgePlateImageNameTrayTest = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageTrayTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -600,8 +600,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             PositiveButtonLabel = "Continue",
                             NegativeButtonLabel = GetCancelLabel(e),
                             IsNegativeButtonVisible = true,
-                            Image1Name = reMoveLidLoadPlateImageNameTrayTest,
-                            Image2Name = loadCartridgePlateImageNameTrayTest
+                            Image1Name = removeLidImageTrayTest,
+                            Image2Name = loadCartridgeImageTrayTest
                         };
                         break;
                     case ClientAttentionRequest.LoadCartridgeDiagnostics:
@@ -616,16 +616,16 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         };
                         break;
                     case ClientAttentionRequest.LoadInjectionTest:
-                        string reMoveLidLoadPlateImageNameInjectionTest2 = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageInjectionTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageNameInjectionTest2 = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageInjectionTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string LoadCartridgePlateImageNameInjectionTest2 = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageInjectionTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            LoadCartridgePlateImageNameInjectionTest2 = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageInjectionTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -636,16 +636,16 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             PositiveButtonLabel = "Continue",
                             NegativeButtonLabel = GetCancelLabel(e),
                             IsNegativeButtonVisible = true,
-                            Image1Name = reMoveLidLoadPlateImageNameInjectionTest2,
-                            Image2Name = LoadCartridgePlateImageNameInjectionTest2
+                            Image1Name = removeLidImageInjectionTest,
+                            Image2Name = loadCartridgeImageInjectionTest
                         };
                         break;
 
                     case ClientAttentionRequest.LoadAfterLoadCartridgeDiagnostics:
-                        string resultInstruction = "Runtime unload plate and cartridge v2.png";
+                        string unloadPlateAndCartridgeImageDiagnostics = "Runtime unload plate and cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            resultInstruction = "Runtime unload plate and cartridge 24Flex.png";
+                            unloadPlateAndCartridgeImageDiagnostics = "Runtime unload plate and cartridge 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -655,7 +655,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             Description = Properties.Resources.CartridgePlateRequestMessage,
                             PositiveButtonLabel = "Continue",
                             IsNegativeButtonVisible = false,
-                            Image1Name = resultInstruction
+                            Image1Name = unloadPlateAndCartridgeImageDiagnostics
                         };
                         break;
 
@@ -697,16 +697,16 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         break;
 
                     case ClientAttentionRequest.LoadCartridgePlateTest:
-                        string reMoveLidLoadPlateImageName = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
+                        string removeLidImageCartridgePlateTest = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImageName = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageCartridgePlateTest = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string LoadCartridgePlateImageName = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageCartridgePlateTest = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            LoadCartridgePlateImageName = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageCartridgePlateTest = "Runtime load cartridge 24Flex.png";
                         }
 
                         if (e.IsTestMessage)
@@ -719,8 +719,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                                 PositiveButtonLabel = "Load Cartridge",
                                 NegativeButtonLabel = GetCancelLabel(e),
                                 IsNegativeButtonVisible = true,
-                                Image1Name = reMoveLidLoadPlateImageName,
-                                Image2Name = LoadCartridgePlateImageName
+                                Image1Name = removeLidImageCartridgePlateTest,
+                                Image2Name = loadCartridgeImageCartridgePlateTest
                             };
                         }
                         else
@@ -733,23 +733,23 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                                 PositiveButtonLabel = "Load Cartridge",
                                 IsNegativeButtonVisible = true,
                                 NegativeButtonLabel = GetCancelLabel(e),
-                                Image1Name = reMoveLidLoadPlateImageName,
-                                Image2Name = LoadCartridgePlateImageName
+                                Image1Name = removeLidImageCartridgePlateTest,
+                                Image2Name = loadCartridgeImageCartridgePlateTest
                             };
                         }
                         break;
 
                     case ClientAttentionRequest.LoadCartridgeFlush:
-                        string reMoveLidLoadPlateImage = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2";
+                        string removeLidImageFlush = "Wave Controller-Illustration-Runtime remove lid and hydroplate v2";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            reMoveLidLoadPlateImage = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
+                            removeLidImageFlush = "Wave Controller-Illustration-Runtime, remove lid and hydroplate 24Flex.png";
                         }
 
-                        string LoadCartridgePlateImageLoadFlush = "Runtime load cartridge v2.png";
+                        string loadCartridgeImageFlush = "Runtime load cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            LoadCartridgePlateImageLoadFlush = "Runtime load cartridge 24Flex.png";
+                            loadCartridgeImageFlush = "Runtime load cartridge 24Flex.png";
                         }
 
                         {
@@ -761,24 +761,24 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                                 PositiveButtonLabel = "Load Cartridge",
                                 NegativeButtonLabel = GetCancelLabel(e),
                                 IsNegativeButtonVisible = true,
-                                Image1Name = reMoveLidLoadPlateImage,
-                                Image2Name = LoadCartridgePlateImageLoadFlush
+                                Image1Name = removeLidImageFlush,
+                                Image2Name = loadCartridgeImageFlush
                             };
                         }
 
                         break;
 
                     case ClientAttentionRequest.LoadUtilityPlate:
-                        string removeUtilityPlate = "Runtime remove utility plate.png";
+                        string removeUtilityPlateImage = "Runtime remove utility plate.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            removeUtilityPlate = "Runtime remove utility plate 24Flex.png";
+                            removeUtilityPlateImage = "Runtime remove utility plate 24Flex.png";
                         }
 
-                        string LoadCellPlate = "Runtime load cell plate.png";
+                        string loadCellPlateImage = "Runtime load cell plate.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            LoadCellPlate = "Runtime load cell plate 24Flex.png";
+                            loadCellPlateImage = "Runtime load cell plate 24Flex.png";
                         }
 
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
@@ -789,8 +789,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             Description = Properties.Resources.CellPlateRequestMessage,
                             IsNegativeButtonVisible = true,
                             NegativeButtonLabel = GetCancelLabel(e),
-                            Image1Name = removeUtilityPlate,
-                            Image2Name = LoadCellPlate
+                            Image1Name = removeUtilityPlateImage,
+                            Image2Name = loadCellPlateImage
                         };
                         break;
 
@@ -857,10 +857,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         };
                         break;
                     case ClientAttentionRequest.UnloadCartridgeAndPlate:
-                        string resultInstructionCCA = "Runtime unload plate and cartridge v2.png";
+                        string unloadPlateAndCartridgeImage = "Runtime unload plate and cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            resultInstructionCCA = "Runtime unload plate and cartridge 24Flex.png";
+                            unloadPlateAndCartridgeImage = "Runtime unload plate and cartridge 24Flex.png";
                         }
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -869,7 +869,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             Description = Properties.Resources.RemoveCartridgeMessage,
                             PositiveButtonLabel = "Done",
                             IsNegativeButtonVisible = false, 
-                            Image1Name = resultInstructionCCA
+                            Image1Name = unloadPlateAndCartridgeImage
                         };
                         break;
 
@@ -949,10 +949,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         break;
 
                     case ClientAttentionRequest.UnloadUtilityCartridge:
-                        string unloadUtilityPlateImagei = "Runtime unload plate and cartridge v2.png";
+                        string unloadUtilityCartridgeImage = "Runtime unload plate and cartridge v2.png";
                         if (ServiceProxy.CurrentInstrument.NumberOfWells == 24)
                         {
-                            unloadUtilityPlateImagei = "Runtime unload plate and cartridge 24Flex.png";
+                            unloadUtilityCartridgeImage = "Runtime unload plate and cartridge 24Flex.png";
                         }
                         messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                         {
@@ -960,7 +960,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                             Title = Properties.Resources.RemoveUtilityCartridgeTitle,
                             PositiveButtonLabel = "Done",
                             IsNegativeButtonVisible = false, 
-                            Image1Name = unloadUtilityPlateImagei
+                            Image1Name = unloadUtilityCartridgeImage
                         };
                         break;
                     
