@@ -1089,13 +1089,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     case ClientAttentionRequest.MoveProbesFailureDialogNoRetryNoCancelOK:
                         {
                             Status = SystemStatusChangeEventType.Error;
-                            string oKLabel = "Ok";
                             messageWindow = new MessageBoxViewModel(e.ClientAttentionRequest)
                             {
                                 Icon = "/XFE.Presentation.Styles;component/Images/24well-icon.png", 
                                 Title = "Probes Movement Error",
                                 Description = Properties.Resources.ErrorProbesMovementError_Message,
-                                NegativeButtonLabel = oKLabel,
+                                NegativeButtonLabel = "Ok",
                                 IsNegativeButtonVisible = true,
                                 IsPositiveButtonVisible = false
                             };
@@ -2285,7 +2284,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// request.
         /// </summary>
         private bool AutomationIsBlockingError(ClientAttentionRequestedEventArgs e) {
-            bool retStatus = false;
+            bool isBlocking = false;
             var attentionRequest = e.ClientAttentionRequest;
             // Blocking is decided by the enum member's name. Any request whose name contains
             // "Error" (ordinal, case-sensitive match) blocks, other than
@@ -2295,18 +2294,18 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // ClientAttentionRequest member therefore changes whether automation skips that
             // request or stops for it.
             if (attentionRequest.ToString().Contains("Error") && attentionRequest != ClientAttentionRequest.StartCalibrationWarningDialog) { 
-                retStatus = true;
+                isBlocking = true;
             }
             // ExitDialog is listed by value because its name has no "Error" in it. Without this
             // line the door-closing timer would be skipped while automation runs instead of
             // stopping it.
             if (attentionRequest == ClientAttentionRequest.ExitDialog) {
-                retStatus = true;
+                isBlocking = true;
             }
-            if (retStatus) { 
+            if (isBlocking) { 
                 TraceHelper.WriteError("AutomationIsBlockingError; Client Attention Automation Error: {0}-{1}", attentionRequest, e.MessageText);
             }
-            return retStatus;
+            return isBlocking;
         }
 
         /// <summary>
@@ -2546,15 +2545,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// </summary>
         private void OnAutomationStateChangeEvent(AutomationStateChangeEventArgs args)
         {
-            AutomationStateChangeEventType automationState = args.Status;
-
             TraceHelper.WriteInfo("OnAutomationStateChangeEvent; " + args.Message);
 
             // Only InitializedState gets a reply: the current Status is published on
             // SystemStatusSendEvent. Every other automation state is only traced.
-            if (automationState == AutomationStateChangeEventType.InitializedState) { 
-                SystemStatusChangeEventType systemStatus = this.Status;
-                this.EventAggregator.GetEvent<SystemStatusSendEvent>().Publish(systemStatus);
+            if (args.Status == AutomationStateChangeEventType.InitializedState) { 
+                this.EventAggregator.GetEvent<SystemStatusSendEvent>().Publish(this.Status);
             }
 
         }
