@@ -400,16 +400,16 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// When true, responses are forwarded to the service as assay decisions. A non-assay dialog
         /// only resets this flag back to true when it is answered.
         /// </summary>
-        private bool _isassaydialog = true;
+        private bool _isAssayDialog = true;
         public bool IsAssayDialog
         {
             get
             {
-                return _isassaydialog;
+                return _isAssayDialog;
             }
             set
             {
-                _isassaydialog = value;
+                _isAssayDialog = value;
             }
         }
 
@@ -651,7 +651,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     _timer.Dispose();
                     
                 }
-                bool CancelEn = false;
+                bool cancelled = false;
 
                 if (IsAssayDialog)
                 {
@@ -663,28 +663,28 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                         if (this.DialogService.Question("Cancel Assay", "Are you sure you want to cancel the Assay?", "Cancel Assay", "No") == true)
                         {
                             this.ServiceProxy.CancelAssay();
-                            CancelEn = true;
+                            cancelled = true;
                             this.ServiceProxy.NegativeResponseToActionMessage = true;
                         }
                     }
                     else
                     {
                         this.ServiceProxy.CancelAssay();
-                        CancelEn = true;
+                        cancelled = true;
                         this.ServiceProxy.NegativeResponseToActionMessage = true;
                     }
                 }
                 else
                 {
                     IsAssayDialog = true;
-                    CancelEn = true;
+                    cancelled = true;
                     this.ServiceProxy.NegativeResponseToActionMessage = true;
                 }
 
                 
                 // The dialog closes only when cancellation actually happened, so a declined
                 // question keeps it on screen.
-                if (CancelEn)
+                if (cancelled)
                 {
                     // Help is published only if tech support links are enabled for this dialog.
                     if (DisplayHelpOnCancel && DisplayTechSupportLink)
@@ -720,7 +720,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             {
                 // Elapsed whole minutes before this tick, used below to detect when a minute
                 // boundary is crossed.
-                int iold = (int)this._displayTime.Minutes;
+                int previousMinutes = this._displayTime.Minutes;
 
                 _displayTime1 -= TimeSpan.FromSeconds(1);
                 _displayTime = DateTime.Now - _creationTime;
@@ -747,7 +747,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
 
                 // TimeSpan.Minutes wraps at 60, so the compare fails at each hour rollover (59 to
                 // 0) and that minute is not reported.
-                if (_displayTime.Minutes > iold)
+                if (_displayTime.Minutes > previousMinutes)
                 {
                     // Tells listeners the protocol has been held for one more minute.
                     this.EventAggregator.GetEvent<ProtocolIsInterruptedEvent>().Publish(new ProtocolIsInterruptedEventArgs { TimeDelta = 1 });
@@ -769,7 +769,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             try
             {
-                int iold = (int)this._displayTime.Minutes;
+                int previousMinutes = this._displayTime.Minutes;
 
                 _displayTime = DateTime.Now - _creationTime;
                 _displayTime2 -= TimeSpan.FromSeconds(1);
@@ -783,7 +783,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     return;
                 }
 
-                if (_displayTime.Minutes > iold)
+                if (_displayTime.Minutes > previousMinutes)
                 {
                     this.EventAggregator.GetEvent<ProtocolIsInterruptedEvent>().Publish(new ProtocolIsInterruptedEventArgs { TimeDelta = 1 });
                 }
