@@ -24,7 +24,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
     {
         static readonly Regex _serialNumberRegex = new Regex(SerialNumRegex);
         private static readonly Regex _lotNumberRegex = new Regex(LotNumberRegex);
-        private static readonly Regex _lotNumberRegexe = new Regex(LotNumberRegexe);
+        private static readonly Regex _ePrefixLotNumberRegex = new Regex(EPrefixLotNumberRegex);
         private IConfigurationService _configurationService;
         private Boolean _displayWarningMessage;
         private bool _enableEntry;
@@ -73,7 +73,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// <summary>
         /// Matches the four digits that follow an "e" prefix.
         /// </summary>
-        private const string LotNumberRegexe       = "^[0-9]{4}$";
+        private const string EPrefixLotNumberRegex = "^[0-9]{4}$";
         /// <summary>
         /// The positive and negative sections each give a sign, three mantissa digits and a signed
         /// exponent. Once the "E" is removed, this produces the six-character field the decoder
@@ -700,7 +700,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             {
                 if (_lotNumber.Substring(0, 1).ToLower() == "e")
                 {
-                    if (!_lotNumberRegexe.IsMatch(_lotNumber.Substring(1, 4)))
+                    if (!_ePrefixLotNumberRegex.IsMatch(_lotNumber.Substring(1, 4)))
                     {
                         return false;
                     }
@@ -734,7 +734,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// </summary>
         public void ExecuteAcceptInputCommand(Object arg)
         {
-            CartridgeBarcodeInfo cbci = new CartridgeBarcodeInfo
+            CartridgeBarcodeInfo barcodeInfo = new CartridgeBarcodeInfo
             {
                                             IsUserEntered = IsUserEntered,
                                             LotNumber = LotNumber,
@@ -750,7 +750,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 Variable3 = ConvertDoubleToCoefficientString(PHCoefficient3),
                 Target = ConvertDoubleToTargetString(PHTarget)
             };
-            cbci.Analytes.Add(analyte);
+            barcodeInfo.Analytes.Add(analyte);
 
             analyte = new AnalyteInfo
             {
@@ -761,7 +761,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 Variable3 = ConvertDoubleToCoefficientString(O2Coefficient3),
                 Target = ConvertDoubleToTargetString(O2Target)
             };
-            cbci.Analytes.Add(analyte);
+            barcodeInfo.Analytes.Add(analyte);
 
             analyte = new AnalyteInfo
             {
@@ -773,7 +773,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 Target = ConvertDoubleToTargetString(0)
             };
             
-            cbci.Analytes.Add(analyte);
+            barcodeInfo.Analytes.Add(analyte);
 
             if (IsTrayOpen)
             {
@@ -864,11 +864,11 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             DisplayWarningMessage = false;
         }
 
-        private void OnDeviceStatusChangeEvent(DeviceStatusChange obj)
+        private void OnDeviceStatusChangeEvent(DeviceStatusChange statusChange)
         {
            // Only status 1005 means the tray is open. Any other device status is treated as
            // closed.
-           IsTrayOpen = (int)obj.Status == TrayOpenStatusId;
+           IsTrayOpen = (int)statusChange.Status == TrayOpenStatusId;
         }
 
         public override void Dispose()
@@ -993,12 +993,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     DisplayWarningMessage = true;
                     WarningMessage = "This Lot Number was found in the database as an automatic entry.";
                 }
-                foreach (var analytesInfo in barcode.Analytes)
+                foreach (var analyteInfo in barcode.Analytes)
                 {
-                    if (analytesInfo.Type == AnalyteType.pH) LoadPHvalues(analytesInfo);
-                    else if (analytesInfo.Type == AnalyteType.CO2) LoadCO2Values(analytesInfo);
-                    else if (analytesInfo.Type == AnalyteType.O2) LoadO2Values(analytesInfo);
-                    else if (analytesInfo.Type == AnalyteType.BufferFactor) LoadBufferFactor(analytesInfo);
+                    if (analyteInfo.Type == AnalyteType.pH) LoadPHvalues(analyteInfo);
+                    else if (analyteInfo.Type == AnalyteType.CO2) LoadCO2Values(analyteInfo);
+                    else if (analyteInfo.Type == AnalyteType.O2) LoadO2Values(analyteInfo);
+                    else if (analyteInfo.Type == AnalyteType.BufferFactor) LoadBufferFactor(analyteInfo);
                 }
                 return true;
             }
