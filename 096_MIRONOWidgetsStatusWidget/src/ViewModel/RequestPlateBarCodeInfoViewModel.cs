@@ -259,10 +259,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// Any status other than the tray-open one is treated as closed, so the Open and Close
         /// buttons follow the latest reported status.
         /// </summary>
-        private void OnDeviceStatusChangeEvent(DeviceStatusChange obj)
+        private void OnDeviceStatusChangeEvent(DeviceStatusChange statusChange)
         {
             // Only the Tray Open(1005) status means the tray is open
-            IsTrayOpen = (obj.Status == DeviceStatusChangeEventType.TrayPosLoad);
+            IsTrayOpen = (statusChange.Status == DeviceStatusChangeEventType.TrayPosLoad);
         }
 
         public override void Dispose()
