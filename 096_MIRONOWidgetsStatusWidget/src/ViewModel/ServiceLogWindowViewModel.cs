@@ -58,12 +58,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 }
 
                 // Sort the service log entries
-                var templist = new List<IServiceEntryViewModel>();
+                var unsortedEntries = new List<IServiceEntryViewModel>();
                 // The entries are copied first because _list is cleared and refilled below.
                 // Sorting straight from _list while clearing it would lose the entries.
                 foreach (var entry in _list)
                 {
-                    templist.Add(entry);
+                    unsortedEntries.Add(entry);
                 }
 
                 // Only one flag is honoured, in this precedence: DateDown, DateUp, FSEDown,
@@ -74,28 +74,28 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                     // "Down" sorts ascending and "Up" sorts descending. EntryDate is the parsed
                     // DateTime, so entries sort by calendar date rather than by the display
                     // string.
-                    sortedList = templist.OrderBy(t => t.EntryDate).ToList();
+                    sortedList = unsortedEntries.OrderBy(t => t.EntryDate).ToList();
                 }
                 else if (OrderedByDateUp)
                 {
-                    sortedList = templist.OrderByDescending(t => t.EntryDate).ToList();
+                    sortedList = unsortedEntries.OrderByDescending(t => t.EntryDate).ToList();
                 }
                 else if (OrderedByFSEDown)
                 {
-                    sortedList = templist.OrderBy(t => t.FSE).ToList();
+                    sortedList = unsortedEntries.OrderBy(t => t.FSE).ToList();
                 }
                 else
                 {
-                    sortedList = templist.OrderByDescending(t => t.FSE).ToList();
+                    sortedList = unsortedEntries.OrderByDescending(t => t.FSE).ToList();
                 }
 
                 // The same collection instance is cleared and refilled so bindings that hold it
                 // stay attached. Each read of this property re-sorts the list and raises
                 // collection change notifications.
                 _list.Clear();
-                foreach (var strVal in sortedList)
+                foreach (var entry in sortedList)
                 {
-                    _list.Add(strVal);
+                    _list.Add(entry);
                 }
               
                 return _list;
@@ -217,11 +217,11 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             get
             {
-                var localTimeSpan = MetricsLogService.TimeSinceLastService;
+                var timeSinceLastService = MetricsLogService.TimeSinceLastService;
                 // The cast binds to TotalDays before the division, so the fraction is dropped and
                 // then integer division follows.
-                var month = (int)localTimeSpan.TotalDays / 30;
-                return month.ToString();
+                var months = (int)timeSinceLastService.TotalDays / 30;
+                return months.ToString();
             }
         }
 
@@ -311,13 +311,13 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         public void SetNextService()
         {
             // Set the time period for service
-            var locService = ServiceLocator.Current.GetInstance<IConfigurationService>();
+            var configurationService = ServiceLocator.Current.GetInstance<IConfigurationService>();
             int nextPeriod = 6; 
             if (SelectectedNextServiceOption == "12 months")
                 nextPeriod = 12;
             else if (SelectectedNextServiceOption == "3 months")
                 nextPeriod = 3;
-            locService.Set(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval, nextPeriod.ToString(CultureInfo.InvariantCulture), "");
+            configurationService.Set(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval, nextPeriod.ToString(CultureInfo.InvariantCulture), "");
 
             // Log it
             var loggingService = ComplianceService.Get<IProvideAuditTrail>();
@@ -403,11 +403,10 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             MetricsLogService.LastServiceDate = DateTime.Now;
 
             // Fire an event to refresh the status in the background
-            ClientAttentionRequestedEventArgs adEvent = null;
-            adEvent = new ClientAttentionRequestedEventArgs(
+            ClientAttentionRequestedEventArgs serviceRequiredArgs = new ClientAttentionRequestedEventArgs(
                                         ClientAttentionRequest.ServiceRequired,
                                         "Service No longer needed", false, false, null);
-            EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(adEvent);
+            EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Publish(serviceRequiredArgs);
 
             // Log it
             var loggingService = ComplianceService.Get<IProvideAuditTrail>();
@@ -434,7 +433,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 return;
 
             // Extract the service entries to write out
-            var addToList = new List<ServiceLogEntry>();
+            var exportEntries = new List<ServiceLogEntry>();
             // The export follows the current display order. OriginalService is used so the text is
             // exported without the collapsed "..." form.
             foreach (var item in ServiceLogEntries)
@@ -444,11 +443,11 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 serviceEntry.Service = item.OriginalService;
                 serviceEntry.Date = item.Date;
                 serviceEntry.FSE = item.FSE;
-                addToList.Add(serviceEntry);
+                exportEntries.Add(serviceEntry);
             }
 
             // Write the entries out
-            MetricsLogService.ExportServiceLog(filename, addToList);
+            MetricsLogService.ExportServiceLog(filename, exportEntries);
 
             // Log it
             var loggingService = ComplianceService.Get<IProvideAuditTrail>();
@@ -488,8 +487,8 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             nextService.Add("12 months");
             AvailableNextServiceOptions = nextService;
 
-            var locService = ServiceLocator.Current.GetInstance<IConfigurationService>();
-            var period = locService.Get<int>(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval);
+            var configurationService = ServiceLocator.Current.GetInstance<IConfigurationService>();
+            var period = configurationService.Get<int>(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval);
             // Any stored period other than 3 or 6 selects "12 months".
             if (period == 3)
                 SelectectedNextServiceOption = nextService[0];
