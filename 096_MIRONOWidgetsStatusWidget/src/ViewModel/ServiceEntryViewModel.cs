@@ -210,7 +210,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         /// </summary>
         public string SplitLineToMultiline(string input)
         {
-            var temp = new StringBuilder();
+            var joined = new StringBuilder();
 
             // A "\r\n" separator leaves a trailing '\r' on each line before a carriage return is
             // appended. A null input throws.
@@ -232,16 +232,16 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             {
                 if (currentLineNo < newlines.Count)
                 {
-                    temp.Append(item + (char) 13);
+                    joined.Append(item + (char) 13);
                     currentLineNo++;
                 }
                 else
                 {
-                    temp.Append(item);
+                    joined.Append(item);
                 }
             }
 
-            return temp.ToString();
+            return joined.ToString();
         }
     }
 }
