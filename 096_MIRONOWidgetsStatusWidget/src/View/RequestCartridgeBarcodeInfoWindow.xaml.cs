@@ -65,24 +65,24 @@ namespace MIRONO.Widgets.StatusWidget.View
         private void HandleKey(KeyEventArgs e, bool acceptNeg = false)
         {
             var currentCulture = Thread.CurrentThread.CurrentCulture;
-            string decSeperator = Convert.ToString(currentCulture.NumberFormat.NumberDecimalSeparator);
+            string decimalSeparator = currentCulture.NumberFormat.NumberDecimalSeparator;
             // Stays Key.None for any other separator, so no separator key matches.
-            Key code = Key.None;
-            if (decSeperator == ",")
+            Key separatorKey = Key.None;
+            if (decimalSeparator == ",")
             {
-                code = Key.OemComma;
+                separatorKey = Key.OemComma;
             }
-            else if (decSeperator == ".")
+            else if (decimalSeparator == ".")
             {
-                code = Key.OemPeriod;
+                separatorKey = Key.OemPeriod;
             }
             // The numpad Decimal key counts only when the culture separator is ".", since with ","
             // it would type the wrong character.
             if ((e.Key >= Key.D0 && e.Key <= Key.D9) //Allow only numeric values
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
                 || KeyboardHelper.IsEditingKey(e.Key)
-                || (e.Key == code)
-                || (e.Key == Key.Decimal && (decSeperator == "."))
+                || (e.Key == separatorKey)
+                || (e.Key == Key.Decimal && (decimalSeparator == "."))
                 || (e.Key == Key.OemMinus && acceptNeg)
                 )
             {
@@ -211,8 +211,8 @@ namespace MIRONO.Widgets.StatusWidget.View
                         viewModel.EnableEntry = false;
                         viewModel.ValidLotNumber = true;
                         // re-enable entry fields (or get error messge...
-                        var enableEntryBox = viewModel.OnLotNumberChanged();
-                        if (!enableEntryBox)
+                        var foundInCache = viewModel.OnLotNumberChanged();
+                        if (!foundInCache)
                         {
                             viewModel.EnableEntry = true;
                         }
