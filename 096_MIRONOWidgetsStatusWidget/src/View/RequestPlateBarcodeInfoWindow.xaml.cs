@@ -164,8 +164,8 @@ namespace MIRONO.Widgets.StatusWidget.View
                 else if (newText.Length == 18)
                 {// last check for alpha
                     bool containsErrors = false;
-                    char stepO = newText.Substring(17, 1)[0];
-                    if (stepO < 'A' || stepO > 'Z')
+                    char lastChar = newText.Substring(17, 1)[0];
+                    if (lastChar < 'A' || lastChar > 'Z')
                     {
                         containsErrors = true;
                     }
