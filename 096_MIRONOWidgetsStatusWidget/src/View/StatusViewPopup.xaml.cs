@@ -17,12 +17,10 @@ namespace MIRONO.Widgets.StatusWidget.View
         }
 
         /// <summary>
-        /// Handler reads the DataContext and does nothing with it, so invoking it has no effect on
-        /// the window.
+        /// Handler does nothing, so invoking it has no effect on the window.
         /// </summary>
         private void CycleMessages(object sender, System.Windows.RoutedEventArgs e)
         {
-            var dataContext = DataContext;
         }
 
 
