@@ -23,15 +23,15 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
 
         private const string SWIDRegex = "^[0-9]$";   
         private const string LotNumberRegex = "^[0-9]{8}$";
-        private const string LotNumberRegex2 = "^[A-Z]{1}$";
+        private const string LotLetterRegex = "^[A-Z]{1}$";
         private const string PartNumberRegex = "^[0-9]{6}$";            
 
         private readonly Regex _SWIDRegex = new Regex(SWIDRegex); 
         private readonly Regex _lotNumberRegex = new Regex(LotNumberRegex);
-        private readonly Regex _lotNumberRegex2 = new Regex(LotNumberRegex2);
+        private readonly Regex _lotLetterRegex = new Regex(LotLetterRegex);
         private readonly Regex _partNumberRegex = new Regex(PartNumberRegex);
 
-        bool BarcodeConnected = false;
+        bool _barcodeConnected = false;
 
         private string _title = "Scan Barcode";
         public string Title
@@ -387,7 +387,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
 
             if(ServiceProxy.BarcodeWandConnected)
             {
-                BarcodeConnected = true;
+                _barcodeConnected = true;
                 ScanMessage = "Using the wand, scan the barcode on the outside of the Assay Kit Box to auto - fill the Catalog Number and Lot Number or manually enter them below. Then manually type the SW ID from the Assay Kit Box below.";
             }
             ApplyVisible = false;
@@ -423,21 +423,21 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // A 9-character lot never matches the single-letter pattern as a whole. So this branch
             // always runs for such a lot and only tests its last character, upper-cased, as one
             // letter A-Z. The first eight characters are not checked here.
-            if (_lotNumber.Length == 9 && !_lotNumberRegex2.IsMatch(_lotNumber))
+            if (_lotNumber.Length == 9 && !_lotLetterRegex.IsMatch(_lotNumber))
             {
                 // upper case the last letter. If that fails it is invalid. 
-                string lotStr = _lotNumber.Substring(8, 1).ToUpper();
-                if (!_lotNumberRegex2.IsMatch(lotStr))
+                string lotLetter = _lotNumber.Substring(8, 1).ToUpper();
+                if (!_lotLetterRegex.IsMatch(lotLetter))
                     return false; 
             }
 
             // Example: "123456-100" splits into "123456", which must match six digits, and "-100",
             // which must match exactly.
-            string part1 = _partNumber.Substring(0, 6);
-            string part2 = _partNumber.Substring(6, 4);
-            if (!_partNumberRegex.IsMatch(part1))
+            string catalogDigits = _partNumber.Substring(0, 6);
+            string catalogSuffix = _partNumber.Substring(6, 4);
+            if (!_partNumberRegex.IsMatch(catalogDigits))
                 return false;
-            if (part2 != "-100")
+            if (catalogSuffix != "-100")
                 return false;
 
             return true; 
@@ -516,7 +516,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 ScanMessage = "The SW # that was entered does not match what was previously recorded for this kit barcode.";
                 // The retry hint only mentions the wand while one is connected. This flag is kept
                 // current by the scanner connect and disconnect events.
-                if (BarcodeConnected)
+                if (_barcodeConnected)
                     ScanMessage2 = "Please use the barcode wand to scan the barcode again or re-enter the SW # from the kit box.";
                 else
                     ScanMessage2 = "Please re-enter the SW # from the kit box.";
@@ -607,7 +607,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             // ignored.
             HasError = false; 
             Title = "Scan Barcode";
-            if (BarcodeConnected)
+            if (_barcodeConnected)
                 ScanMessage = "Using the wand, scan the barcode on the outside of the Assay Kit Box to auto - fill the Catalog Number and Lot Number or manually enter them below. Then manually type the SW ID from the Assay Kit Box below.";
             else
                 ScanMessage = "Connect the barcode wand to the XF Controller and scan the barcode on the outside of the Assay Kit Box to auto - fill the Catalog Number and Lot Number or manually enter them below. Then manually type the SW ID from the Assay Kit Box below.";
@@ -620,12 +620,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             switch (barcodeEventArgs.EventType)
             {
                 case BarcodeEventType.BarcodeScannerConnected:
-                    BarcodeConnected = true;
+                    _barcodeConnected = true;
                     ScanMessage = "Using the wand, scan the barcode on the outside of the Assay Kit Box to auto - fill the Catalog Number and Lot Number or manually enter them below." +
                         "Then manually type the SW ID from the Assay Kit Box below.";
                     break;
                 case BarcodeEventType.BarcodeScannerDisconnected:
-                    BarcodeConnected = false;
+                    _barcodeConnected = false;
                     ScanMessage = "Connect the barcode wand to the XF Controller and scan the barcode on the outside of the Assay Kit Box to auto - fill the Catalog Number and Lot Number or manually enter them below." +
                         "Then manually type the SW ID from the Assay Kit Box below.";
                     break; 
@@ -712,7 +712,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
                 Title = "Invalid SW #";
                 ValidSWID = false;
                 ScanMessage = "The SW # that was entered does not match what was previously recorded for this kit barcode.";
-                if (BarcodeConnected)
+                if (_barcodeConnected)
                     ScanMessage2 = "Please use the barcode wand to scan the barcode again or re-enter the SWID from the kit box.";
                 else
                     ScanMessage2 = "Please re-enter the SWID from the kit box.";
