@@ -256,7 +256,7 @@ namespace MIRONO.Presentation.Shell
                     {
                         // A count above one means more than the single default view is open in the
                         // content region, so the user is warned about losing changes.
-                        var iPopupWindowsOpen = 0;
+                        var contentViewCount = 0;
 
                         if (null != RegionManager)
                         {
@@ -264,7 +264,7 @@ namespace MIRONO.Presentation.Shell
                             {
                                 if (RegionManager.Regions.ContainsRegionWithName(Regions.CONTENT.ToString()))
                                 {
-                                    iPopupWindowsOpen =
+                                    contentViewCount =
                                         RegionManager.Regions[Regions.CONTENT.ToString()].Views.Count();
                                 }
                             }
@@ -272,7 +272,7 @@ namespace MIRONO.Presentation.Shell
 
                         // Note that on this branch the busy-controller and open-tray checks are
                         // skipped.
-                        if (iPopupWindowsOpen > 1)
+                        if (contentViewCount > 1)
                         {
                             if (!DialogService.WarningQuestion("Close Application", "Any pending changes will be lost, do you want to proceed?", "Yes", "No", true))
                             {
