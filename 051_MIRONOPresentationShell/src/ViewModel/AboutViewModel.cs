@@ -276,28 +276,28 @@ namespace MIRONO.Presentation.Shell.ViewModel
             //Logic to handle both Seahorse Wave Desktop and Seahorse Wave controller coexisting on the same PC.
             //if AppDirectory has "Seahorse Wave Controller" also add "Seahorse Wave Desktop"
             string appdirectory = XfeSettings.AppDirectory;
-            string appdirectory2 = "";
+            string desktopAppDirectory = "";
 
             List<String> appdirs = new List<string>();
-            List<String> filesToDelete = new List<string>();
+            List<String> zipFileNames = new List<string>();
 
             appdirs.Add(appdirectory);
             // When the controller and desktop applications share a PC, the desktop directory is
             // found by name substitution and included only if it exists, giving at most two zips.
             if (appdirectory.Contains("Seahorse Wave Controller"))
             {
-                appdirectory2 = appdirectory;
-                appdirectory2 = appdirectory2.Replace("Seahorse Wave Controller", "Seahorse Wave Desktop");
+                desktopAppDirectory = appdirectory;
+                desktopAppDirectory = desktopAppDirectory.Replace("Seahorse Wave Controller", "Seahorse Wave Desktop");
 
 
-                if (!Directory.Exists(appdirectory2))
+                if (!Directory.Exists(desktopAppDirectory))
                 {
-                    appdirectory2 = "";
+                    desktopAppDirectory = "";
                 }
             }
-            if (appdirectory2.Length > 0)
+            if (desktopAppDirectory.Length > 0)
             {
-                appdirs.Add(appdirectory2);
+                appdirs.Add(desktopAppDirectory);
             }
 
             if (!Directory.Exists(@"C:\Temp\"))
@@ -341,31 +341,31 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
                     #region CapturedBarcodeImagesDirectory
 
-                    var testfolder2 = Path.Combine(testDirectory, "CapturedBarcodeImages");
+                    var barcodeImageFolder = Path.Combine(testDirectory, "CapturedBarcodeImages");
 
                     // The folder is created first so the tray capture below has somewhere to
                     // write; the existence check after it is then always true unless creation
                     // failed.
-                    if (!Directory.Exists(testfolder2))
+                    if (!Directory.Exists(barcodeImageFolder))
                     {
-                        Directory.CreateDirectory(testfolder2);
+                        Directory.CreateDirectory(barcodeImageFolder);
                     }
-                    if (Directory.Exists(testfolder2))
+                    if (Directory.Exists(barcodeImageFolder))
                     {
                         //Capture Tray best picture
                         ServiceProxy.CaptureTrayPicture();
 
-                        var Files = Directory.GetFiles(testfolder2, "*.*"); //Getting image files
+                        var Files = Directory.GetFiles(barcodeImageFolder, "*.*"); //Getting image files
 
                         var imageFiles = (from file in Files
                                           where (file.ToLower().EndsWith(".jpg"))
                                           select file).ToList();
-                        var lastestFiles2 = (from x in imageFiles
+                        var latestImageFiles = (from x in imageFiles
                                              orderby File.GetLastWriteTimeUtc(x) descending
                                              select x).Take(XfeSettings.NumFileToZip);
 
 
-                        foreach (var item in lastestFiles2)
+                        foreach (var item in latestImageFiles)
                         {
                             zip.AddItem(item, "CapturedBarcodeImages");
                         }
@@ -496,7 +496,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     // Holds bare file names, not paths; the code below adds the C:\Temp prefix.
                     // The temp zips are left in place, and the mail text below points users to
                     // them.
-                    filesToDelete.Add(systemDiagFileName);
+                    zipFileNames.Add(systemDiagFileName);
 
                     #endregion
                 }
@@ -507,7 +507,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 //look for both zip files and add them together
 				using (var zip = new ZipFile())
 				{
-                    foreach (var f in filesToDelete)
+                    foreach (var f in zipFileNames)
                     {
                         // A zip named with "Controller" is stored as SystemController.zip;
                         // everything else becomes DesktopController.zip.
@@ -548,12 +548,12 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				{
 					string mailTo = ProgramSettings.GetSetting("SupportEmail");
                     string subject = "System Files from " + hostname;
-                    // Indexes filesToDelete[0]; the loop always runs at least once, so one entry
+                    // Indexes zipFileNames[0]; the loop always runs at least once, so one entry
                     // exists unless an exception ended it earlier.
-                    string emailBody = "Please attach this ZIP file (" + filesToDelete[0] + ") that is in the Temp folder (C:\\Temp\\) to this email before sending it. Feel free to add any information that could be helpful to Agilent Cell Analysis Technical Support. ";
-                    if (filesToDelete.Count > 1)
+                    string emailBody = "Please attach this ZIP file (" + zipFileNames[0] + ") that is in the Temp folder (C:\\Temp\\) to this email before sending it. Feel free to add any information that could be helpful to Agilent Cell Analysis Technical Support. ";
+                    if (zipFileNames.Count > 1)
                     {
-                        emailBody = "Please attach these ZIP files (" + filesToDelete[0] + "; " + filesToDelete[1] + ") that are in the Temp Folder (C:\\Temp\\) to this email before sending it. Feel free to add any information that could be helpful to Agilent Cell Analysis Technical Support. ";
+                        emailBody = "Please attach these ZIP files (" + zipFileNames[0] + "; " + zipFileNames[1] + ") that are in the Temp Folder (C:\\Temp\\) to this email before sending it. Feel free to add any information that could be helpful to Agilent Cell Analysis Technical Support. ";
                     }
 					// Only spaces are escaped; other reserved characters in the subject or body
 					// pass into the mailto URI unchanged.
@@ -570,20 +570,20 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					return;
 				}
 
-				string mailTo1 = ProgramSettings.GetSetting("SupportEmail");
+				string supportMailTo = ProgramSettings.GetSetting("SupportEmail");
                 string fromMail = this.ConfigurationService.Get<string>(ConfigurationSetting.ApplicationEmailAddress);
                 
 
-				TraceHelper.WriteInfo("CreateZip; Sending message {0} to: {1} from: {2}", "Diagnostic files", mailTo1, fromMail);
+				TraceHelper.WriteInfo("CreateZip; Sending message {0} to: {1} from: {2}", "Diagnostic files", supportMailTo, fromMail);
 				// Initialize a new instance of the MailMessage class  
 				using (var mailMessage = new System.Net.Mail.MailMessage())
 				{
 					mailMessage.From = new System.Net.Mail.MailAddress(fromMail, "XFpSupport");
-					mailMessage.To.Add(mailTo1);
+					mailMessage.To.Add(supportMailTo);
 					mailMessage.Subject = "Diagnostic Reports " + hostname;
 					mailMessage.IsBodyHtml = true;
 
-                    foreach (var f in filesToDelete)
+                    foreach (var f in zipFileNames)
                     {
                         System.Net.Mail.Attachment attachment;
                         // Attaches the per-directory zips from C:\Temp rather than the bundled
