@@ -60,11 +60,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 {
 
                     TraceHelper.WriteInfo("Devices; Set Adding Instruments - {0}", instrument.Name);
-                    var ii = new InstrumentInfo
+                    var instrumentInfo = new InstrumentInfo
                     {
                         Id = instrument.Id, InstrumentName = instrument.Name, Description = instrument.Description, DeviceIcon = instrument.DeviceIcon, Tooltip = instrument.Tooltip
                     };
-                    AvailableInstruments.Add(ii);
+                    AvailableInstruments.Add(instrumentInfo);
                 }
             }
         }
