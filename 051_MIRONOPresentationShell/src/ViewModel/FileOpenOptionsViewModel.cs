@@ -154,8 +154,8 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			{
 				return;
 			}
-			var s = sender.ToString();
-			FavoritePlaces.Remove(s);
+			var place = sender.ToString();
+			FavoritePlaces.Remove(place);
 			if (initialized)
 			{
 				IsDirty = true;
