@@ -41,10 +41,10 @@ namespace MIRONO.Presentation.Shell.View
 
                 if (selectedItem is FrameworkElement)
                 {
-                    var fw = (selectedItem as FrameworkElement);
-                    if (fw != null)
+                    var element = (selectedItem as FrameworkElement);
+                    if (element != null)
                     {
-                        ViewModelBase model = fw.DataContext as ViewModelBase;
+                        ViewModelBase model = element.DataContext as ViewModelBase;
                         if (model != null && model.IsDirty)
                         {
                             MessageBox.Show("Please save changes in the current page");
