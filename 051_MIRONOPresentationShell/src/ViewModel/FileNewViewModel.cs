@@ -331,26 +331,26 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 switch (controller)
                 {
                     case "controllerxfe_96p":
-                        machine = machine = "Seahorse XF Pro";
+                        machine = "Seahorse XF Pro";
                         break;
                     case "controllerxfe_24p":
-                        machine = machine = "Seahorse XF Flex";
+                        machine = "Seahorse XF Flex";
                         break;
                 }
                 
                 if (machine.Length > 0)
                 {
-                    int j = 0;
-                    foreach (InstrumentInfo i in AvailableInstruments)
+                    int index = 0;
+                    foreach (InstrumentInfo instrumentInfo in AvailableInstruments)
                     {
-                        if (i.InstrumentName == machine)
+                        if (instrumentInfo.InstrumentName == machine)
                         {
                             // The index is the position of the instrument whose name matches the
                             // controller. It is used only when nothing is selected yet.
-                            _lastSelectedInstrumentIndex = j;
+                            _lastSelectedInstrumentIndex = index;
                             break;
                         }
-                        j++;
+                        index++;
                     }
                 }
 
@@ -520,8 +520,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     var templates = SelectedInstrument.Templates.ToList();
                     // The name check covers only the selected instrument's templates and is
                     // case-insensitive.
-                    var dupes = templates;
-                    dupes = templates.Where(a => a.Name.Equals(vm.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+                    var dupes = templates.Where(a => a.Name.Equals(vm.Name, StringComparison.OrdinalIgnoreCase)).ToList();
 
                     if (dupes.Count > 0)
                     {
