@@ -993,25 +993,25 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				WaitCursor.Show();
 				TraceHelper.WriteInfo("ExecuteOpenRecentAssayCommand;");
 
-				var iAssayItemViewModel = arg as IXfeAssayFileInfo;
-				if (iAssayItemViewModel == null)
+				var assayFileInfo = arg as IXfeAssayFileInfo;
+				if (assayFileInfo == null)
 					return;
 
-				if (!FileManager.Exists(iAssayItemViewModel.FileName))
+				if (!FileManager.Exists(assayFileInfo.FileName))
 				{
-					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; File does not exist {0}", iAssayItemViewModel.FileName);
+					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; File does not exist {0}", assayFileInfo.FileName);
 					if (DialogService.Question("File does not exist",
 						"The selected file does not exist. Do you want to remove it from the recent list?",
 						"Yes", "No"))
 					{
 						// The file is removed both from the cache and from the list on screen, and
 						// the screen is notified only if the item was listed.
-						RemoveFromRecentList(iAssayItemViewModel.FileName);
+						RemoveFromRecentList(assayFileInfo.FileName);
 						lock (_recentAssayItemViewModels)
 						{
-							if (_recentAssayItemViewModels.Contains(iAssayItemViewModel))
+							if (_recentAssayItemViewModels.Contains(assayFileInfo))
 							{
-								_recentAssayItemViewModels.Remove(iAssayItemViewModel);
+								_recentAssayItemViewModels.Remove(assayFileInfo);
 								RaisePropertyChanged(() => RecentAssayItems);
 							}					
 						}
@@ -1020,24 +1020,24 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				}
 
 				//Check if we support the device
-				if (Devices.All(d => d.Id != iAssayItemViewModel.Instrument))
+				if (Devices.All(d => d.Id != assayFileInfo.Instrument))
 				{
-					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; Device does not exists {0}", iAssayItemViewModel.Instrument);
+					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; Device does not exists {0}", assayFileInfo.Instrument);
 					if (DialogService.Question("Instrument not installed", "The 'Instrument' required to open this file can not be located on this machine.  Please go to www.agilent.com for details on how to download the required files.  Would you like to remove this file from your recent list?", "Yes", "No"))
 					{
-						RemoveFromRecentList(iAssayItemViewModel.FileName);
+						RemoveFromRecentList(assayFileInfo.FileName);
 					}
 					return;
 				}
 
 				// and kit is supported
 				// a run file is only supported if its kit is supported
-				if (Kits.All(k => k.Id != iAssayItemViewModel.Kit))
+				if (Kits.All(k => k.Id != assayFileInfo.Kit))
 				{
-					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; Kit does not exists {0}", iAssayItemViewModel.Kit);
+					TraceHelper.WriteWarning("ExecuteOpenRecentAssayCommand; Kit does not exists {0}", assayFileInfo.Kit);
 					if (DialogService.Question("App not installed", "The 'App' required to open this file cannot be located on this machine.  Please go to www.agilent.com for details on how to download the required files.  Would you like to remove this file from your recent list?", "Yes", "No"))
 					{
-						RemoveFromRecentList(iAssayItemViewModel.FileName);
+						RemoveFromRecentList(assayFileInfo.FileName);
 					}
 
 					return;
@@ -1045,19 +1045,19 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 				if (XfeSettings.IsRunningOnDevice)
 				{
-					OpenFileInWaveDesktop(iAssayItemViewModel.FileName);
+					OpenFileInWaveDesktop(assayFileInfo.FileName);
 					return;
 				}
 
 				// if the file is already in the assay list, let the user know this isn't allowed and get out
-				if (FileManager.IsAssayFileOpen(iAssayItemViewModel.FileName))
+				if (FileManager.IsAssayFileOpen(assayFileInfo.FileName))
 				{
 					TraceHelper.WriteInfo("ExecuteOpenRecentAssayCommand; User tried to select an already opened file.");
 					DialogService.ShowWarning("File already opened", "The file you are attempting to open is already open in your session. Please select it from among the assay tabs.", "Ok");
 					return;
 				}
 
-				OpenAssay(iAssayItemViewModel.FileName, iAssayItemViewModel.Kit, !iAssayItemViewModel.HasRun, iAssayItemViewModel.TemplateId);
+				OpenAssay(assayFileInfo.FileName, assayFileInfo.Kit, !assayFileInfo.HasRun, assayFileInfo.TemplateId);
 			}
 			catch (Exception ex)
 			{
