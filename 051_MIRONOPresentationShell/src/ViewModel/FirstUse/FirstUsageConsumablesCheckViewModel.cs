@@ -283,10 +283,10 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             {
                 _consumableTest.CurrentTestIndex = _consumableTest.SelectedTestCount;
             }
-            var eventAgg = EventAggregator.GetEvent<DisplayXFeTestsResultsEvent>();
+            var resultsEvent = EventAggregator.GetEvent<DisplayXFeTestsResultsEvent>();
             var type = TestsFailed ? TestResultType.FAILED : TestResultType.PASSED;
             var argsForPub = new DisplayTestsResultsArgs(type, NumTestsCompleted);
-            eventAgg.Publish(argsForPub);
+            resultsEvent.Publish(argsForPub);
         }
 
         #endregion
@@ -376,21 +376,21 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             {
                 // The header's new state is read once, before the children change, and that value
                 // is pushed to every child.
-                var theBool = ((MiroNoTestHeader) arg).IsChecked; //this way we could check everything before pushing updates or animating
+                var isChecked = ((MiroNoTestHeader) arg).IsChecked; //this way we could check everything before pushing updates or animating
                 foreach (var t in ((MiroNoTestHeader) arg).Tests)
                 {
-                    t.IsChecked = theBool;
+                    t.IsChecked = isChecked;
                 }
             }
             else if (arg is MironoTest)//only from when current is unchecking
             {
                 var test = (MironoTest)arg;
-                var theBool = test.IsChecked;
+                var isChecked = test.IsChecked;
                 // Unchecking a single test also unchecks its header; checking one leaves the
                 // header as it is.
-                if (!theBool)
+                if (!isChecked)
                 {
-                    ((MironoTest)arg).Header.IsChecked = theBool;
+                    test.Header.IsChecked = isChecked;
                 }
             }
             base.ExecuteSelectAll(arg);
