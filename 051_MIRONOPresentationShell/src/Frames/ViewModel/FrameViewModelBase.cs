@@ -342,13 +342,13 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                             this.FileManager.Close(this.Assay, saveChanges);
                             vm.Dispose();
                         }
-                        var Views = this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views;
+                        var workspaceViews = this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views;
                         // The index is taken before removal and published with the event. It stays
                         // -1 if the view is somehow not found.
                         int foundIndex = -1;
-                        for (int i = 0; i < Views.Count(); i++)
+                        for (int i = 0; i < workspaceViews.Count(); i++)
                         {
-                            if (Views.ElementAt(i) == view)
+                            if (workspaceViews.ElementAt(i) == view)
                             {
                                 foundIndex = i;
                                 break;
@@ -428,11 +428,11 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                                     {
                                         TraceHelper.WriteInfo("ClosingView; {0} for {1}", view.ToString(),
                                             vm.Assay.Name);
-                                        var Views = this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views;
+                                        var workspaceViews = this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Views;
                                         int foundIndex = -1;
-                                        for (int i = 0; i < Views.Count(); i++)
+                                        for (int i = 0; i < workspaceViews.Count(); i++)
                                         {
-                                            if (Views.ElementAt(i) == view)
+                                            if (workspaceViews.ElementAt(i) == view)
                                             {
                                                 foundIndex = i;
                                                 break;
@@ -450,7 +450,7 @@ namespace MIRONO.Presentation.Shell.Frames.ViewModel
                                                                                                   });
 
                                         TraceHelper.WriteInfo("CloseView; Removing view from workspace region at index {0} from total view count {1}",
-                                            foundIndex.ToString(), Views.Count().ToString());
+                                            foundIndex.ToString(), workspaceViews.Count().ToString());
 
                                         this.RegionManager.Regions[Regions.AssayWorkspaceRegion.ToString()].Remove(view);
                                         vm.Dispose();
