@@ -461,16 +461,16 @@ namespace MIRONO.Presentation.Shell.ViewModel
             base.InitializeEvents();
 
 			// get notified when connected or not connected
-			var sub = true;
-			this.EventAggregator.GetEvent<SystemStatusChangeEvent>().Subscribe( OnConnected, sub );
+			var keepSubscriberReferenceAlive = true;
+			this.EventAggregator.GetEvent<SystemStatusChangeEvent>().Subscribe( OnConnected, keepSubscriberReferenceAlive );
 			// Background-thread handlers call UpdateCommands off the UI thread. UpdateCommands
 			// catches and routes any exception to ExceptionHelper instead of letting it escape.
-			this.EventAggregator.GetEvent<AssayExecutionCompletedEvent>().Subscribe( OnAssayExecutionCompleted, ThreadOption.BackgroundThread, sub );
-			this.EventAggregator.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe( OnProtocolItemChangeEvent, ThreadOption.BackgroundThread, sub );
-			this.EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe( OnClientAttentionRequestedEvent, ThreadOption.BackgroundThread, sub );
-			this.EventAggregator.GetEvent<UpdateSaved>().Subscribe(OnUpdateSavedEvent, sub);
+			this.EventAggregator.GetEvent<AssayExecutionCompletedEvent>().Subscribe( OnAssayExecutionCompleted, ThreadOption.BackgroundThread, keepSubscriberReferenceAlive );
+			this.EventAggregator.GetEvent<ProtocolItemChangeEvent_BG>().Subscribe( OnProtocolItemChangeEvent, ThreadOption.BackgroundThread, keepSubscriberReferenceAlive );
+			this.EventAggregator.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe( OnClientAttentionRequestedEvent, ThreadOption.BackgroundThread, keepSubscriberReferenceAlive );
+			this.EventAggregator.GetEvent<UpdateSaved>().Subscribe(OnUpdateSavedEvent, keepSubscriberReferenceAlive);
 			// Subscribe on the UI thread only.
-			this.EventAggregator.GetEvent<TestStatusChangedEventBackground>().Subscribe(OnTestStatusChange, ThreadOption.UIThread, sub);
+			this.EventAggregator.GetEvent<TestStatusChangedEventBackground>().Subscribe(OnTestStatusChange, ThreadOption.UIThread, keepSubscriberReferenceAlive);
 		}
 
 		public override void Dispose()
