@@ -75,7 +75,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				// Imports must be satisfied first, because the services used below, and
 				// OnImportsSatisfied (which runs the login), depend on them.
 				CompositionInitializer.SatisfyImports(this);
-				string val = ConfigurationService.Get<string>(ConfigurationSetting.LastCloneDatabasePath);
+				string databasePath = ConfigurationService.Get<string>(ConfigurationSetting.LastCloneDatabasePath);
 				
 				if (XfeSettings.IsRunningOnDevice)
 				{
@@ -83,36 +83,36 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					{
 						// A UNC path that already starts with two backslashes is used as stored.
 						// A null setting throws here, and the catch only logs it.
-						if (val.StartsWith(@"\\"))
-							TraceHelper.WriteInfo("Constructor; Using network database path " + val);
+						if (databasePath.StartsWith(@"\\"))
+							TraceHelper.WriteInfo("Constructor; Using network database path " + databasePath);
 
-						CycloneDatabaseConfigurationService.PathToDatabaseFile = val;
+						CycloneDatabaseConfigurationService.PathToDatabaseFile = databasePath;
 					}
 					catch
 					{
-						TraceHelper.WriteError("Constructor; On controller and database file error at " + val);
+						TraceHelper.WriteError("Constructor; On controller and database file error at " + databasePath);
 					}
 				}
 				else
 				{
 					// On the desktop an empty setting is skipped silently and no database path is
 					// set. A missing file only warns the user, so the app still starts.
-					if (!string.IsNullOrEmpty(val))
+					if (!string.IsNullOrEmpty(databasePath))
 					{
-						if (!System.IO.File.Exists(val))
+						if (!System.IO.File.Exists(databasePath))
 						{
-							TraceHelper.WriteError("Constructor; No database file found at " + val);
+							TraceHelper.WriteError("Constructor; No database file found at " + databasePath);
 							DialogService.ShowWarning("Database", "The database file cannot be found. Please select the database location in Options.", "Ok");
 						}
 						else
 						{
 							try
 							{
-								CycloneDatabaseConfigurationService.PathToDatabaseFile = val;
+								CycloneDatabaseConfigurationService.PathToDatabaseFile = databasePath;
 							}
 							catch
 							{
-								TraceHelper.WriteError("Constructor; Database file error at " + val);
+								TraceHelper.WriteError("Constructor; Database file error at " + databasePath);
 								DialogService.ShowWarning("Error Database", "The database file has an error. Please select a new database location.", "Ok");
 							}
 						}
