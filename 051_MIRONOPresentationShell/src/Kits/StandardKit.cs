@@ -47,14 +47,7 @@ namespace MIRONO.Presentation.Shell.Kits
         }
         public Type GetAnalzeView(int templateId /* Ignored */)
         {
-            Type result = null;
-
-            if (result == null)
-            {
-                result = typeof(IAnalyzeFrameView);
-            }
-
-            return result;
+            return typeof(IAnalyzeFrameView);
         }
 
         public Type GetRuntimeView(int templateId /* Ignored */)
