@@ -216,7 +216,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 		{
 			get
 			{
-				var appCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
+				var maxCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentMicroplates);
 
 				// The collection is rebuilt from _allDirectories on every read, so a
 				// property-change notification is enough to refresh the bound list.
@@ -231,7 +231,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
 				// drops the oldest. For example, with MaxRecentMicroplates = 5 and 8 recent
 				// directories, the 3 oldest are dropped.
 				_recentDirectories.OrderBy(dir => dir.DateAdded).Reverse().ToList().ForEach(dir => timeSortedCollection.Add(dir));
-				while (timeSortedCollection.Count > appCount)
+				while (timeSortedCollection.Count > maxCount)
 					timeSortedCollection.RemoveAt(timeSortedCollection.Count - 1);
 
 				return timeSortedCollection;
@@ -580,15 +580,15 @@ namespace MIRONO.Presentation.Shell.ViewModel
 
 				// A specific directory shows every file in it. Only the "Recent Assays" entry,
 				// whose Directory is empty, is capped at MaxRecentResults.
-				var appCount = Int32.MaxValue;
+				var maxCount = Int32.MaxValue;
 				if (String.IsNullOrWhiteSpace(SelectedRecentPlaceItem.Directory))
 				{
-					appCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
+					maxCount = ConfigurationService.Get<int>(ConfigurationSetting.MaxRecentResults);
 				}
 
 				// Files arrive through the AddAnalyzeFile callback. When the call returns true,
 				// the current list is cleared under its lock and the view is notified.
-				if (FileManager.GetRecentAnalysis(SelectedRecentPlaceItem.Directory, force, appCount, AddAnalyzeFile))
+				if (FileManager.GetRecentAnalysis(SelectedRecentPlaceItem.Directory, force, maxCount, AddAnalyzeFile))
 				{
 					lock (_recentAssayItemViewModels)
 					{
