@@ -174,11 +174,11 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 TraceHelper.WriteInfo("ExecuteLogin");
                 // The command parameter is expected to be the password box; any other argument
                 // makes the call do nothing.
-                var password = arg as TextBox;
-                if (password != null)
+                var passwordBox = arg as TextBox;
+                if (passwordBox != null)
                 {
                     var secureString = new SecureString();
-                    foreach (var character in password.Text.ToCharArray())
+                    foreach (var character in passwordBox.Text.ToCharArray())
                     {
                         secureString.AppendChar(character);
                     }
@@ -192,7 +192,7 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     {
                         this.LoginAttempt = 0;
                         this.UserName = string.Empty;
-                        password.Clear();
+                        passwordBox.Clear();
                         // Fields are cleared before publishing so nothing typed remains once
                         // listeners react to the logon.
                         this.EventAggregator.GetEvent<LoginPresentationEvent>().Publish(LoginEvent.Logon);
