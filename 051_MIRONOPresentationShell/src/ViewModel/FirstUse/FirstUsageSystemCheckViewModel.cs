@@ -410,17 +410,17 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
         public override void AbortAllTests()
         {
             base.AbortAllTests();
-            // report counts how many of the first two headers had finished before the abort. It
+            // completedHeaders counts how many of the first two headers had finished before the abort. It
             // decides whether measurement and thermal show Aborted: measurement only if neither
             // had finished, thermal only if fewer than two had.
-            var report = 0;
+            var completedHeaders = 0;
             if (_overallSystemTests.IsComplete)
             {
-                report++;
+                completedHeaders++;
             }
             if (_measurementSystemTests.IsComplete)
             {
-                report++;
+                completedHeaders++;
             }
             // Nothing more happens unless the base abort left IsAborting set; it is cleared here
             // so this cleanup runs once per abort.
@@ -471,7 +471,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             {
                 _measurementSystemTests.CurrentTestIndex = _measurementSystemTests.Tests.Count;
                 _measurementSystemTests.IsComplete = true;
-                if (report < 1)
+                if (completedHeaders < 1)
                 {
                     _measurementSystemTests.Status = TestStatus.Aborted;
                 }
@@ -480,7 +480,7 @@ namespace MIRONO.Presentation.Shell.ViewModel.FirstUse
             {
                 _thermalTests.CurrentTestIndex = _thermalTests.Tests.Count;
                 _thermalTests.IsComplete = true;
-                if (report < 2)
+                if (completedHeaders < 2)
                 {
                     _thermalTests.Status = TestStatus.Aborted;
                 }
