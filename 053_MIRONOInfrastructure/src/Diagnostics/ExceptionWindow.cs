@@ -145,9 +145,9 @@ namespace MIRONO.Infrastructure.Diagnostics
                 }
                 TraceHelper.Initialize();
             }
-            catch ( Exception ex2 )
+            catch ( Exception exception )
             {
-                ExceptionHelper.HandleException ( ex2 );
+                ExceptionHelper.HandleException ( exception );
             }
             finally
             {

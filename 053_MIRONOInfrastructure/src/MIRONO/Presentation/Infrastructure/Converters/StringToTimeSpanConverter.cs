@@ -45,17 +45,17 @@ namespace MIRONO.Presentation.Infrastructure.Converters
                 if (str.Contains(":"))
                 {
                     string[] parts = value.ToString().Split(':');
-                    int result1;
-                    int result2;
-                    Int32.TryParse(parts[0], out result1);
-                    Int32.TryParse(parts[1], out result2);
-                    return new TimeSpan(0, result1, result2);
+                    int minutes;
+                    int seconds;
+                    Int32.TryParse(parts[0], out minutes);
+                    Int32.TryParse(parts[1], out seconds);
+                    return new TimeSpan(0, minutes, seconds);
                 }
                 // Without a colon the whole text is seconds; "90" gives 1:30 and bad text gives
                 // zero.
-                int tempResult = 0;
-                Int32.TryParse(str, out tempResult);
-                return TimeSpan.FromSeconds(tempResult);
+                int totalSeconds = 0;
+                Int32.TryParse(str, out totalSeconds);
+                return TimeSpan.FromSeconds(totalSeconds);
             }
             catch (Exception exception)
             {
