@@ -232,8 +232,8 @@ namespace MIRONO.Infrastructure
             var newSheet = new Sheet
             {
                 Name = worksheetname,
-                SheetId = (UInt32)(workbookPart.Workbook.Sheets.Any() ? workbookPart.Workbook.Sheets.Elements<Sheet>()
-                                                                                                    .Max(x => x.SheetId.Value) + 1 : 1),
+                SheetId = workbookPart.Workbook.Sheets.Any() ? workbookPart.Workbook.Sheets.Elements<Sheet>()
+                                                                                                    .Max(x => x.SheetId.Value) + 1 : 1,
                 Id = workbookPart.GetIdOfPart(newWorksheetPart)
             };
 
@@ -283,10 +283,10 @@ namespace MIRONO.Infrastructure
         {
             if (Document == null) throw new ApplicationException("Null document");
             DefinedNames = new List<DefinedNameVal>();
-            var _wb = Document.WorkbookPart;
-            if (_wb.Workbook.Count(x => x is DefinedNames) > 0)
+            var workbookPart = Document.WorkbookPart;
+            if (workbookPart.Workbook.Count(x => x is DefinedNames) > 0)
             {
-                foreach (DefinedName definedName in _wb.Workbook.GetFirstChild<DefinedNames>())
+                foreach (DefinedName definedName in workbookPart.Workbook.GetFirstChild<DefinedNames>())
                 {
                     try
                     {
@@ -404,16 +404,16 @@ namespace MIRONO.Infrastructure
                         case "s":
                             if (Document.WorkbookPart.SharedStringTablePart == null)
                                 break;
-                            var xdoc2 = new XmlDocument(_nameTable);
+                            var sharedStrings = new XmlDocument(_nameTable);
 
-                            xdoc2.Load(Document.WorkbookPart.SharedStringTablePart.GetStream());
+                            sharedStrings.Load(Document.WorkbookPart.SharedStringTablePart.GetStream());
                             _nsManager.AddNamespace("s", SharedStringSchema);
                             var sid = Convert.ToInt32(returnvalue);
                             //Cell ID should start at 1, but we will test.
 
                             var nodename = string.Format("//s:sst/s:si[{0}]", sid + 1);
 
-                            var xn = xdoc2.SelectSingleNode(nodename, _nsManager);
+                            var xn = sharedStrings.SelectSingleNode(nodename, _nsManager);
                             if (xn != null)
                             {
                                 returnvalue = xn.InnerText;
@@ -515,11 +515,9 @@ namespace MIRONO.Infrastructure
         {
             // Single throws when the name is missing, and also when it occurs more than once, as
             // when the same name is scoped to several sheets.
-            var result =
+            return
                 this.Document.WorkbookPart.Workbook.Descendants<DefinedName>()
                     .Single(e => string.Equals((string)e.Name, fldname));
-
-            return result;
         }
 
         #endregion
@@ -596,7 +594,7 @@ namespace MIRONO.Infrastructure
 
             var cell = new Cell()
             {
-                CellReference = columnName + (UInt32Value)row.RowIndex,
+                CellReference = columnName + row.RowIndex,
             };
             if (styleref != null)
             {
@@ -744,7 +742,7 @@ namespace MIRONO.Infrastructure
                                             
                                         };
             cs.Append(cscellstyle);
-            cs.Count = (UInt32Value)(uint)cs.ChildElements.Count;
+            cs.Count = (uint)cs.ChildElements.Count;
             stylesheet.Append(cs);
 
             DifferentialFormats dxfs = new DifferentialFormats();
@@ -899,9 +897,9 @@ namespace MIRONO.Infrastructure
             {
                 for (int j = col1; j <= col2; j++)
                 {
-                    string tot = ColumnNumberToLabel(j);
-                    tot += i.ToString();
-                    mergecells.Add(tot);
+                    string cellName = ColumnNumberToLabel(j);
+                    cellName += i.ToString();
+                    mergecells.Add(cellName);
                 }
             }
 
