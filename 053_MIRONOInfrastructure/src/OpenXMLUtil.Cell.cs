@@ -27,9 +27,9 @@ namespace MIRONO.Infrastructure
                 if (row == null)
                     return null;
 
-                var zx = row.Elements<Cell>().Where(c => String.Compare(c.CellReference.Value, columnName + rowIndex,
+                var matchingCells = row.Elements<Cell>().Where(c => String.Compare(c.CellReference.Value, columnName + rowIndex,
                     true) == 0);
-                if (zx.Count() > 0) return zx.First();
+                if (matchingCells.Count() > 0) return matchingCells.First();
                 else if (create)
                 {
                     var newcell = new Cell {CellReference = columnName + rowIndex};
@@ -164,22 +164,22 @@ namespace MIRONO.Infrastructure
                 }
             }
 
-            //  Step 2: Copy Row
+            //  Copy Row
             var clonedRow = (Row)row.CloneNode(true);
 
             // Each row from rowIndex on gets index+1, and its cell references follow: row 5
             // becomes 6, with "B5" rewritten to "B6".
-            foreach (var r2 in sheetData.Descendants<Row>().Where(r => r.RowIndex >= rowIndex))
+            foreach (var shiftedRow in sheetData.Descendants<Row>().Where(r => r.RowIndex >= rowIndex))
             {
-                var nextrow = System.Convert.ToUInt32(r2.RowIndex.Value + 1);
+                var nextrow = shiftedRow.RowIndex.Value + 1;
 
-                foreach (var r2c in r2.Elements<Cell>())
+                foreach (var cell in shiftedRow.Elements<Cell>())
                 {
-                    var offset = r2c.CellReference.Value;
-                    r2c.CellReference = new StringValue(offset.Replace(r2.RowIndex.Value.ToString(), nextrow.ToString()));
+                    var cellReference = cell.CellReference.Value;
+                    cell.CellReference = new StringValue(cellReference.Replace(shiftedRow.RowIndex.Value.ToString(), nextrow.ToString()));
                 }
 
-                r2.RowIndex = new UInt32Value(nextrow);
+                shiftedRow.RowIndex = new UInt32Value(nextrow);
 
 
 
