@@ -94,7 +94,7 @@ namespace MIRONO.Infrastructure.Helpers
         /// </summary>
         public static string GetValueForKeyword(String input, String key)
         {
-            var sb = "";
+            var value = "";
             try
             {
                 var objRegex = new Regex(@"(?<Keyword>\w+)\s*=\s*""(?<Value>[^""]*)|(?<Keyword>\w+)\s*=\s*(?<Value>\w*)", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.Multiline);
@@ -102,7 +102,7 @@ namespace MIRONO.Infrastructure.Helpers
                 foreach (Match m in mc)
                     if (key == m.Groups[1].ToString() && m.Groups.Count >= 3)
                     {
-                        sb = m.Groups[2].ToString();
+                        value = m.Groups[2].ToString();
                         break;
                     }
             }
@@ -111,9 +111,9 @@ namespace MIRONO.Infrastructure.Helpers
                 // Exception happened parsing the incoming string 
                 ExceptionHelper.HandleException(ex);
             }
-            if (sb.Length <= 0)
+            if (value.Length <= 0)
                 throw new ArgumentException(String.Format("Key '{0}' not found.", key), key);
-            return sb;
+            return value;
         }
         /// <summary>
         /// The unnamed lookahead group takes number 1, so Keyword is group 2 and Value is group 3.
@@ -122,7 +122,7 @@ namespace MIRONO.Infrastructure.Helpers
         /// </summary>
         public static string GetCmdLineParameter(String[] args, String key)
         {
-            var sb = "";
+            var value = "";
             try
             {
                 var objRegex = new Regex(@"(?<Keyword>\w+)\s*=\s*(?<Value>.*)((?=\W$)|\z)", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.Multiline);
@@ -132,12 +132,12 @@ namespace MIRONO.Infrastructure.Helpers
                     foreach (Match m in mc)
                         if (key == m.Groups[2].ToString() && m.Groups.Count >= 4)
                         {
-                            sb = m.Groups[3].ToString();
-                            if (sb.Length > 0) break;
-                            sb = "true";
+                            value = m.Groups[3].ToString();
+                            if (value.Length > 0) break;
+                            value = "true";
                             break;
                         }
-                        else if (sb.Length > 0) break;
+                        else if (value.Length > 0) break;
                 }
             }
             catch (Exception ex)
@@ -145,9 +145,9 @@ namespace MIRONO.Infrastructure.Helpers
                 // Exception happened parsing the incoming string 
                 ExceptionHelper.HandleException(ex);
             }
-            if (sb.Length <= 0)
+            if (value.Length <= 0)
                 throw new ArgumentException(String.Format("Key '{0}' not found.", key), key);
-            return sb;
+            return value;
         }
 
         /// <summary>
