@@ -275,16 +275,16 @@ namespace MIRONO.Infrastructure.Helpers
             if (root == null)
                 return -1;
 
-            object o = root.GetValue(string.Empty);
-            if (o == null)
+            object currentVersion = root.GetValue(string.Empty);
+            if (currentVersion == null)
                 return -1;
 
-            string[] val = o.ToString().Split('.');
-            if (val.Length < 3)
+            string[] versionParts = currentVersion.ToString().Split('.');
+            if (versionParts.Length < 3)
                 return -1;
 
             // A non-numeric segment throws FormatException.
-            return double.Parse(val[2], CultureInfo.InvariantCulture);
+            return double.Parse(versionParts[2], CultureInfo.InvariantCulture);
         }
 
         private static bool SheetExist(Workbook WBook, string SheetName)
