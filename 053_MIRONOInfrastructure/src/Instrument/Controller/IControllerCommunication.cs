@@ -44,7 +44,7 @@ namespace MIRONO.Infrastructure.Instrument.Controller
         string GetEOFirmwarePartNumber(InstrumentDescriptor Descriptor, BoardAddress Board);
         // Establish the communication with the instrument
         // If the instrument is unknown, the FindInstrument method is used to locate and identify the instrument on all
-        // available serial ports of the PC. The findinstrument process looks for a string (See Task AC#117 in the inProgress folder)
+        // available serial ports of the PC. The findinstrument process looks for a string
         // When the instrument is located, connection is established.
         // Some localized information can be gathered while the instrument is determining the possible connectivity of the instrument.
         bool Connect();
