@@ -155,11 +155,11 @@ namespace MIRONO.Infrastructure.Behaviors
                 if (_touchStart == null)
                 {
                     TraceHelper.WriteDebug("OnTouchMove; No touch");
-                    var fe1 = sender as FrameworkElement;
-                    if (fe1 != null)
+                    var touchedElement = sender as FrameworkElement;
+                    if (touchedElement != null)
                     {
                         TraceHelper.WriteDebug("OnTouchMove; bad element");
-                        _touchStart = e.GetTouchPoint(fe1);
+                        _touchStart = e.GetTouchPoint(touchedElement);
                     }
                     return;
                 }
