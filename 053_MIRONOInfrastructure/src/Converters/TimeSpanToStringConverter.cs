@@ -24,7 +24,7 @@ namespace MIRONO.Infrastructure.Converters
                 // Parts are tested on the absolute value but printed signed, so -90 s gives "-1
                 // minute, -30 seconds". Zero parts are skipped, so 1 h 5 s gives "1 hours, 5
                 // seconds".
-                string mynewString = string.Format("{0}{1}{2}{3}",
+                string durationText = string.Format("{0}{1}{2}{3}",
                                                    tsValue.Duration().Days > 0 ? $"{tsValue.Days:0} days, " : string.Empty,
                                                    tsValue.Duration().Hours > 0 ? $"{tsValue.Hours:0} hours, " : string.Empty, 
                                                    tsValue.Duration().Minutes > 0 ? $"{tsValue.Minutes:0} minutes, " : string.Empty,
@@ -32,17 +32,17 @@ namespace MIRONO.Infrastructure.Converters
 
                 // handle singular minute
                 if (tsValue.Minutes == 1)
-                    mynewString = mynewString.Replace("minutes", "minute");
+                    durationText = durationText.Replace("minutes", "minute");
 
                 // trailing comma
-                if (mynewString.EndsWith(", "))
-                    mynewString = mynewString.Substring(0, mynewString.Length - 2);
+                if (durationText.EndsWith(", "))
+                    durationText = durationText.Substring(0, durationText.Length - 2);
 
                 //if 0 seconds
-                if (string.IsNullOrEmpty(mynewString))
-                    mynewString = "0 seconds";
+                if (string.IsNullOrEmpty(durationText))
+                    durationText = "0 seconds";
 
-                return mynewString;
+                return durationText;
             }
             catch (Exception ex)
             {
