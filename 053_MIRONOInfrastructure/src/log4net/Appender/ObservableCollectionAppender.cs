@@ -29,7 +29,7 @@ namespace log4net.Appender
             ObservableCollectionAppender observableCollectionAppender = LogManager.GetRepository().GetAppenders().Where(appender =>
             {
                 return appender.Name == appenderName;
-            }).OfType<ObservableCollectionAppender>().FirstOrDefault<ObservableCollectionAppender>();
+            }).OfType<ObservableCollectionAppender>().FirstOrDefault();
             if (observableCollectionAppender == null)
             {
                 return false;
@@ -63,7 +63,7 @@ namespace log4net.Appender
                 observableAppender =>
                 {
                     return observableAppender.Collection ?? (observableAppender.Collection = new ObservableCollection<global::ObservableCollectionAppender.LogEvent>());
-                }).FirstOrDefault<ObservableCollection<global::ObservableCollectionAppender.LogEvent>>();
+                }).FirstOrDefault();
         }
 
         public Dispatcher Dispatcher { get; set; }
