@@ -12,7 +12,7 @@ namespace MIRONO.Infrastructure.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            object ResourceName = null;
+            object icon = null;
             // Only a boxed Guid gets a value here. Null or any other type, including a GUID
             // string, skips the lookup and returns null.
             Guid? instrumentGUID = value as Guid?;
@@ -22,34 +22,34 @@ namespace MIRONO.Infrastructure.Converters
                 // Checks run in order and the first match wins. Both XfpGuid and XfpEGuid map to
                 // XFP_ICON, so that icon covers two models.
                 if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe24Guid)
-                    ResourceName = Application.Current.TryFindResource("XFE24_ICON");
+                    icon = Application.Current.TryFindResource("XFE24_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe24HGuid)
-                    ResourceName = Application.Current.TryFindResource("XFE24H_ICON");
+                    icon = Application.Current.TryFindResource("XFE24H_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe96Guid)
-                    ResourceName = Application.Current.TryFindResource("XFE96_ICON");
+                    icon = Application.Current.TryFindResource("XFE96_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe96PGuid)
-                    ResourceName = Application.Current.TryFindResource("XFE96P_ICON");
+                    icon = Application.Current.TryFindResource("XFE96P_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe96HGuid)
-                    ResourceName = Application.Current.TryFindResource("XFE96H_ICON");
+                    icon = Application.Current.TryFindResource("XFE96H_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.RalriVikGuid)
-                    ResourceName = Application.Current.TryFindResource("RALRIVIK_ICON");
+                    icon = Application.Current.TryFindResource("RALRIVIK_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.XfpGuid)
-                    ResourceName = Application.Current.TryFindResource("XFP_ICON");
+                    icon = Application.Current.TryFindResource("XFP_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.XfpEGuid)
-                    ResourceName = Application.Current.TryFindResource("XFP_ICON");
+                    icon = Application.Current.TryFindResource("XFP_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.XfpHGuid)
-                    ResourceName = Application.Current.TryFindResource("XFPH_ICON");
+                    icon = Application.Current.TryFindResource("XFPH_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe24PGuid)
-                    ResourceName = Application.Current.TryFindResource("XF24FLEX_ICON");
+                    icon = Application.Current.TryFindResource("XF24FLEX_ICON");
                 else if (instrumentGUID.Value == AppAndInstrumentLocator.Xfe24PHGuid)
-                    ResourceName = Application.Current.TryFindResource("XF24FLEXH_ICON");
+                    icon = Application.Current.TryFindResource("XF24FLEXH_ICON");
                 else
-                    ResourceName = null;
+                    icon = null;
             }
 
             // Unlike the tab converter, the found resource is returned without a type check. Null
             // means no match or a missing key.
-            return ResourceName;
+            return icon;
         }
 
         /// <summary>
