@@ -36,7 +36,7 @@ namespace MIRONO.Presentation.Shell.Tests
             foreach (var notLoaded in catalog.NotLoaded) _output.WriteLine("Not loaded under Mono, in {0}: {1}", notLoaded.Key, string.Join(", ", notLoaded.Value));
 
             // Every part the shell references lies in the folder the start reads.
-            string shell = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../051_MIRONOPresentationShell/MIRONO.Presentation.Shell.csproj");
+            string shell = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../MIRONO.Presentation.Shell/MIRONO.Presentation.Shell.csproj");
             var referenced = XDocument.Load(shell).Descendants("ProjectReference").Select(r => Path.GetFileNameWithoutExtension((string)r.Attribute("Include")));
             Assert.Empty(referenced.Concat(new[] { "XFe" }).Except(catalog.Files.Select(Path.GetFileNameWithoutExtension)));
 
