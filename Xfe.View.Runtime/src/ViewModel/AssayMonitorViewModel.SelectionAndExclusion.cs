@@ -48,6 +48,7 @@ namespace Xfe.View.Runtime.ViewModel
                 {
                     // Primary chart keys are well channels in Well mode and group ordinals
                     // otherwise; the ECAR series is keyed by its own display mode in the same way.
+                    var ecarKey = this.SelectedDisplayModeAlt.SourceType == SourceType.Well ? channel : groupOrdinal;
                     if (this.SelectectedDisplayMode.SourceType == SourceType.Well)
                     {
                         foreach (var chartItem in from chartItem in LineChartPrimarySeries where chartItem.Key == channel select chartItem)
@@ -55,7 +56,7 @@ namespace Xfe.View.Runtime.ViewModel
                             chartItem.IsSelected = onOff;
                         }
 
-                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == (this.SelectedDisplayModeAlt.SourceType == SourceType.Well ? channel : groupOrdinal) select chartItem)
+                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == ecarKey select chartItem)
                         {
                             chartItem.IsSelected = onOff;
                         }
@@ -68,7 +69,7 @@ namespace Xfe.View.Runtime.ViewModel
                             chartItem.IsSelected = onOff;
                         }
 
-                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == (this.SelectedDisplayModeAlt.SourceType == SourceType.Well ? channel : groupOrdinal) select chartItem)
+                        foreach (var chartItem in from chartItem in LineChartEcarSeries where chartItem.Key == ecarKey select chartItem)
                         {
                             chartItem.IsSelected = onOff;
                         }
