@@ -321,8 +321,9 @@ namespace Xfe.View.PropertyPanes.ViewModel
             CellCounts = GetWholeWellCellCounts(RawCellCounts);
             for (var i = 0; i < Assay.Plate.Wells.Count; i++)
             {
-                // Wells in no group are zeroed here but not in the raw counts. DoRecordsMatchCellCounts
-                // zeroes the same wells before comparing.
+                // Background wells and wells in no group are zeroed here but not in the raw counts.
+                // DoRecordsMatchCellCounts zeroes the wells in no group before comparing, but not the
+                // background wells.
                 if (Assay.Plate.Wells[i].IsBackground || Assay.Plate.Wells[i].ParentGroup == null)
                 {
                     CellCounts[i] = 0;
