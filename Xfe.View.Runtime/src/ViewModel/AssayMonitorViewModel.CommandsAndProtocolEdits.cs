@@ -248,7 +248,7 @@ namespace Xfe.View.Runtime.ViewModel
                 }
 
                 // Instruction type narrows the permission result: only a measure or injection
-                // step that is not at a planned pause can be paused.
+                // step that is not at a planned pause keeps it.
                 if (CurrentInstruction is CalibrationInstructionViewModel)
                 {
                     result = false;
@@ -262,20 +262,12 @@ namespace Xfe.View.Runtime.ViewModel
                     {
                         result = false;
                     }
-                    else
-                    {
-                        result = (SecurityService != null) && SecurityService.CanDo(Permission.Assay_Pause) && !AssayComplete;
-                    }
                 }
                 else if (CurrentInstruction is InjectionInstructionViewModel)
                 {
                     if ((CurrentInstruction as InjectionInstructionViewModel).PauseBeforeCycles.Contains((CurrentInstruction as InjectionInstructionViewModel).CurrentCycle - 1))
                     {
                         result = false;
-                    }
-                    else
-                    {
-                        result = (SecurityService != null) && SecurityService.CanDo(Permission.Assay_Pause) && !AssayComplete;
                     }
                 }
                 else
