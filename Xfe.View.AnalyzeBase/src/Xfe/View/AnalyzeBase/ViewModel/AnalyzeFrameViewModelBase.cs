@@ -65,7 +65,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         private DataQCTestBase.DataQCCalculator QCCalculator;
         private DataQCTestBase.DataQCCalculator QCCalculatorNormalized;
         private DataQCTestBase.DataQCCalculator QCCalculatorNoBackgroundCorrection;
-        private List<IDataQCTestInterface> _dataQCtestToRun;
+        private List<IDataQCTestInterface> _dataQCTestsToRun;
         EventWaitHandle _waitHandle;
         private Guid TemperatureTestId = new Guid("{1B7D9469-2A80-4317-BC4C-7D2C922AB18B}");
         private Guid BackgroundTestId = new Guid("{E60044C4-744F-495E-97E9-5FFE4F1102FC}");
@@ -77,7 +77,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         private Guid NormalizationTestId = new Guid("{94201784-9F3A-4385-9F58-9C7B61B9C07F}");
         private Guid QCAssayTestId = new Guid("{B751D5E7-ECE6-421A-B969-A866B01F7463}");
 
-        private int _numDataQCTestRunned;
+        private int _dataQCTestsReported;
 
         const string WellImageTypeGuidString = "B5BDAE2E-0D80-4285-9603-6C5E75269432";//Image
         const string TitrationTypeGuidString = "76F32EEA-ADF7-46A0-A428-C3AAB3921F58";//Titration Main
@@ -269,16 +269,16 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
         }
 
-        private bool _idRunningDataQCTests;
+        private bool _isRunningDataQCTests;
         public bool IsRunningDataQCTests
         {
             get
             {
-                return this._idRunningDataQCTests;
+                return this._isRunningDataQCTests;
             }
             set
             {
-                this._idRunningDataQCTests = value;
+                this._isRunningDataQCTests = value;
                 this.RaisePropertyChanged<bool>(() => this.IsRunningDataQCTests);
             }
         }
@@ -552,9 +552,9 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                 if ((testStatusChange.Status == DataQCTestStatusChangeEventType.Finished) || (testStatusChange.Status == DataQCTestStatusChangeEventType.Error))
                 {
                     // Counts both Finished and Error as completed. The run ends only when this
-                    // count equals the size of _dataQCtestToRun, which RunDataQC resets to 0
+                    // count equals the size of _dataQCTestsToRun, which RunDataQC resets to 0
                     // before starting.
-                    _numDataQCTestRunned++;
+                    _dataQCTestsReported++;
                     var test = AppAndInstrumentLocator.GetDataQCTest(testStatusChange.Id);
                     if ((test as DataQCTestBaseClass).NumErrorWellsNotIgnored > 0 || (test as DataQCTestBaseClass).NumWarningWellsNotIgnored > 0)
                     {
@@ -563,7 +563,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
 
                     // Every test must report Finished or Error exactly once per run; otherwise
                     // IsRunningDataQCTests stays true and the pane wait loop keeps polling.
-                    if (_numDataQCTestRunned == this._dataQCtestToRun.Count)
+                    if (_dataQCTestsReported == this._dataQCTestsToRun.Count)
                     {
                         IsRunningDataQCTests = false;
                         if (_dataQCData != null)
@@ -595,7 +595,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                 {
                     ExecuteApplyDataQC(null);
                     HasDataQCErrorsAndWarnings = false;
-                    foreach (IDataQCTestInterface test in _dataQCtestToRun)
+                    foreach (IDataQCTestInterface test in _dataQCTestsToRun)
                     {
                         if ((test as DataQCTestBaseClass).NumErrorWellsNotIgnored > 0 || (test as DataQCTestBaseClass).NumWarningWellsNotIgnored > 0)
                         {
@@ -1890,7 +1890,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
                     (pane as IDataQCOptionsViewModel).SetNormalizationData(this.NormalizationData);
 
                     this.ActivePropertyPane.SetAssay(_cloneAssay);
-                    (pane as IDataQCOptionsViewModel).TestsList = _dataQCtestToRun;
+                    (pane as IDataQCOptionsViewModel).TestsList = _dataQCTestsToRun;
                     (pane as IDataQCOptionsViewModel).SetCalculators(DataQCTestServiceProvider, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection);
                     RunDataQC();
 
@@ -2549,7 +2549,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             QCCalculator = new DataQCTestBase.DataQCCalculator();
             QCCalculatorNormalized = new DataQCTestBase.DataQCCalculator();
             QCCalculatorNoBackgroundCorrection = new DataQCTestBase.DataQCCalculator();
-            _dataQCtestToRun = new List<IDataQCTestInterface>();
+            _dataQCTestsToRun = new List<IDataQCTestInterface>();
             IsRunningDataQCTests = false;
         }
 
@@ -2557,20 +2557,20 @@ namespace Xfe.View.AnalyzeBase.ViewModel
         {
             var testList = DataQCTestServiceProvider.GetAvailableTests(Assay);
 
-            _dataQCtestToRun.Clear();
+            _dataQCTestsToRun.Clear();
             foreach (IDataQCTestInterface test in testList)
             {
-                if (test.TestId == this.TemperatureTestId)   { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.BackgroundTestId)    { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.CalibrationTestId)   { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.LevelTestId)         { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.RateTestId)          { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.OCRTestId)           { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.InjectionTestId)     { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.NormalizationTestId) { _dataQCtestToRun.Add(test); }
-                if (test.TestId == this.QCAssayTestId)       { _dataQCtestToRun.Add(test); }
+                if (test.TestId == this.TemperatureTestId)   { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.BackgroundTestId)    { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.CalibrationTestId)   { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.LevelTestId)         { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.RateTestId)          { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.OCRTestId)           { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.InjectionTestId)     { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.NormalizationTestId) { _dataQCTestsToRun.Add(test); }
+                if (test.TestId == this.QCAssayTestId)       { _dataQCTestsToRun.Add(test); }
             }
-            _dataQCtestToRun = OrderTests(_dataQCtestToRun);
+            _dataQCTestsToRun = OrderTests(_dataQCTestsToRun);
         }
 
         /// <summary>
@@ -2632,7 +2632,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
 
             IsRunningDataQCTests = true;
             HasDataQCErrorsAndWarnings = false;
-            _numDataQCTestRunned = 0;
+            _dataQCTestsReported = 0;
             // Both calculators share one empty exclusion list instance.
             var excludedWells = new List<int>();
 
@@ -2687,7 +2687,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
             
 
-            foreach (IDataQCTestInterface test in _dataQCtestToRun)
+            foreach (IDataQCTestInterface test in _dataQCTestsToRun)
             {
                 test.UseNormalization = useNormalization;
             }
@@ -2703,7 +2703,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             // a "no test available" message.
             if (!Quick)
             {
-                if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCtestToRun, useNormalization))
+                if (!DataQCTestServiceProvider.StartMultipleTest(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCTestsToRun, useNormalization))
                 {
                     IsRunningDataQCTests = false;
                     if (_dataQCData != null)
@@ -2717,7 +2717,7 @@ namespace Xfe.View.AnalyzeBase.ViewModel
             }
             else
             {
-                if (!DataQCTestServiceProvider.CheckIfAssayHasErrorsOrWarnings(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCtestToRun, useNormalization))
+                if (!DataQCTestServiceProvider.CheckIfAssayHasErrorsOrWarnings(Assay, QCCalculator, QCCalculatorNormalized, QCCalculatorNoBackgroundCorrection, _dataQCTestsToRun, useNormalization))
                 {
                     var error = new DataQCUpdate(Path.GetFileName(Assay.FileName), false, false, false, "No Data Quality test available for this file");
                     this.EventAggregator.GetEvent<RibbonUpdateDataQCEvent>().Publish(error);
