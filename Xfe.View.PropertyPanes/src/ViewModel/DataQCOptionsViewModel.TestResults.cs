@@ -132,12 +132,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 }
 
                 //The injection might be at the end of a cycle in which case the injection would have already happened here.
-                CommandHistory lastInjectionCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>(h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject"  || h.CommandName.Contains("Inject")) && h.CommandIndex == injectionPeriod.ProtocolIndex);
+                CommandHistory injectionCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>(h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject"  || h.CommandName.Contains("Inject")) && h.CommandIndex == injectionPeriod.ProtocolIndex);
 
                 // The search matches only on the command name and on CommandIndex equal to the
                 // period's ProtocolIndex. Any name containing "Inject" counts, so the two exact
                 // names are covered by Contains as well.
-                if (lastInjectionCommand != null)
+                if (injectionCommand != null)
                 {
                     CommandHistory firstInjectCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h =>( h.CommandName == "Inject" || h.CommandName == "XF - PC_Inject" ||  h.CommandName.Contains("Inject")) );
                     CommandHistory firstMeasureCommand = Assay.AssayDataSet.CommandHistory.FirstOrDefault(h => h.CommandName =="Measure" || h.CommandName == "XF - PC_Measure");
@@ -148,11 +148,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
                         // compared with the period starts, which are also in minutes.
                         if (firstInjectCommand.StartTime < firstMeasureCommand.StartTime)
                         {
-                            retVal = (lastInjectionCommand.StartTime - firstInjectCommand.StartTime).TotalMinutes;
+                            retVal = (injectionCommand.StartTime - firstInjectCommand.StartTime).TotalMinutes;
                         }
                         else
                         {
-                            retVal = (lastInjectionCommand.StartTime - firstMeasureCommand.StartTime).TotalMinutes;
+                            retVal = (injectionCommand.StartTime - firstMeasureCommand.StartTime).TotalMinutes;
                         }
                     }
                 }
