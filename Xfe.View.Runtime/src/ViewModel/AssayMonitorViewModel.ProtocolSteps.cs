@@ -202,8 +202,7 @@ namespace Xfe.View.Runtime.ViewModel
             if (Calibrating)
                 totalRunTime += TimeSpan.FromMinutes(25);
 
-            var completionTime = DateTime.Now;
-            completionTime = completionTime.AddMinutes(totalRunTime.TotalMinutes);
+            var completionTime = DateTime.Now.AddMinutes(totalRunTime.TotalMinutes);
 
             _estimatedTimeOfCompletion = completionTime.ToShortTimeString();
             if (sendNotify)
