@@ -311,13 +311,12 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         public void SetNextService()
         {
             // Set the time period for service
-            var configurationService = ServiceLocator.Current.GetInstance<IConfigurationService>();
             int nextPeriod = 6; 
             if (SelectectedNextServiceOption == "12 months")
                 nextPeriod = 12;
             else if (SelectectedNextServiceOption == "3 months")
                 nextPeriod = 3;
-            configurationService.Set(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval, nextPeriod.ToString(CultureInfo.InvariantCulture), "");
+            ConfigurationService.Set(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval, nextPeriod.ToString(CultureInfo.InvariantCulture), "");
 
             // Log it
             var loggingService = ComplianceService.Get<IProvideAuditTrail>();
@@ -487,8 +486,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
             nextService.Add("12 months");
             AvailableNextServiceOptions = nextService;
 
-            var configurationService = ServiceLocator.Current.GetInstance<IConfigurationService>();
-            var period = configurationService.Get<int>(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval);
+            var period = ConfigurationService.Get<int>(ConfigurationSetting.MIRONOWidget_StatusWidget_ServiceLog_Interval);
             // Any stored period other than 3 or 6 selects "12 months".
             if (period == 3)
                 SelectectedNextServiceOption = nextService[0];
