@@ -67,21 +67,21 @@ namespace MIRONO.Widgets.StatusWidget.View
             var currentCulture = Thread.CurrentThread.CurrentCulture;
             string decimalSeparator = currentCulture.NumberFormat.NumberDecimalSeparator;
             // Stays Key.None for any other separator, so no separator key matches.
-            Key separatorKey = Key.None;
+            Key decimalSeparatorKey = Key.None;
             if (decimalSeparator == ",")
             {
-                separatorKey = Key.OemComma;
+                decimalSeparatorKey = Key.OemComma;
             }
             else if (decimalSeparator == ".")
             {
-                separatorKey = Key.OemPeriod;
+                decimalSeparatorKey = Key.OemPeriod;
             }
             // The numpad Decimal key counts only when the culture separator is ".", since with ","
             // it would type the wrong character.
             if ((e.Key >= Key.D0 && e.Key <= Key.D9) //Allow only numeric values
                 || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9)
                 || KeyboardHelper.IsEditingKey(e.Key)
-                || (e.Key == separatorKey)
+                || (e.Key == decimalSeparatorKey)
                 || (e.Key == Key.Decimal && (decimalSeparator == "."))
                 || (e.Key == Key.OemMinus && acceptNeg)
                 )
