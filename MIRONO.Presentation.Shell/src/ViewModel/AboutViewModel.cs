@@ -314,24 +314,24 @@ namespace MIRONO.Presentation.Shell.ViewModel
                     #region Testdirectory
                     string testDirectory = XfeSettings.TestDirectory;
 
-                    var testfolder = Path.Combine(testDirectory, "Tests");
+                    var testsFolder = Path.Combine(testDirectory, "Tests");
 
-                    if (Directory.Exists(testfolder))
+                    if (Directory.Exists(testsFolder))
                     {
                         // Test files come from the shared test directory, not from appdir, so each
                         // zip in the loop gets the same test content.
-                        var Files = Directory.GetFiles(testfolder, "*.*"); //Getting Test files
+                        var Files = Directory.GetFiles(testsFolder, "*.*"); //Getting Test files
 
                         var xfeAndImageFiles = (from file in Files
                                                 where (file.ToLower().EndsWith(".xlsx") || (file.ToLower().EndsWith(".jpg")))
                                                 select file).ToList();
                         // Keeps only the NumFileToZip most recently written .xlsx and .jpg files;
                         // with zero, the Tests folder stays empty.
-                        var lastestFiles = (from x in xfeAndImageFiles
+                        var latestTestFiles = (from x in xfeAndImageFiles
                                             orderby File.GetLastWriteTimeUtc(x) descending
                                             select x).Take(XfeSettings.NumFileToZip);
 
-                        foreach (var item in lastestFiles)
+                        foreach (var item in latestTestFiles)
                         {
                             zip.AddItem(item, "Tests");
                         }
