@@ -2576,11 +2576,11 @@ namespace ControllerXFe_24P
                 {
                     //Check the format of the serial number in the EEPROM and if it needs updating
                     bool needRestart = false;
-                    string value = InstrumentSerialNumberEEPROM;
-                    if (value.Length == 6 && value[0] != '0' && value[1] != '0')
+                    string serialNumber = InstrumentSerialNumberEEPROM;
+                    if (serialNumber.Length == 6 && serialNumber[0] != '0' && serialNumber[1] != '0')
                     {
-                        value = "00" + value;
-                        InstrumentSerialNumberEEPROM = value;
+                        serialNumber = "00" + serialNumber;
+                        InstrumentSerialNumberEEPROM = serialNumber;
                         needRestart = true;
                     }
                     // The EEPROM is authoritative, so the config serial is overwritten with

@@ -848,14 +848,14 @@ namespace ControllerXFe_24PSim
 				else
 				{
 					bool wasOldFormat = false;
-					string value=InstrumentSerialNumberEEPROM;
-					if (value.Length == 6)
+					string serialNumber=InstrumentSerialNumberEEPROM;
+					if (serialNumber.Length == 6)
 					{
 						// old format
-						if ((value[0] != '0') && (value[1] != '0'))
+						if ((serialNumber[0] != '0') && (serialNumber[1] != '0'))
 						{
-							value = "00" + value;
-							InstrumentSerialNumberEEPROM = value;
+							serialNumber = "00" + serialNumber;
+							InstrumentSerialNumberEEPROM = serialNumber;
 							wasOldFormat = true;
 						}
 					}
