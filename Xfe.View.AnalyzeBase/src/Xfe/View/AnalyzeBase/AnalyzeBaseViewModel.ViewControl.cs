@@ -48,18 +48,18 @@ namespace Xfe.View.AnalyzeBase
                 {
 
                     //remove any excluded series from the list of series
-                    IList<IChartGroup> filteredSeries = series
+                    IList<IChartGroup> includedSeries = series
                         .Where(s => !s.IsExcluded && s.Data != null && s.Data.Count > 0)
                         .ToList()
                         ;
 
                     // ToList never returns null; an empty filtered list makes Max throw, which the
                     // catch turns into a result of 0.
-                    if (filteredSeries == null)
+                    if (includedSeries == null)
                         return maxY;
 
                     //Get the max amoung visible groups
-                    maxY = filteredSeries.Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Well ? 0 : d.DataError2)));
+                    maxY = includedSeries.Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Well ? 0 : d.DataError2)));
                 }
 
                 // Values strictly between -1 and 1 are returned unrounded so small ranges are not
