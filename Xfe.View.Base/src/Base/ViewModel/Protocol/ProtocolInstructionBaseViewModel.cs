@@ -500,7 +500,7 @@ namespace Xfe.View.Base.ViewModel.Protocol
                     CurrentOperation = instruction;
                     // Indexes the command list by loop. A loop at or past the command count
                     // throws, and the catch handles it before the status is updated.
-                    var currentCommand = cci.InstrumentCommands[loop];
+                    _ = cci.InstrumentCommands[loop];
                     TimeSpan duration = TimeSpan.FromMinutes(0);
                     // The progress total is the sum of all commands in the cycle, not just the
                     // current command.
