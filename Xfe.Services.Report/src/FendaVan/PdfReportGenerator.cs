@@ -1353,8 +1353,8 @@ namespace FendaVan
             Border whiteBorder = new Border(1, BorderStyle.Single, System.Windows.Media.Colors.White);
             Border ruleBorder = new Border(2, BorderStyle.Single, System.Windows.Media.Colors.LightGray);
 
-            TableRow headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            TableRow row = new TableRow();
+            table.Rows.Add(row);
             TableCell cell = new TableCell();
 
             cell.Borders = new TableCellBorders(whiteBorder, whiteBorder, whiteBorder, ruleBorder);
@@ -1364,11 +1364,11 @@ namespace FendaVan
             span.FontSize = 4;
             paragraph.Inlines.Add(span);
             cell.Blocks.Add(paragraph);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = new TableCell();
 
             paragraph = new Paragraph();
@@ -1376,7 +1376,7 @@ namespace FendaVan
             span.FontSize = 4;
             paragraph.Inlines.Add(span);
             cell.Blocks.Add(paragraph);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
 
 
@@ -1680,16 +1680,16 @@ namespace FendaVan
             TableBorders borders = new TableBorders(border, border, border, border, null, null);
             table.Borders = borders;
 
-            TableRow headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            TableRow row = new TableRow();
+            table.Rows.Add(row);
             TableCell cell = CreateCell("Date Run:", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Color.FromRgb(255, 255, 255), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(DateRun, System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Color.FromRgb(255, 255, 255), FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             InstrumentDescriptor instrument = InstrumentFromSerialNumber(result.InstrumentSerial);
             if (instrument == InstrumentDescriptor.Xfp)
             {
@@ -1700,41 +1700,41 @@ namespace FendaVan
                 cell = CreateCell("XF Flex Serial Number", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             }
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(SerialNumber, System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("QC Kit Lot Number", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(KitLotNumber, System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("Target OCR:", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(Math.Round(TargetOCR, 2).ToString() + " pmol/min", System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("Target pH gain:", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell("> " + Math.Round(TargetpHGain, 2).ToString() + " cnts/min", System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White, FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
-            headerrow = new TableRow();
-            table.Rows.Add(headerrow);
+            row = new TableRow();
+            table.Rows.Add(row);
             cell = CreateCell("QC Test Outcome:", System.Windows.Media.Color.FromRgb(0, 0, 0), System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Bold, 10, RadTextAlignment.Right);
             cell.Borders = new TableCellBorders(null, null, border, null);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
             cell = CreateCell(Result.ToString(), System.Windows.Media.Colors.Black, System.Windows.Media.Color.FromRgb(236, 236, 236), FontWeights.Normal, 10, RadTextAlignment.Left);
-            headerrow.Cells.Add(cell);
+            row.Cells.Add(cell);
 
             section.Blocks.Add(table);
         }
