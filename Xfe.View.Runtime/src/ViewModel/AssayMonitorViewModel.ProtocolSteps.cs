@@ -99,8 +99,8 @@ namespace Xfe.View.Runtime.ViewModel
             }
 
             // The title set above from the selected data type is overwritten when the calculation
-            // type is OCR, PPR, ECAR or Acidification; OCR and ECAR always write the main chart
-            // title and PPR and Acidification always write the secondary one, whichever chart was
+            // type is OCR, PPR, ECAR or Acidification; OCR always writes the main chart title and
+            // PPR, ECAR and Acidification always write the secondary one, whichever chart was
             // asked for.
             switch (type)
             {
@@ -112,7 +112,7 @@ namespace Xfe.View.Runtime.ViewModel
                         new CalculationDataType {CalculationType = CalculationType.PPR}.Description;
                     break;
                 case CalculationType.Ecar:
-                    Settings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.Ecar}.Description;
+                    EcarSettings.Y1AxisTitle = new CalculationDataType {CalculationType = CalculationType.Ecar}.Description;
                     break;
                 case CalculationType.Acidification:
                     EcarSettings.Y1AxisTitle =
