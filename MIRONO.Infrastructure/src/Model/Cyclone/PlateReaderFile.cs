@@ -52,12 +52,11 @@ namespace MIRONO.Infrastructure.Model.Cyclone
         public static string GetFileType(string ext)
         {
             string fileType = string.Empty;
-            // The comparison is case-sensitive, so ".TIF" is not recognized; .prt maps to
-            // Experiment, the same as .xpt.
+            // The comparison is case-sensitive, so ".TIF" is not recognized.
             if (ext == ".xpt")
                 fileType = PlateReaderFile.Experiment;
             else if (ext == ".prt")
-                fileType = PlateReaderFile.Experiment;
+                fileType = PlateReaderFile.Protocol;
             else if (ext == ".tif")
                 fileType = PlateReaderFile.Image;
 
