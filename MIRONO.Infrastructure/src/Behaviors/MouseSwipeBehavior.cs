@@ -10,7 +10,7 @@ namespace MIRONO.Infrastructure.Behaviors
 
     /// <summary>
     /// Drags the ScrollViewer inside a pressed element with the left mouse button. The scroll
-    /// offset tracks the distance from the press point.
+    /// offset moves on from its value at the press point by the distance dragged.
     /// </summary>
     public class MouseSwipeBehavior : Behavior<UIElement>
     {
@@ -45,6 +45,13 @@ namespace MIRONO.Infrastructure.Behaviors
         private double _endX;
 
         private double _endY;
+
+        /// <summary>
+        /// Scroll offsets at the press point; a drag moves the view on from them.
+        /// </summary>
+        private double _startHorizontalOffset;
+
+        private double _startVerticalOffset;
 
         #endregion
 
@@ -97,27 +104,27 @@ namespace MIRONO.Infrastructure.Behaviors
                         return;
                     }
 
-                    // The offset is set to the signed distance, not added to the current one. For
-                    // example, a 120 px drag to the right sets the horizontal offset to 120, and a
-                    // leftward drag gives a negative value.
+                    // The signed distance is added to the offset the view had at the press point. For
+                    // example, a 120 px drag to the right moves the horizontal offset on by 120, and
+                    // a leftward drag moves it back.
                     if (_endX > _startX && Math.Abs(_endY - _startY) < AngleBuffer)
                     {
-                        scrollViewer.ScrollToHorizontalOffset(_endX - _startX);
+                        scrollViewer.ScrollToHorizontalOffset(_startHorizontalOffset + _endX - _startX);
                     }
 
                     else if (_endX <= _startX && Math.Abs(_endY - _startY) < AngleBuffer)
                     {
-                        scrollViewer.ScrollToHorizontalOffset(_endX - _startX);
+                        scrollViewer.ScrollToHorizontalOffset(_startHorizontalOffset + _endX - _startX);
                     }
 
                     else if (_endY > _startY && Math.Abs(_endX - _startX) < AngleBuffer)
                     {
-                        scrollViewer.ScrollToVerticalOffset(_endY - _startY);
+                        scrollViewer.ScrollToVerticalOffset(_startVerticalOffset + _endY - _startY);
                     }
 
                     else if (_endY < _startY && Math.Abs(_endX - _startX) < AngleBuffer)
                     {
-                        scrollViewer.ScrollToVerticalOffset(_endY - _startY);
+                        scrollViewer.ScrollToVerticalOffset(_startVerticalOffset + _endY - _startY);
                     }
 
                     // Runs on every qualifying move, even when no branch changed the offset.
@@ -165,6 +172,8 @@ namespace MIRONO.Infrastructure.Behaviors
 
                 _startX = p.X;
                 _startY = p.Y;
+                _startHorizontalOffset = scrollViewer.HorizontalOffset;
+                _startVerticalOffset = scrollViewer.VerticalOffset;
             }
             catch (Exception swallow)
             {
