@@ -7,6 +7,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using Castle.DynamicProxy;
 using ClosedXML.Excel;
 using CommonServiceLocator;
 using DocumentFormat.OpenXml.Packaging;
@@ -25,8 +26,12 @@ namespace Xfe.Services.Export.Tests
 
         private readonly CompositionContainer _container;
 
-        /// <summary>A content root of its own; prepare puts templates in it before the service loads its exports.</summary>
-        public ExportProgram(Action<string> prepare = null)
+        /// <summary>
+        /// A content root of its own; prepare puts templates in it before the service loads its exports. reply, when given,
+        /// stands between each calculator and the service: as GetData is called it gets the calculator and the service's
+        /// callback, and returns the callback the calculator replies through.
+        /// </summary>
+        public ExportProgram(Action<string> prepare = null, Func<ICalculationParameter, Action<ICalculatedData, Exception>, Action<ICalculatedData, Exception>> reply = null)
         {
             Xfe.Tests.Shared.MonoWpfTypes.Register();
             Root = Path.Combine(Path.GetTempPath(), "xfe-export-" + Guid.NewGuid().ToString("N"));
@@ -48,7 +53,7 @@ namespace Xfe.Services.Export.Tests
             batch.AddExportedValue<IXfeFileManager>(new Mock<IXfeFileManager>().Object);
             batch.AddExportedValue<IXfePlateService>(new Mock<IXfePlateService>().Object);
             _container.Compose(batch);
-            ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container));
+            ServiceLocator.SetLocatorProvider(() => new ContainerLocator(_container, reply));
         }
 
         public string Root { get; }
@@ -86,15 +91,46 @@ namespace Xfe.Services.Export.Tests
 
         private sealed class ContainerLocator : ServiceLocatorImplBase
         {
+            private static readonly ProxyGenerator Proxies = new ProxyGenerator();
             private readonly CompositionContainer _container;
+            private readonly Func<ICalculationParameter, Action<ICalculatedData, Exception>, Action<ICalculatedData, Exception>> _reply;
 
-            public ContainerLocator(CompositionContainer container) => _container = container;
+            public ContainerLocator(CompositionContainer container, Func<ICalculationParameter, Action<ICalculatedData, Exception>, Action<ICalculatedData, Exception>> reply)
+            {
+                _container = container;
+                _reply = reply;
+            }
 
-            protected override object DoGetInstance(Type serviceType, string key) =>
-                _container.GetExports(serviceType, null, key).Single().Value;
+            protected override object DoGetInstance(Type serviceType, string key)
+            {
+                object instance = _container.GetExports(serviceType, null, key).Single().Value;
+                return _reply != null && instance is IAssayCalculationService calculation
+                    ? Proxies.CreateInterfaceProxyWithTarget(calculation, new Replies(_reply)) : instance;
+            }
 
             protected override IEnumerable<object> DoGetAllInstances(Type serviceType) =>
                 _container.GetExports(serviceType, null, null).Select(e => e.Value);
+
+            /// <summary>Passes each call on to the real calculation service and its calculators, GetData's callback through reply.</summary>
+            private sealed class Replies : IInterceptor
+            {
+                private readonly Func<ICalculationParameter, Action<ICalculatedData, Exception>, Action<ICalculatedData, Exception>> _reply;
+
+                public Replies(Func<ICalculationParameter, Action<ICalculatedData, Exception>, Action<ICalculatedData, Exception>> reply) => _reply = reply;
+
+                public void Intercept(Castle.DynamicProxy.IInvocation invocation)
+                {
+                    if (invocation.Method.Name == nameof(ICalculationParameter.GetData))
+                    {
+                        invocation.SetArgumentValue(0, _reply((ICalculationParameter)invocation.InvocationTarget, (Action<ICalculatedData, Exception>)invocation.Arguments[0]));
+                    }
+                    invocation.Proceed();
+                    if (invocation.ReturnValue is ICalculationParameter calculator)
+                    {
+                        invocation.ReturnValue = Proxies.CreateInterfaceProxyWithTarget(calculator, this);
+                    }
+                }
+            }
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
@@ -76,6 +77,39 @@ namespace Xfe.Services.Export.Tests
                     Assert.True(book.IsHidden("Normalized Rate"));
                     Assert.True(book.IsHidden("Baselined Rate (Groups)"));
                     Assert.True(book.IsHidden("styles"));
+                }
+            }
+        }
+
+        [Fact]
+        public void AReplyThatComesAfterItsWaitTimedOutDoesNotReleaseTheNextWait()
+        {
+            // The O2 levels come only when the pH levels are asked for, after their own wait (30 s) has timed out; the pH
+            // levels then take ten seconds, well within their wait.
+            Action lateO2 = null;
+            var o2Computed = new ManualResetEventSlim();
+            using (var program = new ExportProgram(reply: (calculator, callback) =>
+            {
+                if (calculator.DataType == CalculationType.O2)
+                {
+                    return (data, error) => { lateO2 = () => callback(data, error); o2Computed.Set(); };
+                }
+                if (calculator.DataType == CalculationType.pH)
+                {
+                    o2Computed.Wait();
+                    lateO2();
+                    return (data, error) => { Thread.Sleep(10000); callback(data, error); };
+                }
+                return callback;
+            }))
+            {
+                string file = program.Output("late.xlsx");
+                program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.ExcelId);
+
+                using (var book = new Workbook(file))
+                {
+                    Dictionary<string, string> tick7WellC = book.Rows("Level", 5).Single(r => r["B"] == "7" && r["C"] == "C01");
+                    Assert.Equal(7.4 - MilliPhDrop(2, 7) / 1000, double.Parse(tick7WellC["P"]), 6);
                 }
             }
         }

@@ -914,11 +914,10 @@ namespace XfeExportService
 
                 LoadLevelData();
 
-                O2calcservice.GetData(OnLevelData);
-                // Each calculator replies through a callback that sets CalculationSynchronizer; a
-                // timeout only clears the matching flag and moves on. A late reply can then set
-                // the shared event and release the next wait early.
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                O2calcservice.GetData(Awaited(OnLevelData));
+                // Each request gets an event of its own through Awaited; a reply that comes after
+                // its wait timed out is dropped, so it cannot release the next wait early.
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     Wehaveo2leveldata = false;
                 }
@@ -927,8 +926,8 @@ namespace XfeExportService
                     Wehaveo2leveldata = true;
                 }
 
-                Phcalcservice.GetData(OnLevelData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Phcalcservice.GetData(Awaited(OnLevelData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavepHleveldata = false;
                 }
@@ -937,8 +936,8 @@ namespace XfeExportService
                     WehavepHleveldata = true;
                 }
 
-                Ocrcalcservice.GetData(OnRateData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrcalcservice.GetData(Awaited(OnRateData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -947,8 +946,8 @@ namespace XfeExportService
                     WehaveOCRratedata = true;
                 }
 
-                Ecarcalcservice.GetData(OnRateData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(Awaited(OnRateData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -962,10 +961,10 @@ namespace XfeExportService
                 WehavePPRratedata = false;
                 if (Percalcservice != null)
                 {
-                    Percalcservice.GetData(OnRateData);
+                    Percalcservice.GetData(Awaited(OnRateData));
                     // PER gets fifty times the normal timeout, which is 1,500,000 ms or 25 minutes
                     // with the 30000 ms default.
-                    if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS * 50))
+                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS * 50))
                     {
                         WehavePERratedata = false;
                     }
@@ -987,9 +986,9 @@ namespace XfeExportService
                     WehavePPRratedata = false;
                 }
 
-                Ocrgroupcalcservice.GetData(OnGroupData);
+                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -998,8 +997,8 @@ namespace XfeExportService
                     WehaveOCRgroupratedata = true;
                 }
 
-                Ecargroupcalcservice.GetData(OnGroupData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -1011,8 +1010,8 @@ namespace XfeExportService
                 WehavePPRgroupratedata = false;
                 if (Pergroupcalcservice != null)
                 {
-                    Pergroupcalcservice.GetData(OnGroupData);
-                    if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Pergroupcalcservice.GetData(Awaited(OnGroupData));
+                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERgroupratedata = false;
                     }
@@ -1158,9 +1157,9 @@ namespace XfeExportService
                     Ocrcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ocrcalcservice.GetData(OnRateData);
+                Ocrcalcservice.GetData(Awaited(OnRateData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -1186,8 +1185,8 @@ namespace XfeExportService
                     Ecarcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ecarcalcservice.GetData(OnRateData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(Awaited(OnRateData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -1219,8 +1218,8 @@ namespace XfeExportService
                 }
                 if (Percalcservice != null)
                 {
-                    Percalcservice.GetData(OnRateData);
-                    if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Percalcservice.GetData(Awaited(OnRateData));
+                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERratedata = false;
                     }
@@ -1250,9 +1249,9 @@ namespace XfeExportService
                     Ocrgroupcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ocrgroupcalcservice.GetData(OnGroupData);
+                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
                
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -1271,8 +1270,8 @@ namespace XfeExportService
                     Ecargroupcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ecargroupcalcservice.GetData(OnGroupData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -1295,8 +1294,8 @@ namespace XfeExportService
                 WehavePPRgroupratedata = false;
                 if (Pergroupcalcservice != null)
                 {
-                    Pergroupcalcservice.GetData(OnGroupData);
-                    if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Pergroupcalcservice.GetData(Awaited(OnGroupData));
+                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERgroupratedata = false;
                     }
@@ -1517,6 +1516,51 @@ namespace XfeExportService
         }
 
         #region Calculation Synchronization Handlers
+
+        private readonly object replylock = new object();
+
+        /// <summary>
+        /// Gives the request about to be made an event of its own and returns the callback to hand
+        /// to GetData. A reply is handled only while its request is the one waited for, so a reply
+        /// that comes after its wait timed out neither releases a later wait nor writes into the
+        /// data being exported.
+        /// </summary>
+        private Action<ICalculatedData, Exception> Awaited(Action<ICalculatedData, Exception> callback)
+        {
+            AutoResetEvent synchronizer;
+            lock (replylock)
+            {
+                synchronizer = CalculationSynchronizer = new AutoResetEvent(false);
+            }
+            return (calcedData, ex) =>
+            {
+                lock (replylock)
+                {
+                    if (CalculationSynchronizer == synchronizer)
+                    {
+                        callback(calcedData, ex);
+                    }
+                }
+            };
+        }
+
+        /// <summary>
+        /// Waits for the reply to the last request. On a timeout the request is given up, so a
+        /// later reply to it is dropped; one handled just before the timeout still counts.
+        /// </summary>
+        private bool WaitForReply(int timeout)
+        {
+            AutoResetEvent synchronizer = CalculationSynchronizer;
+            if (synchronizer.WaitOne(timeout))
+            {
+                return true;
+            }
+            lock (replylock)
+            {
+                CalculationSynchronizer = new AutoResetEvent(false);
+                return synchronizer.WaitOne(0);
+            }
+        }
 
         private void GetRateData(Dictionary<int, List<IDataPoint>> data, CalculationType calculationType)
         {
