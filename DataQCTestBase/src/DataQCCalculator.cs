@@ -414,8 +414,8 @@ namespace DataQCTestBase
             // loaded.
             if (Assay.HasRun())
             {
-                // The existing event is reused across calls. A signal left over from an earlier
-                // late callback could end the first wait early.
+                // Each request below gets an event of its own through Awaited, so a signal left
+                // over from an earlier late callback cannot end the first wait early.
                 if (CalculationSynchronizer == null)
                 {
                     CalculationSynchronizer = new AutoResetEvent(false);
@@ -506,13 +506,12 @@ namespace DataQCTestBase
                 // exception is passed to ExceptionHelper instead of filling levels.
                 LoadLevelData();     //Load level data before rate data so default well index is correct
 
-                O2calcservice.GetData(OnLevelData);
+                O2calcservice.GetData(Awaited(OnLevelData));
 
-                // Each GetData call is followed by a wait on the same auto-reset event, so the
-                // calculators run one at a time. A callback that arrives after its wait has timed
-                // out leaves the event set, and that stray signal releases the next WaitOne before
-                // its own data arrives.
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                // Each GetData call is followed by a wait for its reply, so the calculators run one
+                // at a time. A callback that arrives after its wait has timed out is dropped, so it
+                // cannot release the next wait before that wait's own data arrives.
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     Wehaveo2leveldata = false;
                 }
@@ -521,8 +520,8 @@ namespace DataQCTestBase
                     Wehaveo2leveldata = true;
                 }
 
-                Phcalcservice.GetData(OnLevelData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Phcalcservice.GetData(Awaited(OnLevelData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavepHleveldata = false;
                 }
@@ -531,8 +530,8 @@ namespace DataQCTestBase
                     WehavepHleveldata = true;
                 }
 
-                Ocrcalcservice.GetData(OnRateData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrcalcservice.GetData(Awaited(OnRateData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -541,9 +540,9 @@ namespace DataQCTestBase
                     WehaveOCRratedata = true;
                 }
 
-                Ecarcalcservice.GetData(OnRateData);
+                Ecarcalcservice.GetData(Awaited(OnRateData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -553,11 +552,11 @@ namespace DataQCTestBase
                 }
 
                 WehavePPRratedata = false;
-                Percalcservice.GetData(OnRateData);
+                Percalcservice.GetData(Awaited(OnRateData));
 
                 // The proton efflux wait is allowed 50 times the normal timeout, 3000 × 50 =
                 // 150000 ms. WehavePERratedata follows the wait result.
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS*50))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS*50))
                 {
                     WehavePERratedata = false;
                 }
@@ -566,8 +565,8 @@ namespace DataQCTestBase
                     WehavePERratedata = true;
                 }
 
-                Ocrgroupcalcservice.GetData(OnGroupData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -576,9 +575,9 @@ namespace DataQCTestBase
                     WehaveOCRgroupratedata = true;
                 }
 
-                Ecargroupcalcservice.GetData(OnGroupData);
+                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -588,10 +587,10 @@ namespace DataQCTestBase
                 }
 
                 WehavePPRgroupratedata = false;
-                Pergroupcalcservice.GetData(OnGroupData);
+                Pergroupcalcservice.GetData(Awaited(OnGroupData));
 
                 // WehavePERgroupratedata follows the wait result.
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERgroupratedata = false;
                 }
@@ -723,9 +722,9 @@ namespace DataQCTestBase
                     Ocrcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ocrcalcservice.GetData(OnRateData);
+                Ocrcalcservice.GetData(Awaited(OnRateData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -754,8 +753,8 @@ namespace DataQCTestBase
                 }
 
 
-                Ecarcalcservice.GetData(OnRateData);
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(Awaited(OnRateData));
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -788,9 +787,9 @@ namespace DataQCTestBase
                     WehavePPRratedata = false;
                 }
 
-                Percalcservice.GetData(OnRateData);
+                Percalcservice.GetData(Awaited(OnRateData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERratedata = false;
                 }
@@ -816,9 +815,9 @@ namespace DataQCTestBase
                     Ocrgroupcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ocrgroupcalcservice.GetData(OnGroupData);
+                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -837,9 +836,9 @@ namespace DataQCTestBase
                     Ecargroupcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ecargroupcalcservice.GetData(OnGroupData);
+                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -861,9 +860,9 @@ namespace DataQCTestBase
                 // The PPR group flag is always false. As in ConfigureService, the PER group flag
                 // follows the wait result.
                 WehavePPRgroupratedata = false;
-                Pergroupcalcservice.GetData(OnGroupData);
+                Pergroupcalcservice.GetData(Awaited(OnGroupData));
 
-                if (!CalculationSynchronizer.WaitOne(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERgroupratedata = false;
                 }
@@ -911,6 +910,51 @@ namespace DataQCTestBase
             else
             {
                 CalculationSynchronizer.Set();
+            }
+        }
+
+        private readonly object replylock = new object();
+
+        /// <summary>
+        /// Gives the request about to be made an event of its own and returns the callback to hand
+        /// to GetData. A reply is handled only while its request is the one waited for, so a reply
+        /// that comes after its wait timed out neither releases a later wait nor writes into the
+        /// data of a later one.
+        /// </summary>
+        private Action<ICalculatedData, Exception> Awaited(Action<ICalculatedData, Exception> callback)
+        {
+            AutoResetEvent synchronizer;
+            lock (replylock)
+            {
+                synchronizer = CalculationSynchronizer = new AutoResetEvent(false);
+            }
+            return (calcedData, ex) =>
+            {
+                lock (replylock)
+                {
+                    if (CalculationSynchronizer == synchronizer)
+                    {
+                        callback(calcedData, ex);
+                    }
+                }
+            };
+        }
+
+        /// <summary>
+        /// Waits for the reply to the last request. On a timeout the request is given up, so a
+        /// later reply to it is dropped; one handled just before the timeout still counts.
+        /// </summary>
+        private bool WaitForReply(int timeout)
+        {
+            AutoResetEvent synchronizer = CalculationSynchronizer;
+            if (synchronizer.WaitOne(timeout))
+            {
+                return true;
+            }
+            lock (replylock)
+            {
+                CalculationSynchronizer = new AutoResetEvent(false);
+                return synchronizer.WaitOne(0);
             }
         }
 
