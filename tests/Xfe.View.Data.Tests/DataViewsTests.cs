@@ -266,6 +266,25 @@ namespace Xfe.View.Data.Tests
         }
 
         [Fact]
+        public void RefreshingTheRawTabWhileItLoadsListsEachTickAndWellOnce()
+        {
+            XfeAssay assay = Assay();
+            for (int tick = 0; tick < 300; tick++)
+                assay.AssayDataSet.PlateTickDataSets.Add(assay.AssayDataSet.PlateTickDataSets[9]);
+            var raw = container.GetExportedValue<RawDataViewModel>();
+            OnUi(() => raw.SetAssay(assay));
+            int loaded = 0;
+            raw.PropertyChanged += (s, e) => { if (e.PropertyName == "RawData") System.Threading.Interlocked.Increment(ref loaded); };
+
+            // Called off the test's UI scheduler, so each load runs on the thread pool as in the program.
+            raw.Refresh();
+            raw.Refresh();
+
+            WaitFor(() => loaded == 2);
+            Assert.Equal(310 * 3, raw.RawData.Count);
+        }
+
+        [Fact]
         public void WithoutAPhCalibrationTheCalibrationTabIsLeftEmpty()
         {
             XfeAssay assay = Assay();

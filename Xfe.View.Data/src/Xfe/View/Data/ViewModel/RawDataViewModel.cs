@@ -32,8 +32,11 @@ namespace Xfe.View.Data.ViewModel
 
         public override void Dispose()
         {
-            _rawData?.Clear();
-            _rawData = null;
+            lock (WellLock)
+            {
+                _rawData?.Clear();
+                _rawData = null;
+            }
 
             base.Dispose();
         }
@@ -76,10 +79,16 @@ namespace Xfe.View.Data.ViewModel
                         // O2 must run before pH for each tick. The O2 pass creates the row for
                         // each well, and the pH pass then fills the pH columns of that same row.
                         // Both analyte names must be present in the dictionary, or the lookup
-                        // throws.
-                        AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.O2.ToString()], index, plateTickDataSet, _rawData, true);
-                        AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.pH.ToString()], index, plateTickDataSet, _rawData, false);
-                        UpdateRowCount();
+                        // throws. Each tick is merged under WellLock, so two loads never merge a
+                        // tick at the same time, and a view disposed meanwhile ends the load.
+                        lock (WellLock)
+                        {
+                            if (_rawData == null)
+                                return;
+                            AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.O2.ToString()], index, plateTickDataSet, _rawData, true);
+                            AddAnalyateDate(plateTickDataSet.AnalyteDataSetsByAnalyteName[CalculationType.pH.ToString()], index, plateTickDataSet, _rawData, false);
+                            UpdateRowCount();
+                        }
                     }
                     index++;
                 }
