@@ -360,14 +360,14 @@ namespace Agilent.MassSpectrometry.Compliance
                         while (rCount.Record.Index < m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && m_currentIndex < m_cellMatches.Count - 1)
                             rCount = m_cellMatches[++m_currentIndex];
 
-                        // Then step back over matches beyond the active record, stopping before
+                        // Then step back over matches beyond the active record, stopping at
                         // index 0. This leaves the index at or just before the active record.
-                        while (rCount.Record.Index > m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && --m_currentIndex > 0)
-                            rCount = m_cellMatches[m_currentIndex];
+                        while (rCount.Record.Index > m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && m_currentIndex > 0)
+                            rCount = m_cellMatches[--m_currentIndex];
 
                         // When the current match is not past the active record, advance one match
                         // so the search moves on instead of landing on the same row.
-                        if (rCount.Record.Index >= m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index)
+                        if (rCount.Record.Index <= m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index)
                         {
                             // Past the last match, cycle to the beginning...
                             if (++m_currentIndex > this.m_cellMatches.Count - 1)
