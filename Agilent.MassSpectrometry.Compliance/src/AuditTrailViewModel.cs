@@ -397,12 +397,12 @@ namespace Agilent.MassSpectrometry.Compliance
                         while (rCount.Record.Index > m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && m_currentIndex > 0)
                             rCount = m_cellMatches[--m_currentIndex];
 
-                        // Then walk forward over matches before the active record, stopping short
-                        // of the last index.
-                        while (rCount.Record.Index < m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && ++m_currentIndex < m_cellMatches.Count - 1)
-                            rCount = m_cellMatches[m_currentIndex];
+                        // Then walk forward over matches before the active record, stopping at
+                        // the last index.
+                        while (rCount.Record.Index < m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index && m_currentIndex < m_cellMatches.Count - 1)
+                            rCount = m_cellMatches[++m_currentIndex];
 
-                        if (rCount.Record.Index <= m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index)
+                        if (rCount.Record.Index >= m_auditTrailViewer.DgAuditTrail.ActiveRecord.Index)
                         {
                             // Before the first match, cycle to the end...
                             if (--m_currentIndex < 0)
