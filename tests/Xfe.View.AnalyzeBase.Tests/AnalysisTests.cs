@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MIRONO.Client.Domain;
+using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Controls;
+using MIRONO.Infrastructure.Diagnostics;
 using MIRONO.Infrastructure.Helpers;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -158,6 +160,21 @@ namespace Xfe.View.AnalyzeBase.Tests
             Assert.True(SessionSerializer.CompareSessionData(session, "Analysis", null, views));
             view.Name = "Rates 2";
             Assert.False(SessionSerializer.CompareSessionData(session, "Analysis", null, views));
+        }
+
+        [Fact]
+        public void AnAuditedSessionChangeIsKeptInTheAssaysAuditTrail()
+        {
+            XfeAssay assay = NewAssay();
+            RatesVisualization view = Loaded(program.Open(assay, CalculationType.Ecar));
+            var views = new List<IVisualization> { view };
+            assay.SessionData = SessionSerializer.GetSerializedData("Analysis", null, views, 0);
+
+            new XfeAssaySessionAuditHelper(assay, SessionSerializer.GetSerializedData("Analysis", null, views, 1), "analyst").Run();
+
+            AuditTrailEntry entry = Assert.Single(assay.AuditTrail, e => e.Category == "SelectedTabIndex");
+            Assert.Equal("SelectedTabIndex Edited From 0 to 1 ", entry.Description);
+            Assert.Equal("analyst", entry.UserId);
         }
     }
 }

@@ -85,8 +85,6 @@ namespace MIRONO.Client.Domain.Assay
         }
         private void AddAuditTrailEntryToAssay(string category, string message)
         {
-            // The entry is built and filled in but is not stored or returned anywhere in this
-            // method.
             var entry = new AuditTrailEntry
             {
                 TimeStamp = DateTime.Now,
@@ -105,6 +103,7 @@ namespace MIRONO.Client.Domain.Assay
             entry.ID = Guid.NewGuid().ToString();
             entry.IsNew = true;
             entry.Reviewed = false;
+            assay.AuditTrail.Add(entry);
         }
     }
 }
