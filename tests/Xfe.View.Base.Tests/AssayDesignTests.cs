@@ -62,6 +62,17 @@ namespace Xfe.View.Base.Tests
         }
 
         [Fact]
+        public void DisposingTheSummaryReleasesTheCommandsOfItsBase()
+        {
+            var summary = new AssayGeneralSummaryViewModel();
+            _program.Container.SatisfyImportsOnce(summary);
+            summary.Initialize(_program.NewAssay());
+
+            summary.Dispose();
+            Assert.Null(summary.PrintCommand);
+        }
+
+        [Fact]
         public void TheModuleLoadsItsViewTemplatesWhenTheShellLoadsTheResources()
         {
             var dictionaries = new Mock<IResourceDictionaryManager>();

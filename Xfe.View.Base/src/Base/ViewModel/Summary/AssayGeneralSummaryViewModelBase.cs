@@ -410,8 +410,9 @@ namespace Xfe.View.Base.ViewModel.Summary
             catch (Exception ex)
             {
                 ExceptionHelper.HandleException(ex);
-                base.Dispose();
             }
+
+            base.Dispose();
         }
 
         /// <summary>
