@@ -18,13 +18,35 @@ namespace MIRONO.Presentation.Controls
 
         protected override void OnAttached()
         {
-            // The Grid must already sit inside a ListBoxItem's visual tree when attached. Events
-            // are hooked on that item, not on the Grid.
+            // In an item template the Grid is attached before it sits inside its ListBoxItem's visual
+            // tree; the item is then looked up once the Grid is loaded. Events are hooked on that
+            // item, not on the Grid.
             this._lbItem = FindListBoxItem(this.AssociatedObject);
+
+            if (this._lbItem == null)
+                this.AssociatedObject.Loaded += AssociatedObject_Loaded;
+            else
+            {
+                this._lbItem.Loaded += _lbItem_Loaded;
+                this._lbItem.PreviewKeyDown += AssociatedObject_KeyDown;
+            }
+
+            base.OnAttached();
+        }
+
+        private void AssociatedObject_Loaded(object sender, RoutedEventArgs e)
+        {
+            this._lbItem = FindListBoxItem(this.AssociatedObject);
+
+            if (this._lbItem == null)
+                return;
+
+            this.AssociatedObject.Loaded -= AssociatedObject_Loaded;
             this._lbItem.Loaded += _lbItem_Loaded;
             this._lbItem.PreviewKeyDown += AssociatedObject_KeyDown;
 
-            base.OnAttached();
+            // The item is loaded before the Grid inside it, so its Loaded has already passed.
+            _lbItem_Loaded(this._lbItem, e);
         }
 
         private void _lbItem_Loaded(object sender, RoutedEventArgs e)
@@ -126,8 +148,13 @@ namespace MIRONO.Presentation.Controls
 
         protected override void OnDetaching()
         {
-            this._lbItem.PreviewKeyDown -= AssociatedObject_KeyDown;
-            this._lbItem.Loaded -= _lbItem_Loaded;
+            this.AssociatedObject.Loaded -= AssociatedObject_Loaded;
+
+            if (this._lbItem != null)
+            {
+                this._lbItem.PreviewKeyDown -= AssociatedObject_KeyDown;
+                this._lbItem.Loaded -= _lbItem_Loaded;
+            }
 
             base.OnDetaching();
         }
