@@ -342,7 +342,10 @@ namespace MIRONO.Presentation.Controls.GroupList
             listTodExport.UpdateLayout();
             // Only the inner ItemsControl is rendered, so the outer grid and its context menu are
             // not in the image. At 96 DPI one device-independent unit is one pixel.
-            return XfeHelper.GetBitmapImageOfUserControl(listTodExport.mironoGroupList, 96d, 96d);
+            var image = XfeHelper.GetBitmapImageOfUserControl(listTodExport.mironoGroupList, 96d, 96d);
+            // The control exists only for this image, so its strong subscription is released here.
+            listTodExport.Dispose();
+            return image;
         }
 
         #endregion Methods
