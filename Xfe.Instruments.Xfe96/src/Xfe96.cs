@@ -274,7 +274,7 @@ namespace Xfe.Instruments.Xfe96
             AddDefault(ConfigurationSetting.DefaultZoomLevel, "0");
             AddDefault(ConfigurationSetting.DefaultPlateZoomLevel, "0");
             AddDefault(ConfigurationSetting.InjectionPreOpenTimeInMilliseconds, "500");
-            AddDefault(ConfigurationSetting.InjectionOpenTimeInMilliseconds, "2500");
+            AddDefault(ConfigurationSetting.InjectionOpenTimeInMilliseconds, "225");
             AddDefault(ConfigurationSetting.InjectionTimeoutInMilliseconds, "2500");
             AddDefault(ConfigurationSetting.InjectionTargetPressureInPsi, "6");
             AddDefault(ConfigurationSetting.InjectionPreRefreshPaddleMinTemperatureInCelsius, "225");

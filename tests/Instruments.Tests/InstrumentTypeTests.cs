@@ -92,6 +92,16 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public void Xfe96FixDefaultsKeepsAStoredInjectionOpenTime()
+        {
+            _program.Settings.Values["InjectionOpenTimeInMilliseconds96"] = "300";
+
+            Assert.True(_program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe96.Xfe96InstrumentConfiguration>().Single().FixDefaults(_program.Settings));
+
+            Assert.Equal("300", _program.Settings.Values["InjectionOpenTimeInMilliseconds96"]);
+        }
+
+        [Fact]
         public void Xfe24PhAssayHasItsHypoxiaGroupAndSulfiteInEveryPort()
         {
             _program.StoreProtocolDefaults("24Ph", 3, 180, 0, 180);
