@@ -86,6 +86,7 @@ namespace Xfe.Instruments.Xfe96h
             // parse them without regard to case.
             AddDefault(ConfigurationSetting.UsePurgeWatchdog, "true", string.Empty);
 
+            AddDefault(ConfigurationSetting.InjectionOpenTimeInMilliseconds, "225", string.Empty);
             AddDefault(ConfigurationSetting.O2InjectionStabilizationTimeInMilliseconds, "250", string.Empty);
             AddDefault(ConfigurationSetting.CO2InjectionStabilizationTimeInMilliseconds, "75", string.Empty);
             AddDefault(ConfigurationSetting.InjectionAdjustmentIterationCount, "2", string.Empty);

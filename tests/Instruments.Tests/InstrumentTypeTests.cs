@@ -92,13 +92,16 @@ namespace Instruments.Tests
         }
 
         [Fact]
-        public void Xfe96FixDefaultsKeepsAStoredInjectionOpenTime()
+        public void Xfe96AndXfe96hFixDefaultsKeepAStoredInjectionOpenTime()
         {
             _program.Settings.Values["InjectionOpenTimeInMilliseconds96"] = "300";
+            _program.Settings.Values["InjectionOpenTimeInMilliseconds96h"] = "300";
 
             Assert.True(_program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe96.Xfe96InstrumentConfiguration>().Single().FixDefaults(_program.Settings));
+            Assert.True(_program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe96h.XfeInstrumentConfiguration>().Single().FixDefaults(_program.Settings));
 
             Assert.Equal("300", _program.Settings.Values["InjectionOpenTimeInMilliseconds96"]);
+            Assert.Equal("300", _program.Settings.Values["InjectionOpenTimeInMilliseconds96h"]);
         }
 
         [Fact]
