@@ -807,7 +807,7 @@ namespace Xfe.Services.XfdImport
                     myXFERunningMediacondition.RunningMedia[0].LotNumber = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miLotNumber;
                     myXFERunningMediacondition.RunningMedia[0].PreparationDate = DateTime.FromOADate(theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparationDate);
                     myXFERunningMediacondition.RunningMedia[0].PreparedBy = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparer;
-                    myXFERunningMediacondition.RunningMedia[0].Supplements = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparer;
+                    myXFERunningMediacondition.RunningMedia[0].Supplements = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miSupplements;
                     myXFERunningMediacondition.RunningMedia[0].PH = (decimal)theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miOriginalPh;
                     myXFERunningMediacondition.RunningMedia[0].BufferCapacity = (decimal)theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miBufferCapacity;
                 }
@@ -858,7 +858,7 @@ namespace Xfe.Services.XfdImport
                     myXFERunningMediacondition.RunningMedia[0].LotNumber = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miLotNumber;
                     myXFERunningMediacondition.RunningMedia[0].PreparationDate = DateTime.FromOADate(theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparationDate);
                     myXFERunningMediacondition.RunningMedia[0].PreparedBy = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparer;
-                    myXFERunningMediacondition.RunningMedia[0].Supplements = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miPreparer;
+                    myXFERunningMediacondition.RunningMedia[0].Supplements = theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miSupplements;
                     myXFERunningMediacondition.RunningMedia[0].PH = (decimal)theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miOriginalPh;
                     myXFERunningMediacondition.RunningMedia[0].BufferCapacity = (decimal)theAssay.m_MediaInfo.m_vMediaInfo[RunningMediaIndex][i].m_miBufferCapacity;
                 }

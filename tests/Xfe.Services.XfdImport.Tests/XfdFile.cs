@@ -40,6 +40,8 @@ namespace Xfe.Services.XfdImport.Tests
         public double O2FileFo = 0.214, O2FileKsv = 0.0217, DirectKsvC1 = 48000, DirectKsvC2 = 0.019;
         public int BadO2Well = 5;
         public int BadPhWell = -1;
+        /// <summary>Writes one running medium, used by every well, into the media table.</summary>
+        public bool RunningMedium;
 
         public static int Signal(int array, int tick, int well)
         {
@@ -248,8 +250,21 @@ namespace Xfe.Services.XfdImport.Tests
             w.Write(0); w.Write(1.0); w.Write(0);
             // compounds 1.1, none
             w.Write(0); w.Write(1.1); w.Write(0);
-            // media 1.2, none
-            w.Write(0); w.Write(1.2); w.Write(0); w.Write(0); w.Write(0); w.Write(0);
+            // media 1.2, none or one running medium
+            w.Write(0); w.Write(1.2); w.Write(0); w.Write(RunningMedium ? 1 : 0); w.Write(0);
+            if (RunningMedium)
+            {
+                Text(w, "DMEM"); Text(w, "base"); Text(w, "type"); Text(w, "LOT-9");
+                Text(w, "Glucose 10 mM"); Text(w, "Medium Maker");
+                w.Write(0.0); w.Write(Started.AddDays(-2).ToOADate()); w.Write(7.4f); w.Write(7.4f);
+                w.Write(0f); w.Write(0f); w.Write(0f); w.Write(0f);
+                Text(w, "Vendor");
+            }
+            w.Write(RunningMedium ? Wells : 0);   // layout size
+            for (int i = 0; i < (RunningMedium ? 3 * Wells : 0); i++)
+            {
+                w.Write(0); w.Write(0f); w.Write(0);
+            }
             // plating 1.0
             w.Write(0); w.Write(1.0); Text(w, "plating.xfp"); Text(w, "Plater"); w.Write(Started.AddDays(-1).ToOADate());
             // consumables 2.0

@@ -148,6 +148,16 @@ namespace Xfe.Services.XfdImport.Tests
         }
 
         [Fact]
+        public void RunningMedium_KeepsItsSupplementsAndPreparer()
+        {
+            var medium = Import(Write(new XfdFile { RunningMedium = true })).Groups.Single(g => g.GroupName == "Control")
+                .RunningMediaCondition.RunningMedia[0];
+
+            Assert.Equal("Glucose 10 mM", medium.Supplements);
+            Assert.Equal("Medium Maker", medium.PreparedBy);
+        }
+
+        [Fact]
         public void MissingFile_IsRefused()
         {
             Assert.Throws<XfeFileNotFoundException>(() => Import(Path.Combine(_folder, "none.xfd")));
