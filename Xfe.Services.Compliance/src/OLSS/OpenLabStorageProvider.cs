@@ -257,13 +257,13 @@ namespace Xfe.Services.Compliance.OLSS
         {
             using (var api = new StorageConnection(OpenLabConnectionManager.Instance.GetConnection().Storage.ConnectionParameters))
             {
-                // This retries every 100 ms with no limit, so the caller blocks until the
-                // repository becomes available.
+                // Without a repository nothing can be downloaded, so the caller gets the same
+                // answer as for a file that is not in the repository.
                 IRepository repo;
-                while (!api.TryGet(out repo))
+                if (!api.TryGet(out repo))
                 {
                     TraceHelper.WriteError("DownloadFileIfExists; Couldna get repository, Cap'n!");
-                    System.Threading.Thread.Sleep(100);
+                    return false;
                 }
                 if (!repo.DoesPathExist(path)) return false;
                 // Returning false for folders means GetFiles never downloads anything for a folder
