@@ -1,5 +1,6 @@
 using System.Linq;
 using MIRONO.Client.Domain;
+using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Assay;
 using MIRONO.Infrastructure.Interfaces.Services;
@@ -31,6 +32,17 @@ namespace Xfe.View.Design.Tests
             Assert.Equal(0, _program.OnUi(() => { step2.BackCommand.Execute(null); return frame.SelectedTab; }));
 
             Assert.False(frame.SaveAssayAsTemplateCommand.CanExecute(null));
+        }
+
+        [Fact]
+        public void ClosingTheTabOfAnotherAssayLeavesTheWizardWithItsAssay()
+        {
+            var frame = OpenQCAssay();
+            var step1 = _program.DesignPart<QCAssayStep1ViewModel>();
+
+            _program.Events.GetEvent<AssayCloseEvent>().Publish(new AssayCloseArgs(System.Guid.Empty, "Other.asyt", RibbonTabType.Analyze));
+
+            Assert.Equal(1, _program.OnUi(() => { step1.NextCommand.Execute(null); return frame.SelectedTab; }));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace Xfe.View.Design.ViewModel
             // if current assay is null, don't respond on close event
             if (Assay == null) return;
 
-            // Unlike the QC frame, the assay is detached only when the Design tab header matches
+            // As in the QC frame, the assay is detached only when the Design tab header matches
             // this assay.
             if (args.TabType == RibbonTabType.Design &&
             args.TabHeader == Assay.Name + ".asyt")

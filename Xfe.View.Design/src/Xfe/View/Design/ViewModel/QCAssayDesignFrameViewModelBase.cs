@@ -85,7 +85,7 @@ namespace Xfe.View.Design.ViewModel
 
         /// <summary>
         /// Only a close request for the Analyze tab named "&lt;assay name&gt;.asyt" closes the
-        /// view. The assay is detached whether or not the header matched.
+        /// view and detaches the assay; a close request for another tab leaves both in place.
         /// </summary>
         private void OnCloseAssayRequest(AssayCloseArgs args)
         {
@@ -99,12 +99,12 @@ namespace Xfe.View.Design.ViewModel
             {
                 // close the tab
                 ExecuteCloseTabView(args);
-            }
 
-            // unassigne design view from assay if tab close event is
-            // successful or user selects 'no' when prompted about
-            // changes in the assay
-            Assay = null;
+                // unassigne design view from assay if tab close event is
+                // successful or user selects 'no' when prompted about
+                // changes in the assay
+                Assay = null;
+            }
         }
 
         /// <summary>
