@@ -150,10 +150,10 @@ namespace Xfe.Services.Dialog
                 }
             }
 
-            // Whenever any destination is available, OK is enabled and the negative button is
-            // hidden, whatever formats are selected. With none available, the user can only leave
-            // through the negative button.
-            if (USBEnabled || NetwrokEnabled)
+            // As in the checkbox handlers, OK is enabled only when a format and a destination are
+            // both selected, and then the negative button is hidden. Until then, the user can only
+            // leave through the negative button.
+            if ((ASYRSelected || XLSXSelected || PZFXSelected) && (USBSelected || NetwrokSelected))
             {
                 NegativeButton.Visibility = Visibility.Hidden;
                 OkButton.IsEnabled = true;
