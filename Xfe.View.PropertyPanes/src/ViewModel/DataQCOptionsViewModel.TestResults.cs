@@ -299,14 +299,12 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
                     payload.AddUnassignmentData(index, -1, assignedOrdinal);
                 }
+            }
 
-                // This check sits inside the loop, so the same growing payload is published again
-                // after every index once it holds any data. Subscribers may see repeated well
-                // indexes.
-                if(payload.WellIndex.Count > 0)
-                {
-                    EventAggregator.GetEvent<AssayWellAssignmentChangedEvent>().Publish(payload);
-                }
+            // Published once, after the loop, with every well that was unassigned.
+            if(payload.WellIndex.Count > 0)
+            {
+                EventAggregator.GetEvent<AssayWellAssignmentChangedEvent>().Publish(payload);
             }
         }
 

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using CommonServiceLocator;
+using DataQCTestBase;
+using Microsoft.Practices.Prism.Events;
+using Microsoft.Practices.Prism.MefExtensions;
+using MIRONO.Client.Domain.Assay;
+using MIRONO.Infrastructure.Events;
+using MIRONO.Infrastructure.Interfaces;
+using MIRONO.Infrastructure.Interfaces.Services;
+using Xfe.Services.Calculation.Tests;
+using Xfe.View.Base.ViewModel;
+using Xfe.View.PropertyPanes.ViewModel;
+using Xunit;
+
+namespace Xfe.View.PropertyPanes.Tests
+{
+    /// <summary>The data quality pane: wells the user unassigned there leave their groups when the changes are applied.</summary>
+    public class DataQCOptionsTests : IDisposable
+    {
+        private readonly CompositionContainer container = new CompositionContainer();
+        private readonly EventAggregator events = new EventAggregator();
+        private readonly XfeAssay assay = TestAssay.Make();
+        private readonly DataQCOptionsViewModel pane;
+        private readonly List<AssayWellAssignmentChangedEventArgs> published = new List<AssayWellAssignmentChangedEventArgs>();
+
+        public DataQCOptionsTests()
+        {
+            Xfe.Tests.Shared.MonoWpfTypes.Register();
+            var batch = new CompositionBatch();
+            batch.AddExportedValue<IEventAggregator>(events);
+            batch.AddExportedValue<IDataQCTestServiceProviderInterface>(new DataQCTestServiceProvider());
+            container.Compose(batch);
+            ServiceLocator.SetLocatorProvider(() => new MefServiceLocatorAdapter(container));
+
+            events.GetEvent<AssayWellAssignmentChangedEvent>().Subscribe(published.Add);
+
+            pane = new DataQCOptionsViewModel { Assay = assay };
+            foreach (var well in assay.Plate.Wells)
+                pane.DataQCWells.Add(new DataQCWellViewModel(well, 1, 3));
+        }
+
+        public void Dispose()
+        {
+            container.Dispose();
+        }
+
+        [Fact]
+        public void UnassigningTwoGroupedWellsPublishesEachWellOnce()
+        {
+            pane.DataQCWells[1].IsUnselected = true;
+            pane.DataQCWells[2].IsUnselected = true;
+
+            pane.UnassignWells();
+
+            Assert.Single(published);
+            Assert.Equal(new[] { 1, 2 }, published[0].WellIndex);
+            Assert.Null(assay.Plate.Wells[1].ParentGroup);
+            Assert.Null(assay.Plate.Wells[2].ParentGroup);
+        }
+    }
+}
