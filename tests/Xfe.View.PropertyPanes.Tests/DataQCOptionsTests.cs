@@ -60,5 +60,16 @@ namespace Xfe.View.PropertyPanes.Tests
             Assert.Null(assay.Plate.Wells[1].ParentGroup);
             Assert.Null(assay.Plate.Wells[2].ParentGroup);
         }
+
+        [Fact]
+        public void AnUnassignedWellIsReportedAsMovedFromItsGroupToNone()
+        {
+            pane.DataQCWells[2].IsUnselected = true;
+
+            pane.UnassignWells();
+
+            Assert.Equal(new[] { 2 }, published[0].PreviousGroupOrdinal);
+            Assert.Equal(new[] { -1 }, published[0].GroupOrdinal);
+        }
     }
 }

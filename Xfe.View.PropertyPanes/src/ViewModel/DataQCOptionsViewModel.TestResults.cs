@@ -297,7 +297,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     int assignedOrdinal = Assay.Plate.Wells[index].ParentGroup.Ordinal;
                     Assay.Plate.Wells[index].ParentGroup = null;
 
-                    payload.AddUnassignmentData(index, -1, assignedOrdinal);
+                    payload.AddUnassignmentData(index, assignedOrdinal, -1);
                 }
             }
 
