@@ -160,7 +160,7 @@ namespace CalibrationQCTest
                     }
                 }
             }
-            CompleteTest(MIRONO.Infrastructure.Diagnostics.TestResult.Error);
+            CompleteTest(NumErrorWellsNotIgnored == 0 ? MIRONO.Infrastructure.Diagnostics.TestResult.Passed : MIRONO.Infrastructure.Diagnostics.TestResult.Error);
         }
 
         public override System.Collections.Generic.List<string> GetWellSubTestErrorDetails( string SubTestName, int WellIndex, MIRONO.Infrastructure.Interfaces.Services.IDataQCTestResult testResults = null)

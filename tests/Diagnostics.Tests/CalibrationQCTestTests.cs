@@ -49,6 +49,20 @@ namespace Diagnostics.Tests
         }
 
         [Fact]
+        public void Run_PassesWhenEveryWellPassedItsCalibration()
+        {
+            var harness = new DataQCHarness();
+            var test = harness.Compose<CalibrationQCTest.CalibrationQCTest>();
+            XfeAssay assay = DataQCHarness.Assay(2, 2, 2, 2, 1, 0);
+            var good = CalibrationQuality.Good;
+            assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["O2"] = Statuses(good, good, good, good);
+            assay.AssayDataSet.AnalyteCalibrationsByAnalyteName["pH"] = Statuses(good, good, good, good);
+
+            Assert.Equal(DataQCTestStatusChangeEventType.Finished, harness.Run(test, assay, new DataQCCalculator { Assay = assay }));
+            Assert.Equal(0, test.NumBadWells);
+        }
+
+        [Fact]
         public void InitializeTest_RefusesAnAssayRunAwayFromTheCalibrationConditions()
         {
             var test = new DataQCHarness().Compose<CalibrationQCTest.CalibrationQCTest>();
