@@ -259,7 +259,7 @@ namespace OCRQCTest
                     }
                 } // end loop for rates
             } // end loop for groups
-            CompleteTest(TestResult.Invalid, "OCR QC");
+            CompleteTest(NumErrorWellsNotIgnored == 0 ? TestResult.Passed : TestResult.Invalid, "OCR QC");
         } // end DoTest
 
 

@@ -31,7 +31,7 @@ namespace Diagnostics.Tests
             });
             QCData.Rates(calculator, new[] { 0.0, 0, 40, 41, 39, 42.5 });
 
-            // The test reports every run it went through as Invalid, which the data-QC base sends as an error.
+            // A run that flags a well is reported as Invalid, which the data-QC base sends as an error.
             Assert.Equal(DataQCTestStatusChangeEventType.Error, harness.Run(test, assay, calculator));
             Assert.Equal(TestResult.Invalid, test.GlobalTestResult);
 
@@ -42,6 +42,20 @@ namespace Diagnostics.Tests
                 test.GetWellSubTestErrorDetails(Ocr.OUTLIER_SUBTEST, "OCR", 5));
             Assert.Equal(new List<int> { 1 }, test.GetWellSubTestMeasErrorList(Ocr.OUTLIER_SUBTEST, "OCR", 5));
             Assert.Equal(new[] { 0.0, 0, 0 }, test.GetDataFromTest(2, 5, "O2", Ocr.OUTLIER_SUBTEST)[5].Select(p => p.DataConfidence));
+        }
+
+        [Fact]
+        public void Run_PassesWhenNoWellsOxygenCurveHasAnotherShape()
+        {
+            XfeAssay assay = QCData.Ticks(DataQCHarness.Assay(2, 3, 1, 1, 2, 2, 2, 2), 1, 3);
+            var calculator = QCData.Levels(assay, new Dictionary<int, double[]>
+            {
+                { 2, new[] { 150.0, 140, 130 } }, { 3, new[] { 155.0, 145, 135 } }, { 4, new[] { 148.0, 138, 128 } }, { 5, new[] { 152.0, 142, 132 } }
+            });
+            QCData.Rates(calculator, new[] { 0.0, 0, 40, 41, 39, 40.5 });
+
+            Assert.Equal(DataQCTestStatusChangeEventType.Finished, harness.Run(test, assay, calculator));
+            Assert.Equal(0, test.NumBadWells);
         }
 
         [Fact]
