@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Controller.XFe_96Sim;
+using Microsoft.Practices.Prism.Events;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Protocol;
@@ -63,6 +65,22 @@ namespace Controllers.Tests
                 controller.DoStripCartridge(false, false);
                 Assert.Equal(XFEStripCartridgeResultType.Success, controller.LastStripCartridgeResult);
                 Assert.False(controller.CartridgeDetected);
+            }
+        }
+
+        [Fact]
+        public void ACancelledPlateLoadLeavesNoPlateOnTheTray()
+        {
+            using (var analyzer = new SimulatedAnalyzer().Connected())
+            {
+                var controller = analyzer.Controller;
+                controller.CurrentAssay = analyzer.Manager.CurrentInstrument.CreateAssay();
+                // The user presses Cancel when asked to place the plate, a moment after it shows.
+                analyzer.Events.GetEvent<ClientAttentionRequestedEvent_BG>().Subscribe(e => { Thread.Sleep(500); controller.ContinueAction(true); }, ThreadOption.BackgroundThread, true,
+                    e => e.ClientAttentionRequest == ClientAttentionRequest.PROMPT_USER_ACTION_2);
+
+                Assert.True(controller.DoLoadPlate(false));
+                Assert.False(controller.PlateOnTray);
             }
         }
 

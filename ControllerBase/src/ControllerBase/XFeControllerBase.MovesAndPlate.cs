@@ -590,13 +590,11 @@ namespace ControllerBase
                             if (!cancelled)
                             {
                                 EndAction(true, -1);
+                                PlateOnTray = true;
                             }
                         }
                     }
                 }
-                // PlateOnTray is set even when the load was cancelled or failed after
-                // PreLoadPlateOperation.
-                PlateOnTray = true;
 
             }
             catch (Exception ex)
