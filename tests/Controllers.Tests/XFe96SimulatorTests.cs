@@ -85,6 +85,20 @@ namespace Controllers.Tests
         }
 
         [Fact]
+        public void EquilibrateEndsTheActionItStarted()
+        {
+            using (var analyzer = new SimulatedAnalyzer().Connected())
+            {
+                var statuses = new List<SystemStatusChangeEventType>();
+                analyzer.Events.GetEvent<SystemStatusChangeEvent>().Subscribe(e => { lock (statuses) statuses.Add(e.Status); }, true);
+
+                ((ControllerBase.XFeControllerBase)analyzer.Controller).Equilibrate(1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.Zero);
+
+                Assert.Equal(statuses.Count(s => s == SystemStatusChangeEventType.AssayActionStarted), statuses.Count(s => s == SystemStatusChangeEventType.AssayActionEnded));
+            }
+        }
+
+        [Fact]
         public void ReadsAndDecodesTheBarcodes()
         {
             using (var analyzer = new SimulatedAnalyzer().Connected())

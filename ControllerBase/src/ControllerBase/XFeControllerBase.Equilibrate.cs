@@ -471,6 +471,7 @@ namespace ControllerBase
                 }
 
             }
+            this.EndAction(true, -1);
         }
 
         #endregion
