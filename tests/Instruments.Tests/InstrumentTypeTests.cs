@@ -92,6 +92,19 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public void Xfe96AndXfe96hFixDefaultsKeepAStoredInjectionOpenTime()
+        {
+            _program.Settings.Values["InjectionOpenTimeInMilliseconds96"] = "300";
+            _program.Settings.Values["InjectionOpenTimeInMilliseconds96h"] = "300";
+
+            Assert.True(_program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe96.Xfe96InstrumentConfiguration>().Single().FixDefaults(_program.Settings));
+            Assert.True(_program.All<IConfigurationServicePart>().OfType<Xfe.Instruments.Xfe96h.XfeInstrumentConfiguration>().Single().FixDefaults(_program.Settings));
+
+            Assert.Equal("300", _program.Settings.Values["InjectionOpenTimeInMilliseconds96"]);
+            Assert.Equal("300", _program.Settings.Values["InjectionOpenTimeInMilliseconds96h"]);
+        }
+
+        [Fact]
         public void Xfe24PhAssayHasItsHypoxiaGroupAndSulfiteInEveryPort()
         {
             _program.StoreProtocolDefaults("24Ph", 3, 180, 0, 180);

@@ -297,16 +297,14 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     int assignedOrdinal = Assay.Plate.Wells[index].ParentGroup.Ordinal;
                     Assay.Plate.Wells[index].ParentGroup = null;
 
-                    payload.AddUnassignmentData(index, -1, assignedOrdinal);
+                    payload.AddUnassignmentData(index, assignedOrdinal, -1);
                 }
+            }
 
-                // This check sits inside the loop, so the same growing payload is published again
-                // after every index once it holds any data. Subscribers may see repeated well
-                // indexes.
-                if(payload.WellIndex.Count > 0)
-                {
-                    EventAggregator.GetEvent<AssayWellAssignmentChangedEvent>().Publish(payload);
-                }
+            // Published once, after the loop, with every well that was unassigned.
+            if(payload.WellIndex.Count > 0)
+            {
+                EventAggregator.GetEvent<AssayWellAssignmentChangedEvent>().Publish(payload);
             }
         }
 
