@@ -19,8 +19,11 @@ namespace DataQCTestBase
 {
     public class DataQCCalculator : IDisposable, IDataQCCalculator
     {
+        private readonly CalculatorReplies replies;
+
         public DataQCCalculator()
         {
+            replies = new CalculatorReplies(() => CalculationSynchronizer, synchronizer => CalculationSynchronizer = synchronizer);
             CalculationSynchronizer = null;
             DoBackgroundCorrection= true;
             ErrorType = ErrorType.None;
@@ -414,8 +417,8 @@ namespace DataQCTestBase
             // loaded.
             if (Assay.HasRun())
             {
-                // Each request below gets an event of its own through Awaited, so a signal left
-                // over from an earlier late callback cannot end the first wait early.
+                // Each request below gets an event of its own through replies.Awaited, so a signal
+                // left over from an earlier late callback cannot end the first wait early.
                 if (CalculationSynchronizer == null)
                 {
                     CalculationSynchronizer = new AutoResetEvent(false);
@@ -506,12 +509,12 @@ namespace DataQCTestBase
                 // exception is passed to ExceptionHelper instead of filling levels.
                 LoadLevelData();     //Load level data before rate data so default well index is correct
 
-                O2calcservice.GetData(Awaited(OnLevelData));
+                O2calcservice.GetData(replies.Awaited(OnLevelData));
 
                 // Each GetData call is followed by a wait for its reply, so the calculators run one
                 // at a time. A callback that arrives after its wait has timed out is dropped, so it
                 // cannot release the next wait before that wait's own data arrives.
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     Wehaveo2leveldata = false;
                 }
@@ -520,8 +523,8 @@ namespace DataQCTestBase
                     Wehaveo2leveldata = true;
                 }
 
-                Phcalcservice.GetData(Awaited(OnLevelData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Phcalcservice.GetData(replies.Awaited(OnLevelData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavepHleveldata = false;
                 }
@@ -530,8 +533,8 @@ namespace DataQCTestBase
                     WehavepHleveldata = true;
                 }
 
-                Ocrcalcservice.GetData(Awaited(OnRateData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrcalcservice.GetData(replies.Awaited(OnRateData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -540,9 +543,9 @@ namespace DataQCTestBase
                     WehaveOCRratedata = true;
                 }
 
-                Ecarcalcservice.GetData(Awaited(OnRateData));
+                Ecarcalcservice.GetData(replies.Awaited(OnRateData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -552,11 +555,11 @@ namespace DataQCTestBase
                 }
 
                 WehavePPRratedata = false;
-                Percalcservice.GetData(Awaited(OnRateData));
+                Percalcservice.GetData(replies.Awaited(OnRateData));
 
                 // The proton efflux wait is allowed 50 times the normal timeout, 3000 × 50 =
                 // 150000 ms. WehavePERratedata follows the wait result.
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS*50))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS*50))
                 {
                     WehavePERratedata = false;
                 }
@@ -565,8 +568,8 @@ namespace DataQCTestBase
                     WehavePERratedata = true;
                 }
 
-                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrgroupcalcservice.GetData(replies.Awaited(OnGroupData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -575,9 +578,9 @@ namespace DataQCTestBase
                     WehaveOCRgroupratedata = true;
                 }
 
-                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
+                Ecargroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -587,10 +590,10 @@ namespace DataQCTestBase
                 }
 
                 WehavePPRgroupratedata = false;
-                Pergroupcalcservice.GetData(Awaited(OnGroupData));
+                Pergroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
                 // WehavePERgroupratedata follows the wait result.
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERgroupratedata = false;
                 }
@@ -722,9 +725,9 @@ namespace DataQCTestBase
                     Ocrcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ocrcalcservice.GetData(Awaited(OnRateData));
+                Ocrcalcservice.GetData(replies.Awaited(OnRateData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -753,8 +756,8 @@ namespace DataQCTestBase
                 }
 
 
-                Ecarcalcservice.GetData(Awaited(OnRateData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(replies.Awaited(OnRateData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -787,9 +790,9 @@ namespace DataQCTestBase
                     WehavePPRratedata = false;
                 }
 
-                Percalcservice.GetData(Awaited(OnRateData));
+                Percalcservice.GetData(replies.Awaited(OnRateData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERratedata = false;
                 }
@@ -815,9 +818,9 @@ namespace DataQCTestBase
                     Ocrgroupcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
+                Ocrgroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -836,9 +839,9 @@ namespace DataQCTestBase
                     Ecargroupcalcservice.SetBaseLineRates(BaselineRates);
                 }
 
-                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
+                Ecargroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -860,9 +863,9 @@ namespace DataQCTestBase
                 // The PPR group flag is always false. As in ConfigureService, the PER group flag
                 // follows the wait result.
                 WehavePPRgroupratedata = false;
-                Pergroupcalcservice.GetData(Awaited(OnGroupData));
+                Pergroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavePERgroupratedata = false;
                 }
@@ -910,51 +913,6 @@ namespace DataQCTestBase
             else
             {
                 CalculationSynchronizer.Set();
-            }
-        }
-
-        private readonly object replylock = new object();
-
-        /// <summary>
-        /// Gives the request about to be made an event of its own and returns the callback to hand
-        /// to GetData. A reply is handled only while its request is the one waited for, so a reply
-        /// that comes after its wait timed out neither releases a later wait nor writes into the
-        /// data of a later one.
-        /// </summary>
-        private Action<ICalculatedData, Exception> Awaited(Action<ICalculatedData, Exception> callback)
-        {
-            AutoResetEvent synchronizer;
-            lock (replylock)
-            {
-                synchronizer = CalculationSynchronizer = new AutoResetEvent(false);
-            }
-            return (calcedData, ex) =>
-            {
-                lock (replylock)
-                {
-                    if (CalculationSynchronizer == synchronizer)
-                    {
-                        callback(calcedData, ex);
-                    }
-                }
-            };
-        }
-
-        /// <summary>
-        /// Waits for the reply to the last request. On a timeout the request is given up, so a
-        /// later reply to it is dropped; one handled just before the timeout still counts.
-        /// </summary>
-        private bool WaitForReply(int timeout)
-        {
-            AutoResetEvent synchronizer = CalculationSynchronizer;
-            if (synchronizer.WaitOne(timeout))
-            {
-                return true;
-            }
-            lock (replylock)
-            {
-                CalculationSynchronizer = new AutoResetEvent(false);
-                return synchronizer.WaitOne(0);
             }
         }
 

@@ -157,6 +157,13 @@ namespace XfeExportService
             set { _groupData = value; }
         }
 
+        private readonly CalculatorReplies replies;
+
+        public XfeExportService()
+        {
+            replies = new CalculatorReplies(() => CalculationSynchronizer, synchronizer => CalculationSynchronizer = synchronizer);
+        }
+
         private AutoResetEvent _calculationSynchronizer;
         public AutoResetEvent CalculationSynchronizer
         {
@@ -914,10 +921,10 @@ namespace XfeExportService
 
                 LoadLevelData();
 
-                O2calcservice.GetData(Awaited(OnLevelData));
-                // Each request gets an event of its own through Awaited; a reply that comes after
-                // its wait timed out is dropped, so it cannot release the next wait early.
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                O2calcservice.GetData(replies.Awaited(OnLevelData));
+                // Each request gets an event of its own through replies.Awaited; a reply that comes
+                // after its wait timed out is dropped, so it cannot release the next wait early.
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     Wehaveo2leveldata = false;
                 }
@@ -926,8 +933,8 @@ namespace XfeExportService
                     Wehaveo2leveldata = true;
                 }
 
-                Phcalcservice.GetData(Awaited(OnLevelData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Phcalcservice.GetData(replies.Awaited(OnLevelData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehavepHleveldata = false;
                 }
@@ -936,8 +943,8 @@ namespace XfeExportService
                     WehavepHleveldata = true;
                 }
 
-                Ocrcalcservice.GetData(Awaited(OnRateData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ocrcalcservice.GetData(replies.Awaited(OnRateData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -946,8 +953,8 @@ namespace XfeExportService
                     WehaveOCRratedata = true;
                 }
 
-                Ecarcalcservice.GetData(Awaited(OnRateData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(replies.Awaited(OnRateData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -961,10 +968,10 @@ namespace XfeExportService
                 WehavePPRratedata = false;
                 if (Percalcservice != null)
                 {
-                    Percalcservice.GetData(Awaited(OnRateData));
+                    Percalcservice.GetData(replies.Awaited(OnRateData));
                     // PER gets fifty times the normal timeout, which is 1,500,000 ms or 25 minutes
                     // with the 30000 ms default.
-                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS * 50))
+                    if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS * 50))
                     {
                         WehavePERratedata = false;
                     }
@@ -986,9 +993,9 @@ namespace XfeExportService
                     WehavePPRratedata = false;
                 }
 
-                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
+                Ocrgroupcalcservice.GetData(replies.Awaited(OnGroupData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -997,8 +1004,8 @@ namespace XfeExportService
                     WehaveOCRgroupratedata = true;
                 }
 
-                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecargroupcalcservice.GetData(replies.Awaited(OnGroupData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -1010,8 +1017,8 @@ namespace XfeExportService
                 WehavePPRgroupratedata = false;
                 if (Pergroupcalcservice != null)
                 {
-                    Pergroupcalcservice.GetData(Awaited(OnGroupData));
-                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Pergroupcalcservice.GetData(replies.Awaited(OnGroupData));
+                    if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERgroupratedata = false;
                     }
@@ -1157,9 +1164,9 @@ namespace XfeExportService
                     Ocrcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ocrcalcservice.GetData(Awaited(OnRateData));
+                Ocrcalcservice.GetData(replies.Awaited(OnRateData));
 
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRratedata = false;
                 }
@@ -1185,8 +1192,8 @@ namespace XfeExportService
                     Ecarcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ecarcalcservice.GetData(Awaited(OnRateData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecarcalcservice.GetData(replies.Awaited(OnRateData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARratedata = false;
                 }
@@ -1218,8 +1225,8 @@ namespace XfeExportService
                 }
                 if (Percalcservice != null)
                 {
-                    Percalcservice.GetData(Awaited(OnRateData));
-                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Percalcservice.GetData(replies.Awaited(OnRateData));
+                    if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERratedata = false;
                     }
@@ -1249,9 +1256,9 @@ namespace XfeExportService
                     Ocrgroupcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ocrgroupcalcservice.GetData(Awaited(OnGroupData));
+                Ocrgroupcalcservice.GetData(replies.Awaited(OnGroupData));
                
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveOCRgroupratedata = false;
                 }
@@ -1270,8 +1277,8 @@ namespace XfeExportService
                     Ecargroupcalcservice.BaselineMode = BaselineMode;
                 }
 
-                Ecargroupcalcservice.GetData(Awaited(OnGroupData));
-                if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                Ecargroupcalcservice.GetData(replies.Awaited(OnGroupData));
+                if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                 {
                     WehaveECARgroupratedata = false;
                 }
@@ -1294,8 +1301,8 @@ namespace XfeExportService
                 WehavePPRgroupratedata = false;
                 if (Pergroupcalcservice != null)
                 {
-                    Pergroupcalcservice.GetData(Awaited(OnGroupData));
-                    if (!WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
+                    Pergroupcalcservice.GetData(replies.Awaited(OnGroupData));
+                    if (!replies.WaitForReply(CALCULATOR_SERVICE_TIMEOUT_MS))
                     {
                         WehavePERgroupratedata = false;
                     }
@@ -1516,51 +1523,6 @@ namespace XfeExportService
         }
 
         #region Calculation Synchronization Handlers
-
-        private readonly object replylock = new object();
-
-        /// <summary>
-        /// Gives the request about to be made an event of its own and returns the callback to hand
-        /// to GetData. A reply is handled only while its request is the one waited for, so a reply
-        /// that comes after its wait timed out neither releases a later wait nor writes into the
-        /// data being exported.
-        /// </summary>
-        private Action<ICalculatedData, Exception> Awaited(Action<ICalculatedData, Exception> callback)
-        {
-            AutoResetEvent synchronizer;
-            lock (replylock)
-            {
-                synchronizer = CalculationSynchronizer = new AutoResetEvent(false);
-            }
-            return (calcedData, ex) =>
-            {
-                lock (replylock)
-                {
-                    if (CalculationSynchronizer == synchronizer)
-                    {
-                        callback(calcedData, ex);
-                    }
-                }
-            };
-        }
-
-        /// <summary>
-        /// Waits for the reply to the last request. On a timeout the request is given up, so a
-        /// later reply to it is dropped; one handled just before the timeout still counts.
-        /// </summary>
-        private bool WaitForReply(int timeout)
-        {
-            AutoResetEvent synchronizer = CalculationSynchronizer;
-            if (synchronizer.WaitOne(timeout))
-            {
-                return true;
-            }
-            lock (replylock)
-            {
-                CalculationSynchronizer = new AutoResetEvent(false);
-                return synchronizer.WaitOne(0);
-            }
-        }
 
         private void GetRateData(Dictionary<int, List<IDataPoint>> data, CalculationType calculationType)
         {
