@@ -370,10 +370,7 @@ namespace InjectionQCTest
             foreach (var detail in res[WellIndex].QCResults)
             {
                 var wellData = detail.Value;
-                // Warning measurement numbers are RateOrTick plus one, while
-                // GetWellSubTestMeasErrorList returns RateOrTick unchanged, so the two lists use
-                // different numbering for the same cycle.
-                int rate = detail.Value.RateOrTick + 1;
+                int rate = detail.Value.RateOrTick;
                 double confidence = detail.Value.Confidence;
 
                 if(confidence > 0.0 && confidence < 1.0)

@@ -79,6 +79,7 @@ namespace Diagnostics.Tests
             Assert.Equal(0.5 - 21.0 / 101, test.Results.GetWellValue(Failure, 6), 9);
             Assert.Equal(1, test.Results.GetWellConfidence(Failure, 10, 4));
             Assert.Equal(new List<int> { 4 }, test.GetWellSubTestMeasErrorList(Failure, 5));
+            Assert.Equal(new List<int> { 4 }, test.GetWellSubTestMeasWarningList(Failure, 6));
             Assert.Equal(new List<string> { "OCR data in measurement cycle 4 indicates an injection failure when compared to rate data from other wells in this group for the same measurement cycle." },
                 test.GetWellSubTestErrorDetails(Failure, 5));
 
