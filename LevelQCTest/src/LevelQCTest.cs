@@ -480,7 +480,7 @@ namespace LevelQCTest
                             // failed.
                             for (int i = totalTickIndex; i <= endTickIndex; ++i)
                             {
-                                double conf2 = Results.GetWellConfidence(testName, wellNum, i);
+                                double conf2 = (results ?? Results).GetWellConfidence(testName, wellNum, i);
                                 if (conf2 < conf)
                                     conf = conf2;
                             }

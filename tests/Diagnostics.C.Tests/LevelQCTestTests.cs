@@ -57,6 +57,8 @@ namespace Diagnostics.Tests
         public void StoredResults_AreDescribedAndChartedUnderTheirSubtestNames()
         {
             harness.Run(test, assay, calculator);
+            var earlier = new DataQCTestResult();
+            test.Results.CopyResults(earlier);
             // A2 at its last tick, under the extreme minimum of 40 mmHg.
             test.SetTestValue(Level.LOWLEVEL_SUBTEST, "O2", 1, 2, 35.5, 0);
 
@@ -64,6 +66,9 @@ namespace Diagnostics.Tests
                 test.GetWellSubTestErrorDetails(Level.LOWLEVEL_SUBTEST, "O2", 1));
             Assert.Equal(new List<int> { 1 }, test.GetWellSubTestMeasErrorList(Level.LOWLEVEL_SUBTEST, "O2", 1));
             Assert.Equal(new[] { 1.0, 1, 0 }, test.GetDataFromTest(2, 1, "O2", Level.LOWLEVEL_SUBTEST)[1].Select(p => p.DataConfidence));
+            // A2's rate takes the failed tick's confidence, and from results handed in, theirs.
+            Assert.Equal(0, test.GetDataFromTest(2, 1, "OCR", Level.LOWLEVEL_SUBTEST)[1].Single().DataConfidence);
+            Assert.Equal(1, test.GetDataFromTest(2, 1, "OCR", Level.LOWLEVEL_SUBTEST, earlier)[1].Single().DataConfidence);
             Assert.Equal(1, test.NumBadWells);
 
             test.SetTestValue(Level.FIRSTTICKRANGE_SUBTEST, "pH", 2, 0, 6.8, 0);
