@@ -316,10 +316,10 @@ namespace MIRONO.Infrastructure.Behaviors
                         scrollViewer.ScrollToLeftEnd();
                         e.Handled = true;
                     }
-                    else
+                    else if (tp.Position.X < _touchStart.Position.X
+                     && Math.Abs(tp.Position.Y - _touchStart.Position.Y) < AngleBuffer)
                     {
-                        // Reached by any horizontal move that is not rightward with drift under
-                        // AngleBuffer, so no extra threshold applies.
+                        // A move with drift of AngleBuffer or more flicks neither way.
                         TraceHelper.WriteDebug("OnTouchUp; Flick Right");
                         scrollViewer.ScrollToRightEnd();
                         e.Handled = true;
@@ -334,7 +334,8 @@ namespace MIRONO.Infrastructure.Behaviors
                         scrollViewer.ScrollToTop();
                         e.Handled = true;
                     }
-                    else
+                    else if (tp.Position.Y < _touchStart.Position.Y
+                        && Math.Abs(tp.Position.X - _touchStart.Position.X) < AngleBuffer)
                     {
                         TraceHelper.WriteDebug("OnTouchUp; Flick down");
                         scrollViewer.ScrollToBottom();
