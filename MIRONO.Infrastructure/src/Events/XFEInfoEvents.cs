@@ -68,7 +68,7 @@ namespace MIRONO.Infrastructure.Events
 	{
 	}
 
-    public class AuditLogEvent : CompositePresentationEvent<AuditLogEvent>
+    public class AuditLogEvent : CompositePresentationEvent<MIRONO.Infrastructure.Diagnostics.AuditLogEntry>
     {
     }
 
