@@ -178,7 +178,7 @@ namespace MIRONO.Infrastructure.Events
     /// <summary>
     /// In30Minutes is 0, so default(RebootRequestType) means In30Minutes, not Now.
     /// </summary>
-    public enum RebootRequestType { In30Minutes, AfterAssay, Tomorrow, InOneWeek, Now, SnoozeSixHours = 5, AssayEnd = AfterAssay, RebootNow = Now, Snooze24Hours = Tomorrow, SnoozeOneWeek = InOneWeek }
+    public enum RebootRequestType { In30Minutes, AfterAssay, Tomorrow, InOneWeek, Now, SnoozeSixHours = In30Minutes, AssayEnd = AfterAssay, RebootNow = Now, Snooze24Hours = Tomorrow, SnoozeOneWeek = InOneWeek }
 
     public enum DriveEventType { Added, Removed, Arrived = Added, DeviceConnected = Added, DeviceDisconnected = Removed, DriveAdded = Added, Inserted = Added };
 

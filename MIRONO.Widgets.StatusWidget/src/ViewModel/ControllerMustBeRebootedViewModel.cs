@@ -25,7 +25,7 @@ namespace MIRONO.Widgets.StatusWidget.ViewModel
         {
             { "Reboot now", RebootRequestType.RebootNow },
             { "Remind me after the assay", RebootRequestType.AssayEnd },
-            { "Remind me in six hours", RebootRequestType.SnoozeSixHours },
+            { "Remind me in 30 minutes", RebootRequestType.SnoozeSixHours },
             { "Remind me in 24 hours", RebootRequestType.Snooze24Hours },
             { "Remind me in one week", RebootRequestType.SnoozeOneWeek }
         };
