@@ -393,10 +393,20 @@ namespace Xfe.Services.Export.Exporters
                 var type = string.IsNullOrWhiteSpace(Service.Assay.PlateBarcode) || Service.Assay.PlateBarcode.Length < 1 ? "" : Service.Assay.PlateBarcode.Substring(0, 1);
                 var kVol = Service.Assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
                 // A kVol of zero or below in the plate data is replaced by the value looked up
-                // from the plate type. The exported number is therefore always the one actually
-                // used, never the stored non-positive value.
+                // from the plate type, or by the calculation's default 1.41 when the lookup fails.
+                // The exported number is therefore always the one actually used, never the stored
+                // non-positive value.
                 if(kVol <= 0)
-                    kVol =  PlateService.KVolumeFromPlateType(type);
+                {
+                    try
+                    {
+                        kVol =  PlateService.KVolumeFromPlateType(type);
+                    }
+                    catch
+                    {
+                        kVol = 1.41;
+                    }
+                }
                 Xlsxwrapper.SetValue(reportSummarySheet.SheetName, MIRONO.Infrastructure.OpenXMLUtil.ColumnNumberToLabel(startCol + 1), uint.Parse(StartRow.ToString()), kVol, StyleMap["NUMBER_STYLE"]);
                 StartRow++;
             }
