@@ -523,8 +523,8 @@ namespace Agilent.MassSpectrometry.Compliance
                 // Declare the folder where the report will be exported.
                 string filePath = Path.Combine(dlg.TxtFolder.Text, dlg.TxtFileName.Text);
 
-                // Use a temporary file for the XPS output.
-                string tempXPSFile = Path.Combine(dlg.TxtFolder.Text, "export.xps");
+                // Use a temporary file, under a name of its own, for the XPS output.
+                string tempXPSFile = Path.Combine(dlg.TxtFolder.Text, Path.GetRandomFileName());
 
                 // Set the extension of the filename in case the user didn't
                 if (string.IsNullOrEmpty(Path.GetExtension(filePath)) || !string.Equals(Path.GetExtension(filePath), ".pdf"))
@@ -532,9 +532,9 @@ namespace Agilent.MassSpectrometry.Compliance
 
                 try
                 {
-                    // Open the file or create it if it doesn't exist.
+                    // Create the file; an existing file of that name is never opened.
                     // Be sure to delete the temp file when finished.
-                    using (var stream = new FileStream(tempXPSFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose))
+                    using (var stream = new FileStream(tempXPSFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose))
                     {
                         // The same stream is written as XPS and then reopened for reading by the
                         // converter. Only the PDF remains on disk afterwards.
