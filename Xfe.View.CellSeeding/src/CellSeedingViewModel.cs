@@ -644,7 +644,7 @@ namespace Xfe.View.CellSeeding
                 // Set the current format to Excel 2007 XLSX format
                 workbook.SetCurrentFormat(WorkbookFormat.Excel2007);
 
-                ExportData(sheet, SelectedDataType.Description, _optionsOcrDialog.GraphTitle, CellSeedingData);
+                ExportData(sheet, _optionsOcrDialog.GraphTitle, _optionsEcarDialog.GraphTitle, CellSeedingData);
 
                 // Save the document
                 workbook.Save(path);
@@ -798,6 +798,10 @@ namespace Xfe.View.CellSeeding
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).Value = seriesPoint.CellLine;
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
+                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCR;
+                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCRSD;
+                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.ECAR;
+                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).Value = seriesPoint.ECARSD;
                     headerRows++;
                 }
             }
@@ -805,6 +809,13 @@ namespace Xfe.View.CellSeeding
             {
                 foreach (var seriesPoint in data)
                 {
+                    // Otherwise the first column holds the seeding density, the x of both charts.
+                    int currColIndex = 2;
+                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).Value = seriesPoint.Density;
+                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCR;
+                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCRSD;
+                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.ECAR;
+                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).Value = seriesPoint.ECARSD;
                     headerRows++;
                 }
             }

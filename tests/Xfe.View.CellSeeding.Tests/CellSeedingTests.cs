@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Infragistics.Documents.Excel;
 using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Groups;
@@ -128,6 +129,25 @@ namespace Xfe.View.CellSeeding.Tests
                 Assert.Contains("Background Correction: On", texts); // {_BackgroundCorrection}, from the base view
                 Assert.DoesNotContain(texts, t => t.Contains("{"));
             }
+        }
+
+        [Fact]
+        public void TheExportedGraphDataHoldsEachSeededGroupsDensityAndRates()
+        {
+            CellSeedingViewModel vm = Open().VM;
+            Worksheet sheet = new Workbook().Worksheets.Add("Y1 Data");
+            CellSeedingRateData seeded = vm.CellSeedingData.Single();
+
+            // The export's own start is a WPF print header, so the sheet is filled as it fills it.
+            typeof(CellSeedingViewModel).GetMethod("ExportData", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(vm, new object[] { sheet, "OCR", "ECAR", vm.CellSeedingData });
+
+            // Titles on row 6, "Value" and the error type on row 7, the sample group on row 8.
+            Assert.Equal(20000.0, sheet.GetCell("A8").Value);
+            Assert.Equal(seeded.OCR, sheet.GetCell("B8").Value);
+            Assert.Equal(seeded.OCRSD, sheet.GetCell("C8").Value);
+            Assert.Equal(30, (double)sheet.GetCell("D8").Value, 9);
+            Assert.Equal(seeded.ECARSD, sheet.GetCell("E8").Value);
         }
     }
 }
