@@ -94,6 +94,20 @@ namespace Xfe.Services.Calculation.Tests
         }
 
         [Fact]
+        public void ProtonEffluxWithoutAKVolumeOrPlateServiceUsesTheDefaultKVolume()
+        {
+            XfeAssay assay = TestAssay.Make();
+            var media = new RunningMediaCondition();
+            media.RunningMedia.Add(new XFeMedia { BufferFactor = 2.5m });
+            assay.Groups[1].RunningMediaCondition = media;
+
+            // No KVolume on the plate and no plate service to look it up: ECAR * 2.0 * 2.5 * 1.41.
+            CalculatedData data = Calculation.GetData(Load(assay, CalculationType.Per));
+
+            Assert.Equal(20 * 5 * 1.41, Calculation.Value(data, 0, 2), 9);
+        }
+
+        [Fact]
         public void GroupDataIsTheMeanAndStandardDeviationOfTheGroupsWells()
         {
             ICalculationParameter cp = Load(TestAssay.Make(), CalculationType.Ecar, SourceType.Group);

@@ -347,11 +347,18 @@ namespace ElvaVex
                                     ? "" : assay.PlateBarcode.Substring(0, 1);
 
             var kvol = assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
-            // Unlike the per-rate PER path, this lookup has no fallback, so an exception from the
-            // plate service propagates to the caller.
+            // As in the per-rate PER path, the fixed default 1.41 is used when the plate service
+            // lookup fails.
             if (kvol <= 0)
             {
-                kvol = PlateService.KVolumeFromPlateType(plateType);
+                try
+                {
+                    kvol = PlateService.KVolumeFromPlateType(plateType);
+                }
+                catch
+                {
+                    kvol = 1.41;
+                }
             }
 
             var bufferFactor = LoadBufferFactor(assay);
