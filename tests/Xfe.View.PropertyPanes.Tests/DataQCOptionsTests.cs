@@ -71,5 +71,26 @@ namespace Xfe.View.PropertyPanes.Tests
             Assert.Equal(new[] { 2 }, published[0].PreviousGroupOrdinal);
             Assert.Equal(new[] { -1 }, published[0].GroupOrdinal);
         }
+
+        [Fact]
+        public void AFailedLevelTestIsShownBeforeAnAnalyteIsChosen()
+        {
+            var level = new LevelQCTest.LevelQCTest();
+            var batch = new CompositionBatch();
+            batch.AddExportedValue<IXfeMetricsLogService>(new Xfe.Services.Configuration.XfeMetricsLogService());
+            container.Compose(batch);
+            container.SatisfyImportsOnce(level);
+            level.Calculator = level.CalculatorNoCorr = new DataQCCalculator { Assay = assay };
+            Assert.True(level.InitializeTest(assay));
+            level.SetTestValue(LevelQCTest.LevelQCTest.LOWLEVEL_SUBTEST, "O2", 1, 2, 35.5, 0);
+            pane.TestsList = new List<IDataQCTestInterface> { level };
+            new System.Windows.Application(); // the pane's lists are filled on the thread of the application
+
+            pane.FillTestResults();
+
+            Assert.Null(pane.SelectedAnalyte);
+            Assert.Equal("O2 Low Level Test", pane.SubErrorTitle);
+            Assert.True(pane.DisplayAverageWellGroupLegend);
+        }
     }
 }

@@ -569,11 +569,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
             }
             else if (testName == "Injection Test")
             {
-                if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.Acidity)
+                if (SelectedAnalyte?.CalculationType == CalculationType.Oxygen || SelectedAnalyte?.CalculationType == CalculationType.Acidity)
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
+                else if (SelectedAnalyte?.CalculationType == CalculationType.Ocr || SelectedAnalyte?.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }
@@ -591,11 +591,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
             }
             else if (testName == "Level Test" || (testName == "Background Test" && SubTestName != "Calibration"))
             {
-                if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.Acidity)
+                if (SelectedAnalyte?.CalculationType == CalculationType.Oxygen || SelectedAnalyte?.CalculationType == CalculationType.Acidity)
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
+                else if (SelectedAnalyte?.CalculationType == CalculationType.Ocr || SelectedAnalyte?.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }
@@ -606,11 +606,11 @@ namespace Xfe.View.PropertyPanes.ViewModel
             }
             else if (testName == "Rate Test" || testName == "OCR Test")
             {                
-                if (SelectedAnalyte.CalculationType == CalculationType.Oxygen || SelectedAnalyte.CalculationType == CalculationType.Acidity)
+                if (SelectedAnalyte?.CalculationType == CalculationType.Oxygen || SelectedAnalyte?.CalculationType == CalculationType.Acidity)
                 {
                     DisplayMeasurementTickErrorLegend = true;
                 }
-                else if (SelectedAnalyte.CalculationType == CalculationType.Ocr || SelectedAnalyte.CalculationType == CalculationType.Ecar)
+                else if (SelectedAnalyte?.CalculationType == CalculationType.Ocr || SelectedAnalyte?.CalculationType == CalculationType.Ecar)
                 {
                     DisplayMeasurementErrorLegend = true;
                 }

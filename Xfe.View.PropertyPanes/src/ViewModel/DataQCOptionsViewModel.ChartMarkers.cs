@@ -111,7 +111,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                 {
                     // For the background check, only the O2 Data Shift sub-test has limits. Any
                     // other sub-test or analyte adds nothing, though the strips are still cleared.
-                    if(SubTestName == "Data Shift" && SelectedAnalyte.Name == "O2")
+                    if(SubTestName == "Data Shift" && SelectedAnalyte?.Name == "O2")
                     {
                         // The limits are centre ± tolerance taken from parameters 2 and 4. For
                         // example, 100 and 10 give 90 and 110.
@@ -170,7 +170,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     // uses 0/1 for O2 and 6/7 for pH.
                     if(SubTestName == "Range Test")
                     {
-                        switch (SelectedAnalyte.Name)
+                        switch (SelectedAnalyte?.Name)
                         {
                             case "O2":
                                 lower = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[0].Value);
@@ -235,7 +235,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     {
                         // This sub-test only draws a lower limit, and only for O2. Any other
                         // analyte returns early without the notification.
-                        if (SelectedAnalyte.Name != "O2") { return; }
+                        if (SelectedAnalyte?.Name != "O2") { return; }
                         lower = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[8].Value);
 
                         // Update final strip limits
@@ -279,7 +279,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     {
                         // This sub-test applies only to pH and uses parameters 2 and 3. Any other
                         // analyte returns early without the notification.
-                        if (SelectedAnalyte.Name != "pH") { return; }
+                        if (SelectedAnalyte?.Name != "pH") { return; }
                         lower = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[2].Value);
                         upper = (double)(((DataQCTestBase.DataQCTestBaseClass)test).TestParameters[3].Value);
 
@@ -330,7 +330,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     }
                     // This is a plain if rather than else-if. It can only match when the name is
                     // "Baseline Test", because the earlier branches check for other names.
-                    if(SubTestName == "Baseline Test" && SelectedAnalyte.Name == "pH")
+                    if(SubTestName == "Baseline Test" && SelectedAnalyte?.Name == "pH")
                     {
                         // The Baseline limits come from parameters 9 and 11, not from two
                         // neighbouring indices.
@@ -389,7 +389,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     // is added for this check.
                     if (SubTestName == "Range Test" && !UseNormalization)
                     {
-                        switch (SelectedAnalyte.Name)
+                        switch (SelectedAnalyte?.Name)
                         {
                             case "OCR":
                                 // Rate checks have only a lower limit. Parameter 0 is used for OCR
