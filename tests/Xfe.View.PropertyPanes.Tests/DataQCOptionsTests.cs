@@ -6,10 +6,15 @@ using CommonServiceLocator;
 using DataQCTestBase;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.MefExtensions;
+using MIRONO.Client.Domain;
 using MIRONO.Client.Domain.Assay;
+using MIRONO.Client.Domain.Assay.Data;
+using MIRONO.Client.Domain.Assay.Groups;
+using MIRONO.Client.Domain.Controls;
 using MIRONO.Infrastructure.Events;
 using MIRONO.Infrastructure.Interfaces;
 using MIRONO.Infrastructure.Interfaces.Services;
+using MIRONO.Infrastructure.Model;
 using Xfe.Services.Calculation.Tests;
 using Xfe.View.Base.ViewModel;
 using Xfe.View.PropertyPanes.ViewModel;
@@ -91,6 +96,25 @@ namespace Xfe.View.PropertyPanes.Tests
             Assert.Null(pane.SelectedAnalyte);
             Assert.Equal("O2 Low Level Test", pane.SubErrorTitle);
             Assert.True(pane.DisplayAverageWellGroupLegend);
+        }
+
+        [Fact]
+        public void AChartRangeSkipsAWellWithNoPoints()
+        {
+            new System.Windows.Application(); // the axes are set on the thread of the application
+            var axes = new Axes { SelectectedDisplayMode = new DisplayMode { SourceType = SourceType.Well } };
+            var empty = new WellGroupViewModel(assay, new WellGroup());
+            var charted = new WellGroupViewModel(assay, new WellGroup());
+            charted.Data.Add(new DataPoint(1, 0, 3.2, 40.2, 0, 0, 1));
+            charted.Data.Add(new DataPoint(1, 1, 6.2, 80.2, 0, 0, 1));
+
+            Assert.Equal(new[] { 3.0, 6.5, 40.0, 80.5 }, axes.Ranges(new List<IChartGroup> { empty, charted }));
+        }
+
+        private class Axes : DataQCOptionsViewModel
+        {
+            public double[] Ranges(IList<IChartGroup> series) =>
+                new[] { GetAutoMinX(series), GetAutoMaxX(series), GetAutoMinY(series), GetAutoMaxY(series) };
         }
     }
 }

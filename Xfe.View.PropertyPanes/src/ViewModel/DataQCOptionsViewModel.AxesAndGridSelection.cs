@@ -197,7 +197,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
             {
                 // Well-vs-cycle data has no horizontal error bar. Other modes widen the range by
                 // DataError1. Unlike GetAutoMin, excluded series count here and nothing is caught.
-                min = series.Min(p => p.Data.Min(d => d.Data1 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
+                min = series.Where(s => s.Data.Count > 0).Min(p => p.Data.Min(d => d.Data1 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
             }
 
             if (!(min < 1 && min > -1))
@@ -214,7 +214,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             if (series != null && series.Any() && series.Last().Data.Count > 0)
             {
-                max = series.Max(p => p.Data.Max(d => d.Data1 + (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
+                max = series.Where(s => s.Data.Count > 0).Max(p => p.Data.Max(d => d.Data1 + (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError1)));
             }
 
             if (!(max < 1 && max > -1))
@@ -231,7 +231,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             if (series != null && series.Any() && series.Last().Data.Count > 0)
             {
-                min = series.Min(p => p.Data.Min(d => d.Data2 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError2)));
+                min = series.Where(s => s.Data.Count > 0).Min(p => p.Data.Min(d => d.Data2 - (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError2)));
             }
 
             if (!(min < 1 && min > -1))
@@ -248,7 +248,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
 
             if (series != null && series.Any() && series.Last().Data.Count > 0)
             {
-                max = series.Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError2)));
+                max = series.Where(s => s.Data.Count > 0).Max(p => p.Data.Max(d => d.Data2 + (SelectectedDisplayMode.SourceType == SourceType.Fi ? 0 : d.DataError2)));
             }
 
             if (!(max < 1 && max > -1))
