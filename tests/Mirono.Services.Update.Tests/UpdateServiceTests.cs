@@ -126,6 +126,26 @@ namespace Mirono.Services.Update.Tests
         }
 
         [Fact]
+        public void ADiscMountedAsTheUsbInstallerIsFound_LeavesTheCopyToTheUsbDrive()
+        {
+            var service = Compose(false);
+            var drive = Path.Combine(_root, "usb");
+            var installer = Installer.Write(drive, Product, Newer(service.MainApplication.CurrentVersion));
+            var disc = Directory.CreateDirectory(Path.Combine(_root, "disc")).FullName;
+            var saved = new List<UpdateEventArgs>();
+            var savedRaised = Watch<UpdateSaved>(saved);
+            // The drive listener reports each mount from a thread of its own: a disc, as the installer is found.
+            service.EventAggregator.GetEvent<UpdateFound>().Subscribe(e => service.EventAggregator.GetEvent<DriveEvent>().Publish(
+                new XfeDriveEventArgs { DriveName = disc, DriveType = DriveType.CDRom, EventType = DriveEventType.DriveAdded }), true);
+
+            StartAndPlugIn(drive);
+
+            Assert.True(savedRaised.Wait(Wait));
+            Assert.Null(saved[0].Error);
+            Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Staged));
+        }
+
+        [Fact]
         public void AnUpdateOnTheMakersServer_NewerThanTheProgram_IsDownloadedAndStaged()
         {
             var service = Compose(true);

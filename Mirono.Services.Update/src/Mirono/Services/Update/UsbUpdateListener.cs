@@ -80,7 +80,6 @@ namespace Mirono.Services.Update
                 try
                 {
                     #region Set new update file to most recent removable drive
-                    _newUsbDriveDesignator = e.DriveName;
                     if (e.DriveType != DriveType.Removable)
                     {
                         if (!XfeHelper.IsUSBDrive(new DriveInfo(e.DriveName)))
@@ -88,6 +87,7 @@ namespace Mirono.Services.Update
                             return;//Don't grab clips from CD's or network drives
                         }
                     }
+                    _newUsbDriveDesignator = e.DriveName;
 
                     #endregion
 
