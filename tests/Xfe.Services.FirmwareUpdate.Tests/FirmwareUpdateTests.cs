@@ -94,6 +94,22 @@ namespace Xfe.Services.FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void ADiscMountedAsTheUpdateIsFoundLeavesTheCopyToTheUsbDrive()
+        {
+            File.WriteAllText(Path.Combine(_usb, BaseBoard + "_v1pt24.s19"), "S00600004844521B");
+            string disc = Directory.CreateDirectory(Path.Combine(_root, "disc")).FullName;
+            // The drive listener reports each mount from a WMI thread of its own: this one, a disc, comes as the update is found, before it is copied.
+            _events.GetEvent<UpdateFound>().Subscribe(e => _events.GetEvent<DriveEvent>().Publish(new XfeDriveEventArgs { DriveName = disc, DriveType = DriveType.CDRom, EventType = DriveEventType.Added }), true);
+            StartOnInstrument();
+
+            InsertDrive(_usb);
+
+            Assert.True(_savedSignal.Wait(10000));
+            Assert.Null(_saved.Single().Error);
+            Assert.Equal("S00600004844521B", File.ReadAllText(Path.Combine(_updates, BaseBoard, BaseBoard + "_v1pt24.s19")));
+        }
+
+        [Fact]
         public void SameOrOlderFirmwareIsRefused()
         {
             File.WriteAllText(Path.Combine(_usb, BaseBoard + "_v1pt23.s19"), "S0");

@@ -90,14 +90,14 @@ namespace Xfe.Services.FirmwareUpdate
                 try
                 {
                     {
-                        // Remember new USBs's drive designator. Subsequent files are all from that designator.
-                        _newUSBDriveDesignator = e.DriveName;
-
                         if(e.DriveType != DriveType.Removable)
                         {
                             // ...check to see if it's a USB device.
                             if (!XfeHelper.IsUSBDrive(new DriveInfo(e.DriveName))) return;
                         }
+
+                        // Remember new USBs's drive designator. Subsequent files are all from that designator.
+                        _newUSBDriveDesignator = e.DriveName;
 
                         TraceHelper.WriteInfo(string.Format("HandleDriveEvent; Detected insertion of removable media as drive {0}", _newUSBDriveDesignator));
 
