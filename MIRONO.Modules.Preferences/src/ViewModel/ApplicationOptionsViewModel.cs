@@ -698,11 +698,11 @@ namespace MIRONO.Modules.Preferences.ViewModel
 
                 if (XfeSettings.IsRunningOnDevice)
                 {
-                    // Double.Parse uses the current culture, so the stored default must be written
-                    // in that culture's number format. On a device the default pressure goes to
-                    // the proxy rather than to a configuration key.
+                    // The defaults are written in the invariant culture, so they are parsed in it
+                    // too. On a device the default pressure goes to the proxy rather than to a
+                    // configuration key.
                     ServiceLocator.Current.GetInstance<IXFEServiceProxy>().DefaultAtmPressure =
-                        Double.Parse(this.ConfigurationService.GetDefault(ConfigurationSetting.AtmosphericPressure));
+                        Double.Parse(this.ConfigurationService.GetDefault(ConfigurationSetting.AtmosphericPressure), CultureInfo.InvariantCulture);
                     // The device and standalone builds keep separate What's New keys. DoInitialize
                     // and SaveChanges pick the same key by the same test.
                     this.ConfigurationService.Set(ConfigurationSetting.HideWhatsNewOnDevice, this.ConfigurationService.GetDefault(ConfigurationSetting.HideWhatsNewOnDevice), string.Empty);
