@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +9,7 @@ using MIRONO.Client.Domain.Assay;
 using MIRONO.Client.Domain.Assay.Data;
 using MIRONO.Client.Domain.Assay.Groups;
 using MIRONO.Client.Domain.Assay.Protocol;
+using MIRONO.Client.Domain.Assay.Titration;
 using MIRONO.Infrastructure.Events;
 using Xunit;
 
@@ -82,6 +84,29 @@ namespace Xfe.Tests
             Assert.Equal(1, index);
             data.GetRateSpanIndexByTickIndex(2, out index);
             Assert.Equal(0, index);
+        }
+    }
+
+    public class CompoundConcentrationTests
+    {
+        public CompoundConcentrationTests()
+        {
+            Shared.MonoWpfTypes.Register();
+        }
+
+        /// <summary>A 1.5 mM dose is named and read back at 1.5 mM, as the file manager reads a titration it opens.</summary>
+        [Fact]
+        public void AMillimolarDoseKeepsItsConcentrationWhenTheTitrationIsRead()
+        {
+            CompoundConcentration dose = new CompoundConcentration(1, "Cpd", new byte[] { 255, 0, 0 }, 1.5, "mM");
+            XfeAssay assay = new XfeAssay { Plate = new Plate("XF24", 4, 6) };
+            assay.Groups.Add(new WellGroup { GroupName = dose.DisplayName });
+            TitrateCompound compound = new TitrateCompound { CompoundName = "Cpd" };
+            compound.TitrateConcentrations.Add(dose);
+            assay.TitrateCompounds = new ObservableCollection<TitrateCompound> { compound };
+            AssayHelper.ReadTitrationData(assay);
+            Assert.Equal("Cpd 0.0015 M", dose.DisplayName);
+            Assert.Equal(0.0015, compound.HighestConcentration);
         }
     }
 

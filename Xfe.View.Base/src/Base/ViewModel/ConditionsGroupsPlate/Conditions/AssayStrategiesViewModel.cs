@@ -4868,7 +4868,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Conditions
            }
             else
             {
-                concentrationString = concentration.ToString("F3", CultureInfo.InvariantCulture);
+                concentrationString = concentration.ToString(concentration < 0.1 ? "0.000##" : "F3", CultureInfo.InvariantCulture);
             }
 
 

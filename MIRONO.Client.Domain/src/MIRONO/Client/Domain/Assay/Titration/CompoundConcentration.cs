@@ -96,7 +96,7 @@ namespace MIRONO.Client.Domain.Assay.Titration
             }
             else
             {
-                localConcString = this.Concentration.ToString("F3", CultureInfo.InvariantCulture);
+                localConcString = this.Concentration.ToString(this.Concentration < 0.1 ? "0.000##" : "F3", CultureInfo.InvariantCulture);
             }
 
             return localConcString;
@@ -143,7 +143,7 @@ namespace MIRONO.Client.Domain.Assay.Titration
             }
             else
             {
-                localConcString = this.Concentration.ToString("F3");
+                localConcString = this.Concentration.ToString(this.Concentration < 0.1 ? "0.000##" : "F3");
             }
 
             return localConcString;
