@@ -132,7 +132,7 @@ namespace MIRONO.Presentation.Shell.Tests
         /// <summary>
         /// The results page hides a result's Create entries and the templates page a template's File
         /// entries. Each page shows the trail, its viewer marks what it showed as reviewed, and
-        /// closing it writes the review to the file.
+        /// closing it writes the review to the file, each entry under the type it had.
         /// </summary>
         private static void KeepsHiddenEntries()
         {
@@ -185,6 +185,7 @@ namespace MIRONO.Presentation.Shell.Tests
             var saved = (XfeAssay)files.Open(file, FileAccess.Read, true);
             Assert.Equal(new[] { "1", "2" }, saved.AuditTrail.Select(e => e.ID).OrderBy(id => id));
             Assert.False(saved.AuditTrail.Single(e => e.ID == "2").IsNew);
+            Assert.Equal(EventType.DataCollect, saved.AuditTrail.Single(e => e.ID == "2").AuditTrailType);
         }
 
         [Fact]

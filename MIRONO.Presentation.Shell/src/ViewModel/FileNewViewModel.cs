@@ -1433,23 +1433,16 @@ namespace MIRONO.Presentation.Shell.ViewModel
                 var isTemplateFile = thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate;
                 thisAssay.AuditTrail.RemoveAll(e => !string.Equals(e.Category, "Audit trail review", StringComparison.OrdinalIgnoreCase)
                                                     && e.AuditTrailType != (isTemplateFile ? EventType.File : EventType.Template));
-                foreach (IAuditTrailEntry item in a.AuditTrailEntries)      //Push in the new
+                foreach (Agilent.MassSpectrometry.Compliance.AuditTrailEntry item in a.AuditTrailEntries)      //Push in the new
                 {
                     //Skip Review Entries, as their comments will not be added otherwise
                     if (!item.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
                     {
                         MIRONO.Infrastructure.Diagnostics.AuditTrailEntry entry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
 
-                        // The entry type is set from the file kind, not from the original entry
-                        // type.
-                        if (thisAssay.IsTemplate || thisAssay.IsUserTemplate || thisAssay.IsSeahorseTemplate)
-                        {
-                            entry.AuditTrailType = EventType.Template; //Template
-                        }
-                        else
-                        {
-                            entry.AuditTrailType = EventType.File;  //Otherwise a file entry
-                        }
+                        // The entry keeps the type it was read with (the viewer shows it as its
+                        // entry type), so it stays shown wherever it was shown before.
+                        entry.AuditTrailType = (EventType)Enum.Parse(typeof(EventType), item.EntryType);
 
                         entry.UserId = item.UserName;
                         entry.ID = item.ID;

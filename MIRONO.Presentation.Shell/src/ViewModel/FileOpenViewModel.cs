@@ -1638,12 +1638,9 @@ namespace MIRONO.Presentation.Shell.ViewModel
 					if (!entry.Category.Equals("Audit trail review", StringComparison.OrdinalIgnoreCase))
 					{
 						MIRONO.Infrastructure.Diagnostics.AuditTrailEntry aEntry = new MIRONO.Infrastructure.Diagnostics.AuditTrailEntry();
-						// The type written back is one the viewer shows for this kind of file.
-						// Templates get Create and other files get Settings.
-						if ((fileAssay.IsTemplate) || (fileAssay.IsUserTemplate) || (fileAssay.IsSeahorseTemplate))
-							aEntry.AuditTrailType = EventType.Create;
-						else
-							aEntry.AuditTrailType = EventType.Settings;
+						// The entry keeps the type it was read with (the viewer shows it as its
+						// entry type), so it stays shown wherever it was shown before.
+						aEntry.AuditTrailType = (EventType)Enum.Parse(typeof(EventType), entry.EntryType);
 
 						aEntry.UserId = entry.UserName;
 						aEntry.ID = entry.ID;
