@@ -189,6 +189,30 @@ namespace MIRONO.Presentation.Shell.Tests
         }
 
         [Fact]
+        public void BrowsingFromAFavouritePlacePutsTheChosenFolderInItsPlace() => ComposedProgram.RunInstalled(() => Installed(BrowsesAFavourite));
+
+        private static void BrowsesAFavourite()
+        {
+            using (var program = new ShellProgram(typeof(FileOpenOptionsViewModel)))
+            {
+                var first = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "First")).FullName;
+                var second = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "Second")).FullName;
+                var dialogs = Mock.Get(program.Get<IDialogService>());
+                var options = program.Get<FileOpenOptionsViewModel>();
+                dialogs.Setup(d => d.GetFolder(true)).Returns(first);
+                options.AddFolderCommand.Execute(null);
+                var before = options.FavoritePlaces.Count;
+
+                dialogs.Setup(d => d.GetFolder(true)).Returns(second);
+                options.BrowseFolderCommand.Execute(first);
+
+                Assert.Equal(before, options.FavoritePlaces.Count);
+                Assert.DoesNotContain(first, options.FavoritePlaces);
+                Assert.Contains(second, options.FavoritePlaces);
+            }
+        }
+
+        [Fact]
         public void TheNewFileDashboardOffersTheInstrumentTypesAndTheKitMakesTheirAssays() => ComposedProgram.RunInstalled(() => Installed(CreatesAnAssay));
 
         private static void CreatesAnAssay()

@@ -180,7 +180,19 @@ namespace MIRONO.Presentation.Shell.ViewModel
 			{
 				return;
 			}
-			DialogService.GetFolder(true);
+			string directory = DialogService.GetFolder(true);
+			// The argument is the favourite place to point at the chosen folder, as for Remove;
+			// a cancelled dialog or a folder already in the list changes nothing.
+			int index = FavoritePlaces.IndexOf(arg.ToString());
+			if (!string.IsNullOrEmpty(directory) && index >= 0 && !FavoritePlaces.Contains(directory))
+			{
+				FavoritePlaces[index] = directory;
+				if (initialized)
+				{
+					IsDirty = true;
+					UpdateCommands();
+				}
+			}
 		}
 
 		public RelayCommand SaveCommand
