@@ -804,14 +804,13 @@ namespace XfeDialogService
 
             if (Application.Current != null && Application.Current.Dispatcher != null && !Application.Current.Dispatcher.CheckAccess())
             {
-                // From a worker thread, a null result (cancel) becomes false, so the three-state
-                // answer only survives on the UI thread.
-                bool result = false;
+                // From a worker thread the three-state answer is passed on as the UI thread gives it.
+                bool? result = false;
                 var mre = new ManualResetEvent(false);
 
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.Input, new Action(() =>
                 {
-                    result = Question(caption, message, positiveButtonLabel, negativeButtonLabel, cancelButtonLabel) ?? false;
+                    result = Question(caption, message, positiveButtonLabel, negativeButtonLabel, cancelButtonLabel);
                     mre.Set();
                 }));
                 mre.WaitOne();
@@ -822,9 +821,8 @@ namespace XfeDialogService
             bool? cancelPressed = null;
             var ret = MironoMessageBox.Question(GetATopWindow(), caption, message, positiveButtonLabel, negativeButtonLabel, cancelButtonLabel, ref cancelPressed);
             RestoresInstrumentStatusLED();
-            // Even on the UI thread, ret ?? false turns null into false, so callers never receive
-            // null and cancel cannot be told apart from No.
-            return ret ?? false;
+            // Cancel or X leaves ret null, so callers can tell cancel apart from No.
+            return ret;
 
         }
 
