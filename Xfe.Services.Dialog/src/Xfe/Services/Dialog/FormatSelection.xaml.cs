@@ -30,10 +30,6 @@ namespace Xfe.Services.Dialog
             bool isNegativeButtonVisible, string negativeButtonLabel, bool ASYRIsEnabled = false, bool showUSB = false, bool showNetwork = false)
         {
             InitializeComponent();
-            // The window is its own binding source, so the XAML checkboxes bind straight to the
-            // properties below. The IsChecked bindings are two-way, so user clicks write back into
-            // the properties the handlers test.
-            DataContext = this;
 
             DlgTitle.Text = title;
             Description.Text = description;
@@ -73,12 +69,17 @@ namespace Xfe.Services.Dialog
             USBEnabled = showUSB;
             NetwrokEnabled = showNetwork;
 
-            // A destination can start selected while no format is chosen except a forced ASYR, so
-            // OK still starts disabled here. It is enabled only by a checkbox handler or a drive
-            // event.
+            // OK starts disabled. It is enabled only by a checkbox handler or a drive event; a
+            // forced ASYR with a preselected destination enables it through the bindings below.
             OkButton.IsEnabled = false;
             USBSelected = showUSB;
             NetwrokSelected = showNetwork;
+
+            // The window is its own binding source, so the XAML checkboxes bind straight to the
+            // properties above. The properties raise no change notification, so this is set only
+            // once they hold their starting values. The IsChecked bindings are two-way, so user
+            // clicks write back into the properties the handlers test.
+            DataContext = this;
 
             // Added and removed drives both go to one handler, which branches on EventType.
             EventAggregator.GetEvent<LogicalDriveAdded>().Subscribe(LogicalDriveAddedHandler);
