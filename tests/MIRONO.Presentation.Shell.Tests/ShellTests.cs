@@ -132,7 +132,7 @@ namespace MIRONO.Presentation.Shell.Tests
         /// <summary>
         /// The results page hides a result's Create entries and the templates page a template's File
         /// entries. Each page shows the trail, its viewer marks what it showed as reviewed, and
-        /// closing it writes the review to the file.
+        /// closing it writes the review to the file, each entry under the type it had.
         /// </summary>
         private static void KeepsHiddenEntries()
         {
@@ -185,6 +185,31 @@ namespace MIRONO.Presentation.Shell.Tests
             var saved = (XfeAssay)files.Open(file, FileAccess.Read, true);
             Assert.Equal(new[] { "1", "2" }, saved.AuditTrail.Select(e => e.ID).OrderBy(id => id));
             Assert.False(saved.AuditTrail.Single(e => e.ID == "2").IsNew);
+            Assert.Equal(EventType.DataCollect, saved.AuditTrail.Single(e => e.ID == "2").AuditTrailType);
+        }
+
+        [Fact]
+        public void BrowsingFromAFavouritePlacePutsTheChosenFolderInItsPlace() => ComposedProgram.RunInstalled(() => Installed(BrowsesAFavourite));
+
+        private static void BrowsesAFavourite()
+        {
+            using (var program = new ShellProgram(typeof(FileOpenOptionsViewModel)))
+            {
+                var first = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "First")).FullName;
+                var second = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "Second")).FullName;
+                var dialogs = Mock.Get(program.Get<IDialogService>());
+                var options = program.Get<FileOpenOptionsViewModel>();
+                dialogs.Setup(d => d.GetFolder(true)).Returns(first);
+                options.AddFolderCommand.Execute(null);
+                var before = options.FavoritePlaces.Count;
+
+                dialogs.Setup(d => d.GetFolder(true)).Returns(second);
+                options.BrowseFolderCommand.Execute(first);
+
+                Assert.Equal(before, options.FavoritePlaces.Count);
+                Assert.DoesNotContain(first, options.FavoritePlaces);
+                Assert.Contains(second, options.FavoritePlaces);
+            }
         }
 
         [Fact]
