@@ -285,25 +285,9 @@ namespace ElvaVex
                 return null;
             }
 
-            // The plate type is the first character of the barcode, or "" when no barcode is
-            // present.
-            var plateType = string.IsNullOrWhiteSpace(assay.PlateBarcode) || assay.PlateBarcode.Length < 1
-                ? "" : assay.PlateBarcode.Substring(0, 1);
-
-            var kvol = assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
             // A non-positive KVolume is treated as unset. When the plate service lookup fails, the
             // fixed default 1.41 is used.
-            if (kvol <= 0)
-            {
-                try
-                {
-                    kvol = PlateService.KVolumeFromPlateType(plateType);
-                }
-                catch
-                {
-                    kvol = 1.41;
-                }
-            }
+            var kvol = AssayHelper.GetKVolume(assay, () => PlateService);
 
             var rateDataPoints = new List<DataPoint>();
 
@@ -343,23 +327,9 @@ namespace ElvaVex
                 UnitOfMeasure.Proton, perDataKey, UnitOfMeasure.ProtonEffluxRate,
                 GetMethodDescription(assay, ppperDataKey), validData);
 
-            var plateType = string.IsNullOrWhiteSpace(assay.PlateBarcode) || assay.PlateBarcode.Length < 1
-                                    ? "" : assay.PlateBarcode.Substring(0, 1);
-
-            var kvol = assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
             // As in the per-rate PER path, the fixed default 1.41 is used when the plate service
             // lookup fails.
-            if (kvol <= 0)
-            {
-                try
-                {
-                    kvol = PlateService.KVolumeFromPlateType(plateType);
-                }
-                catch
-                {
-                    kvol = 1.41;
-                }
-            }
+            var kvol = AssayHelper.GetKVolume(assay, () => PlateService);
 
             var bufferFactor = LoadBufferFactor(assay);
 

@@ -1483,6 +1483,32 @@ namespace MIRONO.Client.Domain.Assay
 
         #region WellsForGroups
 
+        /// <summary>
+        /// The plate's volume constant that the proton efflux rates use and the export reports: the
+        /// stored KVolume when positive, else the plate service's value for the plate type (the first
+        /// character of the barcode, or "" when there is none), else the default 1.41 when that lookup
+        /// fails. The plate service is asked for only when the lookup is needed.
+        /// </summary>
+        public static double GetKVolume(XfeAssay assay, Func<IXfePlateService> plateService)
+        {
+            var kvol = assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
+            if (kvol <= 0)
+            {
+                var plateType = string.IsNullOrWhiteSpace(assay.PlateBarcode) || assay.PlateBarcode.Length < 1
+                    ? "" : assay.PlateBarcode.Substring(0, 1);
+                try
+                {
+                    kvol = plateService().KVolumeFromPlateType(plateType);
+                }
+                catch
+                {
+                    kvol = 1.41;
+                }
+            }
+
+            return kvol;
+        }
+
         /// <summary>Determines if the, in memory AnalyteCalibration,  for the analyte indicated is valid for the well by indicated row/column.</summary>
         /// <param name="analyte">The analyte.</param>
         /// <param name="column">The column.</param>

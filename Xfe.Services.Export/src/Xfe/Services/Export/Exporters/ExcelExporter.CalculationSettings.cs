@@ -387,26 +387,11 @@ namespace Xfe.Services.Export.Exporters
             {
                 Xlsxwrapper.SetValue(reportSummarySheet.SheetName, MIRONO.Infrastructure.OpenXMLUtil.ColumnNumberToLabel(startCol), uint.Parse(StartRow.ToString()), "kVol", null);
 
-                // The plate type is the first character of the barcode. A null, empty or
-                // whitespace barcode gives an empty type, and Substring(0, 1) is only reached when
-                // at least one character exists.
-                var type = string.IsNullOrWhiteSpace(Service.Assay.PlateBarcode) || Service.Assay.PlateBarcode.Length < 1 ? "" : Service.Assay.PlateBarcode.Substring(0, 1);
-                var kVol = Service.Assay.AssayDataSet.pHDataModifiers.Plate.KVolume;
                 // A kVol of zero or below in the plate data is replaced by the value looked up
                 // from the plate type, or by the calculation's default 1.41 when the lookup fails.
                 // The exported number is therefore always the one actually used, never the stored
                 // non-positive value.
-                if(kVol <= 0)
-                {
-                    try
-                    {
-                        kVol =  PlateService.KVolumeFromPlateType(type);
-                    }
-                    catch
-                    {
-                        kVol = 1.41;
-                    }
-                }
+                var kVol = MIRONO.Client.Domain.Assay.AssayHelper.GetKVolume(Service.Assay, () => PlateService);
                 Xlsxwrapper.SetValue(reportSummarySheet.SheetName, MIRONO.Infrastructure.OpenXMLUtil.ColumnNumberToLabel(startCol + 1), uint.Parse(StartRow.ToString()), kVol, StyleMap["NUMBER_STYLE"]);
                 StartRow++;
             }
