@@ -700,6 +700,18 @@ namespace Xfe.View.CellSeeding
             return headerRows;
         }
 
+        /// <summary>
+        /// Writes a row's OCR and ECAR from the given column on, each followed by its error when the
+        /// header shows error columns.
+        /// </summary>
+        private void ExportRates(Worksheet sheet, int row, int column, CellSeedingRateData seriesPoint)
+        {
+            sheet.GetCell(ExcelExportHelper.GetCellID(row, column++)).Value = seriesPoint.OCR;
+            if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(row, column++)).Value = seriesPoint.OCRSD;
+            sheet.GetCell(ExcelExportHelper.GetCellID(row, column++)).Value = seriesPoint.ECAR;
+            if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(row, column)).Value = seriesPoint.ECARSD;
+        }
+
         private void ExportData(Worksheet sheet, string xCalcType, string yCalcType, IEnumerable<CellSeedingRateData> data)
         {
             var headerRows = GetExportHeader(sheet);
@@ -798,10 +810,7 @@ namespace Xfe.View.CellSeeding
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).Value = seriesPoint.CellLine;
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).CellFormat.LeftBorderStyle = CellBorderLineStyle.Thin;
-                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCR;
-                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCRSD;
-                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.ECAR;
-                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).Value = seriesPoint.ECARSD;
+                    ExportRates(sheet, headerRows, currColIndex, seriesPoint);
                     headerRows++;
                 }
             }
@@ -810,12 +819,8 @@ namespace Xfe.View.CellSeeding
                 foreach (var seriesPoint in data)
                 {
                     // Otherwise the first column holds the seeding density, the x of both charts.
-                    int currColIndex = 2;
                     sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, 1)).Value = seriesPoint.Density;
-                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCR;
-                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.OCRSD;
-                    sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex++)).Value = seriesPoint.ECAR;
-                    if (SelectedErrorCorrection != ErrorType.NoCorrection) sheet.GetCell(ExcelExportHelper.GetCellID(headerRows, currColIndex)).Value = seriesPoint.ECARSD;
+                    ExportRates(sheet, headerRows, 2, seriesPoint);
                     headerRows++;
                 }
             }
