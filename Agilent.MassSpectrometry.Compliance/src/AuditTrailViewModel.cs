@@ -653,8 +653,8 @@ namespace Agilent.MassSpectrometry.Compliance
             {
                 // Save the orientation and pagination.
                 reportObj.ReportSettings.PageOrientation = (bool)printOptions.RbLandscape.IsChecked ? Infragistics.Windows.Reporting.PageOrientation.Landscape : Infragistics.Windows.Reporting.PageOrientation.Portrait;
-                // "Fit to page" maps to Mosaic pagination. When unchecked, Scale is used.
-                reportObj.ReportSettings.HorizontalPaginationMode = (bool)printOptions.ChkFitToPage.IsChecked ? HorizontalPaginationMode.Mosaic : HorizontalPaginationMode.Scale;
+                // "Fit to page" maps to Scale pagination. When unchecked, Mosaic is used.
+                reportObj.ReportSettings.HorizontalPaginationMode = (bool)printOptions.ChkFitToPage.IsChecked ? HorizontalPaginationMode.Scale : HorizontalPaginationMode.Mosaic;
                 this.SelectedRows = (bool)printOptions.RbHighlightedRows.IsChecked;
             }
 
