@@ -174,7 +174,7 @@ namespace XfeDialogService
                 OverwritePrompt = allowOverwrite,
                 Filter = filter,
                 Title = title,
-                AddExtension = false,
+                AddExtension = true,
                 InitialDirectory = directory,
                 FileName = filename
             };
