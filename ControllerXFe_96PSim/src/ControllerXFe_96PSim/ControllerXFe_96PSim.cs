@@ -2616,7 +2616,7 @@ namespace ControllerXFe_96PSim
 
         public override bool Measure2(MeasureInfo MeasureData)
         {
-            return ((ControllerBase.XFeControllerBase)this).Measure(MeasureData);
+            return base.Measure(MeasureData);
         }
 
         public virtual void FillVersionInfo(XFeVersionInfo vInfo)
