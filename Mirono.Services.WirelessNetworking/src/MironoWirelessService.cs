@@ -178,6 +178,9 @@ namespace Mirono.Services.WirelessNetworking
                 profilexml = profilexml.Replace("{NAME}", ssidText).Replace("{SSID}", ssidText).Replace("{HEX}", WirelessHelper.StringToHex(n.SSID)).Replace("{KEY}", keyText);
                 // True overwrites an existing profile of the same name instead of failing.
                 _currentInterface.SetProfile(WlanProfileFlags.None, profilexml, true);
+                // The profile is named after the SSID ({NAME}); connecting with it starts the
+                // connection, whose progress comes back through the notifications above.
+                _currentInterface.Connect(WlanConnectionMode.Profile, Dot11BssType.Any, n.SSID);
             }
         }
 

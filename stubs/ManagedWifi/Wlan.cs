@@ -18,6 +18,11 @@ namespace NativeWifi
             IncludeAllAdhocProfiles = 0x1,
         }
 
+        public enum WlanConnectionMode
+        {
+            Profile = 0,
+        }
+
         [Flags]
         public enum WlanProfileFlags
         {

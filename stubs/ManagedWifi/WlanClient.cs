@@ -134,6 +134,14 @@ namespace NativeWifi
             }
 
             /// <summary>
+            /// Asks for a connection with the given mode and profile; without a radio none is made,
+            /// so the interface stays disconnected.
+            /// </summary>
+            public void Connect(Wlan.WlanConnectionMode connectionMode, Wlan.Dot11BssType bssType, string profile)
+            {
+            }
+
+            /// <summary>
             /// Ends the current connection; there is none, so nothing changes.
             /// </summary>
             public void Disconnect()
