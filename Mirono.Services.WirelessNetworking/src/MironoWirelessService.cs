@@ -346,8 +346,9 @@ namespace Mirono.Services.WirelessNetworking
         {
             get
             {
-                // With no interface selected the network is reported as not secure.
-                return _currentInterface != null && _currentInterface.CurrentConnection.wlanSecurityAttributes.securityEnabled;
+                // With no interface selected, or one that is not connected, the network is reported
+                // as not secure.
+                return IsConnected() && _currentInterface.CurrentConnection.wlanSecurityAttributes.securityEnabled;
             }
         }
 
