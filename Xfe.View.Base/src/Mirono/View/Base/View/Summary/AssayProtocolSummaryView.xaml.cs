@@ -32,18 +32,18 @@ namespace Mirono.View.Base.View.Summary
 			                              new Action(() => dispatcherDone.Set()));                //Wait until finished rendering.
 			// Waits at most 2.5 seconds; the export carries on whether or not the signal arrived.
 			dispatcherDone.WaitOne(2500);
-			// Infinite constraints let the control report its natural, unclipped size.
+			// The control is laid out at the size asked for, as the other summary views are.
 			userControl.Measure(
-				new Size(double.PositiveInfinity, double.PositiveInfinity));        //set the user controls size to its maximum set of values it can display.
-			userControl.Arrange(new Rect(userControl.DesiredSize));                 //size the content again to the actual desired size.
+				new Size(width, height));        //set the user controls size to the requested size.
+			userControl.Arrange(new Rect(0, 0, width, height));                 //size the content again to the requested size.
 			// Forces layout to complete now, because an offscreen control never gets a layout pass
 			// from a window.
 			userControl.UpdateLayout();
-			// The output is always 70x50.
+			// Drawn at 96 dpi, the output is width by height pixels.
 			return
 				XfeHelper.GetBitmapImageOfUserControl(userControl,
-				                                      70,   //final image width
-				                                      50);	//final image height
+				                                      96,   //dpi across
+				                                      96);	//dpi down
 		}
 
 		public AssayProtocolSummaryView()
