@@ -67,6 +67,17 @@ namespace Xfe.View.Base.Tests
         }
 
         [Fact]
+        public void AGroupImportedLockedStaysLockedWhenGroupsAreGenerated()
+        {
+            var assay = _program.NewAssay();
+            new AssayGroupsViewModel(assay) { IsUsedInConditions = true }.CreateImportedGroup("Dose 1", null, null, null, null, null, isLocked: true);
+
+            _program.Events.GetEvent<RequestGenerateGroupsEvent>().Publish(assay.Guid);
+
+            Assert.True(assay.Groups.Single(g => g.GroupName == "Dose 1").IsLocked);
+        }
+
+        [Fact]
         public void RenamingAConditionToANameInUseIsRefused()
         {
             var assay = _program.NewAssay();

@@ -843,6 +843,7 @@ namespace Xfe.View.Base.ViewModel.ConditionsGroupsPlate.Groups
             newGroup.IsNegativeControl = isControlNegative;
             newGroup.IsVehicleControl = isControlVehicle;
             newGroup.IsRotenoneControl = isControlRotenone;
+            newGroup.IsLocked = isLocked;
             Assay.Groups.Add(newGroup);
 
             var vmGroup = AddNewGroup(Assay, newGroup);
