@@ -80,22 +80,27 @@ namespace Xfe.View.PropertyPanes.Tests
         [Fact]
         public void AFailedLevelTestIsShownBeforeAnAnalyteIsChosen()
         {
-            var level = new LevelQCTest.LevelQCTest();
-            var batch = new CompositionBatch();
-            batch.AddExportedValue<IXfeMetricsLogService>(new Xfe.Services.Configuration.XfeMetricsLogService());
-            container.Compose(batch);
-            container.SatisfyImportsOnce(level);
-            level.Calculator = level.CalculatorNoCorr = new DataQCCalculator { Assay = assay };
-            Assert.True(level.InitializeTest(assay));
-            level.SetTestValue(LevelQCTest.LevelQCTest.LOWLEVEL_SUBTEST, "O2", 1, 2, 35.5, 0);
-            pane.TestsList = new List<IDataQCTestInterface> { level };
-            new System.Windows.Application(); // the pane's lists are filled on the thread of the application
+            FailedLevelTest();
 
             pane.FillTestResults();
 
             Assert.Null(pane.SelectedAnalyte);
             Assert.Equal("O2 Low Level Test", pane.SubErrorTitle);
             Assert.True(pane.DisplayAverageWellGroupLegend);
+        }
+
+        [Fact]
+        public void ANormalizationErrorWithNoWellSelectedLeavesTheChartEmpty()
+        {
+            var level = FailedLevelTest();
+            pane.FillTestResults(); // the error of well 1 is shown
+            level.Name = "Normalization Test";
+
+            pane.SelectedWellIndex = -1;
+            pane.Refresh();
+
+            Assert.Empty(pane.LineChartPrimarySeries);
+            Assert.False(pane.NormStatVisible);
         }
 
         [Fact]
@@ -109,6 +114,21 @@ namespace Xfe.View.PropertyPanes.Tests
             charted.Data.Add(new DataPoint(1, 1, 6.2, 80.2, 0, 0, 1));
 
             Assert.Equal(new[] { 3.0, 6.5, 40.0, 80.5 }, axes.Ranges(new List<IChartGroup> { empty, charted }));
+        }
+
+        private LevelQCTest.LevelQCTest FailedLevelTest()
+        {
+            var level = new LevelQCTest.LevelQCTest();
+            var batch = new CompositionBatch();
+            batch.AddExportedValue<IXfeMetricsLogService>(new Xfe.Services.Configuration.XfeMetricsLogService());
+            container.Compose(batch);
+            container.SatisfyImportsOnce(level);
+            level.Calculator = level.CalculatorNoCorr = new DataQCCalculator { Assay = assay };
+            Assert.True(level.InitializeTest(assay));
+            level.SetTestValue(LevelQCTest.LevelQCTest.LOWLEVEL_SUBTEST, "O2", 1, 2, 35.5, 0);
+            pane.TestsList = new List<IDataQCTestInterface> { level };
+            new System.Windows.Application(); // the pane's lists are filled on the thread of the application
+            return level;
         }
 
         private class Axes : DataQCOptionsViewModel

@@ -150,7 +150,7 @@ namespace Xfe.View.PropertyPanes.ViewModel
                     {
                         WellNormalizationData.Clear();                        
 
-                        WellGroup selectedGroup = AssayHelper.GetGroupForWell(Assay, DataQCWells[SelectedWellIndex].Channel);
+                        WellGroup selectedGroup = SelectedWellIndex == -1 ? null : AssayHelper.GetGroupForWell(Assay, DataQCWells[SelectedWellIndex].Channel);
                         if (selectedGroup == null) 
                         {
                             continue;
