@@ -82,6 +82,21 @@ namespace Xfe.Services.Export.Tests
         }
 
         [Fact]
+        public void WithoutAnErrorTypeTheRatePlatesSheetHasOnlyTheOcrAndEcarGroupTables()
+        {
+            using (var program = new ExportProgram())
+            {
+                string file = program.Output("plates.xlsx");
+                program.Export.ExportAssay(Make(), file, false, false, ExportId: ExportProgram.ExcelId);
+
+                using (var book = new Workbook(file))
+                {
+                    Assert.Equal(2, book.Rows("Rate (Plates)", 1).Count(r => r.TryGetValue("A", out string a) && a == "Measurement:"));
+                }
+            }
+        }
+
+        [Fact]
         public void AReplyThatComesAfterItsWaitTimedOutDoesNotReleaseTheNextWait()
         {
             // The O2 levels come only when the pH levels are asked for, after their own wait (30 s) has timed out; the pH

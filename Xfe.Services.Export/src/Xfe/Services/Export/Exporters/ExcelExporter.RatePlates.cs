@@ -356,6 +356,7 @@ namespace Xfe.Services.Export.Exporters
                 // Row distance between the group tables: number of groups plus 4.
                 uint groupDistance = (uint)(Service.Assay.Groups.Count<WellGroup>() + 4);
                 int mcol;
+                uint mod;
                 bool firstpass = true;
 
                 if (Type == 2)
@@ -363,8 +364,8 @@ namespace Xfe.Services.Export.Exporters
                     // Mod counts the tables laid out so far. The order is OCR, OCR error, ECAR,
                     // ECAR error, then PPR or PER and its error. The error tables are only present
                     // when an error type is set. The value writes further down must keep this same
-                    // order.
-                    uint mod = 1;
+                    // order, and the measurement, time and group name rows go to the mod tables.
+                    mod = 1;
                     // Set the metadata label for the OCR group data.
                     Xlsxwrapper.SetValue(sheetname, "A", entrypoint, "OCR Group Data (%)", StyleMap["BOLD_STYLE"]);
 
@@ -413,7 +414,7 @@ namespace Xfe.Services.Export.Exporters
                 }
                 else
                 {
-                    uint mod = 1;
+                    mod = 1;
                     // Set the metadata label for the OCR group data.
                     Xlsxwrapper.SetValue(sheetname, "A", entrypoint, "OCR Group Data (pmol/min):", StyleMap["BOLD_STYLE"]);
 
@@ -465,7 +466,7 @@ namespace Xfe.Services.Export.Exporters
                 entrypoint++;
 
                 // Set the metadata label for the measurement 1...n.
-                for (uint mdlabel = 0; mdlabel < 6; mdlabel++)
+                for (uint mdlabel = 0; mdlabel < mod; mdlabel++)
                 {
                     // OCR, ECAR and optionally PER.
                     if (mdlabel >= 4 && !Service.WehavePERratedata) break;
@@ -475,7 +476,7 @@ namespace Xfe.Services.Export.Exporters
                 entrypoint++;
 
                 // Set the metadata label for the timestamps of the measurement 1...n.
-                for (uint mdlabel = 0; mdlabel < 6; mdlabel++)
+                for (uint mdlabel = 0; mdlabel < mod; mdlabel++)
                 {
                     // OCR, ECAR and optionally PER.
                     if (mdlabel >= 4 && !Service.WehavePERratedata) break;
@@ -492,7 +493,7 @@ namespace Xfe.Services.Export.Exporters
 
                 foreach (IList<XfeExportService.WellData> buckets in wellratemeasurements)
                 {
-                    for (uint cgrt = 0; cgrt < 6; cgrt++)
+                    for (uint cgrt = 0; cgrt < mod; cgrt++)
                     {
                         if (cgrt >= 4 && !Service.WehavePERratedata) break;
 
@@ -518,7 +519,7 @@ namespace Xfe.Services.Export.Exporters
                         // are written only while filling the first measurement.
                         if (firstpass)
                         {
-                            for (uint cgrt = 0; cgrt < 6; cgrt++)
+                            for (uint cgrt = 0; cgrt < mod; cgrt++)
                             {
                                 if (cgrt >= 4 && !Service.WehavePERratedata) break;
 
