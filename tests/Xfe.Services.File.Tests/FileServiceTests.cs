@@ -52,6 +52,18 @@ namespace Xfe.Services.File.Tests
         }
 
         [Fact]
+        public void RecentDirectoriesComeNewestFirst()
+        {
+            using (var program = new FileProgram())
+            {
+                program.Files.Save(FileProgram.MakeAssay("First"), program.Folder + "Assays/First.xflr", autoclose: true);
+                program.Files.Save(FileProgram.MakeAssay("Last"), program.Folder + "Templates/Last.xflr", autoclose: true);
+
+                Assert.Equal(program.Folder + "Templates\\", program.Files.GetRecentDirectories(1).Single().Directory);
+            }
+        }
+
+        [Fact]
         public void ATemplateIsListed()
         {
             using (var program = new FileProgram())

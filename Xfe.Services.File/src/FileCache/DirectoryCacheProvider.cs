@@ -72,9 +72,9 @@ namespace Xfe.Services.File.FileCache
         /// <returns>List of file info objects.</returns>
         public List<IXfeDirectoryInfo> GetDirectoryInfo(int listSize)
         {
-            // Order follows the dictionary's enumeration order, not access time; favourites are
-            // included and count toward listSize.
-            return _data.Values.Take(listSize).ToList().Cast<IXfeDirectoryInfo>().ToList();
+            // Newest first by the time each entry was added (a re-accessed folder is added anew);
+            // favourites are included and count toward listSize.
+            return _data.Values.OrderByDescending(item => item.DateAdded).Take(listSize).ToList().Cast<IXfeDirectoryInfo>().ToList();
         }
 
         public List<IXfeDirectoryInfo> GetFavoriteDirectoryInfo()
