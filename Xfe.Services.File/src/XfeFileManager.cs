@@ -696,6 +696,7 @@ namespace Xfe.Services.File
             bool cancelled = false;
             bool saveNote = false;
             bool isSavingAs = saveAs;
+            bool nameGiven = !string.IsNullOrWhiteSpace(fileName);
 
             TraceHelper.WriteInfo("Save; Saving assay file " + fileName);
             if (assay == null)
@@ -840,9 +841,11 @@ namespace Xfe.Services.File
                     }
                 }
 
-                // A template reached through a real save-as reports false even after
-                // SaveAsTemplateFile has run.
-                if (saveAs && isSavingAs)
+                // A template reached through a real save-as (its name got from GetSaveFileName)
+                // reports false even after SaveAsTemplateFile has run, so SaveAssayAsCopy puts the
+                // assay back on its own file; a name the caller gives (SaveNewTemplate) reports
+                // the write.
+                if (saveAs && isSavingAs && !nameGiven)
                 {
                     if (saveNote)
                     {

@@ -81,6 +81,16 @@ namespace Xfe.Services.File.Tests
         }
 
         [Fact]
+        public void ANewTemplateSavedReportsSuccess()
+        {
+            using (var program = new FileProgram())
+            {
+                Assert.True(program.Files.SaveNewTemplate(FileProgram.MakeAssay("Design"), "New", "Tester", "", false));
+                Assert.True(System.IO.File.Exists(program.Folder + "Templates/New.asyt"));
+            }
+        }
+
+        [Fact]
         public void AnAbandonedRunFileIsRecovered()
         {
             using (var program = new FileProgram())
