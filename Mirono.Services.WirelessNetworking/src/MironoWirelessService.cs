@@ -178,6 +178,9 @@ namespace Mirono.Services.WirelessNetworking
                 profilexml = profilexml.Replace("{NAME}", ssidText).Replace("{SSID}", ssidText).Replace("{HEX}", WirelessHelper.StringToHex(n.SSID)).Replace("{KEY}", keyText);
                 // True overwrites an existing profile of the same name instead of failing.
                 _currentInterface.SetProfile(WlanProfileFlags.None, profilexml, true);
+                // The profile is named after the SSID ({NAME}); connecting with it starts the
+                // connection, whose progress comes back through the notifications above.
+                _currentInterface.Connect(WlanConnectionMode.Profile, Dot11BssType.Any, n.SSID);
             }
         }
 
@@ -343,8 +346,9 @@ namespace Mirono.Services.WirelessNetworking
         {
             get
             {
-                // With no interface selected the network is reported as not secure.
-                return _currentInterface != null && _currentInterface.CurrentConnection.wlanSecurityAttributes.securityEnabled;
+                // With no interface selected, or one that is not connected, the network is reported
+                // as not secure.
+                return IsConnected() && _currentInterface.CurrentConnection.wlanSecurityAttributes.securityEnabled;
             }
         }
 

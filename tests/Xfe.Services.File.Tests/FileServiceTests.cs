@@ -52,6 +52,18 @@ namespace Xfe.Services.File.Tests
         }
 
         [Fact]
+        public void RecentDirectoriesComeNewestFirst()
+        {
+            using (var program = new FileProgram())
+            {
+                program.Files.Save(FileProgram.MakeAssay("First"), program.Folder + "Assays/First.xflr", autoclose: true);
+                program.Files.Save(FileProgram.MakeAssay("Last"), program.Folder + "Templates/Last.xflr", autoclose: true);
+
+                Assert.Equal(program.Folder + "Templates\\", program.Files.GetRecentDirectories(1).Single().Directory);
+            }
+        }
+
+        [Fact]
         public void ATemplateIsListed()
         {
             using (var program = new FileProgram())
@@ -65,6 +77,16 @@ namespace Xfe.Services.File.Tests
                 Assert.Equal(template, info.FileName);
                 Assert.True(info.IsTemplate);
                 Assert.Equal("Mito Stress", info.Name);
+            }
+        }
+
+        [Fact]
+        public void ANewTemplateSavedReportsSuccess()
+        {
+            using (var program = new FileProgram())
+            {
+                Assert.True(program.Files.SaveNewTemplate(FileProgram.MakeAssay("Design"), "New", "Tester", "", false));
+                Assert.True(System.IO.File.Exists(program.Folder + "Templates/New.asyt"));
             }
         }
 
