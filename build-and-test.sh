@@ -20,5 +20,6 @@ for project in $(grep -o 'tests/[^"]*\.Tests\.csproj' Xfe.slnx); do
   rm -f "$out"
 done
 cat "$failures"
+rm -f "$failures"
 echo "$passed passed, $failed failed"
 exit $status
